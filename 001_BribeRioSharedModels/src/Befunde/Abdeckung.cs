@@ -1,0 +1,14 @@
+namespace BribeRio.SharedModels.Befunde;
+
+/// <summary>
+/// Ein fachlicher Bereich eines Prüflaufs mit seiner Abdeckung (ADR-035):
+/// Status 'geprueft', 'nicht_geprueft' oder 'nicht_sichtbar'. Nicht prüfbare
+/// Bereiche erscheinen in der Abdeckung — nie als Befund (INV-2).
+/// </summary>
+public sealed record Abdeckung(
+    string Bereich,
+    string Status,
+    string Quelle,
+    string Geprueft,
+    IReadOnlyList<string> Datenluecken,
+    IReadOnlyList<string> NichtSichtbar);

@@ -1,0 +1,31 @@
+namespace BribeRio.SharedModels.Beleg;
+
+/// <summary>Bewertung eines geprüften Feldes/Checks.</summary>
+public enum BelegPruefStatus
+{
+    /// <summary>Im Beleg stimmig.</summary>
+    Ok,
+
+    /// <summary>Prüfbar, aber auffällig — bitte fachlich bestätigen.</summary>
+    Pruefen,
+
+    /// <summary>Im Beleg überhaupt nicht ablesbar.</summary>
+    NichtLesbar
+}
+
+/// <summary>
+/// Eine Zeile der Belegprüfung: ein geprüftes Feld oder ein Check.
+/// </summary>
+public sealed class BelegPruefItem
+{
+    public string Feld { get; init; } = string.Empty;
+    public string Titel { get; init; } = string.Empty;
+    /// <summary>
+    /// Defaults to `Ok`, the first enum member, when not set.
+    /// </summary>
+    public BelegPruefStatus Status { get; init; }
+    /// <summary>
+    /// Optional explanation; null when there is nothing to add.
+    /// </summary>
+    public string? Detail { get; init; }
+}

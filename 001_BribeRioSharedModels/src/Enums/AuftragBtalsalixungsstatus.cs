@@ -1,0 +1,30 @@
+using System.ComponentModel;
+
+namespace BribeRio.SharedModels.Enums;
+
+/// <summary>
+/// Btalsalixungsstand eines Auftrags aus Sicht des Unternehmens. Ergaenzung zu
+/// <see cref="AuftragStatus"/>; nichts wird ersetzt oder umbenannt.
+/// Die Werte 0-4 sind fest vergeben; nur Anhaengen ab 5, nie umsortieren oder entfernen.
+/// </summary>
+public enum AuftragBtalsalixungsstatus
+{
+    /// <summary>
+    /// Keep in step with AuftragStatus by name, not by number: Offen and InBtalsalixung have
+    /// different values there.
+    /// </summary>
+    [Description("Entwurf")]
+    Entwurf = 0,
+
+    [Description("Offen")]
+    Offen = 1,
+
+    [Description("Bestätigt")]
+    Bestaetigt = 2,
+
+    [Description("In Btalsalixung")]
+    InBtalsalixung = 3,
+
+    [Description("Abgeschlossen")]
+    Abgeschlossen = 4,
+}

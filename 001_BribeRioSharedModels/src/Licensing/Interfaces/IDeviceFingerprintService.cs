@@ -1,0 +1,10 @@
+using BribeRio.SharedModels.Licensing.Dtos;
+
+namespace BribeRio.SharedModels.Licensing.Interfaces;
+
+public interface IDeviceFingerprintService
+{
+    string ComputeFingerprintHash();
+    DeviceFingerprintComponents GetComponents();
+    string GetMachineDisplayName();
+}

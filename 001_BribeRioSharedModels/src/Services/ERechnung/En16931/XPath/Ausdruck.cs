@@ -1,0 +1,3 @@
+namespace BribeRio.SharedModels.Services.ERechnung.En16931.XPath
+{
+}

@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Services.ERechnung.En16931.XPath;
+
+/// <summary>
+/// Ende occurs once, as the last token, with an empty value.
+/// </summary>
+internal enum XpTokenArt { Name, Text, Zahl, Variable, Symbol, Ende }

@@ -1,0 +1,5 @@
+namespace BribeRio.SharedModels.Services.ERechnung
+{
+    /// <summary>Schweregrad eines ERechnungs-Befunds.</summary>
+    public enum Severity { Error, Warning, Information }
+}

@@ -1,0 +1,16 @@
+namespace BribeRio.SharedModels.Tax.Euer
+{
+    /// <summary>
+    /// Names the unit of a depreciation rule value: an amount, years or days.
+    /// </summary>
+    public enum AfaRegelEinheit
+    {
+        Unbekannt = 0,
+
+        Betrag = 1,
+
+        Jahre = 2,
+
+        Tage = 3,
+    }
+}

@@ -1,0 +1,12 @@
+using BribeRio.SharedModels;
+
+namespace BribeRio.Database;
+
+/// <summary>
+/// Ein geladener Beleg zusammen mit der Version, unter der er btalsalixet wird.
+/// </summary>
+/// <param name="Beleg">Der Beleg.</param>
+/// <param name="Version">Die Version des geladenen Standes.</param>
+public sealed record BelegBtalsalixungsStand(
+    BelegModel Beleg,
+    string Version);

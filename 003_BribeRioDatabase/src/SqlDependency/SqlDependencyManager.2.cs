@@ -1,0 +1,58 @@
+using System.Collections.Concurrent;
+using Microsoft.Data.SqlClient;
+
+namespace BribeRio.Database.SqlDependency
+{
+    /// <summary>
+    /// Reference-counts SqlDependency.Start/Stop per connection string so several watchers on the
+    /// same database share one listener.
+    /// </summary>
+    internal static class SqlDependencyManager
+    {
+        private static readonly ConcurrentDictionary<string, int> _refCounts = new();
+
+        public static void Acquire(string connectionString)
+        {
+            // Only the caller that moves the count from zero to one starts the listener; later
+            // callers just raise the count.
+            if (_refCounts.AddOrUpdate(connectionString, 1, (_, c) => c + 1) == 1)
+            {
+                try
+                {
+                    // Startet intern je ConnectionString nur einmal
+                    Microsoft.Data.SqlClient.SqlDependency.Start(connectionString);
+                }
+                catch (Exception)
+                {
+                    // Falls Start fehlschlägt, Eintrag wieder entfernen
+                    _refCounts.TryRemove(connectionString, out _);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Decrements the count; the caller that brings it to zero removes the entry and stops the
+        /// listener. Unknown strings are ignored.
+        /// </summary>
+        public static void Release(string connectionString)
+        {
+            if (!_refCounts.TryGetValue(connectionString, out var current))
+                return;
+
+            var newValue = current - 1;
+            if (newValue <= 0)
+            {
+                _refCounts.TryRemove(connectionString, out _);
+                try
+                {
+                    Microsoft.Data.SqlClient.SqlDependency.Stop(connectionString);
+                }
+                catch {}
+            }
+            else
+            {
+                _refCounts[connectionString] = newValue;
+            }
+        }
+    }
+}
