@@ -1,0 +1,30 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("MV_ArbeitsgangZeiten")]
+    public class ArbeitsgangZeit : BaseModel
+    {
+        [Column("arbeitsgang_id")]
+        public int ArbeitsgangId { get; set; }
+
+        [Column("ende")]
+        public DateTime Ende { get; set; }
+
+        [Column("erstellt_am")]
+        public DateTime ErstelltAm { get; set; }
+
+        [Column("firma_id")]
+        public int Firma_Id { get; set; }
+
+        [Column("mitarbeiter_id")]
+        public int MitarbeiterId { get; set; }
+
+        [Column("phase")]
+        public string Phase { get; set; } = string.Empty;
+
+        [Column("start")]
+        public DateTime Start { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Buchhaltung.Datev
+{
+    public enum DatevUebertragungsArt
+    {
+        Wiederholung,
+        Support,
+        Erst,
+    }
+}

@@ -1,0 +1,8 @@
+
+namespace BribeRio.SharedModels.Calculation
+{
+    public class TaxBreakdownItem
+    {
+
+    }
+}

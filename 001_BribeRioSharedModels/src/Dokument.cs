@@ -1,0 +1,314 @@
+using BribeRio.SharedModels.Enums;
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+using System.Collections.Generic;
+
+namespace BribeRio.SharedModels
+{
+    [Table("Dokumente")]
+    public class Dokument : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int? ID { get; set; }
+
+        [Column("AbschlagsrechnungSnapshot")]
+        public AbschlagsrechnungSnapshot? AbschlagsrechnungSnapshot { get; set; }
+
+        [Column("Aenderungsdatum")]
+        public DateTime Aenderungsdatum { get; set; }
+
+        [Column("AngebotGueltigBis")]
+        public DateTime? AngebotGueltigBis { get; set; }
+
+        [Column("AngebotVerlustBemerkung")]
+        public string? AngebotVerlustBemerkung { get; set; }
+
+        [Column("AngebotVerlustgrund")]
+        public AngebotVerlustgrund? AngebotVerlustgrund { get; set; }
+
+        [Column("AngebotVerweise")]
+        public string AngebotVerweise { get; set; } = string.Empty;
+
+        [Column("AngelegtAm")]
+        public DateTime AngelegtAm { get; set; }
+
+        [Column("AngelegtVon")]
+        public string AngelegtVon { get; set; } = string.Empty;
+
+        [Column("AuftragAbschlussart")]
+        public AuftragAbschlussart? AuftragAbschlussart { get; set; }
+
+        [Column("AuftragBtalsalixungsstatus")]
+        public string? AuftragBtalsalixungsstatus { get; set; }
+
+        [Column("AuftragVerweise")]
+        public string AuftragVerweise { get; set; } = string.Empty;
+
+        [Column("AusfuhrnachweisErforderlich")]
+        public bool AusfuhrnachweisErforderlich { get; set; }
+
+        [Column("AusfuhrnachweisVorhanden")]
+        public bool AusfuhrnachweisVorhanden { get; set; }
+
+        [Column("BelegId")]
+        public int? BelegId { get; set; }
+
+        [Column("Bemerkung")]
+        public string Bemerkung { get; set; } = string.Empty;
+
+        [Column("BenutzerFirma")]
+        public string? BenutzerFirma { get; set; }
+
+        [Column("Bezahlt")]
+        public bool Bezahlt { get; set; }
+
+        [Column("Brutto")]
+        public decimal Brutto { get; set; }
+
+        [Column("CalculationSnapshot")]
+        public string? CalculationSnapshot { get; set; }
+
+        [Column("CorrectionMetadata")]
+        public string? CorrectionMetadata { get; set; }
+
+        [Column("Datum")]
+        public DateTime Datum { get; set; }
+
+        [Column("DokumentStatus")]
+        public string? DokumentStatus { get; set; }
+
+        [Column("DokumentTyp")]
+        public string? DokumentTyp { get; set; }
+
+        [Column("EbayOrderID")]
+        public int EbayOrderID { get; set; }
+
+        [Column("ExterneRechnungsNr")]
+        public string ExterneRechnungsNr { get; set; } = string.Empty;
+
+        [Column("Faelligkeitsdatum")]
+        public DateTime Faelligkeitsdatum { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaID { get; set; }
+
+        [Column("FirmenNameZusatz")]
+        public string? FirmenNameZusatz { get; set; }
+
+        [Column("GesamtBezahltBetrag")]
+        public decimal GesamtBezahltBetrag { get; set; }
+
+        [Column("GesamtKorrekturBetrag")]
+        public decimal GesamtKorrekturBetrag { get; set; }
+
+        [Column("InnergemeinschaftlicherNachweisErforderlich")]
+        public bool InnergemeinschaftlicherNachweisErforderlich { get; set; }
+
+        [Column("InnergemeinschaftlicherNachweisVorhanden")]
+        public bool InnergemeinschaftlicherNachweisVorhanden { get; set; }
+
+        [Column("IstKulanzErledigt")]
+        public bool IstKulanzErledigt { get; set; }
+
+        [Column("IstReverseCharge")]
+        public bool IstReverseCharge { get; set; }
+
+        [Column("IstSteuerfrei")]
+        public bool IstSteuerfrei { get; set; }
+
+        [Column("IstUeberfaellig")]
+        public bool IstUeberfaellig { get; set; }
+
+        [Column("IstVollstaendigGutgeschrieben")]
+        public bool IstVollstaendigGutgeschrieben { get; set; }
+
+        [Column("KorrekturartCode")]
+        public int KorrekturartCode { get; set; }
+
+        [Column("KorrekturGrundCode")]
+        public int KorrekturGrundCode { get; set; }
+
+        [Column("KorrekturRichtungCode")]
+        public string? KorrekturRichtungCode { get; set; }
+
+        [Column("KorrekturstatusCode")]
+        public string KorrekturstatusCode { get; set; } = string.Empty;
+
+        [Column("KorrekturVerweise")]
+        public string KorrekturVerweise { get; set; } = string.Empty;
+
+        [Column("KundeId")]
+        public int? KundeId { get; set; }
+
+        [Column("KundeIstUnternehmerSnapshot")]
+        public bool? KundeIstUnternehmerSnapshot { get; set; }
+
+        [Column("KundeNachname")]
+        public string? KundeNachname { get; set; }
+
+        [Column("KundeUstIdNrSnapshot")]
+        public string? KundeUstIdNrSnapshot { get; set; }
+
+        [Column("KundeVorname")]
+        public string? KundeVorname { get; set; }
+
+        [Column("LeistungsdatumBis")]
+        public DateTime LeistungsdatumBis { get; set; }
+
+        [Column("LeistungsdatumVon")]
+        public DateTime? LeistungsdatumVon { get; set; }
+
+        [Column("LeistungsortIso2")]
+        public string? LeistungsortIso2 { get; set; }
+
+        [Column("LieferantId")]
+        public int? LieferantId { get; set; }
+
+        [Column("LieferantName")]
+        public string LieferantName { get; set; } = string.Empty;
+
+        [Column("LieferDatum")]
+        public DateTime LieferDatum { get; set; }
+
+        [Column("LieferLand")]
+        public string? LieferLand { get; set; }
+
+        [Column("LieferLandIso2")]
+        public string? LieferLandIso2 { get; set; }
+
+        [Column("Liefername")]
+        public string? Liefername { get; set; }
+
+        [Column("LieferOrt")]
+        public string? LieferOrt { get; set; }
+
+        [Column("LieferPlz")]
+        public string? LieferPlz { get; set; }
+
+        [Column("LieferscheinVerweise")]
+        public string LieferscheinVerweise { get; set; } = string.Empty;
+
+        [Column("Lieferstrasse")]
+        public string? Lieferstrasse { get; set; }
+
+        [Column("Lieferzusatz")]
+        public string? Lieferzusatz { get; set; }
+
+        [Column("Mahnstufe")]
+        public int? Mahnstufe { get; set; }
+
+        [Column("MahnungSnapshot")]
+        public string? MahnungSnapshot { get; set; }
+
+        [Column("ManuelleSteuerPruefungErforderlich")]
+        public bool ManuelleSteuerPruefungErforderlich { get; set; }
+
+        [Column("ManuelleSteuerPruefungGrund")]
+        public string? ManuelleSteuerPruefungGrund { get; set; }
+
+        [Column("Netto")]
+        public decimal Netto { get; set; }
+
+        [Column("Nr")]
+        public int? Nr { get; set; }
+
+        [Column("OrderNumber")]
+        public string? OrderNumber { get; set; }
+
+        [Column("Positionen")]
+        public List<DokumentPositionSnapshot>? Positionen { get; set; }
+
+        [Column("ProjektNr")]
+        public string ProjektNr { get; set; } = string.Empty;
+
+        [Column("ProzentRabatt")]
+        public decimal? ProzentRabatt { get; set; }
+
+        [Column("Rabatt")]
+        public decimal Rabatt { get; set; }
+
+        [Column("RabattPercent")]
+        public decimal? RabattPercent { get; set; }
+
+        [Column("RechnungslandIso2")]
+        public string? RechnungslandIso2 { get; set; }
+
+        [Column("RechnungVerweise")]
+        public string RechnungVerweise { get; set; } = string.Empty;
+
+        [Column("ReferenzDokumentID")]
+        public int? ReferenzDokumentID { get; set; }
+
+        [Column("Skonto")]
+        public decimal Skonto { get; set; }
+
+        [Column("SkontoAktiv")]
+        public bool SkontoAktiv { get; set; }
+
+        [Column("SkontoBetragBerechnet")]
+        public decimal SkontoBetragBerechnet { get; set; }
+
+        [Column("SkontoBetragReal")]
+        public decimal SkontoBetragReal { get; set; }
+
+        [Column("SkontoFaelligBis")]
+        public DateTime SkontoFaelligBis { get; set; }
+
+        [Column("SkontoGenutzt")]
+        public bool SkontoGenutzt { get; set; }
+
+        [Column("SkontoPercent")]
+        public decimal SkontoPercent { get; set; }
+
+        [Column("SkontoTage")]
+        public int SkontoTage { get; set; }
+
+        [Column("SteuerentscheidungSnapshotJson")]
+        public string? SteuerentscheidungSnapshotJson { get; set; }
+
+        [Column("SteuerfallCode")]
+        public string SteuerfallCode { get; set; } = string.Empty;
+
+        [Column("SteuerprofilCode")]
+        public string SteuerprofilCode { get; set; } = string.Empty;
+
+        [Column("Storniert")]
+        public bool Storniert { get; set; }
+
+        [Column("StornoVerweise")]
+        public string StornoVerweise { get; set; } = string.Empty;
+
+        [Column("TageUeberfaellig")]
+        public string TageUeberfaellig { get; set; } = string.Empty;
+
+        [Column("Titel")]
+        public string? Titel { get; set; }
+
+        [Column("TrackingNumber")]
+        public string TrackingNumber { get; set; } = string.Empty;
+
+        [Column("User_Id")]
+        public Guid User_Id { get; set; }
+
+        [Column("Ust")]
+        public decimal Ust { get; set; }
+
+        [Column("UstPercent")]
+        public decimal UstPercent { get; set; }
+
+        [Column("VersandCarrierCode")]
+        public string VersandCarrierCode { get; set; } = string.Empty;
+
+        [Column("ZahlungseingangDatum")]
+        public DateTime? ZahlungseingangDatum { get; set; }
+
+        [Column("ZahlungseingangGuthabenBetrag")]
+        public decimal ZahlungseingangGuthabenBetrag { get; set; }
+
+        [Column("ZahlungseingangOffenerBetrag")]
+        public decimal ZahlungseingangOffenerBetrag { get; set; }
+
+        [Column("ZahlungszielInTagen")]
+        public int ZahlungszielInTagen { get; set; }
+    }
+}

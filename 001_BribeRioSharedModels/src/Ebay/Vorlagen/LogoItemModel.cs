@@ -1,0 +1,8 @@
+
+namespace BribeRio.SharedModels.Ebay.Vorlagen
+{
+    public class LogoItemModel
+    {
+
+    }
+}

@@ -1,0 +1,130 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+using System.Collections.ObjectModel;
+
+namespace BribeRio.SharedModels
+{
+    [Table("EinkaufBestellungen")]
+    public class EinkaufBestellung : BaseModel
+    {
+        [PrimaryKey("Id", false)]
+        public int Id { get; set; }
+
+        [Column("BerechnetStatusEnum")]
+        public string BerechnetStatusEnum { get; set; } = string.Empty;
+
+        [Column("BestaetigtAm")]
+        public DateTime? BestaetigtAm { get; set; }
+
+        [Column("BestaetigterTermin")]
+        public DateTime BestaetigterTermin { get; set; }
+
+        [Column("Bestelldatum")]
+        public DateTime Bestelldatum { get; set; }
+
+        [Column("BestellNr")]
+        public string? BestellNr { get; set; }
+
+        [Column("Bezahlt")]
+        public bool Bezahlt { get; set; }
+
+        [Column("BruttoSumme")]
+        public decimal BruttoSumme { get; set; }
+
+        [Column("BuchhaltungFreigabeAmUtc")]
+        public string BuchhaltungFreigabeAmUtc { get; set; } = string.Empty;
+
+        [Column("BuchhaltungFreigabeVonMitarbeiterId")]
+        public int BuchhaltungFreigabeVonMitarbeiterId { get; set; }
+
+        [Column("CarrierCode")]
+        public string CarrierCode { get; set; } = string.Empty;
+
+        [Column("ErinnertAm")]
+        public DateTime? ErinnertAm { get; set; }
+
+        [Column("ErstelltAm")]
+        public DateTime ErstelltAm { get; set; }
+
+        [Column("ErstelltVon")]
+        public string ErstelltVon { get; set; } = string.Empty;
+
+        [Column("FirmaId")]
+        public int FirmaId { get; set; }
+
+        [Column("GarantieBis")]
+        public DateTime GarantieBis { get; set; }
+
+        [Column("GeaendertAm")]
+        public DateTime GeaendertAm { get; set; }
+
+        [Column("GeaendertVon")]
+        public string GeaendertVon { get; set; } = string.Empty;
+
+        [Column("GesendetAm")]
+        public DateTime? GesendetAm { get; set; }
+
+        [Column("GewuenschtesLieferdatum")]
+        public DateTime? GewuenschtesLieferdatum { get; set; }
+
+        [Column("GutschriftAm")]
+        public DateTime GutschriftAm { get; set; }
+
+        [Column("GutschriftBetrag")]
+        public decimal GutschriftBetrag { get; set; }
+
+        [Column("HatBeleg")]
+        public bool HatBeleg { get; set; }
+
+        [Column("IstBuchhaltungFreigegeben")]
+        public bool IstBuchhaltungFreigegeben { get; set; }
+
+        [Column("LieferantBestellNr")]
+        public string LieferantBestellNr { get; set; } = string.Empty;
+
+        [Column("LieferantName")]
+        public string? LieferantName { get; set; }
+
+        [Column("LieferdatumIst")]
+        public string? LieferdatumIst { get; set; }
+
+        [Column("NettoSumme")]
+        public decimal NettoSumme { get; set; }
+
+        [Column("OhneLagerbuchungAm")]
+        public DateTime? OhneLagerbuchungAm { get; set; }
+
+        [Column("Positionen")]
+        public ObservableCollection<EinkaufBestellPosition>? Positionen { get; set; }
+
+        [Column("RechnungAusstehend")]
+        public string RechnungAusstehend { get; set; } = string.Empty;
+
+        [Column("RechnungErforderlich")]
+        public string RechnungErforderlich { get; set; } = string.Empty;
+
+        [Column("RechnungsNr")]
+        public string? RechnungsNr { get; set; }
+
+        [Column("RetoureStatusEnum")]
+        public string RetoureStatusEnum { get; set; } = string.Empty;
+
+        [Column("RuecknahmeBis")]
+        public DateTime RuecknahmeBis { get; set; }
+
+        [Column("Sendungsnummer")]
+        public string? Sendungsnummer { get; set; }
+
+        [Column("Status")]
+        public string Status { get; set; } = string.Empty;
+
+        [Column("StatusEnum")]
+        public EinkaufBestellung StatusEnum { get; set; }
+
+        [Column("Version")]
+        public int Version { get; set; }
+
+        [Column("Zustellaussicht")]
+        public string Zustellaussicht { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,27 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("EmailSendLog")]
+    public class EmailSendLogModel : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("betreff")]
+        public string Betreff { get; set; } = string.Empty;
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("sent_at")]
+        public DateTime SentAt { get; set; }
+
+        [Column("to")]
+        public string To { get; set; } = string.Empty;
+
+        [Column("user_id")]
+        public Guid User_Id { get; set; }
+    }
+}

@@ -1,0 +1,45 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("EmailSyncState")]
+    public class EmailSyncStateModel : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("folder_path")]
+        public string? FolderPath { get; set; }
+
+        [Column("konto_id")]
+        public int KontoId { get; set; }
+
+        [Column("last_synced_at")]
+        public DateTime LastSyncedAt { get; set; }
+
+        [Column("last_uid")]
+        public string LastUid { get; set; } = string.Empty;
+
+        [Column("revision")]
+        public long Revision { get; set; }
+
+        [Column("seen_snapshot")]
+        public List<object>? SeenSnapshot { get; set; }
+
+        [Column("snapshot_through_uid")]
+        public string SnapshotThroughUid { get; set; } = string.Empty;
+
+        [Column("synced_count")]
+        public string SyncedCount { get; set; } = string.Empty;
+
+        [Column("uid_validity")]
+        public int UidValidity { get; set; }
+
+        [Column("user_id")]
+        public Guid User_Id { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("EmailTemplates")]
+    public class EmailTemplatesModel : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int ID { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaID { get; set; }
+
+        [Column("user_id")]
+        public Guid User_Id { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Enums
+{
+    public enum KontierungsHerkunft
+    {
+        Mensch,
+        KI,
+        Unbekannt,
+    }
+}

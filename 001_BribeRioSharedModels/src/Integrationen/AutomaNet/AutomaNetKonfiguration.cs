@@ -1,0 +1,60 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels.Integrationen.AutomaNet
+{
+    [Table("automanet_konfiguration")]
+    public class AutomaNetKonfiguration : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("aktiv")]
+        public string Aktiv { get; set; } = string.Empty;
+
+        [Column("alle_artikel_einbeziehen")]
+        public string AlleArtikelEinbeziehen { get; set; } = string.Empty;
+
+        [Column("api_key_chiffre")]
+        public string? ApiKeyChiffre { get; set; }
+
+        [Column("api_key_maske")]
+        public string? ApiKeyMaske { get; set; }
+
+        [Column("basis_url")]
+        public string? BasisUrl { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("geaendert_am_utc")]
+        public DateTime GeaendertAmUtc { get; set; }
+
+        [Column("geaendert_von")]
+        public string? GeaendertVon { get; set; }
+
+        [Column("letzter_test_meldung")]
+        public string? LetzterTestMeldung { get; set; }
+
+        [Column("letzter_test_ok")]
+        public string LetzterTestOk { get; set; } = string.Empty;
+
+        [Column("letzter_test_utc")]
+        public string LetzterTestUtc { get; set; } = string.Empty;
+
+        [Column("lieferzeit_tage")]
+        public byte LieferzeitTage { get; set; }
+
+        [Column("nur_mit_bestand")]
+        public string NurMitBestand { get; set; } = string.Empty;
+
+        [Column("standard_waehrung")]
+        public string? StandardWaehrung { get; set; }
+
+        [Column("standard_zustand")]
+        public string? StandardZustand { get; set; }
+
+        [Column("webshop_url_vorlage")]
+        public string? WebshopUrlVorlage { get; set; }
+    }
+}

@@ -1,0 +1,45 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels.Integrationen.AutomaNet
+{
+    [Table("automanet_sync_log")]
+    public class AutomaNetSyncLogEintrag : BaseModel
+    {
+        [Column("aktion_wert")]
+        public string AktionWert { get; set; } = string.Empty;
+
+        [Column("artikel_nr")]
+        public string ArtikelNr { get; set; } = string.Empty;
+
+        [Column("erfolg")]
+        public string Erfolg { get; set; } = string.Empty;
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("http_status")]
+        public string HttpStatus { get; set; } = string.Empty;
+
+        [Column("meldung")]
+        public string Meldung { get; set; } = string.Empty;
+
+        [Column("menge")]
+        public decimal Menge { get; set; }
+
+        [Column("mpn")]
+        public string Mpn { get; set; } = string.Empty;
+
+        [Column("offer_id")]
+        public string OfferId { get; set; } = string.Empty;
+
+        [Column("produkt_id")]
+        public int ProduktId { get; set; }
+
+        [Column("versuch")]
+        public int Versuch { get; set; }
+
+        [Column("zeitpunkt_utc")]
+        public DateTime ZeitpunktUtc { get; set; }
+    }
+}

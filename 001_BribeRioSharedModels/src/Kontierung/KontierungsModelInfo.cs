@@ -1,0 +1,36 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels.Kontierung
+{
+    [Table("kontierung_model_info")]
+    public class KontierungsModelInfo : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("accuracy")]
+        public string Accuracy { get; set; } = string.Empty;
+
+        [Column("activated_at")]
+        public DateTime ActivatedAt { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("modell_typ")]
+        public string ModellTyp { get; set; } = string.Empty;
+
+        [Column("model_path")]
+        public string ModelPath { get; set; } = string.Empty;
+
+        [Column("sample_count")]
+        public string SampleCount { get; set; } = string.Empty;
+
+        [Column("status")]
+        public string Status { get; set; } = string.Empty;
+
+        [Column("trained_at")]
+        public DateTime TrainedAt { get; set; }
+    }
+}

@@ -1,0 +1,79 @@
+using BribeRio.SharedModels.Enums;
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("lagerplatz_inventuren")]
+    public class LagerplatzInventur : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("abgeschlossen_am")]
+        public DateTime? AbgeschlossenAm { get; set; }
+
+        [Column("abschluss_versucht_am")]
+        public DateTime AbschlussVersuchtAm { get; set; }
+
+        [Column("anzeige")]
+        public string Anzeige { get; set; } = string.Empty;
+
+        [Column("bemerkung")]
+        public string Bemerkung { get; set; } = string.Empty;
+
+        [Column("blindzaehlung")]
+        public bool Blindzaehlung { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("geprueft_am")]
+        public DateTime GeprueftAm { get; set; }
+
+        [Column("gestartet_am")]
+        public DateTime GestartetAm { get; set; }
+
+        [Column("gestartet_von")]
+        public DateTime GestartetVon { get; set; }
+
+        [Column("gestartet_von_name")]
+        public string GestartetVonName { get; set; } = string.Empty;
+
+        [Column("inventur_nummer")]
+        public string InventurNummer { get; set; } = string.Empty;
+
+        [Column("inventur_typ")]
+        public InventurTyp InventurTyp { get; set; }
+
+        [Column("inventur_typ_int")]
+        public string InventurTypInt { get; set; } = string.Empty;
+
+        [Column("lagerort_id")]
+        public int LagerortId { get; set; }
+
+        [Column("positionen_gesamt")]
+        public int PositionenGesamt { get; set; }
+
+        [Column("positionen_gezaehlt")]
+        public int PositionenGezaehlt { get; set; }
+
+        [Column("positionen_mit_abweichung")]
+        public int PositionenMitAbweichung { get; set; }
+
+        [Column("status")]
+        public InventurStatus Status { get; set; }
+
+        [Column("stichtag")]
+        public string? Stichtag { get; set; }
+
+        [Column("verantwortlich_von")]
+        public DateTime VerantwortlichVon { get; set; }
+
+        [Column("verantwortlich_von_name")]
+        public string VerantwortlichVonName { get; set; } = string.Empty;
+
+        [Column("zur_pruefung_am")]
+        public DateTime? ZurPruefungAm { get; set; }
+    }
+}

@@ -1,0 +1,40 @@
+using BribeRio.SharedModels.Enums;
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("lagerplatz_qrcodes")]
+    public class LagerplatzQrCode : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("bemerkung")]
+        public string Bemerkung { get; set; } = string.Empty;
+
+        [Column("code")]
+        public string Code { get; set; } = string.Empty;
+
+        [Column("druck_datum")]
+        public DateTime? DruckDatum { get; set; }
+
+        [Column("erstelldatum")]
+        public DateTime Erstelldatum { get; set; }
+
+        [Column("erstellt_von")]
+        public Guid ErstelltVon { get; set; }
+
+        [Column("etiketten_format")]
+        public EtikettenFormat EtikettenFormat { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("ist_zugeordnet")]
+        public bool IstZugeordnet { get; set; }
+
+        [Column("status")]
+        public QrCodeStatus Status { get; set; }
+    }
+}

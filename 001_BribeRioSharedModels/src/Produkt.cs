@@ -1,0 +1,267 @@
+using BribeRio.SharedModels.Calculation;
+using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Tax;
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("Produkte")]
+    public class Produkt : BaseModel
+    {
+        [Column("AbrechnungsEinheitEnum")]
+        public AbrechnungsEinheit AbrechnungsEinheitEnum { get; set; }
+
+        [Column("AbrechnungsEinheitString")]
+        public string? AbrechnungsEinheitString { get; set; }
+
+        [Column("Aenderungsdatum")]
+        public DateTime Aenderungsdatum { get; set; }
+
+        [Column("ArtikelNr")]
+        public string? ArtikelNr { get; set; }
+
+        [Column("ArtikelTypString")]
+        public string? ArtikelTypString { get; set; }
+
+        [Column("Barcode")]
+        public string Barcode { get; set; } = string.Empty;
+
+        [Column("BelegZeilenAnker")]
+        public BelegZeilenAnker BelegZeilenAnker { get; set; }
+
+        [Column("Beschreibung")]
+        public string? Beschreibung { get; set; }
+
+        [Column("BeschreibungImBeleg")]
+        public bool BeschreibungImBeleg { get; set; }
+
+        [Column("Bezeichnung")]
+        public string? Bezeichnung { get; set; }
+
+        [Column("BezugsDokumentPositionId")]
+        public string BezugsDokumentPositionId { get; set; } = string.Empty;
+
+        [Column("BreiteCm")]
+        public double? BreiteCm { get; set; }
+
+        [Column("Country")]
+        public string? Country { get; set; }
+
+        [Column("CustomLabel")]
+        public string? CustomLabel { get; set; }
+
+        [Column("DokumentPositionId")]
+        public string DokumentPositionId { get; set; } = string.Empty;
+
+        [Column("EAN")]
+        public string EAN { get; set; } = string.Empty;
+
+        [Column("Einheit")]
+        public string? Einheit { get; set; }
+
+        [Column("EinkaufspreisNetto")]
+        public int EinkaufspreisNetto { get; set; }
+
+        [Column("Erstelldatum")]
+        public DateTime Erstelldatum { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaID { get; set; }
+
+        [Column("GetBruttoPreis")]
+        public decimal GetBruttoPreis { get; set; }
+
+        [Column("GetNettoPreis")]
+        public decimal GetNettoPreis { get; set; }
+
+        [Column("GewichtKg")]
+        public int? GewichtKg { get; set; }
+
+        [Column("HauptBildName")]
+        public string? HauptBildName { get; set; }
+
+        [Column("Hersteller")]
+        public string? Hersteller { get; set; }
+
+        [Column("HerstellerNummer")]
+        public string? HerstellerNummer { get; set; }
+
+        [Column("HoeheCm")]
+        public double? HoeheCm { get; set; }
+
+        [Column("ImportDate")]
+        public DateTime ImportDate { get; set; }
+
+        [Column("ImportFunction")]
+        public string? ImportFunction { get; set; }
+
+        [Column("IsSelected")]
+        public bool IsSelected { get; set; }
+
+        [Column("IstAktiv")]
+        public bool IstAktiv { get; set; }
+
+        [Column("IstDienstleistung")]
+        public bool? IstDienstleistung { get; set; }
+
+        [Column("IstKindArtikel")]
+        public bool IstKindArtikel { get; set; }
+
+        [Column("IstLagerProdukt")]
+        public bool IstLagerProdukt { get; set; }
+
+        [Column("IstLeerzeile")]
+        public bool IstLeerzeile { get; set; }
+
+        [Column("IstLvSnapshot")]
+        public bool IstLvSnapshot { get; set; }
+
+        [Column("IstMarkiert")]
+        public bool IstMarkiert { get; set; }
+
+        [Column("IstRueckgabe")]
+        public bool IstRueckgabe { get; set; }
+
+        [Column("IstVaterArtikel")]
+        public bool IstVaterArtikel { get; set; }
+
+        [Column("IstVersand")]
+        public bool IstVersand { get; set; }
+
+        [Column("Kategorie")]
+        public string Kategorie { get; set; } = string.Empty;
+
+        [Column("KategoriePfadText")]
+        public string KategoriePfadText { get; set; } = string.Empty;
+
+        [Column("KindArtikelAnzahl")]
+        public int KindArtikelAnzahl { get; set; }
+
+        [Column("LaengeCm")]
+        public double? LaengeCm { get; set; }
+
+        [Column("Lagerbestand")]
+        public Lagerbestand? Lagerbestand { get; set; }
+
+        [Column("ListingEndTime")]
+        public DateTime ListingEndTime { get; set; }
+
+        [Column("MengeZurueck")]
+        public decimal MengeZurueck { get; set; }
+
+        [Column("OssLeistungsartString")]
+        public string OssLeistungsartString { get; set; } = string.Empty;
+
+        [Column("PacklisteMasse")]
+        public string? PacklisteMasse { get; set; }
+
+        [Column("PacklisteMasseVonHand")]
+        public string? PacklisteMasseVonHand { get; set; }
+
+        [Column("PacklisteTyp")]
+        public string? PacklisteTyp { get; set; }
+
+        [Column("PositionArtString")]
+        public string? PositionArtString { get; set; }
+
+        [Column("PositionIstLieferbar")]
+        public string? PositionIstLieferbar { get; set; }
+
+        [Column("PositionLagerortVorgabeId")]
+        public int PositionLagerortVorgabeId { get; set; }
+
+        [Column("PositionRabattProzent")]
+        public decimal PositionRabattProzent { get; set; }
+
+        [Column("PositionTaxCategory")]
+        public TaxCategory? PositionTaxCategory { get; set; }
+
+        [Column("PositionTaxExemptionReason")]
+        public string? PositionTaxExemptionReason { get; set; }
+
+        [Column("ProduktID")]
+        public int? ProduktID { get; set; }
+
+        [Column("QuellPositionId")]
+        public string QuellPositionId { get; set; } = string.Empty;
+
+        [Column("RabattStaffelId")]
+        public int RabattStaffelId { get; set; }
+
+        [Column("SelectedAnzahl")]
+        public decimal SelectedAnzahl { get; set; }
+
+        [Column("Seriennummer")]
+        public string? Seriennummer { get; set; }
+
+        [Column("StandardDauer")]
+        public int? StandardDauer { get; set; }
+
+        [Column("SteuerKategorieEnum")]
+        public ProductVatCategory SteuerKategorieEnum { get; set; }
+
+        [Column("SteuerKategorieOriginalSnapshot")]
+        public string SteuerKategorieOriginalSnapshot { get; set; } = string.Empty;
+
+        [Column("SteuerKategorieString")]
+        public string? SteuerKategorieString { get; set; }
+
+        [Column("SteuerKategorieUebersteuertAm")]
+        public DateTime SteuerKategorieUebersteuertAm { get; set; }
+
+        [Column("SteuerKategorieUebersteuertVon")]
+        public string? SteuerKategorieUebersteuertVon { get; set; }
+
+        [Column("SteuerKategorieUebersteuerungsGrund")]
+        public string SteuerKategorieUebersteuerungsGrund { get; set; } = string.Empty;
+
+        [Column("Steuerschluesselname")]
+        public string Steuerschluesselname { get; set; } = string.Empty;
+
+        [Column("Stundenpreis")]
+        public decimal? Stundenpreis { get; set; }
+
+        [Column("UmsatzsteuerProzent")]
+        public decimal UmsatzsteuerProzent { get; set; }
+
+        [Column("Unterkategorie")]
+        public string Unterkategorie { get; set; } = string.Empty;
+
+        [Column("User_Id")]
+        public Guid User_Id { get; set; }
+
+        [Column("VariationDetails")]
+        public string? VariationDetails { get; set; }
+
+        [Column("VaterArtikelNrText")]
+        public string VaterArtikelNrText { get; set; } = string.Empty;
+
+        [Column("VaterProduktId")]
+        public int? VaterProduktId { get; set; }
+
+        [Column("VerkaufspreisBrutto")]
+        public decimal VerkaufspreisBrutto { get; set; }
+
+        [Column("VerkaufspreisNetto")]
+        public decimal VerkaufspreisNetto { get; set; }
+
+        [Column("WebsiteAktiv")]
+        public bool WebsiteAktiv { get; set; }
+
+        [Column("WebsiteStandAm")]
+        public DateTime WebsiteStandAm { get; set; }
+
+        [Column("ZeilentypEnum")]
+        public string ZeilentypEnum { get; set; } = string.Empty;
+
+        [Column("ZeilentypString")]
+        public string? ZeilentypString { get; set; }
+
+        [Column("Zolltarifnummer")]
+        public string? Zolltarifnummer { get; set; }
+
+        [Column("Zustand")]
+        public string? Zustand { get; set; }
+    }
+}

@@ -1,0 +1,114 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("MV_Reparaturen")]
+    public class Reparatur : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("abgerechnet_am")]
+        public DateTime AbgerechnetAm { get; set; }
+
+        [Column("abschlussdatum")]
+        public string Abschlussdatum { get; set; } = string.Empty;
+
+        [Column("abschluss_ergebnis")]
+        public string AbschlussErgebnis { get; set; } = string.Empty;
+
+        [Column("abschluss_grund")]
+        public string AbschlussGrund { get; set; } = string.Empty;
+
+        [Column("auftrag_typ")]
+        public string AuftragTyp { get; set; } = string.Empty;
+
+        [Column("ausschuss_menge")]
+        public decimal AusschussMenge { get; set; }
+
+        [Column("begleitkarte_gedruckt_am")]
+        public DateTime? BegleitkarteGedrucktAm { get; set; }
+
+        [Column("erstellt_am")]
+        public DateTime ErstelltAm { get; set; }
+
+        [Column("fehlerbeschreibung")]
+        public string? Fehlerbeschreibung { get; set; }
+
+        [Column("firma_id")]
+        public int Firma_Id { get; set; }
+
+        [Column("geaendert_am")]
+        public DateTime GeaendertAm { get; set; }
+
+        [Column("gemeldet_von")]
+        public string GemeldetVon { get; set; } = string.Empty;
+
+        [Column("gesamt_menge")]
+        public decimal GesamtMenge { get; set; }
+
+        [Column("haupt_mitarbeiter_id")]
+        public int? HauptMitarbeiterId { get; set; }
+
+        [Column("ist_abgerechnet")]
+        public bool IstAbgerechnet { get; set; }
+
+        [Column("ist_geloescht")]
+        public bool IstGeloescht { get; set; }
+
+        [Column("kunde_name")]
+        public string? KundeName { get; set; }
+
+        [Column("laufkarte_deaktiviert")]
+        public bool LaufkarteDeaktiviert { get; set; }
+
+        [Column("laufkarte_deaktiviert_am")]
+        public DateTime LaufkarteDeaktiviertAm { get; set; }
+
+        [Column("laufkarte_deaktiviert_von")]
+        public string? LaufkarteDeaktiviertVon { get; set; }
+
+        [Column("laufkarte_druck_anzahl")]
+        public int LaufkarteDruckAnzahl { get; set; }
+
+        [Column("laufkarte_erstellt_am")]
+        public DateTime? LaufkarteErstelltAm { get; set; }
+
+        [Column("laufkarten_nr")]
+        public string LaufkartenNr { get; set; } = string.Empty;
+
+        [Column("maschine_id")]
+        public int MaschineId { get; set; }
+
+        [Column("rechnung_dokument_id")]
+        public int? RechnungDokumentId { get; set; }
+
+        [Column("rechnung_nummer")]
+        public string RechnungNummer { get; set; } = string.Empty;
+
+        [Column("standort_intern")]
+        public string? StandortIntern { get; set; }
+
+        [Column("status")]
+        public string Status { get; set; } = string.Empty;
+
+        [Column("tatsaechliche_endzeit")]
+        public string TatsaechlicheEndzeit { get; set; } = string.Empty;
+
+        [Column("termin_techniker_id")]
+        public int TerminTechnikerId { get; set; }
+
+        [Column("termin_techniker_name")]
+        public string TerminTechnikerName { get; set; } = string.Empty;
+
+        [Column("user_id")]
+        public Guid User_Id { get; set; }
+
+        [Column("zustaendiger_id")]
+        public int? ZustaendigerId { get; set; }
+
+        [Column("zustaendiger_name")]
+        public string ZustaendigerName { get; set; } = string.Empty;
+    }
+}

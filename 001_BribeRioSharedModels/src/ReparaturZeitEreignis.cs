@@ -1,0 +1,15 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("MV_ReparaturZeitEreignisse")]
+    public class ReparaturZeitEreignis : BaseModel
+    {
+        [Column("ErstelltAm")]
+        public DateTime ErstelltAm { get; set; }
+
+        [Column("Firma_Id")]
+        public int Firma_Id { get; set; }
+    }
+}

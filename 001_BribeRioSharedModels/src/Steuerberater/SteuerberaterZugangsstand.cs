@@ -1,0 +1,12 @@
+namespace BribeRio.SharedModels.Steuerberater
+{
+    public enum SteuerberaterZugangsstand
+    {
+        Eingeladen,
+        Abgelaufen,
+        Aktiv,
+        Zurueckgezogen,
+        Abgelehnt,
+        Entzogen,
+    }
+}

@@ -1,0 +1,11 @@
+namespace BribeRio.SharedModels.TeamChat
+{
+    public enum ChatFehler
+    {
+        Leer,
+        TextZuLang,
+        AnhangLeer,
+        AnhangZuGross,
+        Keiner,
+    }
+}

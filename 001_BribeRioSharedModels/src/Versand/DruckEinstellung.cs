@@ -1,0 +1,15 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels.Versand
+{
+    [Table("druck_einstellungen")]
+    public class DruckEinstellung : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+    }
+}

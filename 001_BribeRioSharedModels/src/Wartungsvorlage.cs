@@ -1,0 +1,18 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("MV_Wartungsvorlagen")]
+    public class Wartungsvorlage : BaseModel
+    {
+        [PrimaryKey("Id", false)]
+        public int Id { get; set; }
+
+        [Column("ErstelltAm")]
+        public DateTime ErstelltAm { get; set; }
+
+        [Column("Firma_Id")]
+        public int Firma_Id { get; set; }
+    }
+}

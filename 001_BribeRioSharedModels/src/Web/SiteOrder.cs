@@ -1,0 +1,12 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels.Web
+{
+    [Table("SiteOrders")]
+    public class SiteOrder : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public Guid Id { get; set; }
+    }
+}

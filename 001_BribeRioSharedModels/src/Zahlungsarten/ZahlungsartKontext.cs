@@ -1,0 +1,11 @@
+namespace BribeRio.SharedModels.Zahlungsarten
+{
+    public enum ZahlungsartKontext
+    {
+        Kunde,
+        Rechnung,
+        Eingangsbeleg,
+        Eingangsbuch,
+        Vorgang,
+    }
+}

@@ -1,0 +1,51 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("eingangbuch_Zahlungseingaenge")]
+    public class ZahlungseingangModel : BaseModel
+    {
+        [PrimaryKey("id", false)]
+        public long? Id { get; set; }
+
+        [Column("bemerkung")]
+        public string? Bemerkung { get; set; }
+
+        [Column("betrag")]
+        public decimal Betrag { get; set; }
+
+        [Column("dokument_id")]
+        public int? DokumentId { get; set; }
+
+        [Column("eingangbuch_id")]
+        public int EingangbuchId { get; set; }
+
+        [Column("erfasst_von")]
+        public string? ErfasstVon { get; set; }
+
+        [Column("erstellt_am")]
+        public DateTime ErstelltAm { get; set; }
+
+        [Column("external_reference_key")]
+        public string ExternalReferenceKey { get; set; } = string.Empty;
+
+        [Column("firma_bankverbindung_id")]
+        public int FirmaBankverbindungId { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaId { get; set; }
+
+        [Column("paypal_konto_id")]
+        public int PaypalKontoId { get; set; }
+
+        [Column("user_id")]
+        public Guid UserId { get; set; }
+
+        [Column("zahlungsart")]
+        public string? Zahlungsart { get; set; }
+
+        [Column("zahlungsdatum")]
+        public DateTime Zahlungsdatum { get; set; }
+    }
+}

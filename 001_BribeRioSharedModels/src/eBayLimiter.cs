@@ -1,0 +1,24 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("ebay_import_limiter")]
+    public class eBayLimiter : BaseModel
+    {
+        [Column("anzahl_import_bestellungen")]
+        public int AnzahlImportBestellungen { get; set; }
+
+        [Column("anzahl_import_produkte")]
+        public int AnzahlImportProdukte { get; set; }
+
+        [Column("datum")]
+        public DateTime Datum { get; set; }
+
+        [Column("firma_id")]
+        public int FirmaID { get; set; }
+
+        [Column("user_id")]
+        public Guid User_Id { get; set; }
+    }
+}

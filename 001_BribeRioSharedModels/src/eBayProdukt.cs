@@ -1,0 +1,15 @@
+using Supabase.Postgrest.Attributes;
+using Supabase.Postgrest.Models;
+
+namespace BribeRio.SharedModels
+{
+    [Table("EbayImportProdukte")]
+    public class eBayProdukt : BaseModel
+    {
+        [Column("FirmaID")]
+        public int FirmaID { get; set; }
+
+        [Column("User_Id")]
+        public Guid User_Id { get; set; }
+    }
+}
