@@ -8,7 +8,7 @@ using BribeRio.SharedModels.EnumExtensions;
 using Supabase.Postgrest;
 using System.Linq;
 using BribeRio.SharedModels.Enums;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 using Supabase.Postgrest.Responses;
 using BribeRio.SharedModels.Dokumente;
 

@@ -7,7 +7,7 @@ using Supabase.Postgrest;
 using Supabase.Postgrest.Responses;
 using BribeRio.Database.Lager;
 using BribeRio.Database.Einkauf;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 using System.Collections.ObjectModel;
 
 namespace BribeRio.Database

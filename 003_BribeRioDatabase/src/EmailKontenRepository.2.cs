@@ -1,7 +1,7 @@
 using BribeRio.SharedModels;
 using Supabase.Postgrest;
 using Supabase.Postgrest.Responses;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace BribeRio.Database;
 

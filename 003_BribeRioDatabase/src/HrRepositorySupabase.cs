@@ -2,7 +2,7 @@ using BribeRio.SharedModels;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Hr;
 using Supabase.Postgrest;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,6 +1,6 @@
 using BribeRio.SharedModels;
 using Supabase.Postgrest;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 using System.Collections.ObjectModel;
 using System.Net;
 

@@ -9,7 +9,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 using Client = Supabase.Client;
 
 namespace BribeRio.Database

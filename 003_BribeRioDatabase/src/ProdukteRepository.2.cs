@@ -5,7 +5,7 @@ using Supabase.Postgrest.Responses;
 using System.Collections.ObjectModel;
 using System.Net.Http;
 using System.Reflection;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 
 namespace BribeRio.Database

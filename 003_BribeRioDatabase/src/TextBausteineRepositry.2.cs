@@ -4,7 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using Supabase;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace BribeRio.Database
 {

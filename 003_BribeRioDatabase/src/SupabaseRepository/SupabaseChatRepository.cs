@@ -3,7 +3,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using BribeRio.Database.SqlRepository;
 using BribeRio.SharedModels.TeamChat;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace BribeRio.Database.SupabaseRepository;
 

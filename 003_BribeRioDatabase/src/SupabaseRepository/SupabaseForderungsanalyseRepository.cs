@@ -12,7 +12,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace BribeRio.Database.SupabaseRepository
 {

@@ -133,7 +133,7 @@ namespace BribeRio.Database.SupabaseRepository
                     aenderung = aenderung.Set(x => x.Name, neuerName.Trim());
                 if (ausgeblendet is { } schalter)
                     aenderung = aenderung.Set(x => x.Ausgeblendet, schalter);
-                var antwort = await aenderung.Update(ct: ct);
+                var antwort = await aenderung.Update(cancellationToken: ct);
 
                 var geaendert = antwort?.Models;
                 // An empty result means the row is gone, belongs to another company, or no longer
@@ -178,7 +178,7 @@ namespace BribeRio.Database.SupabaseRepository
 
                 // The delete's result is not inspected. The row could have changed between the
                 // check and this call, so the follow-up read by Id decides.
-                await Wo().Delete(ct: ct);
+                await Wo().Delete(cancellationToken: ct);
 
                 if (await NachIdAsync(id, firma, ct) is not null)
                     throw new ZahlungsartKonfliktException();

@@ -6,7 +6,7 @@ using BribeRio.SharedModels.Tax.Euer;
 using Supabase.Postgrest;
 using Supabase.Postgrest.Interfaces;
 using Supabase.Postgrest.Models;
-using static Supabase.Postgrest.Constants;
+using Supabase.Postgrest.Constants;
 
 namespace BribeRio.Database.SupabaseRepository
 {
