@@ -20,6 +20,7 @@ namespace Supabase.Postgrest
                 throw new InvalidOperationException($"{Umgebungsvariable} ist nicht gesetzt (Npgsql-Verbindungszeichenfolge der lokalen PostgreSQL-Datenbank).");
             var builder = new NpgsqlDataSourceBuilder(verbindung);
             builder.ConnectionStringBuilder.Timezone = "UTC";
+            builder.ConnectionStringBuilder.IncludeErrorDetail = true;
             return builder.Build();
         });
 
