@@ -3,6 +3,8 @@ using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
 using Supabase.Postgrest.Attributes;
+using TableAttribute = Supabase.Postgrest.Attributes.TableAttribute;
+using ColumnAttribute = Supabase.Postgrest.Attributes.ColumnAttribute;
 using Supabase.Postgrest.Models;
 using Newtonsoft.Json;
 

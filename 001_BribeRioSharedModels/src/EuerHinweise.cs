@@ -1,20 +1,5 @@
 namespace BribeRio.SharedModels;
 
-public enum EuerAbzugsart
-{
-    /// <summary>
-    /// Zero means not specified, and is the default value.
-    /// </summary>
-    NichtAngegeben = 0,
-    VollAbziehbar = 1,
-    BeschraenktBewirtung = 2,
-    BeschraenktGeschenk = 3,
-    BeschraenktReise = 4,
-    BeschraenktKfz = 5,
-    BeschraenktArbeitszimmer = 6,
-    NichtAbziehbar = 7
-}
-
 public enum EuerHinweisGrund
 {
     /// <summary>

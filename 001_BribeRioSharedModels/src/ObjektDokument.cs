@@ -1,6 +1,8 @@
 using System.ComponentModel;
 using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
+using TableAttribute = Supabase.Postgrest.Attributes.TableAttribute;
+using ColumnAttribute = Supabase.Postgrest.Attributes.ColumnAttribute;
 using Supabase.Postgrest.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 

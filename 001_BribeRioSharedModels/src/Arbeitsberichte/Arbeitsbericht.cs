@@ -1,5 +1,7 @@
 using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
+using TableAttribute = Supabase.Postgrest.Attributes.TableAttribute;
+using ColumnAttribute = Supabase.Postgrest.Attributes.ColumnAttribute;
 using Supabase.Postgrest.Models;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -2,6 +2,8 @@ using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel;
 using Supabase.Postgrest.Attributes;
+using TableAttribute = Supabase.Postgrest.Attributes.TableAttribute;
+using ColumnAttribute = Supabase.Postgrest.Attributes.ColumnAttribute;
 using Supabase.Postgrest.Models;
 
 namespace BribeRio.SharedModels.Arbeitsberichte

@@ -1,18 +1,5 @@
 namespace BribeRio.SharedModels.Beleg;
 
-/// <summary>Bewertung eines geprüften Feldes/Checks.</summary>
-public enum BelegPruefStatus
-{
-    /// <summary>Im Beleg stimmig.</summary>
-    Ok,
-
-    /// <summary>Prüfbar, aber auffällig — bitte fachlich bestätigen.</summary>
-    Pruefen,
-
-    /// <summary>Im Beleg überhaupt nicht ablesbar.</summary>
-    NichtLesbar
-}
-
 /// <summary>
 /// Eine Zeile der Belegprüfung: ein geprüftes Feld oder ein Check.
 /// </summary>
@@ -21,7 +8,7 @@ public sealed class BelegPruefItem
     public string Feld { get; init; } = string.Empty;
     public string Titel { get; init; } = string.Empty;
     /// <summary>
-    /// Defaults to `Ok`, the first enum member, when not set.
+    /// Defaults to `Erkannt`, the first enum member, when not set.
     /// </summary>
     public BelegPruefStatus Status { get; init; }
     /// <summary>

@@ -110,12 +110,3 @@ public static class MahnRueckstellung
             && (string.Equals(v.Status, "bestaetigt", StringComparison.Ordinal)
                 || string.Equals(v.Status, "erledigt", StringComparison.Ordinal));
 }
-
-/// <summary>
-/// Der Schreibstand: welche Stufen die Rechnung schon erhalten hat.
-/// </summary>
-public sealed record MahnSchreibenStand(
-    int? HoechsteStufe,
-    DateTime? LetztesSchreiben,
-    DateTime? BekannteFrist,
-    int Anzahl);

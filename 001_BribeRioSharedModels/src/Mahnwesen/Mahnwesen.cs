@@ -15,30 +15,6 @@ public enum Kundenart
 }
 
 /// <summary>
-/// Herkunft des Verzugsbeginns.
-/// </summary>
-public enum VerzugsbeginnQuelle
-{
-    /// <summary>
-    /// Der Beginn ist angenommen.
-    /// </summary>
-    Angenommen,
-
-    /// <summary>
-    /// Der Beginn ist bestätigt worden.
-    /// </summary>
-    Bestaetigt,
-}
-
-public enum VerzugsbeginnGrund
-{
-    Kalenderdatum,
-    Mahnung,
-    DreissigTage,
-    Sonstiges,
-}
-
-/// <summary>
 /// All amounts are decimal, which keeps money values free of binary rounding.
 /// </summary>
 public interface IMahnkostenSchreiben

@@ -54,7 +54,4 @@ namespace BribeRio.SharedModels.Mahnwesen
             return ortsnah.Date;
         }
     }
-
-    /// <summary>Ein Zinsabschnitt mit gleichbleibendem Saldo und Zinssatz.</summary>
-    public sealed record VerzugszinsAbschnitt(DateTime Von, DateTime Bis, int Tage, decimal Saldo, decimal SatzProJahr, decimal Zinsen);
 }

@@ -1,8 +1,5 @@
 namespace BribeRio.SharedModels.Tax;
 
-/// <summary>Schwere eines Prüfbefunds.</summary>
-public enum OssPruefSchwere { Warnung, Fehler }
-
 /// <summary>
 /// Prüfbericht einer OSS-Meldung vor dem Export: sammelt alle Befunde
 /// und zählt Fehler und Warnungen.

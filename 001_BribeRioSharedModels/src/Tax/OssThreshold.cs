@@ -102,35 +102,3 @@ public sealed class OssThresholdEvaluation
     public string Reason { get; init; } = string.Empty;
 }
 
-/// <summary>Zustand der Schwellenprüfung für einen einzelnen Umsatz.</summary>
-public enum OssThresholdStatus
-{
-    /// <summary>Weder Vorjahres- noch laufender Jahresumsatz über der Grenze; die Ausnahme greift.</summary>
-    BelowThreshold,
-
-    /// <summary>Schwellenrelevanter Vorjahresumsatz über der Grenze — gilt für das gesamte Jahr.</summary>
-    ExceededPreviousYear,
-
-    /// <summary>Laufender Jahresumsatz lag bereits vor diesem Umsatz über der Grenze.</summary>
-    AlreadyExceededCurrentYear,
-
-    /// <summary>Erst dieser Umsatz bringt den Jahresumsatz über die Grenze.</summary>
-    ExceededByThisTransaction,
-
-    /// <summary>
-    /// Vorjahreswert nicht belastbar ermittelt: kein Beweis der Unterschreitung, aber auch keine
-    /// Überschreitung. Die Ausnahme des §3c Abs. 4 UStG wird nicht als anwendbar unterstellt;
-    /// der Umsatz ist manuell zu prüfen.
-    /// </summary>
-    Unknown,
-
-    /// <summary>Ein wirksamer Verzicht nach §3c Abs. 4 Satz 2 UStG besteht für den Mandanten.</summary>
-    WaiverActive,
-
-    /// <summary>Die Ausnahme setzt Ansässigkeit in nur einem Mitgliedstaat voraus (§3c Abs. 4 UStG)
-    /// — diese Voraussetzung ist nicht gegeben.</summary>
-    NotApplicable,
-
-    /// <summary>Der Umsatz zählt nicht zur Schwellenumsatzgrenze.</summary>
-    NotRelevant
-}

@@ -6,28 +6,6 @@ using Supabase.Postgrest.Models;
 namespace BribeRio.SharedModels.Integrationen.AutomaNet
 {
     /// <summary>
-    /// Sync-Status eines einzelnen Produkts ggü automa.net
-    /// - Ausstehend: noch nicht hochgeladen
-    /// - Synchron: bestätigt bei automa.net
-    /// - Fehlgeschlagen: Versuch gemacht, muss wiederholt werden
-    /// - LoeschenAusstehend: zur Löschung markiert, noch nicht entfernt
-    /// - Entfernt: gelöscht
-    /// </summary>
-    public enum AutomaNetSyncStatus
-    {
-        /// <summary>
-        /// Zero is the int default, so a row whose status was never set reads as Unbekannt, not
-        /// Ausstehend.
-        /// </summary>
-        Unbekannt = 0,
-        Ausstehend = 1,
-        Synchron = 2,
-        Fehlgeschlagen = 3,
-        LoeschenAusstehend = 4,
-        Entfernt = 5
-    }
-
-    /// <summary>
     /// Sync-Tabelle mit einer Zeile pro (Firma, Produkt).
     /// </summary>
     [Table("automanet_produkt_sync")]
