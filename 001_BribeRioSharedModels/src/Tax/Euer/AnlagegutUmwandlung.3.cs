@@ -25,7 +25,10 @@ public enum AnlagegutUmwandlungsGrund
     BetrieblicherAnteilUnbrauchbar = 6,
     BemessungsgrundlageUnbrauchbar = 7,
     GwgGrenzeNichtHinterlegt = 8,
-    GwgUeberDerGrenze = 9
+    GwgUeberDerGrenze = 9,
+
+    /// <summary>Privatvermögen: kein Vorgang des Anlagenmodells.</summary>
+    Privatvermoegen = 10
 }
 
 /// <summary>
