@@ -19,16 +19,6 @@ public enum EuerAbzugsart
     NichtAbziehbar = 7,
 }
 /// <summary>
-/// Datenbankmodus: lokal oder Cloud.
-/// </summary>
-public enum DatabaseMode
-{
-    /// <summary>Lokale SQL Server-Datenbank.</summary>
-    SqlServerLocal = 0,
-    /// <summary>Cloud-Datenbank (Supabase).</summary>
-    SupabaseCloud = 1,
-}
-/// <summary>
 /// E-Mail-Sendestatus für Protokollierung.
 /// </summary>
 public enum EmailSendStatus
