@@ -345,18 +345,6 @@ public enum BankAbstimmungStatus
     /// <summary>Abgeschlossen.</summary>
     Abgeschlossen = 1,
 }
-/// <summary>Anzeigestatus eines Belegs.</summary>
-public enum BelegAnzeigeStatus
-{
-    /// <summary>Storniert.</summary>
-    Storniert = 0,
-    /// <summary>Bezahlt.</summary>
-    Bezahlt = 1,
-    /// <summary>Teilweise bezahlt.</summary>
-    Teilbezahlt = 2,
-    /// <summary>Eingegangen.</summary>
-    Eingegangen = 3,
-}
 /// <summary>Welches Logo ein Bericht trägt.</summary>
 public enum BerichtLogoVorgabe
 {

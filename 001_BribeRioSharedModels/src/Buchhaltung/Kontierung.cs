@@ -29,22 +29,6 @@ namespace BribeRio.SharedModels
         Abgelehnt = 10
     }
 
-    /// <summary>
-    /// Geschäftsvorfall auf dem Beleg.
-    /// </summary>
-    public enum EinkaufGeschaeftsvorfall
-    {
-        /// <summary>
-        /// Einkauf is zero and therefore the default value.
-        /// </summary>
-        Einkauf = 0,
-        Ruecknahme = 1,
-        Garantie = 2,
-        Reklamation = 3,
-        Ersatz = 4,
-        Umtausch = 5
-    }
-
     public enum LagerbewegungTyp
     {
         /// <summary>
@@ -58,13 +42,5 @@ namespace BribeRio.SharedModels
         VerkaufRechnung,
         EinkaufBestellung,
         Rueckgabe
-    }
-
-    public enum AnalyseStatus { NichtAnalysiert, Laeuft, Abgeschlossen, Fehler }
-
-    public enum BankAbstimmungStatus
-    {
-        Offen,
-        Abgeschlossen
     }
 }

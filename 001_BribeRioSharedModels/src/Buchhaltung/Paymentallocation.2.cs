@@ -62,10 +62,3 @@ public enum VollzahlungAktion
     BelegNichtGespeichert,
     OffenenBetragErfassen
 }
-
-public enum ZuordnungsWirkung
-{
-    Rechnen,
-    OhneBezug,
-    KeinEreignis
-}

@@ -134,13 +134,3 @@ public enum RadarZeitraumVorlage
     LetztesJahr,
     SeitLetzterSuche,
 }
-
-/// <summary>
-/// SicherRechnung is the default, so an unset level reads as a certain invoice.
-/// </summary>
-public enum RechnungsStufe
-{
-    SicherRechnung,
-    Unsicher,
-    KeineRechnung,
-}

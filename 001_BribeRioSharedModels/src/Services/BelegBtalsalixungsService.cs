@@ -10,12 +10,6 @@ public enum LieferanschriftQuelle
     RechnungsanschriftGespiegelt = 3,
 }
 
-public enum MengenEingabeArt
-{
-    RichtigeMenge,
-    Rueckgabemenge,
-}
-
 public enum MengenGuardVerstoss
 {
     KeineMengenaenderung,

@@ -243,6 +243,12 @@ namespace BribeRio.SharedModels.Services
         RechnungsanschriftGespiegelt = 3
     }
 
+    public enum MengenEingabeArt
+    {
+        RichtigeMenge,
+        Rueckgabemenge,
+    }
+
     public enum MengenGuardVerstoss
     {
         /// <summary>

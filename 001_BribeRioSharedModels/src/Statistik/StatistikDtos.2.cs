@@ -2,24 +2,6 @@ namespace BribeRio.SharedModels.Statistik
 {
     #region Enums
 
-    /// <summary>
-    /// Wirkung einer Belegart auf den Statistik-Umsatz einer Position/eines Beleges.
-    /// Negativ für Gutschrift, Stornorechnung, Retoure, Auftragskorrektur/-storno,
-    /// Lieferscheinkorrektur/-storno, Rechnungskorrektur/-storno/-storno-und-neu;
-    /// Positiv für Rechnung, Auftrag, Lieferschein, Angebot.
-    /// </summary>
-    public enum StatistikUmsatzWirkung
-    {
-        /// <summary>Der Beleg geht nicht in die Umsatz-Auswertung ein (Entwurf, abgelehnt, storniert, …)</summary>
-        Keine = 0,
-        Positiv = 1,
-        /// <summary>
-        /// The value cast to int works as a sign factor. An amount of 100 counts as +100 with
-        /// Positiv, -100 with Negativ and 0 with Keine.
-        /// </summary>
-        Negativ = -1
-    }
-
     /// <summary>Margenklasse eines Artikels.</summary>
     public enum MargenKlasse
     {

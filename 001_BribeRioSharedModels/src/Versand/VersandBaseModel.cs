@@ -1,9 +1,10 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using Supabase.Postgrest.Models;
 
 namespace BribeRio.SharedModels.Versand
 {
-    public abstract class VersandBaseModel : INotifyPropertyChanged
+    public abstract class VersandBaseModel : BaseModel, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler? PropertyChanged;
 

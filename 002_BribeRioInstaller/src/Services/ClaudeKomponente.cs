@@ -224,8 +224,8 @@ public static class ClaudeAnzeige
     /// <summary>Lesbarer Vertrag: Was, seit wann – und dass BribeRio die Einrichtung erledigt.</summary>
     public static string WunschText(McpEinrichtungsWunsch.Wunsch wunsch, bool? offen)
     {
-        // Any action other than Remove is worded as setting up, with the control flag spelled out.
-        string was = wunsch.Aktion == McpWunschAktion.Remove
+        // Any action other than Entfernen is worded as setting up, with the control flag spelled out.
+        string was = wunsch.Aktion == McpWunschAktion.Entfernen
             ? "entfernen"
             : (wunsch.Steuerung ? "einrichten, Claude darf steuern" : "einrichten, ohne Steuerung");
         string? seit = Seit(wunsch.Zeitstempel);

@@ -26,6 +26,7 @@ public static class DatevPruefCodes
     public const string Spiegelbeleg = "datev_spiegelbeleg";
     public const string Storniert = "datev_storniert";
     public const string Archiviert = "datev_archiviert";
+    public const string FreigabeOffen = "datev_freigabe_offen";
     public const string BereitsExportiert = "datev_bereits_exportiert";
     public const string NachExportGeaendert = "datev_nach_export_geaendert";
     public const string Ausgenommen = "datev_ausgenommen";
@@ -71,7 +72,7 @@ public static class DatevPruefCodes
         KontenrahmenOffen, KontenrahmenWiderspruch, ZeitraumUmgekehrt, ZeitraumUeberWirtschaftsjahr, WaehrungNichtEur,
         JournalFehlt, ZuVieleZeilen, OnlineMonat, KatalogjahrAbweichend, SachkontenlaengeAnnahme, KeineBuchungen,
         // Zeilen
-        Spiegelbeleg, Storniert, Archiviert, BereitsExportiert, NachExportGeaendert, Ausgenommen, BelegtypNichtUnterstuetzt,
+        Spiegelbeleg, Storniert, Archiviert, FreigabeOffen, BereitsExportiert, NachExportGeaendert, Ausgenommen, BelegtypNichtUnterstuetzt,
         // Belege
         BetragNull, KontoFehlt, KontoUngueltig, KontoUnbekannt, KontoSammelkonto, KontoKeinAufwand, KategorieNichtAufloesbar,
         GegenkontoFehlt, GegenkontoUngueltig, GegenkontoUnbekannt, GegenkontoSammelkonto, KontoGleichGegenkonto,
