@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Abrechnung;
+
+public enum AbdeckungsStand
+{
+    VollstaendigSicher,
+    VollstaendigUnsicher,
+    NurBetrag,
+    Teilweise
+}

@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Abrechnung;
+
+public enum AbdeckungsZuordnung
+{
+    Eindeutig,
+    NurBetrag,
+    UeberArtikel
+}

@@ -1,0 +1,14 @@
+namespace BribeRio.SharedModels.Aenderungen
+{
+    public enum AenderungsQuelle
+    {
+        Aktivitaetsprotokoll,
+        Logger,
+        Belegchronik,
+        Lagerjournal,
+        Lagerplatz,
+        Eingangsbuch,
+        Reklamation,
+        LiveSyncer
+    }
+}

@@ -1,0 +1,10 @@
+namespace BribeRio.SharedModels.Aenderungen
+{
+    public enum AenderungsUrheber
+    {
+        Unbekannt,
+        Ki,
+        Automatik,
+        Person
+    }
+}

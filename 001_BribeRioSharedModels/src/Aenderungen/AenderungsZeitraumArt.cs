@@ -1,0 +1,10 @@
+namespace BribeRio.SharedModels.Aenderungen
+{
+    public enum AenderungsZeitraumArt
+    {
+        Gestern,
+        SiebenTage,
+        DreissigTage,
+        DieserMonat
+    }
+}

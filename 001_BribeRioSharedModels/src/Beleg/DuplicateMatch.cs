@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Beleg;
+
+public enum DuplicateMatch
+{
+    BelegId = 1
+}

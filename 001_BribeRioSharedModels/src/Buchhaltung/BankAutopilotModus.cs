@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Buchhaltung
+{
+    public enum BankAutopilotModus
+    {
+        Autopilot,
+        Automatik,
+        Assistent
+    }
+}

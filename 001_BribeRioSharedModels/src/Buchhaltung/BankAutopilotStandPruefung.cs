@@ -1,0 +1,7 @@
+namespace BribeRio.SharedModels.Buchhaltung
+{
+    public enum BankAutopilotStandPruefung
+    {
+        Bestaetigt = 1
+    }
+}

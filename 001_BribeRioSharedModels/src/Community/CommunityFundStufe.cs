@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Community;
+
+public enum CommunityFundStufe
+{
+    Hart,
+    Name,
+    Hinweis
+}

@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Community;
+
+public enum CommunitySchritt
+{
+    Keiner
+}

@@ -1,0 +1,10 @@
+namespace BribeRio.SharedModels.Einkauf
+{
+    public enum SchnellEinkaufFeld
+    {
+        Lieferant,
+        Menge,
+        EkPreis,
+        Lagerort
+    }
+}

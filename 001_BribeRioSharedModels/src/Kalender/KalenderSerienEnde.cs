@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Kalender;
+
+public enum KalenderSerienEnde
+{
+    Nie,
+    NachAnzahl,
+    AmDatum
+}

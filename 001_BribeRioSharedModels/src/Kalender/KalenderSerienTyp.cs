@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Kalender;
+
+public enum KalenderSerienTyp
+{
+    Woechentlich,
+    Jaehrlich,
+    Taeglich,
+    Monatlich
+}

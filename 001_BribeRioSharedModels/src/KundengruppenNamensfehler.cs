@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels;
+
+public enum KundengruppenNamensfehler
+{
+    Keiner,
+    Leer,
+    ZuLang,
+    Vergeben
+}

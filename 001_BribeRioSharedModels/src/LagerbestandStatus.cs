@@ -1,0 +1,7 @@
+namespace BribeRio.SharedModels;
+
+public enum LagerbestandStatus
+{
+    Kritisch,
+    NichtVerfuegbar
+}

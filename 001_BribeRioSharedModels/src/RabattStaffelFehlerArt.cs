@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels
+{
+    public enum RabattStaffelFehlerArt
+    {
+        AbMengeNichtPositiv,
+        RabattAusserhalbBereich,
+        AbMengeDoppelt
+    }
+}

@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Services.ERechnung;
+
+public enum ERechnungAusgabe
+{
+    XRechnungUbl,
+    XRechnungCii,
+    En16931Cii
+}

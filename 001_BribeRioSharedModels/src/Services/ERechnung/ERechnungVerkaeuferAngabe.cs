@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Services.ERechnung;
+
+public enum ERechnungVerkaeuferAngabe
+{
+    Kontaktstelle,
+    Telefon,
+    Email
+}

@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Services.ERechnung;
+
+public enum ERechnungXmlVorgabe
+{
+    Ubl = 1
+}

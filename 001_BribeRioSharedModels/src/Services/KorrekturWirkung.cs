@@ -1,0 +1,7 @@
+namespace BribeRio.SharedModels.Services
+{
+    public enum KorrekturWirkung
+    {
+        UnverminderteMenge = 1
+    }
+}

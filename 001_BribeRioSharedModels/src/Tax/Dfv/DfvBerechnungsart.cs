@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Tax.Dfv;
+
+public enum DfvBerechnungsart
+{
+    VierteljaehrlichOhneSondervorauszahlung,
+    GruendungImVorjahr,
+    GruendungImAnmeldungsjahr
+}

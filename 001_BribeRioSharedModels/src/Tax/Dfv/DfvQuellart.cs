@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Tax.Dfv;
+
+public enum DfvQuellart
+{
+    EinzelneVoranmeldungen = 1
+}

@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Tax.Euer;
+
+public enum AfaScheibenArt
+{
+    Sofortabzug,
+    Staffel,
+    Degressiv,
+    Linear
+}

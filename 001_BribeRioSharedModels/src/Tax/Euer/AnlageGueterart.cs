@@ -1,0 +1,7 @@
+namespace BribeRio.SharedModels.Tax.Euer;
+
+public enum AnlageGueterart
+{
+    Kfz,
+    Grundstueck
+}

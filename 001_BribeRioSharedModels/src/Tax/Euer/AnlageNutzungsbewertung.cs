@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Tax.Euer;
+
+public enum AnlageNutzungsbewertung
+{
+    GepruefterWert = 1
+}

@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Tax.Euer;
+
+public enum AnlageUmsatzsteuerZuordnung
+{
+    Keine,
+    Vollstaendig,
+    NurBetrieblicherAnteil
+}

@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Tax.Euer;
+
+public enum AnlageVermoegenszuordnung
+{
+    GepruefterGrundstuecksanteil,
+    NotwendigesBV,
+    GewillkuertesBV,
+    Privatvermoegen
+}

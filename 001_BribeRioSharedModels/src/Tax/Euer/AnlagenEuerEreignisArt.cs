@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Tax.Euer;
+
+public enum AnlagenEuerEreignisArt
+{
+    Abschreibung,
+    Nutzung,
+    Sammelposten,
+    Abgang
+}

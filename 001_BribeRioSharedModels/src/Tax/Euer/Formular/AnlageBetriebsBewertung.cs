@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Tax.Euer.Formular;
+
+public enum AnlageBetriebsBewertung
+{
+    Normal
+}

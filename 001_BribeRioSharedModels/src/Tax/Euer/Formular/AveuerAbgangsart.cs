@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.Tax.Euer.Formular;
+
+public enum AveuerAbgangsart
+{
+    Keine,
+    Verkauf,
+    Privatentnahme,
+    Verschrottung
+}

@@ -1,0 +1,7 @@
+namespace BribeRio.SharedModels.Tax.Euer.Formular
+{
+    public enum EuerReisetagArt
+    {
+        Volle24Stunden = 1
+    }
+}

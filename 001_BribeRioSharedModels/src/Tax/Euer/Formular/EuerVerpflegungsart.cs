@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Tax.Euer.Formular
+{
+    public enum EuerVerpflegungsart
+    {
+        Arbeitnehmer,
+        Unternehmer
+    }
+}

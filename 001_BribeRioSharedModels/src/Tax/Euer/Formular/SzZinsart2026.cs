@@ -1,0 +1,10 @@
+namespace BribeRio.SharedModels.Tax.Euer.Formular;
+
+public enum SzZinsart2026
+{
+    Unbestimmt,
+    AndereBetriebsausgaben,
+    Privat,
+    Uebrige,
+    Anlagevermoegen
+}

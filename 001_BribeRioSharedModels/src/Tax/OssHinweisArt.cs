@@ -1,0 +1,12 @@
+namespace BribeRio.SharedModels.Tax
+{
+    public enum OssHinweisArt
+    {
+        Ueberfaellig,
+        FristNah,
+        MeldungFehlt,
+        ZahlungOffen,
+        PruefungUngeprueft,
+        BelegeFehlen
+    }
+}

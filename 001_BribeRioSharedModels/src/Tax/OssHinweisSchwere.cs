@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Tax
+{
+    public enum OssHinweisSchwere
+    {
+        Gelb,
+        Rot
+    }
+}

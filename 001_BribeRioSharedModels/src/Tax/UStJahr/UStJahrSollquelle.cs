@@ -1,0 +1,7 @@
+namespace BribeRio.SharedModels.Tax.UStJahr;
+
+public enum UStJahrSollquelle
+{
+    VoranmeldungenUndSonder,
+    ManuellBelegt
+}

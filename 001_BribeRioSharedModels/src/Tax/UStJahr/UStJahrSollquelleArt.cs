@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Tax.UStJahr;
+
+public enum UStJahrSollquelleArt
+{
+    UstVa2026 = 1
+}

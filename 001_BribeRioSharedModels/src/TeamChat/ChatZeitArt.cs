@@ -1,0 +1,9 @@
+namespace BribeRio.SharedModels.TeamChat;
+
+public enum ChatZeitArt
+{
+    Heute,
+    Gestern,
+    DieseWoche,
+    Frueher
+}

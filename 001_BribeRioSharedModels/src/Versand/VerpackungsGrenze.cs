@@ -1,0 +1,8 @@
+namespace BribeRio.SharedModels.Versand;
+
+public enum VerpackungsGrenze
+{
+    Laenge,
+    Gurtmass,
+    Gewicht
+}

@@ -1,0 +1,15 @@
+namespace BribeRio.SharedModels.Zahlungsarten
+{
+    public enum ZahlungsartNamePruefung
+    {
+        Leer,
+        ZuLang,
+        Steuerzeichen,
+        Gesperrt,
+        FertigAnderswo,
+        IstAusgeblendet,
+        GibtEsSchon,
+        Gut,
+        Ok
+    }
+}
