@@ -3,6 +3,6 @@ namespace BribeRio.SharedModels.Abrechnung;
 public enum AbdeckungsZuordnung
 {
     Eindeutig,
-    NurBetrag,
-    UeberArtikel
+    UeberArtikel,
+    NurBetrag
 }

@@ -1,0 +1,6 @@
+namespace BribeRio.SharedModels.Versand;
+
+/// <summary>Empfänger einer Sendung.</summary>
+public class ShipmentEmpfaenger
+{
+}
