@@ -68,6 +68,16 @@ public static class BelegKontingent
     /// </summary>
     public static bool Zaehlt(string? dokumentTyp) => Schluessel.Contains(Normalisiert(dokumentTyp));
 
+    /// <summary>
+    /// Ob der neue Beleg beim Anlegen auf die Decke zählt: eine gezählte Belegart, kein Entwurf
+    /// (Entwürfe bleiben speicherbar) und ein Datum im Monat von <paramref name="jetzt"/> oder später.
+    /// </summary>
+    public static bool ZaehltBeimAnlegen(Dokument beleg, DateTime jetzt) =>
+        beleg != null
+        && Zaehlt(beleg.DokumentTyp)
+        && !Services.BelegentwurfRegel.Ist(beleg)
+        && PruefMonat(beleg.Datum, jetzt) != null;
+
     /// <summary>Klein, ohne Zwischenraum und von Umlauten befreit, damit unterschiedliche Schreibweisen dieselbe Art ergeben.</summary>
     private static string Normalisiert(string? typ) => (typ ?? string.Empty).Trim().ToLowerInvariant()
         .Replace("ä", "ae").Replace("ö", "oe").Replace("ü", "ue").Replace("ß", "ss")
