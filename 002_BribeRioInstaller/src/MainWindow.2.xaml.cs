@@ -25,7 +25,7 @@ public partial class MainWindow : Window
             {
                 DataSource = dataSource,
                 DatabaseName = BekannterDatenbankName(),
-                AuthMode = SqlAuthMode.IntegratedSecurity,
+                AuthMode = SqlAuthMode.Windows,
                 ConnectTimeout = 10
             }
             : _vm.BuildInstallerOptions(dataSource);
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             {
                 DataSource = dataSource,
                 DatabaseName = BekannterDatenbankName(),
-                AuthMode = SqlAuthMode.IntegratedSecurity,
+                AuthMode = SqlAuthMode.Windows,
                 ConnectTimeout = 10
             }
             : _vm.BuildInstallerOptions(dataSource);

@@ -60,7 +60,7 @@ public sealed class McpEinrichtung
         // unreachable service.
         try
         {
-            return FeedLesenAus(await http.GetStringAsync("https://updates.example/updates/version.json", ct).ConfigureAwait(false));
+            return FeedLesenAus(await UpdateQuelle.LadeFeedGeprueftAsync(http, ct).ConfigureAwait(false) ?? "");
         }
         catch
         {

@@ -104,7 +104,7 @@ public static partial class McpPaketInstallation
 			// Comparing lengths first avoids hashing files that already differ in size.
 			if (new FileInfo(a).Length != new FileInfo(b).Length)
 				return false;
-			return Update.Sha256Hex(a) == Update.Sha256Hex(b);
+			return Update.UpdateQuelle.Sha256Hex(a) == Update.UpdateQuelle.Sha256Hex(b);
 		}
 		catch
 		{

@@ -81,7 +81,7 @@ public static class SqlServerConnectionService
         {
             DataSource = csb.DataSource,
             DatabaseName = csb.InitialCatalog,
-            AuthMode = csb.IntegratedSecurity ? SqlAuthMode.WindowsAuth : SqlAuthMode.SqlLogin,
+            AuthMode = csb.IntegratedSecurity ? SqlAuthMode.Windows : SqlAuthMode.SqlLogin,
             Username = csb.IntegratedSecurity ? null : csb.UserID,
             Password = csb.IntegratedSecurity ? null : csb.Password,
             ConnectTimeout = csb.ConnectTimeout
@@ -98,7 +98,7 @@ public static class SqlServerConnectionService
             DatabaseName = cfg.SqlServerDatabaseName ?? "BribeRio",
             AuthMode = cfg.SqlServerAuthMode == "SqlLogin"
                 ? SqlAuthMode.SqlLogin
-                : SqlAuthMode.WindowsAuth,
+                : SqlAuthMode.Windows,
             Username = cfg.SqlServerUsername,
             Password = cfg.SqlServerPassword,
             DatabasePath = cfg.SqlServerDatabasePath
@@ -404,7 +404,7 @@ EXEC (@sql);";
     /// die erste erreichbare Instanz zurück (null = keine gefunden).
     /// </summary>
     public static async Task<string?> DetectBestLocalDataSourceAsync(
-        SqlAuthMode authMode = SqlAuthMode.WindowsAuth,
+        SqlAuthMode authMode = SqlAuthMode.Windows,
         string? username = null, string? password = null,
         CancellationToken ct = default)
     {
@@ -429,7 +429,7 @@ EXEC (@sql);";
         string databaseName = "BribeRio",
         CancellationToken ct = default)
     {
-        var dataSource = await DetectBestLocalDataSourceAsync(SqlAuthMode.WindowsAuth, ct: ct)
+        var dataSource = await DetectBestLocalDataSourceAsync(SqlAuthMode.Windows, ct: ct)
             ?? throw new InvalidOperationException(
                 "Keine lokale SQL Server Instanz gefunden. Bitte SQL Server Express oder LocalDB installieren.");
 
@@ -437,7 +437,7 @@ EXEC (@sql);";
         {
             DataSource = dataSource,
             DatabaseName = databaseName,
-            AuthMode = SqlAuthMode.WindowsAuth
+            AuthMode = SqlAuthMode.Windows
         };
 
         var result = await EnsureDatabaseExistsAsync(opts, ct);
@@ -556,7 +556,7 @@ EXEC (@sql);";
             ConnectTimeout = Math.Max(opts.ConnectTimeout, 2)
         };
 
-        if (opts.AuthMode == SqlAuthMode.WindowsAuth)
+        if (opts.AuthMode == SqlAuthMode.Windows)
         {
             csb.IntegratedSecurity = true;
         }
