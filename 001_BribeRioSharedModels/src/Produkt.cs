@@ -61,7 +61,7 @@ namespace BribeRio.SharedModels
         public string? Einheit { get; set; }
 
         [Column("EinkaufspreisNetto")]
-        public int EinkaufspreisNetto { get; set; }
+        public decimal EinkaufspreisNetto { get; set; }
 
         [Column("Erstelldatum")]
         public DateTime Erstelldatum { get; set; }

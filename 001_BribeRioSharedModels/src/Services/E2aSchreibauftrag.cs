@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace BribeRio.SharedModels.Services
 {
@@ -8,6 +9,6 @@ namespace BribeRio.SharedModels.Services
 
         public string ErwarteteMarke { get; set; } = string.Empty;
 
-        public IO.Stream NeuePositionen { get; set; }
+        public IReadOnlyList<DokumentPositionSnapshot> NeuePositionen { get; set; }
     }
 }
