@@ -11,8 +11,6 @@ using Supabase.Postgrest;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Interfaces;
 using Supabase.Postgrest.Models;
-using Column = Supabase.Postgrest.Attributes.ColumnAttribute;
-using Table = Supabase.Postgrest.Attributes.TableAttribute;
 
 namespace BribeRio.SharedModels
 {
