@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using BribeRio.SharedModels.EnumExtensions;
-using static BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Enums;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using System.Collections.Generic;
