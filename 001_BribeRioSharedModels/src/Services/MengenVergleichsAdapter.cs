@@ -165,7 +165,7 @@ namespace BribeRio.SharedModels.Services
                     {
                         // Lines without a reference are only reported for quantity effect. All
                         // other effects without a reference are dropped without a message.
-                        if (zeile.Wirkung == KorrekturWirkung.UnverminderteMenge)
+                        if (zeile.Wirkung == Positionswirkung.Mengenbezogen)
                             meldungen.Add(KorrekturMeldung.Aus(
                                 $"{P}MengenzeileOhneBezug",
                                 "Eine mengenbezogene Korrekturzeile ohne Positionsbezug kann keiner Originalposition zugeordnet werden."));

@@ -1,7 +1,0 @@
-namespace BribeRio.SharedModels.Services
-{
-    public enum KorrekturWirkung
-    {
-        UnverminderteMenge = 1
-    }
-}
