@@ -1,7 +1,0 @@
-namespace BribeRio.SharedModels.Tax.UStJahr;
-
-public enum UStJahrSollquelle
-{
-    VoranmeldungenUndSonder,
-    ManuellBelegt
-}
