@@ -1312,5 +1312,16 @@ namespace BribeRio.Database
     }
 
     #endregion
+
+
+        public Task UpdateTrackingNummerAsync(int dokumentId, string trackingNummer)
+        {
+            throw new NotImplementedException("Tracking write-back via Supabase noch nicht implementiert.");
+        }
+
+        public Task UpdateAuftragStatusAsync(int dokumentId, int neuerStatus)
+        {
+            throw new NotImplementedException("Status write-back via Supabase noch nicht implementiert.");
+        }
     }
 }

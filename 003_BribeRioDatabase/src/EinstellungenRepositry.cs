@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using Newtonsoft.Json.Linq;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Ebay.Vorlagen;
 
 namespace BribeRio.Database;
 
@@ -387,4 +388,15 @@ public class EinstellungenRepositry : IEinstellungenRepository
             .Update();
     }
 
+
+
+    public async Task UpdateFreigabeWorkflowConfigAsync(FreigabeWorkflowConfig freigabeWorkflowConfig)
+    {
+        await databaseSupabase.EnsureSessionValidAsync();
+        await databaseSupabase.Client
+            .From<Firma_EinstellungenModel>()
+            .Where(x => x.Firma_Id == databaseSupabase.FirmenModel!.Id)
+            .Set(x => x.FreigabeWorkflowConfig, freigabeWorkflowConfig)
+            .Update();
+    }
 }

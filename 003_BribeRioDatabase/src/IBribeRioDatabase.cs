@@ -93,6 +93,8 @@ using BribeRio.Database.Module.Verkauf.Repositories.EbayImport;
 using BribeRio.Database.Module.Verkauf.Repositories.EbayAuthToken;
 using BribeRio.Database.Module.Natur.AutomaNet.Repositories.AutomaNet;
 using BribeRio.Database.Module.Werkstatt.Repositories.Arbeitsberichte;
+using BribeRio.Database.Analyse.Ki;
+using System.Collections.ObjectModel;
 
 namespace BribeRio.Database
 {
@@ -348,5 +350,13 @@ namespace BribeRio.Database
         /// override.
         /// </summary>
         IEmailPop3AbholungRepository? EmailPop3Abholung => null;
+
+        public IVerbrauchsRepository Verbrauch { get; }
+
+        public IPartnerVerknuepfungRepository PartnerVerknuepfungRepo { get; }
+
+        public IPartnerFreigabeRepository PartnerFreigabeRepo { get; }
+
+        public IPartnerAuditLogRepository PartnerAuditLogRepo { get; }
     }
 }

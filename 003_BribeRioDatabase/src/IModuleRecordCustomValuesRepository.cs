@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 
 namespace BribeRio.Database;
 
+#if false // other form of CustomFieldValueEntry, called by nothing; the build uses the record in CustomFieldValueEntry.cs
 /// <summary>
 /// Ein vorhandener Wert einer benutzerdefinierten Spalte: ein tatsaechlich
 /// gesetzter Wert in der EAV-Tabelle MODUL_RECORD_CUSTOM_VALUES mit seiner
@@ -21,6 +22,7 @@ public class CustomFieldValueEntry
     /// </summary>
     public long Haeufigkeit { get; set; }
 }
+#endif
 
 /// <summary>
 /// Zugriff auf die EAV-Tabelle <c>MODUL_RECORD_CUSTOM_VALUES</c> (Leitfaden

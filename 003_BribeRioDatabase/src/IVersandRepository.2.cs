@@ -161,5 +161,63 @@ namespace BribeRio.Database
         // Rabatt-Staffeln
         Task<List<RabattStaffelEntity>> GetRabattStaffelnAsync();
         Task SaveRabattStaffelnAsync(List<RabattStaffelEntity> staffeln);
+
+        Task UpdatePaketMasseAsync(Paket paket);
+        /// <summary>
+        /// Paket-/Positions-Zuordnung einer Sendung in einem Zuge ersetzen.
+        /// </summary>
+        /// <param name="shipmentId">Sendung, deren Paketinhalt ersetzt wird.</param>
+        /// <param name="zuordnung">Neue Paketpositionen der Sendung.</param>
+        Task ErsetzePaketInhaltAsync(int shipmentId, IReadOnlyList<PaketPosition> zuordnung);
+        /// <summary>
+        /// Nutzungszähler je Vorlage — in einem Zuge über alle angegebenen IDs.
+        /// </summary>
+        Task<List<VerpackungsNutzung>> GetVerpackungsNutzungAsync(IReadOnlyCollection<int> vorlageIds);
+        /// <summary>
+        /// Legt einen Retourensatz an und vergibt dabei zugleich eine
+        /// laufende Nummer mit dem angegebenen Präfix.
+        /// </summary>
+        /// <param name="retour">Anzulegender Retourensatz.</param>
+        /// <param name="nummernPraefix">Präfix der neu zu vergebenden Nummer.</param>
+        /// <returns>Gespeicherter Retourensatz mit Id und vergebener Nummer.</returns>
+        Task<RetourShipment> AddRetourShipmentMitNaechsterNummerAsync(RetourShipment retour, string nummernPraefix);
+        /// <summary>
+        /// Reserviert die Label-Erstellung einer Retoure. Liefert false, wenn die
+        /// Reservierung nicht gelang.
+        /// </summary>
+        Task<bool> RetourLabelReservierenAsync(int id);
+        /// <summary>
+        /// Label flow for a return: reserve with RetourLabelReservierenAsync, then enter the label,
+        /// or release an unfinished reservation with RetourLabelFreigebenAsync. This overload takes
+        /// just the tracking number and the raw PDF bytes. The RetourLabelEintrag overload carries
+        /// all tracking details.
+        /// </summary>
+        Task<bool> RetourLabelEintragenAsync(int id, string trackingNummer, byte[] labelPdf);
+        /// <summary>
+        /// Trägt das Label mit allen Tracking-Angaben ein.
+        /// </summary>
+        Task<bool> RetourLabelEintragenAsync(int id, RetourLabelEintrag eintrag);
+        /// <summary>Gibt eine unfertige Reservierung frei. <c>false</c>, wenn kein Anspruch bestand.</summary>
+        Task<bool> RetourLabelFreigebenAsync(int id);
+        /// <summary>
+        /// Bedingter Status-Uebergang. Aendert den Status der angegebenen Retoure nur dann
+        /// auf den neuen Status, solange er noch eine der erlaubten Stufen traegt, und
+        /// liefert, ob das gegriffen hat.
+        /// </summary>
+        Task<bool> RetourStatusSetzenWennAsync(int id, RetourStatus neuerStatus, IReadOnlyCollection<RetourStatus> erlaubteVorher);
+        /// <summary>
+        /// Wareneingang einer Retoure: Lagerbewegungszeilen einfuegen und den
+        /// Retourenstatus auf eingegangen setzen.
+        /// </summary>
+        /// <remarks>
+        /// Liefert <c>true</c>, wenn der Status tatsaechlich gesetzt wurde; sonst <c>false</c>.
+        /// </remarks>
+        Task<bool> RetourWareneingangBuchenAtomarAsync(int id, IReadOnlyList<BribeRio.SharedModels.Lagerbewegung> zeilen, DateTime zeitpunktUtc);
+
+        /// <summary>
+        /// Reiner Statuswechsel eines Abholauftrags samt Abholdatum.
+        /// </summary>
+        Task UpdatePickupStatusAsync(int id, string status, DateTime abholdatum)
+            => Task.FromException(new NotSupportedException("UpdatePickupStatusAsync wird von dieser Datenbank nicht unterstuetzt."));
     }
 }

@@ -5,6 +5,8 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.IO;
 using static Supabase.Postgrest.Constants;
+using BribeRio.Database.SqlRepository;
+using System.Data;
 
 namespace BribeRio.Database
 {
@@ -1742,6 +1744,32 @@ namespace BribeRio.Database
             }
 
             return kpi;
+        }
+
+        public async Task<FreigabeVerlaufModel> AddFreigabeVerlaufAsync(FreigabeVerlaufModel eintrag)
+        {
+            await databaseSupabase.EnsureSessionValidAsync();
+
+            eintrag.FirmaId = databaseSupabase.FirmenModel.Id;
+
+            var response = await databaseSupabase.Client
+                .From<FreigabeVerlaufModel>()
+                .Insert(eintrag);
+
+            return response.Model;
+        }
+        public async Task<ObservableCollection<FreigabeVerlaufModel>> GetFreigabeVerlaufByBelegIdAsync(int eingangbuchId)
+        {
+            await databaseSupabase.EnsureSessionValidAsync();
+
+            var response = await databaseSupabase.Client
+                .From<FreigabeVerlaufModel>()
+                .Where(x => x.EingangbuchId == eingangbuchId)
+                .Where(x => x.FirmaId == databaseSupabase.FirmenModel.Id)
+                .Order("erstellt_am", Supabase.Postgrest.Constants.Ordering.Ascending)
+                .Get();
+
+            return new ObservableCollection<FreigabeVerlaufModel>(response.Models);
         }
     }
 }

@@ -11,6 +11,7 @@ using BribeRio.SharedModels.Ebay.Vorlagen;
 using BribeRio.SharedModels.Kontierung;
 using BribeRio.SharedModels.Ki;
 using BribeRio.SharedModels.Speicherorte;
+using System.Data.Common;
 
 namespace BribeRio.Database.SqlRepository
 {
@@ -501,6 +502,21 @@ ORDER BY Id DESC;";
                 if (obj != null) SqlModelMapper.TrySet(m, targetProp, obj);
             }
             catch { /* ignore */ }
+        }
+
+
+        public async Task UpdateFreigabeWorkflowConfigAsync(FreigabeWorkflowConfig freigabeWorkflowConfig)
+        {
+            // A null argument is saved as a default workflow config.
+            if (freigabeWorkflowConfig == null) freigabeWorkflowConfig = new FreigabeWorkflowConfig();
+
+            var ctx = GetCtx();
+            var einst = await EnsureRowAsync(ctx);
+
+            SqlModelMapper.TrySet(einst, nameof(Firma_EinstellungenModel.FreigabeWorkflowConfig), freigabeWorkflowConfig);
+            SqlModelMapper.TrySet(einst, nameof(Firma_EinstellungenModel.FreigabeWorkflowConfigJson), JsonSerializer.Serialize(freigabeWorkflowConfig));
+
+            await UpdateSingleAsync(ctx, einst);
         }
     }
 }

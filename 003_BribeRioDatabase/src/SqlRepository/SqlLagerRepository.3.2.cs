@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Enums;
+using BribeRio.Database.Lager;
 
 namespace BribeRio.Database.SqlRepository
 {
@@ -499,6 +500,28 @@ WHERE Id = @id AND firma_id = @firma_id;";
             using var r = await cmd.ExecuteReaderAsync();
             // Returns null when the record does not exist or belongs to another company.
             return await r.ReadAsync() ? SqlModelMapper.Map<LagerplatzInventur>(r) : null;
+        }
+
+        // ── LAGERPLATZ-QRCODES ──
+
+        public async Task<LagerOrt?> GetLagerortByQrCodeAsync(string qrCode)
+        {
+            // Blank input returns null without touching the database.
+            if (string.IsNullOrWhiteSpace(qrCode)) return null;
+            var ctx = GetCtx();
+            using var con = _connectionFactory();
+            await con.OpenAsync();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = @"
+SELECT TOP 1 *
+FROM dbo.[lagerorte]
+WHERE firma_id = @firma_id AND (qr_code = @qr OR technische_id = @qr);";
+            cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+            // The same scanned value is matched against both qr_code and technische_id.
+            cmd.Parameters.AddWithValue("@qr", qrCode);
+            using var r = await cmd.ExecuteReaderAsync();
+            if (!await r.ReadAsync()) return null;
+            return SqlModelMapper.Map<LagerOrt>(r);
         }
     }
 }

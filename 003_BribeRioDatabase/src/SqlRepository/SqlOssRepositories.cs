@@ -272,6 +272,7 @@ public sealed class SqlOssLedgerRepository : IOssLedgerRepository
     }
 }
 
+#if false // older copy of SqlOssMeldungRepository; the build uses SqlRepository/SqlOssMeldungRepository.cs
 public sealed class SqlOssMeldungRepository : IOssMeldungRepository
 {
     private const string TblKopf = "oss_meldungen";
@@ -509,3 +510,4 @@ public sealed class SqlOssMeldungRepository : IOssMeldungRepository
         cmd.Parameters.Add(pVon);
     }
 }
+#endif

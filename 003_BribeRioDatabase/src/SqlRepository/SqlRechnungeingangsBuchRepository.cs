@@ -2361,5 +2361,62 @@ WHERE b.firma_id = @firma_id
 
             return kpi;
         }
+
+
+        // ★ Freigabe-Verlauf (Audit-Log, vgl. eingangbuch_Zahlungseingaenge)
+        private const string TblFreigabeVerlauf = "eingangbuch_FreigabeVerlauf";
+
+        // ============================================================
+        // ★ Freigabe-Verlauf (Audit-Log)
+        // ============================================================
+
+        public async Task<FreigabeVerlaufModel> AddFreigabeVerlaufAsync(FreigabeVerlaufModel eintrag)
+        {
+            if (eintrag == null) throw new ArgumentNullException(nameof(eintrag));
+
+            var ctx = GetCtx();
+            eintrag.FirmaId = ctx.firma_id;
+            if (eintrag.ErstelltAm <= DateTime.MinValue) eintrag.ErstelltAm = DateTime.UtcNow;
+
+            using var con = _connectionFactory();
+            await con.OpenAsync();
+
+            var plan = await _builder.BuildInsertAsync<FreigabeVerlaufModel>(con, TblFreigabeVerlauf);
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = plan.Sql;
+
+            plan.FillParams(cmd, eintrag, ctx);
+
+            var idObj = await cmd.ExecuteScalarAsync();
+            // Approval log ids are read as Int64, unlike the Int32 ids of the other tables.
+            SqlModelMapper.TrySet(eintrag, "id", Convert.ToInt64(idObj));
+
+            return eintrag;
+        }
+
+        public async Task<ObservableCollection<FreigabeVerlaufModel>> GetFreigabeVerlaufByBelegIdAsync(int eingangbuchId)
+        {
+            var list = new List<FreigabeVerlaufModel>();
+            var ctx = GetCtx();
+
+            using var con = _connectionFactory();
+            await con.OpenAsync();
+
+            using var cmd = con.CreateCommand();
+            // Ties on erstellt_am are broken by id, so entries keep insertion order.
+            cmd.CommandText = @"
+SELECT * FROM dbo.[eingangbuch_FreigabeVerlauf]
+WHERE eingangbuch_id=@id AND firma_id=@firma
+ORDER BY erstellt_am ASC, id ASC;";
+
+            cmd.Parameters.AddWithValue("@id", eingangbuchId);
+            cmd.Parameters.AddWithValue("@firma", ctx.firma_id);
+
+            using var r = await cmd.ExecuteReaderAsync();
+            while (await r.ReadAsync())
+                list.Add(SqlModelMapper.Map<FreigabeVerlaufModel>(r));
+
+            return new ObservableCollection<FreigabeVerlaufModel>(list);
+        }
     }
 }

@@ -32,6 +32,7 @@ namespace BribeRio.Database.SqlRepository
         GuardVerletzt,
     }
 
+#if false // repeat of FirmaZuordnungArt; the build uses SqlRepository/LokaleFirmaZuordnung.cs
     /// <summary>
     /// EinladungAnnehmen is member 0 and is therefore the default value.
     /// </summary>
@@ -41,4 +42,5 @@ namespace BribeRio.Database.SqlRepository
         Bootstrap,
         EinladungErforderlich,
     }
+#endif
 }

@@ -18,7 +18,6 @@ namespace BribeRio.Database.SqlRepository;
 /// </summary>
 public sealed partial class SqlVersandRepository : IVersandRepository, IVersandKernRepository
 {
-    private readonly Func<SqlConnection> _connectionFactory;
 
     internal static readonly string[] RetourLabelSpalten278 =
     {

@@ -70,6 +70,7 @@ namespace BribeRio.Database.Analyse.Ki
         }
     }
 
+#if false // older copy of AnalyseKiEntwurfVerwaltung; the build uses Analyse/Ki/AnalyseKiEntwurfVerwaltung.cs
     /// <summary>
     /// Haelt die offenen Entwuerfe einer Sitzung und fuehrt sie auf Bestaetigung aus.
     /// </summary>
@@ -177,4 +178,5 @@ namespace BribeRio.Database.Analyse.Ki
             return null;
         }
     }
+#endif
 }
