@@ -143,6 +143,10 @@ namespace BribeRio.Database
         public ILagerRepository Lager { get; }
         public ILagerFotoRepository LagerFotos { get; }
         public ILagerReservierungRepository LagerReservierungen { get; }
+        public IVerbrauchsRepository Verbrauch { get; }
+        public IPartnerVerknuepfungRepository PartnerVerknuepfungRepo { get; }
+        public IPartnerFreigabeRepository PartnerFreigabeRepo { get; }
+        public IPartnerAuditLogRepository PartnerAuditLogRepo { get; }
 
         public IAbteilungenRepository Abteilungen { get; }
         public IBewertungenRepository Bewertungen { get; }
@@ -681,6 +685,24 @@ namespace BribeRio.Database
             ModuleRecordCustomValues = new SqlModuleRecordCustomValuesRepository(
                 () => new SqlConnection(_dbConnectionString),
                 () => GetFirmaIdOrThrow());
+            ArchiveNotes = new SqlArchiveNotesRepository(
+                () => new SqlConnection(_dbConnectionString));
+            Verbrauch = new SqlVerbrauchsRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
+            PartnerVerknuepfungRepo = new SqlPartnerVerknuepfungRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
+            PartnerFreigabeRepo = new SqlPartnerFreigabeRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
+            PartnerAuditLogRepo = new SqlPartnerAuditLogRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
         }
 
         // Realtime: Service Broker der Datenbank aktivieren
@@ -1347,16 +1369,16 @@ END";
                     firmaId,
                     userId);
 
-                // The user id fills both currentUserId and currentFirmaBenutzerId.
+                // The user id fills both UserId and AuthenticatedUserId.
                 return new PdfBatchDatabaseContextSnapshot(
-                    databaseKind: "sqlserver",
-                    server: server,
-                    database: database,
-                    firmenModelFirmaId: firmaId,
-                    currentBenutzerFirmaFirmaId: firmaKontextId,
-                    currentUserId: userId,
-                    currentFirmaBenutzerId: userId,
-                    pdfBatchRepository: repository);
+                    ProviderTag: "sqlserver",
+                    ServerOrHost: server,
+                    DatabaseOrProject: database,
+                    FirmenModelId: firmaId,
+                    BenutzerFirmaId: firmaKontextId,
+                    UserId: userId,
+                    AuthenticatedUserId: userId,
+                    Repository: repository);
             }
         }
 

@@ -1121,7 +1121,7 @@ namespace BribeRio.Database
                 return result;
 
             // Session einmal vor der Schleife pruefen.
-            await databaseSupabase.EnsureSessionValidAsync(force: false);
+            await databaseSupabase.EnsureSessionValidAsync(false);
 
             const int batchSize = 100;
             // Document ids go to IN filters in batches of 100, and each batch is seek-paged over
@@ -1165,7 +1165,7 @@ namespace BribeRio.Database
                 return result;
 
             // Session einmal vor der Schleife pruefen.
-            await databaseSupabase.EnsureSessionValidAsync(force: false);
+            await databaseSupabase.EnsureSessionValidAsync(false);
 
             const int batchSize = 100;
             for (var i = 0; i < dokumentIds.Count; i += batchSize)
@@ -1276,7 +1276,7 @@ namespace BribeRio.Database
             if (ids.Count == 0)
                 return result;
 
-            await databaseSupabase.EnsureSessionValidAsync(force: false);
+            await databaseSupabase.EnsureSessionValidAsync(false);
 
             const int batchSize = 100;
             for (var i = 0; i < ids.Count; i += batchSize)

@@ -24,7 +24,7 @@ namespace BribeRio.Database.SupabaseRepository
             {
                 // No re-authentication is attempted here. An invalid session surfaces as an
                 // exception.
-                await _db.EnsureSessionValidAsync(allowReauth: false);
+                await _db.EnsureSessionValidAsync(false);
 
                 var r = await _db.Client.From<ModulAnsicht>()
                     .Where(x => x.Modul == modul)
@@ -43,7 +43,7 @@ namespace BribeRio.Database.SupabaseRepository
 
         public async Task<ModulAnsicht> AddAsync(ModulAnsicht a, CancellationToken ct = default)
         {
-            await _db.EnsureSessionValidAsync(allowReauth: false);
+            await _db.EnsureSessionValidAsync(false);
 
             // Company and owner always come from the session, overriding whatever the caller set.
             a.FirmaId = _db.FirmenModel?.Id ?? 0;
@@ -64,7 +64,7 @@ namespace BribeRio.Database.SupabaseRepository
 
         public async Task UpdateAsync(ModulAnsicht a, CancellationToken ct = default)
         {
-            await _db.EnsureSessionValidAsync(allowReauth: false);
+            await _db.EnsureSessionValidAsync(false);
             // The change time is set on the client in UTC before sending.
             a.Geaendert = DateTime.UtcNow;
 
@@ -75,7 +75,7 @@ namespace BribeRio.Database.SupabaseRepository
 
         public async Task DeleteAsync(long id, CancellationToken ct = default)
         {
-            await _db.EnsureSessionValidAsync(allowReauth: false);
+            await _db.EnsureSessionValidAsync(false);
 
             await _db.Client.From<ModulAnsicht>()
                 .Where(x => x.Id == id)
