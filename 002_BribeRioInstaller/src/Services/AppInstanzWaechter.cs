@@ -276,13 +276,16 @@ public static class AppInstanzWaechter
     }
 
     /// <summary>Liefert die laufenden BribeRio-Instanzen samt Abbildpfad.</summary>
-    public static IReadOnlyList<LaufendeInstanz> Laufende()
+    public static IReadOnlyList<LaufendeInstanz> Laufende() => Laufende("BribeRio");
+
+    /// <summary>Liefert die laufenden Instanzen eines Programms (Prozessname ohne .exe) samt Abbildpfad.</summary>
+    public static IReadOnlyList<LaufendeInstanz> Laufende(string prozessName)
     {
         var liste = new List<LaufendeInstanz>();
         Process[] alle;
         try
         {
-            alle = Process.GetProcessesByName("BribeRio");
+            alle = Process.GetProcessesByName(prozessName);
         }
         catch (Exception ex)
         {

@@ -202,7 +202,7 @@ public sealed class SchnittstelleKomponente
             DienstVorhanden: vorhanden,
             DienstLaeuft: laeuft,
             AngebotFassung: warum is null ? feed.SchnittstelleVersion : null,
-            AngebotKeinGrund: warum);
+            AngebotsFehler: warum);
     }
 
     /// <summary>

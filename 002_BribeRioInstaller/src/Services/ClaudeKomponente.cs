@@ -1,6 +1,5 @@
 using System.Net.Http;
 using BribeRio.SharedModels;
-using BribeRio.SharedModels.Interfaces;
 using BribeRio.SharedModels.Mcp;
 
 namespace BribeRio.Installer.Services;
@@ -225,7 +224,7 @@ public static class ClaudeAnzeige
     public static string WunschText(McpEinrichtungsWunsch.Wunsch wunsch, bool? offen)
     {
         // Any action other than Remove is worded as setting up, with the control flag spelled out.
-        string was = wunsch.Aktion == McpWunschAktion.Remove
+        string was = wunsch.Aktion == McpWunschAktion.Entfernen
             ? "entfernen"
             : (wunsch.Steuerung ? "einrichten, Claude darf steuern" : "einrichten, ohne Steuerung");
         string? seit = Seit(wunsch.Zeitstempel);

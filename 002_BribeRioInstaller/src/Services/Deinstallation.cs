@@ -203,7 +203,7 @@ public sealed class Deinstallation
             InstallerLogService.Info($"[Deinstallation] {schritt}");
 
             // Only the Pflicht steps (beenden, programm) end the run early. A failure in any other
-            // step lets the rest continue, and the run ends as TeilweiseAbgeschlossen.
+            // step lets the rest continue, and the run ends as MitHinweisen.
             if (!ausgang.Ok && schritt.Pflicht)
             {
                 Gesamt = DeinstallationsGesamt.Gescheitert;
@@ -212,8 +212,8 @@ public sealed class Deinstallation
         }
 
         Gesamt = Schritte.Any(s => s.Status == EinrichtungsSchrittStatus.Fehler)
-            ? DeinstallationsGesamt.TeilweiseAbgeschlossen
-            : DeinstallationsGesamt.Abgeschlossen;
+            ? DeinstallationsGesamt.MitHinweisen
+            : DeinstallationsGesamt.Erfolg;
         return Gesamt;
     }
 

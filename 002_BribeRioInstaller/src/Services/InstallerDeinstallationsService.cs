@@ -2,7 +2,6 @@ using System.Threading;
 using Microsoft.Data.SqlClient;
 using BribeRio.Database;
 using BribeRio.SharedModels;
-using BribeRio.SharedModels.Interfaces;
 
 namespace BribeRio.Installer.Services;
 
@@ -16,6 +15,9 @@ public sealed class DeinstallationsOptionen
 
     /// <summary>Datenordner mit Log-/Datenbank-/Sicherungsdaten behalten. <c>false</c> = komplett löschen.</summary>
     public bool DatenBehalten { get; init; } = true;
+
+    /// <summary>Die eigene Schnittstelle (Dienst, Firewallregel, Zertifikate) mit abbauen.</summary>
+    public bool SchnittstelleEntfernen { get; init; }
 }
 
 /// <summary>
@@ -37,6 +39,7 @@ public sealed class DeinstallationsAktionen
     /// DeinstallationsOptionen.SqlInstanz.
     /// </summary>
     public Func<string, IProgress<string>, CancellationToken, Task<DeinstallationsAusgang>>? SqlServerLoeschenAsync { get; init; }
+    public Func<CancellationToken, Task<DeinstallationsAusgang>>? SchnittstelleAbbauenAsync { get; init; }
     public Func<CancellationToken, Task<DeinstallationsAusgang>>? DatenLoeschenAsync { get; init; }
     public Func<CancellationToken, Task<DeinstallationsAusgang>>? InstallerLoeschenAsync { get; init; }
     /// <summary>

@@ -160,6 +160,38 @@ public sealed class RecoveryKomponente
         }
     }
 
+    /// <summary>Lädt das Paket des Feeds, prüft es und tauscht es ein (Installieren oder Aktualisieren).</summary>
+    public async Task<RecoveryAusgang> EinspielenAsync(RecoveryFeed feed, IProgress<RecoveryFortschritt> fortschritt, CancellationToken ct)
+    {
+        var update = File.Exists(ProgrammPfad);
+        var ordner = _arbeitsOrdner();
+        var zip = Path.Combine(ordner, ProzessName + ".zip");
+        try
+        {
+            await _laden(feed.Url, zip, new SofortFortschritt(p => fortschritt.Report(new RecoveryFortschritt(RecoveryPhase.Laden, p))), ct).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) { LoeschenVersuchen(ordner); throw; }
+        catch (Exception ex)
+        {
+            InstallerLogService.Warn($"[Recovery] Paket nicht geladen: {ex.Message}");
+            LoeschenVersuchen(ordner);
+            return new RecoveryAusgang(false, RecoveryKomponente.Codes.LadenFehlgeschlagen, ex.Message);
+        }
+
+        try
+        {
+            fortschritt.Report(new RecoveryFortschritt(RecoveryPhase.Pruefen, 1));
+            var geprueft = await Task.Run(() => PaketPruefen(zip, feed), ct).ConfigureAwait(false);
+            if (geprueft is not null) return geprueft;
+            fortschritt.Report(new RecoveryFortschritt(RecoveryPhase.Entpacken, 0));
+            return await Task.Run(() => Tauschen(zip, feed, update), ct).ConfigureAwait(false);
+        }
+        finally
+        {
+            LoeschenVersuchen(ordner);
+        }
+    }
+
     /// <summary>
     /// Größe, SHA-256 und Vollständigkeit nach dem Laden; <see langword="null"/>, wenn das
     /// Paket passt.

@@ -229,7 +229,10 @@ namespace BribeRio.Installer.Services
             return (false, string.Join("; ", fehler));
         }
 
-        private static void ErstelleLnk(string lnkPfad, string zielExe)
+        /// <summary>Legt eine Verknüpfung mit eigener Beschreibung an.</summary>
+        public static void LnkAnlegen(string lnkPfad, string zielExe, string beschreibung) => ErstelleLnk(lnkPfad, zielExe, beschreibung);
+
+        private static void ErstelleLnk(string lnkPfad, string zielExe, string beschreibung = "BribeRio – Büroorganisation")
         {
             // The public start-menu or desktop folder may not exist yet, so it is created first.
             Directory.CreateDirectory(Path.GetDirectoryName(lnkPfad)!);
@@ -243,7 +246,7 @@ namespace BribeRio.Installer.Services
                 lnk.WorkingDirectory = Path.GetDirectoryName(zielExe) ?? "";
                 // ",0" selects the first icon resource in the exe.
                 lnk.IconLocation = zielExe + ",0";
-                lnk.Description = "BribeRio – Büroorganisation";
+                lnk.Description = beschreibung;
                 lnk.Save();
             }
             finally

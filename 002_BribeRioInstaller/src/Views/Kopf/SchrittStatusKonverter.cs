@@ -4,6 +4,9 @@ using System.Windows.Data;
 using BribeRio.Installer.Localization;
 
 namespace BribeRio.Installer.Views.Kopf {
+    /// <summary>Der Zustand eines Schritts in der Kopfleiste (Textschlüssel Allgemein.Kopf.Status.*).</summary>
+    public enum SchrittZustand { Ausstehend, Laeuft, Fertig, Fehler, Uebersprungen }
+
     /// <summary>Status-Kennung an eine sichtbare Bezeichnung binden.</summary>
     public sealed class SchrittStatusKonverter : IMultiValueConverter {
         public object Convert(object[] values, Type targetType, object? parameter, CultureInfo culture) {

@@ -1,0 +1,158 @@
+using System.ComponentModel;
+using System.IO;
+using System.Net.Http;
+using System.Runtime.CompilerServices;
+using BribeRio.Database.Services;
+using BribeRio.Installer.Localization;
+using BribeRio.Installer.Services;
+using BribeRio.Installer.ViewModels.Einrichtung;
+using BribeRio.SharedModels;
+
+namespace BribeRio.Installer;
+
+/// <summary>Wo die Einrichtung steht: Startseite, Lauf, Fehler oder fertig.</summary>
+public enum EinrichtungsPhase { Start, Laeuft, Fehler, Fertig }
+
+/// <summary>
+/// Das ViewModel des Hauptfensters: Einrichtung (Startseite, Lauf, Fertig) und Verwaltung
+/// (App, Guard, Recovery, Schnittstelle). Ein Vorgang zur Zeit (<see cref="BeginOperation"/>).
+/// </summary>
+public sealed class MainViewModel : INotifyPropertyChanged
+{
+    /// <summary>Ein HttpClient für alle Downloads des Installers.</summary>
+    public static HttpClient SharedHttp { get; } = new() { Timeout = TimeSpan.FromMinutes(30) };
+
+    /// <summary>Der Programmordner von BribeRio.</summary>
+    public static string TargetDirectory { get; } =
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "BribeRio");
+
+    public static string MainAppPath { get; } = Path.Combine(TargetDirectory, "BribeRio.exe");
+
+    /// <summary>Der Eintrag „neuen SQL Server anlegen“ in der Liste der gefundenen Instanzen.</summary>
+    public static SqlInstanceInfo NewServerSentinel { get; } = new() { ServerName = ".", InstanceName = "BRIBERIO_NEU" };
+
+    /// <summary>Ein Textbaustein in der gewählten Sprache.</summary>
+    public static string Text(TextBaustein baustein) => InstallerSprache.Instanz.F(baustein.Schluessel, baustein.Werte);
+
+    public event PropertyChangedEventHandler? PropertyChanged;
+    public event EventHandler<StartHindernis>? StartHindernisZeigen;
+
+    private CancellationTokenSource? _vorgang;
+    private bool _isBusy;
+    private string _vorgangsText = "";
+    private EinrichtungsPhase _phase;
+    private bool _expertSichtbar, _pruefungOffen, _startWasOffen, _installerTestResultVisible, _mitClaudeSteuerung;
+    private string _pruefungKopfText = "";
+    private RecoveryFeedErgebnis _recoveryFeed = RecoveryFeedErgebnis.NichtGeprueft;
+    private RecoveryStand? _recoveryStand;
+    private SchnittstelleStand? _schnittstelleStand;
+    private VersionDesktopModel? _geladenerFeed;
+
+    public MainViewModel()
+    {
+        InstallerSprache.Instanz.PropertyChanged += (_, _) => Melde(nameof(PruefungKopfText));
+    }
+
+    // ── Vorgänge ──
+
+    public bool IsBusy { get => _isBusy; private set { if (Setze(ref _isBusy, value)) { Melde(nameof(IsNotBusy)); Melde(nameof(FussBalkenSichtbar)); } } }
+    public bool IsNotBusy => !_isBusy;
+
+    /// <summary>Der Satz zum laufenden Vorgang (Fußleiste).</summary>
+    public string VorgangsText { get => _vorgangsText; private set => Setze(ref _vorgangsText, value); }
+
+    /// <summary>Die Fußleiste zeigt ihren Balken, solange ein Vorgang läuft.</summary>
+    public bool FussBalkenSichtbar => _isBusy;
+
+    public CancellationToken BeginOperation(string text)
+    {
+        _vorgang?.Dispose();
+        _vorgang = new CancellationTokenSource();
+        VorgangsText = text;
+        IsBusy = true;
+        return _vorgang.Token;
+    }
+
+    public void EndOperation()
+    {
+        IsBusy = false;
+        VorgangsText = "";
+    }
+
+    /// <summary>Bricht den laufenden Vorgang ab.</summary>
+    public void CancelOperation() => _vorgang?.Cancel();
+
+    // ── Einrichtung ──
+
+    public EinrichtungsPhase Phase { get => _phase; set => Setze(ref _phase, value); }
+    /// <summary>Der Verwaltungsreiter statt der Einrichtung.</summary>
+    public bool VerwaltungSichtbar { get; set { field = value; Melde(); } }
+    public EinrichtungsUmfang Umfang { get; set; } = EinrichtungsUmfang.Komplett;
+    public EinrichtungsAblauf? Ablauf { get; set; }
+    public bool ExpertSichtbar { get => _expertSichtbar; set => Setze(ref _expertSichtbar, value); }
+    public bool PruefungOffen { get => _pruefungOffen; set => Setze(ref _pruefungOffen, value); }
+    public bool StartWasOffen { get => _startWasOffen; set => Setze(ref _startWasOffen, value); }
+    public bool InstallerTestResultVisible { get => _installerTestResultVisible; set => Setze(ref _installerTestResultVisible, value); }
+    public string PruefungKopfText { get => _pruefungKopfText; set => Setze(ref _pruefungKopfText, value); }
+
+    /// <summary>Meldet der Startseite, was den Start aufhält.</summary>
+    public void HindernisZeigen(StartHindernis hindernis) => StartHindernisZeigen?.Invoke(this, hindernis);
+
+    // ── SQL und Versionen ──
+
+    public string DatenbankName { get; set; } = "BribeRio";
+    public string InstallerSqlUsername { get; set; } = "";
+    public string InstallerSqlPassword { get; set; } = "";
+
+    /// <summary>Die Zugangsdaten des Installers (SQL-Login) zur gegebenen Instanz.</summary>
+    public SqlServerConnectionOptions BuildInstallerOptions(string dataSource) => new()
+    {
+        DataSource = dataSource,
+        DatabaseName = DatenbankName,
+        AuthMode = string.IsNullOrWhiteSpace(InstallerSqlUsername) ? SqlAuthMode.Windows : SqlAuthMode.SqlLogin,
+        Username = InstallerSqlUsername,
+        Password = InstallerSqlPassword,
+        ConnectTimeout = 10
+    };
+
+    /// <summary>Der Pfad des abgelegten Installers (für Verknüpfung und Apps-Eintrag).</summary>
+    public string InstallerPfad { get; set; } = "";
+    public bool MitClaude { get; set; }
+    public bool MitClaudeSteuerung { get => _mitClaudeSteuerung; set => Setze(ref _mitClaudeSteuerung, value); }
+
+    /// <summary>Das Angebot des Update-Dienstes, soweit geladen.</summary>
+    public VersionDesktopModel? GeladenerFeed { get => _geladenerFeed; set { if (Setze(ref _geladenerFeed, value)) Melde(nameof(VersionModel)); } }
+    public VersionDesktopModel? VersionModel => _geladenerFeed;
+
+    // ── Verwaltung ──
+
+    public Rueckmeldung AppRueckmeldung { get; } = new();
+    public Rueckmeldung GuardRueckmeldung { get; } = new();
+    public Rueckmeldung RecoveryRueckmeldung { get; } = new();
+    public Rueckmeldung SchnittstelleRueckmeldung { get; } = new();
+    public Rueckmeldung ClaudeRueckmeldung { get; } = new();
+    public VorgangsFortschritt FortschrittApp { get; } = new();
+    public VorgangsFortschritt FortschrittGuard { get; } = new();
+    public VorgangsFortschritt FortschrittRecovery { get; } = new();
+
+    public GuardStand? GuardStand { get; set { field = value; Melde(); } }
+    public GuardFeedErgebnis? GuardFeed { get; set { field = value; Melde(); } }
+    public RecoveryFeedErgebnis RecoveryFeed { get => _recoveryFeed; set => Setze(ref _recoveryFeed, value ?? RecoveryFeedErgebnis.NichtGeprueft); }
+    public RecoveryStand? RecoveryStand { get => _recoveryStand; set => Setze(ref _recoveryStand, value); }
+    public SchnittstelleStand? SchnittstelleStand { get => _schnittstelleStand; set => Setze(ref _schnittstelleStand, value); }
+    public ClaudeAnzeigeZustand? ClaudeAnzeige { get; set { field = value; Melde(); } }
+
+    /// <summary>Zeitangaben („vor 5 Minuten geprüft“) neu berechnen lassen.</summary>
+    public void ZeitAnzeigeAktualisieren() => Melde(nameof(FeedGeladenUm));
+    public DateTime? FeedGeladenUm { get; set { field = value; Melde(); } }
+
+    private bool Setze<T>(ref T feld, T wert, [CallerMemberName] string? name = null)
+    {
+        if (EqualityComparer<T>.Default.Equals(feld, wert)) return false;
+        feld = wert;
+        Melde(name);
+        return true;
+    }
+
+    private void Melde([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+}
