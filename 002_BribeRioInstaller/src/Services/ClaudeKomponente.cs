@@ -1,6 +1,5 @@
 using System.Net.Http;
 using BribeRio.SharedModels;
-using BribeRio.SharedModels.Interfaces;
 using BribeRio.SharedModels.Mcp;
 
 namespace BribeRio.Installer.Services;
