@@ -24,6 +24,9 @@ namespace BribeRio.SharedModels
         [Column("phase")]
         public string Phase { get; set; } = string.Empty;
 
+        [Column("reparatur_id")]
+        public int ReparaturId { get; set; }
+
         [Column("start")]
         public DateTime Start { get; set; }
     }

@@ -23,5 +23,8 @@ namespace BribeRio.SharedModels
 
         [Column("GeaendertAm")]
         public DateTime GeaendertAm { get; set; }
+
+        [Column("Name")]
+        public string Name { get; set; } = string.Empty;
     }
 }

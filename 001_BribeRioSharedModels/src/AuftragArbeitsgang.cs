@@ -6,6 +6,9 @@ namespace BribeRio.SharedModels
     [Table("MV_AuftragArbeitsgaenge")]
     public class AuftragArbeitsgang : BaseModel
     {
+        [PrimaryKey("Id", false)]
+        public int Id { get; set; }
+
         [Column("AgNummer")]
         public string AgNummer { get; set; } = string.Empty;
 
@@ -17,6 +20,12 @@ namespace BribeRio.SharedModels
 
         [Column("GeaendertAm")]
         public DateTime GeaendertAm { get; set; }
+
+        [Column("QrToken")]
+        public string QrToken { get; set; } = string.Empty;
+
+        [Column("ReparaturId")]
+        public int ReparaturId { get; set; }
 
         [Column("SortOrder")]
         public string SortOrder { get; set; } = string.Empty;

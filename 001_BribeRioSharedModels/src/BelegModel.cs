@@ -29,7 +29,7 @@ namespace BribeRio.SharedModels
         [Column("BelegUrls")]
         public string BelegUrls { get; set; } = string.Empty;
 
-        [Column("BelegVorhanden")]
+        [Column("beleg_vorhanden")]
         public bool BelegVorhanden { get; set; }
 
         [Column("betrieblicher_anteil_prozent")]
@@ -38,7 +38,7 @@ namespace BribeRio.SharedModels
         [Column("bezahlt")]
         public bool Bezahlt { get; set; }
 
-        [Column("BezahltBetrag")]
+        [Column("bezahlt_betrag")]
         public decimal BezahltBetrag { get; set; }
 
         [Column("brutto")]
@@ -68,7 +68,7 @@ namespace BribeRio.SharedModels
         [Column("externeRechnungsNr")]
         public string ExterneRechnungsNr { get; set; } = string.Empty;
 
-        [Column("FaelligAm")]
+        [Column("faellig_am")]
         public DateTime FaelligAm { get; set; }
 
         [Column("faelligkeit_aus_rechnungsdatum")]
@@ -87,10 +87,10 @@ namespace BribeRio.SharedModels
         public DateTime FreigegebenAm { get; set; }
 
         [Column("freigegeben_von")]
-        public DateTime FreigegebenVon { get; set; }
+        public string? FreigegebenVon { get; set; }
 
         [Column("freigegeben_von_name")]
-        public string FreigegebenVonName { get; set; } = string.Empty;
+        public string? FreigegebenVonName { get; set; }
 
         [Column("gegenkonto")]
         public string? Gegenkonto { get; set; }
@@ -102,24 +102,24 @@ namespace BribeRio.SharedModels
         public DateTime GeprueftAm { get; set; }
 
         [Column("geprueft_von")]
-        public DateTime GeprueftVon { get; set; }
+        public string? GeprueftVon { get; set; }
 
         [Column("geprueft_von_name")]
-        public string GeprueftVonName { get; set; } = string.Empty;
+        public string? GeprueftVonName { get; set; }
 
-        [Column("Iban")]
+        [Column("iban")]
         public string Iban { get; set; } = string.Empty;
 
         [Column("ist_innergemeinschaftlich")]
         public bool? IstInnergemeinschaftlich { get; set; }
 
-        [Column("IstStorniert")]
+        [Column("ist_storniert")]
         public bool IstStorniert { get; set; }
 
-        [Column("IstWiederkehrend")]
+        [Column("ist_wiederkehrend")]
         public bool IstWiederkehrend { get; set; }
 
-        [Column("IstZuPruefen")]
+        [Column("ist_zu_pruefen")]
         public bool IstZuPruefen { get; set; }
 
         [Column("kategorie")]
@@ -155,7 +155,7 @@ namespace BribeRio.SharedModels
         [Column("nutzungsdauer_monate")]
         public int? NutzungsdauerMonate { get; set; }
 
-        [Column("OffenerBetrag")]
+        [Column("offener_betrag")]
         public decimal OffenerBetrag { get; set; }
 
         [Column("pruefung_abgeschlossen_am")]
@@ -176,25 +176,25 @@ namespace BribeRio.SharedModels
         [Column("skonto_bis_datum")]
         public DateTime? SkontoBisDatum { get; set; }
 
-        [Column("SkontoProzent")]
+        [Column("skonto_prozent")]
         public decimal? SkontoProzent { get; set; }
 
-        [Column("SkontoTage")]
-        public string SkontoTage { get; set; } = string.Empty;
+        [Column("skonto_tage")]
+        public int SkontoTage { get; set; }
 
         [Column("steuerliche_angaben_nachweis")]
         public string? SteuerlicheAngabenNachweis { get; set; }
 
-        [Column("steuersatzprozent")]
+        [Column("steuersatz_prozent")]
         public decimal? SteuersatzProzent { get; set; }
 
         [Column("user_id")]
-        public int UserId { get; set; }
+        public string UserId { get; set; } = string.Empty;
 
         [Column("ust")]
         public decimal Ust { get; set; }
 
-        [Column("ustIdNummer")]
+        [Column("ust_id_nummer")]
         public string UstIdNummer { get; set; } = string.Empty;
 
         [Column("vorsteuer_abzug_betrieblich_prozent")]
@@ -206,14 +206,14 @@ namespace BribeRio.SharedModels
         [Column("wirtschaftsgut")]
         public bool Wirtschaftsgut { get; set; }
 
-        [Column("ZahlungsArt")]
+        [Column("zahlungs_art")]
         public string? ZahlungsArt { get; set; }
 
         [Column("zahlungsdatum")]
         public DateTime? Zahlungsdatum { get; set; }
 
         [Column("zahlungsempfaenger_land_key")]
-        public string ZahlungsempfaengerLandKey { get; set; } = string.Empty;
+        public string? ZahlungsempfaengerLandKey { get; set; }
 
         [Column("zahlungsempfaengerName")]
         public string? ZahlungsempfaengerName { get; set; }

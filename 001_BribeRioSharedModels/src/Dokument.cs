@@ -1,4 +1,5 @@
 using BribeRio.SharedModels.Enums;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using System.Collections.Generic;
@@ -11,7 +12,7 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int? ID { get; set; }
 
-        [Column("AbschlagsrechnungSnapshot")]
+        [Column("AbschlagsrechnungSnapshotJson")]
         public AbschlagsrechnungSnapshot? AbschlagsrechnungSnapshot { get; set; }
 
         [Column("Aenderungsdatum")]
@@ -26,8 +27,8 @@ namespace BribeRio.SharedModels
         [Column("AngebotVerlustgrund")]
         public AngebotVerlustgrund? AngebotVerlustgrund { get; set; }
 
-        [Column("AngebotVerweise")]
-        public string AngebotVerweise { get; set; } = string.Empty;
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> AngebotVerweise { get; set; }
 
         [Column("AngelegtAm")]
         public DateTime AngelegtAm { get; set; }
@@ -35,14 +36,17 @@ namespace BribeRio.SharedModels
         [Column("AngelegtVon")]
         public string AngelegtVon { get; set; } = string.Empty;
 
+        [Column("AngelegtVonAnzeige")]
+        public string AngelegtVonAnzeige { get; set; } = string.Empty;
+
         [Column("AuftragAbschlussart")]
         public AuftragAbschlussart? AuftragAbschlussart { get; set; }
 
         [Column("AuftragBtalsalixungsstatus")]
         public string? AuftragBtalsalixungsstatus { get; set; }
 
-        [Column("AuftragVerweise")]
-        public string AuftragVerweise { get; set; } = string.Empty;
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> AuftragVerweise { get; set; }
 
         [Column("AusfuhrnachweisErforderlich")]
         public bool AusfuhrnachweisErforderlich { get; set; }
@@ -50,14 +54,17 @@ namespace BribeRio.SharedModels
         [Column("AusfuhrnachweisVorhanden")]
         public bool AusfuhrnachweisVorhanden { get; set; }
 
+        [Column("BelegBelegNr")]
+        public string BelegBelegNr { get; set; } = string.Empty;
+
         [Column("BelegId")]
         public int? BelegId { get; set; }
 
         [Column("Bemerkung")]
         public string Bemerkung { get; set; } = string.Empty;
 
-        [Column("BenutzerFirma")]
-        public string? BenutzerFirma { get; set; }
+        [JsonIgnore]
+        public BenutzerFirma? BenutzerFirma { get; set; }
 
         [Column("Bezahlt")]
         public bool Bezahlt { get; set; }
@@ -65,11 +72,11 @@ namespace BribeRio.SharedModels
         [Column("Brutto")]
         public decimal Brutto { get; set; }
 
-        [Column("CalculationSnapshot")]
-        public string? CalculationSnapshot { get; set; }
+        [Column("CalculationSnapshotJson")]
+        public InvoiceCalculationSnapshot? CalculationSnapshot { get; set; }
 
-        [Column("CorrectionMetadata")]
-        public string? CorrectionMetadata { get; set; }
+        [Column("CorrectionMetadataJson")]
+        public RechnungskorrekturMetadata? CorrectionMetadata { get; set; }
 
         [Column("Datum")]
         public DateTime Datum { get; set; }
@@ -82,6 +89,12 @@ namespace BribeRio.SharedModels
 
         [Column("EbayOrderID")]
         public int EbayOrderID { get; set; }
+
+        [Column("EmailAbgeschickt")]
+        public string EmailAbgeschickt { get; set; } = string.Empty;
+
+        [Column("EndkundeName")]
+        public string EndkundeName { get; set; } = string.Empty;
 
         [Column("ExterneRechnungsNr")]
         public string ExterneRechnungsNr { get; set; } = string.Empty;
@@ -100,6 +113,9 @@ namespace BribeRio.SharedModels
 
         [Column("GesamtKorrekturBetrag")]
         public decimal GesamtKorrekturBetrag { get; set; }
+
+        [Column("Herkunft")]
+        public string Herkunft { get; set; } = string.Empty;
 
         [Column("InnergemeinschaftlicherNachweisErforderlich")]
         public bool InnergemeinschaftlicherNachweisErforderlich { get; set; }
@@ -132,10 +148,10 @@ namespace BribeRio.SharedModels
         public string? KorrekturRichtungCode { get; set; }
 
         [Column("KorrekturstatusCode")]
-        public string KorrekturstatusCode { get; set; } = string.Empty;
+        public int KorrekturstatusCode { get; set; }
 
-        [Column("KorrekturVerweise")]
-        public string KorrekturVerweise { get; set; } = string.Empty;
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> KorrekturVerweise { get; set; }
 
         [Column("KundeId")]
         public int? KundeId { get; set; }
@@ -145,6 +161,9 @@ namespace BribeRio.SharedModels
 
         [Column("KundeNachname")]
         public string? KundeNachname { get; set; }
+
+        [Column("KundenInfo")]
+        public string KundenInfo { get; set; } = string.Empty;
 
         [Column("KundeUstIdNrSnapshot")]
         public string? KundeUstIdNrSnapshot { get; set; }
@@ -185,8 +204,8 @@ namespace BribeRio.SharedModels
         [Column("LieferPlz")]
         public string? LieferPlz { get; set; }
 
-        [Column("LieferscheinVerweise")]
-        public string LieferscheinVerweise { get; set; } = string.Empty;
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> LieferscheinVerweise { get; set; }
 
         [Column("Lieferstrasse")]
         public string? Lieferstrasse { get; set; }
@@ -197,8 +216,11 @@ namespace BribeRio.SharedModels
         [Column("Mahnstufe")]
         public int? Mahnstufe { get; set; }
 
-        [Column("MahnungSnapshot")]
-        public string? MahnungSnapshot { get; set; }
+        [Column("MahnungSnapshotJson")]
+        public MahnungSnapshot? MahnungSnapshot { get; set; }
+
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> MahnungVerweise { get; set; }
 
         [Column("ManuelleSteuerPruefungErforderlich")]
         public bool ManuelleSteuerPruefungErforderlich { get; set; }
@@ -218,6 +240,9 @@ namespace BribeRio.SharedModels
         [Column("Positionen")]
         public List<DokumentPositionSnapshot>? Positionen { get; set; }
 
+        [Column("PreisrahmenHinweis")]
+        public string PreisrahmenHinweis { get; set; } = string.Empty;
+
         [Column("ProjektNr")]
         public string ProjektNr { get; set; } = string.Empty;
 
@@ -233,11 +258,17 @@ namespace BribeRio.SharedModels
         [Column("RechnungslandIso2")]
         public string? RechnungslandIso2 { get; set; }
 
-        [Column("RechnungVerweise")]
-        public string RechnungVerweise { get; set; } = string.Empty;
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> RechnungVerweise { get; set; }
 
         [Column("ReferenzDokumentID")]
         public int? ReferenzDokumentID { get; set; }
+
+        [Column("SchreibenBetreff")]
+        public string SchreibenBetreff { get; set; } = string.Empty;
+
+        [Column("SchreibenHtml")]
+        public string SchreibenHtml { get; set; } = string.Empty;
 
         [Column("Skonto")]
         public decimal Skonto { get; set; }
@@ -275,11 +306,14 @@ namespace BribeRio.SharedModels
         [Column("Storniert")]
         public bool Storniert { get; set; }
 
-        [Column("StornoVerweise")]
-        public string StornoVerweise { get; set; } = string.Empty;
+        [Column("StornoBemerkung")]
+        public string StornoBemerkung { get; set; } = string.Empty;
+
+        [JsonIgnore]
+        public IReadOnlyList<VerknuepfterBelegVerweis> StornoVerweise { get; set; }
 
         [Column("TageUeberfaellig")]
-        public string TageUeberfaellig { get; set; } = string.Empty;
+        public int TageUeberfaellig { get; set; }
 
         [Column("Titel")]
         public string? Titel { get; set; }
@@ -299,6 +333,9 @@ namespace BribeRio.SharedModels
         [Column("VersandCarrierCode")]
         public string VersandCarrierCode { get; set; } = string.Empty;
 
+        [Column("Versandkosten")]
+        public decimal Versandkosten { get; set; }
+
         [Column("ZahlungseingangDatum")]
         public DateTime? ZahlungseingangDatum { get; set; }
 
@@ -307,6 +344,12 @@ namespace BribeRio.SharedModels
 
         [Column("ZahlungseingangOffenerBetrag")]
         public decimal ZahlungseingangOffenerBetrag { get; set; }
+
+        [Column("Zahlungsfrist")]
+        public string Zahlungsfrist { get; set; } = string.Empty;
+
+        [Column("Zahlungsmethode")]
+        public string Zahlungsmethode { get; set; } = string.Empty;
 
         [Column("ZahlungszielInTagen")]
         public int ZahlungszielInTagen { get; set; }

@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels
     public class EbayFeedbackEntry : BaseModel
     {
         [Column("FeedbackDetail")]
-        public string FeedbackDetail { get; set; } = string.Empty;
+        public FeedbackDetailType FeedbackDetail { get; set; }
 
         [Column("FeedbackId")]
         public int FeedbackId { get; set; }

@@ -1,3 +1,5 @@
+using BribeRio.SharedModels.Versand;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using System.Collections.ObjectModel;
@@ -11,7 +13,7 @@ namespace BribeRio.SharedModels
         public int Id { get; set; }
 
         [Column("BerechnetStatusEnum")]
-        public string BerechnetStatusEnum { get; set; } = string.Empty;
+        public EinkaufBerechnetStatus BerechnetStatusEnum { get; set; }
 
         [Column("BestaetigtAm")]
         public DateTime? BestaetigtAm { get; set; }
@@ -20,7 +22,7 @@ namespace BribeRio.SharedModels
         public DateTime BestaetigterTermin { get; set; }
 
         [Column("Bestelldatum")]
-        public DateTime Bestelldatum { get; set; }
+        public DateTime? Bestelldatum { get; set; }
 
         [Column("BestellNr")]
         public string? BestellNr { get; set; }
@@ -82,6 +84,9 @@ namespace BribeRio.SharedModels
         [Column("LieferantBestellNr")]
         public string LieferantBestellNr { get; set; } = string.Empty;
 
+        [Column("LieferantId")]
+        public int LieferantId { get; set; }
+
         [Column("LieferantName")]
         public string? LieferantName { get; set; }
 
@@ -93,6 +98,9 @@ namespace BribeRio.SharedModels
 
         [Column("OhneLagerbuchungAm")]
         public DateTime? OhneLagerbuchungAm { get; set; }
+
+        [Column("OhneLagerbuchungVon")]
+        public DateTime OhneLagerbuchungVon { get; set; }
 
         [Column("Positionen")]
         public ObservableCollection<EinkaufBestellPosition>? Positionen { get; set; }
@@ -107,7 +115,7 @@ namespace BribeRio.SharedModels
         public string? RechnungsNr { get; set; }
 
         [Column("RetoureStatusEnum")]
-        public string RetoureStatusEnum { get; set; } = string.Empty;
+        public EinkaufRetoureStatus RetoureStatusEnum { get; set; }
 
         [Column("RuecknahmeBis")]
         public DateTime RuecknahmeBis { get; set; }
@@ -116,15 +124,15 @@ namespace BribeRio.SharedModels
         public string? Sendungsnummer { get; set; }
 
         [Column("Status")]
-        public string Status { get; set; } = string.Empty;
+        public int Status { get; set; }
 
         [Column("StatusEnum")]
-        public EinkaufBestellung StatusEnum { get; set; }
+        public EinkaufBestellStatus StatusEnum { get; set; }
 
         [Column("Version")]
         public int Version { get; set; }
 
-        [Column("Zustellaussicht")]
-        public string Zustellaussicht { get; set; } = string.Empty;
+        [JsonIgnore]
+        public Zustellaussicht Zustellaussicht { get; set; }
     }
 }

@@ -9,8 +9,20 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int Id { get; set; }
 
+        [Column("ai_analyzed_at")]
+        public DateTime AiAnalyzedAt { get; set; }
+
         [Column("ai_category")]
         public string AiCategory { get; set; } = string.Empty;
+
+        [Column("ai_data_json")]
+        public string AiDataJson { get; set; } = string.Empty;
+
+        [Column("ai_lang")]
+        public string AiLang { get; set; } = string.Empty;
+
+        [Column("ai_summary_text")]
+        public string AiSummaryText { get; set; } = string.Empty;
 
         [Column("assignee_user_id")]
         public Guid? AssigneeUserId { get; set; }

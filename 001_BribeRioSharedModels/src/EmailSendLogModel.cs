@@ -12,8 +12,14 @@ namespace BribeRio.SharedModels
         [Column("betreff")]
         public string Betreff { get; set; } = string.Empty;
 
+        [Column("dokument_id")]
+        public int DokumentId { get; set; }
+
         [Column("firma_id")]
         public int FirmaId { get; set; }
+
+        [Column("kunde_id")]
+        public int KundeId { get; set; }
 
         [Column("sent_at")]
         public DateTime SentAt { get; set; }

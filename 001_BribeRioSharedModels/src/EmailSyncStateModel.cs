@@ -6,9 +6,6 @@ namespace BribeRio.SharedModels
     [Table("EmailSyncState")]
     public class EmailSyncStateModel : BaseModel
     {
-        [PrimaryKey("id", false)]
-        public int Id { get; set; }
-
         [Column("firma_id")]
         public int FirmaId { get; set; }
 

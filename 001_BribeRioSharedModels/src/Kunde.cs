@@ -99,6 +99,9 @@ namespace BribeRio.SharedModels
         [Column("Mahnstopp")]
         public bool? Mahnstopp { get; set; }
 
+        [Column("MahnstoppBemerkung")]
+        public string MahnstoppBemerkung { get; set; } = string.Empty;
+
         [Column("Nachname")]
         public string? Nachname { get; set; }
 
@@ -137,5 +140,8 @@ namespace BribeRio.SharedModels
 
         [Column("Vorname")]
         public string? Vorname { get; set; }
+
+        [Column("Zahlungsart")]
+        public string Zahlungsart { get; set; } = string.Empty;
     }
 }

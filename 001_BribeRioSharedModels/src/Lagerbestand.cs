@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -24,8 +25,14 @@ namespace BribeRio.SharedModels
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
-        [Column("lagerort")]
+        [Column("ist_kritisch")]
+        public bool IstKritisch { get; set; }
+
+        [JsonIgnore]
         public LagerOrt? Lagerort { get; set; }
+
+        [JsonIgnore]
+        public LagerOrt? LagerOrt { get; set; }
 
         [Column("lagerort_grid_name")]
         public string LagerortGridName { get; set; } = string.Empty;
@@ -49,16 +56,13 @@ namespace BribeRio.SharedModels
         public int? Mindestbestand { get; set; }
 
         [Column("nachbestell_menge")]
-        public int NachbestellMenge { get; set; }
-
-        [Column("nachbestellungsnoetig")]
-        public string Nachbestellungsnoetig { get; set; } = string.Empty;
+        public decimal NachbestellMenge { get; set; }
 
         [Column("offener_wareneingang")]
         public string OffenerWareneingang { get; set; } = string.Empty;
 
-        [Column("produkt")]
-        public string? Produkt { get; set; }
+        [JsonIgnore]
+        public Produkt? Produkt { get; set; }
 
         [Column("produkt_id")]
         public int ProduktId { get; set; }
@@ -75,13 +79,10 @@ namespace BribeRio.SharedModels
         [Column("unter_mindestbestand")]
         public bool UnterMindestbestand { get; set; }
 
-        [Column("unter_mindest_bestand")]
-        public string UnterMindestBestand { get; set; } = string.Empty;
-
         [Column("user_id")]
-        public int User_Id { get; set; }
+        public Guid User_Id { get; set; }
 
         [Column("verfuegbar")]
-        public byte Verfuegbar { get; set; }
+        public byte? Verfuegbar { get; set; }
     }
 }

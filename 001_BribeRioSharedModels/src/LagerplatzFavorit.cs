@@ -6,6 +6,12 @@ namespace BribeRio.SharedModels
     [Table("lagerplatz_favoriten")]
     public class LagerplatzFavorit : BaseModel
     {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
+        [Column("benutzer_id")]
+        public Guid BenutzerId { get; set; }
+
         [Column("erstelldatum")]
         public DateTime Erstelldatum { get; set; }
 

@@ -35,7 +35,7 @@ namespace BribeRio.SharedModels
         public DateTime GestartetAm { get; set; }
 
         [Column("gestartet_von")]
-        public DateTime GestartetVon { get; set; }
+        public Guid GestartetVon { get; set; }
 
         [Column("gestartet_von_name")]
         public string GestartetVonName { get; set; } = string.Empty;
@@ -64,11 +64,14 @@ namespace BribeRio.SharedModels
         [Column("status")]
         public InventurStatus Status { get; set; }
 
+        [Column("status_int")]
+        public string StatusInt { get; set; } = string.Empty;
+
         [Column("stichtag")]
-        public string? Stichtag { get; set; }
+        public DateTime? Stichtag { get; set; }
 
         [Column("verantwortlich_von")]
-        public DateTime VerantwortlichVon { get; set; }
+        public Guid VerantwortlichVon { get; set; }
 
         [Column("verantwortlich_von_name")]
         public string VerantwortlichVonName { get; set; } = string.Empty;

@@ -34,7 +34,16 @@ namespace BribeRio.SharedModels
         [Column("ist_zugeordnet")]
         public bool IstZugeordnet { get; set; }
 
+        [Column("lagerort_id")]
+        public int LagerortId { get; set; }
+
         [Column("status")]
         public QrCodeStatus Status { get; set; }
+
+        [Column("status_int")]
+        public string StatusInt { get; set; } = string.Empty;
+
+        [Column("zuordnung_datum")]
+        public DateTime ZuordnungDatum { get; set; }
     }
 }

@@ -11,7 +11,7 @@ namespace BribeRio.SharedModels
 
         public int FirmaId { get; set; }
 
-        public string Gesamtbetrag { get; set; } = string.Empty;
+        public decimal Gesamtbetrag { get; set; }
 
         public int KundenId { get; set; }
 

@@ -1,6 +1,7 @@
 using BribeRio.SharedModels.Calculation;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Tax;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -9,6 +10,9 @@ namespace BribeRio.SharedModels
     [Table("Produkte")]
     public class Produkt : BaseModel
     {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
         [Column("AbrechnungsEinheitEnum")]
         public AbrechnungsEinheit AbrechnungsEinheitEnum { get; set; }
 
@@ -27,7 +31,7 @@ namespace BribeRio.SharedModels
         [Column("Barcode")]
         public string Barcode { get; set; } = string.Empty;
 
-        [Column("BelegZeilenAnker")]
+        [JsonIgnore]
         public BelegZeilenAnker BelegZeilenAnker { get; set; }
 
         [Column("Beschreibung")]
@@ -57,17 +61,26 @@ namespace BribeRio.SharedModels
         [Column("EAN")]
         public string EAN { get; set; } = string.Empty;
 
+        [Column("EbayProductid")]
+        public string EbayProductid { get; set; } = string.Empty;
+
+        [Column("EbayVorlageExists")]
+        public string EbayVorlageExists { get; set; } = string.Empty;
+
         [Column("Einheit")]
         public string? Einheit { get; set; }
 
         [Column("EinkaufspreisNetto")]
-        public decimal EinkaufspreisNetto { get; set; }
+        public decimal? EinkaufspreisNetto { get; set; }
 
         [Column("Erstelldatum")]
         public DateTime Erstelldatum { get; set; }
 
         [Column("firma_id")]
         public int FirmaID { get; set; }
+
+        [Column("FuerWebsite")]
+        public string FuerWebsite { get; set; } = string.Empty;
 
         [Column("GetBruttoPreis")]
         public decimal GetBruttoPreis { get; set; }
@@ -129,8 +142,8 @@ namespace BribeRio.SharedModels
         [Column("IstVersand")]
         public bool IstVersand { get; set; }
 
-        [Column("Kategorie")]
-        public string Kategorie { get; set; } = string.Empty;
+        [Column("KategorieId")]
+        public int KategorieId { get; set; }
 
         [Column("KategoriePfadText")]
         public string KategoriePfadText { get; set; } = string.Empty;
@@ -141,11 +154,14 @@ namespace BribeRio.SharedModels
         [Column("LaengeCm")]
         public double? LaengeCm { get; set; }
 
-        [Column("Lagerbestand")]
+        [JsonIgnore]
         public Lagerbestand? Lagerbestand { get; set; }
 
         [Column("ListingEndTime")]
         public DateTime ListingEndTime { get; set; }
+
+        [Column("Location")]
+        public string Location { get; set; } = string.Empty;
 
         [Column("MengeZurueck")]
         public decimal MengeZurueck { get; set; }
@@ -166,10 +182,10 @@ namespace BribeRio.SharedModels
         public string? PositionArtString { get; set; }
 
         [Column("PositionIstLieferbar")]
-        public string? PositionIstLieferbar { get; set; }
+        public bool? PositionIstLieferbar { get; set; }
 
         [Column("PositionLagerortVorgabeId")]
-        public int PositionLagerortVorgabeId { get; set; }
+        public int? PositionLagerortVorgabeId { get; set; }
 
         [Column("PositionRabattProzent")]
         public decimal PositionRabattProzent { get; set; }
@@ -180,6 +196,9 @@ namespace BribeRio.SharedModels
         [Column("PositionTaxExemptionReason")]
         public string? PositionTaxExemptionReason { get; set; }
 
+        [Column("Postalcode")]
+        public string Postalcode { get; set; } = string.Empty;
+
         [Column("ProduktID")]
         public int? ProduktID { get; set; }
 
@@ -187,7 +206,7 @@ namespace BribeRio.SharedModels
         public string QuellPositionId { get; set; } = string.Empty;
 
         [Column("RabattStaffelId")]
-        public int RabattStaffelId { get; set; }
+        public Guid? RabattStaffelId { get; set; }
 
         [Column("SelectedAnzahl")]
         public decimal SelectedAnzahl { get; set; }
@@ -196,7 +215,7 @@ namespace BribeRio.SharedModels
         public string? Seriennummer { get; set; }
 
         [Column("StandardDauer")]
-        public int? StandardDauer { get; set; }
+        public decimal? StandardDauer { get; set; }
 
         [Column("SteuerKategorieEnum")]
         public ProductVatCategory SteuerKategorieEnum { get; set; }
@@ -208,7 +227,7 @@ namespace BribeRio.SharedModels
         public string? SteuerKategorieString { get; set; }
 
         [Column("SteuerKategorieUebersteuertAm")]
-        public DateTime SteuerKategorieUebersteuertAm { get; set; }
+        public DateTime? SteuerKategorieUebersteuertAm { get; set; }
 
         [Column("SteuerKategorieUebersteuertVon")]
         public string? SteuerKategorieUebersteuertVon { get; set; }
@@ -224,9 +243,6 @@ namespace BribeRio.SharedModels
 
         [Column("UmsatzsteuerProzent")]
         public decimal UmsatzsteuerProzent { get; set; }
-
-        [Column("Unterkategorie")]
-        public string Unterkategorie { get; set; } = string.Empty;
 
         [Column("User_Id")]
         public Guid User_Id { get; set; }
@@ -246,6 +262,9 @@ namespace BribeRio.SharedModels
         [Column("VerkaufspreisNetto")]
         public decimal VerkaufspreisNetto { get; set; }
 
+        [Column("ViewItemUrl")]
+        public string ViewItemUrl { get; set; } = string.Empty;
+
         [Column("WebsiteAktiv")]
         public bool WebsiteAktiv { get; set; }
 
@@ -253,7 +272,7 @@ namespace BribeRio.SharedModels
         public DateTime WebsiteStandAm { get; set; }
 
         [Column("ZeilentypEnum")]
-        public string ZeilentypEnum { get; set; } = string.Empty;
+        public Zeilentyp ZeilentypEnum { get; set; }
 
         [Column("ZeilentypString")]
         public string? ZeilentypString { get; set; }

@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Enums;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -22,13 +23,16 @@ namespace BribeRio.SharedModels
         public string AbschlussGrund { get; set; } = string.Empty;
 
         [Column("auftrag_typ")]
-        public string AuftragTyp { get; set; } = string.Empty;
+        public ServiceAuftragTyp AuftragTyp { get; set; }
 
         [Column("ausschuss_menge")]
         public decimal AusschussMenge { get; set; }
 
         [Column("begleitkarte_gedruckt_am")]
         public DateTime? BegleitkarteGedrucktAm { get; set; }
+
+        [Column("bericht_qr_token")]
+        public string BerichtQrToken { get; set; } = string.Empty;
 
         [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
@@ -41,6 +45,9 @@ namespace BribeRio.SharedModels
 
         [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
+
+        [Column("gemeldet_am")]
+        public DateTime GemeldetAm { get; set; }
 
         [Column("gemeldet_von")]
         public string GemeldetVon { get; set; } = string.Empty;
@@ -81,6 +88,9 @@ namespace BribeRio.SharedModels
         [Column("maschine_id")]
         public int MaschineId { get; set; }
 
+        [Column("ordner")]
+        public string Ordner { get; set; } = string.Empty;
+
         [Column("rechnung_dokument_id")]
         public int? RechnungDokumentId { get; set; }
 
@@ -91,7 +101,7 @@ namespace BribeRio.SharedModels
         public string? StandortIntern { get; set; }
 
         [Column("status")]
-        public string Status { get; set; } = string.Empty;
+        public ReparaturStatus Status { get; set; }
 
         [Column("tatsaechliche_endzeit")]
         public string TatsaechlicheEndzeit { get; set; } = string.Empty;

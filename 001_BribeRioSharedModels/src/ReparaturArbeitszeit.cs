@@ -9,6 +9,9 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int Id { get; set; }
 
+        [Column("datum")]
+        public DateTime Datum { get; set; }
+
         [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 

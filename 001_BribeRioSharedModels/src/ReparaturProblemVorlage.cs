@@ -17,5 +17,8 @@ namespace BribeRio.SharedModels
 
         [Column("GeaendertAm")]
         public DateTime GeaendertAm { get; set; }
+
+        [Column("Problemname")]
+        public string Problemname { get; set; } = string.Empty;
     }
 }

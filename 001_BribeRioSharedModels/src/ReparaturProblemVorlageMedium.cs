@@ -6,10 +6,16 @@ namespace BribeRio.SharedModels
     [Table("MV_ReparaturProblemVorlageMedien")]
     public class ReparaturProblemVorlageMedium : BaseModel
     {
+        [PrimaryKey("Id", false)]
+        public int Id { get; set; }
+
         [Column("ErstelltAm")]
         public DateTime ErstelltAm { get; set; }
 
         [Column("Firma_Id")]
         public int Firma_Id { get; set; }
+
+        [Column("VorlageId")]
+        public int VorlageId { get; set; }
     }
 }

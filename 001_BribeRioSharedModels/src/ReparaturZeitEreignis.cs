@@ -11,5 +11,11 @@ namespace BribeRio.SharedModels
 
         [Column("Firma_Id")]
         public int Firma_Id { get; set; }
+
+        [Column("ReparaturId")]
+        public int ReparaturId { get; set; }
+
+        [Column("Zeitpunkt")]
+        public string Zeitpunkt { get; set; } = string.Empty;
     }
 }

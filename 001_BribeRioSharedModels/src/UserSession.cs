@@ -6,6 +6,9 @@ namespace BribeRio.SharedModels
     [Table("User_Sessions")]
     public class UserSession : BaseModel
     {
+        [PrimaryKey("Id", false)]
+        public int Id { get; set; }
+
         [Column("AppVersion")]
         public string? AppVersion { get; set; }
 

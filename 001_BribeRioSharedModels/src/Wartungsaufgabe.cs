@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Enums;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -21,11 +22,14 @@ namespace BribeRio.SharedModels
         [Column("LetzteDurchfuehrung")]
         public string? LetzteDurchfuehrung { get; set; }
 
+        [Column("MaschineId")]
+        public int MaschineId { get; set; }
+
         [Column("NaechsterTermin")]
         public string? NaechsterTermin { get; set; }
 
         [Column("Status")]
-        public string Status { get; set; } = string.Empty;
+        public WartungStatus Status { get; set; }
 
         [Column("Titel")]
         public string Titel { get; set; } = string.Empty;

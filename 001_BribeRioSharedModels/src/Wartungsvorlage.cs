@@ -14,5 +14,8 @@ namespace BribeRio.SharedModels
 
         [Column("Firma_Id")]
         public int Firma_Id { get; set; }
+
+        [Column("Name")]
+        public string Name { get; set; } = string.Empty;
     }
 }

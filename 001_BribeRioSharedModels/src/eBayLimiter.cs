@@ -7,10 +7,10 @@ namespace BribeRio.SharedModels
     public class eBayLimiter : BaseModel
     {
         [Column("anzahl_import_bestellungen")]
-        public int AnzahlImportBestellungen { get; set; }
+        public int? AnzahlImportBestellungen { get; set; }
 
         [Column("anzahl_import_produkte")]
-        public int AnzahlImportProdukte { get; set; }
+        public int? AnzahlImportProdukte { get; set; }
 
         [Column("datum")]
         public DateTime Datum { get; set; }

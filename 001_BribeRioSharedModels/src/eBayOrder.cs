@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Ebay.Develop.Selling_Apps.Order_Management;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -16,7 +17,7 @@ namespace BribeRio.SharedModels
         public DateTime ImportDatum { get; set; }
 
         [Column("Order")]
-        public string? Order { get; set; }
+        public OrderModel? Order { get; set; }
 
         [Column("OrderId")]
         public string? OrderId { get; set; }

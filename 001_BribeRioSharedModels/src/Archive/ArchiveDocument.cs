@@ -7,9 +7,12 @@ namespace BribeRio.SharedModels.Archive
     public class ArchiveDocument : BaseModel
     {
         [PrimaryKey("id", false)]
-        public int Id { get; set; }
+        public Guid Id { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
+
+        [Column("folder_path")]
+        public string FolderPath { get; set; } = string.Empty;
     }
 }

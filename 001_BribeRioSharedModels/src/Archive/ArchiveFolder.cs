@@ -11,5 +11,11 @@ namespace BribeRio.SharedModels.Archive
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
+
+        [Column("parent_path")]
+        public string ParentPath { get; set; } = string.Empty;
+
+        [Column("path")]
+        public string Path { get; set; } = string.Empty;
     }
 }

@@ -2,13 +2,13 @@ namespace BribeRio.SharedModels.Beleg
 {
     public enum BelegGestaltungSpeicherArt
     {
-        Ungueltig,
-        Erfolg,
-        Konflikt,
-        NichtVerfuegbar,
         NichtEingerichtet,
         UngueltigerBereich,
         Erfolgreich,
         VersionPruefen,
+        NichtVerfuegbar,
+        Ungueltig,
+        Erfolg,
+        Konflikt,
     }
 }

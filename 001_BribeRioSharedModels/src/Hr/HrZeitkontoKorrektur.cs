@@ -14,5 +14,11 @@ namespace BribeRio.SharedModels.Hr
 
         [Column("Firma_Id")]
         public int Firma_Id { get; set; }
+
+        [Column("MitarbeiterId")]
+        public int MitarbeiterId { get; set; }
+
+        [Column("Stichtag")]
+        public DateTime Stichtag { get; set; }
     }
 }

@@ -19,7 +19,7 @@ namespace BribeRio.SharedModels.Kalender
         public int Firma_Id { get; set; }
 
         [Column("Methode")]
-        public string Methode { get; set; } = string.Empty;
+        public int Methode { get; set; }
 
         [Column("MinutenVorher")]
         public int MinutenVorher { get; set; }

@@ -9,6 +9,9 @@ namespace BribeRio.SharedModels.Kalender
         [PrimaryKey("Id", false)]
         public int Id { get; set; }
 
+        [Column("Aktiv")]
+        public bool Aktiv { get; set; }
+
         [Column("ErstelltAm")]
         public DateTime ErstelltAm { get; set; }
 

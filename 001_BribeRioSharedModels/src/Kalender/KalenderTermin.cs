@@ -11,7 +11,7 @@ namespace BribeRio.SharedModels.Kalender
         public int Id { get; set; }
 
         [Column("beschreibung")]
-        public string Beschreibung { get; set; } = string.Empty;
+        public string? Beschreibung { get; set; }
 
         [Column("dokument_id")]
         public int DokumentId { get; set; }

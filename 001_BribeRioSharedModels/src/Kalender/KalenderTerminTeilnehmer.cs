@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Enums;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -16,7 +17,7 @@ namespace BribeRio.SharedModels.Kalender
         public int Firma_Id { get; set; }
 
         [Column("Status")]
-        public string Status { get; set; } = string.Empty;
+        public TeilnehmerStatus Status { get; set; }
 
         [Column("TerminId")]
         public int TerminId { get; set; }

@@ -13,8 +13,6 @@ namespace BribeRio.SharedModels.Statistik
 
         public DateTime? LetzterVerkauf { get; set; }
 
-        public string? Produkt { get; set; }
-
         public int? ProduktId { get; set; }
 
         public string SeitTagen { get; set; } = string.Empty;

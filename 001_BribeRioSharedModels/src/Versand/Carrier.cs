@@ -11,5 +11,8 @@ namespace BribeRio.SharedModels.Versand
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
+
+        [Column("name")]
+        public string Name { get; set; } = string.Empty;
     }
 }

@@ -6,6 +6,9 @@ namespace BribeRio.SharedModels.Versand
     [Table("carrier_tarif_eintraege")]
     public class CarrierTarifEintrag : BaseModel
     {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
         [Column("carrier_id")]
         public int CarrierId { get; set; }
 

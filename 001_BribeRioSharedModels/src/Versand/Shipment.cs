@@ -150,6 +150,9 @@ namespace BribeRio.SharedModels.Versand
         [Column("status")]
         public int Status { get; set; }
 
+        [Column("status_text")]
+        public string StatusText { get; set; } = string.Empty;
+
         [Column("user_id")]
         public Guid UserId { get; set; }
 

@@ -33,9 +33,6 @@ namespace BribeRio.SharedModels.Versand
         [Column("hs_code")]
         public string HsCode { get; set; } = string.Empty;
 
-        [Column("ist_versand_relevant")]
-        public bool IstVersandRelevant { get; set; }
-
         [Column("laenge_cm")]
         public decimal LaengeCm { get; set; }
 

@@ -12,6 +12,9 @@ namespace BribeRio.SharedModels.Versand
         [Column("benutzer_id")]
         public Guid BenutzerId { get; set; }
 
+        [Column("shipment_id")]
+        public int ShipmentId { get; set; }
+
         [Column("zeitstempel")]
         public DateTime Zeitstempel { get; set; }
     }

@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Zahlungsarten
         Kunde,
         Rechnung,
         Eingangsbeleg,
-        Eingangsbuch,
         Vorgang,
+        Eingangsbuch,
     }
 }

@@ -2,11 +2,11 @@ namespace BribeRio.SharedModels.Email.Massenversand
 {
     public enum MassenversandSpeicherArt
     {
+        NichtEingerichtet,
         Gespeichert,
-        NichtMehrEntwurf,
-        NichtAngelegt,
         Veraendert,
         NichtVerfuegbar,
-        NichtEingerichtet,
+        NichtMehrEntwurf,
+        NichtAngelegt,
     }
 }
