@@ -78,7 +78,7 @@ namespace BribeRio.SharedModels
         public string FileName { get; set; } = string.Empty;
 
         [Column("firma_id")]
-        public long FirmaId { get; set; }
+        public int FirmaId { get; set; }
 
         [Column("freigabe_status")]
         public FreigabeStatus FreigabeStatus { get; set; }

@@ -83,6 +83,6 @@ namespace BribeRio.SharedModels
         public Guid User_Id { get; set; }
 
         [Column("verfuegbar")]
-        public byte? Verfuegbar { get; set; }
+        public int? Verfuegbar { get; set; }
     }
 }

@@ -37,15 +37,15 @@ namespace BribeRio.SharedModels.Buchhaltung
         public string? MandantNr { get; set; }
 
         [Column("sachkontonummernlaenge")]
-        public byte Sachkontonummernlaenge { get; set; }
+        public int Sachkontonummernlaenge { get; set; }
 
         [Column("waehrung")]
         public string? Waehrung { get; set; }
 
         [Column("wj_beginn_monat")]
-        public byte WjBeginnMonat { get; set; }
+        public int WjBeginnMonat { get; set; }
 
         [Column("wj_beginn_tag")]
-        public byte WjBeginnTag { get; set; }
+        public int WjBeginnTag { get; set; }
     }
 }

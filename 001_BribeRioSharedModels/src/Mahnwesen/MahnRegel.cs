@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels.Mahnwesen
 
         public int Stufe { get; set; }
 
-        public byte TageNachFaelligkeit { get; set; }
+        public int TageNachFaelligkeit { get; set; }
 
         public double TageNachVorstufe { get; set; }
 

@@ -43,7 +43,7 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public string LetzterTestUtc { get; set; } = string.Empty;
 
         [Column("lieferzeit_tage")]
-        public byte LieferzeitTage { get; set; }
+        public int LieferzeitTage { get; set; }
 
         [Column("nur_mit_bestand")]
         public string NurMitBestand { get; set; } = string.Empty;
