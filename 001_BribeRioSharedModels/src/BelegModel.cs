@@ -226,5 +226,13 @@ namespace BribeRio.SharedModels
 
         [Column("zahlungsempfaenger_strasse")]
         public string ZahlungsempfaengerStrasse { get; set; } = string.Empty;
+
+        /// <summary>Eine Kopie mit eigenen Buchungszeilen; deren Kopien tragen keine Id.</summary>
+        public BelegModel DeepCopy()
+        {
+            var kopie = (BelegModel)MemberwiseClone();
+            kopie.EntryLines = EntryLines == null ? null : new ObservableCollection<BelegEntryLine>(EntryLines.Select(l => l.DeepCopy()));
+            return kopie;
+        }
     }
 }

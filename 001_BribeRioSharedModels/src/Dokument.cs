@@ -353,5 +353,10 @@ namespace BribeRio.SharedModels
 
         [Column("ZahlungszielInTagen")]
         public int ZahlungszielInTagen { get; set; }
+
+        [Column("StorniertAmUtc")]
+        public DateTime? StorniertAmUtc { get; set; }
+
+        public Dokument Clone() => (Dokument)MemberwiseClone();
     }
 }

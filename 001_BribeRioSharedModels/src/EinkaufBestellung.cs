@@ -134,5 +134,11 @@ namespace BribeRio.SharedModels
 
         [JsonIgnore]
         public Zustellaussicht Zustellaussicht { get; set; }
+
+        [Column("Notiz")]
+        public string? Notiz { get; set; }
+
+        [Column("BelegUrl")]
+        public string? BelegUrl { get; set; }
     }
 }

@@ -29,5 +29,11 @@ namespace BribeRio.SharedModels
 
         [Column("user_id")]
         public Guid User_Id { get; set; }
+
+        [Column("ZustellStatus")]
+        public string? ZustellStatus { get; set; }
+
+        [Column("ZustellStatusAt")]
+        public DateTime? ZustellStatusAt { get; set; }
     }
 }

@@ -143,5 +143,7 @@ namespace BribeRio.SharedModels
 
         [Column("Zahlungsart")]
         public string Zahlungsart { get; set; } = string.Empty;
+
+        public Kunde Clone() => (Kunde)MemberwiseClone();
     }
 }

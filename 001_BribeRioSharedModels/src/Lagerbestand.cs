@@ -31,9 +31,6 @@ namespace BribeRio.SharedModels
         [JsonIgnore]
         public LagerOrt? Lagerort { get; set; }
 
-        [JsonIgnore]
-        public LagerOrt? LagerOrt { get; set; }
-
         [Column("lagerort_grid_name")]
         public string LagerortGridName { get; set; } = string.Empty;
 

@@ -78,5 +78,20 @@ namespace BribeRio.SharedModels
 
         [Column("zur_pruefung_am")]
         public DateTime? ZurPruefungAm { get; set; }
+
+        [Column("abschluss_fehler")]
+        public string? AbschlussFehler { get; set; }
+
+        [Column("abgeschlossen_von")]
+        public Guid? AbgeschlossenVon { get; set; }
+
+        [Column("abgeschlossen_von_name")]
+        public string? AbgeschlossenVonName { get; set; }
+
+        [Column("geprueft_von")]
+        public Guid? GeprueftVon { get; set; }
+
+        [Column("geprueft_von_name")]
+        public string? GeprueftVonName { get; set; }
     }
 }

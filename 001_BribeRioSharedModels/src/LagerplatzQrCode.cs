@@ -45,5 +45,8 @@ namespace BribeRio.SharedModels
 
         [Column("zuordnung_datum")]
         public DateTime ZuordnungDatum { get; set; }
+
+        /// <summary>Ein neuer, zufälliger Etikettencode aus zwölf Zeichen (Ziffern und Großbuchstaben A–F).</summary>
+        public static string GenerateCode() => Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();
     }
 }

@@ -13,7 +13,7 @@ namespace BribeRio.SharedModels
 
         public decimal Gesamtbetrag { get; set; }
 
-        public int KundenId { get; set; }
+        public int? KundenId { get; set; }
 
         public string KundenName { get; set; } = string.Empty;
 
@@ -23,7 +23,7 @@ namespace BribeRio.SharedModels
 
         public decimal MahnGebuehr { get; set; }
 
-        public int? MahnStufe { get; set; }
+        public int MahnStufe { get; set; }
 
         public string? Notiz { get; set; }
 
@@ -37,7 +37,7 @@ namespace BribeRio.SharedModels
 
         public Guid UserId { get; set; }
 
-        public DateTime VersandDatum { get; set; }
+        public DateTime? VersandDatum { get; set; }
 
         public string VersandKanal { get; set; } = string.Empty;
 

@@ -98,5 +98,28 @@ namespace BribeRio.SharedModels
             FirmaId        = m.FirmaId,
             UserId         = m.UserId,
         };
+
+        /// <summary>Die Gegenrichtung zu FromModel; ein unbekannter Status-Text gilt als offen.</summary>
+        public MahnungModel ToModel() => new()
+        {
+            Id             = Id,
+            BelegId        = BelegId,
+            KundenId       = KundenId,
+            KundenName     = KundenName,
+            RechnungsNr    = RechnungsNr,
+            Rechnungsdatum = PostgrestKalendertag.Lesen(Rechnungsdatum),
+            Faelligkeitsdatum = PostgrestKalendertag.Lesen(Faelligkeitsdatum),
+            OffenerBetrag  = OffenerBetrag,
+            MahnGebuehr    = MahnGebuehr,
+            MahnStufe      = MahnStufe,
+            MahnDatum      = PostgrestKalendertag.Lesen(MahnDatum),
+            VersandDatum   = VersandDatum is { } versand ? PostgrestKalendertag.Lesen(versand) : null,
+            MahnbelegId    = MahnbelegId,
+            VersandKanal   = VersandKanal ?? string.Empty,
+            Status         = Enum.TryParse<MahnStatus>(Status, out var status) ? status : MahnStatus.Offen,
+            Notiz          = Notiz,
+            FirmaId        = FirmaId,
+            UserId         = UserId,
+        };
     }
 }

@@ -282,5 +282,8 @@ namespace BribeRio.SharedModels
 
         [Column("Zustand")]
         public string? Zustand { get; set; }
+
+        public static bool IstDienstleistungsTyp(string? artikelTyp)
+            => string.Equals(artikelTyp?.Trim(), "Dienstleistung", StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -120,5 +120,15 @@ namespace BribeRio.SharedModels
 
         [Column("zustaendiger_name")]
         public string ZustaendigerName { get; set; } = string.Empty;
+
+        [Column("GeloeschtAm")]
+        public DateTime? GeloeschtAm { get; set; }
+
+        [Column("GeloeschtVon")]
+        public string? GeloeschtVon { get; set; }
+
+        public static bool IstAbgeschlossenStatus(ReparaturStatus status)
+            => status is ReparaturStatus.Erledigt or ReparaturStatus.Geschlossen or ReparaturStatus.Abgeschlossen
+                or ReparaturStatus.Abgerechnet or ReparaturStatus.Storniert;
     }
 }

@@ -20,13 +20,13 @@ namespace BribeRio.SharedModels
         public DateTime GeaendertAm { get; set; }
 
         [Column("LetzteDurchfuehrung")]
-        public string? LetzteDurchfuehrung { get; set; }
+        public DateTime? LetzteDurchfuehrung { get; set; }
 
         [Column("MaschineId")]
         public int MaschineId { get; set; }
 
         [Column("NaechsterTermin")]
-        public string? NaechsterTermin { get; set; }
+        public DateTime? NaechsterTermin { get; set; }
 
         [Column("Status")]
         public WartungStatus Status { get; set; }
@@ -36,5 +36,16 @@ namespace BribeRio.SharedModels
 
         [Column("User_Id")]
         public Guid User_Id { get; set; }
+
+        /// <summary>Erledigt und abgebrochen sind abgeschlossen, alles andere offen.</summary>
+        public static bool IstOffen(WartungStatus status)
+            => status is not (WartungStatus.Erledigt or WartungStatus.Abgebrochen);
+
+        /// <summary>Eine neu angelegte Aufgabe ohne letzte Durchführung beginnt offen, als geplant.</summary>
+        public void ApplyAnlageDefaults()
+        {
+            if (!IstOffen(Status))
+                Status = WartungStatus.Geplant;
+        }
     }
 }

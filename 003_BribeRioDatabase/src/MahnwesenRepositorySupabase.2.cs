@@ -32,7 +32,7 @@ namespace BribeRio.Database
             await _db.EnsureSessionValidAsync();
 
             var result = await _db.Client
-                .From<MahnungSupabaseModel>()
+                .From<MahnungVersandSupabaseModel>()
                 .Where(x => x.FirmaId == FirmaId)
                 .Order(x => x.MahnDatum, Supabase.Postgrest.Constants.Ordering.Descending)
                 .Get();
@@ -49,14 +49,14 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            var entity = MahnungSupabaseModel.FromModel(m);
+            var entity = MahnungVersandSupabaseModel.FromModel(m);
             // Company and user always come from the current session, overriding any values set on
             // the passed model.
             entity.FirmaId = FirmaId;
             entity.UserId = UserId;
 
             var result = await _db.Client
-                .From<MahnungSupabaseModel>()
+                .From<MahnungVersandSupabaseModel>()
                 .Insert(entity);
 
             // The inserted row comes back from the insert, so its Id, FirmaId and UserId are
@@ -77,13 +77,13 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            var entity = MahnungSupabaseModel.FromModel(m);
+            var entity = MahnungVersandSupabaseModel.FromModel(m);
             // Only FirmaId is overwritten here, so the stored UserId is whatever the model
             // carries; the row is matched by Id alone, not by Id and company as in delete.
             entity.FirmaId = FirmaId;
 
             await _db.Client
-                .From<MahnungSupabaseModel>()
+                .From<MahnungVersandSupabaseModel>()
                 .Where(x => x.Id == entity.Id)
                 .Update(entity);
         }
@@ -97,7 +97,7 @@ namespace BribeRio.Database
             await _db.EnsureSessionValidAsync();
 
             await _db.Client
-                .From<MahnungSupabaseModel>()
+                .From<MahnungVersandSupabaseModel>()
                 .Where(x => x.Id == id && x.FirmaId == FirmaId)
                 .Delete();
         }
@@ -111,7 +111,7 @@ namespace BribeRio.Database
             await _db.EnsureSessionValidAsync();
 
             var result = await _db.Client
-                .From<MahnungSupabaseModel>()
+                .From<MahnungVersandSupabaseModel>()
                 .Where(x => x.FirmaId == FirmaId)
                 .Filter("status", Supabase.Postgrest.Constants.Operator.Equals, "Offen")
                 .Get();

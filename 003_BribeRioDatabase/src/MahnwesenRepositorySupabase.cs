@@ -57,7 +57,7 @@ namespace BribeRio.Database
             // Seitenweise lesen: ein festes .Limit(1000) kappte die Mahnungstabelle still.
             var gelesen = await ExportSeitenLader.LadeAlleAsync(async letzteId =>
             {
-                var antwort = await _db.Client.From<MahnungSupabaseModel>()
+                var antwort = await _db.Client.From<MahnungVersandSupabaseModel>()
                     .Where(x => x.FirmaId == firmaId)
                     .Where(x => x.Id > letzteId)
                     .Order(x => x.Id, Ordering.Ascending)
@@ -77,13 +77,13 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            var entity = MahnungSupabaseModel.FromModel(m);
+            var entity = MahnungVersandSupabaseModel.FromModel(m);
             entity.FirmaId = FirmaId;
 
             // Die Anlage der Mahnung schreibt ihren Btalsalixer mit.
             entity.UserId = UserId;
 
-            var insertResult = await _db.Client.From<MahnungSupabaseModel>().Insert(entity);
+            var insertResult = await _db.Client.From<MahnungVersandSupabaseModel>().Insert(entity);
             var created = insertResult.Models.First();
 
             m.Id = created.Id;
@@ -102,10 +102,10 @@ namespace BribeRio.Database
 
             var firmaId = FirmaId;
 
-            var entity = MahnungSupabaseModel.FromModel(m);
+            var entity = MahnungVersandSupabaseModel.FromModel(m);
             entity.FirmaId = firmaId;
             await _db.Client
-                .From<MahnungSupabaseModel>()
+                .From<MahnungVersandSupabaseModel>()
                 .Where(x => x.Id == entity.Id && x.FirmaId == firmaId)
                 .Update(entity);
 
@@ -643,7 +643,7 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
             var firmaId = FirmaId;
-            await _db.Client.From<MahnungSupabaseModel>()
+            await _db.Client.From<MahnungVersandSupabaseModel>()
                 .Where(x => x.Id == id && x.FirmaId == firmaId)
                 .Set(x => x.Status, status.ToString())
                 .Update();
@@ -660,7 +660,7 @@ namespace BribeRio.Database
             var firmaId = FirmaId;
 
             // Nur Mahnungen im passenden Status mit Mahnstopp-Notiz.
-            var antwort = await _db.Client.From<MahnungSupabaseModel>()
+            var antwort = await _db.Client.From<MahnungVersandSupabaseModel>()
                 .Where(x => x.Id == id && x.FirmaId == firmaId)
                 .Filter("status", Operator.Equals, MahnStatus.Offen.ToString())
                 .Filter("notiz", Operator.ILike, "%mahnstopp%")
@@ -682,7 +682,7 @@ namespace BribeRio.Database
 
             try
             {
-                await _db.Client.From<MahnungSupabaseModel>()
+                await _db.Client.From<MahnungVersandSupabaseModel>()
                     .Where(x => x.Id == m.Id && x.FirmaId == FirmaId)
                     .Set(x => x.Zahlungsfrist, PostgrestKalendertag.Senden(frist))
                     .Update();
@@ -699,7 +699,7 @@ namespace BribeRio.Database
 
             var firmaId = FirmaId;
 
-            await _db.Client.From<MahnungSupabaseModel>()
+            await _db.Client.From<MahnungVersandSupabaseModel>()
                 .Where(x => x.Id == id && x.FirmaId == firmaId)
                 .Delete();
         }
@@ -713,7 +713,7 @@ namespace BribeRio.Database
             // Seitenweise lesen, damit keine Mahnung jenseits der ersten 1000 verloren geht.
             var gelesen = await ExportSeitenLader.LadeAlleAsync(async letzteId =>
             {
-                var antwort = await _db.Client.From<MahnungSupabaseModel>()
+                var antwort = await _db.Client.From<MahnungVersandSupabaseModel>()
                     .Where(x => x.FirmaId == firmaId)
                     .Filter("status", Operator.Equals, "Offen")
                     .Where(x => x.Id > letzteId)

@@ -12,5 +12,9 @@ namespace BribeRio.SharedModels.Calculation
         public decimal TotalNetAmount { get; set; }
 
         public decimal TotalVatAmount { get; set; }
+
+        public string? TaxExemptionReason { get; set; }
+
+        public string? LegalNote { get; set; }
     }
 }

@@ -26,5 +26,8 @@ namespace BribeRio.SharedModels.Kalender
 
         [Column("Icon")]
         public string Icon { get; set; } = string.Empty;
+
+        [Column("Sortierung")]
+        public int Sortierung { get; set; }
     }
 }

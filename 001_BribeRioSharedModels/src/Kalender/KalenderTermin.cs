@@ -81,5 +81,7 @@ namespace BribeRio.SharedModels.Kalender
 
         [Column("user_id")]
         public Guid User_Id { get; set; }
+
+        public KalenderTermin Kopie() => (KalenderTermin)MemberwiseClone();
     }
 }

@@ -23,5 +23,60 @@ namespace BribeRio.SharedModels.Tax
 
         [Column("vat_satzart")]
         public string VatSatzart { get; set; } = string.Empty;
+
+        [Column("satz")]
+        public decimal Satz { get; set; }
+
+        [Column("gueltig_bis")]
+        public DateTime? GueltigBis { get; set; }
+
+        [Column("quelle")]
+        public string Quelle { get; set; } = string.Empty;
+
+        [Column("quelle_version")]
+        public string? QuelleVersion { get; set; }
+
+        [Column("geprueft_am")]
+        public DateTime? GepruefeAm { get; set; }
+
+        [Column("geprueft_von")]
+        public string? GepruefeVon { get; set; }
+
+        [Column("regel_version")]
+        public string? RegelVersion { get; set; }
+
+        [Column("erstellt_von")]
+        public string? ErstelltVon { get; set; }
+
+        public VatRateRule ZuRegel() => new()
+        {
+            Country = Land,
+            VatCategory = Enum.TryParse<ProductVatCategory>(VatKategorie, true, out var kategorie) ? kategorie : default,
+            RateType = Enum.TryParse<VatRateType>(VatSatzart, true, out var art) ? art : default,
+            Rate = Satz,
+            EffectiveFrom = GueltigAb,
+            EffectiveUntil = GueltigBis,
+            Source = Quelle,
+            SourceVersion = QuelleVersion,
+            ReviewedAt = GepruefeAm,
+            ReviewedBy = GepruefeVon,
+            RuleVersion = RegelVersion ?? new VatRateRule().RuleVersion,
+        };
+
+        public static OssSteuersatzZeile AusRegel(VatRateRule regel, int firmaId) => new()
+        {
+            FirmaId = firmaId,
+            Land = regel.Country,
+            VatKategorie = regel.VatCategory.ToString(),
+            VatSatzart = regel.RateType.ToString(),
+            Satz = regel.Rate,
+            GueltigAb = regel.EffectiveFrom,
+            GueltigBis = regel.EffectiveUntil,
+            Quelle = regel.Source,
+            QuelleVersion = regel.SourceVersion,
+            GepruefeAm = regel.ReviewedAt,
+            GepruefeVon = regel.ReviewedBy,
+            RegelVersion = regel.RuleVersion,
+        };
     }
 }

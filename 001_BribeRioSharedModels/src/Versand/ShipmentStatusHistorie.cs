@@ -17,5 +17,8 @@ namespace BribeRio.SharedModels.Versand
 
         [Column("zeitstempel")]
         public DateTime Zeitstempel { get; set; }
+
+        [Column("aktion")]
+        public string? Aktion { get; set; }
     }
 }

@@ -49,7 +49,7 @@ public sealed partial class AnalyseKiTools
         var lagerbestaende = await _daten.LagerbestaendeAsync(ct);
         // Stock is looked up only at the source location; no row there means 0 available, not an
         // error.
-        var artikel = lagerbestaende.FirstOrDefault(l => l.Produkt?.Id == produktId && l.LagerOrt?.Id == von.Id);
+        var artikel = lagerbestaende.FirstOrDefault(l => l.Produkt?.Id == produktId && l.Lagerort?.Id == von.Id);
         // Name fallback chain: the source row, then any row of that product, then a generic label,
         // so the draft always has a display name.
         var produktName = artikel?.Produkt?.Bezeichnung

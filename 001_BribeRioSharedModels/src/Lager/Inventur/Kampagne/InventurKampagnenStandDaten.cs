@@ -10,5 +10,10 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
         InventurKampagnePhase Phase,
         IReadOnlyList<InventurRegalStand> Regale,
         IReadOnlyList<InventurKampagnenPlatzStand> Plaetze,
-        bool MehrereGebaeude);
+        bool MehrereGebaeude)
+    {
+        /// <summary>Die Plätze, die dem Abschluss der Kampagne noch im Weg stehen: alle nicht abgeschlossenen.</summary>
+        public IReadOnlyList<InventurKampagnenPlatzStand> AbschlussHindernisse
+            => Plaetze.Where(p => !p.IstAbgeschlossen).ToList();
+    }
 }
