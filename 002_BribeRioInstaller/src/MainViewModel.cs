@@ -31,8 +31,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Der Eintrag „neuen SQL Server anlegen“ in der Liste der gefundenen Instanzen.</summary>
     public static SqlInstanceInfo NewServerSentinel { get; } = new() { ServerName = ".", InstanceName = "BRIBERIO_NEU" };
 
-    /// <summary>Ein Textbaustein in der gewählten Sprache.</summary>
-    public static string Text(TextBaustein baustein) => InstallerSprache.Instanz.F(baustein.Schluessel, baustein.Werte);
+    /// <summary>Ein Textbaustein in der gewählten Sprache.
+    /// Ein Schlüssel, der auf "." endet, bekommt die Mehrzahlform seiner Zahl angehängt (Eins, Wenige, Viele).</summary>
+    public static string Text(TextBaustein baustein)
+    {
+        var sprache = InstallerSprache.Instanz;
+        var schluessel = baustein.Schluessel.EndsWith('.') && baustein.Werte is [int zahl, ..]
+            ? baustein.Schluessel + LaufTexte.Mehrzahl(zahl, sprache.Sprache)
+            : baustein.Schluessel;
+        return sprache.F(schluessel, baustein.Werte);
+    }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     public event EventHandler<StartHindernis>? StartHindernisZeigen;
