@@ -96,7 +96,22 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Der Verwaltungsreiter statt der Einrichtung.</summary>
     public bool VerwaltungSichtbar { get; set { field = value; Melde(); } }
     public EinrichtungsUmfang Umfang { get; set; } = EinrichtungsUmfang.Komplett;
-    public EinrichtungsAblauf? Ablauf { get; set; }
+    /// <summary>Der laufende Einrichtungsablauf; seine Schritte erscheinen als <see cref="LaufSchritte"/>.</summary>
+    public EinrichtungsAblauf? Ablauf
+    {
+        get;
+        set
+        {
+            foreach (var alt in LaufSchritte) alt.Abmelden();
+            LaufSchritte.Clear();
+            field = value;
+            if (value is not null)
+                foreach (var schritt in value.Schritte) LaufSchritte.Add(new LaufSchrittAnzeige(schritt, () => DateTime.Now));
+            Melde();
+        }
+    }
+
+    public System.Collections.ObjectModel.ObservableCollection<LaufSchrittAnzeige> LaufSchritte { get; } = new();
     public bool ExpertSichtbar { get => _expertSichtbar; set => Setze(ref _expertSichtbar, value); }
     public bool PruefungOffen { get => _pruefungOffen; set => Setze(ref _pruefungOffen, value); }
     public bool StartWasOffen { get => _startWasOffen; set => Setze(ref _startWasOffen, value); }

@@ -11,7 +11,7 @@ public sealed record KiDateiBefund(
     /// <summary>BribeRio-Eintrag schon drin.</summary>
     bool EintragVorhanden,
     /// <summary>Fertiger Eintragsbefehl fürs Terminal.</summary>
-    string Befehl);
+    string? Befehl = null);
 
 /// <summary>Dateizugriff der Programmverwaltung.</summary>
 internal static class KiDateiZugriff

@@ -150,15 +150,15 @@ public sealed class McpEinrichtung
         });
         return new McpStatus(
             Ordner,
-            Vorhanden: stand is not null,
-            Version: stand?.Version,
-            AngeboteneVersion: feed?.McpVersion,
-            VomUpdateDienst: signiert,
+            Installiert: stand is not null,
+            InstallierteVersion: stand?.Version,
+            FeedVersion: feed?.McpVersion,
+            FeedBietetPaket: signiert,
             UpdateVerfuegbar: stand is not null && signiert
                 && VersionsVergleich.IstNeuer(feed!.McpVersion, stand.Version),
-            InClaudeEingetragen: notiert,
+            Eingetragen: notiert,
             ClaudeGefunden: ClaudeDesktopKonfiguration.ClaudeGefunden(_appData, _localAppData),
-            SteuerungInClaude: SteuerungsFreigabe.IstAktiv(
+            SteuerungAktiv: SteuerungsFreigabe.IstAktiv(
                 Path.Combine(_eigeneDaten, "BribeRio", "claude-steuerung.json")));
     }
 

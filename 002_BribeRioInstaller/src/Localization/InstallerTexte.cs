@@ -81,6 +81,7 @@ Start.Kachel.Komplett | Komplett: SQL Server, Datenbank und BribeRio | Complete:
 Start.Kachel.Arbeitsplatz | Arbeitsplatz: nur BribeRio | Workstation: BribeRio only | Рабочее место: только BribeRio
 Start.Was.Titel | Was wird gemacht? | What will be done? | Что будет сделано?
 Start.Knopf.Einrichten | Einrichten | Set up | Установить
+Start.Experte | Experteneinstellungen (SQL Server von Hand wählen) | Expert settings (choose SQL Server by hand) | Настройки для специалистов (выбрать SQL Server вручную)
 # Lauf
 Lauf.Titel | Einrichtung läuft | Setup running | Идёт установка
 Lauf.Dauer.Minuten | {0} min | {0} min | {0} мин
