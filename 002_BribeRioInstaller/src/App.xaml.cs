@@ -106,6 +106,9 @@ public partial class App : Application
                 var a = schnittstelle.Abbauen();
                 return a.Ok ? DeinstallationsAusgang.Erledigt(a.Code) : DeinstallationsAusgang.Fehler(a.Code + " " + a.Details);
             }),
+            // Eine SQL-Server-Instanz entfernt Windows selbst (Apps & Features); der Installer nennt sie nur.
+            SqlServerLoeschenAsync = (instanz, _, _) => Task.FromResult(DeinstallationsAusgang.Fehler(
+                $"SQL-Server-Instanz {instanz}: bitte unter „Apps & Features“ entfernen.")),
             DatenLoeschenAsync = _ => DeinstallationsHelfer.DatenOrdnerLoeschenAsync(orte.Daten, !optionen.DatenBehalten, orte),
             InstallerLoeschenAsync = _ => DeinstallationsHelfer.InstallerAblageLoeschenAsync(orte.Installer,
                 Environment.ProcessPath, DeinstallationsHelfer.BeimNeustartLoeschen, orte),
