@@ -58,7 +58,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public MainViewModel()
     {
-        InstallerSprache.Instanz.PropertyChanged += (_, _) => Melde(nameof(PruefungKopfText));
+        InstallerSprache.Instanz.PropertyChanged += (_, _) =>
+        {
+            Melde(nameof(PruefungKopfText));
+            Melde(nameof(GuardTexte));
+            Melde(nameof(RecoveryTexte));
+            Melde(nameof(SchnittstelleTexte));
+        };
     }
 
     // ── Vorgänge ──
@@ -158,11 +164,17 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public VorgangsFortschritt FortschrittGuard { get; } = new();
     public VorgangsFortschritt FortschrittRecovery { get; } = new();
 
-    public GuardStand? GuardStand { get; set { field = value; Melde(); } }
+    public GuardStand? GuardStand { get; set { field = value; Melde(); Melde(nameof(GuardTexte)); } }
     public GuardFeedErgebnis? GuardFeed { get; set { field = value; Melde(); } }
     public RecoveryFeedErgebnis RecoveryFeed { get => _recoveryFeed; set => Setze(ref _recoveryFeed, value ?? RecoveryFeedErgebnis.NichtGeprueft); }
-    public RecoveryStand? RecoveryStand { get => _recoveryStand; set => Setze(ref _recoveryStand, value); }
-    public SchnittstelleStand? SchnittstelleStand { get => _schnittstelleStand; set => Setze(ref _schnittstelleStand, value); }
+    public RecoveryStand? RecoveryStand { get => _recoveryStand; set { if (Setze(ref _recoveryStand, value)) Melde(nameof(RecoveryTexte)); } }
+    public SchnittstelleStand? SchnittstelleStand { get => _schnittstelleStand; set { if (Setze(ref _schnittstelleStand, value)) Melde(nameof(SchnittstelleTexte)); } }
+
+    /// <summary>Pille, Status und Knöpfe der Kacheln in der gewählten Sprache.</summary>
+    public GuardAnzeigeTexte GuardTexte => GuardAnzeige.Berechne(GuardStand, InstallerSprache.Instanz);
+    public RecoveryAnzeigeTexte RecoveryTexte => RecoveryAnzeige.Berechne(RecoveryStand, InstallerSprache.Instanz);
+    public SchnittstelleAnzeigeTexte SchnittstelleTexte =>
+        SchnittstelleAnzeige.Berechne(SchnittstelleStand, SchnittstelleKomponente.StandardOrdner, InstallerSprache.Instanz);
     public ClaudeAnzeigeZustand? ClaudeAnzeige { get; set { field = value; Melde(); } }
 
     /// <summary>Zeitangaben („vor 5 Minuten geprüft“) neu berechnen lassen.</summary>
