@@ -10,7 +10,7 @@ namespace BribeRio.Installer;
 
 /// <summary>
 /// Der Start des Installers. Die Befehlszeile wählt den Modus:
-/// <c>--deinstallieren</c> öffnet die Deinstallation; <c>--apply-update --pid N --target-dir … --zip … [--sha256 …] [--relaunch …]</c>
+/// <c>--deinstallieren</c> öffnet die Deinstallation; <c>--pid N --target-dir … --zip … [--sha256 …] [--relaunch …]</c>
 /// spielt ein von BribeRio.exe geladenes App-Update ein; sonst öffnet sich das Hauptfenster.
 /// </summary>
 public partial class App : Application
@@ -46,7 +46,7 @@ public partial class App : Application
         fenster.Show();
     }
 
-    /// <summary>Die Argumente des App-Update-Modus, oder null, wenn er nicht gemeint ist (--pid und --zip sind Pflicht).</summary>
+    /// <summary>Die Argumente des App-Update-Modus, oder null, wenn er nicht gemeint ist (--pid und --zip); ohne --target-dir lehnt die Einspielung das Ziel ab.</summary>
     internal static AppUpdateArguments? UpdateArgumente(IReadOnlyList<string> args)
     {
         string? Wert(string name)
@@ -57,7 +57,7 @@ public partial class App : Application
         }
         var zip = Wert("--zip");
         if (zip is null || !int.TryParse(Wert("--pid"), out var pid)) return null;
-        return new AppUpdateArguments(pid, Wert("--target-dir") ?? MainViewModel.TargetDirectory, zip, Wert("--sha256"), Wert("--relaunch"));
+        return new AppUpdateArguments(pid, Wert("--target-dir") ?? "", zip, Wert("--sha256"), Wert("--relaunch"));
     }
 
     /// <summary>Die Deinstallation: Optionen wählen, Schritte ausführen, Ergebnis zeigen.</summary>
