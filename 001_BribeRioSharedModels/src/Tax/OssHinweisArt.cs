@@ -7,6 +7,7 @@ namespace BribeRio.SharedModels.Tax
         MeldungFehlt,
         ZahlungOffen,
         PruefungUngeprueft,
-        BelegeFehlen
+        BelegeFehlen,
+        PruefungFehlgeschlagen
     }
 }

@@ -34,7 +34,7 @@ public class OssReturn : BaseModel
     [Column("verfahren")]
     public string Verfahren { get; set; } = "OssUnion";
 
-    /// <summary>Siehe <see cref="OssMeldungsstatus"/>.</summary>
+    /// <summary>Siehe <see cref="OssReturnStatus"/>.</summary>
     [Column("status")]
     public string Status { get; set; } = "Entwurf";
 
@@ -156,9 +156,9 @@ public class OssReturn : BaseModel
         get
         {
             return Status is (
-                nameof(OssMeldungsstatus.Uebermittelt)
-                or nameof(OssMeldungsstatus.Bezahlt)
-                or nameof(OssMeldungsstatus.Gesperrt));
+                nameof(OssReturnStatus.Uebermittelt)
+                or nameof(OssReturnStatus.Bezahlt)
+                or nameof(OssReturnStatus.Gesperrt));
         }
     }
 
