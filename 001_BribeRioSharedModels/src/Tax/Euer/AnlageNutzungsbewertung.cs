@@ -2,5 +2,6 @@ namespace BribeRio.SharedModels.Tax.Euer;
 
 public enum AnlageNutzungsbewertung
 {
-    GepruefterWert = 1
+    Normal,
+    GepruefterWert
 }

@@ -663,7 +663,7 @@ public static class AveuerRechner2026
 
             // Vorschau private Nutzungseinlage: identischer AfA-Basisbetrag.
             if (steuer is not null && regAnlage?.Methode == AfaMethode.Linear &&
-                steuer.Jahre?.SingleOrDefault(x => x.Jahr == 2026) is { Bewertung: AnlageBetriebsBewertung.Normal } nutzungsjahr &&
+                steuer.Jahre?.SingleOrDefault(x => x.Jahr == 2026) is { Bewertung: AnlageNutzungsbewertung.Normal } nutzungsjahr &&
                 nutzungsjahr.AbschreibungGesamt != z.Afa + z.SonderAfa)
                 AnlageFehler("AveuerNutzungsAfa", "Die AfA in der Privatnutzungsberechnung weicht von der AVEÜR-Jahres-AfA einschließlich Sonder-AfA ab. Nutzungsberechnung abgleichen.");
 

@@ -1,6 +1,0 @@
-namespace BribeRio.SharedModels.Tax.Euer.Formular;
-
-public enum AnlageBetriebsBewertung
-{
-    Normal
-}
