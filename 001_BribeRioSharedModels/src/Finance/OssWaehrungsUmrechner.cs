@@ -1,4 +1,5 @@
 using System;
+using BribeRio.SharedModels.Tax;
 
 namespace BribeRio.SharedModels.Finance;
 

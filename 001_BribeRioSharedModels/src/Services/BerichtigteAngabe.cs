@@ -1,3 +1,5 @@
+using BribeRio.SharedModels.Enums;
+
 namespace BribeRio.SharedModels.Services;
 
 /// <summary>Eine berichtigte Angabe: welches Feld, der bisherige und der richtige Wert, und der Text für den Kunden.</summary>

@@ -14,9 +14,4 @@ namespace BribeRio.SharedModels.Licensing.Dtos
     public class DeviceReactivateRequest
     {
     }
-
-    /// <summary>Der Inhalt eines signierten Lizenz-Tokens (ILicenseSignatureValidator.ExtractPayload).</summary>
-    public class LicenseTokenPayload
-    {
-    }
 }

@@ -4,3 +4,8 @@ namespace BribeRio.SharedModels.Licensing;
 public class CachedLicenseData
 {
 }
+
+/// <summary>Der Inhalt eines signierten Lizenz-Tokens (ILicenseSignatureValidator.ExtractPayload).</summary>
+public class LicenseTokenPayload
+{
+}
