@@ -413,12 +413,16 @@ namespace BribeRio.Database
                 ? gewuenscht
                 : mitgliedschaften.FirstOrDefault()?.Firma_Id;
 
-            // 2) Offene Einladung: Eintrag mit Benutzername/E-Mail, aber ohne user_id.
+            // 2) Offene Einladung: Eintrag mit Benutzername/E-Mail, aber ohne user_id (NULL oder leere GUID).
             if (firma_id is null && email.Length > 0)
             {
                 var offen = (await Client.From<BenutzerFirma>()
                     .Select("id,firma_id")
-                    .Filter("user_id", Operator.Is, "null")
+                    .Or(new List<IPostgrestQueryFilter>
+                    {
+                        new QueryFilter("user_id", Operator.Is, "null"),
+                        new QueryFilter("user_id", Operator.Equals, Guid.Empty.ToString())
+                    })
                     .Or(new List<IPostgrestQueryFilter>
                     {
                         new QueryFilter("Benutzername", Operator.Equals, email),

@@ -62,7 +62,10 @@ namespace BribeRio.Database
         {
             var ergebnis = new List<Spalte>();
             var gesehen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var p in type.GetProperties(BindingFlags.Instance | BindingFlags.Public))
+            var eigenschaften = type.GetProperties(BindingFlags.Instance | BindingFlags.Public);
+            // A model with [Column]/[PrimaryKey] names its columns; its other properties are helpers.
+            bool nurBenannte = eigenschaften.Any(p => p.GetCustomAttributes(true).Any(IstSpaltenAttribut));
+            foreach (var p in eigenschaften)
             {
                 if (!p.CanRead || !p.CanWrite || p.GetIndexParameters().Length > 0) continue;
                 var attribute = p.GetCustomAttributes(true);
@@ -70,7 +73,7 @@ namespace BribeRio.Database
                 var column = attribute.FirstOrDefault(a => a.GetType().FullName == "Supabase.Postgrest.Attributes.ColumnAttribute");
                 bool uebergehen = attribute.Any(a => a.GetType().Name is "NotMappedAttribute" or "SQLiteIgnoreAttribute" or "SkipSqlSchemaMigrationAttribute"
                     || (a.GetType().Name == "JsonIgnoreAttribute" && pk is null && column is null));
-                if (uebergehen) continue;
+                if (uebergehen || (nurBenannte && !attribute.Any(IstSpaltenAttribut))) continue;
 
                 var name = Text(pk, "ColumnName") ?? Text(column, "ColumnName")
                     ?? p.GetCustomAttribute<ColumnAttribute>()?.Name ?? p.Name;
@@ -92,6 +95,9 @@ namespace BribeRio.Database
             }
             return ergebnis;
         }
+
+        private static bool IstSpaltenAttribut(object a)
+            => a is ColumnAttribute || a.GetType().FullName is "Supabase.Postgrest.Attributes.ColumnAttribute" or "Supabase.Postgrest.Attributes.PrimaryKeyAttribute";
 
         private static string? Text(object? attribut, string eigenschaft)
             => attribut?.GetType().GetProperty(eigenschaft)?.GetValue(attribut) as string is { Length: > 0 } s ? s : null;
