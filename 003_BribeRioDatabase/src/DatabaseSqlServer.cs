@@ -77,9 +77,9 @@ namespace BribeRio.Database
         {
             // Dieselbe zentrale Absicherung auch bei übergebenen Strings.
             var hardenedServerCs = SqlConnectionResiliency.Harden(serverCs
-                ?? throw new ArgumentNullException(nameof(serverCs)), isApplicationDatabase: false);
+                ?? throw new ArgumentNullException(nameof(serverCs)), keepWarm: false);
             var hardenedDbCs = SqlConnectionResiliency.Harden(dbCs
-                ?? throw new ArgumentNullException(nameof(dbCs)), isApplicationDatabase: true);
+                ?? throw new ArgumentNullException(nameof(dbCs)), keepWarm: true);
             // Both strings are null-checked and hardened before the lock, so an exception leaves
             // the old pair in place. Inside the lock they change together. The repositories read
             // the field for each new connection, so they switch over without being rebuilt.
@@ -261,9 +261,9 @@ namespace BribeRio.Database
             // Verbindungszeichenfolgen zentral über SqlConnectionResiliency absichern.
             _serverConnectionString = SqlConnectionResiliency.Harden(
                 $"Server={sqlServerNameOrInstance};Database=master;Trusted_Connection=True;TrustServerCertificate=True;",
-                isApplicationDatabase: false);
+                keepWarm: false);
             _dbConnectionString = SqlConnectionResiliency.Harden($"Server={sqlServerNameOrInstance};Database={databaseName};Trusted_Connection=True;TrustServerCertificate=True;",
-                isApplicationDatabase: true);
+                keepWarm: true);
 
             // A single ledger writer is shared by Dokumente and RechnungeingangsBuch, so it is
             // created before both of them.
@@ -1049,7 +1049,7 @@ WHERE [id] = @id;", con))
                     throw new InvalidOperationException(
                         "Kein Firmenzugang für diesen Benutzer. Bitte lassen Sie sich von Ihrem Firmen-Administrator einladen.");
                 }
-                else if (zuordnung.Art == FirmaZuordnungArt.AneignungErfolgt)
+                else if (zuordnung.Art == FirmaZuordnungArt.EinladungAnnehmen)
                 {
                     firma_id = zuordnung.FirmaId;
 
@@ -1061,7 +1061,7 @@ SET [user_id] = @uid,
 WHERE [id] = @id;", con))
                     {
                         cmd.Parameters.AddWithValue("@uid", userGuid);
-                        // AneignungErfolgt is expected to carry PendingMembershipId, and .Value
+                        // EinladungAnnehmen is expected to carry PendingMembershipId, and .Value
                         // throws InvalidOperationException when it is null. Unlike the
                         // pending-invitation path, name, e-mail and licence end stay as they are.
                         cmd.Parameters.AddWithValue("@id", zuordnung.PendingMembershipId!.Value);
