@@ -1,6 +1,7 @@
 using BribeRio.SharedModels.Enums;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using System;
 using System.Collections.ObjectModel;
 
 namespace BribeRio.SharedModels
@@ -9,10 +10,10 @@ namespace BribeRio.SharedModels
     public class BelegModel : BaseModel
     {
         [PrimaryKey("id", false)]
-        public decimal Id { get; set; }
+        public int Id { get; set; }
 
         [Column("abzugsart")]
-        public string Abzugsart { get; set; } = string.Empty;
+        public EuerAbzugsart Abzugsart { get; set; }
 
         [Column("anlage_steuerdaten_json")]
         public string? AnlageSteuerdatenJson { get; set; }
@@ -84,7 +85,7 @@ namespace BribeRio.SharedModels
         public FreigabeStatus FreigabeStatus { get; set; }
 
         [Column("freigegeben_am")]
-        public DateTime FreigegebenAm { get; set; }
+        public DateTime? FreigegebenAm { get; set; }
 
         [Column("freigegeben_von")]
         public string? FreigegebenVon { get; set; }
@@ -99,7 +100,7 @@ namespace BribeRio.SharedModels
         public string? Geldkonto { get; set; }
 
         [Column("geprueft_am")]
-        public DateTime GeprueftAm { get; set; }
+        public DateTime? GeprueftAm { get; set; }
 
         [Column("geprueft_von")]
         public string? GeprueftVon { get; set; }
@@ -189,7 +190,7 @@ namespace BribeRio.SharedModels
         public decimal? SteuersatzProzent { get; set; }
 
         [Column("user_id")]
-        public string UserId { get; set; } = string.Empty;
+        public Guid UserId { get; set; }
 
         [Column("ust")]
         public decimal Ust { get; set; }

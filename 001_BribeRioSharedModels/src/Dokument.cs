@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Calculation;
 using BribeRio.SharedModels.Enums;
 using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
@@ -10,7 +11,7 @@ namespace BribeRio.SharedModels
     public class Dokument : BaseModel
     {
         [PrimaryKey("id", false)]
-        public int? ID { get; set; }
+        public int ID { get; set; }
 
         [Column("AbschlagsrechnungSnapshotJson")]
         public AbschlagsrechnungSnapshot? AbschlagsrechnungSnapshot { get; set; }
@@ -145,7 +146,7 @@ namespace BribeRio.SharedModels
         public int KorrekturGrundCode { get; set; }
 
         [Column("KorrekturRichtungCode")]
-        public string? KorrekturRichtungCode { get; set; }
+        public int? KorrekturRichtungCode { get; set; }
 
         [Column("KorrekturstatusCode")]
         public int KorrekturstatusCode { get; set; }
@@ -232,7 +233,7 @@ namespace BribeRio.SharedModels
         public decimal Netto { get; set; }
 
         [Column("Nr")]
-        public int? Nr { get; set; }
+        public int Nr { get; set; }
 
         [Column("OrderNumber")]
         public string? OrderNumber { get; set; }
@@ -253,7 +254,7 @@ namespace BribeRio.SharedModels
         public decimal Rabatt { get; set; }
 
         [Column("RabattPercent")]
-        public decimal? RabattPercent { get; set; }
+        public decimal RabattPercent { get; set; }
 
         [Column("RechnungslandIso2")]
         public string? RechnungslandIso2 { get; set; }

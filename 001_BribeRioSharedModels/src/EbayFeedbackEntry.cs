@@ -1,5 +1,6 @@
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using eBaySvc;
 
 namespace BribeRio.SharedModels
 {
@@ -10,7 +11,7 @@ namespace BribeRio.SharedModels
         public FeedbackDetailType FeedbackDetail { get; set; }
 
         [Column("FeedbackId")]
-        public int FeedbackId { get; set; }
+        public string FeedbackId { get; set; } = string.Empty;
 
         [Column("FirmaID")]
         public int FirmaID { get; set; }

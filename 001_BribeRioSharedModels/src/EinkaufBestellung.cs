@@ -91,7 +91,7 @@ namespace BribeRio.SharedModels
         public string? LieferantName { get; set; }
 
         [Column("LieferdatumIst")]
-        public string? LieferdatumIst { get; set; }
+        public DateTime? LieferdatumIst { get; set; }
 
         [Column("NettoSumme")]
         public decimal NettoSumme { get; set; }
@@ -106,10 +106,10 @@ namespace BribeRio.SharedModels
         public ObservableCollection<EinkaufBestellPosition>? Positionen { get; set; }
 
         [Column("RechnungAusstehend")]
-        public string RechnungAusstehend { get; set; } = string.Empty;
+        public bool RechnungAusstehend { get; set; }
 
         [Column("RechnungErforderlich")]
-        public string RechnungErforderlich { get; set; } = string.Empty;
+        public bool RechnungErforderlich { get; set; }
 
         [Column("RechnungsNr")]
         public string? RechnungsNr { get; set; }

@@ -43,7 +43,7 @@ namespace BribeRio.SharedModels
         public DateTime Datum { get; set; }
 
         [Column("dokument_id")]
-        public int DokumentId { get; set; }
+        public int? DokumentId { get; set; }
 
         [Column("email_cc")]
         public string EmailCc { get; set; } = string.Empty;
@@ -82,7 +82,7 @@ namespace BribeRio.SharedModels
         public int KontoId { get; set; }
 
         [Column("kunde_id")]
-        public int KundeId { get; set; }
+        public int? KundeId { get; set; }
 
         [Column("preview_snippet")]
         public string PreviewSnippet { get; set; } = string.Empty;

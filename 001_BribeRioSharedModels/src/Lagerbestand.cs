@@ -14,7 +14,7 @@ namespace BribeRio.SharedModels
         public decimal AuftragsReserviertMenge { get; set; }
 
         [Column("bestand_menge")]
-        public decimal? BestandMenge { get; set; }
+        public int BestandMenge { get; set; }
 
         [Column("bestellt_menge")]
         public int? BestelltMenge { get; set; }
@@ -56,7 +56,7 @@ namespace BribeRio.SharedModels
         public decimal NachbestellMenge { get; set; }
 
         [Column("offener_wareneingang")]
-        public string OffenerWareneingang { get; set; } = string.Empty;
+        public int? OffenerWareneingang { get; set; }
 
         [JsonIgnore]
         public Produkt? Produkt { get; set; }
@@ -80,6 +80,6 @@ namespace BribeRio.SharedModels
         public Guid User_Id { get; set; }
 
         [Column("verfuegbar")]
-        public int? Verfuegbar { get; set; }
+        public int Verfuegbar { get; set; }
     }
 }

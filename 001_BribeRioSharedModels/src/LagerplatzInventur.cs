@@ -29,7 +29,7 @@ namespace BribeRio.SharedModels
         public int FirmaId { get; set; }
 
         [Column("geprueft_am")]
-        public DateTime GeprueftAm { get; set; }
+        public DateTime? GeprueftAm { get; set; }
 
         [Column("gestartet_am")]
         public DateTime GestartetAm { get; set; }

@@ -1,3 +1,4 @@
+using System;
 
 namespace BribeRio.SharedModels
 {
@@ -41,6 +42,6 @@ namespace BribeRio.SharedModels
 
         public string VersandKanal { get; set; } = string.Empty;
 
-        public DateTime Zahlungsfrist { get; set; }
+        public DateTime? Zahlungsfrist { get; set; }
     }
 }

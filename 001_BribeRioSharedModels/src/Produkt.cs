@@ -71,7 +71,7 @@ namespace BribeRio.SharedModels
         public string? Einheit { get; set; }
 
         [Column("EinkaufspreisNetto")]
-        public decimal? EinkaufspreisNetto { get; set; }
+        public decimal EinkaufspreisNetto { get; set; }
 
         [Column("Erstelldatum")]
         public DateTime Erstelldatum { get; set; }
@@ -116,7 +116,7 @@ namespace BribeRio.SharedModels
         public bool IstAktiv { get; set; }
 
         [Column("IstDienstleistung")]
-        public bool? IstDienstleistung { get; set; }
+        public bool IstDienstleistung { get; set; }
 
         [Column("IstKindArtikel")]
         public bool IstKindArtikel { get; set; }

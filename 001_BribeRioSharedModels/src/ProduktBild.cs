@@ -1,5 +1,6 @@
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using System;
 
 namespace BribeRio.SharedModels
 {
@@ -28,6 +29,6 @@ namespace BribeRio.SharedModels
         public int SortNr { get; set; }
 
         [Column("User_Id")]
-        public Guid User_Id { get; set; }
+        public Guid? User_Id { get; set; }
     }
 }

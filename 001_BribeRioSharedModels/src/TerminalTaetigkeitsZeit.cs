@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Enums;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -13,10 +14,10 @@ namespace BribeRio.SharedModels
         public string? Bezeichnung { get; set; }
 
         [Column("buchungsart")]
-        public string Buchungsart { get; set; } = string.Empty;
+        public TerminalTaetigkeitsArt Buchungsart { get; set; }
 
         [Column("ende")]
-        public DateTime Ende { get; set; }
+        public DateTime? Ende { get; set; }
 
         [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }

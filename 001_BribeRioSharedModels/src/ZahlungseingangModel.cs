@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels
     public class ZahlungseingangModel : BaseModel
     {
         [PrimaryKey("id", false)]
-        public int? Id { get; set; }
+        public int Id { get; set; }
 
         [Column("bemerkung")]
         public string? Bemerkung { get; set; }

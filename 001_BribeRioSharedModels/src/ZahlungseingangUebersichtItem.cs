@@ -3,7 +3,7 @@ namespace BribeRio.SharedModels
 {
     public class ZahlungseingangUebersichtItem
     {
-        public int Id { get; set; }
+        public int? Id { get; set; }
 
         public string BelegNr { get; set; } = string.Empty;
 
@@ -33,7 +33,7 @@ namespace BribeRio.SharedModels
 
         public decimal KorrekturGesamt { get; set; }
 
-        public decimal OffenerBetrag { get; set; }
+        public decimal? OffenerBetrag { get; set; }
 
         public string Partner { get; set; } = string.Empty;
 

@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -20,5 +21,9 @@ namespace BribeRio.SharedModels
 
         [Column("user_id")]
         public Guid User_Id { get; set; }
+
+        /// <summary>Nur die SQL-Server-Tabelle hat eine Id-Spalte; nach Supabase geht sie nicht.</summary>
+        [JsonIgnore]
+        public int ID { get; set; }
     }
 }

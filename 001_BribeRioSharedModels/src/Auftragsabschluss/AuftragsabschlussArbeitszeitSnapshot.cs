@@ -1,3 +1,4 @@
+using System;
 
 namespace BribeRio.SharedModels.Auftragsabschluss
 {
@@ -13,11 +14,11 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public decimal DauerStunden { get; set; }
 
-        public string EndeUtc { get; set; } = string.Empty;
+        public DateTime? EndeUtc { get; set; }
 
         public decimal KostensatzStunde { get; set; }
 
-        public int MitarbeiterId { get; set; }
+        public int? MitarbeiterId { get; set; }
 
         public string MitarbeiterName { get; set; } = string.Empty;
 
@@ -25,7 +26,7 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public string Quelltyp { get; set; } = string.Empty;
 
-        public string StartUtc { get; set; } = string.Empty;
+        public DateTime? StartUtc { get; set; }
 
         public string Taetigkeit { get; set; } = string.Empty;
 

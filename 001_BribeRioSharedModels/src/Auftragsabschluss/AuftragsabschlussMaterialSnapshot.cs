@@ -13,11 +13,11 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public string Einheit { get; set; } = string.Empty;
 
-        public decimal EkPreis { get; set; }
+        public decimal? EkPreis { get; set; }
 
         public decimal Menge { get; set; }
 
-        public int ProduktId { get; set; }
+        public int? ProduktId { get; set; }
 
         public int QuellMaterialId { get; set; }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 
 namespace BribeRio.SharedModels.Auftragsabschluss
 {
@@ -5,15 +7,15 @@ namespace BribeRio.SharedModels.Auftragsabschluss
     {
         public int Id { get; set; }
 
-        public string Abrechnungsstatus { get; set; } = string.Empty;
+        public AuftragsabschlussAbrechnungsstatus Abrechnungsstatus { get; set; }
 
-        public int ArbeitsberichtId { get; set; }
+        public int? ArbeitsberichtId { get; set; }
 
-        public string Arbeitskosten { get; set; } = string.Empty;
+        public decimal Arbeitskosten { get; set; }
 
-        public string Arbeitsminuten { get; set; } = string.Empty;
+        public int Arbeitsminuten { get; set; }
 
-        public List<object> Arbeitszeiten { get; set; }
+        public IReadOnlyList<AuftragsabschlussArbeitszeitSnapshot> Arbeitszeiten { get; set; }
 
         public string Auftragsart { get; set; } = string.Empty;
 
@@ -23,17 +25,17 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public int FirmaId { get; set; }
 
-        public string FreigegebenAmUtc { get; set; } = string.Empty;
+        public DateTime FreigegebenAmUtc { get; set; }
 
-        public int FreigegebenVonMitarbeiterId { get; set; }
+        public int? FreigegebenVonMitarbeiterId { get; set; }
 
         public string FreigegebenVonName { get; set; } = string.Empty;
 
-        public string Generation { get; set; } = string.Empty;
+        public int Generation { get; set; }
 
         public string KundeName { get; set; } = string.Empty;
 
-        public int LaufkarteId { get; set; }
+        public int? LaufkarteId { get; set; }
 
         public string LaufkartenNummer { get; set; } = string.Empty;
 
@@ -41,11 +43,11 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public string MangelberichtSnapshotJson { get; set; } = string.Empty;
 
-        public List<object> Materialien { get; set; }
+        public IReadOnlyList<AuftragsabschlussMaterialSnapshot> Materialien { get; set; }
 
-        public string Materialkosten { get; set; } = string.Empty;
+        public decimal? Materialkosten { get; set; }
 
-        public string MaterialkostenVollstaendig { get; set; } = string.Empty;
+        public bool MaterialkostenVollstaendig { get; set; }
 
         public string ObjektName { get; set; } = string.Empty;
 
@@ -53,8 +55,8 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public int ReparaturId { get; set; }
 
-        public string Status { get; set; } = string.Empty;
+        public AuftragsabschlussStatus Status { get; set; }
 
-        public string Versandstatus { get; set; } = string.Empty;
+        public AuftragsabschlussVersandstatus Versandstatus { get; set; }
     }
 }

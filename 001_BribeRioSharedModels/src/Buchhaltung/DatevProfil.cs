@@ -37,15 +37,15 @@ namespace BribeRio.SharedModels.Buchhaltung
         public string? MandantNr { get; set; }
 
         [Column("sachkontonummernlaenge")]
-        public int Sachkontonummernlaenge { get; set; }
+        public byte Sachkontonummernlaenge { get; set; }
 
         [Column("waehrung")]
         public string? Waehrung { get; set; }
 
         [Column("wj_beginn_monat")]
-        public int WjBeginnMonat { get; set; }
+        public byte WjBeginnMonat { get; set; }
 
         [Column("wj_beginn_tag")]
-        public int WjBeginnTag { get; set; }
+        public byte WjBeginnTag { get; set; }
     }
 }

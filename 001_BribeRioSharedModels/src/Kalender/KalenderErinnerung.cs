@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels.Kalender
         public int Id { get; set; }
 
         [Column("AusgeloestAm")]
-        public DateTime AusgeloestAm { get; set; }
+        public DateTime? AusgeloestAm { get; set; }
 
         [Column("ErstelltAm")]
         public DateTime ErstelltAm { get; set; }
@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels.Kalender
         public int MinutenVorher { get; set; }
 
         [Column("SnoozeBis")]
-        public DateTime SnoozeBis { get; set; }
+        public DateTime? SnoozeBis { get; set; }
 
         [Column("TerminId")]
         public int TerminId { get; set; }

@@ -29,5 +29,8 @@ namespace BribeRio.SharedModels.Kalender
 
         [Column("Sortierung")]
         public int Sortierung { get; set; }
+
+        [Column("Name")]
+        public string Name { get; set; } = string.Empty;
     }
 }

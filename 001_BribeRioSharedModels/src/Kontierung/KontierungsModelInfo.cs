@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels.Kontierung
         public string ModelPath { get; set; } = string.Empty;
 
         [Column("sample_count")]
-        public string SampleCount { get; set; } = string.Empty;
+        public int SampleCount { get; set; }
 
         [Column("status")]
         public string Status { get; set; } = string.Empty;

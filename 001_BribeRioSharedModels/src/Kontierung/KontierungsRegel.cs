@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels.Kontierung
         public int Id { get; set; }
 
         [Column("aktiv")]
-        public string Aktiv { get; set; } = string.Empty;
+        public bool Aktiv { get; set; }
 
         [Column("bedingungen_json")]
         public string? BedingungenJson { get; set; }
@@ -22,7 +22,7 @@ namespace BribeRio.SharedModels.Kontierung
         public string Name { get; set; } = string.Empty;
 
         [Column("prioritaet")]
-        public string Prioritaet { get; set; } = string.Empty;
+        public int Prioritaet { get; set; }
 
         [Column("updated_at")]
         public DateTime UpdatedAt { get; set; }

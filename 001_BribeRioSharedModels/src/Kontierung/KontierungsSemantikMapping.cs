@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels.Kontierung
         public int Id { get; set; }
 
         [Column("aktiv")]
-        public string Aktiv { get; set; } = string.Empty;
+        public bool Aktiv { get; set; }
 
         [Column("ausgaben_kategorie_id")]
         public int AusgabenKategorieId { get; set; }
@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels.Kontierung
         public string? SemantischeKategorie { get; set; }
 
         [Column("sort_order")]
-        public string SortOrder { get; set; } = string.Empty;
+        public int SortOrder { get; set; }
 
         [Column("standard_kostenstelle")]
         public string StandardKostenstelle { get; set; } = string.Empty;

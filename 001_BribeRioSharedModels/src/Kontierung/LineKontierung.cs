@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels.Kontierung
         public decimal Brutto { get; set; }
 
         [Column("confidence")]
-        public string Confidence { get; set; } = string.Empty;
+        public decimal Confidence { get; set; }
 
         [Column("created_at")]
         public DateTime CreatedAt { get; set; }
@@ -55,7 +55,7 @@ namespace BribeRio.SharedModels.Kontierung
         public decimal Netto { get; set; }
 
         [Column("position")]
-        public string Position { get; set; } = string.Empty;
+        public int Position { get; set; }
 
         [Column("quelle")]
         public string? Quelle { get; set; }

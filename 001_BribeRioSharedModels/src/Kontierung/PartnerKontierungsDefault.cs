@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels.Kontierung
         public int Id { get; set; }
 
         [Column("confidence_basis")]
-        public string ConfidenceBasis { get; set; } = string.Empty;
+        public decimal ConfidenceBasis { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }

@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels.Statistik
 
         public decimal? MargeNetto { get; set; }
 
-        public decimal MargeProzent { get; set; }
+        public decimal? MargeProzent { get; set; }
 
         public decimal Netto { get; set; }
     }

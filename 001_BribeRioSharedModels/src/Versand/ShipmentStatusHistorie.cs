@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -20,5 +21,8 @@ namespace BribeRio.SharedModels.Versand
 
         [Column("aktion")]
         public string? Aktion { get; set; }
+
+        [JsonIgnore]
+        public DateTime ZeitstempelLokal => Zeitstempel.ToLocalTime();
     }
 }

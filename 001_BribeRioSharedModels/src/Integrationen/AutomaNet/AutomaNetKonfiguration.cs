@@ -10,10 +10,10 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public int Id { get; set; }
 
         [Column("aktiv")]
-        public string Aktiv { get; set; } = string.Empty;
+        public bool Aktiv { get; set; }
 
         [Column("alle_artikel_einbeziehen")]
-        public string AlleArtikelEinbeziehen { get; set; } = string.Empty;
+        public bool AlleArtikelEinbeziehen { get; set; }
 
         [Column("api_key_chiffre")]
         public string? ApiKeyChiffre { get; set; }
@@ -37,7 +37,7 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public string? LetzterTestMeldung { get; set; }
 
         [Column("letzter_test_ok")]
-        public string LetzterTestOk { get; set; } = string.Empty;
+        public bool LetzterTestOk { get; set; }
 
         [Column("letzter_test_utc")]
         public string LetzterTestUtc { get; set; } = string.Empty;
@@ -46,7 +46,7 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public int LieferzeitTage { get; set; }
 
         [Column("nur_mit_bestand")]
-        public string NurMitBestand { get; set; } = string.Empty;
+        public bool NurMitBestand { get; set; }
 
         [Column("standard_waehrung")]
         public string? StandardWaehrung { get; set; }

@@ -13,13 +13,13 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public string ArtikelNr { get; set; } = string.Empty;
 
         [Column("erfolg")]
-        public string Erfolg { get; set; } = string.Empty;
+        public bool Erfolg { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
         [Column("http_status")]
-        public string HttpStatus { get; set; } = string.Empty;
+        public int HttpStatus { get; set; }
 
         [Column("meldung")]
         public string Meldung { get; set; } = string.Empty;
