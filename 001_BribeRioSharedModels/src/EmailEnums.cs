@@ -191,7 +191,10 @@ public enum EinkaufBestellStatus
     /// <summary>
     /// Gesendet.
     /// </summary>
-    Gesendet = 8
+    Gesendet = 8,
+    Bestaetigt = 9,
+    Reklamation = 10,
+    Vollstaendig = 11,
 }
 /// <summary>
 /// Wie der Kauf rechtlich zustande kam.
@@ -303,6 +306,7 @@ public enum AutomatisierungTyp
     /// <summary>Bestellung bei Lieferanten.</summary>
     [Description("Lieferantenbestellung")]
     EinkaufBestellung = 2,
+    StrengeFolge = 3,
 }
 /// <summary>
 /// Wiederholungsintervall einer Automatisierung.

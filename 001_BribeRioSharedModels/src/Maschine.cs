@@ -255,7 +255,7 @@ namespace BribeRio.SharedModels
         }
 
         // --- Status & Kritikalität ---
-        private MaschineStatus status = MaschineStatus.Aktiv;
+        private MaschineStatus status = MaschineStatus.InBetrieb;
         /// <summary>
         /// New instances start as Aktiv and are inserted that way unless changed.
         /// </summary>

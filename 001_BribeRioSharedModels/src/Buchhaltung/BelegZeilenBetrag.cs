@@ -67,7 +67,7 @@ namespace BribeRio.SharedModels.Buchhaltung
             {
                 // When the line net leads, quantity does not touch the net; it only shapes the
                 // derived unit price.
-                netto = anker == BelegZeilenAnker.StueckpreisNetto
+                netto = anker == BelegZeilenAnker.Stueckpreis
                     ? Round2(ankerWert * mengtalsaLix)
                     : Round2(ankerWert);
                 // VAT is rounded from the already rounded net: 8.40 at 19 % is 1.596, booked as
@@ -77,7 +77,7 @@ namespace BribeRio.SharedModels.Buchhaltung
 
             // Without a positive quantity the unit price is 0 instead of a division by zero. Net
             // 10.00 over quantity 3 gives 3.3333.
-            decimal stueckpreis = anker == BelegZeilenAnker.StueckpreisNetto
+            decimal stueckpreis = anker == BelegZeilenAnker.Stueckpreis
                 ? Round4(ankerWert)
                 : mengtalsaLix > 0m ? Round4(netto / mengtalsaLix) : 0m;
 

@@ -41,6 +41,8 @@ namespace BribeRio.SharedModels
         Korrektur,
         VerkaufRechnung,
         EinkaufBestellung,
-        Rueckgabe
+        Rueckgabe,
+        Belegbuchung,
+        VerkaufStorno,
     }
 }

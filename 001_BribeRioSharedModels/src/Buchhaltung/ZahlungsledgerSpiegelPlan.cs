@@ -104,7 +104,7 @@ namespace BribeRio.SharedModels.Buchhaltung
                 Buchungsdatum = hatZahlungsdatum ? alt.Zahlungsdatum : null,
                 Wertstellungsdatum = hatZahlungsdatum ? alt.Zahlungsdatum : null,
                 DatumsGuete = hatZahlungsdatum ? DatumsGuete.Datum : DatumsGuete.Unbekannt,
-                Status = hatZahlungsdatum ? PaymentTransactionStatus.Bestätigt : PaymentTransactionStatus.Offen,
+                Status = hatZahlungsdatum ? PaymentTransactionStatus.Bestaetigt : PaymentTransactionStatus.Erfasst,
                 Verwendungszweck = alt.Zahlungsart,
                 IstSpiegelbar = dokumentId.HasValue || belegId.HasValue,
                 Grund = (dokumentId.HasValue || belegId.HasValue)

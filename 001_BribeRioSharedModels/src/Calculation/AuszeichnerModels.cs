@@ -20,5 +20,8 @@ public enum TaxCategory
     IntraCommunity = 6,
     Export = 7,
     NotTaxable = 8,
-    OssDestination = 9
+    OssDestination = 9,
+    Hinweis = 10,
+    PrivateUse = 11,
+    TravelAgency = 12,
 }

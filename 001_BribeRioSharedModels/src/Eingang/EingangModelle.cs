@@ -332,7 +332,7 @@ public class Eingangsposition : BaseModel
     /// </summary>
     [Newtonsoft.Json.JsonIgnore]
     public bool HatBlockierendeKlaerung =>
-        Klaergrund != EingangKlaergrund.Keine
+        Klaergrund != EingangKlaergrund.Keiner
         || Disposition is Eingangsdisposition.Ungeklaert or Eingangsdisposition.Quarantaene;
 
     [Newtonsoft.Json.JsonIgnore]
@@ -357,7 +357,7 @@ public class Eingangsposition : BaseModel
     /// </summary>
     [Newtonsoft.Json.JsonIgnore]
     public bool HatAbweichung =>
-        Klaergrund != EingangKlaergrund.Keine
+        Klaergrund != EingangKlaergrund.Keiner
         || (!ZustandWieErwartet && !IstNebenposition);
 
     /// <summary>

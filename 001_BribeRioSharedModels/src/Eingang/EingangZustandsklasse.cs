@@ -12,6 +12,7 @@ namespace BribeRio.SharedModels.Eingang
         [Description("Neu")] Neu = 10,
         [Description("Gebraucht")] Gebraucht = 20,
         [Description("Defekt")] Defekt = 30,
-        [Description("Unklar")] Unklar = 40
+        [Description("Unklar")] Unklar = 40,
+    Nicht_beruecksichtigen = 41,
     }
 }

@@ -55,7 +55,7 @@ public static class BestellungDokumentPlaner
     public static bool IstNachweisGeschuetzt(EinkaufBestellStatus status) => status switch
     {
         EinkaufBestellStatus.Ausgestellt
-        or EinkaufBestellStatus.Teillieferung
+        or EinkaufBestellStatus.TeilweiseGeliefert
         or EinkaufBestellStatus.Geliefert
         or EinkaufBestellStatus.Zugestellt
         or EinkaufBestellStatus.Reklamation

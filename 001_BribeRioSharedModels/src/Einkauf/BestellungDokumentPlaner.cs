@@ -43,7 +43,7 @@ public static class BestellungDokumentPlaner
     /// </summary>
     public static bool IstNachweisGeschuetzt(EinkaufBestellStatus status) =>
         status == EinkaufBestellStatus.Bestaetigt ||
-        status == EinkaufBestellStatus.Versendet ||
+        status == EinkaufBestellStatus.Gesendet ||
         status == EinkaufBestellStatus.TeilweiseGeliefert ||
         status == EinkaufBestellStatus.Vollstaendig ||
         status == EinkaufBestellStatus.Abgeschlossen;

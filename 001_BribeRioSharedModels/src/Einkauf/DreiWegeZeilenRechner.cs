@@ -70,7 +70,7 @@ public static partial class DreiWegeZeilenRechner
         {
             // Ordered 10: arrived 0.0005 gives NichtGeliefert, 4 gives Mindermenge, 10.0008 gives
             // no difference.
-            abweichung |= angekommen <= Toleranz ? DreiWegeAbweichung.NichtGeliefert : DreiWegeAbweichung.Mindermenge;
+            abweichung |= angekommen <= Toleranz ? DreiWegeAbweichung.NichtAngekommen : DreiWegeAbweichung.Untermenge;
         }
         else if (angekommen > bestellt + Toleranz)
         {

@@ -11,7 +11,7 @@ public static class EinkaufAusgleich
     /// <summary>Ist die Ware (ganz oder teilweise) angekommen?</summary>
     public static bool WareIstDa(EinkaufBestellStatus status) => status switch
     {
-        EinkaufBestellStatus.Teillieferung or EinkaufBestellStatus.Geliefert
+        EinkaufBestellStatus.TeilweiseGeliefert or EinkaufBestellStatus.Geliefert
         or EinkaufBestellStatus.Zugestellt or EinkaufBestellStatus.Reklamation => true,
         _ => false
     };
@@ -21,7 +21,7 @@ public static class EinkaufAusgleich
     /// </summary>
     public static bool ZustellungIstKorrigierbar(EinkaufBestellStatus status, bool wareGebucht)
         => !wareGebucht
-           && status is EinkaufBestellStatus.Teillieferung or EinkaufBestellStatus.Geliefert
+           && status is EinkaufBestellStatus.TeilweiseGeliefert or EinkaufBestellStatus.Geliefert
                      or EinkaufBestellStatus.Zugestellt;
 
     /// <summary>

@@ -16,4 +16,8 @@ public enum StationTon
     Warnung = 2,
     Erledigt = 3,
     Aus = 4,
+    Akzent = 5,
+    Gruen = 6,
+    Neutral = 7,
+    Rot = 8,
 }

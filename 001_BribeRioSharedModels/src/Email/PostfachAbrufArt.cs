@@ -17,4 +17,5 @@ public enum PostfachAbrufArt
 
     /// <summary>Ein Ordner wurde nicht gelesen, der Abruf ist aber nicht komplett gescheitert.</summary>
     Teilfehler = 3,
+    AnmeldungAbgelehnt = 4,
 }

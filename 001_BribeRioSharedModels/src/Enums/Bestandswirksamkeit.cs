@@ -9,5 +9,7 @@ public enum Bestandswirksamkeit
     KeineBestandsbewegung = 0,
     ZurueckInsHauptlager = 1,
     ZurueckInsSperrlager = 2,
-    NurReservierungFreigeben = 3
+    NurReservierungFreigeben = 3,
+    Qualitaetsreklamation = 4,
+    Warenruecksendung = 5,
 }

@@ -54,5 +54,12 @@ namespace BribeRio.SharedModels.Enums
         [Description("Rücksendeschein")] Ruecksendeschein = 12,
         [Description("Empfangsbestätigung")] Empfangsbestatiegung = 13,
         [Description("Ankaufsformular")] Ankaufsformular = 19,
+    GutschriftMitRechnung = 20,
+    Kassenbon = 21,
+    Korrekturrechnung = 22,
+    Rechnerabstimmung = 23,
+    RechnungMitGutschrift = 24,
+    ReverseCharge = 25,
+    ServiceAuftrag = 26,
     }
 }

@@ -13,6 +13,10 @@ namespace BribeRio.SharedModels.Enums
         FreigabeOffen,
         Freigegeben,
         ZurZahlungGeplant,
-        Abgelehnt
+        Abgelehnt,
+        FreigegebenOhneBeleg,
+        StrukturellUnvollstaendig,
+        Unbehandelt,
+        Unbekannt,
     }
 }

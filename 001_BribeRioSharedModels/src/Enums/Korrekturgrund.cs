@@ -33,5 +33,6 @@ public enum Korrekturgrund
     VergesseneLeistung = 17,
 
     /// <summary>Wert, der beim Lesen alter Dokumente ohne Korrekturgrund verwendet wird.</summary>
-    LegacyUnbekannt = 99
+    LegacyUnbekannt = 99,
+    Kulanz = 100,
 }

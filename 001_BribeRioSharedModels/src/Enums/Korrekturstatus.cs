@@ -33,5 +33,9 @@ public enum Korrekturstatus
 
     /// <summary>Wert, der beim Lesen alter Dokumente ohne Korrektur-Statusfeld verwendet wird.</summary>
     [Description("Unbekannt (Altbestand)")]
-    LegacyUnbekannt = 99
+    LegacyUnbekannt = 99,
+    Abgeschlossen = 100,
+    None = 101,
+    RueckgabeAngekuendigt = 102,
+    VerbindlichGebucht = 103,
 }

@@ -121,4 +121,5 @@ public enum LagerplatzHistorieAktion
     /// </summary>
     [Description("Unerwarteten Artikel aufgenommen")]
     InventurArtikelAufgenommen,
+    InventurAbweichungsgrundErfasst,
 }

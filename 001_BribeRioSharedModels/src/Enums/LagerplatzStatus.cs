@@ -23,5 +23,6 @@ public enum LagerplatzStatus
     InPruefung,
 
     [Description("Archiviert")]
-    Archiviert
+    Archiviert,
+    Wartung,
 }

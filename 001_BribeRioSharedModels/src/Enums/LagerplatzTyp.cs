@@ -36,5 +36,7 @@ public enum LagerplatzTyp
     Warenausgang,
 
     [Description("Verbrauchslagerplatz")]
-    Verbrauchslagerplatz
+    Verbrauchslagerplatz,
+    SperrlagerFix,
+    SperrlagerMobil,
 }

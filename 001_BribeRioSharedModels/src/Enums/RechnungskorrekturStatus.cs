@@ -20,5 +20,7 @@ public enum RechnungskorrekturStatus
     MitBezug = 2,
 
     [Description("Storniert")]
-    Abgeschlossen = 3
+    Abgeschlossen = 3,
+    Erfolgt = 4,
+    Erstellt = 5,
 }

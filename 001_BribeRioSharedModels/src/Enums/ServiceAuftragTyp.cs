@@ -27,4 +27,8 @@ public enum ServiceAuftragTyp
 
     [Description("Fahrtzeit")]
     Fahrtzeit = 6,
+    Bestellung = 7,
+    Garantie = 8,
+    Kundendienstleistung = 9,
+    NachbesserungKostenpflichtig = 10,
 }

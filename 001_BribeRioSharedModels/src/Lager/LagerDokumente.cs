@@ -75,7 +75,7 @@ namespace BribeRio.SharedModels.Lager
         /// </summary>
         public static int Ermittle(EinkaufVerwendungszweck zweck, IEnumerable<LagerOrt>? lagerorte, int globalerLagerortId)
         {
-            if (zweck == EinkaufVerwendungszweck.Keiner || lagerorte == null)
+            if (zweck == EinkaufVerwendungszweck.Unbestimmt || lagerorte == null)
                 return globalerLagerortId;
             // A null Aktiv counts as active. Among several matches the lowest Id wins. If nothing
             // matches, the global location is used.

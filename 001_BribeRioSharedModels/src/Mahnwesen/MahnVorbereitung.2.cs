@@ -49,4 +49,6 @@ public enum MahnReihenLage
     FristLaeuft,
     Erschoepft,
     KeineRegel,
+    StufenAbstand,
+    WartetAufStufe,
 }

@@ -140,7 +140,7 @@ public static class MahnZinsen
 		var hinweise = new List<MahnZinsHinweis>();
 		// Clamped at zero, so an overpaid invoice yields no interest via the early return below.
 		var basisForderung = Math.Max(0m, eingabe.GemahnterBetrag ?? saldo.OffenerBetrag);
-		if (vorgabe.Art == MahnZinsArt.Nein
+		if (vorgabe.Art == MahnZinsArt.Keine
 			|| saldo.IstStorniert
 			|| saldo.IstKulanz
 			|| basisForderung <= 0.005m)

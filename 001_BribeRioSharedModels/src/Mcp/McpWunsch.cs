@@ -24,6 +24,7 @@ public enum McpGrund
     InstallationFehlgeschlagen,
     StartetNicht,
     Abgebrochen,
+    EntfernenFehlgeschlagen,
 }
 
 /// <summary>

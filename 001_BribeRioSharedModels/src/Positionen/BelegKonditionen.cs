@@ -7,8 +7,8 @@ public sealed record MwStAnteil(decimal Satz, int Positionen, decimal Netto, dec
     TaxCategory Kategorie)
 {
     /// <summary>Kategorie ohne ausgewiesene Steuer.</summary>
-    public bool IstSteuerfrei => Kategorie is TaxCategory.Hinweis or TaxCategory.IgSupply
-        or TaxCategory.NotInTaxField or TaxCategory.Reverse or TaxCategory.TaxFree or TaxCategory.ExemptTax;
+    public bool IstSteuerfrei => Kategorie is TaxCategory.Hinweis or TaxCategory.IntraCommunity
+        or TaxCategory.NotTaxable or TaxCategory.ReverseCharge or TaxCategory.TaxFree or TaxCategory.TaxFree;
 }
 
 /// <summary>

@@ -76,7 +76,7 @@ public static class BelegKonditionenAuswertung
                 g.Count(),
                 g.Sum(p => p.GetNettoPreis),
                 g.Sum(p => p.GetBruttoPreis - p.GetNettoPreis),
-                g.Key == 0m ? TaxCategory.ZeroRated : TaxCategory.StandardRate))
+                g.Key == 0m ? TaxCategory.ZeroRated : TaxCategory.Normal))
             .ToList();
     }
 }

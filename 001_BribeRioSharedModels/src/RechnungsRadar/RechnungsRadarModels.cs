@@ -50,6 +50,10 @@ public enum RadarAbholZustand
     Fehlgeschlagen,
     VonHandErledigt,
     Verworfen,
+    LinkLaeuftAb,
+    NurAnmeldungMoeglich,
+    Pruefen,
+    VomNutzerAbgelehnt,
 }
 
 public enum RadarAblageFilter
@@ -102,6 +106,7 @@ public enum RadarPortalModus
     Manuell,
     Automatisch,
     AutomatischMitLogin,
+    AnleitungAusMail,
 }
 
 public enum RadarPruefGrund

@@ -39,7 +39,7 @@ public static class AngabenBerichtigungRegeln
         foreach (var angabe in entwuerfe)
         {
             // Unbekannt counts as not chosen, the same as null.
-            if (angabe.Feld is null or BerichtigungsFeld.Unbekannt)
+            if (angabe.Feld is null or BerichtigungsFeld.NichtGesetzt)
             {
                 // Through Ergaenze each error kind appears once, in order of first occurrence,
                 // however many entries share it.

@@ -58,7 +58,7 @@ public sealed class KorrekturSteuerkontext
 
     public bool IstBefreiteBehandlung => Kategorie is TaxCategory.IntraCommunity
         or TaxCategory.Export or TaxCategory.SmallBusiness or TaxCategory.TravelAgency
-        or TaxCategory.PrivateUse or TaxCategory.Thirdcountry;
+        or TaxCategory.PrivateUse or TaxCategory.Export;
 
     public static KorrekturSteuerkontext Aus(Dokument? original)
     {

@@ -18,7 +18,7 @@ public static class KorrekturVorgaengerFabrik
                   ?? meta?.Korrekturart;
 
         // Art and grund decide the effect together only when both are known and art is not None.
-        var wirkung = (art.HasValue && art.Value != Korrekturart.None && grund.HasValue)
+        var wirkung = (art.HasValue && art.Value != Korrekturart.NichtGesetzt && grund.HasValue)
             ? KorrekturWirkungsRegel.Bestimme(art.Value, grund.Value)
             : KorrekturWirkungsRegel.BestimmeAusTyp(meta?.Korrekturtyp, grund);
 

@@ -129,10 +129,10 @@ namespace BribeRio.SharedModels.Services
                         continue;
                     var korrektur = KorrekturPositionsProjektor.Projiziere(zeile.Menge, vorgaengerKorrektur.Wirkung);
                     // Menge: nur bei mengenwirksamem Status.
-                    if (mengenKlasse == MengenwirksamkeitsKlasse.Mengenwirksam)
+                    if (mengenKlasse == MengenwirksamkeitsKlasse.Wirksam)
                         vorgaengerByPositionId[zeile.BezugsPositionId] += korrektur.MengenDelta;
                     // Wert: nur bei wertwirksamem Status.
-                    if (wertKlasse == MengenwirksamkeitsKlasse.Mengenwirksam)
+                    if (wertKlasse == MengenwirksamkeitsKlasse.Wirksam)
                         vorgaengerWertByPositionId[zeile.BezugsPositionId] += WertDerZeile(
                             zeile.WertNetto,
                             zeile.WertBrutto,
@@ -151,7 +151,7 @@ namespace BribeRio.SharedModels.Services
 
             // For any other direction no current line is read, so no unknown references or
             // multiple references are reported either.
-            if (aktuelleRichtung is KorrekturRichtung.Mindernd or KorrekturRichtung.Mehrend)
+            if (aktuelleRichtung is KorrekturRichtung.Mindernd or KorrekturRichtung.Erhoehend)
             {
                 // Eine mindernde Korrektur reduziert die Menge (negatives Vorzeichen), eine mehrende ergänzt sie.
                 decimal wirkungsFaktor = (aktuelleRichtung == KorrekturRichtung.Mindernd) ? -1m : 1m;

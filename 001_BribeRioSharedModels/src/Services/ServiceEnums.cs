@@ -204,7 +204,8 @@ namespace BribeRio.SharedModels.Services
         Steuerentscheidung = 1,
         Rechenspur = 2,
         Positionen = 3,
-        Belegspalten = 4
+        Belegspalten = 4,
+        Manuell = 5,
     }
 
     public enum KorrekturVorzeichenVerstoss
@@ -272,13 +273,15 @@ namespace BribeRio.SharedModels.Services
         Btalsalixen = 0,
         KorrekturOderStorno = 1,
         UnabhaengigeKopie = 2,
-        FachlicheAbleitungMitQuellbezug = 3
+        FachlicheAbleitungMitQuellbezug = 3,
+        Unveraendert = 4,
     }
 
     public enum Positionswirkung
     {
         Mengenbezogen = 0,
-        Wertbezogen = 1
+        Wertbezogen = 1,
+        Neu = 2,
     }
 
     public enum PreisumrechnungFehler

@@ -145,7 +145,7 @@ public sealed class ProduktVerkaufsAnalyseDto
     /// <summary>
     /// Keiner is never reported as set, even though every flag mask contains it.
     /// </summary>
-    public bool Hat(ProduktRadarHinweis hinweis) => hinweis != ProduktRadarHinweis.Keiner && (Hinweise & hinweis) == hinweis;
+    public bool Hat(ProduktRadarHinweis hinweis) => hinweis != ProduktRadarHinweis.Keine && (Hinweise & hinweis) == hinweis;
 
     /// <summary>
     /// Unknown day counts fall back to the quantity of the chosen period.

@@ -38,13 +38,20 @@ namespace BribeRio.SharedModels.Statistik
             || (!string.IsNullOrWhiteSpace(artikelNrFallback)
                 && string.Equals(z.ArtikelNrSnapshot?.Trim(), artikelNrFallback.Trim(), StringComparison.OrdinalIgnoreCase));
 
-        /// <summary>Firma, Zeitraum (ganze Tage einschließlich) und, falls gesetzt, Kategorie.</summary>
+        /// <summary>
+        /// Firma, Zeitraum (ganze Tage einschließlich) und, falls gesetzt, Kategorie, Belegart,
+        /// Kunde und Produkt.
+        /// </summary>
         public static bool PasstStatistikFilter(StatistikPositionZeile z, StatistikFilter filter) =>
             z != null && filter != null
             && z.FirmaId == filter.FirmaId
-            && z.Rechnungsdatum.Date >= filter.VonDatum.Date
-            && z.Rechnungsdatum.Date <= filter.BisDatum.Date
+            && (filter.VonDatum is not { } von || z.Rechnungsdatum.Date >= von.Date)
+            && (filter.BisDatum is not { } bis || z.Rechnungsdatum.Date <= bis.Date)
             && (string.IsNullOrWhiteSpace(filter.Kategorie)
-                || string.Equals(z.KategorieSnapshot, filter.Kategorie, StringComparison.OrdinalIgnoreCase));
+                || string.Equals(z.KategorieSnapshot, filter.Kategorie, StringComparison.OrdinalIgnoreCase))
+            && (string.IsNullOrWhiteSpace(filter.DokumentArt)
+                || string.Equals(z.DokumentArt, filter.DokumentArt, StringComparison.OrdinalIgnoreCase))
+            && (filter.KundeId is not { } kunde || z.KundeId == kunde)
+            && (filter.ProduktId is not { } produkt || z.ProduktId == produkt);
     }
 }

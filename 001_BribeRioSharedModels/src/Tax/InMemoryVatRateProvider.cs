@@ -29,7 +29,7 @@ public sealed class InMemoryVatRateProvider : IVatRateProvider
         }
 
         // An unknown category is refused outright rather than falling back to any rate.
-        if (category == ProductVatCategory.Unbekannt)
+        if (category == ProductVatCategory.Unclassified)
         {
             return VatRateLookupResult.Fehlt(
                 "OSS_MISSING_PRODUCT_VAT_CATEGORY",

@@ -128,7 +128,7 @@ namespace BribeRio.SharedModels.Tax
             if (!info.CollectAndRemit || info.EinbehalteneSteuer <= 0m)
             {
                 // Unklar ob Lieferer oder Fiktivlieferant -> nie still als Nicht-OSS behandeln.
-                if (info.SteuerArt == MarktplatzSteuerArt.Unknown && info.CollectAndRemit)
+                if (info.SteuerArt == MarktplatzSteuerArt.Unbekannt && info.CollectAndRemit)
                 {
                     return Pruefung(
                         "OSS_MARKETPLACE_ROLE_UNKNOWN",

@@ -85,7 +85,7 @@ namespace BribeRio.SharedModels.Tax
             // Teilnahme. Ohne Registrierung oder nach Abmeldung ist eine OSS-Meldung ausgeschlossen (§18j Abs. 1
             // UStG). Fehlt der Datensatz, bricht die Pruefung hier NICHT ab: die uebrigen Befunde muessen auch dann
             // erscheinen, wenn die Teilnahme selbst erst eingerichtet wird.
-            if (registrierung is null || registrierung.Status == OssRegistrationStatus.Keine)
+            if (registrierung is null || registrierung.Status == OssRegistrationStatus.NotRegistered)
             {
                 befunde.Add(Fehler("OSS_RETURN_NO_REGISTRATION",
                     "Fuer diesen Mandanten ist keine OSS-Teilnahme hinterlegt. Ohne wirksame Teilnahme kann keine OSS-Erklaerung abgegeben werden."));

@@ -14,5 +14,6 @@ namespace BribeRio.SharedModels.Tax
         Cancelled = 3,
 
         Excluded = 4,
+        Deregistered = 5,
     }
 }

@@ -16,5 +16,9 @@ namespace BribeRio.SharedModels.Tax
         BroadcastingService = 4,
 
         OtherB2CService = 5,
+        Accommodation = 6,
+        DigitalServices = 7,
+        PassengerTransport = 8,
+        Services = 9,
     }
 }

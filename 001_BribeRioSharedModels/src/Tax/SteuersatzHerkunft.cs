@@ -19,5 +19,7 @@ namespace BribeRio.SharedModels.Tax
         ManuellUebersteuert = 5,
 
         ImportVoreinstellung = 6,
+        GepruefteManuelleAenderung = 7,
+        RegelwerkOderTaxCode = 8,
     }
 }

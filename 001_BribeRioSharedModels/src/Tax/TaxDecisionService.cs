@@ -903,7 +903,7 @@ namespace BribeRio.SharedModels.Tax
                     ? decisionStatus.Value
                     : requiresManualReview
                         ? TaxDecisionStatus.TaxReviewRequired
-                        : TaxDecisionStatus.Decided,
+                        : TaxDecisionStatus.AutomaticApproved,
                 ReviewReason = !string.IsNullOrEmpty(reviewReason)
                     ? reviewReason
                     : oss?.ReviewReason ?? string.Empty,

@@ -12,5 +12,6 @@ namespace BribeRio.SharedModels.Tax
         TaxReviewRequired = 2,
 
         Invalid = 3,
+        BlockedAssumption = 4,
     }
 }

@@ -18,5 +18,6 @@ namespace BribeRio.SharedModels.Tax
         SmallBusinessNoVat = 5,
 
         MarginScheme = 6,
+        Differential = 7,
     }
 }

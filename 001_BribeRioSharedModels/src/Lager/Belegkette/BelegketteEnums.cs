@@ -40,7 +40,9 @@ namespace BribeRio.SharedModels.Lager.Belegkette
         JournalOhneBestand,
         ManuelleBuchungMitBelegbezug,
         KetteUnvollstaendig,
-        JournalNichtLesbar
+        JournalNichtLesbar,
+        Abgezogen,
+        MehrGebuchtAlsGeliefert,
     }
 
     /// <summary>

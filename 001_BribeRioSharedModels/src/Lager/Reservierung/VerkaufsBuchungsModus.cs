@@ -17,4 +17,6 @@ public enum VerkaufsBuchungsModus
     /// Frühere Buchung zurücknehmen und Folge endgültig löschen.
     /// </summary>
     Loeschen,
+    AbbuchungBuchen,
+    Teilrueckgabe,
 }

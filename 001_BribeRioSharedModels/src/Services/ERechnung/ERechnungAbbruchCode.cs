@@ -11,6 +11,7 @@ namespace BribeRio.SharedModels.Services.ERechnung
         KeinKunde,
         RechenwerkeUngueltig,
         AufbauFehlgeschlagen,
-        SpeichernFehlgeschlagen
+        SpeichernFehlgeschlagen,
+        VerkaeuferKontaktFehlt,
     }
 }

@@ -12,5 +12,8 @@ namespace BribeRio.SharedModels.Tax.Euer
         Jahre = 2,
 
         Tage = 3,
+        Faktor = 4,
+        Kennzeichen = 5,
+        Prozent = 6,
     }
 }

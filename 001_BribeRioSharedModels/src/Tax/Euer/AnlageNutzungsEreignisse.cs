@@ -104,7 +104,7 @@ public static class AnlageNutzungsEreignisse
             komponenten.Add(Komponente(
                 daten.Gueterart == AnlageGueterart.Kfz
                     ? EuerFieldKey.OperatingCarScrapBookValue
-                    : EuerFieldKey.FixedAssetDisposalBookValue,
+                    : EuerFieldKey.AssetDisposalBookValue,
                 ergebnis.Nutzungsentnahme, gewinn: true,
                 "§ 4 Abs. 1 und § 6 EStG; belegte Nutzungsentnahme"));
             komponenten.Add(Komponente(EuerFieldKey.PrivateWithdrawal, -ergebnis.Nutzungsentnahme, gewinn: false,

@@ -28,7 +28,11 @@ public enum AnlagegutUmwandlungsGrund
     GwgUeberDerGrenze = 9,
 
     /// <summary>Privatvermögen: kein Vorgang des Anlagenmodells.</summary>
-    Privatvermoegen = 10
+    Privatvermoegen = 10,
+    DegressivAusserhalbFenster = 11,
+    DegressivSatzUnzulaessig = 12,
+    ElektrofahrzeugAusserhalbFenster = 13,
+    SteuerdatenUnbrauchbar = 14,
 }
 
 /// <summary>

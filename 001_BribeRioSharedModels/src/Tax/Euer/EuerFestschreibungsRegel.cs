@@ -170,7 +170,7 @@ public static class EuerFestschreibungsRegel
         // Der Bereichsmodus ist als Ausweg nur dann einer, wenn der
         // Wirtschaftsjahresbeginn gelesen wurde; sonst schneidet er mit demselben
         // Rückfall und liefert das Kalenderjahr.
-        var ausweg = wirtschaftsjahr.Befund == WirtschaftsjahrBefund.Lesbar
+        var ausweg = wirtschaftsjahr.Befund == WirtschaftsjahrBefund.Aufgeloest
             ? AuswegUeberDenBereichsmodus
             : "Der Bereichsmodus für das Wirtschaftsjahr — der vierte und letzte Eintrag der Bereichsauswahl oben im Fenster — schneidet mit DEMSELBEN Rückfall und liefert deshalb das Kalenderjahr. Ob das Ihr Wirtschaftsjahr ist, kann dieses Programm nicht sagen: klären Sie zuerst den Beginnmonat, sonst schreiben Sie eine Erklärung über ein Jahr fest, das Ihr Betrieb möglicherweise gar nicht hat.";
 

@@ -47,5 +47,15 @@ namespace BribeRio.SharedModels.Tax.Euer
         /// Collects entries that could not be mapped to any field.
         /// </summary>
         Unclassified = 90,
+        GewerbesteuerNachzahlung = 91,
+        OperatingCarScrapBookValue = 92,
+        PrivateAssetDepreciation = 93,
+        PrivateAssetOperatingExpense = 94,
+        PrivateAssetUseIncome = 95,
+        PrivateVehicleUseExpense = 96,
+        PrivateVehicleUseIncome = 97,
+        TaxRefund = 98,
+        StaatlicheZuschuesse = 99,
+        AndereStaatlicheZuschuesse = 100,
     }
 }

@@ -105,7 +105,7 @@ public sealed class EuerTaxEingabe
     /// Undefiniert and Sonstiges are both treated as missing; either one blocks the event and stops
     /// the split.
     /// </summary>
-    public UmsatzsteuerStatusArt Steuerstatus { get; init; } = UmsatzsteuerStatusArt.Undefiniert;
+    public UmsatzsteuerStatusArt Steuerstatus { get; init; } = UmsatzsteuerStatusArt.Unbekannt;
     public bool SteuerstatusAusStammdaten { get; init; }
 
     /// <summary>Der weitergeleitete Hinweis aus der Buchungs-Zeitlinie. NULL = es gilt der Hinweis der Forderung.</summary>

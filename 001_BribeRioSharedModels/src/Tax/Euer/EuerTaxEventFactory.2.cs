@@ -39,7 +39,7 @@ public static class EuerTaxEventFactory
         }
 
         // FAILURE CONTRACT punkt 2: ohne Steuerstatus KEINE Zerlegung.
-        var steuerstatusFehlt = eingabe.Steuerstatus == UmsatzsteuerStatusArt.Undefiniert
+        var steuerstatusFehlt = eingabe.Steuerstatus == UmsatzsteuerStatusArt.Unbekannt
             || eingabe.Steuerstatus == UmsatzsteuerStatusArt.Sonstiges;
         // Sonstiges is grouped with Undefiniert because no split rule exists for it.
         if (steuerstatusFehlt)

@@ -32,7 +32,7 @@ public static class EuerTaxEventFactory
             }
             // Offen and Sonstiges both count as unknown. Either one blocks, and the payment is
             // then not split.
-            var steuerstatusUnbekannt = eingabe.Steuerstatus == UmsatzsteuerStatusArt.Offen || eingabe.Steuerstatus == UmsatzsteuerStatusArt.Sonstiges;
+            var steuerstatusUnbekannt = eingabe.Steuerstatus == UmsatzsteuerStatusArt.Unbekannt || eingabe.Steuerstatus == UmsatzsteuerStatusArt.Sonstiges;
             if (steuerstatusUnbekannt)
             {
                 Melde(hinweise, EuerHinweisGrund.SteuerstatusUnbekannt);
@@ -322,7 +322,7 @@ public static class EuerTaxEventFactory
                 || grund == EuerHinweisGrund.ZehnTageGrenzeNichtHinterlegt
                 || grund == EuerHinweisGrund.ZehnTageRegelOhneWirtschaftlichesJahr
                 || grund == EuerHinweisGrund.ZehnTageRegelWirtschaftlichesJahrUngueltig
-                || grund == EuerHinweisGrund.ZehnTageRegelOhneGesetzlicheFaelligkeit
+                || grund == EuerHinweisGrund.ZehnTageRegelOhneFaelligkeit
                 || grund == EuerHinweisGrund.AbzugsbeschraenkungNichtGerechnet
                 || grund == EuerHinweisGrund.NichtAbziehbareAusgabeNichtNeutralisiert
                 || grund == EuerHinweisGrund.AbzugsbeschraenkungAmAnlagegutNichtGerechnet

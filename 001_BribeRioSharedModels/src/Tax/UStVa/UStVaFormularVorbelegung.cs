@@ -117,7 +117,7 @@ public static class UStVaFormularVorbelegung
                             .Select(m => (m, StatusFuer(new DateTime(jahr, m.Monat, DateTime.DaysInMonth(jahr, m.Monat))))).ToList();
                         // One month without a supported status blocks the asset for the whole
                         // period.
-                        if (aufgeloeste.Any(m => m.Status.Art is UmsatzsteuerStatusArt.Keiner or UmsatzsteuerStatusArt.Sonstiges)) sperre(b, "Historischer Umsatzsteuerstatus für den Nutzungsmonat fehlt oder ist nicht unterstützt; eine vorhandene Historie wird nicht durch heutige Stammdaten überschrieben.");
+                        if (aufgeloeste.Any(m => m.Status.Art is UmsatzsteuerStatusArt.Unbekannt or UmsatzsteuerStatusArt.Sonstiges)) sperre(b, "Historischer Umsatzsteuerstatus für den Nutzungsmonat fehlt oder ist nicht unterstützt; eine vorhandene Historie wird nicht durch heutige Stammdaten überschrieben.");
                         else if (aufgeloeste.Any(m => m.Status.Art == UmsatzsteuerStatusArt.Kleinunternehmer && m.Monat.Bemessungsgrundlage != 0)) sperre(b, "Kleinunternehmerstatus und positive Nutzungswertabgabe widersprechen sich. Jahresstatus und § 15a UStG gesondert prüfen.");
                         else if (anschaffung.Value.Year == jahr && nutzung.UstMonate.Any(m => m.Monat < anschaffung.Value.Month && m.Bemessungsgrundlage != 0)) sperre(b, "Positive Privatnutzung vor dem Anschaffungsmonat ist widersprüchlich.");
                         else
@@ -217,7 +217,7 @@ public static class UStVaFormularVorbelegung
                 veraltet("Belegart hat keine automatische UStVA-Zuordnung. Insbesondere Sachentnahmen/Wertabgaben und fehlende Belegarten fachlich prüfen.");
                 continue;
             }
-            bool unklar = snapshot?.RequiresManualReview == true || snapshot?.DecisionStatus is TaxDecisionStatus.BlockedAssumption or TaxDecisionStatus.NeedsReview;
+            bool unklar = snapshot?.RequiresManualReview == true || snapshot?.DecisionStatus is TaxDecisionStatus.BlockedAssumption or TaxDecisionStatus.TaxReviewRequired;
             if (unklar || snapshot?.ReportingRoute is ReportingRoute.ManualReview or ReportingRoute.Unknown or ReportingRoute.MarketplaceDeemedSupplier) { veraltet("Steuerentscheidung ist offen oder nicht für diese Vorbelegung aufgelöst. Passenden Formularfall manuell festlegen."); continue; }
             // Eingangssteuer erst bei belegter Unternehmenszuordnung, belegtem Eingangszeitpunkt,
             // belegter Rechnung und ausdrücklicher Abzugsberechtigung vorschlagen.
@@ -237,7 +237,7 @@ public static class UStVaFormularVorbelegung
                     // reference date.
                     DateTime afa = AnlageSteuerdatenRegeln.Erwerbsstichtag(original) ?? period.Value;
                     SteuerstatusAufloesung status = StatusFuer(afa);
-                    if (status.Art is UmsatzsteuerStatusArt.Keiner or UmsatzsteuerStatusArt.Sonstiges) { const string grund = "Historischer Umsatzsteuerstatus zum Anlagenerwerb fehlt oder ist nicht unterstützt."; veraltet(grund); stand.SperrendeQuellHinweise.Add($"Beleg {captured.BelegNr}: {grund}"); continue; }
+                    if (status.Art is UmsatzsteuerStatusArt.Unbekannt or UmsatzsteuerStatusArt.Sonstiges) { const string grund = "Historischer Umsatzsteuerstatus zum Anlagenerwerb fehlt oder ist nicht unterstützt."; veraltet(grund); stand.SperrendeQuellHinweise.Add($"Beleg {captured.BelegNr}: {grund}"); continue; }
                     if (status.AusStammdaten) veraltet("Keine Statushistorie vorhanden; Erwerbsstatus ersatzweise aus Firmenstammdaten. Gültigkeit am Anschaffungsstichtag ausdrücklich prüfen.");
                     veraltet($"Umsatzsteuerstatus am Anschaffungsstichtag {afa:dd.MM.yyyy}: {status.Art}.");
                     AnlageErwerbErgebnis erwerb = AnlageSteuerdatenRegeln.BerechneErwerb(captured.Netto, vorsteuerGruppen.Sum(g => g.Steuer), captured.Brutto, anlageSteuerdaten, status.Art == UmsatzsteuerStatusArt.Regelbesteuerung);
@@ -259,7 +259,7 @@ public static class UStVaFormularVorbelegung
                 continue;
             }
             bool reverseCharge = snapshot?.ReportingRoute == ReportingRoute.ReverseCharge;
-            if (reverseCharge || snapshot?.VatTreatment is VatTreatment.SmallBusiness or VatTreatment.Differential)
+            if (reverseCharge || snapshot?.VatTreatment is VatTreatment.SmallBusinessNoVat or VatTreatment.Differential)
             { veraltet("Reverse Charge, Kleinunternehmer- oder Differenzbesteuerungsfall: passenden Formularbetrag ausdrücklich manuell bestimmen."); continue; }
             int? kz = snapshot?.ReportingRoute switch
             {
@@ -334,7 +334,7 @@ public static class UStVaFormularVorbelegung
         // the flag is known.
         SteuerstatusAufloesung StatusFuer(DateTime datum) => anlagenHistorie is { Count: > 0 }
             ? new SteuerstatusAufloesung(UmsatzsteuerStatus.ZumStichtag(anlagenHistorie, datum), false)
-            : new SteuerstatusAufloesung(istKleinunternehmer is null ? UmsatzsteuerStatusArt.Keiner : istKleinunternehmer.Value ? UmsatzsteuerStatusArt.Kleinunternehmer : UmsatzsteuerStatusArt.Regelbesteuerung, anlagenHistorie is not null && istKleinunternehmer is not null);
+            : new SteuerstatusAufloesung(istKleinunternehmer is null ? UmsatzsteuerStatusArt.Unbekannt : istKleinunternehmer.Value ? UmsatzsteuerStatusArt.Kleinunternehmer : UmsatzsteuerStatusArt.Regelbesteuerung, anlagenHistorie is not null && istKleinunternehmer is not null);
 
         void verwerfe(string text, BelegModel rechnung, UStVABelegDetail beleg)
         {

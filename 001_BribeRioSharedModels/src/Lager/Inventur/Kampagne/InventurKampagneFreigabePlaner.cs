@@ -139,8 +139,8 @@ public static class InventurKampagneFreigabePlaner
             // can be tied back to it; a first release carries no session.
             eintraege.Add(new InventurFreigabeEintrag(platzId, lagerort,
                 erneutZaehlen
-                    ? InventurFreigabeAktion.FreigegebenNeueSitzung
-                    : InventurFreigabeAktion.Erstellen,
+                    ? InventurFreigabeAktion.ErneutZaehlen
+                    : InventurFreigabeAktion.Anlegen,
                 erneutZaehlen ? adoptiert : null));
         }
 

@@ -109,8 +109,8 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
             // The count is never 0, because every group has at least one place. A single null
             // entry means nobody is responsible; two or more entries mean several.
             return personenDesRegals.Count != 1
-                ? new InventurRegalZustaendigkeit(InventurRegalZustaendigArt.Mehrere, null, "")
-                : new InventurRegalZustaendigkeit(InventurRegalZustaendigArt.Keiner, null, "");
+                ? new InventurRegalZustaendigkeit(InventurRegalZustaendigArt.Gemischt, null, "")
+                : new InventurRegalZustaendigkeit(InventurRegalZustaendigArt.Niemand, null, "");
         }
     }
 
