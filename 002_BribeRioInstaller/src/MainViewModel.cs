@@ -31,8 +31,16 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Der Eintrag „neuen SQL Server anlegen“ in der Liste der gefundenen Instanzen.</summary>
     public static SqlInstanceInfo NewServerSentinel { get; } = new() { ServerName = ".", InstanceName = "BRIBERIO_NEU" };
 
-    /// <summary>Ein Textbaustein in der gewählten Sprache.</summary>
-    public static string Text(TextBaustein baustein) => InstallerSprache.Instanz.F(baustein.Schluessel, baustein.Werte);
+    /// <summary>Ein Textbaustein in der gewählten Sprache.
+    /// Ein Schlüssel, der auf "." endet, bekommt die Mehrzahlform seiner Zahl angehängt (Eins, Wenige, Viele).</summary>
+    public static string Text(TextBaustein baustein)
+    {
+        var sprache = InstallerSprache.Instanz;
+        var schluessel = baustein.Schluessel.EndsWith('.') && baustein.Werte is [int zahl, ..]
+            ? baustein.Schluessel + LaufTexte.Mehrzahl(zahl, sprache.Sprache)
+            : baustein.Schluessel;
+        return sprache.F(schluessel, baustein.Werte);
+    }
 
     public event PropertyChangedEventHandler? PropertyChanged;
     public event EventHandler<StartHindernis>? StartHindernisZeigen;
@@ -50,7 +58,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     public MainViewModel()
     {
-        InstallerSprache.Instanz.PropertyChanged += (_, _) => Melde(nameof(PruefungKopfText));
+        InstallerSprache.Instanz.PropertyChanged += (_, _) =>
+        {
+            Melde(nameof(PruefungKopfText));
+            Melde(nameof(GuardTexte));
+            Melde(nameof(RecoveryTexte));
+            Melde(nameof(SchnittstelleTexte));
+        };
     }
 
     // ── Vorgänge ──
@@ -88,7 +102,22 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Der Verwaltungsreiter statt der Einrichtung.</summary>
     public bool VerwaltungSichtbar { get; set { field = value; Melde(); } }
     public EinrichtungsUmfang Umfang { get; set; } = EinrichtungsUmfang.Komplett;
-    public EinrichtungsAblauf? Ablauf { get; set; }
+    /// <summary>Der laufende Einrichtungsablauf; seine Schritte erscheinen als <see cref="LaufSchritte"/>.</summary>
+    public EinrichtungsAblauf? Ablauf
+    {
+        get;
+        set
+        {
+            foreach (var alt in LaufSchritte) alt.Abmelden();
+            LaufSchritte.Clear();
+            field = value;
+            if (value is not null)
+                foreach (var schritt in value.Schritte) LaufSchritte.Add(new LaufSchrittAnzeige(schritt, () => DateTime.Now));
+            Melde();
+        }
+    }
+
+    public System.Collections.ObjectModel.ObservableCollection<LaufSchrittAnzeige> LaufSchritte { get; } = new();
     public bool ExpertSichtbar { get => _expertSichtbar; set => Setze(ref _expertSichtbar, value); }
     public bool PruefungOffen { get => _pruefungOffen; set => Setze(ref _pruefungOffen, value); }
     public bool StartWasOffen { get => _startWasOffen; set => Setze(ref _startWasOffen, value); }
@@ -135,11 +164,17 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public VorgangsFortschritt FortschrittGuard { get; } = new();
     public VorgangsFortschritt FortschrittRecovery { get; } = new();
 
-    public GuardStand? GuardStand { get; set { field = value; Melde(); } }
+    public GuardStand? GuardStand { get; set { field = value; Melde(); Melde(nameof(GuardTexte)); } }
     public GuardFeedErgebnis? GuardFeed { get; set { field = value; Melde(); } }
     public RecoveryFeedErgebnis RecoveryFeed { get => _recoveryFeed; set => Setze(ref _recoveryFeed, value ?? RecoveryFeedErgebnis.NichtGeprueft); }
-    public RecoveryStand? RecoveryStand { get => _recoveryStand; set => Setze(ref _recoveryStand, value); }
-    public SchnittstelleStand? SchnittstelleStand { get => _schnittstelleStand; set => Setze(ref _schnittstelleStand, value); }
+    public RecoveryStand? RecoveryStand { get => _recoveryStand; set { if (Setze(ref _recoveryStand, value)) Melde(nameof(RecoveryTexte)); } }
+    public SchnittstelleStand? SchnittstelleStand { get => _schnittstelleStand; set { if (Setze(ref _schnittstelleStand, value)) Melde(nameof(SchnittstelleTexte)); } }
+
+    /// <summary>Pille, Status und Knöpfe der Kacheln in der gewählten Sprache.</summary>
+    public GuardAnzeigeTexte GuardTexte => GuardAnzeige.Berechne(GuardStand, InstallerSprache.Instanz);
+    public RecoveryAnzeigeTexte RecoveryTexte => RecoveryAnzeige.Berechne(RecoveryStand, InstallerSprache.Instanz);
+    public SchnittstelleAnzeigeTexte SchnittstelleTexte =>
+        SchnittstelleAnzeige.Berechne(SchnittstelleStand, SchnittstelleKomponente.StandardOrdner, InstallerSprache.Instanz);
     public ClaudeAnzeigeZustand? ClaudeAnzeige { get; set { field = value; Melde(); } }
 
     /// <summary>Zeitangaben („vor 5 Minuten geprüft“) neu berechnen lassen.</summary>
