@@ -80,4 +80,5 @@ public enum EuerHinweisGrund
     ZuflussNachJahreswechsel = 73,
     ZuflussVerschiebungUeberBandkante = 74,
     ZuflussVorJahreswechsel = 75,
+    ZehnTageRegelOhneGesetzlicheFaelligkeit = 76,
 }

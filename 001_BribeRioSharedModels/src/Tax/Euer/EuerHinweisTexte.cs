@@ -96,7 +96,7 @@ public static class EuerHinweisTexte
         EuerHinweisGrund.ZehnTageRegelWirtschaftlichesJahrUngueltig =>
             "Das erfasste wirtschaftliche Kalenderjahr ist ungültig. Ein gültiges Kalenderjahr am Beleg angeben",
 
-        EuerHinweisGrund.ZehnTageRegelOhneFaelligkeit =>
+        EuerHinweisGrund.ZehnTageRegelOhneGesetzlicheFaelligkeit =>
             "Für die Steuerzahlung fehlt die ursprüngliche gesetzliche Fälligkeit vor einer möglichen Wochenend- oder Feiertagsverlängerung. Den belegten Termin am Beleg ergänzen",
 
         EuerHinweisGrund.VorsteuerAufteilungUnvollstaendig =>

@@ -318,7 +318,7 @@ public static class EuerTaxEventFactory
                 || grund == EuerHinweisGrund.SteuerangabenMehrdeutig
                 || grund == EuerHinweisGrund.GemischtGenutzteAnlageUngeklaert
                 || grund == EuerHinweisGrund.AnlageSteuerdatenUngeklaert
-                || grund == EuerHinweisGrund.ZehnTageRegelOhneFaelligkeit
+                || grund == EuerHinweisGrund.ZehnTageRegelOhneGesetzlicheFaelligkeit
                 || grund == EuerHinweisGrund.ZehnTageGrenzeNichtHinterlegt
                 || grund == EuerHinweisGrund.ZehnTageRegelOhneWirtschaftlichesJahr
                 || grund == EuerHinweisGrund.ZehnTageRegelWirtschaftlichesJahrUngueltig

@@ -92,7 +92,7 @@ public static class ZehnTageRegel
         if (ereignis.IstSteuerzahlung && !gesetzlich.HasValue
             && (!faellig.HasValue || MoeglicheFristverlaengerung(faellig.Value, grenze, tage)))
         {
-            return Unentschieden(periode, EuerHinweisGrund.ZehnTageRegelOhneFaelligkeit, tage);
+            return Unentschieden(periode, EuerHinweisGrund.ZehnTageRegelOhneGesetzlicheFaelligkeit, tage);
         }
 
         // This check comes before the missing-year check, so a due date outside the window gives
