@@ -13,4 +13,10 @@ public sealed class EuerHinweis
     /// Optional extra text; may be null.
     /// </summary>
     public string? Zusatz { get; set; }
+
+    /// <summary>Stelle des auslösenden Ereignisses in EuerReport.FormularEreignisse; null ohne Bezug.</summary>
+    public int? FormularEreignisIndex { get; set; }
+
+    /// <summary>Wie streng der Hinweis wirkt; null, wenn er nicht gesetzt ist.</summary>
+    public BribeRio.SharedModels.Tax.Euer.EuerPruefstatus? Pruefstatus { get; set; }
 }

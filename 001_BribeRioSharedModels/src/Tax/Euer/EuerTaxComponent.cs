@@ -18,4 +18,7 @@ public sealed class EuerTaxComponent
 
     /// <summary>Nachvollziehbare Herleitung (Datenursprung je Feld).</summary>
     public string Grundlage { get; init; } = string.Empty;
+
+    /// <summary>Umsatz eines Kleinunternehmers (§ 19 UStG), ohne Umsatzsteuer.</summary>
+    public bool KleinunternehmerUmsatz { get; init; }
 }

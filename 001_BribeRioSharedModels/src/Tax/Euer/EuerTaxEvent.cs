@@ -50,6 +50,20 @@ public sealed class EuerTaxEvent
 
     public bool RegelmaessigWiederkehrend { get; init; }
 
+    // Steuerliche Angaben der Forderung, die das Ereignis mitführt.
+    public int? EuerWirtschaftlichesJahr { get; init; }
+    public DateTime? EuerGesetzlicheFaelligkeit { get; init; }
+    public bool IstSteuerzahlung { get; init; }
+    public decimal? BetrieblicherAnteilProzent { get; init; }
+    public decimal? VorsteuerAbzugBetrieblichProzent { get; init; }
+    public bool? VorsteuerIstSonstigeLeistung { get; init; }
+    public string? SteuerlicheAngabenNachweis { get; init; }
+    public string? AnlageSteuerdatenJson { get; init; }
+    public int? SteuerangabenBelegId { get; init; }
+
+    /// <summary>Der Zahlbetrag des ersten, ungeteilten Ereignisses, wenn dieses aus einer Teilung stammt.</summary>
+    public decimal? OriginalZahlbetrag { get; init; }
+
     /// <summary>
     /// Holds each reason at most once, in the order it was first reported; the first entry is the
     /// one shown.
@@ -107,6 +121,19 @@ public sealed class EuerTaxEingabe
     /// </summary>
     public UmsatzsteuerStatusArt Steuerstatus { get; init; } = UmsatzsteuerStatusArt.Unbekannt;
     public bool SteuerstatusAusStammdaten { get; init; }
+
+    /// <summary>Steuerstatus zum Erwerb eines Anlageguts; ohne Angabe gilt <see cref="Steuerstatus"/>.</summary>
+    public UmsatzsteuerStatusArt? AnlageErwerbsSteuerstatus { get; init; }
+    public bool AnlageErwerbsSteuerstatusAusStammdaten { get; init; }
+
+    // Angaben, die sonst aus der Forderung kommen; gesetzt gehen sie vor.
+    public int? EuerWirtschaftlichesJahr { get; init; }
+    public DateTime? EuerGesetzlicheFaelligkeit { get; init; }
+    public decimal? BetrieblicherAnteilProzent { get; init; }
+    public decimal? VorsteuerAbzugBetrieblichProzent { get; init; }
+    public bool? VorsteuerIstSonstigeLeistung { get; init; }
+    public string? SteuerlicheAngabenNachweis { get; init; }
+    public string? AnlageSteuerdatenJson { get; init; }
 
     /// <summary>Der weitergeleitete Hinweis aus der Buchungs-Zeitlinie. NULL = es gilt der Hinweis der Forderung.</summary>
     public EuerHinweisGrund? ForderungsHinweis { get; init; }
