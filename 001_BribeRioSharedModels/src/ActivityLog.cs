@@ -22,6 +22,10 @@ public class ActivityLog
     [Column("mitarbeiter_id")]
     public int? MitarbeiterId { get; set; }
 
+    /// <summary>Der angemeldete Benutzer, der die Aktion ausgelöst hat; optionale Spalte.</summary>
+    [Column("user_id")]
+    public Guid? UserId { get; set; }
+
     [Column("username")]
     [MaxLength(200)]
     public string Username { get; set; } = string.Empty;

@@ -8,6 +8,9 @@ public sealed class DuplicateCheckResult
     public DuplicateConfidence Confidence { get; }
     public string Reason { get; }   // human-readable: "Belegnummer 4100136401 bereits vorhanden"
 
+    /// <summary>Worauf der Treffer beruht; ohne Angabe keiner der benannten Wege.</summary>
+    public DuplicateMatch Match { get; init; }
+
     public DuplicateCheckResult(BelegModel hit, DuplicateConfidence confidence, string reason)
     {
         Hit        = hit;

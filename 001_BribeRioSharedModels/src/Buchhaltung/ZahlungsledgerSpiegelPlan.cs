@@ -103,7 +103,7 @@ namespace BribeRio.SharedModels.Buchhaltung
                 GeldkontoId = alt.FirmaBankverbindungId is > 0 ? alt.FirmaBankverbindungId : (int?)null,
                 Buchungsdatum = hatZahlungsdatum ? alt.Zahlungsdatum : null,
                 Wertstellungsdatum = hatZahlungsdatum ? alt.Zahlungsdatum : null,
-                DatumsGuete = hatZahlungsdatum ? DatumsGuete.Datum : DatumsGuete.Unbekannt,
+                DatumsGuete = hatZahlungsdatum ? DatumsGuete.Bestaetigt : DatumsGuete.Unbekannt,
                 Status = hatZahlungsdatum ? PaymentTransactionStatus.Bestaetigt : PaymentTransactionStatus.Erfasst,
                 Verwendungszweck = alt.Zahlungsart,
                 IstSpiegelbar = dokumentId.HasValue || belegId.HasValue,

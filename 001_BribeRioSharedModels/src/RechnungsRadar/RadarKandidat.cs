@@ -11,6 +11,8 @@ public sealed class RadarKandidat
     public string Betreff { get; set; } = string.Empty;
     public string Dateiname { get; set; } = string.Empty;
     public RechnungsStufe Stufe { get; set; }
+    /// <summary>Als Rechnung nachgewiesen (grüne Stufe).</summary>
+    public bool AlsRechnung => Stufe == RechnungsStufe.SicherRechnung;
     /// <summary>
     /// ZielPfad has no default and may stay null until the candidate is filed.
     /// </summary>

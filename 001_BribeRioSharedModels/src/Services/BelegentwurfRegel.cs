@@ -94,6 +94,15 @@ namespace BribeRio.SharedModels.Services
                 && Belegart(dokumentTyp).HasValue;
 
         /// <summary>
+        /// Ob der Beleg als Gutschrift geführt wird: sein Typ ist die Gutschrift, in Beschreibung
+        /// oder Namen und in jeder Schreibweise, die <see cref="Schluessel"/> gleich macht.
+        /// </summary>
+        public static bool IstGutschrift(Dokument? dokument)
+            => dokument != null
+               && (Schluessel(dokument.DokumentTyp) == Schluessel(DokumentArt.Gutschrift.GetDescription())
+                   || Schluessel(dokument.DokumentTyp) == Schluessel(nameof(DokumentArt.Gutschrift)));
+
+        /// <summary>
         /// Builds both the table keys and the lookup keys, so any change here changes which stored
         /// free-text types count. Example: " Auftrags-Bestätigung " becomes "auftragsbestaetigung".
         /// Lowercasing runs before the umlaut replacement, so "Ä" also becomes "ae". Null is

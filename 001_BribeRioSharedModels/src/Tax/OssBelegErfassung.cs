@@ -22,6 +22,9 @@ public sealed class OssErfassungsErgebnis
     /// <summary>Positionen ohne OSS-Bezug -- gezaehlt, nicht als Fehler gewertet.</summary>
     public int NichtOssRelevant { get; init; }
 
+    /// <summary>Minderungen, die zurückgestellt wurden, bis ihre Anzahlung erfasst ist.</summary>
+    public int Zurueckgestellt { get; init; }
+
     /// <summary>
     /// Both errors and review warnings count here, so a true value does not mean anything failed.
     /// </summary>

@@ -95,11 +95,38 @@ public static class OssBelegPositionen
         string waehrung = "EUR",
         string? erstelltVon = null,
         bool rechnungVorhanden = true)
+        => IstSteuerwirksam(belegart)
+            ? Abbilden(firmaId, belegart, belegNummer, belegdatum, dokumentId, berechnung, waehrung, erstelltVon, rechnungVorhanden)
+            : new OssBelegAbbildung();
+
+    /// <summary>
+    /// Dieselbe Ableitung für Belege, die Umsatz mindern (<see cref="MinderndeBelegarten"/>);
+    /// andere Belegarten erzeugen nichts.
+    /// </summary>
+    public static OssBelegAbbildung AusMinderung(
+        int firmaId,
+        string belegart,
+        string belegNummer,
+        DateTime belegdatum,
+        int? dokumentId,
+        InvoiceCalculationSnapshot? berechnung,
+        string waehrung = "EUR",
+        string? erstelltVon = null)
+        => IstMindernd(belegart)
+            ? Abbilden(firmaId, belegart, belegNummer, belegdatum, dokumentId, berechnung, waehrung, erstelltVon, true)
+            : new OssBelegAbbildung();
+
+    private static OssBelegAbbildung Abbilden(
+        int firmaId,
+        string belegart,
+        string belegNummer,
+        DateTime belegdatum,
+        int? dokumentId,
+        InvoiceCalculationSnapshot? berechnung,
+        string waehrung,
+        string? erstelltVon,
+        bool rechnungVorhanden)
     {
-        // Nicht steuerwirksame Belegarten erzeugen nichts -- und zwar ohne Befund:
-        // ein Angebot ist kein Fehler.
-        if (!IstSteuerwirksam(belegart))
-            return new OssBelegAbbildung();
 
         // A missing or empty breakdown returns an empty result with no finding, which means "not
         // OSS-relevant".

@@ -49,6 +49,9 @@ public sealed record DatevStapelEingabe
     /// </summary>
     public bool JournalBereit { get; init; } = true;
 
+    /// <summary>Der Freigabe-Workflow der Firma; er entscheidet, welche Belege exportierbar sind.</summary>
+    public FreigabeWorkflowConfig? Workflow { get; init; }
+
     /// <summary>
     /// Ob ein Text im Zielformat darstellbar ist — vom Export-Aufrufer
     /// gesetzt; der Planer hat kein eigenes Feldformat.

@@ -39,7 +39,7 @@ namespace BribeRio.SharedModels.Tax.Euer
             // derived only from the end bound, so the same calendar period can yield different
             // keys under different resolutions.
             var grenzen = EuerWirtschaftsjahrBereich.Grenzen(wirtschaftsjahr, aufloesung);
-            return EuerFeststellungsSuche.Jahresschluessel(grenzen.BisGrenze);
+            return EuerFeststellungsSuche.Jahresschluessel(grenzen.Bis);
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace BribeRio.SharedModels.Tax.Euer
                 + "sein KANN (EÜR-Etappe C3). Deshalb steht hier möglicherweise auch eine "
                 + "Feststellung über ein ANDERES Wirtschaftsjahr; die Spalte "
                 + "„Berichtigungskette“ sagt es bei jeder Zeile. Zugrunde gelegt ist der "
-                + "Zeitraum " + Tag(grenzen.VonGrenze) + " bis " + Tag(grenzen.BisGrenze)
+                + "Zeitraum " + Tag(grenzen.Von) + " bis " + Tag(grenzen.Bis)
                 + " (" + EuerWirtschaftsjahrBereich.Herkunftssatz(aufloesung) + "). "
                 + "Angezeigt wird ausschließlich, was in der Tabelle steht; dieses Fenster "
                 + "rechnet nichts nach und schreibt nichts.";

@@ -1,6 +1,0 @@
-namespace BribeRio.SharedModels.Beleg;
-
-public enum DuplicateMatch
-{
-    BelegId = 1
-}
