@@ -20,7 +20,7 @@ public static class EuerRechner
         DateTime von,
         DateTime bis,
         Func<BelegModel, string>? textWahl = null)
-        => BerechneAusVorgaengen(EuerVorgangMapper.AusBelegen(belege, dateiNichtAnhaengen: false, textWahl: textWahl), von, bis);
+        => BerechneAusVorgaengen(EuerVorgangMapper.AusBelegen(belege, spiegelbelegeUeberspringen: false, textWahl: textWahl), von, bis);
 
     /// <summary>Rechnet aus EÜR-Vorgängen.</summary>
     public static EuerReport BerechneAusVorgaengen(IEnumerable<EuerVorgang> vorgaenge, DateTime von, DateTime bis)

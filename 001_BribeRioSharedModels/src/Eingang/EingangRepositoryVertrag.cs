@@ -69,7 +69,7 @@ public static class EingangRepositoryVertrag
         ArgumentNullException.ThrowIfNull(mutation);
         // The mutation's own rules are checked first, before it is compared against the active
         // company and the target.
-        EingangIdempotenzLogik.PruefeWorkflowMutation(mutation);
+        EingangIdempotenzLogik.PruefeWorkflowMutation(mutation, null);
 
         if (aktiveFirmaId <= 0)
             throw new InvalidOperationException("Es ist keine aktive Firma ausgewählt.");

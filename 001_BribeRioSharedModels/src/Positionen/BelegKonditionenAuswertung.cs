@@ -34,17 +34,17 @@ public static class BelegKonditionenAuswertung
             : (nettoPreise ? alle.Sum(p => p.GetNettoPreis) : alle.Sum(p => p.GetBruttoPreis));
 
         return new BelegKonditionen(
-            anteile: Anteile(alle, ergebnis),
-            anzahlPositionen: alle.Count,
-            rabattProzent: rabattProzent,
-            rabattBetrag: rabatt,
-            positionenBrutto: summe,
-            kundenRabattProzent,
-            anzahlMitEigenemRabatt: alle.Count(p => p.PositionRabattProzent > 0m),
-            versandBrutto: versand.Sum(p => p.GetBruttoPreis),
-            versandDienst: versand.Select(p => VersandPositionBuilder.DienstAus(p.Bezeichnung))
+            MwSt: Anteile(alle, ergebnis),
+            Positionen: alle.Count,
+            RabattProzent: rabattProzent,
+            RabattBetrag: rabatt,
+            Warenwert: summe,
+            KundenRabattProzent: kundenRabattProzent,
+            PositionenMitRabatt: alle.Count(p => p.PositionRabattProzent > 0m),
+            VersandBrutto: versand.Sum(p => p.GetBruttoPreis),
+            VersandDienst: versand.Select(p => VersandPositionBuilder.DienstAus(p.Bezeichnung))
                                   .FirstOrDefault(d => d is not null),
-            anzahlVersand: versand.Count);
+            Versandzeilen: versand.Count);
     }
 
     private static IReadOnlyList<MwStAnteil> Anteile(List<Produkt> echte, RechnungsBetragResultV2? ergebnis)

@@ -107,7 +107,7 @@ public static class PositionsWertRechner
 
         var ln = BribeRio.SharedModels.Calculation.InvoiceLineMapper.FromSnapshot(p, null);
         return new(
-            BribeRio.SharedModels.Calculation.BelegZeilenRechner.Berechne(ln, bruttoModus: true).Netto,
-            BribeRio.SharedModels.Calculation.BelegZeilenRechner.Berechne(ln, bruttoModus: false).Brutto);
+            BribeRio.SharedModels.Calculation.BelegZeilenRechner.Berechne(ln, nettoPreise: true).Netto,
+            BribeRio.SharedModels.Calculation.BelegZeilenRechner.Berechne(ln, nettoPreise: false).Brutto);
     }
 }

@@ -65,7 +65,7 @@ public static class ProduktVerkaufsPositionen
                 p.EinzelpreisBrutto,
                 p.RabattProzent,
                 p.UmsatzsteuerProzent,
-                preisproduktZeileBevorzugen: true);
+                nettoPreise: true);
 
             yield return new ProductPriceHistoryPointDto
             {

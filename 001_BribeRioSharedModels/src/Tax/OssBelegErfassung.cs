@@ -177,7 +177,7 @@ public static class OssBelegErfassung
     /// Die Registrierung, die fuer den Steuerzeitpunkt des Beleges gilt: die
     /// juengste an diesem Tag wirksame, sonst die erste der Liste.
     /// </summary>
-    private static OssRegistration? WirksameRegistrierung(
+    internal static OssRegistration? WirksameRegistrierung(
         OssKonfigurationsStand stand, DateTime? stichtag)
     {
         // Without a tax point the current date is used, which makes the result depend on the day

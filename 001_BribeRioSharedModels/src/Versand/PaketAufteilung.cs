@@ -64,7 +64,7 @@ public static class PaketAufteilung
             var p = relevant[0];
             return new PaketVorschlag(gewicht.Value, p.LaengeCm, p.BreiteCm, p.HoeheCm);
         }
-        return new PaketVorschlag(gewicht.Value);
+        return new PaketVorschlag(gewicht.Value, null, null, null);
     }
 
     /// <summary>

@@ -61,6 +61,6 @@ public static class ZahlungsartName
                 : new(ZahlungsartNamePruefung.GibtEsSchon, name, wert);
         }
 
-        return new(ZahlungsartNamePruefung.Gut, name, null);
+        return new(ZahlungsartNamePruefung.Ok, name, null);
     }
 }

@@ -9,7 +9,6 @@ namespace BribeRio.SharedModels.Zahlungsarten
         FertigAnderswo,
         IstAusgeblendet,
         GibtEsSchon,
-        Gut,
         Ok
     }
 }

@@ -205,7 +205,7 @@ namespace BribeRio.SharedModels.Zahlungsarten
                 return new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Gewaehlt, pruefung.VorhandenerWert);
 
             if (pruefung.Pruefung != ZahlungsartNamePruefung.Ok)
-                return new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt, pruefung: pruefung.Pruefung);
+                return new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt, Pruefung: pruefung.Pruefung);
 
             // The Id is generated once. A retry in AnlegenMitWiederholungAsync sends the same row
             // with the same Id.
@@ -237,7 +237,7 @@ namespace BribeRio.SharedModels.Zahlungsarten
                         new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Gewaehlt, noch.VorhandenerWert),
                     ZahlungsartNamePruefung.Ok =>
                         new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Konflikt),
-                    _ => new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt, pruefung: noch.Pruefung),
+                    _ => new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt, Pruefung: noch.Pruefung),
                 };
             }
             catch (ZahlungsartenNichtEingerichtetException)
@@ -387,7 +387,7 @@ namespace BribeRio.SharedModels.Zahlungsarten
             var anderen = stand.Zeilen.Where(z => z.Id != id).ToList();
             var pruefung = ZahlungsartName.Pruefe(neuerName, ZahlungsartKontext.Kunde, anderen);
             if (pruefung.Pruefung != ZahlungsartNamePruefung.Ok)
-                return new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt, pruefung: pruefung.Pruefung);
+                return new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt, Pruefung: pruefung.Pruefung);
 
             var alt = zeile.Name;
             var neu = pruefung.Name;
@@ -422,7 +422,7 @@ namespace BribeRio.SharedModels.Zahlungsarten
             {
                 // Inzwischen hat jemand einen Eintrag mit dem neuen Namen angelegt.
                 return new ZahlungsartErgebnis(ZahlungsartErgebnisArt.Abgelehnt,
-                    pruefung: ZahlungsartNamePruefung.GibtEsSchon);
+                    Pruefung: ZahlungsartNamePruefung.GibtEsSchon);
             }
         }
 

@@ -163,9 +163,9 @@ public static class InventurAbschlussPlaner
                 PositionId: p.Id,
                 LagerortId: p.LagerortId,
                 ProduktId: p.ProduktId,
-                Soll: p.SollMenge,
-                Ist: p.IstMenge!.Value,
-                Delta: InventurZaehlRegeln.Differenz(p)!.Value,
+                SollMenge: p.SollMenge,
+                IstMenge: p.IstMenge!.Value,
+                Differenz: InventurZaehlRegeln.Differenz(p)!.Value,
                 Grund: p.AbweichungsGrund ?? Enums.InventurAbweichungsGrund.SonstigeAbweichung,
                 Kommentar: p.Kommentar ?? ""))
             .ToList();

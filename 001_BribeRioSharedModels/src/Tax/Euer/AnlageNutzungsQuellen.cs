@@ -127,7 +127,7 @@ public static class AnlageNutzungsQuellen
                 Text = $"{anlage.Bezeichnung}: Gemischt genutzte Anlagen erfordern für die geprüften Jahresnutzungswerte einen vollständigen Kalenderjahresbericht. Für Teilzeiträume oder abweichende Wirtschaftsjahre fehlt eine geprüfte zeitliche Zuordnung.",
                 TaxCashFlowDate = bis.Date,
                 Herkunft = ZeitachsenHerkunft.Berechnung,
-                Periode = EuerPeriode.AusStichtag(bis.Date),
+                Periode = EuerPeriode.AusStichtag(bis.Date, 1),
                 IstUnbar = true,
                 Komponenten =
                 [

@@ -253,7 +253,7 @@ public static class AnlagegutVorschlagBauer
 				{
 					return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 				}
-				VorsteuerAufteilungErgebnis vorsteuerAufteilungErgebnis = VorsteuerAufteilung.Berechne(num, num3, num2, b.BetrieblicherAnteilProzent, b.VorsteuerAbzugBetrieblichProzent, b.SteuerlicheAngabenNachweis, nutzungNachvollziehbar: true, b.VorsteuerIstSonstigeLeistung);
+				VorsteuerAufteilungErgebnis vorsteuerAufteilungErgebnis = VorsteuerAufteilung.Berechne(num, num3, num2, b.BetrieblicherAnteilProzent, b.VorsteuerAbzugBetrieblichProzent, b.SteuerlicheAngabenNachweis, vorsteuerAbziehbar: true, b.VorsteuerIstSonstigeLeistung);
 				// Business cost below net means the split cannot be used as acquisition cost.
 				if (vorsteuerAufteilungErgebnis.BetrieblicheKosten < num)
 				{

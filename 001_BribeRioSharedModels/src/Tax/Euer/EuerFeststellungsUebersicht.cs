@@ -136,43 +136,43 @@ namespace BribeRio.SharedModels.Tax.Euer
                 Nummer = Zahl(f.Id),
                 Wirtschaftsjahr = Zahl(f.Wirtschaftsjahr),
                 Zeitraum = Tag(f.ZeitraumVon) + " bis " + Tag(f.ZeitraumBis),
-            };
 
-            zeile.ErstelltVon = string.IsNullOrWhiteSpace(f.ErstelltVon)
-                ? "unbekannt"
-                : f.ErstelltVon.Trim();
-            // An unset timestamp equals DateTime's default value. It is shown as text rather than
-            // as 01.01.0001.
-            zeile.ErstelltAm = f.ErstelltAm == default
-                ? "ohne Zeitpunkt"
-                : Tag(f.ErstelltAm);
-            zeile.RegelVersion = string.IsNullOrWhiteSpace(f.RegelVersion)
-                ? NichtFestgehalten
-                : f.RegelVersion.Trim();
-            // The short form is for the column only. RegelstandVoll keeps the full trimmed value
-            // for proof views; a null value becomes an empty string there but "nicht festgehalten"
-            // in the short form.
-            zeile.Regelstand = Gekuerzt(f.RegelstandFingerabdruck);
-            zeile.RegelstandVoll = (f.RegelstandFingerabdruck ?? string.Empty).Trim();
-            zeile.Wirtschaftsjahresbeginn = Beginnsatz(f);
-            // Null ids stay visibly "nicht festgehalten" instead of being shown as 0.
-            zeile.UmsatzsteuerstatusZeile = f.UmsatzsteuerstatusId.HasValue
-                ? Zahl(f.UmsatzsteuerstatusId.Value)
-                : NichtFestgehalten;
-            zeile.WirtschaftsjahrZeile = f.WirtschaftsjahrId.HasValue
-                ? Zahl(f.WirtschaftsjahrId.Value)
-                : NichtFestgehalten;
-            zeile.Anlass = string.IsNullOrWhiteSpace(f.Anlass)
-                ? "kein Anlass festgehalten"
-                : f.Anlass.Trim();
-            // The chain sentence receives the same period flag that is stored on the row, so text
-            // and flag cannot disagree.
-            zeile.Kette = Kettensatz(f, nachfolger, bekannteIds, erklaertDenZeitraum, gefragtVon, gefragtBis);
-            zeile.ErklaertDenGefragtenZeitraum = erklaertDenZeitraum;
-            // This must use the same test as the chain sentence, so that IstUeberholt is true
-            // exactly when the text says "Überholt".
-            zeile.IstUeberholt = nachfolger != null && nachfolger.Count > 0;
-            zeile.Grundlagen = Grundlagenzeilen(f.Id, grundlagen);
+                ErstelltVon = string.IsNullOrWhiteSpace(f.ErstelltVon)
+                    ? "unbekannt"
+                    : f.ErstelltVon.Trim(),
+                // An unset timestamp equals DateTime's default value. It is shown as text rather than
+                // as 01.01.0001.
+                ErstelltAm = f.ErstelltAm == default
+                    ? "ohne Zeitpunkt"
+                    : Tag(f.ErstelltAm),
+                RegelVersion = string.IsNullOrWhiteSpace(f.RegelVersion)
+                    ? NichtFestgehalten
+                    : f.RegelVersion.Trim(),
+                // The short form is for the column only. RegelstandVoll keeps the full trimmed value
+                // for proof views; a null value becomes an empty string there but "nicht festgehalten"
+                // in the short form.
+                Regelstand = Gekuerzt(f.RegelstandFingerabdruck),
+                RegelstandVoll = (f.RegelstandFingerabdruck ?? string.Empty).Trim(),
+                Wirtschaftsjahresbeginn = Beginnsatz(f),
+                // Null ids stay visibly "nicht festgehalten" instead of being shown as 0.
+                UmsatzsteuerstatusZeile = f.UmsatzsteuerstatusId.HasValue
+                    ? Zahl(f.UmsatzsteuerstatusId.Value)
+                    : NichtFestgehalten,
+                WirtschaftsjahrZeile = f.WirtschaftsjahrId.HasValue
+                    ? Zahl(f.WirtschaftsjahrId.Value)
+                    : NichtFestgehalten,
+                Anlass = string.IsNullOrWhiteSpace(f.Anlass)
+                    ? "kein Anlass festgehalten"
+                    : f.Anlass.Trim(),
+                // The chain sentence receives the same period flag that is stored on the row, so text
+                // and flag cannot disagree.
+                Kette = Kettensatz(f, nachfolger, bekannteIds, erklaertDenZeitraum, gefragtVon, gefragtBis),
+                ErklaertDenGefragtenZeitraum = erklaertDenZeitraum,
+                // This must use the same test as the chain sentence, so that IstUeberholt is true
+                // exactly when the text says "Überholt".
+                IstUeberholt = nachfolger != null && nachfolger.Count > 0,
+                Grundlagen = Grundlagenzeilen(f.Id, grundlagen),
+            };
             return zeile;
         }
 

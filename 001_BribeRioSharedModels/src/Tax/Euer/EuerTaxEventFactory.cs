@@ -444,7 +444,7 @@ public static class EuerTaxEventFactory
                         betrieblicherAnteil,
                         vorsteuerAbzugBetrieblich,
                         nachweis,
-                        regelbesteuert: status != UmsatzsteuerStatusArt.Kleinunternehmer,
+                        vorsteuerAbziehbar: status != UmsatzsteuerStatusArt.Kleinunternehmer,
                         istSonstigeLeistung);
                     // A registered asset is not profit-relevant at payment, because it is spread
                     // over its useful life. A small business uses the gross-cost wording.

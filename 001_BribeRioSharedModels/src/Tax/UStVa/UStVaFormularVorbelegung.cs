@@ -465,7 +465,7 @@ public static class UStVaFormularVorbelegung
         fehler = null;
         List<Gruppe> gruppen = snapshot?.TaxBreakdown is { Count: > 0 } ? snapshot.TaxBreakdown.Select(g => new Gruppe(g.TaxRate, g.TotalNetAmount, g.TotalVatAmount, g.TotalGrossAmount, g.Category)).ToList() : [];
         if (gruppen.Count == 0 && b.EntryLines is { Count: > 0 })
-            gruppen = b.EntryLines.GroupBy(l => l.UstProzent).Select(g => { decimal nettoSumme = g.Sum(l => l.Netto), st = g.Sum(l => l.Ust), brutto = g.Sum(l => l.Brutto), spielraum = g.Where(BelegZeilenBetrag.HatUstLautBeleg).Sum(l => BelegZeilenBetrag.UstLautBelegSpielraum(decimal.Round(l.Netto * l.UstProzent / 100m, 2, MidpointRounding.AwayFromZero))); return new Gruppe(g.Key, nettoSumme, st, brutto, Spielraum: spielraum); }).ToList();
+            gruppen = b.EntryLines.GroupBy(l => l.UstProzent).Select(g => { decimal nettoSumme = g.Sum(l => l.Netto), st = g.Sum(l => l.Ust), brutto = g.Sum(l => l.Brutto), spielraum = g.Where(Buchhaltung.BelegZeilenBetrag.HatUstLautBeleg).Sum(l => Buchhaltung.BelegZeilenBetrag.UstLautBelegSpielraum(decimal.Round(l.Netto * l.UstProzent / 100m, 2, MidpointRounding.AwayFromZero))); return new Gruppe(g.Key, nettoSumme, st, brutto, Spielraum: spielraum); }).ToList();
         if (gruppen.Count == 0)
         {
             // No average rate is derived from header amounts when the rate is unknown.

@@ -212,16 +212,16 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
             }
 
             return new InventurKennzahlen(
-                plaetzeGesamt: plaetze.Count,
-                plaetzeFreigegeben: plaetze.Count(p => p.IstFreigegeben),
-                plaetzeNichtBegonnen: plaetze.Count(p => p.IstNichtBegonnen),
-                plaetzeAbgeschlossen: plaetze.Count(p => p.IstAbgeschlossen),
-                positionenGesamt: plaetze.Sum(p => p.PositionenGesamt),
-                gezaehlt: plaetze.Sum(p => p.Gezaehlt),
-                geprueft: plaetze.Sum(p => p.Geprueft),
-                abweichungen: plaetze.Sum(p => p.Abweichungen),
-                offeneUngeklaert: offen,
-                nachzaehlenGesamt: nachzaehlen);
+                PlaetzeGesamt: plaetze.Count,
+                PlaetzeFreigegeben: plaetze.Count(p => p.IstFreigegeben),
+                PlaetzeNichtBegonnen: plaetze.Count(p => p.IstNichtBegonnen),
+                PlaetzeAbgeschlossen: plaetze.Count(p => p.IstAbgeschlossen),
+                PositionenGesamt: plaetze.Sum(p => p.PositionenGesamt),
+                Gezaehlt: plaetze.Sum(p => p.Gezaehlt),
+                Geprueft: plaetze.Sum(p => p.Geprueft),
+                Abweichungen: plaetze.Sum(p => p.Abweichungen),
+                Ungeklaert: offen,
+                OffeneNachzaehlungen: nachzaehlen);
         }
     }
 }

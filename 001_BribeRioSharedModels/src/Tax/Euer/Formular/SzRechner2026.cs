@@ -31,13 +31,13 @@ public static class SzRechner2026
         if (!s.JahresdatenVollstaendig) Fehler("SzJahresdaten", "Sämtliche Darlehen, gezahlten Zinsen und Erstattungen des Jahres vollständig prüfen und bestätigen.");
         if (!s.QuellenabgleichBestaetigt) Fehler("SzQuellenabgleich", "Darlehensvaluta, Tilgung und Zinsen mit den unveränderten Jahresquellen abgleichen und bestätigen.");
 
-        bool vortragOk = s.Vortragsjahr is >= 1998 and <= jahr - 1
+        bool vortragOk = s.Vortragsjahr >= 1998 && s.Vortragsjahr <= jahr - 1
             && Geld(s.VortragUeberUnterentnahmen, true) && Geld(s.VortragEntnahmen) && Geld(s.VortragEinlagen)
             && s.VortraegeGeprueft && !string.IsNullOrWhiteSpace(s.VortragsNachweis);
         if (s.Vortragsjahr == 1998 && !(s.VortragUeberUnterentnahmen == 0m && s.VortragEntnahmen == 0m && s.VortragEinlagen == 0m)) vortragOk = false;
         if (!vortragOk) Fehler("SzVortrag", "Für den bestätigten Schlussstand 1998 bis 2025 alle drei Vortragswerte und den Nachweis angeben. Entnahmen/Einlagen dürfen nicht negativ sein; der Anfang der Rechnung zum 01.01.1999 ist ausdrücklich null.");
         var alleJahre = s.Vorjahre.OrderBy(v => v.Jahr).ToArray();
-        bool foldenJahre = s.Vortragsjahr is >= 1998 and <= jahr - 1
+        bool foldenJahre = s.Vortragsjahr >= 1998 && s.Vortragsjahr <= jahr - 1
             && alleJahre.Length == jahr - s.Vortragsjahr - 1
             && alleJahre.Select(v => v.Jahr).SequenceEqual(Enumerable.Range(s.Vortragsjahr + 1, jahr - s.Vortragsjahr - 1));
         if (!foldenJahre) Fehler("SzVorjahreFolge", "Die ergänzten Vorjahre müssen lückenlos und genau einmal auf den bestätigten Vortrag folgen und mit 2025 enden.");

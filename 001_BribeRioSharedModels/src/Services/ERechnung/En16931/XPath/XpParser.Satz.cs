@@ -123,14 +123,14 @@ internal sealed partial class XpParser
             && this.Jetzt.Wert is "=" or "!=" or "<" or "<=" or ">" or ">=")
         {
             var op = this.Weiter().Wert;
-            return new XpVergleich(links, op, this.Summe(), mengenbasiert: true);
+            return new XpVergleich(links, op, this.Summe(), allgemein: true);
         }
         // The word operators map to the same symbols. Only `mengenbasiert` separates value
         // comparison from general comparison.
         if (this.Jetzt.Art == XpTokenArt.Name && WertOps.TryGetValue(this.Jetzt.Wert, out var wertOp))
         {
             this._i++;
-            return new XpVergleich(links, wertOp, this.Summe(), mengenbasiert: false);
+            return new XpVergleich(links, wertOp, this.Summe(), allgemein: false);
         }
         return links;
     }
