@@ -62,9 +62,10 @@ namespace BribeRio.SharedModels.Services
     {
     }
 
-    /// <summary>Der Bericht eines Nachtrag-Laufs.</summary>
+    /// <summary>Der Bericht eines Nachtrag-Laufs: die Laufzeile mit ihren Zählern.</summary>
     public sealed class E2aLaufBericht
     {
+        public E2aLaufZeile Lauf { get; init; }
     }
 
     /// <summary>
