@@ -31,7 +31,7 @@ namespace BribeRio.SharedModels.Suche
             var f when f > BelegSuchFeld.KundeInterneNummer && f < BelegSuchFeld.PosArtikelNummer => BelegFundBereich.Lieferadresse,
             var f when f >= BelegSuchFeld.PosArtikelNummer && f <= BelegSuchFeld.PosSteuersatz => BelegFundBereich.Position,
             var f when f >= BelegSuchFeld.Anrede && f <= BelegSuchFeld.Schlusstext => BelegFundBereich.Text,
-            var f when f == BelegSuchFeld.Sendungsnummer || f == BelegSuchFeld.Versandart => BelegFundBereich.Versand,
+            var f when f == BelegSuchFeld.Sendungsnummer || f == BelegSuchFeld.Versanddienst => BelegFundBereich.Versand,
             BelegSuchFeld.VerknuepfterBeleg => BelegFundBereich.Verknuepfung,
             _ => BelegFundBereich.BetragDatum
         };
