@@ -71,10 +71,6 @@ namespace BribeRio.Database
         Task<bool> UpdateMahnstoppBemerkungAsync(int kundeId, string? bemerkung)
             => Task.FromException<bool>(
                 new NotSupportedException("UpdateMahnstoppBemerkungAsync wird von dieser Datenbank nicht unterstuetzt."));
-
-        Task<Kunde> GetKundeByIdAsync(int id);
-
-        Task<List<KundeLieferadresse>> GetLieferadressenAsync(int kundeId);
     }
     /// <summary>
     /// GetDienstleistungsIdsAsync faults with NotSupportedException when awaited unless overridden.
@@ -183,8 +179,6 @@ namespace BribeRio.Database
         // Alle nicht leeren Artikelnummern, z. B. für den Duplikats-Check.
         async Task<List<string>> GetArtikelNummernAsync()
             => (await GetProdukteByColumnAsync("ArtikelNr")).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
-
-        Task<Produkt> GetProduktByIdAsync(int id);
     }
     /// <summary>
     /// UpdateKundengruppenAsync and UpdateCommunityKiAsync fault with NotSupportedException by

@@ -5,7 +5,6 @@ using BribeRio.SharedModels.Statistik;
 using BribeRio.SharedModels.Licensing;
 using BribeRio.SharedModels.Services;
 using BribeRio.SharedModels.Dokumente;
-using BribeRio.Database.SqlRepository;
 
 namespace BribeRio.Database
 {
@@ -180,17 +179,5 @@ namespace BribeRio.Database
         /// <summary>Nicht stornierte Zahlungseingänge eines Zeitraums für Belegarten (BZE-Wiederversand-Sondierung).</summary>
         Task<List<ZahlungseingangModel>> GetZahlungseingaengeZuBelegartImZeitraumAsync(string dokumentTyp, DateTime von, DateTime bisExklusiv);
         #endregion
-
-
-        /// <summary>
-        /// Liefert ein Dokument mit der gegebenen Id oder <c>null</c>, falls es
-        /// nicht existiert. Im Gegensatz zu <see cref="GetDokumenteAsync"/> lädt
-        /// diese Methode nur den einen Datensatz – wichtig für Aufrufer, die per
-        /// Id gezielt einen einzelnen Dokument-Eintrag brauchen.
-        /// </summary>
-        public Task<Dokument> GetDokumentByIdAsync(int id);
-
-        public Task UpdateTrackingNummerAsync(int dokumentId, string trackingNummer);
-        public Task UpdateAuftragStatusAsync(int dokumentId, int neuerStatus);
     }
 }
