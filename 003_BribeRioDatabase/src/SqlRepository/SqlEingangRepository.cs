@@ -3,7 +3,7 @@ using System.Data;
 using System.Reflection;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
-using BribeRio.Database.SqlModels;
+using BribeRio.Database;
 using BribeRio.SharedModels.Eingang;
 
 namespace BribeRio.Database.SqlRepository;
