@@ -163,7 +163,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
                     .Filter("faellig_am_utc", Operator.GreaterThanOrEqual, Iso(filter.HeuteVonUtc!.Value))
                     .Filter("faellig_am_utc", Operator.LessThan, Iso(filter.MorgenVonUtc!.Value));
                 break;
-            case ServiceanfrageListenart.CockpitUeberfaellig:
+            case ServiceanfrageListenart.Ueberfaellig:
                 query = query.Filter("status", Operator.In, offen)
                     .Filter("faellig_am_utc", Operator.LessThan, Iso(filter.HeuteVonUtc!.Value));
                 break;
@@ -171,7 +171,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
                 query = query.Filter("status", Operator.In, offen)
                     .Filter("wiedervorlage_am_utc", Operator.LessThanOrEqual, Iso(filter.JetztUtc!.Value));
                 break;
-            case ServiceanfrageListenart.CockpitErinnerungZweite:
+            case ServiceanfrageListenart.ZweiteErinnerungFaellig:
                 query = query.Filter("status", Operator.In, new List<object> { 30, 40, 45 })
                     .Filter("geaendert_am_utc", Operator.LessThan, Iso(filter.ZweiteErinnerungStichtagExklusivUtc!.Value));
                 break;
@@ -227,7 +227,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.ServiceanfrageAnlegen,
+            EingangOperationTyp.ServiceanfrageErstellen,
             EingangHistorieObjektTyp.Serviceanfrage));
         payload["p_payload"] = ServiceanfragePayload(anfrage);
         // This operation always sends no employee id. The RPC receives
@@ -255,7 +255,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.ServiceanfrageAktualisieren,
+            EingangOperationTyp.ServiceanfrageAendern,
             EingangHistorieObjektTyp.Serviceanfrage,
             anfrage.Id));
         payload["p_serviceanfrage_id"] = anfrage.Id;
@@ -295,7 +295,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             {
                 (int)EingangserwartungStatus.Angekuendigt,
                 (int)EingangserwartungStatus.Unterwegs,
-                (int)EingangserwartungStatus.Teilweise
+                (int)EingangserwartungStatus.TeilweiseEingetroffen
             });
         if (!string.IsNullOrWhiteSpace(filter.Suchtext))
         {
@@ -346,7 +346,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangserwartungAnlegen,
+            EingangOperationTyp.EingangserwartungErstellen,
             EingangHistorieObjektTyp.Eingangserwartung));
         payload["p_payload"] = ErwartungAddPayload(erwartung);
         payload["p_erstellt_von_mitarbeiter_id"] = null;
@@ -372,7 +372,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangserwartungAktualisieren,
+            EingangOperationTyp.EingangserwartungAendern,
             EingangHistorieObjektTyp.Eingangserwartung,
             erwartung.Id));
         payload["p_eingangserwartung_id"] = erwartung.Id;
@@ -525,7 +525,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangAnlegen,
+            EingangOperationTyp.EingangErfassen,
             EingangHistorieObjektTyp.Eingangsvorgang));
         payload["p_payload"] = EingangPayload(request.Vorgang);
         payload["p_positionen"] = request.Positionen.Select(PositionPayload).ToArray();
@@ -553,7 +553,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangAktualisieren,
+            EingangOperationTyp.EingangAendern,
             EingangHistorieObjektTyp.Eingangsvorgang,
             eingang.Id));
         payload["p_eingangsvorgang_id"] = eingang.Id;
@@ -713,7 +713,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangspositionZustand,
+            EingangOperationTyp.PositionZustandSetzen,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId));
         payload["p_eingangsposition_id"] = request.EingangspositionId;
@@ -766,7 +766,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangspositionWerkstattuebergabe,
+            EingangOperationTyp.AnWerkstattUebergeben,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId));
         payload["p_eingangsposition_id"] = request.EingangspositionId;
@@ -952,7 +952,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.AnhangEntfernen,
+            EingangOperationTyp.AnhangLoeschen,
             EingangHistorieObjektTyp.Anhang,
             anhangId));
         payload["p_eingangsanhang_id"] = anhangId;

@@ -191,7 +191,7 @@ public sealed class FallRepositorySupabase : IFallRepository
     /// <summary>Die falsche Bezugsart trifft die CHECK-Constraint sonst erst auf dem Server.</summary>
     private static void PruefeAnlage(FallAnlageRequest request)
     {
-        if (request.Richtung == ReklamationRichtung.Lieferant)
+        if (request.Richtung == ReklamationRichtung.GegenLieferant)
         {
             if (!request.LieferantId.HasValue || request.LieferantId.Value <= 0)
                 throw new InvalidOperationException(

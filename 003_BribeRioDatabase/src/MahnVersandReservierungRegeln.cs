@@ -55,7 +55,7 @@ internal static class MahnVersandReservierungRegeln
         MahnVersandReservierung stand) => lage switch
     {
         Lage.Eigene => new(MahnVersandReservierungArt.Eigene, stand),
-        Lage.Versendet => new(MahnVersandReservierungArt.Versendet, stand),
+        Lage.Versendet => new(MahnVersandReservierungArt.SchonVersendet, stand),
         Lage.Belegt => new(MahnVersandReservierungArt.Belegt, stand),
         _ => throw new ArgumentOutOfRangeException(nameof(lage), lage, "Eine freie Reservierung wird erst geschrieben.")
     };

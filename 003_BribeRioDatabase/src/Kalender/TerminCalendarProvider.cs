@@ -219,7 +219,7 @@ namespace BribeRio.Database.Kalender
             }
             else if (t.KundeId.HasValue)
             {
-                typ  = CalendarEventTyp.KundenTermin;
+                typ  = CalendarEventTyp.Kundentermin;
                 icon = "AccountOutline";
             }
 

@@ -140,7 +140,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         IEnumerable<LagerOrt>? alle = await _repo.GetLagerorteAsync(firmaId);
         // Null entries and archived storage locations are filtered out, so archived places are
         // never offered for selection.
-        var orte = (alle ?? Array.Empty<LagerOrt>()).Where(o => o != null && o.LagerplatzStatusEnum != LagerplatzStatus.Archived).ToList();
+        var orte = (alle ?? Array.Empty<LagerOrt>()).Where(o => o != null && o.LagerplatzStatusEnum != LagerplatzStatus.Archiviert).ToList();
         var erwartet = await _repo.GetInventurPositionenJeLagerortAsync(firmaId) ?? new Dictionary<int, int>();
         return new InventurUmfangAuswahl(orte, erwartet);
     }
@@ -152,7 +152,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         if (anlage == null) throw new ArgumentNullException(nameof(anlage));
         // The role check runs before any input check, so a user without permission gets a
         // permission error even when the input is invalid.
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Inventur-Kampagne anlegen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Inventur-Kampagne anlegen");
 
         var bezeichnung = (anlage.Bezeichnung ?? "").Trim();
         if (bezeichnung.Length == 0) throw new InventurAblaufException("Bitte eine Bezeichnung für die Inventur angeben.");
@@ -217,7 +217,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task UmfangHinzufuegenAsync(int kampagneId, IEnumerable<int> lagerortIds)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Umfang der Inventur-Kampagne ändern");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Umfang der Inventur-Kampagne ändern");
         var kampagne = await LadeKampagneAsync(kampagneId);
         // Only the campaign's status machine decides whether the scope may still change. Neither
         // the scope nor any sessions are consulted for this.
@@ -240,7 +240,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task UmfangEntfernenAsync(int kampagneId, IEnumerable<int> lagerortIds)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Umfang der Inventur-Kampagne ändern");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Umfang der Inventur-Kampagne ändern");
         PruefeSchritt(await LadeKampagneAsync(kampagneId), InventurKampagneSchritt.UmfangAendern);
         var ids = (lagerortIds ?? Enumerable.Empty<int>()).Distinct().ToList();
         if (ids.Count == 0) return;
@@ -305,7 +305,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     public async Task<InventurFreigabeErgebnis> FreigebenAsync(int kampagneId, IEnumerable<int> lagerortIds,
         IProgress<int>? fortschritt = null)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Lagerplätze der Inventur-Kampagne freigeben");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Lagerplätze der Inventur-Kampagne freigeben");
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Freigeben);
         var plan = await PlaneAsync(kampagne, lagerortIds);
@@ -411,7 +411,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task EinzelinventurUebernehmenAsync(int kampagneId, int inventurId)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Einzelinventur in die Kampagne übernehmen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Einzelinventur in die Kampagne übernehmen");
         var kampagne = await LadeKampagneAsync(kampagneId);
         // Taking over a single count is allowed in the same statuses as releasing places.
         PruefeSchritt(kampagne, InventurKampagneSchritt.Freigeben);
@@ -683,7 +683,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     private async Task<InventurKampagne> ZustaendigkeitAendernAsync(int kampagneId, string aktion)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, aktion);
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, aktion);
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Zustaendigkeiten);
         return kampagne;
@@ -797,7 +797,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     public async Task<InventurFreigabeErgebnis> ErneutZaehlenAsync(int kampagneId, IEnumerable<int> lagerortIds,
         IProgress<int>? fortschritt = null)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Lagerplätze der Inventur-Kampagne erneut zählen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Lagerplätze der Inventur-Kampagne erneut zählen");
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Freigeben);
         // erneutZaehlen=true lets the planner create new sessions for places that were already
@@ -940,7 +940,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     public async Task<InventurCloudSendeErgebnis> AnZaehlgeraeteSendenAsync(int kampagneId,
         IEnumerable<int>? lagerortIds = null, IProgress<int>? fortschritt = null)
     {
-        VerlangeRolle(LagerRolle.TeamLeader, InventurRecht.InventurErstellen, "Zählbögen an die Zählgeräte senden");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Zählbögen an die Zählgeräte senden");
         var stand = await KampagneLadenAsync(kampagneId);
         var kampagne = stand.Kampagne;
         // Sending is allowed in the same statuses as releasing, and the status is checked before
@@ -1051,7 +1051,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     private static string Beschreibe(LagerRolle rolle) => rolle switch
     {
         LagerRolle.Mitarbeiter => "Lager-Mitarbeiter",
-        LagerRolle.TeamLeader => "Teamleiter",
+        LagerRolle.Teamleiter => "Teamleiter",
         LagerRolle.Admin => "Administrator",
         _ => rolle.ToString(),
     };
@@ -1084,7 +1084,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         if (unbekannt.Count > 0)
             throw new InventurAblaufException("Diese Lagerplätze gibt es nicht: " + string.Join(", ", unbekannt), unbekannt);
         // Every id is known at this point, so indexing into orte cannot fail.
-        var archiviert = ids.Where(id => orte[id].LagerplatzStatusEnum == LagerplatzStatus.Archived).Select(id => orte[id].DisplayName).ToList();
+        var archiviert = ids.Where(id => orte[id].LagerplatzStatusEnum == LagerplatzStatus.Archiviert).Select(id => orte[id].DisplayName).ToList();
         if (archiviert.Count > 0)
             throw new InventurAblaufException("Archivierte Lagerplätze können nicht inventiert werden: " + string.Join(", ", archiviert), archiviert);
     }

@@ -48,7 +48,7 @@ public sealed class InventurService
         _benutzerId = benutzerIdProvider ?? throw new ArgumentNullException(nameof(benutzerIdProvider));
         _benutzerName = benutzerNameProvider ?? (() => "");
         // Without a role provider every caller counts as Administrator and passes all role checks.
-        _rolle = rolleProvider ?? (() => LagerRolle.Administrator);
+        _rolle = rolleProvider ?? (() => LagerRolle.Admin);
         _jetztUtc = jetztUtcProvider ?? (() => DateTime.UtcNow);
         _produktLader = produktLader;
         _preisLader = preisLader;
@@ -79,7 +79,7 @@ public sealed class InventurService
     {
         LagerRolle.Lager => "Lager-Mitarbeiter",
         LagerRolle.Teamleiter => "Teamleiter",
-        LagerRolle.Administrator => "Administrator",
+        LagerRolle.Admin => "Administrator",
         _ => rolle.ToString()
     };
 
@@ -103,7 +103,7 @@ public sealed class InventurService
     /// </summary>
     public async Task<InventurStartErgebnis> AnlegenAsync(
         int lagerortId,
-        InventurTyp typ = InventurTyp.Stichtag,
+        InventurTyp typ = InventurTyp.Stichtagsinventur,
         DateTime? stichtag = null,
         string bemerkung = "",
         bool blindzaehlung = true,
@@ -222,7 +222,7 @@ public sealed class InventurService
     /// <summary>Komfort: anlegen und gleich starten.</summary>
     public async Task<InventurStartErgebnis> AnlegenUndStartenAsync(
         int lagerortId,
-        InventurTyp typ = InventurTyp.Stichtag,
+        InventurTyp typ = InventurTyp.Stichtagsinventur,
         DateTime? stichtag = null,
         string bemerkung = "",
         bool blindzaehlung = true,
@@ -990,11 +990,11 @@ public sealed class InventurService
             throw new InventurAblaufException(
                 "Die Inventur kann noch nicht zur Prüfung gegeben werden.", hindernisse);
 
-        inventur.Status = InventurStatus.ZurPruefungFreigegeben;
+        inventur.Status = InventurStatus.ZurPruefung;
         inventur.ZurPruefungAm = _jetztUtc();
         await _repo.UpdateInventurAsync(inventur);
         await ProtokolliereAsync(inventur.LagerortId, null,
-            LagerplatzHistorieAktion.InventurZurPruefungFreigegeben,
+            LagerplatzHistorieAktion.InventurZurPruefung,
             platzLeer
                 ? "Inventur " + inventur.Anzeige
                   + " zur Prüfung freigegeben – Lagerplatz leer bestätigt (keine Positionen)"
@@ -1104,7 +1104,7 @@ public sealed class InventurService
     /// </summary>
     public async Task<InventurAbschlussErgebnis> AbschliessenAsync(int inventurId)
     {
-        VerlangeRolle(LagerRolle.Administrator, InventurRecht.Abschluss, "Inventur abschließen");
+        VerlangeRolle(LagerRolle.Admin, InventurRecht.Abschluss, "Inventur abschließen");
         // Cleared first so the result carries only this closing's side errors.
         _begleitfehler.Clear();
 
@@ -1254,7 +1254,7 @@ public sealed class InventurService
     /// </summary>
     public async Task<LagerplatzInventur> StornierenAsync(int inventurId, string? grund = null)
     {
-        VerlangeRolle(LagerRolle.Administrator, InventurRecht.Stornieren, "Inventur stornieren");
+        VerlangeRolle(LagerRolle.Admin, InventurRecht.Stornieren, "Inventur stornieren");
 
         var inventur = await LadeAsync(inventurId);
         var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Stornieren);

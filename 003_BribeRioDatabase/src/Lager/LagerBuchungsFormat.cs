@@ -79,8 +79,8 @@ internal static class LagerBuchungsFormat
 		// for Ausgang, any for Korrektur.
 		return (((LagerbewegungTyp)bewegung.BewegungTyp), bewegung.MengeDelta) switch
 		{
-			(LagerbewegungTyp.Eingang, > 0) => "ein",
-			(LagerbewegungTyp.Ausgang, < 0) => "aus",
+			(LagerbewegungTyp.Wareneingang, > 0) => "ein",
+			(LagerbewegungTyp.Warenausgang, < 0) => "aus",
 			(LagerbewegungTyp.Umbuchung, > 0) => "um",
 			(LagerbewegungTyp.Korrektur, _) => "kor",
 			_ => throw new InvalidOperationException("Ungültiger Typ oder Mengenrichtung der atomaren Lagerbuchung."),

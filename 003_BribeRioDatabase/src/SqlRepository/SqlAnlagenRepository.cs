@@ -163,7 +163,7 @@ ORDER BY afa_beginn, id;";
             // Without the table there is nothing to update, and the caller sees the same result as
             // for a stale row.
             if (stand == TabellenStand.Fehlt)
-                return AnlagegutAenderungsStand.NichtAktuell;
+                return AnlagegutAenderungsStand.InzwischenGeaendert;
             var ohne350 = stand == TabellenStand.Ohne350;
 
             using var cmd = con.CreateCommand();
@@ -180,7 +180,7 @@ ORDER BY afa_beginn, id;";
             var zahl = await cmd.ExecuteNonQueryAsync();
             // Zero rows means the row was changed since reading, deleted, or belongs to another
             // company. These cases are not told apart and all report NichtAktuell.
-            return zahl == 1 ? AnlagegutAenderungsStand.Geaendert : AnlagegutAenderungsStand.NichtAktuell;
+            return zahl == 1 ? AnlagegutAenderungsStand.Geschrieben : AnlagegutAenderungsStand.InzwischenGeaendert;
         }
 
         /// <summary>Der SET-Teil der UPDATE-Anweisung für die Ursprungsspalten.</summary>

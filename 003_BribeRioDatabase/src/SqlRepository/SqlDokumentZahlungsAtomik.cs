@@ -53,7 +53,7 @@ public sealed class SqlDokumentZahlungsAtomik : IDokumentAnlageAtomik, IDokument
             // Firm and user always come from the checked state, whatever the caller set.
             zahlung.FirmaId=stand.FirmaId;zahlung.UserId=userId;
             using var cmd=con.CreateCommand();cmd.Transaction=tx;
-            if(mutation.Art==ZahlungsAenderung.Neu)
+            if(mutation.Art==ZahlungsAenderung.Anlage)
             {
                 var plan=await builder.BuildInsertAsync<ZahlungseingangModel>(con,"eingangbuch_Zahlungseingaenge",tx);
                 cmd.CommandText=plan.Sql;plan.FillParams(cmd,zahlung,ctx);
@@ -64,7 +64,7 @@ public sealed class SqlDokumentZahlungsAtomik : IDokumentAnlageAtomik, IDokument
             }
             // Changes and deletes are allowed only for payments that were in the locked state.
             if(!aktuell.Zahlungen.Any(a=>a.Id==zahlung.Id))throw new InvalidOperationException("Zahlung ist nicht im geschützten Stand.");
-            if(mutation.Art==ZahlungsAenderung.Geaendert)
+            if(mutation.Art==ZahlungsAenderung.Aenderung)
             {
                 var plan=await builder.BuildUpdateAsync<ZahlungseingangModel>(con,"eingangbuch_Zahlungseingaenge","id","firma_id",tx);
                 cmd.CommandText=plan.Sql;plan.FillParams(cmd,zahlung,ctx,zahlung.Id);

@@ -551,7 +551,7 @@ WHERE firma_id = @firma_id" + string.Format(filter, "") + (orderBy == null ? "" 
                 // Any kind other than Loeschung or Update is mirrored as a new payment.
                 if (mutation.Art == ZahlungsAenderung.Loeschung)
                     await _spiegel.SpiegleLoeschungAsync(mutation.Zahlung.Id);
-                else if (mutation.Art == ZahlungsAenderung.Update)
+                else if (mutation.Art == ZahlungsAenderung.Aenderung)
                     await _spiegel.SpiegleAenderungAsync(mutation.Zahlung);
                 else
                     await _spiegel.SpiegleAnlageAsync(mutation.Zahlung);

@@ -216,7 +216,7 @@ ORDER BY geaendert_am_utc DESC, id DESC;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.ServiceanfrageAnlegen);
+            EingangOperationTyp.ServiceanfrageErstellen);
 
         return await SchreibeEinzelAsync<Serviceanfrage>(
             "dbo.EingangServiceanfrageCreate",
@@ -246,7 +246,7 @@ ORDER BY geaendert_am_utc DESC, id DESC;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.ServiceanfrageAktualisieren,
+            EingangOperationTyp.ServiceanfrageAendern,
             objektId: anfrage.Id);
 
         return await SchreibeEinzelAsync<Serviceanfrage>(
@@ -333,7 +333,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.ErwartungAnlegen,
+            EingangOperationTyp.EingangserwartungErstellen,
             EingangHistorieObjektTyp.Eingangserwartung);
         return await SchreibeEinzelAsync<Eingangserwartung>(
             "dbo.EingangErwartungCreate",
@@ -361,7 +361,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.ErwartungAktualisieren,
+            EingangOperationTyp.EingangserwartungAendern,
             EingangHistorieObjektTyp.Eingangserwartung,
             erwartung.Id);
         return await SchreibeEinzelAsync<Eingangserwartung>(
@@ -539,7 +539,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.EingangAnlegen,
+            EingangOperationTyp.EingangErfassen,
             EingangHistorieObjektTyp.Eingangsvorgang);
         var vorgang = await SchreibeEinzelAsync<Eingangsvorgang>(
             "dbo.EingangCreateIdempotent",
@@ -578,7 +578,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.EingangAktualisieren,
+            EingangOperationTyp.EingangAendern,
             EingangHistorieObjektTyp.Eingangsvorgang,
             eingang.Id);
         return await SchreibeEinzelAsync<Eingangsvorgang>(
@@ -870,7 +870,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.PositionWerkstattBereitSetzen,
+            EingangOperationTyp.WerkstattBereitsetzen,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId);
         return SchreibeEinzelAsync<Eingangsposition>(
@@ -900,7 +900,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.PositionAnWerkstattUebergeben,
+            EingangOperationTyp.AnWerkstattUebergeben,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId);
         return SchreibeEinzelAsync<Eingangsposition>(
@@ -1002,7 +1002,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.AnhangAnlegen,
+            EingangOperationTyp.AnhangHinzufuegen,
             EingangHistorieObjektTyp.Eingangsanhang);
         return await SchreibeEinzelAsync<Eingangsanhang>(
             "dbo.EingangAnhangAdd",

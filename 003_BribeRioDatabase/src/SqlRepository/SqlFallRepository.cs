@@ -173,7 +173,7 @@ public sealed class SqlFallRepository : IFallRepository
     {
         // Genau ein Gegenpartner passend zur Richtung
         // (CK_reklamationen_partner).
-        if (request.Richtung == ReklamationRichtung.Lieferant)
+        if (request.Richtung == ReklamationRichtung.GegenLieferant)
         {
             if (!request.LieferantId.HasValue || request.LieferantId.Value <= 0)
             {

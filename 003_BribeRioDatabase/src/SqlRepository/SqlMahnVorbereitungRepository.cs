@@ -375,7 +375,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.mahn_vorbereitungen', N'U') IS NULL THEN NULL
             // Fees or deadlines that differ from the standard cannot be stored without their
             // columns. The caller is told so instead of losing the values silently.
             if (!mitGebuehren.Value && !neu.GebuehrenUndFristenSindStandard)
-                return new(MahnEinstellungenSpeicherArt.GebuehrenNichtSpeicherbar);
+                return new(MahnEinstellungenSpeicherArt.GebuehrenNichtVerfuegbar);
 
             // The three fragments must list the fee and deadline columns and parameters in the
             // same order. The update fragment ends with a comma because geaendert_von follows it.
@@ -445,7 +445,7 @@ OUTPUT {GeaenderteEinstellungenSpalten(mitGebuehren.Value)}
             // The conflict result carries the currently stored settings so the caller can show or
             // merge them. It is null when no row exists for the firm.
             var vorhandene = await LiesEinstellungenAsync(con, firma, mitGebuehren.Value, ct);
-            return new(MahnEinstellungenSpeicherArt.VersionKonflikt, vorhandene);
+            return new(MahnEinstellungenSpeicherArt.Konflikt, vorhandene);
         }
         catch (SqlException ex) when (ex.Number == UngueltigerObjektname)
         {

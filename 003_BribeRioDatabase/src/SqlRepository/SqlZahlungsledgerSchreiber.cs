@@ -71,6 +71,19 @@ public sealed class SqlZahlungsledgerSchreiber : IZahlungsledgerSchreiber
             => StorniereAsync(con, tx, altZahlungId, ct), ct);
 
     /// <summary>
+    /// Spiegelt eine Mutation in der Transaktion des Aufrufers. Ein Fehler wird nicht protokolliert,
+    /// sondern geht an den Aufrufer, dessen Transaktion damit scheitert.
+    /// </summary>
+    internal async Task SpiegleInTransaktionAsync(ZahlungsMutation mutation, SqlConnection con, SqlTransaction tx)
+    {
+        var altZahlungId = mutation.Zahlung?.Id ?? 0;
+        if (altZahlungId <= 0) return;
+        await StorniereAsync(con, tx, altZahlungId, default);
+        if (mutation.Art != ZahlungsAenderung.Loeschung)
+            await SchreibeAsync(con, tx, mutation.Zahlung!, default);
+    }
+
+    /// <summary>
     /// Fuehrt die Spiegelung eines Altzahlungssatzes in einer eigenen Transaktion und protokolliert ein Scheitern,
     /// ohne es ins Altprogramm durchzureichen (Soll-Regel 2). Protokolliert wird in der Tabelle
     /// <see cref="TblProtokoll"/> mit der jeweiligen Aktion.

@@ -79,11 +79,11 @@ public sealed class SupabaseDokumentZahlungsAtomik : IDokumentAnlageAtomik, IDok
         var gebucht = (antwort["zahlungen"] as JArray ?? new JArray()).ToObject<List<ZahlungseingangModel>>(Leser()) ?? [];
         // The server returns one payment per non-deleting mutation, in mutation order. Deletions
         // return nothing. The index mapping below depends on both counts matching.
-        if (gebucht.Count != zahlungen.Count(m => m.Art != ZahlungsAenderung.Löschen))
+        if (gebucht.Count != zahlungen.Count(m => m.Art != ZahlungsAenderung.Loeschung))
             throw new InvalidOperationException("Zahlungsbuchung mit unvollständiger Antwort. Bitte erneut laden.");
         var index = 0;
         foreach (var mutation in zahlungen)
-            if (mutation.Art != ZahlungsAenderung.Löschen)
+            if (mutation.Art != ZahlungsAenderung.Loeschung)
                 mutation.Zahlung.Id = gebucht[index++].Id;
         return true;
     }
@@ -123,7 +123,7 @@ public sealed class SupabaseDokumentZahlungsAtomik : IDokumentAnlageAtomik, IDok
             {
                 ["art"] = (int)mutation.Art,
                 ["zahlung"] = Serialisiere(zahlung, zahlung.Id),
-                ["ledger"] = mutation.Art != ZahlungsAenderung.Löschen && ledger.IstSpiegelbar
+                ["ledger"] = mutation.Art != ZahlungsAenderung.Loeschung && ledger.IstSpiegelbar
                     ? new JObject
                     {
                         ["firma_id"] = ledger.FirmaId,

@@ -1046,7 +1046,7 @@ namespace BribeRio.Database.SupabaseRepository
             new(ForderungsSchreibart.Geschrieben, stand);
 
         private static ForderungsSchreibergebnis<T> NichtVerfuegbar<T>() where T : class =>
-            new(ForderungsSchreibart.Nichtverfuegbar, null);
+            new(ForderungsSchreibart.NichtVerfuegbar, null);
 
         /// <summary>Das Modell zeigt Lokalzeit; gespeichert ist UTC.</summary>
         private static DateTime? Lokal(DateTime? utc) =>

@@ -191,7 +191,7 @@ namespace BribeRio.Database.SupabaseRepository
             // Status.
             switch (nach)
             {
-                case OssReturnStatus.Gepruft:
+                case OssReturnStatus.Geprueft:
                     anfrage = anfrage
                         .Set(x => x.GepruefeAm, meldung.GepruefeAm)
                         .Set(x => x.GepruefeVon, meldung.GepruefeVon);

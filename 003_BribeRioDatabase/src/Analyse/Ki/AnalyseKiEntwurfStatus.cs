@@ -7,5 +7,9 @@ public enum AnalyseKiEntwurfStatus
 {
     Offen = 0,
     Bestaetigt,
-    Verworfen
+    Verworfen,
+    /// <summary>Die Ausführung ist beansprucht und läuft; ihr Ergebnis steht noch aus.</summary>
+    AusfuehrungLaeuft,
+    /// <summary>Die Ausführung lief, ihr Ergebnis ließ sich aber nicht sicher speichern.</summary>
+    Unklar
 }

@@ -101,5 +101,11 @@ namespace BribeRio.Database.Analyse.Ki
         public AnalyseKiBestellungEntwurf? Bestellung { get; init; }
         public AnalyseKiUmbuchungEntwurf? Umbuchung { get; init; }
         public AnalyseKiBelegEntwurf? Beleg { get; init; }
+
+        /// <summary>Zählt jede Änderung; Bestätigen, Verwerfen und Ersetzen verlangen die erwartete Version.</summary>
+        public long Version { get; set; }
+        public DateTimeOffset GeaendertAm { get; set; }
+        /// <summary>Meldung der letzten Ausführung; null, solange keine begonnen wurde.</summary>
+        public string? Ergebnis { get; set; }
     }
 }

@@ -458,7 +458,7 @@ namespace BribeRio.Database.Analyse.Ki
             {
                 gefundene = await AehnlicheKundenSuchenAsync(begriff, ct);
                 matchArt = gefundene.Count > 0
-                    ? AnalyseKiKundenMatchArt.Aehnlich
+                    ? AnalyseKiKundenMatchArt.Similar
                     : AnalyseKiKundenMatchArt.None;
             }
             // Exact named hits are ordered by display name, with ID as tie-breaker so equal names
