@@ -77,9 +77,9 @@ namespace BribeRio.Database
         {
             // Dieselbe zentrale Absicherung auch bei übergebenen Strings.
             var hardenedServerCs = SqlConnectionResiliency.Harden(serverCs
-                ?? throw new ArgumentNullException(nameof(serverCs)), isApplicationDatabase: false);
+                ?? throw new ArgumentNullException(nameof(serverCs)), keepWarm: false);
             var hardenedDbCs = SqlConnectionResiliency.Harden(dbCs
-                ?? throw new ArgumentNullException(nameof(dbCs)), isApplicationDatabase: true);
+                ?? throw new ArgumentNullException(nameof(dbCs)), keepWarm: true);
             // Both strings are null-checked and hardened before the lock, so an exception leaves
             // the old pair in place. Inside the lock they change together. The repositories read
             // the field for each new connection, so they switch over without being rebuilt.
@@ -143,6 +143,10 @@ namespace BribeRio.Database
         public ILagerRepository Lager { get; }
         public ILagerFotoRepository LagerFotos { get; }
         public ILagerReservierungRepository LagerReservierungen { get; }
+        public IVerbrauchsRepository Verbrauch { get; }
+        public IPartnerVerknuepfungRepository PartnerVerknuepfungRepo { get; }
+        public IPartnerFreigabeRepository PartnerFreigabeRepo { get; }
+        public IPartnerAuditLogRepository PartnerAuditLogRepo { get; }
 
         public IAbteilungenRepository Abteilungen { get; }
         public IBewertungenRepository Bewertungen { get; }
@@ -257,9 +261,9 @@ namespace BribeRio.Database
             // Verbindungszeichenfolgen zentral über SqlConnectionResiliency absichern.
             _serverConnectionString = SqlConnectionResiliency.Harden(
                 $"Server={sqlServerNameOrInstance};Database=master;Trusted_Connection=True;TrustServerCertificate=True;",
-                isApplicationDatabase: false);
+                keepWarm: false);
             _dbConnectionString = SqlConnectionResiliency.Harden($"Server={sqlServerNameOrInstance};Database={databaseName};Trusted_Connection=True;TrustServerCertificate=True;",
-                isApplicationDatabase: true);
+                keepWarm: true);
 
             // A single ledger writer is shared by Dokumente and RechnungeingangsBuch, so it is
             // created before both of them.
@@ -681,6 +685,24 @@ namespace BribeRio.Database
             ModuleRecordCustomValues = new SqlModuleRecordCustomValuesRepository(
                 () => new SqlConnection(_dbConnectionString),
                 () => GetFirmaIdOrThrow());
+            ArchiveNotes = new SqlArchiveNotesRepository(
+                () => new SqlConnection(_dbConnectionString));
+            Verbrauch = new SqlVerbrauchsRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
+            PartnerVerknuepfungRepo = new SqlPartnerVerknuepfungRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
+            PartnerFreigabeRepo = new SqlPartnerFreigabeRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
+            PartnerAuditLogRepo = new SqlPartnerAuditLogRepository(
+                () => new SqlConnection(_dbConnectionString),
+                () => GetFirmaIdOrThrow(),
+                () => CurrentBenutzerFirma?.User_Id);
         }
 
         // Realtime: Service Broker der Datenbank aktivieren
@@ -1027,7 +1049,7 @@ WHERE [id] = @id;", con))
                     throw new InvalidOperationException(
                         "Kein Firmenzugang für diesen Benutzer. Bitte lassen Sie sich von Ihrem Firmen-Administrator einladen.");
                 }
-                else if (zuordnung.Art == FirmaZuordnungArt.AneignungErfolgt)
+                else if (zuordnung.Art == FirmaZuordnungArt.EinladungAnnehmen)
                 {
                     firma_id = zuordnung.FirmaId;
 
@@ -1039,7 +1061,7 @@ SET [user_id] = @uid,
 WHERE [id] = @id;", con))
                     {
                         cmd.Parameters.AddWithValue("@uid", userGuid);
-                        // AneignungErfolgt is expected to carry PendingMembershipId, and .Value
+                        // EinladungAnnehmen is expected to carry PendingMembershipId, and .Value
                         // throws InvalidOperationException when it is null. Unlike the
                         // pending-invitation path, name, e-mail and licence end stay as they are.
                         cmd.Parameters.AddWithValue("@id", zuordnung.PendingMembershipId!.Value);
@@ -1347,16 +1369,16 @@ END";
                     firmaId,
                     userId);
 
-                // The user id fills both currentUserId and currentFirmaBenutzerId.
+                // The user id fills both UserId and AuthenticatedUserId.
                 return new PdfBatchDatabaseContextSnapshot(
-                    databaseKind: "sqlserver",
-                    server: server,
-                    database: database,
-                    firmenModelFirmaId: firmaId,
-                    currentBenutzerFirmaFirmaId: firmaKontextId,
-                    currentUserId: userId,
-                    currentFirmaBenutzerId: userId,
-                    pdfBatchRepository: repository);
+                    ProviderTag: "sqlserver",
+                    ServerOrHost: server,
+                    DatabaseOrProject: database,
+                    FirmenModelId: firmaId,
+                    BenutzerFirmaId: firmaKontextId,
+                    UserId: userId,
+                    AuthenticatedUserId: userId,
+                    Repository: repository);
             }
         }
 

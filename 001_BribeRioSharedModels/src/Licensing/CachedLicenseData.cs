@@ -1,6 +1,0 @@
-namespace BribeRio.SharedModels.Licensing;
-
-/// <summary>Die lokal zwischengespeicherten Lizenzdaten (ILicenseCache).</summary>
-public class CachedLicenseData
-{
-}
