@@ -55,7 +55,7 @@ public sealed class EbayListingNichtVerfuegbar : IEbayListingRepository
 
     public Task<EbayAngebotProtokollModel> ProtokollSchreibenAsync(EbayAngebotProtokollModel eintrag, CancellationToken ct = default) => throw Fehlt();
     public Task<IReadOnlyList<EbayAngebotProtokollModel>> ProtokollAsync(int hoechstens, CancellationToken ct = default) => throw Fehlt();
-    public Task<(int uebernommen, int bereitsVorhanden)> FehlendesUebernehmenAsync(IReadOnlyList<EbayAngebotProtokollModel> protokoll, IReadOnlyDictionary<string, string>? gedaechtnis, CancellationToken ct = default) => throw Fehlt();
+    public Task<(int Angebote, int Gedaechtnis)> FehlendesUebernehmenAsync(IReadOnlyList<EbayAngebotProtokollModel> protokoll, IReadOnlyDictionary<string, string>? gedaechtnis, CancellationToken ct = default) => throw Fehlt();
 
     public Task<IReadOnlyList<EbayEditorSperre>> EditorSperreSetzenAsync(Guid angebotId, Guid sitzung, string arbeitsplatz, string benutzer, TimeSpan dauer, CancellationToken ct = default) => throw Fehlt();
     public Task EditorSperreLoesenAsync(Guid angebotId, Guid sitzung, CancellationToken ct = default) => throw Fehlt();

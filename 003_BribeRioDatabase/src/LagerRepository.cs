@@ -1148,7 +1148,7 @@ namespace BribeRio.Database
         /// Legt eine Lagerplatzinventur nur an, wenn für den Lagerort noch keine
         /// aktive Inventur besteht. Rückgabe: neu angelegt / bestehende Inventur.
         /// </summary>
-        public async Task<(LagerplatzInventur Inventur, LagerplatzInventur? BestehendeInventur)>
+        public async Task<(LagerplatzInventur, LagerplatzInventur?)>
             InsertInventurExklusivAsync(LagerplatzInventur inventur)
         {
             // Check-then-insert for one active stocktake per location, where active means neither
@@ -1440,7 +1440,7 @@ namespace BribeRio.Database
         /// InsertInventurExklusivAsync: read first, insert, and on a unique-key conflict return the
         /// assignment that won.
         /// </summary>
-        public Task<(InventurKampagneSitzung? Zuordnung, InventurKampagneSitzung? BestehendeZuordnung)>
+        public Task<(InventurKampagneSitzung? angelegt, InventurKampagneSitzung? konflikt)>
             InsertInventurKampagneSitzungExklusivAsync(InventurKampagneSitzung zuordnung)
         {
             return KampagnenTabellen<(InventurKampagneSitzung? Zuordnung, InventurKampagneSitzung? BestehendeZuordnung)>(async () =>
@@ -2104,7 +2104,7 @@ namespace BribeRio.Database
         /// <summary>
         /// Entfernt keine Zeilen; liefert immer (0, 0).
         /// </summary>
-        public Task<(int DeletedRows, long BeforeCount)> CleanupJtlLagerDuplikateAsync(
+        public Task<(int dubletten, long mengeKorrektur)> CleanupJtlLagerDuplikateAsync(
             int firmaId,
             bool alleBestaendeWerdenNeuGeschrieben = false,
             System.Threading.CancellationToken ct = default)

@@ -1167,7 +1167,7 @@ namespace BribeRio.Database
 
       public Task<Produkt> GetProduktByArtikelNr(string artikelNr) => GetByArtikelNrAsync(artikelNr)!;
 
-      public Task<(int DeletedCount, int KeptProduktId, long FreedLagerbestand, int DependencyNames, int Skipped, int StillDuplicate, string StoppReason, string Top3)>
+      public Task<(int Quelltexte, int Gruppen, long Geloeschte, int Umgehaengt, int Behalten, int Unberuehrt, string Ende, string Protokoll)>
           RemoveDuplicateProdukteByArtikelNrAsync(int firmaId, CancellationToken ct = default)
       {
          // Liefert ein leeres Ergebnis

@@ -895,7 +895,7 @@ public sealed class SqlEbayListingRepository : IEbayListingRepository
     /// Übernimmt fehlende Protokolleinträge und Kategorie-Gedächtnis in einer Transaktion. Vorhandene
     /// Einträge (gleiche Herkunft bzw. gleicher Schlüssel) bleiben unverändert, ein wiederholter Lauf verdoppelt nichts.
     /// </summary>
-    public async Task<(int neuProtokoll, int neuGedaechtnis)> FehlendesUebernehmenAsync(IReadOnlyList<EbayAngebotProtokollModel> protokoll,
+    public async Task<(int Angebote, int Gedaechtnis)> FehlendesUebernehmenAsync(IReadOnlyList<EbayAngebotProtokollModel> protokoll,
                                                                                         IReadOnlyDictionary<string, string> gedaechtnis,
                                                                                         CancellationToken ct = default)
     {

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using BribeRio.SharedModels;
-using static BribeRio.Database.SqlRepository.SqlAutoCommandBuilder;
+using static BribeRio.Database.SqlAutoCommandBuilder;
 
 namespace BribeRio.Database.SqlRepository
 {

@@ -358,7 +358,7 @@ WHERE firma_id = @firma_id
             finally { if (con != null) con.Dispose(); }
         }
 
-        public async Task<(LagerplatzInventur? angelegt, LagerplatzInventur? vorhandene)> InsertInventurExklusivAsync(
+        public async Task<(LagerplatzInventur?, LagerplatzInventur?)> InsertInventurExklusivAsync(
             LagerplatzInventur inventur)
         {
             if (inventur == null) throw new ArgumentNullException(nameof(inventur));

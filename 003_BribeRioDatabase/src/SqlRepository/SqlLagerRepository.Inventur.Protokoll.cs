@@ -1,6 +1,6 @@
 using Microsoft.Data.SqlClient;
 using BribeRio.Data.RepositoryInterfaces;
-using BribeRio.Database.SqlAutoCommandBuilder;
+using static BribeRio.Database.SqlAutoCommandBuilder;
 using BribeRio.SharedModels.Lager.Inventur.Kampagne;
 using System.Data;
 using System.Data.Common;

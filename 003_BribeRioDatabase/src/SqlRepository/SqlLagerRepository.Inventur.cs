@@ -194,7 +194,7 @@ ORDER BY kampagne_id, inventur_id;";
     /// already there. Both outcomes commit, so a caller tells them apart only by which member is
     /// set.
     /// </summary>
-    public Task<(BribeRio.SharedModels.Lager.Inventur.Kampagne.InventurKampagneSitzung Hinzugefuegt, BribeRio.SharedModels.Lager.Inventur.Kampagne.InventurKampagneSitzung Vorhanden)> InsertInventurKampagneSitzungExklusivAsync(BribeRio.SharedModels.Lager.Inventur.Kampagne.InventurKampagneSitzung zuordnung) => KampagnenTabellen(async () =>
+    public Task<(BribeRio.SharedModels.Lager.Inventur.Kampagne.InventurKampagneSitzung angelegt, BribeRio.SharedModels.Lager.Inventur.Kampagne.InventurKampagneSitzung konflikt)> InsertInventurKampagneSitzungExklusivAsync(BribeRio.SharedModels.Lager.Inventur.Kampagne.InventurKampagneSitzung zuordnung) => KampagnenTabellen(async () =>
     {
         if (zuordnung == null) throw new ArgumentNullException(nameof(zuordnung));
         var ctx = GetCtx();

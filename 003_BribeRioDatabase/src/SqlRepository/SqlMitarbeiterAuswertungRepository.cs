@@ -3,7 +3,7 @@ using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.HrAuswertung;
 using System.Data;
 using System.Data.Common;
-using static BribeRio.Database.SqlRepository.SqlAutoCommandBuilder;
+using static BribeRio.Database.SqlAutoCommandBuilder;
 
 namespace BribeRio.Database.SqlRepository;
 

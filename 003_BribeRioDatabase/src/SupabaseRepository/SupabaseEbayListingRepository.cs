@@ -504,7 +504,7 @@ namespace BribeRio.Database.SupabaseRepository
         }
 
         /// <inheritdoc/>
-        public async Task<(int Protokoll, int Gedaechtnis)> FehlendesUebernehmenAsync(IReadOnlyList<EbayAngebotProtokollModel> protokoll, IReadOnlyDictionary<string, string> gedaechtnis, CancellationToken ct = default)
+        public async Task<(int Angebote, int Gedaechtnis)> FehlendesUebernehmenAsync(IReadOnlyList<EbayAngebotProtokollModel> protokoll, IReadOnlyDictionary<string, string> gedaechtnis, CancellationToken ct = default)
         {
             ArgumentNullException.ThrowIfNull(protokoll);
             ArgumentNullException.ThrowIfNull(gedaechtnis);

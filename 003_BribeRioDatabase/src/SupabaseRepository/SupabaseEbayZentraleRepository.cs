@@ -174,7 +174,7 @@ public sealed class SupabaseEbayZentraleRepository : IEbayZentraleRepository
         }
     }
 
-    public async Task<(IReadOnlyList<EbayDatensatzModel> Zeilen, int Ergebnisse)> DatensaetzeLesenAsync(
+    public async Task<(IReadOnlyList<EbayDatensatzModel> Zeilen, int Gesamt)> DatensaetzeLesenAsync(
         EbayDatensatzFilter filter, CancellationToken ct = default)
     {
         ArgumentNullException.ThrowIfNull(filter);
