@@ -180,7 +180,7 @@ namespace BribeRio.Database.Kalender
                     FarbeHex           = "#94A3B8",
                     IconKind           = "LockOutline",
                     Status             = CalendarEventStatus.Neutral,
-                    Prioritaet         = KalenderPrioritaet.Low,
+                    Prioritaet         = KalenderPrioritaet.Niedrig.ToString(),
                     KundeId            = null,
                     DokumentId         = null,
                     BenutzerId         = t.User_Id,

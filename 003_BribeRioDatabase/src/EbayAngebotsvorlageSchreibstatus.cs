@@ -1,0 +1,11 @@
+namespace BribeRio.Database;
+
+/// <summary>Ergebnis beim Speichern einer eBay-Angebotsvorlage.</summary>
+public enum EbayAngebotsvorlageSchreibstatus
+{
+    Gespeichert,
+    Konflikt,
+    NameVergeben,
+    ZuViele,
+    Fremd,
+}

@@ -1,0 +1,12 @@
+namespace BribeRio.Database.Firmenwahl;
+
+/// <summary>Wie die Firmenwahl ausging.</summary>
+public enum FirmenwahlAusgang
+{
+    Gewaehlt,
+    KeineFirma,
+    KeineAktiveMitgliedschaft,
+    KeineAndere,
+    FrageNoetig,
+    Abgebrochen,
+}

@@ -1,0 +1,10 @@
+namespace BribeRio.Database;
+
+/// <summary>Ergebnis einer PIN-Prüfung.</summary>
+public enum PinPruefErgebnis
+{
+    Richtig,
+    Falsch,
+    KeinePin,
+    Gesperrt,
+}
