@@ -1921,7 +1921,7 @@ namespace BribeRio.Database
                     benutzerIdAngemeldet == Guid.Empty)
                 {
                     return InventurBuchungsErgebnis.Fehlgeschlagen(
-                        "Für den Inventurabschluss fehlt eine gültige Anmeldung.", firmaIdWirdUeberprueft: true);
+                        "Für den Inventurabschluss fehlt eine gültige Anmeldung.", warAtomar: true);
                 }
 
                 // A non-positive FirmaId or an empty BenutzerId in the order means "not set" and
@@ -1930,7 +1930,7 @@ namespace BribeRio.Database
                     (auftrag.BenutzerId != Guid.Empty && auftrag.BenutzerId != benutzerIdAngemeldet))
                 {
                     return InventurBuchungsErgebnis.Fehlgeschlagen(
-                        "Die Inventur gehört nicht zur angemeldeten Firma oder zum Benutzer.", firmaIdWirdUeberprueft: true);
+                        "Die Inventur gehört nicht zur angemeldeten Firma oder zum Benutzer.", warAtomar: true);
                 }
 
                 // The order is built with the signed-in company and user, not with the values
@@ -1945,11 +1945,11 @@ namespace BribeRio.Database
             }
             catch (Exception ex)
             {
-                return InventurBuchungsErgebnis.Fehlgeschlagen(ex.Message, firmaIdWirdUeberprueft: true);
+                return InventurBuchungsErgebnis.Fehlgeschlagen(ex.Message, warAtomar: true);
             }
         }
 
-        public async Task<(LagerplatzInventur Inventur, LagerplatzInventur? BestehendeInventur)>
+        public async Task<(LagerplatzInventur, LagerplatzInventur?)>
             InsertKampagnenInventurExklusivAsync(LagerplatzInventur kopf, int kampagneId)
         {
             ArgumentNullException.ThrowIfNull(kopf);

@@ -1198,7 +1198,7 @@ public sealed class InventurService
             await ProtokolliereAsync(
                 geBucht.LagerortId,
                 geBucht.ProduktId,
-                LagerplatzHistorieAktion.InventurGebucht,
+                LagerplatzHistorieAktion.InventurDifferenzGebucht,
                 $"Inventur {inventur.Anzeige}: Bestand {geBucht.BestandVorher} → {geBucht.BestandNachher} " +
                 $"({(geBucht.Delta > 0 ? "+" : "")}{geBucht.Delta})",
                 alteMenge: geBucht.BestandVorher,

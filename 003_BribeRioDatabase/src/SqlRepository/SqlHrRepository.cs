@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Hr;
+using Enums = BribeRio.SharedModels.Enums;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -392,5 +392,271 @@ VALUES
             // Returns 0 when the insert returns no id.
             return o == null || o == DBNull.Value ? 0 : Convert.ToInt32(o);
         }
+
+        /// <summary>
+        /// Positionen zu mehreren Inventuren in EINEM Durchgang. Eine <c>OR</c>-Kette mit Inventuren-ID-Parameter je
+        /// ID scheitert ab ~2100 Parametern (SQL Server kennt 2100 Parameter pro Befehl) — das trifft die Haupt- wie
+        /// auch die Posten-Inventur über die Gesamtzahl der Produkte. Akzeptiert <paramref name="inventurIds"/> daher
+        /// beliebig lang und schickt die ID-Parameter in <c>IN (@i0, @i1, …)</c>-Blöcken à 1000 an den Server.
+        /// </summary>
+        public async Task<List<InventurPosition>> GetInventurPositionenFuerInventurenAsync(IEnumerable<int> inventurIds)
+        {
+            // Duplicates are removed first. If the same ID fell into two blocks, its positions would
+            // be read and returned twice.
+            List<int> ids = inventurIds?.Distinct().ToList() ?? [];
+            var ergebnis = new List<InventurPosition>();
+            // With an empty or null input, the empty list is returned without a database round trip.
+            if (ids.Count == 0)
+            {
+                return ergebnis;
+            }
+
+            SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+            await using SqlConnection con = _connectionFactory();
+            await con.OpenAsync();
+            // A block of 1000 IDs plus @firma_id makes 1001 parameters per command. That stays well
+            // below SQL Server's limit of 2100.
+            foreach (int[] chunk in ids.Chunk(1000))
+            {
+                // Each block gets a new command, so the IN parameters of one block never mix with
+                // those of the previous one.
+                await using SqlCommand cmd = con.CreateCommand();
+                cmd.CommandText = $"""
+                    SELECT * FROM dbo.[{TblInventurPos}]
+                    WHERE firma_id = @firma_id AND inventur_id IN ({InListe(cmd, chunk, "i")})
+                    ORDER BY inventur_id, produkt_id;
+                    """;
+                cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                await using SqlDataReader r = await cmd.ExecuteReaderAsync();
+                while (await r.ReadAsync())
+                {
+                    ergebnis.Add(SqlModelMapper.Map<InventurPosition>(r));
+                }
+            }
+
+            // Each block is sorted only within itself, so the combined list is sorted again. For
+            // example, if ID 5 falls in the first block and ID 3 in the second, 5 would otherwise come
+            // first.
+            return ergebnis.OrderBy(p => p.InventurId).ThenBy(p => p.ProduktId).ToList();
+        }
+
+        /// <summary>
+        /// Tabellen der Zuständigkeitskampagne sind eine Aufsatzschicht der Lagerwirtschaft: Fehlen sie, übersetzt
+        /// diese Methode den Fehler 208/207 in die fachliche <see cref="InventurZustaendigkeitenNichtVerfuegbarException"/>
+        /// bzw. <see cref="InventurKampagnenNichtVerfuegbarException"/> — den „noch nicht eingerichtet“-Zustand
+        /// erkennt der Aufrufer so am Ausnahmetyp, nicht anhand des rohen Servertextes.
+        /// </summary>
+        private static async Task<T> ZustaendigkeitsTabellen<T>(Func<Task<T>> aufruf)
+        {
+            try
+            {
+                return await aufruf();
+            }
+            catch (SqlException ex) when (
+                (ex.Number == 208 || ex.Number == 207)
+                && InventurZustaendigkeitenNichtVerfuegbarException.IstFehlend(ex.Message))
+            {
+                throw new InventurZustaendigkeitenNichtVerfuegbarException(ex);
+            }
+            catch (SqlException ex) when (ex.Number == 208 && ex.Message.Contains("inventur_kampagne", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InventurKampagnenNichtVerfuegbarException(ex);
+            }
+        }
+
+        /// <summary>Personen einer Zuständigkeitskampagne (<c>inventur_kampagne_personen</c>).</summary>
+        public Task<List<InventurKampagnePerson>> GetInventurKampagnePersonenAsync(int kampagneId) =>
+        ZustaendigkeitsTabellen(async () =>
+        {
+            SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+            var liste = new List<InventurKampagnePerson>();
+            await using SqlConnection con = _connectionFactory();
+            await con.OpenAsync();
+            await using SqlCommand cmd = con.CreateCommand();
+            cmd.CommandText = $"""
+                SELECT id, firma_id, kampagne_id, name, benutzer_id, angelegt_am
+                FROM dbo.[{TblKampagnePerson}]
+                WHERE firma_id = @firma_id AND kampagne_id = @kampagne
+                ORDER BY id;
+                """;
+            cmd.Parameters.Add(new SqlParameter("@firma_id", SqlDbType.Int) { Value = ctx.firma_id });
+            cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = kampagneId });
+            await using SqlDataReader r = await cmd.ExecuteReaderAsync();
+            while (await r.ReadAsync())
+            {
+                liste.Add(SqlModelMapper.Map<InventurKampagnePerson>(r));
+            }
+
+            return liste;
+        });
+
+        /// <summary>Legt eine Person einer Kampagne an und gibt sie mit ihrer neuen ID zurück.</summary>
+        public Task<InventurKampagnePerson> InsertInventurKampagnePersonAsync(InventurKampagnePerson person) =>
+            ZustaendigkeitsTabellen(async () =>
+            {
+                // The null check runs inside the async lambda, so the ArgumentNullException arrives
+                // through the returned task rather than synchronously.
+                ArgumentNullException.ThrowIfNull(person);
+                SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+                // The firm ID given by the caller is always overwritten with the session firm before
+                // the insert.
+                person.FirmaId = ctx.firma_id;
+                await using SqlConnection con = _connectionFactory();
+                await con.OpenAsync();
+                await using SqlCommand cmd = con.CreateCommand();
+                cmd.CommandText = $"""
+                    INSERT INTO dbo.[{TblKampagnePerson}] (firma_id, kampagne_id, name, benutzer_id, angelegt_am)
+                    OUTPUT INSERTED.id
+                    VALUES (@firma_id, @kampagne, @name, @benutzer, @am);
+                    """;
+                cmd.Parameters.Add(new SqlParameter("@firma_id", SqlDbType.Int) { Value = ctx.firma_id });
+                cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = person.KampagneId });
+                cmd.Parameters.Add(new SqlParameter("@name", SqlDbType.NVarChar, 40) { Value = person.Name ?? "" });
+                // A null BenutzerId is stored as SQL NULL.
+                cmd.Parameters.Add(new SqlParameter("@benutzer", SqlDbType.UniqueIdentifier) { Value = person.BenutzerId ?? (object)DBNull.Value });
+                // An unset creation time (default(DateTime)) is replaced by the current UTC time. Any
+                // other value is stored as given.
+                cmd.Parameters.Add(new SqlParameter("@am", SqlDbType.DateTime2) { Value = person.AngelegtAm == default ? DateTime.UtcNow : person.AngelegtAm });
+                // The new ID from OUTPUT INSERTED.id is written into the same object passed in, and
+                // that object is returned.
+                person.Id = Convert.ToInt32(await cmd.ExecuteScalarAsync());
+                return person;
+            });
+
+        /// <summary>Benennt eine Person einer Kampagne um — nur ihren Namen, nicht die Kampagne.</summary>
+        public Task<bool> UpdateInventurKampagnePersonNameAsync(int kampagneId, int personId, string name) =>
+            ZustaendigkeitsTabellen(async () =>
+            {
+                SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+                await using SqlConnection con = _connectionFactory();
+                await con.OpenAsync();
+                await using SqlCommand cmd = con.CreateCommand();
+                cmd.CommandText = $"""
+                    UPDATE dbo.[{TblKampagnePerson}] SET name = @name
+                    WHERE id = @id AND firma_id = @firma_id AND kampagne_id = @kampagne;
+                    """;
+                cmd.Parameters.Add(new SqlParameter("@name", SqlDbType.NVarChar, 40) { Value = name ?? "" });
+                cmd.Parameters.Add(new SqlParameter("@id", SqlDbType.Int) { Value = personId });
+                cmd.Parameters.Add(new SqlParameter("@firma_id", SqlDbType.Int) { Value = ctx.firma_id });
+                cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = kampagneId });
+                // false means no row matched ID, firm and campaign together.
+                return await cmd.ExecuteNonQueryAsync() > 0;
+            });
+
+        /// <summary>
+        /// Löscht eine Person NUR wenn ihr kein Platz zugewiesen ist.
+        /// Gibt <c>false</c>, wenn sie genutzt wird oder nicht gefunden wurde.
+        /// </summary>
+        public Task<bool> DeleteInventurKampagnePersonAsync(int kampagneId, int personId) =>
+            ZustaendigkeitsTabellen(async () =>
+            {
+                SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+                await using SqlConnection con = _connectionFactory();
+                await con.OpenAsync();
+                await using SqlCommand cmd = con.CreateCommand();
+                cmd.CommandText = $"""
+                    DELETE FROM dbo.[{TblKampagnePerson}]
+                    WHERE id = @id AND firma_id = @firma_id AND kampagne_id = @kampagne
+                      AND NOT EXISTS (SELECT 1 FROM dbo.[{TblKampagnePlatz}] WHERE firma_id = @firma_id AND person_id = @id);
+                    """;
+                cmd.Parameters.Add(new SqlParameter("@id", SqlDbType.Int) { Value = personId });
+                cmd.Parameters.Add(new SqlParameter("@firma_id", SqlDbType.Int) { Value = ctx.firma_id });
+                cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = kampagneId });
+                // false covers both a person who is still assigned and an ID not found in this firm or
+                // campaign. The caller cannot tell the two apart.
+                return await cmd.ExecuteNonQueryAsync() > 0;
+            });
+
+        /// <summary>Eine Zeile je bei der Kampagne erfassten Lagerort einschließlich seiner Zuweisung (person_id NULL = frei).</summary>
+        public Task<List<InventurKampagnePlatzZuweisung>> GetInventurKampagneZuweisungenAsync(int kampagneId) =>
+            ZustaendigkeitsTabellen(async () =>
+            {
+                SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+                var liste = new List<InventurKampagnePlatzZuweisung>();
+                await using SqlConnection con = _connectionFactory();
+                await con.OpenAsync();
+                await using SqlCommand cmd = con.CreateCommand();
+                cmd.CommandText = $"""
+                    SELECT id, firma_id, kampagne_id, lagerort_id, person_id
+                    FROM dbo.[{TblKampagnePlatz}]
+                    WHERE firma_id = @firma_id AND kampagne_id = @kampagne
+                    ORDER BY lagerort_id;
+                    """;
+                cmd.Parameters.Add(new SqlParameter("@firma_id", SqlDbType.Int) { Value = ctx.firma_id });
+                cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = kampagneId });
+                await using SqlDataReader r = await cmd.ExecuteReaderAsync();
+                while (await r.ReadAsync())
+                {
+                    liste.Add(SqlModelMapper.Map<InventurKampagnePlatzZuweisung>(r));
+                }
+
+                return liste;
+            });
+
+        /// <summary>
+        /// Weist Plätze einer Person zu bzw. gibt sie frei (<paramref name="personId"/> null). NUR person_id
+        /// ändert sich — ein Zählstand in <c>inventur_positionen</c> wird hier nicht berührt.
+        /// </summary>
+        public Task<int> UpdateInventurKampagneZuweisungAsync(int kampagneId, IEnumerable<int> lagerortIds, int? personId) =>
+            ZustaendigkeitsTabellen(async () =>
+            {
+                // With an empty or null list, 0 is returned without opening a connection.
+                List<int> ids = lagerortIds?.Distinct().ToList() ?? [];
+                if (ids.Count == 0)
+                {
+                    return 0;
+                }
+
+                SqlAutoCommandBuilder.SqlRepoContext ctx = GetCtx();
+
+                // Eine Transaktion über alle 1000er-Blöcke: ein einzelner UPDATE wäre
+                // bei > 2100 Lagerort-Parametern nicht parametrisierbar.
+                int geschrieben = 0;
+                await using SqlConnection con = _connectionFactory();
+                await con.OpenAsync();
+                // One transaction covers all blocks. If any block fails, the assignments of blocks
+                // already run are rolled back too, so no half-assigned list remains.
+                await using SqlTransaction tx = (SqlTransaction)await con.BeginTransactionAsync();
+                try
+                {
+                    foreach (int[] chunk in ids.Chunk(1000))
+                    {
+                        await using SqlCommand cmd = con.CreateCommand();
+                        cmd.Transaction = tx;
+                        cmd.CommandText = $"""
+                            UPDATE dbo.[{TblKampagnePlatz}] SET person_id = @person
+                            WHERE firma_id = @firma_id AND kampagne_id = @kampagne AND lagerort_id IN ({InListe(cmd, chunk, "o")})
+                              AND (@person IS NULL OR EXISTS (SELECT 1 FROM dbo.[{TblKampagnePerson}]
+                                                               WHERE id = @person AND firma_id = @firma_id AND kampagne_id = @kampagne));
+                            """;
+
+                        // Person muss zum Mandanten + zur Kampagne gehören (per EXISTS oben).
+                        cmd.Parameters.Add(new SqlParameter("@person", SqlDbType.Int) { Value = personId ?? (object)DBNull.Value });
+                        cmd.Parameters.Add(new SqlParameter("@firma_id", SqlDbType.Int) { Value = ctx.firma_id });
+                        cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = kampagneId });
+                        // The return value is the sum of affected rows across all blocks. Lagerort IDs
+                        // that are not in the campaign are not counted.
+                        geschrieben += await cmd.ExecuteNonQueryAsync();
+                    }
+
+                    await tx.CommitAsync();
+                }
+                catch
+                {
+                    try
+                    {
+                        // A failed rollback is swallowed so that the original exception is thrown
+                        // again below and is not hidden by the rollback error.
+                        await tx.RollbackAsync();
+                    }
+                    catch
+                    {
+                    }
+
+                    throw;
+                }
+
+                return geschrieben;
+            });
     }
 }

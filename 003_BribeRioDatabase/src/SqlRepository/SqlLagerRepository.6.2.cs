@@ -74,7 +74,7 @@ ORDER BY p.Bezeichnung, lb.lagerort_id;";
     /// rows that are duplicates or, when requested, all imported stock rows. Returns the number of
     /// merged locations and the number of deleted stock rows.
     /// </summary>
-    public async Task<(int dubletten, long mengeKorrektur)> CleanupJtlLagerDuplikateAsync(int firmaId, bool alleBestaendeWerdenNeuGeschrieben = false, CancellationToken ct = default)
+    public async Task<(int Orte, long Bestaende)> CleanupJtlLagerDuplikateAsync(int firmaId, bool alleBestaendeWerdenNeuGeschrieben = false, CancellationToken ct = default)
     {
         // A non-positive company id returns (0, 0) without opening a connection.
         if (firmaId <= 0) return (0, 0);

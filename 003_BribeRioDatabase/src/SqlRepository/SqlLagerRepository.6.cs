@@ -219,7 +219,7 @@ ORDER BY p.Bezeichnung, lb.lagerort_id;";
     /// produkt and lagerort. The order matters: repointing stock rows to the kept location can
     /// leave two rows for one product there, and the second step removes them.
     /// </summary>
-    public async Task<(int DuplikateLagerorte, long DuplikateBestand)> CleanupJtlLagerDuplikateAsync(
+    public async Task<(int dubletten, long mengeKorrektur)> CleanupJtlLagerDuplikateAsync(
         int firmaId,
         bool alleBestaendeWerdenNeuGeschrieben = false,
         CancellationToken ct = default)

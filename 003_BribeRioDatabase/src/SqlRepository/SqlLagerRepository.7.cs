@@ -22,7 +22,7 @@ namespace BribeRio.Database.SqlRepository
             IBelegLagerRuecknahmeRepository,
             ILagerRepositoryMitFaehigkeiten
     {
-        async Task<bool> IInventurKampagnenStartRepository.StarteKampagneMitProtokollAsync(
+        public async Task<bool> StarteKampagneMitProtokollAsync(
             int kampagneId,
             InventurKampagneProtokollEintrag eintrag)
         {
@@ -111,7 +111,7 @@ namespace BribeRio.Database.SqlRepository
             }
         }
 
-        Task<VerkaufsBuchungsErgebnis> IBelegLagerRuecknahmeRepository.RuecknahmeBelegzeileAsync(
+        Task<VerkaufsBuchungsErgebnis> IBelegLagerRuecknahmeRepository.BucheBelegRuecknahmeAtomarAsync(
             VerkaufsBuchungsAuftrag auftrag)
         {
             // Because the work sits in an async local function, errors from GetCtx or the

@@ -1,6 +1,7 @@
 using Microsoft.Data.SqlClient;
 using BribeRio.SharedModels;
 using System.Data;
+using Enums = BribeRio.SharedModels.Enums;
 
 namespace BribeRio.Database.SqlRepository
 {
