@@ -13,6 +13,6 @@ namespace BribeRio.Database
         /// </summary>
         Task<EmailDraftModel> LoadLatestDraftAsync(int? kundeId, int? dokumentId, string dokumentArt);
         Task<List<EmailDraftModel>> ListDraftsAsync();
-        Task<bool> DeleteByKeyAsync(string draftKey);
+        Task<bool> DeleteByKeyAsync(string draftKey, long expectedRevision);
     }
 }

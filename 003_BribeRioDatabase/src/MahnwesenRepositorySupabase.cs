@@ -16,8 +16,6 @@ using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Constants;
 using Supabase.Postgrest.Models;
 using Supabase.Postgrest.Responses;
-using Column = Supabase.Postgrest.Attributes.ColumnAttribute;
-using Table = Supabase.Postgrest.Attributes.TableAttribute;
 
 namespace BribeRio.Database
 {

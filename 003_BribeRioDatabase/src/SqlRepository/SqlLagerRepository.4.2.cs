@@ -179,6 +179,20 @@ ORDER BY gestartet_am DESC;";
             return position;
         }
 
+        /// <summary>
+        /// Die Zählung vom Mobilgerät schreibt hier wie <see cref="TryUpdateInventurPositionAsync"/>;
+        /// eine Quellzeit des Geräts wird im SQL-Server-Betrieb nicht verglichen.
+        /// </summary>
+        public Task<bool> TryUpdateInventurPositionMobilAsync(InventurPosition position, string? erwarteteSeriennummernJson)
+            => TryUpdateInventurPositionAsync(position, erwarteteSeriennummernJson);
+
+        /// <summary>
+        /// Der SQL-Server-Betrieb legt Kampagnen-Inventuren nicht in einem Schritt an; der Aufrufer
+        /// erhält die Meldung, dass die Kampagnen hier nicht verfügbar sind.
+        /// </summary>
+        public Task<(LagerplatzInventur, LagerplatzInventur)> InsertKampagnenInventurExklusivAsync(LagerplatzInventur kopf, int kampagneId)
+            => throw new InventurKampagnenNichtVerfuegbarException();
+
         public async Task<bool> TryUpdateInventurPositionAsync(InventurPosition position, string erwarteteSeriennummernJson)
         {
             if (position == null) throw new ArgumentNullException(nameof(position));

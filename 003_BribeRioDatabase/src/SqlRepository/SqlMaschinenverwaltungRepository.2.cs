@@ -534,5 +534,27 @@ VALUES
             await cmd.ExecuteNonQueryAsync();
             return rep;
         }
+        /// <summary>
+        /// Setzt die Laufkartennummer einer Reparatur nur, wenn sie noch keine hat; true, wenn gesetzt.
+        /// </summary>
+        public async Task<bool> SetLaufkartenNummerWennLeerAsync(int reparaturId, string laufkartenNr)
+        {
+            if (reparaturId <= 0 || string.IsNullOrWhiteSpace(laufkartenNr))
+                return false;
+            var ctx = GetCtx();
+            using var con = _connectionFactory();
+            await con.OpenAsync();
+            using var cmd = con.CreateCommand();
+            cmd.CommandText = @"
+UPDATE dbo.MV_Reparaturen
+SET laufkarten_nr = @laufkarten_nr
+WHERE id = @id
+  AND firma_id = @firma_id
+  AND (laufkarten_nr IS NULL OR laufkarten_nr = N'');";
+            cmd.Parameters.AddWithValue("@id", reparaturId);
+            cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+            cmd.Parameters.AddWithValue("@laufkarten_nr", NormalisiereLaufkartenNr(laufkartenNr));
+            return await cmd.ExecuteNonQueryAsync() == 1;
+        }
     }
 }

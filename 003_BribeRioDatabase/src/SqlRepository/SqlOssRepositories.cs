@@ -49,6 +49,19 @@ public sealed class SqlOssLedgerRepository : IOssLedgerRepository
             });
     }
 
+    /// <summary>Die Transaktionen, die auf die angegebene Ursprungstransaktion verweisen, nach id.</summary>
+    public async Task<IReadOnlyList<OssTransaction>> GetTransaktionenZuUrsprungAsync(long ursprungTransaktionId)
+    {
+        return await LiesTransaktionenAsync(
+            "SELECT * FROM dbo.[oss_transaktionen] WHERE firma_id=@firma_id " +
+            "AND ursprung_transaktion_id=@ursprung ORDER BY id;",
+            cmd =>
+            {
+                cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
+                cmd.Parameters.AddWithValue("@ursprung", ursprungTransaktionId);
+            });
+    }
+
     public async Task<IReadOnlyList<OssTransaction>> GetOffeneTransaktionenAsync(int jahr, int quartal)
     {
         return await LiesTransaktionenAsync(

@@ -65,6 +65,42 @@ namespace BribeRio.Database.SqlRepository
             };
         }
 
+        /// <summary>
+        /// Legt eine Zahlungsart der aktuellen Firma an; die Firma kommt nie vom Aufrufer, der Stand
+        /// beginnt bei 1.
+        /// </summary>
+        public async Task<ZahlungsartZeile> AnlegenAsync(ZahlungsartZeile zeile, CancellationToken ct = default)
+        {
+            ArgumentNullException.ThrowIfNull(zeile);
+            await using var con = _connectionFactory();
+            await con.OpenAsync(ct);
+
+            if (!await TabelleVorhandenAsync(con, ct))
+                throw new ZahlungsartenNichtEingerichtetException();
+
+            await using var cmd = con.CreateCommand();
+            cmd.CommandText =
+                $"INSERT INTO dbo.[{Tabelle}] (id, firma_id, name, eigen, ausgeblendet, version, erstelldatum, aenderungsdatum) " +
+                "OUTPUT INSERTED." + Spalten.Replace(", ", ", INSERTED.") + " " +
+                "VALUES (@id, @firma, @name, @eigen, @aus, 1, SYSUTCDATETIME(), SYSUTCDATETIME());";
+            cmd.Parameters.AddWithValue("@id", zeile.Id);
+            cmd.Parameters.AddWithValue("@firma", _firmaIdProvider());
+            cmd.Parameters.AddWithValue("@name", (zeile.Name ?? "").Trim());
+            cmd.Parameters.AddWithValue("@eigen", zeile.Eigen);
+            cmd.Parameters.AddWithValue("@aus", zeile.Ausgeblendet);
+
+            try
+            {
+                await using var r = await cmd.ExecuteReaderAsync(ct);
+                await r.ReadAsync(ct);
+                return Lies(r);
+            }
+            catch (SqlException ex) when (DbUniqueViolation.IstSqlNummer(ex.Number))
+            {
+                throw new ZahlungsartDoppeltException(ex);
+            }
+        }
+
         public async Task AendernAsync(
             Guid id, int gelesenerStand, string? neuerName, bool? ausgeblendet, CancellationToken ct = default)
         {

@@ -1,4 +1,4 @@
-using BribeRio.Database.Supabase;
+using BribeRio.Database.SupabaseRepository;
 using BribeRio.Database.SqlRepository;
 using BribeRio.SharedModels.Statistik;
 
