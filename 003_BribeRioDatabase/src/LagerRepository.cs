@@ -1148,7 +1148,7 @@ namespace BribeRio.Database
         /// Legt eine Lagerplatzinventur nur an, wenn für den Lagerort noch keine
         /// aktive Inventur besteht. Rückgabe: neu angelegt / bestehende Inventur.
         /// </summary>
-        public async Task<(LagerplatzInventur Inventur, LagerplatzInventur? BestehendeInventur)>
+        public async Task<(LagerplatzInventur, LagerplatzInventur?)>
             InsertInventurExklusivAsync(LagerplatzInventur inventur)
         {
             // Check-then-insert for one active stocktake per location, where active means neither
@@ -1440,7 +1440,7 @@ namespace BribeRio.Database
         /// InsertInventurExklusivAsync: read first, insert, and on a unique-key conflict return the
         /// assignment that won.
         /// </summary>
-        public Task<(InventurKampagneSitzung? Zuordnung, InventurKampagneSitzung? BestehendeZuordnung)>
+        public Task<(InventurKampagneSitzung? angelegt, InventurKampagneSitzung? konflikt)>
             InsertInventurKampagneSitzungExklusivAsync(InventurKampagneSitzung zuordnung)
         {
             return KampagnenTabellen<(InventurKampagneSitzung? Zuordnung, InventurKampagneSitzung? BestehendeZuordnung)>(async () =>
@@ -1921,7 +1921,7 @@ namespace BribeRio.Database
                     benutzerIdAngemeldet == Guid.Empty)
                 {
                     return InventurBuchungsErgebnis.Fehlgeschlagen(
-                        "Für den Inventurabschluss fehlt eine gültige Anmeldung.", firmaIdWirdUeberprueft: true);
+                        "Für den Inventurabschluss fehlt eine gültige Anmeldung.", warAtomar: true);
                 }
 
                 // A non-positive FirmaId or an empty BenutzerId in the order means "not set" and
@@ -1930,7 +1930,7 @@ namespace BribeRio.Database
                     (auftrag.BenutzerId != Guid.Empty && auftrag.BenutzerId != benutzerIdAngemeldet))
                 {
                     return InventurBuchungsErgebnis.Fehlgeschlagen(
-                        "Die Inventur gehört nicht zur angemeldeten Firma oder zum Benutzer.", firmaIdWirdUeberprueft: true);
+                        "Die Inventur gehört nicht zur angemeldeten Firma oder zum Benutzer.", warAtomar: true);
                 }
 
                 // The order is built with the signed-in company and user, not with the values
@@ -1945,11 +1945,11 @@ namespace BribeRio.Database
             }
             catch (Exception ex)
             {
-                return InventurBuchungsErgebnis.Fehlgeschlagen(ex.Message, firmaIdWirdUeberprueft: true);
+                return InventurBuchungsErgebnis.Fehlgeschlagen(ex.Message, warAtomar: true);
             }
         }
 
-        public async Task<(LagerplatzInventur Inventur, LagerplatzInventur? BestehendeInventur)>
+        public async Task<(LagerplatzInventur, LagerplatzInventur?)>
             InsertKampagnenInventurExklusivAsync(LagerplatzInventur kopf, int kampagneId)
         {
             ArgumentNullException.ThrowIfNull(kopf);
@@ -2104,7 +2104,7 @@ namespace BribeRio.Database
         /// <summary>
         /// Entfernt keine Zeilen; liefert immer (0, 0).
         /// </summary>
-        public Task<(int DeletedRows, long BeforeCount)> CleanupJtlLagerDuplikateAsync(
+        public Task<(int dubletten, long mengeKorrektur)> CleanupJtlLagerDuplikateAsync(
             int firmaId,
             bool alleBestaendeWerdenNeuGeschrieben = false,
             System.Threading.CancellationToken ct = default)
