@@ -239,7 +239,7 @@ SELECT
 
             await using (var cmd = con.CreateCommand())
             {
-                cmd.CommandText = "DELETE FROM dbo.[lagerbestand] WHERE firma_id = @firma_id AND produkt_id = @id;";
+                cmd.CommandText = "DELETE FROM dbo.[lagerbestaende] WHERE firma_id = @firma_id AND produkt_id = @id;";
                 cmd.Parameters.AddWithValue("@firma_id", firmaId);
                 cmd.Parameters.AddWithValue("@id", produktId);
                 await cmd.ExecuteNonQueryAsync();
