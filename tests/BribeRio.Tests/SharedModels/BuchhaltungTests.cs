@@ -1,0 +1,96 @@
+using BribeRio.SharedModels;
+using BribeRio.SharedModels.Buchhaltung;
+using Xunit;
+
+namespace BribeRio.Tests.SharedModels;
+
+public class BuchhaltungTests
+{
+    private static PaymentTransaction Transaktion(int id, DateTime? valuta,
+        PaymentTransactionStatus status = PaymentTransactionStatus.Bestaetigt, int? storniert = null) =>
+        new() { Id = id, Wertstellungsdatum = valuta, Buchungsdatum = new DateTime(2025, 1, 2), Status = status, StorniertTransaktionId = storniert };
+
+    private static PaymentAllocation Zuordnung(int id, int transaktion, decimal betrag,
+        PaymentAllocationType typ = PaymentAllocationType.Zahlung) =>
+        new() { Id = id, PaymentTransactionId = transaktion, Betrag = betrag, Typ = typ };
+
+    [Fact]
+    public void ZahlungsLedger_BerechneStand_DatumDesSchrittsDerDieSummeErreicht()
+    {
+        var paare = ZahlungsLedger.Verbinde(
+            [Transaktion(1, new DateTime(2025, 3, 1)), Transaktion(2, new DateTime(2025, 3, 5)), Transaktion(3, new DateTime(2025, 3, 9)),
+             Transaktion(4, new DateTime(2025, 3, 2), PaymentTransactionStatus.Storniert), Transaktion(5, new DateTime(2025, 3, 2), storniert: 4)],
+            [Zuordnung(1, 1, 40m), Zuordnung(2, 2, 60m), Zuordnung(3, 3, 10m), Zuordnung(4, 4, 500m), Zuordnung(5, 5, 500m),
+             Zuordnung(6, 1, 7m, PaymentAllocationType.Gebuehr), Zuordnung(7, 99, 1m)]);
+
+        var stand = ZahlungsLedger.BerechneStand(100m, paare);
+
+        Assert.Equal(4, paare.Count);
+        Assert.Equal((110m, 0m, 10m, true, false), (stand.BezahltBetrag, stand.OffenerBetrag, stand.GuthabenBetrag, stand.Bezahlt, stand.Teilbezahlt));
+        Assert.Equal(new DateTime(2025, 3, 5), stand.Zahlungsdatum);
+    }
+
+    [Fact]
+    public void ZahlungsLedger_Wirksamkeitsdatum_ValutaVorBuchungstag()
+    {
+        Assert.Equal(new DateTime(2025, 1, 3), ZahlungsLedger.Wirksamkeitsdatum(Transaktion(1, new DateTime(2025, 1, 3))));
+        Assert.Equal(new DateTime(2025, 1, 2), ZahlungsLedger.Wirksamkeitsdatum(Transaktion(1, new DateTime(1900, 1, 1))));
+        var unbekannt = Transaktion(1, new DateTime(2025, 1, 3));
+        unbekannt.DatumsGuete = DatumsGuete.Unbekannt;
+        Assert.Null(ZahlungsLedger.Wirksamkeitsdatum(unbekannt));
+    }
+
+    [Fact]
+    public void ZahlungsLedger_Zahlbetrag_VorzeichenNachRichtung()
+    {
+        var abgang = Transaktion(1, null);
+        abgang.Richtung = PaymentDirection.Ausgang;
+        Assert.Equal(-50m, ZahlungsLedger.Zahlbetrag(new ZahlungsZuordnung { Transaktion = abgang, Zuordnung = Zuordnung(1, 1, 50m) }));
+        Assert.Equal(50m, ZahlungsLedger.Zahlbetrag(new ZahlungsZuordnung { Transaktion = Transaktion(1, null), Zuordnung = Zuordnung(1, 1, -50m) }));
+    }
+
+    [Fact]
+    public void ZahlungsLedger_TeileBetrag_ImVerhaeltnisNettoZuBrutto()
+    {
+        Assert.Equal((50.00m, 9.50m), ZahlungsLedger.TeileBetrag(59.50m, 100m, 119m));
+        Assert.Equal((10m, 0m), ZahlungsLedger.TeileBetrag(10m, 0m, 0m));
+    }
+
+    [Fact]
+    public void BelegOffenePostenRechner_KorrekturenZaehlenNichtAlsZahlung()
+    {
+        ZahlungseingangModel[] zahlungen =
+        [
+            new() { Betrag = 300m, Zahlungsart = "Bank", Zahlungsdatum = new DateTime(2025, 2, 1) },
+            new() { Betrag = -100m, Zahlungsart = " rechnungskorrektur ", Zahlungsdatum = new DateTime(2025, 3, 1) },
+            new() { Betrag = 200m, Zahlungsart = "Bar", Zahlungsdatum = new DateTime(2025, 2, 10) },
+            new() { Betrag = 5m, Zahlungsart = "Bar" },
+        ];
+
+        Assert.Equal((500m + 5m, 100m), BelegOffenePostenRechner.SplitZahlungen(zahlungen));
+        Assert.Equal(new DateTime(2025, 2, 10), BelegOffenePostenRechner.ErmittleZuflussdatum(zahlungen));
+    }
+
+    [Fact]
+    public void BankZeilenDublettenRegel_Trenne_BekannteZeilenNurEinmalVerbraucht()
+    {
+        BankTransaktionModel Zeile(string zweck) => new()
+        {
+            Datum = new DateTime(2025, 5, 2), Betrag = -850m, Verwendungszweck = zweck, Auftraggeber = "Vermieter GmbH", Iban = "DE02 1203 0000 0000 2020 51"
+        };
+        var gebucht = new[] { Zeile("Miete Mai"), Zeile("Miete  mai") };
+        var exakt = Zeile("MIETE MAI");
+        var storno = Zeile("STORNO Miete Mai");
+        var dritte = Zeile("Miete Mai");
+        var anders = Zeile("Miete Juni");
+
+        var befund = BankZeilenDublettenRegel.Trenne([exakt, storno, anders], gebucht);
+        Assert.Equal(new[] { exakt, storno }, befund.Bekannte);
+        Assert.Equal(new[] { anders }, befund.Neue);
+
+        // Schreibungsgleiche Zeilen verbrauchen die gebuchten zuerst; fuer STORNO bleibt keine frei.
+        befund = BankZeilenDublettenRegel.Trenne([storno, exakt, dritte], gebucht);
+        Assert.Equal(new[] { exakt, dritte }, befund.Bekannte);
+        Assert.Equal(new[] { storno }, befund.Neue);
+    }
+}
