@@ -1,0 +1,49 @@
+using BribeRio.SharedModels;
+using BribeRio.SharedModels.Einkauf;
+using Xunit;
+
+namespace BribeRio.Tests.SharedModels;
+
+public class EinkaufTests
+{
+    [Fact]
+    public void EinkaufSummenRechner_Berechne_JedeZeileAufCentGerundet()
+    {
+        var summen = EinkaufSummenRechner.Berechne(
+        [
+            new EinkaufBestellPosition { Menge = 3m, EkPreisNetto = 0.335m, EkPreisBrutto = 0.40m },
+            new EinkaufBestellPosition { Menge = 3m, EkPreisNetto = 0.335m, MwstSatz = 19m },
+            null!,
+        ]);
+
+        // Zeilen-Netto je 1,005 -> 1,01; Brutto 3 x 0,40 = 1,20 und 3 x (0,335 * 1,19 = 0,40) = 1,20.
+        Assert.Equal((2.02m, 0.38m, 2.40m), (summen.Netto, summen.Steuer, summen.Brutto));
+    }
+
+    [Fact]
+    public void EinkaufSummenRechner_AusPauschalbetrag_SteuerIstDerRest()
+    {
+        var summen = EinkaufSummenRechner.AusPauschalbetrag(100.004m, 19m);
+        Assert.Equal((84.03m, 15.97m, 100.00m), (summen.Netto, summen.Steuer, summen.Brutto));
+    }
+
+    [Fact]
+    public void EinkaufFristenRechner_AusStammdaten_LieferdatumVorBestelldatum()
+    {
+        Assert.Equal((new DateTime(2025, 3, 24), new DateTime(2027, 3, 10)),
+            EinkaufFristenRechner.AusStammdaten(new DateTime(2025, 3, 10, 16, 0, 0), new DateTime(2025, 3, 1), 14, 24));
+        Assert.Equal(((DateTime?)null, (DateTime?)new DateTime(2024, 2, 29)),
+            EinkaufFristenRechner.AusStammdaten(null, new DateTime(2024, 1, 31), 0, 1));
+        Assert.False(EinkaufFristenRechner.IstAbgelaufen(new DateTime(2025, 3, 24), new DateTime(2025, 3, 24, 23, 0, 0)));
+        Assert.True(EinkaufFristenRechner.IstAbgelaufen(new DateTime(2025, 3, 24), new DateTime(2025, 3, 25)));
+    }
+
+    [Fact]
+    public void EinkaufOffeneMengeCalculator_OhneErledigteUndUeberlieferte()
+    {
+        ProduktEinkaufZeile Zeile(int status, decimal menge, decimal geliefert) => new() { Status = status, Menge = menge, GelieferteMenge = geliefert };
+
+        Assert.Equal(7m, EinkaufOffeneMengeCalculator.Compute(
+            [Zeile(1, 10m, 4m), Zeile(2, 5m, 4m), Zeile(3, 2m, 5m), Zeile(0, 9m, 0m), Zeile(4, 9m, 0m), Zeile(5, 9m, 0m)]));
+    }
+}

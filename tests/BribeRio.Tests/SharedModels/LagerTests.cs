@@ -1,0 +1,35 @@
+using BribeRio.SharedModels.Lager;
+using Xunit;
+
+namespace BribeRio.Tests.SharedModels;
+
+public class LagerTests
+{
+    [Theory]
+    [InlineData(0, 10, LagerAmpelStatus.NichtVerfuegbar)]
+    [InlineData(5, 0, LagerAmpelStatus.Ok)]
+    [InlineData(9, 10, LagerAmpelStatus.Kritisch)]
+    [InlineData(12, 10, LagerAmpelStatus.Warnung)]
+    [InlineData(13, 10, LagerAmpelStatus.Ok)]
+    public void LagerAmpelClassifier_Classify_ZwanzigProzentUeberDemMindestbestand(int bestand, int mindestbestand, LagerAmpelStatus ampel) =>
+        Assert.Equal(ampel, LagerAmpelClassifier.Classify(bestand, mindestbestand));
+
+    [Fact]
+    public void LagerKorrekturValidator_Pruefe_ErsterFehlerEntscheidet()
+    {
+        var gueltig = LagerKorrekturValidator.Pruefe(10, 7, 8, "  Bruch im Regal ", LagerKorrekturTyp.Beschaedigung);
+        Assert.Equal((true, -3, "[Beschädigung] Bruch im Regal", true), (gueltig.IstGueltig, gueltig.Differenz, gueltig.Notiz, gueltig.WirdVerfuegbarNegativ));
+
+        Assert.Equal("Bestand darf nicht negativ sein.", LagerKorrekturValidator.Pruefe(10, -1, 0, "", LagerKorrekturTyp.Sonstige).Fehler);
+        Assert.Equal("Bitte einen Grund für die Korrektur angeben.", LagerKorrekturValidator.Pruefe(10, 10, 0, " ", LagerKorrekturTyp.Sonstige).Fehler);
+        Assert.False(LagerKorrekturValidator.Pruefe(10, 10, 0, "Zaehlung", LagerKorrekturTyp.Inventurdifferenz).IstGueltig);
+    }
+
+    [Fact]
+    public void LagerMengenRegel_BelegmengeKaufmaennischGerundet()
+    {
+        Assert.Equal((3, -3, 2), (LagerMengenRegel.ZuLagerMenge(2.5m), LagerMengenRegel.ZuLagerMenge(-2.5m), LagerMengenRegel.ZuLagerMenge(2.49m)));
+        Assert.True(LagerMengenRegel.HatBruchteil(1.5m));
+        Assert.False(LagerMengenRegel.HatBruchteil(2.000m));
+    }
+}

@@ -1,0 +1,51 @@
+using BribeRio.SharedModels.Suche;
+using Xunit;
+
+namespace BribeRio.Tests.SharedModels;
+
+public class SucheTests
+{
+    [Fact]
+    public void SuchNormalisierung_NormUndKompakt()
+    {
+        Assert.Equal("re-2024 / 0815 müller", SuchNormalisierung.Normalisiere("  RE-2024 \t/\n 0815  Müller "));
+        Assert.Equal("re20240815müller", SuchNormalisierung.Kompakt("RE-2024 / 0815 Müller"));
+    }
+
+    [Fact]
+    public void SuchBegriffe_Zerlege_PhrasenUndDoppelteNormformen()
+    {
+        var begriffe = SuchBegriffe.Zerlege("Haus \"Am  Markt 3\" haus RE-4711 x");
+
+        Assert.Equal(new[] { "Haus", "Am  Markt 3", "RE-4711", "x" }, begriffe.Select(b => b.Roh));
+        Assert.Equal(new[] { "", "ammarkt3", "re4711", "" }, begriffe.Select(b => b.Nummernform));
+    }
+
+    [Fact]
+    public void SuchBegriffe_AlsNummer_NurMitGenugZiffern()
+    {
+        Assert.Equal("re20240815", SuchBegriffe.AlsNummer("RE 2024 0815")!.Nummernform);
+        Assert.Null(SuchBegriffe.AlsNummer("Rechnung 2024 0815"));
+        Assert.Null(SuchBegriffe.AlsNummer("12 34"));
+        Assert.Null(SuchBegriffe.AlsNummer("\"RE 2024 0815\""));
+    }
+
+    [Fact]
+    public void SuchMarkierung_Finde_UeberlappendeZusammengefasst()
+    {
+        var bereiche = SuchMarkierung.Finde("Hausmeister im Haus", SuchBegriffe.Zerlege("haus smei"), nummer: false);
+        Assert.Equal(new[] { (0, 7), (15, 4) }, bereiche.Select(b => (b.Start, b.Laenge)));
+
+        var teile = SuchMarkierung.Teile("Hausmeister im Haus", bereiche);
+        Assert.Equal(new[] { ("Hausmei", true), ("ster im ", false), ("Haus", true) }, teile.Select(t => (t.Text, t.IstTreffer)));
+    }
+
+    [Fact]
+    public void RechnungSucheMatcher_JederBegriffIrgendwo()
+    {
+        var tokens = RechnungSucheMatcher.Tokenize("mueller \"Am Markt\"");
+        Assert.True(RechnungSucheMatcher.AllTokensMatch(tokens, ["Baeckerei MUELLER", null, "Am Markt 3"]));
+        Assert.False(RechnungSucheMatcher.AllTokensMatch(tokens, ["Baeckerei Mueller"]));
+        Assert.False(RechnungSucheMatcher.AllTokensMatch(tokens, [null, ""]));
+    }
+}

@@ -1,0 +1,98 @@
+using BribeRio.SharedModels.Tax;
+using BribeRio.SharedModels.Tax.Euer;
+using Xunit;
+
+namespace BribeRio.Tests.SharedModels;
+
+public class TaxTests
+{
+    private static VatContext Kontext(string lieferland, bool? unternehmer = null, string? ustId = null, params double[] saetze) => new()
+    {
+        FirmaLandIso2 = "DE", LieferlandIso2 = lieferland, KundeIstUnternehmer = unternehmer, KundeUstIdNr = ustId,
+        UstIdGeprueft = true, UstIdGueltig = true, ProduktSteuersaetze = saetze, TaxPointDate = new DateTime(2026, 3, 1)
+    };
+
+    [Fact]
+    public void TaxDecisionService_DecideDetailed_SteuerfallNachLieferlandUndKunde()
+    {
+        var dienst = new TaxDecisionService();
+
+        var inland = dienst.DecideDetailed(Kontext("DE", saetze: [7.0, 7.00, 0.0]));
+        Assert.Equal((TaxCase.DomesticReduced, 7.0, "DE_RED"), (inland.TaxCase, inland.MwStSatz, inland.RuleCode));
+        Assert.Equal(19.0, dienst.DecideDetailed(Kontext("DE", saetze: [7.0, 19.0])).MwStSatz);
+
+        var igl = dienst.DecideDetailed(Kontext("AT", true, "ATU12345678"));
+        Assert.Equal((TaxCase.EuB2BIntraCommunitySupply, 0.0, true, ""), (igl.TaxCase, igl.MwStSatz, igl.IsTaxFree, igl.UserWarning));
+
+        var ohneUstId = dienst.DecideDetailed(Kontext("AT", true));
+        Assert.Equal((TaxCase.ManualCheckRequired, true, true), (ohneUstId.TaxCase, ohneUstId.RequiresManualReview, ohneUstId.RequiresVatId));
+
+        var ausfuhr = dienst.DecideDetailed(Kontext("US", false));
+        Assert.Equal((TaxCase.ThirdCountryExport, 0.0, true), (ausfuhr.TaxCase, ausfuhr.MwStSatz, ausfuhr.IsTaxFree));
+
+        var privatEu = dienst.DecideDetailed(Kontext("FR", false));
+        Assert.Equal((TaxCase.EuB2C, 19.0), (privatEu.TaxCase, privatEu.MwStSatz));
+
+        var klein = Kontext("DE");
+        klein.FirmaUmsatzbesteuerung = "Kleinunternehmer (§19)";
+        Assert.Equal((TaxCase.SmallBusiness, 0.0), (dienst.DecideDetailed(klein).TaxCase, dienst.DecideDetailed(klein).MwStSatz));
+    }
+
+    private static OssThresholdState Stand(decimal vorjahr, decimal laufend, bool belastbar = true) =>
+        new() { RelevantTurnoverPreviousYear = vorjahr, RelevantTurnoverCurrentYear = laufend, PreviousYearIsReliable = belastbar };
+
+    [Fact]
+    public void OssThresholdEvaluator_BereitsDerUeberschreitendeUmsatzImBestimmungsland()
+    {
+        var genau = OssThresholdEvaluator.Evaluate(Stand(8000m, 9400m), OssSupplyType.Goods, 600m);
+        var ueber = OssThresholdEvaluator.Evaluate(Stand(8000m, 9500m), OssSupplyType.Goods, 600m);
+
+        Assert.Equal((OssThresholdStatus.BelowThreshold, false), (genau.Status, genau.AppliesDestinationPrinciple));
+        Assert.Equal((OssThresholdStatus.ExceededByThisTransaction, true, 10100m), (ueber.Status, ueber.AppliesDestinationPrinciple, ueber.TurnoverAfterThresholdTransaction));
+    }
+
+    [Fact]
+    public void OssThresholdEvaluator_VorjahrUndUnsichereAngaben()
+    {
+        Assert.Equal(OssThresholdStatus.ExceededPreviousYear, OssThresholdEvaluator.Evaluate(Stand(10000.01m, 0m, belastbar: false), OssSupplyType.Goods, 1m).Status);
+        var unbekannt = OssThresholdEvaluator.Evaluate(Stand(0m, 0m, belastbar: false), OssSupplyType.Goods, 1m);
+        Assert.Equal((OssThresholdStatus.Unknown, false, true), (unbekannt.Status, unbekannt.AppliesDestinationPrinciple, unbekannt.RequiresManualReview));
+        Assert.Equal(OssThresholdStatus.AlreadyExceededCurrentYear, OssThresholdEvaluator.Evaluate(Stand(0m, 10000.01m), OssSupplyType.Goods, 1m).Status);
+        var sonstige = OssThresholdEvaluator.Evaluate(Stand(0m, 20000m), OssSupplyType.OtherB2CService, 500m);
+        Assert.Equal((OssThresholdStatus.NotRelevant, true, 0m), (sonstige.Status, sonstige.AppliesDestinationPrinciple, sonstige.ThresholdTransactionAmount));
+    }
+
+    [Theory]
+    [InlineData("de 136.695-976", true)]
+    [InlineData("DE136695977", false)]
+    [InlineData("ATU12345678", true)]
+    [InlineData("ATU1234567", false)]
+    [InlineData("XX12", true)]
+    [InlineData("D1234", false)]
+    [InlineData("", true)]
+    public void UstIdFormat_IstGueltig_MusterUndDeutschePruefziffer(string ustId, bool gueltig) =>
+        Assert.Equal(gueltig, UstIdFormat.IstGueltig(ustId));
+
+    [Fact]
+    public void AfaRechner_Linear_ZeitanteiligUndRestImLetztenJahr()
+    {
+        var verlauf = AfaRechner.Linear(1000m, new DateTime(2024, 4, 15), 36);
+
+        Assert.Equal(new[] { (2024, 9, 250.00m), (2025, 12, 333.33m), (2026, 12, 333.33m), (2027, 3, 83.34m) },
+            verlauf.Select(s => (s.Wirtschaftsjahr, s.Monate, s.Betrag)));
+        Assert.Equal(0m, AfaRechner.Restbuchwert(1000m, verlauf));
+    }
+
+    [Fact]
+    public void AfaRechner_Degressiv_WechselZurLinearenAfa()
+    {
+        var beginn = new DateTime(2025, 1, 1);
+        // Linear auf den Restwert erreicht den degressiven Betrag 2031: 1779,78 * 12/48 = 444,95 = 1779,78 * 25 %.
+        Assert.Equal(2031, AfaRechner.WechselVorschlag(10000m, beginn, 120, 25m));
+
+        var verlauf = AfaRechner.Degressiv(10000m, beginn, 120, 25m, wechselLinearAb: 2031);
+        Assert.Equal(new[] { 2500m, 1875m }, verlauf.Take(2).Select(s => s.Betrag));
+        Assert.Equal((AfaScheibenArt.Degressiv, AfaScheibenArt.Linear, 444.95m), (verlauf[5].Art, verlauf[6].Art, verlauf[6].Betrag));
+        Assert.Equal((10, 0m), (verlauf.Count, verlauf[^1].RestbuchwertDanach));
+    }
+}
