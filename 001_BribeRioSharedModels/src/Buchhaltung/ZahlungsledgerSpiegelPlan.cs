@@ -103,8 +103,8 @@ namespace BribeRio.SharedModels.Buchhaltung
                 GeldkontoId = alt.FirmaBankverbindungId is > 0 ? alt.FirmaBankverbindungId : (int?)null,
                 Buchungsdatum = hatZahlungsdatum ? alt.Zahlungsdatum : null,
                 Wertstellungsdatum = hatZahlungsdatum ? alt.Zahlungsdatum : null,
-                DatumsGuete = hatZahlungsdatum ? DatumsGuete.Datum : DatumsGuete.Unbekannt,
-                Status = hatZahlungsdatum ? PaymentTransactionStatus.Bestätigt : PaymentTransactionStatus.Offen,
+                DatumsGuete = hatZahlungsdatum ? DatumsGuete.Bestaetigt : DatumsGuete.Unbekannt,
+                Status = hatZahlungsdatum ? PaymentTransactionStatus.Bestaetigt : PaymentTransactionStatus.Erfasst,
                 Verwendungszweck = alt.Zahlungsart,
                 IstSpiegelbar = dokumentId.HasValue || belegId.HasValue,
                 Grund = (dokumentId.HasValue || belegId.HasValue)

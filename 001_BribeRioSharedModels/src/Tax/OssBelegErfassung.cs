@@ -22,6 +22,9 @@ public sealed class OssErfassungsErgebnis
     /// <summary>Positionen ohne OSS-Bezug -- gezaehlt, nicht als Fehler gewertet.</summary>
     public int NichtOssRelevant { get; init; }
 
+    /// <summary>Minderungen, die zurückgestellt wurden, bis ihre Anzahlung erfasst ist.</summary>
+    public int Zurueckgestellt { get; init; }
+
     /// <summary>
     /// Both errors and review warnings count here, so a true value does not mean anything failed.
     /// </summary>
@@ -174,7 +177,7 @@ public static class OssBelegErfassung
     /// Die Registrierung, die fuer den Steuerzeitpunkt des Beleges gilt: die
     /// juengste an diesem Tag wirksame, sonst die erste der Liste.
     /// </summary>
-    private static OssRegistration? WirksameRegistrierung(
+    internal static OssRegistration? WirksameRegistrierung(
         OssKonfigurationsStand stand, DateTime? stichtag)
     {
         // Without a tax point the current date is used, which makes the result depend on the day

@@ -180,7 +180,7 @@ namespace BribeRio.Database.Kalender
                     FarbeHex           = "#94A3B8",
                     IconKind           = "LockOutline",
                     Status             = CalendarEventStatus.Neutral,
-                    Prioritaet         = KalenderPrioritaet.Low,
+                    Prioritaet         = KalenderPrioritaet.Niedrig.ToString(),
                     KundeId            = null,
                     DokumentId         = null,
                     BenutzerId         = t.User_Id,
@@ -219,7 +219,7 @@ namespace BribeRio.Database.Kalender
             }
             else if (t.KundeId.HasValue)
             {
-                typ  = CalendarEventTyp.KundenTermin;
+                typ  = CalendarEventTyp.Kundentermin;
                 icon = "AccountOutline";
             }
 

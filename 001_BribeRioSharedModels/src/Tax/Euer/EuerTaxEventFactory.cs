@@ -32,7 +32,7 @@ public static class EuerTaxEventFactory
             }
             // Offen and Sonstiges both count as unknown. Either one blocks, and the payment is
             // then not split.
-            var steuerstatusUnbekannt = eingabe.Steuerstatus == UmsatzsteuerStatusArt.Offen || eingabe.Steuerstatus == UmsatzsteuerStatusArt.Sonstiges;
+            var steuerstatusUnbekannt = eingabe.Steuerstatus == UmsatzsteuerStatusArt.Unbekannt || eingabe.Steuerstatus == UmsatzsteuerStatusArt.Sonstiges;
             if (steuerstatusUnbekannt)
             {
                 Melde(hinweise, EuerHinweisGrund.SteuerstatusUnbekannt);
@@ -318,11 +318,11 @@ public static class EuerTaxEventFactory
                 || grund == EuerHinweisGrund.SteuerangabenMehrdeutig
                 || grund == EuerHinweisGrund.GemischtGenutzteAnlageUngeklaert
                 || grund == EuerHinweisGrund.AnlageSteuerdatenUngeklaert
-                || grund == EuerHinweisGrund.ZehnTageRegelOhneFaelligkeit
+                || grund == EuerHinweisGrund.ZehnTageRegelOhneGesetzlicheFaelligkeit
                 || grund == EuerHinweisGrund.ZehnTageGrenzeNichtHinterlegt
                 || grund == EuerHinweisGrund.ZehnTageRegelOhneWirtschaftlichesJahr
                 || grund == EuerHinweisGrund.ZehnTageRegelWirtschaftlichesJahrUngueltig
-                || grund == EuerHinweisGrund.ZehnTageRegelOhneGesetzlicheFaelligkeit
+                || grund == EuerHinweisGrund.ZehnTageRegelOhneFaelligkeit
                 || grund == EuerHinweisGrund.AbzugsbeschraenkungNichtGerechnet
                 || grund == EuerHinweisGrund.NichtAbziehbareAusgabeNichtNeutralisiert
                 || grund == EuerHinweisGrund.AbzugsbeschraenkungAmAnlagegutNichtGerechnet
@@ -444,7 +444,7 @@ public static class EuerTaxEventFactory
                         betrieblicherAnteil,
                         vorsteuerAbzugBetrieblich,
                         nachweis,
-                        regelbesteuert: status != UmsatzsteuerStatusArt.Kleinunternehmer,
+                        vorsteuerAbziehbar: status != UmsatzsteuerStatusArt.Kleinunternehmer,
                         istSonstigeLeistung);
                     // A registered asset is not profit-relevant at payment, because it is spread
                     // over its useful life. A small business uses the gross-cost wording.
