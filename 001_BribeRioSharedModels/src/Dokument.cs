@@ -44,7 +44,7 @@ namespace BribeRio.SharedModels
         public AuftragAbschlussart? AuftragAbschlussart { get; set; }
 
         [Column("AuftragBtalsalixungsstatus")]
-        public string? AuftragBtalsalixungsstatus { get; set; }
+        public AuftragBtalsalixungsstatus? AuftragBtalsalixungsstatus { get; set; }
 
         [JsonIgnore]
         public IReadOnlyList<VerknuepfterBelegVerweis> AuftragVerweise { get; set; }

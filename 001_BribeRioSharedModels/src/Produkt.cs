@@ -89,7 +89,7 @@ namespace BribeRio.SharedModels
         public decimal GetNettoPreis { get; set; }
 
         [Column("GewichtKg")]
-        public int? GewichtKg { get; set; }
+        public double? GewichtKg { get; set; }
 
         [Column("HauptBildName")]
         public string? HauptBildName { get; set; }

@@ -94,7 +94,7 @@ namespace BribeRio.SharedModels
             FormularStandJson = m.FormularStandJson,
         };
 
-        /// <summary>Unbekannte Namen von Zeitraum und Status fallen wie beim SQL Server auf Quartal und Entwurf zurück.</summary>
+        /// <summary>Unbekannte Namen von Zeitraum und Status fallen auf vierteljährlich und Entwurf zurück.</summary>
         public UStVAModel ToModel() => new()
         {
             Id = Id,
@@ -102,7 +102,7 @@ namespace BribeRio.SharedModels
             UserId = UserId,
             Jahr = Jahr,
             Periode = Periode,
-            Zeitraum = Enum.TryParse<UStVAZeitraum>(Zeitraum, out var zeitraum) ? zeitraum : UStVAZeitraum.Quartal,
+            Zeitraum = Enum.TryParse<UStVAZeitraum>(Zeitraum, out var zeitraum) ? zeitraum : UStVAZeitraum.Vierteljaehrlich,
             Status = Enum.TryParse<UStVAStatus>(Status, out var status) ? status : UStVAStatus.Entwurf,
             ErstelltAm = ErstelltAm,
             Kz81_StpflichtigeUmsaetze19 = Kz81,

@@ -31,6 +31,6 @@ namespace BribeRio.SharedModels
         public DateTime StartedAt { get; set; }
 
         [Column("User_Id")]
-        public int User_Id { get; set; }
+        public Guid User_Id { get; set; }
     }
 }

@@ -3,7 +3,7 @@ namespace BribeRio.SharedModels
 {
     public class ZahlungseingangUebersichtItem
     {
-        public int? Id { get; set; }
+        public int Id { get; set; }
 
         public string BelegNr { get; set; } = string.Empty;
 

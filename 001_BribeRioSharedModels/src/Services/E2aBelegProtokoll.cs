@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels.Services
 
         public string AlterRowVer { get; set; } = string.Empty;
 
-        public string AnzahlErgaenzterPositionen { get; set; } = string.Empty;
+        public int AnzahlErgaenzterPositionen { get; set; }
 
         public int DokumentId { get; set; }
 

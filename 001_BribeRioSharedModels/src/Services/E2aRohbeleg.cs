@@ -4,7 +4,7 @@ namespace BribeRio.SharedModels.Services
 {
     public class E2aRohbeleg
     {
-        public string Belegdatum { get; set; } = string.Empty;
+        public DateTime? Belegdatum { get; set; }
 
         public string Belegnummer { get; set; } = string.Empty;
 

@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Statistik
     {
         public int? BenutzerId { get; set; }
 
-        public DateTime BisDatum { get; set; }
+        public DateTime? BisDatum { get; set; }
 
         public string DokumentArt { get; set; } = string.Empty;
 
@@ -17,7 +17,7 @@ namespace BribeRio.SharedModels.Statistik
 
         public int? ProduktId { get; set; }
 
-        public DateTime VonDatum { get; set; }
+        public DateTime? VonDatum { get; set; }
 
         public StatistikFilter() { }
 

@@ -50,5 +50,9 @@ namespace BribeRio.SharedModels.Versand
 
         [Column("ursprungsland")]
         public string Ursprungsland { get; set; } = string.Empty;
+
+        /// <summary>Positionen zählen für die Paketaufteilung, solange sie nicht ausdrücklich ausgenommen sind.</summary>
+        [Column("ist_versand_relevant")]
+        public bool IstVersandRelevant { get; set; } = true;
     }
 }
