@@ -8,7 +8,7 @@ namespace BribeRio.SharedModels
     public class EbayFeedbackEntry : BaseModel
     {
         [Column("FeedbackDetail")]
-        public FeedbackDetailType FeedbackDetail { get; set; }
+        public eBaySvc.FeedbackDetailType FeedbackDetail { get; set; }
 
         [Column("FeedbackId")]
         public string FeedbackId { get; set; } = string.Empty;

@@ -67,6 +67,9 @@ namespace BribeRio.SharedModels
         [Column("notiz")]
         public string Notiz { get; set; } = string.Empty;
 
+        [Column("zahlungsfrist")]
+        public DateTime? Zahlungsfrist { get; set; }
+
         [Column("firma_id")]
         public int FirmaId { get; set; }
 

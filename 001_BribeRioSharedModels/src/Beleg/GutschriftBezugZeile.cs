@@ -10,7 +10,10 @@ namespace BribeRio.SharedModels.Beleg
         public int Id { get; set; }
 
         [Column("betrag")]
-        public decimal Betrag { get; set; }
+        public decimal? Betrag { get; set; }
+
+        [Column("erstellt_am")]
+        public DateTime ErstelltAm { get; set; }
 
         [Column("erstellt_von")]
         public Guid? ErstelltVon { get; set; }
@@ -25,7 +28,7 @@ namespace BribeRio.SharedModels.Beleg
         public string Quelle { get; set; } = string.Empty;
 
         [Column("rechnung_id")]
-        public int RechnungId { get; set; }
+        public int? RechnungId { get; set; }
 
         [Column("rechnungsnr")]
         public string Rechnungsnr { get; set; } = string.Empty;

@@ -22,7 +22,7 @@ namespace BribeRio.SharedModels.Kontierung
         public string Buchungstext { get; set; } = string.Empty;
 
         [Column("entry_line_id")]
-        public int EntryLineId { get; set; }
+        public int? EntryLineId { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }

@@ -10,10 +10,10 @@ namespace BribeRio.SharedModels.Kontierung
         public int Id { get; set; }
 
         [Column("accuracy")]
-        public string Accuracy { get; set; } = string.Empty;
+        public decimal? Accuracy { get; set; }
 
         [Column("activated_at")]
-        public DateTime ActivatedAt { get; set; }
+        public DateTime? ActivatedAt { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
@@ -31,6 +31,6 @@ namespace BribeRio.SharedModels.Kontierung
         public string Status { get; set; } = string.Empty;
 
         [Column("trained_at")]
-        public DateTime TrainedAt { get; set; }
+        public DateTime? TrainedAt { get; set; }
     }
 }

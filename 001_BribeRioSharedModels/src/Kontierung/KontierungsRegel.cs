@@ -15,6 +15,9 @@ namespace BribeRio.SharedModels.Kontierung
         [Column("bedingungen_json")]
         public string? BedingungenJson { get; set; }
 
+        [Column("created_at")]
+        public DateTime CreatedAt { get; set; }
+
         [Column("firma_id")]
         public int FirmaId { get; set; }
 

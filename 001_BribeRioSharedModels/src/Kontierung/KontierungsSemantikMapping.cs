@@ -13,10 +13,10 @@ namespace BribeRio.SharedModels.Kontierung
         public bool Aktiv { get; set; }
 
         [Column("ausgaben_kategorie_id")]
-        public int AusgabenKategorieId { get; set; }
+        public int? AusgabenKategorieId { get; set; }
 
         [Column("eur_konto_id")]
-        public int EurKontoId { get; set; }
+        public int? EurKontoId { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }

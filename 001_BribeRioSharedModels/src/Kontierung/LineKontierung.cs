@@ -1,5 +1,6 @@
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using System;
 
 namespace BribeRio.SharedModels.Kontierung
 {
@@ -16,10 +17,10 @@ namespace BribeRio.SharedModels.Kontierung
         public int BelegId { get; set; }
 
         [Column("bestaetigt_am")]
-        public DateTime BestaetigtAm { get; set; }
+        public DateTime? BestaetigtAm { get; set; }
 
         [Column("bestaetigt_von_user_id")]
-        public int BestaetigtVonUserId { get; set; }
+        public Guid? BestaetigtVonUserId { get; set; }
 
         [Column("brutto")]
         public decimal Brutto { get; set; }
@@ -31,7 +32,7 @@ namespace BribeRio.SharedModels.Kontierung
         public DateTime CreatedAt { get; set; }
 
         [Column("entry_line_id")]
-        public int EntryLineId { get; set; }
+        public int? EntryLineId { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }

@@ -239,7 +239,7 @@ namespace BribeRio.Database.Kalender
                 Ganztaegig         = t.Ganztaegig,
                 FarbeHex           = farbe,
                 IconKind           = icon,
-                Status             = t.Status,
+                Status             = (CalendarEventStatus)t.Status,
                 Prioritaet         = t.Prioritaet,
                 KundeId            = t.KundeId,
                 DokumentId         = t.DokumentId,

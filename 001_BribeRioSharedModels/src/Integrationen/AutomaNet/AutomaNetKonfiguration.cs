@@ -40,7 +40,7 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public bool LetzterTestOk { get; set; }
 
         [Column("letzter_test_utc")]
-        public string LetzterTestUtc { get; set; } = string.Empty;
+        public DateTime? LetzterTestUtc { get; set; }
 
         [Column("lieferzeit_tage")]
         public int LieferzeitTage { get; set; }

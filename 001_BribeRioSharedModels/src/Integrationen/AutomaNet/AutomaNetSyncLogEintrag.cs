@@ -6,8 +6,11 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
     [Table("automanet_sync_log")]
     public class AutomaNetSyncLogEintrag : BaseModel
     {
+        [PrimaryKey("id", false)]
+        public long Id { get; set; }
+
         [Column("aktion_wert")]
-        public string AktionWert { get; set; } = string.Empty;
+        public decimal AktionWert { get; set; }
 
         [Column("artikel_nr")]
         public string ArtikelNr { get; set; } = string.Empty;
@@ -25,7 +28,7 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public string Meldung { get; set; } = string.Empty;
 
         [Column("menge")]
-        public decimal Menge { get; set; }
+        public decimal? Menge { get; set; }
 
         [Column("mpn")]
         public string Mpn { get; set; } = string.Empty;

@@ -662,7 +662,7 @@ public sealed class KalenderKiTools
                 User_Id = e.BenutzerId ?? Guid.Empty,
                 StartZeit = e.Start,
                 EndeZeit = e.Ende,
-                Status = e.Status
+                Status = (BribeRio.SharedModels.Enums.KalenderTerminStatus)e.Status
             });
 
         IReadOnlyList<KalenderTermin> konflikte = KalenderKonfliktService.FindeKonflikte(
