@@ -88,7 +88,7 @@ namespace BribeRio.SharedModels
         public DateTime? FreigegebenAm { get; set; }
 
         [Column("freigegeben_von")]
-        public string? FreigegebenVon { get; set; }
+        public Guid? FreigegebenVon { get; set; }
 
         [Column("freigegeben_von_name")]
         public string? FreigegebenVonName { get; set; }
@@ -103,7 +103,7 @@ namespace BribeRio.SharedModels
         public DateTime? GeprueftAm { get; set; }
 
         [Column("geprueft_von")]
-        public string? GeprueftVon { get; set; }
+        public Guid? GeprueftVon { get; set; }
 
         [Column("geprueft_von_name")]
         public string? GeprueftVonName { get; set; }

@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Services
     /// <summary>Wer im Freigabe-Workflow handelt und was er darf.</summary>
     public sealed class FreigabeKontext
     {
-        public string? UserId { get; init; }
+        public Guid UserId { get; init; }
         public string? UserName { get; init; }
         public long? RoleId { get; init; }
         public bool IstAdminOderOwner { get; init; }
