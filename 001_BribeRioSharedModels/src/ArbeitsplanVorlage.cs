@@ -6,25 +6,25 @@ namespace BribeRio.SharedModels
     [Table("MV_ArbeitsplanVorlagen")]
     public class ArbeitsplanVorlage : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("Aktiv")]
+        [Column("aktiv")]
         public bool Aktiv { get; set; }
 
-        [Column("Artikelnummer")]
+        [Column("artikelnummer")]
         public string? Artikelnummer { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("GeaendertAm")]
+        [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
 
-        [Column("Name")]
+        [Column("name")]
         public string Name { get; set; } = string.Empty;
     }
 }

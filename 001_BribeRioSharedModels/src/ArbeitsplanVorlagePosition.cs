@@ -6,19 +6,19 @@ namespace BribeRio.SharedModels
     [Table("MV_ArbeitsplanVorlagePositionen")]
     public class ArbeitsplanVorlagePosition : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("AgNummer")]
+        [Column("ag_nummer")]
         public string AgNummer { get; set; } = string.Empty;
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("SortOrder")]
+        [Column("sort_order")]
         public string SortOrder { get; set; } = string.Empty;
 
-        [Column("VorlageId")]
+        [Column("vorlage_id")]
         public int VorlageId { get; set; }
     }
 }

@@ -6,28 +6,28 @@ namespace BribeRio.SharedModels
     [Table("MV_AuftragArbeitsgaenge")]
     public class AuftragArbeitsgang : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("AgNummer")]
+        [Column("ag_nummer")]
         public string AgNummer { get; set; } = string.Empty;
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("GeaendertAm")]
+        [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
 
-        [Column("QrToken")]
+        [Column("qr_token")]
         public string QrToken { get; set; } = string.Empty;
 
-        [Column("ReparaturId")]
+        [Column("reparatur_id")]
         public int ReparaturId { get; set; }
 
-        [Column("SortOrder")]
+        [Column("sort_order")]
         public string SortOrder { get; set; } = string.Empty;
     }
 }

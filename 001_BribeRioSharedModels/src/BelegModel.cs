@@ -1,4 +1,5 @@
 using BribeRio.SharedModels.Enums;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using System;
@@ -12,13 +13,13 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("abzugsart")]
+        [Column("Abzugsart")]
         public EuerAbzugsart Abzugsart { get; set; }
 
-        [Column("anlage_steuerdaten_json")]
+        [Column("AnlageSteuerdatenJson")]
         public string? AnlageSteuerdatenJson { get; set; }
 
-        [Column("archiviert")]
+        [Column("Archiviert")]
         public bool Archiviert { get; set; }
 
         [Column("belegnr")]
@@ -30,16 +31,16 @@ namespace BribeRio.SharedModels
         [Column("BelegUrls")]
         public string BelegUrls { get; set; } = string.Empty;
 
-        [Column("beleg_vorhanden")]
+        [Column("BelegVorhanden")]
         public bool BelegVorhanden { get; set; }
 
-        [Column("betrieblicher_anteil_prozent")]
+        [Column("BetrieblicherAnteilProzent")]
         public decimal? BetrieblicherAnteilProzent { get; set; }
 
-        [Column("bezahlt")]
+        [Column("Bezahlt")]
         public bool Bezahlt { get; set; }
 
-        [Column("bezahlt_betrag")]
+        [Column("BezahltBetrag")]
         public decimal BezahltBetrag { get; set; }
 
         [Column("brutto")]
@@ -48,31 +49,31 @@ namespace BribeRio.SharedModels
         [Column("dokumentid")]
         public int? DokumentId { get; set; }
 
-        [Column("effektiver_status_text")]
+        [Column("EffektiverStatusText")]
         public string EffektiverStatusText { get; set; } = string.Empty;
 
         [Column("EinkaufBestellungId")]
         public int? EinkaufBestellungId { get; set; }
 
-        [Column("entry_lines")]
+        [JsonIgnore]
         public ObservableCollection<BelegEntryLine>? EntryLines { get; set; }
 
-        [Column("erstelltdatum")]
+        [Column("Erstelltdatum")]
         public DateTime Erstelltdatum { get; set; }
 
-        [Column("euer_gesetzliche_faelligkeit")]
+        [Column("EuerGesetzlicheFaelligkeit")]
         public DateTime? EuerGesetzlicheFaelligkeit { get; set; }
 
-        [Column("euer_wirtschaftliches_jahr")]
+        [Column("EuerWirtschaftlichesJahr")]
         public int? EuerWirtschaftlichesJahr { get; set; }
 
         [Column("externeRechnungsNr")]
         public string ExterneRechnungsNr { get; set; } = string.Empty;
 
-        [Column("faellig_am")]
+        [Column("FaelligAm")]
         public DateTime FaelligAm { get; set; }
 
-        [Column("faelligkeit_aus_rechnungsdatum")]
+        [Column("FaelligkeitAusRechnungsdatum")]
         public bool FaelligkeitAusRechnungsdatum { get; set; }
 
         [Column("file_name")]
@@ -81,85 +82,85 @@ namespace BribeRio.SharedModels
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
-        [Column("freigabe_status")]
+        [Column("FreigabeStatus")]
         public FreigabeStatus FreigabeStatus { get; set; }
 
-        [Column("freigegeben_am")]
+        [Column("FreigegebenAm")]
         public DateTime? FreigegebenAm { get; set; }
 
-        [Column("freigegeben_von")]
+        [Column("FreigegebenVon")]
         public Guid? FreigegebenVon { get; set; }
 
-        [Column("freigegeben_von_name")]
+        [Column("FreigegebenVonName")]
         public string? FreigegebenVonName { get; set; }
 
-        [Column("gegenkonto")]
+        [Column("Gegenkonto")]
         public string? Gegenkonto { get; set; }
 
-        [Column("geldkonto")]
+        [Column("Geldkonto")]
         public string? Geldkonto { get; set; }
 
-        [Column("geprueft_am")]
+        [Column("GeprueftAm")]
         public DateTime? GeprueftAm { get; set; }
 
-        [Column("geprueft_von")]
+        [Column("GeprueftVon")]
         public Guid? GeprueftVon { get; set; }
 
-        [Column("geprueft_von_name")]
+        [Column("GeprueftVonName")]
         public string? GeprueftVonName { get; set; }
 
-        [Column("iban")]
+        [Column("Iban")]
         public string Iban { get; set; } = string.Empty;
 
-        [Column("ist_innergemeinschaftlich")]
+        [Column("IstInnergemeinschaftlich")]
         public bool? IstInnergemeinschaftlich { get; set; }
 
-        [Column("ist_storniert")]
+        [Column("IstStorniert")]
         public bool IstStorniert { get; set; }
 
-        [Column("ist_wiederkehrend")]
+        [Column("IstWiederkehrend")]
         public bool IstWiederkehrend { get; set; }
 
-        [Column("ist_zu_pruefen")]
+        [Column("IstZuPruefen")]
         public bool IstZuPruefen { get; set; }
 
         [Column("kategorie")]
         public string? Kategorie { get; set; }
 
-        [Column("kategorie_id")]
+        [Column("KategorieId")]
         public int? KategorieId { get; set; }
 
-        [Column("kontierung_bestaetigt_am")]
+        [Column("KontierungBestaetigtAm")]
         public DateTime? KontierungBestaetigtAm { get; set; }
 
-        [Column("kontierung_bestaetigt_von")]
+        [Column("KontierungBestaetigtVon")]
         public Guid? KontierungBestaetigtVon { get; set; }
 
-        [Column("kontierung_quelle")]
+        [Column("KontierungQuelle")]
         public KontierungsHerkunft KontierungQuelle { get; set; }
 
-        [Column("kostenstelle1")]
+        [Column("Kostenstelle1")]
         public string? Kostenstelle1 { get; set; }
 
-        [Column("land_name")]
+        [Column("LandName")]
         public string LandName { get; set; } = string.Empty;
 
-        [Column("lieferdatum")]
+        [Column("Lieferdatum")]
         public DateTime Lieferdatum { get; set; }
 
-        [Column("lieferland_key")]
+        [Column("LieferlandKey")]
         public string LieferlandKey { get; set; } = string.Empty;
 
-        [Column("netto")]
+        [Column("Netto")]
         public decimal Netto { get; set; }
 
-        [Column("nutzungsdauer_monate")]
+        [Column("NutzungsdauerMonate")]
         public int? NutzungsdauerMonate { get; set; }
 
-        [Column("offener_betrag")]
+        [Column("OffenerBetrag")]
         public decimal OffenerBetrag { get; set; }
 
-        [Column("pruefung_abgeschlossen_am")]
+        [Column("PruefungAbgeschlossenAm")]
         public DateTime? PruefungAbgeschlossenAm { get; set; }
 
         [Column("rechnung_id")]
@@ -168,64 +169,64 @@ namespace BribeRio.SharedModels
         [Column("rechnungsdatum")]
         public DateTime Rechnungsdatum { get; set; }
 
-        [Column("regelmaessig_wiederkehrend")]
+        [Column("RegelmaessigWiederkehrend")]
         public bool RegelmaessigWiederkehrend { get; set; }
 
         [Column("sachkonto")]
         public string? Sachkonto { get; set; }
 
-        [Column("skonto_bis_datum")]
+        [Column("SkontoBisDatum")]
         public DateTime? SkontoBisDatum { get; set; }
 
-        [Column("skonto_prozent")]
+        [Column("SkontoProzent")]
         public decimal? SkontoProzent { get; set; }
 
-        [Column("skonto_tage")]
+        [Column("SkontoTage")]
         public int SkontoTage { get; set; }
 
-        [Column("steuerliche_angaben_nachweis")]
+        [Column("SteuerlicheAngabenNachweis")]
         public string? SteuerlicheAngabenNachweis { get; set; }
 
-        [Column("steuersatz_prozent")]
+        [Column("SteuersatzProzent")]
         public decimal? SteuersatzProzent { get; set; }
 
-        [Column("user_id")]
+        [Column("UserId")]
         public Guid UserId { get; set; }
 
-        [Column("ust")]
+        [Column("Ust")]
         public decimal Ust { get; set; }
 
-        [Column("ust_id_nummer")]
+        [Column("UstIdNummer")]
         public string UstIdNummer { get; set; } = string.Empty;
 
-        [Column("vorsteuer_abzug_betrieblich_prozent")]
+        [Column("VorsteuerAbzugBetrieblichProzent")]
         public decimal? VorsteuerAbzugBetrieblichProzent { get; set; }
 
-        [Column("vorsteuer_ist_sonstige_leistung")]
+        [Column("VorsteuerIstSonstigeLeistung")]
         public bool? VorsteuerIstSonstigeLeistung { get; set; }
 
-        [Column("wirtschaftsgut")]
+        [Column("Wirtschaftsgut")]
         public bool Wirtschaftsgut { get; set; }
 
-        [Column("zahlungs_art")]
+        [Column("Zahlungsart")]
         public string? ZahlungsArt { get; set; }
 
         [Column("zahlungsdatum")]
         public DateTime? Zahlungsdatum { get; set; }
 
-        [Column("zahlungsempfaenger_land_key")]
+        [Column("ZahlungsempfaengerLandKey")]
         public string? ZahlungsempfaengerLandKey { get; set; }
 
         [Column("zahlungsempfaengerName")]
         public string? ZahlungsempfaengerName { get; set; }
 
-        [Column("zahlungsempfaenger_ort")]
+        [Column("zahlungsempfaengerOrt")]
         public string ZahlungsempfaengerOrt { get; set; } = string.Empty;
 
-        [Column("zahlungsempfaenger_plz")]
+        [Column("ZahlungsempfaengerPlz")]
         public string ZahlungsempfaengerPlz { get; set; } = string.Empty;
 
-        [Column("zahlungsempfaenger_strasse")]
+        [Column("zahlungsempfaengerStrasse")]
         public string ZahlungsempfaengerStrasse { get; set; } = string.Empty;
 
         /// <summary>Eine Kopie mit eigenen Buchungszeilen; deren Kopien tragen keine Id.</summary>

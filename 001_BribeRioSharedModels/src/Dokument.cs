@@ -97,7 +97,7 @@ namespace BribeRio.SharedModels
         [Column("EndkundeName")]
         public string EndkundeName { get; set; } = string.Empty;
 
-        [Column("ExterneRechnungsNr")]
+        [Column("externeRechnungsNr")]
         public string ExterneRechnungsNr { get; set; } = string.Empty;
 
         [Column("Faelligkeitsdatum")]
@@ -145,7 +145,7 @@ namespace BribeRio.SharedModels
         [Column("KorrekturGrundCode")]
         public int KorrekturGrundCode { get; set; }
 
-        [Column("KorrekturRichtungCode")]
+        [Column("KorrekturRichtung")]
         public int? KorrekturRichtungCode { get; set; }
 
         [Column("KorrekturstatusCode")]
@@ -322,7 +322,7 @@ namespace BribeRio.SharedModels
         [Column("TrackingNumber")]
         public string TrackingNumber { get; set; } = string.Empty;
 
-        [Column("User_Id")]
+        [Column("UserId")]
         public Guid User_Id { get; set; }
 
         [Column("Ust")]

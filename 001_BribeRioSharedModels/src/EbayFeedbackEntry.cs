@@ -13,7 +13,7 @@ namespace BribeRio.SharedModels
         [Column("FeedbackId")]
         public string FeedbackId { get; set; } = string.Empty;
 
-        [Column("FirmaID")]
+        [Column("firma_id")]
         public int FirmaID { get; set; }
 
         [Column("User_Id")]

@@ -24,7 +24,7 @@ namespace BribeRio.SharedModels
         [Column("EkPreisNetto")]
         public decimal EkPreisNetto { get; set; }
 
-        [Column("FirmaId")]
+        [Column("firma_id")]
         public int FirmaId { get; set; }
 
         [Column("GelieferteMenge")]

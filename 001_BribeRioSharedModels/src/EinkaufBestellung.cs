@@ -51,7 +51,7 @@ namespace BribeRio.SharedModels
         [Column("ErstelltVon")]
         public string ErstelltVon { get; set; } = string.Empty;
 
-        [Column("FirmaId")]
+        [Column("firma_id")]
         public int FirmaId { get; set; }
 
         [Column("GarantieBis")]
@@ -96,13 +96,13 @@ namespace BribeRio.SharedModels
         [Column("NettoSumme")]
         public decimal NettoSumme { get; set; }
 
-        [Column("OhneLagerbuchungAm")]
+        [Column("ohne_lagerbuchung_am")]
         public DateTime? OhneLagerbuchungAm { get; set; }
 
-        [Column("OhneLagerbuchungVon")]
+        [Column("ohne_lagerbuchung_von")]
         public DateTime OhneLagerbuchungVon { get; set; }
 
-        [Column("Positionen")]
+        [JsonIgnore]
         public ObservableCollection<EinkaufBestellPosition>? Positionen { get; set; }
 
         [Column("RechnungAusstehend")]
@@ -129,7 +129,7 @@ namespace BribeRio.SharedModels
         [Column("StatusEnum")]
         public EinkaufBestellStatus StatusEnum { get; set; }
 
-        [Column("Version")]
+        [Column("version")]
         public int Version { get; set; }
 
         [JsonIgnore]

@@ -27,7 +27,7 @@ namespace BribeRio.SharedModels
         [Column("assignee_user_id")]
         public Guid? AssigneeUserId { get; set; }
 
-        [Column("attachments_json")]
+        [Column("attachmentsJson")]
         public string AttachmentsJson { get; set; } = string.Empty;
 
         [Column("betreff")]
@@ -48,7 +48,7 @@ namespace BribeRio.SharedModels
         [Column("email_cc")]
         public string EmailCc { get; set; } = string.Empty;
 
-        [Column("email_from")]
+        [Column("emailFrom")]
         public string EmailFrom { get; set; } = string.Empty;
 
         [Column("email_from_name")]
@@ -84,7 +84,7 @@ namespace BribeRio.SharedModels
         [Column("kunde_id")]
         public int? KundeId { get; set; }
 
-        [Column("preview_snippet")]
+        [Column("previewSnippet")]
         public string PreviewSnippet { get; set; } = string.Empty;
 
         [Column("status")]

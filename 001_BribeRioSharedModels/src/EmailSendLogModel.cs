@@ -6,7 +6,7 @@ namespace BribeRio.SharedModels
     [Table("EmailSendLog")]
     public class EmailSendLogModel : BaseModel
     {
-        [PrimaryKey("id", false)]
+        [PrimaryKey("Id", false)]
         public int Id { get; set; }
 
         [Column("betreff")]

@@ -18,7 +18,7 @@ namespace BribeRio.SharedModels
         [Column("last_synced_at")]
         public DateTime LastSyncedAt { get; set; }
 
-        [Column("last_uid")]
+        [Column("lastUid")]
         public string LastUid { get; set; } = string.Empty;
 
         [Column("revision")]
@@ -33,7 +33,7 @@ namespace BribeRio.SharedModels
         [Column("synced_count")]
         public string SyncedCount { get; set; } = string.Empty;
 
-        [Column("uid_validity")]
+        [Column("uidvalidity")]
         public int UidValidity { get; set; }
 
         [Column("user_id")]

@@ -6,16 +6,16 @@ namespace BribeRio.SharedModels
     [Table("EmailTemplateFolders")]
     public class EmailTemplateFolder : BaseModel
     {
-        [PrimaryKey("ID", false)]
+        [PrimaryKey("Id", false)]
         public int ID { get; set; }
 
-        [Column("FirmaID")]
+        [Column("firma_id")]
         public int FirmaID { get; set; }
 
-        [Column("Name")]
+        [Column("name")]
         public string? Name { get; set; }
 
-        [Column("SortOrder")]
+        [Column("sort_order")]
         public string SortOrder { get; set; } = string.Empty;
     }
 }

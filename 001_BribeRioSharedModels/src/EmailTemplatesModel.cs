@@ -6,7 +6,7 @@ namespace BribeRio.SharedModels
     [Table("EmailTemplates")]
     public class EmailTemplatesModel : BaseModel
     {
-        [PrimaryKey("id", false)]
+        [PrimaryKey("Id", false)]
         public int ID { get; set; }
 
         [Column("firma_id")]

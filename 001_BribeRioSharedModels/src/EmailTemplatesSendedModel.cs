@@ -6,10 +6,10 @@ namespace BribeRio.SharedModels
     [Table("EmailTemplatesSended")]
     public class EmailTemplatesSendedModel : BaseModel
     {
-        [PrimaryKey("ID", false)]
+        [PrimaryKey("Id", false)]
         public int ID { get; set; }
 
-        [Column("FirmaID")]
+        [Column("firma_id")]
         public int FirmaID { get; set; }
 
         [Column("User_Id")]

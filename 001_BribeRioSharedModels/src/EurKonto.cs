@@ -6,10 +6,10 @@ namespace BribeRio.SharedModels
     [Table("EurKonto")]
     public class EurKonto : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("FirmaId")]
+        [Column("firma_id")]
         public int FirmaId { get; set; }
     }
 }

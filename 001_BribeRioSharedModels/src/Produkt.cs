@@ -199,7 +199,7 @@ namespace BribeRio.SharedModels
         [Column("Postalcode")]
         public string Postalcode { get; set; } = string.Empty;
 
-        [Column("ProduktID")]
+        [Column("produkt_id")]
         public int? ProduktID { get; set; }
 
         [Column("QuellPositionId")]

@@ -19,7 +19,7 @@ namespace BribeRio.SharedModels
         [Column("created_at")]
         public DateTime CreatedAt { get; set; }
 
-        [Column("FirmaId")]
+        [Column("firma_id")]
         public int FirmaId { get; set; }
 
         [Column("QuellBildName")]

@@ -6,37 +6,37 @@ namespace BribeRio.SharedModels
     [Table("MV_Ersatzteile")]
     public class ReparaturErsatzteilPosition : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("Artikelnummer")]
+        [Column("artikelnummer")]
         public string? Artikelnummer { get; set; }
 
-        [Column("Bezeichnung")]
+        [Column("bezeichnung")]
         public string? Bezeichnung { get; set; }
 
-        [Column("ErsatzteilId")]
+        [Column("ersatzteil_id")]
         public int? ErsatzteilId { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("GeaendertAm")]
+        [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
 
-        [Column("LagerReduziert")]
+        [Column("lager_reduziert")]
         public bool LagerReduziert { get; set; }
 
-        [Column("Menge")]
+        [Column("menge")]
         public decimal Menge { get; set; }
 
-        [Column("Notiz")]
+        [Column("notiz")]
         public string? Notiz { get; set; }
 
-        [Column("ReparaturId")]
+        [Column("reparatur_id")]
         public int ReparaturId { get; set; }
     }
 }

@@ -6,25 +6,25 @@ namespace BribeRio.SharedModels
     [Table("MV_ReparaturLaufkarten")]
     public class ReparaturLaufkarte : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("Jahr")]
+        [Column("jahr")]
         public int Jahr { get; set; }
 
-        [Column("LaufkartenNr")]
+        [Column("laufkarten_nr")]
         public string LaufkartenNr { get; set; } = string.Empty;
 
-        [Column("LfdNr")]
+        [Column("lfd_nr")]
         public int LfdNr { get; set; }
 
-        [Column("ReparaturId")]
+        [Column("reparatur_id")]
         public int ReparaturId { get; set; }
     }
 }

@@ -6,19 +6,19 @@ namespace BribeRio.SharedModels
     [Table("MV_ReparaturProblemVorlagen")]
     public class ReparaturProblemVorlage : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("GeaendertAm")]
+        [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
 
-        [Column("Problemname")]
+        [Column("problemname")]
         public string Problemname { get; set; } = string.Empty;
     }
 }

@@ -6,13 +6,13 @@ namespace BribeRio.SharedModels
     [Table("MV_ReparaturProblemVorlageErsatzteile")]
     public class ReparaturProblemVorlageErsatzteil : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("VorlageId")]
+        [Column("vorlage_id")]
         public int VorlageId { get; set; }
     }
 }

@@ -6,19 +6,19 @@ namespace BribeRio.SharedModels
     [Table("MV_ReparaturProblemVorlageSchritte")]
     public class ReparaturProblemVorlageSchritt : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("Reihenfolge")]
+        [Column("reihenfolge")]
         public int Reihenfolge { get; set; }
 
-        [Column("VorlageId")]
+        [Column("vorlage_id")]
         public int VorlageId { get; set; }
     }
 }

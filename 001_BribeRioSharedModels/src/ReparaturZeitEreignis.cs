@@ -6,16 +6,16 @@ namespace BribeRio.SharedModels
     [Table("MV_ReparaturZeitEreignisse")]
     public class ReparaturZeitEreignis : BaseModel
     {
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("ReparaturId")]
+        [Column("reparatur_id")]
         public int ReparaturId { get; set; }
 
-        [Column("Zeitpunkt")]
+        [Column("zeitpunkt")]
         public string Zeitpunkt { get; set; } = string.Empty;
     }
 }

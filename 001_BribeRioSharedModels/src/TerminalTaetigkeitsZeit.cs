@@ -16,7 +16,7 @@ namespace BribeRio.SharedModels
         [Column("buchungsart")]
         public TerminalTaetigkeitsArt Buchungsart { get; set; }
 
-        [Column("ende")]
+        [Column("Ende")]
         public DateTime? Ende { get; set; }
 
         [Column("erstellt_am")]
@@ -43,7 +43,7 @@ namespace BribeRio.SharedModels
         [Column("sammel_session_id")]
         public int? SammelSessionId { get; set; }
 
-        [Column("start")]
+        [Column("Start")]
         public DateTime Start { get; set; }
 
         [Column("start_request_id")]

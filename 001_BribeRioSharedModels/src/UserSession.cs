@@ -6,31 +6,31 @@ namespace BribeRio.SharedModels
     [Table("User_Sessions")]
     public class UserSession : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("AppVersion")]
+        [Column("app_version")]
         public string? AppVersion { get; set; }
 
-        [Column("ComputerName")]
+        [Column("computer_name")]
         public string? ComputerName { get; set; }
 
-        [Column("DeviceId")]
+        [Column("device_id")]
         public string? DeviceId { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("LastSeenAt")]
+        [Column("last_seen_at")]
         public DateTime LastSeenAt { get; set; }
 
-        [Column("OsVersion")]
+        [Column("os_version")]
         public string OsVersion { get; set; } = string.Empty;
 
-        [Column("StartedAt")]
+        [Column("started_at")]
         public DateTime StartedAt { get; set; }
 
-        [Column("User_Id")]
+        [Column("user_id")]
         public Guid User_Id { get; set; }
     }
 }

@@ -7,34 +7,34 @@ namespace BribeRio.SharedModels
     [Table("MV_Wartungsaufgaben")]
     public class Wartungsaufgabe : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("GeaendertAm")]
+        [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
 
-        [Column("LetzteDurchfuehrung")]
+        [Column("letzte_durchfuehrung")]
         public DateTime? LetzteDurchfuehrung { get; set; }
 
-        [Column("MaschineId")]
+        [Column("maschine_id")]
         public int MaschineId { get; set; }
 
-        [Column("NaechsterTermin")]
+        [Column("naechster_termin")]
         public DateTime? NaechsterTermin { get; set; }
 
-        [Column("Status")]
+        [Column("status")]
         public WartungStatus Status { get; set; }
 
-        [Column("Titel")]
+        [Column("titel")]
         public string Titel { get; set; } = string.Empty;
 
-        [Column("User_Id")]
+        [Column("user_id")]
         public Guid User_Id { get; set; }
 
         /// <summary>Erledigt und abgebrochen sind abgeschlossen, alles andere offen.</summary>

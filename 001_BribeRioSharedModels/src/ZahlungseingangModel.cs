@@ -9,7 +9,7 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("bemerkung")]
+        [Column("Bemerkung")]
         public string? Bemerkung { get; set; }
 
         [Column("betrag")]
@@ -21,7 +21,7 @@ namespace BribeRio.SharedModels
         [Column("eingangbuch_id")]
         public int EingangbuchId { get; set; }
 
-        [Column("erfasst_von")]
+        [Column("ErfasstVon")]
         public string? ErfasstVon { get; set; }
 
         [Column("erstellt_am")]
@@ -30,16 +30,16 @@ namespace BribeRio.SharedModels
         [Column("external_reference_key")]
         public string ExternalReferenceKey { get; set; } = string.Empty;
 
-        [Column("firma_bankverbindung_id")]
+        [Column("FirmaBankverbindungId")]
         public int FirmaBankverbindungId { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
-        [Column("paypal_konto_id")]
+        [Column("PaypalKontoId")]
         public int PaypalKontoId { get; set; }
 
-        [Column("user_id")]
+        [Column("UserId")]
         public Guid UserId { get; set; }
 
         [Column("zahlungsart")]

@@ -6,13 +6,13 @@ namespace BribeRio.SharedModels
     [Table("EbayAuthTokens")]
     public class eBayAuthTokenModel : BaseModel
     {
-        [PrimaryKey("ID", false)]
+        [PrimaryKey("Id", false)]
         public int ID { get; set; }
 
         [Column("AccessTokenExpirationTime")]
         public DateTime AccessTokenExpirationTime { get; set; }
 
-        [Column("FirmaID")]
+        [Column("firma_id")]
         public int FirmaID { get; set; }
 
         [Column("RefreshTokenExpirationTime")]

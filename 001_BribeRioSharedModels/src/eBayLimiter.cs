@@ -7,19 +7,19 @@ namespace BribeRio.SharedModels
     [Table("ebay_import_limiter")]
     public class eBayLimiter : BaseModel
     {
-        [Column("anzahl_import_bestellungen")]
+        [Column("AnzahlImportBestellungen")]
         public int? AnzahlImportBestellungen { get; set; }
 
-        [Column("anzahl_import_produkte")]
+        [Column("AnzahlImportProdukte")]
         public int? AnzahlImportProdukte { get; set; }
 
-        [Column("datum")]
+        [Column("Datum")]
         public DateTime Datum { get; set; }
 
         [Column("firma_id")]
         public int FirmaID { get; set; }
 
-        [Column("user_id")]
+        [Column("User_Id")]
         public Guid User_Id { get; set; }
 
         /// <summary>Nur die SQL-Server-Tabelle hat eine Id-Spalte; nach Supabase geht sie nicht.</summary>

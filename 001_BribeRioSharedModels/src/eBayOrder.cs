@@ -10,13 +10,13 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int ID { get; set; }
 
-        [Column("FirmaID")]
+        [Column("firma_id")]
         public int FirmaID { get; set; }
 
         [Column("ImportDatum")]
         public DateTime ImportDatum { get; set; }
 
-        [Column("Order")]
+        [Column("ORDER")]
         public OrderModel? Order { get; set; }
 
         [Column("OrderId")]

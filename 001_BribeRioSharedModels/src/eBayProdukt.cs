@@ -6,7 +6,7 @@ namespace BribeRio.SharedModels
     [Table("EbayImportProdukte")]
     public class eBayProdukt : BaseModel
     {
-        [Column("FirmaID")]
+        [Column("firma_id")]
         public int FirmaID { get; set; }
 
         [Column("User_Id")]

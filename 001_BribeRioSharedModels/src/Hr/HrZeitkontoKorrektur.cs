@@ -6,19 +6,19 @@ namespace BribeRio.SharedModels.Hr
     [Table("HR_ZeitkontoKorrekturen")]
     public class HrZeitkontoKorrektur : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("MitarbeiterId")]
+        [Column("mitarbeiter_id")]
         public int MitarbeiterId { get; set; }
 
-        [Column("Stichtag")]
+        [Column("stichtag")]
         public DateTime Stichtag { get; set; }
     }
 }

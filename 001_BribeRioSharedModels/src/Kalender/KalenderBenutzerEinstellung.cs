@@ -12,7 +12,7 @@ namespace BribeRio.SharedModels.Kalender
         [Column("ErstelltAm")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
         [Column("GeaendertAm")]

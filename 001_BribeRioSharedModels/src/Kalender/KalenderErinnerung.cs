@@ -6,31 +6,31 @@ namespace BribeRio.SharedModels.Kalender
     [Table("Kalender_Erinnerungen")]
     public class KalenderErinnerung : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("AusgeloestAm")]
+        [Column("ausgeloest_am")]
         public DateTime? AusgeloestAm { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("Methode")]
+        [Column("methode")]
         public int Methode { get; set; }
 
-        [Column("MinutenVorher")]
+        [Column("minuten_vorher")]
         public int MinutenVorher { get; set; }
 
-        [Column("SnoozeBis")]
+        [Column("snooze_bis")]
         public DateTime? SnoozeBis { get; set; }
 
-        [Column("TerminId")]
+        [Column("termin_id")]
         public int TerminId { get; set; }
 
-        [Column("User_Id")]
+        [Column("user_id")]
         public Guid User_Id { get; set; }
     }
 }

@@ -6,25 +6,25 @@ namespace BribeRio.SharedModels.Kalender
     [Table("Kalender_Kategorien")]
     public class KalenderKategorie : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("Aktiv")]
+        [Column("aktiv")]
         public bool Aktiv { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Farbe")]
+        [Column("farbe")]
         public string Farbe { get; set; } = string.Empty;
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("GeaendertAm")]
+        [Column("geaendert_am")]
         public DateTime GeaendertAm { get; set; }
 
-        [Column("Icon")]
+        [Column("icon")]
         public string Icon { get; set; } = string.Empty;
 
         [Column("Sortierung")]

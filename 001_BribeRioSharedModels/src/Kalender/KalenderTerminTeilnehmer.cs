@@ -7,19 +7,19 @@ namespace BribeRio.SharedModels.Kalender
     [Table("Kalender_Termin_Teilnehmer")]
     public class KalenderTerminTeilnehmer : BaseModel
     {
-        [PrimaryKey("Id", false)]
+        [PrimaryKey("id", false)]
         public int Id { get; set; }
 
-        [Column("ErstelltAm")]
+        [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
 
-        [Column("Firma_Id")]
+        [Column("firma_id")]
         public int Firma_Id { get; set; }
 
-        [Column("Status")]
+        [Column("status")]
         public TeilnehmerStatus Status { get; set; }
 
-        [Column("TerminId")]
+        [Column("termin_id")]
         public int TerminId { get; set; }
 
         [Column("User_Id")]
