@@ -1,6 +1,5 @@
 using System.Data;
 using BribeRio.SharedModels.Arbeitsberichte;
-using BribeRio.SharedModels.Helpers;
 using Supabase.Postgrest;
 using Supabase.Postgrest.Constants;
 using Supabase.Postgrest.Responses;

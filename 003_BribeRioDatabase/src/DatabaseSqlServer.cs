@@ -3,7 +3,6 @@ using BribeRio.Database.Analyse.Ki;
 using BribeRio.Database.SqlRepository;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Eingang;
-using BribeRio.SharedModels.eBay;
 using BribeRio.SharedModels.Reklamationen;
 using BribeRio.SharedModels.Zahlungsarten;
 using System.Collections.ObjectModel;

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using BribeRio.SharedModels;
+using eBaySvc;
 using BribeRio.SharedModels.Web;
 
 namespace BribeRio.Database;

@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using BribeRio.Database.Interfaces;
 using BribeRio.SharedModels;
 
 namespace BribeRio.Database.SqlRepository;

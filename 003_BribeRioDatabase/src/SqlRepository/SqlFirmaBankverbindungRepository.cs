@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using Microsoft.Data.SqlClient;
-using BribeRio.Database.RepoModels;
 using BribeRio.SharedModels;
 
 namespace BribeRio.Database.SqlRepository;

@@ -6,11 +6,8 @@ using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using BribeRio.Database.Lager;
 using BribeRio.SharedModels;
-using BribeRio.SharedModels.Katalog;
 using BribeRio.SharedModels.Lager;
-using BribeRio.SharedModels.Lager.Ebay;
 using BribeRio.SharedModels.Lager.Inventur;
-using BribeRio.SharedModels.Lager.Inventur.Mobil;
 using BribeRio.SharedModels.Lager.Inventur.Kampagne;
 
 namespace BribeRio.Database.SqlRepository
@@ -44,8 +41,8 @@ WHERE id = @id AND firma_id = @firma AND status IN (@vorbereitung, @laufend);";
                 cmd.Parameters.Add(new SqlParameter("@name", SqlDbType.NVarChar, 200) { Value = verantwortlichVonName ?? "" });
                 cmd.Parameters.Add(new SqlParameter("@id", SqlDbType.Int) { Value = kampagneId });
                 cmd.Parameters.Add(new SqlParameter("@firma", SqlDbType.Int) { Value = ctx.firma_id });
-                cmd.Parameters.Add(new SqlParameter("@vorbereitung", SqlDbType.Int) { Value = (int)KampagnenStatus.Vorbereitung });
-                cmd.Parameters.Add(new SqlParameter("@laufend", SqlDbType.Int) { Value = (int)KampagnenStatus.Laufend });
+                cmd.Parameters.Add(new SqlParameter("@vorbereitung", SqlDbType.Int) { Value = (int)InventurKampagneStatus.Vorbereitung });
+                cmd.Parameters.Add(new SqlParameter("@laufend", SqlDbType.Int) { Value = (int)InventurKampagneStatus.Laufend });
                 int count = await cmd.ExecuteNonQueryAsync();
                 return count > 0;
             });
@@ -239,11 +236,11 @@ ORDER BY zeitpunkt DESC, id DESC;";
 UPDATE dbo.[inventur_kampagnen]
 SET status = @status
 WHERE id = @id AND firma_id = @firma AND status IN (@s2, @s3);";
-                    cmdOpen.Parameters.Add(new SqlParameter("@status", SqlDbType.Int) { Value = (int)KampagnenStatus.Laufend });
+                    cmdOpen.Parameters.Add(new SqlParameter("@status", SqlDbType.Int) { Value = (int)InventurKampagneStatus.Laufend });
                     cmdOpen.Parameters.Add(new SqlParameter("@id", SqlDbType.Int) { Value = kampagneId });
                     cmdOpen.Parameters.Add(new SqlParameter("@firma", SqlDbType.Int) { Value = ctx.firma_id });
-                    cmdOpen.Parameters.Add(new SqlParameter("@s2", SqlDbType.Int) { Value = (int)KampagnenStatus.ZaehlungAbgeschlossen });
-                    cmdOpen.Parameters.Add(new SqlParameter("@s3", SqlDbType.Int) { Value = (int)KampagnenStatus.Ausgewertet });
+                    cmdOpen.Parameters.Add(new SqlParameter("@s2", SqlDbType.Int) { Value = (int)InventurKampagneStatus.Abgeschlossen });
+                    cmdOpen.Parameters.Add(new SqlParameter("@s3", SqlDbType.Int) { Value = (int)InventurKampagneStatus.Abgeschlossen });
                     int count = await cmdOpen.ExecuteNonQueryAsync();
                     // Zero rows means the campaign is missing, belongs to another firm, or is in
                     // neither ZaehlungAbgeschlossen nor Ausgewertet. No protocol row is written
@@ -254,8 +251,8 @@ WHERE id = @id AND firma_id = @firma AND status IN (@s2, @s3);";
                     cmdLog.Transaction = (SqlTransaction)tx;
                     cmdLog.CommandText = ProtokollInsertSql;
                     // The action is fixed to WiederOeffnung regardless of eintrag.AktionInt.
-                    ProtokollParameter(cmdLog, eintrag, (int)KampagnenAktion.WiederOeffnung,
-                        (int)KampagnenStatus.ZaehlungAbgeschlossen, (int)KampagnenStatus.Laufend);
+                    ProtokollParameter(cmdLog, eintrag, (int)InventurKampagneProtokollAktion.WiederGeoeffnet,
+                        (int)InventurKampagneStatus.Abgeschlossen, (int)InventurKampagneStatus.Laufend);
                     await cmdLog.ExecuteNonQueryAsync();
 
                     await tx.CommitAsync();
@@ -274,14 +271,14 @@ WHERE id = @id AND firma_id = @firma AND status IN (@s2, @s3);";
             cmd.Parameters.Add(new SqlParameter("@firma", SqlDbType.Int) { Value = e.FirmaId });
             cmd.Parameters.Add(new SqlParameter("@kampagne", SqlDbType.Int) { Value = e.KampagneId });
             cmd.Parameters.Add(new SqlParameter("@aktion", SqlDbType.Int) { Value = aktion });
-            cmd.Parameters.Add(new SqlParameter("@von", SqlDbType.Int) { Value = wertOderNull(von) });
-            cmd.Parameters.Add(new SqlParameter("@nach", SqlDbType.Int) { Value = wertOderNull(nach) });
-            cmd.Parameters.Add(new SqlParameter("@anzahl", SqlDbType.Int) { Value = wertOderNull(e.Anzahl) });
-            cmd.Parameters.Add(new SqlParameter("@vorher", SqlDbType.NVarChar, 200) { Value = wertOderNull(e.Vorher) });
-            cmd.Parameters.Add(new SqlParameter("@nachher", SqlDbType.NVarChar, 200) { Value = wertOderNull(e.Nachher) });
-            cmd.Parameters.Add(new SqlParameter("@begruendung", SqlDbType.NVarChar, 1000) { Value = wertOderNull(e.Begruendung) });
-            cmd.Parameters.Add(new SqlParameter("@detail", SqlDbType.NVarChar, 1000) { Value = wertOderNull(e.Detail) });
-            cmd.Parameters.Add(new SqlParameter("@benutzer", SqlDbType.UniqueIdentifier) { Value = wertOderNull((object?)e.BenutzerId) });
+            cmd.Parameters.Add(new SqlParameter("@von", SqlDbType.Int) { Value = DbWertOderNull(von) });
+            cmd.Parameters.Add(new SqlParameter("@nach", SqlDbType.Int) { Value = DbWertOderNull(nach) });
+            cmd.Parameters.Add(new SqlParameter("@anzahl", SqlDbType.Int) { Value = DbWertOderNull(e.Anzahl) });
+            cmd.Parameters.Add(new SqlParameter("@vorher", SqlDbType.NVarChar, 200) { Value = DbWertOderNull(e.Vorher) });
+            cmd.Parameters.Add(new SqlParameter("@nachher", SqlDbType.NVarChar, 200) { Value = DbWertOderNull(e.Nachher) });
+            cmd.Parameters.Add(new SqlParameter("@begruendung", SqlDbType.NVarChar, 1000) { Value = DbWertOderNull(e.Begruendung) });
+            cmd.Parameters.Add(new SqlParameter("@detail", SqlDbType.NVarChar, 1000) { Value = DbWertOderNull(e.Detail) });
+            cmd.Parameters.Add(new SqlParameter("@benutzer", SqlDbType.UniqueIdentifier) { Value = DbWertOderNull((object?)e.BenutzerId) });
             cmd.Parameters.Add(new SqlParameter("@name", SqlDbType.NVarChar, 200) { Value = e.BenutzerName ?? "" });
             cmd.Parameters.Add(new SqlParameter("@zeit", SqlDbType.DateTime2) { Value = e.Zeitpunkt });
         }

@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using BribeRio.Database.Helpers;
 using BribeRio.Database.Lager;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Lager.Inventur;

@@ -81,7 +81,7 @@ namespace BribeRio.Database.SqlRepository
                     ProtokollParameter(
                         insert,
                         eintrag,
-                        (int)InventurKampagneProtokollAktion.Wiederstart,
+                        (int)InventurKampagneProtokollAktion.WiederGeoeffnet,
                         (int)InventurKampagneStatus.Abgeschlossen,
                         (int)InventurKampagneStatus.Laufend);
                     eintrag.Id = Convert.ToInt32(await insert.ExecuteScalarAsync());
@@ -89,7 +89,7 @@ namespace BribeRio.Database.SqlRepository
 
                 await transaction.CommitAsync();
                 // Action and statuses on the entry are only set after a successful commit.
-                eintrag.Aktion = InventurKampagneProtokollAktion.Wiederstart;
+                eintrag.Aktion = InventurKampagneProtokollAktion.WiederGeoeffnet;
                 eintrag.VonStatus = (int)InventurKampagneStatus.Abgeschlossen;
                 eintrag.NachStatus = (int)InventurKampagneStatus.Laufend;
                 return true;

@@ -2,7 +2,6 @@ using System.Data;
 using Microsoft.Data.SqlClient;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Lager.Inventur;
-using static BribeRio.SharedModels.SqlSchemaNames;
 
 namespace BribeRio.Database.SqlRepository;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
-using BribeRio.Database.LocalRepository;
 using BribeRio.SharedModels;
 
 namespace BribeRio.Database.SqlRepository

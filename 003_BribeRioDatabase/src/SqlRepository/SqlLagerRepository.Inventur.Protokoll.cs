@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using BribeRio.Data.RepositoryInterfaces;
 using static BribeRio.Database.SqlAutoCommandBuilder;
 using BribeRio.SharedModels.Lager.Inventur.Kampagne;
 using System.Data;
@@ -42,7 +41,7 @@ namespace BribeRio.Database.SqlRepository
             // The existence check runs before the transaction, so a missing table throws without
             // touching the campaign row; the status update and the log insert then commit or roll
             // back together.
-            await using var tx = await conn.BeginTransactionAsync(IsolationLevel.ReadCommitted);
+            await using var tx = (SqlTransaction)await conn.BeginTransactionAsync(IsolationLevel.ReadCommitted);
             try
             {
                 await using var upd = conn.CreateCommand();
@@ -69,7 +68,7 @@ WHERE id = @id AND firma_id = @firma AND status = @abgeschlossen;";
                 proto.Transaction = tx;
                 proto.CommandText = ProtokollInsertSql;
                 ProtokollParameter(proto, eintrag,
-                    (int)InventurKampagneProtokollAktion.KampagneWiedereroeffnet,
+                    (int)InventurKampagneProtokollAktion.WiederGeoeffnet,
                     (int)InventurKampagneStatus.Abgeschlossen,
                     (int)InventurKampagneStatus.Laufend);
                 eintrag.Id = Convert.ToInt32(await proto.ExecuteScalarAsync());
@@ -80,7 +79,7 @@ WHERE id = @id AND firma_id = @firma AND status = @abgeschlossen;";
                 // from firm and campaign id.
                 eintrag.VonStatus = (int)InventurKampagneStatus.Abgeschlossen;
                 eintrag.NachStatus = (int)InventurKampagneStatus.Laufend;
-                eintrag.Aktion = InventurKampagneProtokollAktion.KampagneWiedereroeffnet;
+                eintrag.Aktion = InventurKampagneProtokollAktion.WiederGeoeffnet;
                 return true;
             }
             catch

@@ -1,5 +1,4 @@
 using Microsoft.Data.SqlClient;
-using BribeRio.Database.LocalDb;
 using BribeRio.SharedModels;            // ProduktBild, ProduktBildImportAbgleich
 using System.Collections.ObjectModel;
 using System.Data;

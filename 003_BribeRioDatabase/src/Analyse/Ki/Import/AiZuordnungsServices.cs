@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BribeRio.Models;
-using BribeRio.Models.Helper;
 
 namespace BribeRio.Database.Analyse.Ki.Import;
 
