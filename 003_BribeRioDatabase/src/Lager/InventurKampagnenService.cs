@@ -469,7 +469,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task<InventurKampagne> AbschliessenAsync(int kampagneId)
     {
-        VerlangeRolle(LagerRolle.Admin, InventurRecht.InventurAbschliessen, "Inventur-Kampagne abschließen");
+        VerlangeRolle(LagerRolle.Admin, InventurRecht.Abschliessen, "Inventur-Kampagne abschließen");
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Abschliessen);
 
@@ -776,7 +776,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task<InventurKampagne> WiederOeffnenAsync(int kampagneId, string? begruendung)
     {
-        VerlangeRolle(LagerRolle.Admin, InventurRecht.InventurAbschliessen, "Inventur-Kampagne wieder öffnen");
+        VerlangeRolle(LagerRolle.Admin, InventurRecht.Abschliessen, "Inventur-Kampagne wieder öffnen");
         // The reason is checked before the campaign is loaded. An invalid reason fails without
         // touching the database.
         var grenze = InventurWiederOeffnenRegel.Pruefe(begruendung);

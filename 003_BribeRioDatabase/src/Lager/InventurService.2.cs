@@ -186,7 +186,7 @@ public sealed class InventurService
         angelegt.PositionenGesamt = anzahl;
         await _repo.UpdateInventurAsync(angelegt);
 
-        await ProtokolliereAsync(lagerortId, null, LagerplatzHistorieAktion.InventurBegonnen,
+        await ProtokolliereAsync(lagerortId, null, LagerplatzHistorieAktion.InventurGestartet,
             $"Inventur {angelegt.InventurNummer} angelegt ({anzahl} Positionen, " +
             $"{InventurTexte.TypLabel(typ)}, Stichtag {angelegt.Stichtag:dd.MM.yyyy})"
             + (string.IsNullOrWhiteSpace(bemerkung) ? "" : " – " + bemerkung));
@@ -296,7 +296,7 @@ public sealed class InventurService
         if (speichern)
             await _repo.UpdateInventurAsync(inventur);
         if (neu > 0)
-            await ProtokolliereAsync(inventur.LagerortId, null, LagerplatzHistorieAktion.InventurBegonnen,
+            await ProtokolliereAsync(inventur.LagerortId, null, LagerplatzHistorieAktion.InventurGestartet,
                 $"Inventur {inventur.Anzeige}: {neu} fehlende Position(en) nach abgebrochenem Anlegen " +
                 $"ergänzt ({gesamt} insgesamt)");
     }
@@ -416,7 +416,7 @@ public sealed class InventurService
 
         var inventur = await LadeAsync(position.InventurId);
         EnsureGleicheInventur(inventur, position);
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlung);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
         if (!uebergang.Erlaubt)
             throw new InventurAblaufException(uebergang.Grund);
         if (position.BestandKorrigiert)
@@ -491,7 +491,7 @@ public sealed class InventurService
             return position;
         }
 
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlung);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
         if (!uebergang.Erlaubt)
             throw new InventurAblaufException(uebergang.Grund);
         if (position.BestandKorrigiert)
@@ -602,7 +602,7 @@ public sealed class InventurService
                 await ProtokolliereAsync(position.LagerortId, position.ProduktId,
                     ereignis == InventurZaehlEreignis.Nachgezaehlt
                         ? LagerplatzHistorieAktion.InventurNachgezaehlt
-                        : LagerplatzHistorieAktion.InventurGezaehlt,
+                        : LagerplatzHistorieAktion.InventurPositionGezaehlt,
                     InventurHistorienNotiz.Bauen(inventur.Anzeige, position.SollMenge, istMenge,
                         position.Abweichung, grund, gezaehltVonName, bestandVerborgen),
                     InventurHistorienNotiz.AlteMenge(position.SollMenge, bestandVerborgen), istMenge);
@@ -718,7 +718,7 @@ public sealed class InventurService
 
         // Adding an article does not enforce the counting transition. If the transition is not
         // allowed, the status stays as it is.
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlung);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
         await KopfzahlenNachfuehrenOderMeldenAsync(inventur,
             uebergang.Erlaubt ? uebergang.Ziel : inventur.Status);
         await ProtokolliereAsync(inventur.LagerortId, produktId,
@@ -794,7 +794,7 @@ public sealed class InventurService
                        ?? throw new InventurAblaufException("Inventurposition nicht gefunden.");
         var inventur = await LadeAsync(position.InventurId);
         EnsureGleicheInventur(inventur, position);
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlung);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
         if (!uebergang.Erlaubt)
             throw new InventurAblaufException(uebergang.Grund);
         if (position.BestandKorrigiert)
@@ -828,7 +828,7 @@ public sealed class InventurService
         await ProtokolliereAsync(
             position.LagerortId,
             position.ProduktId,
-            LagerplatzHistorieAktion.InventurGezaehlt,
+            LagerplatzHistorieAktion.InventurPositionGezaehlt,
             "Inventur " + inventur.Anzeige + ": Zählung verworfen");
         return position;
     }
@@ -881,7 +881,7 @@ public sealed class InventurService
         var inventur = await LadeAsync(position.InventurId);
         EnsureGleicheInventur(inventur, position);
 
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlung);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
         if (!uebergang.Erlaubt)
             throw new InventurAblaufException(uebergang.Grund);
         if (position.BestandKorrigiert)
@@ -949,7 +949,7 @@ public sealed class InventurService
         VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Nachzaehlung, "Bestände sammelbestätigen");
 
         var inventur = await LadeAsync(inventurId);
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlung);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
         if (!uebergang.Erlaubt)
             throw new InventurAblaufException(uebergang.Grund);
 

@@ -7,19 +7,19 @@ namespace BribeRio.Database.Services
     /// </summary>
     public sealed class DatabaseModeService
     {
-        private DatabaseMode _mode = DatabaseMode.Cloud;
+        private DatabaseMode _mode = DatabaseMode.SupabaseCloud;
         private SqlServerConnectionOptions? _sqlOptions;
 
         public DatabaseMode CurrentMode => _mode;
-        public bool IsLocal => _mode == DatabaseMode.Local;
-        public bool IsCloud => _mode == DatabaseMode.Cloud;
+        public bool IsLocal => _mode == DatabaseMode.SqlServerLocal;
+        public bool IsCloud => _mode == DatabaseMode.SupabaseCloud;
         public SqlServerConnectionOptions? CurrentSqlOptions => _sqlOptions;
 
         public event EventHandler<DatabaseMode>? ModeChanged;
 
         public void SetLocalMode(SqlServerConnectionOptions opts)
         {
-            _mode = DatabaseMode.Local;
+            _mode = DatabaseMode.SqlServerLocal;
             _sqlOptions = opts ?? throw new ArgumentNullException(nameof(opts));
             // Raised on every call, even when the mode stays the same.
             ModeChanged?.Invoke(this, _mode);
@@ -27,7 +27,7 @@ namespace BribeRio.Database.Services
 
         public void SetCloudMode()
         {
-            _mode = DatabaseMode.Cloud;
+            _mode = DatabaseMode.SupabaseCloud;
             // Cloud mode clears the options, so CurrentSqlOptions becomes null.
             _sqlOptions = null;
             ModeChanged?.Invoke(this, _mode);

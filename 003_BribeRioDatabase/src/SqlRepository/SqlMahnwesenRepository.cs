@@ -196,7 +196,7 @@ OUTPUT {VersandAusgabe}
         OR (status = N'Reserviert' AND @uebernimm IS NOT NULL AND vorgang_id = @uebernimm AND vorgang_id <> @vorgang_id));",
                     cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, btalsalixer, uebernimmVorgang));
                 if (angelegt is not null)
-                    return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Angelegt, angelegt);
+                    return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Belegt, angelegt);
 
                 var vorhanden = await LiesVersandAsync(fid, mahnbelegId);
                 if (vorhanden is not null)
@@ -221,7 +221,7 @@ VALUES
    SYSUTCDATETIME(), SYSUTCDATETIME(), 1);",
                         cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, btalsalixer, uebernimmVorgang));
                     if (neu is not null)
-                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Angelegt, neu);
+                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Belegt, neu);
                 }
                 catch (SqlException ex) when (DbUniqueViolation.IstSqlNummer(ex.Number))
                 {

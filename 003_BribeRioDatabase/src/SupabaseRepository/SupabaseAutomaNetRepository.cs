@@ -182,7 +182,7 @@ namespace BribeRio.Database.SupabaseRepository
             var q = _db.Client
                 .From<AutomaNetProduktSync>()
                 .Where(x => x.FirmaId == firmaId)
-                .Filter("status", Constants.Operator.In, new List<object> { (int)AutomaNetSyncStatus.Ausstehend, (int)AutomaNetSyncStatus.Fehlgeschlagen, (int)AutomaNetSyncStatus.LoeschungAusstehend })
+                .Filter("status", Constants.Operator.In, new List<object> { (int)AutomaNetSyncStatus.Ausstehend, (int)AutomaNetSyncStatus.Fehlgeschlagen, (int)AutomaNetSyncStatus.LoeschenAusstehend })
                 .Or(new List<IPostgrestQueryFilter>
                 {
                     new QueryFilter("naechster_versuch_utc", Constants.Operator.Is, "null"),
@@ -221,7 +221,7 @@ namespace BribeRio.Database.SupabaseRepository
         {
             await _db.EnsureSessionValidAsync();
             var vorhanden = await GetSyncStandAsync(produktId);
-            if (vorhanden != null && vorhanden.Status == AutomaNetSyncStatus.LoeschungAusstehend)
+            if (vorhanden != null && vorhanden.Status == AutomaNetSyncStatus.LoeschenAusstehend)
                 return; // zur Loeschung vorgemerkt: nicht wieder als Aenderung einreihen.
 
             var s = vorhanden ?? new AutomaNetProduktSync { ProduktId = produktId };
@@ -242,7 +242,7 @@ namespace BribeRio.Database.SupabaseRepository
                 // If the row still can't be found, the original exception is rethrown.
                 if (neu == null) throw;
                 // A deletion queued in the meantime wins over the change.
-                if (neu.Status == AutomaNetSyncStatus.LoeschungAusstehend) return;
+                if (neu.Status == AutomaNetSyncStatus.LoeschenAusstehend) return;
                 neu.Status = AutomaNetSyncStatus.Ausstehend;
                 neu.Versuche = 0;
                 neu.NaechsterVersuchUtc = null;
@@ -263,7 +263,7 @@ namespace BribeRio.Database.SupabaseRepository
             // Otherwise the deletion is queued.
             vorhanden.Status = string.IsNullOrWhiteSpace(vorhanden.OfferId)
                 ? AutomaNetSyncStatus.Geloescht
-                : AutomaNetSyncStatus.LoeschungAusstehend;
+                : AutomaNetSyncStatus.LoeschenAusstehend;
             vorhanden.Versuche = 0;
             vorhanden.NaechsterVersuchUtc = null;
             await SpeichereSyncStandAsync(vorhanden);
