@@ -364,7 +364,7 @@ public sealed partial class AnalyseKiTools
             DateiSpalteFestlegen => Task.FromResult(DateiSpalteFestlegenErgebnis(s, args)),
             DateiPositionenZuordnen => DateiPositionenZuordnenAsync(s, args, ct),
             DateiZuordnungFestlegen => DateiZuordnungFestlegenAsync(s, args, ct),
-            DateiBelegEntwurf => DateiBelegEntwurfAsync(s, args, ct),
+            DateiBelegEntwurf => BelegAusDateiEntwerfenAsync(s, args, ct),
             _ => Task.FromResult(Fehler($"Unbekanntes Datei-Tool '{name}'."))
         };
     }

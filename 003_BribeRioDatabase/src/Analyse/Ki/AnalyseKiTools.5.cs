@@ -88,10 +88,10 @@ public sealed partial class AnalyseKiTools
     }
 
     private Task<string> TerminEntwurfAsync(JsonElement args, CancellationToken ct)
-        => TerminOderAufgabeAsync(args, istAufgabe: false, ct);
+        => TerminAnlegenAsync(args, istAufgabe: false, ct);
 
     private Task<string> AufgabeEntwurfAsync(JsonElement args, CancellationToken ct)
-        => TerminOderAufgabeAsync(args, istAufgabe: true, ct);
+        => TerminAnlegenAsync(args, istAufgabe: true, ct);
 
     private async Task<string> KalenderTermineAsync(JsonElement args, CancellationToken ct)
     {

@@ -389,8 +389,8 @@ namespace BribeRio.Database.Analyse.Ki
                     EmailEntwurf => await EmailEntwurfAsync(args, ct),
                     TerminEntwurf => await TerminEntwurfAsync(args, ct),
                     AufgabeEntwurf => await AufgabeEntwurfAsync(args, ct),
-                    BestellungEntwurf => await BestellungEntwurfAsync(args, ct),
-                    UmbuchungEntwurf => await UmbuchungEntwurfAsync(args, ct),
+                    BestellungEntwurf => await BestellungEntwerfenAsync(args, ct),
+                    UmbuchungEntwurf => await UmbuchungAsync(args, ct),
                     DateiUebersicht or DateiBlattWaehlen or DateiPositionenZuordnen
                         or DateiZuordnungFestlegen or DateiSpalteFestlegen or DateiBelegEntwurf
                         => await DateiToolAsync(call.Name, args, ct),
