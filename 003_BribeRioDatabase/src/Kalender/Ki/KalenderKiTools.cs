@@ -289,7 +289,7 @@ public sealed class KalenderKiTools
 
         // The upper bound is the day after 'bis', so that 'bis' counts inclusively. For example,
         // von=2024-03-01 and bis=2024-03-03 query from 03-01 00:00 up to 03-04 00:00.
-        List<CalendarEventModel> events = await _daten.EventsAsync(von.Date, bis.Date.AddDays(1), ct);
+        IReadOnlyList<CalendarEventModel> events = await _daten.EventsAsync(von.Date, bis.Date.AddDays(1), ct);
 
         // Masked events are never shown. At most 100 hits, ordered by start, are returned, and
         // 'anzahl' counts the returned hits rather than all matches.
@@ -344,7 +344,7 @@ public sealed class KalenderKiTools
             bis = von.AddDays(92);
         }
 
-        List<CalendarEventModel> events = await _daten.EventsAsync(von.Date, bis.Date.AddDays(1), ct);
+        IReadOnlyList<CalendarEventModel> events = await _daten.EventsAsync(von.Date, bis.Date.AddDays(1), ct);
 
         // All-day events do not block slots here. Otherwise a single all-day entry would remove
         // the whole working day.
@@ -650,7 +650,7 @@ public sealed class KalenderKiTools
         {
             return null;
         }
-        List<CalendarEventModel> umgebung =
+        IReadOnlyList<CalendarEventModel> umgebung =
             await _daten.EventsAsync(start.Date, ende.Date.AddDays(1), ct);
         // Only the current user's stored appointments are checked. Virtual ERP entries and events
         // without an appointment id are left out.
@@ -662,7 +662,7 @@ public sealed class KalenderKiTools
                 User_Id = e.BenutzerId ?? Guid.Empty,
                 StartZeit = e.Start,
                 EndeZeit = e.Ende,
-                Status = e.Status
+                Status = (BribeRio.SharedModels.Enums.KalenderTerminStatus)e.Status
             });
 
         IReadOnlyList<KalenderTermin> konflikte = KalenderKonfliktService.FindeKonflikte(
