@@ -15,6 +15,8 @@ namespace BribeRio.SharedModels
 
         public int? BezugRechnungId { get; set; }
         public string? BezugRechnungNr { get; set; }
+        public DateTime? OriginalLeistungVon { get; set; }
+        public DateTime? OriginalLeistungBis { get; set; }
 
         /// <summary>Stand der Festschreibung (KorrekturFestschreibung.Version).</summary>
         public string? Version { get; set; }
