@@ -540,7 +540,7 @@ public static class EuerRechner
                           || grund is EuerHinweisGrund.BezahltOhneZahlungsdatum or EuerHinweisGrund.ZahlungOhneForderung
                               or EuerHinweisGrund.SteuerstatusUnbekannt or EuerHinweisGrund.KomponentenGehenNichtAuf
                 ? EuerPruefstatus.Sperrend
-                : e.Pruefstatus == EuerPruefstatus.Bindend ? EuerPruefstatus.Bindend : EuerPruefstatus.Warnung,
+                : e.Pruefstatus == EuerPruefstatus.Frei ? EuerPruefstatus.Frei : EuerPruefstatus.Warnung,
             Zusatz = TraegtBezeichnung(grund) ? e.Belegartbezeichnung : null
         };
 

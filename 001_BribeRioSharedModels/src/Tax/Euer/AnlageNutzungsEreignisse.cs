@@ -204,7 +204,7 @@ public static class AnlageNutzungsEreignisse
             Zahlbetrag = 0m,
             AnlageSteuerdatenJson = a.AnlageSteuerdatenJson,
             Komponenten = komponenten,
-            Pruefstatus = sperrend ? EuerPruefstatus.ManuellZuPruefen : EuerPruefstatus.Ungeprueft,
+            Pruefstatus = sperrend ? EuerPruefstatus.Sperrend : EuerPruefstatus.Warnung,
             Hinweise = sperrend ? new[] { EuerHinweisGrund.AnlageSteuerdatenUngeklaert } : Array.Empty<EuerHinweisGrund>(),
         };
 

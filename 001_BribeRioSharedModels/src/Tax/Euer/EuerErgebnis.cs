@@ -36,7 +36,7 @@ public sealed class EuerErgebnis
             ? EuerPruefstatus.Sperrend
             : alle.Any(e => e.Pruefstatus == EuerPruefstatus.Warnung)
                 ? EuerPruefstatus.Warnung
-                : EuerPruefstatus.Vollstaendig;
+                : EuerPruefstatus.Frei;
 
         // Gewinn stays null while blocked, so no partial profit is shown, but Cashflow is always
         // summed. SummePruefung adds absolute amounts: an inflow of 100 and an outflow of −100
@@ -47,7 +47,7 @@ public sealed class EuerErgebnis
             Cashflow = alle.Sum(e => e.Zahlbetrag),
             Status = status,
             SummePruefung = alle
-                .Where(e => (e.Pruefstatus != EuerPruefstatus.Vollstaendig) || !e.IstAusgeglichen)
+                .Where(e => (e.Pruefstatus != EuerPruefstatus.Frei) || !e.IstAusgeglichen)
                 .Sum(e => Math.Abs(e.Zahlbetrag)),
             SummeOhneDatum = alle.Where(e => e.TaxCashFlowDate is null).Sum(e => e.Zahlbetrag),
         };

@@ -10,9 +10,5 @@ namespace BribeRio.SharedModels.Tax.Euer
         Warnung = 1,
 
         Sperrend = 2,
-        Bindend = 3,
-        ManuellZuPruefen = 4,
-        Ungeprueft = 5,
-        Vollstaendig = 6,
     }
 }
