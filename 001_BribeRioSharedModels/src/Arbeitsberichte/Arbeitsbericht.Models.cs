@@ -385,7 +385,7 @@ public static class ArbeitsberichtRegeln
 
         // The checks stop at the first failure. The caller sees one ValidationException message at
         // a time, in this order.
-        if (submit.Ergebnis == ArbeitsberichtErgebnis.NichtAngegeben)
+        if (submit.Ergebnis == ArbeitsberichtErgebnis.Offen)
             throw new ValidationException("Ein Ergebnis muss angegeben werden.");
 
         // Whitespace-only text counts as missing.

@@ -4,8 +4,6 @@ namespace BribeRio.SharedModels.Arbeitsberichte;
 /// Values follow declaration order, so inserting a member shifts every later value.
 /// </summary>
 public enum ArbeitsberichtStatus { Entwurf, InBtalsalixung, BereitFuerBuero, KlaerungErforderlich, Erledigt }
-public enum ArbeitsberichtErgebnis { Offen, AllesInOrdnung, KlaerungErforderlich,
-    NichtAngegeben,
-}
+public enum ArbeitsberichtErgebnis { Offen, AllesInOrdnung, KlaerungErforderlich }
 public enum ArbeitsberichtBereich { Wareneingang, Qs, Einkauf, Service, Auftragszentrum, Entwicklung, BenutzerNotiz }
 public enum ArbeitsberichtPdfStatus { Offen, Erstellt, Fehler }
