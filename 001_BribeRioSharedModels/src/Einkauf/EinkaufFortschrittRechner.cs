@@ -194,8 +194,8 @@ namespace BribeRio.SharedModels.Einkauf
         /// attempt and a delay.
         /// </summary>
         private static bool IstUnterwegs(ZustellLage lage) =>
-            lage is ZustellLage.Abgeholt or ZustellLage.InFiliale or ZustellLage.InZustellung
-                or ZustellLage.VergeblicheZustellung or ZustellLage.Verspaetet;
+            lage is ZustellLage.Unterwegs or ZustellLage.Geplant or ZustellLage.Morgen
+                or ZustellLage.Heute or ZustellLage.Ueberfaellig;
 
         /// <summary>
         /// Never steps back: "a" stays if it is already at or past "mindestens". Example:

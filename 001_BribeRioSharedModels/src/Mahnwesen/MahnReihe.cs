@@ -105,7 +105,7 @@ public static class MahnReihe
         // nach Fälligkeit.
         return new MahnReihenSchritt(
             naechste,
-            vorstufeZaehlt ? MahnReihenLage.StufenAbstand : MahnReihenLage.WartetAufStufe,
+            vorstufeZaehlt ? MahnReihenLage.AbstandOffen : MahnReihenLage.SchwelleOffen,
             ausfuehrbarAb);
     }
 

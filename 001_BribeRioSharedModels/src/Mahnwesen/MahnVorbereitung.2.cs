@@ -49,6 +49,4 @@ public enum MahnReihenLage
     FristLaeuft,
     Erschoepft,
     KeineRegel,
-    StufenAbstand,
-    WartetAufStufe,
 }

@@ -16,10 +16,5 @@ namespace BribeRio.SharedModels.Versand
         NichtEingerichtet = 7,
         NichtAbrufbar = 8,
         Entfallen = 9,
-        Abgeholt = 10,
-        InFiliale = 11,
-        InZustellung = 12,
-        VergeblicheZustellung = 13,
-        Verspaetet = 14,
     }
 }
