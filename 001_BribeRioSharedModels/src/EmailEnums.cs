@@ -192,9 +192,7 @@ public enum EinkaufBestellStatus
     /// Gesendet.
     /// </summary>
     Gesendet = 8,
-    Bestaetigt = 9,
-    Reklamation = 10,
-    Vollstaendig = 11,
+    Reklamation = 9,
 }
 /// <summary>
 /// Wie der Kauf rechtlich zustande kam.

@@ -42,10 +42,10 @@ public static class BestellungDokumentPlaner
     /// Statuses not listed here allow the latest document to be overwritten.
     /// </summary>
     public static bool IstNachweisGeschuetzt(EinkaufBestellStatus status) =>
-        status == EinkaufBestellStatus.Bestaetigt ||
+        status == EinkaufBestellStatus.Bestellt ||
         status == EinkaufBestellStatus.Gesendet ||
         status == EinkaufBestellStatus.TeilweiseGeliefert ||
-        status == EinkaufBestellStatus.Vollstaendig ||
+        status == EinkaufBestellStatus.Geliefert ||
         status == EinkaufBestellStatus.Abgeschlossen;
 
     public static BestellDokumentPlan Plane(
