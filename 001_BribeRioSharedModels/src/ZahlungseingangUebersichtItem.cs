@@ -33,7 +33,7 @@ namespace BribeRio.SharedModels
 
         public decimal KorrekturGesamt { get; set; }
 
-        public decimal OffenerBetrag { get; set; }
+        public decimal? OffenerBetrag { get; set; }
 
         public string Partner { get; set; } = string.Empty;
 
