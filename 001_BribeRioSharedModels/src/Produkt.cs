@@ -71,7 +71,7 @@ namespace BribeRio.SharedModels
         public string? Einheit { get; set; }
 
         [Column("EinkaufspreisNetto")]
-        public decimal? EinkaufspreisNetto { get; set; }
+        public decimal EinkaufspreisNetto { get; set; }
 
         [Column("Erstelldatum")]
         public DateTime Erstelldatum { get; set; }
@@ -89,7 +89,7 @@ namespace BribeRio.SharedModels
         public decimal GetNettoPreis { get; set; }
 
         [Column("GewichtKg")]
-        public int? GewichtKg { get; set; }
+        public double? GewichtKg { get; set; }
 
         [Column("HauptBildName")]
         public string? HauptBildName { get; set; }
@@ -116,7 +116,7 @@ namespace BribeRio.SharedModels
         public bool IstAktiv { get; set; }
 
         [Column("IstDienstleistung")]
-        public bool? IstDienstleistung { get; set; }
+        public bool IstDienstleistung { get; set; }
 
         [Column("IstKindArtikel")]
         public bool IstKindArtikel { get; set; }

@@ -18,5 +18,9 @@ namespace BribeRio.SharedModels.Statistik
         public int? ProduktId { get; set; }
 
         public DateTime? VonDatum { get; set; }
+
+        public StatistikFilter() { }
+
+        public StatistikFilter(int firmaId) { FirmaId = firmaId; }
     }
 }
