@@ -728,7 +728,7 @@ namespace BribeRio.Database
                 // Lines whose order is missing from the lookup are skipped.
                 if (!bestellungenById.TryGetValue(pos.BestellungId, out var kopf)) continue;
                 // Lines of cancelled orders are not counted as ordered.
-                if (kopf.StatusEnum == EinkaufBestellStatus.Cancelled) continue;
+                if (kopf.StatusEnum == EinkaufBestellStatus.Storniert) continue;
 
                 ergebnis.Add(new ProduktEinkaufZeile
                 {

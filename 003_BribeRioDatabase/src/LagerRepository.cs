@@ -1001,7 +1001,7 @@ namespace BribeRio.Database
                 .Filter("status", Operator.NotEqual,
                         (int)InventurStatus.Abgeschlossen)
                 .Filter("status", Operator.NotEqual,
-                        (int)InventurStatus.Verworfen)
+                        (int)InventurStatus.Storniert)
                 .Order("gestartet_am", Ordering.Descending)
                 .Get();
             return InventurZeitNormalisierung.Koepfe(response.Models);
@@ -1163,7 +1163,7 @@ namespace BribeRio.Database
                 .Filter("status", Operator.NotEqual,
                         (int)InventurStatus.Abgeschlossen)
                 .Filter("status", Operator.NotEqual,
-                        (int)InventurStatus.Verworfen)
+                        (int)InventurStatus.Storniert)
                 .Order("id", Ordering.Descending)
                 .Limit(1).Get()).Models;
             var bestehende = InventurZeitNormalisierung.Kopf(vorhanden.FirstOrDefault());
@@ -1192,7 +1192,7 @@ namespace BribeRio.Database
                     .Filter("status", Operator.NotEqual,
                             (int)InventurStatus.Abgeschlossen)
                     .Filter("status", Operator.NotEqual,
-                            (int)InventurStatus.Verworfen)
+                            (int)InventurStatus.Storniert)
                     .Order("id", Ordering.Descending)
                     .Limit(1).Get()).Models;
                 return (null!, InventurZeitNormalisierung.Kopf(konkurrierend.FirstOrDefault()));
@@ -1733,8 +1733,8 @@ namespace BribeRio.Database
                 var response = await databaseSupabase.Client.From<InventurKampagne>()
                     .Where(x => x.Id == kampagneId).Where(x => x.FirmaId == firmaId)
                     .Filter("status", Operator.In,
-                        new List<object> { (int)InventurKampagneStatus.Neu,
-                                           (int)InventurKampagneStatus.InArbeit })
+                        new List<object> { (int)InventurKampagneStatus.Vorbereitung,
+                                           (int)InventurKampagneStatus.Laufend })
                     .Set(x => x.VerantwortlichVon, verantwortlichVon)
                     .Set(x => x.VerantwortlichVonName, verantwortlichVonName ?? "")
                     .Update();
@@ -2078,7 +2078,7 @@ namespace BribeRio.Database
                 .Select("id,firma_id,lagerort_id,status,inventur_nummer,gestartet_am,abgeschlossen_am,zur_pruefung_am,positionen_gesamt,positionen_gezaehlt,positionen_mit_abweichung,abschluss_fehler")
                 .Where(x => x.FirmaId == firmaId)
                 .Filter("status", Operator.NotEqual,
-                        (int)InventurStatus.Verworfen)
+                        (int)InventurStatus.Storniert)
                 .Get();
             return InventurZeitNormalisierung.Koepfe(response.Models);
         }

@@ -108,8 +108,8 @@ public sealed class EbayLagerbestandAbgleich
                     string notiz = $"Lagerplatz {ziel!.Code} aus eBay Custom Label";
                     // A move is booked as two movements. Example: 5 units give -5 (5→0) out of the
                     // old row and +5 (0→5) into the place.
-                    bewegungen.Add(Bewegung(produktId, LagerbewegungTyp.Umlagerung, zeile0.LagerOrtId, null, -alt0, alt0, 0, notiz, jetzt));
-                    bewegungen.Add(Bewegung(produktId, LagerbewegungTyp.Umlagerung, null, ort.Id, alt0, 0, alt0, notiz, jetzt));
+                    bewegungen.Add(Bewegung(produktId, LagerbewegungTyp.Umbuchung, zeile0.LagerOrtId, null, -alt0, alt0, 0, notiz, jetzt));
+                    bewegungen.Add(Bewegung(produktId, LagerbewegungTyp.Umbuchung, null, ort.Id, alt0, 0, alt0, notiz, jetzt));
                 }
                 // The existing row keeps its Id and is moved rather than copied. It is therefore
                 // updated, not inserted.

@@ -34,7 +34,7 @@ public sealed record InventurUmfangAuswahl(
 public sealed record InventurFreigabeFehler(
     int LagerortId,
     string Meldung,
-    LagerplatzInventur UnzugeordneteSitzung);
+    LagerplatzInventur? UnzugeordneteSitzung = null);
 
 /// <summary>Ergebnis der Mehr-Lagerort-Freigabe: das, was wirklich angelegt wurde, der anhängige
 /// Plan, und die Lagerorte, deren Freigabe scheiterte.</summary>

@@ -152,7 +152,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         if (anlage == null) throw new ArgumentNullException(nameof(anlage));
         // The role check runs before any input check, so a user without permission gets a
         // permission error even when the input is invalid.
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Inventur-Kampagne anlegen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Inventur-Kampagne anlegen");
 
         var bezeichnung = (anlage.Bezeichnung ?? "").Trim();
         if (bezeichnung.Length == 0) throw new InventurAblaufException("Bitte eine Bezeichnung für die Inventur angeben.");
@@ -176,7 +176,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
             Bezeichnung = bezeichnung,
             InventurTyp = anlage.Typ,
             Stichtag = anlage.Stichtag.Date,
-            Status = InventurKampagneStatus.Entwurf,
+            Status = InventurKampagneStatus.Vorbereitung,
             Blindzaehlung = anlage.Blindzaehlung,
             VerantwortlichVon = verantwortlich.BenutzerId,
             VerantwortlichVonName = verantwortlich.Name,
@@ -207,7 +207,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
                 "Erneut „Anlegen“ trägt den Umfang nach — es entsteht keine zweite Inventur.", ex);
         }
 
-        var anlegenEintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Anlegen, null, InventurKampagneStatus.Entwurf);
+        var anlegenEintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Angelegt, null, InventurKampagneStatus.Vorbereitung);
         anlegenEintrag.Anzahl = ids.Count;
         // A failed log entry throws only after the campaign and its scope are stored. The
         // exception carries the campaign's id so the caller knows the data exists.
@@ -217,7 +217,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task UmfangHinzufuegenAsync(int kampagneId, IEnumerable<int> lagerortIds)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Umfang der Inventur-Kampagne ändern");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Umfang der Inventur-Kampagne ändern");
         var kampagne = await LadeKampagneAsync(kampagneId);
         // Only the campaign's status machine decides whether the scope may still change. Neither
         // the scope nor any sessions are consulted for this.
@@ -240,7 +240,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task UmfangEntfernenAsync(int kampagneId, IEnumerable<int> lagerortIds)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Umfang der Inventur-Kampagne ändern");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Umfang der Inventur-Kampagne ändern");
         PruefeSchritt(await LadeKampagneAsync(kampagneId), InventurKampagneSchritt.UmfangAendern);
         var ids = (lagerortIds ?? Enumerable.Empty<int>()).Distinct().ToList();
         if (ids.Count == 0) return;
@@ -262,7 +262,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task<InventurKampagne> StornierenAsync(int kampagneId, string? grund)
     {
-        VerlangeRolle(LagerRolle.Admin, InventurRecht.InventurStornieren, "Inventur-Kampagne stornieren");
+        VerlangeRolle(LagerRolle.Admin, InventurRecht.Stornieren, "Inventur-Kampagne stornieren");
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Stornieren);
 
@@ -284,7 +284,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
                 InventurKampagneStatus.Storniert, _jetztUtc(), _benutzerId(), _benutzerName(), bemerkung))
             throw new InventurAblaufException("Die Kampagne wurde inzwischen verändert. Bitte neu laden.");
 
-        var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Stornieren, kampagne.Status,
+        var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Storniert, kampagne.Status,
             InventurKampagneStatus.Storniert);
         // The reason in the log is cut to 1000 characters. The remark above keeps the full trimmed
         // text.
@@ -305,7 +305,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     public async Task<InventurFreigabeErgebnis> FreigebenAsync(int kampagneId, IEnumerable<int> lagerortIds,
         IProgress<int>? fortschritt = null)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Lagerplätze der Inventur-Kampagne freigeben");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Lagerplätze der Inventur-Kampagne freigeben");
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Freigeben);
         var plan = await PlaneAsync(kampagne, lagerortIds);
@@ -318,17 +318,17 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         var statusGesetzt = false;
         // Entwurf moves to Freigegeben only when at least one session was really created. If all
         // places fail, the campaign stays a draft.
-        if (angelegt.Count > 0 && kampagne.Status == InventurKampagneStatus.Entwurf)
+        if (angelegt.Count > 0 && kampagne.Status == InventurKampagneStatus.Vorbereitung)
             statusGesetzt = await _repo.UpdateInventurKampagneStatusAsync(kampagne.Id,
-                InventurKampagneStatus.Entwurf, InventurKampagneStatus.Freigegeben, null, null, null, null);
+                InventurKampagneStatus.Vorbereitung, InventurKampagneStatus.Laufend, null, null, null, null);
 
         if (angelegt.Count > 0)
         {
             // From/to status are logged only when this call did the status change. A concurrent
             // release that already switched the status leaves both as null.
-            var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Freigeben,
-                statusGesetzt ? InventurKampagneStatus.Entwurf : null,
-                statusGesetzt ? InventurKampagneStatus.Freigegeben : null);
+            var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Freigegeben,
+                statusGesetzt ? InventurKampagneStatus.Vorbereitung : null,
+                statusGesetzt ? InventurKampagneStatus.Laufend : null);
             eintrag.Anzahl = angelegt.Count;
             var warnung = await ProtokollierenAsync(eintrag, "Freigeben");
             // A failed log write does not throw here, because sessions already exist. It is
@@ -411,14 +411,14 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     public async Task EinzelinventurUebernehmenAsync(int kampagneId, int inventurId)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Einzelinventur in die Kampagne übernehmen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Einzelinventur in die Kampagne übernehmen");
         var kampagne = await LadeKampagneAsync(kampagneId);
         // Taking over a single count is allowed in the same statuses as releasing places.
         PruefeSchritt(kampagne, InventurKampagneSchritt.Freigeben);
 
         var sitzung = await _repo.GetInventurAsync(inventurId)
                       ?? throw new InventurAblaufException("Die Inventur wurde nicht gefunden.");
-        if (sitzung.Status == InventurStatus.Cancelled)
+        if (sitzung.Status == InventurStatus.Storniert)
             throw new InventurAblaufException(sitzung.Anzeige + " ist storniert und kann nicht übernommen werden.");
 
         var umfang = await _repo.GetInventurKampagnePlaetzeAsync(new[] { kampagneId }) ?? [];
@@ -434,7 +434,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         var koepfe = await KoepfeAsync(zuordnungen, Array.Empty<LagerplatzInventur>());
         // A cancelled earlier session does not block a takeover. Any other status means the place
         // already has a campaign session.
-        if (koepfe.Any(k => k.Status != InventurStatus.Cancelled))
+        if (koepfe.Any(k => k.Status != InventurStatus.Storniert))
             throw new InventurAblaufException("Für diesen Lagerplatz hat die Kampagne schon eine Sitzung.");
 
         var (erfolg, bestehendeZuordnung) = await _repo.InsertInventurKampagneSitzungExklusivAsync(
@@ -455,13 +455,13 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
         var statusGesetzt = false;
         // Like a release, the first taken-over session moves a draft to Freigegeben.
-        if (kampagne.Status == InventurKampagneStatus.Entwurf)
-            statusGesetzt = await _repo.UpdateInventurKampagneStatusAsync(kampagneId, InventurKampagneStatus.Entwurf,
-                InventurKampagneStatus.Freigegeben, null, null, null, null);
+        if (kampagne.Status == InventurKampagneStatus.Vorbereitung)
+            statusGesetzt = await _repo.UpdateInventurKampagneStatusAsync(kampagneId, InventurKampagneStatus.Vorbereitung,
+                InventurKampagneStatus.Laufend, null, null, null, null);
 
-        var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Freigeben,
-            statusGesetzt ? InventurKampagneStatus.Entwurf : null,
-            statusGesetzt ? InventurKampagneStatus.Freigegeben : null);
+        var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Freigegeben,
+            statusGesetzt ? InventurKampagneStatus.Vorbereitung : null,
+            statusGesetzt ? InventurKampagneStatus.Laufend : null);
         eintrag.Anzahl = 1;
         eintrag.Detail = sitzung.Anzeige;
         WirfWennNichtGespeichert(await ProtokollierenAsync(eintrag, "Einzelinventur übernehmen"), kampagne.Id);
@@ -486,13 +486,13 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
         // The expected old status is fixed to Freigegeben. A campaign changed concurrently fails
         // here and is reported as a request to reload.
-        if (!await _repo.UpdateInventurKampagneStatusAsync(kampagneId, InventurKampagneStatus.Freigegeben,
+        if (!await _repo.UpdateInventurKampagneStatusAsync(kampagneId, InventurKampagneStatus.Laufend,
                 InventurKampagneStatus.Abgeschlossen, _jetztUtc(), _benutzerId(), _benutzerName(), null))
             throw new InventurAblaufException("Die Kampagne wurde inzwischen verändert. Bitte neu laden.");
 
         WirfWennNichtGespeichert(await ProtokollierenAsync(
-            NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Abschliessen,
-                InventurKampagneStatus.Freigegeben, InventurKampagneStatus.Abgeschlossen), "Abschließen"), kampagne.Id);
+            NeuerEintrag(kampagne, InventurKampagneProtokollAktion.Abgeschlossen,
+                InventurKampagneStatus.Laufend, InventurKampagneStatus.Abgeschlossen), "Abschließen"), kampagne.Id);
         return await LadeKampagneAsync(kampagneId);
     }
 
@@ -518,7 +518,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         var name = platz.Lagerort?.DisplayName ?? $"Lagerplatz #{platz.LagerortId}";
         var s = platz.AktuelleSitzung;
         if (s == null) return name + ": noch nicht freigegeben";
-        if (s.Status == InventurStatus.Cancelled) return name + ": " + s.Anzeige + " storniert — neu freigeben";
+        if (s.Status == InventurStatus.Storniert) return name + ": " + s.Anzeige + " storniert — neu freigeben";
         return $"{name}: {s.Anzeige} steht auf „{InventurTexte.StatusLabel(s.Status)}“";
     }
 
@@ -673,7 +673,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         // same person again leaves no trace in the log.
         if (kampagne.VerantwortlichVon != benutzerId || !string.Equals((kampagne.VerantwortlichVonName ?? "").Trim(), name, StringComparison.Ordinal))
         {
-            var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.VerantwortlichAendern);
+            var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.VerantwortlichGeaendert);
             eintrag.Vorher = InventurTeamBenutzer.Gekuerzt(kampagne.VerantwortlichVonName, 200);
             eintrag.Nachher = InventurTeamBenutzer.Gekuerzt(name, 200);
             WirfWennNichtGespeichert(await ProtokollierenAsync(eintrag, "Verantwortlichen ändern"), kampagne.Id);
@@ -683,7 +683,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
 
     private async Task<InventurKampagne> ZustaendigkeitAendernAsync(int kampagneId, string aktion)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, aktion);
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, aktion);
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Zustaendigkeiten);
         return kampagne;
@@ -784,8 +784,8 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.WiederOeffnen);
 
-        var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.WiederOeffnen,
-            InventurKampagneStatus.Abgeschlossen, InventurKampagneStatus.Freigegeben);
+        var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.WiederGeoeffnet,
+            InventurKampagneStatus.Abgeschlossen, InventurKampagneStatus.Laufend);
         eintrag.Begruendung = InventurWiederOeffnenRegel.Normiere(begruendung);
         // The status change and its log entry are written in one repository call, so reopening
         // never stays unlogged. In all other places the log is written separately.
@@ -797,7 +797,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     public async Task<InventurFreigabeErgebnis> ErneutZaehlenAsync(int kampagneId, IEnumerable<int> lagerortIds,
         IProgress<int>? fortschritt = null)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Lagerplätze der Inventur-Kampagne erneut zählen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Lagerplätze der Inventur-Kampagne erneut zählen");
         var kampagne = await LadeKampagneAsync(kampagneId);
         PruefeSchritt(kampagne, InventurKampagneSchritt.Freigeben);
         // erneutZaehlen=true lets the planner create new sessions for places that were already
@@ -940,7 +940,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     public async Task<InventurCloudSendeErgebnis> AnZaehlgeraeteSendenAsync(int kampagneId,
         IEnumerable<int>? lagerortIds = null, IProgress<int>? fortschritt = null)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.InventurErstellen, "Zählbögen an die Zählgeräte senden");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, "Zählbögen an die Zählgeräte senden");
         var stand = await KampagneLadenAsync(kampagneId);
         var kampagne = stand.Kampagne;
         // Sending is allowed in the same statuses as releasing, and the status is checked before

@@ -34,7 +34,7 @@ public sealed record InventurKampagnenBerichtGrundlage(
 /// </summary>
 public sealed class InventurProtokollNichtGespeichertException : InvalidOperationException
 {
-    public InventurProtokollNichtGespeichertException(int kampagneId, string meldung, Exception innere)
+    public InventurProtokollNichtGespeichertException(int kampagneId, string meldung, Exception? innere = null)
         : base(meldung, innere)
     {
         KampagneId = kampagneId;

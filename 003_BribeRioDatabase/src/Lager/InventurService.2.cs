@@ -125,7 +125,7 @@ public sealed class InventurService
         {
             FirmaId = firmaId,
             LagerortId = lagerortId,
-            Status = InventurStatus.Vorbereitung,
+            Status = InventurStatus.Entwurf,
             InventurNummer = await NaechsteNummerAsync(stichtag ?? jetzt),
             Stichtag = stichtag ?? jetzt.Date,
             InventurTyp = typ,
@@ -173,7 +173,7 @@ public sealed class InventurService
                 throw new InventurAblaufException("Die Inventur konnte nicht angelegt werden.");
             // A head still in preparation may come from an aborted creation, so its missing target
             // rows are filled in now.
-            if (bestehende.Status == InventurStatus.Vorbereitung)
+            if (bestehende.Status == InventurStatus.Entwurf)
                 await SollSnapshotVervollstaendigenAsync(bestehende, nullbestaendeAufnehmen);
             return new InventurStartErgebnis(bestehende, WarBereitsVorhanden: true, 0);
         }
@@ -1012,7 +1012,7 @@ public sealed class InventurService
             throw new InventurAblaufException("Bitte begründen, warum die Inventur zurückgegeben wird.");
 
         var inventur = await LadeAsync(inventurId);
-        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zurueckgeben);
+        var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zurueckweisen);
         if (!uebergang.Erlaubt)
             throw new InventurAblaufException(uebergang.Grund);
 
@@ -1021,7 +1021,7 @@ public sealed class InventurService
         inventur.ZurPruefungAm = null;
         await _repo.UpdateInventurAsync(inventur);
         await ProtokolliereAsync(inventur.LagerortId, null,
-            LagerplatzHistorieAktion.InventurZurueckgegeben,
+            LagerplatzHistorieAktion.InventurZurueckgewiesen,
             "Inventur " + inventur.Anzeige + " zur Nachbtalsalixung zurückgegeben: " + kommentar.Trim());
         return inventur;
     }
@@ -1104,7 +1104,7 @@ public sealed class InventurService
     /// </summary>
     public async Task<InventurAbschlussErgebnis> AbschliessenAsync(int inventurId)
     {
-        VerlangeRolle(LagerRolle.Admin, InventurRecht.Abschluss, "Inventur abschließen");
+        VerlangeRolle(LagerRolle.Admin, InventurRecht.Abschliessen, "Inventur abschließen");
         // Cleared first so the result carries only this closing's side errors.
         _begleitfehler.Clear();
 

@@ -188,7 +188,7 @@ namespace BribeRio.Database.Regalfoto
                 // An existing history entry is kept; only a missing one gets the Anlage action.
                 eingabe.Historie ??= new LagerplatzHistorie
                 {
-                    Aktion = LagerplatzHistorieAktion.Anlage
+                    Aktion = LagerplatzHistorieAktion.Angelegt
                 };
             }
         }

@@ -5,4 +5,4 @@ namespace BribeRio.Database.SqlRepository;
 /// </summary>
 public sealed record FinalisierungsErgebnis(
     FinalisierungsErgebnisArt Art,
-    int? KorrekturDokumentId);
+    int? KorrekturDokumentId = null);
