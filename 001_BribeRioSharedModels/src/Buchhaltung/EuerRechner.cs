@@ -883,7 +883,7 @@ public static class EuerRechner
             });
         }
 
-        if (befund == null || befund.Art == EuerGegenprobeArt.Abgeglichen)
+        if (befund == null || befund.Art == EuerGegenprobeArt.Bestaetigt)
         {
             return;
         }
@@ -904,7 +904,7 @@ public static class EuerRechner
         // Gegenprobe.
         var ergebnisSteht = bericht.Ergebnis is
         {
-            Status: var ergState, Gewinn.HasValue: true
+            Status: var ergState, Gewinn: not null
         } && ergState != EuerPruefstatus.Sperrend;
         if (befund.Sperrt)
         {

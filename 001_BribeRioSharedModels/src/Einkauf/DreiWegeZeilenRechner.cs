@@ -187,6 +187,7 @@ public static partial class DreiWegeZeilenRechner
 
     private sealed partial class Restzeile<T>
     {
+        public Restzeile(T zeile, decimal menge, decimal netto) { Zeile = zeile; Menge = menge; Netto = netto; }
         public T Zeile { get; }
         public decimal Menge { get; set; }
         public decimal Netto { get; set; }

@@ -25,6 +25,14 @@ public static partial class EinkaufPositionArt
   public static bool IstRueckerstattung(string? bezeichnung, decimal betrag)
     => betrag < 0m || IstRueckerstattung(bezeichnung);
 
+  /// <summary>Die Bezeichnung nennt einen Erstattungsbegriff oder, als eigenes Wort, ein Erstattungswort.</summary>
+  public static bool IstRueckerstattung(string? bezeichnung)
+  {
+    if (string.IsNullOrWhiteSpace(bezeichnung)) return false;
+    var text = bezeichnung.ToLowerInvariant();
+    return ErstattungBegriffe.Any(b => text.Contains(b)) || ZerlegeInWoerter(text).Any(w => ErstattungWoerter.Contains(w));
+  }
+
   /// <summary>
   /// A null separator splits on whitespace, then on punctuation: "Rabatt-Code (10%)" gives
   /// "Rabatt", "Code", "10%".

@@ -21,16 +21,16 @@ namespace BribeRio.SharedModels.Suche
         /// <summary>
         /// The ranges follow the member order of BelegSuchFeld, so moving or inserting a member can
         /// shift it into another area. Delivery address takes everything strictly between
-        /// KundeInterneNummer and PosArtikelNummer. A field in no range, including one appended
+        /// KundeFreitext and PosArtikelNummer. A field in no range, including one appended
         /// later, falls to BetragDatum.
         /// </summary>
         public static BelegFundBereich Bereich(BelegSuchFeld feld) => feld switch
         {
-            var f when f >= BelegSuchFeld.Nummer && f <= BelegSuchFeld.SteuerSatz => BelegFundBereich.Beleg,
-            var f when f >= BelegSuchFeld.KundenNummer && f <= BelegSuchFeld.KundeInterneNummer => BelegFundBereich.Kunde,
-            var f when f > BelegSuchFeld.KundeInterneNummer && f < BelegSuchFeld.PosArtikelNummer => BelegFundBereich.Lieferadresse,
-            var f when f >= BelegSuchFeld.PosArtikelNummer && f <= BelegSuchFeld.PosSteuersatz => BelegFundBereich.Position,
-            var f when f >= BelegSuchFeld.Anrede && f <= BelegSuchFeld.Schlusstext => BelegFundBereich.Text,
+            var f when f >= BelegSuchFeld.Nummer && f <= BelegSuchFeld.Preisrahmen => BelegFundBereich.Beleg,
+            var f when f >= BelegSuchFeld.KundeName && f <= BelegSuchFeld.KundeFreitext => BelegFundBereich.Kunde,
+            var f when f > BelegSuchFeld.KundeFreitext && f < BelegSuchFeld.PosArtikelNummer => BelegFundBereich.Lieferadresse,
+            var f when f >= BelegSuchFeld.PosArtikelNummer && f <= BelegSuchFeld.PosKennung => BelegFundBereich.Position,
+            var f when f >= BelegSuchFeld.Bemerkung && f <= BelegSuchFeld.SchreibenText => BelegFundBereich.Text,
             var f when f == BelegSuchFeld.Sendungsnummer || f == BelegSuchFeld.Versanddienst => BelegFundBereich.Versand,
             BelegSuchFeld.VerknuepfterBeleg => BelegFundBereich.Verknuepfung,
             _ => BelegFundBereich.BetragDatum

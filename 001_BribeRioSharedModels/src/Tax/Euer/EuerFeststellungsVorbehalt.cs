@@ -28,7 +28,7 @@ namespace BribeRio.SharedModels.Tax.Euer
                      + "nicht festgestellt.";
             }
 
-            // Any kind not listed, including Bestandsdrift, falls to the last branch, which is the
+            // Any kind not listed, including BestandsdriftOhneStorno, falls to the last branch, which is the
             // unrecorded-change text.
             return befund.Art switch
             {
@@ -219,7 +219,7 @@ namespace BribeRio.SharedModels.Tax.Euer
         /// Das Sperrsignal des Befunds: gesetzt bei ungeklärter Bestandsabweichung,
         /// geändertem Regelstand und geändertem Rahmen.
         /// </summary>
-        public bool Sperrt => Art is EuerGegenprobeArt.Bestandsdrift
+        public bool Sperrt => Art is EuerGegenprobeArt.BestandsdriftOhneStorno
             or EuerGegenprobeArt.Regeldrift
             or EuerGegenprobeArt.RahmenWeichtAb;
 

@@ -95,10 +95,10 @@ public static class EuerGegenprobe
         var art = zeilenDrift.Count == 0
             ? EuerGegenprobeArt.Bestaetigt
             : zeilenDrift.Any(d => d.Sperrt)
-                ? EuerGegenprobeArt.Neufassungsgesperrt
+                ? EuerGegenprobeArt.BestandsdriftOhneStorno
                 : zeilenDrift.Any(d => d.Erklaerung == EuerDriftErklaerung.Storno)
-                    ? EuerGegenprobeArt.NachtraeglicheAenderung
-                    : EuerGegenprobeArt.Grundwertdrift;
+                    ? EuerGegenprobeArt.BestandsdriftMitStorno
+                    : EuerGegenprobeArt.Nachzuegler;
         return new EuerGegenprobeBefund
         {
             Art = art,

@@ -25,10 +25,5 @@ namespace BribeRio.SharedModels.Tax.Euer
         /// Found when the frame the check was run in differs.
         /// </summary>
         RahmenWeichtAb = 8,
-        Abgeglichen = 9,
-        Bestandsdrift = 10,
-        Grundwertdrift = 11,
-        NachtraeglicheAenderung = 12,
-        Neufassungsgesperrt = 13,
     }
 }
