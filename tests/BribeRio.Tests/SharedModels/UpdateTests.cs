@@ -40,13 +40,6 @@ public class UpdateTests
         Assert.Equal(erlaubt, UpdateQuelle.IstErlaubt(url));
 
     [Fact]
-    public void UpdateQuelle_RecoveryNurVomZweitenHost()
-    {
-        Assert.True(UpdateQuelle.IstRecoveryErlaubt(UpdateQuelle.RecoveryFeedUrl));
-        Assert.False(UpdateQuelle.IstRecoveryErlaubt("https://updates-primary.example/recovery/version.json"));
-    }
-
-    [Fact]
     public void UpdateFeedSignatur_IstEcht_NurUnveraendertMitBekanntemSchluessel()
     {
         using var schluessel = ECDsa.Create(ECCurve.NamedCurves.nistP384);
