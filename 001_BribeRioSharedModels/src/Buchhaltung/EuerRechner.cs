@@ -540,7 +540,7 @@ public static class EuerRechner
                           || grund is EuerHinweisGrund.BezahltOhneZahlungsdatum or EuerHinweisGrund.ZahlungOhneForderung
                               or EuerHinweisGrund.SteuerstatusUnbekannt or EuerHinweisGrund.KomponentenGehenNichtAuf
                 ? EuerPruefstatus.Sperrend
-                : e.Pruefstatus == EuerPruefstatus.Bindend ? EuerPruefstatus.Bindend : EuerPruefstatus.Warnung,
+                : e.Pruefstatus == EuerPruefstatus.Frei ? EuerPruefstatus.Frei : EuerPruefstatus.Warnung,
             Zusatz = TraegtBezeichnung(grund) ? e.Belegartbezeichnung : null
         };
 
@@ -883,7 +883,7 @@ public static class EuerRechner
             });
         }
 
-        if (befund == null || befund.Art == EuerGegenprobeArt.Abgeglichen)
+        if (befund == null || befund.Art == EuerGegenprobeArt.Bestaetigt)
         {
             return;
         }
@@ -904,7 +904,7 @@ public static class EuerRechner
         // Gegenprobe.
         var ergebnisSteht = bericht.Ergebnis is
         {
-            Status: var ergState, Gewinn.HasValue: true
+            Status: var ergState, Gewinn: not null
         } && ergState != EuerPruefstatus.Sperrend;
         if (befund.Sperrt)
         {
