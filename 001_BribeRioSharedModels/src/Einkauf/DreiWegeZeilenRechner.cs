@@ -68,7 +68,7 @@ public static partial class DreiWegeZeilenRechner
         }
         else if (angekommen < bestellt - Toleranz)
         {
-            // Ordered 10: arrived 0.0005 gives NichtGeliefert, 4 gives Mindermenge, 10.0008 gives
+            // Ordered 10: arrived 0.0005 gives NichtAngekommen, 4 gives Untermenge, 10.0008 gives
             // no difference.
             abweichung |= angekommen <= Toleranz ? DreiWegeAbweichung.NichtAngekommen : DreiWegeAbweichung.Untermenge;
         }
