@@ -250,7 +250,7 @@ namespace BribeRio.SharedModels.Statistik
                 // calculation and is signed only in the output.
                 decimal nettoA = z.ZeileNetto * z.Vorzeichen;
                 decimal bruttoA = z.ZeileBrutto * z.Vorzeichen;
-                decimal ekN = z.EkNettoSnapshot;
+                decimal? ekN = z.EkNettoSnapshot;
                 // Unit price is derived from the signed line net, so corrections and cancellations
                 // show a price with the line's sign; with zero quantity it falls back to the
                 // stored unit price.

@@ -100,6 +100,8 @@ public static class StatistikRegeln
                Enum.TryParse(dokumentTyp.Trim().Replace(" ", ""), ignoreCase: true, out art);
     }
 
+    public static StatistikKlassifikation Klassifiziere(DokumentArt art) => KlassifiziereAusEnum(art);
+
     private static StatistikKlassifikation KlassifiziereAusEnum(DokumentArt art)
     {
         return art switch

@@ -92,8 +92,8 @@ public static class BelegketteLagerRegel
             {
                 // Eine zur Kette passende Referenz auf einer Bewegung, die keine
                 // Belegbuchung sein kann, gilt als manuelle Buchung mit Belegbezug.
-                if (b.BewegungTyp != LagerbewegungTyp.Belegbuchung
-                    && b.BewegungTyp != LagerbewegungTyp.VerkaufStorno)
+                if (b.Typ != LagerbewegungTyp.Belegbuchung
+                    && b.Typ != LagerbewegungTyp.VerkaufStorno)
                 {
                     HinzufuegenGrund(gruende, BelegketteLagerGrund.ManuelleBuchungMitBelegbezug);
                     continue;
