@@ -3,7 +3,6 @@ using BribeRio.Database.Lager;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Lager.Inventur;
 using BribeRio.SharedModels.Lager.Inventur.Kampagne;
-using BribeRio.SharedModels.Models;
 using System.Data;
 using System.Data.Common;
 
