@@ -2,13 +2,13 @@ namespace BribeRio.SharedModels.Beleg
 {
     public enum BelegGestaltungSpeicherArt
     {
-        NichtEingerichtet,
-        UngueltigerBereich,
         Erfolgreich,
-        VersionPruefen,
-        NichtVerfuegbar,
-        Ungueltig,
         Erfolg,
+        NichtEingerichtet,
+        NichtVerfuegbar,
+        UngueltigerBereich,
+        Ungueltig,
+        VersionPruefen,
         Konflikt,
     }
 }

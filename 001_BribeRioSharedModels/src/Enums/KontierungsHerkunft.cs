@@ -2,8 +2,8 @@ namespace BribeRio.SharedModels.Enums
 {
     public enum KontierungsHerkunft
     {
+        Unbekannt,
         Mensch,
         KI,
-        Unbekannt,
     }
 }

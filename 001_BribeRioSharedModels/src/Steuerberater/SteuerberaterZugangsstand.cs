@@ -3,10 +3,10 @@ namespace BribeRio.SharedModels.Steuerberater
     public enum SteuerberaterZugangsstand
     {
         Eingeladen,
-        Abgelaufen,
         Aktiv,
-        Zurueckgezogen,
+        Abgelaufen,
         Abgelehnt,
+        Zurueckgezogen,
         Entzogen,
     }
 }

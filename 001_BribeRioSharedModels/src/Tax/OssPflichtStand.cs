@@ -2,16 +2,11 @@ namespace BribeRio.SharedModels.Tax
 {
     public enum OssPflichtStand
     {
-        ZahlungOffen,
         MeldungFehlt,
-        Erledigt,
+        InArbeit,
         Freigegeben,
         Exportiert,
-        InArbeit,
-        UmsatzFehlt,
-        BelegBenoetigt,
-        BopFehlt,
-        NichtUebermittelt,
-        KeineZahlung,
+        ZahlungOffen,
+        Erledigt,
     }
 }

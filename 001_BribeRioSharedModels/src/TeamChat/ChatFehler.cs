@@ -2,10 +2,10 @@ namespace BribeRio.SharedModels.TeamChat
 {
     public enum ChatFehler
     {
+        Keiner,
         Leer,
         TextZuLang,
         AnhangLeer,
         AnhangZuGross,
-        Keiner,
     }
 }

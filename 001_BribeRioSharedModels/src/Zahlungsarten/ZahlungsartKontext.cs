@@ -4,8 +4,8 @@ namespace BribeRio.SharedModels.Zahlungsarten
     {
         Kunde,
         Rechnung,
-        Eingangsbeleg,
         Vorgang,
+        Eingangsbeleg,
         Eingangsbuch,
     }
 }

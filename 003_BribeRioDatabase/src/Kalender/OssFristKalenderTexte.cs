@@ -33,12 +33,12 @@ public sealed class OssFristKalenderTexte
     {
         var stand = p.Stand switch
         {
-            OssPflichtStand.UmsatzFehlt =>
+            OssPflichtStand.MeldungFehlt =>
                 "Meldung fehlt (ohne Umsatz als Nullmeldung)",
-            OssPflichtStand.BelegBenoetigt => "Meldung in Arbeit",
-            OssPflichtStand.BopFehlt => "BOP-Datei noch nicht erzeugt",
-            OssPflichtStand.NichtUebermittelt => "Übermittlung nicht vermerkt",
-            OssPflichtStand.KeineZahlung => "Zahlung nicht vermerkt",
+            OssPflichtStand.InArbeit => "Meldung in Arbeit",
+            OssPflichtStand.Freigegeben => "BOP-Datei noch nicht erzeugt",
+            OssPflichtStand.Exportiert => "Übermittlung nicht vermerkt",
+            OssPflichtStand.ZahlungOffen => "Zahlung nicht vermerkt",
             _ => "erledigt",
         };
         // For the running quarter the stand text is replaced entirely, whatever its value.

@@ -2,8 +2,8 @@ namespace BribeRio.SharedModels.Buchhaltung.Datev
 {
     public enum DatevUebertragungsArt
     {
+        Erst,
         Wiederholung,
         Support,
-        Erst,
     }
 }

@@ -2,11 +2,11 @@ namespace BribeRio.SharedModels.Email.Massenversand
 {
     public enum MassenversandSpeicherArt
     {
-        NichtEingerichtet,
         Gespeichert,
-        Veraendert,
+        NichtEingerichtet,
         NichtVerfuegbar,
-        NichtMehrEntwurf,
         NichtAngelegt,
+        NichtMehrEntwurf,
+        Veraendert,
     }
 }
