@@ -65,7 +65,7 @@ namespace BribeRio.SharedModels.Mahnwesen
             switch (schritt.Lage)
             {
                 case MahnReihenLage.Ausfuehrbar:
-                    return new MahnAktionsLage("vorbereiten", schritt.Stufe, null, null);
+                    return new MahnAktionsLage("vorbereiten", schritt.Stufe?.Stufe, null, null);
 
                 case MahnReihenLage.Erschoepft:
                     return new MahnAktionsLage("akte_pruefen", null, null, null);
@@ -79,7 +79,7 @@ namespace BribeRio.SharedModels.Mahnwesen
                 default:
                     return new MahnAktionsLage(
                         "abwarten",
-                        schritt.Stufe,
+                        schritt.Stufe?.Stufe,
                         schritt.Ab,
                         LageGrund(schritt.Lage));
             }
