@@ -1,5 +1,6 @@
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Mahnwesen;
+using BribeRio.SharedModels.Services;
 using Xunit;
 
 namespace BribeRio.Tests.SharedModels;
@@ -89,5 +90,31 @@ public class MahnwesenTests
         Assert.False(MahnFrist.IstAbgelaufen(frist, frist.AddHours(23)));
         Assert.True(MahnFrist.IstAbgelaufen(frist, frist.AddDays(1)));
         Assert.Equal(frist, MahnFrist.Spaeteste([new DateTime(2025, 4, 1), null, DateTime.MinValue, frist, new DateTime(2025, 4, 5)]));
+    }
+
+    [Fact]
+    public void MahnZinsen_Berechne_ZahlungenMindernAbIhremTag()
+    {
+        var eingabe = new MahnZinsEingabe
+        {
+            Rechnung = new Dokument { Faelligkeitsdatum = new DateTime(2025, 1, 10) },
+            Saldo = RechnungOffenePostenService.Berechne(1000m, 300m, 0m),
+            Zahlungszeilen = [new ZahlungseingangModel { Betrag = 300m, Zahlungsart = "Bank", Zahlungsdatum = new DateTime(2025, 1, 21) }],
+            KundenartVonHand = Kundenart.Unternehmer,
+            Stichtag = new DateTime(2025, 1, 31),
+            Vorgabe = MahnZinsVorgabe.Gesetzlich,
+        };
+
+        // Basiszins 2,27 + 9: 1000 * 11,27 % * 10/365 = 3,09; 700 * 11,27 % * 11/365 = 2,38.
+        var datiert = MahnZinsen.Berechne(eingabe);
+        Assert.Equal((5.47m, 21, true), (datiert.Zinsen, datiert.Tage, datiert.Datiert));
+        Assert.Equal(new[] { MahnZinsHinweis.VerzugsbeginnAngenommen }, datiert.Hinweise);
+
+        // Ohne Zahlungszeilen mindert die Zahlungssumme undatiert von Beginn an: 700 * 11,27 % * 21/365 = 4,54.
+        var undatiert = MahnZinsen.Berechne(eingabe with { Zahlungszeilen = null });
+        Assert.Equal((4.54m, false), (undatiert.Zinsen, undatiert.Datiert));
+        Assert.Contains(MahnZinsHinweis.ZahlungOhneDatum, undatiert.Hinweise);
+
+        Assert.Equal(0m, MahnZinsen.Berechne(eingabe with { Vorgabe = MahnZinsVorgabe.Keine }).Zinsen);
     }
 }
