@@ -1,5 +1,7 @@
+using BribeRio.SharedModels;
 using BribeRio.SharedModels.Tax;
 using BribeRio.SharedModels.Tax.Euer;
+using BribeRio.SharedModels.Tax.UStVa;
 using Xunit;
 
 namespace BribeRio.Tests.SharedModels;
@@ -94,5 +96,37 @@ public class TaxTests
         Assert.Equal(new[] { 2500m, 1875m }, verlauf.Take(2).Select(s => s.Betrag));
         Assert.Equal((AfaScheibenArt.Degressiv, AfaScheibenArt.Linear, 444.95m), (verlauf[5].Art, verlauf[6].Art, verlauf[6].Betrag));
         Assert.Equal((10, 0m), (verlauf.Count, verlauf[^1].RestbuchwertDanach));
+    }
+
+    [Fact]
+    public void OssQuartal_AbgabefristEndeDesFolgemonats()
+    {
+        var q4 = OssQuartal.Fuer(new DateTime(2024, 11, 15));
+        Assert.Equal((2024, 4, new DateTime(2025, 1, 31)), (q4.Jahr, q4.Quartal, q4.Abgabefrist));
+        Assert.Equal(new DateTime(2025, 7, 31), new OssQuartal(2025, 2).Abgabefrist);
+        Assert.Equal(new OssQuartal(2025, 1), q4.Naechstes);
+    }
+
+    [Fact]
+    public void UStVaPeriodenregel_IgLieferung_RechnungsdatumHoechstensEndeFolgemonat()
+    {
+        var lieferung = new DateTime(2025, 1, 15);
+        Assert.Equal(new DateTime(2025, 2, 28), UStVaPeriodenregel.InnergemeinschaftlicheLieferung(lieferung, new DateTime(2025, 3, 10)));
+        Assert.Equal(new DateTime(2025, 2, 5), UStVaPeriodenregel.InnergemeinschaftlicheLieferung(lieferung, new DateTime(2025, 2, 5)));
+        Assert.Equal(lieferung, UStVaPeriodenregel.InnergemeinschaftlicheLieferung(lieferung, new DateTime(2025, 1, 2)));
+        Assert.Null(UStVaPeriodenregel.InnergemeinschaftlicheLieferung(lieferung, null));
+    }
+
+    [Fact]
+    public void GwgPruefer_Pruefe_MeldetGueterUnterDerGrenze()
+    {
+        Anlagegut Gut(int id, decimal kosten, AfaMethode methode) => new() { Id = id, Bemessungsgrundlage = kosten, Methode = methode, AfaBeginn = new DateTime(2025, 5, 1) };
+        Anlagegut[] gueter = [Gut(1, 760m, AfaMethode.Linear), Gut(2, 500m, AfaMethode.Linear), Gut(3, 790m, AfaMethode.GeringwertigesWirtschaftsgut),
+            Gut(4, 500m, AfaMethode.GeringwertigesWirtschaftsgut), Gut(5, 900m, AfaMethode.Linear), Gut(6, 300m, AfaMethode.Sammelposten)];
+
+        // Grenze 800, dicht = hoechstens 5 % (40,00) darunter.
+        Assert.Equal(new[] { (1, GwgBefundArt.KommtAlsGwgInBetracht, (decimal?)40m), (2, GwgBefundArt.KommtAlsGwgInBetracht, null), (3, GwgBefundArt.DichtAnDerGrenze, 10m) },
+            GwgPruefer.Pruefe(gueter, AfaRegelwerk.AusAuftrag()).Select(b => (b.AnlagegutId, b.Art, b.AbstandZurGrenze)));
+        Assert.Equal(GwgBefundArt.GrenzeNichtHinterlegt, GwgPruefer.PruefeEines(gueter[3], null).Art);
     }
 }
