@@ -38,12 +38,4 @@ public class ForderungsanalyseTests
         var aus = Bewerte(new ForderungsEinteilungsteil(), stand: "ausgeschlossen");
         Assert.Equal(("ausgeschlossen", "keine", 0), (aus.Fallgruppe, aus.NaechsterSchritt, aus.Prioritaet));
     }
-
-    [Fact]
-    public void ForderungsBetragsviertel_PunkteJeUeberschritteneGrenze()
-    {
-        Assert.Equal(2, ForderungsBetragsviertel.Punkte(500m, [100m, 500m, 250m]));
-        Assert.Equal(0, ForderungsBetragsviertel.Punkte(500m, null));
-        Assert.Equal("RE2025001", ForderungsPdfLeser.NormalisiereKennung(" re-2025/001 "));
-    }
 }

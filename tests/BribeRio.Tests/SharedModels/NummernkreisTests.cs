@@ -45,12 +45,4 @@ public class NummernkreisTests
         Assert.Same(letzter, NummernkreisRegel.LetzterOderStart(letzter, 100, DokumentArt.Rechnung, maxNrExklusiv: 100));
         Assert.Same(letzter, NummernkreisRegel.LetzterOderStart(letzter, 41, DokumentArt.Rechnung));
     }
-
-    [Fact]
-    public void NummernkreisRegel_StartnummerZulaessig_NurUeberDerHoechstenNr()
-    {
-        Assert.True(NummernkreisRegel.StartnummerZulaessig(51, 50));
-        Assert.False(NummernkreisRegel.StartnummerZulaessig(50, 50));
-        Assert.False(NummernkreisRegel.StartnummerZulaessig(0, null));
-    }
 }

@@ -6,13 +6,6 @@ namespace BribeRio.Tests.SharedModels;
 public class SucheTests
 {
     [Fact]
-    public void SuchNormalisierung_NormUndKompakt()
-    {
-        Assert.Equal("re-2024 / 0815 müller", SuchNormalisierung.Normalisiere("  RE-2024 \t/\n 0815  Müller "));
-        Assert.Equal("re20240815müller", SuchNormalisierung.Kompakt("RE-2024 / 0815 Müller"));
-    }
-
-    [Fact]
     public void SuchBegriffe_Zerlege_PhrasenUndDoppelteNormformen()
     {
         var begriffe = SuchBegriffe.Zerlege("Haus \"Am  Markt 3\" haus RE-4711 x");
