@@ -10,15 +10,15 @@ public class MahnwesenTests
     [Fact]
     public void Verzugszinsen_Berechne_TeiltBeimBasiszinsWechsel()
     {
-        // Faellig 20.6.2024: Zinsen ab 21.6.; Basiszins 3,62 bis 30.6., ab 1.7.2024 3,37; Unternehmer +9.
-        var e = Verzugszinsen.Berechne(1000m, [], new DateTime(2024, 6, 20), new DateTime(2024, 7, 10), 9m);
+        // Faellig 20.6.2025: Zinsen ab 21.6.; Basiszins 2,27 bis 30.6., ab 1.7.2025 1,27; Unternehmer +9.
+        var e = Verzugszinsen.Berechne(1000m, [], new DateTime(2025, 6, 20), new DateTime(2025, 7, 10), 9m);
 
-        Assert.Equal(new DateTime(2024, 6, 21), e.Verzugsbeginn);
+        Assert.Equal(new DateTime(2025, 6, 21), e.Verzugsbeginn);
         Assert.Equal(20, e.Tage);
-        Assert.Equal(new[] { 12.62m, 12.37m }, e.Abschnitte.Select(a => a.SatzProJahr));
-        // 1000 * 12,62 % * 10/365 = 3,4575 -> 3,46; 1000 * 12,37 % * 10/365 = 3,3890 -> 3,39.
-        Assert.Equal(new[] { 3.46m, 3.39m }, e.Abschnitte.Select(a => a.Zinsen));
-        Assert.Equal(6.85m, e.Zinsen);
+        Assert.Equal(new[] { 11.27m, 10.27m }, e.Abschnitte.Select(a => a.SatzProJahr));
+        // 1000 * 11,27 % * 10/365 = 3,0877 -> 3,09; 1000 * 10,27 % * 10/365 = 2,8137 -> 2,81.
+        Assert.Equal(new[] { 3.09m, 2.81m }, e.Abschnitte.Select(a => a.Zinsen));
+        Assert.Equal(5.90m, e.Zinsen);
     }
 
     [Fact]
