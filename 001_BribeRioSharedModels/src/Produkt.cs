@@ -10,8 +10,7 @@ namespace BribeRio.SharedModels
     [Table("Produkte")]
     public class Produkt : BaseModel
     {
-        [PrimaryKey("id", false)]
-        public int Id { get; set; }
+        public int Id { get => ProduktID ?? 0; set => ProduktID = value; }
 
         [Column("AbrechnungsEinheitEnum")]
         public AbrechnungsEinheit AbrechnungsEinheitEnum { get; set; }
@@ -199,7 +198,7 @@ namespace BribeRio.SharedModels
         [Column("Postalcode")]
         public string Postalcode { get; set; } = string.Empty;
 
-        [Column("produkt_id")]
+        [PrimaryKey("id", false)]
         public int? ProduktID { get; set; }
 
         [Column("QuellPositionId")]

@@ -214,7 +214,6 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "PositionTaxCategory" integer,
   "PositionTaxExemptionReason" text,
   "Postalcode" text,
-  "produkt_id" integer,
   "QuellPositionId" text,
   "RabattStaffelId" uuid,
   "SelectedAnzahl" numeric,

@@ -102,7 +102,7 @@ public class SupabaseJobTests
         var erstes = await db.Produkte.AddOrUpdateAsync(new Produkt { ArtikelNr = "A-1", Bezeichnung = "Schraube" });
         var zweites = await db.Produkte.AddOrUpdateAsync(new Produkt { ArtikelNr = "A-1", Bezeichnung = "Schraube M4" });
 
-        Assert.Equal(erstes.Id, zweites.Id);
+        Assert.Equal(erstes.ProduktID, zweites.ProduktID);
         Assert.Equal("Schraube M4", (await db.Produkte.GetByArtikelNrAsync("A-1"))!.Bezeichnung);
         Assert.Single(await db.Produkte.GetProdukteAsync());
     }
