@@ -34,7 +34,7 @@ namespace BribeRio.SharedModels
         public decimal BruttoSumme { get; set; }
 
         [Column("BuchhaltungFreigabeAmUtc")]
-        public string BuchhaltungFreigabeAmUtc { get; set; } = string.Empty;
+        public DateTime? BuchhaltungFreigabeAmUtc { get; set; }
 
         [Column("BuchhaltungFreigabeVonMitarbeiterId")]
         public int BuchhaltungFreigabeVonMitarbeiterId { get; set; }
@@ -100,7 +100,7 @@ namespace BribeRio.SharedModels
         public DateTime? OhneLagerbuchungAm { get; set; }
 
         [Column("ohne_lagerbuchung_von")]
-        public DateTime OhneLagerbuchungVon { get; set; }
+        public DateTime? OhneLagerbuchungVon { get; set; }
 
         [JsonIgnore]
         public ObservableCollection<EinkaufBestellPosition>? Positionen { get; set; }

@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels
         public int Id { get; set; }
 
         [Column("ai_analyzed_at")]
-        public DateTime AiAnalyzedAt { get; set; }
+        public DateTime? AiAnalyzedAt { get; set; }
 
         [Column("ai_category")]
         public string AiCategory { get; set; } = string.Empty;

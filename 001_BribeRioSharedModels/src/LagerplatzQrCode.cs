@@ -44,7 +44,7 @@ namespace BribeRio.SharedModels
         public string StatusInt { get; set; } = string.Empty;
 
         [Column("zuordnung_datum")]
-        public DateTime ZuordnungDatum { get; set; }
+        public DateTime? ZuordnungDatum { get; set; }
 
         /// <summary>Ein neuer, zufälliger Etikettencode aus zwölf Zeichen (Ziffern und Großbuchstaben A–F).</summary>
         public static string GenerateCode() => Guid.NewGuid().ToString("N")[..12].ToUpperInvariant();

@@ -65,7 +65,7 @@ namespace BribeRio.SharedModels
         public string EbayProductid { get; set; } = string.Empty;
 
         [Column("EbayVorlageExists")]
-        public string EbayVorlageExists { get; set; } = string.Empty;
+        public bool EbayVorlageExists { get; set; }
 
         [Column("Einheit")]
         public string? Einheit { get; set; }

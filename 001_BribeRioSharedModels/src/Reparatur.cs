@@ -14,7 +14,7 @@ namespace BribeRio.SharedModels
         public DateTime AbgerechnetAm { get; set; }
 
         [Column("abschlussdatum")]
-        public string Abschlussdatum { get; set; } = string.Empty;
+        public DateTime? Abschlussdatum { get; set; }
 
         [Column("abschluss_ergebnis")]
         public string AbschlussErgebnis { get; set; } = string.Empty;
@@ -47,7 +47,7 @@ namespace BribeRio.SharedModels
         public DateTime GeaendertAm { get; set; }
 
         [Column("gemeldet_am")]
-        public DateTime GemeldetAm { get; set; }
+        public DateTime? GemeldetAm { get; set; }
 
         [Column("gemeldet_von")]
         public string GemeldetVon { get; set; } = string.Empty;
@@ -71,7 +71,7 @@ namespace BribeRio.SharedModels
         public bool LaufkarteDeaktiviert { get; set; }
 
         [Column("laufkarte_deaktiviert_am")]
-        public DateTime LaufkarteDeaktiviertAm { get; set; }
+        public DateTime? LaufkarteDeaktiviertAm { get; set; }
 
         [Column("laufkarte_deaktiviert_von")]
         public string? LaufkarteDeaktiviertVon { get; set; }
@@ -104,7 +104,7 @@ namespace BribeRio.SharedModels
         public ReparaturStatus Status { get; set; }
 
         [Column("tatsaechliche_endzeit")]
-        public string TatsaechlicheEndzeit { get; set; } = string.Empty;
+        public DateTime? TatsaechlicheEndzeit { get; set; }
 
         [Column("termin_techniker_id")]
         public int TerminTechnikerId { get; set; }

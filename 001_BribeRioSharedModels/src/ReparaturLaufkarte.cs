@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels
         public int Id { get; set; }
 
         [Column("erstellt_am")]
-        public DateTime ErstelltAm { get; set; }
+        public DateTime? ErstelltAm { get; set; }
 
         [Column("firma_id")]
         public int Firma_Id { get; set; }

@@ -85,7 +85,7 @@ namespace BribeRio.SharedModels.Versand
         public DateTime ErstelltAm { get; set; }
 
         [Column("erstellt_von")]
-        public DateTime ErstelltVon { get; set; }
+        public string ErstelltVon { get; set; } = string.Empty;
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
@@ -94,16 +94,16 @@ namespace BribeRio.SharedModels.Versand
         public DateTime GeaendertAm { get; set; }
 
         [Column("gesamtgewicht_kg")]
-        public string GesamtgewichtKg { get; set; } = string.Empty;
+        public decimal GesamtgewichtKg { get; set; }
 
         [Column("ident_check_aktiv")]
-        public string IdentCheckAktiv { get; set; } = string.Empty;
+        public bool IdentCheckAktiv { get; set; }
 
         [Column("ident_check_geburtsdatum")]
-        public string IdentCheckGeburtsdatum { get; set; } = string.Empty;
+        public DateTime? IdentCheckGeburtsdatum { get; set; }
 
         [Column("ident_check_mindestalter")]
-        public string IdentCheckMindestalter { get; set; } = string.Empty;
+        public int IdentCheckMindestalter { get; set; }
 
         [Column("ident_check_nachname")]
         public string IdentCheckNachname { get; set; } = string.Empty;
@@ -157,10 +157,10 @@ namespace BribeRio.SharedModels.Versand
         public Guid UserId { get; set; }
 
         [Column("versandkosten_ist")]
-        public string VersandkostenIst { get; set; } = string.Empty;
+        public decimal VersandkostenIst { get; set; }
 
         [Column("versandkosten_soll")]
-        public string VersandkostenSoll { get; set; } = string.Empty;
+        public decimal VersandkostenSoll { get; set; }
 
         [Column("versand_service_id")]
         public int VersandServiceId { get; set; }
