@@ -1,5 +1,6 @@
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Mahnwesen;
+using BribeRio.SharedModels.Services;
 using Xunit;
 
 namespace BribeRio.Tests.SharedModels;
@@ -9,15 +10,15 @@ public class MahnwesenTests
     [Fact]
     public void Verzugszinsen_Berechne_TeiltBeimBasiszinsWechsel()
     {
-        // Faellig 20.6.2024: Zinsen ab 21.6.; Basiszins 3,62 bis 30.6., ab 1.7.2024 3,37; Unternehmer +9.
-        var e = Verzugszinsen.Berechne(1000m, [], new DateTime(2024, 6, 20), new DateTime(2024, 7, 10), 9m);
+        // Faellig 20.6.2025: Zinsen ab 21.6.; Basiszins 2,27 bis 30.6., ab 1.7.2025 1,27; Unternehmer +9.
+        var e = Verzugszinsen.Berechne(1000m, [], new DateTime(2025, 6, 20), new DateTime(2025, 7, 10), 9m);
 
-        Assert.Equal(new DateTime(2024, 6, 21), e.Verzugsbeginn);
+        Assert.Equal(new DateTime(2025, 6, 21), e.Verzugsbeginn);
         Assert.Equal(20, e.Tage);
-        Assert.Equal(new[] { 12.62m, 12.37m }, e.Abschnitte.Select(a => a.SatzProJahr));
-        // 1000 * 12,62 % * 10/365 = 3,4575 -> 3,46; 1000 * 12,37 % * 10/365 = 3,3890 -> 3,39.
-        Assert.Equal(new[] { 3.46m, 3.39m }, e.Abschnitte.Select(a => a.Zinsen));
-        Assert.Equal(6.85m, e.Zinsen);
+        Assert.Equal(new[] { 11.27m, 10.27m }, e.Abschnitte.Select(a => a.SatzProJahr));
+        // 1000 * 11,27 % * 10/365 = 3,0877 -> 3,09; 1000 * 10,27 % * 10/365 = 2,8137 -> 2,81.
+        Assert.Equal(new[] { 3.09m, 2.81m }, e.Abschnitte.Select(a => a.Zinsen));
+        Assert.Equal(5.90m, e.Zinsen);
     }
 
     [Fact]
@@ -89,5 +90,31 @@ public class MahnwesenTests
         Assert.False(MahnFrist.IstAbgelaufen(frist, frist.AddHours(23)));
         Assert.True(MahnFrist.IstAbgelaufen(frist, frist.AddDays(1)));
         Assert.Equal(frist, MahnFrist.Spaeteste([new DateTime(2025, 4, 1), null, DateTime.MinValue, frist, new DateTime(2025, 4, 5)]));
+    }
+
+    [Fact]
+    public void MahnZinsen_Berechne_ZahlungenMindernAbIhremTag()
+    {
+        var eingabe = new MahnZinsEingabe
+        {
+            Rechnung = new Dokument { Faelligkeitsdatum = new DateTime(2025, 1, 10) },
+            Saldo = RechnungOffenePostenService.Berechne(1000m, 300m, 0m),
+            Zahlungszeilen = [new ZahlungseingangModel { Betrag = 300m, Zahlungsart = "Bank", Zahlungsdatum = new DateTime(2025, 1, 21) }],
+            KundenartVonHand = Kundenart.Unternehmer,
+            Stichtag = new DateTime(2025, 1, 31),
+            Vorgabe = MahnZinsVorgabe.Gesetzlich,
+        };
+
+        // Basiszins 2,27 + 9: 1000 * 11,27 % * 10/365 = 3,09; 700 * 11,27 % * 11/365 = 2,38.
+        var datiert = MahnZinsen.Berechne(eingabe);
+        Assert.Equal((5.47m, 21, true), (datiert.Zinsen, datiert.Tage, datiert.Datiert));
+        Assert.Equal(new[] { MahnZinsHinweis.VerzugsbeginnAngenommen }, datiert.Hinweise);
+
+        // Ohne Zahlungszeilen mindert die Zahlungssumme undatiert von Beginn an: 700 * 11,27 % * 21/365 = 4,54.
+        var undatiert = MahnZinsen.Berechne(eingabe with { Zahlungszeilen = null });
+        Assert.Equal((4.54m, false), (undatiert.Zinsen, undatiert.Datiert));
+        Assert.Contains(MahnZinsHinweis.ZahlungOhneDatum, undatiert.Hinweise);
+
+        Assert.Equal(0m, MahnZinsen.Berechne(eingabe with { Vorgabe = MahnZinsVorgabe.Keine }).Zinsen);
     }
 }
