@@ -1,5 +1,7 @@
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
+using System.Collections.Generic;
 
 namespace BribeRio.SharedModels
 {
@@ -24,8 +26,8 @@ namespace BribeRio.SharedModels
         [Column("revision")]
         public long Revision { get; set; }
 
-        [Column("seen_snapshot")]
-        public List<object>? SeenSnapshot { get; set; }
+        [JsonIgnore]
+        public IReadOnlyDictionary<long, bool>? SeenSnapshot { get; set; }
 
         [Column("snapshot_through_uid")]
         public string SnapshotThroughUid { get; set; } = string.Empty;

@@ -10,7 +10,7 @@ namespace BribeRio.SharedModels
         public int Id { get; set; }
 
         [Column("datum")]
-        public DateTime? Datum { get; set; }
+        public DateTime Datum { get; set; }
 
         [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }
