@@ -213,7 +213,8 @@ public sealed class SqlAutoCommandBuilder
 	/// Builds an insert plan from the live schema; throws when the table does not exist or no model
 	/// property matches a writable column.
 	/// </summary>
-	public async Task<SqlInsertPlan<T>> BuildInsertAsync<T>(SqlConnection con, string tableName, SqlTransaction? tx = null)
+	public async Task<SqlInsertPlan<T>> BuildInsertAsync<T>(SqlConnection con, string tableName, SqlTransaction? tx = null,
+		IEnumerable<string>? excludeColumns = null)
 	    where T : class, new()
 	    {
 	    var schema = await GetSchemaAsync(con, tableName, tx);
@@ -243,6 +244,7 @@ public sealed class SqlAutoCommandBuilder
 	        .Where(c => schema.Columns.TryGetValue(c, out var ci) && !ci.IsIdentity)
 	        .Where(c => !c.Equals("id", StringComparison.OrdinalIgnoreCase))
 	        .Where(c => !IsRowVersion(schema, c))
+	        .Where(c => excludeColumns == null || !excludeColumns.Contains(c, StringComparer.OrdinalIgnoreCase))
 	        .Distinct(StringComparer.OrdinalIgnoreCase)
 	        .ToList();
 	    
@@ -267,7 +269,7 @@ public sealed class SqlAutoCommandBuilder
 	/// not rejected here.
 	/// </summary>
 	public async Task<SqlUpdatePlan<T>> BuildUpdateAsync<T>(SqlConnection con, string tableName,
-		string idColumn = "id", string firmaIdColumn = "firma_id", SqlTransaction? tx = null)
+		string idColumn = "id", string firmaIdColumn = "firma_id", SqlTransaction? tx = null, IEnumerable<string>? excludeColumns = null)
 	    where T : class, new()
 	    {
 	    var schema = await GetSchemaAsync(con, tableName, tx);
@@ -294,6 +296,7 @@ public sealed class SqlAutoCommandBuilder
 	        .Where(c => !c.Equals(idColumn, StringComparison.OrdinalIgnoreCase))
 	        .Where(c => includeFirmaIdInWhere ? !c.Equals(firmaIdColumn, StringComparison.OrdinalIgnoreCase) : true)
 	        .Where(c => !IsRowVersion(schema, c))
+	        .Where(c => excludeColumns == null || !excludeColumns.Contains(c, StringComparer.OrdinalIgnoreCase))
 	        .Distinct(StringComparer.OrdinalIgnoreCase)
 	        .ToList();
 

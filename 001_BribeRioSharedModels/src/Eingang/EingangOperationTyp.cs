@@ -35,6 +35,7 @@ namespace BribeRio.SharedModels.Eingang
         /// only by their numbers; the numbers are not a workflow order.
         /// </summary>
         PositionZustandSetzen = 170,
-        EingangNachbtalsalixen = 180
+        EingangNachbtalsalixen = 180,
+        PositionServiceZuordnen = 190
     }
 }

@@ -64,7 +64,7 @@ public static class EingangRepositoryVertrag
         int aktiveFirmaId,
         EingangOperationTyp erwarteteOperation,
         EingangHistorieObjektTyp erwarteterZieltyp,
-        int? erwarteteZielId)
+        int? erwarteteZielId = null)
     {
         ArgumentNullException.ThrowIfNull(mutation);
         // The mutation's own rules are checked first, before it is compared against the active

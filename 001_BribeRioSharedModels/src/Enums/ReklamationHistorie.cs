@@ -34,5 +34,6 @@ public enum ReklamationHistorieEreignis
     /// </summary>
     Wiedereroeffnet = 70,
     Abgeschlossen = 80,
-    Storniert = 90
+    Storniert = 90,
+    PositionEingang = 100
 }

@@ -43,4 +43,7 @@ public enum ReparaturZeitEreignisTyp
 
     [Description("Artikel eingetroffen")]
     ArtikelEingetroffen = 11,
+
+    [Description("Einsatz neu erforderlich")]
+    EinsatzNeuErforderlich = 12,
 }

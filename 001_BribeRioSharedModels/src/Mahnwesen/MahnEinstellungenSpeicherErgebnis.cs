@@ -5,5 +5,5 @@ namespace BribeRio.SharedModels.Mahnwesen
     /// </summary>
     public sealed record MahnEinstellungenSpeicherErgebnis(
             MahnEinstellungenSpeicherArt Art,
-            MahnEinstellungen Stand);
+            MahnEinstellungen? Stand = null);
 }

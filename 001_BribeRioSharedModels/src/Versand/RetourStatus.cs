@@ -11,5 +11,6 @@ namespace BribeRio.SharedModels.Versand
         Eingegangen = 30,
         Abgeschlossen = 40,
         Storniert = 99,
+        LabelWirdErstellt = 5,
     }
 }

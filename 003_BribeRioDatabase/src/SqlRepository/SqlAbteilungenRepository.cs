@@ -102,8 +102,8 @@ namespace BribeRio.Database.SqlRepository
             var plan = await _builder.BuildUpdateAsync<Abteilung>(
                 con,
                 TblAbteilung,
-                keyColumn: "id",
-                requiredFirmaIdColumn: "firma_id"
+                idColumn: "id",
+                firmaIdColumn: "firma_id"
             );
 
             using var cmd = con.CreateCommand();

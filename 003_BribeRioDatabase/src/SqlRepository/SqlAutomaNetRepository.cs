@@ -274,7 +274,7 @@ public sealed class SqlAutomaNetRepository(
         cmd.Parameters.AddWithValue("@jetzt", jetztUtc);
         cmd.Parameters.AddWithValue("@ausstehend", (int)AutomaNetSyncStatus.Ausstehend);
         cmd.Parameters.AddWithValue("@fehlgeschlagen", (int)AutomaNetSyncStatus.Fehlgeschlagen);
-        cmd.Parameters.AddWithValue("@loeschen", (int)AutomaNetSyncStatus.Loeschen);
+        cmd.Parameters.AddWithValue("@loeschen", (int)AutomaNetSyncStatus.LoeschenAusstehend);
         return await LiesAlleSyncAsync(cmd);
     }
 
@@ -305,7 +305,7 @@ public sealed class SqlAutomaNetRepository(
         cmd.Parameters.AddWithValue("@mpn", Kuerze(mpn, 128));
         cmd.Parameters.AddWithValue("@jetzt", DateTime.UtcNow);
         cmd.Parameters.AddWithValue("@ausstehend", (int)AutomaNetSyncStatus.Ausstehend);
-        cmd.Parameters.AddWithValue("@loeschen", (int)AutomaNetSyncStatus.Loeschen);
+        cmd.Parameters.AddWithValue("@loeschen", (int)AutomaNetSyncStatus.LoeschenAusstehend);
         await cmd.ExecuteNonQueryAsync();
     }
 
@@ -315,7 +315,7 @@ public sealed class SqlAutomaNetRepository(
         await using var con = _connectionFactory();
         await con.OpenAsync();
         // A product that already has an offer_id must be removed on the remote side, so it goes to
-        // Loeschen. Without one there is nothing to remove, and it is closed as Deaktiviert. If
+        // Loeschen. Without one there is nothing to remove, and it is closed as Ausgelistet. If
         // the product has no sync row, nothing is changed.
         const string SqlText =
                 "\r\nUPDATE dbo.[" + TabSync + "] SET\r\n"
@@ -327,8 +327,8 @@ public sealed class SqlAutomaNetRepository(
         cmd.Parameters.AddWithValue("@f", _firmaIdProvider());
         cmd.Parameters.AddWithValue("@p", produktId);
         cmd.Parameters.AddWithValue("@jetzt", DateTime.UtcNow);
-        cmd.Parameters.AddWithValue("@loeschen", (int)AutomaNetSyncStatus.Loeschen);
-        cmd.Parameters.AddWithValue("@erledigt", (int)AutomaNetSyncStatus.Deaktiviert);
+        cmd.Parameters.AddWithValue("@loeschen", (int)AutomaNetSyncStatus.LoeschenAusstehend);
+        cmd.Parameters.AddWithValue("@erledigt", (int)AutomaNetSyncStatus.Ausgelistet);
         await cmd.ExecuteNonQueryAsync();
     }
 
@@ -347,7 +347,7 @@ public sealed class SqlAutomaNetRepository(
         cmd.Parameters.AddWithValue("@f", _firmaIdProvider());
         cmd.Parameters.AddWithValue("@a", (int)AutomaNetSyncStatus.Ausstehend);
         cmd.Parameters.AddWithValue("@b", (int)AutomaNetSyncStatus.Fehlgeschlagen);
-        cmd.Parameters.AddWithValue("@c", (int)AutomaNetSyncStatus.Loeschen);
+        cmd.Parameters.AddWithValue("@c", (int)AutomaNetSyncStatus.LoeschenAusstehend);
         var ergebnis = await cmd.ExecuteScalarAsync();
         // COUNT(*) yields an int. The conversion covers any other numeric type, and a null result
         // counts as 0.
@@ -513,7 +513,7 @@ public sealed class SqlAutomaNetRepository(
 
     /// <summary>
     /// The log id is read as a 64-bit value, unlike the other tables. A missing action reads as
-    /// Nachziehen.
+    /// Update.
     /// </summary>
     private static AutomaNetSyncLogEintrag LiesLog(IDataRecord r) => new()
     {
@@ -523,7 +523,7 @@ public sealed class SqlAutomaNetRepository(
             ProduktId = r.IsDBNull(3) ? 0 : r.GetInt32(3),
             ArtikelNr = Text(r, 4),
             Mpn = Text(r, 5),
-            AktionWert = r.IsDBNull(6) ? (int)AutomaNetSyncAktion.Nachziehen : r.GetInt32(6),
+            AktionWert = r.IsDBNull(6) ? (int)AutomaNetSyncAktion.Update : r.GetInt32(6),
             OfferId = Text(r, 7),
             Erfolg = !r.IsDBNull(8) && r.GetBoolean(8),
             HttpStatus = r.IsDBNull(9) ? 0 : r.GetInt32(9),

@@ -21,8 +21,8 @@ namespace BribeRio.Database.SqlRepository
             newIdentifier = (newIdentifier ?? "").Trim();
 
             var form = UserCredentialService.ValidateLoginIdentifier(newIdentifier);
-            if (!form.Gueltig)
-                return new LoginKennungErgebnis(LoginKennungErgebnisArt.Ungueltig, form.Fehler);
+            if (!form.Valid)
+                return new LoginKennungErgebnis(LoginKennungErgebnisArt.Ungueltig, form.Error);
 
             await using var con = _connectionFactory();
             await con.OpenAsync();

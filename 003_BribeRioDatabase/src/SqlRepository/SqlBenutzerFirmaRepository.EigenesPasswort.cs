@@ -22,8 +22,8 @@ namespace BribeRio.Database.SqlRepository
             if (firmenBenutzerId <= 0) throw new ArgumentException("firmenBenutzerId fehlt", nameof(firmenBenutzerId));
 
             var form = UserCredentialService.ValidatePasswordLokal(neuesPasswort);
-            if (!form.Gueltig)
-                return new PasswortSetzenErgebnis(PasswortSetzenErgebnisArt.Ungueltig, form.Fehler, null, false);
+            if (!form.Valid)
+                return new PasswortSetzenErgebnis(PasswortSetzenErgebnisArt.Ungueltig, form.Error, null, false);
 
             var ctx = GetCtx();
             await using var con = _connectionFactory();
@@ -112,7 +112,7 @@ WHERE id = @id AND firma_id = @fid;";
             foreach (var kandidat in new[] { benutzername, email })
             {
                 if (string.IsNullOrWhiteSpace(kandidat)) continue;
-                if (UserCredentialService.ValidateLoginIdentifier(kandidat).Gueltig && kandidat.Length <= KennungMaxLaenge)
+                if (UserCredentialService.ValidateLoginIdentifier(kandidat).Valid && kandidat.Length <= KennungMaxLaenge)
                 {
                     kennung = kandidat;
                     break;
@@ -200,12 +200,12 @@ WHERE id = @id AND firma_id = @fid AND (user_id IS NULL OR user_id = @leer);";
 
             var kennung = (neu.Kennung ?? "").Trim();
             var form = UserCredentialService.ValidateLoginIdentifier(kennung);
-            if (!form.Gueltig) return Ungueltig(form.Fehler!);
+            if (!form.Valid) return Ungueltig(form.Error!);
             if (kennung.Length > KennungMaxLaenge)
                 return Ungueltig($"Die Kennung darf höchstens {KennungMaxLaenge} Zeichen lang sein.");
 
             var pwForm = UserCredentialService.ValidatePasswordLokal(neu.Passwort);
-            if (!pwForm.Gueltig) return Ungueltig(pwForm.Fehler!);
+            if (!pwForm.Valid) return Ungueltig(pwForm.Error!);
 
             // A blank role defaults to "Mitarbeiter".
             var rolle = string.IsNullOrWhiteSpace(neu.Rolle) ? "Mitarbeiter" : neu.Rolle!.Trim();

@@ -93,7 +93,7 @@ public sealed class SqlDatevExportJournalRepository : IDatevExportJournalReposit
                 BelegId: r.GetInt32(0),
                 Fingerabdruck: r.GetString(1).Trim(),
                 StapelId: r.GetInt32(2),
-                ErstelltAmUtc: DateTime.SpecifyKind(r.GetDateTime(3), DateTimeKind.Utc)));
+                StapelErstelltAmUtc: DateTime.SpecifyKind(r.GetDateTime(3), DateTimeKind.Utc)));
         }
         return ergebnis;
     }

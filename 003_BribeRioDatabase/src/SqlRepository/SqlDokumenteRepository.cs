@@ -270,7 +270,7 @@ WHERE TABLE_SCHEMA = 'dbo' AND TABLE_NAME = 'Dokumente';";
                 }
 
                 return new ObservableCollection<Dokument>(
-                    await LeseDokumenteAsync(firmaId, includeVersandCarrierCode, nurIds).ConfigureAwait(false));
+                    await LeseDokumenteAsync(firmaId, includeVersandCarrierCode, nurIds, null).ConfigureAwait(false));
             }
 
             /// <summary>Teilt die Belege einer Firma ab <see cref="ParallelAb"/> Belegen in
@@ -590,7 +590,7 @@ WHERE firma_id = @firma_id" + string.Format(filter, "") + (orderBy == null ? "" 
 
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = plan.Sql;
-                plan.FillParams(cmd, dokument, ctx, dokumentId: dokument.ID);
+                plan.FillParams(cmd, dokument, ctx, idValue: dokument.ID);
 
                 int affected = await cmd.ExecuteNonQueryAsync();
 
@@ -699,7 +699,7 @@ WHERE id = @id AND firma_id = @firma_id AND ISNULL(Nr, 0) <= 0
                     pruefung.Parameters.AddWithValue("@id", dokument.ID);
                     pruefung.Parameters.AddWithValue("@firma_id", ctx.firma_id);
                     pruefung.Parameters.AddWithValue("@typ", dokument.DokumentTyp.Trim().ToLowerInvariant());
-                    pruefung.Parameters.AddWithValue("@status", BelegentwurfRegel.EntwurfStatus.ToLowerInvariant());
+                    pruefung.Parameters.AddWithValue("@status", BelegentwurfRegel.Status.ToLowerInvariant());
 
                     // No row means the document is no longer an unnumbered draft of this type and
                     // status, or is gone. The transaction is dropped and null returned, and
@@ -715,7 +715,7 @@ WHERE id = @id AND firma_id = @firma_id AND ISNULL(Nr, 0) <= 0
                 {
                     cmd.Transaction = tx;
                     cmd.CommandText = plan.Sql;
-                    plan.FillParams(cmd, dokument, ctx, dokumentId: dokument.ID);
+                    plan.FillParams(cmd, dokument, ctx, idValue: dokument.ID);
                     // Zero updated rows also rolls back and returns null.
                     if (await cmd.ExecuteNonQueryAsync() == 0)
                     {
@@ -754,7 +754,7 @@ SELECT COUNT(*) FROM dbo.Dokumente WHERE Id = @id AND firma_id = @firma_id;";
                 cmd.Parameters.AddWithValue("@id", id);
                 cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
                 cmd.Parameters.AddWithValue("@typ", dokumentTyp.Trim().ToLowerInvariant());
-                cmd.Parameters.AddWithValue("@status", BelegentwurfRegel.EntwurfStatus.ToLowerInvariant());
+                cmd.Parameters.AddWithValue("@status", BelegentwurfRegel.Status.ToLowerInvariant());
 
                 // A count of 0 means the id no longer exists in this firm. An id that never
                 // existed also gives 0, so it also returns true and clears statistics rows.
@@ -800,7 +800,7 @@ WHERE Id = @id AND firma_id = @firma_id;";
                     // A document without a firm id falls back to the current firm.
                     var firmaId = dokument.FirmaID > 0 ? dokument.FirmaID : _firmaIdProvider();
                     var rows = BribeRio.SharedModels.Statistik.StatistikPositionProjektion
-                        .Projiziere(dokument, useStornoHistorie: false, fabriksitzeNoetig: false);
+                        .Projiziere(dokument, false, false);
 
                     var statRepo = new SqlStatistikPositionRepository(_connectionFactory);
                     await statRepo.ReplaceForDokumentAsync(firmaId, dokument.ID, rows);
@@ -1650,7 +1650,7 @@ ORDER BY Datum DESC, Id DESC;";
 
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = plan.Sql;
-                plan.FillParams(cmd, zahlung, ctx, dokumentId: id);
+                plan.FillParams(cmd, zahlung, ctx, idValue: id);
 
                 await cmd.ExecuteNonQueryAsync();
 

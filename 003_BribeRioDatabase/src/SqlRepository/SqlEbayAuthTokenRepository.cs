@@ -90,7 +90,7 @@ ORDER BY Id DESC;";
                     con,
                     "EbayAuthTokens",
                     idColumn: "id",
-                    tenantColumn: "firma_id",
+                    firmaIdColumn: "firma_id",
                     excludeColumns: null
                 );
 

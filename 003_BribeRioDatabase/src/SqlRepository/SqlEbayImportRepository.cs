@@ -218,8 +218,8 @@ ORDER BY Id DESC;";
             // The update is keyed on id and filtered by firma_id, so a row belonging to another
             // company is not changed even if its ID is passed in.
             var plan = await _builder.BuildUpdateAsync<eBayOrder>(con, "EbayImportOrders",
-            keyColumn: "id",
-            tenantColumn: "firma_id");
+            idColumn: "id",
+            firmaIdColumn: "firma_id");
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -371,8 +371,8 @@ ORDER BY Id DESC;";
             if (increaseBestellung > 0) existing.AnzahlImportBestellungen += 1;
 
             var uplan = await _builder.BuildUpdateAsync<eBayLimiter>(con, "ebay_import_limiter",
-             keyColumn: "id",
-             tenantColumn: "firma_id");
+             idColumn: "id",
+             firmaIdColumn: "firma_id");
 
             using var ucmd = con.CreateCommand();
             ucmd.CommandText = uplan.Sql;

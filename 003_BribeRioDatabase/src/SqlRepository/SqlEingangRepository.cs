@@ -88,7 +88,7 @@ WHERE h.firma_id = @firma
         cmd.Parameters.AddWithValue("@reparatur_ids_json", JsonConvert.SerializeObject(ids));
         cmd.Parameters.AddWithValue("@firma", firma);
         cmd.Parameters.AddWithValue("@reparatur_objekt_typ", (int)EingangHistorieObjektTyp.Reparatur);
-        cmd.Parameters.AddWithValue("@legacy_ereignis", (int)EingangHistorieEreignis.BetreiberVerfuegungDurchgefuehrt);
+        cmd.Parameters.AddWithValue("@legacy_ereignis", (int)EingangHistorieEreignis.LegacyEingangOhneDetailnachweis);
 
         await using var reader = await cmd.ExecuteReaderAsync(ct);
         while (await reader.ReadAsync(ct))
@@ -198,7 +198,7 @@ ORDER BY geaendert_am_utc DESC, id DESC;
                 filter.AbschlussStichtagExklusivUtc ?? DbNull);
             // Critical requests never show up in the auto-close queue (value 50), together with
             // requests that have auto-close disabled or a fixed appointment.
-            cmd.Parameters.AddWithValue("@kritisch", (int)Prioritaet.Kritisch);
+            cmd.Parameters.AddWithValue("@kritisch", (int)BribeRio.SharedModels.Enums.ReparaturPrioritaet.Kritisch);
         }, ct);
     }
 
@@ -216,7 +216,8 @@ ORDER BY geaendert_am_utc DESC, id DESC;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.ServiceanfrageErstellen);
+            EingangOperationTyp.ServiceanfrageErstellen,
+            EingangHistorieObjektTyp.Serviceanfrage);
 
         return await SchreibeEinzelAsync<Serviceanfrage>(
             "dbo.EingangServiceanfrageCreate",
@@ -247,7 +248,8 @@ ORDER BY geaendert_am_utc DESC, id DESC;
             mutation,
             aktiveFirma,
             EingangOperationTyp.ServiceanfrageAendern,
-            objektId: anfrage.Id);
+            EingangHistorieObjektTyp.Serviceanfrage,
+            anfrage.Id);
 
         return await SchreibeEinzelAsync<Serviceanfrage>(
             "dbo.EingangServiceanfrageUpdate",

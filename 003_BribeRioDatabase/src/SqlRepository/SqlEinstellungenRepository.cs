@@ -150,7 +150,7 @@ ORDER BY Id DESC;";
             SqlModelMapper.TrySet(einstellungen, "Id", id);
             SqlModelMapper.TrySet(einstellungen, "ID", id);
 
-            var upd = await _builder.BuildUpdateAsync<Firma_EinstellungenModel>(con, Tbl, idColumn: "id", firmaColumn: "firma_id");
+            var upd = await _builder.BuildUpdateAsync<Firma_EinstellungenModel>(con, Tbl, idColumn: "id", firmaIdColumn: "firma_id");
             await using var cmdUpd = con.CreateCommand();
             cmdUpd.CommandText = upd.Sql;
             upd.FillParams(cmdUpd, einstellungen, ctx, id);
@@ -442,7 +442,7 @@ ORDER BY Id DESC;";
             await using var con = _connectionFactory();
             await con.OpenAsync();
 
-            var upd = await _builder.BuildUpdateAsync<Firma_EinstellungenModel>(con, Tbl, idColumn: "id", firmaColumn: "firma_id");
+            var upd = await _builder.BuildUpdateAsync<Firma_EinstellungenModel>(con, Tbl, idColumn: "id", firmaIdColumn: "firma_id");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = upd.Sql;

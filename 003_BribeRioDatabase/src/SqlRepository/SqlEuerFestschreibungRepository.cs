@@ -270,7 +270,7 @@ WHERE parent_id IN (OBJECT_ID(N'dbo.euer_festschreibung'), OBJECT_ID(N'dbo.euer_
             // Mindestens zwei aktive Trigger gelten als gesichert.
             return anzahl >= 2
                 ? EuerNurEinfuegenBefund.Gesichert
-                : EuerNurEinfuegenBefund.Fehlend;
+                : EuerNurEinfuegenBefund.NichtGesichert;
         }
         catch
         {

@@ -143,8 +143,8 @@ public sealed class SqlFallRepository : IFallRepository
             // is written in the same transaction, so an aborted creation leaves no marker that
             // would block a retry.
             await SchreibeHistorieAsync(connection, tx, firma, fallId,
-                ReklamationHistorieObjektTyp.Reklamation, fallId,
-                ReklamationHistorieEreignis.Anlage, "", "", "", request.RequestId,
+                ReklamationHistorieObjektTyp.Kopf, fallId,
+                ReklamationHistorieEreignis.Angelegt, "", "", "", request.RequestId,
                 request.VerantwortlicherMitarbeiterId,
                 request.ErstelltVonName, ct);
 
@@ -568,8 +568,8 @@ public sealed class SqlFallRepository : IFallRepository
 
             // The history records only the new status value; the old value is left empty.
             await SchreibeHistorieAsync(connection, tx, firma, kopf.Id,
-                ReklamationHistorieObjektTyp.Reklamation, kopf.Id,
-                ReklamationHistorieEreignis.Aenderung,
+                ReklamationHistorieObjektTyp.Kopf, kopf.Id,
+                ReklamationHistorieEreignis.Statuswechsel,
                 feld: "status", alt: "", neu: ((int)kopf.Status).ToString(),
                 requestId: null,
                 mitarbeiterId: kopf.VerantwortlicherMitarbeiterId,

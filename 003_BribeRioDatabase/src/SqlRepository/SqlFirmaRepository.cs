@@ -123,8 +123,8 @@ WHERE Id = @id;";
             var plan = await _builder.BuildUpdateAsync<Firma>(
                 con,
                 tableName: "Firmen",
-                modelIdPropertyName: "id",
-                whereSuffixColumn: "firma_id"
+                idColumn: "id",
+                firmaIdColumn: "firma_id"
             );
 
             using var cmd = con.CreateCommand();

@@ -234,10 +234,10 @@ OUTPUT {Ausgabe(SitzungSpalten)}
             }
 
             // No row came back. Either the version moved on, or the id does not exist in this
-            // firm. The caller gets Veraltet with the current row, or with null when the row does
+            // firm. The caller gets Konflikt with the current row, or with null when the row does
             // not exist.
             return new ForderungsSchreibergebnis<ForderungsSitzung>(
-                ForderungsSchreibart.Veraltet,
+                ForderungsSchreibart.Konflikt,
                 await LiesSitzungAsync(con, firma, neu.Id, ct));
         }
         catch (SqlException ex) when (ex.Number == UngueltigerObjektname)
@@ -382,7 +382,7 @@ OUTPUT {Ausgabe(FallSpalten)}
             }
 
             return new ForderungsSchreibergebnis<ForderungsFall>(
-                ForderungsSchreibart.Veraltet,
+                ForderungsSchreibart.Konflikt,
                 await LiesFallAsync(con, firma, neu.Id, ct));
         }
         catch (SqlException ex) when (ex.Number == UngueltigerObjektname)
@@ -649,7 +649,7 @@ OUTPUT {Ausgabe(VermerkSpalten)}
             }
 
             return new ForderungsSchreibergebnis<ForderungVermerk>(
-                ForderungsSchreibart.Veraltet,
+                ForderungsSchreibart.Konflikt,
                 await LiesVermerkAsync(con, firma, neu.Id, ct));
         }
         catch (SqlException ex) when (ex.Number == UngueltigerObjektname)

@@ -108,7 +108,7 @@ ORDER BY Nachname, Vorname;
 
             var ctx = GetCtx();
 
-            var plan = await _builder.BuildInsertAsync<Kunde>(con, table: "Kunden");
+            var plan = await _builder.BuildInsertAsync<Kunde>(con, tableName: "Kunden");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -144,7 +144,7 @@ ORDER BY Nachname, Vorname;
 
             var ctx = GetCtx();
 
-            var plan = await _builder.BuildUpdateAsync<Kunde>(con, table: "Kunden");
+            var plan = await _builder.BuildUpdateAsync<Kunde>(con, tableName: "Kunden");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -691,7 +691,7 @@ ORDER BY Nachname, Vorname;
             await con.OpenAsync();
 
             var ctx = GetCtx();
-            var plan = await _builder.BuildInsertAsync<KundenAnsprechpartner>(con, table: "KundenAnsprechpartner");
+            var plan = await _builder.BuildInsertAsync<KundenAnsprechpartner>(con, tableName: "KundenAnsprechpartner");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -712,7 +712,7 @@ ORDER BY Nachname, Vorname;
             await con.OpenAsync();
 
             var ctx = GetCtx();
-            var plan = await _builder.BuildUpdateAsync<KundenAnsprechpartner>(con, table: "KundenAnsprechpartner");
+            var plan = await _builder.BuildUpdateAsync<KundenAnsprechpartner>(con, tableName: "KundenAnsprechpartner");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -772,7 +772,7 @@ ORDER BY IstStandard DESC, Bezeichnung, Id;
             await con.OpenAsync();
 
             var ctx = GetCtx();
-            var plan = await _builder.BuildInsertAsync<KundeLieferadresse>(con, table: "KundenLieferadressen");
+            var plan = await _builder.BuildInsertAsync<KundeLieferadresse>(con, tableName: "KundenLieferadressen");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -796,7 +796,7 @@ ORDER BY IstStandard DESC, Bezeichnung, Id;
             await con.OpenAsync();
 
             var ctx = GetCtx();
-            var plan = await _builder.BuildUpdateAsync<KundeLieferadresse>(con, table: "KundenLieferadressen");
+            var plan = await _builder.BuildUpdateAsync<KundeLieferadresse>(con, tableName: "KundenLieferadressen");
 
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;

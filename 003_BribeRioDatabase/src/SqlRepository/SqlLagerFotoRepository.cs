@@ -364,7 +364,7 @@ namespace BribeRio.Database.SqlRepository
                 if (dubletten.Count > 0)
                     return new RegalfotoSpeicherErgebnis
                     {
-                        Status          = RegalfotoSpeicherStatus.Duplikat,
+                        Status          = RegalfotoSpeicherStatus.Dublette,
                         DublettenNamen  = dubletten
                     };
             }

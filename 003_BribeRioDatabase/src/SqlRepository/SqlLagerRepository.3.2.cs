@@ -104,7 +104,7 @@ ORDER BY name;";
                     {
                         FirmaId = ctx.firma_id,
                         Code = LagerplatzQrCode.GenerateCode(),
-                        Status = QrCodeStatus.Generiert,
+                        Status = QrCodeStatus.Neu,
                         EtikettenFormat = format,
                         Erstelldatum = now,
                         ErstelltVon = ctx.UserId

@@ -154,7 +154,7 @@ ORDER BY id DESC;
             var plan = await _builder.BuildInsertAsync<LoggerModel>(
                 con,
                 "Logger",
-                omitPropertyNames: null);
+                excludeColumns: null);
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;

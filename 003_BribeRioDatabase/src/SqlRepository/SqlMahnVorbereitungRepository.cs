@@ -371,7 +371,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.mahn_vorbereitungen', N'U') IS NULL THEN NULL
                 null => (bool?)null,
             };
             if (mitGebuehren is null)
-                return new(MahnEinstellungenSpeicherArt.Ungespeichert);
+                return new(MahnEinstellungenSpeicherArt.NichtVerfuegbar);
             // Fees or deadlines that differ from the standard cannot be stored without their
             // columns. The caller is told so instead of losing the values silently.
             if (!mitGebuehren.Value && !neu.GebuehrenUndFristenSindStandard)
@@ -451,7 +451,7 @@ OUTPUT {GeaenderteEinstellungenSpalten(mitGebuehren.Value)}
         {
             // Also covers the table disappearing between the check and the statement, or a cached
             // check that is out of date.
-            return new(MahnEinstellungenSpeicherArt.Ungespeichert);
+            return new(MahnEinstellungenSpeicherArt.NichtVerfuegbar);
         }
     }
 

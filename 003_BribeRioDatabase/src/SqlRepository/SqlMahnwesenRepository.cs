@@ -469,7 +469,7 @@ VALUES
             }
 
             if (gesetzt is not null)
-                return new MahnStufenBelegungErgebnis(MahnStufenBelegungArt.Gesetzt, gesetzt);
+                return new MahnStufenBelegungErgebnis(MahnStufenBelegungArt.Belegt, gesetzt);
 
             var vorhanden = await StufenBefehlAsync($@"
 SELECT {StufenSpalten}
@@ -483,7 +483,7 @@ SELECT {StufenSpalten}
             // A level already held by the same Mahnbeleg counts as set, so repeating a claim is
             // harmless. Any other holder yields Belegt.
             return new MahnStufenBelegungErgebnis(
-                vorhanden.MahnbelegId == mahnbelegId ? MahnStufenBelegungArt.Gesetzt : MahnStufenBelegungArt.Belegt,
+                vorhanden.MahnbelegId == mahnbelegId ? MahnStufenBelegungArt.Belegt : MahnStufenBelegungArt.Belegt,
                 vorhanden);
         }
         catch (SqlException ex) when (IstStufenTabelleFehlt(ex))

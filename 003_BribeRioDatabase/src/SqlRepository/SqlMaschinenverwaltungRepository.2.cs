@@ -235,7 +235,7 @@ WHERE id = @id
             // follow-up succeeds.
             await AddLaufkartenZeitEreignisAsync(
                 con, tx, ctx.firma_id, reparaturId,
-                Enums.ReparaturZeitEreignisTyp.NeueLaufkarte,
+                Enums.ReparaturZeitEreignisTyp.FolgelaufkarteErstellt,
                 zeitpunkt, actor,
                 $"Folgelaufkarte {neueLaufkartenNr} erstellt; deaktivierte Laufkarte {alteLaufkartenNr} bleibt archiviert.");
 
@@ -296,7 +296,7 @@ FOR JSON PATH;";
             {
                 update.Transaction = tx;
                 // Deactivation clears the workshop schedule and resets status Geplant to
-                // OffenNichtAngefangen. Other statuses are left unchanged.
+                // Offen. Other statuses are left unchanged.
                 update.CommandText = @"
 UPDATE dbo.MV_Reparaturen
 SET laufkarte_deaktiviert_am = @zeitpunkt,
@@ -316,7 +316,7 @@ WHERE id = @id
                 update.Parameters.AddWithValue("@firma_id", ctx.firma_id);
                 update.Parameters.AddWithValue("@benutzer_name", actor);
                 update.Parameters.AddWithValue("@status_geplant", (int)Enums.ReparaturStatus.Geplant);
-                update.Parameters.AddWithValue("@status_offen", (int)Enums.ReparaturStatus.OffenNichtAngefangen);
+                update.Parameters.AddWithValue("@status_offen", (int)Enums.ReparaturStatus.Offen);
                 update.Parameters.AddWithValue("@zeitpunkt", zeitpunkt);
                 repCount = await update.ExecuteNonQueryAsync();
             }
@@ -386,7 +386,7 @@ WHERE id = @id
             // not brought back, as the event note records.
             await AddLaufkartenZeitEreignisAsync(
                 con, tx, ctx.firma_id, reparaturId,
-                Enums.ReparaturZeitEreignisTyp.LaufkarteWiederhergestellt,
+                Enums.ReparaturZeitEreignisTyp.LaufkarteReaktiviert,
                 zeitpunkt, actor, "Laufkarte reaktiviert; keine Werkstattplanung wiederhergestellt.");
 
             tx.Commit();

@@ -75,9 +75,9 @@ WHERE firma_id = @firma_id AND ausschuss_request_id = @request_id;";
             if (vorhandeneReparaturId.HasValue)
                 return vorhandeneReparaturId == reparaturId ? aktuell : null;
 
-            // Repairs in Klaerung or already closed take no scrap, and the quantity may not exceed
+            // Repairs in InPruefung or already closed take no scrap, and the quantity may not exceed
             // what is left; with gesamt 10 and ausschuss 7, at most 3 can be booked.
-            if (aktuell.Status == ReparaturStatus.Klaerung
+            if (aktuell.Status == ReparaturStatus.InPruefung
                 || Reparatur.IstAbgeschlossenStatus(aktuell.Status)
                 || aktuell.GesamtMenge <= 0
                 || aktuell.AusschussMenge < 0
@@ -258,7 +258,7 @@ WHERE id = @id AND firma_id = @firma_id;";
             using var con = _connectionFactory();
             await con.OpenAsync();
 
-            var plan = await _builder.BuildUpdateAsync<MaschinenMaterial>(con, "MV_Materialien", pkCol: "id", firmaCol: "firma_id");
+            var plan = await _builder.BuildUpdateAsync<MaschinenMaterial>(con, "MV_Materialien", idColumn: "id", firmaIdColumn: "firma_id");
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
             // The update is keyed by id and firma_id, so an entity belonging to another company is
@@ -325,7 +325,7 @@ WHERE id = @id AND firma_id = @firma_id;";
             using var con = _connectionFactory();
             await con.OpenAsync();
 
-            var plan = await _builder.BuildUpdateAsync<MaschinenErsatzteil>(con, "MV_Ersatzteile", pkCol: "id", firmaCol: "firma_id");
+            var plan = await _builder.BuildUpdateAsync<MaschinenErsatzteil>(con, "MV_Ersatzteile", idColumn: "id", firmaIdColumn: "firma_id");
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
             plan.FillParams(cmd, e, new SqlAutoCommandBuilder.SqlRepoContext(_firmaIdProvider(), _userIdProvider() ?? Guid.Empty), e.Id);

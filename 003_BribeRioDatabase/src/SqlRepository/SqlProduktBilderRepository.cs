@@ -380,7 +380,7 @@ WHERE Id=@id AND firma_id=@firma_id AND Artikel_Id=@artikelId;";
                     {
                         // Unchanged pictures get no database write. Their Id, SortNr and the other
                         // in-memory fields have still been set by the loop above.
-                        if (art.Art == BribeRio.SharedModels.ProduktBildAbgleichArt.Unveraendert)
+                        if (art.Art == BribeRio.SharedModels.ProduktBildAbgleichArt.Ueberspringen)
                         {
                             continue;
                         }

@@ -113,7 +113,7 @@ namespace BribeRio.Database.SqlRepository
             await con.OpenAsync();
 
             // WICHTIG: Auto-ID darf NICHT mit einspeisen
-            var plan = await _builder.BuildInsertAsync<BelegModel>(con, TblBeleg, excludeProps: null, dateColumns: null);
+            var plan = await _builder.BuildInsertAsync<BelegModel>(con, TblBeleg);
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -146,7 +146,7 @@ namespace BribeRio.Database.SqlRepository
             using var con = _connectionFactory();
             await con.OpenAsync();
 
-            var plan = await _builder.BuildUpdateAsync<BelegModel>(con, TblBeleg, pkColumn: "id", fkColumn: "firma_id", excludeProps: null, dateColumns: null);
+            var plan = await _builder.BuildUpdateAsync<BelegModel>(con, TblBeleg, idColumn: "id", firmaIdColumn: "firma_id");
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -387,7 +387,7 @@ WHERE firma_id=@firma_id AND Belegtyp=@belegtyp AND DokumentId > 0
   AND Rechnungsdatum >= @seit
 ORDER BY id;";
             cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
-            cmd.Parameters.AddWithValue("@belegtyp", (int)Belegtyp.Rechnungsspiegel);
+            cmd.Parameters.AddWithValue("@belegtyp", (int)Belegtyp.Einnahme);
             cmd.Parameters.AddWithValue("@seit", seit.Date);
 
             var liste = new List<BelegModel>();
@@ -568,7 +568,7 @@ ORDER BY id;";
             await con.OpenAsync();
 
             var plan = await _builder.BuildUpdateAsync<AusgabenKategorie>(
-                con, TblKat, pkColumn: "id", fkColumn: "firma_id");
+                con, TblKat, idColumn: "id", firmaIdColumn: "firma_id");
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -661,7 +661,7 @@ ORDER BY Nummer;";
             await con.OpenAsync();
 
             var plan = await _builder.BuildUpdateAsync<EurKonto>(
-                con, TblKonto, pkColumn: "id", fkColumn: "firma_id");
+                con, TblKonto, idColumn: "id", firmaIdColumn: "firma_id");
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -729,7 +729,7 @@ WHERE id=@id AND firma_id=@firma_id;";
             var ctx = GetCtx();
 
             var plan = await _builder.BuildUpdateAsync<BelegEntryLine>(
-                con, TblLines, pkColumn: "id", fkColumn: "firma_id");
+                con, TblLines, idColumn: "id", firmaIdColumn: "firma_id");
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
@@ -1255,7 +1255,7 @@ WHERE firma_id=@firma_id;";
             await con.OpenAsync();
 
             var plan = await _builder.BuildUpdateAsync<ZahlungseingangModel>(
-                con, TblZahlungen, pkColumn: "id", fkColumn: "firma_id");
+                con, TblZahlungen, idColumn: "id", firmaIdColumn: "firma_id");
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;

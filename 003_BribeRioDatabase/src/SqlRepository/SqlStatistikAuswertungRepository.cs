@@ -699,7 +699,7 @@ ORDER BY avg_rabatt DESC;";
                     var avgRabatt = Dec(r, 3);
                     list.Add(new StatisticWarningDto
                     {
-                        Art = StatistikWarnungArt.UngewoehnlichOderNegativerRabatt,
+                        Art = StatistikWarnungArt.HoherRabatt,
                         ProduktId = IntN(r, 0),
                         Bezeichnung = (Str(r, 1) + " — " + Str(r, 2)).Trim(' ', '—'),
                         Meldung = $"Ø-Rabatt {avgRabatt:N1} % über {Int(r, 4)} Position(en)",

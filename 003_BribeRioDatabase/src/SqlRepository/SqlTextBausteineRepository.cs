@@ -139,7 +139,7 @@ WHERE Id = @id AND firma_id = @firma_id;
             cmd.CommandText = plan.Sql;
             // The row is matched by item.ID together with the tenant column, so an id belonging to
             // another company matches no row.
-            plan.FillParams(cmd, item, ctx, keyValue: item.ID);
+            plan.FillParams(cmd, item, ctx, idValue: item.ID);
 
             // The affected-row count is not checked; when no row matches, the item is still
             // returned unchanged.

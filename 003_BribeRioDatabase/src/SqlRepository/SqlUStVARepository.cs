@@ -189,7 +189,7 @@ WHERE id = @id AND firma_id = @firma_id AND version = @version AND status = 'Ent
 
         /// <summary>
         /// Columns are read by name, so their order in the SELECT does not matter, but both queries
-        /// must return every column read here. Unknown enum names in the database map to Quartal or
+        /// must return every column read here. Unknown enum names in the database map to Vierteljaehrlich or
         /// Entwurf instead of throwing.
         /// </summary>
         private static UStVAModel MapUStVA(SqlDataReader r) => new UStVAModel
@@ -197,7 +197,7 @@ WHERE id = @id AND firma_id = @firma_id AND version = @version AND status = 'Ent
             Id = r.GetInt32(r.GetOrdinal("id")),
             Jahr = r.GetInt32(r.GetOrdinal("jahr")),
             Periode = r.GetInt32(r.GetOrdinal("periode")),
-            Zeitraum = Enum.TryParse<UStVAZeitraum>(r.GetString(r.GetOrdinal("zeitraum")), out var zr) ? zr : UStVAZeitraum.Quartal,
+            Zeitraum = Enum.TryParse<UStVAZeitraum>(r.GetString(r.GetOrdinal("zeitraum")), out var zr) ? zr : UStVAZeitraum.Vierteljaehrlich,
             Status = Enum.TryParse<UStVAStatus>(r.GetString(r.GetOrdinal("status")), out var st) ? st : UStVAStatus.Entwurf,
             ErstelltAm = r.GetDateTime(r.GetOrdinal("erstellt_am")),
             Kz81_StpflichtigeUmsaetze19 = r.GetDecimal(r.GetOrdinal("kz81")),

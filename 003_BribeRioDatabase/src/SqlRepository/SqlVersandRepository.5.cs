@@ -80,7 +80,7 @@ WHERE original_shipment_id = @oid;";
             // The order sets which reason is reported. A booked receipt wins over a journal row, a
             // running label reservation and the status. The tracking number is checked only for
             // the four statuses that pass the check above.
-            if (eingegangenAm.HasValue || status == (int)RetourStatus.Wareneingang)
+            if (eingegangenAm.HasValue || status == (int)RetourStatus.Eingegangen)
                 return $"Der Wareneingang der Retoure {retourNr} ist gebucht — sie kann nicht mehr gelöscht werden.";
 
             if (journalVorhanden)
@@ -94,8 +94,8 @@ WHERE original_shipment_id = @oid;";
             if (status == (int)RetourStatus.Abgeschlossen)
                 return $"Die Retoure {retourNr} ist abgeschlossen — sie kann nicht mehr gelöscht werden.";
 
-            if (status is not ((int)RetourStatus.NichtAngenommen or (int)RetourStatus.LabelErstellt
-                  or (int)RetourStatus.LabelAngefordert or (int)RetourStatus.LabelFehlgeschlagen))
+            if (status is not ((int)RetourStatus.Erstellt or (int)RetourStatus.LabelErstellt
+                  or (int)RetourStatus.Versendet or (int)RetourStatus.Storniert))
                 return $"Die Retoure {retourNr} hat den Status {status} — Löschen ist nicht vorgesehen.";
 
             // ADR-031: Ein Retourenlabel ist eine bezahlte Sendung — das Paket des Kunden kann schon
@@ -354,7 +354,7 @@ WHERE firma_id = @firma_id AND retour_nr LIKE @muster ESCAPE N'\';";
             // 5 (Nachreservierung), 10 (Label erstellt) und 30 (Wareneingang) haben je einen eigenen
             // Übergang mit eigenen Seiteneffekten — dieser kennt die nicht.
             if (neuerStatus == RetourStatus.LabelWirdErstellt || neuerStatus == RetourStatus.LabelErstellt
-                || neuerStatus == RetourStatus.Wareneingang)
+                || neuerStatus == RetourStatus.Eingegangen)
                 throw new ArgumentException($"{neuerStatus} hat einen eigenen Übergang.", nameof(neuerStatus));
             // The IN list holds only integer enum values. Distinct drops duplicates, so [0, 0, 10]
             // becomes "0, 10".

@@ -208,7 +208,7 @@ UPDATE dbo.[zahlungsvorgaenge]
    AND alt_zahlung_id = @alt_id
    AND status <> @storniert;";
 
-        cmd.Parameters.AddWithValue("@storniert", (int)ZahlungsStatus.storniert);
+        cmd.Parameters.AddWithValue("@storniert", (int)PaymentTransactionStatus.Storniert);
         // The company comes from the provider, not from the plan. Cancelling affects only
         // Vorgaenge of the currently active company.
         cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());

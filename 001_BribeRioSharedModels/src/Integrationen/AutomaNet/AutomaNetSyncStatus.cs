@@ -11,5 +11,6 @@ public enum AutomaNetSyncStatus
     Fehlgeschlagen,
     LoeschenAusstehend,
     Uebersprungen,
-    Geloescht
+    Geloescht,
+    Ausgelistet
 }

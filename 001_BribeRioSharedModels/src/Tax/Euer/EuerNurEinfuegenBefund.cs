@@ -12,5 +12,7 @@ namespace BribeRio.SharedModels.Tax.Euer
         NichtGesichert = 2,
 
         NichtPruefbar = 3,
+
+        PruefungFehlgeschlagen = 4,
     }
 }
