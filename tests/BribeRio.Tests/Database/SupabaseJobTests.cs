@@ -125,17 +125,16 @@ public class SupabaseJobTests
     {
         var db = await AnmeldenAsync();
         var firma = db.FirmenModel!.Id;
-        BelegKontingentSperre.TarifMelden(firma, "Standard");
-        BelegKontingentSperre.AnsichtGrenze = 1;
+        var monat = Enumerable.Range(1, BelegKontingent.Basis).Select(nr => { var d = Rechnung(nr); d.FirmaID = firma; return d; }).ToList();
+        await db.Client.From<Dokument>().Insert(monat);
+        BelegKontingentSperre.TarifMelden(firma, "Rechnung");
         try
         {
-            await db.Dokumente.AddDokumentAsync(Rechnung(1));
-            Assert.Equal(1, await db.Dokumente.ZaehleKontingentBelegeAsync(DateTime.Today.AddDays(-40), DateTime.Today.AddDays(40)));
-            await Assert.ThrowsAsync<BelegKontingentErreichtException>(() => db.Dokumente.AddDokumentAsync(Rechnung(2)));
+            Assert.Equal(BelegKontingent.Basis, await db.Dokumente.ZaehleKontingentBelegeAsync(DateTime.Today.AddDays(-40), DateTime.Today.AddDays(40)));
+            await Assert.ThrowsAsync<BelegKontingentErreichtException>(() => db.Dokumente.AddDokumentAsync(Rechnung(BelegKontingent.Basis + 1)));
         }
         finally
         {
-            BelegKontingentSperre.AnsichtGrenze = null;
             BelegKontingentSperre.Vergessen(firma);
         }
     }
@@ -210,14 +209,14 @@ public class SupabaseJobTests
         var db = await AnmeldenAsync();
         Guid erster = Guid.NewGuid(), zweiter = Guid.NewGuid();
 
-        var belegt = await db.Mahnwesen.ReserviereVersandAsync(21, erster, "Mahnung", "PC1", "Anna");
+        var belegt = await db.Mahnwesen.ReserviereVersandAsync(21, erster, MahnVersandReservierungZweck.Email, "PC1", "Anna");
         Assert.Equal(MahnVersandReservierungArt.Belegt, belegt.Art);
-        var besetzt = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, "Mahnung", "PC2", "Bert");
+        var besetzt = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, MahnVersandReservierungZweck.Post, "PC2", "Bert");
         Assert.Equal(MahnVersandReservierungArt.Belegt, besetzt.Art);
         Assert.Equal(erster, besetzt.Stand!.VorgangId);
 
         Assert.True(await db.Mahnwesen.BeendeVersandAsync(21, erster, versendet: false));
-        var uebernommen = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, "Mahnung", "PC2", "Bert");
+        var uebernommen = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, MahnVersandReservierungZweck.Post, "PC2", "Bert");
         Assert.Equal(zweiter, uebernommen.Stand!.VorgangId);
     }
 }
