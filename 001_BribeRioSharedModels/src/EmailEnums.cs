@@ -305,6 +305,8 @@ public enum AutomatisierungTyp
     [Description("Lieferantenbestellung")]
     EinkaufBestellung = 2,
     StrengeFolge = 3,
+    [Description("Jahresabschluss")]
+    Jahresabschluss = 4,
 }
 /// <summary>
 /// Wiederholungsintervall einer Automatisierung.

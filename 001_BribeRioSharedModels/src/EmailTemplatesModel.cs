@@ -14,5 +14,8 @@ namespace BribeRio.SharedModels
 
         [Column("user_id")]
         public Guid User_Id { get; set; }
+
+        [Column("folder_id")]
+        public int? FolderId { get; set; }
     }
 }

@@ -52,6 +52,7 @@ namespace BribeRio.SharedModels
         private EbayVorlage3Model ebayVorlage3Model;
         private FirmaSignaturEinstellungen firmaSignatur;
         private AppConfig appConfig = new AppConfig();
+        private FreigabeWorkflowConfig freigabeWorkflowConfig = new FreigabeWorkflowConfig();
         /// <summary>
         /// The import limits and counters below are excluded from JSON serialization. Every new or
         /// deserialized instance starts at 1000 orders and 100 products per day with zero used,
@@ -234,6 +235,20 @@ namespace BribeRio.SharedModels
                 {
                     emailConfig = value ?? new EmailConfig();
                     OnPropertyChanged(nameof(EmailConfig));
+                }
+            }
+        }
+
+        [Column("FreigabeWorkflowConfig")]
+        public FreigabeWorkflowConfig FreigabeWorkflowConfig
+        {
+            get => freigabeWorkflowConfig ??= new FreigabeWorkflowConfig();
+            set
+            {
+                if (!Equals(freigabeWorkflowConfig, value))
+                {
+                    freigabeWorkflowConfig = value ?? new FreigabeWorkflowConfig();
+                    OnPropertyChanged(nameof(FreigabeWorkflowConfig));
                 }
             }
         }

@@ -10,7 +10,8 @@ namespace BribeRio.SharedModels
         /// Geloescht is the first member, so a default ProduktLoeschStatus means deleted.
         /// </summary>
         Geloescht,
-        NichtGefunden
+        NichtGefunden,
+        HatVarianten
     }
     /// <summary>
     /// Ergebnis eines Produktloesch-Vorgangs.

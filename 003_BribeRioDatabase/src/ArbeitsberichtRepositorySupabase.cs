@@ -165,7 +165,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
         // This ordering replaces the database order. Eingereicht and ZurueckErlaubt sort first
         // (key 0), all others after (key 1), and each group has the newest change first.
         return query
-            .OrderBy(x => x.Status == ArbeitsberichtStatus.Eingereicht ||
+            .OrderBy(x => x.Status == ArbeitsberichtStatus.BereitFuerBuero ||
                 x.Status == ArbeitsberichtStatus.ZurueckErlaubt ? 0 : 1)
             .ThenByDescending(x => x.GeaendertAmUtc)
             .ToList();
@@ -197,7 +197,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
                 "Der Arbeitsbericht gehört nicht zur aktiven Firma.");
         // Only reports not yet submitted can be saved as a draft. Entwurf moves to InBtalsalixung
         // on save, and ZurueckErlaubt keeps its status.
-        if (kopf.Status is ArbeitsberichtStatus.Eingereicht
+        if (kopf.Status is ArbeitsberichtStatus.BereitFuerBuero
             or ArbeitsberichtStatus.Erledigt)
             throw new InvalidOperationException(
                 "Ein eingereichter oder erledigter Arbeitsbericht kann nicht " +
@@ -339,7 +339,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
             throw new InvalidOperationException(
                 "Arbeitsbericht wurde nicht gefunden.");
         // Completion is allowed from Eingereicht and from ZurueckErlaubt.
-        if (aggregate.Kopf.Status is not ArbeitsberichtStatus.Eingereicht
+        if (aggregate.Kopf.Status is not ArbeitsberichtStatus.BereitFuerBuero
             and not ArbeitsberichtStatus.ZurueckErlaubt)
             throw new InvalidOperationException(
                 "Nur ein eingereichter Arbeitsbericht kann abgeschlossen werden.");
@@ -380,15 +380,15 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
             throw new InvalidOperationException(
                 "Arbeitsbericht wurde nicht gefunden.");
         // Only submitted or completed reports can be returned. Returning clears all office
-        // completion fields and resets Ergebnis to Pruefen.
+        // completion fields and resets Ergebnis to Offen.
         if (aggregate.Kopf.Status is not
-            (ArbeitsberichtStatus.Eingereicht or ArbeitsberichtStatus.Erledigt))
+            (ArbeitsberichtStatus.BereitFuerBuero or ArbeitsberichtStatus.Erledigt))
             throw new InvalidOperationException(
                 "Der Arbeitsbericht kann in diesem Zustand nicht " +
                 "zurückgegeben werden.");
 
         aggregate.Kopf.Status = ArbeitsberichtStatus.ZurueckErlaubt;
-        aggregate.Kopf.Ergebnis = ArbeitsberichtErgebnis.Pruefen;
+        aggregate.Kopf.Ergebnis = ArbeitsberichtErgebnis.Offen;
         aggregate.Kopf.BueroBtalsalixerId = null;
         aggregate.Kopf.BueroBtalsalixerNameSnapshot = string.Empty;
         aggregate.Kopf.BueroAbgeschlossenAmUtc = null;

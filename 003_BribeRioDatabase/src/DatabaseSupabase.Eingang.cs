@@ -151,10 +151,10 @@ public sealed class EingangRepositorySupabase : IEingangRepository
 
         switch (filter.Arbeitsvorrat)
         {
-            case ServiceanfrageListenart.CockpitAktiv:
+            case ServiceanfrageListenart.Offen:
                 query = query.Filter("status", Operator.In, offen);
                 break;
-            case ServiceanfrageListenart.CockpitHeute:
+            case ServiceanfrageListenart.HeuteFaellig:
                 // The "today" window is half-open: from `HeuteVonUtc` inclusive up to
                 // `MorgenVonUtc` exclusive. A request due exactly at the start of tomorrow is not
                 // counted as today. The `!` asserts that `Validiere` has already required these
@@ -167,7 +167,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
                 query = query.Filter("status", Operator.In, offen)
                     .Filter("faellig_am_utc", Operator.LessThan, Iso(filter.HeuteVonUtc!.Value));
                 break;
-            case ServiceanfrageListenart.CockpitWartetZuLange:
+            case ServiceanfrageListenart.WiedervorlageFaellig:
                 query = query.Filter("status", Operator.In, offen)
                     .Filter("wiedervorlage_am_utc", Operator.LessThanOrEqual, Iso(filter.JetztUtc!.Value));
                 break;
@@ -175,13 +175,13 @@ public sealed class EingangRepositorySupabase : IEingangRepository
                 query = query.Filter("status", Operator.In, new List<object> { 30, 40, 45 })
                     .Filter("geaendert_am_utc", Operator.LessThan, Iso(filter.ZweiteErinnerungStichtagExklusivUtc!.Value));
                 break;
-            case ServiceanfrageListenart.CockpitOffeneRetouren:
-                query = query.Where(x => x.Status == ServiceanfrageStatus.WartetAufRetoure);
+            case ServiceanfrageListenart.WartetAufEinsendung:
+                query = query.Where(x => x.Status == ServiceanfrageStatus.WartetAufEinsendung);
                 break;
-            case ServiceanfrageListenart.CockpitWerkstattRueckfragen:
-                query = query.Where(x => x.Status == ServiceanfrageStatus.WartetAufWerkstatt);
+            case ServiceanfrageListenart.WartetAufKunde:
+                query = query.Where(x => x.Status == ServiceanfrageStatus.WartetAufKunde);
                 break;
-            case ServiceanfrageListenart.CockpitKuerzlichAbgeschlossen:
+            case ServiceanfrageListenart.AbschlussVorgeschlagen:
                 // A request qualifies as recently closed only if all of these hold: its status is
                 // one of the three listed codes, it was last changed before the cutoff, automatic
                 // closing is not blocked, its priority is not high, and it has no fixed
@@ -189,10 +189,10 @@ public sealed class EingangRepositorySupabase : IEingangRepository
                 query = query.Filter("status", Operator.In, new List<object> { 30, 40, 45 })
                     .Filter("geaendert_am_utc", Operator.LessThan, Iso(filter.AbschlussStichtagExklusivUtc!.Value))
                     .Where(x => !x.AutomatischesSchliessenGesperrt)
-                    .Filter("prioritaet", Operator.NotEqual, (int)ServiceanfragePrioritaet.Hoch)
+                    .Filter("prioritaet", Operator.NotEqual, (int)BribeRio.SharedModels.Enums.ReparaturPrioritaet.Hoch)
                     .Filter("fester_termin_am_utc", Operator.Is, "null");
                 break;
-            case ServiceanfrageListenart.Abgeschlossen:
+            case ServiceanfrageListenart.Historie:
                 query = query.Filter("status", Operator.In, new List<object> { 50, 60, 70, 90 });
                 break;
             default:
@@ -228,7 +228,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             mutation,
             firma,
             EingangOperationTyp.ServiceanfrageErstellen,
-            EingangHistorieObjektTyp.Serviceanfrage));
+            EingangHistorieObjektTyp.Serviceanfrage, null));
         payload["p_payload"] = ServiceanfragePayload(anfrage);
         // This operation always sends no employee id. The RPC receives
         // `p_erstellt_von_mitarbeiter_id` as SQL null.
@@ -347,7 +347,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             mutation,
             firma,
             EingangOperationTyp.EingangserwartungErstellen,
-            EingangHistorieObjektTyp.Eingangserwartung));
+            EingangHistorieObjektTyp.Eingangserwartung, null));
         payload["p_payload"] = ErwartungAddPayload(erwartung);
         payload["p_erstellt_von_mitarbeiter_id"] = null;
 
@@ -526,7 +526,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             mutation,
             firma,
             EingangOperationTyp.EingangErfassen,
-            EingangHistorieObjektTyp.Eingangsvorgang));
+            EingangHistorieObjektTyp.Eingangsvorgang, null));
         payload["p_payload"] = EingangPayload(request.Vorgang);
         payload["p_positionen"] = request.Positionen.Select(PositionPayload).ToArray();
         // Unlike the other create calls, this one records the employee who accepted the receipt as
@@ -687,7 +687,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangspositionServiceZuordnen,
+            EingangOperationTyp.PositionDisponieren,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId));
         payload["p_eingangsposition_id"] = request.EingangspositionId;
@@ -742,7 +742,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangspositionWerkstattbereit,
+            EingangOperationTyp.WerkstattBereitsetzen,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId));
         payload["p_eingangsposition_id"] = request.EingangspositionId;
@@ -822,7 +822,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         List<Eingangsposition> mitGrund = await LadeAbweichungsSeitenAsync(
             () => _db.Client.From<Eingangsposition>()
                 .Where(x => x.FirmaId == firma)
-                .Where(x => x.Klaergrund != Eingangsklaergrund.KeinGrund),
+                .Where(x => x.Klaergrund != EingangKlaergrund.Keiner),
             ct);
         List<Eingangsposition> nichtErwartet = await LadeAbweichungsSeitenAsync(
             () => _db.Client.From<Eingangsposition>()
@@ -927,7 +927,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             mutation,
             firma,
             EingangOperationTyp.AnhangHinzufuegen,
-            EingangHistorieObjektTyp.Anhang));
+            EingangHistorieObjektTyp.Eingangsanhang, null));
         payload["p_eingangsvorgang_id"] = anhang.EingangsvorgangId;
         payload["p_eingangsposition_id"] = anhang.EingangspositionId;
         payload["p_typ"] = (int)anhang.Typ;
@@ -953,7 +953,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             mutation,
             firma,
             EingangOperationTyp.AnhangLoeschen,
-            EingangHistorieObjektTyp.Anhang,
+            EingangHistorieObjektTyp.Eingangsanhang,
             anhangId));
         payload["p_eingangsanhang_id"] = anhangId;
         payload["p_erstellt_von_mitarbeiter_id"] = null;

@@ -61,7 +61,7 @@ namespace BribeRio.Database
             konto.FirmaId = databaseSupabase.FirmenModel.Id;
             // A personal account without an owner, or with Guid.Empty, gets the signed-in user. An
             // owner that is already set is kept.
-            if (konto.Typ == EmailKontoTyp.Persoenlich)
+            if (konto.Typ == (int)EmailKontoTyp.Persoenlich)
             {
                 if (!konto.BenutzerId.HasValue || konto.BenutzerId.Value == Guid.Empty)
                 {

@@ -81,7 +81,7 @@ namespace BribeRio.Database
 
             // The company filter limits deletion to the current company; the result is ignored and
             // true is returned even if nothing was deleted.
-            var dd = await databaseSupabase.Client.From<EmailTemplatesModel>().Where(x => x.ID== iD && x.FirmaID == databaseSupabase.FirmenModel.Id).Delete();
+            await databaseSupabase.Client.From<EmailTemplatesModel>().Where(x => x.ID== iD && x.FirmaID == databaseSupabase.FirmenModel.Id).Delete();
 
             return true;
         }

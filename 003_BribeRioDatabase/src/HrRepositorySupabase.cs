@@ -524,7 +524,7 @@ namespace BribeRio.Database
         {
             var response = await _db.Client.From<HrGenehmigung>()
                 .Where(x => x.Firma_Id == FirmaId)
-                .Where(x => x.Status == GenehmigungsStatus.Ausstehend)
+                .Where(x => x.Status == GenehmigungsStatus.Offen)
                 .Order(x => x.ErstelltAm, Ordering.Descending)
                 .Get();
             return response.Models;

@@ -54,7 +54,7 @@ internal static class MahnVersandReservierungRegeln
         Lage lage,
         MahnVersandReservierung stand) => lage switch
     {
-        Lage.Eigene => new(MahnVersandReservierungArt.Eigene, stand),
+        Lage.Eigene => new(MahnVersandReservierungArt.Erhalten, stand),
         Lage.Versendet => new(MahnVersandReservierungArt.SchonVersendet, stand),
         Lage.Belegt => new(MahnVersandReservierungArt.Belegt, stand),
         _ => throw new ArgumentOutOfRangeException(nameof(lage), lage, "Eine freie Reservierung wird erst geschrieben.")

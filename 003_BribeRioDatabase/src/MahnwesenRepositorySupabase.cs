@@ -238,7 +238,7 @@ namespace BribeRio.Database
                         .Insert(MahnbelegVersandZeile.Neu(firmaId, mahnbelegId, vorgangId, "Reserviert", zweck, arbeitsplatz, btalsalixer, user), MitAntwort);
                     var neuAngelegt = angelegt.Models.FirstOrDefault();
                     if (neuAngelegt is not null)
-                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Belegt, Lies(neuAngelegt));
+                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, Lies(neuAngelegt));
                 }
                 catch (Exception ex) when (DbUniqueViolation.IstPostgrest(Fehlertext(ex)))
                 {
@@ -270,7 +270,7 @@ namespace BribeRio.Database
                         .Update(MitAntwort);
                     var neuUebernommen = uebernommen.Models.FirstOrDefault();
                     if (neuUebernommen is not null)
-                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Belegt, Lies(neuUebernommen));
+                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, Lies(neuUebernommen));
 
                     // Die Zeile hat sich zwischen Lesen und Übernehmen geändert — erneut lesen und einordnen.
                 }
@@ -432,7 +432,7 @@ namespace BribeRio.Database
                 }
 
                 if (gesetzt is not null)
-                    return new MahnStufenBelegungErgebnis(MahnStufenBelegungArt.Belegt, gesetzt);
+                    return new MahnStufenBelegungErgebnis(MahnStufenBelegungArt.Erhalten, gesetzt);
 
                 var vorhanden = await StufenZeilen(firmaId, rechnungId, stufe).Limit(1).Get();
                 var gelesen = vorhanden.Models.FirstOrDefault()
@@ -440,7 +440,7 @@ namespace BribeRio.Database
                                   "Stufenbelegung weder angelegt noch lesbar.");
                 var zeile = Lies(gelesen);
                 return new MahnStufenBelegungErgebnis(
-                    zeile.MahnbelegId == mahnbelegId ? MahnStufenBelegungArt.Belegt : MahnStufenBelegungArt.Vergeben,
+                    zeile.MahnbelegId == mahnbelegId ? MahnStufenBelegungArt.Erhalten : MahnStufenBelegungArt.Belegt,
                     zeile);
             }
             catch (Exception ex) when (SupabaseLagerFotoRepository.IstFehlendesObjekt(Fehlertext(ex)))

@@ -243,9 +243,9 @@ namespace BribeRio.Database
             {
                 personalkosten += v.Intervall switch
                 {
-                    VerguetungsIntervall.MONATLICH => v.Betrag,
-                    VerguetungsIntervall.JAEHRLICH => Math.Round(v.Betrag / 12m, 2),
-                    VerguetungsIntervall.PRO_STUNDE => v.Betrag,
+                    VerguetungsIntervall.Monatlich => v.Betrag,
+                    VerguetungsIntervall.Jaehrlich => Math.Round(v.Betrag / 12m, 2),
+                    VerguetungsIntervall.ProStunde => v.Betrag,
                     _ => 0m
                 };
             }
@@ -312,7 +312,7 @@ namespace BribeRio.Database
             // Alle Mitarbeiter laden
             var alleMitarbeiterResponse = await _db.Client.From<Mitarbeiter>()
                 .Where(x => x.Firma_Id == FirmaId)
-                .Where(x => x.Status == MitarbeiterStatus.AKTIV)
+                .Where(x => x.Status == MitarbeiterStatus.Aktiv)
                 .Order(x => x.Nachname, Ordering.Ascending)
                 .Get();
 

@@ -86,12 +86,12 @@ namespace BribeRio.Database
 
                 // eine Konfiguration, die nicht zum Beleg gehoert, wird nicht benutzt.
                 if (OssKonfigurationsCache.GeladeneFirmaId != dokument.FirmaID)
-                    return Befund(OssPruefSchwere.Pflicht, CodeFremderMandant,
+                    return Befund(OssPruefSchwere.Fehler, CodeFremderMandant,
                         $@"Die OSS-Konfiguration gehoert zu einem anderen Mandanten als der Beleg. Der Umsatz wurde nicht erfasst.");
 
                 // fail-closed auf der Identität — ein Beleg ohne Nummer ist nicht adressierbar, also nicht eintragbar.
                 if (dokument.ID <= 0 || dokument.Nr <= 0)
-                    return Befund(OssPruefSchwere.Pflicht, CodeKeineIdentitaet,
+                    return Befund(OssPruefSchwere.Fehler, CodeKeineIdentitaet,
                         "Der Beleg hat keine Nummer. Ohne sie laesst sich der Umsatz nicht eindeutig erfassen.");
 
                 var art = dokument.DokumentTyp;
@@ -123,7 +123,7 @@ namespace BribeRio.Database
 
                 // ohne gespeicherte Belegrechnung gibt es keine Zeilen.
                 if (abbildung.Positionen.Count == 0)
-                    return Befund(OssPruefSchwere.Pflicht, CodeKeineBerechnung,
+                    return Befund(OssPruefSchwere.Fehler, CodeKeineBerechnung,
                         $"{art} {dokument.Nr} traegt keine gespeicherte Belegrechnung. " +
                         $@"Der Umsatz wurde nicht erfasst.");
 
@@ -141,7 +141,7 @@ namespace BribeRio.Database
                     // to 0.
                     if (decimal.Round(belegSatz, 2)
                         != decimal.Round((decimal)entscheidung.MwStSatz, 2))
-                        return Befund(OssPruefSchwere.Pflicht, CodeSatzWiderspruch,
+                        return Befund(OssPruefSchwere.Fehler, CodeSatzWiderspruch,
                             $"{art} {dokument.Nr}: Die Rechnung weist {belegSatz:0.##} % aus, " +
                             $"die Steuerentscheidung {entscheidung.MwStSatz:0.##} %. Der Umsatz wurde " +
                             $"nicht erfasst, weil die Meldezeile sonst einen Steuerbetrag truege, der nicht zu ihrem Satz passt.");
@@ -190,7 +190,8 @@ namespace BribeRio.Database
 
             // The rule is given the VAT total of the saved calculation. Without that value no
             // warning is raised.
-            var netto = dokument.CalculationSnapshot?.Mwst;
+            var netto = dokument.CalculationSnapshot?.TaxBreakdown is { Count: > 0 } toepfe
+                ? toepfe.Sum(t => t.TotalVatAmount) : (decimal?)null;
             if (!netto.HasValue) return null;
             var regel = MarktplatzSteuerRegel.Bewerte(new MarktplatzSteuerInfo
             {
@@ -248,7 +249,7 @@ namespace BribeRio.Database
             var kennung = $"{(dokument.DokumentTyp ?? string.Empty).Trim()} {dokument.Nr}";
             var original = await LadeOriginalAsync(db, abbildung).ConfigureAwait(false);
             if (original is null)
-                return Befund(OssPruefSchwere.Pflicht, CodeOriginalUnbekannt,
+                return Befund(OssPruefSchwere.Fehler, CodeOriginalUnbekannt,
                     $"{kennung}: Die Originalrechnung ist nicht feststellbar. Ohne sie wird keine " +
                     "Minderung erzeugt -- bitte pruefen, ob der Beleg einen OSS-Umsatz mindert.");
 
@@ -281,7 +282,7 @@ namespace BribeRio.Database
             // Three states: null when the original carries no tax decision, otherwise whether its
             // reporting route was OSS.
             bool? urspruenglichOss = snapshot == null ? null
-                : snapshot.ReportingRoute == ReportingRoute.OSS;
+                : snapshot.ReportingRoute == ReportingRoute.OssUnion;
             var bekannt = new Dictionary<string, OssTransaction>(StringComparer.Ordinal);
             foreach (var block in abbildung.Bloecke)
             {
@@ -685,7 +686,7 @@ namespace BribeRio.Database
             if (unvollstaendig.Count > 0)
             {
                 // Der Eintrag unterbleibt; die Teileintraege, falls vorhanden, liegen bereits im Verzeichnis.
-                teile.Add(Befund(OssPruefSchwere.Pflicht, CodeAnzahlungenUnvollstaendig,
+                teile.Add(Befund(OssPruefSchwere.Fehler, CodeAnzahlungenUnvollstaendig,
                     "Schlussrechnung " + nummer + ": Die Anzahlungen von " +
                     string.Join(", ", unvollstaendig.Distinct()) +
                     " stehen nicht vollstaendig im OSS-Verzeichnis (siehe die uebrigen Befunde). " +
@@ -695,7 +696,7 @@ namespace BribeRio.Database
 
             // The remainder is computed against entries read back from the ledger after the
             // down-payment writes, not against the rows just built in memory.
-            var fachlich = OssTeilrechnungErfassung.ErfasseSchluss(schluss, eintraege, stand);
+            var fachlich = OssTeilrechnungErfassung.ErfasseSchluss(schluss, eintraege, stand, null);
             teile.Add(await SchreibeAsync(ledger, fachlich).ConfigureAwait(false));
             return Verbinde(teile);
         }

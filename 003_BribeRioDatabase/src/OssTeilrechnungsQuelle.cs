@@ -152,7 +152,7 @@ namespace BribeRio.Database
         /// <summary>
         /// Link types are compared by enum name, trimmed and case-insensitive, in IstLink.
         /// </summary>
-        private static readonly string LinkAbschlag = DokumentLinkType.Abschlagsrechnung.ToString();
-        private static readonly string LinkSchluss = DokumentLinkType.Schlussrechnung.ToString();
+        private static readonly string LinkAbschlag = DokumentLinkType.AbschlagsrechnungToBasisDokument.ToString();
+        private static readonly string LinkSchluss = DokumentLinkType.SchlussrechnungToBasisDokument.ToString();
     }
 }

@@ -193,7 +193,7 @@ public class ProduktBilderRepository : IProduktBilderRepositry
                 // looked up by reference; an item the plan does not list gets a null decision and
                 // is inserted.
                 postenZuEingehend.TryGetValue(img, out var entscheidung);
-                if (entscheidung?.Art == ProduktBildAbgleichArt.AlignedAktualisieren
+                if (entscheidung?.Art == ProduktBildAbgleichArt.Aktualisieren
                     && entscheidung.Vorhanden is { } dbImg)
                 {
                     // The existing row's Id and original CreatedAt are carried over so the update
@@ -210,8 +210,8 @@ public class ProduktBilderRepository : IProduktBilderRepositry
                     continue;
                 }
 
-                // Items the plan marks NurVorhanden are neither updated nor inserted.
-                if (entscheidung?.Art == ProduktBildAbgleichArt.NurVorhanden)
+                // Items the plan marks Ueberspringen are neither updated nor inserted.
+                if (entscheidung?.Art == ProduktBildAbgleichArt.Ueberspringen)
                     continue;
 
                 img.FirmaId = firma_id;

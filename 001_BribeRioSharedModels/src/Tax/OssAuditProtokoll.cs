@@ -86,6 +86,22 @@ public static class OssAuditProtokoll
     }
 
     /// <summary>
+    /// Eine neu aufgebaute Meldung; bei einer Neuaggregation steht der vorige Stand als alter Wert.
+    /// </summary>
+    public static OssAuditEintrag MeldungAufgebaut(
+        OssReturn meldung, OssReturn? vorher, DateTime zeitpunktUtc, string benutzer)
+    {
+        ArgumentNullException.ThrowIfNull(meldung);
+        return Eintrag(
+            meldung.FirmaId, OssAuditAktion.MeldungErzeugt, "OssReturn", $"{meldung.Jahr}-Q{meldung.Quartal}",
+            zeitpunktUtc, benutzer,
+            feld: "SteuerbetragEur",
+            altWert: vorher?.SteuerbetragEur.ToString(CultureInfo.InvariantCulture),
+            neuWert: meldung.SteuerbetragEur.ToString(CultureInfo.InvariantCulture),
+            regelVersion: meldung.RegelVersion);
+    }
+
+    /// <summary>
     /// Eine verweigerte Aktion -- Recht fehlt, Monat gesperrt, Meldung
     /// eingefroren. Jede Verweigerung ist eine Spur (§36: "Locked-Month- und
     /// sonstige verweigerte Aktionen").

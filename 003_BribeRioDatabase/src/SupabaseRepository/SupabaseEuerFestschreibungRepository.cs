@@ -228,7 +228,7 @@ namespace BribeRio.Database.SupabaseRepository
         /// </summary>
         public Task<EuerNurEinfuegenBefund> NurEinfuegenGesichertAsync() =>
             System.Threading.Tasks.Task.FromResult(
-                EuerNurEinfuegenBefund.IdentifizierteEinfuegungBesteht);
+                EuerNurEinfuegenBefund.Gesichert);
 
         /// <summary>Kopie des Kopfes für das Schreiben - Firma aus der Sitzung, ohne Nummer.</summary>
         private static EuerFestschreibung KopfKopie(EuerFestschreibung k, int firmaId) =>

@@ -191,7 +191,7 @@ namespace BribeRio.Database.SupabaseRepository
             {
                 return new RegalfotoSpeicherErgebnis
                 {
-                    Status = RegalfotoSpeicherStatus.Fehler,
+                    Status = RegalfotoSpeicherStatus.Ungueltig,
                     Grund = fehler
                 };
             }

@@ -411,7 +411,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
                 if (!neu.GebuehrenUndFristenSindStandard)
                 {
                     return new MahnEinstellungenSpeicherErgebnis(
-                        MahnEinstellungenSpeicherArt.NochNichtMoeglich, null);
+                        MahnEinstellungenSpeicherArt.GebuehrenNichtVerfuegbar, null);
                 }
 
                 // The retry leaves the fee and deadline columns out. Because null columns read
@@ -429,7 +429,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
             // A null result means either a concurrent insert or a version mismatch. The caller
             // receives the current row so the conflict can be shown.
             var aktuell = await LiesEinstellungenAsync(firmaId, ct);
-            return new MahnEinstellungenSpeicherErgebnis(MahnEinstellungenSpeicherArt.Ueberholt, aktuell);
+            return new MahnEinstellungenSpeicherErgebnis(MahnEinstellungenSpeicherArt.Konflikt, aktuell);
         }
         catch (Exception ex) when (IstMigrationFehlt(ex))
         {

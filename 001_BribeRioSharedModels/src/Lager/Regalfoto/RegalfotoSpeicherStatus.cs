@@ -23,4 +23,6 @@ public enum RegalfotoSpeicherStatus
     /// Die Bilddaten waren nicht annehmbar.
     /// </summary>
     Ungueltig,
+
+    Fehler,
 }
