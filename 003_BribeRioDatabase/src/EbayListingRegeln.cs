@@ -126,21 +126,21 @@ public static class EbayListingRegeln
         {
             throw new ArgumentException("Die erwartete Version darf nicht negativ sein.", nameof(z));
         }
-        // The with-expression yields a new object, so the assignments below change the copy and
+        // The with-expression yields a new object, so the assignments in it change the copy and
         // not the caller's job.
         var kopie = z with
         {
             Status = StatusPruefen(z.Status, nameof(z)),
             ItemId = ItemIdNormal(z.ItemId),
+            // Titel und SKU gekürzt; ein leeres JSON als „{}".
+            Titel = Kuerzen(z.Titel ?? "", 500),
+            // Titel and Sku are never null afterwards, because null becomes empty. Overlong values are
+            // cut to 500 and 200 characters, whereas an overlong offer number is rejected.
+            Sku = Kuerzen(z.Sku ?? "", 200),
+            // Only null, empty or whitespace JSON becomes "{}". The content itself is not parsed.
+            DatenJson = string.IsNullOrWhiteSpace(z.DatenJson) ? "{}" : z.DatenJson,
+            ErstelltUtc = z.ErstelltUtc is { } erstellt ? Utc(erstellt) : null,
         };
-        // Titel und SKU gekürzt; ein leeres JSON als „{}".
-        kopie.Titel = Kuerzen(z.Titel ?? "", 500);
-        // Titel and Sku are never null afterwards, because null becomes empty. Overlong values are
-        // cut to 500 and 200 characters, whereas an overlong offer number is rejected.
-        kopie.Sku = Kuerzen(z.Sku ?? "", 200);
-        // Only null, empty or whitespace JSON becomes "{}". The content itself is not parsed.
-        kopie.DatenJson = string.IsNullOrWhiteSpace(z.DatenJson) ? "{}" : z.DatenJson;
-        kopie.ErstelltUtc = z.ErstelltUtc is { } erstellt ? Utc(erstellt) : null;
         return kopie;
     }
 
@@ -163,12 +163,15 @@ public static class EbayListingRegeln
                      ?? throw new ArgumentException("Eine Zeile des eBay-Abbilds braucht eine Angebotsnummer.", nameof(z));
         // itemId is never null here, because a blank number was turned into an error above. The
         // job variant of Vorbereiten accepts a job without a number.
-        var kopie = z with { ItemId = itemId };
-        // Titel und SKU gekürzt, das JSON wie im Schreibauftrag; der Zeitpunkt als UTC.
-        kopie.Titel = Kuerzen(z.Titel ?? "", 500);
-        kopie.Sku = Kuerzen(z.Sku ?? "", 200);
-        kopie.DatenJson = string.IsNullOrWhiteSpace(z.DatenJson) ? "{}" : z.DatenJson;
-        kopie.ErstelltUtc = z.ErstelltUtc is { } erstellt ? Utc(erstellt) : null;
+        var kopie = z with
+        {
+            ItemId = itemId,
+            // Titel und SKU gekürzt, das JSON wie im Schreibauftrag; der Zeitpunkt als UTC.
+            Titel = Kuerzen(z.Titel ?? "", 500),
+            Sku = Kuerzen(z.Sku ?? "", 200),
+            DatenJson = string.IsNullOrWhiteSpace(z.DatenJson) ? "{}" : z.DatenJson,
+            ErstelltUtc = z.ErstelltUtc is { } erstellt ? Utc(erstellt) : null,
+        };
         return kopie;
     }
 

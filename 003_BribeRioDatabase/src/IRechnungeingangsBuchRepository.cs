@@ -94,6 +94,7 @@ namespace BribeRio.Database
         /// The default limit of 15 caps how many recent payments are returned.
         /// </summary>
         Task<List<ZahlungseingangModel>> GetLetzteZahlungseingaengeAsync(int limit = 15);
+        Task<IReadOnlyList<ZahlungFuerAbgleich>> GetZahlungenFuerAbgleichAsync(DateTime von, DateTime bis);
 
         // Freigabe
         Task<FreigabeVerlaufModel> AddFreigabeVerlaufAsync(FreigabeVerlaufModel eintrag);

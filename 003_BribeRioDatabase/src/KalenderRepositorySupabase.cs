@@ -429,7 +429,7 @@ namespace BribeRio.Database
                     TerminId = terminId,
                     User_Id = userId,
                     MinutenVorher = neu,
-                    Methode = ErinnerungsMethode.Anzeige,
+                    Methode = 0, // Anzeige
                     ErstelltAm = DateTime.UtcNow
                 });
                 return;

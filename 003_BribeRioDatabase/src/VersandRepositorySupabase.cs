@@ -189,7 +189,7 @@ namespace BribeRio.Database
 
 			// Only draft and open shipments may be deleted. Any other status throws before
 			// anything is removed.
-			if (shipment.Status != (int)ShipmentStatus.Entwurf && shipment.Status != (int)ShipmentStatus.Offen)
+			if (shipment.Status != (int)BribeRio.SharedModels.Enums.ShipmentStatus.Entwurf && shipment.Status != (int)BribeRio.SharedModels.Enums.ShipmentStatus.Offen)
 			{
 				throw new InvalidOperationException("Nur Sendungen im Status 'Entwurf' oder 'Offen' können gelöscht werden.");
 			}

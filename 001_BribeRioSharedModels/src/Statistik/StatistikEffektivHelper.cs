@@ -8,14 +8,14 @@ namespace BribeRio.SharedModels.Statistik
     /// </summary>
     public static class StatistikEffektivHelper
     {
-        public static decimal EffektivMenge(StatistikPositionZeile z) => z.Vorzeichen * z.Menge;
+        public static decimal EffektivMenge(this StatistikPositionZeile z) => z.Vorzeichen * z.Menge;
 
-        public static decimal EffektivNetto(StatistikPositionZeile z) => z.Vorzeichen * z.ZeileNetto;
+        public static decimal EffektivNetto(this StatistikPositionZeile z) => z.Vorzeichen * z.ZeileNetto;
 
-        public static decimal EffektivBrutto(StatistikPositionZeile z) => z.Vorzeichen * z.ZeileBrutto;
+        public static decimal EffektivBrutto(this StatistikPositionZeile z) => z.Vorzeichen * z.ZeileBrutto;
 
         /// <summary>Netto abzüglich Einkauf, vorzeichenrichtig; null ohne Einkaufswert.</summary>
-        public static decimal? EffektivMarge(StatistikPositionZeile z) =>
+        public static decimal? EffektivMarge(this StatistikPositionZeile z) =>
             z.ZeileEk is { } ek ? z.Vorzeichen * (z.ZeileNetto - ek) : null;
 
         /// <summary>Proforma-Belege zählen nur, wenn der Filter sie einschließt.</summary>
@@ -23,11 +23,11 @@ namespace BribeRio.SharedModels.Statistik
             mitProforma || !(z.DokumentArt ?? "").Contains("proforma", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>Die Zeile gehört zu einem Artikel: Produkt-Id oder Artikelnummer.</summary>
-        public static bool HatProduktBezug(StatistikPositionZeile z) =>
+        public static bool HatProduktBezug(this StatistikPositionZeile z) =>
             z.ProduktId is > 0 || !string.IsNullOrWhiteSpace(z.ArtikelNrSnapshot);
 
         /// <summary>"P:" und die Produkt-Id, sonst "A:" und die Artikelnummer; leer ohne beides.</summary>
-        public static string ProduktGruppenschluessel(StatistikPositionZeile z) =>
+        public static string ProduktGruppenschluessel(this StatistikPositionZeile z) =>
             z.ProduktId is > 0 ? "P:" + z.ProduktId.Value
             : !string.IsNullOrWhiteSpace(z.ArtikelNrSnapshot) ? "A:" + z.ArtikelNrSnapshot.Trim().ToUpperInvariant()
             : string.Empty;

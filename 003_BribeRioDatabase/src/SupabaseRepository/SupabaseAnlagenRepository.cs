@@ -303,6 +303,13 @@ public sealed partial class SupabaseAnlagenRepository : IAnlagenRepository
         : GleichBedingung(spalte, wert);
 
     /// <summary>
+    /// Die Spalten der Migration 350, die die Änderung tatsächlich verändert.
+    /// </summary>
+    internal static IReadOnlyList<string> SpaltenZuSchreiben350(Anlagegut gelesen, Anlagegut geaendert) =>
+        AnlagegutAenderung.GeaenderteSpalten(gelesen, geaendert)
+            .Where(AnlagegutAenderung.SpaltenMigration350.Contains).ToList();
+
+    /// <summary>
     /// Bedingungen für die Spalten der Migration 350, die geschrieben werden.
     /// </summary>
     internal static IReadOnlyList<(string Spalte, Operator Operator, string Wert)> Bedingungen350(

@@ -145,7 +145,7 @@ public sealed class SupabaseBankAutopilotAblageRepository : IBankAutopilotAblage
         {
             try
             {
-                ModeledResponse<BankAutopilotAblageZeile> antwort =
+                ModeledResponse<BankAutopilotAblageZeile> angelegt =
                     await _db.Client.From<BankAutopilotAblageZeile>()
                         .Insert(new BankAutopilotAblageZeile
                         {
@@ -161,7 +161,7 @@ public sealed class SupabaseBankAutopilotAblageRepository : IBankAutopilotAblage
 
                 // With Representation returned, a successful insert answers with exactly the
                 // inserted row.
-                if (antwort.Models.Count != 1)
+                if (angelegt.Models.Count != 1)
                 {
                     /* Ein Insert ohne eine einzige Zeile ist kein
                        Wettbewerbskonflikt, sondern ein seltsamer Zustand. */
@@ -169,7 +169,7 @@ public sealed class SupabaseBankAutopilotAblageRepository : IBankAutopilotAblage
                         "Anlegen ohne Antwort.");
                 }
 
-                return antwort.Models[0].Version;
+                return angelegt.Models[0].Version;
             }
             catch (Exception ex) when (DbUniqueViolation.IstPostgrest(
                 InventurKampagnenNichtVerfuegbarException.Fehlertext(ex)))

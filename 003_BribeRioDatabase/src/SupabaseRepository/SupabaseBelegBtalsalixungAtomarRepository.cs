@@ -21,7 +21,7 @@ public sealed class SupabaseBelegBtalsalixungAtomarRepository
         int belegId) {
         int firma = this.datenbank.FirmenModel.Id;
         var user  = this.Benutzer(firma);
-        return this.Lese(
+        return Lese(
             await this.datenbank.WithAutoRetryAsync(()
             => { this.PruefeKontext(firma, user);
                  return this.datenbank.Client.Rpc<JObject>(
@@ -99,7 +99,7 @@ public sealed class SupabaseBelegBtalsalixungAtomarRepository
             ["p_version"] = erwarteteVersion,
             ["p_head"] = head, ["p_lines"] = lines,
             ["p_request_id"] = clientRequestId, ["p_user_id"] = user };
-        return this.Lese(
+        return Lese(
             await this.datenbank.WithAutoRetryAsync(()
             => { this.PruefeKontext(firma, user);
                  return this.datenbank.Client.Rpc<JObject>(

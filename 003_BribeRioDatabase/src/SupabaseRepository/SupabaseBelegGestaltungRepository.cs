@@ -86,7 +86,7 @@ public sealed class SupabaseBelegGestaltungRepository
         /// Ungültige Bereiche oder Daten gar nicht erst an den Server senden.
         if (!BelegGestaltungBereiche.IstGueltig(bereich, datenJson))
             return new BelegGestaltungSpeicherErgebnis(
-                BelegGestaltungSpeicherArt.Ungueltig);
+                BelegGestaltungSpeicherArt.Ungueltig, null);
         try
         {
             // The session is validated before the company id is read, so both calls refer to the
@@ -149,7 +149,7 @@ public sealed class SupabaseBelegGestaltungRepository
         catch (Exception ex) when (IstMigrationFehlt(ex))
         {
             return new BelegGestaltungSpeicherErgebnis(
-                BelegGestaltungSpeicherArt.NichtVerfuegbar);
+                BelegGestaltungSpeicherArt.NichtVerfuegbar, null);
         }
     }
 

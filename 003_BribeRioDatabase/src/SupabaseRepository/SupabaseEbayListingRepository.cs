@@ -175,7 +175,7 @@ namespace BribeRio.Database.SupabaseRepository
                 // Pages are fetched by id only so that paging stays stable. The display order is
                 // rebuilt here: visible rows first (false sorts before true), then the most
                 // recently changed, then id as a tie-breaker.
-                return alle.OrderBy(z => z.Ausgeblendet).ThenByDescending(z => z.GeaendertUtc).ThenBy(z => z.Id).ToList();
+                return alle.OrderBy(z => z.AusgeblendetUtc != null).ThenByDescending(z => z.GeaendertUtc).ThenBy(z => z.Id).ToList();
             }
             catch (Exception ex) when (IstMigrationFehlt(ex))
             {
