@@ -14,5 +14,6 @@ public enum CalendarEventStatus
     Abgesagt = 3,
     Anstehend = 10,
     FaelligHeute = 11,
-    Ueberfaellig = 12
+    Ueberfaellig = 12,
+    Neutral = 20
 }

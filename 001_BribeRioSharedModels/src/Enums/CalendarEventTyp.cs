@@ -53,4 +53,7 @@ public enum CalendarEventTyp
     /// Aufgabe opens the 60 range.
     /// </summary>
     Aufgabe = 60,
+
+    Geburtstag = 70,
+    MeldeFrist = 80,
 }

@@ -49,5 +49,8 @@ public enum InventurAbweichungsGrund
     WarenausgangNichtGebucht,
 
     [Description("Falsch eingelagert")]
-    FalschEingelagert
+    FalschEingelagert,
+
+    [Description("Unerwartet gefunden")]
+    UnerwartetGefunden
 }

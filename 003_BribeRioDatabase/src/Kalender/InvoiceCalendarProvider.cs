@@ -68,7 +68,7 @@ namespace BribeRio.Database.Kalender
                 {
                     events.Add(Map(dok, faellig,
                         $"RG {dok.Nr} fällig · {dok.Brutto:N2} €",
-                        CalendarEventTyp.RgFaellig, "rg-faellig",
+                        CalendarEventTyp.RechnungFaellig, "rg-faellig",
                         ueberfaellig ? "#A6271C" : "#B5650E", "CurrencyEur")); // Überfällig=Rot (gedämpft), sonst Ocker
                 }
 
@@ -82,7 +82,7 @@ namespace BribeRio.Database.Kalender
                     {
                         events.Add(Map(dok, skontoEnde,
                             $"Skonto bis: RG {dok.Nr} ({dok.SkontoPercent:0.#} %)",
-                            CalendarEventTyp.RgSkonto, "rg-skonto", "#7C3AED", "Percent"));
+                            CalendarEventTyp.SkontoFrist, "rg-skonto", "#7C3AED", "Percent"));
                     }
                 }
             }
@@ -95,7 +95,7 @@ namespace BribeRio.Database.Kalender
         private CalendarEventModel Map(Dokument d, DateTime tag, string titel, CalendarEventTyp typ, string keyPrefix, string farbe, string icon)
         {
             // EventKey is unique per invoice and entry kind. Status comes from the date alone:
-            // before today it is overdue, today it is in progress, later it is confirmed. It does
+            // before today it is overdue, today it is due today, later it is confirmed. It does
             // not read IstUeberfaellig, which picks the colour.
             return new CalendarEventModel
             {
@@ -110,7 +110,7 @@ namespace BribeRio.Database.Kalender
                 FarbeHex = farbe,
                 IconKind = icon,
                 Status = tag < _heute().Date ? CalendarEventStatus.Ueberfaellig
-                       : tag == _heute().Date ? CalendarEventStatus.InBtalsalixung
+                       : tag == _heute().Date ? CalendarEventStatus.FaelligHeute
                        : CalendarEventStatus.Bestaetigt,
                 KundeId = d.KundeId,
                 DokumentId = d.ID

@@ -57,7 +57,7 @@ namespace BribeRio.Database.Kalender
                 // ein Vorgang mit Mahnstopp entfällt ganz
                 if (vorgang.Any(IstMahnstopp)) continue;
                 // je Vorgang die AKTUELLE Mahnung: jüngstes Mahndatum, dann höchste Stufe
-                MahnungModel m = vorgang.Where(x => x.Status != MahnStatus.Erledigt)
+                MahnungModel m = vorgang.Where(x => x.Status != MahnStatus.Bezahlt)
                     .OrderByDescending(x => x.MahnDatum.Date)
                     .ThenByDescending(x => x.MahnStufe)
                     .ThenByDescending(x => x.Id)
@@ -87,7 +87,7 @@ namespace BribeRio.Database.Kalender
                 events.Add(new CalendarEventModel
                 {
                     EventKey = $"mahnung:{m.Id}",
-                    Typ = CalendarEventTyp.MahnFaellig,
+                    Typ = CalendarEventTyp.Mahnfrist,
                     ProviderKey = Key,
                     IstVirtuell = true,
                     Titel = titel,
@@ -97,7 +97,7 @@ namespace BribeRio.Database.Kalender
                     FarbeHex = ueberfaellig ? FarbeUeberfaellig : FarbeOffen,
                     IconKind = "AlertOutline",
                     Status = ueberfaellig ? CalendarEventStatus.Ueberfaellig
-                        : frist == heute ? CalendarEventStatus.InBtalsalixung : CalendarEventStatus.Bestaetigt,
+                        : frist == heute ? CalendarEventStatus.FaelligHeute : CalendarEventStatus.Bestaetigt,
                     KundeId = m.KundenId,
                     DokumentId = m.BelegId
                 });

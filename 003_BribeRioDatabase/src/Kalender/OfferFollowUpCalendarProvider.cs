@@ -105,7 +105,7 @@ public sealed class OfferFollowUpCalendarProvider : ICalendarEventProvider
             ergebnis.Add(new CalendarEventModel
             {
                 EventKey = $"angebot-nachfass:{d.ID}",
-                Typ = CalendarEventTyp.AngebotGueltigBis,
+                Typ = CalendarEventTyp.AngebotNachfass,
                 ProviderKey = Key,
                 IstVirtuell = true,
                 Titel = titel,
@@ -116,10 +116,10 @@ public sealed class OfferFollowUpCalendarProvider : ICalendarEventProvider
                 FarbeHex = "#0891B2",
                 IconKind = "PhoneOutline",
                 Status = nachfass < _heute().Date
-                    ? CalendarEventStatus.VorbeiMitMarkierung
+                    ? CalendarEventStatus.Ueberfaellig
                     : nachfass == _heute().Date
-                        ? CalendarEventStatus.AktuellerZeitraum
-                        : CalendarEventStatus.KommendMitMarkierung,
+                        ? CalendarEventStatus.FaelligHeute
+                        : CalendarEventStatus.Anstehend,
                 KundeId = d.KundeId,
                 DokumentId = d.ID,
             });

@@ -158,9 +158,9 @@ public sealed class OssFristCalendarProvider : ICalendarEventProvider
                 IconKind = "Earth",
                 Status = pflicht.Erledigt
                     ? CalendarEventStatus.Erledigt
-                    : ueberfaellig ? CalendarEventStatus.VorbeiMitMarkierung
-                    : tag == heute ? CalendarEventStatus.AktuellerZeitraum
-                    : CalendarEventStatus.KommendMitMarkierung,
+                    : ueberfaellig ? CalendarEventStatus.Ueberfaellig
+                    : tag == heute ? CalendarEventStatus.FaelligHeute
+                    : CalendarEventStatus.Anstehend,
             });
         }
         return ergebnis;

@@ -81,7 +81,7 @@ public sealed class ShipmentCalendarProvider : ICalendarEventProvider
             ergebnis.Add(new CalendarEventModel
             {
                 EventKey = $"versand:{sendung.Id}",
-                Typ = CalendarEventTyp.VersandVersendet,
+                Typ = CalendarEventTyp.Versand,
                 ProviderKey = Key,
                 IstVirtuell = true,
                 Titel = sucheString,
@@ -91,10 +91,10 @@ public sealed class ShipmentCalendarProvider : ICalendarEventProvider
                 FarbeHex = "#475569",
                 IconKind = "PackageVariantClosed",
                 Status = tag < _heute().Date
-                    ? CalendarEventStatus.VorbeiMitMarkierung
+                    ? CalendarEventStatus.Ueberfaellig
                     : tag == _heute().Date
-                        ? CalendarEventStatus.AktuellerZeitraum
-                        : CalendarEventStatus.KommendMitMarkierung,
+                        ? CalendarEventStatus.FaelligHeute
+                        : CalendarEventStatus.Anstehend,
                 KundeId = null,
                 DokumentId = null,
                 QuellId = sendung.Id,

@@ -25,8 +25,8 @@ namespace BribeRio.Database.Kalender
         {
             WartungStatus.Geplant,
             WartungStatus.Faellig,
-            WartungStatus.UeberFaellig,
-            WartungStatus.InArbeit
+            WartungStatus.Ueberfaellig,
+            WartungStatus.InDurchfuehrung
         };
 
         private readonly Func<Task<ObservableCollection<Wartungsaufgabe>>> _wartungLoader;
@@ -74,7 +74,7 @@ namespace BribeRio.Database.Kalender
                 ergebnis.Add(new CalendarEventModel
                 {
                     EventKey = $"wartung:{w.Id}",
-                    Typ = CalendarEventTyp.WartungsTermin,
+                    Typ = CalendarEventTyp.Wartung,
                     ProviderKey = Key,
                     IstVirtuell = true,
                     Titel = titel,
@@ -84,8 +84,8 @@ namespace BribeRio.Database.Kalender
                     FarbeHex = "#9A6324",
                     IconKind = "Wrench",
                     Status = day < _heute().Date ? CalendarEventStatus.Ueberfaellig
-                           : day == _heute().Date ? CalendarEventStatus.Heute
-                                                  : CalendarEventStatus.Offen,
+                           : day == _heute().Date ? CalendarEventStatus.FaelligHeute
+                                                  : CalendarEventStatus.Anstehend,
                     KundeId = null,
                     DokumentId = null
                 });

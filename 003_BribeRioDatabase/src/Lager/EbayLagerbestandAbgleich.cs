@@ -20,7 +20,7 @@ public sealed record EbayLagerAbgleichErgebnis(EbayLagerAbgleichArt Art, Lagerbe
 /// <remarks>
 /// <para><b>Reine Logik, kein UI.</b> Alle Schreibzugriffe laufen über <see cref="IEbayLagerRepository"/>.</para>
 /// <para><b>Verträge:</b> Lagerplatz-Code → <see cref="LagerOrt.Name"/>, Sperr-Prüfung via
-/// <c>InventurSperre.Pruefe(ortId, LagerVorgang.Umlagerung, ...)</c> vor jeder Bestandsänderung.
+/// <c>InventurSperre.Pruefe(ortId, LagerVorgang.Umbuchen, ...)</c> vor jeder Bestandsänderung.
 /// Beim Anlegen eines Ortes erhalten <c>TechnischeId</c> und <c>QRCode</c> denselben Wert aus
 /// <see cref="LagerOrt.GenerateTechnischeId"/>. <c>Lagerbestand.Id</c> wird nie von Hand gesetzt.</para>
 /// <para>Alle Bewegungen tragen die Referenz <see cref="BewegungsReferenz"/>.</para>
@@ -347,7 +347,7 @@ public sealed class EbayLagerbestandAbgleich
     {
         // Open stocktakes are fetched on every call, once per checked place.
         var offene = await _repo.GetOffeneInventurenAsync() ?? new List<LagerplatzInventur>();
-        return InventurSperre.Pruefe(lagerortId, LagerVorgang.Umlagerung, offene);
+        return InventurSperre.Pruefe(lagerortId, LagerVorgang.Umbuchen, offene);
     }
 
     private void Merke(LagerOrt ort)
@@ -371,7 +371,7 @@ public sealed class EbayLagerbestandAbgleich
     private static bool IstBuchbar(LagerOrt ort)
         => ort.Aktiv != false
            && ort.LagerplatzStatusEnum != LagerplatzStatus.Gesperrt
-           && ort.LagerplatzStatusEnum != LagerplatzStatus.Leer
+           && ort.LagerplatzStatusEnum != LagerplatzStatus.Inaktiv
            && ort.LagerplatzStatusEnum != LagerplatzStatus.Reserviert;
 
     private Lagerbewegung Bewegung(int produktId, LagerbewegungTyp typ, int? von, int? nach,

@@ -378,7 +378,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
                             KampagneId = kampagne.Id,
                             InventurId = sitzung.Id,
                             LagerortId = eintrag.LagerortId,
-                            Art = InventurKampagneSitzungArt.Geplant,
+                            Art = InventurKampagneSitzungArt.Freigabe,
                             ZugeordnetAm = _jetztUtc(),
                         });
                     if (erfolg != null)
@@ -444,7 +444,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
                 KampagneId = kampagneId,
                 InventurId = sitzung.Id,
                 LagerortId = sitzung.LagerortId,
-                Art = InventurKampagneSitzungArt.Einzeln,
+                Art = InventurKampagneSitzungArt.Uebernommen,
                 ZugeordnetAm = _jetztUtc(),
             });
         if (erfolg == null)
@@ -685,7 +685,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
     {
         VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Starten, aktion);
         var kampagne = await LadeKampagneAsync(kampagneId);
-        PruefeSchritt(kampagne, InventurKampagneSchritt.Zustaendigkeiten);
+        PruefeSchritt(kampagne, InventurKampagneSchritt.ZustaendigkeitenAendern);
         return kampagne;
     }
 
@@ -809,7 +809,7 @@ public sealed class InventurKampagnenService : IInventurKampagnenService
         if (angelegt.Count > 0)
         {
             var orte = await LagerorteAsync();
-            var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.ErneutZaehlen);
+            var eintrag = NeuerEintrag(kampagne, InventurKampagneProtokollAktion.ErneutFreigegeben);
             eintrag.Anzahl = angelegt.Count;
             // The list of re-counted place names is cut to 1000 characters for the log detail.
             eintrag.Detail = InventurTeamBenutzer.Gekuerzt(

@@ -77,7 +77,7 @@ public sealed class InventurService
 
     private static string Beschreibe(LagerRolle rolle) => rolle switch
     {
-        LagerRolle.Lager => "Lager-Mitarbeiter",
+        LagerRolle.Mitarbeiter => "Lager-Mitarbeiter",
         LagerRolle.Teamleiter => "Teamleiter",
         LagerRolle.Admin => "Administrator",
         _ => rolle.ToString()
@@ -445,7 +445,7 @@ public sealed class InventurService
         // count does.
         await KopfzahlenNachfuehrenOderMeldenAsync(inventur, inventur.Status);
         await ProtokolliereAsync(position.LagerortId, position.ProduktId,
-            LagerplatzHistorieAktion.InventurGeaendert,
+            LagerplatzHistorieAktion.InventurAbweichungsgrundErfasst,
             InventurHistorienNotiz.BegruendungBauen(inventur.Anzeige, position.SollMenge, istMenge,
                 position.AbweichungsGrund, kommentarGeaendert,
                 SollInHistorieVerbergen(inventur)));
@@ -607,9 +607,9 @@ public sealed class InventurService
                         position.Abweichung, grund, gezaehltVonName, bestandVerborgen),
                     InventurHistorienNotiz.AlteMenge(position.SollMenge, bestandVerborgen), istMenge);
                 break;
-            case InventurZaehlEreignis.BegruendungGeaendert:
+            case InventurZaehlEreignis.BegruendungErfasst:
                 await ProtokolliereAsync(position.LagerortId, position.ProduktId,
-                    LagerplatzHistorieAktion.InventurGeaendert,
+                    LagerplatzHistorieAktion.InventurAbweichungsgrundErfasst,
                     InventurHistorienNotiz.BegruendungBauen(inventur.Anzeige, position.SollMenge, istMenge,
                         position.AbweichungsGrund,
                         !string.Equals((alterKommentar ?? "").Trim(), (position.Kommentar ?? "").Trim(), StringComparison.Ordinal),
@@ -731,7 +731,7 @@ public sealed class InventurService
     /// <summary>Fordert eine Nachzählung an; nicht mehr für abgeschlossene oder stornierte Inventuren.</summary>
     public async Task<InventurPosition> NachzaehlungAnfordernAsync(int positionId, string? grund = null)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Nachzaehlung, "Nachzählung anfordern");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Pruefen, "Nachzählung anfordern");
         var position = await _repo.GetInventurPositionAsync(positionId)
                        ?? throw new InventurAblaufException("Inventurposition nicht gefunden.");
         var inventur = await LadeAsync(position.InventurId);
@@ -762,7 +762,7 @@ public sealed class InventurService
     /// <summary>Nimmt eine versehentlich angeforderte Nachzählung zurück.</summary>
     public async Task<InventurPosition> NachzaehlungZuruecknehmenAsync(int positionId)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Nachzaehlung, "Nachzählung zurücknehmen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Pruefen, "Nachzählung zurücknehmen");
         var position = await _repo.GetInventurPositionAsync(positionId)
                        ?? throw new InventurAblaufException("Inventurposition nicht gefunden.");
         var inventur = await LadeAsync(position.InventurId);
@@ -873,7 +873,7 @@ public sealed class InventurService
     /// Zählung wird dabei verworfen.</summary>
     public async Task<InventurSollNeuEinlesenErgebnis> SollNeuEinlesenAsync(int positionId)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Nachzaehlung,
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Pruefen,
             "Soll neu einlesen");
 
         var position = await _repo.GetInventurPositionAsync(positionId)
@@ -946,7 +946,7 @@ public sealed class InventurService
                 "Positionen können nur als „Bestand stimmt\" übernommen werden, wenn ausdrücklich " +
                 "bestätigt wird, dass sie körperlich geprüft wurden.");
 
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Nachzaehlung, "Bestände sammelbestätigen");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Pruefen, "Bestände sammelbestätigen");
 
         var inventur = await LadeAsync(inventurId);
         var uebergang = InventurStatusMaschine.Pruefe(inventur.Status, InventurSchritt.Zaehlen);
@@ -968,7 +968,7 @@ public sealed class InventurService
 
         await KopfzahlenNachfuehrenOderMeldenAsync(inventur, uebergang.Ziel);
         await ProtokolliereAsync(inventur.LagerortId, null,
-            LagerplatzHistorieAktion.InventurBestaetigt,
+            LagerplatzHistorieAktion.BestandBestaetigt,
             $"Inventur {inventur.Anzeige}: {offen.Count} Position(en) nach körperlicher Prüfung " +
             "als „Bestand stimmt\" bestätigt");
         // Also logs and returns 0 when nothing was open.
@@ -1007,7 +1007,7 @@ public sealed class InventurService
     /// <summary>Gibt die Inventur von der Prüfung zur Nachbtalsalixung zurück.</summary>
     public async Task<LagerplatzInventur> ZurueckweisenAsync(int inventurId, string kommentar)
     {
-        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Nachzaehlung, "Inventur zurückgeben");
+        VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Pruefen, "Inventur zurückgeben");
         if (string.IsNullOrWhiteSpace(kommentar))
             throw new InventurAblaufException("Bitte begründen, warum die Inventur zurückgegeben wird.");
 
@@ -1412,7 +1412,7 @@ public sealed class InventurService
     /// sichtbar sein dürfen.
     /// </summary>
     private static bool SollInHistorieVerbergen(LagerplatzInventur inventur)
-        => !InventurSollSicht.DarfSollSehen(inventur.Blindzaehlung, inventur.Status, istAdmin: false);
+        => !InventurSollSicht.DarfSollSehen(inventur.Blindzaehlung, inventur.Status, rechtSollSehen: false);
 
     private static void EnsureGleicheInventur(LagerplatzInventur inventur, InventurPosition position)
     {
