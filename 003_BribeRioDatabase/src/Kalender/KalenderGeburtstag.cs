@@ -88,15 +88,12 @@ namespace BribeRio.Database.Kalender
                     int jahrhundert = heute.Year / 100 * 100;
                     j = jahrhundert + j > heute.Year ? jahrhundert - 100 + j : jahrhundert + j;
                 }
-                if (j > heute.Year)
-                {
-                    return false;
-                }
                 jahr = j;
             }
 
             // Ohne Jahr wird gegen ein Schaltjahr geprüft, damit der 29.02. gilt.
-            if (monat < 1 || monat > 12 || tag < 1 || tag > DateTime.DaysInMonth(jahr ?? 2000, monat))
+            if (jahr > heute.Year || jahr < 1 || monat < 1 || monat > 12 || tag < 1
+                || tag > DateTime.DaysInMonth(jahr ?? 2000, monat))
             {
                 monat = 0;
                 tag = 0;
