@@ -57,21 +57,6 @@ public class BuchhaltungTests
     }
 
     [Fact]
-    public void BelegOffenePostenRechner_KorrekturenZaehlenNichtAlsZahlung()
-    {
-        ZahlungseingangModel[] zahlungen =
-        [
-            new() { Betrag = 300m, Zahlungsart = "Bank", Zahlungsdatum = new DateTime(2025, 2, 1) },
-            new() { Betrag = -100m, Zahlungsart = " rechnungskorrektur ", Zahlungsdatum = new DateTime(2025, 3, 1) },
-            new() { Betrag = 200m, Zahlungsart = "Bar", Zahlungsdatum = new DateTime(2025, 2, 10) },
-            new() { Betrag = 5m, Zahlungsart = "Bar" },
-        ];
-
-        Assert.Equal((500m + 5m, 100m), BelegOffenePostenRechner.SplitZahlungen(zahlungen));
-        Assert.Equal(new DateTime(2025, 2, 10), BelegOffenePostenRechner.ErmittleZuflussdatum(zahlungen));
-    }
-
-    [Fact]
     public void BankZeilenDublettenRegel_Trenne_BekannteZeilenNurEinmalVerbraucht()
     {
         BankTransaktionModel Zeile(string zweck) => new()

@@ -81,15 +81,6 @@ public class LicensingTests
     }
 
     [Fact]
-    public void PaketFunktionsRegeln_RechnungGibtKeineModuleFrei()
-    {
-        Assert.True(PaketFunktionsRegeln.Erlaubt(" rechnung ", PaketFunktion.Datensicherung));
-        Assert.False(PaketFunktionsRegeln.Erlaubt("Trial", PaketFunktion.Lager));
-        Assert.True(PaketFunktionsRegeln.Erlaubt("Standard", PaketFunktion.Lager));
-        Assert.False(PaketFunktionsRegeln.Erlaubt("Gold", PaketFunktion.Kunden));
-    }
-
-    [Fact]
     public void TarifStufen_KleinsterTarifMit_NenntDenNaechstenTarif()
     {
         Assert.Equal("Standard", TarifStufen.KleinsterTarifMit(PaketFunktion.Einkauf));

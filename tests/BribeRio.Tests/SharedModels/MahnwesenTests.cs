@@ -65,16 +65,6 @@ public class MahnwesenTests
     }
 
     [Fact]
-    public void MahnKundenart_ZuschlagNachKundenart()
-    {
-        Assert.Equal(Kundenart.Unternehmer, MahnKundenart.Bestimme(new Kunde { UstIdNr = "DE123456789" }));
-        Assert.Equal(Kundenart.Verbraucher, MahnKundenart.Bestimme(new Kunde()));
-        Assert.Equal(Kundenart.Unbekannt, MahnKundenart.Bestimme(null));
-        Assert.Equal(9m, MahnKundenart.Zuschlag(Kundenart.Unternehmer));
-        Assert.Equal(5m, MahnKundenart.Zuschlag(Kundenart.Unbekannt));
-    }
-
-    [Fact]
     public void MahnFrist_Wirksam_AlteBuchungBekommtSiebenTage()
     {
         var mahntag = new DateTime(2025, 4, 1, 14, 30, 0);

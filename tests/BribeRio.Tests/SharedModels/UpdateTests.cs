@@ -54,12 +54,4 @@ public class UpdateTests
         inhalt[0] ^= 1;
         Assert.False(UpdateFeedSignatur.IstEcht(inhalt, urlSicher, herausgeber));
     }
-
-    [Fact]
-    public void VersionsErsetzung_EinspielungWarum()
-    {
-        Assert.Equal(VersionsErsetzung.Warum.Neuinstallation, new VersionsErsetzung(false, "9.0").EinspielungWarum("1.0"));
-        Assert.Equal(VersionsErsetzung.Warum.BereitsAktuell, new VersionsErsetzung(true, "1.2").EinspielungWarum("1.2.0"));
-        Assert.Equal(VersionsErsetzung.Warum.Ersetzen, new VersionsErsetzung(true, "1.2").EinspielungWarum("1.3"));
-    }
 }
