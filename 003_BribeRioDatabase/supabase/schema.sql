@@ -170,7 +170,7 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "DokumentPositionId" text,
   "EAN" text,
   "EbayProductid" text,
-  "EbayVorlageExists" text,
+  "EbayVorlageExists" boolean,
   "Einheit" text,
   "EinkaufspreisNetto" numeric,
   "Erstelldatum" timestamp,
@@ -448,6 +448,7 @@ CREATE TABLE IF NOT EXISTS public."Firma_Einstellungen" (
   "EbayVorlage2" jsonb,
   "EbayVorlage3" jsonb,
   "EmailConfig" jsonb,
+  "FreigabeWorkflowConfig" jsonb,
   "StartseiteBlockVorgabe" jsonb,
   "FirmaSignatur" jsonb,
   "AppConfig" jsonb

@@ -1,5 +1,6 @@
 using BribeRio.Database;
 using Npgsql;
+using Xunit;
 
 namespace BribeRio.Tests.Database;
 

@@ -1,5 +1,6 @@
 using BribeRio.Database;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Licensing;
 using BribeRio.SharedModels.Mahnwesen;
 using Xunit;
@@ -111,7 +112,7 @@ public class SupabaseJobTests
     public async Task Dokument_anlegen_lesen_aendern()
     {
         var db = await AnmeldenAsync();
-        var angelegt = (await db.Dokumente.AddDokumentAsync(Rechnung(1))).Model!;
+        var angelegt = await db.Dokumente.AddDokumentAsync(Rechnung(1));
 
         var gelesen = await db.Dokumente.GetDokumentByIdAsync(angelegt.ID);
         Assert.Equal(db.FirmenModel!.Id, gelesen!.FirmaID);
@@ -143,7 +144,7 @@ public class SupabaseJobTests
     public async Task Zahlungseingaenge_werden_je_Dokument_summiert()
     {
         var db = await AnmeldenAsync();
-        var dok = (await db.Dokumente.AddDokumentAsync(Rechnung(1))).Model!;
+        var dok = await db.Dokumente.AddDokumentAsync(Rechnung(1));
         await db.Dokumente.AddDokumentZahlungseingangAsync(new ZahlungseingangModel { DokumentId = dok.ID, Betrag = 100m, Zahlungsdatum = DateTime.Today });
         await db.Dokumente.AddDokumentZahlungseingangAsync(new ZahlungseingangModel { DokumentId = dok.ID, Betrag = 19m, Zahlungsdatum = DateTime.Today });
 
@@ -209,14 +210,15 @@ public class SupabaseJobTests
         var db = await AnmeldenAsync();
         Guid erster = Guid.NewGuid(), zweiter = Guid.NewGuid();
 
-        var belegt = await db.Mahnwesen.ReserviereVersandAsync(21, erster, MahnVersandReservierungZweck.Email, "PC1", "Anna");
-        Assert.Equal(MahnVersandReservierungArt.Belegt, belegt.Art);
+        var erhalten = await db.Mahnwesen.ReserviereVersandAsync(21, erster, MahnVersandReservierungZweck.Email, "PC1", "Anna");
+        Assert.Equal(MahnVersandReservierungArt.Erhalten, erhalten.Art);
         var besetzt = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, MahnVersandReservierungZweck.Post, "PC2", "Bert");
         Assert.Equal(MahnVersandReservierungArt.Belegt, besetzt.Art);
         Assert.Equal(erster, besetzt.Stand!.VorgangId);
 
         Assert.True(await db.Mahnwesen.BeendeVersandAsync(21, erster, versendet: false));
         var uebernommen = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, MahnVersandReservierungZweck.Post, "PC2", "Bert");
+        Assert.Equal(MahnVersandReservierungArt.Erhalten, uebernommen.Art);
         Assert.Equal(zweiter, uebernommen.Stand!.VorgangId);
     }
 }
