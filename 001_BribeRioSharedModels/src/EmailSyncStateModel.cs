@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels
         public long Revision { get; set; }
 
         [Column("seen_snapshot")]
-        public List<object>? SeenSnapshot { get; set; }
+        public Dictionary<uint, bool>? SeenSnapshot { get; set; }
 
         [Column("snapshot_through_uid")]
         public string SnapshotThroughUid { get; set; } = string.Empty;

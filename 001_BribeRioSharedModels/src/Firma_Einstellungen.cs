@@ -46,6 +46,7 @@ namespace BribeRio.SharedModels
         private ObservableCollection<LogoItemModel> logos = new ObservableCollection<LogoItemModel>();
         private RechnungConfig rechnungConfig = new RechnungConfig();
         private EmailConfig emailConfig = new EmailConfig();
+        private FreigabeWorkflowConfig freigabeWorkflowConfig = new FreigabeWorkflowConfig();
         private StartseitenBlockVorgabe startseiteBlockVorgabe = new StartseitenBlockVorgabe();
         private EbayVorlage1Model ebayVorlage1Model;
         private EbayVorlage2Model ebayVorlage2Model;
@@ -234,6 +235,20 @@ namespace BribeRio.SharedModels
                 {
                     emailConfig = value ?? new EmailConfig();
                     OnPropertyChanged(nameof(EmailConfig));
+                }
+            }
+        }
+
+        [Column("FreigabeWorkflowConfig")]
+        public FreigabeWorkflowConfig FreigabeWorkflowConfig
+        {
+            get => freigabeWorkflowConfig ??= new FreigabeWorkflowConfig();
+            set
+            {
+                if (!Equals(freigabeWorkflowConfig, value))
+                {
+                    freigabeWorkflowConfig = value ?? new FreigabeWorkflowConfig();
+                    OnPropertyChanged(nameof(FreigabeWorkflowConfig));
                 }
             }
         }

@@ -308,6 +308,13 @@ public sealed class SqlAutoCommandBuilder
 	    return new SqlUpdatePlan<T>(tableName, sql, setCols, required, map, schema, idColumn, firmaIdColumn, includeFirmaIdInWhere);
 	    }
 
+	/// <summary>
+	/// Column names of the table, read from the database on every call (not from the schema cache),
+	/// compared ignoring case.
+	/// </summary>
+	public async Task<IReadOnlySet<string>> SpaltenAsync(SqlConnection con, string tableName, SqlTransaction? tx = null)
+	    => (await ReadSchemaAsync(con, tableName, tx)).Columns.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
+
 	private static bool IsRowVersion(SqlTableSchema schema, string col)
 	    => schema.Columns.TryGetValue(col, out var ci) &&
 	       (ci.DataType.Equals("timestamp", StringComparison.OrdinalIgnoreCase) || ci.DataType.Equals("rowversion", StringComparison.OrdinalIgnoreCase));

@@ -514,7 +514,7 @@ ORDER BY Id DESC;";
             var einst = await EnsureRowAsync(ctx);
 
             SqlModelMapper.TrySet(einst, nameof(Firma_EinstellungenModel.FreigabeWorkflowConfig), freigabeWorkflowConfig);
-            SqlModelMapper.TrySet(einst, nameof(Firma_EinstellungenModel.FreigabeWorkflowConfigJson), JsonSerializer.Serialize(freigabeWorkflowConfig));
+            SqlModelMapper.TrySet(einst, "FreigabeWorkflowConfigJson", JsonSerializer.Serialize(freigabeWorkflowConfig));
 
             await UpdateSingleAsync(ctx, einst);
         }

@@ -128,7 +128,7 @@ namespace BribeRio.Database.SqlRepository
             var a = new KundenKennzahlAnforderung
             {
                 Kennzahl = "umsatz_netto",
-                Parameter = new() { ["zeitraum"] = "dieses_jahr" },
+                Parameter = new Dictionary<string, string> { ["zeitraum"] = "dieses_jahr" },
                 SpaltenKey = "_basis_umsatz_jahr" // interne Hilfsgrösse, nicht gewählt
             };
             var plan = KundenKennzahlSqlBauer.Baue(a, jetzt);

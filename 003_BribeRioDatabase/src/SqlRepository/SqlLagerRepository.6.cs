@@ -169,7 +169,7 @@ SELECT *
 FROM dbo.[lagerplatz_inventuren]
 WHERE firma_id = @firma_id AND status <> @storniert;";
         cmd.Parameters.AddWithValue("@firma_id", firmaId);
-        cmd.Parameters.AddWithValue("@storniert", (int)LagerplatzInventurStatus.Storniert);
+        cmd.Parameters.AddWithValue("@storniert", (int)BribeRio.SharedModels.Enums.InventurStatus.Storniert);
         using var r = await cmd.ExecuteReaderAsync();
         while (await r.ReadAsync()) list.Add(SqlModelMapper.Map<LagerplatzInventur>(r));
         return list;

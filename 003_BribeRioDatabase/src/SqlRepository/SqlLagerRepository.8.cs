@@ -16,9 +16,9 @@ namespace BribeRio.Database.SqlRepository;
 /// </summary>
 public sealed partial class SqlLagerRepository : ILagerRepository, IInventurRepository, IEbayLagerRepository, IInventurMobileZaehlRepository, ILagerBuchungAtomarRepository, ILagerBestandPflegeRepository, IInventurKampagnenStartRepository, IBelegLagerRuecknahmeRepository, ILagerRepositoryMitFaehigkeiten
 {
-    public async Task<int> BuchungAtomarAsync(int firmaId, Guid userId, int produktId, string modus, int menge,
-        int? von, int? nach, string? referenz, string? notiz, DateTime? buchungsdatum, string? charge,
-        string? seriennummer, DateTime? mhd, int? bestandVorher, int? bestandNachher)
+    public async Task<int> BuchenAtomarAsync(int firmaId, int produktId, string modus, int menge,
+        int? von, int? nach, string? referenz, string? notiz, Guid userId, DateTime? buchungsdatum = null, string? charge = null,
+        string? seriennummer = null, DateTime? mhd = null, int? bestandVorher = null, int? bestandNachher = null)
     {
         // Negative quantities are always rejected; a zero quantity passes only in mode "kor".
         if (menge < 0 || (menge == 0 && modus != "kor"))

@@ -149,9 +149,9 @@ SELECT {Spalten}, @neu AS neu_angelegt FROM dbo.[{TblMahnungen}] WHERE id = @vor
                 throw new InvalidOperationException("Die Registerzeile des Versands ist nach dem Speichern nicht lesbar.");
             var mahnung = MapMahnung(r);
             var neuAngelegt = r.GetBoolean(r.GetOrdinal("neu_angelegt"));
-            // NeuAngelegt is true only for the call whose batch inserted the row. Persistiert is
+            // NeuAngelegt is true only for the call whose batch inserted the row. Abgesichert is
             // true on both paths.
-            return new MahnVersandEintrag(mahnung, NeuAngelegt: neuAngelegt, Persistiert: true, IndexFehlt: false);
+            return new MahnVersandEintrag(mahnung, NeuAngelegt: neuAngelegt, Abgesichert: true, Doppelt: false);
         }
         catch (SqlException ex) when (DbUniqueViolation.IstSqlNummer(ex.Number))
         {
@@ -163,8 +163,8 @@ SELECT {Spalten}, @neu AS neu_angelegt FROM dbo.[{TblMahnungen}] WHERE id = @vor
             return new MahnVersandEintrag(
                 gelesen ?? throw new InvalidOperationException("Registerzeile des Versands weder angelegt noch lesbar.", ex),
                 NeuAngelegt: false,
-                Persistiert: true,
-                IndexFehlt: false);
+                Abgesichert: true,
+                Doppelt: false);
         }
     }
 

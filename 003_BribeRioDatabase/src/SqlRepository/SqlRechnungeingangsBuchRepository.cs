@@ -1414,7 +1414,7 @@ ORDER BY z.zahlungsdatum ASC, z.id ASC;";
             {
                 list.Add(new ZahlungFuerAbgleich(
                     Id: Convert.ToInt32(r.GetValue(0)),
-                    BelegId: Convert.ToInt32(r.GetValue(1)),
+                    EingangbuchId: Convert.ToInt32(r.GetValue(1)),
                     Zahlungsdatum: Convert.ToDateTime(r.GetValue(2)),
                     Betrag: Convert.ToDecimal(r.GetValue(3)),
                     ExternalReferenceKey: r.IsDBNull(4) ? null : Convert.ToString(r.GetValue(4))));

@@ -273,7 +273,7 @@ FROM dbo.schnittstelle_stand WHERE id = 1;");
     /// <inheritdoc />
     public Task<IReadOnlyList<SchnittstelleZugangStatistik>> StatistikAsync(int firmaId, DateTime heuteUtc,
         CancellationToken ct = default)
-        => MitVerbindungAsync(async con =>
+        => MitVerbindungAsync<IReadOnlyList<SchnittstelleZugangStatistik>>(async con =>
         {
             // The UTC calendar day at midnight, e.g. 14:30 UTC gives 00:00 of that day. The day
             // sum covers [00:00, next 00:00).
