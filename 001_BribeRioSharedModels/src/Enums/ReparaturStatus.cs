@@ -42,5 +42,8 @@ public enum ReparaturStatus
     Abgerechnet = 9,
 
     [Description("Storniert")]
-    Storniert = 10
+    Storniert = 10,
+
+    [Description("Klärung")]
+    Klaerung = 11
 }

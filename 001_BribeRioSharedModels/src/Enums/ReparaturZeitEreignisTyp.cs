@@ -43,7 +43,4 @@ public enum ReparaturZeitEreignisTyp
 
     [Description("Artikel eingetroffen")]
     ArtikelEingetroffen = 11,
-
-    [Description("Einsatz neu erforderlich")]
-    EinsatzNeuErforderlich = 12,
 }

@@ -343,7 +343,7 @@ WHERE reparatur_id = @reparatur_id
 
             await AddLaufkartenZeitEreignisAsync(
                 con, tx, ctx.firma_id, reparaturId,
-                Enums.ReparaturZeitEreignisTyp.EinsatzNeuErforderlich,
+                Enums.ReparaturZeitEreignisTyp.LaufkarteDeaktiviert,
                 zeitpunkt, actor,
                 "Werkstattplanung entfernt; erneute Einplanung erforderlich.");
 

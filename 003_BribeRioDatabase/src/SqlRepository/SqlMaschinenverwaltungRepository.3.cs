@@ -75,9 +75,9 @@ WHERE firma_id = @firma_id AND ausschuss_request_id = @request_id;";
             if (vorhandeneReparaturId.HasValue)
                 return vorhandeneReparaturId == reparaturId ? aktuell : null;
 
-            // Repairs in InPruefung or already closed take no scrap, and the quantity may not exceed
+            // Repairs in Klaerung or already closed take no scrap, and the quantity may not exceed
             // what is left; with gesamt 10 and ausschuss 7, at most 3 can be booked.
-            if (aktuell.Status == ReparaturStatus.InPruefung
+            if (aktuell.Status == ReparaturStatus.Klaerung
                 || Reparatur.IstAbgeschlossenStatus(aktuell.Status)
                 || aktuell.GesamtMenge <= 0
                 || aktuell.AusschussMenge < 0
