@@ -177,8 +177,8 @@ public sealed class AnalyseKiDatenService : IAnalyseKiDaten
         => _db.KundenKennzahlen.BerechneAsync(anforderungen, _db.FirmenModel?.Id ?? 0, DateTime.Now, ct);
 
     /// <summary>
-    /// True only for the two known repository types. An exception while resolving the repository
-    /// counts as unavailable.
+    /// True only for the SQL Server repository; the Supabase backend has no SQL query repository.
+    /// An exception while resolving the repository counts as unavailable.
     /// </summary>
     public bool SqlAbfragenMoeglich
     {
@@ -187,8 +187,7 @@ public sealed class AnalyseKiDatenService : IAnalyseKiDaten
             try
             {
                 var repo = _db.AnalyseKiSqlAbfragen;
-                return repo is SqlRepository.SqlAnalyseKiSqlAbfrageRepository
-                    || repo is SupabaseRepository.SupabaseAnalyseKiSqlAbfrageRepository;
+                return repo is SqlRepository.SqlAnalyseKiSqlAbfrageRepository;
             }
             catch
             {
@@ -198,12 +197,10 @@ public sealed class AnalyseKiDatenService : IAnalyseKiDaten
     }
 
     /// <summary>
-    /// Anything other than the Supabase repository is reported as "tsql", including when no SQL
+    /// Only the SQL Server repository runs SQL queries, so the dialect is "tsql", also when no SQL
     /// queries are possible.
     /// </summary>
-    public string SqlDialekt
-        => _db.AnalyseKiSqlAbfragen is SupabaseRepository.SupabaseAnalyseKiSqlAbfrageRepository
-            ? "postgres" : "tsql";
+    public string SqlDialekt => "tsql";
 
     public Task<SqlRepository.AnalyseKiSqlErgebnis> SqlAbfrageAsync(string finalesSql, string filterBeschreibung, CancellationToken ct)
         => _db.AnalyseKiSqlAbfragen.AbfragenAsync(finalesSql, filterBeschreibung, _db.FirmenModel?.Id ?? 0, ct);
