@@ -46,13 +46,13 @@ namespace BribeRio.SharedModels
         private ObservableCollection<LogoItemModel> logos = new ObservableCollection<LogoItemModel>();
         private RechnungConfig rechnungConfig = new RechnungConfig();
         private EmailConfig emailConfig = new EmailConfig();
+        private FreigabeWorkflowConfig freigabeWorkflowConfig = new FreigabeWorkflowConfig();
         private StartseitenBlockVorgabe startseiteBlockVorgabe = new StartseitenBlockVorgabe();
         private EbayVorlage1Model ebayVorlage1Model;
         private EbayVorlage2Model ebayVorlage2Model;
         private EbayVorlage3Model ebayVorlage3Model;
         private FirmaSignaturEinstellungen firmaSignatur;
         private AppConfig appConfig = new AppConfig();
-        private FreigabeWorkflowConfig freigabeWorkflowConfig = new FreigabeWorkflowConfig();
         /// <summary>
         /// The import limits and counters below are excluded from JSON serialization. Every new or
         /// deserialized instance starts at 1000 orders and 100 products per day with zero used,

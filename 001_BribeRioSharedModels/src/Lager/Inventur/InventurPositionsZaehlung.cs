@@ -4,17 +4,17 @@ using System.Linq;
 namespace BribeRio.SharedModels.Lager.Inventur;
 
 /// <summary>
-/// Zählt die Inventurpositionen je Lagerort: die verschiedenen Artikel mit Bestand &gt; 0; ein
-/// Vaterartikel mit Varianten zählt nicht als eigene Position.
+/// Zählt die Inventurpositionen je Lagerort: jeder Artikel mit positivem Bestand an einem Ort ist eine
+/// Position, Vaterartikel (mit Kindartikeln) zählen nicht, weil sie selbst keinen Bestand führen.
 /// </summary>
 public static class InventurPositionsZaehlung
 {
-    public static Dictionary<int, int> JeLagerort(IEnumerable<Lagerbestand> bestand, IEnumerable<int> vaterProduktIds)
+    public static Dictionary<int, int> JeLagerort(IEnumerable<Lagerbestand> zeilen, IEnumerable<int> vaterProduktIds)
     {
-        var vaeter = new HashSet<int>(vaterProduktIds ?? Enumerable.Empty<int>());
-        return (bestand ?? Enumerable.Empty<Lagerbestand>())
-            .Where(b => b != null && b.LagerOrtId > 0 && b.BestandMenge > 0 && !vaeter.Contains(b.ProduktId))
-            .GroupBy(b => b.LagerOrtId)
-            .ToDictionary(g => g.Key, g => g.Select(b => b.ProduktId).Distinct().Count());
+        var vaeter = vaterProduktIds.ToHashSet();
+        return zeilen
+            .Where(z => z.LagerOrtId > 0 && z.BestandMenge > 0 && !vaeter.Contains(z.ProduktId))
+            .GroupBy(z => z.LagerOrtId)
+            .ToDictionary(g => g.Key, g => g.Select(z => z.ProduktId).Distinct().Count());
     }
 }
