@@ -184,12 +184,12 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             case ServiceanfrageListenart.AbschlussVorgeschlagen:
                 // A request qualifies as recently closed only if all of these hold: its status is
                 // one of the three listed codes, it was last changed before the cutoff, automatic
-                // closing is not blocked, its priority is not high, and it has no fixed
+                // closing is not blocked, its priority is not critical, and it has no fixed
                 // appointment.
                 query = query.Filter("status", Operator.In, new List<object> { 30, 40, 45 })
                     .Filter("geaendert_am_utc", Operator.LessThan, Iso(filter.AbschlussStichtagExklusivUtc!.Value))
                     .Where(x => !x.AutomatischesSchliessenGesperrt)
-                    .Filter("prioritaet", Operator.NotEqual, (int)BribeRio.SharedModels.Enums.ReparaturPrioritaet.Hoch)
+                    .Filter("prioritaet", Operator.NotEqual, (int)BribeRio.SharedModels.Enums.ReparaturPrioritaet.Kritisch)
                     .Filter("fester_termin_am_utc", Operator.Is, "null");
                 break;
             case ServiceanfrageListenart.Historie:
