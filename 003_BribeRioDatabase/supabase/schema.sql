@@ -450,7 +450,8 @@ CREATE TABLE IF NOT EXISTS public."Firma_Einstellungen" (
   "EmailConfig" jsonb,
   "StartseiteBlockVorgabe" jsonb,
   "FirmaSignatur" jsonb,
-  "AppConfig" jsonb
+  "AppConfig" jsonb,
+  "FreigabeWorkflowConfig" jsonb
 );
 
 -- MahnungVersandSupabaseModel (MahnungVersandSupabaseModel.cs)
