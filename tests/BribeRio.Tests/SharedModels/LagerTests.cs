@@ -1,3 +1,4 @@
+using BribeRio.SharedModels;
 using BribeRio.SharedModels.Lager;
 using Xunit;
 
@@ -31,5 +32,15 @@ public class LagerTests
         Assert.Equal((3, -3, 2), (LagerMengenRegel.ZuLagerMenge(2.5m), LagerMengenRegel.ZuLagerMenge(-2.5m), LagerMengenRegel.ZuLagerMenge(2.49m)));
         Assert.True(LagerMengenRegel.HatBruchteil(1.5m));
         Assert.False(LagerMengenRegel.HatBruchteil(2.000m));
+    }
+
+    [Fact]
+    public void BestandsPruefungHelper_PruefeUnterdeckung_NegativePlaetzeZaehlenNull()
+    {
+        Lagerbestand[] plaetze = [new() { Verfuegbar = 5 }, new() { Verfuegbar = -3 }, new() { Verfuegbar = 2 }];
+
+        Assert.Null(BestandsPruefungHelper.PruefeUnterdeckung(1, 7, plaetze));
+        var fehl = BestandsPruefungHelper.PruefeUnterdeckung(1, 8, plaetze);
+        Assert.Equal((8, 7), (fehl.Benoetigt, fehl.Verfuegbar));
     }
 }
