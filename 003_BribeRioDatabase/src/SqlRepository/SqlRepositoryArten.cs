@@ -32,15 +32,4 @@ namespace BribeRio.Database.SqlRepository
         GuardVerletzt,
     }
 
-#if false // repeat of FirmaZuordnungArt; the build uses SqlRepository/LokaleFirmaZuordnung.cs
-    /// <summary>
-    /// EinladungAnnehmen is member 0 and is therefore the default value.
-    /// </summary>
-    public enum FirmaZuordnungArt
-    {
-        EinladungAnnehmen,
-        Bootstrap,
-        EinladungErforderlich,
-    }
-#endif
 }
