@@ -451,7 +451,8 @@ CREATE TABLE IF NOT EXISTS public."Firma_Einstellungen" (
   "FreigabeWorkflowConfig" jsonb,
   "StartseiteBlockVorgabe" jsonb,
   "FirmaSignatur" jsonb,
-  "AppConfig" jsonb
+  "AppConfig" jsonb,
+  "FreigabeWorkflowConfig" jsonb
 );
 
 -- MahnungVersandSupabaseModel (MahnungVersandSupabaseModel.cs)
