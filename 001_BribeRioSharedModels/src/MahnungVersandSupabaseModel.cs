@@ -117,6 +117,7 @@ namespace BribeRio.SharedModels
             MahnStufe      = MahnStufe,
             MahnDatum      = PostgrestKalendertag.Lesen(MahnDatum),
             VersandDatum   = VersandDatum is { } versand ? PostgrestKalendertag.Lesen(versand) : null,
+            Zahlungsfrist  = Zahlungsfrist is { } frist ? PostgrestKalendertag.Lesen(frist) : null,
             MahnbelegId    = MahnbelegId,
             VersandKanal   = VersandKanal ?? string.Empty,
             Status         = Enum.TryParse<MahnStatus>(Status, out var status) ? status : MahnStatus.Offen,

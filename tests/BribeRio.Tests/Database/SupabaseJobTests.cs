@@ -196,12 +196,14 @@ public class SupabaseJobTests
         {
             BelegId = 11, RechnungsNr = "RE-11", MahnStufe = 1, MahnDatum = DateTime.Today, OffenerBetrag = 50m,
             Rechnungsdatum = DateTime.Today.AddDays(-30), Faelligkeitsdatum = DateTime.Today.AddDays(-16),
+            Zahlungsfrist = DateTime.Today.AddDays(14),
         });
 
         var gelesen = Assert.Single(await db.Mahnwesen.GetMahnungenAsync());
         Assert.Equal(mahnung.Id, gelesen.Id);
         Assert.Equal(50m, gelesen.OffenerBetrag);
         Assert.Equal(db.CurrentBenutzerFirma!.User_Id, gelesen.UserId);
+        Assert.Equal(DateTime.Today.AddDays(14), gelesen.Zahlungsfrist!.Value.Date);
     }
 
     [Fact]
