@@ -179,6 +179,22 @@ public class SupabaseJobTests
     }
 
     [Fact]
+    public async Task Allgemeines_Speichern_einer_alten_Fassung_behaelt_den_gespeicherten_Kundengruppenkatalog()
+    {
+        var db = await AnmeldenAsync();
+        await db.Einstellungen.SaveOrUpdateFieldRechnungConfig(new RechnungConfig());
+        var alt = await db.Einstellungen.GetEinstellungenAsync();
+        await db.Einstellungen.UpdateKundengruppenAsync(new List<string> { "Handel", "Privat" }, "Privat");
+
+        alt.AppConfig = new AppConfig { Kundengruppen = new List<string> { "Veraltet" } };
+        await db.Einstellungen.UpdateEinstellungenAsync(alt);
+
+        var gespeichert = (await db.Einstellungen.GetEinstellungenAsync()).AppConfig!;
+        Assert.Equal(new[] { "Handel", "Privat" }, gespeichert.Kundengruppen);
+        Assert.Equal("Privat", gespeichert.KundengruppeStandard);
+    }
+
+    [Fact]
     public async Task Nummernkreis_je_Belegart_wird_ersetzt_statt_verdoppelt()
     {
         var db = await AnmeldenAsync();
