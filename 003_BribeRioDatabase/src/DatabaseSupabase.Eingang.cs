@@ -687,7 +687,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.PositionDisponieren,
+            EingangOperationTyp.PositionServiceZuordnen,
             EingangHistorieObjektTyp.Eingangsposition,
             request.EingangspositionId));
         payload["p_eingangsposition_id"] = request.EingangspositionId;

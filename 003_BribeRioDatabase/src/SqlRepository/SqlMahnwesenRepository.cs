@@ -196,7 +196,7 @@ OUTPUT {VersandAusgabe}
         OR (status = N'Reserviert' AND @uebernimm IS NOT NULL AND vorgang_id = @uebernimm AND vorgang_id <> @vorgang_id));",
                     cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, btalsalixer, uebernimmVorgang));
                 if (angelegt is not null)
-                    return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Belegt, angelegt);
+                    return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, angelegt);
 
                 var vorhanden = await LiesVersandAsync(fid, mahnbelegId);
                 if (vorhanden is not null)
@@ -221,7 +221,7 @@ VALUES
    SYSUTCDATETIME(), SYSUTCDATETIME(), 1);",
                         cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, btalsalixer, uebernimmVorgang));
                     if (neu is not null)
-                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Belegt, neu);
+                        return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, neu);
                 }
                 catch (SqlException ex) when (DbUniqueViolation.IstSqlNummer(ex.Number))
                 {
@@ -469,7 +469,7 @@ VALUES
             }
 
             if (gesetzt is not null)
-                return new MahnStufenBelegungErgebnis(MahnStufenBelegungArt.Belegt, gesetzt);
+                return new MahnStufenBelegungErgebnis(MahnStufenBelegungArt.Erhalten, gesetzt);
 
             var vorhanden = await StufenBefehlAsync($@"
 SELECT {StufenSpalten}
@@ -483,7 +483,7 @@ SELECT {StufenSpalten}
             // A level already held by the same Mahnbeleg counts as set, so repeating a claim is
             // harmless. Any other holder yields Belegt.
             return new MahnStufenBelegungErgebnis(
-                vorhanden.MahnbelegId == mahnbelegId ? MahnStufenBelegungArt.Belegt : MahnStufenBelegungArt.Belegt,
+                vorhanden.MahnbelegId == mahnbelegId ? MahnStufenBelegungArt.Erhalten : MahnStufenBelegungArt.Belegt,
                 vorhanden);
         }
         catch (SqlException ex) when (IstStufenTabelleFehlt(ex))
