@@ -451,8 +451,7 @@ CREATE TABLE IF NOT EXISTS public."Firma_Einstellungen" (
   "FreigabeWorkflowConfig" jsonb,
   "StartseiteBlockVorgabe" jsonb,
   "FirmaSignatur" jsonb,
-  "AppConfig" jsonb,
-  "FreigabeWorkflowConfig" jsonb
+  "AppConfig" jsonb
 );
 
 -- MahnungVersandSupabaseModel (MahnungVersandSupabaseModel.cs)
