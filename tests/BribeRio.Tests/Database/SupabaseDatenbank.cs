@@ -19,7 +19,7 @@ public sealed class SupabaseDatenbank : IDisposable
         _basis = Environment.GetEnvironmentVariable(Variable)
             ?? throw new InvalidOperationException($"{Variable} must hold the Npgsql connection string of the local PostgreSQL (see .ci/run).");
         var ziel = new NpgsqlConnectionStringBuilder(_basis);
-        _name = $"{ziel.Database}_t{Guid.NewGuid():N}"[..40].ToLowerInvariant();
+        _name = $"briberio_test_{Guid.NewGuid():N}";
         Ausfuehren(_basis, $"CREATE DATABASE \"{_name}\"");
         ziel.Database = _name;
         Ausfuehren(ziel.ConnectionString, File.ReadAllText(SchemaDatei()));

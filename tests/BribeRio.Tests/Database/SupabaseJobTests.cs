@@ -43,18 +43,15 @@ public class SupabaseJobTests
     {
         var chef = await AnmeldenAsync();
         var email = NeueEmail();
-        await chef.Client.From<BenutzerFirma>().Insert(new BenutzerFirma
-        {
-            Firma_Id = chef.FirmenModel!.Id, Email = email, Benutzername = email, Rolle = "Mitarbeiter", Aktiv = false,
-        });
+        await chef.BenutzerFirma.AddNewUserByEmailAsync(email, chef.FirmenModel!.Id);
+        Assert.True(await chef.BenutzerFirma.ExistsForEmailAsync(email, chef.FirmenModel.Id));
 
         var gast = await AnmeldenAsync(email);
         Assert.Equal(chef.FirmenModel.Id, gast.FirmenModel!.Id);
         Assert.True(gast.CurrentBenutzerFirma!.Aktiv);
         Assert.Equal(2, gast.BenutzerFirmaModelsAll.Count);
 
-        var eintrag = gast.CurrentBenutzerFirma;
-        await chef.Client.From<BenutzerFirma>().Where(x => x.Id == eintrag.Id).Set(x => x.Aktiv, false).Update();
+        await chef.BenutzerFirma.SetAktivAsync(gast.CurrentBenutzerFirma.Id, false);
         var ex = await Assert.ThrowsAsync<InvalidOperationException>(() => AnmeldenAsync(email));
         Assert.Contains("deaktiviert", ex.Message);
     }
