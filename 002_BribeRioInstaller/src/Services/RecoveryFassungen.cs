@@ -74,7 +74,7 @@ public static class RecoveryFeedLeser
         RecoveryFeed? feed;
         try
         {
-            using var doc = JsonDocument.Parse(json!);
+            using var doc = JsonDocument.Parse(json ?? "");
             var wurzel = doc.RootElement;
             if (wurzel.ValueKind != JsonValueKind.Object)
                 return Abgelehnt(Gruende.Inhalt, "Kein JSON-Objekt.");
