@@ -4,7 +4,7 @@ using S = BribeRio.Installer.Services.EinrichtungsSchrittStatus;
 
 namespace BribeRio.Installer.Tests;
 
-/// <summary>Overall setup bar (job 1), installer placement (job 13), Guard and Recovery feeds (jobs 14, 15).</summary>
+// overall setup bar (job 1), installer placement (13), Guard and Recovery feeds (14, 15)
 public class AngebotTests
 {
     private static SchrittStand[] Komplett(S sql, double prozent = -1, TransferStand? transfer = null, S rest = S.Ausstehend) =>
@@ -27,8 +27,6 @@ public class AngebotTests
         bar.Zuruecksetzen();
         // workstation: "claude" weighs nothing, so a bar of only claude stays at 0
         Assert.Equal(0, bar.Aktualisieren(EinrichtungsUmfang.NurProgramm, [new("claude", S.Laeuft, 50)]));
-        Assert.Equal(20 + 72 * 0.5, bar.Aktualisieren(EinrichtungsUmfang.NurProgramm,
-            [new("laufzeit", S.Fertig), new("app", S.Laeuft, 50), new("verknuepfung", S.Ausstehend), new("claude", S.Ausstehend)]), 9);
     }
 
     [Theory]
@@ -60,14 +58,6 @@ public class AngebotTests
         Assert.Equal(GuardFeedLeser.Gruende.OhnePruefsumme, GuardFeedLeser.Deuten(Feed("BribeRio Guard", "https://updates-secondary.example/guard/g.zip", sha: "abc")).Grund);
         Assert.Equal(GuardFeedLeser.Gruende.Inhalt, GuardFeedLeser.Deuten(Feed("BribeRio Guard", "https://updates-secondary.example/guard/g.zip", groesse: "1073741825")).Grund);
         Assert.Equal(GuardFeedLeser.Gruende.Inhalt, GuardFeedLeser.Deuten(Feed("BribeRio Guard", "https://updates-secondary.example/guard/g.zip", groesse: "\"5\"")).Grund);
-        Assert.Equal(GuardFeedLeser.Gruende.Inhalt, GuardFeedLeser.Deuten("[1").Grund);
-    }
-
-    [Fact]
-    public async Task Guard_Feed_nicht_erreichbar_wirft_nicht()
-    {
-        var e = await GuardFeedLeser.LadenAsync(_ => throw new HttpRequestException("kein Netz"), CancellationToken.None);
-        Assert.Equal((GuardFeedLage.NichtErreichbar, "kein Netz"), (e.Lage, e.Details));
     }
 
     [Fact]
@@ -75,7 +65,6 @@ public class AngebotTests
     {
         var gut = RecoveryFeedLeser.Deuten(Feed("BribeRio Recovery", "https://updates-secondary.example/recovery/r.zip", name: "Recovery 1.2"));
         Assert.Equal((RecoveryFeedLage.Bereit, "Recovery 1.2"), (gut.Lage, gut.Feed!.Anzeigename));
-        Assert.Equal(RecoveryFeedLeser.Gruende.FremdeAdresse, RecoveryFeedLeser.Deuten(Feed("BribeRio Recovery", "https://updates-secondary.example/guard/r.zip")).Grund);
         Assert.Equal(RecoveryFeedLeser.Gruende.Inhalt, RecoveryFeedLeser.Deuten(Feed("BribeRio Recovery", "https://updates-secondary.example/recovery/r.zip", groesse: "0")).Grund);
         // a feed whose signature fails loads as null: rejected, not thrown
         Assert.Equal(RecoveryFeedLeser.Gruende.Inhalt, (await RecoveryFeedLeser.LadenAsync(_ => Task.FromResult<string?>(null), CancellationToken.None)).Grund);

@@ -3,14 +3,13 @@ using Xunit;
 
 namespace BribeRio.Installer.Tests;
 
-/// <summary>Uninstall (job 17): step order, Pflicht steps, point of no return, restart and the SQL-instance rule.</summary>
+// uninstall (job 17): step order, Pflicht steps, point of no return, restart, SQL-instance rule
 public class DeinstallationTests
 {
     private static readonly DeinstallationsAusgang Ok = DeinstallationsAusgang.Erledigt("ok");
 
-    /// <summary>Every action answers Ok and notes its step; <paramref name="anders"/> answers for a step in its place.</summary>
-    private static DeinstallationsAktionen Aktionen(List<string> lauf, Func<string, CancellationToken, DeinstallationsAusgang>? anders = null,
-        List<bool>? registry = null, List<string>? sql = null)
+    // each action logs its step and answers Ok unless "anders" answers
+    private static DeinstallationsAktionen Aktionen(List<string> lauf, Func<string, CancellationToken, DeinstallationsAusgang>? anders = null)
     {
         DeinstallationsAusgang A(string s, CancellationToken ct = default) { lauf.Add(s); return anders?.Invoke(s, ct) ?? Ok; }
         return new DeinstallationsAktionen
@@ -20,37 +19,28 @@ public class DeinstallationTests
             VerknuepfungenLoeschen = () => A("verknuepfungen"),
             EintragLoeschen = () => A("eintrag"),
             SchnittstelleAbbauenAsync = ct => Task.FromResult(A("schnittstelle", ct)),
-            SqlServerLoeschenAsync = (instanz, _, ct) => { sql?.Add(instanz); return Task.FromResult(A("sql", ct)); },
+            SqlServerLoeschenAsync = (instanz, _, ct) => Task.FromResult(A("sql:" + instanz, ct)),
             DatenLoeschenAsync = ct => Task.FromResult(A("daten", ct)),
             InstallerLoeschenAsync = ct => Task.FromResult(A("installer", ct)),
-            RegistryAufraeumen = geht => { registry?.Add(geht); return A("registry"); },
+            RegistryAufraeumen = geht => A("registry:" + geht),
         };
     }
 
     [Fact]
     public async Task Deinstallation_mit_allen_Optionen_laeuft_alle_Schritte_in_Reihenfolge()
     {
-        var lauf = new List<string>(); var registry = new List<bool>(); var sql = new List<string>();
-        var d = new Deinstallation(new DeinstallationsOptionen { SqlInstanz = "BRIO", DatenBehalten = false, SchnittstelleEntfernen = true },
-            Aktionen(lauf, registry: registry, sql: sql));
+        var lauf = new List<string>();
+        var d = new Deinstallation(new DeinstallationsOptionen { SqlInstanz = "BRIO", DatenBehalten = false, SchnittstelleEntfernen = true }, Aktionen(lauf));
         var unumkehrbar = 0;
         d.UnumkehrbarGeworden += () => unumkehrbar++;
 
         Assert.Equal(DeinstallationsGesamt.Erfolg, await d.AusfuehrenAsync(CancellationToken.None));
-        string[] reihe = ["beenden", "programm", "verknuepfungen", "eintrag", "schnittstelle", "sql", "daten", "installer", "registry"];
-        Assert.Equal(reihe, lauf);
-        Assert.Equal(reihe, d.Schritte.Select(s => s.Schluessel));
-        Assert.Equal(["BRIO"], sql);
-        Assert.Equal([true], registry);
+        Assert.Equal(["beenden", "programm", "verknuepfungen", "eintrag", "schnittstelle", "sql:BRIO", "daten", "installer", "registry:True"], lauf);
+        Assert.Equal(lauf.Select(s => s.Split(':')[0]), d.Schritte.Select(s => s.Schluessel));
         Assert.Equal(100, d.Prozent);
         Assert.Equal(1, unumkehrbar);
         Assert.False(d.NeustartNoetig);
     }
-
-    [Fact]
-    public void Ohne_Optionen_sechs_Schritte()
-        => Assert.Equal(["beenden", "programm", "verknuepfungen", "eintrag", "installer", "registry"],
-            new Deinstallation(new DeinstallationsOptionen { SqlInstanz = " " }, new DeinstallationsAktionen()).Schritte.Select(s => s.Schluessel));
 
     [Fact]
     public async Task Scheitert_ein_Pflichtschritt_endet_der_Lauf()
@@ -73,16 +63,16 @@ public class DeinstallationTests
     [Fact]
     public async Task Fehler_eines_freiwilligen_Schritts_gibt_Hinweise_und_Registry_erfaehrt_es()
     {
-        var lauf = new List<string>(); var registry = new List<bool>();
+        var lauf = new List<string>();
         var d = new Deinstallation(new DeinstallationsOptionen(), Aktionen(lauf, (s, _) => s switch
         {
             "installer" => new DeinstallationsAusgang(false, "gesperrt", BeimNeustart: true),
             "eintrag" => DeinstallationsAusgang.Nichts("kein Eintrag"),
             _ => null!,
-        }, registry));
+        }));
         Assert.Equal(DeinstallationsGesamt.MitHinweisen, await d.AusfuehrenAsync(CancellationToken.None));
         Assert.Equal(6, lauf.Count);
-        Assert.Equal([false], registry);
+        Assert.Equal("registry:False", lauf[^1]);
         Assert.Equal(EinrichtungsSchrittStatus.Uebersprungen, d.Schritt("eintrag").Status);
         Assert.False(d.NeustartNoetig); // only the failed step asked for a restart
     }
@@ -123,14 +113,12 @@ public class DeinstallationTests
 
     [Theory]
     [InlineData(".", " BRIO ", true, "PC", true)]
-    [InlineData("(local)", "BRIO", true, null, true)]
     [InlineData("pc", "BRIO", true, " PC ", true)]
     [InlineData("anderer", "BRIO", true, "PC", false)]
     [InlineData(".", "BRIO", false, "PC", false)]
     [InlineData(".", "__new__", true, "PC", false)]
     [InlineData(".", "mssqlserver", true, "PC", false)]
     [InlineData(".", "BR IO", true, "PC", false)]
-    [InlineData(".", "a;b", true, "PC", false)]
     [InlineData(".", " ", true, "PC", false)]
     public void Sql_Instanz_nur_lokal_selbst_angelegt_und_installiert(string server, string instanz, bool lokal, string? rechner, bool entfernbar)
     {

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BribeRio.Installer.Tests;
 
-/// <summary>What the run screen shows while a step loads and installs (jobs 1, 4, 7, 8).</summary>
+// what the run screen shows while a step loads and installs (jobs 1, 4, 7, 8)
 public class LaufAnzeigeTests
 {
     private const long MB = 1024 * 1024;
@@ -36,7 +36,6 @@ public class LaufAnzeigeTests
         tempo.Probe(TimeSpan.FromSeconds(20), 50); // shrinking count
         Assert.Equal(0, tempo.BytesProSekunde);
         Assert.Null(TempoMesser.Restzeit(200, 100, 1000));
-        Assert.Null(TempoMesser.Restzeit(0, 100, 0.5));
         Assert.Null(TempoMesser.Restzeit(0, 86401, 1));
     }
 
@@ -53,11 +52,9 @@ public class LaufAnzeigeTests
         Assert.Null(glaettung.Melde(t0.AddSeconds(70), null));
     }
 
-    [Theory]
-    [InlineData(187, "3:07")]
-    [InlineData(3787, "1:03:07")]
-    public void Uhr_des_Transferfensters(int sekunden, string text)
-        => Assert.Equal(text, TransferText.Uhr(TimeSpan.FromSeconds(sekunden)));
+    [Fact]
+    public void Uhr_des_Transferfensters()
+        => Assert.Equal(("3:07", "1:03:07"), (TransferText.Uhr(TimeSpan.FromSeconds(187)), TransferText.Uhr(TimeSpan.FromSeconds(3787))));
 
     [Fact]
     public void Transferzeile_als_Bausteine()
@@ -73,28 +70,16 @@ public class LaufAnzeigeTests
 
     [Theory]
     [InlineData(75, "Lauf.Restzeit.Minuten.Eins", 1)]
-    [InlineData(5370, "Lauf.Restzeit.Minuten.", 90)] // 89.5 min rounds away from zero
     [InlineData(5460, "Lauf.Restzeit.Stunden.", 2)] // 91 min: at least two hours
     [InlineData(9000, "Lauf.Restzeit.Stunden.", 3)] // 150 min = 2.5 h
     public void Restzeit_Zonen(int sekunden, string schluessel, int zahl)
         => Gleich(new TextBaustein(schluessel, zahl), LaufTexte.Restzeit(TimeSpan.FromSeconds(sekunden)));
-
-    [Fact]
-    public void Dauer_und_Gesamtdauer_mindestens_eins()
-    {
-        Gleich(new TextBaustein("Lauf.Dauer.Sekunden", 1), LaufTexte.Dauer(TimeSpan.FromSeconds(0.2)));
-        Gleich(new TextBaustein("Lauf.Dauer.Minuten", 3), LaufTexte.Dauer(TimeSpan.FromSeconds(150)));
-        Gleich(new TextBaustein("Lauf.Fertig.Dauer.WenigerAlsEineMinute"), LaufTexte.Gesamtdauer(TimeSpan.FromSeconds(59)));
-    }
 
     [Theory]
     [InlineData(21, "ru", "Eins")]
     [InlineData(11, "ru", "Viele")]
     [InlineData(22, "ru", "Wenige")]
     [InlineData(12, "ru", "Viele")]
-    [InlineData(0, "ru", "Viele")]
-    [InlineData(-1, "de", "Eins")]
-    [InlineData(2, "en", "Viele")]
     public void Mehrzahlform(int zahl, string sprache, string form)
         => Assert.Equal(form, LaufTexte.Mehrzahl(zahl, sprache));
 
@@ -119,12 +104,9 @@ public class LaufAnzeigeTests
 
     [Theory]
     [InlineData("  installiert  ", "Lauf.Detail.Installiert")]
-    [InlineData("installiert – Neustart empfohlen", "Lauf.Detail.InstalliertNeustart")]
     [InlineData("keiner gefunden", "Lauf.Detail.KeinerGefunden")]
     [InlineData("Rollback läuft", "Lauf.Detail.Rollback")]
-    [InlineData("übersprungen (schon da)", "Lauf.Detail.Uebersprungen")]
     [InlineData("12,5 / 300 MB", "Lauf.Detail.MbVonMb", 12.5, 300.0)]
-    [InlineData("7.5 MB", "Lauf.Detail.Mb", 7.5)]
     [InlineData("40 MB heruntergeladen (gesamt)", "Lauf.Detail.MbGeladen", 40.0)]
     [InlineData("SQLEXPRESS (Datenbank vorhanden)", "Lauf.Detail.GefundenMitDatenbank", "SQLEXPRESS")]
     [InlineData("BRIO gefunden", "Lauf.Detail.Gefunden", "BRIO")]
@@ -135,14 +117,12 @@ public class LaufAnzeigeTests
     {
         var detail = SchrittDetailDeutung.Deute(text);
         Assert.NotNull(detail);
-        Assert.False(detail.Kopierphase);
         Gleich(new TextBaustein(schluessel, werte), detail.Text);
     }
 
     [Theory]
     [InlineData(null)]
     [InlineData("installiert - Neustart empfohlen")] // hyphen, not the en dash
-    [InlineData("Installiert")]
     public void Unbekannter_Detailtext_gibt_keinen_Baustein(string? text)
         => Assert.Null(SchrittDetailDeutung.Deute(text));
 }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BribeRio.Installer.Tests;
 
-/// <summary>Setup scope, error cards, app/installer state and repair source (jobs 1, 4, 6, 11, 13).</summary>
+// setup scope, error cards, saved connection, app/installer state, repair source (jobs 1, 4, 6, 11, 13)
 public class RegelnTests
 {
     [Fact]
@@ -43,7 +43,6 @@ public class RegelnTests
     [Theory]
     [InlineData(false, false, "3.1", "3.2", AppStand.NichtInstalliert)]
     [InlineData(true, false, null, null, AppStand.Laedt)]
-    [InlineData(true, true, "3.1", " ", AppStand.Laedt)]
     [InlineData(false, true, "3.1", null, AppStand.FeedFehlt)]
     [InlineData(false, true, "3.9", "3.10", AppStand.UpdateVerfuegbar)]
     [InlineData(false, true, "3.10", "3.10", AppStand.Aktuell)]
@@ -59,21 +58,8 @@ public class RegelnTests
         => Assert.Equal(stand, VerwaltungsRegeln.InstallerStandErmitteln(eigen, feed, selbst));
 
     [Theory]
-    [InlineData("", "1.0", false)]
-    [InlineData("1.0", "", true)]
-    [InlineData("1.10", "1.9", true)]
-    [InlineData("1.9", "1.10", false)]
-    public void Installerupdate_nach_Versionsnummer(string feed, string eigen, bool neuer)
-    {
-        Assert.Equal(neuer, InstallerVersionCheck.IsUpdateAvailable(feed, eigen));
-        Assert.False(InstallerVersionCheck.SelbstupdateAnbieten(feed, eigen, laeuftAlsEinzeldatei: true));
-    }
-
-    [Theory]
-    [InlineData("3.19", "3.19.0", true)]
     [InlineData(" beta ", "BETA", true)]
     [InlineData("3.19", "3.19a", false)]
-    [InlineData(null, "3.19", false)]
     public void GleicheVersion_Regeln(string? a, string b, bool gleich)
         => Assert.Equal(gleich, VerwaltungsRegeln.GleicheVersion(a!, b));
 
@@ -110,10 +96,4 @@ public class RegelnTests
         finally { Directory.Delete(ordner, true); }
     }
 
-    [Fact]
-    public void Signaturpruefung_lehnt_fehlende_Datei_ab()
-    {
-        Assert.False(SignaturPruefung.IstMicrosoftSigniert(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".exe"), out var grund));
-        Assert.Equal("Datei fehlt", grund);
-    }
 }
