@@ -22,7 +22,15 @@ public sealed class SupabaseDatenbank : IDisposable
         _name = $"briberio_test_{Guid.NewGuid():N}";
         Ausfuehren(_basis, $"CREATE DATABASE \"{_name}\"");
         ziel.Database = _name;
-        Ausfuehren(ziel.ConnectionString, File.ReadAllText(SchemaDatei()));
+        try
+        {
+            Ausfuehren(ziel.ConnectionString, File.ReadAllText(SchemaDatei()));
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
         Environment.SetEnvironmentVariable(Variable, ziel.ConnectionString);
     }
 
