@@ -29,6 +29,7 @@ namespace BribeRio.Database
 
         /// <summary>Versuche eines Aufrufs in WithAutoRetryAsync bei Netzwerkverlust.</summary>
         private const int MaxVersuche = 3;
+        private const string Deaktiviert = "Dieses Benutzerkonto wurde deaktiviert. Bitte wenden Sie sich an Ihren Administrator.";
 
         public DatabaseSupabase(string supabaseUrl, string supabaseKey)
         {
@@ -339,8 +340,7 @@ namespace BribeRio.Database
             if (session.ExpiresIn > 0 && session.GetExpiresAtUtc() <= DateTimeOffset.UtcNow)
                 throw new InvalidOperationException("Die Anmeldung ist abgelaufen. Bitte erneut anmelden.");
             if (pruefeProfil && CurrentBenutzerFirma is { Aktiv: false })
-                throw new InvalidOperationException(
-                    "Dieses Benutzerkonto wurde deaktiviert. Bitte wenden Sie sich an Ihren Administrator.");
+                throw new InvalidOperationException(Deaktiviert);
             return Task.CompletedTask;
         }
 
@@ -483,8 +483,7 @@ namespace BribeRio.Database
                 _currentBenutzerFirma = benutzerFirma.Aktiv ? benutzerFirma : null;
             }
             if (!benutzerFirma.Aktiv)
-                throw new InvalidOperationException(
-                    "Dieses Benutzerkonto wurde deaktiviert. Bitte wenden Sie sich an Ihren Administrator.");
+                throw new InvalidOperationException(Deaktiviert);
 
             BenutzerFirmaModelsAll = new ObservableCollection<BenutzerFirma>(alle);
             OnPropertyChanged(nameof(FirmenModel));

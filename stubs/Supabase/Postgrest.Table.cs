@@ -78,7 +78,7 @@ namespace Supabase.Postgrest
         {
             var sql = $"SELECT {_spalten} FROM {Ziel}{WhereSql()}" + (_ordnung.Count > 0 ? " ORDER BY " + string.Join(", ", _ordnung) : "")
                 + (_limit.HasValue ? $" LIMIT {_limit}" : "") + (_offset.HasValue ? $" OFFSET {_offset}" : "");
-            return Antwort(con => Pg.Wert(con, $"SELECT coalesce(json_agg(_t), '[]')::text FROM ({sql}) _t", _werte.ToArray()), true, HttpStatusCode.OK, cancellationToken);
+            return Antwort(con => Pg.Wert(con, AlsJson(sql), _werte.ToArray()), true, HttpStatusCode.OK, cancellationToken);
         }
 
         /// <summary>The row if exactly one matches, otherwise null.</summary>
@@ -170,8 +170,7 @@ namespace Supabase.Postgrest
             return Antwort(async con =>
             {
                 await Pruefen(con, schluessel).ConfigureAwait(false);
-                return await Pg.Wert(con, $"WITH _r AS ({sql} RETURNING *) SELECT coalesce(json_agg(_r), '[]')::text FROM _r",
-                    zeilen.ToString(Formatting.None)).ConfigureAwait(false);
+                return await Pg.Wert(con, AlsJson(sql + " RETURNING *"), zeilen.ToString(Formatting.None)).ConfigureAwait(false);
             }, options?.Returning != QueryOptions.ReturnType.Minimal, HttpStatusCode.Created, ct);
         }
 
@@ -185,9 +184,12 @@ namespace Supabase.Postgrest
             return Antwort(async con =>
             {
                 await Pruefen(con, schluessel).ConfigureAwait(false);
-                return await Pg.Wert(con, $"WITH _r AS ({sql}) SELECT coalesce(json_agg(_r), '[]')::text FROM _r", werte).ConfigureAwait(false);
+                return await Pg.Wert(con, AlsJson(sql), werte).ConfigureAwait(false);
             }, options?.Returning != QueryOptions.ReturnType.Minimal, HttpStatusCode.OK, ct);
         }
+
+        /// <summary>The rows of a SELECT or of a writing statement with RETURNING, as a PostgREST JSON array.</summary>
+        private static string AlsJson(string sql) => $"WITH _r AS ({sql}) SELECT coalesce(json_agg(_r), '[]')::text FROM _r";
 
         private string WhereSql() => _filter.Count == 0 ? "" : " WHERE " + string.Join(" AND ", _filter);
 
