@@ -495,3 +495,15 @@ CREATE TABLE IF NOT EXISTS public."mahnbeleg_versand" (
 
 -- One shipment row per dunning document (MahnwesenRepositorySupabase.ReserviereVersandAsync relies on this).
 CREATE UNIQUE INDEX IF NOT EXISTS mahnbeleg_versand_beleg ON public."mahnbeleg_versand" ("firma_id", "mahnbeleg_id");
+
+-- ======== The other tables that the Supabase classes reach through From<T> / Table<T> / Tabelle<T>, and their views ========
+
+-- ======== Functions 1/5: documents, payments, payment ledger, document state, order completion ========
+
+-- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
+
+-- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
+
+-- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========
+
+-- ======== Functions 5/5: DATEV, chart of accounts, tax advisor, PIN, invitations, customer KPIs, dunning protection ========
