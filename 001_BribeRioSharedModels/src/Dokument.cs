@@ -322,7 +322,7 @@ namespace BribeRio.SharedModels
         [Column("TrackingNumber")]
         public string TrackingNumber { get; set; } = string.Empty;
 
-        [Column("UserId")]
+        [Column("User_Id")]
         public Guid User_Id { get; set; }
 
         [Column("Ust")]
@@ -351,6 +351,9 @@ namespace BribeRio.SharedModels
 
         [Column("Zahlungsmethode")]
         public string Zahlungsmethode { get; set; } = string.Empty;
+
+        [Column("ZahlungStatus")]
+        public string? ZahlungStatus { get; set; }
 
         [Column("ZahlungszielInTagen")]
         public int ZahlungszielInTagen { get; set; }

@@ -129,7 +129,7 @@ namespace BribeRio.SharedModels
         [Column("UmsatzsteuerID")]
         public string UmsatzsteuerID { get; set; } = string.Empty;
 
-        [Column("User_Id")]
+        [Column("user_id")]
         public Guid User_Id { get; set; }
 
         [Column("Username")]

@@ -24,7 +24,7 @@ namespace BribeRio.SharedModels
         [Column("ArtikelNr")]
         public string? ArtikelNr { get; set; }
 
-        [Column("ArtikelTypString")]
+        [Column("ArtikelTyp")]
         public string? ArtikelTypString { get; set; }
 
         [Column("Barcode")]
@@ -243,7 +243,7 @@ namespace BribeRio.SharedModels
         [Column("UmsatzsteuerProzent")]
         public decimal UmsatzsteuerProzent { get; set; }
 
-        [Column("User_Id")]
+        [Column("user_id")]
         public Guid User_Id { get; set; }
 
         [Column("VariationDetails")]

@@ -161,7 +161,7 @@ namespace BribeRio.SharedModels
         [Column("created_at")]
         public DateTime? created_at { get => _created_at; set => SetField(ref _created_at, value); }
 
-        [Column("firmaId")]
+        [Column("firma_id")]
         public long firmaId { get => _firmaId; set => SetField(ref _firmaId, value); }
 
         [Column("user_id")]

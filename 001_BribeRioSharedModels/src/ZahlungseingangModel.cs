@@ -24,7 +24,7 @@ namespace BribeRio.SharedModels
         [Column("ErfasstVon")]
         public string? ErfasstVon { get; set; }
 
-        [Column("erstellt_am")]
+        [Column("erstelltAm")]
         public DateTime ErstelltAm { get; set; }
 
         [Column("external_reference_key")]
