@@ -69,6 +69,7 @@ namespace BribeRio.Database
             LagerFotos = new SupabaseLagerFotoRepository(this);
             LagerReservierungen = new SupabaseLagerReservierungRepository(this);
             Verbrauch = new VerbrauchsRepositorySupabase(this);
+            Abteilungen = (IAbteilungenRepository)Verbrauch;
             Bewertungen = new BewertungenRepository(this);
             Einstellungen = new EinstellungenRepositry(this);
             Roles = new FirmaRoleRepositorySupabase(Client);
@@ -279,12 +280,12 @@ namespace BribeRio.Database
         public SqlRepository.IChatRepository TeamChat { get; }
         public SqlRepository.IKontenplanRepository Kontenplan { get; }
         public Steuerberater.ISteuerberaterRepository Steuerberater { get; }
+        public IAbteilungenRepository Abteilungen { get; }
 
         // Ohne Supabase-Klasse und ohne Platzhalter im Code: bleiben null.
         public SqlRepository.IStatistikPositionRepository StatistikPosition { get; }
         public SqlRepository.IAnalyseKiAbfrageRepository AnalyseKiAbfragen { get; }
         public SqlRepository.IAnalyseKiSqlAbfrageRepository AnalyseKiSqlAbfragen { get; }
-        public IAbteilungenRepository Abteilungen { get; }
         public IBackupPlanRepository BackupPlan { get; }
         public IBeispieldatenProtokollRepository BeispieldatenProtokoll { get; }
         public SqlRepository.IBelegAnhangRepository BelegAnhaenge { get; }

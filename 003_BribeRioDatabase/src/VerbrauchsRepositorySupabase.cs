@@ -12,7 +12,7 @@ namespace BribeRio.Database
     /// <summary>
     /// Supabase-Implementierung für Material / Verbrauch
     /// </summary>
-    public class VerbrauchsRepositorySupabase : IVerbrauchsRepository
+    public class VerbrauchsRepositorySupabase : IVerbrauchsRepository, IAbteilungenRepository
     {
         /// <summary>
         /// Supplies the client, the session check and the current company for every call.
