@@ -1,0 +1,116 @@
+using BribeRio.Database;
+using BribeRio.SharedModels;
+using BribeRio.SharedModels.Ansichten;
+using BribeRio.SharedModels.Beleg;
+using BribeRio.SharedModels.Cms.Produktlisten;
+using BribeRio.SharedModels.Enums;
+using Xunit;
+using static BribeRio.Tests.Database.SupabaseDatenbank;
+
+namespace BribeRio.Tests.Database;
+
+/// <summary>
+/// The Supabase jobs whose main read and write need only tables of schema.sql: per job group one write through the
+/// repository that DatabaseSupabase holds, read back through the same repository.
+/// </summary>
+[Collection(SupabaseSammlung.Name)]
+public class SupabaseTabellenJobTests
+{
+    private static async Task<Dokument> RechnungAsync(DatabaseSupabase db, int nr) =>
+        await db.Dokumente.AddDokumentAsync(new Dokument
+        {
+            DokumentTyp = DokumentArt.Rechnung.ToString(), DokumentStatus = "Offen", Nr = nr, Datum = DateTime.Now, Brutto = 119m,
+        });
+
+    [Fact]
+    public async Task B2_Rolle_und_Sitzung_eines_Geraets()
+    {
+        var db = await AnmeldenAsync();
+        var firma = db.FirmenModel!.Id;
+        await db.Roles.AddRoleAsync(new FirmaRole { FirmaId = firma, Name = "Lager", PermissionsJson = "{}" });
+        Assert.Equal("Lager", Assert.Single(await db.Roles.GetRolesAsync(firma)).Name);
+
+        var sitzung = new UserSession { Firma_Id = firma, User_Id = db.CurrentBenutzerFirma!.User_Id, DeviceId = "PC-1", AppVersion = "1.0" };
+        await db.UserSessions.UpsertHeartbeatAsync(sitzung, true);
+        await db.UserSessions.UpsertHeartbeatAsync(new UserSession { Firma_Id = firma, User_Id = sitzung.User_Id, DeviceId = "PC-1", AppVersion = "1.1" }, false);
+        Assert.Equal("1.1", Assert.Single(await db.UserSessions.GetSessionsAsync()).AppVersion);
+    }
+
+    [Fact]
+    public async Task B3_Bankverbindung_Textbaustein_Kondition_Gestaltung_Ansicht_Abteilung()
+    {
+        var db = await AnmeldenAsync();
+        await db.FirmaBankverbindungen.AddAsync(new FirmaBankverbindung { IBAN = "DE02120300000000202051", Bank = "Testbank" });
+        Assert.Equal("Testbank", Assert.Single(await db.FirmaBankverbindungen.GetAllAsync()).Bank);
+
+        await db.TextBausteine.AddTextBausteinAsync(new DokumentBausteinModel { Name = "Rechnung", Title = "Standard", Einleitungstext = "Hallo" });
+        Assert.Equal("Hallo", Assert.Single(await db.TextBausteine.GetTextBausteineAsync()).Einleitungstext);
+
+        await db.BelegKonditionen.AnlegenAsync(new BelegKonditionsBaustein { DokumentArt = (int)DokumentArt.Angebot, Titel = "Skonto", Inhalt = "2 %", Aktiv = true });
+        Assert.Equal("Skonto", Assert.Single(await db.BelegKonditionen.LadeAlleAsync(DokumentArt.Angebot)).Titel);
+
+        var gestaltung = await db.BelegGestaltung.SchreibeAsync(BelegGestaltungBereiche.Gestaltung, "{\"farbe\":1}", 0, "Test");
+        Assert.Equal(BelegGestaltungSpeicherArt.Erfolg, gestaltung.Art);
+        var stand = await db.BelegGestaltung.LiesAlleAsync();
+        Assert.True(stand.Verfuegbar);
+        Assert.Equal(1, Assert.Single(stand.Zeilen).Version);
+
+        await db.ModulAnsichten.AddAsync(new ModulAnsicht { Modul = "Kunden", Name = "Offene", Freigabe = "privat", DefinitionJson = "{}" });
+        Assert.Equal("Offene", Assert.Single(await db.ModulAnsichten.GetAnsichtenAsync("Kunden")).Name);
+
+        await db.Abteilungen.InsertAbteilungAsync(new Abteilung { Name = "Werkstatt", Aktiv = true });
+        Assert.Equal("Werkstatt", Assert.Single(await db.Abteilungen.GetAbteilungenAsync()).Name);
+    }
+
+    [Fact]
+    public async Task B5_Produktbild_Kategorie_Produktliste()
+    {
+        var db = await AnmeldenAsync();
+        var firma = db.FirmenModel!.Id;
+        await db.ProduktBilder.AddAsync(new ProduktBild { ArtikelId = 7, BildName = "a.jpg", SortNr = 1 });
+        Assert.Equal("a.jpg", Assert.Single(await db.ProduktBilder.GetAllAsync()).BildName);
+
+        await db.ArtikelKategorien.UpsertAsync(new ArtikelKategorie { FirmaId = firma, Name = "Ersatzteile", IsActive = true });
+        Assert.Equal("Ersatzteile", Assert.Single(await db.ArtikelKategorien.GetAllAsync(firma)).Name);
+
+        await db.Produktlisten.LegeAnAsync(new ProduktlisteZeile { Id = Guid.NewGuid(), Name = "Neuheiten", EinstellungenJson = "{}" });
+        Assert.Equal("Neuheiten", Assert.Single(await db.Produktlisten.LiesListenAsync()).Name);
+    }
+
+    [Fact]
+    public async Task B6_Belegverknuepfung_und_Textstand()
+    {
+        var db = await AnmeldenAsync();
+        var firma = db.FirmenModel!.Id;
+        var angebot = await RechnungAsync(db, 1);
+        var rechnung = await RechnungAsync(db, 2);
+        await db.DokumentLinks.AddLinkAsync(firma, angebot.ID, rechnung.ID, "Folgebeleg");
+        await db.DokumentLinks.AddLinkAsync(firma, angebot.ID, rechnung.ID, "Folgebeleg");
+        var link = Assert.Single(await db.DokumentLinks.GetAllAsync(firma));
+        Assert.Equal(rechnung.ID, link.ToDokumentId);
+
+        await db.DokumentTextSnapshots.UpsertAsync(rechnung.ID, "Einleitung", "<p>a</p>");
+        await db.DokumentTextSnapshots.UpsertAsync(rechnung.ID, "Einleitung", "<p>b</p>");
+        Assert.Equal("<p>b</p>", Assert.Single(await db.DokumentTextSnapshots.GetAlleAsync()).ContentHtml);
+    }
+
+    [Fact]
+    public async Task B7_Automatisierung_Gutschriftbezug_Beleganforderung()
+    {
+        var db = await AnmeldenAsync();
+        var rechnung = await RechnungAsync(db, 3);
+        await db.DokumentAutomatisierungen.AddAutomatisierungAsync(new DokumentAutomatisierung
+        {
+            Titel = "Miete", QuelleDokumentId = rechnung.ID, StartAb = DateTime.Today, NaechsteFaelligkeit = DateTime.Today.AddMonths(1), Aktiv = true,
+        });
+        Assert.Equal("Miete", Assert.Single(await db.DokumentAutomatisierungen.GetAutomatisierungenAsync()).Titel);
+
+        await db.GutschriftBezuege.ErsetzenAsync(99, new[] { new GutschriftBezugZeile { RechnungId = rechnung.ID, Rechnungsnr = "R-3", Betrag = 10m } });
+        var bezug = await db.GutschriftBezuege.FuerGutschriftAsync(99);
+        Assert.True(bezug.Eingerichtet);
+        Assert.Equal(rechnung.ID, Assert.Single(bezug.Zeilen).RechnungId);
+
+        await db.BelegAnforderungen.AnlegenAsync(new BelegAnforderung { UmsatzId = 5, EntwurfSchluessel = "e-5", Empfaenger = "a@b.de", ZahlungDatum = DateTime.Today, ZahlungBetrag = 12m });
+        Assert.Equal(5, (await db.BelegAnforderungen.ZumEntwurfAsync("e-5"))!.UmsatzId);
+    }
+}
