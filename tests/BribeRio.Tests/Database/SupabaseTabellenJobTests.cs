@@ -4,6 +4,8 @@ using BribeRio.SharedModels.Ansichten;
 using BribeRio.SharedModels.Beleg;
 using BribeRio.SharedModels.Cms.Produktlisten;
 using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Versand;
+using BribeRio.SharedModels.Zahlungsarten;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -112,5 +114,82 @@ public class SupabaseTabellenJobTests
 
         await db.BelegAnforderungen.AnlegenAsync(new BelegAnforderung { UmsatzId = 5, EntwurfSchluessel = "e-5", Empfaenger = "a@b.de", ZahlungDatum = DateTime.Today, ZahlungBetrag = 12m });
         Assert.Equal(5, (await db.BelegAnforderungen.ZumEntwurfAsync("e-5"))!.UmsatzId);
+    }
+
+    [Fact]
+    public async Task B9_Zahlungsart_PayPal_und_Bank_QR()
+    {
+        var db = await AnmeldenAsync();
+        await db.Zahlungsarten.AnlegenAsync(new ZahlungsartZeile { Id = Guid.NewGuid(), Name = " Bar ", Eigen = true });
+        var arten = await db.Zahlungsarten.LadeAsync();
+        Assert.True(arten.Eingerichtet);
+        Assert.Equal("Bar", Assert.Single(arten.Zeilen).Name);
+
+        var konto = await db.PaypalKonten.AddKontoAsync(new PaypalKontoModel { Name = "Shop", InvoicerEmail = "pay@firma.de", Waehrung = "EUR" });
+        Assert.Equal("Shop", Assert.Single(await db.PaypalKonten.GetKontenAsync()).Name);
+        await db.PaypalInvoiceLinks.UpsertLinkAsync(new PaypalInvoiceLinkModel { RechnungNr = "R-1", PaypalKontoId = konto.Id, PaypalInvoiceId = "INV-1", Betrag = 5m });
+        Assert.Equal("INV-1", (await db.PaypalInvoiceLinks.GetLinkAsync("R-1", konto.Id)).PaypalInvoiceId);
+
+        await db.BankdatenQr.AddBankdatenAsync(new BankdatenQrModel { Name = "Firma", Iban = "DE02120300000000202051" });
+        Assert.Equal("Firma", Assert.Single(await db.BankdatenQr.GetBankdatenAsync()).Name);
+    }
+
+    [Fact]
+    public async Task B10_Bankabstimmung_und_Autopilot_Ablage()
+    {
+        var db = await AnmeldenAsync();
+        await db.Bankabstimmung.AddAbstimmungAsync(new BankAbstimmungModel { Kontoname = "Giro", Von = new DateTime(2026, 1, 1), Bis = new DateTime(2026, 1, 31), Endsaldo = 10m });
+        Assert.Equal("Giro", Assert.Single(await db.Bankabstimmung.GetAbstimmungenAsync()).Kontoname);
+
+        var firma = db.FirmenModel!.Id;
+        var benutzer = db.CurrentBenutzerFirma!.User_Id;
+        Assert.Equal(1L, await db.BankAutopilotAblage.SpeichernAsync(firma, benutzer, "regeln", "{\"a\":1}", 0, "Test"));
+        Assert.Equal(2L, await db.BankAutopilotAblage.SpeichernAsync(firma, benutzer, "regeln", "{\"a\":2}", 1, "Test"));
+        var ablage = await db.BankAutopilotAblage.LadenAsync(firma, benutzer, "regeln");
+        Assert.Equal("{\"a\":2}", ablage!.Inhalt);
+    }
+
+    [Fact]
+    public async Task B11_Eingangsrechnung_und_Vertrag()
+    {
+        var db = await AnmeldenAsync();
+        await db.RechnungeingangsBuch.AddBelegAsync(new BelegModel { ExterneRechnungsNr = "ER-1", Brutto = 50m, Rechnungsdatum = DateTime.Today, FaelligAm = DateTime.Today });
+        Assert.Equal("ER-1", Assert.Single(await db.RechnungeingangsBuch.GetEingangRechnungsAsync()).ExterneRechnungsNr);
+
+        await db.Vertraege.AnlegenAsync(new Vertrag { Bezeichnung = "Miete", Lieferant = "Vermieter", Betrag = 500m, IntervallMonate = 1, Beginn = DateTime.Today, ErsteFaelligkeit = DateTime.Today });
+        var stand = await db.Vertraege.LadenAsync();
+        Assert.True(stand.Eingerichtet);
+        Assert.Equal("Miete", Assert.Single(stand.Vertraege).Bezeichnung);
+    }
+
+    [Fact]
+    public async Task B12_Lieferant_und_Bestellung()
+    {
+        var db = await AnmeldenAsync();
+        var lieferant = await db.Lieferanten.AddLieferantAsync(new Lieferant { Name = "Grosshandel", IsAktiv = true });
+        Assert.Equal("Grosshandel", Assert.Single(await db.Lieferanten.GetLieferantenAsync()).Name);
+
+        await db.EinkaufBestellungen.AddBestellungAsync(new EinkaufBestellung { LieferantId = lieferant.Id!.Value, LieferantName = "Grosshandel", BestellNr = "B-1" },
+            new List<EinkaufBestellPosition> { new() { Bezeichnung = "Schrauben", Menge = 10m, EkPreisNetto = 1m } });
+        Assert.Equal("B-1", Assert.Single(await db.EinkaufBestellungen.GetBestellungenAsync()).BestellNr);
+    }
+
+    [Fact]
+    public async Task B13_Lagerort_und_Verbrauchsartikel()
+    {
+        var db = await AnmeldenAsync();
+        await db.Lager.InsertLagerort(new LagerOrt { FirmaId = db.FirmenModel!.Id, Name = "Halle 1", Aktiv = true });
+        Assert.Equal("Halle 1", Assert.Single(await db.Lager.GetLagerorte()).Name);
+
+        await db.Verbrauch.InsertArtikelAsync(new VerbrauchsArtikel { Name = "Handschuhe", Einheit = "Paar", Aktiv = true });
+        Assert.Equal("Handschuhe", Assert.Single(await db.Verbrauch.GetArtikelAsync()).Name);
+    }
+
+    [Fact]
+    public async Task B15_Sendung()
+    {
+        var db = await AnmeldenAsync();
+        await db.Versand.AddShipmentAsync(new Shipment { EmpfaengerName = "Erika Muster", EmpfaengerOrt = "Berlin" });
+        Assert.Equal("Berlin", Assert.Single(await db.Versand.GetShipmentsAsync()).EmpfaengerOrt);
     }
 }
