@@ -884,8 +884,8 @@ CREATE TABLE IF NOT EXISTS public."Email_Konten" (
   "sortierung" integer,
   "erstellt_am" timestamp,
   "geaendert_am" timestamp,
-  "anmeldung" integer,
-  "empfang_protokoll" integer,
+  "anmeldung" integer DEFAULT 0,
+  "empfang_protokoll" integer DEFAULT 0,
   "pop3_server_tage" integer
 );
 
@@ -4100,7 +4100,7 @@ CREATE TABLE IF NOT EXISTS public."oss_konfiguration" (
   "registrierungen_json" text,
   "schwellenstand_json" text,
   "niederlassungen_json" text,
-  "vier_augen_pflicht" boolean,
+  "vier_augen_pflicht" boolean DEFAULT false,
   "geaendert_am" timestamp,
   "geaendert_von" text
 );
