@@ -8,5 +8,8 @@ namespace BribeRio.SharedModels
     {
         [Column("user_id")]
         public Guid UserId { get; set; }
+
+        [Column("session_id")]
+        public string? SessionId { get; set; }
     }
 }

@@ -14,5 +14,17 @@ namespace BribeRio.SharedModels.Archive
 
         [Column("folder_path")]
         public string FolderPath { get; set; } = string.Empty;
+
+        [Column("file_name")]
+        public string FileName { get; set; } = string.Empty;
+
+        [Column("category")]
+        public string? Category { get; set; }
+
+        [Column("uploaded_by")]
+        public string? UploadedBy { get; set; }
+
+        [Column("uploaded_at")]
+        public DateTime UploadedAt { get; set; }
     }
 }

@@ -17,5 +17,11 @@ namespace BribeRio.SharedModels.Archive
 
         [Column("path")]
         public string Path { get; set; } = string.Empty;
+
+        [Column("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [Column("is_pinned")]
+        public bool IsPinned { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace BribeRio.SharedModels.Web
     [Table("SiteOrders")]
     public class SiteOrder : BaseModel
     {
-        [PrimaryKey("id", false)]
+        [PrimaryKey("id", true)]
         public Guid Id { get; set; }
     }
 }
