@@ -9,7 +9,7 @@ namespace BribeRio.SharedModels
         [Column("arbeitsgang_id")]
         public int ArbeitsgangId { get; set; }
 
-        [Column("ende")]
+        [Column("ende_zeit")]
         public DateTime Ende { get; set; }
 
         [Column("erstellt_am")]
@@ -27,7 +27,7 @@ namespace BribeRio.SharedModels
         [Column("reparatur_id")]
         public int ReparaturId { get; set; }
 
-        [Column("start")]
+        [Column("start_zeit")]
         public DateTime Start { get; set; }
     }
 }

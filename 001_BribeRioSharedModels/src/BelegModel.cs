@@ -19,7 +19,7 @@ namespace BribeRio.SharedModels
         [Column("AnlageSteuerdatenJson")]
         public string? AnlageSteuerdatenJson { get; set; }
 
-        [Column("Archiviert")]
+        [Column("archiviert")]
         public bool Archiviert { get; set; }
 
         [Column("belegnr")]
@@ -37,7 +37,7 @@ namespace BribeRio.SharedModels
         [Column("BetrieblicherAnteilProzent")]
         public decimal? BetrieblicherAnteilProzent { get; set; }
 
-        [Column("Bezahlt")]
+        [Column("bezahlt")]
         public bool Bezahlt { get; set; }
 
         [Column("BezahltBetrag")]
@@ -58,7 +58,7 @@ namespace BribeRio.SharedModels
         [JsonIgnore]
         public ObservableCollection<BelegEntryLine>? EntryLines { get; set; }
 
-        [Column("Erstelltdatum")]
+        [Column("erstelltdatum")]
         public DateTime Erstelltdatum { get; set; }
 
         [Column("EuerGesetzlicheFaelligkeit")]
@@ -94,10 +94,10 @@ namespace BribeRio.SharedModels
         [Column("FreigegebenVonName")]
         public string? FreigegebenVonName { get; set; }
 
-        [Column("Gegenkonto")]
+        [Column("gegenkonto")]
         public string? Gegenkonto { get; set; }
 
-        [Column("Geldkonto")]
+        [Column("geldkonto")]
         public string? Geldkonto { get; set; }
 
         [Column("GeprueftAm")]
@@ -139,7 +139,7 @@ namespace BribeRio.SharedModels
         [Column("KontierungQuelle")]
         public KontierungsHerkunft KontierungQuelle { get; set; }
 
-        [Column("Kostenstelle1")]
+        [Column("kostenstelle1")]
         public string? Kostenstelle1 { get; set; }
 
         [Column("LandName")]
@@ -151,7 +151,7 @@ namespace BribeRio.SharedModels
         [Column("LieferlandKey")]
         public string LieferlandKey { get; set; } = string.Empty;
 
-        [Column("Netto")]
+        [Column("netto")]
         public decimal Netto { get; set; }
 
         [Column("NutzungsdauerMonate")]
@@ -187,16 +187,16 @@ namespace BribeRio.SharedModels
         [Column("SteuerlicheAngabenNachweis")]
         public string? SteuerlicheAngabenNachweis { get; set; }
 
-        [Column("SteuersatzProzent")]
+        [Column("steuersatzprozent")]
         public decimal? SteuersatzProzent { get; set; }
 
         [Column("UserId")]
         public Guid UserId { get; set; }
 
-        [Column("Ust")]
+        [Column("ust")]
         public decimal Ust { get; set; }
 
-        [Column("UstIdNummer")]
+        [Column("ustIdNummer")]
         public string UstIdNummer { get; set; } = string.Empty;
 
         [Column("VorsteuerAbzugBetrieblichProzent")]
@@ -205,16 +205,16 @@ namespace BribeRio.SharedModels
         [Column("VorsteuerIstSonstigeLeistung")]
         public bool? VorsteuerIstSonstigeLeistung { get; set; }
 
-        [Column("Wirtschaftsgut")]
+        [Column("wirtschaftsgut")]
         public bool Wirtschaftsgut { get; set; }
 
-        [Column("Zahlungsart")]
+        [Column("ZahlungsArt")]
         public string? ZahlungsArt { get; set; }
 
         [Column("zahlungsdatum")]
         public DateTime? Zahlungsdatum { get; set; }
 
-        [Column("ZahlungsempfaengerLandKey")]
+        [Column("LandKey")]
         public string? ZahlungsempfaengerLandKey { get; set; }
 
         [Column("zahlungsempfaengerName")]

@@ -24,7 +24,7 @@ namespace BribeRio.SharedModels
         [Column("sent_at")]
         public DateTime SentAt { get; set; }
 
-        [Column("to")]
+        [Column("emailTo")]
         public string To { get; set; } = string.Empty;
 
         [Column("user_id")]
@@ -35,5 +35,11 @@ namespace BribeRio.SharedModels
 
         [Column("ZustellStatusAt")]
         public DateTime? ZustellStatusAt { get; set; }
+
+        [Column("message_id")]
+        public string? MessageId { get; set; }
+
+        [Column("provider_message_id")]
+        public string? ProviderMessageId { get; set; }
     }
 }

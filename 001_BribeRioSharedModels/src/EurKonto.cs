@@ -11,5 +11,8 @@ namespace BribeRio.SharedModels
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
+
+        [Column("Nummer")]
+        public string? Nummer { get; set; }
     }
 }

@@ -17,5 +17,8 @@ namespace BribeRio.SharedModels
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
+
+        [Column("sort_order")]
+        public int SortOrder { get; set; }
     }
 }

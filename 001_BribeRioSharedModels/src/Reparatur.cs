@@ -127,6 +127,9 @@ namespace BribeRio.SharedModels
         [Column("GeloeschtVon")]
         public string? GeloeschtVon { get; set; }
 
+        [Column("quelle_dokument_id")]
+        public int? QuelleDokumentId { get; set; }
+
         public static bool IstAbgeschlossenStatus(ReparaturStatus status)
             => status is ReparaturStatus.Erledigt or ReparaturStatus.Geschlossen or ReparaturStatus.Abgeschlossen
                 or ReparaturStatus.Abgerechnet or ReparaturStatus.Storniert;

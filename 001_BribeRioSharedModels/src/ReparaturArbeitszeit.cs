@@ -23,5 +23,8 @@ namespace BribeRio.SharedModels
 
         [Column("reparatur_id")]
         public int ReparaturId { get; set; }
+
+        [Column("taetigkeit")]
+        public string? Taetigkeit { get; set; }
     }
 }

@@ -11,5 +11,8 @@ namespace BribeRio.SharedModels
 
         [Column("User_Id")]
         public Guid User_Id { get; set; }
+
+        [Column("ImportDatum")]
+        public DateTime ImportDatum { get; set; }
     }
 }
