@@ -4961,30 +4961,6 @@ CREATE UNIQUE INDEX IF NOT EXISTS hr_pausen_offen ON public."HR_Pausen" ("firma_
 CREATE UNIQUE INDEX IF NOT EXISTS ux_lagerplatz_inventuren_aktiv ON public."lagerplatz_inventuren" ("firma_id", "lagerort_id") WHERE "status" NOT IN (2, 3);
 CREATE UNIQUE INDEX IF NOT EXISTS ux_inventur_kampagne_sitzungen_inventur ON public."inventur_kampagne_sitzungen" ("firma_id", "inventur_id");
 
--- SupabaseSteuerberaterRepository maps only the key and reads these columns from the raw rows (its Select lists).
-ALTER TABLE public."steuerberater_mandate"
-  ADD COLUMN IF NOT EXISTS "firma_id" integer,
-  ADD COLUMN IF NOT EXISTS "email" text,
-  ADD COLUMN IF NOT EXISTS "name" text,
-  ADD COLUMN IF NOT EXISTS "kanzlei" text,
-  ADD COLUMN IF NOT EXISTS "stand" text,
-  ADD COLUMN IF NOT EXISTS "freigabe_zahlungen" boolean,
-  ADD COLUMN IF NOT EXISTS "freigabe_bank" boolean,
-  ADD COLUMN IF NOT EXISTS "freigabe_auswertungen" boolean,
-  ADD COLUMN IF NOT EXISTS "freigabe_datev" boolean,
-  ADD COLUMN IF NOT EXISTS "eingeladen_am" timestamptz,
-  ADD COLUMN IF NOT EXISTS "einladung_laeuft_ab" timestamptz,
-  ADD COLUMN IF NOT EXISTS "angenommen_am" timestamptz,
-  ADD COLUMN IF NOT EXISTS "beendet_am" timestamptz,
-  ADD COLUMN IF NOT EXISTS "version" integer;
-ALTER TABLE public."steuerberater_ereignisse"
-  ADD COLUMN IF NOT EXISTS "firma_id" integer,
-  ADD COLUMN IF NOT EXISTS "mandat_id" bigint,
-  ADD COLUMN IF NOT EXISTS "art" text,
-  ADD COLUMN IF NOT EXISTS "akteur" uuid,
-  ADD COLUMN IF NOT EXISTS "zeitpunkt" timestamptz,
-  ADD COLUMN IF NOT EXISTS "details" jsonb;
-
 -- Dokumente, Kunden, Produkte and eingangbuch_Zahlungseingaenge (above) with the column names of the first commit's SQL
 -- and filters (Dokument, Kunde, Produkt, ZahlungseingangModel follow them); Produkte also with ProduktWebsite's Anzahl and
 -- preis_mit_marge, which the web product methods read.
