@@ -4941,6 +4941,67 @@ ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "ZahlungStatus" text;
 ALTER TABLE public."Produkte" ADD COLUMN IF NOT EXISTS "Anzahl" bigint, ADD COLUMN IF NOT EXISTS "preis_mit_marge" numeric;
 
 -- ======== Functions 1/5: documents, payments, payment ledger, document state, order completion ========
+-- Payment ledger (SupabaseZahlungsledgerSchreiber, SupabaseZahlungsledgerRepository; twin SqlZahlungsledger*): an old
+-- payment (eingangbuch_Zahlungseingaenge) is mirrored as one Vorgang with one Zuordnung. A change cancels the active
+-- Vorgang (status 3 = storniert) and writes a new one; a deletion (p_art 2) only cancels. Returns the new Vorgang id.
+CREATE OR REPLACE FUNCTION public.zahlungsledger_spiegel(p_firma_id integer, p_user_id uuid, p_alt_id integer,
+  p_art integer, p_plan jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
+DECLARE v_id bigint;
+BEGIN
+  UPDATE public."zahlungsvorgaenge" SET "status" = 3
+   WHERE "firma_id" = p_firma_id AND "alt_zahlung_id" = p_alt_id AND "status" <> 3;
+  IF p_art = 2 THEN RETURN NULL; END IF;
+  IF p_plan IS NULL OR p_plan = 'null' THEN
+    RAISE EXCEPTION 'keine Zuordnung: weder dokument_id noch eingangbuch_id gesetzt';
+  END IF;
+  INSERT INTO public."zahlungsvorgaenge" ("firma_id", "user_id", "buchungsdatum", "wertstellungsdatum", "betrag",
+    "waehrung", "geldkonto_id", "richtung", "verwendungszweck", "quelle", "status", "datums_guete", "alt_zahlung_id",
+    "erstellt_am")
+  VALUES (p_firma_id, (p_plan->>'user_id')::uuid, (p_plan->>'buchungsdatum')::timestamp,
+    (p_plan->>'wertstellungsdatum')::timestamp, (p_plan->>'betrag')::numeric, 'EUR', (p_plan->>'geldkonto_id')::integer,
+    (p_plan->>'richtung')::integer, p_plan->>'verwendungszweck', (p_plan->>'quelle')::integer,
+    (p_plan->>'status')::integer, (p_plan->>'datums_guete')::integer, p_alt_id, now() AT TIME ZONE 'UTC')
+  RETURNING "id" INTO v_id;
+  INSERT INTO public."zahlungszuordnungen" ("firma_id", "zahlungsvorgang_id", "dokument_id", "beleg_id", "betrag", "typ")
+  VALUES (p_firma_id, v_id, (p_plan->>'dokument_id')::integer, (p_plan->>'beleg_id')::integer,
+    (p_plan->>'betrag')::numeric, (p_plan->>'typ')::integer);
+  RETURN v_id;
+END $$;
+
+-- Drift between old payments and the ledger ({ids, zeilen, betrag}): ids are the mirrorable old payments without an
+-- active Vorgang and the old ids whose payment is gone while their Vorgang is still active.
+CREATE OR REPLACE FUNCTION public.zahlungsledger_unvollstaendig(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN jsonb_build_object(
+    'ids', (SELECT coalesce(jsonb_agg(u.id ORDER BY u.id), '[]') FROM (
+      SELECT z."id" FROM public."eingangbuch_Zahlungseingaenge" z
+       WHERE z."firma_id" = p_firma_id AND (coalesce(z."dokument_id", 0) > 0 OR coalesce(z."eingangbuch_id", 0) > 0)
+         AND NOT EXISTS (SELECT 1 FROM public."zahlungsvorgaenge" v
+                          WHERE v."firma_id" = p_firma_id AND v."alt_zahlung_id" = z."id" AND v."status" <> 3)
+      UNION
+      SELECT v."alt_zahlung_id" FROM public."zahlungsvorgaenge" v
+       WHERE v."firma_id" = p_firma_id AND v."alt_zahlung_id" IS NOT NULL AND v."status" <> 3
+         AND NOT EXISTS (SELECT 1 FROM public."eingangbuch_Zahlungseingaenge" z
+                          WHERE z."id" = v."alt_zahlung_id" AND z."firma_id" = p_firma_id)) u),
+    'zeilen',
+      (SELECT count(*) FROM public."eingangbuch_Zahlungseingaenge" WHERE "firma_id" = p_firma_id)
+    - (SELECT count(DISTINCT "alt_zahlung_id") FROM public."zahlungsvorgaenge"
+        WHERE "firma_id" = p_firma_id AND "alt_zahlung_id" IS NOT NULL AND "status" <> 3
+          AND "storniert_transaktion_id" IS NULL)
+    - (SELECT count(*) FROM public."zahlungsvorgaenge"
+        WHERE "firma_id" = p_firma_id AND "quelle" IN (90, 91, 92) AND "alt_zahlung_id" IS NULL),
+    'betrag',
+      (SELECT coalesce(sum("betrag"), 0) FROM public."eingangbuch_Zahlungseingaenge" WHERE "firma_id" = p_firma_id)
+    - (SELECT coalesce(sum("betrag"), 0) FROM public."zahlungsvorgaenge"
+        WHERE "firma_id" = p_firma_id AND "status" <> 3 AND "storniert_transaktion_id" IS NULL));
+END $$;
+
+-- The old payment row as stored, or null when it is gone.
+CREATE OR REPLACE FUNCTION public.zahlungsledger_altzahlung(p_firma_id integer, p_alt_id integer) RETURNS json
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT to_json(z) FROM public."eingangbuch_Zahlungseingaenge" z WHERE z."id" = p_alt_id AND z."firma_id" = p_firma_id);
+END $$;
 
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
 
