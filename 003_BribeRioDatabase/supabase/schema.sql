@@ -5003,6 +5003,225 @@ BEGIN
   RETURN (SELECT to_json(z) FROM public."eingangbuch_Zahlungseingaenge" z WHERE z."id" = p_alt_id AND z."firma_id" = p_firma_id);
 END $$;
 
+-- Document state (BelegZustandRepositorySupabase): sets the state columns of the document and writes one beleg_historie
+-- row carrying the request id; returns the document, and a repeated request id returns it without writing again.
+ALTER TABLE public."beleg_historie" ADD COLUMN IF NOT EXISTS "request_id" uuid;
+CREATE UNIQUE INDEX IF NOT EXISTS beleg_historie_request ON public."beleg_historie" ("firma_id", "request_id");
+
+CREATE OR REPLACE FUNCTION public.beleg_zustand_setzen(p_firma_id integer, p_beleg_id integer, p_beleg_typ text,
+  p_beleg_nummer text, p_request_id uuid, p_btalsalixungsstatus integer, p_lieferfortschritt integer,
+  p_abschlussart integer, p_storno_grund integer, p_storno_bemerkung text, p_status_vor_storno integer,
+  p_storniert_am_utc timestamp, p_storniert_von_benutzer_id uuid, p_storniert_von_name text, p_spiegel_status text,
+  p_storniert boolean, p_ereignis integer, p_feld text, p_alter_wert text, p_neuer_wert text, p_quelle text,
+  p_benutzer_id uuid, p_benutzer_name text, p_bemerkung text) RETURNS SETOF public."Dokumente" LANGUAGE plpgsql AS $$
+DECLARE h public."beleg_historie"; v_storniert boolean;
+BEGIN
+  SELECT * INTO h FROM public."beleg_historie" x WHERE x."firma_id" = p_firma_id AND x."request_id" = p_request_id;
+  IF FOUND THEN
+    IF h."beleg_typ" <> p_beleg_typ OR h."beleg_nummer" <> p_beleg_nummer THEN
+      RAISE EXCEPTION 'Idempotenz-Konflikt: die Vorgangskennung gehoert zu einem anderen Beleg.';
+    END IF;
+    RETURN QUERY SELECT * FROM public."Dokumente" d WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id;
+    RETURN;
+  END IF;
+  SELECT d."Storniert" INTO v_storniert FROM public."Dokumente" d
+   WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Der Beleg fehlt oder gehoert nicht zur aktiven Firma.';
+  END IF;
+  IF p_ereignis = 40 AND coalesce(v_storniert, false) THEN
+    RAISE EXCEPTION 'Der Beleg ist bereits storniert.';
+  END IF;
+  UPDATE public."Dokumente" d SET "AuftragBtalsalixungsstatus" = p_btalsalixungsstatus,
+    "AuftragAbschlussart" = p_abschlussart, "Storniert" = p_storniert, "StornoBemerkung" = p_storno_bemerkung,
+    "StorniertAmUtc" = p_storniert_am_utc, "DokumentStatus" = coalesce(nullif(p_spiegel_status, ''), d."DokumentStatus")
+   WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id;
+  INSERT INTO public."beleg_historie" ("firma_id", "beleg_typ", "beleg_nummer", "ereignis", "feld", "alter_wert",
+    "neuer_wert", "bemerkung", "grund", "benutzer_id", "benutzer_name", "quelle", "erstellt_am_utc", "request_id")
+  VALUES (p_firma_id, p_beleg_typ, p_beleg_nummer, p_ereignis, p_feld, p_alter_wert, p_neuer_wert, p_bemerkung,
+    p_storno_grund, p_benutzer_id, p_benutzer_name, p_quelle, now() AT TIME ZONE 'UTC', p_request_id);
+  RETURN QUERY SELECT * FROM public."Dokumente" d WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id;
+END $$;
+
+-- Documents and payments (SupabaseDokumentZahlungsAtomik; twin SqlDokumentZahlungsAtomik). The protected state of a
+-- set of documents: every link of the company, the documents reachable over links in either direction, their payments
+-- (by dokument_id or by a positive BelegId) and a version over all of them.
+CREATE OR REPLACE FUNCTION public.dokument_zahlungsstand(p_firma_id integer, p_dokument_ids integer[]) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE v_links json; v_dokumente json; v_zahlungen json;
+BEGIN
+  SELECT coalesce(json_agg(l ORDER BY l."id"), '[]') INTO v_links FROM public."dokument_links" l
+   WHERE l."firma_id" = p_firma_id;
+  WITH RECURSIVE ids(id) AS (
+    SELECT unnest(p_dokument_ids)
+    UNION
+    SELECT CASE WHEN l."from_dokument_id" = i.id THEN l."to_dokument_id" ELSE l."from_dokument_id" END
+      FROM ids i JOIN public."dokument_links" l ON l."firma_id" = p_firma_id
+       AND (l."from_dokument_id" = i.id OR l."to_dokument_id" = i.id))
+  SELECT coalesce(json_agg(d ORDER BY d."id"), '[]') INTO v_dokumente FROM public."Dokumente" d
+   WHERE d."firma_id" = p_firma_id AND d."id" IN (SELECT id FROM ids);
+  SELECT coalesce(json_agg(z ORDER BY z."id"), '[]') INTO v_zahlungen FROM public."eingangbuch_Zahlungseingaenge" z
+   WHERE z."firma_id" = p_firma_id
+     AND (z."dokument_id" IN (SELECT (e->>'id')::integer FROM json_array_elements(v_dokumente) e)
+       OR z."eingangbuch_id" IN (SELECT (e->>'BelegId')::integer FROM json_array_elements(v_dokumente) e
+                                  WHERE (e->>'BelegId')::integer > 0));
+  RETURN jsonb_build_object('version', md5(json_build_array(v_links, v_dokumente, v_zahlungen)::text),
+    'dokumente', v_dokumente, 'zahlungen', v_zahlungen, 'links', v_links);
+END $$;
+
+-- Books payment mutations (art 0 Anlage, 1 Aenderung, 2 Loeschung) with their ledger mirror and saves the documents sent
+-- along, all against the state of p_version; a stale version answers {konflikt: true} and writes nothing.
+CREATE OR REPLACE FUNCTION public.dokument_zahlungsbuchung(p_firma_id integer, p_user_id uuid, p_dokument_ids integer[],
+  p_version text, p_mutationen jsonb, p_dokumente jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_stand jsonb; v_docs integer[]; v_belege integer[]; m jsonb; e jsonb; v_art integer; v_gebucht jsonb := '[]';
+  z public."eingangbuch_Zahlungseingaenge"; d public."Dokumente";
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  v_stand := public.dokument_zahlungsstand(p_firma_id, p_dokument_ids);
+  IF v_stand->>'version' IS DISTINCT FROM p_version THEN RETURN jsonb_build_object('konflikt', true); END IF;
+  SELECT array_agg((x->>'id')::integer), coalesce(array_agg((x->>'BelegId')::integer)
+           FILTER (WHERE (x->>'BelegId')::integer > 0), '{}')
+    INTO v_docs, v_belege FROM jsonb_array_elements(v_stand->'dokumente') x;
+  FOR m IN SELECT * FROM jsonb_array_elements(p_mutationen) LOOP
+    v_art := (m->>'art')::integer;
+    IF v_art = 0 THEN
+      z := jsonb_populate_record(NULL::public."eingangbuch_Zahlungseingaenge", m->'zahlung');
+      z."id" := nextval(pg_get_serial_sequence('public."eingangbuch_Zahlungseingaenge"', 'id'));
+    ELSE
+      -- Changes and deletions only for payments of the protected state.
+      IF NOT (v_stand->'zahlungen') @> jsonb_build_array(jsonb_build_object('id', (m->'zahlung'->>'id')::integer)) THEN
+        RAISE EXCEPTION 'Zahlung ist nicht im geschützten Stand.';
+      END IF;
+      z := (SELECT jsonb_populate_record(x, m->'zahlung') FROM public."eingangbuch_Zahlungseingaenge" x
+             WHERE x."id" = (m->'zahlung'->>'id')::integer AND x."firma_id" = p_firma_id);
+      DELETE FROM public."eingangbuch_Zahlungseingaenge" x WHERE x."id" = z."id" AND x."firma_id" = p_firma_id;
+    END IF;
+    IF z."dokument_id" IS NULL OR NOT z."dokument_id" = ANY (v_docs)
+       OR (coalesce(z."eingangbuch_id", 0) > 0 AND NOT z."eingangbuch_id" = ANY (v_belege)) THEN
+      RAISE EXCEPTION 'Zahlung liegt außerhalb des geschützten Belegstands.';
+    END IF;
+    IF v_art <> 2 THEN
+      z."firma_id" := p_firma_id;
+      INSERT INTO public."eingangbuch_Zahlungseingaenge" SELECT z.*;
+      v_gebucht := v_gebucht || jsonb_build_array(to_jsonb(z));
+    END IF;
+    PERFORM public.zahlungsledger_spiegel(p_firma_id, p_user_id, z."id", v_art, nullif(m->'ledger', 'null'));
+  END LOOP;
+  FOR e IN SELECT * FROM jsonb_array_elements(p_dokumente) LOOP
+    d := (SELECT jsonb_populate_record(x, e) FROM public."Dokumente" x
+           WHERE x."id" = (e->>'id')::integer AND x."firma_id" = p_firma_id AND x."id" = ANY (v_docs));
+    IF d."id" IS NULL OR (e->>'firma_id')::integer IS DISTINCT FROM p_firma_id THEN
+      RAISE EXCEPTION 'Beleg liegt außerhalb des geschützten Stands.';
+    END IF;
+    DELETE FROM public."Dokumente" x WHERE x."id" = d."id" AND x."firma_id" = p_firma_id;
+    INSERT INTO public."Dokumente" SELECT d.*;
+  END LOOP;
+  RETURN jsonb_build_object('konflikt', false, 'zahlungen', v_gebucht);
+END $$;
+
+-- Creates a follow-up document of p_quelle_id against the state of p_version ({konflikt: true} when stale), links it to
+-- its source and, with a plan, writes the source's AbschlagsPlan with the new id in place of the -1 marker. The
+-- operation id makes a repeat return the stored document; the same id with other content is refused.
+ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "AbschlagsPlan" jsonb;
+CREATE TABLE IF NOT EXISTS public."dokument_anlage_operationen" (
+  "firma_id" integer NOT NULL,
+  "operation_id" uuid NOT NULL,
+  "user_id" uuid NOT NULL,
+  "dokument_id" integer NOT NULL,
+  "payload_hash" text NOT NULL,
+  PRIMARY KEY ("firma_id", "operation_id", "user_id")
+);
+
+CREATE OR REPLACE FUNCTION public.dokument_abschluss_buchen(p_firma_id integer, p_user_id uuid,
+  p_dokument_ids integer[], p_version text, p_dokument jsonb, p_quelle_id integer, p_link_typ text, p_operation uuid,
+  p_plan jsonb, p_erwarteter_plan jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_hash text := md5(jsonb_build_array(p_dokument - 'AngelegtAm' - 'Aenderungsdatum', p_quelle_id, p_link_typ,
+    p_plan, p_erwarteter_plan)::text);
+  o public."dokument_anlage_operationen"; v_stand jsonb; d public."Dokumente";
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT * INTO o FROM public."dokument_anlage_operationen" x
+   WHERE x."firma_id" = p_firma_id AND x."operation_id" = p_operation AND x."user_id" = p_user_id;
+  IF FOUND THEN
+    IF o."payload_hash" <> v_hash THEN
+      RAISE EXCEPTION 'Die Speicheroperation wurde für einen anderen Beleg verwendet.';
+    END IF;
+    RETURN jsonb_build_object('konflikt', false, 'dokument',
+      (SELECT to_jsonb(x) FROM public."Dokumente" x WHERE x."id" = o."dokument_id" AND x."firma_id" = p_firma_id));
+  END IF;
+  v_stand := public.dokument_zahlungsstand(p_firma_id, p_dokument_ids);
+  IF v_stand->>'version' IS DISTINCT FROM p_version THEN RETURN jsonb_build_object('konflikt', true); END IF;
+  IF NOT (v_stand->'dokumente') @> jsonb_build_array(jsonb_build_object('id', p_quelle_id)) THEN
+    RAISE EXCEPTION 'Quelle liegt außerhalb des geschützten Stands.';
+  END IF;
+  IF p_plan IS NOT NULL AND (SELECT coalesce(x."AbschlagsPlan", 'null') FROM public."Dokumente" x
+       WHERE x."id" = p_quelle_id AND x."firma_id" = p_firma_id) IS DISTINCT FROM coalesce(p_erwarteter_plan, 'null') THEN
+    RAISE EXCEPTION 'Der Abschlagsplan wurde seit dem Laden geändert. Bitte neu laden.';
+  END IF;
+  d := jsonb_populate_record(NULL::public."Dokumente", p_dokument);
+  d."id" := nextval(pg_get_serial_sequence('public."Dokumente"', 'id'));
+  d."firma_id" := p_firma_id;
+  INSERT INTO public."Dokumente" SELECT d.*;
+  INSERT INTO public."dokument_links" ("firma_id", "from_dokument_id", "to_dokument_id", "link_type", "created_at",
+    "created_by_user_id") VALUES (p_firma_id, d."id", p_quelle_id, p_link_typ, now() AT TIME ZONE 'UTC', p_user_id);
+  IF p_plan IS NOT NULL THEN
+    UPDATE public."Dokumente" x SET "AbschlagsPlan" = regexp_replace(p_plan::text,
+        '("ErzeugteRechnungDokumentId": )-1([,}])', '\1' || d."id" || '\2', 'g')::jsonb
+     WHERE x."id" = p_quelle_id AND x."firma_id" = p_firma_id;
+  END IF;
+  INSERT INTO public."dokument_anlage_operationen" VALUES (p_firma_id, p_operation, p_user_id, d."id", v_hash);
+  RETURN jsonb_build_object('konflikt', false, 'dokument', to_jsonb(d));
+END $$;
+
+-- Bulk change of one document from the document list (SupabaseDokumentListenPatchRepository; twin
+-- SqlDokumentListenPatchRepository): status, delivered, sent and remark, each only with its _aendern flag. A repeated
+-- request id returns the document without changing it again.
+ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "Geliefert" boolean;
+ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "DokumentGesendet" boolean;
+CREATE TABLE IF NOT EXISTS public."dokument_listen_patch_anfragen" (
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "dokument_id" integer NOT NULL,
+  PRIMARY KEY ("firma_id", "request_id")
+);
+
+CREATE OR REPLACE FUNCTION public.dokument_listen_patch(p_firma_id integer, p_dokument_id integer,
+  p_erwarteter_typ text, p_request_id uuid, p_patch jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE d public."Dokumente"; v_status boolean := (p_patch->>'status_aendern')::boolean;
+  v_bemerkung boolean := (p_patch->>'bemerkung_aendern')::boolean;
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM public."dokument_listen_patch_anfragen" a
+                  WHERE a."firma_id" = p_firma_id AND a."request_id" = p_request_id) THEN
+    SELECT * INTO d FROM public."Dokumente" x WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id FOR UPDATE;
+    IF NOT FOUND THEN RAISE EXCEPTION 'Beleg ist nicht mehr vorhanden.'; END IF;
+    IF coalesce(d."Storniert", false) OR d."DokumentTyp" IS DISTINCT FROM p_erwarteter_typ THEN
+      RAISE EXCEPTION 'Beleg wurde inzwischen storniert oder hat seine Art geändert. Bitte neu laden.';
+    END IF;
+    -- An offer leaving the loss statuses loses its loss reason (0) and remark (''); NULL columns stay NULL.
+    UPDATE public."Dokumente" x SET "Aenderungsdatum" = localtimestamp,
+      "DokumentStatus" = CASE WHEN v_status THEN p_patch->>'status' ELSE x."DokumentStatus" END,
+      "AngebotVerlustgrund" = CASE WHEN v_status AND x."AngebotVerlustgrund" IS NOT NULL
+        AND replace(btrim(x."DokumentTyp"), ' ', '') ILIKE 'Angebot'
+        AND lower(btrim(p_patch->>'status')) NOT IN ('abgelehnt', 'ohne auftrag', 'abgelaufen')
+        THEN 0 ELSE x."AngebotVerlustgrund" END,
+      "AngebotVerlustBemerkung" = CASE WHEN v_status AND x."AngebotVerlustBemerkung" IS NOT NULL
+        AND replace(btrim(x."DokumentTyp"), ' ', '') ILIKE 'Angebot'
+        AND lower(btrim(p_patch->>'status')) NOT IN ('abgelehnt', 'ohne auftrag', 'abgelaufen')
+        THEN '' ELSE x."AngebotVerlustBemerkung" END,
+      "Geliefert" = CASE WHEN (p_patch->>'geliefert_aendern')::boolean THEN (p_patch->>'geliefert')::boolean
+        ELSE x."Geliefert" END,
+      "DokumentGesendet" = CASE WHEN (p_patch->>'gesendet_aendern')::boolean THEN (p_patch->>'gesendet')::boolean
+        ELSE x."DokumentGesendet" END,
+      -- Appending puts CR LF between an existing remark and the new text; a blank remark is replaced.
+      "Bemerkung" = CASE WHEN NOT v_bemerkung THEN x."Bemerkung"
+        WHEN (p_patch->>'bemerkung_ersetzen')::boolean OR nullif(btrim(x."Bemerkung"), '') IS NULL
+        THEN p_patch->>'bemerkung' ELSE x."Bemerkung" || E'\r\n' || (p_patch->>'bemerkung') END
+     WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id;
+    INSERT INTO public."dokument_listen_patch_anfragen" VALUES (p_firma_id, p_request_id, p_dokument_id);
+  END IF;
+  RETURN (SELECT to_jsonb(x) FROM public."Dokumente" x WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id);
+END $$;
+
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
 
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========

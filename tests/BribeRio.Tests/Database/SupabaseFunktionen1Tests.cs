@@ -54,4 +54,93 @@ public class SupabaseFunktionen1Tests
         await db.Dokumente.DeleteDokumentZahlungseingangAsync(ohneSpiegel.Id);
         Assert.Equal(PaymentTransactionStatus.Storniert, Assert.Single(await VorgaengeAsync(db, ohneSpiegel.Id)).Status);
     }
+
+    [Fact]
+    public async Task Zahlung_und_Folgebeleg_werden_nur_auf_dem_geladenen_Stand_gebucht()
+    {
+        var db = await AnmeldenAsync();
+        var firma = db.FirmenModel!.Id;
+        var quelle = await db.Dokumente.AddDokumentAsync(Beleg("Auftrag"));
+        var atomik = (IDokumentAnlageAtomik)DokumentZahlungsAtomikWahl.Fuer(db)!;
+
+        var stand = await atomik.LadeAsync(firma, new[] { quelle.ID });
+        var zahlung = new ZahlungseingangModel { DokumentId = quelle.ID, Betrag = 50m, Zahlungsdatum = DateTime.Today };
+        Assert.True(await atomik.VersucheBuchenAsync(stand, Benutzer(db), new[] { new ZahlungsMutation(ZahlungsAenderung.Anlage, zahlung) }));
+        Assert.True(zahlung.Id > 0);
+        Assert.Single(await VorgaengeAsync(db, zahlung.Id));
+        // The state changed with the booking: the old version is refused.
+        Assert.False(await atomik.VersucheBuchenAsync(stand, Benutzer(db),
+            new[] { new ZahlungsMutation(ZahlungsAenderung.Anlage, new ZahlungseingangModel { DokumentId = quelle.ID, Betrag = 1m }) }));
+
+        stand = await atomik.LadeAsync(firma, new[] { quelle.ID });
+        Assert.Equal(50m, Assert.Single(stand.Zahlungen).Betrag);
+        var operation = Guid.NewGuid();
+        var rechnung = Beleg();
+        var neu = await atomik.VersucheAnlegenAsync(stand, Benutzer(db), rechnung, quelle.ID, "Rechnung", operation);
+        Assert.Equal(quelle.ID, neu!.ReferenzDokumentID);
+        Assert.Equal(firma, neu.FirmaID);
+        // A repeat of the operation returns the stored document; a new one on the old state is refused.
+        Assert.Equal(neu.ID, (await atomik.VersucheAnlegenAsync(stand, Benutzer(db), rechnung, quelle.ID, "Rechnung", operation))!.ID);
+        Assert.Null(await atomik.VersucheAnlegenAsync(stand, Benutzer(db), rechnung, quelle.ID, "Rechnung", Guid.NewGuid()));
+
+        var danach = await atomik.LadeAsync(firma, new[] { quelle.ID });
+        Assert.Equal(new[] { quelle.ID, neu.ID }, danach.Dokumente.Select(d => d.ID));
+        Assert.Equal("Rechnung", Assert.Single(danach.Links).LinkType);
+        zahlung.Betrag = 60m;
+        Assert.True(await atomik.VersucheBuchenAsync(danach, Benutzer(db), new[] { new ZahlungsMutation(ZahlungsAenderung.Aenderung, zahlung) }));
+        Assert.Equal(60m, Assert.Single(await db.Dokumente.GetDokumentZahlungseingaengeByDokumentIdAsync(quelle.ID)).Betrag);
+
+        // The source's plan gets the new id in place of the -1 marker; a plan other than the expected one is refused.
+        const string plan = "{\"ErzeugteRechnungDokumentId\":-1}";
+        var abschlag = await atomik.VersucheAnlegenAsync(await atomik.LadeAsync(firma, new[] { quelle.ID }), Benutzer(db),
+            rechnung, quelle.ID, "Abschlag", Guid.NewGuid(), plan, "null");
+        stand = await atomik.LadeAsync(firma, new[] { quelle.ID });
+        var ex = await Assert.ThrowsAsync<PostgrestException>(() =>
+            atomik.VersucheAnlegenAsync(stand, Benutzer(db), rechnung, quelle.ID, "Abschlag", Guid.NewGuid(), plan, plan));
+        Assert.Contains("Abschlagsplan", ex.Message);
+        Assert.NotNull(await atomik.VersucheAnlegenAsync(stand, Benutzer(db), rechnung, quelle.ID, "Abschlag", Guid.NewGuid(),
+            plan, $"{{\"ErzeugteRechnungDokumentId\":{abschlag!.ID}}}"));
+    }
+
+    [Fact]
+    public async Task Belegzustand_wird_je_Vorgang_einmal_gesetzt_und_ein_zweiter_Storno_abgewiesen()
+    {
+        var db = await AnmeldenAsync();
+        var dok = await db.Dokumente.AddDokumentAsync(Beleg("Auftrag"));
+        var storno = new BelegZustandRequest(dok.ID, "Auftrag", "A-1", AuftragBtalsalixungsstatus.Offen, null, null,
+            AuftragStornoGrund.LieferungNichtMoeglich, "Kunde sagt ab", null, DateTime.UtcNow, null, "Anna", "Storniert", true);
+        var mutation = new BelegMutationskontext(0, Guid.NewGuid(), BelegHistorieEreignis.Storniert, "Storniert", "false", "true",
+            "Test", null, "Anna");
+
+        var gesetzt = await db.BelegZustand.SetzeZustandAsync(storno, mutation);
+        Assert.True(gesetzt!.Storniert);
+        Assert.Equal("Kunde sagt ab", gesetzt.StornoBemerkung);
+        Assert.Equal(dok.ID, (await db.BelegZustand.SetzeZustandAsync(storno, mutation))!.ID);
+        var eintrag = Assert.Single(await db.BelegZustand.LadeHistorieAsync("Auftrag", "A-1"));
+        Assert.Equal(AuftragStornoGrund.LieferungNichtMoeglich, eintrag.Grund);
+
+        await Assert.ThrowsAsync<BelegZustandConflictException>(() =>
+            db.BelegZustand.SetzeZustandAsync(storno, mutation with { RequestId = Guid.NewGuid() }));
+        await Assert.ThrowsAsync<BelegZustandConflictException>(() =>
+            db.BelegZustand.SetzeZustandAsync(storno with { BelegId = dok.ID + 1000 }, mutation with { RequestId = Guid.NewGuid() }));
+    }
+
+    [Fact]
+    public async Task Listenpatch_haengt_die_Bemerkung_an_und_weist_eine_geaenderte_Belegart_ab()
+    {
+        var db = await AnmeldenAsync();
+        var dok = await db.Dokumente.AddDokumentAsync(Beleg());
+        var patch = new DokumentListenPatch
+        {
+            FirmaId = db.FirmenModel!.Id, DokumentId = dok.ID, ErwarteterTyp = "Rechnung",
+            StatusAendern = true, Status = "Bezahlt", BemerkungAendern = true, Bemerkung = "neu",
+        };
+        var gespeichert = await DokumentListenPatchRepository.Fuer(db).AnwendenAsync(patch);
+        Assert.Equal("Bezahlt", gespeichert.DokumentStatus);
+        Assert.Equal("alt\r\nneu", gespeichert.Bemerkung);
+
+        var ex = await Assert.ThrowsAsync<PostgrestException>(() =>
+            DokumentListenPatchRepository.Fuer(db).AnwendenAsync(patch with { ErwarteterTyp = "Angebot" }));
+        Assert.Contains("Bitte neu laden", ex.Message);
+    }
 }
