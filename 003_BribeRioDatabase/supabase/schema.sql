@@ -5222,6 +5222,192 @@ BEGIN
   RETURN (SELECT to_jsonb(x) FROM public."Dokumente" x WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id);
 END $$;
 
+-- Order completion (AuftragsabschlussRepositorySupabase; twin SqlAuftragsabschlussRepository). Every write is recorded
+-- per request id with its payload hash: a repeat returns the record, the same id with another hash is refused.
+CREATE TABLE IF NOT EXISTS public."auftragsabschluss_operationen" (
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "payload_hash" text NOT NULL,
+  "operation_typ" integer NOT NULL,
+  "auftragsabschluss_id" integer NOT NULL,
+  "mitarbeiter_id" integer,
+  "btalsalixer_name" text,
+  "status_wert" integer,
+  PRIMARY KEY ("firma_id", "request_id")
+);
+
+-- The newest record of each repair job, filtered and paged.
+CREATE OR REPLACE FUNCTION public.auftragsabschluss_liste(p_firma_id integer, p_status integer,
+  p_abrechnungsstatus integer, p_versandstatus integer, p_von_utc timestamp, p_bis_utc timestamp, p_suchtext text,
+  p_offset integer, p_limit integer) RETURNS SETOF public."auftragsabschluesse" LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN QUERY SELECT a.* FROM (SELECT DISTINCT ON (x."reparatur_id") x.* FROM public."auftragsabschluesse" x
+      WHERE x."firma_id" = p_firma_id ORDER BY x."reparatur_id", x."generation" DESC, x."id" DESC) a
+   WHERE (p_status IS NULL OR a."status" = p_status)
+     AND (p_abrechnungsstatus IS NULL OR a."abrechnungsstatus" = p_abrechnungsstatus)
+     AND (p_versandstatus IS NULL OR a."versandstatus" = p_versandstatus)
+     AND (p_von_utc IS NULL OR a."freigegeben_am_utc" >= p_von_utc)
+     AND (p_bis_utc IS NULL OR a."freigegeben_am_utc" <= p_bis_utc)
+     AND (coalesce(p_suchtext, '') = '' OR a."auftragsnummer" ILIKE '%' || p_suchtext || '%'
+       OR a."auftragsart" ILIKE '%' || p_suchtext || '%' OR a."kunde_name" ILIKE '%' || p_suchtext || '%'
+       OR a."objekt_name" ILIKE '%' || p_suchtext || '%' OR a."mangelbericht_nummer" ILIKE '%' || p_suchtext || '%'
+       OR a."laufkarten_nummer" ILIKE '%' || p_suchtext || '%')
+   ORDER BY a."freigegeben_am_utc" DESC, a."id" DESC OFFSET p_offset LIMIT p_limit;
+END $$;
+
+-- Approval: a new generation of the repair job's record (status 30 = Freigegeben) with its work times and materials.
+CREATE OR REPLACE FUNCTION public.auftragsabschluss_freigeben(p_firma_id integer, p_request_id uuid,
+  p_payload_hash text, p_reparatur_id integer, p_quellen_hash text, p_kopf jsonb, p_arbeitszeiten jsonb,
+  p_materialien jsonb, p_erstellt_von_mitarbeiter_id integer) RETURNS SETOF public."auftragsabschluesse"
+LANGUAGE plpgsql AS $$
+DECLARE o public."auftragsabschluss_operationen"; v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT * INTO o FROM public."auftragsabschluss_operationen" x
+   WHERE x."firma_id" = p_firma_id AND x."request_id" = p_request_id;
+  IF FOUND THEN
+    IF o."payload_hash" <> p_payload_hash THEN
+      RAISE EXCEPTION 'Request-ID wurde bereits mit anderem Inhalt verwendet.';
+    END IF;
+    v_id := o."auftragsabschluss_id";
+  ELSE
+    INSERT INTO public."auftragsabschluesse" ("firma_id", "reparatur_id", "generation", "status", "abrechnungsstatus",
+      "versandstatus", "auftragsnummer", "auftragsart", "kunde_name", "objekt_name", "arbeitsbericht_id",
+      "mangelbericht_nummer", "mangelbericht_snapshot_json", "laufkarte_id", "laufkarten_nummer",
+      "durchgefuehrte_arbeiten", "freigegeben_am_utc", "freigegeben_von_mitarbeiter_id", "freigegeben_von_name",
+      "quellen_hash", "arbeitsminuten", "arbeitskosten", "materialkosten", "materialkosten_vollstaendig",
+      "geaendert_am_utc")
+    SELECT p_firma_id, p_reparatur_id, coalesce(max(x."generation"), 0) + 1, 30, (p_kopf->>'abrechnungsstatus')::integer,
+      (p_kopf->>'versandstatus')::integer, p_kopf->>'auftragsnummer', p_kopf->>'auftragsart', p_kopf->>'kunde_name',
+      p_kopf->>'objekt_name', (p_kopf->>'arbeitsbericht_id')::integer, p_kopf->>'mangelbericht_nummer',
+      coalesce(p_kopf->'mangelbericht_snapshot', '{}')::text, (p_kopf->>'laufkarte_id')::integer,
+      p_kopf->>'laufkarten_nummer', p_kopf->>'durchgefuehrte_arbeiten', now() AT TIME ZONE 'UTC',
+      p_erstellt_von_mitarbeiter_id, p_kopf->>'freigegeben_von_name', p_quellen_hash,
+      (p_kopf->>'arbeitsminuten')::integer, (p_kopf->>'arbeitskosten')::numeric, (p_kopf->>'materialkosten')::numeric,
+      (p_kopf->>'materialkosten_vollstaendig')::boolean, now() AT TIME ZONE 'UTC'
+      FROM public."auftragsabschluesse" x WHERE x."firma_id" = p_firma_id AND x."reparatur_id" = p_reparatur_id
+    RETURNING "id" INTO v_id;
+    INSERT INTO public."auftragsabschluss_arbeitszeiten" ("firma_id", "auftragsabschluss_id", "quell_arbeitszeit_id",
+      "quelltyp", "mitarbeiter_id", "mitarbeiter_name", "taetigkeit", "start_utc", "ende_utc", "dauer_minuten",
+      "dauer_stunden", "abrechenbar", "kostensatz_stunde", "verrechnungssatz_stunde", "arbeitskosten")
+    SELECT p_firma_id, v_id, z.* FROM jsonb_to_recordset(coalesce(p_arbeitszeiten, '[]')) z("quell_arbeitszeit_id" integer,
+      "quelltyp" text, "mitarbeiter_id" integer, "mitarbeiter_name" text, "taetigkeit" text, "start_utc" timestamp,
+      "ende_utc" timestamp, "dauer_minuten" integer, "dauer_stunden" numeric, "abrechenbar" boolean,
+      "kostensatz_stunde" numeric, "verrechnungssatz_stunde" numeric, "arbeitskosten" numeric);
+    INSERT INTO public."auftragsabschluss_materialien" ("firma_id", "auftragsabschluss_id", "quell_material_id",
+      "produkt_id", "artikelnummer", "bezeichnung", "menge", "einheit", "abrechenbar", "ek_preis", "vk_preis")
+    SELECT p_firma_id, v_id, m.* FROM jsonb_to_recordset(coalesce(p_materialien, '[]')) m("quell_material_id" integer,
+      "produkt_id" integer, "artikelnummer" text, "bezeichnung" text, "menge" numeric, "einheit" text,
+      "abrechenbar" boolean, "ek_preis" numeric, "vk_preis" numeric);
+    INSERT INTO public."auftragsabschluss_operationen" ("firma_id", "request_id", "payload_hash", "operation_typ",
+      "auftragsabschluss_id", "mitarbeiter_id") VALUES (p_firma_id, p_request_id, p_payload_hash, 10, v_id,
+      p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."auftragsabschluesse" a WHERE a."firma_id" = p_firma_id AND a."id" = v_id;
+END $$;
+
+-- Sets one status dimension (abrechnung 20, versand 30, abschluss 40 as operation_typ); no row when the record is
+-- missing or belongs to another company.
+CREATE OR REPLACE FUNCTION public.auftragsabschluss_status_setzen(p_firma_id integer, p_request_id uuid,
+  p_payload_hash text, p_auftragsabschluss_id integer, p_dimension text, p_status_wert integer, p_mitarbeiter_id integer,
+  p_btalsalixer_name text) RETURNS SETOF public."auftragsabschluesse" LANGUAGE plpgsql AS $$
+DECLARE o public."auftragsabschluss_operationen";
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT * INTO o FROM public."auftragsabschluss_operationen" x
+   WHERE x."firma_id" = p_firma_id AND x."request_id" = p_request_id;
+  IF FOUND THEN
+    IF o."payload_hash" <> p_payload_hash THEN
+      RAISE EXCEPTION 'Request-ID wurde bereits mit anderem Inhalt verwendet.';
+    END IF;
+    RETURN QUERY SELECT * FROM public."auftragsabschluesse" a
+      WHERE a."firma_id" = p_firma_id AND a."id" = o."auftragsabschluss_id";
+    RETURN;
+  END IF;
+  UPDATE public."auftragsabschluesse" a SET
+    "status" = CASE WHEN p_dimension = 'abschluss' THEN p_status_wert ELSE a."status" END,
+    "abrechnungsstatus" = CASE WHEN p_dimension = 'abrechnung' THEN p_status_wert ELSE a."abrechnungsstatus" END,
+    "versandstatus" = CASE WHEN p_dimension = 'versand' THEN p_status_wert ELSE a."versandstatus" END,
+    "geaendert_am_utc" = now() AT TIME ZONE 'UTC'
+   WHERE a."firma_id" = p_firma_id AND a."id" = p_auftragsabschluss_id;
+  IF NOT FOUND THEN RETURN; END IF;
+  INSERT INTO public."auftragsabschluss_operationen" VALUES (p_firma_id, p_request_id, p_payload_hash,
+    CASE p_dimension WHEN 'abrechnung' THEN 20 WHEN 'versand' THEN 30 ELSE 40 END, p_auftragsabschluss_id,
+    p_mitarbeiter_id, p_btalsalixer_name, p_status_wert);
+  RETURN QUERY SELECT * FROM public."auftragsabschluesse" a
+    WHERE a."firma_id" = p_firma_id AND a."id" = p_auftragsabschluss_id;
+END $$;
+
+-- Incoming-document editing (SupabaseBelegBtalsalixungAtomarRepository; twin SqlBelegBtalsalixungAtomarRepository):
+-- head (eingangbuch) and lines (eingangbuch_EntryLines) with a version over both.
+CREATE OR REPLACE FUNCTION public.beleg_btalsalixungsstand(p_firma_id integer, p_beleg_id integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE v_head json; v_lines json;
+BEGIN
+  SELECT to_json(b) INTO v_head FROM public."eingangbuch" b WHERE b."firma_id" = p_firma_id AND b."id" = p_beleg_id;
+  IF v_head IS NULL THEN RAISE EXCEPTION 'Beleg ist nicht mehr vorhanden.'; END IF;
+  SELECT coalesce(json_agg(l ORDER BY l."id"), '[]') INTO v_lines FROM public."eingangbuch_EntryLines" l
+   WHERE l."eingangbuch_id" = p_beleg_id;
+  RETURN jsonb_build_object('head', v_head, 'lines', v_lines, 'version', md5(json_build_array(v_head, v_lines)::text));
+END $$;
+
+-- Saves head and lines in one step: an existing document only at the expected version (lines left out are deleted), a
+-- new one only without version and line ids. A repeated request id returns the state of the document it saved.
+CREATE TABLE IF NOT EXISTS public."beleg_btalsalixung_anfragen" (
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "beleg_id" integer NOT NULL,
+  PRIMARY KEY ("firma_id", "request_id")
+);
+
+CREATE OR REPLACE FUNCTION public.beleg_btalsalixung_speichern(p_firma_id integer, p_beleg_id integer, p_version text,
+  p_head jsonb, p_lines jsonb, p_request_id uuid, p_user_id uuid) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE h public."eingangbuch"; l public."eingangbuch_EntryLines"; e jsonb; v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT a."beleg_id" INTO v_id FROM public."beleg_btalsalixung_anfragen" a
+   WHERE a."firma_id" = p_firma_id AND a."request_id" = p_request_id;
+  IF FOUND THEN RETURN public.beleg_btalsalixungsstand(p_firma_id, v_id); END IF;
+  IF p_beleg_id > 0 THEN
+    IF p_version IS NULL OR public.beleg_btalsalixungsstand(p_firma_id, p_beleg_id)->>'version' <> p_version THEN
+      RAISE EXCEPTION 'Der Beleg oder seine Positionen wurden inzwischen geändert. Bitte neu laden.';
+    END IF;
+    IF EXISTS (SELECT 1 FROM jsonb_array_elements(p_lines) x WHERE (x->>'id')::integer > 0
+                GROUP BY (x->>'id')::integer HAVING count(*) > 1)
+       OR EXISTS (SELECT 1 FROM jsonb_array_elements(p_lines) x WHERE (x->>'id')::integer > 0
+                   AND NOT EXISTS (SELECT 1 FROM public."eingangbuch_EntryLines" y
+                                    WHERE y."id" = (x->>'id')::integer AND y."eingangbuch_id" = p_beleg_id)) THEN
+      RAISE EXCEPTION 'Ungültige Positionszuordnung.';
+    END IF;
+    h := (SELECT jsonb_populate_record(b, p_head) FROM public."eingangbuch" b
+           WHERE b."id" = p_beleg_id AND b."firma_id" = p_firma_id);
+    DELETE FROM public."eingangbuch" b WHERE b."id" = p_beleg_id AND b."firma_id" = p_firma_id;
+    DELETE FROM public."eingangbuch_EntryLines" y WHERE y."eingangbuch_id" = p_beleg_id
+       AND y."id" NOT IN (SELECT (x->>'id')::integer FROM jsonb_array_elements(p_lines) x);
+  ELSE
+    IF p_version IS NOT NULL OR EXISTS (SELECT 1 FROM jsonb_array_elements(p_lines) x WHERE (x->>'id')::integer <> 0) THEN
+      RAISE EXCEPTION 'Ungültige Neuanlage.';
+    END IF;
+    h := jsonb_populate_record(NULL::public."eingangbuch", p_head);
+    h."id" := nextval(pg_get_serial_sequence('public."eingangbuch"', 'id'));
+  END IF;
+  h."firma_id" := p_firma_id; h."UserId" := p_user_id;
+  INSERT INTO public."eingangbuch" SELECT h.*;
+  FOR e IN SELECT * FROM jsonb_array_elements(p_lines) LOOP
+    IF (e->>'id')::integer > 0 THEN
+      l := (SELECT jsonb_populate_record(y, e) FROM public."eingangbuch_EntryLines" y WHERE y."id" = (e->>'id')::integer);
+      DELETE FROM public."eingangbuch_EntryLines" y WHERE y."id" = l."id";
+    ELSE
+      l := jsonb_populate_record(NULL::public."eingangbuch_EntryLines", e);
+      l."id" := nextval(pg_get_serial_sequence('public."eingangbuch_EntryLines"', 'id'));
+    END IF;
+    l."eingangbuch_id" := h."id"; l."firma_id" := p_firma_id; l."userId" := p_user_id;
+    INSERT INTO public."eingangbuch_EntryLines" SELECT l.*;
+  END LOOP;
+  INSERT INTO public."beleg_btalsalixung_anfragen" VALUES (p_firma_id, p_request_id, h."id");
+  RETURN public.beleg_btalsalixungsstand(p_firma_id, h."id");
+END $$;
+
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
 
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========

@@ -143,4 +143,68 @@ public class SupabaseFunktionen1Tests
             DokumentListenPatchRepository.Fuer(db).AnwendenAsync(patch with { ErwarteterTyp = "Angebot" }));
         Assert.Contains("Bitte neu laden", ex.Message);
     }
+
+    [Fact]
+    public async Task Auftragsabschluss_wird_je_Anfrage_einmal_freigegeben_gelistet_und_im_Status_gesetzt()
+    {
+        var db = await AnmeldenAsync();
+        AuftragsabschlussFreigabe Freigabe(Guid anfrage, char hash) => new()
+        {
+            RequestId = anfrage, ReparaturId = 7, PayloadHash = new string(hash, 64), QuellenHash = new string('a', 64),
+            Snapshot = new AuftragsabschlussSnapshot
+            {
+                Auftragsnummer = "A-7", Abrechnungsstatus = AuftragsabschlussAbrechnungsstatus.NichtGeprueft,
+                Versandstatus = AuftragsabschlussVersandstatus.NichtGeprueft, Arbeitsminuten = 90, Arbeitskosten = 75m,
+                Arbeitszeiten = new[] { new AuftragsabschlussArbeitszeitSnapshot { MitarbeiterName = "Bert", DauerMinuten = 90 } },
+                Materialien = new[] { new AuftragsabschlussMaterialSnapshot { Bezeichnung = "Dichtung", Menge = 2m } },
+            },
+        };
+        var anfrage = Guid.NewGuid();
+        var erste = await db.Auftragsabschluss.FreigebenAsync(Freigabe(anfrage, 'b'));
+        Assert.Equal((1, AuftragsabschlussStatus.Freigegeben), (erste.Generation, erste.Status));
+        Assert.Equal("Bert", Assert.Single(erste.Arbeitszeiten).MitarbeiterName);
+        Assert.Equal(2m, Assert.Single(erste.Materialien).Menge);
+        Assert.Equal(erste.Id, (await db.Auftragsabschluss.FreigebenAsync(Freigabe(anfrage, 'b'))).Id);
+        await Assert.ThrowsAsync<PostgrestException>(() => db.Auftragsabschluss.FreigebenAsync(Freigabe(anfrage, 'c')));
+
+        var zweite = await db.Auftragsabschluss.FreigebenAsync(Freigabe(Guid.NewGuid(), 'b'));
+        Assert.Equal(2, zweite.Generation);
+        Assert.Equal(zweite.Id, Assert.Single(await db.Auftragsabschluss.GetListeAsync(new AuftragsabschlussFilter { Suchtext = "a-7" })).Id);
+
+        var versandt = await db.Auftragsabschluss.SetzeVersandstatusAsync(new AuftragsabschlussStatusaenderung
+        {
+            RequestId = Guid.NewGuid(), AuftragsabschlussId = zweite.Id, StatusWert = (int)AuftragsabschlussVersandstatus.Versandt,
+            PayloadHash = new string('d', 64),
+        });
+        Assert.Equal(AuftragsabschlussVersandstatus.Versandt, versandt.Versandstatus);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.Auftragsabschluss.SetzeAbschlussstatusAsync(
+            new AuftragsabschlussStatusaenderung { RequestId = Guid.NewGuid(), AuftragsabschlussId = zweite.Id + 1000, PayloadHash = new string('d', 64) }));
+    }
+
+    [Fact]
+    public async Task Eingangsbeleg_wird_einmal_angelegt_und_nur_auf_seiner_Version_gespeichert()
+    {
+        var db = await AnmeldenAsync();
+        var repo = new SupabaseBelegBtalsalixungAtomarRepository(db);
+        var beleg = new BelegModel
+        {
+            FirmaId = db.FirmenModel!.Id, BelegNr = 4711,
+            EntryLines = new ObservableCollection<BelegEntryLine> { new() { Beschreibung = "Papier" } },
+        };
+
+        var angelegt = await repo.SpeichernAsync(beleg, null!);
+        Assert.True(angelegt.Beleg.Id > 0);
+        // The unchanged order is sent again with its request id and gets the first answer.
+        Assert.Equal(angelegt.Beleg.Id, (await repo.SpeichernAsync(beleg, null!)).Beleg.Id);
+
+        var geladen = await repo.LadenAsync(angelegt.Beleg.Id);
+        Assert.Equal(angelegt.Version, geladen.Version);
+        geladen.Beleg.EntryLines!.Add(new BelegEntryLine { Beschreibung = "Toner" });
+        var gespeichert = await repo.SpeichernAsync(geladen.Beleg, geladen.Version);
+        Assert.Equal(new[] { "Papier", "Toner" }, gespeichert.Beleg.EntryLines!.Select(l => l.Beschreibung));
+
+        geladen.Beleg.EntryLines.RemoveAt(0);
+        var ex = await Assert.ThrowsAsync<PostgrestException>(() => repo.SpeichernAsync(geladen.Beleg, geladen.Version));
+        Assert.Contains("inzwischen geändert", ex.Message);
+    }
 }
