@@ -31,6 +31,7 @@ public partial class App : Application
 
         if (UpdateArgumente(e.Args) is { } update)
         {
+            InstallerAblage.ImApplyModusAblegen(Environment.ProcessPath, InstallerAblage.StabilerPfad(), InstallerAblage.LaeuftAlsEinzeldatei);
             var ergebnis = await new AppUpdateApplyService().ApplyAsync(update,
                 (prozent, text) => InstallerLogService.Info($"App-Update {prozent} %: {text}"));
             if (!ergebnis.Ok || ergebnis.Hinweis is not null)

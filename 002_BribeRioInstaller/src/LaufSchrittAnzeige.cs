@@ -386,6 +386,18 @@ public static class StartAdressen
         "SQL_Server_2025_Developer_Express_and_Evaluation_Edition_English.pdf";
 
     /// <summary>
+    /// <para lang="de">Das Installationsprogramm von SQL Server Express (Microsoft)</para>
+    /// <para lang="en">The SQL Server Express installer (Microsoft)</para>
+    /// </summary>
+    public const string SqlSetup = "https://go.microsoft.com/fwlink/p/?linkid=2216019";
+
+    /// <summary>
+    /// <para lang="de">Die .NET-Laufzeiten 10 (Microsoft); dahinter steht die Datei des Pakets</para>
+    /// <para lang="en">The .NET 10 runtimes (Microsoft); the package's file follows</para>
+    /// </summary>
+    public const string DotNetLaufzeit = "https://aka.ms/dotnet/10.0/";
+
+    /// <summary>
     /// <para lang="de">Ordnet einem Namen die Adresse zu — null bei einem unbekannten Namen</para>
     /// <para lang="en">Assigns the address to a name — null for an unknown name</para>
     /// </summary>

@@ -29,7 +29,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public static string MainAppPath { get; } = Path.Combine(TargetDirectory, "BribeRio.exe");
 
     /// <summary>Der Eintrag „neuen SQL Server anlegen“ in der Liste der gefundenen Instanzen.</summary>
-    public static SqlInstanceInfo NewServerSentinel { get; } = new() { ServerName = ".", InstanceName = "BRIBERIO_NEU" };
+    public static SqlInstanceInfo NewServerSentinel { get; } = new() { ServerName = ".", InstanceName = Deinstallation.PlatzhalterInstanz };
 
     /// <summary>Ein Textbaustein in der gewählten Sprache.
     /// Ein Schlüssel, der auf "." endet, bekommt die Mehrzahlform seiner Zahl angehängt (Eins, Wenige, Viele).</summary>
@@ -112,10 +112,35 @@ public sealed class MainViewModel : INotifyPropertyChanged
             LaufSchritte.Clear();
             field = value;
             if (value is not null)
-                foreach (var schritt in value.Schritte) LaufSchritte.Add(new LaufSchrittAnzeige(schritt, () => DateTime.Now));
+                foreach (var schritt in value.Schritte)
+                {
+                    var anzeige = new LaufSchrittAnzeige(schritt, () => DateTime.Now);
+                    anzeige.Geaendert += SatzNachziehen;
+                    LaufSchritte.Add(anzeige);
+                }
             Melde();
         }
     }
+
+    /// <summary>Der Satz zum laufenden Schritt; beim Laden mit Menge, Tempo und Restzeit.</summary>
+    public string LaufSatz { get; private set { field = value; Melde(); } } = "";
+
+    private void SatzNachziehen(LaufSchrittAnzeige anzeige)
+    {
+        if (anzeige.Schritt.Status is EinrichtungsSchrittStatus.Ausstehend or EinrichtungsSchrittStatus.Uebersprungen) return;
+        LaufSatz = anzeige.Schritt.Transfer is { } transfer
+            ? anzeige.Vorlesetext + " · " + TransferText.Zeile(transfer)
+            : anzeige.Vorlesetext;
+    }
+
+    /// <summary>Die Fehlerkarte des gescheiterten Laufs.</summary>
+    public Rueckmeldung Fehler { get; } = new();
+    /// <summary>Die Zeilen der Fertig-Seite (Dauer, Neustart, BribeRio für Claude).</summary>
+    public string FertigText { get; set { field = value; Melde(); } } = "";
+    /// <summary>„Was wird gemacht?“: Menge und Dauer des gewählten Umfangs.</summary>
+    public string StartWasText { get; set { field = value; Melde(); } } = "";
+    /// <summary>Die Punkte der System-Vorprüfung.</summary>
+    public IReadOnlyList<PruefPunktAnzeige> PruefPunkte { get; set { field = value; Melde(); } } = [];
 
     public System.Collections.ObjectModel.ObservableCollection<LaufSchrittAnzeige> LaufSchritte { get; } = new();
     public bool ExpertSichtbar { get => _expertSichtbar; set => Setze(ref _expertSichtbar, value); }
@@ -129,16 +154,22 @@ public sealed class MainViewModel : INotifyPropertyChanged
 
     // ── SQL und Versionen ──
 
-    public string DatenbankName { get; set; } = "BribeRio";
+    public string DatenbankName { get; set { field = value; Melde(); } } = "BribeRio";
     public string InstallerSqlUsername { get; set; } = "";
     public string InstallerSqlPassword { get; set; } = "";
+    /// <summary>Die Anmeldung der Experten-Karte: „Windows“ oder „SqlLogin“.</summary>
+    public string Anmeldeart { get; set; } = "Windows";
+    public IReadOnlyList<string> Anmeldearten { get; } = ["Windows", "SqlLogin"];
+    /// <summary>Die Instanzen der Experten-Karte (gefundene und „neuen SQL Server einrichten“) und die gewählte.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<SqlInstanceInfo> SqlInstanzen { get; } = new();
+    public SqlInstanceInfo? GewaehlteInstanz { get; set; }
 
     /// <summary>Die Zugangsdaten des Installers (SQL-Login) zur gegebenen Instanz.</summary>
     public SqlServerConnectionOptions BuildInstallerOptions(string dataSource) => new()
     {
         DataSource = dataSource,
         DatabaseName = DatenbankName,
-        AuthMode = string.IsNullOrWhiteSpace(InstallerSqlUsername) ? SqlAuthMode.Windows : SqlAuthMode.SqlLogin,
+        AuthMode = Anmeldeart != "SqlLogin" || string.IsNullOrWhiteSpace(InstallerSqlUsername) ? SqlAuthMode.Windows : SqlAuthMode.SqlLogin,
         Username = InstallerSqlUsername,
         Password = InstallerSqlPassword,
         ConnectTimeout = 10

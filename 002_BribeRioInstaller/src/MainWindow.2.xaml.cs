@@ -151,6 +151,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<(bool Ok, string Fehler)> VerknuepfungenAnlegenAsync(CancellationToken ct)
     {
+        // Der Installer bekommt seinen stabilen Platz; die Verknüpfung und Apps & Features starten diese Ablage.
+        var ablage = InstallerAblage.Sichern(Environment.ProcessPath, InstallerAblage.StabilerPfad(), InstallerAblage.LaeuftAlsEinzeldatei);
+        ablage.Protokollieren();
+        _vm.InstallerPfad = ablage.Pfad;
         // Der Pfad zum Installer; fehlt er, gilt der Pfad der App.
         string installerPfad = string.IsNullOrWhiteSpace(_vm.InstallerPfad)
             ? MainViewModel.MainAppPath
@@ -160,8 +164,12 @@ public partial class MainWindow : Window
 
         // AlleAnlegen runs synchronously on the calling thread; Task.FromResult only wraps its
         // result.
-        return await Task.FromResult(VerknuepfungsService.AlleAnlegen(
+        var ergebnis = await Task.FromResult(VerknuepfungsService.AlleAnlegen(
             MainViewModel.MainAppPath, installerPfad, versionText));
+        // Gilt die Ablage, trägt die Registry sie ein (InstallerPath, UninstallString).
+        if (InstallerAblage.GleicherPfad(ablage.Pfad, InstallerAblage.StabilerPfad()))
+            InstallerAblage.RegistryEintragen(ablage.Pfad);
+        return ergebnis;
     }
 
     /// <summary>

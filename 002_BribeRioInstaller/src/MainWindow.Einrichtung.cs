@@ -1,8 +1,11 @@
+using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
 using System.Windows;
 using BribeRio.Database.Services;
 using BribeRio.Installer.Localization;
 using BribeRio.Installer.Services;
+using BribeRio.Installer.ViewModels.Einrichtung;
 using BribeRio.Installer.Views.Dialoge;
 using BribeRio.Installer.Views.Gemeinsam;
 using BribeRio.SharedModels;
@@ -34,7 +37,14 @@ public partial class MainWindow : Window
         Lauf.KnopfProtokoll.Click += (_, _) => ProtokollAnsicht.FensterErzeugen(this, InstallerLogService.GetLogFilePath()).Show();
         Fertig.KnopfStarten.Click += (_, _) => ProzessStartHelfer.StarteOhneAdminToken(MainViewModel.MainAppPath, InstallerBenutzerKontext.Ermitteln());
         Fertig.KnopfSchliessenHaupt.Click += (_, _) => Close();
-        Loaded += async (_, _) => await VerwaltungLadenAsync();
+        Loaded += async (_, _) => { await StartPruefenAsync(); await VerwaltungLadenAsync(); };
+        Start.KachelKomplett.Checked += async (_, _) => await StartPruefenAsync();
+        Start.KachelArbeitsplatz.Checked += async (_, _) => await StartPruefenAsync();
+        _vm.PropertyChanged += async (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.ExpertSichtbar) && _vm.ExpertSichtbar && _vm.SqlInstanzen.Count == 0)
+                await InstanzenLadenAsync();
+        };
     }
 
     private GuardKomponente Guard => _guard ??= new GuardKomponente();
@@ -73,11 +83,25 @@ public partial class MainWindow : Window
     private async Task EinrichtungAsync()
     {
         if (_vm.IsBusy) return;
+        // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
+        var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
+            : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
+        if (hindernis is { } h)
+        {
+            _vm.Phase = EinrichtungsPhase.Start;
+            _vm.PruefungOffen |= h == StartHindernis.Blocker;
+            _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
+            _vm.HindernisZeigen(h);
+            return;
+        }
         _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
         var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
         _vm.Phase = EinrichtungsPhase.Laeuft;
+        _vm.Fehler.Ausblenden();
+        var beginn = DateTime.Now;
         try
         {
+            ArbeitsOrdner.VerwaisteAufraeumen(TimeSpan.FromDays(1));
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, ct);
             var aktionen = new EinrichtungsAktionen
             {
@@ -92,17 +116,22 @@ public partial class MainWindow : Window
             };
             // Ein erneuter Lauf setzt den alten Ablauf fort (erledigte Schritte bleiben erledigt).
             if (_vm.Ablauf is null || _vm.Ablauf.Umfang != _vm.Umfang)
-                _vm.Ablauf = new EinrichtungsAblauf(aktionen, _vm.Umfang, _vm.MitClaude);
+                _vm.Ablauf = new EinrichtungsAblauf(aktionen, _vm.Umfang, _vm.MitClaude) { VorabLaden = LaufzeitVorabAsync };
             var ok = await _vm.Ablauf.AusfuehrenAsync(ct);
+            if (ok) FertigZeigen(DateTime.Now - beginn);
+            else if (_vm.Ablauf.Schritte.FirstOrDefault(s => s.Status == EinrichtungsSchrittStatus.Fehler) is { } schritt)
+                FehlerZeigen(schritt.Schluessel, schritt.Detail);
             _vm.Phase = ok ? EinrichtungsPhase.Fertig : EinrichtungsPhase.Fehler;
         }
         catch (OperationCanceledException)
         {
+            FehlerZeigen(_vm.Ablauf?.Schritte.FirstOrDefault(s => s.DetailSchluessel == "Dienste.Detail.Abgebrochen")?.Schluessel ?? "", "abgebrochen");
             _vm.Phase = EinrichtungsPhase.Fehler;
         }
         catch (Exception ex)
         {
             InstallerLogService.Error("Einrichtung fehlgeschlagen", ex);
+            FehlerZeigen("", ex.Message);
             _vm.Phase = EinrichtungsPhase.Fehler;
         }
         finally
@@ -111,8 +140,63 @@ public partial class MainWindow : Window
         }
     }
 
+    /// <summary>Die Fehlerkarte: Titel, Ursache und Lösung der Deutung, dazu Code und Meldung des Schritts.</summary>
+    private void FehlerZeigen(string schritt, string meldung)
+    {
+        var bild = FehlerDeutung.Deuten(schritt, meldung);
+        _vm.Fehler.Zeigen(AnzeigeArt.Fehler, s => s.T(bild.TitelSchluessel),
+            s => s.T(bild.UrsacheSchluessel) + " " + s.T(bild.LoesungSchluessel), bild.Code + ": " + meldung);
+    }
+
+    /// <summary>Die Fertig-Seite: Dauer, ein nötiger Neustart und der Hinweis zu BribeRio für Claude.</summary>
+    private void FertigZeigen(TimeSpan dauer)
+    {
+        var zeilen = new List<string> { MainViewModel.Text(LaufTexte.Gesamtdauer(dauer)) };
+        if (_vm.Ablauf!.NeustartNoetig) zeilen.Add(VwT("Lauf.Fertig.Neustart"));
+        if (SchrittDetailDeutung.ClaudeHinweis(_vm.Ablauf.ClaudeHinweis) is { } claude) zeilen.Add(MainViewModel.Text(claude));
+        _vm.FertigText = string.Join(Environment.NewLine, zeilen);
+    }
+
+    /// <summary>
+    /// Die Startseite: Menge und Dauer des gewählten Umfangs und die System-Vorprüfung.
+    /// True, wenn ein Blocker den Start aufhält.
+    /// </summary>
+    private async Task<bool> StartPruefenAsync()
+    {
+        if (_nurDarstellung) return false;
+        try
+        {
+            var umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
+            var menge = UmfangAngaben.Fuer(umfang, HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0);
+            _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis);
+            var fakten = await SystemVorpruefung.LesenAsync(
+                SystemPruefQuellen.Echt(MainViewModel.SharedHttp, MainViewModel.TargetDirectory), CancellationToken.None);
+            _vm.PruefPunkte = SystemVorpruefung.Punkte(fakten, Path.GetPathRoot(MainViewModel.TargetDirectory) ?? "", menge.DownloadMb * 1024L * 1024);
+            _vm.PruefungKopfText = SystemVorpruefung.Kopf(_vm.PruefPunkte);
+            return _vm.PruefPunkte.Any(p => p.Stufe == PruefStufe.Blocker);
+        }
+        catch (Exception ex)
+        {
+            InstallerLogService.Error("Systemprüfung nicht möglich", ex);
+            return false;
+        }
+    }
+
+    /// <summary>Die Experten-Karte: gefundene Instanzen (lokal und im Netz) und der Eintrag „neuen SQL Server einrichten“.</summary>
+    private async Task InstanzenLadenAsync()
+    {
+        var gefunden = await Task.Run(() => SqlDiscoveryService.DiscoverInstancesAsync(true, InstallerLogService.Info));
+        foreach (var instanz in gefunden.Append(MainViewModel.NewServerSentinel))
+            _vm.SqlInstanzen.Add(instanz);
+    }
+
     private async Task<SqlSuchErgebnis> SqlSuchenAsync(CancellationToken ct)
     {
+        // In den Experteneinstellungen gewählt: diese Instanz, oder (neuer Server) keine, dann wird installiert.
+        if (_vm.ExpertSichtbar && _vm.GewaehlteInstanz is { } wahl)
+            return wahl.InstanceName == MainViewModel.NewServerSentinel.InstanceName
+                ? new SqlSuchErgebnis(VwT("Start.Sql.Neu"), null, false)
+                : new SqlSuchErgebnis(VwF("Lauf.Detail.Gefunden", wahl.DisplayName), wahl.DisplayName, false);
         var db = BekannterDatenbankName();
         var gespeichert = VerwaltungsRegeln.GespeicherteVerbindungLesen();
         if (gespeichert is not null)
@@ -128,21 +212,129 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// SQL Server Express einrichten. Der Installer lädt kein Setup von einer festen Adresse: ohne gefundene
-    /// Instanz meldet der Schritt, dass SQL Server Express vorher zu installieren ist.
+    /// SQL Server Express einrichten: das von Microsoft signierte Installationsprogramm laden, damit die
+    /// Medien laden, sie entpacken und das Setup die Instanz SQLEXPRESS01 anlegen lassen.
     /// </summary>
-    private Task<SqlInstallErgebnis> SqlInstallierenAsync(IProgress<(string, double)> fortschritt, CancellationToken ct)
-        => Task.FromResult(new SqlInstallErgebnis(false, VwT("Lauf.Detail.NichtVerfuegbar"), null, false));
-
-    /// <summary>Prüft die .NET-Laufzeiten, die BribeRio braucht (Version 10).</summary>
-    private Task<(bool Ok, bool Neustart, string Meldung)> LaufzeitSicherstellenAsync(IProgress<(string, double)> fortschritt, CancellationToken ct)
+    private async Task<SqlInstallErgebnis> SqlInstallierenAsync(IProgress<(string, double)> fortschritt, CancellationToken ct)
     {
-        var fehlend = DotNetLaufzeit.BenoetigtePakete
-            .Where(p => p.FreigabeName != "Microsoft.AspNetCore.App" && !DotNetLaufzeitService.IstPaketVorhanden(p, 10))
-            .Select(p => p.Anzeige + " 10").ToList();
-        return Task.FromResult(fehlend.Count == 0
-            ? (true, false, "")
-            : (false, false, "Fehlt: " + string.Join(", ", fehlend)));
+        var ordner = ArbeitsOrdner.Neu();
+        try
+        {
+            var bootstrapper = Path.Combine(ordner, "SqlExpressSetup.exe");
+            await LadenAsync(StartAdressen.SqlSetup, bootstrapper, SchrittPhasen.SqlBootstrapper, "Dienste.Sql.Vorbereiten", null, fortschritt, null, ct);
+            if (!SignaturPruefung.IstMicrosoftSigniert(bootstrapper, out var grund))
+                return new SqlInstallErgebnis(false, grund, null, false);
+            var medien = Directory.CreateDirectory(Path.Combine(ordner, "Medien")).FullName;
+            SchrittMeldungen.Melden(fortschritt, SchrittMeldung.Satz("Dienste.App.Laden", SchrittPhasen.SqlMedien.Von));
+            var erg = SqlExpressSetup.Ergebnis("SQL Server Express (Medien)", await AusfuehrenAsync(bootstrapper, SqlExpressSetup.MedienArgumente(medien), ct));
+            if (!erg.Ok) return erg;
+            SchrittKontext.NetzFrei();
+            var setup = Path.Combine(ordner, "Setup");
+            using (new PhasenTakt(fortschritt, "Dienste.Sql.Entpacken", SchrittPhasen.SqlEntpacken, SchrittPhasen.SqlEntpackenTypisch))
+                erg = SqlExpressSetup.Ergebnis("SQL Server Express (Entpacken)", await AusfuehrenAsync(
+                    Directory.GetFiles(medien, "*.exe").FirstOrDefault() ?? Path.Combine(medien, "SQLEXPR_x64_ENU.exe"),
+                    SqlExpressSetup.EntpackenArgumente(setup), ct));
+            if (!erg.Ok) return erg;
+            var lage = InstallerBenutzerKontext.Ermitteln();
+            using (new PhasenTakt(fortschritt, "Lauf.Detail.SqlSetupLaeuft", SchrittPhasen.SqlSetup, SchrittPhasen.SqlSetupTypisch))
+                return SqlExpressSetup.Ergebnis("SQL Server Express (Setup)", await AusfuehrenAsync(Path.Combine(setup, "setup.exe"),
+                    SqlExpressSetup.SetupArgumente(new[] { lage.ProzessKonto, lage.Sitzungsbenutzer ?? "" }
+                        .Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)), ct));
+        }
+        finally
+        {
+            ArbeitsOrdner.Entfernen(ordner);
+        }
+    }
+
+    private static List<DotNetPaket> FehlendeLaufzeiten() => DotNetLaufzeit.BenoetigtePakete
+        .Where(p => p.FreigabeName != "Microsoft.AspNetCore.App" && !DotNetLaufzeitService.IstPaketVorhanden(p, 10)).ToList();
+
+    /// <summary>Das Paket einer Laufzeit bei Microsoft und sein Platz im Arbeitsordner.</summary>
+    private static string LaufzeitDatei(DotNetPaket p, bool adresse = false)
+    {
+        var name = (p.FreigabeName == "Microsoft.WindowsDesktop.App" ? "windowsdesktop-runtime" : "dotnet-runtime") + "-win-x64.exe";
+        return adresse ? StartAdressen.DotNetLaufzeit + name : Path.Combine(ArbeitsOrdner.Unterordner("Laufzeit"), name);
+    }
+
+    /// <summary>Der Vorab-Download: die fehlenden Laufzeiten, während Datenbank und Verbindung eingerichtet werden.</summary>
+    private async Task LaufzeitVorabAsync(CancellationToken ct)
+    {
+        var ablauf = _vm.Ablauf!;
+        var melder = new Progress<TransferStand>(s => ablauf.VorabMelden(EinrichtungsAblauf.SchrittLaufzeit, s));
+        foreach (var p in FehlendeLaufzeiten())
+            await LadenAsync(LaufzeitDatei(p, true), LaufzeitDatei(p), default, "", null, null, melder, ct);
+        ablauf.VorabMelden(EinrichtungsAblauf.SchrittLaufzeit, new TransferStand(0, 0), fertig: true);
+    }
+
+    /// <summary>Stellt die .NET-Laufzeiten bereit, die BribeRio braucht (Version 10): fehlende laden, still installieren, neu prüfen.</summary>
+    private async Task<(bool Ok, bool Neustart, string Meldung)> LaufzeitSicherstellenAsync(IProgress<(string, double)> fortschritt, CancellationToken ct)
+    {
+        if (_vm.Ablauf?.VorabAufgabe is { } vorab) await vorab;
+        var fehlend = FehlendeLaufzeiten();
+        var neustart = false;
+        for (int i = 0; i < fehlend.Count; i++)
+        {
+            var paket = SchrittPhasen.LaufzeitPaket(i, fehlend.Count);
+            var datei = LaufzeitDatei(fehlend[i]);
+            await LadenAsync(LaufzeitDatei(fehlend[i], true), datei, SchrittPhasen.LaufzeitLaden(paket), "Dienste.Laufzeit.Laden", fehlend[i].Anzeige, fortschritt, null, ct);
+            int code;
+            using (new PhasenTakt(fortschritt, "Dienste.Laufzeit.Installieren", SchrittPhasen.LaufzeitInstallieren(paket),
+                       SchrittPhasen.LaufzeitInstallierenTypisch, fehlend[i].Anzeige))
+                code = await AusfuehrenAsync(datei, "/install /quiet /norestart", ct);
+            File.Delete(datei);
+            if (code != 0 && !FehlerDeutung.IstErfolgMitNeustart(code))
+                return (false, neustart, $"{fehlend[i].Anzeige} 10: exit code {code}");
+            neustart |= code != 0;
+        }
+        var noch = FehlendeLaufzeiten();
+        return noch.Count == 0
+            ? (true, neustart, "")
+            : (false, neustart, "Fehlt: " + string.Join(", ", noch.Select(p => p.Anzeige + " 10")));
+    }
+
+    /// <summary>
+    /// Lädt eine Datei; liegt sie schon vollständig da (Vorab), bleibt sie. Stand, Tempo und Restzeit gehen an die
+    /// Transfer-Anzeige des Schritts, der Prozentwert in die Teilphase.
+    /// </summary>
+    private static async Task LadenAsync(string adresse, string datei, Teilphase phase, string schluessel, object? wert,
+        IProgress<(string, double)>? fortschritt, IProgress<TransferStand>? transfer, CancellationToken ct)
+    {
+        if (File.Exists(datei)) return;
+        transfer ??= SchrittKontext.TransferMelder();
+        using var antwort = await MainViewModel.SharedHttp.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
+        antwort.EnsureSuccessStatusCode();
+        var gesamt = antwort.Content.Headers.ContentLength ?? 0;
+        var tempo = new TempoMesser();
+        var rest = new RestzeitGlaettung();
+        var uhr = Stopwatch.StartNew();
+        await using (var quelle = await antwort.Content.ReadAsStreamAsync(ct))
+        await using (var ziel = File.Create(datei + ".teil"))
+        {
+            var puffer = new byte[81920];
+            long geladen = 0;
+            int n;
+            while ((n = await quelle.ReadAsync(puffer, ct)) > 0)
+            {
+                await ziel.WriteAsync(puffer.AsMemory(0, n), ct);
+                geladen += n;
+                tempo.Probe(uhr.Elapsed, geladen);
+                transfer?.Report(new TransferStand(geladen, gesamt, tempo.BytesProSekunde,
+                    rest.Melde(DateTime.Now, TempoMesser.Restzeit(geladen, gesamt, tempo.BytesProSekunde))));
+                SchrittMeldungen.Melden(fortschritt, SchrittMeldung.Satz(schluessel, phase.Bei(gesamt > 0 ? geladen * 100.0 / gesamt : -1), wert));
+            }
+        }
+        File.Move(datei + ".teil", datei, overwrite: true);
+    }
+
+    /// <summary>Startet ein Installationsprogramm ohne Fenster und wartet auf seinen Exit-Code.</summary>
+    private static async Task<int> AusfuehrenAsync(string exe, string argumente, CancellationToken ct)
+    {
+        InstallerLogService.Info($"Starte {exe} {argumente}");
+        using var prozess = Process.Start(new ProcessStartInfo(exe, argumente) { UseShellExecute = false, CreateNoWindow = true })!;
+        await prozess.WaitForExitAsync(ct);
+        InstallerLogService.Info($"{Path.GetFileName(exe)} endete mit {prozess.ExitCode}");
+        return prozess.ExitCode;
     }
 
     /// <summary>Lädt die App aus dem Feed (Adresse und Prüfsumme des Feeds) und spielt sie ein.</summary>

@@ -438,5 +438,28 @@ Verwaltung.Schnittstelle.Code.ordner_belegt | Der Ordner ist noch belegt. | The 
 Verwaltung.Schnittstelle.Code.einrichtung_fehlt | Die Einrichtung fehlt oder startet nicht. | Setup is missing or does not start. | Настройка отсутствует или не запускается.
 Verwaltung.Schnittstelle.Code.dienst_laeuft_noch | Der Dienst ließ sich nicht anhalten. | The service could not be stopped. | Не удалось остановить службу.
 Verwaltung.Schnittstelle.Code.teilweise | Nur teilweise erledigt; die Details nennen den Rest. | Only partly done; the details name the rest. | Выполнено частично; остальное указано в подробностях.
+# Einrichtung: Vorprüfung, Experten-Karte, Lauf- und Fertig-Seite
+Start.Pruefung.Kopf.Ok | Systemprüfung: alles bereit | System check: all ready | Проверка системы: всё готово
+Start.Pruefung.Kopf.Hinweis | Systemprüfung: bereit, mit Hinweisen | System check: ready, with notes | Проверка системы: готово, с замечаниями
+Start.Pruefung.Kopf.Blocker | Systemprüfung: so kann die Einrichtung nicht starten | System check: setup cannot start like this | Проверка системы: установка так не может начаться
+Start.Pruefung.Laeuft | BribeRio läuft ({0}) und belegt den Programmordner. | BribeRio is running ({0}) and holds the program folder. | BribeRio запущен ({0}) и занимает папку программы.
+Start.Pruefung.LaeuftNicht | BribeRio läuft nicht. | BribeRio is not running. | BribeRio не запущен.
+Start.Pruefung.Speicherplatz | {0} – {1} MB frei | {0} – {1} MB free | {0} – свободно {1} МБ
+Start.Pruefung.Speicherplatz.Ziel | Die Einrichtung lädt etwa {0} MB. | Setup downloads about {0} MB. | Установка загружает около {0} МБ.
+Start.Pruefung.Arbeitsspeicher | Arbeitsspeicher: {0} MB | Memory: {0} MB | Оперативная память: {0} МБ
+Start.Pruefung.KeinNeustart | Kein Neustart ausstehend. | No restart pending. | Перезагрузка не ожидается.
+Start.Pruefung.Server | {0}-Dienst erreichbar | {0} service reachable | Служба {0} доступна
+Start.Pruefung.ServerNicht | {0}-Dienst nicht erreichbar | {0} service not reachable | Служба {0} недоступна
+Start.Pruefung.Benutzer | Eingerichtet wird als {0}. | Setting up as {0}. | Установка от имени {0}.
+Start.Was.Menge | Etwa {0} MB werden geladen; die Einrichtung dauert {1}–{2} Minuten. | About {0} MB are downloaded; setup takes {1}–{2} minutes. | Загружается около {0} МБ; установка займёт {1}–{2} минут.
+Start.Sql.Instanz | SQL-Server-Instanz | SQL Server instance | Экземпляр SQL Server
+Start.Sql.Datenbank | Datenbank | Database | База данных
+Start.Sql.Datenbank.Fehler | Dieser Name ist als Datenbankname nicht zulässig. | This name is not allowed as a database name. | Это имя недопустимо для базы данных.
+Start.Sql.Anmeldung | Anmeldung | Sign-in | Вход
+Start.Sql.Benutzer | Benutzer | User | Пользователь
+Start.Sql.Kennwort | Kennwort | Password | Пароль
+Lauf.Knopf.Erneut | Erneut versuchen | Try again | Повторить
+Lauf.Knopf.Starten | BribeRio starten | Start BribeRio | Запустить BribeRio
+Lauf.Fertig.Neustart | Zum Abschluss bitte den Rechner neu starten. | To finish, please restart the computer. | Для завершения перезагрузите компьютер.
 """;
 }

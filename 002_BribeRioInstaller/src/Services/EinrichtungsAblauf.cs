@@ -528,6 +528,7 @@ public sealed class EinrichtungsAblauf
         schritt.Status = EinrichtungsSchrittStatus.Fehler;
         schritt.Detail = meldung;
         LetzteFehlermeldung = meldung;
+        InstallerLogService.Error($"Einrichtung: Schritt {schritt.Schluessel} fehlgeschlagen: {meldung}");
     }
 
     /// <summary>Überspringt einen Schritt, der noch aussteht.</summary>

@@ -86,4 +86,62 @@ namespace BribeRio.Installer.Services
         /// <summary>Wer gleich installiert.</summary>
         public Func<InstallerBenutzerLage> Lage { get; init; } = () => null!;
     }
+
+    /// <summary>
+    /// Die System-Vorprüfung der Startseite: liest die Fakten und macht je Fakt einen Prüfpunkt.
+    /// Ein laufendes BribeRio und zu wenig Platz auf dem Ziel halten den Start auf; ein
+    /// ausstehender Neustart und ein nicht erreichbarer Server sind Hinweise.
+    /// </summary>
+    public static class SystemVorpruefung
+    {
+        private const long Mb = 1024 * 1024;
+
+        public static async System.Threading.Tasks.Task<SystemFakten> LesenAsync(SystemPruefQuellen quellen, System.Threading.CancellationToken ct)
+        {
+            var server = new List<ServerErreichbarkeit>();
+            foreach (var s in quellen.Server)
+                server.Add(new ServerErreichbarkeit(s.Name, s.Adresse, await quellen.Erreichbar(s.Adresse, ct)));
+            var laufwerke = quellen.Pfade().Select(global::System.IO.Path.GetPathRoot).Where(l => !string.IsNullOrEmpty(l))
+                .Distinct(StringComparer.OrdinalIgnoreCase).Select(l => new LaufwerkFrei(l!, quellen.FreiBytes(l!))).ToList();
+            return new SystemFakten(quellen.System(), laufwerke, quellen.ArbeitsspeicherBytes(), quellen.NeustartGruende() ?? [],
+                server, quellen.LaufendeBribeRio(), quellen.Lage());
+        }
+
+        /// <param name="zielLaufwerk">Das Laufwerk des Programmordners.</param>
+        /// <param name="benoetigtBytes">Die Download-Menge des gewählten Umfangs.</param>
+        public static IReadOnlyList<PruefPunktAnzeige> Punkte(SystemFakten f, string zielLaufwerk, long benoetigtBytes)
+        {
+            var t = BribeRio.Installer.Localization.InstallerSprache.Instanz;
+            PruefPunktAnzeige Punkt(PruefArt art, PruefStufe stufe, string titel, string text = "")
+                => new(art, stufe, titel, text, PruefAktion.Keine, "");
+            var punkte = new List<PruefPunktAnzeige>
+            {
+                f.LaufendeBribeRio > 0
+                    ? Punkt(PruefArt.Laufend, PruefStufe.Blocker, t.F("Start.Pruefung.Laeuft", f.LaufendeBribeRio), t.T("Lauf.Fehler.DateiGesperrt.Loesung"))
+                    : Punkt(PruefArt.Laufend, PruefStufe.Ok, t.T("Start.Pruefung.LaeuftNicht")),
+            };
+            foreach (var l in f.Laufwerke)
+            {
+                var ziel = string.Equals(l.Laufwerk, zielLaufwerk, StringComparison.OrdinalIgnoreCase);
+                punkte.Add(Punkt(PruefArt.Speicherplatz, ziel && l.FreiBytes < benoetigtBytes ? PruefStufe.Blocker : PruefStufe.Ok,
+                    t.F("Start.Pruefung.Speicherplatz", l.Laufwerk, (object?)(l.FreiBytes / Mb) ?? "?"),
+                    ziel ? t.F("Start.Pruefung.Speicherplatz.Ziel", benoetigtBytes / Mb) : ""));
+            }
+            punkte.Add(Punkt(PruefArt.Arbeitsspeicher, PruefStufe.Ok, t.F("Start.Pruefung.Arbeitsspeicher", (object?)(f.ArbeitsspeicherBytes / Mb) ?? "?")));
+            punkte.Add(f.NeustartGruende.Count > 0
+                ? Punkt(PruefArt.Neustart, PruefStufe.Hinweis, t.T("Lauf.Fehler.NeustartAusstehend.Ursache"), string.Join(", ", f.NeustartGruende))
+                : Punkt(PruefArt.Neustart, PruefStufe.Ok, t.T("Start.Pruefung.KeinNeustart")));
+            foreach (var s in f.Server)
+                punkte.Add(s.Erreichbar
+                    ? Punkt(PruefArt.Server, PruefStufe.Ok, t.F("Start.Pruefung.Server", s.Name))
+                    : Punkt(PruefArt.Server, PruefStufe.Hinweis, t.F("Start.Pruefung.ServerNicht", s.Name)));
+            if (f.Lage is { } lage)
+                punkte.Add(Punkt(PruefArt.Benutzer, PruefStufe.Ok, t.F("Start.Pruefung.Benutzer", lage.ProzessKonto)));
+            return punkte;
+        }
+
+        /// <summary>Der Kopf der Prüfkarte nach der höchsten Stufe ihrer Punkte.</summary>
+        public static string Kopf(IEnumerable<PruefPunktAnzeige> punkte)
+            => BribeRio.Installer.Localization.InstallerSprache.Instanz.T("Start.Pruefung.Kopf." + punkte.Select(p => p.Stufe).DefaultIfEmpty().Max());
+    }
 }

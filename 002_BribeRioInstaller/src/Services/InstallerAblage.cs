@@ -26,6 +26,9 @@ public static class InstallerAblage
     /// </summary>
     public const string RegistrySchluessel = @"SOFTWARE\BribeRio";
 
+    /// <summary>Läuft der Installer als einzelne Datei (etwa aus <c>…\Downloads</c>), nicht aus einem eingerichteten Programmordner?</summary>
+    public static bool LaeuftAlsEinzeldatei => string.IsNullOrEmpty(typeof(InstallerAblage).Assembly.Location);
+
     /// <summary>Der stabile Pfad unter einem <c>Program Files</c>-Stamm.</summary>
     public static string StabilerPfad(string programFiles) => Path.Combine(programFiles, OrdnerName, ExeName);
 
