@@ -159,7 +159,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public string InstallerSqlPassword { get; set; } = "";
     /// <summary>Die Anmeldung der Experten-Karte: „Windows“ oder „SqlLogin“.</summary>
     public string Anmeldeart { get; set; } = "Windows";
-    public IReadOnlyList<string> Anmeldearten { get; } = ["Windows", "SqlLogin"];
+    public IReadOnlyList<AuthModus> Anmeldearten { get; } =
+        [new("Windows", "Start.Sql.Anmeldung.Windows"), new("SqlLogin", "Start.Sql.Anmeldung.SqlLogin")];
     /// <summary>Die Instanzen der Experten-Karte (gefundene und „neuen SQL Server einrichten“) und die gewählte.</summary>
     public System.Collections.ObjectModel.ObservableCollection<SqlInstanceInfo> SqlInstanzen { get; } = new();
     public SqlInstanceInfo? GewaehlteInstanz { get; set; }
