@@ -5415,3 +5415,476 @@ END $$;
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========
 
 -- ======== Functions 5/5: DATEV, chart of accounts, tax advisor, PIN, invitations, customer KPIs, dunning protection ========
+-- PIN of the own account (BenutzerFirmaRepository; twin SqlBenutzerFirmaRepository.EigenePin): the PIN stands in
+-- Firmen_Benutzer."Pin" and holds for every company row of the account; blank counts as none.
+CREATE OR REPLACE FUNCTION public.benutzer_pin_stand() RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN jsonb_build_object('hat_pin', EXISTS (SELECT 1 FROM public."Firmen_Benutzer"
+    WHERE "user_id" = auth.uid() AND trim(coalesce("Pin", '')) <> ''));
+END $$;
+
+CREATE OR REPLACE FUNCTION public.benutzer_pin_pruefen(p_pin text) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_pin text;
+BEGIN
+  SELECT "Pin" INTO v_pin FROM public."Firmen_Benutzer"
+   WHERE "user_id" = auth.uid() AND trim(coalesce("Pin", '')) <> '' ORDER BY "id" LIMIT 1;
+  IF v_pin IS NULL THEN RETURN jsonb_build_object('ergebnis', 'keine_pin'); END IF;
+  RETURN jsonb_build_object('ergebnis', CASE WHEN trim(p_pin) = trim(v_pin) THEN 'richtig' ELSE 'falsch' END);
+END $$;
+
+-- A set PIN must be confirmed before it is changed or removed ('' removes it); the first PIN needs none.
+CREATE OR REPLACE FUNCTION public.benutzer_pin_setzen(p_bisherige text, p_neue text) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_pin text;
+BEGIN
+  SELECT "Pin" INTO v_pin FROM public."Firmen_Benutzer"
+   WHERE "user_id" = auth.uid() AND trim(coalesce("Pin", '')) <> '' ORDER BY "id" LIMIT 1;
+  IF v_pin IS NOT NULL AND trim(coalesce(p_bisherige, '')) <> trim(v_pin) THEN
+    RETURN jsonb_build_object('ergebnis', 'falsch');
+  END IF;
+  IF v_pin IS NULL AND trim(coalesce(p_neue, '')) = '' THEN RETURN jsonb_build_object('ergebnis', 'keine_pin'); END IF;
+  UPDATE public."Firmen_Benutzer" SET "Pin" = nullif(trim(coalesce(p_neue, '')), '') WHERE "user_id" = auth.uid();
+  RETURN jsonb_build_object('ergebnis', 'richtig');
+END $$;
+
+-- An admin or owner removes the PIN of another account of the same company; only an owner may take an owner's PIN.
+CREATE OR REPLACE FUNCTION public.benutzer_pin_entfernen_als_admin(p_firma_id integer, p_firmen_benutzer_id integer)
+RETURNS text LANGUAGE plpgsql AS $$
+DECLARE v_rolle text; z public."Firmen_Benutzer";
+BEGIN
+  SELECT "rolle" INTO v_rolle FROM public."Firmen_Benutzer"
+   WHERE "user_id" = auth.uid() AND "firma_id" = p_firma_id LIMIT 1;
+  IF lower(coalesce(v_rolle, '')) NOT IN ('hauptbesitzer', 'owner', 'admin') THEN RETURN 'keine_berechtigung'; END IF;
+  SELECT * INTO z FROM public."Firmen_Benutzer" WHERE "id" = p_firmen_benutzer_id AND "firma_id" = p_firma_id;
+  IF NOT FOUND OR coalesce(z."user_id", '00000000-0000-0000-0000-000000000000') IN
+     ('00000000-0000-0000-0000-000000000000', auth.uid()) THEN
+    RETURN 'kein_benutzer';
+  END IF;
+  IF lower(coalesce(z."rolle", '')) IN ('hauptbesitzer', 'owner') AND lower(v_rolle) NOT IN ('hauptbesitzer', 'owner') THEN
+    RETURN 'inhaber_geschuetzt';
+  END IF;
+  UPDATE public."Firmen_Benutzer" SET "Pin" = NULL WHERE "user_id" = z."user_id";
+  RETURN 'erfolg';
+END $$;
+
+-- Invitations (Einladungen/SupabaseEinladungsDienst): a Firmen_Benutzer row without an account (user_id null or the
+-- empty id) whose Benutzername or Email is the signed-in e-mail address (the "email" claim of the JWT), as the sign-in
+-- in DatabaseSupabase.WaehleFirmaAsync reads it. Accepting links the row to the account; declining deletes it.
+CREATE OR REPLACE FUNCTION public.einladungen_offen() RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email');
+BEGIN
+  RETURN (SELECT coalesce(jsonb_agg(jsonb_build_object('firmen_benutzer_id', b."id", 'firma_id', b."firma_id",
+      'firma_name', coalesce(f."Name", f."text"), 'firma_ort', f."Stadt",
+      'inhaber_email', (SELECT coalesce(i."Email", i."Benutzername") FROM public."Firmen_Benutzer" i
+                         WHERE i."firma_id" = b."firma_id" AND lower(i."rolle") IN ('hauptbesitzer', 'owner')
+                         ORDER BY i."id" LIMIT 1),
+      'eingeladen_am', b."eingeladen_am") ORDER BY b."id"), '[]')
+    FROM public."Firmen_Benutzer" b LEFT JOIN public."Firmen" f ON f."id" = b."firma_id"
+    WHERE coalesce(b."user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+      AND v_email <> '' AND (lower(b."Benutzername") = v_email OR lower(b."Email") = v_email));
+END $$;
+
+CREATE OR REPLACE FUNCTION public.einladung_annehmen(p_firmen_benutzer_id bigint) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email'); v_firma integer;
+BEGIN
+  UPDATE public."Firmen_Benutzer" SET "user_id" = auth.uid(), "aktiv" = true
+   WHERE "id" = p_firmen_benutzer_id
+     AND coalesce("user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+     AND v_email <> '' AND (lower("Benutzername") = v_email OR lower("Email") = v_email)
+  RETURNING "firma_id" INTO v_firma;
+  RETURN v_firma;
+END $$;
+
+CREATE OR REPLACE FUNCTION public.einladung_ablehnen(p_firmen_benutzer_id bigint) RETURNS boolean LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email');
+BEGIN
+  DELETE FROM public."Firmen_Benutzer"
+   WHERE "id" = p_firmen_benutzer_id
+     AND coalesce("user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+     AND v_email <> '' AND (lower("Benutzername") = v_email OR lower("Email") = v_email);
+  RETURN FOUND;
+END $$;
+
+-- The first open invitation of the signed-in address, accepted without asking; its company or null.
+CREATE OR REPLACE FUNCTION public.claim_pending_invite() RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email'); v_id integer;
+BEGIN
+  SELECT "id" INTO v_id FROM public."Firmen_Benutzer"
+   WHERE coalesce("user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+     AND v_email <> '' AND (lower("Benutzername") = v_email OR lower("Email") = v_email)
+   ORDER BY "id" LIMIT 1;
+  RETURN CASE WHEN v_id IS NULL THEN NULL ELSE public.einladung_annehmen(v_id) END;
+END $$;
+
+-- DATEV export journal (SupabaseDatevExportJournalRepository; twin SqlDatevExportJournalRepository): a batch is never
+-- changed, only withdrawn by one withdrawal row; a document in an active batch is not exported again. Create and
+-- withdraw run one after the other per company (transaction lock). A repeated request id with the same file gets
+-- the first batch; with another file it is refused.
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "anfrage_id" uuid;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "wj_beginn" date;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "sachkontenlaenge" integer;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "datei_inhalt" bytea;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "regel_version" integer;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "erstellt_von" uuid;
+CREATE UNIQUE INDEX IF NOT EXISTS datev_export_stapel_anfrage ON public."datev_export_stapel" ("firma_id", "anfrage_id");
+ALTER TABLE public."datev_export_beleg" ADD COLUMN IF NOT EXISTS "belegfeld1" text;
+ALTER TABLE public."datev_export_beleg" ADD COLUMN IF NOT EXISTS "brutto" numeric(18,2);
+ALTER TABLE public."datev_export_beleg" ADD COLUMN IF NOT EXISTS "zeilen" integer;
+ALTER TABLE public."datev_export_ruecknahme" ADD COLUMN IF NOT EXISTS "erstellt_von" uuid;
+
+CREATE OR REPLACE FUNCTION public.datev_export_stapel_anlegen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; s public."datev_export_stapel"; v_konflikte jsonb;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('datev_export_' || v_firma));
+  SELECT * INTO s FROM public."datev_export_stapel"
+   WHERE "firma_id" = v_firma AND "anfrage_id" = (p_auftrag->>'anfrage_id')::uuid;
+  IF FOUND THEN
+    IF trim(s."datei_sha256") <> p_auftrag->>'datei_sha256' THEN
+      RAISE EXCEPTION 'Anfrage % ist bereits als Stapel % mit einer ANDEREN Datei angelegt.', s."anfrage_id", s."id";
+    END IF;
+    RETURN jsonb_build_object('stapel_id', s."id");
+  END IF;
+  SELECT jsonb_agg(DISTINCT b."beleg_id" ORDER BY b."beleg_id") INTO v_konflikte
+    FROM public."datev_export_beleg" b
+   WHERE b."firma_id" = v_firma
+     AND b."beleg_id" IN (SELECT (x->>'beleg_id')::integer FROM jsonb_array_elements(p_auftrag->'belege') x)
+     AND NOT EXISTS (SELECT 1 FROM public."datev_export_ruecknahme" r
+                      WHERE r."stapel_id" = b."stapel_id" AND r."firma_id" = b."firma_id");
+  IF v_konflikte IS NOT NULL THEN RETURN jsonb_build_object('konflikte', v_konflikte); END IF;
+  INSERT INTO public."datev_export_stapel" ("firma_id", "anfrage_id", "zeitraum_von", "zeitraum_bis", "sachkontenrahmen",
+    "berater_nr", "mandant_nr", "wj_beginn", "sachkontenlaenge", "festschreibung", "datei_encoding", "dateiname",
+    "datei_inhalt", "datei_sha256", "datei_bytes", "belege_anzahl", "zeilen_anzahl", "umsatz_summe", "regel_version",
+    "erstellt_von", "erstellt_von_name", "erstellt_am")
+  VALUES (v_firma, (p_auftrag->>'anfrage_id')::uuid, (p_auftrag->>'zeitraum_von')::date,
+    (p_auftrag->>'zeitraum_bis')::date, p_auftrag->>'sachkontenrahmen', p_auftrag->>'berater_nr',
+    p_auftrag->>'mandant_nr', (p_auftrag->>'wj_beginn')::date, (p_auftrag->>'sachkontenlaenge')::integer,
+    (p_auftrag->>'festschreibung')::boolean, p_auftrag->>'datei_encoding', p_auftrag->>'dateiname',
+    decode(p_auftrag->>'datei_inhalt', 'base64'), p_auftrag->>'datei_sha256', (p_auftrag->>'datei_bytes')::integer,
+    jsonb_array_length(p_auftrag->'belege'), (p_auftrag->>'zeilen_anzahl')::integer,
+    (p_auftrag->>'umsatz_summe')::numeric, (p_auftrag->>'regel_version')::integer, auth.uid(),
+    p_auftrag->>'erstellt_von_name', now())
+  RETURNING * INTO s;
+  INSERT INTO public."datev_export_beleg" ("stapel_id", "firma_id", "beleg_id", "fingerabdruck", "belegfeld1", "brutto", "zeilen")
+  SELECT s."id", v_firma, (x->>'beleg_id')::integer, x->>'fingerabdruck', x->>'belegfeld1', (x->>'brutto')::numeric,
+         (x->>'zeilen')::integer
+    FROM jsonb_array_elements(p_auftrag->'belege') x;
+  RETURN jsonb_build_object('stapel_id', s."id");
+END $$;
+
+-- The stored file (bytea, read as \x and hex); null without such a batch.
+CREATE OR REPLACE FUNCTION public.datev_export_datei(p_stapel_id bigint) RETURNS bytea LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT "datei_inhalt" FROM public."datev_export_stapel" WHERE "id" = p_stapel_id);
+END $$;
+
+-- True when this call wrote the withdrawal; false for an unknown or already withdrawn batch.
+CREATE OR REPLACE FUNCTION public.datev_export_stapel_zuruecknehmen(p_stapel_id bigint, p_grund text,
+  p_benutzer_name text) RETURNS boolean LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (SELECT "firma_id" FROM public."datev_export_stapel" WHERE "id" = p_stapel_id);
+BEGIN
+  IF v_firma IS NULL THEN RETURN false; END IF;
+  PERFORM pg_advisory_xact_lock(hashtext('datev_export_' || v_firma));
+  INSERT INTO public."datev_export_ruecknahme" ("stapel_id", "firma_id", "grund", "erstellt_von", "erstellt_von_name", "erstellt_am")
+  SELECT p_stapel_id, v_firma, p_grund, auth.uid(), p_benutzer_name, now()
+   WHERE NOT EXISTS (SELECT 1 FROM public."datev_export_ruecknahme" r WHERE r."stapel_id" = p_stapel_id);
+  RETURN FOUND;
+END $$;
+
+-- DATEV transfer journal (SupabaseDatevUebertragungRepository; twin SqlDatevUebertragungRepository): one attempt per
+-- request id (a repeat gets the first attempt, the same id for another order is refused); the rejection rule of
+-- DatevUebertragungPruefung.Ablehnung; events only for an attempt of the same company (else 23503).
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "stapel_id" integer;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "anfrage_id" uuid;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "art" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "grund" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "datenbestand" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "umgebung" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "belegbilder_anzahl" integer;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "erstellt_von" uuid;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "erstellt_von_name" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "erstellt_am" timestamptz;
+CREATE UNIQUE INDEX IF NOT EXISTS datev_uebertragung_anfrage ON public."datev_uebertragung" ("firma_id", "anfrage_id");
+
+CREATE OR REPLACE FUNCTION public.datev_uebertragung_anlegen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_stapel integer := (p_auftrag->>'stapel_id')::integer;
+  v_art text := p_auftrag->>'art'; u public."datev_uebertragung"; v_zurueck boolean; v_anzahl integer;
+  v_erfolg boolean; v_abgeschlossen boolean; v_ablehnung text;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('datev_uebertragung_' || v_firma));
+  SELECT * INTO u FROM public."datev_uebertragung"
+   WHERE "firma_id" = v_firma AND "anfrage_id" = (p_auftrag->>'anfrage_id')::uuid;
+  IF FOUND THEN
+    IF u."stapel_id" <> v_stapel OR u."art" <> v_art OR u."datenbestand" <> p_auftrag->>'datenbestand'
+       OR u."umgebung" <> p_auftrag->>'umgebung' THEN
+      RAISE EXCEPTION 'Anfrage % ist bereits als Versuch % für einen ANDEREN Auftrag angelegt.', u."anfrage_id", u."id";
+    END IF;
+    RETURN jsonb_build_object('versuch_id', u."id");
+  END IF;
+  SELECT EXISTS (SELECT 1 FROM public."datev_export_ruecknahme" r WHERE r."stapel_id" = s."id" AND r."firma_id" = s."firma_id")
+    INTO v_zurueck FROM public."datev_export_stapel" s WHERE s."id" = v_stapel AND s."firma_id" = v_firma;
+  IF v_zurueck IS NULL THEN v_ablehnung := 'stapel_fehlt';
+  ELSIF v_zurueck THEN v_ablehnung := 'stapel_zurueckgenommen';
+  ELSE
+    SELECT count(*) INTO v_anzahl FROM public."datev_uebertragung" WHERE "firma_id" = v_firma AND "stapel_id" = v_stapel;
+    v_erfolg := EXISTS (SELECT 1 FROM public."datev_uebertragung_ereignis" e
+      JOIN public."datev_uebertragung" x ON x."id" = e."versuch_id" AND x."firma_id" = e."firma_id"
+      WHERE x."firma_id" = v_firma AND x."stapel_id" = v_stapel AND e."art" = 'jobstatus' AND e."ergebnis" = 'succeeded');
+    SELECT e."art" = 'abbruch' OR (e."art" = 'jobstatus' AND e."ergebnis" IN ('succeeded', 'failed')) INTO v_abgeschlossen
+      FROM public."datev_uebertragung_ereignis" e
+     WHERE e."firma_id" = v_firma AND e."versuch_id" = (SELECT max(x."id") FROM public."datev_uebertragung" x
+                                                        WHERE x."firma_id" = v_firma AND x."stapel_id" = v_stapel)
+     ORDER BY e."id" DESC LIMIT 1;
+    v_abgeschlossen := coalesce(v_abgeschlossen, false);
+    v_ablehnung := CASE v_art
+      WHEN 'erst' THEN CASE WHEN v_anzahl > 0 THEN 'schon_uebertragen' END
+      WHEN 'wiederholung' THEN CASE WHEN v_anzahl = 0 THEN 'kein_datev_stapel' WHEN v_erfolg THEN 'erfolgreich_uebertragen'
+                                    WHEN NOT v_abgeschlossen THEN 'versuch_offen' END
+      WHEN 'support' THEN CASE WHEN p_auftrag->>'grund' IS NULL THEN 'grund_fehlt'
+                               WHEN NOT v_erfolg THEN 'noch_nicht_erfolgreich' WHEN NOT v_abgeschlossen THEN 'versuch_offen' END
+    END;
+  END IF;
+  IF v_ablehnung IS NOT NULL THEN RETURN jsonb_build_object('ablehnung', v_ablehnung); END IF;
+  INSERT INTO public."datev_uebertragung" ("firma_id", "stapel_id", "anfrage_id", "art", "grund", "datenbestand",
+    "umgebung", "belegbilder_anzahl", "erstellt_von", "erstellt_von_name", "erstellt_am")
+  VALUES (v_firma, v_stapel, (p_auftrag->>'anfrage_id')::uuid, v_art, p_auftrag->>'grund', p_auftrag->>'datenbestand',
+    p_auftrag->>'umgebung', (p_auftrag->>'belegbilder_anzahl')::integer, auth.uid(), p_auftrag->>'benutzer_name', now())
+  RETURNING * INTO u;
+  RETURN jsonb_build_object('versuch_id', u."id");
+END $$;
+
+CREATE OR REPLACE FUNCTION public.datev_uebertragung_ereignis(p_ereignis jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_ereignis->>'firma_id')::integer; v_id bigint;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('datev_uebertragung_' || v_firma));
+  INSERT INTO public."datev_uebertragung_ereignis" ("versuch_id", "firma_id", "art", "ergebnis", "beleg_id",
+    "dokument_guid", "job_id", "job_adresse", "http_status", "fehler_code", "hilfe_adresse", "detail", "erstellt_am")
+  SELECT u."id", u."firma_id", p_ereignis->>'art', p_ereignis->>'ergebnis', (p_ereignis->>'beleg_id')::integer,
+    (p_ereignis->>'dokument_guid')::uuid, p_ereignis->>'job_id', p_ereignis->>'job_adresse',
+    (p_ereignis->>'http_status')::integer, p_ereignis->>'fehler_code', p_ereignis->>'hilfe_adresse',
+    p_ereignis->>'detail', now()
+    FROM public."datev_uebertragung" u WHERE u."id" = (p_ereignis->>'versuch_id')::integer AND u."firma_id" = v_firma
+  RETURNING "id" INTO v_id;
+  IF v_id IS NULL THEN
+    RAISE EXCEPTION 'DATEV-Übertragungsversuch % gehört nicht zu Firma %', p_ereignis->>'versuch_id', v_firma
+      USING ERRCODE = '23503';
+  END IF;
+  RETURN v_id;
+END $$;
+
+-- Per export batch its latest attempt, the count of attempts, the latest event and whether any run succeeded.
+CREATE OR REPLACE FUNCTION public.datev_uebertragung_staende(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT coalesce(jsonb_agg(jsonb_build_object('stapel_id', v."stapel_id", 'versuch_id', v."id", 'art', v."art",
+      'datenbestand', v."datenbestand", 'umgebung', v."umgebung", 'erstellt_am', v."erstellt_am",
+      'erstellt_von_name', v."erstellt_von_name", 'versuche_anzahl', v.anzahl, 'belegbilder_anzahl', v."belegbilder_anzahl",
+      'letzte_art', le."art", 'letztes_ergebnis', le."ergebnis", 'letztes_ereignis_am', le."erstellt_am",
+      'job_id', (SELECT e."job_id" FROM public."datev_uebertragung_ereignis" e WHERE e."versuch_id" = v."id"
+                  AND e."firma_id" = v."firma_id" AND e."job_id" IS NOT NULL ORDER BY e."id" DESC LIMIT 1),
+      'job_adresse', (SELECT e."job_adresse" FROM public."datev_uebertragung_ereignis" e WHERE e."versuch_id" = v."id"
+                  AND e."firma_id" = v."firma_id" AND e."job_adresse" IS NOT NULL ORDER BY e."id" DESC LIMIT 1),
+      'fehler_code', le."fehler_code", 'hilfe_adresse', le."hilfe_adresse", 'detail', le."detail",
+      'jemals_erfolgreich', EXISTS (SELECT 1 FROM public."datev_uebertragung_ereignis" e
+         JOIN public."datev_uebertragung" u ON u."id" = e."versuch_id" AND u."firma_id" = e."firma_id"
+         WHERE u."firma_id" = v."firma_id" AND u."stapel_id" = v."stapel_id"
+           AND e."art" = 'jobstatus' AND e."ergebnis" = 'succeeded')) ORDER BY v."stapel_id" DESC), '[]')
+    FROM (SELECT u.*, row_number() OVER (PARTITION BY u."stapel_id" ORDER BY u."id" DESC) AS rn,
+                 count(*) OVER (PARTITION BY u."stapel_id") AS anzahl
+            FROM public."datev_uebertragung" u WHERE u."firma_id" = p_firma_id) v
+    LEFT JOIN LATERAL (SELECT e.* FROM public."datev_uebertragung_ereignis" e
+                        WHERE e."versuch_id" = v."id" AND e."firma_id" = v."firma_id" ORDER BY e."id" DESC LIMIT 1) le ON true
+   WHERE v.rn = 1);
+END $$;
+
+-- Chart of accounts, personal accounts (SupabaseKontenplanRepository; twin SqlKontenplanRepository): debtor numbers
+-- from 10^n to 7*10^n-1 for customers, creditor numbers up to 10^(n+1)-1 for suppliers, n the account length of the
+-- DATEV profile (4 to 8, else 4); numbers run on after the highest one given, one per contact without an account.
+CREATE TABLE IF NOT EXISTS public."kontenplan_personenkonten" (
+  "id" integer GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY,
+  "firma_id" integer NOT NULL,
+  "art" text NOT NULL,
+  "nummer" bigint NOT NULL,
+  "kunde_id" integer,
+  "lieferant_id" integer
+);
+CREATE UNIQUE INDEX IF NOT EXISTS kontenplan_personenkonten_nummer ON public."kontenplan_personenkonten" ("firma_id", "art", "nummer");
+
+CREATE OR REPLACE FUNCTION public.kontenplan_personenkonten_ergaenzen(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_laenge integer; v_basis bigint; v_max bigint; v_debitoren integer; v_kreditoren integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('kontenplan:' || p_firma_id));
+  SELECT "sachkontonummernlaenge" INTO v_laenge FROM public."datev_profil" WHERE "firma_id" = p_firma_id ORDER BY "id" LIMIT 1;
+  v_basis := 10 ^ (CASE WHEN v_laenge BETWEEN 4 AND 8 THEN v_laenge ELSE 4 END);
+  SELECT coalesce(max("nummer"), v_basis - 1) INTO v_max FROM public."kontenplan_personenkonten"
+   WHERE "firma_id" = p_firma_id AND "art" = 'debitor' AND "nummer" BETWEEN v_basis AND 7 * v_basis - 1;
+  INSERT INTO public."kontenplan_personenkonten" ("firma_id", "art", "nummer", "kunde_id")
+  SELECT p_firma_id, 'debitor', n.nr, n.id FROM (
+    SELECT k."id", v_max + row_number() OVER (ORDER BY k."id") AS nr FROM public."Kunden" k
+     WHERE k."firma_id" = p_firma_id AND NOT EXISTS (SELECT 1 FROM public."kontenplan_personenkonten" p
+                                                      WHERE p."firma_id" = p_firma_id AND p."kunde_id" = k."id")) n
+   WHERE n.nr <= 7 * v_basis - 1;
+  GET DIAGNOSTICS v_debitoren = ROW_COUNT;
+  SELECT coalesce(max("nummer"), 7 * v_basis - 1) INTO v_max FROM public."kontenplan_personenkonten"
+   WHERE "firma_id" = p_firma_id AND "art" = 'kreditor' AND "nummer" BETWEEN 7 * v_basis AND 10 * v_basis - 1;
+  INSERT INTO public."kontenplan_personenkonten" ("firma_id", "art", "nummer", "lieferant_id")
+  SELECT p_firma_id, 'kreditor', n.nr, n.id FROM (
+    SELECT l."Id" AS id, v_max + row_number() OVER (ORDER BY l."Id") AS nr FROM public."Lieferanten" l
+     WHERE l."firma_id" = p_firma_id AND NOT EXISTS (SELECT 1 FROM public."kontenplan_personenkonten" p
+                                                      WHERE p."firma_id" = p_firma_id AND p."lieferant_id" = l."Id")) n
+   WHERE n.nr <= 10 * v_basis - 1;
+  GET DIAGNOSTICS v_kreditoren = ROW_COUNT;
+  RETURN jsonb_build_object('debitoren_neu', v_debitoren, 'kreditoren_neu', v_kreditoren, 'voll',
+    EXISTS (SELECT 1 FROM public."Kunden" k WHERE k."firma_id" = p_firma_id AND NOT EXISTS (
+              SELECT 1 FROM public."kontenplan_personenkonten" p WHERE p."firma_id" = p_firma_id AND p."kunde_id" = k."id"))
+    OR EXISTS (SELECT 1 FROM public."Lieferanten" l WHERE l."firma_id" = p_firma_id AND NOT EXISTS (
+              SELECT 1 FROM public."kontenplan_personenkonten" p WHERE p."firma_id" = p_firma_id AND p."lieferant_id" = l."Id")));
+END $$;
+
+-- One page of personal accounts with their total: a debtor counts as booked with an invoice of the year (neither
+-- cancelled nor a draft), a creditor when a non-cancelled incoming entry of the year names it as payee.
+CREATE OR REPLACE FUNCTION public.kontenplan_personen_seite(p_firma_id integer, p_art text, p_suche text, p_jahr integer,
+  p_nur_bebucht boolean, p_offset integer, p_limit integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_von timestamp := make_date(p_jahr, 1, 1); v_bis timestamp := make_date(p_jahr + 1, 1, 1);
+  v_muster text := '%' || replace(replace(replace(p_suche, '\', '\\'), '%', '\%'), '_', '\_') || '%';
+BEGIN
+  RETURN (WITH basis AS (
+    SELECT p."nummer", p."art", coalesce(p."kunde_id", p."lieferant_id") AS kontakt_id,
+      CASE WHEN p."art" = 'debitor'
+           THEN coalesce(nullif(trim(concat_ws(' ', nullif(trim(k."Vorname"), ''), nullif(trim(k."Nachname"), ''))), ''),
+                         nullif(trim(k."FirmaNameZusatz"), ''), 'Kunde ' || k."id")
+           ELSE coalesce(nullif(trim(l."Firmaname"), ''), nullif(trim(l."Name"), ''), 'Lieferant ' || l."Id") END AS name,
+      CASE WHEN p."art" = 'debitor' THEN k."KundenNr" ELSE l."LieferantenNr" END AS kontakt_nr,
+      CASE WHEN p."art" = 'debitor' THEN k."Ort" ELSE l."Ort" END AS ort,
+      CASE WHEN p_jahr IS NULL THEN false
+           WHEN p."art" = 'debitor' THEN EXISTS (SELECT 1 FROM public."Dokumente" d
+             WHERE d."firma_id" = p_firma_id AND d."KundeId" = p."kunde_id"
+               AND d."DokumentTyp" IN ('Rechnung', 'Abschlagsrechnung', 'Schlussrechnung', 'Gutschrift',
+                                       'Rechnungskorrektur', 'Stornorechnung')
+               AND NOT coalesce(d."Storniert", false) AND coalesce(d."DokumentStatus", '') <> 'Entwurf'
+               AND d."Datum" >= v_von AND d."Datum" < v_bis)
+           ELSE EXISTS (SELECT 1 FROM public."eingangbuch" e
+             WHERE e."firma_id" = p_firma_id AND NOT coalesce(e."IstStorniert", false)
+               AND e."rechnungsdatum" >= v_von AND e."rechnungsdatum" < v_bis
+               AND nullif(trim(e."zahlungsempfaengerName"), '') IS NOT NULL
+               AND lower(trim(e."zahlungsempfaengerName")) IN (lower(trim(l."Firmaname")), lower(trim(l."Name")))) END AS bebucht
+    FROM public."kontenplan_personenkonten" p
+    LEFT JOIN public."Kunden" k ON p."art" = 'debitor' AND k."id" = p."kunde_id" AND k."firma_id" = p_firma_id
+    LEFT JOIN public."Lieferanten" l ON p."art" = 'kreditor' AND l."Id" = p."lieferant_id" AND l."firma_id" = p_firma_id
+    WHERE p."firma_id" = p_firma_id AND (p_art IS NULL OR p."art" = p_art) AND (k."id" IS NOT NULL OR l."Id" IS NOT NULL)
+  ), gefiltert AS (
+    SELECT * FROM basis b
+     WHERE (NOT coalesce(p_nur_bebucht, false) OR b.bebucht)
+       AND (p_suche IS NULL OR b.name ILIKE v_muster OR coalesce(b.kontakt_nr, '') ILIKE v_muster
+            OR (p_suche ~ '^[0-9]+$' AND b."nummer"::text LIKE p_suche || '%'))
+  )
+  SELECT jsonb_build_object('gesamt', (SELECT count(*) FROM gefiltert), 'zeilen', coalesce((
+    SELECT jsonb_agg(jsonb_build_object('nummer', s."nummer", 'art', s."art", 'kontakt_id', s.kontakt_id, 'name', s.name,
+             'kontakt_nr', s.kontakt_nr, 'ort', s.ort, 'bebucht', s.bebucht) ORDER BY s."nummer")
+      FROM (SELECT * FROM gefiltert ORDER BY "nummer" OFFSET p_offset LIMIT p_limit) s), '[]')));
+END $$;
+
+-- The four-digit ledger accounts booked in the year: from the category and ledger account of the non-cancelled
+-- incoming entries and from their confirmed line assignments.
+CREATE OR REPLACE FUNCTION public.kontenplan_bebucht(p_firma_id integer, p_jahr integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (WITH belege AS (
+    SELECT e."id", ltrim(e."kategorie") AS kategorie, trim(e."sachkonto") AS sachkonto FROM public."eingangbuch" e
+     WHERE e."firma_id" = p_firma_id AND NOT coalesce(e."IstStorniert", false)
+       AND e."rechnungsdatum" >= make_date(p_jahr, 1, 1) AND e."rechnungsdatum" < make_date(p_jahr + 1, 1, 1))
+  SELECT coalesce(jsonb_agg(DISTINCT nr), '[]') FROM (
+    SELECT left(b.kategorie, 4) AS nr FROM belege b WHERE b.kategorie ~ '^[0-9]{4}([^0-9]|$)'
+    UNION SELECT b.sachkonto FROM belege b WHERE b.sachkonto ~ '^[0-9]{4}$'
+    UNION SELECT trim(k."sachkonto") FROM public."eingangbuch_line_kontierung" k JOIN belege b ON b."id" = k."beleg_id"
+     WHERE k."firma_id" = p_firma_id AND k."ist_bestaetigt" AND trim(k."sachkonto") ~ '^[0-9]{4}$') x);
+END $$;
+
+-- Tax advisor access (SupabaseSteuerberaterRepository; no SQL Server twin): an admin or owner of the company withdraws
+-- an open invitation, sets the releases of an invited or active mandate against its version, or ends an active
+-- access; each change raises the version and writes one event. Codes as SteuerberaterZeilen.Code reads them:
+-- 42501 not admin, PT409 stale version or a state that does not allow the step, 22023 unknown mandate.
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "firma_id" integer;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "email" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "name" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "kanzlei" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "stand" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_zahlungen" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_bank" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_auswertungen" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_datev" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "eingeladen_am" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "einladung_laeuft_ab" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "angenommen_am" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "beendet_am" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "version" integer NOT NULL DEFAULT 1;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "token_hash" text;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "firma_id" integer;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "mandat_id" bigint;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "art" text;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "akteur" uuid;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "zeitpunkt" timestamptz;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "details" jsonb;
+
+-- One step on a mandate: p_von the states it may start from, p_nach the new state (null keeps it), p_freigaben the new
+-- releases (null keeps them), p_version the expected version (null skips the check). Returns the new version.
+CREATE OR REPLACE FUNCTION public.steuerberater_schritt(p_firma_id integer, p_mandat_id bigint, p_von text[],
+  p_nach text, p_freigaben jsonb, p_version integer, p_art text) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE m public."steuerberater_mandate";
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM public."Firmen_Benutzer" WHERE "user_id" = auth.uid() AND "firma_id" = p_firma_id
+                   AND lower(coalesce("rolle", '')) IN ('hauptbesitzer', 'owner', 'admin')) THEN
+    RAISE EXCEPTION 'nicht_admin' USING ERRCODE = '42501';
+  END IF;
+  SELECT * INTO m FROM public."steuerberater_mandate" WHERE "id" = p_mandat_id AND "firma_id" = p_firma_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'mandat_unbekannt' USING ERRCODE = '22023'; END IF;
+  IF NOT (m."stand" = ANY (p_von)) OR (p_version IS NOT NULL AND m."version" <> p_version) THEN
+    RAISE EXCEPTION 'konflikt' USING ERRCODE = 'PT409';
+  END IF;
+  UPDATE public."steuerberater_mandate" SET "stand" = coalesce(p_nach, "stand"), "version" = "version" + 1,
+    "beendet_am" = CASE WHEN p_nach IS NULL THEN "beendet_am" ELSE now() END,
+    "freigabe_zahlungen" = coalesce((p_freigaben->>'zahlungen')::boolean, "freigabe_zahlungen"),
+    "freigabe_bank" = coalesce((p_freigaben->>'bank')::boolean, "freigabe_bank"),
+    "freigabe_auswertungen" = coalesce((p_freigaben->>'auswertungen')::boolean, "freigabe_auswertungen"),
+    "freigabe_datev" = coalesce((p_freigaben->>'datev')::boolean, "freigabe_datev")
+   WHERE "id" = m."id";
+  INSERT INTO public."steuerberater_ereignisse" ("firma_id", "mandat_id", "art", "akteur", "zeitpunkt", "details")
+  VALUES (p_firma_id, m."id", p_art, auth.uid(), now(), coalesce(p_freigaben, '{}'));
+  RETURN m."version" + 1;
+END $$;
+
+CREATE OR REPLACE FUNCTION public.steuerberater_einladung_zurueckziehen(p_firma_id integer, p_mandat_id bigint)
+RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM public.steuerberater_schritt(p_firma_id, p_mandat_id, ARRAY['eingeladen'], 'zurueckgezogen', NULL, NULL,
+    'einladung_zurueckgezogen');
+END $$;
+
+CREATE OR REPLACE FUNCTION public.steuerberater_freigaben_setzen(p_firma_id integer, p_mandat_id bigint,
+  p_freigaben jsonb, p_version integer) RETURNS integer LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN public.steuerberater_schritt(p_firma_id, p_mandat_id, ARRAY['eingeladen', 'aktiv'], NULL, p_freigaben,
+    p_version, 'freigaben_geaendert');
+END $$;
+
+CREATE OR REPLACE FUNCTION public.steuerberater_zugang_entziehen(p_firma_id integer, p_mandat_id bigint)
+RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM public.steuerberater_schritt(p_firma_id, p_mandat_id, ARRAY['aktiv'], 'entzogen', NULL, NULL, 'zugang_entzogen');
+END $$;
+
+-- Dunning protection (MahnwesenRepositorySupabase.PruefeSchutzAsync; twin SqlMahnwesenRepository.PruefeSchutzAsync):
+-- which protective objects of the migrations 275, 276 and 270 stand in the catalogue.
+CREATE OR REPLACE FUNCTION public.mahnwesen_schutz_status() RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_mahnungen regclass := to_regclass('public.mahnungen'); v_versand regclass := to_regclass('public.mahnbeleg_versand');
+BEGIN
+  RETURN jsonb_build_object(
+    'm275_spalten', (SELECT count(*) = 2 FROM pg_attribute WHERE attrelid = v_mahnungen
+                      AND attname IN ('mahnbeleg_id', 'versand_kanal') AND NOT attisdropped),
+    'm275_index', EXISTS (SELECT 1 FROM pg_index i JOIN pg_class c ON c.oid = i.indexrelid
+                           WHERE i.indrelid = v_mahnungen AND c.relname = 'ux_mahnungen_firma_mahnbeleg'
+                             AND i.indisunique AND i.indpred IS NOT NULL AND i.indisvalid),
+    'm275_check', EXISTS (SELECT 1 FROM pg_constraint WHERE conrelid = v_mahnungen AND contype = 'c'),
+    'm276_tabelle', v_versand IS NOT NULL,
+    'm276_eindeutig', EXISTS (SELECT 1 FROM pg_index i WHERE i.indrelid = v_versand AND i.indisunique
+                               AND NOT i.indisprimary),
+    'm276_rls', coalesce((SELECT relrowsecurity FROM pg_class WHERE oid = v_versand), false),
+    'm276_trigger', EXISTS (SELECT 1 FROM pg_trigger WHERE tgrelid = v_versand AND NOT tgisinternal),
+    'm270_tabelle', to_regclass('public.mahn_vorbereitungen') IS NOT NULL);
+END $$;

@@ -1,6 +1,7 @@
 // Stand-in for the PostgREST server behind the Supabase client: runs each request as one transaction on the local
 // PostgreSQL named by the environment variable BRIBERIO_PG (an Npgsql connection string), with the signed-in user as
-// JWT user (request.jwt.claim.sub / request.jwt.claims), and turns PostgreSQL errors into PostgREST error JSON.
+// JWT user (request.jwt.claim.sub / request.jwt.claims with sub, role and email), and turns PostgreSQL errors into
+// PostgREST error JSON.
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -32,16 +33,19 @@ namespace Supabase.Postgrest
         /// <summary>One request: a transaction carrying the user of the Authorization header as JWT user.</summary>
         public static async Task<TR> Ausfuehren<TR>(Func<Dictionary<string, string>>? kopfzeilen, Func<NpgsqlConnection, Task<TR>> arbeit, CancellationToken ct)
         {
-            string sub = "";
+            string sub = "", email = "";
             if (kopfzeilen?.Invoke() is { } k && k.TryGetValue("Authorization", out var a) && a.StartsWith("Bearer ")
                 && Guid.TryParse(a.Substring(7), out var benutzer))
+            {
                 sub = benutzer.ToString();
+                email = k.GetValueOrDefault("X-Email") ?? "";
+            }
             try
             {
                 await using var con = await Quelle.Value.OpenConnectionAsync(ct).ConfigureAwait(false);
                 await using var tx = await con.BeginTransactionAsync(ct).ConfigureAwait(false);
                 await Wert(con, "SELECT set_config('request.jwt.claim.sub', $1, true), set_config('request.jwt.claims', $2, true)",
-                    sub, JsonConvert.SerializeObject(new { sub, role = "authenticated" })).ConfigureAwait(false);
+                    sub, JsonConvert.SerializeObject(new { sub, role = "authenticated", email })).ConfigureAwait(false);
                 var ergebnis = await arbeit(con).ConfigureAwait(false);
                 await tx.CommitAsync(ct).ConfigureAwait(false);
                 return ergebnis;

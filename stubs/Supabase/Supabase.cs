@@ -18,11 +18,13 @@ namespace Supabase
         {
             _postgrest = new Postgrest.Client(supabaseUrl.TrimEnd('/') + "/rest/v1")
             {
-                // The signed-in user's token (here its id) becomes the JWT user of every request.
+                // The signed-in user's token (here its id) becomes the JWT user of every request; its e-mail address,
+                // which a real token carries as the claim "email", goes beside it.
                 GetHeaders = () => new Dictionary<string, string>
                 {
                     ["apikey"] = supabaseKey,
                     ["Authorization"] = "Bearer " + (Auth.CurrentSession?.AccessToken ?? supabaseKey),
+                    ["X-Email"] = Auth.CurrentSession?.User?.Email ?? "",
                 }
             };
         }

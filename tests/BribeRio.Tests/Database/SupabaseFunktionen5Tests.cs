@@ -1,0 +1,198 @@
+using System.Security.Cryptography;
+using System.Text;
+using BribeRio.Database;
+using BribeRio.Database.Einladungen;
+using BribeRio.Database.SqlRepository;
+using BribeRio.Database.Steuerberater;
+using BribeRio.SharedModels;
+using BribeRio.SharedModels.Buchhaltung.Datev;
+using BribeRio.SharedModels.Kontenplan;
+using BribeRio.SharedModels.Steuerberater;
+using Npgsql;
+using Xunit;
+using static BribeRio.Tests.Database.SupabaseDatenbank;
+
+namespace BribeRio.Tests.Database;
+
+/// <summary>
+/// The database functions of DATEV export and transfer, chart of accounts, tax advisor access, PIN, invitations,
+/// customer KPIs and dunning protection, each reached through its repository as the program calls it.
+/// </summary>
+[Collection(SupabaseSammlung.Name)]
+public class SupabaseFunktionen5Tests
+{
+    [Fact]
+    public async Task Eigene_Pin_wird_gesetzt_geprueft_und_nur_mit_der_bisherigen_geaendert()
+    {
+        var pins = (await AnmeldenAsync()).BenutzerFirma;
+        Assert.False(await pins.HatEigenePinAsync());
+        Assert.Equal(PinPruefErgebnis.KeinePin, (await pins.PruefeEigenePinAsync("1234")).Ergebnis);
+        Assert.Equal(PinPruefung.KeinePin, await pins.SetzeEigenePinAsync(null, ""));
+        Assert.Equal(PinPruefung.Richtig, await pins.SetzeEigenePinAsync(null, "1234"));
+        Assert.True(await pins.HatEigenePinAsync());
+        Assert.Equal(PinPruefung.Richtig, await pins.PruefeEigenePinAsync(" 1234 "));
+        Assert.Equal(PinPruefung.Falsch, await pins.PruefeEigenePinAsync("4321"));
+        Assert.Equal(PinPruefung.Falsch, await pins.SetzeEigenePinAsync("0000", "5678"));
+        Assert.Equal(PinPruefung.Richtig, await pins.SetzeEigenePinAsync("1234", ""));
+        Assert.False(await pins.HatEigenePinAsync());
+    }
+
+    [Fact]
+    public async Task Einladungen_werden_uebernommen_angenommen_und_abgelehnt_und_der_Inhaber_nimmt_die_Pin()
+    {
+        var email = NeueEmail();
+        var gast = await AnmeldenAsync(email);
+        var inhaberA = await AnmeldenAsync();
+        var inhaberB = await AnmeldenAsync();
+        var zeileA = await inhaberA.BenutzerFirma.AddNewUserByEmailAsync(email, inhaberA.FirmenModel!.Id);
+        var zeileB = await inhaberB.BenutzerFirma.AddNewUserByEmailAsync(email, inhaberB.FirmenModel!.Id);
+        var dienst = new SupabaseEinladungsDienst(gast);
+
+        Assert.Equal(new long[] { zeileA.Id, zeileB.Id }, (await dienst.OffeneAsync())!.Select(e => e.FirmenBenutzerId));
+        Assert.Equal(inhaberA.FirmenModel.Id, await dienst.UebernimmOhneRueckfrageAsync());
+        Assert.Null(await dienst.AnnehmenAsync(zeileA.Id));
+        Assert.True(await dienst.AblehnenAsync(zeileB.Id));
+        Assert.False(await dienst.AblehnenAsync(zeileB.Id));
+        Assert.Null(await dienst.AnnehmenAsync(zeileB.Id));
+        Assert.Empty((await dienst.OffeneAsync())!);
+        Assert.Null(await dienst.UebernimmOhneRueckfrageAsync());
+
+        // In company A the guest is a plain member: its PIN can be taken by the owner, not the other way round.
+        await gast.WaehleFirmaAsync(inhaberA.FirmenModel.Id);
+        Assert.Equal(PinPruefung.Richtig, await gast.BenutzerFirma.SetzeEigenePinAsync(null, "2468"));
+        Assert.Equal(PinEntfernenErgebnis.KeineBerechtigung, await gast.BenutzerFirma.EntfernePinAlsAdminAsync(inhaberA.CurrentBenutzerFirma!.Id));
+        Assert.Equal(PinEntfernenErgebnis.KeinBenutzer, await inhaberA.BenutzerFirma.EntfernePinAlsAdminAsync(inhaberA.CurrentBenutzerFirma.Id));
+        Assert.Equal(PinEntfernenErgebnis.Erfolg, await inhaberA.BenutzerFirma.EntfernePinAlsAdminAsync(zeileA.Id));
+        Assert.False(await gast.BenutzerFirma.HatEigenePinAsync());
+    }
+
+    private static DatevStapelAuftrag Stapel(params int[] belege)
+    {
+        var datei = Encoding.UTF8.GetBytes("\"EXTF\";700;21;\"Buchungsstapel\";" + Guid.NewGuid());
+        return new DatevStapelAuftrag
+        {
+            AnfrageId = Guid.NewGuid(), Von = new DateTime(2026, 1, 1), Bis = new DateTime(2026, 1, 31),
+            Sachkontenrahmen = "03", BeraterNr = "1001", MandantNr = "1", WirtschaftsjahrBeginn = new DateTime(2026, 1, 1),
+            Sachkontenlaenge = 4, DateiEncoding = "windows-1252", Dateiname = "EXTF_Buchungsstapel.csv", DateiInhalt = datei,
+            DateiSha256 = Convert.ToHexStringLower(SHA256.HashData(datei)), ZeilenAnzahl = belege.Length, UmsatzSumme = 119m,
+            BenutzerName = "Prüfer",
+            Belege = belege.Select(b => new DatevStapelBeleg(b, new string('a', 64), "RE-" + b, 119m, 1)).ToList(),
+        };
+    }
+
+    private static DatevUebertragungsAuftrag Versuch(int stapel, DatevUebertragungsArt art, string? grund = null) => new()
+    {
+        AnfrageId = Guid.NewGuid(), StapelId = stapel, Art = art, Grund = grund!, Datenbestand = "1001-1",
+        BenutzerName = "Prüfer",
+    };
+
+    [Fact]
+    public async Task Datev_Stapel_wird_einmal_je_Anfrage_angelegt_zurueckgenommen_und_uebertragen()
+    {
+        var db = await AnmeldenAsync();
+        var journal = db.DatevExportJournal;
+        var auftrag = Stapel(11, 12);
+        var stapel = (await journal.LegeStapelAnAsync(auftrag)).StapelId!.Value;
+        Assert.Equal(stapel, (await journal.LegeStapelAnAsync(auftrag)).StapelId);
+        await Assert.ThrowsAnyAsync<Exception>(() => journal.LegeStapelAnAsync(Stapel(11, 12) with { AnfrageId = auftrag.AnfrageId }));
+        Assert.Equal(new[] { 12 }, (await journal.LegeStapelAnAsync(Stapel(12, 13))).Konflikte);
+        Assert.Equal(auftrag.DateiInhalt, await journal.GetDateiAsync(stapel));
+        Assert.Equal(new[] { 11, 12 }, (await journal.GetAktiveBelegeAsync()).Select(b => b.BelegId));
+
+        var uebertragung = db.DatevUebertragung;
+        var erst = Versuch(stapel, DatevUebertragungsArt.Erst);
+        var versuch = (await uebertragung.LegeVersuchAnAsync(erst)).VersuchId!.Value;
+        Assert.Equal(versuch, (await uebertragung.LegeVersuchAnAsync(erst)).VersuchId);
+        await Assert.ThrowsAnyAsync<Exception>(() => uebertragung.LegeVersuchAnAsync(erst with { Umgebung = "produktion" }));
+        Assert.Equal("schon_uebertragen", (await uebertragung.LegeVersuchAnAsync(Versuch(stapel, DatevUebertragungsArt.Erst))).Ablehnung);
+        var wiederholung = Versuch(stapel, DatevUebertragungsArt.Wiederholung);
+        Assert.Equal("versuch_offen", (await uebertragung.LegeVersuchAnAsync(wiederholung)).Ablehnung);
+        await uebertragung.SchreibeEreignisAsync(new DatevUebertragungsEreignis
+            { VersuchId = versuch, Art = "jobstatus", Ergebnis = "failed", JobId = "job-1" });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => uebertragung.SchreibeEreignisAsync(
+            new DatevUebertragungsEreignis { VersuchId = versuch + 1000, Art = "jobstatus", Ergebnis = "failed" }));
+        var zweiter = (await uebertragung.LegeVersuchAnAsync(wiederholung)).VersuchId!.Value;
+        await uebertragung.SchreibeEreignisAsync(new DatevUebertragungsEreignis
+            { VersuchId = zweiter, Art = "jobstatus", Ergebnis = "succeeded", JobId = "job-2" });
+        await uebertragung.SchreibeEreignisAsync(new DatevUebertragungsEreignis { VersuchId = zweiter, Art = "belegbild", Ergebnis = "ok" });
+        var stand = Assert.Single(await uebertragung.GetStaendeAsync());
+        Assert.Equal((zweiter, 2, "job-2", "belegbild", true),
+            (stand.VersuchId, stand.VersucheAnzahl, stand.JobId, stand.LetzteArt, stand.JemalsErfolgreich));
+        Assert.Equal("erfolgreich_uebertragen", (await uebertragung.LegeVersuchAnAsync(Versuch(stapel, DatevUebertragungsArt.Wiederholung))).Ablehnung);
+
+        Assert.True(await journal.NimmStapelZurueckAsync(stapel, "falscher Zeitraum", "Prüfer"));
+        Assert.False(await journal.NimmStapelZurueckAsync(stapel, "noch einmal", "Prüfer"));
+        Assert.Equal("falscher Zeitraum", Assert.Single(await journal.GetStapelAsync()).RuecknahmeGrund);
+        Assert.Equal("stapel_zurueckgenommen", (await uebertragung.LegeVersuchAnAsync(Versuch(stapel, DatevUebertragungsArt.Support, "Rückfrage"))).Ablehnung);
+        Assert.True((await journal.LegeStapelAnAsync(Stapel(12, 13))).IstAngelegt);
+    }
+
+    [Fact]
+    public async Task Kontenplan_vergibt_Personenkonten_einmal_und_zeigt_die_bebuchten()
+    {
+        var db = await AnmeldenAsync();
+        var kunde = await db.Kunden.AddKundeAsync(new Kunde { Vorname = "Erika", Nachname = "Muster", Ort = "Köln" });
+        await db.Lieferanten.AddLieferantAsync(new Lieferant { Firmaname = "Papier GmbH" });
+        var jahr = DateTime.Today.Year;
+        Assert.Equal(new KontenplanErgaenzung(1, 1, false), await db.Kontenplan.ErgaenzenAsync());
+        Assert.Equal(new KontenplanErgaenzung(0, 0, false), await db.Kontenplan.ErgaenzenAsync());
+
+        await db.Client.From<BelegModel>().Insert(new BelegModel
+        {
+            FirmaId = db.FirmenModel!.Id, Rechnungsdatum = DateTime.Today, Kategorie = "4930 Bürobedarf", Sachkonto = "12",
+            ZahlungsempfaengerName = " papier gmbh",
+        });
+        var seite = await db.Kontenplan.PersonenSeiteAsync(null, null, jahr, false, 0, 50);
+        Assert.Equal(2, seite.Gesamt);
+        Assert.Equal(new[] { (10000L, "Erika Muster", false), (70000L, "Papier GmbH", true) },
+            seite.Zeilen.Select(z => (z.Nummer, z.Name, z.Bebucht)));
+        Assert.Equal(kunde.ID, (await db.Kontenplan.PersonenSeiteAsync(KontenplanKontoart.Debitor, "eri", null, false, 0, 50)).Zeilen.Single().KontaktId);
+        Assert.Equal(70000L, (await db.Kontenplan.PersonenSeiteAsync(null, "700", jahr, true, 0, 50)).Zeilen.Single().Nummer);
+        Assert.Equal(new[] { "4930" }, await db.Kontenplan.BebuchtAsync(jahr));
+    }
+
+    [Fact]
+    public async Task Steuerberater_Freigaben_gelten_nur_auf_der_gelesenen_Fassung_und_jeder_Schritt_nur_aus_seinem_Stand()
+    {
+        var db = await AnmeldenAsync();
+        long Mandat(string stand)
+        {
+            using var con = new NpgsqlConnection(Environment.GetEnvironmentVariable("BRIBERIO_PG"));
+            con.Open();
+            using var cmd = new NpgsqlCommand("INSERT INTO steuerberater_mandate (firma_id, email, name, stand, eingeladen_am, " +
+                "einladung_laeuft_ab) VALUES ($1, 'kanzlei@test.invalid', 'Kanzlei', $2, now(), now() + interval '7 days') RETURNING id", con);
+            cmd.Parameters.AddWithValue(db.FirmenModel!.Id);
+            cmd.Parameters.AddWithValue(stand);
+            return (long)cmd.ExecuteScalar()!;
+        }
+        var aktiv = Mandat("aktiv");
+        var eingeladen = Mandat("eingeladen");
+        var berater = db.Steuerberater;
+
+        Assert.Equal(2, await berater.FreigabenSetzenAsync(aktiv, new SteuerberaterFreigaben(true, false, true, false), 1, default));
+        var fehler = await Assert.ThrowsAsync<SteuerberaterFehler>(() =>
+            berater.FreigabenSetzenAsync(aktiv, new SteuerberaterFreigaben(false, false, false, false), 1, default));
+        Assert.Equal("konflikt", fehler.Code);
+        Assert.Equal("konflikt", (await Assert.ThrowsAsync<SteuerberaterFehler>(() => berater.ZurueckziehenAsync(aktiv, default))).Code);
+        await berater.ZurueckziehenAsync(eingeladen, default);
+        await berater.EntziehenAsync(aktiv, default);
+        var zugaenge = await berater.ZugaengeAsync(default);
+        Assert.Equal(new[] { SteuerberaterZugangsstand.Zurueckgezogen, SteuerberaterZugangsstand.Entzogen }, zugaenge.Select(z => z.Stand));
+        Assert.True(zugaenge[1].Freigaben.Zahlungen);
+        Assert.Equal(new[] { "zugang_entzogen", "einladung_zurueckgezogen", "freigaben_geaendert" },
+            (await berater.EreignisseAsync(null, default)).Select(e => e.Art));
+
+        var fremd = await AnmeldenAsync();
+        Assert.Equal("eingabe_ungueltig", (await Assert.ThrowsAsync<SteuerberaterFehler>(() => fremd.Steuerberater.EntziehenAsync(aktiv, default))).Code);
+    }
+
+    [Fact]
+    public async Task Mahnwesen_Schutzpruefung_antwortet_aus_dem_Katalog()
+    {
+        var status = await (await AnmeldenAsync()).Mahnwesen.PruefeSchutzAsync();
+        Assert.True(status.Geprueft);
+        Assert.DoesNotContain("276.funktion", status.Fehlend);
+        Assert.DoesNotContain("276.tabelle", status.Fehlend);
+        Assert.DoesNotContain("270.tabelle", status.Fehlend);
+    }
+}
