@@ -5888,3 +5888,86 @@ BEGIN
     'm276_trigger', EXISTS (SELECT 1 FROM pg_trigger WHERE tgrelid = v_versand AND NOT tgisinternal),
     'm270_tabelle', to_regclass('public.mahn_vorbereitungen') IS NOT NULL);
 END $$;
+
+-- Customer KPIs (SupabaseKundenKennzahlRepository; twin KundenKennzahlSqlBauer): each request {kennzahl, schluessel,
+-- parameter} gives {"werte": {schluessel: [{kunde_id, wert}]}, "fehler": {schluessel: text}}. Revenue comes from the
+-- invoice-type documents with their sign (credit notes, corrections and cancellation invoices count negative), drafts
+-- left out; aktivitaets_basis gives first, last and second-last document date and the count per customer.
+CREATE OR REPLACE FUNCTION public.kunden_kennzahlen(p_firma_id integer, p_anforderungen jsonb, p_jetzt timestamptz)
+RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE a jsonb; v_kennzahl text; v_zeitraum text; v_von timestamp; v_bis timestamp; v_zeilen jsonb;
+  v_jetzt timestamp := p_jetzt AT TIME ZONE 'UTC'; v_werte jsonb := '{}'; v_fehler jsonb := '{}';
+  v_rechnungen text[] := ARRAY['Rechnung', 'Abschlagsrechnung', 'Schlussrechnung'];
+BEGIN
+  FOR a IN SELECT * FROM jsonb_array_elements(p_anforderungen) LOOP
+    v_kennzahl := a->>'kennzahl';
+    v_zeitraum := lower(coalesce(a->'parameter'->>'zeitraum', 'gesamt'));
+    v_von := CASE v_zeitraum WHEN 'letzte_12_monate' THEN v_jetzt::date - interval '12 months'
+      WHEN 'dieses_jahr' THEN date_trunc('year', v_jetzt) WHEN 'vorjahr' THEN date_trunc('year', v_jetzt) - interval '1 year' END;
+    v_bis := CASE v_zeitraum WHEN 'letzte_12_monate' THEN v_jetzt::date + 1
+      WHEN 'dieses_jahr' THEN date_trunc('year', v_jetzt) + interval '1 year' WHEN 'vorjahr' THEN date_trunc('year', v_jetzt) END;
+    IF v_zeitraum NOT IN ('gesamt', 'letzte_12_monate', 'dieses_jahr', 'vorjahr') THEN
+      v_fehler := v_fehler || jsonb_build_object(a->>'schluessel', format('Kennzahl ''%s'' konnte nicht berechnet werden: Unbekannter Zeitraum.', v_kennzahl));
+      CONTINUE;
+    END IF;
+    WITH d AS (
+      SELECT x."id", x."KundeId" AS kunde, x."Datum" AS datum, x."DokumentTyp" AS typ, coalesce(x."Storniert", false) AS storniert,
+             coalesce(x."Netto", 0) AS netto, coalesce(x."Brutto", 0) AS brutto, x."ZahlungszielInTagen" AS ziel,
+             coalesce(x."SkontoPercent", 0) AS skonto, coalesce(x."SkontoTage", 0) AS skonto_tage,
+             CASE WHEN x."DokumentTyp" = ANY (v_rechnungen) THEN 1
+                  WHEN x."DokumentTyp" IN ('Rechnungskorrektur', 'Gutschrift', 'Stornorechnung') THEN -1 END AS vz
+        FROM public."Dokumente" x
+       WHERE x."firma_id" = p_firma_id AND trim(coalesce(x."DokumentStatus", '')) <> 'Entwurf'),
+    im_zeitraum AS (SELECT * FROM d WHERE (v_von IS NULL OR datum >= v_von) AND (v_bis IS NULL OR datum < v_bis)),
+    zahl AS (
+      SELECT z."dokument_id",
+             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN 0 ELSE z."betrag" END) AS bezahlt,
+             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN -z."betrag" ELSE 0 END) AS korrektur
+        FROM public."eingangbuch_Zahlungseingaenge" z WHERE z."firma_id" = p_firma_id GROUP BY z."dokument_id"),
+    offen AS (
+      SELECT d.kunde, d.datum, d.ziel, greatest(d.brutto - coalesce(z.korrektur, 0), 0) - coalesce(z.bezahlt, 0) AS offen_roh,
+             coalesce(z.bezahlt, 0) AS bezahlt,
+             CASE WHEN d.skonto > 0 AND d.skonto_tage > 0 THEN round(d.brutto * d.skonto / 100.0, 2) ELSE 0 END AS spielraum
+        FROM d LEFT JOIN zahl z ON z."dokument_id" = d."id" WHERE d.typ = ANY (v_rechnungen) AND NOT d.storniert),
+    folge AS (SELECT d.*, row_number() OVER (PARTITION BY kunde ORDER BY datum DESC, "id" DESC) AS rn FROM d WHERE NOT storniert),
+    werte (kunde, wert) AS (
+      SELECT kunde, to_jsonb(sum(vz * netto)) FROM im_zeitraum WHERE v_kennzahl = 'umsatz_netto' AND vz IS NOT NULL GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(vz * brutto)) FROM im_zeitraum
+       WHERE v_kennzahl = 'umsatz_brutto' AND vz IS NOT NULL GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(CASE WHEN datum >= date_trunc('year', v_jetzt) THEN vz * netto ELSE -vz * netto END))
+        FROM d WHERE v_kennzahl = 'umsatz_vorjahresvergleich' AND vz IS NOT NULL
+         AND datum >= date_trunc('year', v_jetzt) - interval '1 year' AND datum < date_trunc('year', v_jetzt) + interval '1 year'
+       GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(count(*)) FROM im_zeitraum WHERE NOT storniert AND typ = ANY (CASE v_kennzahl
+          WHEN 'anzahl_rechnungen' THEN ARRAY['Rechnung'] WHEN 'anzahl_angebote' THEN ARRAY['Angebot']
+          WHEN 'anzahl_auftraege' THEN ARRAY['Auftrag'] WHEN 'anzahl_lieferscheine' THEN ARRAY['Lieferschein']
+          WHEN 'anzahl_gutschriften' THEN ARRAY['Gutschrift', 'Rechnungskorrektur'] END) GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(CASE WHEN offen_roh > 0.005
+          AND NOT (spielraum > 0 AND bezahlt > 0.005 AND offen_roh <= spielraum + 0.005) THEN offen_roh ELSE 0 END))
+        FROM offen WHERE v_kennzahl = 'offener_betrag'
+           OR (v_kennzahl = 'ueberfaelliger_betrag' AND ziel > 0 AND datum::date + ziel < v_jetzt::date) GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(vz * netto) / nullif(count(DISTINCT CASE WHEN vz = 1 THEN "id" END), 0))
+        FROM im_zeitraum WHERE v_kennzahl = 'durchschnittlicher_rechnungswert' AND vz IS NOT NULL GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(max(datum)) FROM d WHERE NOT storniert
+         AND (v_kennzahl = 'letztes_dokumentdatum' OR (v_kennzahl = 'letztes_rechnungsdatum' AND typ = ANY (v_rechnungen)))
+       GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(typ) FROM folge WHERE v_kennzahl = 'letzter_dokumenttyp' AND rn = 1
+      UNION ALL SELECT kunde, to_jsonb(v_jetzt::date - max(datum)::date) FROM d
+       WHERE v_kennzahl = 'tage_seit_letzter_rechnung' AND NOT storniert AND typ = ANY (v_rechnungen) GROUP BY kunde
+      UNION ALL SELECT kunde, jsonb_build_object('erster', min(datum), 'letzter', max(datum),
+          'vorletzter', max(CASE WHEN rn = 2 THEN datum END), 'anzahl', count(*))
+        FROM folge WHERE v_kennzahl = 'aktivitaets_basis' GROUP BY kunde)
+    SELECT coalesce(jsonb_agg(CASE WHEN v_kennzahl = 'aktivitaets_basis' THEN jsonb_build_object('kunde_id', kunde) || wert
+                                   ELSE jsonb_build_object('kunde_id', kunde, 'wert', wert) END), '[]')
+      INTO v_zeilen FROM werte WHERE kunde IS NOT NULL;
+    IF v_kennzahl IN ('umsatz_netto', 'umsatz_brutto', 'umsatz_vorjahresvergleich', 'anzahl_rechnungen', 'anzahl_angebote',
+        'anzahl_auftraege', 'anzahl_lieferscheine', 'anzahl_gutschriften', 'offener_betrag', 'ueberfaelliger_betrag',
+        'durchschnittlicher_rechnungswert', 'letztes_rechnungsdatum', 'letztes_dokumentdatum', 'letzter_dokumenttyp',
+        'tage_seit_letzter_rechnung', 'aktivitaets_basis') THEN
+      v_werte := v_werte || jsonb_build_object(a->>'schluessel', v_zeilen);
+    ELSE
+      v_fehler := v_fehler || jsonb_build_object(a->>'schluessel', format('Kennzahl ''%s'' konnte nicht berechnet werden: Unbekannte Kennzahl.', v_kennzahl));
+    END IF;
+  END LOOP;
+  RETURN jsonb_build_object('werte', v_werte, 'fehler', v_fehler);
+END $$;

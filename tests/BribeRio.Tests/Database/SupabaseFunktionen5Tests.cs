@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using BribeRio.Database;
+using BribeRio.Database.Analyse.Ki;
 using BribeRio.Database.Einladungen;
 using BribeRio.Database.SqlRepository;
 using BribeRio.Database.Steuerberater;
@@ -184,6 +185,36 @@ public class SupabaseFunktionen5Tests
 
         var fremd = await AnmeldenAsync();
         Assert.Equal("eingabe_ungueltig", (await Assert.ThrowsAsync<SteuerberaterFehler>(() => fremd.Steuerberater.EntziehenAsync(aktiv, default))).Code);
+    }
+
+    [Fact]
+    public async Task Kunden_Kennzahlen_rechnen_Umsatz_mit_Vorzeichen_und_Ueberfaelliges_zum_Stichtag()
+    {
+        var db = await AnmeldenAsync();
+        var k1 = (await db.Kunden.AddKundeAsync(new Kunde { Nachname = "Eins" })).ID;
+        var k2 = (await db.Kunden.AddKundeAsync(new Kunde { Nachname = "Zwei" })).ID;
+        async Task Beleg(int kunde, string typ, decimal netto, int ziel = 0) => await db.Dokumente.AddDokumentAsync(new Dokument
+        {
+            DokumentTyp = typ, DokumentStatus = "Offen", KundeId = kunde, Datum = new DateTime(2026, 3, 1), Netto = netto,
+            Brutto = netto * 1.19m, ZahlungszielInTagen = ziel,
+        });
+        await Beleg(k1, "Rechnung", 100m);
+        await Beleg(k1, "Gutschrift", 30m);
+        await Beleg(k2, "Rechnung", 50m, 14);
+        KundenKennzahlAnforderung Anf(string kennzahl, string zeitraum = "dieses_jahr") => new()
+            { Kennzahl = kennzahl, SpaltenKey = kennzahl, Parameter = new Dictionary<string, string> { ["zeitraum"] = zeitraum } };
+
+        var ergebnis = await db.KundenKennzahlen.BerechneAsync(new[]
+        {
+            Anf("umsatz_netto"), Anf("anzahl_rechnungen", "vorjahr"), Anf("ueberfaelliger_betrag"), Anf("abc_klasse"),
+            Anf("aktivitaets_status"), Anf("umsatz_brutto", "morgen"),
+        }, db.FirmenModel!.Id, new DateTime(2026, 6, 1));
+        Assert.Equal((70m, 50m), (Convert.ToDecimal(ergebnis.Werte["umsatz_netto"][k1]), Convert.ToDecimal(ergebnis.Werte["umsatz_netto"][k2])));
+        Assert.Empty(ergebnis.Werte["anzahl_rechnungen"]);
+        Assert.Equal(59.5m, Convert.ToDecimal(Assert.Single(ergebnis.Werte["ueberfaelliger_betrag"]).Value));
+        Assert.Equal(new[] { k1, k2 }, ergebnis.Werte["abc_klasse"].Keys.Order());
+        Assert.Equal(new[] { k1, k2 }, ergebnis.Werte["aktivitaets_status"].Keys.Order());
+        Assert.Equal("umsatz_brutto", Assert.Single(ergebnis.Fehler).Key);
     }
 
     [Fact]

@@ -65,6 +65,7 @@ namespace BribeRio.Database.Analyse.Ki
             try
             {
                 var rpcParameter = new Dictionary<string, object>();
+                rpcParameter["p_firma_id"] = firmaId;
                 rpcParameter["p_anforderungen"] = cloudAnforderungen;
                 // Sent as UTC so the server compares against the same instant whatever the local
                 // time zone.
