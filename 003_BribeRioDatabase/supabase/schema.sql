@@ -501,6 +501,124 @@ CREATE UNIQUE INDEX IF NOT EXISTS mahnbeleg_versand_beleg ON public."mahnbeleg_v
 -- ======== Functions 1/5: documents, payments, payment ledger, document state, order completion ========
 
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
+-- Antworten je Vorgang (vorgang_id) der Lagerfunktionen: eine Wiederholung bekommt die erste Antwort.
+CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
+  "firma_id" integer NOT NULL,
+  "funktion" text NOT NULL,
+  "vorgang_id" uuid NOT NULL,
+  "antwort" jsonb,
+  "erstellt_am" timestamp DEFAULT now(),
+  PRIMARY KEY ("firma_id", "funktion", "vorgang_id")
+);
+
+-- Bestand eines Artikels an einem Lagerort um p_delta ändern (Zeile mit 0 anlegen, wenn sie fehlt); liefert den
+-- Bestand vorher und nachher. Ein negativer Bestand wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_bestand_aendern(p_firma_id integer, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, OUT bestand_vorher integer, OUT bestand_nachher integer)
+LANGUAGE plpgsql AS $$
+BEGIN
+  SELECT coalesce(b."bestand_menge", 0) INTO bestand_vorher FROM public."lagerbestaende" b
+   WHERE b."firma_id" = p_firma_id AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id
+   ORDER BY b."id" LIMIT 1 FOR UPDATE;
+  IF NOT FOUND THEN
+    INSERT INTO public."lagerbestaende" ("firma_id", "produkt_id", "lagerort_id", "bestand_menge", "reserviert_menge",
+      "bestellt_menge", "mindestbestand", "maximalbestand", "meldebestand", "letztes_update", "auftrags_reserviert_menge",
+      "nachbestell_menge", "reserviert_gesamt_menge", "verfuegbar", "ist_kritisch", "unter_mindestbestand", "user_id")
+    VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0, 0, 0, 0, false, false,
+      coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'));
+    bestand_vorher := 0;
+  END IF;
+  bestand_nachher := bestand_vorher + p_delta;
+  IF bestand_nachher < 0 THEN
+    RAISE EXCEPTION 'Die Buchung von Produkt #% würde den Bestand negativ machen.', p_produkt_id USING ERRCODE = 'P0001';
+  END IF;
+  UPDATE public."lagerbestaende" SET "bestand_menge" = bestand_nachher, "letztes_update" = now() AT TIME ZONE 'utc'
+   WHERE "id" = (SELECT b."id" FROM public."lagerbestaende" b WHERE b."firma_id" = p_firma_id
+                  AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id ORDER BY b."id" LIMIT 1);
+END $$;
+
+-- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit Lagerbewegung;
+-- liefert den Bestand danach als JSON-Zahl (am Zielort, bei "aus" am Quellort). Eine Korrektur, deren erwarteter
+-- Bestand nicht mehr stimmt, wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_buchen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_produkt integer := (p_auftrag->>'produkt_id')::integer;
+  v_modus text := p_auftrag->>'modus';
+  v_menge integer := (p_auftrag->>'menge')::integer;
+  v_von integer := (p_auftrag->>'von')::integer;
+  v_nach integer := (p_auftrag->>'nach')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_delta integer;
+  v_typ integer;
+  v_ort integer;
+  v_vorher integer;
+  v_nachher integer;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_buchen_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF v_menge IS NULL OR v_menge < 0 OR v_modus NOT IN ('ein', 'aus', 'um', 'kor') THEN
+    RAISE EXCEPTION 'Ungültige Lagerbuchung.' USING ERRCODE = '22023';
+  END IF;
+  IF v_modus = 'ein' THEN
+    v_typ := 0; v_delta := v_menge; v_ort := v_nach;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSIF v_modus = 'aus' THEN
+    v_typ := 1; v_delta := -v_menge; v_ort := v_von;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+  ELSIF v_modus = 'um' THEN
+    v_typ := 2; v_delta := v_menge; v_ort := v_nach;
+    PERFORM public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSE
+    v_typ := 4; v_ort := v_nach;
+    SELECT coalesce(b."bestand_menge", 0) INTO v_vorher FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."lagerort_id" = v_nach
+     ORDER BY b."id" LIMIT 1 FOR UPDATE;
+    IF coalesce(v_vorher, 0) <> (p_auftrag->>'bestand_vorher')::integer THEN
+      RAISE EXCEPTION 'Der Bestand hat sich inzwischen geändert.' USING ERRCODE = 'P0001';
+    END IF;
+    v_delta := (p_auftrag->>'bestand_nachher')::integer - coalesce(v_vorher, 0);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_delta);
+  END IF;
+  v_vorher := r.bestand_vorher; v_nachher := r.bestand_nachher;
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+  VALUES (v_firma, v_produkt, v_von, v_nach, v_delta, v_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'),
+    coalesce(p_auftrag->>'referenz', ''), coalesce(p_auftrag->>'notiz', ''), (p_auftrag->>'benutzer_id')::uuid,
+    p_auftrag->>'charge', p_auftrag->>'seriennummer', (p_auftrag->>'mhd')::timestamptz AT TIME ZONE 'utc', v_vorher, v_nachher);
+  v_antwort := to_jsonb(v_nachher);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_buchen_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): setzt nur die mitgesendeten Felder
+-- der Bestandszeile und liefert deren Bestand als JSON-Zahl.
+CREATE OR REPLACE FUNCTION public.lager_bestandsfelder_pflegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_bestand integer;
+BEGIN
+  UPDATE public."lagerbestaende" b SET
+    "reserviert_menge" = CASE WHEN p_auftrag ? 'reserviert_menge' THEN (p_auftrag->>'reserviert_menge')::integer ELSE b."reserviert_menge" END,
+    "bestellt_menge" = CASE WHEN p_auftrag ? 'bestellt_menge' THEN (p_auftrag->>'bestellt_menge')::integer ELSE b."bestellt_menge" END,
+    "mindestbestand" = CASE WHEN p_auftrag ? 'mindestbestand' THEN (p_auftrag->>'mindestbestand')::integer ELSE b."mindestbestand" END,
+    "maximalbestand" = CASE WHEN p_auftrag ? 'maximalbestand' THEN (p_auftrag->>'maximalbestand')::integer ELSE b."maximalbestand" END,
+    "letztes_update" = now() AT TIME ZONE 'utc'
+  WHERE b."id" = (p_auftrag->>'id')::integer AND b."firma_id" = (p_auftrag->>'firma_id')::integer
+    AND b."produkt_id" = (p_auftrag->>'produkt_id')::integer AND b."lagerort_id" = (p_auftrag->>'lagerort_id')::integer
+  RETURNING coalesce(b."bestand_menge", 0) INTO v_bestand;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Bestandszeile gibt es nicht mehr.' USING ERRCODE = 'P0002';
+  END IF;
+  RETURN to_jsonb(v_bestand);
+END $$;
 
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
