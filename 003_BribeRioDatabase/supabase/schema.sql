@@ -620,6 +620,216 @@ BEGIN
   RETURN to_jsonb(v_bestand);
 END $$;
 
+-- Eine Lagerbewegung mit Bestandsänderung am Ort (Zugang nach, Abgang von); liefert die Buchung wie
+-- AuftragsReservierungFormat.LiesVerkauf sie liest (menge = abgebaute Menge, Rückgaben negativ).
+CREATE OR REPLACE FUNCTION public.lager_bewegung_buchen(p_auftrag jsonb, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, p_typ integer, p_referenz text, p_notiz text) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+BEGIN
+  r := public.lager_bestand_aendern((p_auftrag->>'firma_id')::integer, p_produkt_id, p_lagerort_id, p_delta);
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher")
+  VALUES ((p_auftrag->>'firma_id')::integer, p_produkt_id, CASE WHEN p_delta < 0 THEN p_lagerort_id END,
+    CASE WHEN p_delta > 0 THEN p_lagerort_id END, p_delta, p_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'), p_referenz, p_notiz,
+    coalesce((p_auftrag->>'benutzer_id')::uuid, auth.uid()), r.bestand_vorher, r.bestand_nachher);
+  RETURN jsonb_build_object('produkt_id', p_produkt_id, 'lagerort_id', p_lagerort_id, 'menge', -p_delta,
+    'bestand_vorher', r.bestand_vorher, 'bestand_nachher', r.bestand_nachher);
+END $$;
+
+-- Der Warenausgang einer Belegkette (StornoLagerRueckbuchung.PlaneKette): je Artikel wird der netto gebuchte
+-- Abgang der Kettenreferenzen (Typ 5/7, referenzen_bisher) auf p_soll (Artikel → Abgang) gebracht. Mehr Abgang
+-- geht mit "referenz" (Typ 5) von den Orten mit Bestand ab; reicht der Bestand nicht, wird nichts gebucht
+-- (Status "fehlbestand"). Weniger Abgang kommt mit "rueckgabe_referenz" (Typ 7) an die Orte des Abgangs zurück,
+-- die höchste Orts-Id zuerst. Artikel ohne jede Bestandszeile bleiben ungebucht (ohne_bestand).
+CREATE OR REPLACE FUNCTION public.lager_verkauf_ausfuehren(p_auftrag jsonb, p_soll jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_buchungen jsonb := '[]';
+  v_fehl jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_lieferungen jsonb := '[]';
+  v_produkt integer;
+  v_diff integer;
+  v_verfuegbar integer;
+  v_menge integer;
+  o record;
+BEGIN
+  CREATE TEMP TABLE IF NOT EXISTS _lager_kette (produkt_id integer, ort integer, abgang integer) ON COMMIT DROP;
+  DELETE FROM _lager_kette;
+  INSERT INTO _lager_kette
+  SELECT b."produkt_id", coalesce(b."lagerort_von_id", b."lagerort_nach_id", 0), -sum(b."menge_delta")::integer
+    FROM public."lagerbewegungen" b
+   WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+     AND lower(trim(b."referenz")) IN (SELECT lower(trim(x)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) x)
+   GROUP BY 1, 2;
+
+  -- Erst prüfen, dann buchen: ein Fehlbestand lässt alles ungebucht.
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    CONTINUE WHEN v_diff <= 0;
+    IF NOT EXISTS (SELECT 1 FROM public."lagerbestaende" b WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt) THEN
+      v_ohne := v_ohne || jsonb_build_object('produkt_id', v_produkt);
+      CONTINUE;
+    END IF;
+    SELECT coalesce(sum(b."bestand_menge"), 0) INTO v_verfuegbar FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0;
+    IF v_verfuegbar < v_diff THEN
+      v_fehl := v_fehl || jsonb_build_object('produkt_id', v_produkt, 'benoetigt', v_diff, 'verfuegbar', v_verfuegbar);
+    END IF;
+  END LOOP;
+  IF jsonb_array_length(v_fehl) > 0 THEN
+    RETURN jsonb_build_object('status', 'fehlbestand', 'buchungen', '[]'::jsonb, 'fehlmengen', v_fehl,
+      'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  END IF;
+
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    IF v_diff > 0 AND v_ohne @> jsonb_build_array(jsonb_build_object('produkt_id', v_produkt)) THEN
+      CONTINUE;
+    ELSIF v_diff > 0 THEN
+      FOR o IN SELECT b."lagerort_id" AS ort, b."bestand_menge" AS menge FROM public."lagerbestaende" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0 ORDER BY b."lagerort_id"
+      LOOP
+        EXIT WHEN v_diff <= 0;
+        v_menge := least(v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, -v_menge, 5, p_auftrag->>'referenz', v_notiz);
+        v_diff := v_diff - v_menge;
+      END LOOP;
+    ELSIF v_diff < 0 THEN
+      FOR o IN SELECT k.ort, k.abgang AS menge FROM _lager_kette k WHERE k.produkt_id = v_produkt AND k.abgang > 0 ORDER BY k.ort DESC
+      LOOP
+        EXIT WHEN v_diff >= 0;
+        v_menge := least(-v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, v_menge, 7, p_auftrag->>'rueckgabe_referenz', v_notiz);
+        v_diff := v_diff + v_menge;
+      END LOOP;
+    END IF;
+  END LOOP;
+
+  IF p_auftrag->>'modus' = 'buchen' THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('schluessel', z->>'quell_schluessel', 'menge', (z->>'lager_menge')::numeric)), '[]')
+      INTO v_lieferungen FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) z WHERE z->>'quell_schluessel' IS NOT NULL;
+  END IF;
+  RETURN jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', v_fehl, 'ohne_bestand', v_ohne, 'lieferungen', v_lieferungen);
+END $$;
+
+-- SupabaseLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen" bringt
+-- den Abgang der Kette auf die Zeilenmengen, "storno" und "loeschen" auf 0. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_verkauf_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_verkauf_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(p.produkt_id::text,
+           CASE WHEN p_auftrag->>'modus' = 'buchen' THEN coalesce(z.menge, 0) ELSE 0 END), '{}')
+    INTO v_soll
+    FROM (SELECT (x->>'produkt_id')::integer AS produkt_id FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x
+          UNION
+          SELECT b."produkt_id" FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)) p
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = p.produkt_id;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_verkauf_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): nimmt die Zeilenmengen aus dem Abgang der Kette
+-- wieder ans Lager zurück (ohne Zeilen den ganzen Abgang). Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_beleg_ruecknahme(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_beleg_ruecknahme' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(k.produkt_id::text,
+           CASE WHEN jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 THEN 0
+                ELSE greatest(0, k.abgang - coalesce(z.menge, 0)) END), '{}')
+    INTO v_soll
+    FROM (SELECT b."produkt_id" AS produkt_id, -sum(b."menge_delta")::integer AS abgang FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+           GROUP BY 1) k
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = k.produkt_id
+   WHERE jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 OR z.produkt_id IS NOT NULL;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_beleg_ruecknahme', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.KorrekturRueckgabeBuchenAsync (BaueKorrekturRueckgabe,
+-- KorrekturRueckgabeLagerbuchung): die Rückgabemengen der Korrektur kommen mit "referenz" und der Notiz
+-- "<beleg_typ> <beleg_nummer>" (Typ 7) an den Ort des Abgangs zurück; schon Gebuchtes derselben Korrektur wird
+-- nur ergänzt. Ist die Rechnung aufgehoben (aufhebungs_referenzen gebucht), wird nichts gebucht.
+CREATE OR REPLACE FUNCTION public.lager_korrektur_rueckgabe_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_antwort jsonb;
+  v_buchungen jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_ort integer;
+  m record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_korrektur_rueckgabe_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF NOT EXISTS (SELECT 1 FROM public."lagerbewegungen" b
+                  WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+                    AND trim(b."referenz") IN (SELECT trim(r) FROM jsonb_array_elements_text(coalesce(p_auftrag#>'{rueckgabe,aufhebungs_referenzen}', '[]')) r)) THEN
+    FOR m IN
+      SELECT (x->>'produkt_id')::integer AS produkt_id, (x->>'menge')::integer - coalesce((
+               SELECT sum(b."menge_delta") FROM public."lagerbewegungen" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = (x->>'produkt_id')::integer AND b."bewegung_typ" IN (5, 7)
+                  AND trim(b."referenz") = trim(p_auftrag->>'referenz') AND trim(b."notiz") = v_notiz), 0)::integer AS menge
+        FROM jsonb_array_elements(coalesce(p_auftrag#>'{rueckgabe,mengen}', '[]')) x
+    LOOP
+      CONTINUE WHEN m.menge <= 0;
+      SELECT coalesce(b."lagerort_von_id", b."lagerort_nach_id") INTO v_ort FROM public."lagerbewegungen" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = m.produkt_id AND b."bewegung_typ" = 5
+         AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+       ORDER BY b."id" DESC LIMIT 1;
+      IF v_ort IS NULL THEN
+        v_ohne := v_ohne || jsonb_build_object('produkt_id', m.produkt_id);
+      ELSE
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, m.produkt_id, v_ort, m.menge, 7, p_auftrag->>'referenz', v_notiz);
+      END IF;
+    END LOOP;
+  END IF;
+  v_antwort := jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', '[]'::jsonb, 'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_korrektur_rueckgabe_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========

@@ -1,6 +1,8 @@
 using BribeRio.Database;
 using BribeRio.Database.Lager;
+using BribeRio.Database.SupabaseRepository;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Lager.Reservierung;
 using Supabase.Postgrest.Exceptions;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
@@ -50,5 +52,44 @@ public class SupabaseFunktionen2Tests
         Assert.Equal(3, ergebnis.Code);
         Assert.Equal(5, ergebnis.Zeile.Mindestbestand);
         Assert.Equal(3, ergebnis.Zeile.BestandMenge);
+    }
+
+    [Fact]
+    public async Task Rechnung_bucht_Warenausgang_storniert_ihn_und_Korrektur_bucht_Rueckgabe()
+    {
+        var db = await AnmeldenAsync();
+        var lager = (LagerRepository)db.Lager;
+        await lager.EinbuchenAsync(0, 8, 1, 2, "", Guid.Empty);
+        await lager.EinbuchenAsync(0, 8, 2, 5, "", Guid.Empty);
+        VerkaufsBuchungsAuftrag Rechnung(VerkaufsBuchungsModus modus, int menge) => VerkaufsLagerbuchung.Baue(
+            0, 42, modus, new[] { new VerkaufsBuchungsZeile(8, menge, "P1") }, Guid.NewGuid(), "", null, "", DateTime.UtcNow);
+        async Task<int> Bestand() => (await lager.GetLagerbestaendeAsync(db.FirmenModel!.Id, 8)).Sum(b => b.BestandMenge);
+
+        var fehl = await db.LagerReservierungen.VerkaufBuchenAsync(Rechnung(VerkaufsBuchungsModus.Buchen, 9));
+        Assert.True(fehl.IstFehlbestand);
+        Assert.Equal(new VerkaufsFehlmenge(8, 9, 7), Assert.Single(fehl.Fehlmengen));
+        Assert.Equal(7, await Bestand());
+
+        // Die Rechnung bucht 4 ab (2 von Ort 1, 2 von Ort 2); dieselbe Anfrage noch einmal bucht nichts dazu.
+        var auftrag = Rechnung(VerkaufsBuchungsModus.Buchen, 4);
+        var gebucht = await db.LagerReservierungen.VerkaufBuchenAsync(auftrag);
+        Assert.Equal("ok", gebucht.Status);
+        Assert.Equal(new[] { (1, 2), (2, 2) }, gebucht.Buchungen.Select(b => (b.LagerortId, b.Menge)));
+        Assert.Equal(new VerkaufsLieferung("P1", 4), Assert.Single(gebucht.Lieferungen));
+        Assert.Equal(gebucht.Buchungen.Count, (await db.LagerReservierungen.VerkaufBuchenAsync(auftrag)).Buchungen.Count);
+        Assert.Equal(3, await Bestand());
+
+        // Eine Korrektur und eine Rücknahme nehmen je 1 zurück, der Storno nur noch den Rest; danach ist die Rechnung aufgehoben.
+        var vorgabe = KorrekturRueckgabeLagerbuchung.Vorgabe(42, 5, Array.Empty<VerkaufsBuchungsZeile>());
+        var rueckgabe = await ((SupabaseLagerReservierungRepository)db.LagerReservierungen).KorrekturRueckgabeBuchenAsync(
+            vorgabe.AlsAuftrag(0, Guid.NewGuid(), ""), 42, new Dictionary<int, int> { [8] = 1 });
+        Assert.Equal(-1, Assert.Single(rueckgabe.Buchungen).Menge);
+        Assert.Equal(4, await Bestand());
+        Assert.Equal(-1, Assert.Single((await lager.BucheBelegRuecknahmeAtomarAsync(Rechnung(VerkaufsBuchungsModus.Buchen, 1))).Buchungen).Menge);
+        var storno = await db.LagerReservierungen.VerkaufBuchenAsync(Rechnung(VerkaufsBuchungsModus.Storno, 0));
+        Assert.Equal(2, -storno.Buchungen.Sum(b => b.Menge));
+        Assert.Equal(7, await Bestand());
+        Assert.Equal("unveraendert", (await ((SupabaseLagerReservierungRepository)db.LagerReservierungen).KorrekturRueckgabeBuchenAsync(
+            vorgabe.AlsAuftrag(0, Guid.NewGuid(), ""), 42, new Dictionary<int, int> { [8] = 2 })).Status);
     }
 }
