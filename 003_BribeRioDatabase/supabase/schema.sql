@@ -830,6 +830,194 @@ BEGIN
   RETURN v_antwort;
 END $$;
 
+-- Teilt der Reservierung ihre offene Menge (bestellt - geliefert, solange aktiv) neu zu: an der Vorgabe oder an den
+-- Lagerorten des Artikels (nach Id), je Ort höchstens der Bestand, den andere Reservierungen noch nicht halten.
+-- Liefert die zugeteilte Menge.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_zuteilen(p_reservierung_id integer) RETURNS numeric
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+  v_offen numeric;
+  v_frei numeric;
+  v_menge numeric;
+  v_zugeteilt numeric := 0;
+  o record;
+BEGIN
+  SELECT * INTO r FROM public."auftrag_reservierungen" WHERE "id" = p_reservierung_id FOR UPDATE;
+  DELETE FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id;
+  v_offen := CASE WHEN r."aktiv" THEN greatest(0, coalesce(r."bestellt_menge", 0) - coalesce(r."geliefert_menge", 0)) ELSE 0 END;
+  FOR o IN SELECT b."lagerort_id" AS ort, sum(coalesce(b."bestand_menge", 0)) AS bestand FROM public."lagerbestaende" b
+            WHERE b."firma_id" = r."firma_id" AND b."produkt_id" = r."produkt_id"
+              AND (r."lagerort_vorgabe_id" IS NULL OR b."lagerort_id" = r."lagerort_vorgabe_id")
+            GROUP BY b."lagerort_id" ORDER BY b."lagerort_id"
+  LOOP
+    EXIT WHEN v_offen <= 0;
+    SELECT o.bestand - coalesce(sum(z."menge"), 0) INTO v_frei FROM public."auftrag_reservierung_zuteilungen" z
+     WHERE z."firma_id" = r."firma_id" AND z."produkt_id" = r."produkt_id" AND z."lagerort_id" = o.ort;
+    v_menge := least(v_offen, v_frei);
+    CONTINUE WHEN v_menge <= 0;
+    INSERT INTO public."auftrag_reservierung_zuteilungen" ("firma_id", "reservierung_id", "produkt_id", "lagerort_id", "menge", "geaendert_am_utc")
+    VALUES (r."firma_id", r."id", r."produkt_id", o.ort, v_menge, now() AT TIME ZONE 'utc');
+    v_offen := v_offen - v_menge;
+    v_zugeteilt := v_zugeteilt + v_menge;
+  END LOOP;
+  RETURN v_zugeteilt;
+END $$;
+
+-- Stand einer Reservierung, wie AuftragsReservierungFormat.LiesAbgleich ihn liest.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_stand(p_reservierung_id integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT jsonb_build_object('schluessel', r."positions_schluessel", 'produkt_id', r."produkt_id", 'index', r."position_index",
+    'menge_beleg', r."menge_beleg", 'bestellt', r."bestellt_menge", 'geliefert', r."geliefert_menge",
+    'offen', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge") ELSE 0 END,
+    'reserviert', coalesce(z.menge, 0),
+    'ungedeckt', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge" - coalesce(z.menge, 0)) ELSE 0 END,
+    'aktiv', r."aktiv", 'inaktiv_grund', r."inaktiv_grund", 'lagerort_vorgabe_id', r."lagerort_vorgabe_id",
+    'zuteilungen', coalesce(z.liste, '[]'))
+  FROM public."auftrag_reservierungen" r
+  LEFT JOIN (SELECT "reservierung_id", sum("menge") AS menge,
+                    jsonb_agg(jsonb_build_object('lagerort_id', "lagerort_id", 'menge', "menge") ORDER BY "lagerort_id") AS liste
+               FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id GROUP BY 1) z
+    ON z."reservierung_id" = r."id"
+  WHERE r."id" = p_reservierung_id);
+END $$;
+
+-- SupabaseLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): gleicht die
+-- Reservierungen des ganzen Belegs an seine Positionen an (je positions_schluessel eine Zeile; fehlende Positionen
+-- werden mit "geloescht" inaktiv), teilt die offenen Mengen zu und protokolliert die Änderung. Ohne Änderung an
+-- Tag und Menge: "unveraendert"; bleibt etwas ungedeckt: "fehlbestand". Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_abgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_typ text := p_auftrag->>'beleg_typ';
+  v_nummer text := p_auftrag->>'beleg_nummer';
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_aktiv boolean := coalesce((p_auftrag->>'aktiv')::boolean, false);
+  v_grund text := coalesce(p_auftrag->>'inaktiv_grund', '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_geaendert boolean := false;
+  v_antwort jsonb;
+  v_positionen jsonb := '[]';
+  v_uebergangen jsonb := '[]';
+  v_stand jsonb;
+  v_id integer;
+  p jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierung_abgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+
+  FOR p IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x LOOP
+    SELECT * INTO r FROM public."auftrag_reservierungen" a
+     WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+       AND a."positions_schluessel" = p->>'schluessel' FOR UPDATE;
+    IF NOT FOUND THEN
+      INSERT INTO public."auftrag_reservierungen" ("firma_id", "beleg_id", "beleg_typ", "beleg_nummer", "position_index",
+        "positions_schluessel", "produkt_id", "lagerort_vorgabe_id", "menge_beleg", "bestellt_menge", "geliefert_menge",
+        "aktiv", "inaktiv_grund", "prioritaet_datum", "erstellt_am_utc", "geaendert_am_utc")
+      VALUES (v_firma, (p_auftrag->>'beleg_id')::integer, v_typ, v_nummer, (p->>'index')::integer, p->>'schluessel',
+        (p->>'produkt_id')::integer, (p->>'lagerort_id')::integer, (p->>'menge_beleg')::numeric, (p->>'menge')::numeric,
+        coalesce((p->>'geliefert_start')::numeric, 0), v_aktiv, v_grund,
+        coalesce((p_auftrag->>'beleg_datum')::timestamptz AT TIME ZONE 'utc', v_jetzt), v_jetzt, v_jetzt);
+      v_geaendert := true;
+    ELSIF r."produkt_id" IS DISTINCT FROM (p->>'produkt_id')::integer OR r."bestellt_menge" IS DISTINCT FROM (p->>'menge')::numeric
+       OR r."menge_beleg" IS DISTINCT FROM (p->>'menge_beleg')::numeric OR r."lagerort_vorgabe_id" IS DISTINCT FROM (p->>'lagerort_id')::integer
+       OR r."aktiv" IS DISTINCT FROM v_aktiv OR r."inaktiv_grund" IS DISTINCT FROM v_grund
+       OR r."position_index" IS DISTINCT FROM (p->>'index')::integer THEN
+      UPDATE public."auftrag_reservierungen" SET "produkt_id" = (p->>'produkt_id')::integer, "bestellt_menge" = (p->>'menge')::numeric,
+        "menge_beleg" = (p->>'menge_beleg')::numeric, "lagerort_vorgabe_id" = (p->>'lagerort_id')::integer, "aktiv" = v_aktiv,
+        "inaktiv_grund" = v_grund, "position_index" = (p->>'index')::integer,
+        "beleg_id" = coalesce((p_auftrag->>'beleg_id')::integer, "beleg_id"), "geaendert_am_utc" = v_jetzt
+       WHERE "id" = r."id";
+      v_geaendert := true;
+    END IF;
+  END LOOP;
+  -- Positionen, die der Beleg nicht mehr hat.
+  UPDATE public."auftrag_reservierungen" a SET "aktiv" = false, "inaktiv_grund" = 'geloescht', "geaendert_am_utc" = v_jetzt
+   WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+     AND (a."aktiv" OR a."inaktiv_grund" <> 'geloescht')
+     AND a."positions_schluessel" NOT IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x);
+  IF FOUND THEN v_geaendert := true; END IF;
+
+  FOR v_id IN SELECT a."id" FROM public."auftrag_reservierungen" a
+               WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+               ORDER BY a."position_index", a."id" LOOP
+    IF v_geaendert THEN
+      PERFORM public.auftrag_reservierung_zuteilen(v_id);
+    END IF;
+    v_stand := public.auftrag_reservierung_stand(v_id);
+    IF v_geaendert THEN
+      INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+        "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+        "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+      VALUES (v_firma, v_id, (v_stand->>'produkt_id')::integer, CASE WHEN (v_stand->>'aktiv')::boolean THEN 1 ELSE 2 END,
+        (v_stand->>'reserviert')::numeric, v_typ, v_nummer, v_stand->>'schluessel', coalesce(p_auftrag->>'ursache', ''),
+        coalesce(v_stand->>'inaktiv_grund', ''), '', '', v_vorgang, (p_auftrag->>'benutzer_id')::uuid,
+        coalesce(p_auftrag->>'benutzer_name', ''), v_jetzt);
+    END IF;
+    IF (v_stand->>'schluessel') IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x) THEN
+      v_positionen := v_positionen || v_stand;
+      IF (v_stand->>'ungedeckt')::numeric > 0 THEN
+        v_uebergangen := v_uebergangen || jsonb_build_object('schluessel', v_stand->>'schluessel', 'grund', 'fehlbestand');
+      END IF;
+    END IF;
+  END LOOP;
+
+  v_antwort := jsonb_build_object('status', CASE WHEN NOT v_geaendert THEN 'unveraendert'
+      WHEN jsonb_array_length(v_uebergangen) > 0 THEN 'fehlbestand' ELSE 'ok' END,
+    'positionen', v_positionen, 'uebergangen', v_uebergangen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierung_abgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): teilt die offenen
+-- Mengen der aktiven Reservierungen der Artikel neu zu, die älteste Priorität zuerst, und protokolliert jede
+-- geänderte Reservierung mit dem Bezug. Liefert Status, Anzahl Artikel und Änderungen. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierungen_ausgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_aenderungen integer := 0;
+  v_neu numeric;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierungen_ausgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  CREATE TEMP TABLE IF NOT EXISTS _reservierung_vorher (reservierung_id integer, menge numeric) ON COMMIT DROP;
+  DELETE FROM _reservierung_vorher;
+  INSERT INTO _reservierung_vorher
+  SELECT a."id", coalesce((SELECT sum(z."menge") FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" = a."id"), 0)
+    FROM public."auftrag_reservierungen" a
+   WHERE a."firma_id" = v_firma AND a."produkt_id" IN (SELECT x::integer FROM jsonb_array_elements_text(coalesce(p_auftrag->'produkt_ids', '[]')) x);
+  DELETE FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" IN (SELECT reservierung_id FROM _reservierung_vorher);
+  FOR r IN SELECT a."id", a."produkt_id", a."beleg_typ", a."beleg_nummer", a."positions_schluessel", v.menge AS vorher
+             FROM public."auftrag_reservierungen" a JOIN _reservierung_vorher v ON v.reservierung_id = a."id"
+            ORDER BY a."prioritaet_datum", a."id" LOOP
+    v_neu := public.auftrag_reservierung_zuteilen(r."id");
+    CONTINUE WHEN v_neu = r.vorher;
+    v_aenderungen := v_aenderungen + 1;
+    INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+      "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+      "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+    VALUES (v_firma, r."id", r."produkt_id", CASE WHEN v_neu > r.vorher THEN 1 ELSE 2 END, abs(v_neu - r.vorher),
+      r."beleg_typ", r."beleg_nummer", r."positions_schluessel", coalesce(p_auftrag->>'ursache', ''), '',
+      coalesce(p_auftrag->>'bezug_typ', ''), coalesce(p_auftrag->>'bezug_nummer', ''), v_vorgang,
+      (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'benutzer_name', ''), now() AT TIME ZONE 'utc');
+  END LOOP;
+  v_antwort := jsonb_build_object('status', CASE WHEN v_aenderungen = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'produkte', jsonb_array_length(coalesce(p_auftrag->'produkt_ids', '[]')), 'aenderungen', v_aenderungen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierungen_ausgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========
