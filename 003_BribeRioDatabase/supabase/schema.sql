@@ -1018,6 +1018,128 @@ BEGIN
   RETURN v_antwort;
 END $$;
 
+-- LagerRepository.BucheInventurdifferenzenAsync (InventurBuchungsFormat; twin SqlLagerRepository.InventurBuchungDurchfuehrenAsync):
+-- je Korrektur muss der Bestand am Lagerort noch dem Soll entsprechen und darf nicht negativ werden; dann Bestand
+-- korrigieren, Bewegung (Typ 3, mit Inventur und Position) schreiben und die Position als gebucht markieren, deren
+-- Ist sich nicht geändert haben darf. Der Kopf wird in derselben Transaktion abgeschlossen. Jede Abweichung bricht
+-- alles ab (Fehlermeldung wie InventurBuchungsMeldungen). Ein schon abgeschlossener Kopf liefert seine Buchungen.
+CREATE OR REPLACE FUNCTION public.inventur_abschliessen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_inventur integer := (p_auftrag->>'inventur_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_zeit timestamp := coalesce((p_auftrag->>'zeitpunkt')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_status integer;
+  v_alt integer;
+  v_delta integer;
+  v_bewegung integer;
+  v_gebucht jsonb := '[]';
+  k jsonb;
+BEGIN
+  SELECT i."status" INTO v_status FROM public."lagerplatz_inventuren" i
+   WHERE i."id" = v_inventur AND i."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Inventur #% gibt es nicht.', v_inventur USING ERRCODE = 'P0002';
+  END IF;
+  IF v_status = 2 THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('PositionId', b."inventur_position_id", 'ProduktId', b."produkt_id",
+             'LagerortId', coalesce(b."lagerort_nach_id", b."lagerort_von_id"), 'BestandVorher', b."bestand_vorher",
+             'BestandNachher', b."bestand_nachher", 'Delta', b."menge_delta", 'BewegungId', b."id") ORDER BY b."id"), '[]')
+      INTO v_gebucht FROM public."lagerbewegungen" b
+     WHERE b."firma_id" = v_firma AND b."inventur_id" = v_inventur AND b."bewegung_typ" = 3;
+  ELSIF v_status = 3 THEN
+    RAISE EXCEPTION 'Die Inventur #% ist storniert.', v_inventur USING ERRCODE = 'P0001';
+  ELSE
+    FOR k IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'korrekturen', '[]')) x LOOP
+      v_delta := (k->>'delta')::integer;
+      SELECT coalesce(b."bestand_menge", 0) INTO v_alt FROM public."lagerbestaende" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = (k->>'produkt_id')::integer AND b."lagerort_id" = v_ort
+       ORDER BY b."id" LIMIT 1 FOR UPDATE;
+      v_alt := coalesce(v_alt, 0);
+      IF v_alt <> (k->>'soll')::integer THEN
+        RAISE EXCEPTION 'Der Bestand von Artikel #% hat sich seit der Zählung geändert (Soll %, jetzt %). Bitte nachzählen.',
+          k->>'produkt_id', k->>'soll', v_alt USING ERRCODE = 'P0001';
+      END IF;
+      PERFORM public.lager_bestand_aendern(v_firma, (k->>'produkt_id')::integer, v_ort, v_delta);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+        "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher", "inventur_id", "inventur_position_id")
+      VALUES (v_firma, (k->>'produkt_id')::integer, CASE WHEN v_delta < 0 THEN v_ort END, CASE WHEN v_delta > 0 THEN v_ort END,
+        v_delta, 3, v_zeit, coalesce(p_auftrag->>'inventur_nummer', ''), coalesce(k->>'notiz', ''),
+        (p_auftrag->>'benutzer_id')::uuid, v_alt, v_alt + v_delta, v_inventur, (k->>'position_id')::integer)
+      RETURNING "id" INTO v_bewegung;
+      UPDATE public."inventur_positionen" SET "bestand_korrigiert" = true, "korrigiert_am" = v_zeit, "gebuchte_differenz" = v_delta,
+        "ek_netto_gebucht" = coalesce((k->>'ek')::numeric, "ek_netto_gebucht")
+       WHERE "id" = (k->>'position_id')::integer AND "firma_id" = v_firma AND NOT coalesce("bestand_korrigiert", false)
+         AND "ist_menge" = (k->>'ist')::integer;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'Die Zählung der Position #% (Ist %) hat sich inzwischen geändert oder wurde bereits gebucht. Bitte die Inventur neu laden.',
+          k->>'position_id', k->>'ist' USING ERRCODE = 'P0001';
+      END IF;
+      v_gebucht := v_gebucht || jsonb_build_object('PositionId', (k->>'position_id')::integer, 'ProduktId', (k->>'produkt_id')::integer,
+        'LagerortId', v_ort, 'BestandVorher', v_alt, 'BestandNachher', v_alt + v_delta, 'Delta', v_delta, 'BewegungId', v_bewegung);
+    END LOOP;
+    UPDATE public."lagerplatz_inventuren" SET "status" = 2, "abgeschlossen_am" = v_zeit,
+      "abgeschlossen_von" = (p_auftrag->>'benutzer_id')::uuid, "abgeschlossen_von_name" = coalesce(p_auftrag->>'benutzer_name', ''),
+      "abschluss_fehler" = NULL
+     WHERE "id" = v_inventur;
+  END IF;
+  RETURN jsonb_build_object('Erfolgreich', true, 'WarAtomar', true, 'KopfAtomarAbgeschlossen', true, 'Gebucht', v_gebucht);
+END $$;
+
+-- LagerRepository.InsertKampagnenInventurExklusivAsync (InventurKampagnenStartFormat): je Lagerort höchstens eine
+-- laufende Inventur (Status weder abgeschlossen noch storniert). Gibt es sie schon, kommt sie zurück (angelegt false)
+-- und wird, falls noch ohne Sitzung, der Kampagne als übernommen (Art 1) zugeordnet; sonst wird der Kopf als Entwurf
+-- (Status 5, wie InventurService.AnlegenAsync ihn baut) angelegt und der Kampagne durch Freigabe (Art 0) zugeordnet.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_sitzung_anlegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_kampagne integer := (p_auftrag->>'kampagne_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('lagerplatz_inventuren'), v_ort);
+  SELECT i."id" INTO v_id FROM public."lagerplatz_inventuren" i
+   WHERE i."firma_id" = v_firma AND i."lagerort_id" = v_ort AND i."status" NOT IN (2, 3)
+   ORDER BY i."id" DESC LIMIT 1;
+  IF FOUND THEN
+    INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+    SELECT v_firma, v_kampagne, v_id, v_ort, 1, v_jetzt
+     WHERE NOT EXISTS (SELECT 1 FROM public."inventur_kampagne_sitzungen" s WHERE s."firma_id" = v_firma AND s."inventur_id" = v_id);
+    RETURN jsonb_build_object('id', v_id, 'angelegt', false);
+  END IF;
+  INSERT INTO public."lagerplatz_inventuren" ("firma_id", "lagerort_id", "status", "inventur_nummer", "stichtag", "inventur_typ",
+    "gestartet_am", "gestartet_von", "gestartet_von_name", "verantwortlich_von", "verantwortlich_von_name", "blindzaehlung",
+    "bemerkung", "positionen_gesamt", "positionen_gezaehlt", "positionen_mit_abweichung", "abschluss_versucht_am")
+  VALUES (v_firma, v_ort, 5, coalesce(p_auftrag->>'inventur_nummer', ''), (p_auftrag->>'stichtag')::timestamp,
+    coalesce((p_auftrag->>'typ_int')::integer, 0), coalesce((p_auftrag->>'gestartet_am')::timestamp, v_jetzt),
+    (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'gestartet_von_name', ''), (p_auftrag->>'verantwortlich_von')::uuid,
+    coalesce(p_auftrag->>'verantwortlich_von_name', ''), coalesce((p_auftrag->>'blindzaehlung')::boolean, false),
+    coalesce(p_auftrag->>'bemerkung', ''), 0, 0, 0, '0001-01-01')
+  RETURNING "id" INTO v_id;
+  INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+  VALUES (v_firma, v_kampagne, v_id, v_ort, 0, v_jetzt);
+  RETURN jsonb_build_object('id', v_id, 'angelegt', true);
+END $$;
+
+-- LagerRepository.UpdateInventurKampagneWiederOeffnenAsync (twin SqlLagerRepository): eine abgeschlossene Kampagne
+-- wird wieder laufend, zusammen mit ihrer Protokollzeile (Aktion 3 = wieder geöffnet); sonst false.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_wieder_oeffnen(p_kampagne_id integer, p_firma_id integer,
+  p_begruendung text, p_benutzer_name text, p_zeitpunkt timestamptz) RETURNS boolean
+LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."inventur_kampagnen" SET "status" = 1
+   WHERE "id" = p_kampagne_id AND "firma_id" = p_firma_id AND "status" = 2;
+  IF NOT FOUND THEN RETURN false; END IF;
+  INSERT INTO public."inventur_kampagne_protokoll" ("firma_id", "kampagne_id", "aktion", "von_status", "nach_status",
+    "begruendung", "benutzer_id", "benutzer_name", "zeitpunkt")
+  VALUES (p_firma_id, p_kampagne_id, 3, 2, 1, coalesce(p_begruendung, ''), auth.uid(), coalesce(p_benutzer_name, ''),
+    coalesce(p_zeitpunkt, now()) AT TIME ZONE 'utc');
+  RETURN true;
+END $$;
+
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========

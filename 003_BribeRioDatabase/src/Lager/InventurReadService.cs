@@ -68,7 +68,7 @@ internal static class InventurKampagnenStartFormat
             lagerort_id = k.LagerortId,
             inventur_nummer = k.InventurNummer,
             stichtag = k.Stichtag,
-            typ_int = k.InventurTypInt,
+            typ_int = (int)k.InventurTyp,
             gestartet_am = k.GestartetAm,
             gestartet_von_name = k.GestartetVonName,
             verantwortlich_von = k.VerantwortlichVon,
