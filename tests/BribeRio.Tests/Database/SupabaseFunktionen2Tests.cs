@@ -2,6 +2,9 @@ using BribeRio.Database;
 using BribeRio.Database.Lager;
 using BribeRio.Database.SupabaseRepository;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Lager.Inventur;
+using BribeRio.SharedModels.Lager.Inventur.Kampagne;
 using BribeRio.SharedModels.Lager.Reservierung;
 using Supabase.Postgrest.Exceptions;
 using Xunit;
@@ -91,5 +94,92 @@ public class SupabaseFunktionen2Tests
         Assert.Equal(7, await Bestand());
         Assert.Equal("unveraendert", (await ((SupabaseLagerReservierungRepository)db.LagerReservierungen).KorrekturRueckgabeBuchenAsync(
             vorgabe.AlsAuftrag(0, Guid.NewGuid(), ""), 42, new Dictionary<int, int> { [8] = 2 })).Status);
+    }
+
+    [Fact]
+    public async Task Auftrag_reserviert_Bestand_gleicht_nach_Wareneingang_aus_und_gibt_beim_Storno_frei()
+    {
+        var db = await AnmeldenAsync();
+        var lager = (LagerRepository)db.Lager;
+        await lager.EinbuchenAsync(0, 9, 1, 3, "", Guid.Empty);
+        ReservierungsAbgleichAuftrag Auftrag(bool aktiv) => new()
+        {
+            BelegTyp = AuftragsReservierungsRegeln.TypAuftrag, BelegNummer = "100", Aktiv = aktiv,
+            InaktivGrund = aktiv ? "" : AuftragsReservierungsRegeln.GrundStorniert, VorgangId = Guid.NewGuid(),
+            Positionen = new[] { new ReservierungsPositionsBedarf("P1", 0, 9, 5m, 5m) },
+        };
+
+        var auftrag = Auftrag(true);
+        var erster = await db.LagerReservierungen.AbgleichenAsync(auftrag);
+        Assert.Equal(AuftragsReservierungFormat.StatusFehlbestand, erster.Status);
+        var stand = Assert.Single(erster.Positionen);
+        Assert.Equal((3m, 2m), (stand.Reserviert, stand.Ungedeckt));
+        Assert.Equal(new ReservierungsZuteilungsStand(1, 3m), Assert.Single(stand.Zuteilungen));
+        Assert.Equal("P1", Assert.Single(erster.Uebergangen).Schluessel);
+        // Dieselbe Anfrage bekommt die erste Antwort, eine neue ohne Änderung "unveraendert".
+        Assert.Equal(erster.Status, (await db.LagerReservierungen.AbgleichenAsync(auftrag)).Status);
+        Assert.Equal(AuftragsReservierungFormat.StatusUnveraendert, (await db.LagerReservierungen.AbgleichenAsync(Auftrag(true))).Status);
+        Assert.Single(await db.LagerReservierungen.GetProtokollAsync(9));
+
+        await lager.EinbuchenAsync(0, 9, 2, 4, "", Guid.Empty);
+        var ausgleich = await db.LagerReservierungen.AusgleichenAsync(new ReservierungsAusgleichAuftrag
+        {
+            ProduktIds = new[] { 9 }, VorgangId = Guid.NewGuid(), BezugTyp = "Wareneingang", BezugNummer = "W-1",
+        });
+        Assert.Equal(("ok", 1, 1), (ausgleich.Status, ausgleich.Produkte, ausgleich.Aenderungen));
+        Assert.Equal(new[] { (1, 3m), (2, 2m) }, (await db.LagerReservierungen.GetZuteilungenAsync(new[] { 9 }))
+            .OrderBy(z => z.LagerortId).Select(z => (z.LagerortId, z.Menge)));
+
+        var storno = Assert.Single((await db.LagerReservierungen.AbgleichenAsync(Auftrag(false))).Positionen);
+        Assert.False(storno.Aktiv);
+        Assert.Equal(0m, storno.Reserviert);
+        Assert.Empty(await db.LagerReservierungen.GetZuteilungenAsync(new[] { 9 }));
+        Assert.False(Assert.Single(await db.LagerReservierungen.GetFuerBelegAsync("Auftrag", "100")).Aktiv);
+    }
+
+    [Fact]
+    public async Task Kampageninventur_wird_einmal_je_Platz_angelegt_bucht_Differenzen_einmal_und_weist_veralteten_Soll_ab()
+    {
+        var db = await AnmeldenAsync();
+        var lager = (LagerRepository)db.Lager;
+        await lager.EinbuchenAsync(0, 11, 3, 10, "", Guid.Empty);
+        var kampagne = await lager.InsertInventurKampagneAsync(new InventurKampagne { Stichtag = DateTime.UtcNow, Status = InventurKampagneStatus.Abgeschlossen });
+        LagerplatzInventur Kopf() => new()
+        {
+            LagerortId = 3, InventurNummer = "INV-1", InventurTyp = InventurTyp.Zwischeninventur, Status = InventurStatus.Entwurf,
+            GestartetAm = DateTime.UtcNow, GestartetVon = Benutzer(db), VerantwortlichVon = Benutzer(db),
+        };
+        InventurBuchungsAuftrag Abschluss(LagerplatzInventur kopf, InventurPosition position) => new(0, kopf.Id, "INV-1", 3,
+            new[] { new InventurKorrektur(position.Id, 3, 11, 10, 8, -2, InventurAbweichungsGrund.Zaehlfehler, "") }, Guid.Empty, "Prüfer", DateTime.UtcNow);
+
+        var (neu, _) = await lager.InsertKampagnenInventurExklusivAsync(Kopf(), kampagne.Id);
+        Assert.Equal(InventurTyp.Zwischeninventur, neu.InventurTyp);
+        var (keiner, bestehend) = await lager.InsertKampagnenInventurExklusivAsync(Kopf(), kampagne.Id);
+        Assert.Null(keiner);
+        Assert.Equal(neu.Id, bestehend!.Id);
+        Assert.Single(await lager.GetInventurKampagneSitzungenAsync(new[] { kampagne.Id }));
+
+        var position = await lager.InsertInventurPositionAsync(new InventurPosition { InventurId = neu.Id, LagerortId = 3, ProduktId = 11, SollMenge = 10, IstMenge = 8, Gezaehlt = true });
+        var ergebnis = await lager.BucheInventurdifferenzenAsync(Abschluss(neu, position));
+        Assert.True(ergebnis.Erfolgreich, ergebnis.Fehler);
+        var zeile = Assert.Single(ergebnis.Gebucht);
+        Assert.Equal((10, 8, -2), (zeile.BestandVorher, zeile.BestandNachher, zeile.Delta));
+        Assert.Equal(InventurStatus.Abgeschlossen, (await lager.GetInventurAsync(neu.Id)).Status);
+        // Noch einmal: die erste Antwort, nichts doppelt gebucht.
+        Assert.Equal(zeile.BewegungId, Assert.Single((await lager.BucheInventurdifferenzenAsync(Abschluss(neu, position))).Gebucht).BewegungId);
+        Assert.Equal(8, (await lager.GetLagerbestaendeAsync(db.FirmenModel!.Id, 11)).Single().BestandMenge);
+
+        // Eine neue Inventur mit dem alten Soll 10 wird abgewiesen und bucht nichts.
+        var (zweite, _) = await lager.InsertKampagnenInventurExklusivAsync(Kopf(), kampagne.Id);
+        var zweitePosition = await lager.InsertInventurPositionAsync(new InventurPosition { InventurId = zweite.Id, LagerortId = 3, ProduktId = 11, SollMenge = 10, IstMenge = 8, Gezaehlt = true });
+        var veraltet = await lager.BucheInventurdifferenzenAsync(Abschluss(zweite, zweitePosition));
+        Assert.False(veraltet.Erfolgreich);
+        Assert.Contains("seit der Zählung geändert", veraltet.Fehler);
+        Assert.Equal(8, (await lager.GetLagerbestaendeAsync(db.FirmenModel.Id, 11)).Single().BestandMenge);
+
+        var eintrag = new InventurKampagneProtokollEintrag { Begruendung = "Nachzählung", BenutzerName = "Prüfer", Zeitpunkt = DateTime.UtcNow };
+        Assert.True(await lager.UpdateInventurKampagneWiederOeffnenAsync(kampagne.Id, eintrag));
+        Assert.False(await lager.UpdateInventurKampagneWiederOeffnenAsync(kampagne.Id, eintrag));
+        Assert.Equal(InventurKampagneStatus.Laufend, (await lager.GetInventurKampagneAsync(kampagne.Id))!.Status);
     }
 }
