@@ -5582,6 +5582,163 @@ BEGIN
   RETURN true;
 END $$;
 
+-- Bild und Vorschau je Regalfoto (nur regalfoto_speichern und lager_foto_bild lesen und schreiben sie).
+CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
+  "lager_foto_id" integer PRIMARY KEY,
+  "firma_id" integer,
+  "bild" bytea,
+  "vorschau" bytea,
+  "groesse_bytes" integer
+);
+
+-- SupabaseLagerFotoRepository.SpeichereRegalfotoAsync (RegalfotoRpcFormat.BaueAuftrag; twin SqlLagerFotoRepository):
+-- unter einer Sperre je Firma bekommt ein wiederholter Vorgang den gespeicherten Stand ("bereits_gespeichert"), ein
+-- veralteter Änderungsstand "konflikt", ein fremder Lagerort "ungueltig", ein schon vorhandener Name unter demselben
+-- Elter "dublette"; sonst werden Foto, Datei, neue Lagerorte mit Historie und die Markierungen geschrieben.
+CREATE OR REPLACE FUNCTION public.regalfoto_speichern(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_benutzer uuid := auth.uid();
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_bild bytea := decode(p_auftrag->>'bild_base64', 'base64');
+  v_vorschau bytea := decode(p_auftrag->>'vorschau_base64', 'base64');
+  v_neue jsonb := coalesce(p_auftrag->'neue_lagerorte', '[]');
+  v_angelegt jsonb := '[]';
+  v_dubletten jsonb;
+  v_foto_id integer;
+  v_stand integer;
+  v_version integer;
+  v_ort_id integer;
+  f record;
+  n jsonb;
+  m jsonb;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('regalfoto'), v_firma);
+
+  SELECT * INTO f FROM public."lager_fotos" x
+   WHERE x."firma_id" = v_firma AND (x."anlage_vorgang" = v_vorgang OR x."letzter_vorgang" = v_vorgang) ORDER BY x."id" LIMIT 1;
+  IF FOUND THEN
+    FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+      SELECT o."id" INTO v_ort_id FROM public."lagerorte" o
+       WHERE o."firma_id" = v_firma AND (o."technische_id" = n#>>'{ort,technische_id}'
+          OR (coalesce(o."parent_lagerort_id", 0) = coalesce((n#>>'{ort,parent_lagerort_id}')::integer, 0)
+              AND upper(trim(o."name")) = upper(trim(n#>>'{ort,name}'))))
+       ORDER BY coalesce(o."technische_id" = n#>>'{ort,technische_id}', false) DESC, o."id" LIMIT 1;
+      IF FOUND THEN
+        v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+      END IF;
+    END LOOP;
+    RETURN jsonb_build_object('status', 'bereits_gespeichert', 'foto_id', f."id", 'aenderungsstand', f."aenderungsstand",
+      'bildversion', f."bildversion", 'angelegte_lagerorte', v_angelegt);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NOT NULL THEN
+    SELECT * INTO f FROM public."lager_fotos" x WHERE x."id" = (p_auftrag->>'foto_id')::integer AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND OR f."aenderungsstand" <> (p_auftrag->>'erwarteter_aenderungsstand')::integer THEN
+      RETURN jsonb_build_object('status', 'konflikt', 'foto_id', (p_auftrag->>'foto_id')::integer,
+        'aenderungsstand', CASE WHEN FOUND THEN f."aenderungsstand" ELSE 0 END, 'bildversion', CASE WHEN FOUND THEN f."bildversion" ELSE 0 END);
+    END IF;
+  END IF;
+
+  IF EXISTS (SELECT 1 FROM (SELECT (p_auftrag->>'lager_id')::integer AS id
+                            UNION SELECT (x#>>'{ort,parent_lagerort_id}')::integer FROM jsonb_array_elements(v_neue) x
+                            UNION SELECT (x->>'lagerort_id')::integer FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x) r
+              WHERE r.id > 0 AND NOT EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."id" = r.id AND o."firma_id" = v_firma)) THEN
+    RETURN jsonb_build_object('status', 'ungueltig', 'grund', 'Lagerort unbekannt');
+  END IF;
+
+  SELECT jsonb_agg(d.name ORDER BY d.erste) INTO v_dubletten
+    FROM (SELECT min(trim(x#>>'{ort,name}')) AS name, min(i) AS erste FROM jsonb_array_elements(v_neue) WITH ORDINALITY t(x, i)
+           WHERE (SELECT count(*) FROM jsonb_array_elements(v_neue) y
+                   WHERE coalesce((y#>>'{ort,parent_lagerort_id}')::integer, 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                     AND upper(trim(y#>>'{ort,name}')) = upper(trim(x#>>'{ort,name}'))) > 1
+              OR EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."firma_id" = v_firma
+                          AND coalesce(o."parent_lagerort_id", 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                          AND upper(trim(o."name")) = upper(trim(x#>>'{ort,name}')))
+           GROUP BY upper(trim(x#>>'{ort,name}'))) d;
+  IF v_dubletten IS NOT NULL THEN
+    RETURN jsonb_build_object('status', 'dublette', 'dubletten_namen', v_dubletten);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NULL THEN
+    v_version := 1; v_stand := 1;
+    INSERT INTO public."lager_fotos" ("firma_id", "lager_id", "gebaeude", "regal", "titel", "beschreibung", "bild_breite", "bild_hoehe",
+      "bildversion", "inhalt_sha256", "groesse_bytes", "aenderungsstand", "anlage_vorgang", "letzter_vorgang", "erstellt_am", "erstellt_von")
+    VALUES (v_firma, (p_auftrag->>'lager_id')::integer, p_auftrag->>'gebaeude', p_auftrag->>'regal', coalesce(p_auftrag->>'titel', ''),
+      p_auftrag->>'beschreibung', (p_auftrag->>'bild_breite')::integer, (p_auftrag->>'bild_hoehe')::integer, 1,
+      encode(sha256(v_bild), 'hex'), length(v_bild), 1, v_vorgang, v_vorgang, v_jetzt, v_benutzer)
+    RETURNING "id" INTO v_foto_id;
+  ELSE
+    v_foto_id := f."id";
+    v_version := f."bildversion" + CASE WHEN v_bild IS NULL THEN 0 ELSE 1 END;
+    v_stand := f."aenderungsstand" + 1;
+    UPDATE public."lager_fotos" SET "lager_id" = (p_auftrag->>'lager_id')::integer, "gebaeude" = p_auftrag->>'gebaeude',
+      "regal" = p_auftrag->>'regal', "titel" = coalesce(p_auftrag->>'titel', ''), "beschreibung" = p_auftrag->>'beschreibung',
+      "bild_breite" = CASE WHEN v_bild IS NULL THEN "bild_breite" ELSE (p_auftrag->>'bild_breite')::integer END,
+      "bild_hoehe" = CASE WHEN v_bild IS NULL THEN "bild_hoehe" ELSE (p_auftrag->>'bild_hoehe')::integer END,
+      "bildversion" = v_version,
+      "inhalt_sha256" = CASE WHEN v_bild IS NULL THEN "inhalt_sha256" ELSE encode(sha256(v_bild), 'hex') END,
+      "groesse_bytes" = CASE WHEN v_bild IS NULL THEN "groesse_bytes" ELSE length(v_bild) END,
+      "aenderungsstand" = v_stand, "letzter_vorgang" = v_vorgang, "geaendert_am" = v_jetzt, "geaendert_von" = v_benutzer
+     WHERE "id" = v_foto_id;
+  END IF;
+  IF v_bild IS NOT NULL THEN
+    INSERT INTO public."lager_foto_dateien" ("lager_foto_id", "firma_id", "bild", "vorschau", "groesse_bytes")
+    VALUES (v_foto_id, v_firma, v_bild, v_vorschau, length(v_bild))
+    ON CONFLICT ("lager_foto_id") DO UPDATE SET "bild" = EXCLUDED."bild", "vorschau" = EXCLUDED."vorschau", "groesse_bytes" = EXCLUDED."groesse_bytes";
+  END IF;
+
+  FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+    v_ort_id := nextval(pg_get_serial_sequence('public."lagerorte"', 'id'));
+    INSERT INTO public."lagerorte"
+    SELECT (jsonb_populate_record(NULL::public."lagerorte", n->'ort' || jsonb_build_object('id', v_ort_id, 'firma_id', v_firma, 'user_id', v_benutzer))).*;
+    INSERT INTO public."lagerplatz_historie"
+    SELECT (jsonb_populate_record(NULL::public."lagerplatz_historie", coalesce(n->'historie', '{}') || jsonb_build_object(
+      'id', nextval(pg_get_serial_sequence('public."lagerplatz_historie"', 'id')), 'firma_id', v_firma, 'lagerort_id', v_ort_id,
+      'benutzer_id', v_benutzer, 'zeitstempel', CASE WHEN coalesce(n#>>'{historie,zeitstempel}', '0001-01-01') LIKE '0001-01-01%'
+        THEN to_jsonb(v_jetzt) ELSE n#>'{historie,zeitstempel}' END))).*;
+    v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+  END LOOP;
+
+  DELETE FROM public."lager_foto_markierungen" WHERE "firma_id" = v_firma AND "lager_foto_id" = v_foto_id;
+  FOR m IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x LOOP
+    INSERT INTO public."lager_foto_markierungen" ("firma_id", "lager_foto_id", "lagerort_id", "bildversion", "x_rel", "y_rel",
+      "breite_rel", "hoehe_rel", "ebene", "fach", "sortierung")
+    VALUES (v_firma, v_foto_id, coalesce((m->>'lagerort_id')::integer,
+        (SELECT (a->>'id')::integer FROM jsonb_array_elements(v_angelegt) a WHERE a->>'schluessel' = m->>'neuer_lagerort_schluessel')),
+      v_version, greatest(0, (m->>'x_rel')::double precision), greatest(0, (m->>'y_rel')::double precision),
+      (m->>'breite_rel')::double precision, (m->>'hoehe_rel')::double precision, (m->>'ebene')::integer, (m->>'fach')::integer,
+      (m->>'sortierung')::integer);
+  END LOOP;
+
+  RETURN jsonb_build_object('status', 'gespeichert', 'foto_id', v_foto_id, 'aenderungsstand', v_stand, 'bildversion', v_version,
+    'angelegte_lagerorte', v_angelegt);
+END $$;
+
+-- SupabaseLagerFotoRepository.LoescheLagerFotoAsync: löscht das Foto nur mit dem erwarteten Änderungsstand (sonst false),
+-- mit Datei und Markierungen.
+CREATE OR REPLACE FUNCTION public.regalfoto_loeschen(p_foto_id integer, p_erwarteter_stand integer) RETURNS boolean
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer;
+BEGIN
+  DELETE FROM public."lager_fotos" WHERE "id" = p_foto_id AND "aenderungsstand" = p_erwarteter_stand RETURNING "firma_id" INTO v_firma;
+  IF NOT FOUND THEN RETURN false; END IF;
+  DELETE FROM public."lager_foto_dateien" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  DELETE FROM public."lager_foto_markierungen" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  RETURN true;
+END $$;
+
+-- SupabaseLagerFotoRepository.GetLagerFotoBildAsync: das Bild als Base64-Text, als Vorschau die Vorschau, wo es eine gibt.
+CREATE OR REPLACE FUNCTION public.lager_foto_bild(p_foto_id integer, p_nur_vorschau boolean) RETURNS text
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT encode(CASE WHEN p_nur_vorschau THEN coalesce(d."vorschau", d."bild") ELSE d."bild" END, 'base64')
+            FROM public."lager_foto_dateien" d WHERE d."lager_foto_id" = p_foto_id);
+END $$;
+
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========

@@ -5,6 +5,7 @@ using BribeRio.SharedModels;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Lager.Inventur;
 using BribeRio.SharedModels.Lager.Inventur.Kampagne;
+using BribeRio.SharedModels.Lager.Regalfoto;
 using BribeRio.SharedModels.Lager.Reservierung;
 using Supabase.Postgrest.Exceptions;
 using Xunit;
@@ -181,5 +182,42 @@ public class SupabaseFunktionen2Tests
         Assert.True(await lager.UpdateInventurKampagneWiederOeffnenAsync(kampagne.Id, eintrag));
         Assert.False(await lager.UpdateInventurKampagneWiederOeffnenAsync(kampagne.Id, eintrag));
         Assert.Equal(InventurKampagneStatus.Laufend, (await lager.GetInventurKampagneAsync(kampagne.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task Regalfoto_legt_Lagerort_an_antwortet_auf_Wiederholung_gleich_und_weist_veralteten_Stand_und_Dublette_ab()
+    {
+        var db = await AnmeldenAsync();
+        var fotos = db.LagerFotos;
+        RegalfotoSpeicherauftrag Neu(string name) => new()
+        {
+            VorgangId = Guid.NewGuid(), Titel = "Regalwand", Bild = new byte[] { 1, 2, 3 }, Vorschau = new byte[] { 9 }, BildBreite = 10, BildHoehe = 20,
+            NeueLagerorte = { new RegalfotoNeuerLagerort { Schluessel = "n1", Ort = new LagerOrt { Name = name } } },
+            Markierungen = { new RegalfotoMarkierungEingabe { NeuerLagerortSchluessel = "n1", XRel = 0.1, YRel = 0.1, BreiteRel = 0.2, HoeheRel = 0.2 } },
+        };
+
+        var auftrag = Neu("Regal A");
+        var gespeichert = await fotos.SpeichereRegalfotoAsync(auftrag);
+        Assert.Equal((RegalfotoSpeicherStatus.Gespeichert, 1, 1), (gespeichert.Status, gespeichert.Aenderungsstand, gespeichert.Bildversion));
+        var ort = Assert.Single(gespeichert.AngelegteLagerorte);
+        Assert.Equal(ort.Id, Assert.Single(await fotos.GetLagerFotoMarkierungenAsync(gespeichert.FotoId)).LagerortId);
+        Assert.Equal(new byte[] { 9 }, await fotos.GetLagerFotoBildAsync(gespeichert.FotoId, true));
+        Assert.Equal(new byte[] { 1, 2, 3 }, await fotos.GetLagerFotoBildAsync(gespeichert.FotoId, false));
+
+        var wiederholt = await fotos.SpeichereRegalfotoAsync(auftrag);
+        Assert.Equal((RegalfotoSpeicherStatus.BereitsGespeichert, gespeichert.FotoId, ort.Id),
+            (wiederholt.Status, wiederholt.FotoId, Assert.Single(wiederholt.AngelegteLagerorte).Id));
+        Assert.Equal(RegalfotoSpeicherStatus.Dublette, (await fotos.SpeichereRegalfotoAsync(Neu("regal a"))).Status);
+
+        RegalfotoSpeicherauftrag Aendern(int stand) => new() { VorgangId = Guid.NewGuid(), FotoId = gespeichert.FotoId, ErwarteterAenderungsstand = stand, Titel = "Neu" };
+        var konflikt = await fotos.SpeichereRegalfotoAsync(Aendern(0));
+        Assert.Equal((RegalfotoSpeicherStatus.Konflikt, 1), (konflikt.Status, konflikt.Aenderungsstand));
+        var geaendert = await fotos.SpeichereRegalfotoAsync(Aendern(1));
+        Assert.Equal((RegalfotoSpeicherStatus.Gespeichert, 2, 1), (geaendert.Status, geaendert.Aenderungsstand, geaendert.Bildversion));
+        Assert.Empty(await fotos.GetLagerFotoMarkierungenAsync(gespeichert.FotoId));
+
+        Assert.False(await fotos.LoescheLagerFotoAsync(gespeichert.FotoId, 1));
+        Assert.True(await fotos.LoescheLagerFotoAsync(gespeichert.FotoId, 2));
+        Assert.Null(await fotos.GetLagerFotoAsync(gespeichert.FotoId));
     }
 }
