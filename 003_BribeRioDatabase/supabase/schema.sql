@@ -5739,6 +5739,163 @@ BEGIN
             FROM public."lager_foto_dateien" d WHERE d."lager_foto_id" = p_foto_id);
 END $$;
 
+-- EinkaufBestellungRepositorySupabase.SpeichereVorgangAsync (EinkaufVorgangJson; twin SqlEinkaufBestellungRepository.
+-- SpeichereVorgangAsync): Kopf und alle Positionen in einem Schritt. Ein bestehender Kopf muss da sein ("nicht_gefunden")
+-- und die erwartete Version tragen ("inzwischen_geaendert", Code PT409); Positionen, die wegfallen, dürfen weder
+-- Geliefertes noch Storniertes tragen ("position_geliefert:<Id>"). Version, Anlage- und Liefermengen führt die Datenbank.
+-- Liefert Id, Version und die Positions-Ids in Eingabereihenfolge.
+CREATE OR REPLACE FUNCTION public.einkauf_vorgang_speichern(p_kopf jsonb, p_positionen jsonb, p_version integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer := coalesce((p_kopf->>'Id')::integer, 0);
+  v_firma integer := (p_kopf->>'firma_id')::integer;
+  v_benutzer text := coalesce(auth.uid()::text, '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_version integer;
+  v_pos_id integer;
+  v_ids jsonb := '[]';
+  v_blockiert integer;
+  p jsonb;
+  i integer := 0;
+BEGIN
+  IF v_id <= 0 THEN
+    v_id := nextval(pg_get_serial_sequence('public."EinkaufBestellungen"', 'Id'));
+    INSERT INTO public."EinkaufBestellungen"
+    SELECT (jsonb_populate_record(NULL::public."EinkaufBestellungen",
+      (p_kopf - 'version' - 'ohne_lagerbuchung_am' - 'ohne_lagerbuchung_von') || jsonb_build_object('Id', v_id, 'version', 1,
+        'ErstelltAm', v_jetzt, 'GeaendertAm', v_jetzt, 'ErstelltVon', v_benutzer, 'GeaendertVon', v_benutzer))).*;
+  ELSE
+    SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id AND b."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+    END IF;
+    IF p_version IS NOT NULL AND coalesce(v_version, 0) <> p_version THEN
+      RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+    END IF;
+    UPDATE public."EinkaufBestellungen" b SET "BerechnetStatusEnum" = r."BerechnetStatusEnum", "BestaetigtAm" = r."BestaetigtAm",
+      "BestaetigterTermin" = r."BestaetigterTermin", "Bestelldatum" = r."Bestelldatum", "BestellNr" = r."BestellNr", "Bezahlt" = r."Bezahlt",
+      "BruttoSumme" = r."BruttoSumme", "BuchhaltungFreigabeAmUtc" = r."BuchhaltungFreigabeAmUtc",
+      "BuchhaltungFreigabeVonMitarbeiterId" = r."BuchhaltungFreigabeVonMitarbeiterId", "CarrierCode" = r."CarrierCode",
+      "ErinnertAm" = r."ErinnertAm", "GarantieBis" = r."GarantieBis", "GesendetAm" = r."GesendetAm",
+      "GewuenschtesLieferdatum" = r."GewuenschtesLieferdatum", "GutschriftAm" = r."GutschriftAm", "GutschriftBetrag" = r."GutschriftBetrag",
+      "HatBeleg" = r."HatBeleg", "IstBuchhaltungFreigegeben" = r."IstBuchhaltungFreigegeben", "LieferantBestellNr" = r."LieferantBestellNr",
+      "LieferantId" = r."LieferantId", "LieferantName" = r."LieferantName", "LieferdatumIst" = r."LieferdatumIst",
+      "NettoSumme" = r."NettoSumme", "RechnungAusstehend" = r."RechnungAusstehend", "RechnungErforderlich" = r."RechnungErforderlich",
+      "RechnungsNr" = r."RechnungsNr", "RetoureStatusEnum" = r."RetoureStatusEnum", "RuecknahmeBis" = r."RuecknahmeBis",
+      "Sendungsnummer" = r."Sendungsnummer", "Status" = r."Status", "StatusEnum" = r."StatusEnum", "Notiz" = r."Notiz",
+      "BelegUrl" = r."BelegUrl", "GeaendertAm" = v_jetzt, "GeaendertVon" = v_benutzer, "version" = coalesce(b."version", 0) + 1
+      FROM jsonb_populate_record(NULL::public."EinkaufBestellungen", p_kopf) r
+     WHERE b."Id" = v_id;
+  END IF;
+
+  SELECT min(x."Id") INTO v_blockiert FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0)
+     AND (coalesce(x."GelieferteMenge", 0) > 0 OR coalesce(x."StornierteMenge", 0) > 0);
+  IF v_blockiert IS NOT NULL THEN
+    RAISE EXCEPTION 'position_geliefert:%', v_blockiert USING ERRCODE = 'PT409';
+  END IF;
+  DELETE FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0);
+
+  FOR p IN SELECT y FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y LOOP
+    IF coalesce((p->>'Id')::integer, 0) <= 0 THEN
+      v_pos_id := nextval(pg_get_serial_sequence('public."EinkaufBestellPositionen"', 'Id'));
+      INSERT INTO public."EinkaufBestellPositionen"
+      SELECT (jsonb_populate_record(NULL::public."EinkaufBestellPositionen",
+        p || jsonb_build_object('Id', v_pos_id, 'BestellungId', v_id, 'firma_id', v_firma, 'Position', i))).*;
+    ELSE
+      v_pos_id := (p->>'Id')::integer;
+      UPDATE public."EinkaufBestellPositionen" x SET "ArtikelNr" = r."ArtikelNr", "Bezeichnung" = r."Bezeichnung",
+        "EkPreisBrutto" = r."EkPreisBrutto", "EkPreisNetto" = r."EkPreisNetto", "Menge" = r."Menge", "MwstSatz" = r."MwstSatz",
+        "OffeneMenge" = r."OffeneMenge", "ProduktId" = r."ProduktId", "Position" = i
+        FROM jsonb_populate_record(NULL::public."EinkaufBestellPositionen", p) r
+       WHERE x."Id" = v_pos_id AND x."BestellungId" = v_id AND x."firma_id" = v_firma;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+      END IF;
+    END IF;
+    v_ids := v_ids || to_jsonb(v_pos_id);
+    i := i + 1;
+  END LOOP;
+
+  SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id;
+  RETURN jsonb_build_object('id', v_id, 'version', coalesce(v_version, 0), 'positionen', v_ids);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): ein Eingangsbeleg
+-- einer bestellten Bestellung. Je Zeile wächst die gelieferte Menge der Position (mehr als offen nur mit bestätigter
+-- Überlieferung) und ein Artikel wird mit der auf ganze Lagereinheiten gerundeten Menge am Lagerort eingebucht
+-- (Typ 0). Danach ist die Bestellung geliefert, wenn nichts mehr offen ist, sonst teilweise geliefert; die Version
+-- steigt. Liefert Status, gelieferte Mengen je Position und das Lieferdatum. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.einkauf_wareneingang_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_bestellung integer := (p_auftrag->>'bestellung_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_datum timestamp := coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_antwort jsonb;
+  v_status integer;
+  v_bestellnr text;
+  v_menge integer;
+  b record;
+  z jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'einkauf_wareneingang_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT x."Status", x."BestellNr" INTO v_status, v_bestellnr FROM public."EinkaufBestellungen" x
+   WHERE x."Id" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+  END IF;
+  IF coalesce(v_status, 0) IN (0, 4, 5) THEN
+    RAISE EXCEPTION 'Wareneingang: die Bestellung ist nicht bestellt.' USING ERRCODE = 'P0001';
+  END IF;
+
+  FOR z IN SELECT y FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) y LOOP
+    SELECT * INTO r FROM public."EinkaufBestellPositionen" x
+     WHERE x."Id" = (z->>'position_id')::integer AND x."BestellungId" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'Wareneingang: Position % gehört nicht zur Bestellung.', z->>'position_id' USING ERRCODE = 'P0002';
+    END IF;
+    IF (z->>'menge')::numeric > coalesce(r."Menge", 0) - coalesce(r."GelieferteMenge", 0) - coalesce(r."StornierteMenge", 0)
+       AND NOT coalesce((p_auftrag->>'ueberlieferung')::boolean, false) THEN
+      RAISE EXCEPTION 'Wareneingang: Position % würde überliefert.', r."Id" USING ERRCODE = 'P0001';
+    END IF;
+    UPDATE public."EinkaufBestellPositionen" SET "GelieferteMenge" = coalesce("GelieferteMenge", 0) + (z->>'menge')::numeric,
+      "OffeneMenge" = greatest(0, coalesce("Menge", 0) - coalesce("GelieferteMenge", 0) - (z->>'menge')::numeric - coalesce("StornierteMenge", 0))
+     WHERE "Id" = r."Id";
+    v_menge := round((z->>'menge')::numeric)::integer;
+    IF coalesce(r."ProduktId", 0) > 0 AND v_menge > 0 THEN
+      SELECT * INTO b FROM public.lager_bestand_aendern(v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_nach_id", "menge_delta", "bewegung_typ", "datum",
+        "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+      VALUES (v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge, 0, v_datum, coalesce(v_bestellnr, ''),
+        'Wareneingang Bestellung ' || coalesce(v_bestellnr, v_bestellung::text), (p_auftrag->>'benutzer_id')::uuid,
+        z->>'charge', z->>'seriennummer', (z->>'mhd')::timestamptz AT TIME ZONE 'utc', b.bestand_vorher, b.bestand_nachher);
+    END IF;
+  END LOOP;
+
+  v_status := CASE WHEN EXISTS (SELECT 1 FROM public."EinkaufBestellPositionen" x WHERE x."BestellungId" = v_bestellung AND x."firma_id" = v_firma
+                                  AND coalesce(x."GelieferteMenge", 0) + coalesce(x."StornierteMenge", 0) < coalesce(x."Menge", 0))
+                   THEN 2 ELSE 3 END;
+  UPDATE public."EinkaufBestellungen" SET "Status" = v_status,
+    "LieferdatumIst" = CASE WHEN v_status = 3 THEN v_datum ELSE "LieferdatumIst" END,
+    "version" = coalesce("version", 0) + 1, "GeaendertAm" = now() AT TIME ZONE 'utc', "GeaendertVon" = p_auftrag->>'benutzer_id'
+   WHERE "Id" = v_bestellung;
+  SELECT jsonb_build_object('status', v_status, 'lieferdatum_ist', x."LieferdatumIst",
+           'positionen', (SELECT coalesce(jsonb_agg(jsonb_build_object('id', y."Id", 'geliefert', coalesce(y."GelieferteMenge", 0)) ORDER BY y."Id"), '[]')
+                            FROM public."EinkaufBestellPositionen" y WHERE y."BestellungId" = v_bestellung AND y."firma_id" = v_firma))
+    INTO v_antwort FROM public."EinkaufBestellungen" x WHERE x."Id" = v_bestellung;
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'einkauf_wareneingang_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========

@@ -2,6 +2,7 @@ using BribeRio.Database;
 using BribeRio.Database.Lager;
 using BribeRio.Database.SupabaseRepository;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Einkauf;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Lager.Inventur;
 using BribeRio.SharedModels.Lager.Inventur.Kampagne;
@@ -219,5 +220,39 @@ public class SupabaseFunktionen2Tests
         Assert.False(await fotos.LoescheLagerFotoAsync(gespeichert.FotoId, 1));
         Assert.True(await fotos.LoescheLagerFotoAsync(gespeichert.FotoId, 2));
         Assert.Null(await fotos.GetLagerFotoAsync(gespeichert.FotoId));
+    }
+
+    [Fact]
+    public async Task Bestellung_speichert_mit_Version_bucht_Wareneingang_einmal_und_schuetzt_gelieferte_Positionen()
+    {
+        var db = await AnmeldenAsync();
+        var einkauf = (EinkaufBestellungRepositorySupabase)db.EinkaufBestellungen;
+        var kopf = new EinkaufBestellung { BestellNr = "B-1", Status = (int)EinkaufBestellStatus.Bestellt };
+        List<EinkaufBestellPosition> Positionen(params int[] ids) => ids.Select((id, i) =>
+            new EinkaufBestellPosition { Id = id, ProduktId = i == 0 ? 12 : 0, Menge = i == 0 ? 5 : 1, Bezeichnung = "Teil " + i }).ToList();
+
+        var neu = await einkauf.SpeichereVorgangAsync(kopf, Positionen(0, 0), null);
+        Assert.Equal((1, 2), (neu.Version, neu.PositionIds.Count));
+        Assert.False(neu.Rueckfall);
+        kopf.Id = neu.Id;
+        var geliefert = neu.PositionIds[0];
+
+        var eingang = new EinkaufWareneingangAuftrag(db.FirmenModel!.Id, neu.Id, Benutzer(db), false,
+            new[] { new EinkaufWareneingangZeile(geliefert, 3m, 1) });
+        var stand = await einkauf.BucheWareneingangAtomarAsync(eingang);
+        Assert.Equal(EinkaufBestellStatus.TeilweiseGeliefert, stand.Status);
+        Assert.Equal(3m, stand.GelieferteMengen[geliefert]);
+        Assert.Equal(3m, (await einkauf.BucheWareneingangAtomarAsync(eingang)).GelieferteMengen[geliefert]);
+        Assert.Equal(3, (await db.Lager.GetLagerbestaendeAsync(db.FirmenModel.Id, 12)).Single().BestandMenge);
+        // Mehr als offen nur mit bestätigter Überlieferung.
+        await Assert.ThrowsAsync<PostgrestException>(() => einkauf.BucheWareneingangAtomarAsync(eingang with { VorgangId = Guid.NewGuid() }));
+
+        var veraltet = await Assert.ThrowsAsync<EinkaufVorgangKonfliktException>(() => einkauf.SpeichereVorgangAsync(kopf, Positionen(neu.PositionIds.ToArray()), 1));
+        Assert.Equal(EinkaufVorgangKonfliktException.InzwischenGeaendert, veraltet.Grund);
+        var blockiert = await Assert.ThrowsAsync<EinkaufVorgangKonfliktException>(() => einkauf.SpeichereVorgangAsync(kopf, Positionen(neu.PositionIds[1]), 2));
+        Assert.Equal((EinkaufVorgangKonfliktException.PositionGeliefert, geliefert.ToString()), (blockiert.Grund, blockiert.Position));
+        var gespeichert = await einkauf.SpeichereVorgangAsync(kopf, Positionen(geliefert), 2);
+        Assert.Equal((3, geliefert), (gespeichert.Version, Assert.Single(gespeichert.PositionIds)));
+        Assert.Equal(3m, Assert.Single(await einkauf.GetPositionenAsync(neu.Id)).GelieferteMenge);
     }
 }
