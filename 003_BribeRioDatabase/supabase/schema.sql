@@ -4958,8 +4958,10 @@ CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
 CREATE OR REPLACE FUNCTION public.lager_bestand_aendern(p_firma_id integer, p_produkt_id integer, p_lagerort_id integer,
   p_delta integer, OUT bestand_vorher integer, OUT bestand_nachher integer)
 LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer;
 BEGIN
-  SELECT coalesce(b."bestand_menge", 0) INTO bestand_vorher FROM public."lagerbestaende" b
+  SELECT b."id", coalesce(b."bestand_menge", 0) INTO v_id, bestand_vorher FROM public."lagerbestaende" b
    WHERE b."firma_id" = p_firma_id AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id
    ORDER BY b."id" LIMIT 1 FOR UPDATE;
   IF NOT FOUND THEN
@@ -4967,7 +4969,8 @@ BEGIN
       "bestellt_menge", "mindestbestand", "maximalbestand", "meldebestand", "letztes_update", "auftrags_reserviert_menge",
       "nachbestell_menge", "reserviert_gesamt_menge", "verfuegbar", "ist_kritisch", "unter_mindestbestand", "user_id")
     VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0, 0, 0, 0, false, false,
-      coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'));
+      coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'))
+    RETURNING "id" INTO v_id;
     bestand_vorher := 0;
   END IF;
   bestand_nachher := bestand_vorher + p_delta;
@@ -4975,8 +4978,7 @@ BEGIN
     RAISE EXCEPTION 'Die Buchung von Produkt #% würde den Bestand negativ machen.', p_produkt_id USING ERRCODE = 'P0001';
   END IF;
   UPDATE public."lagerbestaende" SET "bestand_menge" = bestand_nachher, "letztes_update" = now() AT TIME ZONE 'utc'
-   WHERE "id" = (SELECT b."id" FROM public."lagerbestaende" b WHERE b."firma_id" = p_firma_id
-                  AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id ORDER BY b."id" LIMIT 1);
+   WHERE "id" = v_id;
 END $$;
 
 -- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit Lagerbewegung;
