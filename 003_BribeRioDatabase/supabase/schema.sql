@@ -5409,6 +5409,960 @@ BEGIN
 END $$;
 
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
+-- Antworten je Vorgang (vorgang_id) der Lagerfunktionen: eine Wiederholung bekommt die erste Antwort.
+CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
+  "firma_id" integer NOT NULL,
+  "funktion" text NOT NULL,
+  "vorgang_id" uuid NOT NULL,
+  "antwort" jsonb,
+  "erstellt_am" timestamp DEFAULT now(),
+  PRIMARY KEY ("firma_id", "funktion", "vorgang_id")
+);
+
+-- Bestand eines Artikels an einem Lagerort um p_delta ändern (Zeile mit 0 anlegen, wenn sie fehlt); liefert den
+-- Bestand vorher und nachher. Ein negativer Bestand wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_bestand_aendern(p_firma_id integer, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, OUT bestand_vorher integer, OUT bestand_nachher integer)
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer;
+BEGIN
+  SELECT b."id", coalesce(b."bestand_menge", 0) INTO v_id, bestand_vorher FROM public."lagerbestaende" b
+   WHERE b."firma_id" = p_firma_id AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id
+   ORDER BY b."id" LIMIT 1 FOR UPDATE;
+  IF NOT FOUND THEN
+    INSERT INTO public."lagerbestaende" ("firma_id", "produkt_id", "lagerort_id", "bestand_menge", "reserviert_menge",
+      "bestellt_menge", "mindestbestand", "maximalbestand", "meldebestand", "letztes_update", "auftrags_reserviert_menge",
+      "nachbestell_menge", "reserviert_gesamt_menge", "verfuegbar", "ist_kritisch", "unter_mindestbestand", "user_id")
+    VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0, 0, 0, 0, false, false,
+      coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'))
+    RETURNING "id" INTO v_id;
+    bestand_vorher := 0;
+  END IF;
+  bestand_nachher := bestand_vorher + p_delta;
+  IF bestand_nachher < 0 THEN
+    RAISE EXCEPTION 'Die Buchung von Produkt #% würde den Bestand negativ machen.', p_produkt_id USING ERRCODE = 'P0001';
+  END IF;
+  UPDATE public."lagerbestaende" SET "bestand_menge" = bestand_nachher, "letztes_update" = now() AT TIME ZONE 'utc'
+   WHERE "id" = v_id;
+END $$;
+
+-- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit Lagerbewegung;
+-- liefert den Bestand danach als JSON-Zahl (am Zielort, bei "aus" am Quellort). Eine Korrektur, deren erwarteter
+-- Bestand nicht mehr stimmt, wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_buchen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_produkt integer := (p_auftrag->>'produkt_id')::integer;
+  v_modus text := p_auftrag->>'modus';
+  v_menge integer := (p_auftrag->>'menge')::integer;
+  v_von integer := (p_auftrag->>'von')::integer;
+  v_nach integer := (p_auftrag->>'nach')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_delta integer;
+  v_typ integer;
+  v_ort integer;
+  v_vorher integer;
+  v_nachher integer;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_buchen_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF v_menge IS NULL OR v_menge < 0 OR v_modus NOT IN ('ein', 'aus', 'um', 'kor') THEN
+    RAISE EXCEPTION 'Ungültige Lagerbuchung.' USING ERRCODE = '22023';
+  END IF;
+  IF v_modus = 'ein' THEN
+    v_typ := 0; v_delta := v_menge; v_ort := v_nach;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSIF v_modus = 'aus' THEN
+    v_typ := 1; v_delta := -v_menge; v_ort := v_von;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+  ELSIF v_modus = 'um' THEN
+    v_typ := 2; v_delta := v_menge; v_ort := v_nach;
+    PERFORM public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSE
+    v_typ := 4; v_ort := v_nach;
+    SELECT coalesce(b."bestand_menge", 0) INTO v_vorher FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."lagerort_id" = v_nach
+     ORDER BY b."id" LIMIT 1 FOR UPDATE;
+    IF coalesce(v_vorher, 0) <> (p_auftrag->>'bestand_vorher')::integer THEN
+      RAISE EXCEPTION 'Der Bestand hat sich inzwischen geändert.' USING ERRCODE = 'P0001';
+    END IF;
+    v_delta := (p_auftrag->>'bestand_nachher')::integer - coalesce(v_vorher, 0);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_delta);
+  END IF;
+  v_vorher := r.bestand_vorher; v_nachher := r.bestand_nachher;
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+  VALUES (v_firma, v_produkt, v_von, v_nach, v_delta, v_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'),
+    coalesce(p_auftrag->>'referenz', ''), coalesce(p_auftrag->>'notiz', ''), (p_auftrag->>'benutzer_id')::uuid,
+    p_auftrag->>'charge', p_auftrag->>'seriennummer', (p_auftrag->>'mhd')::timestamptz AT TIME ZONE 'utc', v_vorher, v_nachher);
+  v_antwort := to_jsonb(v_nachher);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_buchen_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): setzt nur die mitgesendeten Felder
+-- der Bestandszeile und liefert deren Bestand als JSON-Zahl.
+CREATE OR REPLACE FUNCTION public.lager_bestandsfelder_pflegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_bestand integer;
+BEGIN
+  UPDATE public."lagerbestaende" b SET
+    "reserviert_menge" = CASE WHEN p_auftrag ? 'reserviert_menge' THEN (p_auftrag->>'reserviert_menge')::integer ELSE b."reserviert_menge" END,
+    "bestellt_menge" = CASE WHEN p_auftrag ? 'bestellt_menge' THEN (p_auftrag->>'bestellt_menge')::integer ELSE b."bestellt_menge" END,
+    "mindestbestand" = CASE WHEN p_auftrag ? 'mindestbestand' THEN (p_auftrag->>'mindestbestand')::integer ELSE b."mindestbestand" END,
+    "maximalbestand" = CASE WHEN p_auftrag ? 'maximalbestand' THEN (p_auftrag->>'maximalbestand')::integer ELSE b."maximalbestand" END,
+    "letztes_update" = now() AT TIME ZONE 'utc'
+  WHERE b."id" = (p_auftrag->>'id')::integer AND b."firma_id" = (p_auftrag->>'firma_id')::integer
+    AND b."produkt_id" = (p_auftrag->>'produkt_id')::integer AND b."lagerort_id" = (p_auftrag->>'lagerort_id')::integer
+  RETURNING coalesce(b."bestand_menge", 0) INTO v_bestand;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Bestandszeile gibt es nicht mehr.' USING ERRCODE = 'P0002';
+  END IF;
+  RETURN to_jsonb(v_bestand);
+END $$;
+
+-- Eine Lagerbewegung mit Bestandsänderung am Ort (Zugang nach, Abgang von); liefert die Buchung wie
+-- AuftragsReservierungFormat.LiesVerkauf sie liest (menge = abgebaute Menge, Rückgaben negativ).
+CREATE OR REPLACE FUNCTION public.lager_bewegung_buchen(p_auftrag jsonb, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, p_typ integer, p_referenz text, p_notiz text) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+BEGIN
+  r := public.lager_bestand_aendern((p_auftrag->>'firma_id')::integer, p_produkt_id, p_lagerort_id, p_delta);
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher")
+  VALUES ((p_auftrag->>'firma_id')::integer, p_produkt_id, CASE WHEN p_delta < 0 THEN p_lagerort_id END,
+    CASE WHEN p_delta > 0 THEN p_lagerort_id END, p_delta, p_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'), p_referenz, p_notiz,
+    coalesce((p_auftrag->>'benutzer_id')::uuid, auth.uid()), r.bestand_vorher, r.bestand_nachher);
+  RETURN jsonb_build_object('produkt_id', p_produkt_id, 'lagerort_id', p_lagerort_id, 'menge', -p_delta,
+    'bestand_vorher', r.bestand_vorher, 'bestand_nachher', r.bestand_nachher);
+END $$;
+
+-- Der Warenausgang einer Belegkette (StornoLagerRueckbuchung.PlaneKette): je Artikel wird der netto gebuchte
+-- Abgang der Kettenreferenzen (Typ 5/7, referenzen_bisher) auf p_soll (Artikel → Abgang) gebracht. Mehr Abgang
+-- geht mit "referenz" (Typ 5) von den Orten mit Bestand ab; reicht der Bestand nicht, wird nichts gebucht
+-- (Status "fehlbestand"). Weniger Abgang kommt mit "rueckgabe_referenz" (Typ 7) an die Orte des Abgangs zurück,
+-- die höchste Orts-Id zuerst. Artikel ohne jede Bestandszeile bleiben ungebucht (ohne_bestand).
+CREATE OR REPLACE FUNCTION public.lager_verkauf_ausfuehren(p_auftrag jsonb, p_soll jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_buchungen jsonb := '[]';
+  v_fehl jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_lieferungen jsonb := '[]';
+  v_produkt integer;
+  v_diff integer;
+  v_verfuegbar integer;
+  v_menge integer;
+  o record;
+BEGIN
+  CREATE TEMP TABLE IF NOT EXISTS _lager_kette (produkt_id integer, ort integer, abgang integer) ON COMMIT DROP;
+  DELETE FROM _lager_kette;
+  INSERT INTO _lager_kette
+  SELECT b."produkt_id", coalesce(b."lagerort_von_id", b."lagerort_nach_id", 0), -sum(b."menge_delta")::integer
+    FROM public."lagerbewegungen" b
+   WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+     AND lower(trim(b."referenz")) IN (SELECT lower(trim(x)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) x)
+   GROUP BY 1, 2;
+
+  -- Erst prüfen, dann buchen: ein Fehlbestand lässt alles ungebucht.
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    CONTINUE WHEN v_diff <= 0;
+    IF NOT EXISTS (SELECT 1 FROM public."lagerbestaende" b WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt) THEN
+      v_ohne := v_ohne || jsonb_build_object('produkt_id', v_produkt);
+      CONTINUE;
+    END IF;
+    SELECT coalesce(sum(b."bestand_menge"), 0) INTO v_verfuegbar FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0;
+    IF v_verfuegbar < v_diff THEN
+      v_fehl := v_fehl || jsonb_build_object('produkt_id', v_produkt, 'benoetigt', v_diff, 'verfuegbar', v_verfuegbar);
+    END IF;
+  END LOOP;
+  IF jsonb_array_length(v_fehl) > 0 THEN
+    RETURN jsonb_build_object('status', 'fehlbestand', 'buchungen', '[]'::jsonb, 'fehlmengen', v_fehl,
+      'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  END IF;
+
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    IF v_diff > 0 AND v_ohne @> jsonb_build_array(jsonb_build_object('produkt_id', v_produkt)) THEN
+      CONTINUE;
+    ELSIF v_diff > 0 THEN
+      FOR o IN SELECT b."lagerort_id" AS ort, b."bestand_menge" AS menge FROM public."lagerbestaende" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0 ORDER BY b."lagerort_id"
+      LOOP
+        EXIT WHEN v_diff <= 0;
+        v_menge := least(v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, -v_menge, 5, p_auftrag->>'referenz', v_notiz);
+        v_diff := v_diff - v_menge;
+      END LOOP;
+    ELSIF v_diff < 0 THEN
+      FOR o IN SELECT k.ort, k.abgang AS menge FROM _lager_kette k WHERE k.produkt_id = v_produkt AND k.abgang > 0 ORDER BY k.ort DESC
+      LOOP
+        EXIT WHEN v_diff >= 0;
+        v_menge := least(-v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, v_menge, 7, p_auftrag->>'rueckgabe_referenz', v_notiz);
+        v_diff := v_diff + v_menge;
+      END LOOP;
+    END IF;
+  END LOOP;
+
+  IF p_auftrag->>'modus' = 'buchen' THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('schluessel', z->>'quell_schluessel', 'menge', (z->>'lager_menge')::numeric)), '[]')
+      INTO v_lieferungen FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) z WHERE z->>'quell_schluessel' IS NOT NULL;
+  END IF;
+  RETURN jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', v_fehl, 'ohne_bestand', v_ohne, 'lieferungen', v_lieferungen);
+END $$;
+
+-- SupabaseLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen" bringt
+-- den Abgang der Kette auf die Zeilenmengen, "storno" und "loeschen" auf 0. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_verkauf_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_verkauf_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(p.produkt_id::text,
+           CASE WHEN p_auftrag->>'modus' = 'buchen' THEN coalesce(z.menge, 0) ELSE 0 END), '{}')
+    INTO v_soll
+    FROM (SELECT (x->>'produkt_id')::integer AS produkt_id FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x
+          UNION
+          SELECT b."produkt_id" FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)) p
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = p.produkt_id;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_verkauf_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): nimmt die Zeilenmengen aus dem Abgang der Kette
+-- wieder ans Lager zurück (ohne Zeilen den ganzen Abgang). Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_beleg_ruecknahme(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_beleg_ruecknahme' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(k.produkt_id::text,
+           CASE WHEN jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 THEN 0
+                ELSE greatest(0, k.abgang - coalesce(z.menge, 0)) END), '{}')
+    INTO v_soll
+    FROM (SELECT b."produkt_id" AS produkt_id, -sum(b."menge_delta")::integer AS abgang FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+           GROUP BY 1) k
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = k.produkt_id
+   WHERE jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 OR z.produkt_id IS NOT NULL;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_beleg_ruecknahme', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.KorrekturRueckgabeBuchenAsync (BaueKorrekturRueckgabe,
+-- KorrekturRueckgabeLagerbuchung): die Rückgabemengen der Korrektur kommen mit "referenz" und der Notiz
+-- "<beleg_typ> <beleg_nummer>" (Typ 7) an den Ort des Abgangs zurück; schon Gebuchtes derselben Korrektur wird
+-- nur ergänzt. Ist die Rechnung aufgehoben (aufhebungs_referenzen gebucht), wird nichts gebucht.
+CREATE OR REPLACE FUNCTION public.lager_korrektur_rueckgabe_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_antwort jsonb;
+  v_buchungen jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_ort integer;
+  m record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_korrektur_rueckgabe_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF NOT EXISTS (SELECT 1 FROM public."lagerbewegungen" b
+                  WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+                    AND trim(b."referenz") IN (SELECT trim(r) FROM jsonb_array_elements_text(coalesce(p_auftrag#>'{rueckgabe,aufhebungs_referenzen}', '[]')) r)) THEN
+    FOR m IN
+      SELECT (x->>'produkt_id')::integer AS produkt_id, (x->>'menge')::integer - coalesce((
+               SELECT sum(b."menge_delta") FROM public."lagerbewegungen" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = (x->>'produkt_id')::integer AND b."bewegung_typ" IN (5, 7)
+                  AND trim(b."referenz") = trim(p_auftrag->>'referenz') AND trim(b."notiz") = v_notiz), 0)::integer AS menge
+        FROM jsonb_array_elements(coalesce(p_auftrag#>'{rueckgabe,mengen}', '[]')) x
+    LOOP
+      CONTINUE WHEN m.menge <= 0;
+      SELECT coalesce(b."lagerort_von_id", b."lagerort_nach_id") INTO v_ort FROM public."lagerbewegungen" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = m.produkt_id AND b."bewegung_typ" = 5
+         AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+       ORDER BY b."id" DESC LIMIT 1;
+      IF v_ort IS NULL THEN
+        v_ohne := v_ohne || jsonb_build_object('produkt_id', m.produkt_id);
+      ELSE
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, m.produkt_id, v_ort, m.menge, 7, p_auftrag->>'referenz', v_notiz);
+      END IF;
+    END LOOP;
+  END IF;
+  v_antwort := jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', '[]'::jsonb, 'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_korrektur_rueckgabe_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- Teilt der Reservierung ihre offene Menge (bestellt - geliefert, solange aktiv) neu zu: an der Vorgabe oder an den
+-- Lagerorten des Artikels (nach Id), je Ort höchstens der Bestand, den andere Reservierungen noch nicht halten.
+-- Liefert die zugeteilte Menge.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_zuteilen(p_reservierung_id integer) RETURNS numeric
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+  v_offen numeric;
+  v_frei numeric;
+  v_menge numeric;
+  v_zugeteilt numeric := 0;
+  o record;
+BEGIN
+  SELECT * INTO r FROM public."auftrag_reservierungen" WHERE "id" = p_reservierung_id FOR UPDATE;
+  DELETE FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id;
+  v_offen := CASE WHEN r."aktiv" THEN greatest(0, coalesce(r."bestellt_menge", 0) - coalesce(r."geliefert_menge", 0)) ELSE 0 END;
+  FOR o IN SELECT b."lagerort_id" AS ort, sum(coalesce(b."bestand_menge", 0)) AS bestand FROM public."lagerbestaende" b
+            WHERE b."firma_id" = r."firma_id" AND b."produkt_id" = r."produkt_id"
+              AND (r."lagerort_vorgabe_id" IS NULL OR b."lagerort_id" = r."lagerort_vorgabe_id")
+            GROUP BY b."lagerort_id" ORDER BY b."lagerort_id"
+  LOOP
+    EXIT WHEN v_offen <= 0;
+    SELECT o.bestand - coalesce(sum(z."menge"), 0) INTO v_frei FROM public."auftrag_reservierung_zuteilungen" z
+     WHERE z."firma_id" = r."firma_id" AND z."produkt_id" = r."produkt_id" AND z."lagerort_id" = o.ort;
+    v_menge := least(v_offen, v_frei);
+    CONTINUE WHEN v_menge <= 0;
+    INSERT INTO public."auftrag_reservierung_zuteilungen" ("firma_id", "reservierung_id", "produkt_id", "lagerort_id", "menge", "geaendert_am_utc")
+    VALUES (r."firma_id", r."id", r."produkt_id", o.ort, v_menge, now() AT TIME ZONE 'utc');
+    v_offen := v_offen - v_menge;
+    v_zugeteilt := v_zugeteilt + v_menge;
+  END LOOP;
+  RETURN v_zugeteilt;
+END $$;
+
+-- Stand einer Reservierung, wie AuftragsReservierungFormat.LiesAbgleich ihn liest.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_stand(p_reservierung_id integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT jsonb_build_object('schluessel', r."positions_schluessel", 'produkt_id', r."produkt_id", 'index', r."position_index",
+    'menge_beleg', r."menge_beleg", 'bestellt', r."bestellt_menge", 'geliefert', r."geliefert_menge",
+    'offen', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge") ELSE 0 END,
+    'reserviert', coalesce(z.menge, 0),
+    'ungedeckt', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge" - coalesce(z.menge, 0)) ELSE 0 END,
+    'aktiv', r."aktiv", 'inaktiv_grund', r."inaktiv_grund", 'lagerort_vorgabe_id', r."lagerort_vorgabe_id",
+    'zuteilungen', coalesce(z.liste, '[]'))
+  FROM public."auftrag_reservierungen" r
+  LEFT JOIN (SELECT "reservierung_id", sum("menge") AS menge,
+                    jsonb_agg(jsonb_build_object('lagerort_id', "lagerort_id", 'menge', "menge") ORDER BY "lagerort_id") AS liste
+               FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id GROUP BY 1) z
+    ON z."reservierung_id" = r."id"
+  WHERE r."id" = p_reservierung_id);
+END $$;
+
+-- SupabaseLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): gleicht die
+-- Reservierungen des ganzen Belegs an seine Positionen an (je positions_schluessel eine Zeile; fehlende Positionen
+-- werden mit "geloescht" inaktiv), teilt die offenen Mengen zu und protokolliert die Änderung. Ohne Änderung an
+-- Tag und Menge: "unveraendert"; bleibt etwas ungedeckt: "fehlbestand". Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_abgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_typ text := p_auftrag->>'beleg_typ';
+  v_nummer text := p_auftrag->>'beleg_nummer';
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_aktiv boolean := coalesce((p_auftrag->>'aktiv')::boolean, false);
+  v_grund text := coalesce(p_auftrag->>'inaktiv_grund', '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_geaendert boolean := false;
+  v_antwort jsonb;
+  v_positionen jsonb := '[]';
+  v_uebergangen jsonb := '[]';
+  v_stand jsonb;
+  v_id integer;
+  p jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierung_abgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+
+  FOR p IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x LOOP
+    SELECT * INTO r FROM public."auftrag_reservierungen" a
+     WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+       AND a."positions_schluessel" = p->>'schluessel' FOR UPDATE;
+    IF NOT FOUND THEN
+      INSERT INTO public."auftrag_reservierungen" ("firma_id", "beleg_id", "beleg_typ", "beleg_nummer", "position_index",
+        "positions_schluessel", "produkt_id", "lagerort_vorgabe_id", "menge_beleg", "bestellt_menge", "geliefert_menge",
+        "aktiv", "inaktiv_grund", "prioritaet_datum", "erstellt_am_utc", "geaendert_am_utc")
+      VALUES (v_firma, (p_auftrag->>'beleg_id')::integer, v_typ, v_nummer, (p->>'index')::integer, p->>'schluessel',
+        (p->>'produkt_id')::integer, (p->>'lagerort_id')::integer, (p->>'menge_beleg')::numeric, (p->>'menge')::numeric,
+        coalesce((p->>'geliefert_start')::numeric, 0), v_aktiv, v_grund,
+        coalesce((p_auftrag->>'beleg_datum')::timestamptz AT TIME ZONE 'utc', v_jetzt), v_jetzt, v_jetzt);
+      v_geaendert := true;
+    ELSIF r."produkt_id" IS DISTINCT FROM (p->>'produkt_id')::integer OR r."bestellt_menge" IS DISTINCT FROM (p->>'menge')::numeric
+       OR r."menge_beleg" IS DISTINCT FROM (p->>'menge_beleg')::numeric OR r."lagerort_vorgabe_id" IS DISTINCT FROM (p->>'lagerort_id')::integer
+       OR r."aktiv" IS DISTINCT FROM v_aktiv OR r."inaktiv_grund" IS DISTINCT FROM v_grund
+       OR r."position_index" IS DISTINCT FROM (p->>'index')::integer THEN
+      UPDATE public."auftrag_reservierungen" SET "produkt_id" = (p->>'produkt_id')::integer, "bestellt_menge" = (p->>'menge')::numeric,
+        "menge_beleg" = (p->>'menge_beleg')::numeric, "lagerort_vorgabe_id" = (p->>'lagerort_id')::integer, "aktiv" = v_aktiv,
+        "inaktiv_grund" = v_grund, "position_index" = (p->>'index')::integer,
+        "beleg_id" = coalesce((p_auftrag->>'beleg_id')::integer, "beleg_id"), "geaendert_am_utc" = v_jetzt
+       WHERE "id" = r."id";
+      v_geaendert := true;
+    END IF;
+  END LOOP;
+  -- Positionen, die der Beleg nicht mehr hat.
+  UPDATE public."auftrag_reservierungen" a SET "aktiv" = false, "inaktiv_grund" = 'geloescht', "geaendert_am_utc" = v_jetzt
+   WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+     AND (a."aktiv" OR a."inaktiv_grund" <> 'geloescht')
+     AND a."positions_schluessel" NOT IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x);
+  IF FOUND THEN v_geaendert := true; END IF;
+
+  FOR v_id IN SELECT a."id" FROM public."auftrag_reservierungen" a
+               WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+               ORDER BY a."position_index", a."id" LOOP
+    IF v_geaendert THEN
+      PERFORM public.auftrag_reservierung_zuteilen(v_id);
+    END IF;
+    v_stand := public.auftrag_reservierung_stand(v_id);
+    IF v_geaendert THEN
+      INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+        "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+        "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+      VALUES (v_firma, v_id, (v_stand->>'produkt_id')::integer, CASE WHEN (v_stand->>'aktiv')::boolean THEN 1 ELSE 2 END,
+        (v_stand->>'reserviert')::numeric, v_typ, v_nummer, v_stand->>'schluessel', coalesce(p_auftrag->>'ursache', ''),
+        coalesce(v_stand->>'inaktiv_grund', ''), '', '', v_vorgang, (p_auftrag->>'benutzer_id')::uuid,
+        coalesce(p_auftrag->>'benutzer_name', ''), v_jetzt);
+    END IF;
+    IF (v_stand->>'schluessel') IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x) THEN
+      v_positionen := v_positionen || v_stand;
+      IF (v_stand->>'ungedeckt')::numeric > 0 THEN
+        v_uebergangen := v_uebergangen || jsonb_build_object('schluessel', v_stand->>'schluessel', 'grund', 'fehlbestand');
+      END IF;
+    END IF;
+  END LOOP;
+
+  v_antwort := jsonb_build_object('status', CASE WHEN NOT v_geaendert THEN 'unveraendert'
+      WHEN jsonb_array_length(v_uebergangen) > 0 THEN 'fehlbestand' ELSE 'ok' END,
+    'positionen', v_positionen, 'uebergangen', v_uebergangen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierung_abgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): teilt die offenen
+-- Mengen der aktiven Reservierungen der Artikel neu zu, die älteste Priorität zuerst, und protokolliert jede
+-- geänderte Reservierung mit dem Bezug. Liefert Status, Anzahl Artikel und Änderungen. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierungen_ausgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_aenderungen integer := 0;
+  v_neu numeric;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierungen_ausgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  CREATE TEMP TABLE IF NOT EXISTS _reservierung_vorher (reservierung_id integer, menge numeric) ON COMMIT DROP;
+  DELETE FROM _reservierung_vorher;
+  INSERT INTO _reservierung_vorher
+  SELECT a."id", coalesce((SELECT sum(z."menge") FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" = a."id"), 0)
+    FROM public."auftrag_reservierungen" a
+   WHERE a."firma_id" = v_firma AND a."produkt_id" IN (SELECT x::integer FROM jsonb_array_elements_text(coalesce(p_auftrag->'produkt_ids', '[]')) x);
+  DELETE FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" IN (SELECT reservierung_id FROM _reservierung_vorher);
+  FOR r IN SELECT a."id", a."produkt_id", a."beleg_typ", a."beleg_nummer", a."positions_schluessel", v.menge AS vorher
+             FROM public."auftrag_reservierungen" a JOIN _reservierung_vorher v ON v.reservierung_id = a."id"
+            ORDER BY a."prioritaet_datum", a."id" LOOP
+    v_neu := public.auftrag_reservierung_zuteilen(r."id");
+    CONTINUE WHEN v_neu = r.vorher;
+    v_aenderungen := v_aenderungen + 1;
+    INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+      "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+      "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+    VALUES (v_firma, r."id", r."produkt_id", CASE WHEN v_neu > r.vorher THEN 1 ELSE 2 END, abs(v_neu - r.vorher),
+      r."beleg_typ", r."beleg_nummer", r."positions_schluessel", coalesce(p_auftrag->>'ursache', ''), '',
+      coalesce(p_auftrag->>'bezug_typ', ''), coalesce(p_auftrag->>'bezug_nummer', ''), v_vorgang,
+      (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'benutzer_name', ''), now() AT TIME ZONE 'utc');
+  END LOOP;
+  v_antwort := jsonb_build_object('status', CASE WHEN v_aenderungen = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'produkte', jsonb_array_length(coalesce(p_auftrag->'produkt_ids', '[]')), 'aenderungen', v_aenderungen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierungen_ausgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheInventurdifferenzenAsync (InventurBuchungsFormat; twin SqlLagerRepository.InventurBuchungDurchfuehrenAsync):
+-- je Korrektur muss der Bestand am Lagerort noch dem Soll entsprechen und darf nicht negativ werden; dann Bestand
+-- korrigieren, Bewegung (Typ 3, mit Inventur und Position) schreiben und die Position als gebucht markieren, deren
+-- Ist sich nicht geändert haben darf. Der Kopf wird in derselben Transaktion abgeschlossen. Jede Abweichung bricht
+-- alles ab (Fehlermeldung wie InventurBuchungsMeldungen). Ein schon abgeschlossener Kopf liefert seine Buchungen.
+CREATE OR REPLACE FUNCTION public.inventur_abschliessen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_inventur integer := (p_auftrag->>'inventur_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_zeit timestamp := coalesce((p_auftrag->>'zeitpunkt')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_status integer;
+  v_alt integer;
+  v_delta integer;
+  v_bewegung integer;
+  v_gebucht jsonb := '[]';
+  k jsonb;
+BEGIN
+  SELECT i."status" INTO v_status FROM public."lagerplatz_inventuren" i
+   WHERE i."id" = v_inventur AND i."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Inventur #% gibt es nicht.', v_inventur USING ERRCODE = 'P0002';
+  END IF;
+  IF v_status = 2 THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('PositionId', b."inventur_position_id", 'ProduktId', b."produkt_id",
+             'LagerortId', coalesce(b."lagerort_nach_id", b."lagerort_von_id"), 'BestandVorher', b."bestand_vorher",
+             'BestandNachher', b."bestand_nachher", 'Delta', b."menge_delta", 'BewegungId', b."id") ORDER BY b."id"), '[]')
+      INTO v_gebucht FROM public."lagerbewegungen" b
+     WHERE b."firma_id" = v_firma AND b."inventur_id" = v_inventur AND b."bewegung_typ" = 3;
+  ELSIF v_status = 3 THEN
+    RAISE EXCEPTION 'Die Inventur #% ist storniert.', v_inventur USING ERRCODE = 'P0001';
+  ELSE
+    FOR k IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'korrekturen', '[]')) x LOOP
+      v_delta := (k->>'delta')::integer;
+      SELECT coalesce(b."bestand_menge", 0) INTO v_alt FROM public."lagerbestaende" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = (k->>'produkt_id')::integer AND b."lagerort_id" = v_ort
+       ORDER BY b."id" LIMIT 1 FOR UPDATE;
+      v_alt := coalesce(v_alt, 0);
+      IF v_alt <> (k->>'soll')::integer THEN
+        RAISE EXCEPTION 'Der Bestand von Artikel #% hat sich seit der Zählung geändert (Soll %, jetzt %). Bitte nachzählen.',
+          k->>'produkt_id', k->>'soll', v_alt USING ERRCODE = 'P0001';
+      END IF;
+      PERFORM public.lager_bestand_aendern(v_firma, (k->>'produkt_id')::integer, v_ort, v_delta);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+        "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher", "inventur_id", "inventur_position_id")
+      VALUES (v_firma, (k->>'produkt_id')::integer, CASE WHEN v_delta < 0 THEN v_ort END, CASE WHEN v_delta > 0 THEN v_ort END,
+        v_delta, 3, v_zeit, coalesce(p_auftrag->>'inventur_nummer', ''), coalesce(k->>'notiz', ''),
+        (p_auftrag->>'benutzer_id')::uuid, v_alt, v_alt + v_delta, v_inventur, (k->>'position_id')::integer)
+      RETURNING "id" INTO v_bewegung;
+      UPDATE public."inventur_positionen" SET "bestand_korrigiert" = true, "korrigiert_am" = v_zeit, "gebuchte_differenz" = v_delta,
+        "ek_netto_gebucht" = coalesce((k->>'ek')::numeric, "ek_netto_gebucht")
+       WHERE "id" = (k->>'position_id')::integer AND "firma_id" = v_firma AND NOT coalesce("bestand_korrigiert", false)
+         AND "ist_menge" = (k->>'ist')::integer;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'Die Zählung der Position #% (Ist %) hat sich inzwischen geändert oder wurde bereits gebucht. Bitte die Inventur neu laden.',
+          k->>'position_id', k->>'ist' USING ERRCODE = 'P0001';
+      END IF;
+      v_gebucht := v_gebucht || jsonb_build_object('PositionId', (k->>'position_id')::integer, 'ProduktId', (k->>'produkt_id')::integer,
+        'LagerortId', v_ort, 'BestandVorher', v_alt, 'BestandNachher', v_alt + v_delta, 'Delta', v_delta, 'BewegungId', v_bewegung);
+    END LOOP;
+    UPDATE public."lagerplatz_inventuren" SET "status" = 2, "abgeschlossen_am" = v_zeit,
+      "abgeschlossen_von" = (p_auftrag->>'benutzer_id')::uuid, "abgeschlossen_von_name" = coalesce(p_auftrag->>'benutzer_name', ''),
+      "abschluss_fehler" = NULL
+     WHERE "id" = v_inventur;
+  END IF;
+  RETURN jsonb_build_object('Erfolgreich', true, 'WarAtomar', true, 'KopfAtomarAbgeschlossen', true, 'Gebucht', v_gebucht);
+END $$;
+
+-- LagerRepository.InsertKampagnenInventurExklusivAsync (InventurKampagnenStartFormat): je Lagerort höchstens eine
+-- laufende Inventur (Status weder abgeschlossen noch storniert). Gibt es sie schon, kommt sie zurück (angelegt false)
+-- und wird, falls noch ohne Sitzung, der Kampagne als übernommen (Art 1) zugeordnet; sonst wird der Kopf als Entwurf
+-- (Status 5, wie InventurService.AnlegenAsync ihn baut) angelegt und der Kampagne durch Freigabe (Art 0) zugeordnet.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_sitzung_anlegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_kampagne integer := (p_auftrag->>'kampagne_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('lagerplatz_inventuren'), v_ort);
+  SELECT i."id" INTO v_id FROM public."lagerplatz_inventuren" i
+   WHERE i."firma_id" = v_firma AND i."lagerort_id" = v_ort AND i."status" NOT IN (2, 3)
+   ORDER BY i."id" DESC LIMIT 1;
+  IF FOUND THEN
+    INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+    SELECT v_firma, v_kampagne, v_id, v_ort, 1, v_jetzt
+     WHERE NOT EXISTS (SELECT 1 FROM public."inventur_kampagne_sitzungen" s WHERE s."firma_id" = v_firma AND s."inventur_id" = v_id);
+    RETURN jsonb_build_object('id', v_id, 'angelegt', false);
+  END IF;
+  INSERT INTO public."lagerplatz_inventuren" ("firma_id", "lagerort_id", "status", "inventur_nummer", "stichtag", "inventur_typ",
+    "gestartet_am", "gestartet_von", "gestartet_von_name", "verantwortlich_von", "verantwortlich_von_name", "blindzaehlung",
+    "bemerkung", "positionen_gesamt", "positionen_gezaehlt", "positionen_mit_abweichung", "abschluss_versucht_am")
+  VALUES (v_firma, v_ort, 5, coalesce(p_auftrag->>'inventur_nummer', ''), (p_auftrag->>'stichtag')::timestamp,
+    coalesce((p_auftrag->>'typ_int')::integer, 0), coalesce((p_auftrag->>'gestartet_am')::timestamp, v_jetzt),
+    (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'gestartet_von_name', ''), (p_auftrag->>'verantwortlich_von')::uuid,
+    coalesce(p_auftrag->>'verantwortlich_von_name', ''), coalesce((p_auftrag->>'blindzaehlung')::boolean, false),
+    coalesce(p_auftrag->>'bemerkung', ''), 0, 0, 0, '0001-01-01')
+  RETURNING "id" INTO v_id;
+  INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+  VALUES (v_firma, v_kampagne, v_id, v_ort, 0, v_jetzt);
+  RETURN jsonb_build_object('id', v_id, 'angelegt', true);
+END $$;
+
+-- LagerRepository.UpdateInventurKampagneWiederOeffnenAsync (twin SqlLagerRepository): eine abgeschlossene Kampagne
+-- wird wieder laufend, zusammen mit ihrer Protokollzeile (Aktion 3 = wieder geöffnet); sonst false.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_wieder_oeffnen(p_kampagne_id integer, p_firma_id integer,
+  p_begruendung text, p_benutzer_name text, p_zeitpunkt timestamptz) RETURNS boolean
+LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."inventur_kampagnen" SET "status" = 1
+   WHERE "id" = p_kampagne_id AND "firma_id" = p_firma_id AND "status" = 2;
+  IF NOT FOUND THEN RETURN false; END IF;
+  INSERT INTO public."inventur_kampagne_protokoll" ("firma_id", "kampagne_id", "aktion", "von_status", "nach_status",
+    "begruendung", "benutzer_id", "benutzer_name", "zeitpunkt")
+  VALUES (p_firma_id, p_kampagne_id, 3, 2, 1, coalesce(p_begruendung, ''), auth.uid(), coalesce(p_benutzer_name, ''),
+    coalesce(p_zeitpunkt, now()) AT TIME ZONE 'utc');
+  RETURN true;
+END $$;
+
+-- Bild und Vorschau je Regalfoto (nur regalfoto_speichern und lager_foto_bild lesen und schreiben sie).
+CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
+  "lager_foto_id" integer PRIMARY KEY,
+  "firma_id" integer,
+  "bild" bytea,
+  "vorschau" bytea,
+  "groesse_bytes" integer
+);
+
+-- SupabaseLagerFotoRepository.SpeichereRegalfotoAsync (RegalfotoRpcFormat.BaueAuftrag; twin SqlLagerFotoRepository):
+-- unter einer Sperre je Firma bekommt ein wiederholter Vorgang den gespeicherten Stand ("bereits_gespeichert"), ein
+-- veralteter Änderungsstand "konflikt", ein fremder Lagerort "ungueltig", ein schon vorhandener Name unter demselben
+-- Elter "dublette"; sonst werden Foto, Datei, neue Lagerorte mit Historie und die Markierungen geschrieben.
+CREATE OR REPLACE FUNCTION public.regalfoto_speichern(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_benutzer uuid := auth.uid();
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_bild bytea := decode(p_auftrag->>'bild_base64', 'base64');
+  v_vorschau bytea := decode(p_auftrag->>'vorschau_base64', 'base64');
+  v_neue jsonb := coalesce(p_auftrag->'neue_lagerorte', '[]');
+  v_angelegt jsonb := '[]';
+  v_dubletten jsonb;
+  v_foto_id integer;
+  v_stand integer;
+  v_version integer;
+  v_ort_id integer;
+  f record;
+  n jsonb;
+  m jsonb;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('regalfoto'), v_firma);
+
+  SELECT * INTO f FROM public."lager_fotos" x
+   WHERE x."firma_id" = v_firma AND (x."anlage_vorgang" = v_vorgang OR x."letzter_vorgang" = v_vorgang) ORDER BY x."id" LIMIT 1;
+  IF FOUND THEN
+    FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+      SELECT o."id" INTO v_ort_id FROM public."lagerorte" o
+       WHERE o."firma_id" = v_firma AND (o."technische_id" = n#>>'{ort,technische_id}'
+          OR (coalesce(o."parent_lagerort_id", 0) = coalesce((n#>>'{ort,parent_lagerort_id}')::integer, 0)
+              AND upper(trim(o."name")) = upper(trim(n#>>'{ort,name}'))))
+       ORDER BY coalesce(o."technische_id" = n#>>'{ort,technische_id}', false) DESC, o."id" LIMIT 1;
+      IF FOUND THEN
+        v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+      END IF;
+    END LOOP;
+    RETURN jsonb_build_object('status', 'bereits_gespeichert', 'foto_id', f."id", 'aenderungsstand', f."aenderungsstand",
+      'bildversion', f."bildversion", 'angelegte_lagerorte', v_angelegt);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NOT NULL THEN
+    SELECT * INTO f FROM public."lager_fotos" x WHERE x."id" = (p_auftrag->>'foto_id')::integer AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND OR f."aenderungsstand" <> (p_auftrag->>'erwarteter_aenderungsstand')::integer THEN
+      RETURN jsonb_build_object('status', 'konflikt', 'foto_id', (p_auftrag->>'foto_id')::integer,
+        'aenderungsstand', CASE WHEN FOUND THEN f."aenderungsstand" ELSE 0 END, 'bildversion', CASE WHEN FOUND THEN f."bildversion" ELSE 0 END);
+    END IF;
+  END IF;
+
+  IF EXISTS (SELECT 1 FROM (SELECT (p_auftrag->>'lager_id')::integer AS id
+                            UNION SELECT (x#>>'{ort,parent_lagerort_id}')::integer FROM jsonb_array_elements(v_neue) x
+                            UNION SELECT (x->>'lagerort_id')::integer FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x) r
+              WHERE r.id > 0 AND NOT EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."id" = r.id AND o."firma_id" = v_firma)) THEN
+    RETURN jsonb_build_object('status', 'ungueltig', 'grund', 'Lagerort unbekannt');
+  END IF;
+
+  SELECT jsonb_agg(d.name ORDER BY d.erste) INTO v_dubletten
+    FROM (SELECT min(trim(x#>>'{ort,name}')) AS name, min(i) AS erste FROM jsonb_array_elements(v_neue) WITH ORDINALITY t(x, i)
+           WHERE (SELECT count(*) FROM jsonb_array_elements(v_neue) y
+                   WHERE coalesce((y#>>'{ort,parent_lagerort_id}')::integer, 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                     AND upper(trim(y#>>'{ort,name}')) = upper(trim(x#>>'{ort,name}'))) > 1
+              OR EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."firma_id" = v_firma
+                          AND coalesce(o."parent_lagerort_id", 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                          AND upper(trim(o."name")) = upper(trim(x#>>'{ort,name}')))
+           GROUP BY upper(trim(x#>>'{ort,name}'))) d;
+  IF v_dubletten IS NOT NULL THEN
+    RETURN jsonb_build_object('status', 'dublette', 'dubletten_namen', v_dubletten);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NULL THEN
+    v_version := 1; v_stand := 1;
+    INSERT INTO public."lager_fotos" ("firma_id", "lager_id", "gebaeude", "regal", "titel", "beschreibung", "bild_breite", "bild_hoehe",
+      "bildversion", "inhalt_sha256", "groesse_bytes", "aenderungsstand", "anlage_vorgang", "letzter_vorgang", "erstellt_am", "erstellt_von")
+    VALUES (v_firma, (p_auftrag->>'lager_id')::integer, p_auftrag->>'gebaeude', p_auftrag->>'regal', coalesce(p_auftrag->>'titel', ''),
+      p_auftrag->>'beschreibung', (p_auftrag->>'bild_breite')::integer, (p_auftrag->>'bild_hoehe')::integer, 1,
+      encode(sha256(v_bild), 'hex'), length(v_bild), 1, v_vorgang, v_vorgang, v_jetzt, v_benutzer)
+    RETURNING "id" INTO v_foto_id;
+  ELSE
+    v_foto_id := f."id";
+    v_version := f."bildversion" + CASE WHEN v_bild IS NULL THEN 0 ELSE 1 END;
+    v_stand := f."aenderungsstand" + 1;
+    UPDATE public."lager_fotos" SET "lager_id" = (p_auftrag->>'lager_id')::integer, "gebaeude" = p_auftrag->>'gebaeude',
+      "regal" = p_auftrag->>'regal', "titel" = coalesce(p_auftrag->>'titel', ''), "beschreibung" = p_auftrag->>'beschreibung',
+      "bild_breite" = CASE WHEN v_bild IS NULL THEN "bild_breite" ELSE (p_auftrag->>'bild_breite')::integer END,
+      "bild_hoehe" = CASE WHEN v_bild IS NULL THEN "bild_hoehe" ELSE (p_auftrag->>'bild_hoehe')::integer END,
+      "bildversion" = v_version,
+      "inhalt_sha256" = CASE WHEN v_bild IS NULL THEN "inhalt_sha256" ELSE encode(sha256(v_bild), 'hex') END,
+      "groesse_bytes" = CASE WHEN v_bild IS NULL THEN "groesse_bytes" ELSE length(v_bild) END,
+      "aenderungsstand" = v_stand, "letzter_vorgang" = v_vorgang, "geaendert_am" = v_jetzt, "geaendert_von" = v_benutzer
+     WHERE "id" = v_foto_id;
+  END IF;
+  IF v_bild IS NOT NULL THEN
+    INSERT INTO public."lager_foto_dateien" ("lager_foto_id", "firma_id", "bild", "vorschau", "groesse_bytes")
+    VALUES (v_foto_id, v_firma, v_bild, v_vorschau, length(v_bild))
+    ON CONFLICT ("lager_foto_id") DO UPDATE SET "bild" = EXCLUDED."bild", "vorschau" = EXCLUDED."vorschau", "groesse_bytes" = EXCLUDED."groesse_bytes";
+  END IF;
+
+  FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+    v_ort_id := nextval(pg_get_serial_sequence('public."lagerorte"', 'id'));
+    INSERT INTO public."lagerorte"
+    SELECT (jsonb_populate_record(NULL::public."lagerorte", n->'ort' || jsonb_build_object('id', v_ort_id, 'firma_id', v_firma, 'user_id', v_benutzer))).*;
+    INSERT INTO public."lagerplatz_historie"
+    SELECT (jsonb_populate_record(NULL::public."lagerplatz_historie", coalesce(n->'historie', '{}') || jsonb_build_object(
+      'id', nextval(pg_get_serial_sequence('public."lagerplatz_historie"', 'id')), 'firma_id', v_firma, 'lagerort_id', v_ort_id,
+      'benutzer_id', v_benutzer, 'zeitstempel', CASE WHEN coalesce(n#>>'{historie,zeitstempel}', '0001-01-01') LIKE '0001-01-01%'
+        THEN to_jsonb(v_jetzt) ELSE n#>'{historie,zeitstempel}' END))).*;
+    v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+  END LOOP;
+
+  DELETE FROM public."lager_foto_markierungen" WHERE "firma_id" = v_firma AND "lager_foto_id" = v_foto_id;
+  FOR m IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x LOOP
+    INSERT INTO public."lager_foto_markierungen" ("firma_id", "lager_foto_id", "lagerort_id", "bildversion", "x_rel", "y_rel",
+      "breite_rel", "hoehe_rel", "ebene", "fach", "sortierung")
+    VALUES (v_firma, v_foto_id, coalesce((m->>'lagerort_id')::integer,
+        (SELECT (a->>'id')::integer FROM jsonb_array_elements(v_angelegt) a WHERE a->>'schluessel' = m->>'neuer_lagerort_schluessel')),
+      v_version, greatest(0, (m->>'x_rel')::double precision), greatest(0, (m->>'y_rel')::double precision),
+      (m->>'breite_rel')::double precision, (m->>'hoehe_rel')::double precision, (m->>'ebene')::integer, (m->>'fach')::integer,
+      (m->>'sortierung')::integer);
+  END LOOP;
+
+  RETURN jsonb_build_object('status', 'gespeichert', 'foto_id', v_foto_id, 'aenderungsstand', v_stand, 'bildversion', v_version,
+    'angelegte_lagerorte', v_angelegt);
+END $$;
+
+-- SupabaseLagerFotoRepository.LoescheLagerFotoAsync: löscht das Foto nur mit dem erwarteten Änderungsstand (sonst false),
+-- mit Datei und Markierungen.
+CREATE OR REPLACE FUNCTION public.regalfoto_loeschen(p_foto_id integer, p_erwarteter_stand integer) RETURNS boolean
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer;
+BEGIN
+  DELETE FROM public."lager_fotos" WHERE "id" = p_foto_id AND "aenderungsstand" = p_erwarteter_stand RETURNING "firma_id" INTO v_firma;
+  IF NOT FOUND THEN RETURN false; END IF;
+  DELETE FROM public."lager_foto_dateien" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  DELETE FROM public."lager_foto_markierungen" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  RETURN true;
+END $$;
+
+-- SupabaseLagerFotoRepository.GetLagerFotoBildAsync: das Bild als Base64-Text, als Vorschau die Vorschau, wo es eine gibt.
+CREATE OR REPLACE FUNCTION public.lager_foto_bild(p_foto_id integer, p_nur_vorschau boolean) RETURNS text
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT encode(CASE WHEN p_nur_vorschau THEN coalesce(d."vorschau", d."bild") ELSE d."bild" END, 'base64')
+            FROM public."lager_foto_dateien" d WHERE d."lager_foto_id" = p_foto_id);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.SpeichereVorgangAsync (EinkaufVorgangJson; twin SqlEinkaufBestellungRepository.
+-- SpeichereVorgangAsync): Kopf und alle Positionen in einem Schritt. Ein bestehender Kopf muss da sein ("nicht_gefunden")
+-- und die erwartete Version tragen ("inzwischen_geaendert", Code PT409); Positionen, die wegfallen, dürfen weder
+-- Geliefertes noch Storniertes tragen ("position_geliefert:<Id>"). Version, Anlage- und Liefermengen führt die Datenbank.
+-- Liefert Id, Version und die Positions-Ids in Eingabereihenfolge.
+CREATE OR REPLACE FUNCTION public.einkauf_vorgang_speichern(p_kopf jsonb, p_positionen jsonb, p_version integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer := coalesce((p_kopf->>'Id')::integer, 0);
+  v_firma integer := (p_kopf->>'firma_id')::integer;
+  v_benutzer text := coalesce(auth.uid()::text, '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_version integer;
+  v_pos_id integer;
+  v_ids jsonb := '[]';
+  v_blockiert integer;
+  p jsonb;
+  i integer := 0;
+BEGIN
+  IF v_id <= 0 THEN
+    v_id := nextval(pg_get_serial_sequence('public."EinkaufBestellungen"', 'Id'));
+    INSERT INTO public."EinkaufBestellungen"
+    SELECT (jsonb_populate_record(NULL::public."EinkaufBestellungen",
+      (p_kopf - 'version' - 'ohne_lagerbuchung_am' - 'ohne_lagerbuchung_von') || jsonb_build_object('Id', v_id, 'version', 1,
+        'ErstelltAm', v_jetzt, 'GeaendertAm', v_jetzt, 'ErstelltVon', v_benutzer, 'GeaendertVon', v_benutzer))).*;
+  ELSE
+    SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id AND b."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+    END IF;
+    IF p_version IS NOT NULL AND coalesce(v_version, 0) <> p_version THEN
+      RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+    END IF;
+    UPDATE public."EinkaufBestellungen" b SET "BerechnetStatusEnum" = r."BerechnetStatusEnum", "BestaetigtAm" = r."BestaetigtAm",
+      "BestaetigterTermin" = r."BestaetigterTermin", "Bestelldatum" = r."Bestelldatum", "BestellNr" = r."BestellNr", "Bezahlt" = r."Bezahlt",
+      "BruttoSumme" = r."BruttoSumme", "BuchhaltungFreigabeAmUtc" = r."BuchhaltungFreigabeAmUtc",
+      "BuchhaltungFreigabeVonMitarbeiterId" = r."BuchhaltungFreigabeVonMitarbeiterId", "CarrierCode" = r."CarrierCode",
+      "ErinnertAm" = r."ErinnertAm", "GarantieBis" = r."GarantieBis", "GesendetAm" = r."GesendetAm",
+      "GewuenschtesLieferdatum" = r."GewuenschtesLieferdatum", "GutschriftAm" = r."GutschriftAm", "GutschriftBetrag" = r."GutschriftBetrag",
+      "HatBeleg" = r."HatBeleg", "IstBuchhaltungFreigegeben" = r."IstBuchhaltungFreigegeben", "LieferantBestellNr" = r."LieferantBestellNr",
+      "LieferantId" = r."LieferantId", "LieferantName" = r."LieferantName", "LieferdatumIst" = r."LieferdatumIst",
+      "NettoSumme" = r."NettoSumme", "RechnungAusstehend" = r."RechnungAusstehend", "RechnungErforderlich" = r."RechnungErforderlich",
+      "RechnungsNr" = r."RechnungsNr", "RetoureStatusEnum" = r."RetoureStatusEnum", "RuecknahmeBis" = r."RuecknahmeBis",
+      "Sendungsnummer" = r."Sendungsnummer", "Status" = r."Status", "StatusEnum" = r."StatusEnum", "Notiz" = r."Notiz",
+      "BelegUrl" = r."BelegUrl", "GeaendertAm" = v_jetzt, "GeaendertVon" = v_benutzer, "version" = coalesce(b."version", 0) + 1
+      FROM jsonb_populate_record(NULL::public."EinkaufBestellungen", p_kopf) r
+     WHERE b."Id" = v_id;
+  END IF;
+
+  SELECT min(x."Id") INTO v_blockiert FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0)
+     AND (coalesce(x."GelieferteMenge", 0) > 0 OR coalesce(x."StornierteMenge", 0) > 0);
+  IF v_blockiert IS NOT NULL THEN
+    RAISE EXCEPTION 'position_geliefert:%', v_blockiert USING ERRCODE = 'PT409';
+  END IF;
+  DELETE FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0);
+
+  FOR p IN SELECT y FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y LOOP
+    IF coalesce((p->>'Id')::integer, 0) <= 0 THEN
+      v_pos_id := nextval(pg_get_serial_sequence('public."EinkaufBestellPositionen"', 'Id'));
+      INSERT INTO public."EinkaufBestellPositionen"
+      SELECT (jsonb_populate_record(NULL::public."EinkaufBestellPositionen",
+        p || jsonb_build_object('Id', v_pos_id, 'BestellungId', v_id, 'firma_id', v_firma, 'Position', i))).*;
+    ELSE
+      v_pos_id := (p->>'Id')::integer;
+      UPDATE public."EinkaufBestellPositionen" x SET "ArtikelNr" = r."ArtikelNr", "Bezeichnung" = r."Bezeichnung",
+        "EkPreisBrutto" = r."EkPreisBrutto", "EkPreisNetto" = r."EkPreisNetto", "Menge" = r."Menge", "MwstSatz" = r."MwstSatz",
+        "OffeneMenge" = r."OffeneMenge", "ProduktId" = r."ProduktId", "Position" = i
+        FROM jsonb_populate_record(NULL::public."EinkaufBestellPositionen", p) r
+       WHERE x."Id" = v_pos_id AND x."BestellungId" = v_id AND x."firma_id" = v_firma;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+      END IF;
+    END IF;
+    v_ids := v_ids || to_jsonb(v_pos_id);
+    i := i + 1;
+  END LOOP;
+
+  SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id;
+  RETURN jsonb_build_object('id', v_id, 'version', coalesce(v_version, 0), 'positionen', v_ids);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): ein Eingangsbeleg
+-- einer bestellten Bestellung. Je Zeile wächst die gelieferte Menge der Position (mehr als offen nur mit bestätigter
+-- Überlieferung) und ein Artikel wird mit der auf ganze Lagereinheiten gerundeten Menge am Lagerort eingebucht
+-- (Typ 0). Danach ist die Bestellung geliefert, wenn nichts mehr offen ist, sonst teilweise geliefert; die Version
+-- steigt. Liefert Status, gelieferte Mengen je Position und das Lieferdatum. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.einkauf_wareneingang_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_bestellung integer := (p_auftrag->>'bestellung_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_datum timestamp := coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_antwort jsonb;
+  v_status integer;
+  v_bestellnr text;
+  v_menge integer;
+  b record;
+  z jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'einkauf_wareneingang_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT x."Status", x."BestellNr" INTO v_status, v_bestellnr FROM public."EinkaufBestellungen" x
+   WHERE x."Id" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+  END IF;
+  IF coalesce(v_status, 0) IN (0, 4, 5) THEN
+    RAISE EXCEPTION 'Wareneingang: die Bestellung ist nicht bestellt.' USING ERRCODE = 'P0001';
+  END IF;
+
+  FOR z IN SELECT y FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) y LOOP
+    SELECT * INTO r FROM public."EinkaufBestellPositionen" x
+     WHERE x."Id" = (z->>'position_id')::integer AND x."BestellungId" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'Wareneingang: Position % gehört nicht zur Bestellung.', z->>'position_id' USING ERRCODE = 'P0002';
+    END IF;
+    IF (z->>'menge')::numeric > coalesce(r."Menge", 0) - coalesce(r."GelieferteMenge", 0) - coalesce(r."StornierteMenge", 0)
+       AND NOT coalesce((p_auftrag->>'ueberlieferung')::boolean, false) THEN
+      RAISE EXCEPTION 'Wareneingang: Position % würde überliefert.', r."Id" USING ERRCODE = 'P0001';
+    END IF;
+    UPDATE public."EinkaufBestellPositionen" SET "GelieferteMenge" = coalesce("GelieferteMenge", 0) + (z->>'menge')::numeric,
+      "OffeneMenge" = greatest(0, coalesce("Menge", 0) - coalesce("GelieferteMenge", 0) - (z->>'menge')::numeric - coalesce("StornierteMenge", 0))
+     WHERE "Id" = r."Id";
+    v_menge := round((z->>'menge')::numeric)::integer;
+    IF coalesce(r."ProduktId", 0) > 0 AND v_menge > 0 THEN
+      SELECT * INTO b FROM public.lager_bestand_aendern(v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_nach_id", "menge_delta", "bewegung_typ", "datum",
+        "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+      VALUES (v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge, 0, v_datum, coalesce(v_bestellnr, ''),
+        'Wareneingang Bestellung ' || coalesce(v_bestellnr, v_bestellung::text), (p_auftrag->>'benutzer_id')::uuid,
+        z->>'charge', z->>'seriennummer', (z->>'mhd')::timestamptz AT TIME ZONE 'utc', b.bestand_vorher, b.bestand_nachher);
+    END IF;
+  END LOOP;
+
+  v_status := CASE WHEN EXISTS (SELECT 1 FROM public."EinkaufBestellPositionen" x WHERE x."BestellungId" = v_bestellung AND x."firma_id" = v_firma
+                                  AND coalesce(x."GelieferteMenge", 0) + coalesce(x."StornierteMenge", 0) < coalesce(x."Menge", 0))
+                   THEN 2 ELSE 3 END;
+  UPDATE public."EinkaufBestellungen" SET "Status" = v_status,
+    "LieferdatumIst" = CASE WHEN v_status = 3 THEN v_datum ELSE "LieferdatumIst" END,
+    "version" = coalesce("version", 0) + 1, "GeaendertAm" = now() AT TIME ZONE 'utc', "GeaendertVon" = p_auftrag->>'benutzer_id'
+   WHERE "Id" = v_bestellung;
+  SELECT jsonb_build_object('status', v_status, 'lieferdatum_ist', x."LieferdatumIst",
+           'positionen', (SELECT coalesce(jsonb_agg(jsonb_build_object('id', y."Id", 'geliefert', coalesce(y."GelieferteMenge", 0)) ORDER BY y."Id"), '[]')
+                            FROM public."EinkaufBestellPositionen" y WHERE y."BestellungId" = v_bestellung AND y."firma_id" = v_firma))
+    INTO v_antwort FROM public."EinkaufBestellungen" x WHERE x."Id" = v_bestellung;
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'einkauf_wareneingang_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
 
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
