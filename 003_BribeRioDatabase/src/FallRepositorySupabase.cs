@@ -217,7 +217,7 @@ public sealed class FallRepositorySupabase : IFallRepository
             ct.ThrowIfCancellationRequested();
             // An empty or missing response body is read as an empty list, so it ends in the "no
             // record" error instead of a null result.
-            var ergebnis = Newtonsoft.Json.JsonConvert.DeserializeObject<List<T>>(antwort?.Content ?? "[]") ?? new List<T>();
+            var ergebnis = Newtonsoft.Json.JsonConvert.DeserializeObject<List<T>>(antwort?.Content ?? "[]", PostgrestLesen.Einstellungen()) ?? new List<T>();
             if (ergebnis.Count < 1)
                 throw new InvalidOperationException($"{rpc} lieferte keinen Datensatz.");
             return ergebnis[0];

@@ -516,7 +516,7 @@ namespace BribeRio.Database
             if (reparaturId <= 0 || FirmaId <= 0)
                 return null;
 
-            var antwort = await _db.Client.Rpc<List<ReparaturLaufkarte>>(
+            var antwort = await RpcZeilenAsync<ReparaturLaufkarte>(
                 "mv_erstelle_folgelaufkarte",
                 new Dictionary<string, object?>
                 {
@@ -529,6 +529,11 @@ namespace BribeRio.Database
             // The new card is expected as a single row. Any other row count gives null.
             return antwort != null && antwort.Count == 1 ? antwort[0] : null;
         }
+
+        /// <summary>Die Zeilen einer RPC, nach den Spaltennamen der Modelle gelesen.</summary>
+        private async Task<List<T>?> RpcZeilenAsync<T>(string rpc, Dictionary<string, object?> parameter)
+            => Newtonsoft.Json.JsonConvert.DeserializeObject<List<T>>(
+                (await _db.Client.Rpc(rpc, parameter)).Content ?? "[]", PostgrestLesen.Einstellungen());
 
         private static string NormalisiereFolgelaufkartenPraefix(string? praefix)
         {
@@ -588,7 +593,7 @@ namespace BribeRio.Database
 
             // requestId is sent with the booking as p_request_id. The result is null unless
             // exactly one repair row comes back.
-            var antwort = await _db.Client.Rpc<List<Reparatur>>(
+            var antwort = await RpcZeilenAsync<Reparatur>(
                 "mv_buche_ausschuss",
                 new Dictionary<string, object?>
                 {
@@ -1583,7 +1588,7 @@ namespace BribeRio.Database
             if (FirmaId <= 0 || zeit.MitarbeiterId <= 0 || zeit.StartRequestId == Guid.Empty)
                 throw new ArgumentException("Die Terminal-Tätigkeit ist unvollständig.", nameof(zeit));
 
-            var antwort = await _db.Client.Rpc<List<TerminalTaetigkeitsZeit>>(
+            var antwort = await RpcZeilenAsync<TerminalTaetigkeitsZeit>(
                 "mv_starte_terminal_taetigkeit",
                 new Dictionary<string, object?>
                 {
@@ -1617,7 +1622,7 @@ namespace BribeRio.Database
             if (FirmaId <= 0 || mitarbeiterId <= 0 || stopRequestId == Guid.Empty)
                 return null;
 
-            var antwort = await _db.Client.Rpc<List<TerminalTaetigkeitsZeit>>(
+            var antwort = await RpcZeilenAsync<TerminalTaetigkeitsZeit>(
                 "mv_stoppe_terminal_taetigkeit",
                 new Dictionary<string, object?>
                 {
