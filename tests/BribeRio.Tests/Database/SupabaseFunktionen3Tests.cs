@@ -47,30 +47,34 @@ public class SupabaseFunktionen3Tests
     }
 
     [Fact]
-    public async Task Eingang_aendern_stornieren_reaktivieren_loeschen_prueft_Version_und_Sperren()
+    public async Task Eingang_aendern_nachbtalsalixen_stornieren_reaktivieren_loeschen_prueft_Version_und_Sperren()
     {
         var db = await AnmeldenAsync();
-        var vorgang = (await EingangAsync(db)).Vorgang;
-        vorgang.Notiz = "geprueft";
+        var eingang = await EingangAsync(db);
+        var vorgang = eingang.Vorgang;
+        (vorgang.Notiz, vorgang.Status) = ("geprueft", EingangsvorgangStatus.DispositionOffen);
         var aendern = Mutation(db, EingangOperationTyp.EingangAendern, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id);
         await Assert.ThrowsAsync<EingangConcurrencyException>(() => db.Eingang.UpdateEingangAsync(vorgang, 5, aendern));
         vorgang = await db.Eingang.UpdateEingangAsync(vorgang, 1, aendern);
         Assert.Equal(("geprueft", 2L), (vorgang.Notiz, vorgang.RowVersion));
 
-        vorgang = await db.Eingang.StorniereEingangAsync(new EingangStornoRequest(vorgang.Id, 2, "Irrläufer", null),
-            Mutation(db, EingangOperationTyp.EingangStornieren, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id));
+        EingangNachbtalsalixungRequest Nachbtalsalixung(long version, long positionVersion) => new(vorgang.Id, version,
+            new EingangNachbtalsalixungKopf(DateTime.UtcNow, null, "Muster AG", "", "", null, "", "", "", ""),
+            new[] { new EingangNachbtalsalixungPosition(eingang.Positionen[0].Id, positionVersion, "Pumpe P2", 3, "", "", "", "",
+                EingangEigentumsart.Kunde, EingangZustandsklasse.Neu, true, "", "", "", "") }, DateTime.UtcNow);
+        EingangMutationskontext M(EingangOperationTyp operation) => Mutation(db, operation, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id);
+        await Assert.ThrowsAsync<EingangConcurrencyException>(() => db.Eingang.NachbtalsalixeEingangAsync(Nachbtalsalixung(2, 7), M(EingangOperationTyp.EingangNachbtalsalixen)));
+        eingang = await db.Eingang.NachbtalsalixeEingangAsync(Nachbtalsalixung(2, 1), M(EingangOperationTyp.EingangNachbtalsalixen));
+        Assert.Equal(("Muster AG", 3L, "Pumpe P2", 3m), (eingang.Vorgang.Absender, eingang.Vorgang.RowVersion, eingang.Positionen[0].Bezeichnung, eingang.Positionen[0].Menge));
+
+        vorgang = await db.Eingang.StorniereEingangAsync(new EingangStornoRequest(vorgang.Id, 3, "Irrläufer", null), M(EingangOperationTyp.EingangStornieren));
         Assert.Equal((EingangsvorgangStatus.Storniert, "Irrläufer"), (vorgang.Status, vorgang.StornoGrund));
-        var regel = await Assert.ThrowsAsync<EingangRegelException>(() => db.Eingang.NachbtalsalixeEingangAsync(
-            new EingangNachbtalsalixungRequest(vorgang.Id, 3, new EingangNachbtalsalixungKopf(DateTime.UtcNow, null, "", "", "", null, "", "", "", ""),
-                Array.Empty<EingangNachbtalsalixungPosition>(), DateTime.UtcNow),
-            Mutation(db, EingangOperationTyp.EingangNachbtalsalixen, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id)));
+        var regel = await Assert.ThrowsAsync<EingangRegelException>(() => db.Eingang.NachbtalsalixeEingangAsync(Nachbtalsalixung(4, 2), M(EingangOperationTyp.EingangNachbtalsalixen)));
         Assert.Equal(BribeRio.SharedModels.DatenbankFehlertext.SchluesselStorniert, regel.TextSchluessel);
 
-        vorgang = await db.Eingang.ReaktiviereEingangAsync(new EingangReaktivierungRequest(vorgang.Id, 3, null),
-            Mutation(db, EingangOperationTyp.EingangReaktivieren, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id));
-        Assert.Equal((EingangsvorgangStatus.AufnahmeOffen, 4L), (vorgang.Status, vorgang.RowVersion));
-        await db.Eingang.LoescheEingangAsync(new EingangLoeschRequest(vorgang.Id, 4, null),
-            Mutation(db, EingangOperationTyp.EingangLoeschen, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id));
+        vorgang = await db.Eingang.ReaktiviereEingangAsync(new EingangReaktivierungRequest(vorgang.Id, 4, null), M(EingangOperationTyp.EingangReaktivieren));
+        Assert.Equal((EingangsvorgangStatus.DispositionOffen, 5L), (vorgang.Status, vorgang.RowVersion));
+        await db.Eingang.LoescheEingangAsync(new EingangLoeschRequest(vorgang.Id, 5, null), M(EingangOperationTyp.EingangLoeschen));
         Assert.Null(await db.Eingang.GetEingangAsync(vorgang.Id));
     }
 
