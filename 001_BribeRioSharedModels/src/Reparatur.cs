@@ -52,7 +52,7 @@ namespace BribeRio.SharedModels
         [Column("gemeldet_von")]
         public string GemeldetVon { get; set; } = string.Empty;
 
-        [Column("GesamtMenge")]
+        [Column("gesamt_menge")]
         public decimal GesamtMenge { get; set; }
 
         [Column("haupt_mitarbeiter_id")]

@@ -16,7 +16,7 @@ namespace BribeRio.SharedModels
         [Column("buchungsart")]
         public TerminalTaetigkeitsArt Buchungsart { get; set; }
 
-        [Column("Ende")]
+        [Column("ende_zeit")]
         public DateTime? Ende { get; set; }
 
         [Column("erstellt_am")]
@@ -43,7 +43,7 @@ namespace BribeRio.SharedModels
         [Column("sammel_session_id")]
         public int? SammelSessionId { get; set; }
 
-        [Column("Start")]
+        [Column("start_zeit")]
         public DateTime Start { get; set; }
 
         [Column("start_request_id")]

@@ -5996,6 +5996,19 @@ ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "notiz"
 ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "ausschuss_request_id" uuid;
 ALTER TABLE public."MV_ReparaturArbeitszeiten" ADD COLUMN IF NOT EXISTS "taetigkeit" text;
 ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" ADD COLUMN IF NOT EXISTS "stop_request_id" uuid;
+-- The total quantity and the activity times are named as the first commit's SQL names them (Reparatur, TerminalTaetigkeitsZeit).
+DO $$
+BEGIN
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_Reparaturen' AND column_name = 'GesamtMenge') THEN
+    ALTER TABLE public."MV_Reparaturen" RENAME COLUMN "GesamtMenge" TO "gesamt_menge";
+  END IF;
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Start') THEN
+    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Start" TO "start_zeit";
+  END IF;
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Ende') THEN
+    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Ende" TO "ende_zeit";
+  END IF;
+END $$;
 CREATE OR REPLACE FUNCTION public.mv_zeitereignis(p_firma_id integer, p_reparatur_id integer, p_ereignis integer,
   p_mitarbeiter_id integer, p_mitarbeiter_name text, p_notiz text, p_request_id uuid DEFAULT NULL) RETURNS void LANGUAGE sql AS $$
   INSERT INTO public."MV_ReparaturZeitEreignisse" (firma_id, reparatur_id, ereignis, zeitpunkt, mitarbeiter_id, mitarbeiter_name,
@@ -6111,16 +6124,16 @@ BEGIN
     IF v_vorhanden = p_reparatur_id THEN RETURN NEXT r; END IF;
     RETURN;
   END IF;
-  IF r.status IN (11, 4, 5, 8, 9, 10) OR r."GesamtMenge" <= 0 OR r.ausschuss_menge < 0 OR r.ausschuss_menge > r."GesamtMenge"
-     OR p_menge <= 0 OR p_menge > r."GesamtMenge" - r.ausschuss_menge THEN
+  IF r.status IN (11, 4, 5, 8, 9, 10) OR r.gesamt_menge <= 0 OR r.ausschuss_menge < 0 OR r.ausschuss_menge > r.gesamt_menge
+     OR p_menge <= 0 OR p_menge > r.gesamt_menge - r.ausschuss_menge THEN
     RETURN;
   END IF;
   UPDATE public."MV_Reparaturen" SET ausschuss_menge = ausschuss_menge + p_menge, geaendert_am = p_zeitpunkt
   WHERE id = p_reparatur_id AND firma_id = p_firma_id RETURNING * INTO r;
-  IF r.ausschuss_menge = r."GesamtMenge" THEN
+  IF r.ausschuss_menge = r.gesamt_menge THEN
     UPDATE public."MV_Reparaturen" SET status = 5, abschluss_ergebnis = '1', abschlussdatum = p_zeitpunkt,
       tatsaechliche_endzeit = p_zeitpunkt, abschluss_grund = 'Gesamtmenge vollstaendig als Ausschuss gebucht ('
-        || trim_scale(r.ausschuss_menge) || ' von ' || trim_scale(r."GesamtMenge") || ').'
+        || trim_scale(r.ausschuss_menge) || ' von ' || trim_scale(r.gesamt_menge) || ').'
     WHERE id = p_reparatur_id AND firma_id = p_firma_id RETURNING * INTO r;
   END IF;
   PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 9, p_mitarbeiter_id, p_mitarbeiter_name,
@@ -6136,10 +6149,10 @@ BEGIN
   SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND start_request_id = p_start_request_id;
   IF NOT FOUND THEN
     PERFORM 1 FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
-      AND buchungsart = p_buchungsart AND "Ende" IS NULL FOR UPDATE;
+      AND buchungsart = p_buchungsart AND ende_zeit IS NULL FOR UPDATE;
     IF FOUND THEN RAISE EXCEPTION 'Es laeuft bereits eine ungeplante Arbeit.'; END IF;
     INSERT INTO public."MV_TerminalTaetigkeitsZeiten" (firma_id, mitarbeiter_id, mitarbeiter_name, buchungsart, vorgang_code,
-      bezeichnung, reparatur_id, sammel_session_id, start_request_id, stop_request_id, "Start", "Ende", notiz, erstellt_am, geaendert_am)
+      bezeichnung, reparatur_id, sammel_session_id, start_request_id, stop_request_id, start_zeit, ende_zeit, notiz, erstellt_am, geaendert_am)
     VALUES (p_firma_id, p_mitarbeiter_id, p_mitarbeiter_name, p_buchungsart, p_vorgang_code, p_bezeichnung, p_reparatur_id,
       p_sammel_session_id, p_start_request_id, NULL, p_start_zeit, NULL, p_notiz, p_start_zeit, p_start_zeit)
     RETURNING * INTO z;
@@ -6156,12 +6169,12 @@ BEGIN
     AND buchungsart = p_buchungsart AND stop_request_id = p_stop_request_id;
   IF NOT FOUND THEN
     SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
-      AND buchungsart = p_buchungsart AND "Ende" IS NULL ORDER BY "Start" LIMIT 1 FOR UPDATE;
+      AND buchungsart = p_buchungsart AND ende_zeit IS NULL ORDER BY start_zeit LIMIT 1 FOR UPDATE;
     IF NOT FOUND THEN RETURN; END IF;
-    IF p_ende_zeit < z."Start" THEN
+    IF p_ende_zeit < z.start_zeit THEN
       RAISE EXCEPTION 'Das Ende darf nicht vor dem Start der ungeplanten Arbeit liegen.';
     END IF;
-    UPDATE public."MV_TerminalTaetigkeitsZeiten" SET "Ende" = p_ende_zeit, stop_request_id = p_stop_request_id,
+    UPDATE public."MV_TerminalTaetigkeitsZeiten" SET ende_zeit = p_ende_zeit, stop_request_id = p_stop_request_id,
       geaendert_am = p_ende_zeit
     WHERE id = z.id RETURNING * INTO z;
   END IF;

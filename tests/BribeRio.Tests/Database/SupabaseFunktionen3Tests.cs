@@ -218,13 +218,15 @@ public class SupabaseFunktionen3Tests
         var zeit = new TerminalTaetigkeitsZeit { MitarbeiterId = 5, VorgangCode = "U1", StartRequestId = Guid.NewGuid(), Start = DateTime.UtcNow.AddHours(-1) };
         var gestartet = await mv.StarteTerminalTaetigkeitsZeitAsync(zeit);
         Assert.Equal(gestartet!.Id, (await mv.StarteTerminalTaetigkeitsZeitAsync(zeit))!.Id);
+        Assert.Equal(gestartet.Id, Assert.Single(await mv.GetOffeneTerminalTaetigkeitsZeitenAsync(5)).Id);
         await Assert.ThrowsAnyAsync<Exception>(() => mv.StarteTerminalTaetigkeitsZeitAsync(new TerminalTaetigkeitsZeit { MitarbeiterId = 5, StartRequestId = Guid.NewGuid(), Start = DateTime.UtcNow }));
 
         var stopp = Guid.NewGuid();
         await Assert.ThrowsAnyAsync<Exception>(() => mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow.AddHours(-2)));
         var gestoppt = await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow);
         Assert.Equal((gestartet.Id, "U1"), (gestoppt!.Id, gestoppt.VorgangCode));
-        Assert.NotNull(gestoppt.Ende);
+        Assert.Empty(await mv.GetOffeneTerminalTaetigkeitsZeitenAsync(5));
+        Assert.NotNull(Assert.Single(await mv.GetTerminalTaetigkeitsZeitenByRangeAsync(DateTime.UtcNow.AddHours(-3), DateTime.UtcNow)).Ende);
         Assert.Equal(gestoppt.Id, (await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow))!.Id);
         Assert.Null(await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, Guid.NewGuid(), DateTime.UtcNow));
     }
