@@ -5780,7 +5780,8 @@ BEGIN
   END IF;
   RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
 END $$;
--- Ready for the workshop only with a service order and no blocking clarification (Klaergrund, disposition 0 or 60).
+-- Ready for the workshop only with a service order (its own or its expectation's) and no blocking clarification
+-- (Eingangsposition.HatBlockierendeKlaerung: a Klaergrund, disposition Ungeklaert or Quarantaene).
 CREATE OR REPLACE FUNCTION public.eingang_werkstatt_bereit_setzen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
   p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zeitpunkt_utc timestamptz,
   p_erstellt_von_mitarbeiter_id integer)
@@ -5790,7 +5791,9 @@ DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_
 BEGIN
   IF v_id IS NULL THEN
     p := public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version);
-    IF p.reparatur_id IS NULL OR p.klaergrund <> 0 OR p.disposition IN (0, 60) THEN
+    IF coalesce(p.reparatur_id, (SELECT e.reparatur_id FROM public."eingangserwartungen" e
+          WHERE e.firma_id = p_firma_id AND e.id = p.eingangserwartung_id)) IS NULL
+       OR p.klaergrund <> 0 OR p.disposition IN (0, 60) THEN
       RAISE EXCEPTION 'Die Eingangsposition % ist nicht freigegeben.', p.id;
     END IF;
     UPDATE public."eingangspositionen" SET werkstatt_bereit_am_utc = p_zeitpunkt_utc, row_version = row_version + 1,
