@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows;
 using BribeRio.Installer.Localization;
 using BribeRio.Installer.Services;
+using BribeRio.Installer.Views.Dialoge;
 using BribeRio.Installer.Views.Gemeinsam;
 using BribeRio.Installer.Views.Verwaltung;
 
@@ -61,19 +62,29 @@ public partial class App : Application
     }
 
     /// <summary>Die Deinstallation: Optionen wählen, Schritte ausführen, Ergebnis zeigen.</summary>
-    private static void DeinstallationZeigen()
+    internal static void DeinstallationZeigen(Window? besitzer = null)
     {
         var fassung = File.Exists(MainViewModel.MainAppPath)
             ? System.Diagnostics.FileVersionInfo.GetVersionInfo(MainViewModel.MainAppPath).ProductVersion ?? "" : "";
-        var sql = VerwaltungsRegeln.GespeicherteVerbindungLesen()?.InstanceName;
+        // Zur Wahl steht nur eine lokale Instanz, die hier installiert ist.
+        var sql = Deinstallation.EntfernbareSqlInstanz(VerwaltungsRegeln.GespeicherteVerbindungLesen()?.InstanceName,
+            Environment.MachineName, name => LokaleSqlSuche.Suchen(null).Instanzen.Contains(name, StringComparer.OrdinalIgnoreCase));
         var schnittstelle = new SchnittstelleKomponente();
         var modell = new DeinstallierenModell(fassung, AppInstanzWaechter.Laufende().Count > 0, sql, true,
             File.Exists(Path.Combine(schnittstelle.Ordner, SchnittstelleKomponente.Programm)));
-        var dialog = new DeinstallierenDialog(modell);
+        var dialog = new DeinstallierenDialog(modell) { Owner = besitzer };
 
         async Task Laufen()
         {
+            // Ein zweiter Klick während des Laufs startet keinen zweiten.
+            if (modell.IstLaeuft) return;
             var optionen = modell.OptionenErzeugen();
+            if (optionen.SqlInstanz is { } instanz)
+            {
+                var (titel, text, knopf) = VerwaltungsRegeln.SqlEntfernenFrage(instanz, InstallerSprache.Instanz);
+                if (!InstallerDialog.JaNein(dialog, titel, text, DialogArt.Gefahr, knopf, InstallerDialog.Texte.Abbrechen)) return;
+            }
+            modell.Phase = DeinstallationsPhase.Laeuft;
             var ablauf = new Deinstallation(optionen, Aktionen(optionen, schnittstelle));
             modell.PlanUebernehmen(ablauf);
             var gesamt = await ablauf.AusfuehrenAsync(CancellationToken.None);
@@ -106,9 +117,7 @@ public partial class App : Application
                 var a = schnittstelle.Abbauen();
                 return a.Ok ? DeinstallationsAusgang.Erledigt(a.Code) : DeinstallationsAusgang.Fehler(a.Code + " " + a.Details);
             }),
-            // Eine SQL-Server-Instanz entfernt Windows selbst (Apps & Features); der Installer nennt sie nur.
-            SqlServerLoeschenAsync = (instanz, _, _) => Task.FromResult(DeinstallationsAusgang.Fehler(
-                $"SQL-Server-Instanz {instanz}: bitte unter „Apps & Features“ entfernen.")),
+            SqlServerLoeschenAsync = DeinstallationsHelfer.SqlInstanzEntfernenAsync,
             DatenLoeschenAsync = _ => DeinstallationsHelfer.DatenOrdnerLoeschenAsync(orte.Daten, !optionen.DatenBehalten, orte),
             InstallerLoeschenAsync = _ => DeinstallationsHelfer.InstallerAblageLoeschenAsync(orte.Installer,
                 Environment.ProcessPath, DeinstallationsHelfer.BeimNeustartLoeschen, orte),

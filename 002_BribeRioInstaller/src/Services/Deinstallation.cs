@@ -262,6 +262,15 @@ public sealed class Deinstallation
                                                 StringComparison.OrdinalIgnoreCase));
     }
 
+    /// <summary>Die Datenquelle <c>SERVER\INSTANZ</c> der gespeicherten (lokalen) Verbindung, sofern ihre Instanz
+    /// nach <see cref="SqlInstanzEntfernbar"/> zur Wahl steht; sonst null.</summary>
+    public static string? EntfernbareSqlInstanz(string? datenquelle, string? rechnername, Func<string, bool> lokalInstalliert)
+    {
+        var teile = (datenquelle ?? "").Split('\\', 2);
+        return teile.Length == 2 && SqlInstanzEntfernbar(teile[0], teile[1], true, rechnername, lokalInstalliert)
+            ? datenquelle!.Trim() : null;
+    }
+
     /// <summary>Eine Instanz steht nur an, die der Installer selbst angelegt haben könnte
     /// <b>und</b> hier installiert ist.</summary>
     public static bool SqlInstanzEntfernbar(string? server, string? instanz, bool istLokal,

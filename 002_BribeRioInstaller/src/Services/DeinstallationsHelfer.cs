@@ -321,6 +321,46 @@ public static class DeinstallationsHelfer
         => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
 
     /// <summary>
+    /// Entfernt die SQL-Server-Instanz einer Datenquelle <c>.\INSTANZ</c> mit dem Setup von SQL Server
+    /// (still, Aktion Uninstall). Das Setup muss von Microsoft signiert sein; 3010/1641 heißt: erledigt beim Neustart.
+    /// </summary>
+    public static async Task<DeinstallationsAusgang> SqlInstanzEntfernenAsync(string datenquelle, IProgress<string> fortschritt, CancellationToken ct)
+    {
+        var instanz = datenquelle.Split('\\', 2)[^1].Trim();
+        var setup = SqlSetupPfad();
+        if (setup is null) return DeinstallationsAusgang.Fehler($"SQL-Server-Setup nicht gefunden ({instanz}).");
+        if (!SignaturPruefung.IstMicrosoftSigniert(setup, out var grund)) return DeinstallationsAusgang.Fehler($"{setup}: {grund}");
+        fortschritt.Report(instanz);
+        using var prozess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(setup)
+        {
+            UseShellExecute = false,
+            CreateNoWindow = true,
+            ArgumentList = { "/ACTION=Uninstall", "/FEATURES=SQL", "/INSTANCENAME=" + instanz, "/QUIET" },
+        })!;
+        await prozess.WaitForExitAsync(ct);
+        if (prozess.ExitCode == 0) return DeinstallationsAusgang.Erledigt(instanz);
+        return FehlerDeutung.IstErfolgMitNeustart(prozess.ExitCode)
+            ? new DeinstallationsAusgang(true, instanz, BeimNeustart: true)
+            : DeinstallationsAusgang.Fehler($"SQL-Server-Setup: Exitcode {prozess.ExitCode} ({instanz})");
+    }
+
+    /// <summary>Das Setup der neuesten SQL-Server-Fassung: <c>…\Microsoft SQL Server\NNN\Bootstrap</c>, Wert
+    /// <c>BootstrapDir</c>, darin <c>SQL*\setup.exe</c>; null, wenn keines da ist.</summary>
+    private static string? SqlSetupPfad()
+    {
+        using var sql = Maschine().OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server", false);
+        foreach (var fassung in sql?.GetSubKeyNames().Where(n => int.TryParse(n, out _)).OrderByDescending(int.Parse) ?? Enumerable.Empty<string>())
+        {
+            using var bootstrap = sql!.OpenSubKey(fassung + @"\Bootstrap", false);
+            if (bootstrap?.GetValue("BootstrapDir") is not string ordner || !Directory.Exists(ordner)) continue;
+            var setup = Directory.EnumerateDirectories(ordner, "SQL*").Select(d => Path.Combine(d, "setup.exe"))
+                .Where(File.Exists).OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase).FirstOrDefault();
+            if (setup is not null) return setup;
+        }
+        return null;
+    }
+
+    /// <summary>
     /// Eine gesperrte Datei fuer den naechsten Neustart zum Loeschen vormerken.
     /// </summary>
     public static bool BeimNeustartLoeschen(string pfad)
