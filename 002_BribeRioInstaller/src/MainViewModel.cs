@@ -64,6 +64,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
             Melde(nameof(GuardTexte));
             Melde(nameof(RecoveryTexte));
             Melde(nameof(SchnittstelleTexte));
+            foreach (var schritt in LaufSchritte) schritt.SpracheGewechselt();
+            foreach (var rueckmeldung in new[] { AppRueckmeldung, GuardRueckmeldung, RecoveryRueckmeldung, SchnittstelleRueckmeldung, ClaudeRueckmeldung })
+                rueckmeldung.SpracheGewechselt();
         };
     }
 
@@ -161,6 +164,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public Rueckmeldung SchnittstelleRueckmeldung { get; } = new();
     public Rueckmeldung ClaudeRueckmeldung { get; } = new();
     public VorgangsFortschritt FortschrittApp { get; } = new();
+    /// <summary>Der Stand der installierten App zum Angebot (App-Karte).</summary>
+    public AppStand AppStand { get; set { field = value; Melde(); } } = AppStand.Laedt;
     public VorgangsFortschritt FortschrittGuard { get; } = new();
     public VorgangsFortschritt FortschrittRecovery { get; } = new();
 

@@ -127,13 +127,13 @@ public partial class MainWindow : Window
             // pauses of 3 s, which is 12 s of waiting, plus the time the tests take.
             if (versuch == 4)
             {
-                return (false, "Die gespeicherte Verbindung funktioniert nicht: " + test.Message);
+                return (false, VwT("Dienste.Verbindung.Fehler") + " " + test.Message);
             }
 
             await Task.Delay(3000, ct);
         }
 
-        return (false, "Die gespeicherte Verbindung funktioniert nicht.");
+        return (false, VwT("Dienste.Verbindung.Fehler"));
     }
 
     private async Task<(bool Ok, string Fehler)> AppHerunterladenUndInstallierenAsync(
@@ -177,7 +177,7 @@ public partial class MainWindow : Window
         public uint dwTimeout;
     }
 
-    private enum VwEinspielModus
+    internal enum VwEinspielModus
     {
         Update = 0,
         Reparatur = 1,

@@ -35,6 +35,7 @@ public partial class MainWindow : Window
         Fertig.KnopfStarten.Click += (_, _) => ProzessStartHelfer.StarteOhneAdminToken(MainViewModel.MainAppPath, InstallerBenutzerKontext.Ermitteln());
         Fertig.KnopfSchliessenHaupt.Click += (_, _) => Close();
         Loaded += async (_, _) => await VerwaltungLadenAsync();
+        UhrStarten();
     }
 
     private GuardKomponente Guard => _guard ??= new GuardKomponente();
@@ -90,8 +91,9 @@ public partial class MainWindow : Window
                 VerknuepfungenAnlegenAsync = async c => await VerknuepfungenAnlegenAsync(c),
                 ClaudeEinrichtenAsync = _vm.MitClaude ? async (p, c) => await ClaudeEinrichtenAsync(p, c) : null,
             };
-            // Ein erneuter Lauf setzt den alten Ablauf fort (erledigte Schritte bleiben erledigt).
-            if (_vm.Ablauf is null || _vm.Ablauf.Umfang != _vm.Umfang)
+            // Ein erneuter Lauf setzt den alten Ablauf fort (erledigte Schritte bleiben erledigt),
+            // außer Umfang oder „mit Claude“ wurden seither geändert.
+            if (_vm.Ablauf is null || _vm.Ablauf.Umfang != _vm.Umfang || _vm.Ablauf.MitClaude != _vm.MitClaude)
                 _vm.Ablauf = new EinrichtungsAblauf(aktionen, _vm.Umfang, _vm.MitClaude);
             var ok = await _vm.Ablauf.AusfuehrenAsync(ct);
             _vm.Phase = ok ? EinrichtungsPhase.Fertig : EinrichtungsPhase.Fehler;
@@ -152,17 +154,26 @@ public partial class MainWindow : Window
         var feed = vm.GeladenerFeed;
         if (feed is null || string.IsNullOrWhiteSpace(feed.Url) || !BribeRio.SharedModels.Update.UpdateQuelle.IstErlaubt(feed.Url))
             return (false, VwT("Lauf.Detail.NichtVerfuegbar"));
+        // Ein Paket des Feeds braucht seine Prüfsumme: "" passt zu keiner.
+        return await AppLadenUndEinspielenAsync(feed.Url, feed.Sha256 ?? "", feed.Version, fortschritt, ct);
+    }
+
+    /// <summary>Lädt ein App-Paket und spielt es ein. Ohne Prüfsumme (null: ein Paket der eigenen Ablage,
+    /// <see cref="VerwaltungsRegeln.VersionsUrl"/>) geht es ungeprüft durch.</summary>
+    private async Task<(bool Ok, string Fehler)> AppLadenUndEinspielenAsync(string url, string? sha256, string? version,
+        IProgress<(string Satz, double Prozent)> fortschritt, CancellationToken ct)
+    {
         var ordner = ArbeitsOrdner.Neu();
-        var zip = Path.Combine(ordner, $"BribeRio_{feed.Version}.zip");
+        var zip = Path.Combine(ordner, $"BribeRio_{version}.zip");
         try
         {
             AppEinspielen.Laden(fortschritt, "Dienste.App.Vorbereiten", 0);
             var laden = new Progress<double>(p => AppEinspielen.Laden(fortschritt, "Dienste.App.Laden", p));
-            await BribeRio.SharedModels.Update.UpdateQuelle.LadeAsync(MainViewModel.SharedHttp, feed.Url, zip, laden, ct);
-            if (!UpdateSignatur.PruefeSha256(zip, feed.Sha256))
+            await BribeRio.SharedModels.Update.UpdateQuelle.LadeAsync(MainViewModel.SharedHttp, url, zip, laden, ct);
+            if (sha256 is not null && !UpdateSignatur.PruefeSha256(zip, sha256))
             {
                 UpdateSignatur.ZipVerwerfen(zip);
-                return (false, "SHA-256 ≠ " + feed.Sha256);
+                return (false, "SHA-256 ≠ " + sha256);
             }
             AppEinspielen.Beginnt(fortschritt);
             var dienst = new UpdateInstallationService(MainViewModel.TargetDirectory)
@@ -232,11 +243,12 @@ EXEC (@sql);";
         {
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, CancellationToken.None);
             _vm.FeedGeladenUm = DateTime.Now;
+            AppStandLesen();
             SchnittstelleStatusAktualisieren(_vm);
             await GuardFeedAbfragenAsync(_vm);
             GuardStandLesen(_vm);
             await RecoveryStatusAktualisierenAsync(_vm, mitFeed: true);
-            if (_vm.GeladenerFeed is { } feed) _vm.ClaudeAnzeige = Claude.AnzeigeBerechnen(feed);
+            if (_vm.GeladenerFeed is { } feed) ClaudeAnzeigeSetzen(feed);
         }
         catch (Exception ex)
         {

@@ -438,5 +438,21 @@ Verwaltung.Schnittstelle.Code.ordner_belegt | Der Ordner ist noch belegt. | The 
 Verwaltung.Schnittstelle.Code.einrichtung_fehlt | Die Einrichtung fehlt oder startet nicht. | Setup is missing or does not start. | Настройка отсутствует или не запускается.
 Verwaltung.Schnittstelle.Code.dienst_laeuft_noch | Der Dienst ließ sich nicht anhalten. | The service could not be stopped. | Не удалось остановить службу.
 Verwaltung.Schnittstelle.Code.teilweise | Nur teilweise erledigt; die Details nennen den Rest. | Only partly done; the details name the rest. | Выполнено частично; остальное указано в подробностях.
+# Verwaltung: Knöpfe, Claude, App-Karte und Deinstallation (issue 21)
+Verwaltung.Guard.Knopf.Installieren | Installieren | Install | Установить
+Verwaltung.Guard.Knopf.Starten | Starten | Start | Запустить
+Verwaltung.Recovery.Knopf.Installieren | Installieren | Install | Установить
+Verwaltung.Recovery.Knopf.Starten | Starten | Start | Запустить
+Verwaltung.Schnittstelle.Knopf.Installieren | Schnittstelle installieren | Install interface | Установить интерфейс
+Verwaltung.Schnittstelle.Knopf.Einrichten | Schnittstelle einrichten | Set up interface | Настроить интерфейс
+Dienste.Verbindung.Fehler | Die gespeicherte Verbindung funktioniert nicht. | The saved connection does not work. | Сохранённое подключение не работает.
+Verwaltung.Claude.Titel | BribeRio für Claude | BribeRio for Claude | BribeRio для Claude
+Verwaltung.Claude.Knopf.Steuerung | Claude darf BribeRio steuern | Claude may control BribeRio | Claude может управлять BribeRio
+Verwaltung.Claude.Knopf.Einrichten | Einrichten vormerken | Schedule set-up | Запланировать настройку
+Verwaltung.Claude.Knopf.Entfernen | Entfernen vormerken | Schedule removal | Запланировать удаление
+Verwaltung.Claude.Knopf.Zuruecknehmen | Vormerkung zurücknehmen | Withdraw schedule | Отменить планирование
+Verwaltung.App.Knopf.Aktualisieren | Aktualisieren auf | Update to | Обновить до
+Verwaltung.App.Vorgang | BribeRio wird eingespielt … | Installing BribeRio … | Установка BribeRio …
+Verwaltung.App.Ok | BribeRio {0} ist installiert | BribeRio {0} is installed | BribeRio {0} установлен
 """;
 }

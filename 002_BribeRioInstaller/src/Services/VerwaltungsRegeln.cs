@@ -136,6 +136,10 @@ public static class VerwaltungsRegeln
         return null;
     }
 
+    /// <summary>Eine frühere Fassung aus der Ablage: nur eine gültige Versionsnummer wird zur Adresse, ohne bekannte Prüfsumme.</summary>
+    public static ReparaturQuelle? FruehereQuelle(string? version) =>
+        Version.TryParse(version?.Trim(), out _) ? new ReparaturQuelle(VersionsUrl(version!), null, version!.Trim(), IstInstallierteFassung: false) : null;
+
     /// <param name="installiert">Die installierte Fassung.</param>
     public static (string Titel, string Text, string Knopf) ReparaturFrage(
         ReparaturQuelle quelle, string? installiert, InstallerSprache sprache)

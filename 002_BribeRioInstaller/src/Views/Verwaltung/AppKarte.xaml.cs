@@ -31,5 +31,11 @@ namespace BribeRio.Installer.Views.Verwaltung
                 }
             };
         }
+
+        // Die Knöpfe geben ihre Aktion an das Hauptfenster (Update, Reparatur, frühere Fassung).
+        private MainWindow? Fenster => Window.GetWindow(this) as MainWindow;
+        private async void Aktualisieren_Click(object sender, RoutedEventArgs e) => await (Fenster?.AppEinspielenAsync(MainWindow.VwEinspielModus.Update) ?? Task.CompletedTask);
+        private async void Reparieren_Click(object sender, RoutedEventArgs e) => await (Fenster?.AppEinspielenAsync(MainWindow.VwEinspielModus.Reparatur) ?? Task.CompletedTask);
+        private async void Frueher_Click(object sender, RoutedEventArgs e) => await (Fenster?.AppEinspielenAsync(MainWindow.VwEinspielModus.FruehereVersion, FruehereFassung.Text) ?? Task.CompletedTask);
     }
 }

@@ -1,4 +1,6 @@
+using System.Windows;
 using System.Windows.Controls;
+using BribeRio.SharedModels.Mcp;
 
 namespace BribeRio.Installer.Views.Verwaltung
 {
@@ -8,8 +10,12 @@ namespace BribeRio.Installer.Views.Verwaltung
     public partial class ClaudeBereich : System.Windows.Controls.UserControl
     {
         /// <summary>
-        /// There is no logic in the code-behind; behaviour comes from the XAML and its bindings.
+        /// The display comes from the XAML and its bindings; the buttons hand their action to the main window.
         /// </summary>
         public ClaudeBereich() => InitializeComponent();
+
+        private void Einrichten_Click(object sender, RoutedEventArgs e) => (Window.GetWindow(this) as MainWindow)?.ClaudeVormerken(McpWunschAktion.Einrichten);
+        private void Entfernen_Click(object sender, RoutedEventArgs e) => (Window.GetWindow(this) as MainWindow)?.ClaudeVormerken(McpWunschAktion.Entfernen);
+        private void Zuruecknehmen_Click(object sender, RoutedEventArgs e) => (Window.GetWindow(this) as MainWindow)?.ClaudeVormerken(null);
     }
 }
