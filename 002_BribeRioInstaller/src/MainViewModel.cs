@@ -127,6 +127,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public bool InstallerTestResultVisible { get => _installerTestResultVisible; set => Setze(ref _installerTestResultVisible, value); }
     public string PruefungKopfText { get => _pruefungKopfText; set => Setze(ref _pruefungKopfText, value); }
 
+    /// <summary>Die Hinweisstreifen im Kopf: das Angebot wird abgefragt, der Update-Dienst ist nicht erreichbar, die Einrichtung wurde gestoppt.</summary>
+    public bool InitHinweisSichtbar { get; set { field = value; Melde(); } }
+    public bool OfflineHinweisSichtbar { get; set { field = value; Melde(); } }
+    public bool GestopptHinweisSichtbar { get; set { field = value; Melde(); } }
+
     /// <summary>Meldet der Startseite, was den Start aufhält.</summary>
     public void HindernisZeigen(StartHindernis hindernis) => StartHindernisZeigen?.Invoke(this, hindernis);
 

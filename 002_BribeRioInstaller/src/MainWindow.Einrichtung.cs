@@ -77,6 +77,7 @@ public partial class MainWindow : Window
         _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
         var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
         _vm.Phase = EinrichtungsPhase.Laeuft;
+        _vm.GestopptHinweisSichtbar = false;
         try
         {
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, ct);
@@ -101,6 +102,7 @@ public partial class MainWindow : Window
         catch (OperationCanceledException)
         {
             _vm.Phase = EinrichtungsPhase.Fehler;
+            _vm.GestopptHinweisSichtbar = true;
         }
         catch (Exception ex)
         {
@@ -239,6 +241,7 @@ EXEC (@sql);";
     private async Task VerwaltungLadenAsync()
     {
         if (_nurDarstellung) return;
+        _vm.InitHinweisSichtbar = true;
         try
         {
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, CancellationToken.None);
@@ -254,6 +257,8 @@ EXEC (@sql);";
         {
             InstallerLogService.Error("Verwaltung nicht geladen", ex);
         }
+        _vm.InitHinweisSichtbar = false;
+        _vm.OfflineHinweisSichtbar = _vm.GeladenerFeed is null;
     }
 
     private async Task GuardFeedAbfragenAsync(MainViewModel vm)
