@@ -14,7 +14,11 @@ namespace BribeRio.Installer;
 /// <summary>Die Verwaltung: App-Karte, Claude-Bereich, Deinstallation und der Takt der Laufzeit.</summary>
 public partial class MainWindow
 {
-    private void Deinstallieren_Click(object sender, RoutedEventArgs e) => App.DeinstallationZeigen(this);
+    private void Deinstallieren_Click(object sender, RoutedEventArgs e)
+    {
+        App.DeinstallationZeigen(this);
+        AppStandLesen();
+    }
 
     /// <summary>Lässt die Laufzeit der laufenden Schritte jede Sekunde neu anzeigen.</summary>
     private void UhrStarten()
