@@ -64,6 +64,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
             Melde(nameof(GuardTexte));
             Melde(nameof(RecoveryTexte));
             Melde(nameof(SchnittstelleTexte));
+            foreach (var schritt in LaufSchritte) schritt.SpracheGewechselt();
+            foreach (var rueckmeldung in new[] { AppRueckmeldung, GuardRueckmeldung, RecoveryRueckmeldung, SchnittstelleRueckmeldung, ClaudeRueckmeldung })
+                rueckmeldung.SpracheGewechselt();
         };
     }
 
@@ -149,6 +152,11 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public bool InstallerTestResultVisible { get => _installerTestResultVisible; set => Setze(ref _installerTestResultVisible, value); }
     public string PruefungKopfText { get => _pruefungKopfText; set => Setze(ref _pruefungKopfText, value); }
 
+    /// <summary>Die Hinweisstreifen im Kopf: das Angebot wird abgefragt, der Update-Dienst ist nicht erreichbar, die Einrichtung wurde gestoppt.</summary>
+    public bool InitHinweisSichtbar { get; set { field = value; Melde(); } }
+    public bool OfflineHinweisSichtbar { get; set { field = value; Melde(); } }
+    public bool GestopptHinweisSichtbar { get; set { field = value; Melde(); } }
+
     /// <summary>Meldet der Startseite, was den Start aufhält.</summary>
     public void HindernisZeigen(StartHindernis hindernis) => StartHindernisZeigen?.Invoke(this, hindernis);
 
@@ -193,6 +201,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public Rueckmeldung SchnittstelleRueckmeldung { get; } = new();
     public Rueckmeldung ClaudeRueckmeldung { get; } = new();
     public VorgangsFortschritt FortschrittApp { get; } = new();
+    /// <summary>Der Stand der installierten App zum Angebot (App-Karte).</summary>
+    public AppStand AppStand { get; set { field = value; Melde(); } } = AppStand.Laedt;
     public VorgangsFortschritt FortschrittGuard { get; } = new();
     public VorgangsFortschritt FortschrittRecovery { get; } = new();
 
