@@ -20,7 +20,7 @@ namespace BribeRio.SharedModels
         [Column("last_synced_at")]
         public DateTime LastSyncedAt { get; set; }
 
-        [Column("lastUid")]
+        [Column("last_uid")]
         public string LastUid { get; set; } = string.Empty;
 
         [Column("revision")]

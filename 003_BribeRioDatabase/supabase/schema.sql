@@ -5413,5 +5413,145 @@ END $$;
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========
+-- Activity log (SupabaseAenderungsprotokollRepository; twin SqlAenderungsprotokollRepository): ready when activity_logs
+-- can be read; a missing table raises 42P01, which the caller reads as "not set up".
+CREATE OR REPLACE FUNCTION public.aktivitaetsprotokoll_bereit() RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM 1 FROM public."activity_logs" LIMIT 1;
+  RETURN true;
+END $$;
+
+-- Team chat (SupabaseChatRepository; twin SqlChatRepository): the attachment bytes live beside the message.
+CREATE TABLE IF NOT EXISTS public."chat_anhaenge" (
+  "nachricht_id" bigint PRIMARY KEY REFERENCES public."chat_nachrichten" ("id") ON DELETE CASCADE,
+  "firma_id" bigint,
+  "daten" bytea
+);
+
+-- Sends one message from the JWT user to an active member of the company, with its attachment (Base64); returns
+-- {id, created_at}.
+CREATE OR REPLACE FUNCTION public.chat_senden(p_auftrag jsonb) RETURNS json LANGUAGE plpgsql AS $$
+DECLARE v_firma bigint := (p_auftrag->>'firma_id')::bigint; v_an uuid := (p_auftrag->>'an_user_id')::uuid;
+  v_daten bytea := decode(p_auftrag->>'anhang_base64', 'base64'); v_id bigint; v_zeit timestamptz;
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM public."Firmen_Benutzer" WHERE "firma_id" = v_firma AND "user_id" = v_an AND coalesce("aktiv", false)) THEN
+    RAISE EXCEPTION 'Der Empfänger ist kein aktives Mitglied dieser Firma.';
+  END IF;
+  INSERT INTO public."chat_nachrichten" ("firma_id", "von_user_id", "an_user_id", "text", "verweis_modul", "verweis_id",
+    "verweis_titel", "anhang_name", "anhang_groesse")
+  VALUES (v_firma, auth.uid(), v_an, p_auftrag->>'text', p_auftrag->>'verweis_modul', (p_auftrag->>'verweis_id')::bigint,
+    p_auftrag->>'verweis_titel', p_auftrag->>'anhang_name', length(v_daten))
+  RETURNING "id", "created_at" INTO v_id, v_zeit;
+  IF v_daten IS NOT NULL THEN
+    INSERT INTO public."chat_anhaenge" ("nachricht_id", "firma_id", "daten") VALUES (v_id, v_firma, v_daten);
+  END IF;
+  RETURN json_build_object('id', v_id, 'created_at', v_zeit);
+END $$;
+
+-- The attachment of a message as Base64, only for its sender and recipient; null otherwise.
+CREATE OR REPLACE FUNCTION public.chat_anhang(p_nachricht_id bigint) RETURNS text LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT encode(a."daten", 'base64') FROM public."chat_anhaenge" a
+    JOIN public."chat_nachrichten" n ON n."id" = a."nachricht_id" AND n."firma_id" = a."firma_id"
+   WHERE a."nachricht_id" = p_nachricht_id AND auth.uid() IN (n."von_user_id", n."an_user_id"));
+END $$;
+
+-- E-mail folders of an account (EmailReceivedRepository; twin SqlEmailReceivedRepository.GetFoldersAsync): one row a
+-- folder with its message and unread count, named as EmailReceivedFolderInfo reads them.
+CREATE OR REPLACE FUNCTION public.fn_email_received_folders(p_firma_id integer, p_konto_id integer)
+RETURNS TABLE ("FolderPath" text, "FolderRole" text, "TotalCount" integer, "UnreadCount" integer) LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN QUERY SELECT e."folder_path", e."folder_role", count(*)::integer, count(*) FILTER (WHERE NOT e."is_seen")::integer
+    FROM public."email_received_current" e WHERE e."firma_id" = p_firma_id AND e."konto_id" = p_konto_id
+   GROUP BY e."folder_path", e."folder_role";
+END $$;
+
+-- Mailbox sync state (EmailSyncStateRepository; twin SqlEmailSyncStateRepository): the first commit's column last_uid.
+DO $$
+BEGIN
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'EmailSyncState' AND column_name = 'lastUid') THEN
+    ALTER TABLE public."EmailSyncState" RENAME COLUMN "lastUid" TO "last_uid";
+  END IF;
+END $$;
+
+-- Writes a folder's state against the revision last read (a missing row only with 0; otherwise 'Mailbox sync
+-- revision conflict') and returns the new revision. With a seen snapshot the read flags follow it (at most 1000) and
+-- local messages of the same uidvalidity up to p_through_uid that are missing from it are deleted (at most 400).
+CREATE OR REPLACE FUNCTION public.email_sync_commit(p_firma_id integer, p_konto_id integer, p_folder_path text,
+  p_expected_revision bigint, p_uidvalidity integer, p_last_uid text, p_last_synced_at timestamp, p_synced_count text,
+  p_through_uid text, p_seen jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
+DECLARE v_revision bigint; v_bis bigint := coalesce(nullif(p_through_uid, '')::bigint, 0);
+BEGIN
+  SELECT "revision" INTO v_revision FROM public."EmailSyncState"
+   WHERE "firma_id" = p_firma_id AND "konto_id" = p_konto_id AND "folder_path" = p_folder_path FOR UPDATE;
+  IF (FOUND AND v_revision IS DISTINCT FROM p_expected_revision) OR (NOT FOUND AND p_expected_revision <> 0) THEN
+    RAISE EXCEPTION 'Mailbox sync revision conflict';
+  END IF;
+  IF NOT FOUND THEN
+    INSERT INTO public."EmailSyncState" ("firma_id", "user_id", "konto_id", "folder_path", "uidvalidity", "last_uid",
+      "last_synced_at", "synced_count", "snapshot_through_uid", "revision")
+    VALUES (p_firma_id, auth.uid(), p_konto_id, p_folder_path, p_uidvalidity, p_last_uid, p_last_synced_at,
+      p_synced_count, p_through_uid, 1);
+    v_revision := 1;
+  ELSE
+    v_revision := v_revision + 1;
+    UPDATE public."EmailSyncState" SET "uidvalidity" = p_uidvalidity, "last_uid" = p_last_uid,
+      "last_synced_at" = p_last_synced_at, "synced_count" = p_synced_count, "snapshot_through_uid" = p_through_uid,
+      "revision" = v_revision
+     WHERE "firma_id" = p_firma_id AND "konto_id" = p_konto_id AND "folder_path" = p_folder_path;
+  END IF;
+  IF p_seen IS NOT NULL AND p_seen <> 'null' THEN
+    WITH f AS (SELECT (s->>'uid')::bigint AS uid, bool_or((s->>'seen')::boolean) AS seen
+                 FROM jsonb_array_elements(p_seen) s WHERE s->>'uid' IS NOT NULL GROUP BY 1),
+         z AS (SELECT r."id", f.seen FROM public."EmailReceived" r JOIN f ON f.uid = r."uid"
+                WHERE r."firma_id" = p_firma_id AND r."konto_id" = p_konto_id AND r."folder_path" = p_folder_path
+                  AND r."uidvalidity" = p_uidvalidity AND r."is_seen" <> f.seen LIMIT 1000)
+    UPDATE public."EmailReceived" r SET "is_seen" = z.seen FROM z WHERE r."id" = z."id";
+    DELETE FROM public."EmailReceived" WHERE "id" IN (SELECT r."id" FROM public."EmailReceived" r
+      WHERE r."firma_id" = p_firma_id AND r."konto_id" = p_konto_id AND r."folder_path" = p_folder_path
+        AND r."uidvalidity" = p_uidvalidity AND r."uid" <= v_bis
+        AND NOT EXISTS (SELECT 1 FROM jsonb_array_elements(p_seen) s WHERE (s->>'uid')::bigint = r."uid") LIMIT 400);
+  END IF;
+  RETURN v_revision;
+END $$;
+
+-- E-mail drafts (EmailDraftRepository; twin SqlEmailDraftRepository): saves or soft-deletes the draft of a key against
+-- the revision last seen. Answers {status: saved|deleted|absent|conflict, id, revision, user_id, updated_at}; a saved
+-- draft is a new row only with revision 0, a deleted key stays deleted (conflict), a second delete is absent.
+CREATE OR REPLACE FUNCTION public.email_draft_mutate(p_firma_id integer, p_draft_key text, p_expected_revision bigint,
+  p_payload jsonb, p_delete boolean) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE d public."EmailDrafts"; v_erwartet bigint := coalesce(p_expected_revision, 0);
+BEGIN
+  SELECT * INTO d FROM public."EmailDrafts" WHERE "firma_id" = p_firma_id AND "draft_key" = p_draft_key FOR UPDATE;
+  IF p_delete THEN
+    IF NOT FOUND AND v_erwartet > 0 THEN RETURN jsonb_build_object('status', 'conflict'); END IF;
+    IF NOT FOUND OR d."is_deleted" THEN RETURN jsonb_build_object('status', 'absent'); END IF;
+    IF d."revision" <> v_erwartet THEN RETURN jsonb_build_object('status', 'conflict'); END IF;
+    UPDATE public."EmailDrafts" SET "is_deleted" = true, "revision" = "revision" + 1, "updated_at" = now() AT TIME ZONE 'UTC'
+     WHERE "id" = d."id" RETURNING * INTO d;
+    RETURN jsonb_build_object('status', 'deleted', 'id', d."id", 'revision', d."revision", 'user_id', d."user_id",
+      'updated_at', d."updated_at");
+  END IF;
+  IF (FOUND AND (d."is_deleted" OR d."revision" <> v_erwartet)) OR (NOT FOUND AND v_erwartet <> 0) THEN
+    RETURN jsonb_build_object('status', 'conflict');
+  END IF;
+  IF NOT FOUND THEN
+    INSERT INTO public."EmailDrafts" ("draft_key", "firma_id", "revision", "is_deleted") VALUES (p_draft_key, p_firma_id, 0, false)
+    RETURNING * INTO d;
+  END IF;
+  UPDATE public."EmailDrafts" SET "user_id" = auth.uid(), "kunde_id" = (p_payload->>'kunde_id')::integer,
+    "dokument_id" = (p_payload->>'dokument_id')::integer, "dokumentArt" = p_payload->>'dokumentArt',
+    "empfaengerTo" = p_payload->>'empfaengerTo', "empfaengerCc" = p_payload->>'empfaengerCc',
+    "empfaengerBcc" = p_payload->>'empfaengerBcc', "betreff" = p_payload->>'betreff',
+    "message_html" = p_payload->>'message_html', "signatureType" = p_payload->>'signatureType',
+    "useSignature" = (p_payload->>'useSignature')::boolean, "attachmentsJson" = p_payload->>'attachmentsJson',
+    "konto_id" = (p_payload->>'konto_id')::integer, "compose_mode" = p_payload->>'compose_mode',
+    "reply_message_id" = p_payload->>'reply_message_id', "reply_references" = p_payload->>'reply_references',
+    "reply_original_json" = p_payload->>'reply_original_json', "revision" = "revision" + 1,
+    "updated_at" = now() AT TIME ZONE 'UTC'
+   WHERE "id" = d."id" RETURNING * INTO d;
+  RETURN jsonb_build_object('status', 'saved', 'id', d."id", 'revision', d."revision", 'user_id', d."user_id",
+    'updated_at', d."updated_at");
+END $$;
 
 -- ======== Functions 5/5: DATEV, chart of accounts, tax advisor, PIN, invitations, customer KPIs, dunning protection ========
