@@ -5554,4 +5554,362 @@ BEGIN
     'updated_at', d."updated_at");
 END $$;
 
+-- eBay listing tool (SupabaseEbayListingRepository, rules in EbayListingRegeln; twin SqlEbayListingRepository). Each
+-- write takes the company's lock of its kind (the twin's sp_getapplock) and stamps with the database's UTC time taken
+-- after it; ebay_serverzeit waits shared on the listings' lock, so no listing write stamped before it commits after it.
+CREATE TABLE IF NOT EXISTS public."ebay_editor_sperren" (
+  "firma_id" integer NOT NULL,
+  "angebot_id" uuid NOT NULL,
+  "sitzung" uuid NOT NULL,
+  "arbeitsplatz" text,
+  "benutzer" text,
+  "gesetzt_utc" timestamp,
+  "bis_utc" timestamp,
+  PRIMARY KEY ("firma_id", "angebot_id", "sitzung")
+);
+
+-- The category memory is stamped on every write (the twin's SYSUTCDATETIME), which ebay_kategorie_gedaechtnis_lesen
+-- compares.
+CREATE OR REPLACE FUNCTION public.ebay_kategorie_gedaechtnis_stempel() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  NEW."geaendert_utc" := now() AT TIME ZONE 'UTC';
+  RETURN NEW;
+END $$;
+CREATE OR REPLACE TRIGGER ebay_kategorie_gedaechtnis_stempel BEFORE INSERT OR UPDATE ON public."ebay_kategorie_gedaechtnis"
+  FOR EACH ROW EXECUTE FUNCTION public.ebay_kategorie_gedaechtnis_stempel();
+
+CREATE OR REPLACE FUNCTION public.ebay_serverzeit(p_firma_id integer) RETURNS timestamp LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM pg_advisory_xact_lock_shared(hashtext('ebay_angebote:' || p_firma_id));
+  RETURN clock_timestamp() AT TIME ZONE 'UTC' - interval '1 millisecond';
+END $$;
+
+-- Saves listing rows ({zeilen: [{id, ergebnis: gespeichert|konflikt|fremd, version, geaendert_utc, status, item_id,
+-- entfernt, belegt_von}]}): a row of another company is fremd; outside a job towards eBay the expected version must
+-- match (0 = new). Other rows with the same item number are removed, or in takeover mode make a conflict.
+CREATE OR REPLACE FUNCTION public.ebay_angebot_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_uebernahme boolean := p_auftrag->>'modus' = 'uebernahme';
+  v_jetzt timestamp; z jsonb; a public."ebay_angebote"; v_da boolean; v_id uuid; v_andere jsonb; v_version integer;
+  v_ergebnisse jsonb := '[]';
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || v_firma));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  FOR z IN SELECT * FROM jsonb_array_elements(p_auftrag->'zeilen') LOOP
+    v_id := (z->>'id')::uuid;
+    SELECT * INTO a FROM public."ebay_angebote" WHERE "id" = v_id FOR UPDATE;
+    v_da := FOUND;
+    IF v_da AND a."firma_id" <> v_firma THEN
+      v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'fremd');
+      CONTINUE;
+    END IF;
+    IF NOT coalesce((z->>'nach_ebay')::boolean, false) AND coalesce(a."version", 0) <> (z->>'erwartete_version')::integer THEN
+      v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'konflikt', 'version', coalesce(a."version", 0),
+        'status', a."status", 'item_id', a."item_id");
+      CONTINUE;
+    END IF;
+    SELECT coalesce(jsonb_agg(o."id"), '[]') INTO v_andere FROM public."ebay_angebote" o
+     WHERE o."firma_id" = v_firma AND o."item_id" = z->>'item_id' AND o."id" <> v_id;
+    IF jsonb_array_length(v_andere) > 0 THEN
+      IF v_uebernahme THEN
+        v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'konflikt', 'version', coalesce(a."version", 0),
+          'status', a."status", 'item_id', a."item_id", 'belegt_von', v_andere->>0);
+        CONTINUE;
+      END IF;
+      DELETE FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "item_id" = z->>'item_id' AND "id" <> v_id;
+    END IF;
+    v_version := coalesce(a."version", 0) + 1;
+    IF v_da THEN
+      UPDATE public."ebay_angebote" SET "status" = z->>'status', "item_id" = z->>'item_id', "produkt_id" = (z->>'produkt_id')::integer,
+        "titel" = z->>'titel', "sku" = z->>'sku', "daten_json" = z->>'daten_json', "geaendert_utc" = v_jetzt,
+        "ausgeblendet_utc" = CASE WHEN v_uebernahme AND (z->>'ausgeblendet')::boolean THEN coalesce(a."ausgeblendet_utc", v_jetzt) END,
+        "version" = v_version, "arbeitsplatz" = p_auftrag->>'arbeitsplatz'
+       WHERE "firma_id" = v_firma AND "id" = v_id;
+    ELSE
+      INSERT INTO public."ebay_angebote" ("id", "firma_id", "status", "item_id", "produkt_id", "titel", "sku", "geaendert_utc",
+        "ausgeblendet_utc", "version", "daten_json", "erstellt_utc", "arbeitsplatz")
+      VALUES (v_id, v_firma, z->>'status', z->>'item_id', (z->>'produkt_id')::integer, z->>'titel', z->>'sku', v_jetzt,
+        CASE WHEN v_uebernahme AND (z->>'ausgeblendet')::boolean THEN v_jetzt END, 1, z->>'daten_json',
+        coalesce((z->>'erstellt_utc')::timestamp, v_jetzt), p_auftrag->>'arbeitsplatz');
+    END IF;
+    v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'gespeichert', 'version', v_version,
+      'geaendert_utc', v_jetzt, 'entfernt', v_andere);
+  END LOOP;
+  RETURN jsonb_build_object('zeilen', v_ergebnisse);
+END $$;
+
+-- Deletes listings hidden for more than 180 days, log entries older than 400 days and expired editor locks.
+CREATE OR REPLACE FUNCTION public.ebay_angebote_aufraeumen(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_jetzt timestamp; v_angebote integer; v_protokoll integer; v_sperren integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || p_firma_id));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  DELETE FROM public."ebay_angebote" WHERE "firma_id" = p_firma_id AND "ausgeblendet_utc" < v_jetzt - interval '180 days';
+  GET DIAGNOSTICS v_angebote = ROW_COUNT;
+  DELETE FROM public."ebay_angebote_protokoll" WHERE "firma_id" = p_firma_id AND "zeit_utc" < v_jetzt - interval '400 days';
+  GET DIAGNOSTICS v_protokoll = ROW_COUNT;
+  DELETE FROM public."ebay_editor_sperren" WHERE "firma_id" = p_firma_id AND "bis_utc" < v_jetzt;
+  GET DIAGNOSTICS v_sperren = ROW_COUNT;
+  RETURN jsonb_build_object('ausgeblendete', v_angebote, 'protokoll', v_protokoll, 'sperren', v_sperren);
+END $$;
+
+-- One part of the live sync ({geschrieben, neu, uebersprungen, ausgeblendet, entfernt}): new rows (expected version 0)
+-- are inserted while their item number is free; known rows are written only where EbayListingRegeln.LiveSchreiben
+-- allows it. The closing part hides the listings of the status not delivered, cleans up and stamps the last sync.
+CREATE OR REPLACE FUNCTION public.ebay_angebote_live_ersetzen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_status text := p_auftrag->>'status';
+  v_abruf timestamp := (p_auftrag->>'abruf_utc')::timestamp; v_jetzt timestamp; z jsonb; a public."ebay_angebote";
+  v_geschrieben integer := 0; v_neu integer := 0; v_uebersprungen integer := 0; v_ausgeblendet integer := 0; v_entfernt integer := 0;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || v_firma));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  FOR z IN SELECT * FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) LOOP
+    IF (z->>'erwartete_version')::integer = 0 THEN
+      IF EXISTS (SELECT 1 FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "item_id" = z->>'item_id') THEN
+        v_uebersprungen := v_uebersprungen + 1;
+        CONTINUE;
+      END IF;
+      INSERT INTO public."ebay_angebote" ("id", "firma_id", "status", "item_id", "produkt_id", "titel", "sku", "geaendert_utc",
+        "ausgeblendet_utc", "version", "daten_json", "erstellt_utc", "arbeitsplatz", "abbild_utc")
+      VALUES (CASE WHEN EXISTS (SELECT 1 FROM public."ebay_angebote" WHERE "id" = (z->>'id')::uuid) THEN gen_random_uuid()
+        ELSE (z->>'id')::uuid END, v_firma, v_status, z->>'item_id', (z->>'produkt_id')::integer, z->>'titel', z->>'sku',
+        v_jetzt, NULL, 1, z->>'daten_json', coalesce((z->>'erstellt_utc')::timestamp, v_jetzt), p_auftrag->>'arbeitsplatz', v_abruf);
+      v_neu := v_neu + 1;
+      CONTINUE;
+    END IF;
+    SELECT * INTO a FROM public."ebay_angebote" WHERE "id" = (z->>'id')::uuid AND "firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND OR a."version" <> (z->>'erwartete_version')::integer OR a."item_id" IS DISTINCT FROM z->>'item_id'
+       OR (v_abruf IS NOT NULL AND a."ausgeblendet_utc" IS NULL AND a."geaendert_utc" > v_abruf)
+       OR coalesce(a."abbild_utc" > v_abruf, false) THEN
+      v_uebersprungen := v_uebersprungen + 1;
+      CONTINUE;
+    END IF;
+    UPDATE public."ebay_angebote" SET "status" = v_status, "produkt_id" = (z->>'produkt_id')::integer, "titel" = z->>'titel',
+      "sku" = z->>'sku', "daten_json" = z->>'daten_json',
+      "geaendert_utc" = CASE WHEN (z->>'geaendert_jetzt')::boolean THEN v_jetzt ELSE a."geaendert_utc" END,
+      "ausgeblendet_utc" = NULL,
+      "version" = CASE WHEN (z->>'inhalt_geaendert')::boolean OR a."ausgeblendet_utc" IS NOT NULL OR a."status" IS DISTINCT FROM v_status
+        THEN a."version" + 1 ELSE a."version" END,
+      "arbeitsplatz" = p_auftrag->>'arbeitsplatz', "abbild_utc" = coalesce(v_abruf, a."abbild_utc")
+     WHERE "firma_id" = v_firma AND "id" = a."id";
+    v_geschrieben := v_geschrieben + 1;
+  END LOOP;
+  IF coalesce((p_auftrag->>'abschluss')::boolean, false) THEN
+    UPDATE public."ebay_angebote" SET "ausgeblendet_utc" = v_jetzt, "version" = "version" + 1, "abbild_utc" = coalesce(v_abruf, "abbild_utc")
+     WHERE "firma_id" = v_firma AND "status" = v_status AND "ausgeblendet_utc" IS NULL AND "item_id" IS NOT NULL
+       AND "item_id" NOT IN (SELECT jsonb_array_elements_text(coalesce(p_auftrag->'geliefert', '[]')))
+       AND (v_abruf IS NULL OR ("geaendert_utc" <= v_abruf AND ("abbild_utc" IS NULL OR "abbild_utc" <= v_abruf)));
+    GET DIAGNOSTICS v_ausgeblendet = ROW_COUNT;
+    v_entfernt := (public.ebay_angebote_aufraeumen(v_firma)->>'ausgeblendete')::integer;
+    INSERT INTO public."ebay_werkzeug_einstellungen" ("firma_id", "daten_json", "version", "geaendert_utc", "letzter_abgleich_utc")
+    VALUES (v_firma, '{}', 0, v_jetzt, v_jetzt)
+    ON CONFLICT ("firma_id") DO UPDATE SET "letzter_abgleich_utc" = EXCLUDED."letzter_abgleich_utc";
+  END IF;
+  RETURN jsonb_build_object('geschrieben', v_geschrieben, 'neu', v_neu, 'uebersprungen', v_uebersprungen,
+    'ausgeblendet', v_ausgeblendet, 'entfernt', v_entfernt);
+END $$;
+
+-- Deletes one listing while it is a draft (EbayListingRegeln.IstEntwurf) ({ergebnis: geloescht|fehlt|konflikt|kein_entwurf,
+-- status, item_id, version}); without an expected version the version is not checked.
+CREATE OR REPLACE FUNCTION public.ebay_angebot_loeschen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; a public."ebay_angebote";
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || v_firma));
+  SELECT * INTO a FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "id" = (p_auftrag->>'id')::uuid FOR UPDATE;
+  IF NOT FOUND THEN
+    RETURN jsonb_build_object('ergebnis', 'fehlt', 'version', 0);
+  END IF;
+  IF a."version" <> (p_auftrag->>'erwartete_version')::integer THEN
+    RETURN jsonb_build_object('ergebnis', 'konflikt', 'status', a."status", 'item_id', a."item_id", 'version', a."version");
+  END IF;
+  IF a."status" NOT IN ('Entwurf', 'Fehler') OR a."item_id" IS NOT NULL THEN
+    RETURN jsonb_build_object('ergebnis', 'kein_entwurf', 'status', a."status", 'item_id', a."item_id", 'version', a."version");
+  END IF;
+  DELETE FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "id" = a."id";
+  RETURN jsonb_build_object('ergebnis', 'geloescht', 'version', a."version");
+END $$;
+
+-- The tool's settings row against its version (a missing row counts as version 0): {gespeichert, version}.
+CREATE OR REPLACE FUNCTION public.ebay_werkzeug_einstellungen_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_erwartet integer := (p_auftrag->>'erwartete_version')::integer;
+  v_aktuell integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_werkzeug_einstellungen:' || v_firma));
+  SELECT "version" INTO v_aktuell FROM public."ebay_werkzeug_einstellungen" WHERE "firma_id" = v_firma FOR UPDATE;
+  IF coalesce(v_aktuell, 0) <> v_erwartet THEN
+    RETURN jsonb_build_object('gespeichert', false, 'version', coalesce(v_aktuell, 0));
+  END IF;
+  INSERT INTO public."ebay_werkzeug_einstellungen" ("firma_id", "daten_json", "version", "geaendert_utc")
+  VALUES (v_firma, p_auftrag->>'daten_json', v_erwartet + 1, clock_timestamp() AT TIME ZONE 'UTC')
+  ON CONFLICT ("firma_id") DO UPDATE SET "daten_json" = EXCLUDED."daten_json", "version" = EXCLUDED."version",
+    "geaendert_utc" = EXCLUDED."geaendert_utc";
+  RETURN jsonb_build_object('gespeichert', true, 'version', v_erwartet + 1);
+END $$;
+
+-- A manufacturer profile against its version (a missing one counts as version 0): {gespeichert, version}.
+CREATE OR REPLACE FUNCTION public.ebay_hersteller_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_erwartet integer := (p_auftrag->>'erwartete_version')::integer;
+  v_aktuell integer; v_da boolean;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_hersteller:' || v_firma));
+  SELECT "version" INTO v_aktuell FROM public."ebay_hersteller" WHERE "firma_id" = v_firma AND "schluessel" = p_auftrag->>'schluessel' FOR UPDATE;
+  v_da := FOUND;
+  IF coalesce(v_aktuell, 0) <> v_erwartet THEN
+    RETURN jsonb_build_object('gespeichert', false, 'version', coalesce(v_aktuell, 0));
+  END IF;
+  IF v_da THEN
+    UPDATE public."ebay_hersteller" SET "name" = p_auftrag->>'name', "daten_json" = p_auftrag->>'daten_json',
+      "geaendert_utc" = clock_timestamp() AT TIME ZONE 'UTC', "version" = v_erwartet + 1
+     WHERE "firma_id" = v_firma AND "schluessel" = p_auftrag->>'schluessel';
+  ELSE
+    INSERT INTO public."ebay_hersteller" ("firma_id", "schluessel", "name", "daten_json", "geaendert_utc", "version")
+    VALUES (v_firma, p_auftrag->>'schluessel', p_auftrag->>'name', p_auftrag->>'daten_json', clock_timestamp() AT TIME ZONE 'UTC', v_erwartet + 1);
+  END IF;
+  RETURN jsonb_build_object('gespeichert', true, 'version', v_erwartet + 1);
+END $$;
+
+-- The category memory of a key if it was written within the last hoechstens_alt_sekunden, else null.
+CREATE OR REPLACE FUNCTION public.ebay_kategorie_gedaechtnis_lesen(p_auftrag jsonb) RETURNS text LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT "daten_json" FROM public."ebay_kategorie_gedaechtnis"
+   WHERE "firma_id" = (p_auftrag->>'firma_id')::integer AND "schluessel" = p_auftrag->>'schluessel'
+     AND "geaendert_utc" >= now() AT TIME ZONE 'UTC' - make_interval(secs => (p_auftrag->>'hoechstens_alt_sekunden')::integer));
+END $$;
+
+-- Takes over missing log entries (by herkunft) and category memory (by key); present ones stay, so a repeated run
+-- doubles nothing: {protokoll, gedaechtnis} = the rows added.
+CREATE OR REPLACE FUNCTION public.ebay_listing_uebernehmen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_protokoll integer; v_gedaechtnis integer;
+BEGIN
+  INSERT INTO public."ebay_angebote_protokoll" ("firma_id", "zeit_utc", "aktion", "angebot_id", "item_id", "titel", "erfolg",
+    "ergebnis", "meldungen", "benutzer", "arbeitsplatz", "herkunft")
+  SELECT DISTINCT ON (e.herkunft) v_firma, e.zeit_utc, e.aktion, e.angebot_id, e.item_id, e.titel, e.erfolg, e.ergebnis,
+    e.meldungen, e.benutzer, e.arbeitsplatz, e.herkunft
+    FROM jsonb_to_recordset(p_auftrag->'protokoll') AS e(zeit_utc timestamp, aktion text, angebot_id uuid, item_id text,
+      titel text, erfolg boolean, ergebnis text, meldungen text, benutzer text, arbeitsplatz text, herkunft text)
+   WHERE NOT EXISTS (SELECT 1 FROM public."ebay_angebote_protokoll" p WHERE p."firma_id" = v_firma AND p."herkunft" = e.herkunft);
+  GET DIAGNOSTICS v_protokoll = ROW_COUNT;
+  INSERT INTO public."ebay_kategorie_gedaechtnis" ("firma_id", "schluessel", "daten_json")
+  SELECT v_firma, e.schluessel, e.daten_json FROM jsonb_to_recordset(p_auftrag->'gedaechtnis') AS e(schluessel text, daten_json text)
+  ON CONFLICT ("firma_id", "schluessel") DO NOTHING;
+  GET DIAGNOSTICS v_gedaechtnis = ROW_COUNT;
+  RETURN jsonb_build_object('protokoll', v_protokoll, 'gedaechtnis', v_gedaechtnis);
+END $$;
+
+-- The unexpired editor locks of other sessions, oldest first ([{angebot_id, arbeitsplatz, benutzer, rest_sekunden}]);
+-- with angebot_id in the order only those of that listing.
+CREATE OR REPLACE FUNCTION public.ebay_editor_sperren_lesen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_jetzt timestamp := clock_timestamp() AT TIME ZONE 'UTC';
+BEGIN
+  RETURN (SELECT coalesce(jsonb_agg(jsonb_build_object('angebot_id', s."angebot_id", 'arbeitsplatz', s."arbeitsplatz",
+      'benutzer', s."benutzer", 'rest_sekunden', extract(epoch FROM s."bis_utc" - v_jetzt)) ORDER BY s."gesetzt_utc"), '[]')
+    FROM public."ebay_editor_sperren" s
+   WHERE s."firma_id" = (p_auftrag->>'firma_id')::integer AND s."sitzung" <> (p_auftrag->>'sitzung')::uuid AND s."bis_utc" > v_jetzt
+     AND (p_auftrag->>'angebot_id' IS NULL OR s."angebot_id" = (p_auftrag->>'angebot_id')::uuid));
+END $$;
+
+-- Sets or renews the session's lock on a listing for sekunden (a renewal keeps gesetzt_utc), dropping expired locks of
+-- the company, and returns the other sessions' locks on that listing.
+CREATE OR REPLACE FUNCTION public.ebay_editor_sperre_setzen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_jetzt timestamp := clock_timestamp() AT TIME ZONE 'UTC';
+BEGIN
+  DELETE FROM public."ebay_editor_sperren" WHERE "firma_id" = v_firma AND "bis_utc" < v_jetzt;
+  INSERT INTO public."ebay_editor_sperren" ("firma_id", "angebot_id", "sitzung", "arbeitsplatz", "benutzer", "gesetzt_utc", "bis_utc")
+  VALUES (v_firma, (p_auftrag->>'angebot_id')::uuid, (p_auftrag->>'sitzung')::uuid, p_auftrag->>'arbeitsplatz',
+    p_auftrag->>'benutzer', v_jetzt, v_jetzt + make_interval(secs => (p_auftrag->>'sekunden')::integer))
+  ON CONFLICT ("firma_id", "angebot_id", "sitzung") DO UPDATE SET "bis_utc" = EXCLUDED."bis_utc",
+    "arbeitsplatz" = EXCLUDED."arbeitsplatz", "benutzer" = EXCLUDED."benutzer";
+  RETURN public.ebay_editor_sperren_lesen(p_auftrag);
+END $$;
+
+CREATE OR REPLACE FUNCTION public.ebay_editor_sperre_loesen(p_auftrag jsonb) RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+  DELETE FROM public."ebay_editor_sperren" WHERE "firma_id" = (p_auftrag->>'firma_id')::integer
+     AND "angebot_id" = (p_auftrag->>'angebot_id')::uuid AND "sitzung" = (p_auftrag->>'sitzung')::uuid;
+END $$;
+
+-- Saves a listing template ({ergebnis: gespeichert|konflikt|name_vergeben|zu_viele, version, geaendert_utc}) after
+-- EbayListingRegeln.AngebotsvorlageSpeichernPruefen: version, name key taken by another template, 200 per company.
+CREATE OR REPLACE FUNCTION public.ebay_angebotsvorlage_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_id uuid := (p_auftrag->>'id')::uuid;
+  v_erwartet integer := (p_auftrag->>'erwartete_version')::integer; v_aktuell integer; v_da boolean;
+  v_jetzt timestamp;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebotsvorlagen:' || v_firma));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  SELECT "version" INTO v_aktuell FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma AND "id" = v_id FOR UPDATE;
+  v_da := FOUND;
+  IF coalesce(v_aktuell, 0) <> v_erwartet THEN
+    RETURN jsonb_build_object('ergebnis', 'konflikt', 'version', coalesce(v_aktuell, 0));
+  END IF;
+  IF EXISTS (SELECT 1 FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma
+              AND "name_schluessel" = p_auftrag->>'name_schluessel' AND "id" <> v_id) THEN
+    RETURN jsonb_build_object('ergebnis', 'name_vergeben', 'version', coalesce(v_aktuell, 0));
+  END IF;
+  IF NOT v_da AND (SELECT count(*) FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma) >= 200 THEN
+    RETURN jsonb_build_object('ergebnis', 'zu_viele', 'version', 0);
+  END IF;
+  IF v_da THEN
+    UPDATE public."ebay_angebotsvorlagen" SET "name" = p_auftrag->>'name', "name_schluessel" = p_auftrag->>'name_schluessel',
+      "daten_json" = p_auftrag->>'daten_json', "herkunft" = p_auftrag->>'herkunft', "bestaetigt" = (p_auftrag->>'bestaetigt')::boolean,
+      "version" = v_erwartet + 1, "geaendert_utc" = v_jetzt, "geaendert_von" = p_auftrag->>'geaendert_von'
+     WHERE "firma_id" = v_firma AND "id" = v_id;
+  ELSE
+    INSERT INTO public."ebay_angebotsvorlagen" ("firma_id", "id", "name", "name_schluessel", "daten_json", "herkunft", "bestaetigt",
+      "version", "erstellt_utc", "erstellt_von", "geaendert_utc", "geaendert_von")
+    VALUES (v_firma, v_id, p_auftrag->>'name', p_auftrag->>'name_schluessel', p_auftrag->>'daten_json', p_auftrag->>'herkunft',
+      (p_auftrag->>'bestaetigt')::boolean, v_erwartet + 1, v_jetzt,
+      coalesce(p_auftrag->>'erstellt_von', p_auftrag->>'geaendert_von'), v_jetzt, p_auftrag->>'geaendert_von');
+  END IF;
+  RETURN jsonb_build_object('ergebnis', 'gespeichert', 'version', v_erwartet + 1, 'geaendert_utc', v_jetzt);
+END $$;
+
+-- Deletes a template on its version ({ergebnis: geloescht|fehlt|konflikt, version}); a missing one is fehlt.
+CREATE OR REPLACE FUNCTION public.ebay_angebotsvorlage_loeschen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_aktuell integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebotsvorlagen:' || v_firma));
+  SELECT "version" INTO v_aktuell FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma AND "id" = (p_auftrag->>'id')::uuid FOR UPDATE;
+  IF NOT FOUND THEN
+    RETURN jsonb_build_object('ergebnis', 'fehlt', 'version', 0);
+  END IF;
+  IF v_aktuell <> (p_auftrag->>'erwartete_version')::integer THEN
+    RETURN jsonb_build_object('ergebnis', 'konflikt', 'version', v_aktuell);
+  END IF;
+  DELETE FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma AND "id" = (p_auftrag->>'id')::uuid;
+  RETURN jsonb_build_object('ergebnis', 'geloescht', 'version', v_aktuell);
+END $$;
+
+-- eBay central store (SupabaseEbayZentraleRepository, rules in EbayZentraleRegeln; twin SqlEbayZentraleRepository):
+-- returns the rows removed. Keeps only the listed keys of an area (an empty list empties it).
+CREATE OR REPLACE FUNCTION public.ebay_datensaetze_ausduennen(p_firma_id integer, p_bereich text, p_behalten jsonb)
+RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_anzahl integer;
+BEGIN
+  DELETE FROM public."ebay_datensaetze" WHERE "firma_id" = p_firma_id AND "bereich" = p_bereich
+     AND "schluessel" NOT IN (SELECT jsonb_array_elements_text(p_behalten));
+  GET DIAGNOSTICS v_anzahl = ROW_COUNT;
+  RETURN v_anzahl;
+END $$;
+
+-- Removes the rows of an area (a name ending in '.' is a prefix) dated, or else fetched, before p_aelter_als.
+CREATE OR REPLACE FUNCTION public.ebay_datensaetze_aufraeumen(p_firma_id integer, p_bereich text, p_aelter_als timestamp)
+RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_anzahl integer;
+BEGIN
+  DELETE FROM public."ebay_datensaetze" WHERE "firma_id" = p_firma_id
+     AND CASE WHEN right(p_bereich, 1) = '.' THEN left("bereich", length(p_bereich)) = p_bereich ELSE "bereich" = p_bereich END
+     AND coalesce("datum_utc", "abgerufen_utc") < p_aelter_als;
+  GET DIAGNOSTICS v_anzahl = ROW_COUNT;
+  RETURN v_anzahl;
+END $$;
+
+CREATE OR REPLACE FUNCTION public.ebay_datensaetze_entfernen(p_firma_id integer, p_bereich text, p_schluessel text)
+RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_anzahl integer;
+BEGIN
+  DELETE FROM public."ebay_datensaetze" WHERE "firma_id" = p_firma_id AND "bereich" = p_bereich AND "schluessel" = p_schluessel;
+  GET DIAGNOSTICS v_anzahl = ROW_COUNT;
+  RETURN v_anzahl;
+END $$;
+
 -- ======== Functions 5/5: DATEV, chart of accounts, tax advisor, PIN, invitations, customer KPIs, dunning protection ========

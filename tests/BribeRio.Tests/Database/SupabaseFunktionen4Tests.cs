@@ -1,5 +1,6 @@
 using BribeRio.Database;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Ebay;
 using BribeRio.SharedModels.TeamChat;
 using Supabase.Postgrest.Exceptions;
 using Xunit;
@@ -101,5 +102,152 @@ public class SupabaseFunktionen4Tests
         Assert.False(await db.EmailDrafts.DeleteByKeyAsync("nie", 0));
         await Assert.ThrowsAsync<EmailDraftConflictException>(() => db.EmailDrafts.SaveDraftAsync(gespeichert));
         Assert.Empty(await db.EmailDrafts.ListDraftsAsync());
+    }
+
+    private static EbayAngebotSchreibauftrag Angebot(Guid id, int version, string? item, string status = "Aktiv")
+        => new() { Id = id, ErwarteteVersion = version, Status = status, ItemId = item, Titel = "T" };
+
+    [Fact]
+    public async Task Angebote_werden_gegen_Version_Firma_und_Angebotsnummer_gespeichert_und_Entwuerfe_geloescht()
+    {
+        var db = await AnmeldenAsync();
+        var liste = db.EbayListing;
+        Assert.True(await liste.IstBereitAsync());
+        Guid a = Guid.NewGuid(), b = Guid.NewGuid(), c = Guid.NewGuid(), entwurf = Guid.NewGuid();
+        var erste = Assert.Single(await liste.AngeboteSpeichernAsync(new[] { Angebot(a, 0, "100") }, false, "PC1"));
+        Assert.Equal((EbayAngebotSchreibstatus.Gespeichert, 1), (erste.Status, erste.Version));
+        Assert.NotNull(erste.GeaendertUtc);
+
+        var ergebnisse = await liste.AngeboteSpeichernAsync(new[]
+        {
+            Angebot(a, 0, "100"),                       // stale
+            Angebot(b, 0, "100"),                       // takes the number, a is removed
+            Angebot(entwurf, 0, null, "Entwurf"),
+        }, false, "PC1");
+        Assert.Equal((EbayAngebotSchreibstatus.Konflikt, 1, "100"), (ergebnisse[0].Status, ergebnisse[0].Version, ergebnisse[0].AktuelleItemId));
+        Assert.Equal(new[] { a }, ergebnisse[1].Entfernt);
+        Assert.Null(await liste.AngebotAsync(a));
+        // In takeover mode an occupied number is a conflict naming its row.
+        var uebernahme = Assert.Single(await liste.AngeboteSpeichernAsync(new[] { Angebot(c, 0, "100") }, true, "PC1"));
+        Assert.Equal((EbayAngebotSchreibstatus.Konflikt, b), (uebernahme.Status, uebernahme.ItemIdBelegtVon));
+        var fremd = await AnmeldenAsync();
+        Assert.Equal(EbayAngebotSchreibstatus.Fremd,
+            Assert.Single(await fremd.EbayListing.AngeboteSpeichernAsync(new[] { Angebot(b, 1, "100") }, false, "X")).Status);
+
+        Assert.Equal(EbayAngebotLoeschstatus.KeinEntwurf, (await liste.AngebotLoeschenAsync(b, 1)).Status);
+        Assert.Equal(EbayAngebotLoeschstatus.Konflikt, (await liste.AngebotLoeschenAsync(entwurf, 2)).Status);
+        Assert.Equal(EbayAngebotLoeschstatus.Geloescht, (await liste.AngebotLoeschenAsync(entwurf, null)).Status);
+        Assert.Equal(EbayAngebotLoeschstatus.Fehlt, (await liste.AngebotLoeschenAsync(entwurf, 1)).Status);
+        Assert.Equal(new EbayAufraeumErgebnis(0, 0, 0), await liste.AufraeumenAsync());
+    }
+
+    [Fact]
+    public async Task Liveabgleich_legt_neue_an_schreibt_passende_und_blendet_nicht_gelieferte_aus()
+    {
+        var db = await AnmeldenAsync();
+        var liste = db.EbayListing;
+        Guid bekannt = Guid.NewGuid(), weg = Guid.NewGuid(), neu = Guid.NewGuid();
+        await liste.AngeboteSpeichernAsync(new[] { Angebot(bekannt, 0, "200"), Angebot(weg, 0, "300") }, false, "PC1");
+        var abruf = await liste.ServerzeitAsync();
+        Assert.Equal(DateTimeKind.Utc, abruf.Kind);
+
+        var ergebnis = await liste.LiveErsetzenAsync(new EbayLiveErsetzenAuftrag
+        {
+            Status = "Aktiv", AbrufUtc = abruf, Geliefert = new[] { "100", "200" },
+            Zeilen = new[]
+            {
+                new EbayLiveZeile { Id = neu, ItemId = "100", Titel = "neu" },
+                new EbayLiveZeile { Id = Guid.NewGuid(), ItemId = "200" },                        // number taken
+                new EbayLiveZeile { Id = bekannt, ErwarteteVersion = 1, ItemId = "200", Titel = "live", InhaltGeaendert = true },
+            },
+        }, "PC1");
+        Assert.Equal(new EbayLiveErsetzenErgebnis(1, 1, 1, 1, 0), ergebnis);
+        var gelesen = (await liste.AngeboteAsync(true)).ToDictionary(z => z.Id);
+        Assert.Equal(("live", 2), (gelesen[bekannt].Titel, gelesen[bekannt].Version));
+        Assert.NotNull(gelesen[weg].AusgeblendetUtc);
+        Assert.Equal(1, gelesen[neu].Version);
+        Assert.NotNull(await liste.LetzterAbgleichUtcAsync());
+        // The same version again is stale now.
+        Assert.Equal(1, (await liste.LiveErsetzenAsync(new EbayLiveErsetzenAuftrag
+        {
+            Status = "Aktiv", Geliefert = new[] { "100", "200" },
+            Zeilen = new[] { new EbayLiveZeile { Id = bekannt, ErwarteteVersion = 1, ItemId = "200" } },
+        }, "PC1")).Uebersprungen);
+    }
+
+    [Fact]
+    public async Task Einstellungen_Hersteller_und_Vorlagen_werden_nur_auf_ihrer_Version_geschrieben()
+    {
+        var db = await AnmeldenAsync();
+        var liste = db.EbayListing;
+        var firma = db.FirmenModel!.Id;
+        Assert.Equal(new EbayEinstellungenSchreibergebnis(true, 1), await liste.EinstellungenSpeichernAsync("{\"a\":1}", 0));
+        Assert.Equal(new EbayEinstellungenSchreibergebnis(false, 1), await liste.EinstellungenSpeichernAsync("{}", 0));
+        Assert.Equal("{\"a\":1}", (await liste.EinstellungenAsync())!.DatenJson);
+
+        var hersteller = new EbayHerstellerModel { FirmaId = firma, Schluessel = "acme", Name = "Acme" };
+        Assert.Equal(new EbayHerstellerSchreibergebnis(true, 1), await liste.HerstellerSpeichernAsync(hersteller, 0));
+        Assert.Equal(new EbayHerstellerSchreibergebnis(false, 1), await liste.HerstellerSpeichernAsync(hersteller, 0));
+        Assert.Equal(new EbayHerstellerSchreibergebnis(true, 2), await liste.HerstellerSpeichernAsync(hersteller, 1));
+        Assert.Equal(2, Assert.Single(await liste.HerstellerAsync()).Version);
+
+        var vorlage = new EbayAngebotsvorlageModel { FirmaId = firma, Id = Guid.NewGuid(), Name = "Kabel", NameSchluessel = "kabel", DatenJson = "{}" };
+        var gespeichert = await liste.AngebotsvorlageSpeichernAsync(vorlage, 0);
+        Assert.Equal((EbayAngebotsvorlageSchreibstatus.Gespeichert, 1), (gespeichert.Status, gespeichert.Version));
+        Assert.NotNull(gespeichert.GeaendertUtc);
+        Assert.Equal(EbayAngebotsvorlageSchreibstatus.Konflikt, (await liste.AngebotsvorlageSpeichernAsync(vorlage, 0)).Status);
+        var zweite = new EbayAngebotsvorlageModel { FirmaId = firma, Id = Guid.NewGuid(), Name = "Kabel", NameSchluessel = "kabel", DatenJson = "{}" };
+        Assert.Equal(EbayAngebotsvorlageSchreibstatus.NameVergeben, (await liste.AngebotsvorlageSpeichernAsync(zweite, 0)).Status);
+        Assert.Equal(new EbayAngebotsvorlageLoeschergebnis(false, 1), await liste.AngebotsvorlageLoeschenAsync(vorlage.Id, 2));
+        Assert.Equal(new EbayAngebotsvorlageLoeschergebnis(true, 1), await liste.AngebotsvorlageLoeschenAsync(vorlage.Id, 1));
+        Assert.Equal(new EbayAngebotsvorlageLoeschergebnis(true, 0), await liste.AngebotsvorlageLoeschenAsync(vorlage.Id, 1));
+    }
+
+    [Fact]
+    public async Task Editorsperren_Gedaechtnis_und_Uebernahme_des_Verlaufs()
+    {
+        var db = await AnmeldenAsync();
+        var liste = db.EbayListing;
+        Guid angebot = Guid.NewGuid(), ich = Guid.NewGuid(), andere = Guid.NewGuid();
+        Assert.Empty(await liste.EditorSperreSetzenAsync(angebot, ich, "PC1", "Anna", TimeSpan.FromMinutes(1)));
+        var fremde = Assert.Single(await liste.EditorSperreSetzenAsync(angebot, andere, "PC2", "Ben", TimeSpan.FromMinutes(1)));
+        Assert.Equal((angebot, "PC1", "Anna"), (fremde.AngebotId, fremde.Arbeitsplatz, fremde.Benutzer));
+        Assert.InRange(fremde.Restdauer.TotalSeconds, 50, 60);
+        await liste.EditorSperreLoesenAsync(angebot, ich);
+        Assert.Empty(await liste.FremdeEditorSperrenAsync(andere));
+        Assert.Single(await liste.FremdeEditorSperrenAsync(ich));
+
+        await liste.GedaechtnisSchreibenAsync("kat:neu", "{\"id\":7}");
+        Assert.Equal("{\"id\":7}", await liste.GedaechtnisLesenAsync("kat:neu", TimeSpan.FromMinutes(5)));
+        var protokoll = new[] { new EbayAngebotProtokollModel { FirmaId = db.FirmenModel!.Id, Aktion = "Einstellen", Herkunft = "alt:1", ZeitUtc = DateTime.UtcNow } };
+        var gedaechtnis = new Dictionary<string, string> { ["kat:neu"] = "{}", ["kat:alt"] = "{\"id\":3}" };
+        Assert.Equal((1, 1), await liste.FehlendesUebernehmenAsync(protokoll, gedaechtnis));
+        Assert.Equal((0, 0), await liste.FehlendesUebernehmenAsync(protokoll, gedaechtnis));
+        Assert.Equal("{\"id\":7}", await liste.GedaechtnisLesenAsync("kat:neu", TimeSpan.FromMinutes(5)));
+        Assert.Equal("alt:1", Assert.Single(await liste.ProtokollAsync(10)).Herkunft);
+    }
+
+    [Fact]
+    public async Task Zentrale_duennt_aus_raeumt_nach_Datum_auf_und_entfernt_einzeln()
+    {
+        var db = await AnmeldenAsync();
+        var zentrale = db.EbayZentrale;
+        var firma = db.FirmenModel!.Id;
+        EbayDatensatzModel Zeile(string bereich, string schluessel, int tage) => new()
+            { FirmaId = firma, Bereich = bereich, Schluessel = schluessel, DatumUtc = DateTime.UtcNow.AddDays(-tage) };
+        await zentrale.DatensaetzeSchreibenAsync(new[]
+        {
+            Zeile("bestellung.offen", "a", 1), Zeile("bestellung.offen", "b", 40), Zeile("bestellung.alt", "c", 40),
+            Zeile("bestellung.alt", "d", 1), Zeile("bewertung", "e", 40),
+        });
+        async Task<int> Anzahl(string bereich) => (await zentrale.DatensaetzeLesenAsync(new EbayDatensatzFilter { Bereich = bereich })).Gesamt;
+
+        await zentrale.DatensaetzeAusduennenAsync("bestellung.alt", new[] { "d" });
+        Assert.Equal(1, await Anzahl("bestellung.alt"));
+        // A name ending in '.' is a prefix.
+        Assert.Equal(1, await zentrale.DatensaetzeAufraeumenAsync("bestellung.", DateTime.UtcNow.AddDays(-30)));
+        Assert.Equal((1, 1), (await Anzahl("bestellung.offen"), await Anzahl("bewertung")));
+        Assert.True(await zentrale.DatensatzEntfernenAsync("bestellung.offen", "a"));
+        Assert.False(await zentrale.DatensatzEntfernenAsync("bestellung.offen", "a"));
     }
 }
