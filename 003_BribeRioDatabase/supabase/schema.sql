@@ -5409,8 +5409,1805 @@ BEGIN
 END $$;
 
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
+-- Antworten je Vorgang (vorgang_id) der Lagerfunktionen: eine Wiederholung bekommt die erste Antwort.
+CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
+  "firma_id" integer NOT NULL,
+  "funktion" text NOT NULL,
+  "vorgang_id" uuid NOT NULL,
+  "antwort" jsonb,
+  "erstellt_am" timestamp DEFAULT now(),
+  PRIMARY KEY ("firma_id", "funktion", "vorgang_id")
+);
+
+-- Bestand eines Artikels an einem Lagerort um p_delta ändern (Zeile mit 0 anlegen, wenn sie fehlt); liefert den
+-- Bestand vorher und nachher. Ein negativer Bestand wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_bestand_aendern(p_firma_id integer, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, OUT bestand_vorher integer, OUT bestand_nachher integer)
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer;
+BEGIN
+  SELECT b."id", coalesce(b."bestand_menge", 0) INTO v_id, bestand_vorher FROM public."lagerbestaende" b
+   WHERE b."firma_id" = p_firma_id AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id
+   ORDER BY b."id" LIMIT 1 FOR UPDATE;
+  IF NOT FOUND THEN
+    INSERT INTO public."lagerbestaende" ("firma_id", "produkt_id", "lagerort_id", "bestand_menge", "reserviert_menge",
+      "bestellt_menge", "mindestbestand", "maximalbestand", "meldebestand", "letztes_update", "auftrags_reserviert_menge",
+      "nachbestell_menge", "reserviert_gesamt_menge", "verfuegbar", "ist_kritisch", "unter_mindestbestand", "user_id")
+    VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0, 0, 0, 0, false, false,
+      coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'))
+    RETURNING "id" INTO v_id;
+    bestand_vorher := 0;
+  END IF;
+  bestand_nachher := bestand_vorher + p_delta;
+  IF bestand_nachher < 0 THEN
+    RAISE EXCEPTION 'Die Buchung von Produkt #% würde den Bestand negativ machen.', p_produkt_id USING ERRCODE = 'P0001';
+  END IF;
+  UPDATE public."lagerbestaende" SET "bestand_menge" = bestand_nachher, "letztes_update" = now() AT TIME ZONE 'utc'
+   WHERE "id" = v_id;
+END $$;
+
+-- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit Lagerbewegung;
+-- liefert den Bestand danach als JSON-Zahl (am Zielort, bei "aus" am Quellort). Eine Korrektur, deren erwarteter
+-- Bestand nicht mehr stimmt, wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_buchen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_produkt integer := (p_auftrag->>'produkt_id')::integer;
+  v_modus text := p_auftrag->>'modus';
+  v_menge integer := (p_auftrag->>'menge')::integer;
+  v_von integer := (p_auftrag->>'von')::integer;
+  v_nach integer := (p_auftrag->>'nach')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_delta integer;
+  v_typ integer;
+  v_ort integer;
+  v_vorher integer;
+  v_nachher integer;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_buchen_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF v_menge IS NULL OR v_menge < 0 OR v_modus NOT IN ('ein', 'aus', 'um', 'kor') THEN
+    RAISE EXCEPTION 'Ungültige Lagerbuchung.' USING ERRCODE = '22023';
+  END IF;
+  IF v_modus = 'ein' THEN
+    v_typ := 0; v_delta := v_menge; v_ort := v_nach;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSIF v_modus = 'aus' THEN
+    v_typ := 1; v_delta := -v_menge; v_ort := v_von;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+  ELSIF v_modus = 'um' THEN
+    v_typ := 2; v_delta := v_menge; v_ort := v_nach;
+    PERFORM public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSE
+    v_typ := 4; v_ort := v_nach;
+    SELECT coalesce(b."bestand_menge", 0) INTO v_vorher FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."lagerort_id" = v_nach
+     ORDER BY b."id" LIMIT 1 FOR UPDATE;
+    IF coalesce(v_vorher, 0) <> (p_auftrag->>'bestand_vorher')::integer THEN
+      RAISE EXCEPTION 'Der Bestand hat sich inzwischen geändert.' USING ERRCODE = 'P0001';
+    END IF;
+    v_delta := (p_auftrag->>'bestand_nachher')::integer - coalesce(v_vorher, 0);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_delta);
+  END IF;
+  v_vorher := r.bestand_vorher; v_nachher := r.bestand_nachher;
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+  VALUES (v_firma, v_produkt, v_von, v_nach, v_delta, v_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'),
+    coalesce(p_auftrag->>'referenz', ''), coalesce(p_auftrag->>'notiz', ''), (p_auftrag->>'benutzer_id')::uuid,
+    p_auftrag->>'charge', p_auftrag->>'seriennummer', (p_auftrag->>'mhd')::timestamptz AT TIME ZONE 'utc', v_vorher, v_nachher);
+  v_antwort := to_jsonb(v_nachher);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_buchen_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): setzt nur die mitgesendeten Felder
+-- der Bestandszeile und liefert deren Bestand als JSON-Zahl.
+CREATE OR REPLACE FUNCTION public.lager_bestandsfelder_pflegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_bestand integer;
+BEGIN
+  UPDATE public."lagerbestaende" b SET
+    "reserviert_menge" = CASE WHEN p_auftrag ? 'reserviert_menge' THEN (p_auftrag->>'reserviert_menge')::integer ELSE b."reserviert_menge" END,
+    "bestellt_menge" = CASE WHEN p_auftrag ? 'bestellt_menge' THEN (p_auftrag->>'bestellt_menge')::integer ELSE b."bestellt_menge" END,
+    "mindestbestand" = CASE WHEN p_auftrag ? 'mindestbestand' THEN (p_auftrag->>'mindestbestand')::integer ELSE b."mindestbestand" END,
+    "maximalbestand" = CASE WHEN p_auftrag ? 'maximalbestand' THEN (p_auftrag->>'maximalbestand')::integer ELSE b."maximalbestand" END,
+    "letztes_update" = now() AT TIME ZONE 'utc'
+  WHERE b."id" = (p_auftrag->>'id')::integer AND b."firma_id" = (p_auftrag->>'firma_id')::integer
+    AND b."produkt_id" = (p_auftrag->>'produkt_id')::integer AND b."lagerort_id" = (p_auftrag->>'lagerort_id')::integer
+  RETURNING coalesce(b."bestand_menge", 0) INTO v_bestand;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Bestandszeile gibt es nicht mehr.' USING ERRCODE = 'P0002';
+  END IF;
+  RETURN to_jsonb(v_bestand);
+END $$;
+
+-- Eine Lagerbewegung mit Bestandsänderung am Ort (Zugang nach, Abgang von); liefert die Buchung wie
+-- AuftragsReservierungFormat.LiesVerkauf sie liest (menge = abgebaute Menge, Rückgaben negativ).
+CREATE OR REPLACE FUNCTION public.lager_bewegung_buchen(p_auftrag jsonb, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, p_typ integer, p_referenz text, p_notiz text) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+BEGIN
+  r := public.lager_bestand_aendern((p_auftrag->>'firma_id')::integer, p_produkt_id, p_lagerort_id, p_delta);
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher")
+  VALUES ((p_auftrag->>'firma_id')::integer, p_produkt_id, CASE WHEN p_delta < 0 THEN p_lagerort_id END,
+    CASE WHEN p_delta > 0 THEN p_lagerort_id END, p_delta, p_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'), p_referenz, p_notiz,
+    coalesce((p_auftrag->>'benutzer_id')::uuid, auth.uid()), r.bestand_vorher, r.bestand_nachher);
+  RETURN jsonb_build_object('produkt_id', p_produkt_id, 'lagerort_id', p_lagerort_id, 'menge', -p_delta,
+    'bestand_vorher', r.bestand_vorher, 'bestand_nachher', r.bestand_nachher);
+END $$;
+
+-- Der Warenausgang einer Belegkette (StornoLagerRueckbuchung.PlaneKette): je Artikel wird der netto gebuchte
+-- Abgang der Kettenreferenzen (Typ 5/7, referenzen_bisher) auf p_soll (Artikel → Abgang) gebracht. Mehr Abgang
+-- geht mit "referenz" (Typ 5) von den Orten mit Bestand ab; reicht der Bestand nicht, wird nichts gebucht
+-- (Status "fehlbestand"). Weniger Abgang kommt mit "rueckgabe_referenz" (Typ 7) an die Orte des Abgangs zurück,
+-- die höchste Orts-Id zuerst. Artikel ohne jede Bestandszeile bleiben ungebucht (ohne_bestand).
+CREATE OR REPLACE FUNCTION public.lager_verkauf_ausfuehren(p_auftrag jsonb, p_soll jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_buchungen jsonb := '[]';
+  v_fehl jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_lieferungen jsonb := '[]';
+  v_produkt integer;
+  v_diff integer;
+  v_verfuegbar integer;
+  v_menge integer;
+  o record;
+BEGIN
+  CREATE TEMP TABLE IF NOT EXISTS _lager_kette (produkt_id integer, ort integer, abgang integer) ON COMMIT DROP;
+  DELETE FROM _lager_kette;
+  INSERT INTO _lager_kette
+  SELECT b."produkt_id", coalesce(b."lagerort_von_id", b."lagerort_nach_id", 0), -sum(b."menge_delta")::integer
+    FROM public."lagerbewegungen" b
+   WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+     AND lower(trim(b."referenz")) IN (SELECT lower(trim(x)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) x)
+   GROUP BY 1, 2;
+
+  -- Erst prüfen, dann buchen: ein Fehlbestand lässt alles ungebucht.
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    CONTINUE WHEN v_diff <= 0;
+    IF NOT EXISTS (SELECT 1 FROM public."lagerbestaende" b WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt) THEN
+      v_ohne := v_ohne || jsonb_build_object('produkt_id', v_produkt);
+      CONTINUE;
+    END IF;
+    SELECT coalesce(sum(b."bestand_menge"), 0) INTO v_verfuegbar FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0;
+    IF v_verfuegbar < v_diff THEN
+      v_fehl := v_fehl || jsonb_build_object('produkt_id', v_produkt, 'benoetigt', v_diff, 'verfuegbar', v_verfuegbar);
+    END IF;
+  END LOOP;
+  IF jsonb_array_length(v_fehl) > 0 THEN
+    RETURN jsonb_build_object('status', 'fehlbestand', 'buchungen', '[]'::jsonb, 'fehlmengen', v_fehl,
+      'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  END IF;
+
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    IF v_diff > 0 AND v_ohne @> jsonb_build_array(jsonb_build_object('produkt_id', v_produkt)) THEN
+      CONTINUE;
+    ELSIF v_diff > 0 THEN
+      FOR o IN SELECT b."lagerort_id" AS ort, b."bestand_menge" AS menge FROM public."lagerbestaende" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0 ORDER BY b."lagerort_id"
+      LOOP
+        EXIT WHEN v_diff <= 0;
+        v_menge := least(v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, -v_menge, 5, p_auftrag->>'referenz', v_notiz);
+        v_diff := v_diff - v_menge;
+      END LOOP;
+    ELSIF v_diff < 0 THEN
+      FOR o IN SELECT k.ort, k.abgang AS menge FROM _lager_kette k WHERE k.produkt_id = v_produkt AND k.abgang > 0 ORDER BY k.ort DESC
+      LOOP
+        EXIT WHEN v_diff >= 0;
+        v_menge := least(-v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, v_menge, 7, p_auftrag->>'rueckgabe_referenz', v_notiz);
+        v_diff := v_diff + v_menge;
+      END LOOP;
+    END IF;
+  END LOOP;
+
+  IF p_auftrag->>'modus' = 'buchen' THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('schluessel', z->>'quell_schluessel', 'menge', (z->>'lager_menge')::numeric)), '[]')
+      INTO v_lieferungen FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) z WHERE z->>'quell_schluessel' IS NOT NULL;
+  END IF;
+  RETURN jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', v_fehl, 'ohne_bestand', v_ohne, 'lieferungen', v_lieferungen);
+END $$;
+
+-- SupabaseLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen" bringt
+-- den Abgang der Kette auf die Zeilenmengen, "storno" und "loeschen" auf 0. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_verkauf_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_verkauf_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(p.produkt_id::text,
+           CASE WHEN p_auftrag->>'modus' = 'buchen' THEN coalesce(z.menge, 0) ELSE 0 END), '{}')
+    INTO v_soll
+    FROM (SELECT (x->>'produkt_id')::integer AS produkt_id FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x
+          UNION
+          SELECT b."produkt_id" FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)) p
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = p.produkt_id;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_verkauf_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): nimmt die Zeilenmengen aus dem Abgang der Kette
+-- wieder ans Lager zurück (ohne Zeilen den ganzen Abgang). Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_beleg_ruecknahme(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_beleg_ruecknahme' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(k.produkt_id::text,
+           CASE WHEN jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 THEN 0
+                ELSE greatest(0, k.abgang - coalesce(z.menge, 0)) END), '{}')
+    INTO v_soll
+    FROM (SELECT b."produkt_id" AS produkt_id, -sum(b."menge_delta")::integer AS abgang FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+           GROUP BY 1) k
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = k.produkt_id
+   WHERE jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 OR z.produkt_id IS NOT NULL;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_beleg_ruecknahme', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.KorrekturRueckgabeBuchenAsync (BaueKorrekturRueckgabe,
+-- KorrekturRueckgabeLagerbuchung): die Rückgabemengen der Korrektur kommen mit "referenz" und der Notiz
+-- "<beleg_typ> <beleg_nummer>" (Typ 7) an den Ort des Abgangs zurück; schon Gebuchtes derselben Korrektur wird
+-- nur ergänzt. Ist die Rechnung aufgehoben (aufhebungs_referenzen gebucht), wird nichts gebucht.
+CREATE OR REPLACE FUNCTION public.lager_korrektur_rueckgabe_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_antwort jsonb;
+  v_buchungen jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_ort integer;
+  m record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_korrektur_rueckgabe_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF NOT EXISTS (SELECT 1 FROM public."lagerbewegungen" b
+                  WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+                    AND trim(b."referenz") IN (SELECT trim(r) FROM jsonb_array_elements_text(coalesce(p_auftrag#>'{rueckgabe,aufhebungs_referenzen}', '[]')) r)) THEN
+    FOR m IN
+      SELECT (x->>'produkt_id')::integer AS produkt_id, (x->>'menge')::integer - coalesce((
+               SELECT sum(b."menge_delta") FROM public."lagerbewegungen" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = (x->>'produkt_id')::integer AND b."bewegung_typ" IN (5, 7)
+                  AND trim(b."referenz") = trim(p_auftrag->>'referenz') AND trim(b."notiz") = v_notiz), 0)::integer AS menge
+        FROM jsonb_array_elements(coalesce(p_auftrag#>'{rueckgabe,mengen}', '[]')) x
+    LOOP
+      CONTINUE WHEN m.menge <= 0;
+      SELECT coalesce(b."lagerort_von_id", b."lagerort_nach_id") INTO v_ort FROM public."lagerbewegungen" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = m.produkt_id AND b."bewegung_typ" = 5
+         AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+       ORDER BY b."id" DESC LIMIT 1;
+      IF v_ort IS NULL THEN
+        v_ohne := v_ohne || jsonb_build_object('produkt_id', m.produkt_id);
+      ELSE
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, m.produkt_id, v_ort, m.menge, 7, p_auftrag->>'referenz', v_notiz);
+      END IF;
+    END LOOP;
+  END IF;
+  v_antwort := jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', '[]'::jsonb, 'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_korrektur_rueckgabe_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- Teilt der Reservierung ihre offene Menge (bestellt - geliefert, solange aktiv) neu zu: an der Vorgabe oder an den
+-- Lagerorten des Artikels (nach Id), je Ort höchstens der Bestand, den andere Reservierungen noch nicht halten.
+-- Liefert die zugeteilte Menge.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_zuteilen(p_reservierung_id integer) RETURNS numeric
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+  v_offen numeric;
+  v_frei numeric;
+  v_menge numeric;
+  v_zugeteilt numeric := 0;
+  o record;
+BEGIN
+  SELECT * INTO r FROM public."auftrag_reservierungen" WHERE "id" = p_reservierung_id FOR UPDATE;
+  DELETE FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id;
+  v_offen := CASE WHEN r."aktiv" THEN greatest(0, coalesce(r."bestellt_menge", 0) - coalesce(r."geliefert_menge", 0)) ELSE 0 END;
+  FOR o IN SELECT b."lagerort_id" AS ort, sum(coalesce(b."bestand_menge", 0)) AS bestand FROM public."lagerbestaende" b
+            WHERE b."firma_id" = r."firma_id" AND b."produkt_id" = r."produkt_id"
+              AND (r."lagerort_vorgabe_id" IS NULL OR b."lagerort_id" = r."lagerort_vorgabe_id")
+            GROUP BY b."lagerort_id" ORDER BY b."lagerort_id"
+  LOOP
+    EXIT WHEN v_offen <= 0;
+    SELECT o.bestand - coalesce(sum(z."menge"), 0) INTO v_frei FROM public."auftrag_reservierung_zuteilungen" z
+     WHERE z."firma_id" = r."firma_id" AND z."produkt_id" = r."produkt_id" AND z."lagerort_id" = o.ort;
+    v_menge := least(v_offen, v_frei);
+    CONTINUE WHEN v_menge <= 0;
+    INSERT INTO public."auftrag_reservierung_zuteilungen" ("firma_id", "reservierung_id", "produkt_id", "lagerort_id", "menge", "geaendert_am_utc")
+    VALUES (r."firma_id", r."id", r."produkt_id", o.ort, v_menge, now() AT TIME ZONE 'utc');
+    v_offen := v_offen - v_menge;
+    v_zugeteilt := v_zugeteilt + v_menge;
+  END LOOP;
+  RETURN v_zugeteilt;
+END $$;
+
+-- Stand einer Reservierung, wie AuftragsReservierungFormat.LiesAbgleich ihn liest.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_stand(p_reservierung_id integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT jsonb_build_object('schluessel', r."positions_schluessel", 'produkt_id', r."produkt_id", 'index', r."position_index",
+    'menge_beleg', r."menge_beleg", 'bestellt', r."bestellt_menge", 'geliefert', r."geliefert_menge",
+    'offen', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge") ELSE 0 END,
+    'reserviert', coalesce(z.menge, 0),
+    'ungedeckt', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge" - coalesce(z.menge, 0)) ELSE 0 END,
+    'aktiv', r."aktiv", 'inaktiv_grund', r."inaktiv_grund", 'lagerort_vorgabe_id', r."lagerort_vorgabe_id",
+    'zuteilungen', coalesce(z.liste, '[]'))
+  FROM public."auftrag_reservierungen" r
+  LEFT JOIN (SELECT "reservierung_id", sum("menge") AS menge,
+                    jsonb_agg(jsonb_build_object('lagerort_id', "lagerort_id", 'menge', "menge") ORDER BY "lagerort_id") AS liste
+               FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id GROUP BY 1) z
+    ON z."reservierung_id" = r."id"
+  WHERE r."id" = p_reservierung_id);
+END $$;
+
+-- SupabaseLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): gleicht die
+-- Reservierungen des ganzen Belegs an seine Positionen an (je positions_schluessel eine Zeile; fehlende Positionen
+-- werden mit "geloescht" inaktiv), teilt die offenen Mengen zu und protokolliert die Änderung. Ohne Änderung an
+-- Tag und Menge: "unveraendert"; bleibt etwas ungedeckt: "fehlbestand". Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_abgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_typ text := p_auftrag->>'beleg_typ';
+  v_nummer text := p_auftrag->>'beleg_nummer';
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_aktiv boolean := coalesce((p_auftrag->>'aktiv')::boolean, false);
+  v_grund text := coalesce(p_auftrag->>'inaktiv_grund', '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_geaendert boolean := false;
+  v_antwort jsonb;
+  v_positionen jsonb := '[]';
+  v_uebergangen jsonb := '[]';
+  v_stand jsonb;
+  v_id integer;
+  p jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierung_abgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+
+  FOR p IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x LOOP
+    SELECT * INTO r FROM public."auftrag_reservierungen" a
+     WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+       AND a."positions_schluessel" = p->>'schluessel' FOR UPDATE;
+    IF NOT FOUND THEN
+      INSERT INTO public."auftrag_reservierungen" ("firma_id", "beleg_id", "beleg_typ", "beleg_nummer", "position_index",
+        "positions_schluessel", "produkt_id", "lagerort_vorgabe_id", "menge_beleg", "bestellt_menge", "geliefert_menge",
+        "aktiv", "inaktiv_grund", "prioritaet_datum", "erstellt_am_utc", "geaendert_am_utc")
+      VALUES (v_firma, (p_auftrag->>'beleg_id')::integer, v_typ, v_nummer, (p->>'index')::integer, p->>'schluessel',
+        (p->>'produkt_id')::integer, (p->>'lagerort_id')::integer, (p->>'menge_beleg')::numeric, (p->>'menge')::numeric,
+        coalesce((p->>'geliefert_start')::numeric, 0), v_aktiv, v_grund,
+        coalesce((p_auftrag->>'beleg_datum')::timestamptz AT TIME ZONE 'utc', v_jetzt), v_jetzt, v_jetzt);
+      v_geaendert := true;
+    ELSIF r."produkt_id" IS DISTINCT FROM (p->>'produkt_id')::integer OR r."bestellt_menge" IS DISTINCT FROM (p->>'menge')::numeric
+       OR r."menge_beleg" IS DISTINCT FROM (p->>'menge_beleg')::numeric OR r."lagerort_vorgabe_id" IS DISTINCT FROM (p->>'lagerort_id')::integer
+       OR r."aktiv" IS DISTINCT FROM v_aktiv OR r."inaktiv_grund" IS DISTINCT FROM v_grund
+       OR r."position_index" IS DISTINCT FROM (p->>'index')::integer THEN
+      UPDATE public."auftrag_reservierungen" SET "produkt_id" = (p->>'produkt_id')::integer, "bestellt_menge" = (p->>'menge')::numeric,
+        "menge_beleg" = (p->>'menge_beleg')::numeric, "lagerort_vorgabe_id" = (p->>'lagerort_id')::integer, "aktiv" = v_aktiv,
+        "inaktiv_grund" = v_grund, "position_index" = (p->>'index')::integer,
+        "beleg_id" = coalesce((p_auftrag->>'beleg_id')::integer, "beleg_id"), "geaendert_am_utc" = v_jetzt
+       WHERE "id" = r."id";
+      v_geaendert := true;
+    END IF;
+  END LOOP;
+  -- Positionen, die der Beleg nicht mehr hat.
+  UPDATE public."auftrag_reservierungen" a SET "aktiv" = false, "inaktiv_grund" = 'geloescht', "geaendert_am_utc" = v_jetzt
+   WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+     AND (a."aktiv" OR a."inaktiv_grund" <> 'geloescht')
+     AND a."positions_schluessel" NOT IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x);
+  IF FOUND THEN v_geaendert := true; END IF;
+
+  FOR v_id IN SELECT a."id" FROM public."auftrag_reservierungen" a
+               WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+               ORDER BY a."position_index", a."id" LOOP
+    IF v_geaendert THEN
+      PERFORM public.auftrag_reservierung_zuteilen(v_id);
+    END IF;
+    v_stand := public.auftrag_reservierung_stand(v_id);
+    IF v_geaendert THEN
+      INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+        "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+        "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+      VALUES (v_firma, v_id, (v_stand->>'produkt_id')::integer, CASE WHEN (v_stand->>'aktiv')::boolean THEN 1 ELSE 2 END,
+        (v_stand->>'reserviert')::numeric, v_typ, v_nummer, v_stand->>'schluessel', coalesce(p_auftrag->>'ursache', ''),
+        coalesce(v_stand->>'inaktiv_grund', ''), '', '', v_vorgang, (p_auftrag->>'benutzer_id')::uuid,
+        coalesce(p_auftrag->>'benutzer_name', ''), v_jetzt);
+    END IF;
+    IF (v_stand->>'schluessel') IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x) THEN
+      v_positionen := v_positionen || v_stand;
+      IF (v_stand->>'ungedeckt')::numeric > 0 THEN
+        v_uebergangen := v_uebergangen || jsonb_build_object('schluessel', v_stand->>'schluessel', 'grund', 'fehlbestand');
+      END IF;
+    END IF;
+  END LOOP;
+
+  v_antwort := jsonb_build_object('status', CASE WHEN NOT v_geaendert THEN 'unveraendert'
+      WHEN jsonb_array_length(v_uebergangen) > 0 THEN 'fehlbestand' ELSE 'ok' END,
+    'positionen', v_positionen, 'uebergangen', v_uebergangen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierung_abgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): teilt die offenen
+-- Mengen der aktiven Reservierungen der Artikel neu zu, die älteste Priorität zuerst, und protokolliert jede
+-- geänderte Reservierung mit dem Bezug. Liefert Status, Anzahl Artikel und Änderungen. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierungen_ausgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_aenderungen integer := 0;
+  v_neu numeric;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierungen_ausgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  CREATE TEMP TABLE IF NOT EXISTS _reservierung_vorher (reservierung_id integer, menge numeric) ON COMMIT DROP;
+  DELETE FROM _reservierung_vorher;
+  INSERT INTO _reservierung_vorher
+  SELECT a."id", coalesce((SELECT sum(z."menge") FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" = a."id"), 0)
+    FROM public."auftrag_reservierungen" a
+   WHERE a."firma_id" = v_firma AND a."produkt_id" IN (SELECT x::integer FROM jsonb_array_elements_text(coalesce(p_auftrag->'produkt_ids', '[]')) x);
+  DELETE FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" IN (SELECT reservierung_id FROM _reservierung_vorher);
+  FOR r IN SELECT a."id", a."produkt_id", a."beleg_typ", a."beleg_nummer", a."positions_schluessel", v.menge AS vorher
+             FROM public."auftrag_reservierungen" a JOIN _reservierung_vorher v ON v.reservierung_id = a."id"
+            ORDER BY a."prioritaet_datum", a."id" LOOP
+    v_neu := public.auftrag_reservierung_zuteilen(r."id");
+    CONTINUE WHEN v_neu = r.vorher;
+    v_aenderungen := v_aenderungen + 1;
+    INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+      "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+      "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+    VALUES (v_firma, r."id", r."produkt_id", CASE WHEN v_neu > r.vorher THEN 1 ELSE 2 END, abs(v_neu - r.vorher),
+      r."beleg_typ", r."beleg_nummer", r."positions_schluessel", coalesce(p_auftrag->>'ursache', ''), '',
+      coalesce(p_auftrag->>'bezug_typ', ''), coalesce(p_auftrag->>'bezug_nummer', ''), v_vorgang,
+      (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'benutzer_name', ''), now() AT TIME ZONE 'utc');
+  END LOOP;
+  v_antwort := jsonb_build_object('status', CASE WHEN v_aenderungen = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'produkte', jsonb_array_length(coalesce(p_auftrag->'produkt_ids', '[]')), 'aenderungen', v_aenderungen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierungen_ausgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheInventurdifferenzenAsync (InventurBuchungsFormat; twin SqlLagerRepository.InventurBuchungDurchfuehrenAsync):
+-- je Korrektur muss der Bestand am Lagerort noch dem Soll entsprechen und darf nicht negativ werden; dann Bestand
+-- korrigieren, Bewegung (Typ 3, mit Inventur und Position) schreiben und die Position als gebucht markieren, deren
+-- Ist sich nicht geändert haben darf. Der Kopf wird in derselben Transaktion abgeschlossen. Jede Abweichung bricht
+-- alles ab (Fehlermeldung wie InventurBuchungsMeldungen). Ein schon abgeschlossener Kopf liefert seine Buchungen.
+CREATE OR REPLACE FUNCTION public.inventur_abschliessen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_inventur integer := (p_auftrag->>'inventur_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_zeit timestamp := coalesce((p_auftrag->>'zeitpunkt')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_status integer;
+  v_alt integer;
+  v_delta integer;
+  v_bewegung integer;
+  v_gebucht jsonb := '[]';
+  k jsonb;
+BEGIN
+  SELECT i."status" INTO v_status FROM public."lagerplatz_inventuren" i
+   WHERE i."id" = v_inventur AND i."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Inventur #% gibt es nicht.', v_inventur USING ERRCODE = 'P0002';
+  END IF;
+  IF v_status = 2 THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('PositionId', b."inventur_position_id", 'ProduktId', b."produkt_id",
+             'LagerortId', coalesce(b."lagerort_nach_id", b."lagerort_von_id"), 'BestandVorher', b."bestand_vorher",
+             'BestandNachher', b."bestand_nachher", 'Delta', b."menge_delta", 'BewegungId', b."id") ORDER BY b."id"), '[]')
+      INTO v_gebucht FROM public."lagerbewegungen" b
+     WHERE b."firma_id" = v_firma AND b."inventur_id" = v_inventur AND b."bewegung_typ" = 3;
+  ELSIF v_status = 3 THEN
+    RAISE EXCEPTION 'Die Inventur #% ist storniert.', v_inventur USING ERRCODE = 'P0001';
+  ELSE
+    FOR k IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'korrekturen', '[]')) x LOOP
+      v_delta := (k->>'delta')::integer;
+      SELECT coalesce(b."bestand_menge", 0) INTO v_alt FROM public."lagerbestaende" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = (k->>'produkt_id')::integer AND b."lagerort_id" = v_ort
+       ORDER BY b."id" LIMIT 1 FOR UPDATE;
+      v_alt := coalesce(v_alt, 0);
+      IF v_alt <> (k->>'soll')::integer THEN
+        RAISE EXCEPTION 'Der Bestand von Artikel #% hat sich seit der Zählung geändert (Soll %, jetzt %). Bitte nachzählen.',
+          k->>'produkt_id', k->>'soll', v_alt USING ERRCODE = 'P0001';
+      END IF;
+      PERFORM public.lager_bestand_aendern(v_firma, (k->>'produkt_id')::integer, v_ort, v_delta);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+        "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher", "inventur_id", "inventur_position_id")
+      VALUES (v_firma, (k->>'produkt_id')::integer, CASE WHEN v_delta < 0 THEN v_ort END, CASE WHEN v_delta > 0 THEN v_ort END,
+        v_delta, 3, v_zeit, coalesce(p_auftrag->>'inventur_nummer', ''), coalesce(k->>'notiz', ''),
+        (p_auftrag->>'benutzer_id')::uuid, v_alt, v_alt + v_delta, v_inventur, (k->>'position_id')::integer)
+      RETURNING "id" INTO v_bewegung;
+      UPDATE public."inventur_positionen" SET "bestand_korrigiert" = true, "korrigiert_am" = v_zeit, "gebuchte_differenz" = v_delta,
+        "ek_netto_gebucht" = coalesce((k->>'ek')::numeric, "ek_netto_gebucht")
+       WHERE "id" = (k->>'position_id')::integer AND "firma_id" = v_firma AND NOT coalesce("bestand_korrigiert", false)
+         AND "ist_menge" = (k->>'ist')::integer;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'Die Zählung der Position #% (Ist %) hat sich inzwischen geändert oder wurde bereits gebucht. Bitte die Inventur neu laden.',
+          k->>'position_id', k->>'ist' USING ERRCODE = 'P0001';
+      END IF;
+      v_gebucht := v_gebucht || jsonb_build_object('PositionId', (k->>'position_id')::integer, 'ProduktId', (k->>'produkt_id')::integer,
+        'LagerortId', v_ort, 'BestandVorher', v_alt, 'BestandNachher', v_alt + v_delta, 'Delta', v_delta, 'BewegungId', v_bewegung);
+    END LOOP;
+    UPDATE public."lagerplatz_inventuren" SET "status" = 2, "abgeschlossen_am" = v_zeit,
+      "abgeschlossen_von" = (p_auftrag->>'benutzer_id')::uuid, "abgeschlossen_von_name" = coalesce(p_auftrag->>'benutzer_name', ''),
+      "abschluss_fehler" = NULL
+     WHERE "id" = v_inventur;
+  END IF;
+  RETURN jsonb_build_object('Erfolgreich', true, 'WarAtomar', true, 'KopfAtomarAbgeschlossen', true, 'Gebucht', v_gebucht);
+END $$;
+
+-- LagerRepository.InsertKampagnenInventurExklusivAsync (InventurKampagnenStartFormat): je Lagerort höchstens eine
+-- laufende Inventur (Status weder abgeschlossen noch storniert). Gibt es sie schon, kommt sie zurück (angelegt false)
+-- und wird, falls noch ohne Sitzung, der Kampagne als übernommen (Art 1) zugeordnet; sonst wird der Kopf als Entwurf
+-- (Status 5, wie InventurService.AnlegenAsync ihn baut) angelegt und der Kampagne durch Freigabe (Art 0) zugeordnet.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_sitzung_anlegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_kampagne integer := (p_auftrag->>'kampagne_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('lagerplatz_inventuren'), v_ort);
+  SELECT i."id" INTO v_id FROM public."lagerplatz_inventuren" i
+   WHERE i."firma_id" = v_firma AND i."lagerort_id" = v_ort AND i."status" NOT IN (2, 3)
+   ORDER BY i."id" DESC LIMIT 1;
+  IF FOUND THEN
+    INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+    SELECT v_firma, v_kampagne, v_id, v_ort, 1, v_jetzt
+     WHERE NOT EXISTS (SELECT 1 FROM public."inventur_kampagne_sitzungen" s WHERE s."firma_id" = v_firma AND s."inventur_id" = v_id);
+    RETURN jsonb_build_object('id', v_id, 'angelegt', false);
+  END IF;
+  INSERT INTO public."lagerplatz_inventuren" ("firma_id", "lagerort_id", "status", "inventur_nummer", "stichtag", "inventur_typ",
+    "gestartet_am", "gestartet_von", "gestartet_von_name", "verantwortlich_von", "verantwortlich_von_name", "blindzaehlung",
+    "bemerkung", "positionen_gesamt", "positionen_gezaehlt", "positionen_mit_abweichung", "abschluss_versucht_am")
+  VALUES (v_firma, v_ort, 5, coalesce(p_auftrag->>'inventur_nummer', ''), (p_auftrag->>'stichtag')::timestamp,
+    coalesce((p_auftrag->>'typ_int')::integer, 0), coalesce((p_auftrag->>'gestartet_am')::timestamp, v_jetzt),
+    (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'gestartet_von_name', ''), (p_auftrag->>'verantwortlich_von')::uuid,
+    coalesce(p_auftrag->>'verantwortlich_von_name', ''), coalesce((p_auftrag->>'blindzaehlung')::boolean, false),
+    coalesce(p_auftrag->>'bemerkung', ''), 0, 0, 0, '0001-01-01')
+  RETURNING "id" INTO v_id;
+  INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+  VALUES (v_firma, v_kampagne, v_id, v_ort, 0, v_jetzt);
+  RETURN jsonb_build_object('id', v_id, 'angelegt', true);
+END $$;
+
+-- LagerRepository.UpdateInventurKampagneWiederOeffnenAsync (twin SqlLagerRepository): eine abgeschlossene Kampagne
+-- wird wieder laufend, zusammen mit ihrer Protokollzeile (Aktion 3 = wieder geöffnet); sonst false.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_wieder_oeffnen(p_kampagne_id integer, p_firma_id integer,
+  p_begruendung text, p_benutzer_name text, p_zeitpunkt timestamptz) RETURNS boolean
+LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."inventur_kampagnen" SET "status" = 1
+   WHERE "id" = p_kampagne_id AND "firma_id" = p_firma_id AND "status" = 2;
+  IF NOT FOUND THEN RETURN false; END IF;
+  INSERT INTO public."inventur_kampagne_protokoll" ("firma_id", "kampagne_id", "aktion", "von_status", "nach_status",
+    "begruendung", "benutzer_id", "benutzer_name", "zeitpunkt")
+  VALUES (p_firma_id, p_kampagne_id, 3, 2, 1, coalesce(p_begruendung, ''), auth.uid(), coalesce(p_benutzer_name, ''),
+    coalesce(p_zeitpunkt, now()) AT TIME ZONE 'utc');
+  RETURN true;
+END $$;
+
+-- Bild und Vorschau je Regalfoto (nur regalfoto_speichern und lager_foto_bild lesen und schreiben sie).
+CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
+  "lager_foto_id" integer PRIMARY KEY,
+  "firma_id" integer,
+  "bild" bytea,
+  "vorschau" bytea,
+  "groesse_bytes" integer
+);
+
+-- SupabaseLagerFotoRepository.SpeichereRegalfotoAsync (RegalfotoRpcFormat.BaueAuftrag; twin SqlLagerFotoRepository):
+-- unter einer Sperre je Firma bekommt ein wiederholter Vorgang den gespeicherten Stand ("bereits_gespeichert"), ein
+-- veralteter Änderungsstand "konflikt", ein fremder Lagerort "ungueltig", ein schon vorhandener Name unter demselben
+-- Elter "dublette"; sonst werden Foto, Datei, neue Lagerorte mit Historie und die Markierungen geschrieben.
+CREATE OR REPLACE FUNCTION public.regalfoto_speichern(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_benutzer uuid := auth.uid();
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_bild bytea := decode(p_auftrag->>'bild_base64', 'base64');
+  v_vorschau bytea := decode(p_auftrag->>'vorschau_base64', 'base64');
+  v_neue jsonb := coalesce(p_auftrag->'neue_lagerorte', '[]');
+  v_angelegt jsonb := '[]';
+  v_dubletten jsonb;
+  v_foto_id integer;
+  v_stand integer;
+  v_version integer;
+  v_ort_id integer;
+  f record;
+  n jsonb;
+  m jsonb;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('regalfoto'), v_firma);
+
+  SELECT * INTO f FROM public."lager_fotos" x
+   WHERE x."firma_id" = v_firma AND (x."anlage_vorgang" = v_vorgang OR x."letzter_vorgang" = v_vorgang) ORDER BY x."id" LIMIT 1;
+  IF FOUND THEN
+    FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+      SELECT o."id" INTO v_ort_id FROM public."lagerorte" o
+       WHERE o."firma_id" = v_firma AND (o."technische_id" = n#>>'{ort,technische_id}'
+          OR (coalesce(o."parent_lagerort_id", 0) = coalesce((n#>>'{ort,parent_lagerort_id}')::integer, 0)
+              AND upper(trim(o."name")) = upper(trim(n#>>'{ort,name}'))))
+       ORDER BY coalesce(o."technische_id" = n#>>'{ort,technische_id}', false) DESC, o."id" LIMIT 1;
+      IF FOUND THEN
+        v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+      END IF;
+    END LOOP;
+    RETURN jsonb_build_object('status', 'bereits_gespeichert', 'foto_id', f."id", 'aenderungsstand', f."aenderungsstand",
+      'bildversion', f."bildversion", 'angelegte_lagerorte', v_angelegt);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NOT NULL THEN
+    SELECT * INTO f FROM public."lager_fotos" x WHERE x."id" = (p_auftrag->>'foto_id')::integer AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND OR f."aenderungsstand" <> (p_auftrag->>'erwarteter_aenderungsstand')::integer THEN
+      RETURN jsonb_build_object('status', 'konflikt', 'foto_id', (p_auftrag->>'foto_id')::integer,
+        'aenderungsstand', CASE WHEN FOUND THEN f."aenderungsstand" ELSE 0 END, 'bildversion', CASE WHEN FOUND THEN f."bildversion" ELSE 0 END);
+    END IF;
+  END IF;
+
+  IF EXISTS (SELECT 1 FROM (SELECT (p_auftrag->>'lager_id')::integer AS id
+                            UNION SELECT (x#>>'{ort,parent_lagerort_id}')::integer FROM jsonb_array_elements(v_neue) x
+                            UNION SELECT (x->>'lagerort_id')::integer FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x) r
+              WHERE r.id > 0 AND NOT EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."id" = r.id AND o."firma_id" = v_firma)) THEN
+    RETURN jsonb_build_object('status', 'ungueltig', 'grund', 'Lagerort unbekannt');
+  END IF;
+
+  SELECT jsonb_agg(d.name ORDER BY d.erste) INTO v_dubletten
+    FROM (SELECT min(trim(x#>>'{ort,name}')) AS name, min(i) AS erste FROM jsonb_array_elements(v_neue) WITH ORDINALITY t(x, i)
+           WHERE (SELECT count(*) FROM jsonb_array_elements(v_neue) y
+                   WHERE coalesce((y#>>'{ort,parent_lagerort_id}')::integer, 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                     AND upper(trim(y#>>'{ort,name}')) = upper(trim(x#>>'{ort,name}'))) > 1
+              OR EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."firma_id" = v_firma
+                          AND coalesce(o."parent_lagerort_id", 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                          AND upper(trim(o."name")) = upper(trim(x#>>'{ort,name}')))
+           GROUP BY upper(trim(x#>>'{ort,name}'))) d;
+  IF v_dubletten IS NOT NULL THEN
+    RETURN jsonb_build_object('status', 'dublette', 'dubletten_namen', v_dubletten);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NULL THEN
+    v_version := 1; v_stand := 1;
+    INSERT INTO public."lager_fotos" ("firma_id", "lager_id", "gebaeude", "regal", "titel", "beschreibung", "bild_breite", "bild_hoehe",
+      "bildversion", "inhalt_sha256", "groesse_bytes", "aenderungsstand", "anlage_vorgang", "letzter_vorgang", "erstellt_am", "erstellt_von")
+    VALUES (v_firma, (p_auftrag->>'lager_id')::integer, p_auftrag->>'gebaeude', p_auftrag->>'regal', coalesce(p_auftrag->>'titel', ''),
+      p_auftrag->>'beschreibung', (p_auftrag->>'bild_breite')::integer, (p_auftrag->>'bild_hoehe')::integer, 1,
+      encode(sha256(v_bild), 'hex'), length(v_bild), 1, v_vorgang, v_vorgang, v_jetzt, v_benutzer)
+    RETURNING "id" INTO v_foto_id;
+  ELSE
+    v_foto_id := f."id";
+    v_version := f."bildversion" + CASE WHEN v_bild IS NULL THEN 0 ELSE 1 END;
+    v_stand := f."aenderungsstand" + 1;
+    UPDATE public."lager_fotos" SET "lager_id" = (p_auftrag->>'lager_id')::integer, "gebaeude" = p_auftrag->>'gebaeude',
+      "regal" = p_auftrag->>'regal', "titel" = coalesce(p_auftrag->>'titel', ''), "beschreibung" = p_auftrag->>'beschreibung',
+      "bild_breite" = CASE WHEN v_bild IS NULL THEN "bild_breite" ELSE (p_auftrag->>'bild_breite')::integer END,
+      "bild_hoehe" = CASE WHEN v_bild IS NULL THEN "bild_hoehe" ELSE (p_auftrag->>'bild_hoehe')::integer END,
+      "bildversion" = v_version,
+      "inhalt_sha256" = CASE WHEN v_bild IS NULL THEN "inhalt_sha256" ELSE encode(sha256(v_bild), 'hex') END,
+      "groesse_bytes" = CASE WHEN v_bild IS NULL THEN "groesse_bytes" ELSE length(v_bild) END,
+      "aenderungsstand" = v_stand, "letzter_vorgang" = v_vorgang, "geaendert_am" = v_jetzt, "geaendert_von" = v_benutzer
+     WHERE "id" = v_foto_id;
+  END IF;
+  IF v_bild IS NOT NULL THEN
+    INSERT INTO public."lager_foto_dateien" ("lager_foto_id", "firma_id", "bild", "vorschau", "groesse_bytes")
+    VALUES (v_foto_id, v_firma, v_bild, v_vorschau, length(v_bild))
+    ON CONFLICT ("lager_foto_id") DO UPDATE SET "bild" = EXCLUDED."bild", "vorschau" = EXCLUDED."vorschau", "groesse_bytes" = EXCLUDED."groesse_bytes";
+  END IF;
+
+  FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+    v_ort_id := nextval(pg_get_serial_sequence('public."lagerorte"', 'id'));
+    INSERT INTO public."lagerorte"
+    SELECT (jsonb_populate_record(NULL::public."lagerorte", n->'ort' || jsonb_build_object('id', v_ort_id, 'firma_id', v_firma, 'user_id', v_benutzer))).*;
+    INSERT INTO public."lagerplatz_historie"
+    SELECT (jsonb_populate_record(NULL::public."lagerplatz_historie", coalesce(n->'historie', '{}') || jsonb_build_object(
+      'id', nextval(pg_get_serial_sequence('public."lagerplatz_historie"', 'id')), 'firma_id', v_firma, 'lagerort_id', v_ort_id,
+      'benutzer_id', v_benutzer, 'zeitstempel', CASE WHEN coalesce(n#>>'{historie,zeitstempel}', '0001-01-01') LIKE '0001-01-01%'
+        THEN to_jsonb(v_jetzt) ELSE n#>'{historie,zeitstempel}' END))).*;
+    v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+  END LOOP;
+
+  DELETE FROM public."lager_foto_markierungen" WHERE "firma_id" = v_firma AND "lager_foto_id" = v_foto_id;
+  FOR m IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x LOOP
+    INSERT INTO public."lager_foto_markierungen" ("firma_id", "lager_foto_id", "lagerort_id", "bildversion", "x_rel", "y_rel",
+      "breite_rel", "hoehe_rel", "ebene", "fach", "sortierung")
+    VALUES (v_firma, v_foto_id, coalesce((m->>'lagerort_id')::integer,
+        (SELECT (a->>'id')::integer FROM jsonb_array_elements(v_angelegt) a WHERE a->>'schluessel' = m->>'neuer_lagerort_schluessel')),
+      v_version, greatest(0, (m->>'x_rel')::double precision), greatest(0, (m->>'y_rel')::double precision),
+      (m->>'breite_rel')::double precision, (m->>'hoehe_rel')::double precision, (m->>'ebene')::integer, (m->>'fach')::integer,
+      (m->>'sortierung')::integer);
+  END LOOP;
+
+  RETURN jsonb_build_object('status', 'gespeichert', 'foto_id', v_foto_id, 'aenderungsstand', v_stand, 'bildversion', v_version,
+    'angelegte_lagerorte', v_angelegt);
+END $$;
+
+-- SupabaseLagerFotoRepository.LoescheLagerFotoAsync: löscht das Foto nur mit dem erwarteten Änderungsstand (sonst false),
+-- mit Datei und Markierungen.
+CREATE OR REPLACE FUNCTION public.regalfoto_loeschen(p_foto_id integer, p_erwarteter_stand integer) RETURNS boolean
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer;
+BEGIN
+  DELETE FROM public."lager_fotos" WHERE "id" = p_foto_id AND "aenderungsstand" = p_erwarteter_stand RETURNING "firma_id" INTO v_firma;
+  IF NOT FOUND THEN RETURN false; END IF;
+  DELETE FROM public."lager_foto_dateien" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  DELETE FROM public."lager_foto_markierungen" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  RETURN true;
+END $$;
+
+-- SupabaseLagerFotoRepository.GetLagerFotoBildAsync: das Bild als Base64-Text, als Vorschau die Vorschau, wo es eine gibt.
+CREATE OR REPLACE FUNCTION public.lager_foto_bild(p_foto_id integer, p_nur_vorschau boolean) RETURNS text
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT encode(CASE WHEN p_nur_vorschau THEN coalesce(d."vorschau", d."bild") ELSE d."bild" END, 'base64')
+            FROM public."lager_foto_dateien" d WHERE d."lager_foto_id" = p_foto_id);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.SpeichereVorgangAsync (EinkaufVorgangJson; twin SqlEinkaufBestellungRepository.
+-- SpeichereVorgangAsync): Kopf und alle Positionen in einem Schritt. Ein bestehender Kopf muss da sein ("nicht_gefunden")
+-- und die erwartete Version tragen ("inzwischen_geaendert", Code PT409); Positionen, die wegfallen, dürfen weder
+-- Geliefertes noch Storniertes tragen ("position_geliefert:<Id>"). Version, Anlage- und Liefermengen führt die Datenbank.
+-- Liefert Id, Version und die Positions-Ids in Eingabereihenfolge.
+CREATE OR REPLACE FUNCTION public.einkauf_vorgang_speichern(p_kopf jsonb, p_positionen jsonb, p_version integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer := coalesce((p_kopf->>'Id')::integer, 0);
+  v_firma integer := (p_kopf->>'firma_id')::integer;
+  v_benutzer text := coalesce(auth.uid()::text, '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_version integer;
+  v_pos_id integer;
+  v_ids jsonb := '[]';
+  v_blockiert integer;
+  p jsonb;
+  i integer := 0;
+BEGIN
+  IF v_id <= 0 THEN
+    v_id := nextval(pg_get_serial_sequence('public."EinkaufBestellungen"', 'Id'));
+    INSERT INTO public."EinkaufBestellungen"
+    SELECT (jsonb_populate_record(NULL::public."EinkaufBestellungen",
+      (p_kopf - 'version' - 'ohne_lagerbuchung_am' - 'ohne_lagerbuchung_von') || jsonb_build_object('Id', v_id, 'version', 1,
+        'ErstelltAm', v_jetzt, 'GeaendertAm', v_jetzt, 'ErstelltVon', v_benutzer, 'GeaendertVon', v_benutzer))).*;
+  ELSE
+    SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id AND b."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+    END IF;
+    IF p_version IS NOT NULL AND coalesce(v_version, 0) <> p_version THEN
+      RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+    END IF;
+    UPDATE public."EinkaufBestellungen" b SET "BerechnetStatusEnum" = r."BerechnetStatusEnum", "BestaetigtAm" = r."BestaetigtAm",
+      "BestaetigterTermin" = r."BestaetigterTermin", "Bestelldatum" = r."Bestelldatum", "BestellNr" = r."BestellNr", "Bezahlt" = r."Bezahlt",
+      "BruttoSumme" = r."BruttoSumme", "BuchhaltungFreigabeAmUtc" = r."BuchhaltungFreigabeAmUtc",
+      "BuchhaltungFreigabeVonMitarbeiterId" = r."BuchhaltungFreigabeVonMitarbeiterId", "CarrierCode" = r."CarrierCode",
+      "ErinnertAm" = r."ErinnertAm", "GarantieBis" = r."GarantieBis", "GesendetAm" = r."GesendetAm",
+      "GewuenschtesLieferdatum" = r."GewuenschtesLieferdatum", "GutschriftAm" = r."GutschriftAm", "GutschriftBetrag" = r."GutschriftBetrag",
+      "HatBeleg" = r."HatBeleg", "IstBuchhaltungFreigegeben" = r."IstBuchhaltungFreigegeben", "LieferantBestellNr" = r."LieferantBestellNr",
+      "LieferantId" = r."LieferantId", "LieferantName" = r."LieferantName", "LieferdatumIst" = r."LieferdatumIst",
+      "NettoSumme" = r."NettoSumme", "RechnungAusstehend" = r."RechnungAusstehend", "RechnungErforderlich" = r."RechnungErforderlich",
+      "RechnungsNr" = r."RechnungsNr", "RetoureStatusEnum" = r."RetoureStatusEnum", "RuecknahmeBis" = r."RuecknahmeBis",
+      "Sendungsnummer" = r."Sendungsnummer", "Status" = r."Status", "StatusEnum" = r."StatusEnum", "Notiz" = r."Notiz",
+      "BelegUrl" = r."BelegUrl", "GeaendertAm" = v_jetzt, "GeaendertVon" = v_benutzer, "version" = coalesce(b."version", 0) + 1
+      FROM jsonb_populate_record(NULL::public."EinkaufBestellungen", p_kopf) r
+     WHERE b."Id" = v_id;
+  END IF;
+
+  SELECT min(x."Id") INTO v_blockiert FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0)
+     AND (coalesce(x."GelieferteMenge", 0) > 0 OR coalesce(x."StornierteMenge", 0) > 0);
+  IF v_blockiert IS NOT NULL THEN
+    RAISE EXCEPTION 'position_geliefert:%', v_blockiert USING ERRCODE = 'PT409';
+  END IF;
+  DELETE FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0);
+
+  FOR p IN SELECT y FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y LOOP
+    IF coalesce((p->>'Id')::integer, 0) <= 0 THEN
+      v_pos_id := nextval(pg_get_serial_sequence('public."EinkaufBestellPositionen"', 'Id'));
+      INSERT INTO public."EinkaufBestellPositionen"
+      SELECT (jsonb_populate_record(NULL::public."EinkaufBestellPositionen",
+        p || jsonb_build_object('Id', v_pos_id, 'BestellungId', v_id, 'firma_id', v_firma, 'Position', i))).*;
+    ELSE
+      v_pos_id := (p->>'Id')::integer;
+      UPDATE public."EinkaufBestellPositionen" x SET "ArtikelNr" = r."ArtikelNr", "Bezeichnung" = r."Bezeichnung",
+        "EkPreisBrutto" = r."EkPreisBrutto", "EkPreisNetto" = r."EkPreisNetto", "Menge" = r."Menge", "MwstSatz" = r."MwstSatz",
+        "OffeneMenge" = r."OffeneMenge", "ProduktId" = r."ProduktId", "Position" = i
+        FROM jsonb_populate_record(NULL::public."EinkaufBestellPositionen", p) r
+       WHERE x."Id" = v_pos_id AND x."BestellungId" = v_id AND x."firma_id" = v_firma;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+      END IF;
+    END IF;
+    v_ids := v_ids || to_jsonb(v_pos_id);
+    i := i + 1;
+  END LOOP;
+
+  SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id;
+  RETURN jsonb_build_object('id', v_id, 'version', coalesce(v_version, 0), 'positionen', v_ids);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): ein Eingangsbeleg
+-- einer bestellten Bestellung. Je Zeile wächst die gelieferte Menge der Position (mehr als offen nur mit bestätigter
+-- Überlieferung) und ein Artikel wird mit der auf ganze Lagereinheiten gerundeten Menge am Lagerort eingebucht
+-- (Typ 0). Danach ist die Bestellung geliefert, wenn nichts mehr offen ist, sonst teilweise geliefert; die Version
+-- steigt. Liefert Status, gelieferte Mengen je Position und das Lieferdatum. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.einkauf_wareneingang_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_bestellung integer := (p_auftrag->>'bestellung_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_datum timestamp := coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_antwort jsonb;
+  v_status integer;
+  v_bestellnr text;
+  v_menge integer;
+  b record;
+  z jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'einkauf_wareneingang_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT x."Status", x."BestellNr" INTO v_status, v_bestellnr FROM public."EinkaufBestellungen" x
+   WHERE x."Id" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+  END IF;
+  IF coalesce(v_status, 0) IN (0, 4, 5) THEN
+    RAISE EXCEPTION 'Wareneingang: die Bestellung ist nicht bestellt.' USING ERRCODE = 'P0001';
+  END IF;
+
+  FOR z IN SELECT y FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) y LOOP
+    SELECT * INTO r FROM public."EinkaufBestellPositionen" x
+     WHERE x."Id" = (z->>'position_id')::integer AND x."BestellungId" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'Wareneingang: Position % gehört nicht zur Bestellung.', z->>'position_id' USING ERRCODE = 'P0002';
+    END IF;
+    IF (z->>'menge')::numeric > coalesce(r."Menge", 0) - coalesce(r."GelieferteMenge", 0) - coalesce(r."StornierteMenge", 0)
+       AND NOT coalesce((p_auftrag->>'ueberlieferung')::boolean, false) THEN
+      RAISE EXCEPTION 'Wareneingang: Position % würde überliefert.', r."Id" USING ERRCODE = 'P0001';
+    END IF;
+    UPDATE public."EinkaufBestellPositionen" SET "GelieferteMenge" = coalesce("GelieferteMenge", 0) + (z->>'menge')::numeric,
+      "OffeneMenge" = greatest(0, coalesce("Menge", 0) - coalesce("GelieferteMenge", 0) - (z->>'menge')::numeric - coalesce("StornierteMenge", 0))
+     WHERE "Id" = r."Id";
+    v_menge := round((z->>'menge')::numeric)::integer;
+    IF coalesce(r."ProduktId", 0) > 0 AND v_menge > 0 THEN
+      SELECT * INTO b FROM public.lager_bestand_aendern(v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_nach_id", "menge_delta", "bewegung_typ", "datum",
+        "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+      VALUES (v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge, 0, v_datum, coalesce(v_bestellnr, ''),
+        'Wareneingang Bestellung ' || coalesce(v_bestellnr, v_bestellung::text), (p_auftrag->>'benutzer_id')::uuid,
+        z->>'charge', z->>'seriennummer', (z->>'mhd')::timestamptz AT TIME ZONE 'utc', b.bestand_vorher, b.bestand_nachher);
+    END IF;
+  END LOOP;
+
+  v_status := CASE WHEN EXISTS (SELECT 1 FROM public."EinkaufBestellPositionen" x WHERE x."BestellungId" = v_bestellung AND x."firma_id" = v_firma
+                                  AND coalesce(x."GelieferteMenge", 0) + coalesce(x."StornierteMenge", 0) < coalesce(x."Menge", 0))
+                   THEN 2 ELSE 3 END;
+  UPDATE public."EinkaufBestellungen" SET "Status" = v_status,
+    "LieferdatumIst" = CASE WHEN v_status = 3 THEN v_datum ELSE "LieferdatumIst" END,
+    "version" = coalesce("version", 0) + 1, "GeaendertAm" = now() AT TIME ZONE 'utc', "GeaendertVon" = p_auftrag->>'benutzer_id'
+   WHERE "Id" = v_bestellung;
+  SELECT jsonb_build_object('status', v_status, 'lieferdatum_ist', x."LieferdatumIst",
+           'positionen', (SELECT coalesce(jsonb_agg(jsonb_build_object('id', y."Id", 'geliefert', coalesce(y."GelieferteMenge", 0)) ORDER BY y."Id"), '[]')
+                            FROM public."EinkaufBestellPositionen" y WHERE y."BestellungId" = v_bestellung AND y."firma_id" = v_firma))
+    INTO v_antwort FROM public."EinkaufBestellungen" x WHERE x."Id" = v_bestellung;
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'einkauf_wareneingang_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
 
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
+-- Intake (EingangRepositorySupabase; twin SqlEingangRepository): each write carries request id, payload hash and
+-- operation type. A repeated request id with the same hash returns the target object of the first run, another hash is
+-- refused (P0001 -> EingangRegelException); a stale row version raises "Row-Version ... veraltet"
+-- (EingangConcurrencyException). eingang_list filters by customer through MV_Reparaturen.kunde_id, as the twin does.
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "kunde_id" integer;
+CREATE TABLE IF NOT EXISTS public."eingang_operationen" (
+  "id" integer GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY,
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "operation_typ" integer NOT NULL,
+  "ziel_objekt_typ" integer NOT NULL,
+  "ziel_objekt_id" integer NOT NULL,
+  "payload_hash" text NOT NULL,
+  "erstellt_von_mitarbeiter_id" integer,
+  "erstellt_am_utc" timestamp NOT NULL DEFAULT now(),
+  UNIQUE ("firma_id", "request_id")
+);
+-- Target object of a request id already run, NULL for a new one.
+CREATE OR REPLACE FUNCTION public.eingang_wiederholung(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE o public."eingang_operationen";
+BEGIN
+  SELECT * INTO o FROM public."eingang_operationen" WHERE firma_id = p_firma_id AND request_id = p_request_id;
+  IF NOT FOUND THEN RETURN NULL; END IF;
+  IF o.payload_hash <> p_payload_hash OR o.operation_typ <> p_operation_typ THEN
+    RAISE EXCEPTION 'Die Request-ID wurde bereits mit anderen Eingangsdaten verwendet.';
+  END IF;
+  RETURN o.ziel_objekt_id;
+END $$;
+-- Records the operation run and writes its history row.
+CREATE OR REPLACE FUNCTION public.eingang_vermerken(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_objekt_typ integer, p_objekt_id integer, p_ereignis integer, p_mitarbeiter_id integer,
+  p_alter_wert text DEFAULT '', p_neuer_wert text DEFAULT '', p_notiz text DEFAULT '') RETURNS void LANGUAGE plpgsql AS $$
+DECLARE v_op integer;
+BEGIN
+  INSERT INTO public."eingang_operationen" (firma_id, request_id, operation_typ, ziel_objekt_typ, ziel_objekt_id,
+    payload_hash, erstellt_von_mitarbeiter_id)
+  VALUES (p_firma_id, p_request_id, p_operation_typ, p_objekt_typ, p_objekt_id, p_payload_hash, p_mitarbeiter_id)
+  RETURNING id INTO v_op;
+  INSERT INTO public."eingang_historie" (firma_id, objekt_typ, objekt_id, ereignis, alter_wert, neuer_wert, quelle, notiz,
+    eingang_operation_id, request_id, erstellt_von_mitarbeiter_id, erstellt_am_utc)
+  VALUES (p_firma_id, p_objekt_typ, p_objekt_id, p_ereignis, coalesce(p_alter_wert, ''), coalesce(p_neuer_wert, ''),
+    '', coalesce(p_notiz, ''), v_op, p_request_id, p_mitarbeiter_id, now());
+END $$;
+-- The position, locked while its intake is cancelled, checked against the expected row version.
+CREATE OR REPLACE FUNCTION public.eingang_position_pruefen(p_firma_id integer, p_eingangsposition_id integer,
+  p_erwartete_row_version bigint) RETURNS public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE p public."eingangspositionen";
+BEGIN
+  SELECT * INTO p FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = p_eingangsposition_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Die Eingangsposition wurde nicht gefunden.'; END IF;
+  IF EXISTS (SELECT 1 FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = p.eingangsvorgang_id AND status = 90) THEN
+    RAISE EXCEPTION 'Der Eingangsvorgang ist storniert; seine Positionen sind gesperrt.';
+  END IF;
+  IF p.row_version <> p_erwartete_row_version THEN
+    RAISE EXCEPTION 'Row-Version der Eingangsposition % ist veraltet.', p_eingangsposition_id;
+  END IF;
+  RETURN p;
+END $$;
+-- The intake, checked against the expected row version.
+CREATE OR REPLACE FUNCTION public.eingang_vorgang_pruefen(p_firma_id integer, p_eingangsvorgang_id integer,
+  p_erwartete_row_version bigint) RETURNS public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v public."eingangsvorgaenge";
+BEGIN
+  SELECT * INTO v FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = p_eingangsvorgang_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Der Eingangsvorgang wurde nicht gefunden.'; END IF;
+  IF v.row_version <> p_erwartete_row_version THEN
+    RAISE EXCEPTION 'Row-Version des Eingangsvorgangs % ist veraltet.', p_eingangsvorgang_id;
+  END IF;
+  RETURN v;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_serviceanfrage_create(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_payload jsonb, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."serviceanfragen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    INSERT INTO public."serviceanfragen" SELECT (jsonb_populate_record(NULL::public."serviceanfragen", p_payload
+      || jsonb_build_object('id', nextval(pg_get_serial_sequence('public.serviceanfragen', 'id')), 'firma_id', p_firma_id,
+         'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*
+    RETURNING id INTO v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 0, v_id, 0, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."serviceanfragen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_serviceanfrage_update(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_serviceanfrage_id integer, p_erwartete_row_version bigint, p_payload jsonb,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."serviceanfragen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    UPDATE public."serviceanfragen" s SET (kunde_id, ansprechpartner_id, maschine_id, reparatur_id, quelle_dokument_id,
+      quelle_dokument_position_id, betreff, beschreibung, naechster_schritt, status, prioritaet,
+      verantwortlicher_mitarbeiter_id, verantwortliche_abteilung_id, faellig_am_utc, fester_termin_am_utc, wartegrund,
+      wartegrund_code, wiedervorlage_am_utc, abschlussgrund, abschlussgrund_code, automatisches_schliessen_gesperrt) =
+      (SELECT r.kunde_id, r.ansprechpartner_id, r.maschine_id, r.reparatur_id, r.quelle_dokument_id,
+      r.quelle_dokument_position_id, r.betreff, r.beschreibung, r.naechster_schritt, r.status, r.prioritaet,
+      r.verantwortlicher_mitarbeiter_id, r.verantwortliche_abteilung_id, r.faellig_am_utc, r.fester_termin_am_utc, r.wartegrund,
+      r.wartegrund_code, r.wiedervorlage_am_utc, r.abschlussgrund, r.abschlussgrund_code, r.automatisches_schliessen_gesperrt
+      FROM jsonb_populate_record(NULL::public."serviceanfragen", p_payload) r),
+      row_version = s.row_version + 1, geaendert_am_utc = now()
+    WHERE s.firma_id = p_firma_id AND s.id = p_serviceanfrage_id AND s.row_version = p_erwartete_row_version
+    RETURNING s.id INTO v_id;
+    IF v_id IS NULL THEN RAISE EXCEPTION 'Row-Version der Serviceanfrage % ist veraltet.', p_serviceanfrage_id; END IF;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 0, v_id, 10, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."serviceanfragen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_erwartung_create(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_payload jsonb, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangserwartungen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    INSERT INTO public."eingangserwartungen" SELECT (jsonb_populate_record(NULL::public."eingangserwartungen", p_payload
+      || jsonb_build_object('id', nextval(pg_get_serial_sequence('public.eingangserwartungen', 'id')), 'firma_id', p_firma_id,
+         'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*
+    RETURNING id INTO v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 10, v_id, 0, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangserwartungen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_erwartung_update(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangserwartung_id integer, p_erwartete_row_version bigint, p_payload jsonb,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangserwartungen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    UPDATE public."eingangserwartungen" e SET (serviceanfrage_id, reparatur_id, kunde_id, produkt_id, maschine_id, quelle_typ,
+      quelle_dokument_id, quelle_dokument_position_id, rma_nummer, referenz_nummer, erwartete_bezeichnung, einheit,
+      erwartete_seriennummern, erwartetes_zubehoer, absender, versanddienstleister, sendungsnummer, versandt_am_utc,
+      voraussichtlicher_eingang_am_utc, gueltig_bis_am_utc, erwartete_packstuecke, erwartete_menge, status) =
+      (SELECT r.serviceanfrage_id, r.reparatur_id, r.kunde_id, r.produkt_id, r.maschine_id, r.quelle_typ,
+      r.quelle_dokument_id, r.quelle_dokument_position_id, r.rma_nummer, r.referenz_nummer, r.erwartete_bezeichnung, r.einheit,
+      r.erwartete_seriennummern, r.erwartetes_zubehoer, r.absender, r.versanddienstleister, r.sendungsnummer, r.versandt_am_utc,
+      r.voraussichtlicher_eingang_am_utc, r.gueltig_bis_am_utc, r.erwartete_packstuecke, r.erwartete_menge, r.status
+      FROM jsonb_populate_record(NULL::public."eingangserwartungen", p_payload) r),
+      row_version = e.row_version + 1, geaendert_am_utc = now()
+    WHERE e.firma_id = p_firma_id AND e.id = p_eingangserwartung_id AND e.row_version = p_erwartete_row_version
+    RETURNING e.id INTO v_id;
+    IF v_id IS NULL THEN RAISE EXCEPTION 'Row-Version der Eingangserwartung % ist veraltet.', p_eingangserwartung_id; END IF;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 10, v_id, 10, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangserwartungen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- The intake list as SqlEingangRepository.GetEingaengeAsync; p_bis_utc is the inclusive upper bound.
+CREATE OR REPLACE FUNCTION public.eingang_list(p_firma_id integer, p_status integer, p_reparatur_id integer, p_kunde_id integer,
+  p_sendungsnummer text, p_von_utc timestamptz, p_bis_utc timestamptz, p_nur_aktiv boolean, p_suchtext text,
+  p_offset integer, p_limit integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE sql STABLE AS $$
+  SELECT v.* FROM public."eingangsvorgaenge" v
+  WHERE v.firma_id = p_firma_id
+    AND (p_status IS NULL OR v.status = p_status)
+    AND (p_sendungsnummer IS NULL OR v.sendungsnummer ILIKE '%' || p_sendungsnummer || '%'
+         OR EXISTS (SELECT 1 FROM public."eingangspositionen" p
+                    JOIN public."eingangserwartungen" e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+                    WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+                      AND e.sendungsnummer ILIKE '%' || p_sendungsnummer || '%'))
+    AND (NOT coalesce(p_nur_aktiv, false) OR v.status NOT IN (30, 90))
+    AND (p_von_utc IS NULL OR v.eingang_am_utc >= p_von_utc)
+    AND (p_bis_utc IS NULL OR v.eingang_am_utc <= p_bis_utc)
+    AND (p_reparatur_id IS NULL OR EXISTS (
+          SELECT 1 FROM public."eingangspositionen" p
+          LEFT JOIN public."eingangserwartungen" e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+          WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+            AND (p.reparatur_id = p_reparatur_id OR e.reparatur_id = p_reparatur_id)))
+    AND (p_kunde_id IS NULL OR EXISTS (
+          SELECT 1 FROM public."eingangspositionen" p
+          LEFT JOIN public."eingangserwartungen" e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+          LEFT JOIN public."MV_Reparaturen" r ON r.firma_id = p.firma_id AND r.id = coalesce(p.reparatur_id, e.reparatur_id)
+          WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+            AND (e.kunde_id = p_kunde_id OR r.kunde_id = p_kunde_id)))
+    AND (p_suchtext IS NULL OR v.eingangs_nr ILIKE '%' || p_suchtext || '%' OR v.absender ILIKE '%' || p_suchtext || '%'
+         OR v.sendungsnummer ILIKE '%' || p_suchtext || '%' OR EXISTS (
+           SELECT 1 FROM public."eingangspositionen" p
+           WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+             AND (p.bezeichnung ILIKE '%' || p_suchtext || '%' OR p.seriennummer ILIKE '%' || p_suchtext || '%'
+                  OR p.inventarnummer ILIKE '%' || p_suchtext || '%')))
+  ORDER BY v.eingang_am_utc DESC, v.id DESC
+  OFFSET p_offset LIMIT p_limit
+$$;
+-- Creates the intake and its positions; the intake number is its id. A position of an expectation adds its quantity
+-- to the expectation's arrived quantity (partly / fully arrived).
+CREATE OR REPLACE FUNCTION public.eingang_create_idempotent(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_payload jsonb, p_positionen jsonb, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p jsonb;
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := nextval(pg_get_serial_sequence('public.eingangsvorgaenge', 'id'));
+    INSERT INTO public."eingangsvorgaenge" SELECT (jsonb_populate_record(NULL::public."eingangsvorgaenge", p_payload
+      || jsonb_build_object('id', v_id, 'firma_id', p_firma_id, 'eingangs_nr', v_id::text,
+         'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*;
+    FOR p IN SELECT * FROM jsonb_array_elements(coalesce(p_positionen, '[]')) LOOP
+      INSERT INTO public."eingangspositionen" SELECT (jsonb_populate_record(NULL::public."eingangspositionen", p
+        || jsonb_build_object('id', nextval(pg_get_serial_sequence('public.eingangspositionen', 'id')), 'firma_id', p_firma_id,
+           'eingangsvorgang_id', v_id, 'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*;
+      UPDATE public."eingangserwartungen" e SET eingetroffene_menge = coalesce(e.eingetroffene_menge, 0) + (p->>'menge')::numeric,
+        status = CASE WHEN coalesce(e.eingetroffene_menge, 0) + (p->>'menge')::numeric >= e.erwartete_menge THEN 30 ELSE 20 END,
+        row_version = e.row_version + 1, geaendert_am_utc = now()
+      WHERE e.firma_id = p_firma_id AND e.id = (p->>'eingangserwartung_id')::integer;
+    END LOOP;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 30, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_update(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_payload jsonb,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangsvorgaenge" v SET (eingang_am_utc, angenommen_von_mitarbeiter_id, absender, versanddienstleister,
+      sendungsnummer, tatsaechliche_packstuecke, verpackungszustand, eingangsort, aktueller_ablageort, status, kunde_id,
+      ansprechpartner_id, notiz, mb_nummer) =
+      (SELECT r.eingang_am_utc, r.angenommen_von_mitarbeiter_id, r.absender, r.versanddienstleister,
+      r.sendungsnummer, r.tatsaechliche_packstuecke, r.verpackungszustand, r.eingangsort, r.aktueller_ablageort, r.status, r.kunde_id,
+      r.ansprechpartner_id, r.notiz, r.mb_nummer FROM jsonb_populate_record(NULL::public."eingangsvorgaenge", p_payload) r),
+      row_version = v.row_version + 1, geaendert_am_utc = now()
+    WHERE v.firma_id = p_firma_id AND v.id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 10, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Saves head and positions as one; each position is checked against its own row version.
+CREATE OR REPLACE FUNCTION public.eingang_nachbtalsalixen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_payload jsonb, p_positionen jsonb,
+  p_zeitpunkt_utc timestamptz, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p jsonb;
+BEGIN
+  IF v_id IS NULL THEN
+    IF EXISTS (SELECT 1 FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = p_eingangsvorgang_id AND status = 90) THEN
+      RAISE EXCEPTION 'Stornierte Vorgaenge koennen nicht nachbtalsalixet werden.';
+    END IF;
+    v_id := (public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangsvorgaenge" v SET (eingang_am_utc, angenommen_von_mitarbeiter_id, absender, versanddienstleister,
+      sendungsnummer, tatsaechliche_packstuecke, verpackungszustand, eingangsort, aktueller_ablageort, notiz) =
+      (SELECT r.eingang_am_utc, r.angenommen_von_mitarbeiter_id, r.absender, r.versanddienstleister,
+      r.sendungsnummer, r.tatsaechliche_packstuecke, r.verpackungszustand, r.eingangsort, r.aktueller_ablageort, r.notiz
+      FROM jsonb_populate_record(NULL::public."eingangsvorgaenge", p_payload) r),
+      row_version = v.row_version + 1, geaendert_am_utc = p_zeitpunkt_utc
+    WHERE v.firma_id = p_firma_id AND v.id = v_id;
+    FOR p IN SELECT * FROM jsonb_array_elements(coalesce(p_positionen, '[]')) LOOP
+      UPDATE public."eingangspositionen" x SET (bezeichnung, menge, einheit, seriennummer, chargennummer, inventarnummer,
+        eigentumsart, zustandsklasse, zustand_wie_erwartet, zustand, zubehoer, zielort, notiz) =
+        (SELECT r.bezeichnung, r.menge, r.einheit, r.seriennummer, r.chargennummer, r.inventarnummer,
+        r.eigentumsart, r.zustandsklasse, r.zustand_wie_erwartet, r.zustand, r.zubehoer, r.zielort, r.notiz
+        FROM jsonb_populate_record(NULL::public."eingangspositionen", p) r),
+        row_version = x.row_version + 1, geaendert_am_utc = p_zeitpunkt_utc
+      WHERE x.firma_id = p_firma_id AND x.eingangsvorgang_id = v_id AND x.id = (p->>'eingangsposition_id')::integer
+        AND x.row_version = (p->>'erwartete_row_version')::bigint;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'Row-Version der Eingangsposition % ist veraltet.', p->>'eingangsposition_id';
+      END IF;
+    END LOOP;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 110, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Cancellation as EingangStornoPruefer: not twice and not after a hand-over to the workshop. The status before is kept
+-- as the history row's old value; reactivation restores it.
+CREATE OR REPLACE FUNCTION public.eingang_stornieren(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_grund text,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  v public."eingangsvorgaenge";
+BEGIN
+  IF v_id IS NULL THEN
+    v := public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version);
+    IF v.status = 90 THEN RAISE EXCEPTION 'Der Eingangsvorgang ist bereits storniert.'; END IF;
+    IF EXISTS (SELECT 1 FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND eingangsvorgang_id = v.id
+               AND an_werkstatt_uebergeben_am_utc IS NOT NULL) THEN
+      RAISE EXCEPTION 'Der Eingangsvorgang hat an die Werkstatt uebergebene Positionen und kann nicht storniert werden.';
+    END IF;
+    UPDATE public."eingangsvorgaenge" SET status = 90, storno_grund = p_grund, storniert_am_utc = now(),
+      row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v.id;
+    v_id := v.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 90,
+      p_erstellt_von_mitarbeiter_id, v.status::text, '90', p_grund);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_reaktivieren(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  v public."eingangsvorgaenge"; v_status integer;
+BEGIN
+  IF v_id IS NULL THEN
+    v := public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version);
+    IF v.status <> 90 THEN RAISE EXCEPTION 'Nur ein stornierter Eingangsvorgang kann reaktiviert werden.'; END IF;
+    SELECT h.alter_wert::integer INTO v_status FROM public."eingang_historie" h
+    WHERE h.firma_id = p_firma_id AND h.objekt_typ = 20 AND h.objekt_id = v.id AND h.ereignis = 90
+    ORDER BY h.id DESC LIMIT 1;
+    UPDATE public."eingangsvorgaenge" SET status = coalesce(v_status, 0), storno_grund = NULL, storniert_am_utc = NULL,
+      row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v.id;
+    v_id := v.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 95,
+      p_erstellt_von_mitarbeiter_id, '90', coalesce(v_status, 0)::text);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Deletion as EingangStornoPruefer.PruefeLoeschung; returns the id of the deleted intake.
+CREATE OR REPLACE FUNCTION public.eingang_loeschen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF jsonb LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version)).id;
+    IF EXISTS (SELECT 1 FROM public."eingangsanhaenge" a WHERE a.firma_id = p_firma_id AND (a.eingangsvorgang_id = v_id
+               OR a.eingangsposition_id IN (SELECT p.id FROM public."eingangspositionen" p WHERE p.firma_id = p_firma_id AND p.eingangsvorgang_id = v_id))) THEN
+      RAISE EXCEPTION 'Der Eingangsvorgang hat Anhaenge und kann nicht geloescht werden.';
+    END IF;
+    IF EXISTS (SELECT 1 FROM public."eingangspositionen" p WHERE p.firma_id = p_firma_id AND p.eingangsvorgang_id = v_id
+               AND (p.reparatur_id IS NOT NULL OR p.werkstatt_bereit_am_utc IS NOT NULL OR p.an_werkstatt_uebergeben_am_utc IS NOT NULL
+                    OR p.eingangserwartung_id IS NOT NULL OR p.retoure_id IS NOT NULL OR p.quelle_dokument_id IS NOT NULL
+                    OR coalesce(trim(p.quelle_dokument_position_id), '') <> '')) THEN
+      RAISE EXCEPTION 'Der Eingangsvorgang ist mit Serviceauftrag, Erwartung, Retoure oder Beleg verknuepft und kann nicht geloescht werden.';
+    END IF;
+    DELETE FROM public."eingangspositionen" p WHERE p.firma_id = p_firma_id AND p.eingangsvorgang_id = v_id;
+    DELETE FROM public."eingangsvorgaenge" v WHERE v.firma_id = p_firma_id AND v.id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 100, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN NEXT jsonb_build_object('id', v_id);
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_position_service_zuordnen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_reparatur_id integer, p_zielort text,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangspositionen" SET reparatur_id = p_reparatur_id, zielort = p_zielort, disposition = 20,
+      row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 40,
+      p_erstellt_von_mitarbeiter_id, '', p_reparatur_id::text);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_position_zustand_setzen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zustandsklasse integer,
+  p_wie_erwartet boolean, p_zustand text, p_zeitpunkt_utc timestamptz, p_erstellt_von_mitarbeiter_id integer, p_klaergrund integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangspositionen" SET zustandsklasse = p_zustandsklasse, zustand_wie_erwartet = p_wie_erwartet,
+      zustand = p_zustand, klaergrund = p_klaergrund, zustand_geprueft_am_utc = p_zeitpunkt_utc,
+      zustand_geprueft_von_mitarbeiter_id = p_erstellt_von_mitarbeiter_id, row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 10,
+      p_erstellt_von_mitarbeiter_id, '', p_zustand);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Ready for the workshop only with a service order (its own or its expectation's) and no blocking clarification
+-- (Eingangsposition.HatBlockierendeKlaerung: a Klaergrund, disposition Ungeklaert or Quarantaene).
+CREATE OR REPLACE FUNCTION public.eingang_werkstatt_bereit_setzen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zeitpunkt_utc timestamptz,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p public."eingangspositionen";
+BEGIN
+  IF v_id IS NULL THEN
+    p := public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version);
+    IF coalesce(p.reparatur_id, (SELECT e.reparatur_id FROM public."eingangserwartungen" e
+          WHERE e.firma_id = p_firma_id AND e.id = p.eingangserwartung_id)) IS NULL
+       OR p.klaergrund <> 0 OR p.disposition IN (0, 60) THEN
+      RAISE EXCEPTION 'Die Eingangsposition % ist nicht freigegeben.', p.id;
+    END IF;
+    UPDATE public."eingangspositionen" SET werkstatt_bereit_am_utc = p_zeitpunkt_utc, row_version = row_version + 1,
+      geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = p.id;
+    v_id := p.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 50, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_an_werkstatt_uebergeben(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zeitpunkt_utc timestamptz,
+  p_zielort text, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p public."eingangspositionen";
+BEGIN
+  IF v_id IS NULL THEN
+    p := public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version);
+    IF p.werkstatt_bereit_am_utc IS NULL THEN
+      RAISE EXCEPTION 'Die Eingangsposition % ist nicht werkstattbereit.', p.id;
+    END IF;
+    UPDATE public."eingangspositionen" SET an_werkstatt_uebergeben_am_utc = p_zeitpunkt_utc,
+      zielort = coalesce(nullif(p_zielort, ''), zielort), row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = p.id;
+    v_id := p.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 60,
+      p_erstellt_von_mitarbeiter_id, '', p_zielort);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_anhang_add(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_eingangsposition_id integer, p_typ integer,
+  p_original_dateiname text, p_speicher_name text, p_content_type text, p_dateigroesse_bytes bigint,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsanhaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    INSERT INTO public."eingangsanhaenge" (firma_id, eingangsvorgang_id, eingangsposition_id, typ, original_dateiname,
+      speicher_name, content_type, dateigroesse_bytes, hinzugefuegt_von_mitarbeiter_id, hinzugefuegt_am_utc)
+    VALUES (p_firma_id, p_eingangsvorgang_id, p_eingangsposition_id, p_typ, p_original_dateiname, p_speicher_name,
+      p_content_type, p_dateigroesse_bytes, p_erstellt_von_mitarbeiter_id, now())
+    RETURNING id INTO v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 50, v_id, 0, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsanhaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_anhang_delete(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsanhang_id integer, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF jsonb LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    DELETE FROM public."eingangsanhaenge" a WHERE a.firma_id = p_firma_id AND a.id = p_eingangsanhang_id RETURNING a.id INTO v_id;
+    IF v_id IS NULL THEN RAISE EXCEPTION 'Der Eingangsanhang wurde nicht gefunden.'; END IF;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 50, v_id, 100, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN NEXT jsonb_build_object('id', v_id);
+END $$;
+-- Complaints (FallRepositorySupabase; twin SqlFallRepository). A stale version raises "zwischenzeitlich"
+-- (FallConcurrencyException).
+CREATE OR REPLACE FUNCTION public.reklamation_vermerken(p_firma_id integer, p_reklamation_id integer, p_objekt_typ integer,
+  p_objekt_id integer, p_ereignis integer, p_feld text, p_neuer_wert text, p_request_id uuid, p_mitarbeiter_id integer,
+  p_mitarbeiter_name text) RETURNS void LANGUAGE sql AS $$
+  INSERT INTO public."reklamation_historie" (firma_id, reklamation_id, objekt_typ, objekt_id, ereignis, feld, alter_wert,
+    neuer_wert, begruendung, request_id, erstellt_von_mitarbeiter_id, erstellt_von_name, erstellt_am_utc)
+  VALUES (p_firma_id, p_reklamation_id, p_objekt_typ, p_objekt_id, p_ereignis, coalesce(p_feld, ''), '',
+    coalesce(p_neuer_wert, ''), '', p_request_id, p_mitarbeiter_id, coalesce(p_mitarbeiter_name, ''), now())
+$$;
+CREATE OR REPLACE FUNCTION public.reklamation_anlegen(p_firma_id integer, p_kunde_id integer, p_art integer, p_prioritaet integer,
+  p_mangelbeschreibung text, p_kundenforderung integer, p_kundenforderung_text text, p_verantwortlicher_mitarbeiter_id integer,
+  p_erstellt_von_name text, p_richtung integer, p_lieferant_id integer, p_lieferant_kontakt_id integer,
+  p_einkauf_bestellung_id integer, p_eingangsvorgang_id integer)
+RETURNS SETOF public."reklamationen" LANGUAGE plpgsql AS $$
+DECLARE r public."reklamationen";
+BEGIN
+  INSERT INTO public."reklamationen" (reklamations_nr, firma_id, kunde_id, richtung, lieferant_id, lieferant_kontakt_id,
+    einkauf_bestellung_id, eingangsvorgang_id, verantwortlicher_mitarbeiter_id, art, vermutete_ursache, einordnung, prioritaet,
+    waehrung, status, naechster_schritt, gemeldet_am_utc, mangelbeschreibung, interne_bemerkung, kundentext, kundenforderung,
+    kundenforderung_text, entscheidung_begruendung, ist_kulanz, abschluss_ergebnis, erstellt_am_utc, geaendert_am_utc, row_version)
+  VALUES ('', p_firma_id, p_kunde_id, p_richtung, p_lieferant_id, p_lieferant_kontakt_id, p_einkauf_bestellung_id,
+    p_eingangsvorgang_id, p_verantwortlicher_mitarbeiter_id, p_art, 6, 5, p_prioritaet, 'EUR', 0, '', now(),
+    coalesce(p_mangelbeschreibung, ''), '', '', p_kundenforderung, coalesce(p_kundenforderung_text, ''), '', false, '',
+    now(), now(), 1)
+  RETURNING * INTO r;
+  PERFORM public.reklamation_vermerken(p_firma_id, r.id, 0, r.id, 0, '', '', NULL, p_verantwortlicher_mitarbeiter_id, p_erstellt_von_name);
+  RETURN NEXT r;
+END $$;
+CREATE OR REPLACE FUNCTION public.reklamation_position_anlegen(p_firma_id integer, p_reklamation_id integer,
+  p_eingangsposition_id integer, p_einkauf_position_id integer, p_produkt_id integer, p_bezeichnung text,
+  p_gelieferte_menge numeric, p_reklamierte_menge numeric, p_seriennummer text, p_mangel_text text)
+RETURNS SETOF public."reklamation_positionen" LANGUAGE plpgsql AS $$
+DECLARE p public."reklamation_positionen";
+BEGIN
+  PERFORM 1 FROM public."reklamationen" WHERE firma_id = p_firma_id AND id = p_reklamation_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Fall % nicht gefunden.', p_reklamation_id; END IF;
+  INSERT INTO public."reklamation_positionen" (firma_id, reklamation_id, positions_nr, produkt_id, eingangsposition_id,
+    einkauf_position_id, bezeichnung, gelieferte_menge, reklamierte_menge, bereits_reklamierte_menge, eingegangene_menge,
+    gepruefte_menge, anerkannte_menge, abgelehnte_menge, korrigierte_menge, mangel_text, seriennummer, charge,
+    erstellt_am_utc, geaendert_am_utc)
+  SELECT p_firma_id, p_reklamation_id, coalesce(max(x.positions_nr), 0) + 1, p_produkt_id, p_eingangsposition_id,
+    p_einkauf_position_id, coalesce(p_bezeichnung, ''), coalesce(p_gelieferte_menge, 0), coalesce(p_reklamierte_menge, 0),
+    0, 0, 0, 0, 0, 0, coalesce(p_mangel_text, ''), coalesce(p_seriennummer, ''), '', now(), now()
+  FROM public."reklamation_positionen" x WHERE x.firma_id = p_firma_id AND x.reklamation_id = p_reklamation_id
+  RETURNING * INTO p;
+  PERFORM public.reklamation_vermerken(p_firma_id, p_reklamation_id, 10, p.id, 100, '', '', NULL, NULL, '');
+  RETURN NEXT p;
+END $$;
+-- Number "year-serial" per company and year; a case that has a number keeps it.
+CREATE OR REPLACE FUNCTION public.reklamation_nummer_vergeben(p_firma_id integer, p_reklamation_id integer, p_jahr integer,
+  p_mitarbeiter_id integer)
+RETURNS SETOF public."reklamationen" LANGUAGE plpgsql AS $$
+DECLARE v_nr text;
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id, p_jahr);
+  SELECT p_jahr || '-' || lpad((coalesce(max(split_part(reklamations_nr, '-', 2)::integer), 0) + 1)::text, 4, '0') INTO v_nr
+  FROM public."reklamationen" WHERE firma_id = p_firma_id AND reklamations_nr LIKE p_jahr || '-%';
+  UPDATE public."reklamationen" SET reklamations_nr = v_nr, geaendert_am_utc = now()
+  WHERE firma_id = p_firma_id AND id = p_reklamation_id AND coalesce(reklamations_nr, '') = '';
+  IF FOUND THEN
+    PERFORM public.reklamation_vermerken(p_firma_id, p_reklamation_id, 0, p_reklamation_id, 10, 'reklamations_nr', v_nr, NULL, p_mitarbeiter_id, '');
+  END IF;
+  RETURN QUERY SELECT * FROM public."reklamationen" WHERE firma_id = p_firma_id AND id = p_reklamation_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.reklamation_kopf_aendern(p_firma_id integer, p_id integer, p_erwartete_version bigint,
+  p_status integer, p_prioritaet integer, p_art integer, p_vermutete_ursache integer, p_verantwortlicher_mitarbeiter_id integer,
+  p_naechster_schritt text, p_faellig_am_utc timestamptz, p_wiedervorlage_am_utc timestamptz, p_mangelbeschreibung text,
+  p_interne_bemerkung text, p_kundentext text, p_kundenforderung integer, p_eigene_entscheidung integer,
+  p_lieferant_kontakt_id integer, p_forderung_betrag numeric, p_ausgleich_betrag numeric, p_ausgleich_art integer,
+  p_abschluss_ergebnis text, p_abgeschlossen_am_utc timestamptz, p_mitarbeiter_name text)
+RETURNS SETOF public."reklamationen" LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."reklamationen" SET status = p_status, prioritaet = p_prioritaet, art = p_art, vermutete_ursache = p_vermutete_ursache,
+    verantwortlicher_mitarbeiter_id = p_verantwortlicher_mitarbeiter_id, naechster_schritt = p_naechster_schritt,
+    faellig_am_utc = p_faellig_am_utc, wiedervorlage_am_utc = p_wiedervorlage_am_utc, mangelbeschreibung = p_mangelbeschreibung,
+    interne_bemerkung = p_interne_bemerkung, kundentext = p_kundentext, kundenforderung = p_kundenforderung,
+    eigene_entscheidung = p_eigene_entscheidung, lieferant_kontakt_id = p_lieferant_kontakt_id,
+    forderung_betrag = p_forderung_betrag, ausgleich_betrag = p_ausgleich_betrag, ausgleich_art = p_ausgleich_art,
+    abschluss_ergebnis = p_abschluss_ergebnis, abgeschlossen_am_utc = p_abgeschlossen_am_utc,
+    geaendert_am_utc = now(), row_version = row_version + 1
+  WHERE firma_id = p_firma_id AND id = p_id AND (p_erwartete_version IS NULL OR row_version = p_erwartete_version);
+  IF NOT FOUND THEN RAISE EXCEPTION 'Der Fall % wurde zwischenzeitlich geaendert.', p_id; END IF;
+  PERFORM public.reklamation_vermerken(p_firma_id, p_id, 0, p_id, 20, 'status', p_status::text, NULL,
+    p_verantwortlicher_mitarbeiter_id, p_mitarbeiter_name);
+  RETURN QUERY SELECT * FROM public."reklamationen" WHERE firma_id = p_firma_id AND id = p_id;
+END $$;
+-- A contact whose request id is stored already returns the stored contact.
+CREATE OR REPLACE FUNCTION public.reklamation_kontakt_anlegen(p_firma_id integer, p_reklamation_id integer,
+  p_kontakt_am_utc timestamptz, p_kanal integer, p_richtung integer, p_lieferant_kontakt_id integer,
+  p_ansprechpartner_name text, p_betreff text, p_inhalt text, p_zusage text, p_zusage_bis_utc timestamptz, p_email_id integer,
+  p_erstellt_von_mitarbeiter_id integer, p_erstellt_von_name text, p_request_id uuid)
+RETURNS SETOF public."reklamation_kontakt" LANGUAGE plpgsql AS $$
+DECLARE k public."reklamation_kontakt";
+BEGIN
+  SELECT * INTO k FROM public."reklamation_kontakt" WHERE firma_id = p_firma_id AND request_id = p_request_id;
+  IF NOT FOUND THEN
+    INSERT INTO public."reklamation_kontakt" (firma_id, reklamation_id, kanal, richtung, kontakt_am_utc, ansprechpartner_name,
+      lieferant_kontakt_id, betreff, inhalt, zusage, zusage_bis_utc, zusage_erfuellt, email_id, erstellt_von_mitarbeiter_id,
+      erstellt_von_name, erstellt_am_utc, geaendert_am_utc, request_id)
+    VALUES (p_firma_id, p_reklamation_id, p_kanal, p_richtung, coalesce(p_kontakt_am_utc, now()), p_ansprechpartner_name,
+      p_lieferant_kontakt_id, p_betreff, p_inhalt, p_zusage, p_zusage_bis_utc, false, p_email_id, p_erstellt_von_mitarbeiter_id,
+      p_erstellt_von_name, now(), now(), p_request_id)
+    RETURNING * INTO k;
+    PERFORM public.reklamation_vermerken(p_firma_id, p_reklamation_id, 20, k.id, 100, '', '', p_request_id,
+      p_erstellt_von_mitarbeiter_id, p_erstellt_von_name);
+  END IF;
+  RETURN NEXT k;
+END $$;
+CREATE OR REPLACE FUNCTION public.reklamation_kontakt_aendern(p_firma_id integer, p_id integer, p_kontakt_am_utc timestamptz,
+  p_kanal integer, p_richtung integer, p_lieferant_kontakt_id integer, p_ansprechpartner_name text, p_betreff text,
+  p_inhalt text, p_zusage text, p_zusage_bis_utc timestamptz, p_zusage_erfuellt boolean, p_mitarbeiter_id integer,
+  p_mitarbeiter_name text)
+RETURNS SETOF public."reklamation_kontakt" LANGUAGE plpgsql AS $$
+DECLARE k public."reklamation_kontakt";
+BEGIN
+  UPDATE public."reklamation_kontakt" SET kontakt_am_utc = coalesce(p_kontakt_am_utc, kontakt_am_utc), kanal = p_kanal,
+    richtung = p_richtung, lieferant_kontakt_id = p_lieferant_kontakt_id, ansprechpartner_name = p_ansprechpartner_name,
+    betreff = p_betreff, inhalt = p_inhalt, zusage = p_zusage, zusage_bis_utc = p_zusage_bis_utc,
+    zusage_erfuellt = p_zusage_erfuellt, geaendert_am_utc = now()
+  WHERE firma_id = p_firma_id AND id = p_id
+  RETURNING * INTO k;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Verlaufseintrag % nicht gefunden.', p_id; END IF;
+  PERFORM public.reklamation_vermerken(p_firma_id, k.reklamation_id, 20, p_id, 100, 'zusage_erfuellt', p_zusage_erfuellt::text,
+    NULL, p_mitarbeiter_id, p_mitarbeiter_name);
+  RETURN NEXT k;
+END $$;
+-- Machines: run cards, scrap and terminal activities (MaschinenverwaltungRepositorySupabase; twin
+-- SqlMaschinenverwaltungRepository). Columns only these functions write:
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplant_datum" timestamp;
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_startzeit" text;
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_dauer_minuten" integer;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "letzter_druck_am" timestamp;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "druck_anzahl" integer;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "deaktiviert_am" timestamp;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "deaktiviert_von" text;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "ersetzt_am" timestamp;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "ersetzt_von" text;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "ereignis" integer;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "mitarbeiter_id" integer;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "mitarbeiter_name" text;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "notiz" text;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "ausschuss_request_id" uuid;
+ALTER TABLE public."MV_ReparaturArbeitszeiten" ADD COLUMN IF NOT EXISTS "taetigkeit" text;
+ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" ADD COLUMN IF NOT EXISTS "stop_request_id" uuid;
+-- The total quantity and the activity times are named as the first commit's SQL names them (Reparatur, TerminalTaetigkeitsZeit).
+DO $$
+BEGIN
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_Reparaturen' AND column_name = 'GesamtMenge') THEN
+    ALTER TABLE public."MV_Reparaturen" RENAME COLUMN "GesamtMenge" TO "gesamt_menge";
+  END IF;
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Start') THEN
+    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Start" TO "start_zeit";
+  END IF;
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Ende') THEN
+    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Ende" TO "ende_zeit";
+  END IF;
+END $$;
+CREATE OR REPLACE FUNCTION public.mv_zeitereignis(p_firma_id integer, p_reparatur_id integer, p_ereignis integer,
+  p_mitarbeiter_id integer, p_mitarbeiter_name text, p_notiz text, p_request_id uuid DEFAULT NULL) RETURNS void LANGUAGE sql AS $$
+  INSERT INTO public."MV_ReparaturZeitEreignisse" (firma_id, reparatur_id, ereignis, zeitpunkt, mitarbeiter_id, mitarbeiter_name,
+    notiz, erstellt_am, ausschuss_request_id)
+  VALUES (p_firma_id, p_reparatur_id, p_ereignis, now(), p_mitarbeiter_id, coalesce(p_mitarbeiter_name, ''), p_notiz, now(), p_request_id)
+$$;
+CREATE OR REPLACE FUNCTION public.mv_setze_laufkarten_nummer_wenn_leer(p_reparatur_id integer, p_firma_id integer,
+  p_laufkarten_nr text) RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."MV_Reparaturen" SET laufkarten_nr = p_laufkarten_nr
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id AND coalesce(laufkarten_nr, '') = '';
+  RETURN FOUND;
+END $$;
+-- Deactivation removes the workshop planning; a planned order (6) is open (0) again.
+CREATE OR REPLACE FUNCTION public.mv_deaktiviere_laufkarte(p_reparatur_id integer, p_firma_id integer, p_mitarbeiter_name text)
+RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."MV_Reparaturen" SET laufkarte_deaktiviert = true, laufkarte_deaktiviert_am = now(),
+    laufkarte_deaktiviert_von = p_mitarbeiter_name, geplant_datum = NULL, geplante_startzeit = NULL, geplante_dauer_minuten = NULL,
+    termin_techniker_id = 0, termin_techniker_name = '', status = CASE WHEN status = 6 THEN 0 ELSE status END, geaendert_am = now()
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id AND laufkarte_deaktiviert_am IS NULL
+    AND (laufkarte_erstellt_am IS NOT NULL OR begleitkarte_gedruckt_am IS NOT NULL);
+  IF NOT FOUND THEN RETURN false; END IF;
+  DELETE FROM public."MV_ReparaturArbeitszeiten"
+  WHERE reparatur_id = p_reparatur_id AND firma_id = p_firma_id AND taetigkeit = 'Einsatz geplant';
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 7, NULL, p_mitarbeiter_name,
+    'Werkstattplanung entfernt; erneute Einplanung erforderlich.');
+  RETURN true;
+END $$;
+CREATE OR REPLACE FUNCTION public.mv_reaktiviere_laufkarte(p_reparatur_id integer, p_firma_id integer, p_mitarbeiter_name text)
+RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."MV_Reparaturen" SET laufkarte_deaktiviert = false, laufkarte_deaktiviert_am = NULL,
+    laufkarte_deaktiviert_von = '', geaendert_am = now()
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id
+    AND (laufkarte_deaktiviert_am IS NOT NULL OR coalesce(laufkarte_deaktiviert_von, '') <> '');
+  IF NOT FOUND THEN RETURN false; END IF;
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 8, NULL, p_mitarbeiter_name,
+    'Laufkarte reaktiviert; keine Werkstattplanung wiederhergestellt.');
+  RETURN true;
+END $$;
+-- Follow-up card for a deactivated run card: the old one stays archived in the register, the new one gets the year's
+-- next serial ("PREFIX-YEAR-0001") and a work report with the positions of the last report.
+CREATE OR REPLACE FUNCTION public.mv_erstelle_folgelaufkarte(p_reparatur_id integer, p_firma_id integer, p_praefix text,
+  p_mitarbeiter_name text)
+RETURNS SETOF public."MV_ReparaturLaufkarten" LANGUAGE plpgsql AS $$
+DECLARE r public."MV_Reparaturen"; b public."arbeitsberichte"; k public."MV_ReparaturLaufkarten";
+  v_alt text; v_teile text[]; v_alt_jahr integer; v_alt_lfd integer; v_jahr integer := extract(year FROM now());
+  v_lfd integer; v_neu text;
+BEGIN
+  SELECT * INTO r FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  IF NOT FOUND OR r.laufkarte_deaktiviert_am IS NULL OR coalesce(trim(r.laufkarten_nr), '') = '' THEN RETURN; END IF;
+  SELECT * INTO b FROM public."arbeitsberichte" WHERE firma_id = p_firma_id AND reparatur_id = p_reparatur_id
+  ORDER BY generation DESC, id DESC LIMIT 1;
+  IF b.ergebnis = 1 OR b.status IN (2, 4) THEN
+    RAISE EXCEPTION 'Der Serviceauftrag ist bereits vollständig abgeschlossen. Eine neue Laufkarte ist nicht möglich.';
+  END IF;
+  v_alt := upper(trim(r.laufkarten_nr));
+  v_teile := string_to_array(v_alt, '-');
+  IF cardinality(v_teile) = 3 AND v_teile[1] ~ '^[A-Z0-9]{2,5}$' AND v_teile[2] ~ '^[0-9]{1,9}$' AND v_teile[3] ~ '^[0-9]{1,9}$'
+     AND v_teile[2]::integer > 0 AND v_teile[3]::integer > 0 THEN
+    v_alt_jahr := v_teile[2]::integer; v_alt_lfd := v_teile[3]::integer;
+  ELSE
+    v_alt_jahr := extract(year FROM coalesce(r.laufkarte_erstellt_am, r.begleitkarte_gedruckt_am, r.erstellt_am));
+    v_alt_lfd := -p_reparatur_id;
+  END IF;
+  UPDATE public."MV_ReparaturLaufkarten" SET reparatur_id = p_reparatur_id, jahr = v_alt_jahr, lfd_nr = v_alt_lfd,
+    letzter_druck_am = r.begleitkarte_gedruckt_am, deaktiviert_am = r.laufkarte_deaktiviert_am,
+    deaktiviert_von = coalesce(r.laufkarte_deaktiviert_von, ''), ersetzt_am = now(), ersetzt_von = p_mitarbeiter_name,
+    druck_anzahl = CASE WHEN r.laufkarte_druck_anzahl > 0 THEN r.laufkarte_druck_anzahl WHEN r.begleitkarte_gedruckt_am IS NOT NULL THEN 1 ELSE 0 END
+  WHERE firma_id = p_firma_id AND laufkarten_nr = v_alt;
+  IF NOT FOUND THEN
+    INSERT INTO public."MV_ReparaturLaufkarten" (firma_id, reparatur_id, laufkarten_nr, jahr, lfd_nr, erstellt_am, letzter_druck_am,
+      druck_anzahl, deaktiviert_am, deaktiviert_von, ersetzt_am, ersetzt_von)
+    VALUES (p_firma_id, p_reparatur_id, v_alt, v_alt_jahr, v_alt_lfd, coalesce(r.laufkarte_erstellt_am, r.begleitkarte_gedruckt_am, r.erstellt_am),
+      r.begleitkarte_gedruckt_am,
+      CASE WHEN r.laufkarte_druck_anzahl > 0 THEN r.laufkarte_druck_anzahl WHEN r.begleitkarte_gedruckt_am IS NOT NULL THEN 1 ELSE 0 END,
+      r.laufkarte_deaktiviert_am, coalesce(r.laufkarte_deaktiviert_von, ''), now(), p_mitarbeiter_name);
+  END IF;
+  SELECT coalesce(max(CASE WHEN lfd_nr > 0 THEN lfd_nr ELSE 0 END), 0) + 1 INTO v_lfd
+  FROM public."MV_ReparaturLaufkarten" WHERE firma_id = p_firma_id AND jahr = v_jahr;
+  v_neu := p_praefix || '-' || v_jahr || '-' || lpad(v_lfd::text, 4, '0');
+  WHILE v_neu = v_alt LOOP
+    v_lfd := v_lfd + 1;
+    v_neu := p_praefix || '-' || v_jahr || '-' || lpad(v_lfd::text, 4, '0');
+  END LOOP;
+  INSERT INTO public."MV_ReparaturLaufkarten" (firma_id, reparatur_id, laufkarten_nr, jahr, lfd_nr, erstellt_am, letzter_druck_am,
+    druck_anzahl, deaktiviert_am, deaktiviert_von, ersetzt_am, ersetzt_von)
+  VALUES (p_firma_id, p_reparatur_id, v_neu, v_jahr, v_lfd, now(), NULL, 0, NULL, '', NULL, '')
+  RETURNING * INTO k;
+  UPDATE public."MV_Reparaturen" SET laufkarten_nr = v_neu, laufkarte_erstellt_am = now(), begleitkarte_gedruckt_am = NULL,
+    laufkarte_druck_anzahl = 0, laufkarte_deaktiviert = false, laufkarte_deaktiviert_am = NULL, laufkarte_deaktiviert_von = '',
+    geaendert_am = now()
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id;
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 10, NULL, p_mitarbeiter_name,
+    'Folgelaufkarte ' || v_neu || ' erstellt; deaktivierte Laufkarte ' || v_alt || ' bleibt archiviert.');
+  PERFORM public.arbeitsbericht_ensure_for_laufkarte(p_firma_id, p_reparatur_id, replace(gen_random_uuid()::text, '-', ''),
+    (SELECT coalesce(jsonb_agg(to_jsonb(p) ORDER BY p.positions_nr), '[]') FROM public."arbeitsbericht_positionen" p
+     WHERE p.firma_id = p_firma_id AND p.arbeitsbericht_id = b.id), k.id);
+  RETURN NEXT k;
+END $$;
+-- Scrap: one request id books once; when the scrap reaches the total quantity the order is closed (5).
+CREATE OR REPLACE FUNCTION public.mv_buche_ausschuss(p_reparatur_id integer, p_firma_id integer, p_menge numeric,
+  p_mitarbeiter_id integer, p_mitarbeiter_name text, p_zeitpunkt timestamptz, p_request_id uuid)
+RETURNS SETOF public."MV_Reparaturen" LANGUAGE plpgsql AS $$
+DECLARE r public."MV_Reparaturen"; v_vorhanden integer;
+BEGIN
+  SELECT * INTO r FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  IF NOT FOUND THEN RETURN; END IF;
+  SELECT reparatur_id INTO v_vorhanden FROM public."MV_ReparaturZeitEreignisse"
+  WHERE firma_id = p_firma_id AND ausschuss_request_id = p_request_id LIMIT 1;
+  IF v_vorhanden IS NOT NULL THEN
+    IF v_vorhanden = p_reparatur_id THEN RETURN NEXT r; END IF;
+    RETURN;
+  END IF;
+  IF r.status IN (11, 4, 5, 8, 9, 10) OR r.gesamt_menge <= 0 OR r.ausschuss_menge < 0 OR r.ausschuss_menge > r.gesamt_menge
+     OR p_menge <= 0 OR p_menge > r.gesamt_menge - r.ausschuss_menge THEN
+    RETURN;
+  END IF;
+  UPDATE public."MV_Reparaturen" SET ausschuss_menge = ausschuss_menge + p_menge, geaendert_am = p_zeitpunkt
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id RETURNING * INTO r;
+  IF r.ausschuss_menge = r.gesamt_menge THEN
+    UPDATE public."MV_Reparaturen" SET status = 5, abschluss_ergebnis = '1', abschlussdatum = p_zeitpunkt,
+      tatsaechliche_endzeit = p_zeitpunkt, abschluss_grund = 'Gesamtmenge vollstaendig als Ausschuss gebucht ('
+        || trim_scale(r.ausschuss_menge) || ' von ' || trim_scale(r.gesamt_menge) || ').'
+    WHERE id = p_reparatur_id AND firma_id = p_firma_id RETURNING * INTO r;
+  END IF;
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 9, p_mitarbeiter_id, p_mitarbeiter_name,
+    trim_scale(p_menge) || ' Ausschuss gebucht', p_request_id);
+  RETURN NEXT r;
+END $$;
+CREATE OR REPLACE FUNCTION public.mv_starte_terminal_taetigkeit(p_firma_id integer, p_mitarbeiter_id integer,
+  p_mitarbeiter_name text, p_buchungsart integer, p_vorgang_code text, p_bezeichnung text, p_reparatur_id integer,
+  p_sammel_session_id integer, p_start_request_id uuid, p_start_zeit timestamptz, p_notiz text)
+RETURNS SETOF public."MV_TerminalTaetigkeitsZeiten" LANGUAGE plpgsql AS $$
+DECLARE z public."MV_TerminalTaetigkeitsZeiten";
+BEGIN
+  SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND start_request_id = p_start_request_id;
+  IF NOT FOUND THEN
+    PERFORM 1 FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
+      AND buchungsart = p_buchungsart AND ende_zeit IS NULL FOR UPDATE;
+    IF FOUND THEN RAISE EXCEPTION 'Es laeuft bereits eine ungeplante Arbeit.'; END IF;
+    INSERT INTO public."MV_TerminalTaetigkeitsZeiten" (firma_id, mitarbeiter_id, mitarbeiter_name, buchungsart, vorgang_code,
+      bezeichnung, reparatur_id, sammel_session_id, start_request_id, stop_request_id, start_zeit, ende_zeit, notiz, erstellt_am, geaendert_am)
+    VALUES (p_firma_id, p_mitarbeiter_id, p_mitarbeiter_name, p_buchungsart, p_vorgang_code, p_bezeichnung, p_reparatur_id,
+      p_sammel_session_id, p_start_request_id, NULL, p_start_zeit, NULL, p_notiz, p_start_zeit, p_start_zeit)
+    RETURNING * INTO z;
+  END IF;
+  RETURN NEXT z;
+END $$;
+-- Stops the open activity; a repeated stop request returns the activity it ended.
+CREATE OR REPLACE FUNCTION public.mv_stoppe_terminal_taetigkeit(p_firma_id integer, p_mitarbeiter_id integer,
+  p_buchungsart integer, p_stop_request_id uuid, p_ende_zeit timestamptz)
+RETURNS SETOF public."MV_TerminalTaetigkeitsZeiten" LANGUAGE plpgsql AS $$
+DECLARE z public."MV_TerminalTaetigkeitsZeiten";
+BEGIN
+  SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
+    AND buchungsart = p_buchungsart AND stop_request_id = p_stop_request_id;
+  IF NOT FOUND THEN
+    SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
+      AND buchungsart = p_buchungsart AND ende_zeit IS NULL ORDER BY start_zeit LIMIT 1 FOR UPDATE;
+    IF NOT FOUND THEN RETURN; END IF;
+    IF p_ende_zeit < z.start_zeit THEN
+      RAISE EXCEPTION 'Das Ende darf nicht vor dem Start der ungeplanten Arbeit liegen.';
+    END IF;
+    UPDATE public."MV_TerminalTaetigkeitsZeiten" SET ende_zeit = p_ende_zeit, stop_request_id = p_stop_request_id,
+      geaendert_am = p_ende_zeit
+    WHERE id = z.id RETURNING * INTO z;
+  END IF;
+  RETURN NEXT z;
+END $$;
+-- Work reports (ArbeitsberichtRepositorySupabase; twin SqlArbeitsberichtRepository): one first report per service order
+-- (generation 1), one more per follow-up card (next generation), each with the positions passed; the number is "MB" and
+-- the id (ArbeitsberichtNummerSuche).
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_anlegen(p_firma_id integer, p_reparatur_id integer, p_bericht_qr_token text,
+  p_positionen jsonb, p_reparatur_laufkarte_id integer) RETURNS public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  INSERT INTO public."arbeitsberichte" (firma_id, nummer, reparatur_id, generation, reparatur_laufkarte_id, bericht_qr_token,
+    status, ergebnis, aktueller_bereich, mangelbericht, titel, beschreibung, aufgetretene_probleme, durchgefuehrte_arbeiten,
+    kundendienst_loesung, mitarbeiter_name_snapshot, buero_btalsalixer_name_snapshot, erstellt_am_utc, geaendert_am_utc,
+    pdf_status, pdf_pfad, pdf_fehler, row_version)
+  SELECT p_firma_id, '', p_reparatur_id, coalesce(max(a.generation), 0) + 1, p_reparatur_laufkarte_id, p_bericht_qr_token,
+    0, 0, 0, '', '', '', '', '', '', '', '', now(), now(), 0, '', '', 1
+  FROM public."arbeitsberichte" a WHERE a.firma_id = p_firma_id AND a.reparatur_id = p_reparatur_id
+  RETURNING * INTO b;
+  UPDATE public."arbeitsberichte" SET nummer = 'MB' || b.id WHERE id = b.id RETURNING * INTO b;
+  INSERT INTO public."arbeitsbericht_positionen" (firma_id, arbeitsbericht_id, positions_nr, produkt_id, artikel_nr, benennung,
+    menge, einheit, hauptlager, hauptlagerplatz, anlage, charge, tracking, urspruenglicher_artikel)
+  SELECT p_firma_id, b.id, p.positions_nr, p.produkt_id, coalesce(p.artikel_nr, ''), coalesce(p.benennung, ''), coalesce(p.menge, 0),
+    coalesce(p.einheit, ''), coalesce(p.hauptlager, ''), coalesce(p.hauptlagerplatz, ''), coalesce(p.anlage, ''),
+    coalesce(p.charge, ''), coalesce(p.tracking, ''), coalesce(p.urspruenglicher_artikel, '')
+  FROM jsonb_populate_recordset(NULL::public."arbeitsbericht_positionen", coalesce(p_positionen, '[]')) p;
+  RETURN b;
+END $$;
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_ensure_initial(p_firma_id integer, p_reparatur_id integer,
+  p_bericht_qr_token text, p_positionen jsonb, p_reparatur_laufkarte_id integer DEFAULT NULL)
+RETURNS SETOF public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  PERFORM 1 FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  SELECT * INTO b FROM public."arbeitsberichte" WHERE firma_id = p_firma_id AND reparatur_id = p_reparatur_id
+  ORDER BY generation DESC, id DESC LIMIT 1;
+  IF NOT FOUND THEN
+    b := public.arbeitsbericht_anlegen(p_firma_id, p_reparatur_id, p_bericht_qr_token, p_positionen, p_reparatur_laufkarte_id);
+  END IF;
+  RETURN NEXT b;
+END $$;
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_ensure_for_laufkarte(p_firma_id integer, p_reparatur_id integer,
+  p_bericht_qr_token text, p_positionen jsonb, p_reparatur_laufkarte_id integer)
+RETURNS SETOF public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  PERFORM 1 FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  SELECT * INTO b FROM public."arbeitsberichte" WHERE firma_id = p_firma_id AND reparatur_id = p_reparatur_id
+    AND reparatur_laufkarte_id = p_reparatur_laufkarte_id;
+  IF NOT FOUND THEN
+    b := public.arbeitsbericht_anlegen(p_firma_id, p_reparatur_id, p_bericht_qr_token, p_positionen, p_reparatur_laufkarte_id);
+  END IF;
+  RETURN NEXT b;
+END $$;
+-- Submit: the result KlaerungErforderlich (2) sets the status KlaerungErforderlich (3), any other BereitFuerBuero (2).
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_submit(p_firma_id integer, p_arbeitsbericht_id integer, p_payload jsonb)
+RETURNS SETOF public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  UPDATE public."arbeitsberichte" SET
+    status = CASE WHEN (p_payload->>'ergebnis')::integer = 2 THEN 3 ELSE 2 END,
+    ergebnis = (p_payload->>'ergebnis')::integer,
+    durchgefuehrte_arbeiten = coalesce(p_payload->>'DurchgefuehrttalsaLixen', ''),
+    kundendienst_loesung = coalesce(p_payload->>'kundendienstloesung', ''),
+    mangelbericht = coalesce(p_payload->>'mangelbericht', ''),
+    mitarbeiter_id = coalesce((p_payload->>'mitarbeiterId')::integer, mitarbeiter_id),
+    mitarbeiter_name_snapshot = coalesce(nullif(p_payload->>'mitarbeiterName', ''), mitarbeiter_name_snapshot),
+    eingereicht_am_utc = now(), geaendert_am_utc = now(), row_version = row_version + 1
+  WHERE firma_id = p_firma_id AND id = p_arbeitsbericht_id AND status <> 4
+  RETURNING * INTO b;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Ein erledigter Arbeitsbericht kann nicht erneut eingereicht werden.';
+  END IF;
+  RETURN NEXT b;
+END $$;
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========
 -- Activity log (SupabaseAenderungsprotokollRepository; twin SqlAenderungsprotokollRepository): ready when activity_logs
