@@ -2,6 +2,7 @@ namespace BribeRio.SharedModels.Tax.Dfv;
 
 public enum DfvBerechnungsart
 {
+    Vorjahr,
     VierteljaehrlichOhneSondervorauszahlung,
     GruendungImVorjahr,
     GruendungImAnmeldungsjahr

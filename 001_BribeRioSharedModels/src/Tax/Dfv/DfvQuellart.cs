@@ -2,5 +2,6 @@ namespace BribeRio.SharedModels.Tax.Dfv;
 
 public enum DfvQuellart
 {
+    Eigeneingabe,
     EinzelneVoranmeldungen = 1
 }

@@ -2,8 +2,8 @@ namespace BribeRio.SharedModels.Tax.Euer;
 
 public enum AfaScheibenArt
 {
+    Linear,
     Sofortabzug,
     Staffel,
-    Degressiv,
-    Linear
+    Degressiv
 }

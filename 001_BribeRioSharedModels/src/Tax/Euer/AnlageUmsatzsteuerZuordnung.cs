@@ -2,7 +2,7 @@ namespace BribeRio.SharedModels.Tax.Euer;
 
 public enum AnlageUmsatzsteuerZuordnung
 {
-    Keine,
+    Keine = 1,
     Vollstaendig,
     NurBetrieblicherAnteil
 }

@@ -2,7 +2,7 @@ namespace BribeRio.SharedModels.Tax.Euer;
 
 public enum AnlageVermoegenszuordnung
 {
-    GepruefterGrundstuecksanteil,
+    GepruefterGrundstuecksanteil = 1,
     NotwendigesBV,
     GewillkuertesBV,
     Privatvermoegen

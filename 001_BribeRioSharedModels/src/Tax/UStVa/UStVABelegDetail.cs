@@ -14,5 +14,5 @@ public class UStVABelegDetail
     public decimal Brutto { get; set; }
     public List<int> FormularZeilen { get; set; } = new();
     public UStVaPosition Position { get; set; }
-    public string? Hinweis { get; set; }
+    public string Hinweis { get; set; } = string.Empty;
 }
