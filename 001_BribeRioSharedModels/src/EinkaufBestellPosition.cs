@@ -36,8 +36,7 @@ namespace BribeRio.SharedModels
         [Column("MwstSatz")]
         public decimal MwstSatz { get; set; }
 
-        [Column("OffeneMenge")]
-        public decimal OffeneMenge { get; set; }
+        public decimal OffeneMenge => Math.Max(0m, Menge - GelieferteMenge - StornierteMenge);
 
         [Column("Position")]
         public int Position { get; set; }

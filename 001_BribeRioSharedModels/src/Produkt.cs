@@ -81,11 +81,9 @@ namespace BribeRio.SharedModels
         [Column("FuerWebsite")]
         public string FuerWebsite { get; set; } = string.Empty;
 
-        [Column("GetBruttoPreis")]
-        public decimal GetBruttoPreis { get; set; }
+        public decimal GetBruttoPreis => BelegZeilenRechner.Berechne(InvoiceLineMapper.FromProdukt(this, "Produkt", false), false).Brutto;
 
-        [Column("GetNettoPreis")]
-        public decimal GetNettoPreis { get; set; }
+        public decimal GetNettoPreis => BelegZeilenRechner.Berechne(InvoiceLineMapper.FromProdukt(this, "Produkt", false), true).Netto;
 
         [Column("GewichtKg")]
         public double? GewichtKg { get; set; }

@@ -2,8 +2,8 @@ namespace BribeRio.SharedModels.Abrechnung;
 
 public enum AbdeckungsStand
 {
+    Teilweise,
     VollstaendigSicher,
     VollstaendigUnsicher,
-    NurBetrag,
-    Teilweise
+    NurBetrag
 }

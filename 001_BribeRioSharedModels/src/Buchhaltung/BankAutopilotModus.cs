@@ -2,8 +2,8 @@ namespace BribeRio.SharedModels.Buchhaltung
 {
     public enum BankAutopilotModus
     {
-        Autopilot,
+        Assistent,
         Automatik,
-        Assistent
+        Autopilot
     }
 }

@@ -42,7 +42,7 @@ namespace BribeRio.SharedModels
         VerkaufRechnung,
         EinkaufBestellung,
         Rueckgabe,
-        Belegbuchung,
-        VerkaufStorno,
+        Belegbuchung = VerkaufRechnung,
+        VerkaufStorno = Rueckgabe,
     }
 }

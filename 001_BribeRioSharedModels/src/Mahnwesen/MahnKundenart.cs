@@ -3,11 +3,11 @@ namespace BribeRio.SharedModels.Mahnwesen;
 /// <summary>Kundenart für die Verzugszinsen und ihr Zuschlag auf den Basiszins (§ 288 BGB).</summary>
 public static class MahnKundenart
 {
-    /// <summary>Mit Firmenname oder USt-IdNr. ein Unternehmer, sonst ein Verbraucher; ohne Kunde unbekannt.</summary>
+    /// <summary>Mit Anrede "Firma", Firmenname oder USt-IdNr. ein Unternehmer, sonst ein Verbraucher; ohne Kunde unbekannt.</summary>
     public static Kundenart Bestimme(Kunde? kunde)
     {
         if (kunde is null) return Kundenart.Unbekannt;
-        return !string.IsNullOrWhiteSpace(kunde.FirmaNameZusatz) || !string.IsNullOrWhiteSpace(kunde.UstIdNr)
+        return string.Equals(kunde.Anrede?.Trim(), "Firma", StringComparison.OrdinalIgnoreCase) || !string.IsNullOrWhiteSpace(kunde.FirmaNameZusatz) || !string.IsNullOrWhiteSpace(kunde.UstIdNr)
             ? Kundenart.Unternehmer
             : Kundenart.Verbraucher;
     }

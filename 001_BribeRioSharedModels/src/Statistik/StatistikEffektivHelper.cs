@@ -40,7 +40,7 @@ namespace BribeRio.SharedModels.Statistik
 
         /// <summary>
         /// Firma, Zeitraum (ganze Tage einschließlich) und, falls gesetzt, Kategorie, Belegart,
-        /// Kunde und Produkt.
+        /// Kunde, Produkt und Benutzer.
         /// </summary>
         public static bool PasstStatistikFilter(StatistikPositionZeile z, StatistikFilter filter) =>
             z != null && filter != null
@@ -52,6 +52,7 @@ namespace BribeRio.SharedModels.Statistik
             && (string.IsNullOrWhiteSpace(filter.DokumentArt)
                 || string.Equals(z.DokumentArt, filter.DokumentArt, StringComparison.OrdinalIgnoreCase))
             && (filter.KundeId is not { } kunde || z.KundeId == kunde)
-            && (filter.ProduktId is not { } produkt || z.ProduktId == produkt);
+            && (filter.ProduktId is not { } produkt || z.ProduktId == produkt)
+            && (filter.BenutzerId is not { } benutzer || z.ErstelltVonBenutzerId == benutzer);
     }
 }

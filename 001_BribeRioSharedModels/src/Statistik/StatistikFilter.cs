@@ -3,7 +3,7 @@ namespace BribeRio.SharedModels.Statistik
 {
     public class StatistikFilter
     {
-        public int? BenutzerId { get; set; }
+        public Guid? BenutzerId { get; set; }
 
         public DateTime? BisDatum { get; set; }
 

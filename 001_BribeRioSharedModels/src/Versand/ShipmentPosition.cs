@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels.Versand
         public decimal EinzelpreisNetto { get; set; }
 
         [Column("gesamtgewicht_kg")]
-        public int? GesamtgewichtKg { get; set; }
+        public decimal? GesamtgewichtKg { get; set; }
 
         [Column("hoehe_cm")]
         public decimal HoeheCm { get; set; }
