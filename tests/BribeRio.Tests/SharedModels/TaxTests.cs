@@ -83,6 +83,26 @@ public class TaxTests
         Assert.Equal(new[] { (2024, 9, 250.00m), (2025, 12, 333.33m), (2026, 12, 333.33m), (2027, 3, 83.34m) },
             verlauf.Select(s => (s.Wirtschaftsjahr, s.Monate, s.Betrag)));
         Assert.Equal(0m, AfaRechner.Restbuchwert(1000m, verlauf));
+        Assert.All(verlauf, s => Assert.Equal(AfaScheibenArt.Linear, s.Art));
+        var plan = AbschreibungsplanBauer.Plan(new Anlagegut { Id = 1, Bemessungsgrundlage = 12000m, NutzungsdauerMonate = 36, AfaBeginn = new DateTime(2026, 4, 15) }, AfaRegelwerk.AusAuftrag(), 2026);
+        var monate = plan.Monate(2026);
+        Assert.Equal((4, 333.33m, 12, 333.34m, 3000m), (monate[0].Monat, monate[0].Betrag, monate[^1].Monat, monate[^1].Betrag, monate.Sum(m => m.Betrag)));
+    }
+
+    [Fact]
+    public void AnlageSteuerdatenRegeln_Pruefe_JedeZuordnungAusserDemStandardGiltAlsGewaehlt()
+    {
+        var daten = new AnlageSteuerdaten { Vermoegenszuordnung = AnlageVermoegenszuordnung.Privatvermoegen, UmsatzsteuerZuordnung = AnlageUmsatzsteuerZuordnung.Keine,
+            BetrieblicheNutzungProzent = 5m, Zuordnungsdatum = new DateTime(2026, 1, 2), Nachweis = "Fahrtenbuch" };
+        Assert.True(AnlageSteuerdatenRegeln.Pruefe(daten).IstBerechenbar);
+
+        daten.Vermoegenszuordnung = default;
+        Assert.False(AnlageSteuerdatenRegeln.Pruefe(daten).IstBerechenbar);
+        daten.Gueterart = AnlageGueterart.Grundstueck;
+        daten.Vermoegenszuordnung = AnlageVermoegenszuordnung.GepruefterGrundstuecksanteil;
+        daten.GepruefteAnschaffungskosten = daten.GepruefteAnschaffungskostenNetto = 50000m;
+        daten.GepruefteAbziehbareVorsteuer = 0m;
+        Assert.True(AnlageSteuerdatenRegeln.Pruefe(daten).IstBerechenbar);
     }
 
     [Fact]

@@ -1,0 +1,54 @@
+using BribeRio.SharedModels;
+using BribeRio.SharedModels.Buchhaltung;
+using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Tax.Dfv;
+using BribeRio.SharedModels.Tax.UStVa;
+using Xunit;
+
+namespace BribeRio.Tests.SharedModels;
+
+public class TaxJobTests
+{
+    private static BelegModel Beleg(int id, Belegtyp typ, decimal netto, decimal ust) => new()
+    {
+        Id = id, BelegNr = id, Belegtyp = typ, Netto = netto, Ust = ust, Brutto = netto + ust, SteuersatzProzent = 19m,
+        Rechnungsdatum = new DateTime(2026, 3, 10), Lieferdatum = new DateTime(2026, 3, 10), BelegVorhanden = true,
+        PruefungAbgeschlossenAm = new DateTime(2026, 3, 20), LieferlandKey = "DE", ZahlungsempfaengerLandKey = "DE"
+    };
+
+    [Fact]
+    public void UStVaFormularVorbelegung_Erstellen_EinnahmeUndVorsteuerInIhrenZeilen()
+    {
+        var stand = UStVaFormularVorbelegung.Erstellen([Beleg(1, Belegtyp.Einnahme, 1000m, 190m), Beleg(2, Belegtyp.Ausgabe, 200m, 38m)], 2026, 3, UStVAZeitraum.Monatlich);
+
+        var zeilen = stand.Zeilen.ToDictionary(z => z.Zeile);
+        Assert.Equal((1000m, 190m, 38m), (zeilen[13].Bemessungsgrundlage, zeilen[13].Steuer, zeilen[38].Steuer));
+        Assert.StartsWith("Vorschlag Zeile 13", stand.Belege.Single(b => b.BelegId == 1).Hinweis);
+    }
+
+    [Fact]
+    public void DfvFormular2026_Erstellen_VorjahrMitEigenenBetraegen()
+    {
+        var stand = DfvFormular2026.Erstellen();
+        Assert.DoesNotContain(stand.Hinweise, h => h.Code == "Berechnungsart");
+
+        stand.VorjahrVerbleibendeVorauszahlungen = 11000.50m;
+        stand.VorjahrAngerechneteSondervorauszahlung = 1000m;
+        DfvFormular2026.Neuberechnen(stand);
+
+        Assert.Equal((12, 12000m, 1090m), (stand.Taetigkeitsmonate, stand.FormularZeile8, stand.Sondervorauszahlung));
+    }
+
+    [Fact]
+    public void EuerRechner_Berechne_NachZahlungUndOhneZahlungsdatumAlsHinweis()
+    {
+        BelegModel Bezahlt(int id, Belegtyp typ, decimal netto, decimal ust, DateTime? am) =>
+            new() { Id = id, BelegNr = id, Belegtyp = typ, Netto = netto, Ust = ust, Brutto = netto + ust, SteuersatzProzent = 19m, Bezahlt = true, Zahlungsdatum = am };
+
+        var bericht = EuerRechner.Berechne([Bezahlt(1, Belegtyp.Einnahme, 1000m, 190m, new(2026, 3, 5)), Bezahlt(2, Belegtyp.Ausgabe, 200m, 38m, new(2026, 3, 6)),
+            Bezahlt(3, Belegtyp.Ausgabe, 50m, 9.5m, null)], new(2026, 1, 1), new(2026, 12, 31));
+
+        Assert.Equal((1000m, 190m, 200m, 38m, 152m), (bericht.SumEinNetto, bericht.SumEinUst, bericht.SumAusNetto, bericht.SumAusUst, bericht.EndVatLiability));
+        Assert.Equal(EuerHinweisGrund.BezahltOhneZahlungsdatum, Assert.Single(bericht.NichtZugeordnet).Grund);
+    }
+}
