@@ -78,4 +78,11 @@ public class BuchhaltungTests
         Assert.Equal(new[] { exakt, dritte }, befund.Bekannte);
         Assert.Equal(new[] { storno }, befund.Neue);
     }
+
+    [Fact]
+    public void BankAutopilotEinstellungen_OhneModusLaeuftDerAssistent()
+    {
+        var standard = BankAutopilotEinstellungen.Standard();
+        Assert.Equal((false, false, BankAutopilotModus.Assistent), (standard.IstAutopilot(), standard.IstIrgendwoAutomatik(), standard.ModusFuer("DE02120300000000202051")));
+    }
 }

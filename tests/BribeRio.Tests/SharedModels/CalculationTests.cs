@@ -1,4 +1,6 @@
+using BribeRio.SharedModels;
 using BribeRio.SharedModels.Calculation;
+using BribeRio.SharedModels.Positionen;
 using Xunit;
 
 namespace BribeRio.Tests.SharedModels;
@@ -33,5 +35,17 @@ public class CalculationTests
         Assert.Equal(1.23m, Preisgenauigkeit.RundeFuerZeile(1.2345m, 0m));
         Assert.Equal(1.2345m, Preisgenauigkeit.RundeFuerZeile(1.23454m, 1000m));
         Assert.Equal("1,234.50", Preisgenauigkeit.Formatiere(1234.50004m, System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    [Fact]
+    public void BelegKonditionenAuswertung_Auswerten_OhneErgebnisAusDenPositionen()
+    {
+        Produkt[] positionen = [new() { SelectedAnzahl = 2m, VerkaufspreisNetto = 10m, VerkaufspreisBrutto = 11.90m, UmsatzsteuerProzent = 19m, PositionRabattProzent = 10m },
+            VersandPositionBuilder.Erzeuge(5.95m, 19m, "DHL Paket")];
+
+        var k = BelegKonditionenAuswertung.Auswerten(positionen, null, 0m, 0m, nettoPreise: false);
+
+        Assert.Equal((27.37m, 5.95m, "DHL Paket"), (k.Warenwert, k.VersandBrutto, k.VersandDienst));
+        Assert.Equal((19m, 23.00m, 4.37m), (k.MwSt[0].Satz, k.MwSt[0].Netto, k.MwSt[0].Steuer));
     }
 }

@@ -46,4 +46,14 @@ public class EinkaufTests
         Assert.Equal(7m, EinkaufOffeneMengeCalculator.Compute(
             [Zeile(1, 10m, 4m), Zeile(2, 5m, 4m), Zeile(3, 2m, 5m), Zeile(0, 9m, 0m), Zeile(4, 9m, 0m), Zeile(5, 9m, 0m)]));
     }
+
+    [Fact]
+    public void EinkaufStatusUebergang_Pruefe_GeliefertErstOhneOffeneMenge()
+    {
+        EinkaufBestellPosition Position(decimal geliefert, int storniert = 0) => new() { Menge = 2m, GelieferteMenge = geliefert, StornierteMenge = storniert };
+
+        var teil = EinkaufStatusUebergang.Pruefe(EinkaufBestellStatus.Bestellt, EinkaufBestellStatus.Geliefert, [Position(1m)]);
+        Assert.Equal((false, "Purchasing.Validation.Status.NotFullyReceivedYet"), (teil.Erlaubt, teil.GrundSchluessel));
+        Assert.True(EinkaufStatusUebergang.Pruefe(EinkaufBestellStatus.Bestellt, EinkaufBestellStatus.Geliefert, [Position(1m, storniert: 1)]).Erlaubt);
+    }
 }

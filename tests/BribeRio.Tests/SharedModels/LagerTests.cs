@@ -1,5 +1,7 @@
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Lager;
+using BribeRio.SharedModels.Lager.Belegkette;
+using BribeRio.SharedModels.Lager.Reservierung;
 using Xunit;
 
 namespace BribeRio.Tests.SharedModels;
@@ -42,5 +44,20 @@ public class LagerTests
         Assert.Null(BestandsPruefungHelper.PruefeUnterdeckung(1, 7, plaetze));
         var fehl = BestandsPruefungHelper.PruefeUnterdeckung(1, 8, plaetze);
         Assert.Equal((8, 7), (fehl.Benoetigt, fehl.Verfuegbar));
+    }
+
+    [Fact]
+    public void BelegketteLagerRegel_Bestimme_BelegbuchungDesJournalsGiltAlsGebucht()
+    {
+        var fakten = new BelegketteLagerFakten
+        {
+            Rechnung = new BelegketteRechnung(42, new DateTime(2026, 8, 3), null, null, -1),
+            SollZeilen = [new VerkaufsBuchungsZeile(1, 2, "a"), new VerkaufsBuchungsZeile(3, 5, "b")],
+            Journal = [new() { ProduktId = 1, BewegungTyp = 5, MengeDelta = -2, Referenz = "Rechnung 42" }, new() { ProduktId = 3, BewegungTyp = 5, MengeDelta = -5, Referenz = "Rechnung 42" }],
+        };
+
+        var stand = BelegketteLagerRegel.Bestimme(fakten);
+
+        Assert.Equal((BelegketteLagerart.Gebucht, 0), (stand.Art, stand.Gruende.Count));
     }
 }

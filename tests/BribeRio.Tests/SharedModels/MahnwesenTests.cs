@@ -106,5 +106,7 @@ public class MahnwesenTests
         Assert.Contains(MahnZinsHinweis.ZahlungOhneDatum, undatiert.Hinweise);
 
         Assert.Equal(0m, MahnZinsen.Berechne(eingabe with { Vorgabe = MahnZinsVorgabe.Keine }).Zinsen);
+        var firma = MahnZinsen.Berechne(eingabe with { KundenartVonHand = null, Kunde = new Kunde { Anrede = "Firma", Nachname = "Muster GmbH" } });
+        Assert.Equal((Kundenart.Unternehmer, 9m, 5.47m), (firma.Kundenart, firma.Zuschlag, firma.Zinsen));
     }
 }

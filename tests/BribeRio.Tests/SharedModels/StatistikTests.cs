@@ -53,4 +53,18 @@ public class StatistikTests
             warnungen.Select(w => (w.WarningType, w.Severity)));
         Assert.Empty(ProductPriceCalculator.BerechneWarnungen(new ProductPriceSummaryDto { LetzterPreisNetto = 8.5m, GewichteterDurchschnittPreisNetto = 10m }));
     }
+
+    [Fact]
+    public void StatistikInMemoryAuswertung_UmsatzKennzahlen_NurZeilenDesGefiltertenBenutzers()
+    {
+        Guid anna = Guid.NewGuid();
+        StatistikPositionZeile Zeile(Guid? von, decimal netto, decimal? ek) =>
+            new() { FirmaId = 1, Rechnungsdatum = new DateTime(2026, 3, 2), DokumentArt = "Rechnung", ErstelltVonBenutzerId = von, ZeileNetto = netto, ZeileBrutto = netto * 1.19m, ZeileEk = ek };
+        StatistikPositionZeile[] zeilen = [Zeile(anna, 100m, 60m), Zeile(Guid.NewGuid(), 50m, null)];
+
+        var alle = StatistikInMemoryAuswertung.UmsatzKennzahlen(zeilen, new StatistikFilter(1));
+        var eigene = StatistikInMemoryAuswertung.UmsatzKennzahlen(zeilen, new StatistikFilter(1) { BenutzerId = anna });
+
+        Assert.Equal((150m, 100m, 40m), (alle.Netto, eigene.Netto, eigene.MargeNetto));
+    }
 }

@@ -44,4 +44,12 @@ public class VersandTests
         Assert.Equal(AdressZerlegungStatus.KeineHausnummer, AdressZerlegung.Zerlege("Am Markt").Status);
         Assert.Equal(AdressZerlegungStatus.Leer, AdressZerlegung.Zerlege(" \t").Status);
     }
+
+    [Fact]
+    public void PaketAufteilung_EinPaket_GewichtMitNachkommastellen()
+    {
+        ShipmentPosition[] positionen = [new() { MengeGesamt = 1, GesamtgewichtKg = 1.2m, LaengeCm = 30m, BreiteCm = 20m, HoeheCm = 8m }, new() { MengeGesamt = 2, GesamtgewichtKg = 1.5m }];
+
+        Assert.Equal(new PaketVorschlag(2.7m, null, null, null), PaketAufteilung.EinPaket(positionen));
+    }
 }
