@@ -6,7 +6,7 @@ namespace BribeRio.Tests.SharedModels;
 public class EingangJobTests
 {
     [Fact]
-    public void EingangIdempotenzLogik_BerechnePayloadHash_ReihenfolgeEgalSchluesselEindeutig()
+    public void PayloadHashReihenfolgeEgal_StornoUebergabeSperrtReparaturWarnt()
     {
         KeyValuePair<string, string?> Feld(string k, string? v) => new(k, v);
 
@@ -14,11 +14,7 @@ public class EingangJobTests
         Assert.Equal(hash, EingangIdempotenzLogik.BerechnePayloadHash([Feld("notiz", null), Feld("menge", "2")]));
         Assert.NotEqual(hash, EingangIdempotenzLogik.BerechnePayloadHash([Feld("menge", "2"), Feld("notiz", "")]));
         Assert.Throws<ArgumentException>(() => EingangIdempotenzLogik.BerechnePayloadHash([Feld("menge", "2"), Feld("menge", "3")]));
-    }
 
-    [Fact]
-    public void EingangStornoPruefer_PruefeStorno_UebergabeSperrtReparaturWarnt()
-    {
         var vorgang = new Eingangsvorgang { Id = 5, FirmaId = 1, Status = EingangsvorgangStatus.DispositionOffen };
         Eingangsposition Position(int nr, int? reparatur = null, DateTime? uebergeben = null) =>
             new() { Id = nr, PositionsNr = nr, FirmaId = 1, EingangsvorgangId = 5, ReparaturId = reparatur, AnWerkstattUebergebenAmUtc = uebergeben };

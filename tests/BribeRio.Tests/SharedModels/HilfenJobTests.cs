@@ -7,7 +7,7 @@ namespace BribeRio.Tests.SharedModels;
 public class HilfenJobTests
 {
     [Fact]
-    public void MitarbeiterAuswertungCsvBuilder_Baue_FelderMitTrennzeichenInAnfuehrung()
+    public void CsvFelderMitTrennzeichenInAnfuehrung_SchluesselPasstNurZuSeinemHash()
     {
         MitarbeiterRanglisteItem[] rangliste = [new() { Rang = 1, MitarbeiterName = "Berg; \"Anna\"", Abteilung = "Lager", GesamtKosten = 1234.5m, AnwesenheitsQuote = 97.0 }];
 
@@ -16,13 +16,8 @@ public class HilfenJobTests
         Assert.Equal("HR-Auswertung;Jahr 2026;März;Alle Abteilungen", zeilen[0]);
         Assert.Equal("1;\"Berg; \"\"Anna\"\"\";Lager;1.234,50;0,00;0,00;97,0", zeilen[4]);
         Assert.ThrowsAny<ArgumentException>(() => MitarbeiterAuswertungCsvBuilder.Baue(2026, 13, null, rangliste, null, [], [], [], []));
-    }
 
-    [Fact]
-    public void SchnittstelleSchluessel_NeuerSchluesselPasstNurZuSeinemHash()
-    {
         var (schluessel, hash, _) = SchnittstelleSchluessel.Neu();
-
         Assert.Equal((true, true, false), (SchnittstelleSchluessel.FormIstGueltig(schluessel), SchnittstelleSchluessel.Passt(hash, schluessel), SchnittstelleSchluessel.Passt(hash, schluessel + "x")));
     }
 }

@@ -8,7 +8,7 @@ namespace BribeRio.Tests.SharedModels;
 public class TeamJobTests
 {
     [Fact]
-    public void Erwaehnungsregeln_PersonenUndAbgleich()
+    public void Erwaehnungsregeln_PersonenUndAbgleich_UndAnwesenheit()
     {
         Erwaehnbar anna = new(Guid.NewGuid(), "Anna"), annaBerg = new(Guid.NewGuid(), "Anna Berg"), bob = new(Guid.NewGuid(), "Bob");
 
@@ -18,16 +18,9 @@ public class TeamJobTests
         var abgleich = Erwaehnungsregeln.Abgleich([new KommentarErwaehnung { Id = 1, UserId = bob.Id }, new KommentarErwaehnung { Id = 2, UserId = anna.Id, ErledigtAm = DateTime.UtcNow }], [annaBerg.Id, anna.Id]);
         Assert.Equal(new[] { annaBerg.Id }, abgleich.Neu);
         Assert.Equal(new[] { 1L }, abgleich.Entfernen);
-    }
 
-    [Theory]
-    [InlineData(119, UserPresenceStatus.Online)]
-    [InlineData(600, UserPresenceStatus.Inaktiv)]
-    [InlineData(601, UserPresenceStatus.Offline)]
-    [InlineData(-30, UserPresenceStatus.Online)]
-    public void UserPresenceCalculator_FromLastSeen_Schwellen(int sekunden, UserPresenceStatus status)
-    {
         var jetzt = new DateTime(2026, 3, 2, 12, 0, 0, DateTimeKind.Utc);
-        Assert.Equal(status, UserPresenceCalculator.FromLastSeen(jetzt.AddSeconds(-sekunden), jetzt));
+        Assert.Equal(new[] { UserPresenceStatus.Online, UserPresenceStatus.Inaktiv, UserPresenceStatus.Offline, UserPresenceStatus.Online },
+            new[] { 119, 600, 601, -30 }.Select(s => UserPresenceCalculator.FromLastSeen(jetzt.AddSeconds(-s), jetzt)));
     }
 }
