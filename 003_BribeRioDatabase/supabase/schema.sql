@@ -176,8 +176,6 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "Erstelldatum" timestamp,
   "firma_id" integer,
   "FuerWebsite" text,
-  "GetBruttoPreis" numeric,
-  "GetNettoPreis" numeric,
   "GewichtKg" double precision,
   "HauptBildName" text,
   "Hersteller" text,
