@@ -39,7 +39,7 @@ public class SupabaseFunktionen5Tests
     }
 
     [Fact]
-    public async Task Einladungen_werden_uebernommen_angenommen_und_abgelehnt_und_der_Inhaber_nimmt_die_Pin()
+    public async Task Einladungen_werden_uebernommen_angenommen_und_abgelehnt_und_nur_der_Inhaber_verwaltet_die_Firma()
     {
         var email = NeueEmail();
         var gast = await AnmeldenAsync(email);
@@ -65,6 +65,7 @@ public class SupabaseFunktionen5Tests
         Assert.Equal(PinEntfernenErgebnis.KeinBenutzer, await inhaberA.BenutzerFirma.EntfernePinAlsAdminAsync(inhaberA.CurrentBenutzerFirma.Id));
         Assert.Equal(PinEntfernenErgebnis.Erfolg, await inhaberA.BenutzerFirma.EntfernePinAlsAdminAsync(zeileA.Id));
         Assert.False(await gast.BenutzerFirma.HatEigenePinAsync());
+        Assert.Equal("nicht_admin", (await Assert.ThrowsAsync<SteuerberaterFehler>(() => gast.Steuerberater.EntziehenAsync(1, default))).Code);
     }
 
     private static DatevStapelAuftrag Stapel(params int[] belege)
