@@ -33,7 +33,8 @@ public static class AiPositionsExtraktion
         // a re-run.
         sitzung.Warnungen.RemoveAll(w =>
             w.Code.StartsWith("zeile_", StringComparison.Ordinal) ||
-            w.Code == "keine_positionen" || w.Code == "keine_kopfzeile");
+            w.Code == "keine_positionen" || w.Code == "keine_kopfzeile" ||
+            w.Code == "mengen_fehlen" || w.Code == "preise_fehlen");
 
         // Kopfzeile des Blatts suchen (innerhalb der ersten 10 Zeilen).
         var kopfIdx = -1;
