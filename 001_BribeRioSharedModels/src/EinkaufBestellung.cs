@@ -100,7 +100,7 @@ namespace BribeRio.SharedModels
         public DateTime? OhneLagerbuchungAm { get; set; }
 
         [Column("ohne_lagerbuchung_von")]
-        public DateTime? OhneLagerbuchungVon { get; set; }
+        public string? OhneLagerbuchungVon { get; set; }
 
         [JsonIgnore]
         public ObservableCollection<EinkaufBestellPosition>? Positionen { get; set; }

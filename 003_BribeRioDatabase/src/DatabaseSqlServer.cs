@@ -32,7 +32,7 @@ namespace BribeRio.Database
         private Firma? _firmenModel;
         private BenutzerFirma? _currentBenutzerFirma;
 
-        public const int AppSchemaVersion = 2;
+        public const int AppSchemaVersion = 3;
 
         public SqlShopBestandAbgleichRepository ShopBestandAbgleich { get; private set; }
 
@@ -924,6 +924,11 @@ END";
             await SqlSchemaMigrator.EnsureTableAsync<PaypalKontoModel>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<PaypalInvoiceLinkModel>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<ModuleRecordCustomValue>(_dbConnectionString);
+            await SqlSchemaMigrator.EnsureTableAsync<KundeLieferadresse>(_dbConnectionString);
+            await SqlSchemaMigrator.EnsureTableAsync<EinkaufBestellung>(_dbConnectionString);
+            await SqlSchemaMigrator.EnsureTableAsync<EinkaufBestellPosition>(_dbConnectionString);
+            await SqlSchemaMigrator.EnsureTableAsync<SharedModels.Buchhaltung.PaymentTransaction>(_dbConnectionString);
+            await SqlSchemaMigrator.EnsureTableAsync<SharedModels.Buchhaltung.PaymentAllocation>(_dbConnectionString);
             // EnsureIndexAsync doesn't check whether the table exists, and CREATE INDEX on a
             // missing table throws out of EnsureSchemaAsync. That is why the indexes come after
             // all tables.

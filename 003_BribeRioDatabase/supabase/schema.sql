@@ -667,7 +667,7 @@ CREATE TABLE IF NOT EXISTS public."EinkaufBestellungen" (
   "LieferdatumIst" timestamp,
   "NettoSumme" numeric,
   "ohne_lagerbuchung_am" timestamp,
-  "ohne_lagerbuchung_von" timestamp,
+  "ohne_lagerbuchung_von" text,
   "RechnungAusstehend" boolean,
   "RechnungErforderlich" boolean,
   "RechnungsNr" text,

@@ -83,6 +83,13 @@ ORDER BY t.TABLE_NAME, c.ORDINAL_POSITION";
             }
         }
 
+        // Die Sichten liegen im Schema ki; CREATE SCHEMA muss allein im Batch stehen.
+        using (var cmd = con.CreateCommand())
+        {
+            cmd.CommandText = "IF SCHEMA_ID(N'ki') IS NULL EXEC(N'CREATE SCHEMA ki');";
+            await cmd.ExecuteNonQueryAsync(ct);
+        }
+
         int erzeugt = 0;
         foreach (var (tab, cols) in tabellen)
         {

@@ -169,4 +169,16 @@ public class Hilfsjobs003Tests
         }, new Dictionary<int, decimal> { [1] = 10m }, jetzt);
         Assert.Equal(new object[] { "Neu", "Verloren", "Inaktiv", "Reaktiviert" }, a.OrderBy(x => x.Key).Select(x => x.Value));
     }
+
+    [Fact]
+    public void Migrationen_JedesSkriptDasDerCodeNenntStehtImManifest()
+    {
+        var asm = typeof(BribeRio.Database.SqlMigrationRunner).Assembly;
+        var namen = asm.GetManifestResourceNames().Where(n => n.EndsWith(".sql")).Select(n => n[..^4]).Select(n => n[(n.LastIndexOf('.') + 1)..] + ".sql").ToList();
+        Assert.Contains(BribeRio.Database.Services.EmailOrdnerIndexWartung.Migration326, namen);
+        Assert.Contains(BribeRio.Database.Services.EmailOrdnerIndexWartung.Migration335, namen);
+        Assert.Contains("005_VersandModule.sql", namen);
+        foreach (var nr in new[] { "247_", "270_", "275_", "276_", "315_", "316_", "319_", "367_" })
+            Assert.Single(namen, n => n.StartsWith(nr));
+    }
 }
