@@ -29,5 +29,6 @@ GO
 IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID(N'dbo.mahnungen') AND name = N'ux_mahnungen_firma_mahnbeleg')
     CREATE UNIQUE INDEX [ux_mahnungen_firma_mahnbeleg] ON dbo.[mahnungen] ([firma_id], [mahnbeleg_id])
         WHERE [mahnbeleg_id] IS NOT NULL;
-IF NOT EXISTS (SELECT 1 FROM sys.check_constraints WHERE parent_object_id = OBJECT_ID(N'dbo.mahnungen') AND name = N'ck_mahnungen_mahnbeleg')
-    ALTER TABLE dbo.[mahnungen] ADD CONSTRAINT [ck_mahnungen_mahnbeleg] CHECK ([mahnbeleg_id] IS NULL OR [mahnbeleg_id] > 0);
+-- Der Versandkanal ist einer aus MahnVersandKanal.
+IF NOT EXISTS (SELECT 1 FROM sys.check_constraints WHERE parent_object_id = OBJECT_ID(N'dbo.mahnungen') AND name = N'ck_mahnungen_versand_kanal')
+    ALTER TABLE dbo.[mahnungen] ADD CONSTRAINT [ck_mahnungen_versand_kanal] CHECK ([versand_kanal] IS NULL OR [versand_kanal] IN (N'email', N'post', N'vermerkt'));
