@@ -320,6 +320,43 @@ public class Hilfsjobs003RegelnTests
         Assert.Throws<InvalidOperationException>(() => EbayZentraleRegeln.ZeilenVorbereiten(new[] { new BribeRio.SharedModels.Ebay.EbayDatensatzModel { FirmaId = 2 } }, 1));
     }
 
+    [Fact]
+    public void C10_Buchungsformate_PruefenUndLesenNurBestaetigteAntworten()
+    {
+        var user = Guid.NewGuid();
+        var um = BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "um", 3, 4, 5, null!, null!, user, new DateTime(2026, 3, 1, 10, 0, 0, DateTimeKind.Utc), charge: " C1 ", seriennummer: " ");
+        Assert.Equal(("um", 4, 5, "", "C1", null, "2026-03-01T10:00:00.0000000Z"), ((string)um["modus"]!, (int)um["von"]!, (int)um["nach"]!, (string)um["referenz"]!, (string?)um["charge"], (string?)um["seriennummer"], (string)um["datum"]!));
+        BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "kor", 3, 4, 4, "", "", user, bestandVorher: 12, bestandNachher: 9);
+        Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "um", 3, 3, 3, "", "", user));
+        Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "kor", 2, 4, 4, "", "", user, bestandVorher: 12, bestandNachher: 9));
+        Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "ein", 0, null, 4, "", "", user));
+        Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "ein", 1, null, 4, "", "", Guid.Empty));
+        Assert.Equal(new[] { "ein", "aus", "kor" }, new[] { ((int)BribeRio.SharedModels.Buchhaltung.LagerbewegungTyp.Wareneingang, 2), ((int)BribeRio.SharedModels.Buchhaltung.LagerbewegungTyp.Warenausgang, -2), ((int)BribeRio.SharedModels.Buchhaltung.LagerbewegungTyp.Korrektur, -1) }.Select(b => BribeRio.Database.Lager.LagerBuchungsFormat.Modus(new Lagerbewegung { BewegungTyp = b.Item1, MengeDelta = b.Item2 })));
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Modus(new Lagerbewegung { BewegungTyp = 1, MengeDelta = 2 }));
+        Assert.Equal(7, BribeRio.Database.Lager.LagerBuchungsFormat.LiesBestand("7"));
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.LagerBuchungsFormat.LiesBestand("\"7\""));
+
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.InventurBuchungsFormat.LiesErgebnis("{\"Erfolgreich\":true,\"KopfAtomarAbgeschlossen\":true,\"Gebucht\":[]}"));
+
+        BribeRio.Database.Lager.EinkaufWareneingangAuftrag We(params BribeRio.Database.Lager.EinkaufWareneingangZeile[] z) => new(1, 2, user, false, z);
+        BribeRio.Database.Lager.EinkaufWareneingangZeile Z(int pos, decimal menge, string? charge = null) => new(pos, menge, 3, charge);
+        var we = BribeRio.Database.Lager.EinkaufWareneingangsFormat.Erstelle(We(Z(1, 1.25m, " L7 ")));
+        Assert.Equal((1.25m, "L7"), ((decimal)we["zeilen"]![0]!["menge"]!, (string)we["zeilen"]![0]!["charge"]!));
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.EinkaufWareneingangsFormat.Erstelle(We(Z(1, 1m), Z(1, 2m))));
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.EinkaufWareneingangsFormat.Erstelle(We(Z(1, 1.2345m))));
+        var stand = BribeRio.Database.Lager.EinkaufWareneingangsFormat.LiesStand("{\"status\":2,\"positionen\":[{\"id\":1,\"geliefert\":1.5}]}");
+        Assert.Equal(1.5m, stand.GelieferteMengen[1]);
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.EinkaufWareneingangsFormat.LiesStand("{\"status\":2}"));
+
+        var ohnePositionen = BribeRio.Database.Einkauf.EinkaufVorgangJson.LiesErgebnis("{\"id\":5}");
+        Assert.Equal((5, 0, 0), (ohnePositionen.Id, ohnePositionen.Version, ohnePositionen.PositionIds.Count));
+        Assert.Equal(new[] { 3, 4 }, BribeRio.Database.Einkauf.EinkaufVorgangJson.LiesErgebnis("{\"id\":5,\"version\":2,\"positionen\":[3,4]}").PositionIds);
+        Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Einkauf.EinkaufVorgangJson.LiesErgebnis("{}"));
+        Assert.Equal("inzwischen_geaendert", BribeRio.Database.Einkauf.EinkaufVorgangJson.Konflikt("{\"code\":\"PT409\",\"message\":\"inzwischen_geaendert\"}")!.Grund);
+        Assert.Null(BribeRio.Database.Einkauf.EinkaufVorgangJson.Konflikt("{\"code\":\"23505\",\"message\":\"inzwischen_geaendert\"}"));
+        Assert.Null(BribeRio.Database.Einkauf.EinkaufVorgangJson.Konflikt("kein json"));
+    }
+
     private sealed class FirmenwahlFake(params BenutzerFirma[] mitglieder) : IFirmenwahlDienst, IFirmenwahlSpeicher
     {
         public int? Gemerkt;
