@@ -331,7 +331,7 @@ public class Hilfsjobs003RegelnTests
         Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "kor", 2, 4, 4, "", "", user, bestandVorher: 12, bestandNachher: 9));
         Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "ein", 0, null, 4, "", "", user));
         Assert.ThrowsAny<Exception>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Erstelle(1, 2, "ein", 1, null, 4, "", "", Guid.Empty));
-        Assert.Equal(new[] { "ein", "aus", "kor" }, new[] { ((int)BribeRio.SharedModels.Buchhaltung.LagerbewegungTyp.Wareneingang, 2), ((int)BribeRio.SharedModels.Buchhaltung.LagerbewegungTyp.Warenausgang, -2), ((int)BribeRio.SharedModels.Buchhaltung.LagerbewegungTyp.Korrektur, -1) }.Select(b => BribeRio.Database.Lager.LagerBuchungsFormat.Modus(new Lagerbewegung { BewegungTyp = b.Item1, MengeDelta = b.Item2 })));
+        Assert.Equal(new[] { "ein", "aus", "kor" }, new[] { ((int)LagerbewegungTyp.Wareneingang, 2), ((int)LagerbewegungTyp.Warenausgang, -2), ((int)LagerbewegungTyp.Korrektur, -1) }.Select(b => BribeRio.Database.Lager.LagerBuchungsFormat.Modus(new Lagerbewegung { BewegungTyp = b.Item1, MengeDelta = b.Item2 })));
         Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.LagerBuchungsFormat.Modus(new Lagerbewegung { BewegungTyp = 1, MengeDelta = 2 }));
         Assert.Equal(7, BribeRio.Database.Lager.LagerBuchungsFormat.LiesBestand("7"));
         Assert.Throws<InvalidOperationException>(() => BribeRio.Database.Lager.LagerBuchungsFormat.LiesBestand("\"7\""));
