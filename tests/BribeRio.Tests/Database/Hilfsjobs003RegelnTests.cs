@@ -13,6 +13,7 @@ using BribeRio.Database.SupabaseRepository;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Buchhaltung.Datev;
 using BribeRio.SharedModels.Kalender;
+using BribeRio.SharedModels.Lager.Regalfoto;
 using BribeRio.SharedModels.Mahnwesen;
 using Supabase.Gotrue;
 using Supabase.Gotrue.Mfa;
@@ -355,6 +356,38 @@ public class Hilfsjobs003RegelnTests
         Assert.Equal("inzwischen_geaendert", BribeRio.Database.Einkauf.EinkaufVorgangJson.Konflikt("{\"code\":\"PT409\",\"message\":\"inzwischen_geaendert\"}")!.Grund);
         Assert.Null(BribeRio.Database.Einkauf.EinkaufVorgangJson.Konflikt("{\"code\":\"23505\",\"message\":\"inzwischen_geaendert\"}"));
         Assert.Null(BribeRio.Database.Einkauf.EinkaufVorgangJson.Konflikt("kein json"));
+    }
+
+    [Fact]
+    public void C10_RegalfotoAuftrag_UndEingangbuchKalendertage()
+    {
+        RegalfotoSpeicherauftrag A(Action<RegalfotoSpeicherauftrag>? aendern = null)
+        {
+            var a = new RegalfotoSpeicherauftrag { VorgangId = Guid.NewGuid(), Bild = new byte[] { 1 }, BildBreite = 10, BildHoehe = 10 };
+            aendern?.Invoke(a);
+            return a;
+        }
+        RegalfotoMarkierungEingabe M(int? id, string? schluessel, double x = 0.1) => new() { LagerortId = id, NeuerLagerortSchluessel = schluessel, XRel = x, YRel = 0.1, BreiteRel = 0.5, HoeheRel = 0.5 };
+        var neu = new RegalfotoNeuerLagerort { Schluessel = "k", Ort = new LagerOrt { Name = "Fach 1" } };
+        Assert.Null(BribeRio.Database.Regalfoto.RegalfotoAuftragsRegeln.PruefeEingabe(A(a => { a.NeueLagerorte = new() { neu }; a.Markierungen = new() { M(null, "k"), M(5, null) }; })));
+        Assert.Equal(new[] { "VorgangId fehlt", "Bild fehlt", "Vorschau ohne Bild", "Pruefsumme passt nicht", "Schluessel doppelt", "Markierung ohne eindeutiges Ziel", "Schluessel unbekannt", "Koordinaten ungueltig" }, new[]
+        {
+            A(a => a.VorgangId = Guid.Empty),
+            A(a => a.Bild = null),
+            A(a => { a.Bild = null; a.FotoId = 3; a.Vorschau = new byte[] { 1 }; }),
+            A(a => a.InhaltSha256 = new string('0', 64)),
+            A(a => a.NeueLagerorte = new() { neu, neu }),
+            A(a => a.Markierungen = new() { M(5, "k") }),
+            A(a => a.Markierungen = new() { M(null, "x") }),
+            A(a => a.Markierungen = new() { M(5, null, x: 0.6) }),
+        }.Select(BribeRio.Database.Regalfoto.RegalfotoAuftragsRegeln.PruefeEingabe));
+
+        var beleg = new BelegModel { Rechnungsdatum = new DateTime(2026, 3, 1, 15, 30, 0), Zahlungsdatum = null };
+        var geschrieben = BribeRio.Database.SupabaseRepository.EingangbuchKalendertage.FuerSchreiben(beleg);
+        Assert.NotSame(beleg, geschrieben);
+        Assert.Equal((new DateTime(2026, 3, 1), DateTimeKind.Utc, (DateTime?)null), (geschrieben.Rechnungsdatum, geschrieben.Rechnungsdatum.Kind, geschrieben.Zahlungsdatum));
+        Assert.Same(geschrieben, BribeRio.Database.SupabaseRepository.EingangbuchKalendertage.FuerSchreiben(geschrieben));
+        Assert.Equal(new DateTime(2026, 3, 1, 15, 30, 0), beleg.Rechnungsdatum);
     }
 
     private sealed class FirmenwahlFake(params BenutzerFirma[] mitglieder) : IFirmenwahlDienst, IFirmenwahlSpeicher
