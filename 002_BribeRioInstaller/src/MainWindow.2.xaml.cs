@@ -127,13 +127,13 @@ public partial class MainWindow : Window
             // pauses of 3 s, which is 12 s of waiting, plus the time the tests take.
             if (versuch == 4)
             {
-                return (false, "Die gespeicherte Verbindung funktioniert nicht: " + test.Message);
+                return (false, VwT("Dienste.Verbindung.Fehler") + " " + test.Message);
             }
 
             await Task.Delay(3000, ct);
         }
 
-        return (false, "Die gespeicherte Verbindung funktioniert nicht.");
+        return (false, VwT("Dienste.Verbindung.Fehler"));
     }
 
     private async Task<(bool Ok, string Fehler)> AppHerunterladenUndInstallierenAsync(
@@ -151,6 +151,10 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<(bool Ok, string Fehler)> VerknuepfungenAnlegenAsync(CancellationToken ct)
     {
+        // Der Installer bekommt seinen stabilen Platz; die Verknüpfung und Apps & Features starten diese Ablage.
+        var ablage = InstallerAblage.Sichern(Environment.ProcessPath, InstallerAblage.StabilerPfad(), InstallerAblage.LaeuftAlsEinzeldatei);
+        ablage.Protokollieren();
+        _vm.InstallerPfad = ablage.Pfad;
         // Der Pfad zum Installer; fehlt er, gilt der Pfad der App.
         string installerPfad = string.IsNullOrWhiteSpace(_vm.InstallerPfad)
             ? MainViewModel.MainAppPath
@@ -160,8 +164,12 @@ public partial class MainWindow : Window
 
         // AlleAnlegen runs synchronously on the calling thread; Task.FromResult only wraps its
         // result.
-        return await Task.FromResult(VerknuepfungsService.AlleAnlegen(
+        var ergebnis = await Task.FromResult(VerknuepfungsService.AlleAnlegen(
             MainViewModel.MainAppPath, installerPfad, versionText));
+        // Gilt die Ablage, trägt die Registry sie ein (InstallerPath, UninstallString).
+        if (InstallerAblage.GleicherPfad(ablage.Pfad, InstallerAblage.StabilerPfad()))
+            InstallerAblage.RegistryEintragen(ablage.Pfad);
+        return ergebnis;
     }
 
     /// <summary>
@@ -177,7 +185,7 @@ public partial class MainWindow : Window
         public uint dwTimeout;
     }
 
-    private enum VwEinspielModus
+    internal enum VwEinspielModus
     {
         Update = 0,
         Reparatur = 1,

@@ -176,8 +176,6 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "Erstelldatum" timestamp,
   "firma_id" integer,
   "FuerWebsite" text,
-  "GetBruttoPreis" numeric,
-  "GetNettoPreis" numeric,
   "GewichtKg" double precision,
   "HauptBildName" text,
   "Hersteller" text,
@@ -674,7 +672,7 @@ CREATE TABLE IF NOT EXISTS public."EinkaufBestellungen" (
   "LieferdatumIst" timestamp,
   "NettoSumme" numeric,
   "ohne_lagerbuchung_am" timestamp,
-  "ohne_lagerbuchung_von" timestamp,
+  "ohne_lagerbuchung_von" text,
   "RechnungAusstehend" boolean,
   "RechnungErforderlich" boolean,
   "RechnungsNr" text,
@@ -4986,11 +4984,3328 @@ ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "ZahlungStatus" text;
 ALTER TABLE public."Produkte" ADD COLUMN IF NOT EXISTS "Anzahl" bigint, ADD COLUMN IF NOT EXISTS "preis_mit_marge" numeric;
 
 -- ======== Functions 1/5: documents, payments, payment ledger, document state, order completion ========
+-- Payment ledger (SupabaseZahlungsledgerSchreiber, SupabaseZahlungsledgerRepository; twin SqlZahlungsledger*): an old
+-- payment (eingangbuch_Zahlungseingaenge) is mirrored as one Vorgang with one Zuordnung. A change cancels the active
+-- Vorgang (status 3 = storniert) and writes a new one; a deletion (p_art 2) only cancels. Returns the new Vorgang id.
+CREATE OR REPLACE FUNCTION public.zahlungsledger_spiegel(p_firma_id integer, p_user_id uuid, p_alt_id integer,
+  p_art integer, p_plan jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
+DECLARE v_id bigint;
+BEGIN
+  UPDATE public."zahlungsvorgaenge" SET "status" = 3
+   WHERE "firma_id" = p_firma_id AND "alt_zahlung_id" = p_alt_id AND "status" <> 3;
+  IF p_art = 2 THEN RETURN NULL; END IF;
+  IF p_plan IS NULL OR p_plan = 'null' THEN
+    RAISE EXCEPTION 'keine Zuordnung: weder dokument_id noch eingangbuch_id gesetzt';
+  END IF;
+  INSERT INTO public."zahlungsvorgaenge" ("firma_id", "user_id", "buchungsdatum", "wertstellungsdatum", "betrag",
+    "waehrung", "geldkonto_id", "richtung", "verwendungszweck", "quelle", "status", "datums_guete", "alt_zahlung_id",
+    "erstellt_am")
+  VALUES (p_firma_id, (p_plan->>'user_id')::uuid, (p_plan->>'buchungsdatum')::timestamp,
+    (p_plan->>'wertstellungsdatum')::timestamp, (p_plan->>'betrag')::numeric, 'EUR', (p_plan->>'geldkonto_id')::integer,
+    (p_plan->>'richtung')::integer, p_plan->>'verwendungszweck', (p_plan->>'quelle')::integer,
+    (p_plan->>'status')::integer, (p_plan->>'datums_guete')::integer, p_alt_id, now() AT TIME ZONE 'UTC')
+  RETURNING "id" INTO v_id;
+  INSERT INTO public."zahlungszuordnungen" ("firma_id", "zahlungsvorgang_id", "dokument_id", "beleg_id", "betrag", "typ")
+  VALUES (p_firma_id, v_id, (p_plan->>'dokument_id')::integer, (p_plan->>'beleg_id')::integer,
+    (p_plan->>'betrag')::numeric, (p_plan->>'typ')::integer);
+  RETURN v_id;
+END $$;
+
+-- Drift between old payments and the ledger ({ids, zeilen, betrag}): ids are the mirrorable old payments without an
+-- active Vorgang and the old ids whose payment is gone while their Vorgang is still active.
+CREATE OR REPLACE FUNCTION public.zahlungsledger_unvollstaendig(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN jsonb_build_object(
+    'ids', (SELECT coalesce(jsonb_agg(u.id ORDER BY u.id), '[]') FROM (
+      SELECT z."id" FROM public."eingangbuch_Zahlungseingaenge" z
+       WHERE z."firma_id" = p_firma_id AND (coalesce(z."dokument_id", 0) > 0 OR coalesce(z."eingangbuch_id", 0) > 0)
+         AND NOT EXISTS (SELECT 1 FROM public."zahlungsvorgaenge" v
+                          WHERE v."firma_id" = p_firma_id AND v."alt_zahlung_id" = z."id" AND v."status" <> 3)
+      UNION
+      SELECT v."alt_zahlung_id" FROM public."zahlungsvorgaenge" v
+       WHERE v."firma_id" = p_firma_id AND v."alt_zahlung_id" IS NOT NULL AND v."status" <> 3
+         AND NOT EXISTS (SELECT 1 FROM public."eingangbuch_Zahlungseingaenge" z
+                          WHERE z."id" = v."alt_zahlung_id" AND z."firma_id" = p_firma_id)) u),
+    'zeilen',
+      (SELECT count(*) FROM public."eingangbuch_Zahlungseingaenge" WHERE "firma_id" = p_firma_id)
+    - (SELECT count(DISTINCT "alt_zahlung_id") FROM public."zahlungsvorgaenge"
+        WHERE "firma_id" = p_firma_id AND "alt_zahlung_id" IS NOT NULL AND "status" <> 3
+          AND "storniert_transaktion_id" IS NULL)
+    - (SELECT count(*) FROM public."zahlungsvorgaenge"
+        WHERE "firma_id" = p_firma_id AND "quelle" IN (90, 91, 92) AND "alt_zahlung_id" IS NULL),
+    'betrag',
+      (SELECT coalesce(sum("betrag"), 0) FROM public."eingangbuch_Zahlungseingaenge" WHERE "firma_id" = p_firma_id)
+    - (SELECT coalesce(sum("betrag"), 0) FROM public."zahlungsvorgaenge"
+        WHERE "firma_id" = p_firma_id AND "status" <> 3 AND "storniert_transaktion_id" IS NULL));
+END $$;
+
+-- The old payment row as stored, or null when it is gone.
+CREATE OR REPLACE FUNCTION public.zahlungsledger_altzahlung(p_firma_id integer, p_alt_id integer) RETURNS json
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT to_json(z) FROM public."eingangbuch_Zahlungseingaenge" z WHERE z."id" = p_alt_id AND z."firma_id" = p_firma_id);
+END $$;
+
+-- Document state (BelegZustandRepositorySupabase): sets the state columns of the document and writes one beleg_historie
+-- row carrying the request id; returns the document, and a repeated request id returns it without writing again.
+ALTER TABLE public."beleg_historie" ADD COLUMN IF NOT EXISTS "request_id" uuid;
+CREATE UNIQUE INDEX IF NOT EXISTS beleg_historie_request ON public."beleg_historie" ("firma_id", "request_id");
+
+CREATE OR REPLACE FUNCTION public.beleg_zustand_setzen(p_firma_id integer, p_beleg_id integer, p_beleg_typ text,
+  p_beleg_nummer text, p_request_id uuid, p_btalsalixungsstatus integer, p_lieferfortschritt integer,
+  p_abschlussart integer, p_storno_grund integer, p_storno_bemerkung text, p_status_vor_storno integer,
+  p_storniert_am_utc timestamp, p_storniert_von_benutzer_id uuid, p_storniert_von_name text, p_spiegel_status text,
+  p_storniert boolean, p_ereignis integer, p_feld text, p_alter_wert text, p_neuer_wert text, p_quelle text,
+  p_benutzer_id uuid, p_benutzer_name text, p_bemerkung text) RETURNS SETOF public."Dokumente" LANGUAGE plpgsql AS $$
+DECLARE h public."beleg_historie"; v_storniert boolean;
+BEGIN
+  SELECT * INTO h FROM public."beleg_historie" x WHERE x."firma_id" = p_firma_id AND x."request_id" = p_request_id;
+  IF FOUND THEN
+    IF h."beleg_typ" <> p_beleg_typ OR h."beleg_nummer" <> p_beleg_nummer THEN
+      RAISE EXCEPTION 'Idempotenz-Konflikt: die Vorgangskennung gehoert zu einem anderen Beleg.';
+    END IF;
+    RETURN QUERY SELECT * FROM public."Dokumente" d WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id;
+    RETURN;
+  END IF;
+  SELECT d."Storniert" INTO v_storniert FROM public."Dokumente" d
+   WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Der Beleg fehlt oder gehoert nicht zur aktiven Firma.';
+  END IF;
+  IF p_ereignis = 40 AND coalesce(v_storniert, false) THEN
+    RAISE EXCEPTION 'Der Beleg ist bereits storniert.';
+  END IF;
+  UPDATE public."Dokumente" d SET "AuftragBtalsalixungsstatus" = p_btalsalixungsstatus,
+    "AuftragAbschlussart" = p_abschlussart, "Storniert" = p_storniert, "StornoBemerkung" = p_storno_bemerkung,
+    "StorniertAmUtc" = p_storniert_am_utc, "DokumentStatus" = coalesce(nullif(p_spiegel_status, ''), d."DokumentStatus")
+   WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id;
+  INSERT INTO public."beleg_historie" ("firma_id", "beleg_typ", "beleg_nummer", "ereignis", "feld", "alter_wert",
+    "neuer_wert", "bemerkung", "grund", "benutzer_id", "benutzer_name", "quelle", "erstellt_am_utc", "request_id")
+  VALUES (p_firma_id, p_beleg_typ, p_beleg_nummer, p_ereignis, p_feld, p_alter_wert, p_neuer_wert, p_bemerkung,
+    p_storno_grund, p_benutzer_id, p_benutzer_name, p_quelle, now() AT TIME ZONE 'UTC', p_request_id);
+  RETURN QUERY SELECT * FROM public."Dokumente" d WHERE d."id" = p_beleg_id AND d."firma_id" = p_firma_id;
+END $$;
+
+-- Documents and payments (SupabaseDokumentZahlungsAtomik; twin SqlDokumentZahlungsAtomik). The protected state of a
+-- set of documents: every link of the company, the documents reachable over links in either direction, their payments
+-- (by dokument_id or by a positive BelegId) and a version over all of them.
+CREATE OR REPLACE FUNCTION public.dokument_zahlungsstand(p_firma_id integer, p_dokument_ids integer[]) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE v_links json; v_dokumente json; v_zahlungen json;
+BEGIN
+  SELECT coalesce(json_agg(l ORDER BY l."id"), '[]') INTO v_links FROM public."dokument_links" l
+   WHERE l."firma_id" = p_firma_id;
+  WITH RECURSIVE ids(id) AS (
+    SELECT unnest(p_dokument_ids)
+    UNION
+    SELECT CASE WHEN l."from_dokument_id" = i.id THEN l."to_dokument_id" ELSE l."from_dokument_id" END
+      FROM ids i JOIN public."dokument_links" l ON l."firma_id" = p_firma_id
+       AND (l."from_dokument_id" = i.id OR l."to_dokument_id" = i.id))
+  SELECT coalesce(json_agg(d ORDER BY d."id"), '[]') INTO v_dokumente FROM public."Dokumente" d
+   WHERE d."firma_id" = p_firma_id AND d."id" IN (SELECT id FROM ids);
+  SELECT coalesce(json_agg(z ORDER BY z."id"), '[]') INTO v_zahlungen FROM public."eingangbuch_Zahlungseingaenge" z
+   WHERE z."firma_id" = p_firma_id
+     AND (z."dokument_id" IN (SELECT (e->>'id')::integer FROM json_array_elements(v_dokumente) e)
+       OR z."eingangbuch_id" IN (SELECT (e->>'BelegId')::integer FROM json_array_elements(v_dokumente) e
+                                  WHERE (e->>'BelegId')::integer > 0));
+  RETURN jsonb_build_object('version', md5(json_build_array(v_links, v_dokumente, v_zahlungen)::text),
+    'dokumente', v_dokumente, 'zahlungen', v_zahlungen, 'links', v_links);
+END $$;
+
+-- Books payment mutations (art 0 Anlage, 1 Aenderung, 2 Loeschung) with their ledger mirror and saves the documents sent
+-- along, all against the state of p_version; a stale version answers {konflikt: true} and writes nothing.
+CREATE OR REPLACE FUNCTION public.dokument_zahlungsbuchung(p_firma_id integer, p_user_id uuid, p_dokument_ids integer[],
+  p_version text, p_mutationen jsonb, p_dokumente jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_stand jsonb; v_docs integer[]; v_belege integer[]; m jsonb; e jsonb; v_art integer; v_gebucht jsonb := '[]';
+  z public."eingangbuch_Zahlungseingaenge"; d public."Dokumente";
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  v_stand := public.dokument_zahlungsstand(p_firma_id, p_dokument_ids);
+  IF v_stand->>'version' IS DISTINCT FROM p_version THEN RETURN jsonb_build_object('konflikt', true); END IF;
+  SELECT array_agg((x->>'id')::integer), coalesce(array_agg((x->>'BelegId')::integer)
+           FILTER (WHERE (x->>'BelegId')::integer > 0), '{}')
+    INTO v_docs, v_belege FROM jsonb_array_elements(v_stand->'dokumente') x;
+  FOR m IN SELECT * FROM jsonb_array_elements(p_mutationen) LOOP
+    v_art := (m->>'art')::integer;
+    IF v_art = 0 THEN
+      z := jsonb_populate_record(NULL::public."eingangbuch_Zahlungseingaenge", m->'zahlung');
+      z."id" := nextval(pg_get_serial_sequence('public."eingangbuch_Zahlungseingaenge"', 'id'));
+    ELSE
+      -- Changes and deletions only for payments of the protected state.
+      IF NOT (v_stand->'zahlungen') @> jsonb_build_array(jsonb_build_object('id', (m->'zahlung'->>'id')::integer)) THEN
+        RAISE EXCEPTION 'Zahlung ist nicht im geschützten Stand.';
+      END IF;
+      z := (SELECT jsonb_populate_record(x, m->'zahlung') FROM public."eingangbuch_Zahlungseingaenge" x
+             WHERE x."id" = (m->'zahlung'->>'id')::integer AND x."firma_id" = p_firma_id);
+      DELETE FROM public."eingangbuch_Zahlungseingaenge" x WHERE x."id" = z."id" AND x."firma_id" = p_firma_id;
+    END IF;
+    IF z."dokument_id" IS NULL OR NOT z."dokument_id" = ANY (v_docs)
+       OR (coalesce(z."eingangbuch_id", 0) > 0 AND NOT z."eingangbuch_id" = ANY (v_belege)) THEN
+      RAISE EXCEPTION 'Zahlung liegt außerhalb des geschützten Belegstands.';
+    END IF;
+    IF v_art <> 2 THEN
+      z."firma_id" := p_firma_id;
+      INSERT INTO public."eingangbuch_Zahlungseingaenge" SELECT z.*;
+      v_gebucht := v_gebucht || jsonb_build_array(to_jsonb(z));
+    END IF;
+    PERFORM public.zahlungsledger_spiegel(p_firma_id, p_user_id, z."id", v_art, nullif(m->'ledger', 'null'));
+  END LOOP;
+  FOR e IN SELECT * FROM jsonb_array_elements(p_dokumente) LOOP
+    d := (SELECT jsonb_populate_record(x, e) FROM public."Dokumente" x
+           WHERE x."id" = (e->>'id')::integer AND x."firma_id" = p_firma_id AND x."id" = ANY (v_docs));
+    IF d."id" IS NULL OR (e->>'firma_id')::integer IS DISTINCT FROM p_firma_id THEN
+      RAISE EXCEPTION 'Beleg liegt außerhalb des geschützten Stands.';
+    END IF;
+    DELETE FROM public."Dokumente" x WHERE x."id" = d."id" AND x."firma_id" = p_firma_id;
+    INSERT INTO public."Dokumente" SELECT d.*;
+  END LOOP;
+  RETURN jsonb_build_object('konflikt', false, 'zahlungen', v_gebucht);
+END $$;
+
+-- Creates a follow-up document of p_quelle_id against the state of p_version ({konflikt: true} when stale), links it to
+-- its source and, with a plan, writes the source's AbschlagsPlan with the new id in place of the -1 marker. The
+-- operation id makes a repeat return the stored document; the same id with other content is refused.
+ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "AbschlagsPlan" jsonb;
+CREATE TABLE IF NOT EXISTS public."dokument_anlage_operationen" (
+  "firma_id" integer NOT NULL,
+  "operation_id" uuid NOT NULL,
+  "user_id" uuid NOT NULL,
+  "dokument_id" integer NOT NULL,
+  "payload_hash" text NOT NULL,
+  PRIMARY KEY ("firma_id", "operation_id", "user_id")
+);
+
+CREATE OR REPLACE FUNCTION public.dokument_abschluss_buchen(p_firma_id integer, p_user_id uuid,
+  p_dokument_ids integer[], p_version text, p_dokument jsonb, p_quelle_id integer, p_link_typ text, p_operation uuid,
+  p_plan jsonb, p_erwarteter_plan jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_hash text := md5(jsonb_build_array(p_dokument - 'AngelegtAm' - 'Aenderungsdatum', p_quelle_id, p_link_typ,
+    p_plan, p_erwarteter_plan)::text);
+  o public."dokument_anlage_operationen"; v_stand jsonb; d public."Dokumente";
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT * INTO o FROM public."dokument_anlage_operationen" x
+   WHERE x."firma_id" = p_firma_id AND x."operation_id" = p_operation AND x."user_id" = p_user_id;
+  IF FOUND THEN
+    IF o."payload_hash" <> v_hash THEN
+      RAISE EXCEPTION 'Die Speicheroperation wurde für einen anderen Beleg verwendet.';
+    END IF;
+    RETURN jsonb_build_object('konflikt', false, 'dokument',
+      (SELECT to_jsonb(x) FROM public."Dokumente" x WHERE x."id" = o."dokument_id" AND x."firma_id" = p_firma_id));
+  END IF;
+  v_stand := public.dokument_zahlungsstand(p_firma_id, p_dokument_ids);
+  IF v_stand->>'version' IS DISTINCT FROM p_version THEN RETURN jsonb_build_object('konflikt', true); END IF;
+  IF NOT (v_stand->'dokumente') @> jsonb_build_array(jsonb_build_object('id', p_quelle_id)) THEN
+    RAISE EXCEPTION 'Quelle liegt außerhalb des geschützten Stands.';
+  END IF;
+  IF p_plan IS NOT NULL AND (SELECT coalesce(x."AbschlagsPlan", 'null') FROM public."Dokumente" x
+       WHERE x."id" = p_quelle_id AND x."firma_id" = p_firma_id) IS DISTINCT FROM coalesce(p_erwarteter_plan, 'null') THEN
+    RAISE EXCEPTION 'Der Abschlagsplan wurde seit dem Laden geändert. Bitte neu laden.';
+  END IF;
+  d := jsonb_populate_record(NULL::public."Dokumente", p_dokument);
+  d."id" := nextval(pg_get_serial_sequence('public."Dokumente"', 'id'));
+  d."firma_id" := p_firma_id;
+  INSERT INTO public."Dokumente" SELECT d.*;
+  INSERT INTO public."dokument_links" ("firma_id", "from_dokument_id", "to_dokument_id", "link_type", "created_at",
+    "created_by_user_id") VALUES (p_firma_id, d."id", p_quelle_id, p_link_typ, now() AT TIME ZONE 'UTC', p_user_id);
+  IF p_plan IS NOT NULL THEN
+    UPDATE public."Dokumente" x SET "AbschlagsPlan" = regexp_replace(p_plan::text,
+        '("ErzeugteRechnungDokumentId": )-1([,}])', '\1' || d."id" || '\2', 'g')::jsonb
+     WHERE x."id" = p_quelle_id AND x."firma_id" = p_firma_id;
+  END IF;
+  INSERT INTO public."dokument_anlage_operationen" VALUES (p_firma_id, p_operation, p_user_id, d."id", v_hash);
+  RETURN jsonb_build_object('konflikt', false, 'dokument', to_jsonb(d));
+END $$;
+
+-- Bulk change of one document from the document list (SupabaseDokumentListenPatchRepository; twin
+-- SqlDokumentListenPatchRepository): status, delivered, sent and remark, each only with its _aendern flag. A repeated
+-- request id returns the document without changing it again.
+ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "Geliefert" boolean;
+ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "DokumentGesendet" boolean;
+CREATE TABLE IF NOT EXISTS public."dokument_listen_patch_anfragen" (
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "dokument_id" integer NOT NULL,
+  PRIMARY KEY ("firma_id", "request_id")
+);
+
+CREATE OR REPLACE FUNCTION public.dokument_listen_patch(p_firma_id integer, p_dokument_id integer,
+  p_erwarteter_typ text, p_request_id uuid, p_patch jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE d public."Dokumente"; v_status boolean := (p_patch->>'status_aendern')::boolean;
+  v_bemerkung boolean := (p_patch->>'bemerkung_aendern')::boolean;
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM public."dokument_listen_patch_anfragen" a
+                  WHERE a."firma_id" = p_firma_id AND a."request_id" = p_request_id) THEN
+    SELECT * INTO d FROM public."Dokumente" x WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id FOR UPDATE;
+    IF NOT FOUND THEN RAISE EXCEPTION 'Beleg ist nicht mehr vorhanden.'; END IF;
+    IF coalesce(d."Storniert", false) OR d."DokumentTyp" IS DISTINCT FROM p_erwarteter_typ THEN
+      RAISE EXCEPTION 'Beleg wurde inzwischen storniert oder hat seine Art geändert. Bitte neu laden.';
+    END IF;
+    -- An offer leaving the loss statuses loses its loss reason (0) and remark (''); NULL columns stay NULL.
+    UPDATE public."Dokumente" x SET "Aenderungsdatum" = localtimestamp,
+      "DokumentStatus" = CASE WHEN v_status THEN p_patch->>'status' ELSE x."DokumentStatus" END,
+      "AngebotVerlustgrund" = CASE WHEN v_status AND x."AngebotVerlustgrund" IS NOT NULL
+        AND replace(btrim(x."DokumentTyp"), ' ', '') ILIKE 'Angebot'
+        AND lower(btrim(p_patch->>'status')) NOT IN ('abgelehnt', 'ohne auftrag', 'abgelaufen')
+        THEN 0 ELSE x."AngebotVerlustgrund" END,
+      "AngebotVerlustBemerkung" = CASE WHEN v_status AND x."AngebotVerlustBemerkung" IS NOT NULL
+        AND replace(btrim(x."DokumentTyp"), ' ', '') ILIKE 'Angebot'
+        AND lower(btrim(p_patch->>'status')) NOT IN ('abgelehnt', 'ohne auftrag', 'abgelaufen')
+        THEN '' ELSE x."AngebotVerlustBemerkung" END,
+      "Geliefert" = CASE WHEN (p_patch->>'geliefert_aendern')::boolean THEN (p_patch->>'geliefert')::boolean
+        ELSE x."Geliefert" END,
+      "DokumentGesendet" = CASE WHEN (p_patch->>'gesendet_aendern')::boolean THEN (p_patch->>'gesendet')::boolean
+        ELSE x."DokumentGesendet" END,
+      -- Appending puts CR LF between an existing remark and the new text; a blank remark is replaced.
+      "Bemerkung" = CASE WHEN NOT v_bemerkung THEN x."Bemerkung"
+        WHEN (p_patch->>'bemerkung_ersetzen')::boolean OR nullif(btrim(x."Bemerkung"), '') IS NULL
+        THEN p_patch->>'bemerkung' ELSE x."Bemerkung" || E'\r\n' || (p_patch->>'bemerkung') END
+     WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id;
+    INSERT INTO public."dokument_listen_patch_anfragen" VALUES (p_firma_id, p_request_id, p_dokument_id);
+  END IF;
+  RETURN (SELECT to_jsonb(x) FROM public."Dokumente" x WHERE x."firma_id" = p_firma_id AND x."id" = p_dokument_id);
+END $$;
+
+-- Order completion (AuftragsabschlussRepositorySupabase; twin SqlAuftragsabschlussRepository). Every write is recorded
+-- per request id with its payload hash: a repeat returns the record, the same id with another hash is refused.
+CREATE TABLE IF NOT EXISTS public."auftragsabschluss_operationen" (
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "payload_hash" text NOT NULL,
+  "operation_typ" integer NOT NULL,
+  "auftragsabschluss_id" integer NOT NULL,
+  "mitarbeiter_id" integer,
+  "btalsalixer_name" text,
+  "status_wert" integer,
+  PRIMARY KEY ("firma_id", "request_id")
+);
+
+-- The newest record of each repair job, filtered and paged.
+CREATE OR REPLACE FUNCTION public.auftragsabschluss_liste(p_firma_id integer, p_status integer,
+  p_abrechnungsstatus integer, p_versandstatus integer, p_von_utc timestamp, p_bis_utc timestamp, p_suchtext text,
+  p_offset integer, p_limit integer) RETURNS SETOF public."auftragsabschluesse" LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN QUERY SELECT a.* FROM (SELECT DISTINCT ON (x."reparatur_id") x.* FROM public."auftragsabschluesse" x
+      WHERE x."firma_id" = p_firma_id ORDER BY x."reparatur_id", x."generation" DESC, x."id" DESC) a
+   WHERE (p_status IS NULL OR a."status" = p_status)
+     AND (p_abrechnungsstatus IS NULL OR a."abrechnungsstatus" = p_abrechnungsstatus)
+     AND (p_versandstatus IS NULL OR a."versandstatus" = p_versandstatus)
+     AND (p_von_utc IS NULL OR a."freigegeben_am_utc" >= p_von_utc)
+     AND (p_bis_utc IS NULL OR a."freigegeben_am_utc" <= p_bis_utc)
+     AND (coalesce(p_suchtext, '') = '' OR a."auftragsnummer" ILIKE '%' || p_suchtext || '%'
+       OR a."auftragsart" ILIKE '%' || p_suchtext || '%' OR a."kunde_name" ILIKE '%' || p_suchtext || '%'
+       OR a."objekt_name" ILIKE '%' || p_suchtext || '%' OR a."mangelbericht_nummer" ILIKE '%' || p_suchtext || '%'
+       OR a."laufkarten_nummer" ILIKE '%' || p_suchtext || '%')
+   ORDER BY a."freigegeben_am_utc" DESC, a."id" DESC OFFSET p_offset LIMIT p_limit;
+END $$;
+
+-- Approval: a new generation of the repair job's record (status 30 = Freigegeben) with its work times and materials.
+CREATE OR REPLACE FUNCTION public.auftragsabschluss_freigeben(p_firma_id integer, p_request_id uuid,
+  p_payload_hash text, p_reparatur_id integer, p_quellen_hash text, p_kopf jsonb, p_arbeitszeiten jsonb,
+  p_materialien jsonb, p_erstellt_von_mitarbeiter_id integer) RETURNS SETOF public."auftragsabschluesse"
+LANGUAGE plpgsql AS $$
+DECLARE o public."auftragsabschluss_operationen"; v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT * INTO o FROM public."auftragsabschluss_operationen" x
+   WHERE x."firma_id" = p_firma_id AND x."request_id" = p_request_id;
+  IF FOUND THEN
+    IF o."payload_hash" <> p_payload_hash THEN
+      RAISE EXCEPTION 'Request-ID wurde bereits mit anderem Inhalt verwendet.';
+    END IF;
+    v_id := o."auftragsabschluss_id";
+  ELSE
+    INSERT INTO public."auftragsabschluesse" ("firma_id", "reparatur_id", "generation", "status", "abrechnungsstatus",
+      "versandstatus", "auftragsnummer", "auftragsart", "kunde_name", "objekt_name", "arbeitsbericht_id",
+      "mangelbericht_nummer", "mangelbericht_snapshot_json", "laufkarte_id", "laufkarten_nummer",
+      "durchgefuehrte_arbeiten", "freigegeben_am_utc", "freigegeben_von_mitarbeiter_id", "freigegeben_von_name",
+      "quellen_hash", "arbeitsminuten", "arbeitskosten", "materialkosten", "materialkosten_vollstaendig",
+      "geaendert_am_utc")
+    SELECT p_firma_id, p_reparatur_id, coalesce(max(x."generation"), 0) + 1, 30, (p_kopf->>'abrechnungsstatus')::integer,
+      (p_kopf->>'versandstatus')::integer, p_kopf->>'auftragsnummer', p_kopf->>'auftragsart', p_kopf->>'kunde_name',
+      p_kopf->>'objekt_name', (p_kopf->>'arbeitsbericht_id')::integer, p_kopf->>'mangelbericht_nummer',
+      coalesce(p_kopf->'mangelbericht_snapshot', '{}')::text, (p_kopf->>'laufkarte_id')::integer,
+      p_kopf->>'laufkarten_nummer', p_kopf->>'durchgefuehrte_arbeiten', now() AT TIME ZONE 'UTC',
+      p_erstellt_von_mitarbeiter_id, p_kopf->>'freigegeben_von_name', p_quellen_hash,
+      (p_kopf->>'arbeitsminuten')::integer, (p_kopf->>'arbeitskosten')::numeric, (p_kopf->>'materialkosten')::numeric,
+      (p_kopf->>'materialkosten_vollstaendig')::boolean, now() AT TIME ZONE 'UTC'
+      FROM public."auftragsabschluesse" x WHERE x."firma_id" = p_firma_id AND x."reparatur_id" = p_reparatur_id
+    RETURNING "id" INTO v_id;
+    INSERT INTO public."auftragsabschluss_arbeitszeiten" ("firma_id", "auftragsabschluss_id", "quell_arbeitszeit_id",
+      "quelltyp", "mitarbeiter_id", "mitarbeiter_name", "taetigkeit", "start_utc", "ende_utc", "dauer_minuten",
+      "dauer_stunden", "abrechenbar", "kostensatz_stunde", "verrechnungssatz_stunde", "arbeitskosten")
+    SELECT p_firma_id, v_id, z.* FROM jsonb_to_recordset(coalesce(p_arbeitszeiten, '[]')) z("quell_arbeitszeit_id" integer,
+      "quelltyp" text, "mitarbeiter_id" integer, "mitarbeiter_name" text, "taetigkeit" text, "start_utc" timestamp,
+      "ende_utc" timestamp, "dauer_minuten" integer, "dauer_stunden" numeric, "abrechenbar" boolean,
+      "kostensatz_stunde" numeric, "verrechnungssatz_stunde" numeric, "arbeitskosten" numeric);
+    INSERT INTO public."auftragsabschluss_materialien" ("firma_id", "auftragsabschluss_id", "quell_material_id",
+      "produkt_id", "artikelnummer", "bezeichnung", "menge", "einheit", "abrechenbar", "ek_preis", "vk_preis")
+    SELECT p_firma_id, v_id, m.* FROM jsonb_to_recordset(coalesce(p_materialien, '[]')) m("quell_material_id" integer,
+      "produkt_id" integer, "artikelnummer" text, "bezeichnung" text, "menge" numeric, "einheit" text,
+      "abrechenbar" boolean, "ek_preis" numeric, "vk_preis" numeric);
+    INSERT INTO public."auftragsabschluss_operationen" ("firma_id", "request_id", "payload_hash", "operation_typ",
+      "auftragsabschluss_id", "mitarbeiter_id") VALUES (p_firma_id, p_request_id, p_payload_hash, 10, v_id,
+      p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."auftragsabschluesse" a WHERE a."firma_id" = p_firma_id AND a."id" = v_id;
+END $$;
+
+-- Sets one status dimension (abrechnung 20, versand 30, abschluss 40 as operation_typ); no row when the record is
+-- missing or belongs to another company.
+CREATE OR REPLACE FUNCTION public.auftragsabschluss_status_setzen(p_firma_id integer, p_request_id uuid,
+  p_payload_hash text, p_auftragsabschluss_id integer, p_dimension text, p_status_wert integer, p_mitarbeiter_id integer,
+  p_btalsalixer_name text) RETURNS SETOF public."auftragsabschluesse" LANGUAGE plpgsql AS $$
+DECLARE o public."auftragsabschluss_operationen";
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT * INTO o FROM public."auftragsabschluss_operationen" x
+   WHERE x."firma_id" = p_firma_id AND x."request_id" = p_request_id;
+  IF FOUND THEN
+    IF o."payload_hash" <> p_payload_hash THEN
+      RAISE EXCEPTION 'Request-ID wurde bereits mit anderem Inhalt verwendet.';
+    END IF;
+    RETURN QUERY SELECT * FROM public."auftragsabschluesse" a
+      WHERE a."firma_id" = p_firma_id AND a."id" = o."auftragsabschluss_id";
+    RETURN;
+  END IF;
+  UPDATE public."auftragsabschluesse" a SET
+    "status" = CASE WHEN p_dimension = 'abschluss' THEN p_status_wert ELSE a."status" END,
+    "abrechnungsstatus" = CASE WHEN p_dimension = 'abrechnung' THEN p_status_wert ELSE a."abrechnungsstatus" END,
+    "versandstatus" = CASE WHEN p_dimension = 'versand' THEN p_status_wert ELSE a."versandstatus" END,
+    "geaendert_am_utc" = now() AT TIME ZONE 'UTC'
+   WHERE a."firma_id" = p_firma_id AND a."id" = p_auftragsabschluss_id;
+  IF NOT FOUND THEN RETURN; END IF;
+  INSERT INTO public."auftragsabschluss_operationen" VALUES (p_firma_id, p_request_id, p_payload_hash,
+    CASE p_dimension WHEN 'abrechnung' THEN 20 WHEN 'versand' THEN 30 ELSE 40 END, p_auftragsabschluss_id,
+    p_mitarbeiter_id, p_btalsalixer_name, p_status_wert);
+  RETURN QUERY SELECT * FROM public."auftragsabschluesse" a
+    WHERE a."firma_id" = p_firma_id AND a."id" = p_auftragsabschluss_id;
+END $$;
+
+-- Incoming-document editing (SupabaseBelegBtalsalixungAtomarRepository; twin SqlBelegBtalsalixungAtomarRepository):
+-- head (eingangbuch) and lines (eingangbuch_EntryLines) with a version over both.
+CREATE OR REPLACE FUNCTION public.beleg_btalsalixungsstand(p_firma_id integer, p_beleg_id integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE v_head json; v_lines json;
+BEGIN
+  SELECT to_json(b) INTO v_head FROM public."eingangbuch" b WHERE b."firma_id" = p_firma_id AND b."id" = p_beleg_id;
+  IF v_head IS NULL THEN RAISE EXCEPTION 'Beleg ist nicht mehr vorhanden.'; END IF;
+  SELECT coalesce(json_agg(l ORDER BY l."id"), '[]') INTO v_lines FROM public."eingangbuch_EntryLines" l
+   WHERE l."eingangbuch_id" = p_beleg_id;
+  RETURN jsonb_build_object('head', v_head, 'lines', v_lines, 'version', md5(json_build_array(v_head, v_lines)::text));
+END $$;
+
+-- Saves head and lines in one step: an existing document only at the expected version (lines left out are deleted), a
+-- new one only without version and line ids. A repeated request id returns the state of the document it saved.
+CREATE TABLE IF NOT EXISTS public."beleg_btalsalixung_anfragen" (
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "beleg_id" integer NOT NULL,
+  PRIMARY KEY ("firma_id", "request_id")
+);
+
+CREATE OR REPLACE FUNCTION public.beleg_btalsalixung_speichern(p_firma_id integer, p_beleg_id integer, p_version text,
+  p_head jsonb, p_lines jsonb, p_request_id uuid, p_user_id uuid) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE h public."eingangbuch"; l public."eingangbuch_EntryLines"; e jsonb; v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id);
+  SELECT a."beleg_id" INTO v_id FROM public."beleg_btalsalixung_anfragen" a
+   WHERE a."firma_id" = p_firma_id AND a."request_id" = p_request_id;
+  IF FOUND THEN RETURN public.beleg_btalsalixungsstand(p_firma_id, v_id); END IF;
+  IF p_beleg_id > 0 THEN
+    IF p_version IS NULL OR public.beleg_btalsalixungsstand(p_firma_id, p_beleg_id)->>'version' <> p_version THEN
+      RAISE EXCEPTION 'Der Beleg oder seine Positionen wurden inzwischen geändert. Bitte neu laden.';
+    END IF;
+    IF EXISTS (SELECT 1 FROM jsonb_array_elements(p_lines) x WHERE (x->>'id')::integer > 0
+                GROUP BY (x->>'id')::integer HAVING count(*) > 1)
+       OR EXISTS (SELECT 1 FROM jsonb_array_elements(p_lines) x WHERE (x->>'id')::integer > 0
+                   AND NOT EXISTS (SELECT 1 FROM public."eingangbuch_EntryLines" y
+                                    WHERE y."id" = (x->>'id')::integer AND y."eingangbuch_id" = p_beleg_id)) THEN
+      RAISE EXCEPTION 'Ungültige Positionszuordnung.';
+    END IF;
+    h := (SELECT jsonb_populate_record(b, p_head) FROM public."eingangbuch" b
+           WHERE b."id" = p_beleg_id AND b."firma_id" = p_firma_id);
+    DELETE FROM public."eingangbuch" b WHERE b."id" = p_beleg_id AND b."firma_id" = p_firma_id;
+    DELETE FROM public."eingangbuch_EntryLines" y WHERE y."eingangbuch_id" = p_beleg_id
+       AND y."id" NOT IN (SELECT (x->>'id')::integer FROM jsonb_array_elements(p_lines) x);
+  ELSE
+    IF p_version IS NOT NULL OR EXISTS (SELECT 1 FROM jsonb_array_elements(p_lines) x WHERE (x->>'id')::integer <> 0) THEN
+      RAISE EXCEPTION 'Ungültige Neuanlage.';
+    END IF;
+    h := jsonb_populate_record(NULL::public."eingangbuch", p_head);
+    h."id" := nextval(pg_get_serial_sequence('public."eingangbuch"', 'id'));
+  END IF;
+  h."firma_id" := p_firma_id; h."UserId" := p_user_id;
+  INSERT INTO public."eingangbuch" SELECT h.*;
+  FOR e IN SELECT * FROM jsonb_array_elements(p_lines) LOOP
+    IF (e->>'id')::integer > 0 THEN
+      l := (SELECT jsonb_populate_record(y, e) FROM public."eingangbuch_EntryLines" y WHERE y."id" = (e->>'id')::integer);
+      DELETE FROM public."eingangbuch_EntryLines" y WHERE y."id" = l."id";
+    ELSE
+      l := jsonb_populate_record(NULL::public."eingangbuch_EntryLines", e);
+      l."id" := nextval(pg_get_serial_sequence('public."eingangbuch_EntryLines"', 'id'));
+    END IF;
+    l."eingangbuch_id" := h."id"; l."firma_id" := p_firma_id; l."userId" := p_user_id;
+    INSERT INTO public."eingangbuch_EntryLines" SELECT l.*;
+  END LOOP;
+  INSERT INTO public."beleg_btalsalixung_anfragen" VALUES (p_firma_id, p_request_id, h."id");
+  RETURN public.beleg_btalsalixungsstand(p_firma_id, h."id");
+END $$;
 
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
+-- Antworten je Vorgang (vorgang_id) der Lagerfunktionen: eine Wiederholung bekommt die erste Antwort.
+CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
+  "firma_id" integer NOT NULL,
+  "funktion" text NOT NULL,
+  "vorgang_id" uuid NOT NULL,
+  "antwort" jsonb,
+  "erstellt_am" timestamp DEFAULT now(),
+  PRIMARY KEY ("firma_id", "funktion", "vorgang_id")
+);
+
+-- Bestand eines Artikels an einem Lagerort um p_delta ändern (Zeile mit 0 anlegen, wenn sie fehlt); liefert den
+-- Bestand vorher und nachher. Ein negativer Bestand wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_bestand_aendern(p_firma_id integer, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, OUT bestand_vorher integer, OUT bestand_nachher integer)
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer;
+BEGIN
+  SELECT b."id", coalesce(b."bestand_menge", 0) INTO v_id, bestand_vorher FROM public."lagerbestaende" b
+   WHERE b."firma_id" = p_firma_id AND b."produkt_id" = p_produkt_id AND b."lagerort_id" = p_lagerort_id
+   ORDER BY b."id" LIMIT 1 FOR UPDATE;
+  IF NOT FOUND THEN
+    INSERT INTO public."lagerbestaende" ("firma_id", "produkt_id", "lagerort_id", "bestand_menge", "reserviert_menge",
+      "bestellt_menge", "mindestbestand", "maximalbestand", "meldebestand", "letztes_update", "auftrags_reserviert_menge",
+      "nachbestell_menge", "reserviert_gesamt_menge", "verfuegbar", "ist_kritisch", "unter_mindestbestand", "user_id")
+    VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0, 0, 0, 0, false, false,
+      coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'))
+    RETURNING "id" INTO v_id;
+    bestand_vorher := 0;
+  END IF;
+  bestand_nachher := bestand_vorher + p_delta;
+  IF bestand_nachher < 0 THEN
+    RAISE EXCEPTION 'Die Buchung von Produkt #% würde den Bestand negativ machen.', p_produkt_id USING ERRCODE = 'P0001';
+  END IF;
+  UPDATE public."lagerbestaende" SET "bestand_menge" = bestand_nachher, "letztes_update" = now() AT TIME ZONE 'utc'
+   WHERE "id" = v_id;
+END $$;
+
+-- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit Lagerbewegung;
+-- liefert den Bestand danach als JSON-Zahl (am Zielort, bei "aus" am Quellort). Eine Korrektur, deren erwarteter
+-- Bestand nicht mehr stimmt, wird abgewiesen.
+CREATE OR REPLACE FUNCTION public.lager_buchen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_produkt integer := (p_auftrag->>'produkt_id')::integer;
+  v_modus text := p_auftrag->>'modus';
+  v_menge integer := (p_auftrag->>'menge')::integer;
+  v_von integer := (p_auftrag->>'von')::integer;
+  v_nach integer := (p_auftrag->>'nach')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_delta integer;
+  v_typ integer;
+  v_ort integer;
+  v_vorher integer;
+  v_nachher integer;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_buchen_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF v_menge IS NULL OR v_menge < 0 OR v_modus NOT IN ('ein', 'aus', 'um', 'kor') THEN
+    RAISE EXCEPTION 'Ungültige Lagerbuchung.' USING ERRCODE = '22023';
+  END IF;
+  IF v_modus = 'ein' THEN
+    v_typ := 0; v_delta := v_menge; v_ort := v_nach;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSIF v_modus = 'aus' THEN
+    v_typ := 1; v_delta := -v_menge; v_ort := v_von;
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+  ELSIF v_modus = 'um' THEN
+    v_typ := 2; v_delta := v_menge; v_ort := v_nach;
+    PERFORM public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
+  ELSE
+    v_typ := 4; v_ort := v_nach;
+    SELECT coalesce(b."bestand_menge", 0) INTO v_vorher FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."lagerort_id" = v_nach
+     ORDER BY b."id" LIMIT 1 FOR UPDATE;
+    IF coalesce(v_vorher, 0) <> (p_auftrag->>'bestand_vorher')::integer THEN
+      RAISE EXCEPTION 'Der Bestand hat sich inzwischen geändert.' USING ERRCODE = 'P0001';
+    END IF;
+    v_delta := (p_auftrag->>'bestand_nachher')::integer - coalesce(v_vorher, 0);
+    r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_delta);
+  END IF;
+  v_vorher := r.bestand_vorher; v_nachher := r.bestand_nachher;
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+  VALUES (v_firma, v_produkt, v_von, v_nach, v_delta, v_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'),
+    coalesce(p_auftrag->>'referenz', ''), coalesce(p_auftrag->>'notiz', ''), (p_auftrag->>'benutzer_id')::uuid,
+    p_auftrag->>'charge', p_auftrag->>'seriennummer', (p_auftrag->>'mhd')::timestamptz AT TIME ZONE 'utc', v_vorher, v_nachher);
+  v_antwort := to_jsonb(v_nachher);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_buchen_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): setzt nur die mitgesendeten Felder
+-- der Bestandszeile und liefert deren Bestand als JSON-Zahl.
+CREATE OR REPLACE FUNCTION public.lager_bestandsfelder_pflegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_bestand integer;
+BEGIN
+  UPDATE public."lagerbestaende" b SET
+    "reserviert_menge" = CASE WHEN p_auftrag ? 'reserviert_menge' THEN (p_auftrag->>'reserviert_menge')::integer ELSE b."reserviert_menge" END,
+    "bestellt_menge" = CASE WHEN p_auftrag ? 'bestellt_menge' THEN (p_auftrag->>'bestellt_menge')::integer ELSE b."bestellt_menge" END,
+    "mindestbestand" = CASE WHEN p_auftrag ? 'mindestbestand' THEN (p_auftrag->>'mindestbestand')::integer ELSE b."mindestbestand" END,
+    "maximalbestand" = CASE WHEN p_auftrag ? 'maximalbestand' THEN (p_auftrag->>'maximalbestand')::integer ELSE b."maximalbestand" END,
+    "letztes_update" = now() AT TIME ZONE 'utc'
+  WHERE b."id" = (p_auftrag->>'id')::integer AND b."firma_id" = (p_auftrag->>'firma_id')::integer
+    AND b."produkt_id" = (p_auftrag->>'produkt_id')::integer AND b."lagerort_id" = (p_auftrag->>'lagerort_id')::integer
+  RETURNING coalesce(b."bestand_menge", 0) INTO v_bestand;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Bestandszeile gibt es nicht mehr.' USING ERRCODE = 'P0002';
+  END IF;
+  RETURN to_jsonb(v_bestand);
+END $$;
+
+-- Eine Lagerbewegung mit Bestandsänderung am Ort (Zugang nach, Abgang von); liefert die Buchung wie
+-- AuftragsReservierungFormat.LiesVerkauf sie liest (menge = abgebaute Menge, Rückgaben negativ).
+CREATE OR REPLACE FUNCTION public.lager_bewegung_buchen(p_auftrag jsonb, p_produkt_id integer, p_lagerort_id integer,
+  p_delta integer, p_typ integer, p_referenz text, p_notiz text) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+BEGIN
+  r := public.lager_bestand_aendern((p_auftrag->>'firma_id')::integer, p_produkt_id, p_lagerort_id, p_delta);
+  INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+    "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher")
+  VALUES ((p_auftrag->>'firma_id')::integer, p_produkt_id, CASE WHEN p_delta < 0 THEN p_lagerort_id END,
+    CASE WHEN p_delta > 0 THEN p_lagerort_id END, p_delta, p_typ,
+    coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc'), p_referenz, p_notiz,
+    coalesce((p_auftrag->>'benutzer_id')::uuid, auth.uid()), r.bestand_vorher, r.bestand_nachher);
+  RETURN jsonb_build_object('produkt_id', p_produkt_id, 'lagerort_id', p_lagerort_id, 'menge', -p_delta,
+    'bestand_vorher', r.bestand_vorher, 'bestand_nachher', r.bestand_nachher);
+END $$;
+
+-- Der Warenausgang einer Belegkette (StornoLagerRueckbuchung.PlaneKette): je Artikel wird der netto gebuchte
+-- Abgang der Kettenreferenzen (Typ 5/7, referenzen_bisher) auf p_soll (Artikel → Abgang) gebracht. Mehr Abgang
+-- geht mit "referenz" (Typ 5) von den Orten mit Bestand ab; reicht der Bestand nicht, wird nichts gebucht
+-- (Status "fehlbestand"). Weniger Abgang kommt mit "rueckgabe_referenz" (Typ 7) an die Orte des Abgangs zurück,
+-- die höchste Orts-Id zuerst. Artikel ohne jede Bestandszeile bleiben ungebucht (ohne_bestand).
+CREATE OR REPLACE FUNCTION public.lager_verkauf_ausfuehren(p_auftrag jsonb, p_soll jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_buchungen jsonb := '[]';
+  v_fehl jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_lieferungen jsonb := '[]';
+  v_produkt integer;
+  v_diff integer;
+  v_verfuegbar integer;
+  v_menge integer;
+  o record;
+BEGIN
+  CREATE TEMP TABLE IF NOT EXISTS _lager_kette (produkt_id integer, ort integer, abgang integer) ON COMMIT DROP;
+  DELETE FROM _lager_kette;
+  INSERT INTO _lager_kette
+  SELECT b."produkt_id", coalesce(b."lagerort_von_id", b."lagerort_nach_id", 0), -sum(b."menge_delta")::integer
+    FROM public."lagerbewegungen" b
+   WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+     AND lower(trim(b."referenz")) IN (SELECT lower(trim(x)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) x)
+   GROUP BY 1, 2;
+
+  -- Erst prüfen, dann buchen: ein Fehlbestand lässt alles ungebucht.
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    CONTINUE WHEN v_diff <= 0;
+    IF NOT EXISTS (SELECT 1 FROM public."lagerbestaende" b WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt) THEN
+      v_ohne := v_ohne || jsonb_build_object('produkt_id', v_produkt);
+      CONTINUE;
+    END IF;
+    SELECT coalesce(sum(b."bestand_menge"), 0) INTO v_verfuegbar FROM public."lagerbestaende" b
+     WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0;
+    IF v_verfuegbar < v_diff THEN
+      v_fehl := v_fehl || jsonb_build_object('produkt_id', v_produkt, 'benoetigt', v_diff, 'verfuegbar', v_verfuegbar);
+    END IF;
+  END LOOP;
+  IF jsonb_array_length(v_fehl) > 0 THEN
+    RETURN jsonb_build_object('status', 'fehlbestand', 'buchungen', '[]'::jsonb, 'fehlmengen', v_fehl,
+      'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  END IF;
+
+  FOR v_produkt, v_diff IN
+    SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
+      FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
+  LOOP
+    IF v_diff > 0 AND v_ohne @> jsonb_build_array(jsonb_build_object('produkt_id', v_produkt)) THEN
+      CONTINUE;
+    ELSIF v_diff > 0 THEN
+      FOR o IN SELECT b."lagerort_id" AS ort, b."bestand_menge" AS menge FROM public."lagerbestaende" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."bestand_menge" > 0 ORDER BY b."lagerort_id"
+      LOOP
+        EXIT WHEN v_diff <= 0;
+        v_menge := least(v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, -v_menge, 5, p_auftrag->>'referenz', v_notiz);
+        v_diff := v_diff - v_menge;
+      END LOOP;
+    ELSIF v_diff < 0 THEN
+      FOR o IN SELECT k.ort, k.abgang AS menge FROM _lager_kette k WHERE k.produkt_id = v_produkt AND k.abgang > 0 ORDER BY k.ort DESC
+      LOOP
+        EXIT WHEN v_diff >= 0;
+        v_menge := least(-v_diff, o.menge);
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, v_produkt, o.ort, v_menge, 7, p_auftrag->>'rueckgabe_referenz', v_notiz);
+        v_diff := v_diff + v_menge;
+      END LOOP;
+    END IF;
+  END LOOP;
+
+  IF p_auftrag->>'modus' = 'buchen' THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('schluessel', z->>'quell_schluessel', 'menge', (z->>'lager_menge')::numeric)), '[]')
+      INTO v_lieferungen FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) z WHERE z->>'quell_schluessel' IS NOT NULL;
+  END IF;
+  RETURN jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', v_fehl, 'ohne_bestand', v_ohne, 'lieferungen', v_lieferungen);
+END $$;
+
+-- SupabaseLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen" bringt
+-- den Abgang der Kette auf die Zeilenmengen, "storno" und "loeschen" auf 0. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_verkauf_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_verkauf_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(p.produkt_id::text,
+           CASE WHEN p_auftrag->>'modus' = 'buchen' THEN coalesce(z.menge, 0) ELSE 0 END), '{}')
+    INTO v_soll
+    FROM (SELECT (x->>'produkt_id')::integer AS produkt_id FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x
+          UNION
+          SELECT b."produkt_id" FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)) p
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = p.produkt_id;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_verkauf_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): nimmt die Zeilenmengen aus dem Abgang der Kette
+-- wieder ans Lager zurück (ohne Zeilen den ganzen Abgang). Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.lager_beleg_ruecknahme(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_soll jsonb;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_beleg_ruecknahme' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT coalesce(jsonb_object_agg(k.produkt_id::text,
+           CASE WHEN jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 THEN 0
+                ELSE greatest(0, k.abgang - coalesce(z.menge, 0)) END), '{}')
+    INTO v_soll
+    FROM (SELECT b."produkt_id" AS produkt_id, -sum(b."menge_delta")::integer AS abgang FROM public."lagerbewegungen" b
+           WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+             AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+           GROUP BY 1) k
+    LEFT JOIN (SELECT (x->>'produkt_id')::integer AS produkt_id, sum((x->>'lager_menge')::integer) AS menge
+                 FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) x GROUP BY 1) z ON z.produkt_id = k.produkt_id
+   WHERE jsonb_array_length(coalesce(p_auftrag->'zeilen', '[]')) = 0 OR z.produkt_id IS NOT NULL;
+  v_antwort := public.lager_verkauf_ausfuehren(p_auftrag, v_soll);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_beleg_ruecknahme', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.KorrekturRueckgabeBuchenAsync (BaueKorrekturRueckgabe,
+-- KorrekturRueckgabeLagerbuchung): die Rückgabemengen der Korrektur kommen mit "referenz" und der Notiz
+-- "<beleg_typ> <beleg_nummer>" (Typ 7) an den Ort des Abgangs zurück; schon Gebuchtes derselben Korrektur wird
+-- nur ergänzt. Ist die Rechnung aufgehoben (aufhebungs_referenzen gebucht), wird nichts gebucht.
+CREATE OR REPLACE FUNCTION public.lager_korrektur_rueckgabe_buchen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_notiz text := trim(coalesce(p_auftrag->>'beleg_typ', '') || ' ' || coalesce(p_auftrag->>'beleg_nummer', ''));
+  v_antwort jsonb;
+  v_buchungen jsonb := '[]';
+  v_ohne jsonb := '[]';
+  v_ort integer;
+  m record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'lager_korrektur_rueckgabe_buchen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  IF NOT EXISTS (SELECT 1 FROM public."lagerbewegungen" b
+                  WHERE b."firma_id" = v_firma AND b."bewegung_typ" IN (5, 7)
+                    AND trim(b."referenz") IN (SELECT trim(r) FROM jsonb_array_elements_text(coalesce(p_auftrag#>'{rueckgabe,aufhebungs_referenzen}', '[]')) r)) THEN
+    FOR m IN
+      SELECT (x->>'produkt_id')::integer AS produkt_id, (x->>'menge')::integer - coalesce((
+               SELECT sum(b."menge_delta") FROM public."lagerbewegungen" b
+                WHERE b."firma_id" = v_firma AND b."produkt_id" = (x->>'produkt_id')::integer AND b."bewegung_typ" IN (5, 7)
+                  AND trim(b."referenz") = trim(p_auftrag->>'referenz') AND trim(b."notiz") = v_notiz), 0)::integer AS menge
+        FROM jsonb_array_elements(coalesce(p_auftrag#>'{rueckgabe,mengen}', '[]')) x
+    LOOP
+      CONTINUE WHEN m.menge <= 0;
+      SELECT coalesce(b."lagerort_von_id", b."lagerort_nach_id") INTO v_ort FROM public."lagerbewegungen" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = m.produkt_id AND b."bewegung_typ" = 5
+         AND lower(trim(b."referenz")) IN (SELECT lower(trim(r)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) r)
+       ORDER BY b."id" DESC LIMIT 1;
+      IF v_ort IS NULL THEN
+        v_ohne := v_ohne || jsonb_build_object('produkt_id', m.produkt_id);
+      ELSE
+        v_buchungen := v_buchungen || public.lager_bewegung_buchen(p_auftrag, m.produkt_id, v_ort, m.menge, 7, p_auftrag->>'referenz', v_notiz);
+      END IF;
+    END LOOP;
+  END IF;
+  v_antwort := jsonb_build_object('status', CASE WHEN jsonb_array_length(v_buchungen) = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'buchungen', v_buchungen, 'fehlmengen', '[]'::jsonb, 'ohne_bestand', v_ohne, 'lieferungen', '[]'::jsonb);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'lager_korrektur_rueckgabe_buchen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- Teilt der Reservierung ihre offene Menge (bestellt - geliefert, solange aktiv) neu zu: an der Vorgabe oder an den
+-- Lagerorten des Artikels (nach Id), je Ort höchstens der Bestand, den andere Reservierungen noch nicht halten.
+-- Liefert die zugeteilte Menge.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_zuteilen(p_reservierung_id integer) RETURNS numeric
+LANGUAGE plpgsql AS $$
+DECLARE
+  r record;
+  v_offen numeric;
+  v_frei numeric;
+  v_menge numeric;
+  v_zugeteilt numeric := 0;
+  o record;
+BEGIN
+  SELECT * INTO r FROM public."auftrag_reservierungen" WHERE "id" = p_reservierung_id FOR UPDATE;
+  DELETE FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id;
+  v_offen := CASE WHEN r."aktiv" THEN greatest(0, coalesce(r."bestellt_menge", 0) - coalesce(r."geliefert_menge", 0)) ELSE 0 END;
+  FOR o IN SELECT b."lagerort_id" AS ort, sum(coalesce(b."bestand_menge", 0)) AS bestand FROM public."lagerbestaende" b
+            WHERE b."firma_id" = r."firma_id" AND b."produkt_id" = r."produkt_id"
+              AND (r."lagerort_vorgabe_id" IS NULL OR b."lagerort_id" = r."lagerort_vorgabe_id")
+            GROUP BY b."lagerort_id" ORDER BY b."lagerort_id"
+  LOOP
+    EXIT WHEN v_offen <= 0;
+    SELECT o.bestand - coalesce(sum(z."menge"), 0) INTO v_frei FROM public."auftrag_reservierung_zuteilungen" z
+     WHERE z."firma_id" = r."firma_id" AND z."produkt_id" = r."produkt_id" AND z."lagerort_id" = o.ort;
+    v_menge := least(v_offen, v_frei);
+    CONTINUE WHEN v_menge <= 0;
+    INSERT INTO public."auftrag_reservierung_zuteilungen" ("firma_id", "reservierung_id", "produkt_id", "lagerort_id", "menge", "geaendert_am_utc")
+    VALUES (r."firma_id", r."id", r."produkt_id", o.ort, v_menge, now() AT TIME ZONE 'utc');
+    v_offen := v_offen - v_menge;
+    v_zugeteilt := v_zugeteilt + v_menge;
+  END LOOP;
+  RETURN v_zugeteilt;
+END $$;
+
+-- Stand einer Reservierung, wie AuftragsReservierungFormat.LiesAbgleich ihn liest.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_stand(p_reservierung_id integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT jsonb_build_object('schluessel', r."positions_schluessel", 'produkt_id', r."produkt_id", 'index', r."position_index",
+    'menge_beleg', r."menge_beleg", 'bestellt', r."bestellt_menge", 'geliefert', r."geliefert_menge",
+    'offen', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge") ELSE 0 END,
+    'reserviert', coalesce(z.menge, 0),
+    'ungedeckt', CASE WHEN r."aktiv" THEN greatest(0, r."bestellt_menge" - r."geliefert_menge" - coalesce(z.menge, 0)) ELSE 0 END,
+    'aktiv', r."aktiv", 'inaktiv_grund', r."inaktiv_grund", 'lagerort_vorgabe_id', r."lagerort_vorgabe_id",
+    'zuteilungen', coalesce(z.liste, '[]'))
+  FROM public."auftrag_reservierungen" r
+  LEFT JOIN (SELECT "reservierung_id", sum("menge") AS menge,
+                    jsonb_agg(jsonb_build_object('lagerort_id', "lagerort_id", 'menge', "menge") ORDER BY "lagerort_id") AS liste
+               FROM public."auftrag_reservierung_zuteilungen" WHERE "reservierung_id" = p_reservierung_id GROUP BY 1) z
+    ON z."reservierung_id" = r."id"
+  WHERE r."id" = p_reservierung_id);
+END $$;
+
+-- SupabaseLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): gleicht die
+-- Reservierungen des ganzen Belegs an seine Positionen an (je positions_schluessel eine Zeile; fehlende Positionen
+-- werden mit "geloescht" inaktiv), teilt die offenen Mengen zu und protokolliert die Änderung. Ohne Änderung an
+-- Tag und Menge: "unveraendert"; bleibt etwas ungedeckt: "fehlbestand". Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierung_abgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_typ text := p_auftrag->>'beleg_typ';
+  v_nummer text := p_auftrag->>'beleg_nummer';
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_aktiv boolean := coalesce((p_auftrag->>'aktiv')::boolean, false);
+  v_grund text := coalesce(p_auftrag->>'inaktiv_grund', '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_geaendert boolean := false;
+  v_antwort jsonb;
+  v_positionen jsonb := '[]';
+  v_uebergangen jsonb := '[]';
+  v_stand jsonb;
+  v_id integer;
+  p jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierung_abgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+
+  FOR p IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x LOOP
+    SELECT * INTO r FROM public."auftrag_reservierungen" a
+     WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+       AND a."positions_schluessel" = p->>'schluessel' FOR UPDATE;
+    IF NOT FOUND THEN
+      INSERT INTO public."auftrag_reservierungen" ("firma_id", "beleg_id", "beleg_typ", "beleg_nummer", "position_index",
+        "positions_schluessel", "produkt_id", "lagerort_vorgabe_id", "menge_beleg", "bestellt_menge", "geliefert_menge",
+        "aktiv", "inaktiv_grund", "prioritaet_datum", "erstellt_am_utc", "geaendert_am_utc")
+      VALUES (v_firma, (p_auftrag->>'beleg_id')::integer, v_typ, v_nummer, (p->>'index')::integer, p->>'schluessel',
+        (p->>'produkt_id')::integer, (p->>'lagerort_id')::integer, (p->>'menge_beleg')::numeric, (p->>'menge')::numeric,
+        coalesce((p->>'geliefert_start')::numeric, 0), v_aktiv, v_grund,
+        coalesce((p_auftrag->>'beleg_datum')::timestamptz AT TIME ZONE 'utc', v_jetzt), v_jetzt, v_jetzt);
+      v_geaendert := true;
+    ELSIF r."produkt_id" IS DISTINCT FROM (p->>'produkt_id')::integer OR r."bestellt_menge" IS DISTINCT FROM (p->>'menge')::numeric
+       OR r."menge_beleg" IS DISTINCT FROM (p->>'menge_beleg')::numeric OR r."lagerort_vorgabe_id" IS DISTINCT FROM (p->>'lagerort_id')::integer
+       OR r."aktiv" IS DISTINCT FROM v_aktiv OR r."inaktiv_grund" IS DISTINCT FROM v_grund
+       OR r."position_index" IS DISTINCT FROM (p->>'index')::integer THEN
+      UPDATE public."auftrag_reservierungen" SET "produkt_id" = (p->>'produkt_id')::integer, "bestellt_menge" = (p->>'menge')::numeric,
+        "menge_beleg" = (p->>'menge_beleg')::numeric, "lagerort_vorgabe_id" = (p->>'lagerort_id')::integer, "aktiv" = v_aktiv,
+        "inaktiv_grund" = v_grund, "position_index" = (p->>'index')::integer,
+        "beleg_id" = coalesce((p_auftrag->>'beleg_id')::integer, "beleg_id"), "geaendert_am_utc" = v_jetzt
+       WHERE "id" = r."id";
+      v_geaendert := true;
+    END IF;
+  END LOOP;
+  -- Positionen, die der Beleg nicht mehr hat.
+  UPDATE public."auftrag_reservierungen" a SET "aktiv" = false, "inaktiv_grund" = 'geloescht', "geaendert_am_utc" = v_jetzt
+   WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+     AND (a."aktiv" OR a."inaktiv_grund" <> 'geloescht')
+     AND a."positions_schluessel" NOT IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x);
+  IF FOUND THEN v_geaendert := true; END IF;
+
+  FOR v_id IN SELECT a."id" FROM public."auftrag_reservierungen" a
+               WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
+               ORDER BY a."position_index", a."id" LOOP
+    IF v_geaendert THEN
+      PERFORM public.auftrag_reservierung_zuteilen(v_id);
+    END IF;
+    v_stand := public.auftrag_reservierung_stand(v_id);
+    IF v_geaendert THEN
+      INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+        "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+        "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+      VALUES (v_firma, v_id, (v_stand->>'produkt_id')::integer, CASE WHEN (v_stand->>'aktiv')::boolean THEN 1 ELSE 2 END,
+        (v_stand->>'reserviert')::numeric, v_typ, v_nummer, v_stand->>'schluessel', coalesce(p_auftrag->>'ursache', ''),
+        coalesce(v_stand->>'inaktiv_grund', ''), '', '', v_vorgang, (p_auftrag->>'benutzer_id')::uuid,
+        coalesce(p_auftrag->>'benutzer_name', ''), v_jetzt);
+    END IF;
+    IF (v_stand->>'schluessel') IN (SELECT x->>'schluessel' FROM jsonb_array_elements(coalesce(p_auftrag->'positionen', '[]')) x) THEN
+      v_positionen := v_positionen || v_stand;
+      IF (v_stand->>'ungedeckt')::numeric > 0 THEN
+        v_uebergangen := v_uebergangen || jsonb_build_object('schluessel', v_stand->>'schluessel', 'grund', 'fehlbestand');
+      END IF;
+    END IF;
+  END LOOP;
+
+  v_antwort := jsonb_build_object('status', CASE WHEN NOT v_geaendert THEN 'unveraendert'
+      WHEN jsonb_array_length(v_uebergangen) > 0 THEN 'fehlbestand' ELSE 'ok' END,
+    'positionen', v_positionen, 'uebergangen', v_uebergangen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierung_abgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- SupabaseLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): teilt die offenen
+-- Mengen der aktiven Reservierungen der Artikel neu zu, die älteste Priorität zuerst, und protokolliert jede
+-- geänderte Reservierung mit dem Bezug. Liefert Status, Anzahl Artikel und Änderungen. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.auftrag_reservierungen_ausgleichen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_antwort jsonb;
+  v_aenderungen integer := 0;
+  v_neu numeric;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'auftrag_reservierungen_ausgleichen' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  CREATE TEMP TABLE IF NOT EXISTS _reservierung_vorher (reservierung_id integer, menge numeric) ON COMMIT DROP;
+  DELETE FROM _reservierung_vorher;
+  INSERT INTO _reservierung_vorher
+  SELECT a."id", coalesce((SELECT sum(z."menge") FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" = a."id"), 0)
+    FROM public."auftrag_reservierungen" a
+   WHERE a."firma_id" = v_firma AND a."produkt_id" IN (SELECT x::integer FROM jsonb_array_elements_text(coalesce(p_auftrag->'produkt_ids', '[]')) x);
+  DELETE FROM public."auftrag_reservierung_zuteilungen" z WHERE z."reservierung_id" IN (SELECT reservierung_id FROM _reservierung_vorher);
+  FOR r IN SELECT a."id", a."produkt_id", a."beleg_typ", a."beleg_nummer", a."positions_schluessel", v.menge AS vorher
+             FROM public."auftrag_reservierungen" a JOIN _reservierung_vorher v ON v.reservierung_id = a."id"
+            ORDER BY a."prioritaet_datum", a."id" LOOP
+    v_neu := public.auftrag_reservierung_zuteilen(r."id");
+    CONTINUE WHEN v_neu = r.vorher;
+    v_aenderungen := v_aenderungen + 1;
+    INSERT INTO public."auftrag_reservierung_protokoll" ("firma_id", "reservierung_id", "produkt_id", "ereignis", "menge",
+      "beleg_typ", "beleg_nummer", "positions_schluessel", "ursache", "detail", "bezug_typ", "bezug_nummer", "vorgang_id",
+      "benutzer_id", "benutzer_name", "zeitpunkt_utc")
+    VALUES (v_firma, r."id", r."produkt_id", CASE WHEN v_neu > r.vorher THEN 1 ELSE 2 END, abs(v_neu - r.vorher),
+      r."beleg_typ", r."beleg_nummer", r."positions_schluessel", coalesce(p_auftrag->>'ursache', ''), '',
+      coalesce(p_auftrag->>'bezug_typ', ''), coalesce(p_auftrag->>'bezug_nummer', ''), v_vorgang,
+      (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'benutzer_name', ''), now() AT TIME ZONE 'utc');
+  END LOOP;
+  v_antwort := jsonb_build_object('status', CASE WHEN v_aenderungen = 0 THEN 'unveraendert' ELSE 'ok' END,
+    'produkte', jsonb_array_length(coalesce(p_auftrag->'produkt_ids', '[]')), 'aenderungen', v_aenderungen);
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'auftrag_reservierungen_ausgleichen', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
+
+-- LagerRepository.BucheInventurdifferenzenAsync (InventurBuchungsFormat; twin SqlLagerRepository.InventurBuchungDurchfuehrenAsync):
+-- je Korrektur muss der Bestand am Lagerort noch dem Soll entsprechen und darf nicht negativ werden; dann Bestand
+-- korrigieren, Bewegung (Typ 3, mit Inventur und Position) schreiben und die Position als gebucht markieren, deren
+-- Ist sich nicht geändert haben darf. Der Kopf wird in derselben Transaktion abgeschlossen. Jede Abweichung bricht
+-- alles ab (Fehlermeldung wie InventurBuchungsMeldungen). Ein schon abgeschlossener Kopf liefert seine Buchungen.
+CREATE OR REPLACE FUNCTION public.inventur_abschliessen_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_inventur integer := (p_auftrag->>'inventur_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_zeit timestamp := coalesce((p_auftrag->>'zeitpunkt')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_status integer;
+  v_alt integer;
+  v_delta integer;
+  v_bewegung integer;
+  v_gebucht jsonb := '[]';
+  k jsonb;
+BEGIN
+  SELECT i."status" INTO v_status FROM public."lagerplatz_inventuren" i
+   WHERE i."id" = v_inventur AND i."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Die Inventur #% gibt es nicht.', v_inventur USING ERRCODE = 'P0002';
+  END IF;
+  IF v_status = 2 THEN
+    SELECT coalesce(jsonb_agg(jsonb_build_object('PositionId', b."inventur_position_id", 'ProduktId', b."produkt_id",
+             'LagerortId', coalesce(b."lagerort_nach_id", b."lagerort_von_id"), 'BestandVorher', b."bestand_vorher",
+             'BestandNachher', b."bestand_nachher", 'Delta', b."menge_delta", 'BewegungId', b."id") ORDER BY b."id"), '[]')
+      INTO v_gebucht FROM public."lagerbewegungen" b
+     WHERE b."firma_id" = v_firma AND b."inventur_id" = v_inventur AND b."bewegung_typ" = 3;
+  ELSIF v_status = 3 THEN
+    RAISE EXCEPTION 'Die Inventur #% ist storniert.', v_inventur USING ERRCODE = 'P0001';
+  ELSE
+    FOR k IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'korrekturen', '[]')) x LOOP
+      v_delta := (k->>'delta')::integer;
+      SELECT coalesce(b."bestand_menge", 0) INTO v_alt FROM public."lagerbestaende" b
+       WHERE b."firma_id" = v_firma AND b."produkt_id" = (k->>'produkt_id')::integer AND b."lagerort_id" = v_ort
+       ORDER BY b."id" LIMIT 1 FOR UPDATE;
+      v_alt := coalesce(v_alt, 0);
+      IF v_alt <> (k->>'soll')::integer THEN
+        RAISE EXCEPTION 'Der Bestand von Artikel #% hat sich seit der Zählung geändert (Soll %, jetzt %). Bitte nachzählen.',
+          k->>'produkt_id', k->>'soll', v_alt USING ERRCODE = 'P0001';
+      END IF;
+      PERFORM public.lager_bestand_aendern(v_firma, (k->>'produkt_id')::integer, v_ort, v_delta);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_von_id", "lagerort_nach_id", "menge_delta",
+        "bewegung_typ", "datum", "referenz", "notiz", "user_id", "bestand_vorher", "bestand_nachher", "inventur_id", "inventur_position_id")
+      VALUES (v_firma, (k->>'produkt_id')::integer, CASE WHEN v_delta < 0 THEN v_ort END, CASE WHEN v_delta > 0 THEN v_ort END,
+        v_delta, 3, v_zeit, coalesce(p_auftrag->>'inventur_nummer', ''), coalesce(k->>'notiz', ''),
+        (p_auftrag->>'benutzer_id')::uuid, v_alt, v_alt + v_delta, v_inventur, (k->>'position_id')::integer)
+      RETURNING "id" INTO v_bewegung;
+      UPDATE public."inventur_positionen" SET "bestand_korrigiert" = true, "korrigiert_am" = v_zeit, "gebuchte_differenz" = v_delta,
+        "ek_netto_gebucht" = coalesce((k->>'ek')::numeric, "ek_netto_gebucht")
+       WHERE "id" = (k->>'position_id')::integer AND "firma_id" = v_firma AND NOT coalesce("bestand_korrigiert", false)
+         AND "ist_menge" = (k->>'ist')::integer;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'Die Zählung der Position #% (Ist %) hat sich inzwischen geändert oder wurde bereits gebucht. Bitte die Inventur neu laden.',
+          k->>'position_id', k->>'ist' USING ERRCODE = 'P0001';
+      END IF;
+      v_gebucht := v_gebucht || jsonb_build_object('PositionId', (k->>'position_id')::integer, 'ProduktId', (k->>'produkt_id')::integer,
+        'LagerortId', v_ort, 'BestandVorher', v_alt, 'BestandNachher', v_alt + v_delta, 'Delta', v_delta, 'BewegungId', v_bewegung);
+    END LOOP;
+    UPDATE public."lagerplatz_inventuren" SET "status" = 2, "abgeschlossen_am" = v_zeit,
+      "abgeschlossen_von" = (p_auftrag->>'benutzer_id')::uuid, "abgeschlossen_von_name" = coalesce(p_auftrag->>'benutzer_name', ''),
+      "abschluss_fehler" = NULL
+     WHERE "id" = v_inventur;
+  END IF;
+  RETURN jsonb_build_object('Erfolgreich', true, 'WarAtomar', true, 'KopfAtomarAbgeschlossen', true, 'Gebucht', v_gebucht);
+END $$;
+
+-- LagerRepository.InsertKampagnenInventurExklusivAsync (InventurKampagnenStartFormat): je Lagerort höchstens eine
+-- laufende Inventur (Status weder abgeschlossen noch storniert). Gibt es sie schon, kommt sie zurück (angelegt false)
+-- und wird, falls noch ohne Sitzung, der Kampagne als übernommen (Art 1) zugeordnet; sonst wird der Kopf als Entwurf
+-- (Status 5, wie InventurService.AnlegenAsync ihn baut) angelegt und der Kampagne durch Freigabe (Art 0) zugeordnet.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_sitzung_anlegen(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_kampagne integer := (p_auftrag->>'kampagne_id')::integer;
+  v_ort integer := (p_auftrag->>'lagerort_id')::integer;
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_id integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('lagerplatz_inventuren'), v_ort);
+  SELECT i."id" INTO v_id FROM public."lagerplatz_inventuren" i
+   WHERE i."firma_id" = v_firma AND i."lagerort_id" = v_ort AND i."status" NOT IN (2, 3)
+   ORDER BY i."id" DESC LIMIT 1;
+  IF FOUND THEN
+    INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+    SELECT v_firma, v_kampagne, v_id, v_ort, 1, v_jetzt
+     WHERE NOT EXISTS (SELECT 1 FROM public."inventur_kampagne_sitzungen" s WHERE s."firma_id" = v_firma AND s."inventur_id" = v_id);
+    RETURN jsonb_build_object('id', v_id, 'angelegt', false);
+  END IF;
+  INSERT INTO public."lagerplatz_inventuren" ("firma_id", "lagerort_id", "status", "inventur_nummer", "stichtag", "inventur_typ",
+    "gestartet_am", "gestartet_von", "gestartet_von_name", "verantwortlich_von", "verantwortlich_von_name", "blindzaehlung",
+    "bemerkung", "positionen_gesamt", "positionen_gezaehlt", "positionen_mit_abweichung", "abschluss_versucht_am")
+  VALUES (v_firma, v_ort, 5, coalesce(p_auftrag->>'inventur_nummer', ''), (p_auftrag->>'stichtag')::timestamp,
+    coalesce((p_auftrag->>'typ_int')::integer, 0), coalesce((p_auftrag->>'gestartet_am')::timestamp, v_jetzt),
+    (p_auftrag->>'benutzer_id')::uuid, coalesce(p_auftrag->>'gestartet_von_name', ''), (p_auftrag->>'verantwortlich_von')::uuid,
+    coalesce(p_auftrag->>'verantwortlich_von_name', ''), coalesce((p_auftrag->>'blindzaehlung')::boolean, false),
+    coalesce(p_auftrag->>'bemerkung', ''), 0, 0, 0, '0001-01-01')
+  RETURNING "id" INTO v_id;
+  INSERT INTO public."inventur_kampagne_sitzungen" ("firma_id", "kampagne_id", "inventur_id", "lagerort_id", "art", "zugeordnet_am")
+  VALUES (v_firma, v_kampagne, v_id, v_ort, 0, v_jetzt);
+  RETURN jsonb_build_object('id', v_id, 'angelegt', true);
+END $$;
+
+-- LagerRepository.UpdateInventurKampagneWiederOeffnenAsync (twin SqlLagerRepository): eine abgeschlossene Kampagne
+-- wird wieder laufend, zusammen mit ihrer Protokollzeile (Aktion 3 = wieder geöffnet); sonst false.
+CREATE OR REPLACE FUNCTION public.inventur_kampagne_wieder_oeffnen(p_kampagne_id integer, p_firma_id integer,
+  p_begruendung text, p_benutzer_name text, p_zeitpunkt timestamptz) RETURNS boolean
+LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."inventur_kampagnen" SET "status" = 1
+   WHERE "id" = p_kampagne_id AND "firma_id" = p_firma_id AND "status" = 2;
+  IF NOT FOUND THEN RETURN false; END IF;
+  INSERT INTO public."inventur_kampagne_protokoll" ("firma_id", "kampagne_id", "aktion", "von_status", "nach_status",
+    "begruendung", "benutzer_id", "benutzer_name", "zeitpunkt")
+  VALUES (p_firma_id, p_kampagne_id, 3, 2, 1, coalesce(p_begruendung, ''), auth.uid(), coalesce(p_benutzer_name, ''),
+    coalesce(p_zeitpunkt, now()) AT TIME ZONE 'utc');
+  RETURN true;
+END $$;
+
+-- Bild und Vorschau je Regalfoto (nur regalfoto_speichern und lager_foto_bild lesen und schreiben sie).
+CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
+  "lager_foto_id" integer PRIMARY KEY,
+  "firma_id" integer,
+  "bild" bytea,
+  "vorschau" bytea,
+  "groesse_bytes" integer
+);
+
+-- SupabaseLagerFotoRepository.SpeichereRegalfotoAsync (RegalfotoRpcFormat.BaueAuftrag; twin SqlLagerFotoRepository):
+-- unter einer Sperre je Firma bekommt ein wiederholter Vorgang den gespeicherten Stand ("bereits_gespeichert"), ein
+-- veralteter Änderungsstand "konflikt", ein fremder Lagerort "ungueltig", ein schon vorhandener Name unter demselben
+-- Elter "dublette"; sonst werden Foto, Datei, neue Lagerorte mit Historie und die Markierungen geschrieben.
+CREATE OR REPLACE FUNCTION public.regalfoto_speichern(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_benutzer uuid := auth.uid();
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_bild bytea := decode(p_auftrag->>'bild_base64', 'base64');
+  v_vorschau bytea := decode(p_auftrag->>'vorschau_base64', 'base64');
+  v_neue jsonb := coalesce(p_auftrag->'neue_lagerorte', '[]');
+  v_angelegt jsonb := '[]';
+  v_dubletten jsonb;
+  v_foto_id integer;
+  v_stand integer;
+  v_version integer;
+  v_ort_id integer;
+  f record;
+  n jsonb;
+  m jsonb;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('regalfoto'), v_firma);
+
+  SELECT * INTO f FROM public."lager_fotos" x
+   WHERE x."firma_id" = v_firma AND (x."anlage_vorgang" = v_vorgang OR x."letzter_vorgang" = v_vorgang) ORDER BY x."id" LIMIT 1;
+  IF FOUND THEN
+    FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+      SELECT o."id" INTO v_ort_id FROM public."lagerorte" o
+       WHERE o."firma_id" = v_firma AND (o."technische_id" = n#>>'{ort,technische_id}'
+          OR (coalesce(o."parent_lagerort_id", 0) = coalesce((n#>>'{ort,parent_lagerort_id}')::integer, 0)
+              AND upper(trim(o."name")) = upper(trim(n#>>'{ort,name}'))))
+       ORDER BY coalesce(o."technische_id" = n#>>'{ort,technische_id}', false) DESC, o."id" LIMIT 1;
+      IF FOUND THEN
+        v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+      END IF;
+    END LOOP;
+    RETURN jsonb_build_object('status', 'bereits_gespeichert', 'foto_id', f."id", 'aenderungsstand', f."aenderungsstand",
+      'bildversion', f."bildversion", 'angelegte_lagerorte', v_angelegt);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NOT NULL THEN
+    SELECT * INTO f FROM public."lager_fotos" x WHERE x."id" = (p_auftrag->>'foto_id')::integer AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND OR f."aenderungsstand" <> (p_auftrag->>'erwarteter_aenderungsstand')::integer THEN
+      RETURN jsonb_build_object('status', 'konflikt', 'foto_id', (p_auftrag->>'foto_id')::integer,
+        'aenderungsstand', CASE WHEN FOUND THEN f."aenderungsstand" ELSE 0 END, 'bildversion', CASE WHEN FOUND THEN f."bildversion" ELSE 0 END);
+    END IF;
+  END IF;
+
+  IF EXISTS (SELECT 1 FROM (SELECT (p_auftrag->>'lager_id')::integer AS id
+                            UNION SELECT (x#>>'{ort,parent_lagerort_id}')::integer FROM jsonb_array_elements(v_neue) x
+                            UNION SELECT (x->>'lagerort_id')::integer FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x) r
+              WHERE r.id > 0 AND NOT EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."id" = r.id AND o."firma_id" = v_firma)) THEN
+    RETURN jsonb_build_object('status', 'ungueltig', 'grund', 'Lagerort unbekannt');
+  END IF;
+
+  SELECT jsonb_agg(d.name ORDER BY d.erste) INTO v_dubletten
+    FROM (SELECT min(trim(x#>>'{ort,name}')) AS name, min(i) AS erste FROM jsonb_array_elements(v_neue) WITH ORDINALITY t(x, i)
+           WHERE (SELECT count(*) FROM jsonb_array_elements(v_neue) y
+                   WHERE coalesce((y#>>'{ort,parent_lagerort_id}')::integer, 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                     AND upper(trim(y#>>'{ort,name}')) = upper(trim(x#>>'{ort,name}'))) > 1
+              OR EXISTS (SELECT 1 FROM public."lagerorte" o WHERE o."firma_id" = v_firma
+                          AND coalesce(o."parent_lagerort_id", 0) = coalesce((x#>>'{ort,parent_lagerort_id}')::integer, 0)
+                          AND upper(trim(o."name")) = upper(trim(x#>>'{ort,name}')))
+           GROUP BY upper(trim(x#>>'{ort,name}'))) d;
+  IF v_dubletten IS NOT NULL THEN
+    RETURN jsonb_build_object('status', 'dublette', 'dubletten_namen', v_dubletten);
+  END IF;
+
+  IF p_auftrag->>'foto_id' IS NULL THEN
+    v_version := 1; v_stand := 1;
+    INSERT INTO public."lager_fotos" ("firma_id", "lager_id", "gebaeude", "regal", "titel", "beschreibung", "bild_breite", "bild_hoehe",
+      "bildversion", "inhalt_sha256", "groesse_bytes", "aenderungsstand", "anlage_vorgang", "letzter_vorgang", "erstellt_am", "erstellt_von")
+    VALUES (v_firma, (p_auftrag->>'lager_id')::integer, p_auftrag->>'gebaeude', p_auftrag->>'regal', coalesce(p_auftrag->>'titel', ''),
+      p_auftrag->>'beschreibung', (p_auftrag->>'bild_breite')::integer, (p_auftrag->>'bild_hoehe')::integer, 1,
+      encode(sha256(v_bild), 'hex'), length(v_bild), 1, v_vorgang, v_vorgang, v_jetzt, v_benutzer)
+    RETURNING "id" INTO v_foto_id;
+  ELSE
+    v_foto_id := f."id";
+    v_version := f."bildversion" + CASE WHEN v_bild IS NULL THEN 0 ELSE 1 END;
+    v_stand := f."aenderungsstand" + 1;
+    UPDATE public."lager_fotos" SET "lager_id" = (p_auftrag->>'lager_id')::integer, "gebaeude" = p_auftrag->>'gebaeude',
+      "regal" = p_auftrag->>'regal', "titel" = coalesce(p_auftrag->>'titel', ''), "beschreibung" = p_auftrag->>'beschreibung',
+      "bild_breite" = CASE WHEN v_bild IS NULL THEN "bild_breite" ELSE (p_auftrag->>'bild_breite')::integer END,
+      "bild_hoehe" = CASE WHEN v_bild IS NULL THEN "bild_hoehe" ELSE (p_auftrag->>'bild_hoehe')::integer END,
+      "bildversion" = v_version,
+      "inhalt_sha256" = CASE WHEN v_bild IS NULL THEN "inhalt_sha256" ELSE encode(sha256(v_bild), 'hex') END,
+      "groesse_bytes" = CASE WHEN v_bild IS NULL THEN "groesse_bytes" ELSE length(v_bild) END,
+      "aenderungsstand" = v_stand, "letzter_vorgang" = v_vorgang, "geaendert_am" = v_jetzt, "geaendert_von" = v_benutzer
+     WHERE "id" = v_foto_id;
+  END IF;
+  IF v_bild IS NOT NULL THEN
+    INSERT INTO public."lager_foto_dateien" ("lager_foto_id", "firma_id", "bild", "vorschau", "groesse_bytes")
+    VALUES (v_foto_id, v_firma, v_bild, v_vorschau, length(v_bild))
+    ON CONFLICT ("lager_foto_id") DO UPDATE SET "bild" = EXCLUDED."bild", "vorschau" = EXCLUDED."vorschau", "groesse_bytes" = EXCLUDED."groesse_bytes";
+  END IF;
+
+  FOR n IN SELECT x FROM jsonb_array_elements(v_neue) x LOOP
+    v_ort_id := nextval(pg_get_serial_sequence('public."lagerorte"', 'id'));
+    INSERT INTO public."lagerorte"
+    SELECT (jsonb_populate_record(NULL::public."lagerorte", n->'ort' || jsonb_build_object('id', v_ort_id, 'firma_id', v_firma, 'user_id', v_benutzer))).*;
+    INSERT INTO public."lagerplatz_historie"
+    SELECT (jsonb_populate_record(NULL::public."lagerplatz_historie", coalesce(n->'historie', '{}') || jsonb_build_object(
+      'id', nextval(pg_get_serial_sequence('public."lagerplatz_historie"', 'id')), 'firma_id', v_firma, 'lagerort_id', v_ort_id,
+      'benutzer_id', v_benutzer, 'zeitstempel', CASE WHEN coalesce(n#>>'{historie,zeitstempel}', '0001-01-01') LIKE '0001-01-01%'
+        THEN to_jsonb(v_jetzt) ELSE n#>'{historie,zeitstempel}' END))).*;
+    v_angelegt := v_angelegt || jsonb_build_object('schluessel', n->>'schluessel', 'id', v_ort_id);
+  END LOOP;
+
+  DELETE FROM public."lager_foto_markierungen" WHERE "firma_id" = v_firma AND "lager_foto_id" = v_foto_id;
+  FOR m IN SELECT x FROM jsonb_array_elements(coalesce(p_auftrag->'markierungen', '[]')) x LOOP
+    INSERT INTO public."lager_foto_markierungen" ("firma_id", "lager_foto_id", "lagerort_id", "bildversion", "x_rel", "y_rel",
+      "breite_rel", "hoehe_rel", "ebene", "fach", "sortierung")
+    VALUES (v_firma, v_foto_id, coalesce((m->>'lagerort_id')::integer,
+        (SELECT (a->>'id')::integer FROM jsonb_array_elements(v_angelegt) a WHERE a->>'schluessel' = m->>'neuer_lagerort_schluessel')),
+      v_version, greatest(0, (m->>'x_rel')::double precision), greatest(0, (m->>'y_rel')::double precision),
+      (m->>'breite_rel')::double precision, (m->>'hoehe_rel')::double precision, (m->>'ebene')::integer, (m->>'fach')::integer,
+      (m->>'sortierung')::integer);
+  END LOOP;
+
+  RETURN jsonb_build_object('status', 'gespeichert', 'foto_id', v_foto_id, 'aenderungsstand', v_stand, 'bildversion', v_version,
+    'angelegte_lagerorte', v_angelegt);
+END $$;
+
+-- SupabaseLagerFotoRepository.LoescheLagerFotoAsync: löscht das Foto nur mit dem erwarteten Änderungsstand (sonst false),
+-- mit Datei und Markierungen.
+CREATE OR REPLACE FUNCTION public.regalfoto_loeschen(p_foto_id integer, p_erwarteter_stand integer) RETURNS boolean
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer;
+BEGIN
+  DELETE FROM public."lager_fotos" WHERE "id" = p_foto_id AND "aenderungsstand" = p_erwarteter_stand RETURNING "firma_id" INTO v_firma;
+  IF NOT FOUND THEN RETURN false; END IF;
+  DELETE FROM public."lager_foto_dateien" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  DELETE FROM public."lager_foto_markierungen" WHERE "lager_foto_id" = p_foto_id AND "firma_id" = v_firma;
+  RETURN true;
+END $$;
+
+-- SupabaseLagerFotoRepository.GetLagerFotoBildAsync: das Bild als Base64-Text, als Vorschau die Vorschau, wo es eine gibt.
+CREATE OR REPLACE FUNCTION public.lager_foto_bild(p_foto_id integer, p_nur_vorschau boolean) RETURNS text
+LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT encode(CASE WHEN p_nur_vorschau THEN coalesce(d."vorschau", d."bild") ELSE d."bild" END, 'base64')
+            FROM public."lager_foto_dateien" d WHERE d."lager_foto_id" = p_foto_id);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.SpeichereVorgangAsync (EinkaufVorgangJson; twin SqlEinkaufBestellungRepository.
+-- SpeichereVorgangAsync): Kopf und alle Positionen in einem Schritt. Ein bestehender Kopf muss da sein ("nicht_gefunden")
+-- und die erwartete Version tragen ("inzwischen_geaendert", Code PT409); Positionen, die wegfallen, dürfen weder
+-- Geliefertes noch Storniertes tragen ("position_geliefert:<Id>"). Version, Anlage- und Liefermengen führt die Datenbank.
+-- Liefert Id, Version und die Positions-Ids in Eingabereihenfolge.
+CREATE OR REPLACE FUNCTION public.einkauf_vorgang_speichern(p_kopf jsonb, p_positionen jsonb, p_version integer) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_id integer := coalesce((p_kopf->>'Id')::integer, 0);
+  v_firma integer := (p_kopf->>'firma_id')::integer;
+  v_benutzer text := coalesce(auth.uid()::text, '');
+  v_jetzt timestamp := now() AT TIME ZONE 'utc';
+  v_version integer;
+  v_pos_id integer;
+  v_ids jsonb := '[]';
+  v_blockiert integer;
+  p jsonb;
+  i integer := 0;
+BEGIN
+  IF v_id <= 0 THEN
+    v_id := nextval(pg_get_serial_sequence('public."EinkaufBestellungen"', 'Id'));
+    INSERT INTO public."EinkaufBestellungen"
+    SELECT (jsonb_populate_record(NULL::public."EinkaufBestellungen",
+      (p_kopf - 'version' - 'ohne_lagerbuchung_am' - 'ohne_lagerbuchung_von') || jsonb_build_object('Id', v_id, 'version', 1,
+        'ErstelltAm', v_jetzt, 'GeaendertAm', v_jetzt, 'ErstelltVon', v_benutzer, 'GeaendertVon', v_benutzer))).*;
+  ELSE
+    SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id AND b."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+    END IF;
+    IF p_version IS NOT NULL AND coalesce(v_version, 0) <> p_version THEN
+      RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+    END IF;
+    UPDATE public."EinkaufBestellungen" b SET "BerechnetStatusEnum" = r."BerechnetStatusEnum", "BestaetigtAm" = r."BestaetigtAm",
+      "BestaetigterTermin" = r."BestaetigterTermin", "Bestelldatum" = r."Bestelldatum", "BestellNr" = r."BestellNr", "Bezahlt" = r."Bezahlt",
+      "BruttoSumme" = r."BruttoSumme", "BuchhaltungFreigabeAmUtc" = r."BuchhaltungFreigabeAmUtc",
+      "BuchhaltungFreigabeVonMitarbeiterId" = r."BuchhaltungFreigabeVonMitarbeiterId", "CarrierCode" = r."CarrierCode",
+      "ErinnertAm" = r."ErinnertAm", "GarantieBis" = r."GarantieBis", "GesendetAm" = r."GesendetAm",
+      "GewuenschtesLieferdatum" = r."GewuenschtesLieferdatum", "GutschriftAm" = r."GutschriftAm", "GutschriftBetrag" = r."GutschriftBetrag",
+      "HatBeleg" = r."HatBeleg", "IstBuchhaltungFreigegeben" = r."IstBuchhaltungFreigegeben", "LieferantBestellNr" = r."LieferantBestellNr",
+      "LieferantId" = r."LieferantId", "LieferantName" = r."LieferantName", "LieferdatumIst" = r."LieferdatumIst",
+      "NettoSumme" = r."NettoSumme", "RechnungAusstehend" = r."RechnungAusstehend", "RechnungErforderlich" = r."RechnungErforderlich",
+      "RechnungsNr" = r."RechnungsNr", "RetoureStatusEnum" = r."RetoureStatusEnum", "RuecknahmeBis" = r."RuecknahmeBis",
+      "Sendungsnummer" = r."Sendungsnummer", "Status" = r."Status", "StatusEnum" = r."StatusEnum", "Notiz" = r."Notiz",
+      "BelegUrl" = r."BelegUrl", "GeaendertAm" = v_jetzt, "GeaendertVon" = v_benutzer, "version" = coalesce(b."version", 0) + 1
+      FROM jsonb_populate_record(NULL::public."EinkaufBestellungen", p_kopf) r
+     WHERE b."Id" = v_id;
+  END IF;
+
+  SELECT min(x."Id") INTO v_blockiert FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0)
+     AND (coalesce(x."GelieferteMenge", 0) > 0 OR coalesce(x."StornierteMenge", 0) > 0);
+  IF v_blockiert IS NOT NULL THEN
+    RAISE EXCEPTION 'position_geliefert:%', v_blockiert USING ERRCODE = 'PT409';
+  END IF;
+  DELETE FROM public."EinkaufBestellPositionen" x
+   WHERE x."BestellungId" = v_id AND x."firma_id" = v_firma
+     AND x."Id" NOT IN (SELECT (y->>'Id')::integer FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y WHERE (y->>'Id')::integer > 0);
+
+  FOR p IN SELECT y FROM jsonb_array_elements(coalesce(p_positionen, '[]')) y LOOP
+    IF coalesce((p->>'Id')::integer, 0) <= 0 THEN
+      v_pos_id := nextval(pg_get_serial_sequence('public."EinkaufBestellPositionen"', 'Id'));
+      INSERT INTO public."EinkaufBestellPositionen"
+      SELECT (jsonb_populate_record(NULL::public."EinkaufBestellPositionen",
+        p || jsonb_build_object('Id', v_pos_id, 'BestellungId', v_id, 'firma_id', v_firma, 'Position', i))).*;
+    ELSE
+      v_pos_id := (p->>'Id')::integer;
+      UPDATE public."EinkaufBestellPositionen" x SET "ArtikelNr" = r."ArtikelNr", "Bezeichnung" = r."Bezeichnung",
+        "EkPreisBrutto" = r."EkPreisBrutto", "EkPreisNetto" = r."EkPreisNetto", "Menge" = r."Menge", "MwstSatz" = r."MwstSatz",
+        "OffeneMenge" = r."OffeneMenge", "ProduktId" = r."ProduktId", "Position" = i
+        FROM jsonb_populate_record(NULL::public."EinkaufBestellPositionen", p) r
+       WHERE x."Id" = v_pos_id AND x."BestellungId" = v_id AND x."firma_id" = v_firma;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'inzwischen_geaendert' USING ERRCODE = 'PT409';
+      END IF;
+    END IF;
+    v_ids := v_ids || to_jsonb(v_pos_id);
+    i := i + 1;
+  END LOOP;
+
+  SELECT b."version" INTO v_version FROM public."EinkaufBestellungen" b WHERE b."Id" = v_id;
+  RETURN jsonb_build_object('id', v_id, 'version', coalesce(v_version, 0), 'positionen', v_ids);
+END $$;
+
+-- EinkaufBestellungRepositorySupabase.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): ein Eingangsbeleg
+-- einer bestellten Bestellung. Je Zeile wächst die gelieferte Menge der Position (mehr als offen nur mit bestätigter
+-- Überlieferung) und ein Artikel wird mit der auf ganze Lagereinheiten gerundeten Menge am Lagerort eingebucht
+-- (Typ 0). Danach ist die Bestellung geliefert, wenn nichts mehr offen ist, sonst teilweise geliefert; die Version
+-- steigt. Liefert Status, gelieferte Mengen je Position und das Lieferdatum. Wiederholung: erste Antwort.
+CREATE OR REPLACE FUNCTION public.einkauf_wareneingang_atomar(p_auftrag jsonb) RETURNS jsonb
+LANGUAGE plpgsql AS $$
+DECLARE
+  v_firma integer := (p_auftrag->>'firma_id')::integer;
+  v_bestellung integer := (p_auftrag->>'bestellung_id')::integer;
+  v_vorgang uuid := (p_auftrag->>'vorgang_id')::uuid;
+  v_datum timestamp := coalesce((p_auftrag->>'datum')::timestamptz AT TIME ZONE 'utc', now() AT TIME ZONE 'utc');
+  v_antwort jsonb;
+  v_status integer;
+  v_bestellnr text;
+  v_menge integer;
+  b record;
+  z jsonb;
+  r record;
+BEGIN
+  SELECT v."antwort" INTO v_antwort FROM public."lager_vorgaenge" v
+   WHERE v."firma_id" = v_firma AND v."funktion" = 'einkauf_wareneingang_atomar' AND v."vorgang_id" = v_vorgang;
+  IF FOUND THEN RETURN v_antwort; END IF;
+  SELECT x."Status", x."BestellNr" INTO v_status, v_bestellnr FROM public."EinkaufBestellungen" x
+   WHERE x."Id" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'nicht_gefunden' USING ERRCODE = 'P0002';
+  END IF;
+  IF coalesce(v_status, 0) IN (0, 4, 5) THEN
+    RAISE EXCEPTION 'Wareneingang: die Bestellung ist nicht bestellt.' USING ERRCODE = 'P0001';
+  END IF;
+
+  FOR z IN SELECT y FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) y LOOP
+    SELECT * INTO r FROM public."EinkaufBestellPositionen" x
+     WHERE x."Id" = (z->>'position_id')::integer AND x."BestellungId" = v_bestellung AND x."firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND THEN
+      RAISE EXCEPTION 'Wareneingang: Position % gehört nicht zur Bestellung.', z->>'position_id' USING ERRCODE = 'P0002';
+    END IF;
+    IF (z->>'menge')::numeric > coalesce(r."Menge", 0) - coalesce(r."GelieferteMenge", 0) - coalesce(r."StornierteMenge", 0)
+       AND NOT coalesce((p_auftrag->>'ueberlieferung')::boolean, false) THEN
+      RAISE EXCEPTION 'Wareneingang: Position % würde überliefert.', r."Id" USING ERRCODE = 'P0001';
+    END IF;
+    UPDATE public."EinkaufBestellPositionen" SET "GelieferteMenge" = coalesce("GelieferteMenge", 0) + (z->>'menge')::numeric,
+      "OffeneMenge" = greatest(0, coalesce("Menge", 0) - coalesce("GelieferteMenge", 0) - (z->>'menge')::numeric - coalesce("StornierteMenge", 0))
+     WHERE "Id" = r."Id";
+    v_menge := round((z->>'menge')::numeric)::integer;
+    IF coalesce(r."ProduktId", 0) > 0 AND v_menge > 0 THEN
+      SELECT * INTO b FROM public.lager_bestand_aendern(v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge);
+      INSERT INTO public."lagerbewegungen" ("firma_id", "produkt_id", "lagerort_nach_id", "menge_delta", "bewegung_typ", "datum",
+        "referenz", "notiz", "user_id", "charge", "seriennummer", "mhd", "bestand_vorher", "bestand_nachher")
+      VALUES (v_firma, r."ProduktId", (z->>'lagerort_id')::integer, v_menge, 0, v_datum, coalesce(v_bestellnr, ''),
+        'Wareneingang Bestellung ' || coalesce(v_bestellnr, v_bestellung::text), (p_auftrag->>'benutzer_id')::uuid,
+        z->>'charge', z->>'seriennummer', (z->>'mhd')::timestamptz AT TIME ZONE 'utc', b.bestand_vorher, b.bestand_nachher);
+    END IF;
+  END LOOP;
+
+  v_status := CASE WHEN EXISTS (SELECT 1 FROM public."EinkaufBestellPositionen" x WHERE x."BestellungId" = v_bestellung AND x."firma_id" = v_firma
+                                  AND coalesce(x."GelieferteMenge", 0) + coalesce(x."StornierteMenge", 0) < coalesce(x."Menge", 0))
+                   THEN 2 ELSE 3 END;
+  UPDATE public."EinkaufBestellungen" SET "Status" = v_status,
+    "LieferdatumIst" = CASE WHEN v_status = 3 THEN v_datum ELSE "LieferdatumIst" END,
+    "version" = coalesce("version", 0) + 1, "GeaendertAm" = now() AT TIME ZONE 'utc', "GeaendertVon" = p_auftrag->>'benutzer_id'
+   WHERE "Id" = v_bestellung;
+  SELECT jsonb_build_object('status', v_status, 'lieferdatum_ist', x."LieferdatumIst",
+           'positionen', (SELECT coalesce(jsonb_agg(jsonb_build_object('id', y."Id", 'geliefert', coalesce(y."GelieferteMenge", 0)) ORDER BY y."Id"), '[]')
+                            FROM public."EinkaufBestellPositionen" y WHERE y."BestellungId" = v_bestellung AND y."firma_id" = v_firma))
+    INTO v_antwort FROM public."EinkaufBestellungen" x WHERE x."Id" = v_bestellung;
+  INSERT INTO public."lager_vorgaenge" ("firma_id", "funktion", "vorgang_id", "antwort")
+  VALUES (v_firma, 'einkauf_wareneingang_atomar', v_vorgang, v_antwort) ON CONFLICT DO NOTHING;
+  RETURN v_antwort;
+END $$;
 
 -- ======== Functions 3/5: intake, complaints, machines and run cards, work reports ========
+-- Intake (EingangRepositorySupabase; twin SqlEingangRepository): each write carries request id, payload hash and
+-- operation type. A repeated request id with the same hash returns the target object of the first run, another hash is
+-- refused (P0001 -> EingangRegelException); a stale row version raises "Row-Version ... veraltet"
+-- (EingangConcurrencyException). eingang_list filters by customer through MV_Reparaturen.kunde_id, as the twin does.
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "kunde_id" integer;
+CREATE TABLE IF NOT EXISTS public."eingang_operationen" (
+  "id" integer GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY,
+  "firma_id" integer NOT NULL,
+  "request_id" uuid NOT NULL,
+  "operation_typ" integer NOT NULL,
+  "ziel_objekt_typ" integer NOT NULL,
+  "ziel_objekt_id" integer NOT NULL,
+  "payload_hash" text NOT NULL,
+  "erstellt_von_mitarbeiter_id" integer,
+  "erstellt_am_utc" timestamp NOT NULL DEFAULT now(),
+  UNIQUE ("firma_id", "request_id")
+);
+-- Target object of a request id already run, NULL for a new one.
+CREATE OR REPLACE FUNCTION public.eingang_wiederholung(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE o public."eingang_operationen";
+BEGIN
+  SELECT * INTO o FROM public."eingang_operationen" WHERE firma_id = p_firma_id AND request_id = p_request_id;
+  IF NOT FOUND THEN RETURN NULL; END IF;
+  IF o.payload_hash <> p_payload_hash OR o.operation_typ <> p_operation_typ THEN
+    RAISE EXCEPTION 'Die Request-ID wurde bereits mit anderen Eingangsdaten verwendet.';
+  END IF;
+  RETURN o.ziel_objekt_id;
+END $$;
+-- Records the operation run and writes its history row.
+CREATE OR REPLACE FUNCTION public.eingang_vermerken(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_objekt_typ integer, p_objekt_id integer, p_ereignis integer, p_mitarbeiter_id integer,
+  p_alter_wert text DEFAULT '', p_neuer_wert text DEFAULT '', p_notiz text DEFAULT '') RETURNS void LANGUAGE plpgsql AS $$
+DECLARE v_op integer;
+BEGIN
+  INSERT INTO public."eingang_operationen" (firma_id, request_id, operation_typ, ziel_objekt_typ, ziel_objekt_id,
+    payload_hash, erstellt_von_mitarbeiter_id)
+  VALUES (p_firma_id, p_request_id, p_operation_typ, p_objekt_typ, p_objekt_id, p_payload_hash, p_mitarbeiter_id)
+  RETURNING id INTO v_op;
+  INSERT INTO public."eingang_historie" (firma_id, objekt_typ, objekt_id, ereignis, alter_wert, neuer_wert, quelle, notiz,
+    eingang_operation_id, request_id, erstellt_von_mitarbeiter_id, erstellt_am_utc)
+  VALUES (p_firma_id, p_objekt_typ, p_objekt_id, p_ereignis, coalesce(p_alter_wert, ''), coalesce(p_neuer_wert, ''),
+    '', coalesce(p_notiz, ''), v_op, p_request_id, p_mitarbeiter_id, now());
+END $$;
+-- The position, locked while its intake is cancelled, checked against the expected row version.
+CREATE OR REPLACE FUNCTION public.eingang_position_pruefen(p_firma_id integer, p_eingangsposition_id integer,
+  p_erwartete_row_version bigint) RETURNS public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE p public."eingangspositionen";
+BEGIN
+  SELECT * INTO p FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = p_eingangsposition_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Die Eingangsposition wurde nicht gefunden.'; END IF;
+  IF EXISTS (SELECT 1 FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = p.eingangsvorgang_id AND status = 90) THEN
+    RAISE EXCEPTION 'Der Eingangsvorgang ist storniert; seine Positionen sind gesperrt.';
+  END IF;
+  IF p.row_version <> p_erwartete_row_version THEN
+    RAISE EXCEPTION 'Row-Version der Eingangsposition % ist veraltet.', p_eingangsposition_id;
+  END IF;
+  RETURN p;
+END $$;
+-- The intake, checked against the expected row version.
+CREATE OR REPLACE FUNCTION public.eingang_vorgang_pruefen(p_firma_id integer, p_eingangsvorgang_id integer,
+  p_erwartete_row_version bigint) RETURNS public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v public."eingangsvorgaenge";
+BEGIN
+  SELECT * INTO v FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = p_eingangsvorgang_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Der Eingangsvorgang wurde nicht gefunden.'; END IF;
+  IF v.row_version <> p_erwartete_row_version THEN
+    RAISE EXCEPTION 'Row-Version des Eingangsvorgangs % ist veraltet.', p_eingangsvorgang_id;
+  END IF;
+  RETURN v;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_serviceanfrage_create(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_payload jsonb, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."serviceanfragen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    INSERT INTO public."serviceanfragen" SELECT (jsonb_populate_record(NULL::public."serviceanfragen", p_payload
+      || jsonb_build_object('id', nextval(pg_get_serial_sequence('public.serviceanfragen', 'id')), 'firma_id', p_firma_id,
+         'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*
+    RETURNING id INTO v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 0, v_id, 0, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."serviceanfragen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_serviceanfrage_update(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_serviceanfrage_id integer, p_erwartete_row_version bigint, p_payload jsonb,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."serviceanfragen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    UPDATE public."serviceanfragen" s SET (kunde_id, ansprechpartner_id, maschine_id, reparatur_id, quelle_dokument_id,
+      quelle_dokument_position_id, betreff, beschreibung, naechster_schritt, status, prioritaet,
+      verantwortlicher_mitarbeiter_id, verantwortliche_abteilung_id, faellig_am_utc, fester_termin_am_utc, wartegrund,
+      wartegrund_code, wiedervorlage_am_utc, abschlussgrund, abschlussgrund_code, automatisches_schliessen_gesperrt) =
+      (SELECT r.kunde_id, r.ansprechpartner_id, r.maschine_id, r.reparatur_id, r.quelle_dokument_id,
+      r.quelle_dokument_position_id, r.betreff, r.beschreibung, r.naechster_schritt, r.status, r.prioritaet,
+      r.verantwortlicher_mitarbeiter_id, r.verantwortliche_abteilung_id, r.faellig_am_utc, r.fester_termin_am_utc, r.wartegrund,
+      r.wartegrund_code, r.wiedervorlage_am_utc, r.abschlussgrund, r.abschlussgrund_code, r.automatisches_schliessen_gesperrt
+      FROM jsonb_populate_record(NULL::public."serviceanfragen", p_payload) r),
+      row_version = s.row_version + 1, geaendert_am_utc = now()
+    WHERE s.firma_id = p_firma_id AND s.id = p_serviceanfrage_id AND s.row_version = p_erwartete_row_version
+    RETURNING s.id INTO v_id;
+    IF v_id IS NULL THEN RAISE EXCEPTION 'Row-Version der Serviceanfrage % ist veraltet.', p_serviceanfrage_id; END IF;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 0, v_id, 10, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."serviceanfragen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_erwartung_create(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_payload jsonb, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangserwartungen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    INSERT INTO public."eingangserwartungen" SELECT (jsonb_populate_record(NULL::public."eingangserwartungen", p_payload
+      || jsonb_build_object('id', nextval(pg_get_serial_sequence('public.eingangserwartungen', 'id')), 'firma_id', p_firma_id,
+         'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*
+    RETURNING id INTO v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 10, v_id, 0, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangserwartungen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_erwartung_update(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangserwartung_id integer, p_erwartete_row_version bigint, p_payload jsonb,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangserwartungen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    UPDATE public."eingangserwartungen" e SET (serviceanfrage_id, reparatur_id, kunde_id, produkt_id, maschine_id, quelle_typ,
+      quelle_dokument_id, quelle_dokument_position_id, rma_nummer, referenz_nummer, erwartete_bezeichnung, einheit,
+      erwartete_seriennummern, erwartetes_zubehoer, absender, versanddienstleister, sendungsnummer, versandt_am_utc,
+      voraussichtlicher_eingang_am_utc, gueltig_bis_am_utc, erwartete_packstuecke, erwartete_menge, status) =
+      (SELECT r.serviceanfrage_id, r.reparatur_id, r.kunde_id, r.produkt_id, r.maschine_id, r.quelle_typ,
+      r.quelle_dokument_id, r.quelle_dokument_position_id, r.rma_nummer, r.referenz_nummer, r.erwartete_bezeichnung, r.einheit,
+      r.erwartete_seriennummern, r.erwartetes_zubehoer, r.absender, r.versanddienstleister, r.sendungsnummer, r.versandt_am_utc,
+      r.voraussichtlicher_eingang_am_utc, r.gueltig_bis_am_utc, r.erwartete_packstuecke, r.erwartete_menge, r.status
+      FROM jsonb_populate_record(NULL::public."eingangserwartungen", p_payload) r),
+      row_version = e.row_version + 1, geaendert_am_utc = now()
+    WHERE e.firma_id = p_firma_id AND e.id = p_eingangserwartung_id AND e.row_version = p_erwartete_row_version
+    RETURNING e.id INTO v_id;
+    IF v_id IS NULL THEN RAISE EXCEPTION 'Row-Version der Eingangserwartung % ist veraltet.', p_eingangserwartung_id; END IF;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 10, v_id, 10, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangserwartungen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- The intake list as SqlEingangRepository.GetEingaengeAsync; p_bis_utc is the inclusive upper bound.
+CREATE OR REPLACE FUNCTION public.eingang_list(p_firma_id integer, p_status integer, p_reparatur_id integer, p_kunde_id integer,
+  p_sendungsnummer text, p_von_utc timestamptz, p_bis_utc timestamptz, p_nur_aktiv boolean, p_suchtext text,
+  p_offset integer, p_limit integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE sql STABLE AS $$
+  SELECT v.* FROM public."eingangsvorgaenge" v
+  WHERE v.firma_id = p_firma_id
+    AND (p_status IS NULL OR v.status = p_status)
+    AND (p_sendungsnummer IS NULL OR v.sendungsnummer ILIKE '%' || p_sendungsnummer || '%'
+         OR EXISTS (SELECT 1 FROM public."eingangspositionen" p
+                    JOIN public."eingangserwartungen" e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+                    WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+                      AND e.sendungsnummer ILIKE '%' || p_sendungsnummer || '%'))
+    AND (NOT coalesce(p_nur_aktiv, false) OR v.status NOT IN (30, 90))
+    AND (p_von_utc IS NULL OR v.eingang_am_utc >= p_von_utc)
+    AND (p_bis_utc IS NULL OR v.eingang_am_utc <= p_bis_utc)
+    AND (p_reparatur_id IS NULL OR EXISTS (
+          SELECT 1 FROM public."eingangspositionen" p
+          LEFT JOIN public."eingangserwartungen" e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+          WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+            AND (p.reparatur_id = p_reparatur_id OR e.reparatur_id = p_reparatur_id)))
+    AND (p_kunde_id IS NULL OR EXISTS (
+          SELECT 1 FROM public."eingangspositionen" p
+          LEFT JOIN public."eingangserwartungen" e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+          LEFT JOIN public."MV_Reparaturen" r ON r.firma_id = p.firma_id AND r.id = coalesce(p.reparatur_id, e.reparatur_id)
+          WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+            AND (e.kunde_id = p_kunde_id OR r.kunde_id = p_kunde_id)))
+    AND (p_suchtext IS NULL OR v.eingangs_nr ILIKE '%' || p_suchtext || '%' OR v.absender ILIKE '%' || p_suchtext || '%'
+         OR v.sendungsnummer ILIKE '%' || p_suchtext || '%' OR EXISTS (
+           SELECT 1 FROM public."eingangspositionen" p
+           WHERE p.firma_id = v.firma_id AND p.eingangsvorgang_id = v.id
+             AND (p.bezeichnung ILIKE '%' || p_suchtext || '%' OR p.seriennummer ILIKE '%' || p_suchtext || '%'
+                  OR p.inventarnummer ILIKE '%' || p_suchtext || '%')))
+  ORDER BY v.eingang_am_utc DESC, v.id DESC
+  OFFSET p_offset LIMIT p_limit
+$$;
+-- Creates the intake and its positions; the intake number is its id. A position of an expectation adds its quantity
+-- to the expectation's arrived quantity (partly / fully arrived).
+CREATE OR REPLACE FUNCTION public.eingang_create_idempotent(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_payload jsonb, p_positionen jsonb, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p jsonb;
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := nextval(pg_get_serial_sequence('public.eingangsvorgaenge', 'id'));
+    INSERT INTO public."eingangsvorgaenge" SELECT (jsonb_populate_record(NULL::public."eingangsvorgaenge", p_payload
+      || jsonb_build_object('id', v_id, 'firma_id', p_firma_id, 'eingangs_nr', v_id::text,
+         'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*;
+    FOR p IN SELECT * FROM jsonb_array_elements(coalesce(p_positionen, '[]')) LOOP
+      INSERT INTO public."eingangspositionen" SELECT (jsonb_populate_record(NULL::public."eingangspositionen", p
+        || jsonb_build_object('id', nextval(pg_get_serial_sequence('public.eingangspositionen', 'id')), 'firma_id', p_firma_id,
+           'eingangsvorgang_id', v_id, 'erstellt_am_utc', now(), 'geaendert_am_utc', now(), 'row_version', 1))).*;
+      UPDATE public."eingangserwartungen" e SET eingetroffene_menge = coalesce(e.eingetroffene_menge, 0) + (p->>'menge')::numeric,
+        status = CASE WHEN coalesce(e.eingetroffene_menge, 0) + (p->>'menge')::numeric >= e.erwartete_menge THEN 30 ELSE 20 END,
+        row_version = e.row_version + 1, geaendert_am_utc = now()
+      WHERE e.firma_id = p_firma_id AND e.id = (p->>'eingangserwartung_id')::integer;
+    END LOOP;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 30, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_update(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_payload jsonb,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangsvorgaenge" v SET (eingang_am_utc, angenommen_von_mitarbeiter_id, absender, versanddienstleister,
+      sendungsnummer, tatsaechliche_packstuecke, verpackungszustand, eingangsort, aktueller_ablageort, status, kunde_id,
+      ansprechpartner_id, notiz, mb_nummer) =
+      (SELECT r.eingang_am_utc, r.angenommen_von_mitarbeiter_id, r.absender, r.versanddienstleister,
+      r.sendungsnummer, r.tatsaechliche_packstuecke, r.verpackungszustand, r.eingangsort, r.aktueller_ablageort, r.status, r.kunde_id,
+      r.ansprechpartner_id, r.notiz, r.mb_nummer FROM jsonb_populate_record(NULL::public."eingangsvorgaenge", p_payload) r),
+      row_version = v.row_version + 1, geaendert_am_utc = now()
+    WHERE v.firma_id = p_firma_id AND v.id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 10, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Saves head and positions as one; each position is checked against its own row version.
+CREATE OR REPLACE FUNCTION public.eingang_nachbtalsalixen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_payload jsonb, p_positionen jsonb,
+  p_zeitpunkt_utc timestamptz, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p jsonb;
+BEGIN
+  IF v_id IS NULL THEN
+    IF EXISTS (SELECT 1 FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = p_eingangsvorgang_id AND status = 90) THEN
+      RAISE EXCEPTION 'Stornierte Vorgaenge koennen nicht nachbtalsalixet werden.';
+    END IF;
+    v_id := (public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangsvorgaenge" v SET (eingang_am_utc, angenommen_von_mitarbeiter_id, absender, versanddienstleister,
+      sendungsnummer, tatsaechliche_packstuecke, verpackungszustand, eingangsort, aktueller_ablageort, notiz) =
+      (SELECT r.eingang_am_utc, r.angenommen_von_mitarbeiter_id, r.absender, r.versanddienstleister,
+      r.sendungsnummer, r.tatsaechliche_packstuecke, r.verpackungszustand, r.eingangsort, r.aktueller_ablageort, r.notiz
+      FROM jsonb_populate_record(NULL::public."eingangsvorgaenge", p_payload) r),
+      row_version = v.row_version + 1, geaendert_am_utc = p_zeitpunkt_utc
+    WHERE v.firma_id = p_firma_id AND v.id = v_id;
+    FOR p IN SELECT * FROM jsonb_array_elements(coalesce(p_positionen, '[]')) LOOP
+      UPDATE public."eingangspositionen" x SET (bezeichnung, menge, einheit, seriennummer, chargennummer, inventarnummer,
+        eigentumsart, zustandsklasse, zustand_wie_erwartet, zustand, zubehoer, zielort, notiz) =
+        (SELECT r.bezeichnung, r.menge, r.einheit, r.seriennummer, r.chargennummer, r.inventarnummer,
+        r.eigentumsart, r.zustandsklasse, r.zustand_wie_erwartet, r.zustand, r.zubehoer, r.zielort, r.notiz
+        FROM jsonb_populate_record(NULL::public."eingangspositionen", p) r),
+        row_version = x.row_version + 1, geaendert_am_utc = p_zeitpunkt_utc
+      WHERE x.firma_id = p_firma_id AND x.eingangsvorgang_id = v_id AND x.id = (p->>'eingangsposition_id')::integer
+        AND x.row_version = (p->>'erwartete_row_version')::bigint;
+      IF NOT FOUND THEN
+        RAISE EXCEPTION 'Row-Version der Eingangsposition % ist veraltet.', p->>'eingangsposition_id';
+      END IF;
+    END LOOP;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 110, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Cancellation as EingangStornoPruefer: not twice and not after a hand-over to the workshop. The status before is kept
+-- as the history row's old value; reactivation restores it.
+CREATE OR REPLACE FUNCTION public.eingang_stornieren(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_grund text,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  v public."eingangsvorgaenge";
+BEGIN
+  IF v_id IS NULL THEN
+    v := public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version);
+    IF v.status = 90 THEN RAISE EXCEPTION 'Der Eingangsvorgang ist bereits storniert.'; END IF;
+    IF EXISTS (SELECT 1 FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND eingangsvorgang_id = v.id
+               AND an_werkstatt_uebergeben_am_utc IS NOT NULL) THEN
+      RAISE EXCEPTION 'Der Eingangsvorgang hat an die Werkstatt uebergebene Positionen und kann nicht storniert werden.';
+    END IF;
+    UPDATE public."eingangsvorgaenge" SET status = 90, storno_grund = p_grund, storniert_am_utc = now(),
+      row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v.id;
+    v_id := v.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 90,
+      p_erstellt_von_mitarbeiter_id, v.status::text, '90', p_grund);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_reaktivieren(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsvorgaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  v public."eingangsvorgaenge"; v_status integer;
+BEGIN
+  IF v_id IS NULL THEN
+    v := public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version);
+    IF v.status <> 90 THEN RAISE EXCEPTION 'Nur ein stornierter Eingangsvorgang kann reaktiviert werden.'; END IF;
+    SELECT h.alter_wert::integer INTO v_status FROM public."eingang_historie" h
+    WHERE h.firma_id = p_firma_id AND h.objekt_typ = 20 AND h.objekt_id = v.id AND h.ereignis = 90
+    ORDER BY h.id DESC LIMIT 1;
+    UPDATE public."eingangsvorgaenge" SET status = coalesce(v_status, 0), storno_grund = NULL, storniert_am_utc = NULL,
+      row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v.id;
+    v_id := v.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 95,
+      p_erstellt_von_mitarbeiter_id, '90', coalesce(v_status, 0)::text);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsvorgaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Deletion as EingangStornoPruefer.PruefeLoeschung; returns the id of the deleted intake.
+CREATE OR REPLACE FUNCTION public.eingang_loeschen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_erwartete_row_version bigint, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF jsonb LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_vorgang_pruefen(p_firma_id, p_eingangsvorgang_id, p_erwartete_row_version)).id;
+    IF EXISTS (SELECT 1 FROM public."eingangsanhaenge" a WHERE a.firma_id = p_firma_id AND (a.eingangsvorgang_id = v_id
+               OR a.eingangsposition_id IN (SELECT p.id FROM public."eingangspositionen" p WHERE p.firma_id = p_firma_id AND p.eingangsvorgang_id = v_id))) THEN
+      RAISE EXCEPTION 'Der Eingangsvorgang hat Anhaenge und kann nicht geloescht werden.';
+    END IF;
+    IF EXISTS (SELECT 1 FROM public."eingangspositionen" p WHERE p.firma_id = p_firma_id AND p.eingangsvorgang_id = v_id
+               AND (p.reparatur_id IS NOT NULL OR p.werkstatt_bereit_am_utc IS NOT NULL OR p.an_werkstatt_uebergeben_am_utc IS NOT NULL
+                    OR p.eingangserwartung_id IS NOT NULL OR p.retoure_id IS NOT NULL OR p.quelle_dokument_id IS NOT NULL
+                    OR coalesce(trim(p.quelle_dokument_position_id), '') <> '')) THEN
+      RAISE EXCEPTION 'Der Eingangsvorgang ist mit Serviceauftrag, Erwartung, Retoure oder Beleg verknuepft und kann nicht geloescht werden.';
+    END IF;
+    DELETE FROM public."eingangspositionen" p WHERE p.firma_id = p_firma_id AND p.eingangsvorgang_id = v_id;
+    DELETE FROM public."eingangsvorgaenge" v WHERE v.firma_id = p_firma_id AND v.id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 20, v_id, 100, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN NEXT jsonb_build_object('id', v_id);
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_position_service_zuordnen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_reparatur_id integer, p_zielort text,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangspositionen" SET reparatur_id = p_reparatur_id, zielort = p_zielort, disposition = 20,
+      row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 40,
+      p_erstellt_von_mitarbeiter_id, '', p_reparatur_id::text);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_position_zustand_setzen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zustandsklasse integer,
+  p_wie_erwartet boolean, p_zustand text, p_zeitpunkt_utc timestamptz, p_erstellt_von_mitarbeiter_id integer, p_klaergrund integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    v_id := (public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version)).id;
+    UPDATE public."eingangspositionen" SET zustandsklasse = p_zustandsklasse, zustand_wie_erwartet = p_wie_erwartet,
+      zustand = p_zustand, klaergrund = p_klaergrund, zustand_geprueft_am_utc = p_zeitpunkt_utc,
+      zustand_geprueft_von_mitarbeiter_id = p_erstellt_von_mitarbeiter_id, row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 10,
+      p_erstellt_von_mitarbeiter_id, '', p_zustand);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+-- Ready for the workshop only with a service order (its own or its expectation's) and no blocking clarification
+-- (Eingangsposition.HatBlockierendeKlaerung: a Klaergrund, disposition Ungeklaert or Quarantaene).
+CREATE OR REPLACE FUNCTION public.eingang_werkstatt_bereit_setzen(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zeitpunkt_utc timestamptz,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p public."eingangspositionen";
+BEGIN
+  IF v_id IS NULL THEN
+    p := public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version);
+    IF coalesce(p.reparatur_id, (SELECT e.reparatur_id FROM public."eingangserwartungen" e
+          WHERE e.firma_id = p_firma_id AND e.id = p.eingangserwartung_id)) IS NULL
+       OR p.klaergrund <> 0 OR p.disposition IN (0, 60) THEN
+      RAISE EXCEPTION 'Die Eingangsposition % ist nicht freigegeben.', p.id;
+    END IF;
+    UPDATE public."eingangspositionen" SET werkstatt_bereit_am_utc = p_zeitpunkt_utc, row_version = row_version + 1,
+      geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = p.id;
+    v_id := p.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 50, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_an_werkstatt_uebergeben(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsposition_id integer, p_erwartete_row_version bigint, p_zeitpunkt_utc timestamptz,
+  p_zielort text, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangspositionen" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+  p public."eingangspositionen";
+BEGIN
+  IF v_id IS NULL THEN
+    p := public.eingang_position_pruefen(p_firma_id, p_eingangsposition_id, p_erwartete_row_version);
+    IF p.werkstatt_bereit_am_utc IS NULL THEN
+      RAISE EXCEPTION 'Die Eingangsposition % ist nicht werkstattbereit.', p.id;
+    END IF;
+    UPDATE public."eingangspositionen" SET an_werkstatt_uebergeben_am_utc = p_zeitpunkt_utc,
+      zielort = coalesce(nullif(p_zielort, ''), zielort), row_version = row_version + 1, geaendert_am_utc = now()
+    WHERE firma_id = p_firma_id AND id = p.id;
+    v_id := p.id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 30, v_id, 60,
+      p_erstellt_von_mitarbeiter_id, '', p_zielort);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangspositionen" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_anhang_add(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsvorgang_id integer, p_eingangsposition_id integer, p_typ integer,
+  p_original_dateiname text, p_speicher_name text, p_content_type text, p_dateigroesse_bytes bigint,
+  p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF public."eingangsanhaenge" LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    INSERT INTO public."eingangsanhaenge" (firma_id, eingangsvorgang_id, eingangsposition_id, typ, original_dateiname,
+      speicher_name, content_type, dateigroesse_bytes, hinzugefuegt_von_mitarbeiter_id, hinzugefuegt_am_utc)
+    VALUES (p_firma_id, p_eingangsvorgang_id, p_eingangsposition_id, p_typ, p_original_dateiname, p_speicher_name,
+      p_content_type, p_dateigroesse_bytes, p_erstellt_von_mitarbeiter_id, now())
+    RETURNING id INTO v_id;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 50, v_id, 0, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN QUERY SELECT * FROM public."eingangsanhaenge" WHERE firma_id = p_firma_id AND id = v_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.eingang_anhang_delete(p_firma_id integer, p_request_id uuid, p_payload_hash text,
+  p_operation_typ integer, p_eingangsanhang_id integer, p_erstellt_von_mitarbeiter_id integer)
+RETURNS SETOF jsonb LANGUAGE plpgsql AS $$
+DECLARE v_id integer := public.eingang_wiederholung(p_firma_id, p_request_id, p_payload_hash, p_operation_typ);
+BEGIN
+  IF v_id IS NULL THEN
+    DELETE FROM public."eingangsanhaenge" a WHERE a.firma_id = p_firma_id AND a.id = p_eingangsanhang_id RETURNING a.id INTO v_id;
+    IF v_id IS NULL THEN RAISE EXCEPTION 'Der Eingangsanhang wurde nicht gefunden.'; END IF;
+    PERFORM public.eingang_vermerken(p_firma_id, p_request_id, p_payload_hash, p_operation_typ, 50, v_id, 100, p_erstellt_von_mitarbeiter_id);
+  END IF;
+  RETURN NEXT jsonb_build_object('id', v_id);
+END $$;
+-- Complaints (FallRepositorySupabase; twin SqlFallRepository). A stale version raises "zwischenzeitlich"
+-- (FallConcurrencyException).
+CREATE OR REPLACE FUNCTION public.reklamation_vermerken(p_firma_id integer, p_reklamation_id integer, p_objekt_typ integer,
+  p_objekt_id integer, p_ereignis integer, p_feld text, p_neuer_wert text, p_request_id uuid, p_mitarbeiter_id integer,
+  p_mitarbeiter_name text) RETURNS void LANGUAGE sql AS $$
+  INSERT INTO public."reklamation_historie" (firma_id, reklamation_id, objekt_typ, objekt_id, ereignis, feld, alter_wert,
+    neuer_wert, begruendung, request_id, erstellt_von_mitarbeiter_id, erstellt_von_name, erstellt_am_utc)
+  VALUES (p_firma_id, p_reklamation_id, p_objekt_typ, p_objekt_id, p_ereignis, coalesce(p_feld, ''), '',
+    coalesce(p_neuer_wert, ''), '', p_request_id, p_mitarbeiter_id, coalesce(p_mitarbeiter_name, ''), now())
+$$;
+CREATE OR REPLACE FUNCTION public.reklamation_anlegen(p_firma_id integer, p_kunde_id integer, p_art integer, p_prioritaet integer,
+  p_mangelbeschreibung text, p_kundenforderung integer, p_kundenforderung_text text, p_verantwortlicher_mitarbeiter_id integer,
+  p_erstellt_von_name text, p_richtung integer, p_lieferant_id integer, p_lieferant_kontakt_id integer,
+  p_einkauf_bestellung_id integer, p_eingangsvorgang_id integer)
+RETURNS SETOF public."reklamationen" LANGUAGE plpgsql AS $$
+DECLARE r public."reklamationen";
+BEGIN
+  INSERT INTO public."reklamationen" (reklamations_nr, firma_id, kunde_id, richtung, lieferant_id, lieferant_kontakt_id,
+    einkauf_bestellung_id, eingangsvorgang_id, verantwortlicher_mitarbeiter_id, art, vermutete_ursache, einordnung, prioritaet,
+    waehrung, status, naechster_schritt, gemeldet_am_utc, mangelbeschreibung, interne_bemerkung, kundentext, kundenforderung,
+    kundenforderung_text, entscheidung_begruendung, ist_kulanz, abschluss_ergebnis, erstellt_am_utc, geaendert_am_utc, row_version)
+  VALUES ('', p_firma_id, p_kunde_id, p_richtung, p_lieferant_id, p_lieferant_kontakt_id, p_einkauf_bestellung_id,
+    p_eingangsvorgang_id, p_verantwortlicher_mitarbeiter_id, p_art, 6, 5, p_prioritaet, 'EUR', 0, '', now(),
+    coalesce(p_mangelbeschreibung, ''), '', '', p_kundenforderung, coalesce(p_kundenforderung_text, ''), '', false, '',
+    now(), now(), 1)
+  RETURNING * INTO r;
+  PERFORM public.reklamation_vermerken(p_firma_id, r.id, 0, r.id, 0, '', '', NULL, p_verantwortlicher_mitarbeiter_id, p_erstellt_von_name);
+  RETURN NEXT r;
+END $$;
+CREATE OR REPLACE FUNCTION public.reklamation_position_anlegen(p_firma_id integer, p_reklamation_id integer,
+  p_eingangsposition_id integer, p_einkauf_position_id integer, p_produkt_id integer, p_bezeichnung text,
+  p_gelieferte_menge numeric, p_reklamierte_menge numeric, p_seriennummer text, p_mangel_text text)
+RETURNS SETOF public."reklamation_positionen" LANGUAGE plpgsql AS $$
+DECLARE p public."reklamation_positionen";
+BEGIN
+  PERFORM 1 FROM public."reklamationen" WHERE firma_id = p_firma_id AND id = p_reklamation_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Fall % nicht gefunden.', p_reklamation_id; END IF;
+  INSERT INTO public."reklamation_positionen" (firma_id, reklamation_id, positions_nr, produkt_id, eingangsposition_id,
+    einkauf_position_id, bezeichnung, gelieferte_menge, reklamierte_menge, bereits_reklamierte_menge, eingegangene_menge,
+    gepruefte_menge, anerkannte_menge, abgelehnte_menge, korrigierte_menge, mangel_text, seriennummer, charge,
+    erstellt_am_utc, geaendert_am_utc)
+  SELECT p_firma_id, p_reklamation_id, coalesce(max(x.positions_nr), 0) + 1, p_produkt_id, p_eingangsposition_id,
+    p_einkauf_position_id, coalesce(p_bezeichnung, ''), coalesce(p_gelieferte_menge, 0), coalesce(p_reklamierte_menge, 0),
+    0, 0, 0, 0, 0, 0, coalesce(p_mangel_text, ''), coalesce(p_seriennummer, ''), '', now(), now()
+  FROM public."reklamation_positionen" x WHERE x.firma_id = p_firma_id AND x.reklamation_id = p_reklamation_id
+  RETURNING * INTO p;
+  PERFORM public.reklamation_vermerken(p_firma_id, p_reklamation_id, 10, p.id, 100, '', '', NULL, NULL, '');
+  RETURN NEXT p;
+END $$;
+-- Number "year-serial" per company and year; a case that has a number keeps it.
+CREATE OR REPLACE FUNCTION public.reklamation_nummer_vergeben(p_firma_id integer, p_reklamation_id integer, p_jahr integer,
+  p_mitarbeiter_id integer)
+RETURNS SETOF public."reklamationen" LANGUAGE plpgsql AS $$
+DECLARE v_nr text;
+BEGIN
+  PERFORM pg_advisory_xact_lock(p_firma_id, p_jahr);
+  SELECT p_jahr || '-' || lpad((coalesce(max(split_part(reklamations_nr, '-', 2)::integer), 0) + 1)::text, 4, '0') INTO v_nr
+  FROM public."reklamationen" WHERE firma_id = p_firma_id AND reklamations_nr LIKE p_jahr || '-%';
+  UPDATE public."reklamationen" SET reklamations_nr = v_nr, geaendert_am_utc = now()
+  WHERE firma_id = p_firma_id AND id = p_reklamation_id AND coalesce(reklamations_nr, '') = '';
+  IF FOUND THEN
+    PERFORM public.reklamation_vermerken(p_firma_id, p_reklamation_id, 0, p_reklamation_id, 10, 'reklamations_nr', v_nr, NULL, p_mitarbeiter_id, '');
+  END IF;
+  RETURN QUERY SELECT * FROM public."reklamationen" WHERE firma_id = p_firma_id AND id = p_reklamation_id;
+END $$;
+CREATE OR REPLACE FUNCTION public.reklamation_kopf_aendern(p_firma_id integer, p_id integer, p_erwartete_version bigint,
+  p_status integer, p_prioritaet integer, p_art integer, p_vermutete_ursache integer, p_verantwortlicher_mitarbeiter_id integer,
+  p_naechster_schritt text, p_faellig_am_utc timestamptz, p_wiedervorlage_am_utc timestamptz, p_mangelbeschreibung text,
+  p_interne_bemerkung text, p_kundentext text, p_kundenforderung integer, p_eigene_entscheidung integer,
+  p_lieferant_kontakt_id integer, p_forderung_betrag numeric, p_ausgleich_betrag numeric, p_ausgleich_art integer,
+  p_abschluss_ergebnis text, p_abgeschlossen_am_utc timestamptz, p_mitarbeiter_name text)
+RETURNS SETOF public."reklamationen" LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."reklamationen" SET status = p_status, prioritaet = p_prioritaet, art = p_art, vermutete_ursache = p_vermutete_ursache,
+    verantwortlicher_mitarbeiter_id = p_verantwortlicher_mitarbeiter_id, naechster_schritt = p_naechster_schritt,
+    faellig_am_utc = p_faellig_am_utc, wiedervorlage_am_utc = p_wiedervorlage_am_utc, mangelbeschreibung = p_mangelbeschreibung,
+    interne_bemerkung = p_interne_bemerkung, kundentext = p_kundentext, kundenforderung = p_kundenforderung,
+    eigene_entscheidung = p_eigene_entscheidung, lieferant_kontakt_id = p_lieferant_kontakt_id,
+    forderung_betrag = p_forderung_betrag, ausgleich_betrag = p_ausgleich_betrag, ausgleich_art = p_ausgleich_art,
+    abschluss_ergebnis = p_abschluss_ergebnis, abgeschlossen_am_utc = p_abgeschlossen_am_utc,
+    geaendert_am_utc = now(), row_version = row_version + 1
+  WHERE firma_id = p_firma_id AND id = p_id AND (p_erwartete_version IS NULL OR row_version = p_erwartete_version);
+  IF NOT FOUND THEN RAISE EXCEPTION 'Der Fall % wurde zwischenzeitlich geaendert.', p_id; END IF;
+  PERFORM public.reklamation_vermerken(p_firma_id, p_id, 0, p_id, 20, 'status', p_status::text, NULL,
+    p_verantwortlicher_mitarbeiter_id, p_mitarbeiter_name);
+  RETURN QUERY SELECT * FROM public."reklamationen" WHERE firma_id = p_firma_id AND id = p_id;
+END $$;
+-- A contact whose request id is stored already returns the stored contact.
+CREATE OR REPLACE FUNCTION public.reklamation_kontakt_anlegen(p_firma_id integer, p_reklamation_id integer,
+  p_kontakt_am_utc timestamptz, p_kanal integer, p_richtung integer, p_lieferant_kontakt_id integer,
+  p_ansprechpartner_name text, p_betreff text, p_inhalt text, p_zusage text, p_zusage_bis_utc timestamptz, p_email_id integer,
+  p_erstellt_von_mitarbeiter_id integer, p_erstellt_von_name text, p_request_id uuid)
+RETURNS SETOF public."reklamation_kontakt" LANGUAGE plpgsql AS $$
+DECLARE k public."reklamation_kontakt";
+BEGIN
+  SELECT * INTO k FROM public."reklamation_kontakt" WHERE firma_id = p_firma_id AND request_id = p_request_id;
+  IF NOT FOUND THEN
+    INSERT INTO public."reklamation_kontakt" (firma_id, reklamation_id, kanal, richtung, kontakt_am_utc, ansprechpartner_name,
+      lieferant_kontakt_id, betreff, inhalt, zusage, zusage_bis_utc, zusage_erfuellt, email_id, erstellt_von_mitarbeiter_id,
+      erstellt_von_name, erstellt_am_utc, geaendert_am_utc, request_id)
+    VALUES (p_firma_id, p_reklamation_id, p_kanal, p_richtung, coalesce(p_kontakt_am_utc, now()), p_ansprechpartner_name,
+      p_lieferant_kontakt_id, p_betreff, p_inhalt, p_zusage, p_zusage_bis_utc, false, p_email_id, p_erstellt_von_mitarbeiter_id,
+      p_erstellt_von_name, now(), now(), p_request_id)
+    RETURNING * INTO k;
+    PERFORM public.reklamation_vermerken(p_firma_id, p_reklamation_id, 20, k.id, 100, '', '', p_request_id,
+      p_erstellt_von_mitarbeiter_id, p_erstellt_von_name);
+  END IF;
+  RETURN NEXT k;
+END $$;
+CREATE OR REPLACE FUNCTION public.reklamation_kontakt_aendern(p_firma_id integer, p_id integer, p_kontakt_am_utc timestamptz,
+  p_kanal integer, p_richtung integer, p_lieferant_kontakt_id integer, p_ansprechpartner_name text, p_betreff text,
+  p_inhalt text, p_zusage text, p_zusage_bis_utc timestamptz, p_zusage_erfuellt boolean, p_mitarbeiter_id integer,
+  p_mitarbeiter_name text)
+RETURNS SETOF public."reklamation_kontakt" LANGUAGE plpgsql AS $$
+DECLARE k public."reklamation_kontakt";
+BEGIN
+  UPDATE public."reklamation_kontakt" SET kontakt_am_utc = coalesce(p_kontakt_am_utc, kontakt_am_utc), kanal = p_kanal,
+    richtung = p_richtung, lieferant_kontakt_id = p_lieferant_kontakt_id, ansprechpartner_name = p_ansprechpartner_name,
+    betreff = p_betreff, inhalt = p_inhalt, zusage = p_zusage, zusage_bis_utc = p_zusage_bis_utc,
+    zusage_erfuellt = p_zusage_erfuellt, geaendert_am_utc = now()
+  WHERE firma_id = p_firma_id AND id = p_id
+  RETURNING * INTO k;
+  IF NOT FOUND THEN RAISE EXCEPTION 'Verlaufseintrag % nicht gefunden.', p_id; END IF;
+  PERFORM public.reklamation_vermerken(p_firma_id, k.reklamation_id, 20, p_id, 100, 'zusage_erfuellt', p_zusage_erfuellt::text,
+    NULL, p_mitarbeiter_id, p_mitarbeiter_name);
+  RETURN NEXT k;
+END $$;
+-- Machines: run cards, scrap and terminal activities (MaschinenverwaltungRepositorySupabase; twin
+-- SqlMaschinenverwaltungRepository). Columns only these functions write:
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplant_datum" timestamp;
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_startzeit" text;
+ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_dauer_minuten" integer;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "letzter_druck_am" timestamp;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "druck_anzahl" integer;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "deaktiviert_am" timestamp;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "deaktiviert_von" text;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "ersetzt_am" timestamp;
+ALTER TABLE public."MV_ReparaturLaufkarten" ADD COLUMN IF NOT EXISTS "ersetzt_von" text;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "ereignis" integer;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "mitarbeiter_id" integer;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "mitarbeiter_name" text;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "notiz" text;
+ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "ausschuss_request_id" uuid;
+ALTER TABLE public."MV_ReparaturArbeitszeiten" ADD COLUMN IF NOT EXISTS "taetigkeit" text;
+ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" ADD COLUMN IF NOT EXISTS "stop_request_id" uuid;
+-- The total quantity and the activity times are named as the first commit's SQL names them (Reparatur, TerminalTaetigkeitsZeit).
+DO $$
+BEGIN
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_Reparaturen' AND column_name = 'GesamtMenge') THEN
+    ALTER TABLE public."MV_Reparaturen" RENAME COLUMN "GesamtMenge" TO "gesamt_menge";
+  END IF;
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Start') THEN
+    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Start" TO "start_zeit";
+  END IF;
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Ende') THEN
+    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Ende" TO "ende_zeit";
+  END IF;
+END $$;
+CREATE OR REPLACE FUNCTION public.mv_zeitereignis(p_firma_id integer, p_reparatur_id integer, p_ereignis integer,
+  p_mitarbeiter_id integer, p_mitarbeiter_name text, p_notiz text, p_request_id uuid DEFAULT NULL) RETURNS void LANGUAGE sql AS $$
+  INSERT INTO public."MV_ReparaturZeitEreignisse" (firma_id, reparatur_id, ereignis, zeitpunkt, mitarbeiter_id, mitarbeiter_name,
+    notiz, erstellt_am, ausschuss_request_id)
+  VALUES (p_firma_id, p_reparatur_id, p_ereignis, now(), p_mitarbeiter_id, coalesce(p_mitarbeiter_name, ''), p_notiz, now(), p_request_id)
+$$;
+CREATE OR REPLACE FUNCTION public.mv_setze_laufkarten_nummer_wenn_leer(p_reparatur_id integer, p_firma_id integer,
+  p_laufkarten_nr text) RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."MV_Reparaturen" SET laufkarten_nr = p_laufkarten_nr
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id AND coalesce(laufkarten_nr, '') = '';
+  RETURN FOUND;
+END $$;
+-- Deactivation removes the workshop planning; a planned order (6) is open (0) again.
+CREATE OR REPLACE FUNCTION public.mv_deaktiviere_laufkarte(p_reparatur_id integer, p_firma_id integer, p_mitarbeiter_name text)
+RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."MV_Reparaturen" SET laufkarte_deaktiviert = true, laufkarte_deaktiviert_am = now(),
+    laufkarte_deaktiviert_von = p_mitarbeiter_name, geplant_datum = NULL, geplante_startzeit = NULL, geplante_dauer_minuten = NULL,
+    termin_techniker_id = 0, termin_techniker_name = '', status = CASE WHEN status = 6 THEN 0 ELSE status END, geaendert_am = now()
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id AND laufkarte_deaktiviert_am IS NULL
+    AND (laufkarte_erstellt_am IS NOT NULL OR begleitkarte_gedruckt_am IS NOT NULL);
+  IF NOT FOUND THEN RETURN false; END IF;
+  DELETE FROM public."MV_ReparaturArbeitszeiten"
+  WHERE reparatur_id = p_reparatur_id AND firma_id = p_firma_id AND taetigkeit = 'Einsatz geplant';
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 7, NULL, p_mitarbeiter_name,
+    'Werkstattplanung entfernt; erneute Einplanung erforderlich.');
+  RETURN true;
+END $$;
+CREATE OR REPLACE FUNCTION public.mv_reaktiviere_laufkarte(p_reparatur_id integer, p_firma_id integer, p_mitarbeiter_name text)
+RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  UPDATE public."MV_Reparaturen" SET laufkarte_deaktiviert = false, laufkarte_deaktiviert_am = NULL,
+    laufkarte_deaktiviert_von = '', geaendert_am = now()
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id
+    AND (laufkarte_deaktiviert_am IS NOT NULL OR coalesce(laufkarte_deaktiviert_von, '') <> '');
+  IF NOT FOUND THEN RETURN false; END IF;
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 8, NULL, p_mitarbeiter_name,
+    'Laufkarte reaktiviert; keine Werkstattplanung wiederhergestellt.');
+  RETURN true;
+END $$;
+-- Follow-up card for a deactivated run card: the old one stays archived in the register, the new one gets the year's
+-- next serial ("PREFIX-YEAR-0001") and a work report with the positions of the last report.
+CREATE OR REPLACE FUNCTION public.mv_erstelle_folgelaufkarte(p_reparatur_id integer, p_firma_id integer, p_praefix text,
+  p_mitarbeiter_name text)
+RETURNS SETOF public."MV_ReparaturLaufkarten" LANGUAGE plpgsql AS $$
+DECLARE r public."MV_Reparaturen"; b public."arbeitsberichte"; k public."MV_ReparaturLaufkarten";
+  v_alt text; v_teile text[]; v_alt_jahr integer; v_alt_lfd integer; v_jahr integer := extract(year FROM now());
+  v_lfd integer; v_neu text;
+BEGIN
+  SELECT * INTO r FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  IF NOT FOUND OR r.laufkarte_deaktiviert_am IS NULL OR coalesce(trim(r.laufkarten_nr), '') = '' THEN RETURN; END IF;
+  SELECT * INTO b FROM public."arbeitsberichte" WHERE firma_id = p_firma_id AND reparatur_id = p_reparatur_id
+  ORDER BY generation DESC, id DESC LIMIT 1;
+  IF b.ergebnis = 1 OR b.status IN (2, 4) THEN
+    RAISE EXCEPTION 'Der Serviceauftrag ist bereits vollständig abgeschlossen. Eine neue Laufkarte ist nicht möglich.';
+  END IF;
+  v_alt := upper(trim(r.laufkarten_nr));
+  v_teile := string_to_array(v_alt, '-');
+  IF cardinality(v_teile) = 3 AND v_teile[1] ~ '^[A-Z0-9]{2,5}$' AND v_teile[2] ~ '^[0-9]{1,9}$' AND v_teile[3] ~ '^[0-9]{1,9}$'
+     AND v_teile[2]::integer > 0 AND v_teile[3]::integer > 0 THEN
+    v_alt_jahr := v_teile[2]::integer; v_alt_lfd := v_teile[3]::integer;
+  ELSE
+    v_alt_jahr := extract(year FROM coalesce(r.laufkarte_erstellt_am, r.begleitkarte_gedruckt_am, r.erstellt_am));
+    v_alt_lfd := -p_reparatur_id;
+  END IF;
+  UPDATE public."MV_ReparaturLaufkarten" SET reparatur_id = p_reparatur_id, jahr = v_alt_jahr, lfd_nr = v_alt_lfd,
+    letzter_druck_am = r.begleitkarte_gedruckt_am, deaktiviert_am = r.laufkarte_deaktiviert_am,
+    deaktiviert_von = coalesce(r.laufkarte_deaktiviert_von, ''), ersetzt_am = now(), ersetzt_von = p_mitarbeiter_name,
+    druck_anzahl = CASE WHEN r.laufkarte_druck_anzahl > 0 THEN r.laufkarte_druck_anzahl WHEN r.begleitkarte_gedruckt_am IS NOT NULL THEN 1 ELSE 0 END
+  WHERE firma_id = p_firma_id AND laufkarten_nr = v_alt;
+  IF NOT FOUND THEN
+    INSERT INTO public."MV_ReparaturLaufkarten" (firma_id, reparatur_id, laufkarten_nr, jahr, lfd_nr, erstellt_am, letzter_druck_am,
+      druck_anzahl, deaktiviert_am, deaktiviert_von, ersetzt_am, ersetzt_von)
+    VALUES (p_firma_id, p_reparatur_id, v_alt, v_alt_jahr, v_alt_lfd, coalesce(r.laufkarte_erstellt_am, r.begleitkarte_gedruckt_am, r.erstellt_am),
+      r.begleitkarte_gedruckt_am,
+      CASE WHEN r.laufkarte_druck_anzahl > 0 THEN r.laufkarte_druck_anzahl WHEN r.begleitkarte_gedruckt_am IS NOT NULL THEN 1 ELSE 0 END,
+      r.laufkarte_deaktiviert_am, coalesce(r.laufkarte_deaktiviert_von, ''), now(), p_mitarbeiter_name);
+  END IF;
+  SELECT coalesce(max(CASE WHEN lfd_nr > 0 THEN lfd_nr ELSE 0 END), 0) + 1 INTO v_lfd
+  FROM public."MV_ReparaturLaufkarten" WHERE firma_id = p_firma_id AND jahr = v_jahr;
+  v_neu := p_praefix || '-' || v_jahr || '-' || lpad(v_lfd::text, 4, '0');
+  WHILE v_neu = v_alt LOOP
+    v_lfd := v_lfd + 1;
+    v_neu := p_praefix || '-' || v_jahr || '-' || lpad(v_lfd::text, 4, '0');
+  END LOOP;
+  INSERT INTO public."MV_ReparaturLaufkarten" (firma_id, reparatur_id, laufkarten_nr, jahr, lfd_nr, erstellt_am, letzter_druck_am,
+    druck_anzahl, deaktiviert_am, deaktiviert_von, ersetzt_am, ersetzt_von)
+  VALUES (p_firma_id, p_reparatur_id, v_neu, v_jahr, v_lfd, now(), NULL, 0, NULL, '', NULL, '')
+  RETURNING * INTO k;
+  UPDATE public."MV_Reparaturen" SET laufkarten_nr = v_neu, laufkarte_erstellt_am = now(), begleitkarte_gedruckt_am = NULL,
+    laufkarte_druck_anzahl = 0, laufkarte_deaktiviert = false, laufkarte_deaktiviert_am = NULL, laufkarte_deaktiviert_von = '',
+    geaendert_am = now()
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id;
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 10, NULL, p_mitarbeiter_name,
+    'Folgelaufkarte ' || v_neu || ' erstellt; deaktivierte Laufkarte ' || v_alt || ' bleibt archiviert.');
+  PERFORM public.arbeitsbericht_ensure_for_laufkarte(p_firma_id, p_reparatur_id, replace(gen_random_uuid()::text, '-', ''),
+    (SELECT coalesce(jsonb_agg(to_jsonb(p) ORDER BY p.positions_nr), '[]') FROM public."arbeitsbericht_positionen" p
+     WHERE p.firma_id = p_firma_id AND p.arbeitsbericht_id = b.id), k.id);
+  RETURN NEXT k;
+END $$;
+-- Scrap: one request id books once; when the scrap reaches the total quantity the order is closed (5).
+CREATE OR REPLACE FUNCTION public.mv_buche_ausschuss(p_reparatur_id integer, p_firma_id integer, p_menge numeric,
+  p_mitarbeiter_id integer, p_mitarbeiter_name text, p_zeitpunkt timestamptz, p_request_id uuid)
+RETURNS SETOF public."MV_Reparaturen" LANGUAGE plpgsql AS $$
+DECLARE r public."MV_Reparaturen"; v_vorhanden integer;
+BEGIN
+  SELECT * INTO r FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  IF NOT FOUND THEN RETURN; END IF;
+  SELECT reparatur_id INTO v_vorhanden FROM public."MV_ReparaturZeitEreignisse"
+  WHERE firma_id = p_firma_id AND ausschuss_request_id = p_request_id LIMIT 1;
+  IF v_vorhanden IS NOT NULL THEN
+    IF v_vorhanden = p_reparatur_id THEN RETURN NEXT r; END IF;
+    RETURN;
+  END IF;
+  IF r.status IN (11, 4, 5, 8, 9, 10) OR r.gesamt_menge <= 0 OR r.ausschuss_menge < 0 OR r.ausschuss_menge > r.gesamt_menge
+     OR p_menge <= 0 OR p_menge > r.gesamt_menge - r.ausschuss_menge THEN
+    RETURN;
+  END IF;
+  UPDATE public."MV_Reparaturen" SET ausschuss_menge = ausschuss_menge + p_menge, geaendert_am = p_zeitpunkt
+  WHERE id = p_reparatur_id AND firma_id = p_firma_id RETURNING * INTO r;
+  IF r.ausschuss_menge = r.gesamt_menge THEN
+    UPDATE public."MV_Reparaturen" SET status = 5, abschluss_ergebnis = '1', abschlussdatum = p_zeitpunkt,
+      tatsaechliche_endzeit = p_zeitpunkt, abschluss_grund = 'Gesamtmenge vollstaendig als Ausschuss gebucht ('
+        || trim_scale(r.ausschuss_menge) || ' von ' || trim_scale(r.gesamt_menge) || ').'
+    WHERE id = p_reparatur_id AND firma_id = p_firma_id RETURNING * INTO r;
+  END IF;
+  PERFORM public.mv_zeitereignis(p_firma_id, p_reparatur_id, 9, p_mitarbeiter_id, p_mitarbeiter_name,
+    trim_scale(p_menge) || ' Ausschuss gebucht', p_request_id);
+  RETURN NEXT r;
+END $$;
+CREATE OR REPLACE FUNCTION public.mv_starte_terminal_taetigkeit(p_firma_id integer, p_mitarbeiter_id integer,
+  p_mitarbeiter_name text, p_buchungsart integer, p_vorgang_code text, p_bezeichnung text, p_reparatur_id integer,
+  p_sammel_session_id integer, p_start_request_id uuid, p_start_zeit timestamptz, p_notiz text)
+RETURNS SETOF public."MV_TerminalTaetigkeitsZeiten" LANGUAGE plpgsql AS $$
+DECLARE z public."MV_TerminalTaetigkeitsZeiten";
+BEGIN
+  SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND start_request_id = p_start_request_id;
+  IF NOT FOUND THEN
+    PERFORM 1 FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
+      AND buchungsart = p_buchungsart AND ende_zeit IS NULL FOR UPDATE;
+    IF FOUND THEN RAISE EXCEPTION 'Es laeuft bereits eine ungeplante Arbeit.'; END IF;
+    INSERT INTO public."MV_TerminalTaetigkeitsZeiten" (firma_id, mitarbeiter_id, mitarbeiter_name, buchungsart, vorgang_code,
+      bezeichnung, reparatur_id, sammel_session_id, start_request_id, stop_request_id, start_zeit, ende_zeit, notiz, erstellt_am, geaendert_am)
+    VALUES (p_firma_id, p_mitarbeiter_id, p_mitarbeiter_name, p_buchungsart, p_vorgang_code, p_bezeichnung, p_reparatur_id,
+      p_sammel_session_id, p_start_request_id, NULL, p_start_zeit, NULL, p_notiz, p_start_zeit, p_start_zeit)
+    RETURNING * INTO z;
+  END IF;
+  RETURN NEXT z;
+END $$;
+-- Stops the open activity; a repeated stop request returns the activity it ended.
+CREATE OR REPLACE FUNCTION public.mv_stoppe_terminal_taetigkeit(p_firma_id integer, p_mitarbeiter_id integer,
+  p_buchungsart integer, p_stop_request_id uuid, p_ende_zeit timestamptz)
+RETURNS SETOF public."MV_TerminalTaetigkeitsZeiten" LANGUAGE plpgsql AS $$
+DECLARE z public."MV_TerminalTaetigkeitsZeiten";
+BEGIN
+  SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
+    AND buchungsart = p_buchungsart AND stop_request_id = p_stop_request_id;
+  IF NOT FOUND THEN
+    SELECT * INTO z FROM public."MV_TerminalTaetigkeitsZeiten" WHERE firma_id = p_firma_id AND mitarbeiter_id = p_mitarbeiter_id
+      AND buchungsart = p_buchungsart AND ende_zeit IS NULL ORDER BY start_zeit LIMIT 1 FOR UPDATE;
+    IF NOT FOUND THEN RETURN; END IF;
+    IF p_ende_zeit < z.start_zeit THEN
+      RAISE EXCEPTION 'Das Ende darf nicht vor dem Start der ungeplanten Arbeit liegen.';
+    END IF;
+    UPDATE public."MV_TerminalTaetigkeitsZeiten" SET ende_zeit = p_ende_zeit, stop_request_id = p_stop_request_id,
+      geaendert_am = p_ende_zeit
+    WHERE id = z.id RETURNING * INTO z;
+  END IF;
+  RETURN NEXT z;
+END $$;
+-- Work reports (ArbeitsberichtRepositorySupabase; twin SqlArbeitsberichtRepository): one first report per service order
+-- (generation 1), one more per follow-up card (next generation), each with the positions passed; the number is "MB" and
+-- the id (ArbeitsberichtNummerSuche).
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_anlegen(p_firma_id integer, p_reparatur_id integer, p_bericht_qr_token text,
+  p_positionen jsonb, p_reparatur_laufkarte_id integer) RETURNS public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  INSERT INTO public."arbeitsberichte" (firma_id, nummer, reparatur_id, generation, reparatur_laufkarte_id, bericht_qr_token,
+    status, ergebnis, aktueller_bereich, mangelbericht, titel, beschreibung, aufgetretene_probleme, durchgefuehrte_arbeiten,
+    kundendienst_loesung, mitarbeiter_name_snapshot, buero_btalsalixer_name_snapshot, erstellt_am_utc, geaendert_am_utc,
+    pdf_status, pdf_pfad, pdf_fehler, row_version)
+  SELECT p_firma_id, '', p_reparatur_id, coalesce(max(a.generation), 0) + 1, p_reparatur_laufkarte_id, p_bericht_qr_token,
+    0, 0, 0, '', '', '', '', '', '', '', '', now(), now(), 0, '', '', 1
+  FROM public."arbeitsberichte" a WHERE a.firma_id = p_firma_id AND a.reparatur_id = p_reparatur_id
+  RETURNING * INTO b;
+  UPDATE public."arbeitsberichte" SET nummer = 'MB' || b.id WHERE id = b.id RETURNING * INTO b;
+  INSERT INTO public."arbeitsbericht_positionen" (firma_id, arbeitsbericht_id, positions_nr, produkt_id, artikel_nr, benennung,
+    menge, einheit, hauptlager, hauptlagerplatz, anlage, charge, tracking, urspruenglicher_artikel)
+  SELECT p_firma_id, b.id, p.positions_nr, p.produkt_id, coalesce(p.artikel_nr, ''), coalesce(p.benennung, ''), coalesce(p.menge, 0),
+    coalesce(p.einheit, ''), coalesce(p.hauptlager, ''), coalesce(p.hauptlagerplatz, ''), coalesce(p.anlage, ''),
+    coalesce(p.charge, ''), coalesce(p.tracking, ''), coalesce(p.urspruenglicher_artikel, '')
+  FROM jsonb_populate_recordset(NULL::public."arbeitsbericht_positionen", coalesce(p_positionen, '[]')) p;
+  RETURN b;
+END $$;
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_ensure_initial(p_firma_id integer, p_reparatur_id integer,
+  p_bericht_qr_token text, p_positionen jsonb, p_reparatur_laufkarte_id integer DEFAULT NULL)
+RETURNS SETOF public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  PERFORM 1 FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  SELECT * INTO b FROM public."arbeitsberichte" WHERE firma_id = p_firma_id AND reparatur_id = p_reparatur_id
+  ORDER BY generation DESC, id DESC LIMIT 1;
+  IF NOT FOUND THEN
+    b := public.arbeitsbericht_anlegen(p_firma_id, p_reparatur_id, p_bericht_qr_token, p_positionen, p_reparatur_laufkarte_id);
+  END IF;
+  RETURN NEXT b;
+END $$;
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_ensure_for_laufkarte(p_firma_id integer, p_reparatur_id integer,
+  p_bericht_qr_token text, p_positionen jsonb, p_reparatur_laufkarte_id integer)
+RETURNS SETOF public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  PERFORM 1 FROM public."MV_Reparaturen" WHERE id = p_reparatur_id AND firma_id = p_firma_id FOR UPDATE;
+  SELECT * INTO b FROM public."arbeitsberichte" WHERE firma_id = p_firma_id AND reparatur_id = p_reparatur_id
+    AND reparatur_laufkarte_id = p_reparatur_laufkarte_id;
+  IF NOT FOUND THEN
+    b := public.arbeitsbericht_anlegen(p_firma_id, p_reparatur_id, p_bericht_qr_token, p_positionen, p_reparatur_laufkarte_id);
+  END IF;
+  RETURN NEXT b;
+END $$;
+-- Submit: the result KlaerungErforderlich (2) sets the status KlaerungErforderlich (3), any other BereitFuerBuero (2).
+CREATE OR REPLACE FUNCTION public.arbeitsbericht_submit(p_firma_id integer, p_arbeitsbericht_id integer, p_payload jsonb)
+RETURNS SETOF public."arbeitsberichte" LANGUAGE plpgsql AS $$
+DECLARE b public."arbeitsberichte";
+BEGIN
+  UPDATE public."arbeitsberichte" SET
+    status = CASE WHEN (p_payload->>'ergebnis')::integer = 2 THEN 3 ELSE 2 END,
+    ergebnis = (p_payload->>'ergebnis')::integer,
+    durchgefuehrte_arbeiten = coalesce(p_payload->>'DurchgefuehrttalsaLixen', ''),
+    kundendienst_loesung = coalesce(p_payload->>'kundendienstloesung', ''),
+    mangelbericht = coalesce(p_payload->>'mangelbericht', ''),
+    mitarbeiter_id = coalesce((p_payload->>'mitarbeiterId')::integer, mitarbeiter_id),
+    mitarbeiter_name_snapshot = coalesce(nullif(p_payload->>'mitarbeiterName', ''), mitarbeiter_name_snapshot),
+    eingereicht_am_utc = now(), geaendert_am_utc = now(), row_version = row_version + 1
+  WHERE firma_id = p_firma_id AND id = p_arbeitsbericht_id AND status <> 4
+  RETURNING * INTO b;
+  IF NOT FOUND THEN
+    RAISE EXCEPTION 'Ein erledigter Arbeitsbericht kann nicht erneut eingereicht werden.';
+  END IF;
+  RETURN NEXT b;
+END $$;
 
 -- ======== Functions 4/5: eBay listings and central store, e-mail, team chat, activity log ========
+-- Activity log (SupabaseAenderungsprotokollRepository; twin SqlAenderungsprotokollRepository): ready when activity_logs
+-- can be read; a missing table raises 42P01, which the caller reads as "not set up".
+CREATE OR REPLACE FUNCTION public.aktivitaetsprotokoll_bereit() RETURNS boolean LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM 1 FROM public."activity_logs" LIMIT 1;
+  RETURN true;
+END $$;
+
+-- Team chat (SupabaseChatRepository; twin SqlChatRepository): the attachment bytes live beside the message.
+CREATE TABLE IF NOT EXISTS public."chat_anhaenge" (
+  "nachricht_id" bigint PRIMARY KEY REFERENCES public."chat_nachrichten" ("id") ON DELETE CASCADE,
+  "firma_id" bigint,
+  "daten" bytea
+);
+
+-- Sends one message from the JWT user to an active member of the company, with its attachment (Base64); returns
+-- {id, created_at}.
+CREATE OR REPLACE FUNCTION public.chat_senden(p_auftrag jsonb) RETURNS json LANGUAGE plpgsql AS $$
+DECLARE v_firma bigint := (p_auftrag->>'firma_id')::bigint; v_an uuid := (p_auftrag->>'an_user_id')::uuid;
+  v_daten bytea := decode(p_auftrag->>'anhang_base64', 'base64'); v_id bigint; v_zeit timestamptz;
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM public."Firmen_Benutzer" WHERE "firma_id" = v_firma AND "user_id" = v_an AND coalesce("aktiv", false)) THEN
+    RAISE EXCEPTION 'Der Empfänger ist kein aktives Mitglied dieser Firma.';
+  END IF;
+  INSERT INTO public."chat_nachrichten" ("firma_id", "von_user_id", "an_user_id", "text", "verweis_modul", "verweis_id",
+    "verweis_titel", "anhang_name", "anhang_groesse")
+  VALUES (v_firma, auth.uid(), v_an, p_auftrag->>'text', p_auftrag->>'verweis_modul', (p_auftrag->>'verweis_id')::bigint,
+    p_auftrag->>'verweis_titel', p_auftrag->>'anhang_name', length(v_daten))
+  RETURNING "id", "created_at" INTO v_id, v_zeit;
+  IF v_daten IS NOT NULL THEN
+    INSERT INTO public."chat_anhaenge" ("nachricht_id", "firma_id", "daten") VALUES (v_id, v_firma, v_daten);
+  END IF;
+  RETURN json_build_object('id', v_id, 'created_at', v_zeit);
+END $$;
+
+-- The attachment of a message as Base64, only for its sender and recipient; null otherwise.
+CREATE OR REPLACE FUNCTION public.chat_anhang(p_nachricht_id bigint) RETURNS text LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT encode(a."daten", 'base64') FROM public."chat_anhaenge" a
+    JOIN public."chat_nachrichten" n ON n."id" = a."nachricht_id" AND n."firma_id" = a."firma_id"
+   WHERE a."nachricht_id" = p_nachricht_id AND auth.uid() IN (n."von_user_id", n."an_user_id"));
+END $$;
+
+-- E-mail folders of an account (EmailReceivedRepository; twin SqlEmailReceivedRepository.GetFoldersAsync): one row a
+-- folder with its message and unread count, named as EmailReceivedFolderInfo reads them.
+CREATE OR REPLACE FUNCTION public.fn_email_received_folders(p_firma_id integer, p_konto_id integer)
+RETURNS TABLE ("FolderPath" text, "FolderRole" text, "TotalCount" integer, "UnreadCount" integer) LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN QUERY SELECT e."folder_path", e."folder_role", count(*)::integer, count(*) FILTER (WHERE NOT e."is_seen")::integer
+    FROM public."email_received_current" e WHERE e."firma_id" = p_firma_id AND e."konto_id" = p_konto_id
+   GROUP BY e."folder_path", e."folder_role";
+END $$;
+
+-- Mailbox sync state (EmailSyncStateRepository; twin SqlEmailSyncStateRepository): the first commit's column last_uid.
+DO $$
+BEGIN
+  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'EmailSyncState' AND column_name = 'lastUid') THEN
+    ALTER TABLE public."EmailSyncState" RENAME COLUMN "lastUid" TO "last_uid";
+  END IF;
+END $$;
+
+-- Writes a folder's state against the revision last read (a missing row only with 0; otherwise 'Mailbox sync
+-- revision conflict') and returns the new revision. With a seen snapshot the read flags follow it (at most 1000) and
+-- local messages of the same uidvalidity up to p_through_uid that are missing from it are deleted (at most 400).
+CREATE OR REPLACE FUNCTION public.email_sync_commit(p_firma_id integer, p_konto_id integer, p_folder_path text,
+  p_expected_revision bigint, p_uidvalidity integer, p_last_uid text, p_last_synced_at timestamp, p_synced_count text,
+  p_through_uid text, p_seen jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
+DECLARE v_revision bigint; v_bis bigint := coalesce(nullif(p_through_uid, '')::bigint, 0);
+BEGIN
+  SELECT "revision" INTO v_revision FROM public."EmailSyncState"
+   WHERE "firma_id" = p_firma_id AND "konto_id" = p_konto_id AND "folder_path" = p_folder_path FOR UPDATE;
+  IF (FOUND AND v_revision IS DISTINCT FROM p_expected_revision) OR (NOT FOUND AND p_expected_revision <> 0) THEN
+    RAISE EXCEPTION 'Mailbox sync revision conflict';
+  END IF;
+  IF NOT FOUND THEN
+    INSERT INTO public."EmailSyncState" ("firma_id", "user_id", "konto_id", "folder_path", "uidvalidity", "last_uid",
+      "last_synced_at", "synced_count", "snapshot_through_uid", "revision")
+    VALUES (p_firma_id, auth.uid(), p_konto_id, p_folder_path, p_uidvalidity, p_last_uid, p_last_synced_at,
+      p_synced_count, p_through_uid, 1);
+    v_revision := 1;
+  ELSE
+    v_revision := v_revision + 1;
+    UPDATE public."EmailSyncState" SET "uidvalidity" = p_uidvalidity, "last_uid" = p_last_uid,
+      "last_synced_at" = p_last_synced_at, "synced_count" = p_synced_count, "snapshot_through_uid" = p_through_uid,
+      "revision" = v_revision
+     WHERE "firma_id" = p_firma_id AND "konto_id" = p_konto_id AND "folder_path" = p_folder_path;
+  END IF;
+  IF p_seen IS NOT NULL AND p_seen <> 'null' THEN
+    WITH f AS (SELECT (s->>'uid')::bigint AS uid, bool_or((s->>'seen')::boolean) AS seen
+                 FROM jsonb_array_elements(p_seen) s WHERE s->>'uid' IS NOT NULL GROUP BY 1),
+         z AS (SELECT r."id", f.seen FROM public."EmailReceived" r JOIN f ON f.uid = r."uid"
+                WHERE r."firma_id" = p_firma_id AND r."konto_id" = p_konto_id AND r."folder_path" = p_folder_path
+                  AND r."uidvalidity" = p_uidvalidity AND r."is_seen" <> f.seen LIMIT 1000)
+    UPDATE public."EmailReceived" r SET "is_seen" = z.seen FROM z WHERE r."id" = z."id";
+    DELETE FROM public."EmailReceived" WHERE "id" IN (SELECT r."id" FROM public."EmailReceived" r
+      WHERE r."firma_id" = p_firma_id AND r."konto_id" = p_konto_id AND r."folder_path" = p_folder_path
+        AND r."uidvalidity" = p_uidvalidity AND r."uid" <= v_bis
+        AND NOT EXISTS (SELECT 1 FROM jsonb_array_elements(p_seen) s WHERE (s->>'uid')::bigint = r."uid") LIMIT 400);
+  END IF;
+  RETURN v_revision;
+END $$;
+
+-- E-mail drafts (EmailDraftRepository; twin SqlEmailDraftRepository): saves or soft-deletes the draft of a key against
+-- the revision last seen. Answers {status: saved|deleted|absent|conflict, id, revision, user_id, updated_at}; a saved
+-- draft is a new row only with revision 0, a deleted key stays deleted (conflict), a second delete is absent.
+CREATE OR REPLACE FUNCTION public.email_draft_mutate(p_firma_id integer, p_draft_key text, p_expected_revision bigint,
+  p_payload jsonb, p_delete boolean) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE d public."EmailDrafts"; v_erwartet bigint := coalesce(p_expected_revision, 0);
+BEGIN
+  SELECT * INTO d FROM public."EmailDrafts" WHERE "firma_id" = p_firma_id AND "draft_key" = p_draft_key FOR UPDATE;
+  IF p_delete THEN
+    IF NOT FOUND AND v_erwartet > 0 THEN RETURN jsonb_build_object('status', 'conflict'); END IF;
+    IF NOT FOUND OR d."is_deleted" THEN RETURN jsonb_build_object('status', 'absent'); END IF;
+    IF d."revision" <> v_erwartet THEN RETURN jsonb_build_object('status', 'conflict'); END IF;
+    UPDATE public."EmailDrafts" SET "is_deleted" = true, "revision" = "revision" + 1, "updated_at" = now() AT TIME ZONE 'UTC'
+     WHERE "id" = d."id" RETURNING * INTO d;
+    RETURN jsonb_build_object('status', 'deleted', 'id', d."id", 'revision', d."revision", 'user_id', d."user_id",
+      'updated_at', d."updated_at");
+  END IF;
+  IF (FOUND AND (d."is_deleted" OR d."revision" <> v_erwartet)) OR (NOT FOUND AND v_erwartet <> 0) THEN
+    RETURN jsonb_build_object('status', 'conflict');
+  END IF;
+  IF NOT FOUND THEN
+    INSERT INTO public."EmailDrafts" ("draft_key", "firma_id", "revision", "is_deleted") VALUES (p_draft_key, p_firma_id, 0, false)
+    RETURNING * INTO d;
+  END IF;
+  UPDATE public."EmailDrafts" SET "user_id" = auth.uid(), "kunde_id" = (p_payload->>'kunde_id')::integer,
+    "dokument_id" = (p_payload->>'dokument_id')::integer, "dokumentArt" = p_payload->>'dokumentArt',
+    "empfaengerTo" = p_payload->>'empfaengerTo', "empfaengerCc" = p_payload->>'empfaengerCc',
+    "empfaengerBcc" = p_payload->>'empfaengerBcc', "betreff" = p_payload->>'betreff',
+    "message_html" = p_payload->>'message_html', "signatureType" = p_payload->>'signatureType',
+    "useSignature" = (p_payload->>'useSignature')::boolean, "attachmentsJson" = p_payload->>'attachmentsJson',
+    "konto_id" = (p_payload->>'konto_id')::integer, "compose_mode" = p_payload->>'compose_mode',
+    "reply_message_id" = p_payload->>'reply_message_id', "reply_references" = p_payload->>'reply_references',
+    "reply_original_json" = p_payload->>'reply_original_json', "revision" = "revision" + 1,
+    "updated_at" = now() AT TIME ZONE 'UTC'
+   WHERE "id" = d."id" RETURNING * INTO d;
+  RETURN jsonb_build_object('status', 'saved', 'id', d."id", 'revision', d."revision", 'user_id', d."user_id",
+    'updated_at', d."updated_at");
+END $$;
+
+-- eBay listing tool (SupabaseEbayListingRepository, rules in EbayListingRegeln; twin SqlEbayListingRepository). Each
+-- write takes the company's lock of its kind (the twin's sp_getapplock) and stamps with the database's UTC time taken
+-- after it; ebay_serverzeit waits shared on the listings' lock, so no listing write stamped before it commits after it.
+CREATE TABLE IF NOT EXISTS public."ebay_editor_sperren" (
+  "firma_id" integer NOT NULL,
+  "angebot_id" uuid NOT NULL,
+  "sitzung" uuid NOT NULL,
+  "arbeitsplatz" text,
+  "benutzer" text,
+  "gesetzt_utc" timestamp,
+  "bis_utc" timestamp,
+  PRIMARY KEY ("firma_id", "angebot_id", "sitzung")
+);
+
+-- The category memory is stamped on every write (the twin's SYSUTCDATETIME), which ebay_kategorie_gedaechtnis_lesen
+-- compares.
+CREATE OR REPLACE FUNCTION public.ebay_kategorie_gedaechtnis_stempel() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  NEW."geaendert_utc" := now() AT TIME ZONE 'UTC';
+  RETURN NEW;
+END $$;
+CREATE OR REPLACE TRIGGER ebay_kategorie_gedaechtnis_stempel BEFORE INSERT OR UPDATE ON public."ebay_kategorie_gedaechtnis"
+  FOR EACH ROW EXECUTE FUNCTION public.ebay_kategorie_gedaechtnis_stempel();
+
+CREATE OR REPLACE FUNCTION public.ebay_serverzeit(p_firma_id integer) RETURNS timestamp LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM pg_advisory_xact_lock_shared(hashtext('ebay_angebote:' || p_firma_id));
+  RETURN clock_timestamp() AT TIME ZONE 'UTC' - interval '1 millisecond';
+END $$;
+
+-- Saves listing rows ({zeilen: [{id, ergebnis: gespeichert|konflikt|fremd, version, geaendert_utc, status, item_id,
+-- entfernt, belegt_von}]}): a row of another company is fremd; outside a job towards eBay the expected version must
+-- match (0 = new). Other rows with the same item number are removed, or in takeover mode make a conflict.
+CREATE OR REPLACE FUNCTION public.ebay_angebot_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_uebernahme boolean := p_auftrag->>'modus' = 'uebernahme';
+  v_jetzt timestamp; z jsonb; a public."ebay_angebote"; v_da boolean; v_id uuid; v_andere jsonb; v_version integer;
+  v_ergebnisse jsonb := '[]';
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || v_firma));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  FOR z IN SELECT * FROM jsonb_array_elements(p_auftrag->'zeilen') LOOP
+    v_id := (z->>'id')::uuid;
+    SELECT * INTO a FROM public."ebay_angebote" WHERE "id" = v_id FOR UPDATE;
+    v_da := FOUND;
+    IF v_da AND a."firma_id" <> v_firma THEN
+      v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'fremd');
+      CONTINUE;
+    END IF;
+    IF NOT coalesce((z->>'nach_ebay')::boolean, false) AND coalesce(a."version", 0) <> (z->>'erwartete_version')::integer THEN
+      v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'konflikt', 'version', coalesce(a."version", 0),
+        'status', a."status", 'item_id', a."item_id");
+      CONTINUE;
+    END IF;
+    SELECT coalesce(jsonb_agg(o."id"), '[]') INTO v_andere FROM public."ebay_angebote" o
+     WHERE o."firma_id" = v_firma AND o."item_id" = z->>'item_id' AND o."id" <> v_id;
+    IF jsonb_array_length(v_andere) > 0 THEN
+      IF v_uebernahme THEN
+        v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'konflikt', 'version', coalesce(a."version", 0),
+          'status', a."status", 'item_id', a."item_id", 'belegt_von', v_andere->>0);
+        CONTINUE;
+      END IF;
+      DELETE FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "item_id" = z->>'item_id' AND "id" <> v_id;
+    END IF;
+    v_version := coalesce(a."version", 0) + 1;
+    IF v_da THEN
+      UPDATE public."ebay_angebote" SET "status" = z->>'status', "item_id" = z->>'item_id', "produkt_id" = (z->>'produkt_id')::integer,
+        "titel" = z->>'titel', "sku" = z->>'sku', "daten_json" = z->>'daten_json', "geaendert_utc" = v_jetzt,
+        "ausgeblendet_utc" = CASE WHEN v_uebernahme AND (z->>'ausgeblendet')::boolean THEN coalesce(a."ausgeblendet_utc", v_jetzt) END,
+        "version" = v_version, "arbeitsplatz" = p_auftrag->>'arbeitsplatz'
+       WHERE "firma_id" = v_firma AND "id" = v_id;
+    ELSE
+      INSERT INTO public."ebay_angebote" ("id", "firma_id", "status", "item_id", "produkt_id", "titel", "sku", "geaendert_utc",
+        "ausgeblendet_utc", "version", "daten_json", "erstellt_utc", "arbeitsplatz")
+      VALUES (v_id, v_firma, z->>'status', z->>'item_id', (z->>'produkt_id')::integer, z->>'titel', z->>'sku', v_jetzt,
+        CASE WHEN v_uebernahme AND (z->>'ausgeblendet')::boolean THEN v_jetzt END, 1, z->>'daten_json',
+        coalesce((z->>'erstellt_utc')::timestamp, v_jetzt), p_auftrag->>'arbeitsplatz');
+    END IF;
+    v_ergebnisse := v_ergebnisse || jsonb_build_object('id', v_id, 'ergebnis', 'gespeichert', 'version', v_version,
+      'geaendert_utc', v_jetzt, 'entfernt', v_andere);
+  END LOOP;
+  RETURN jsonb_build_object('zeilen', v_ergebnisse);
+END $$;
+
+-- Deletes listings hidden for more than 180 days, log entries older than 400 days and expired editor locks.
+CREATE OR REPLACE FUNCTION public.ebay_angebote_aufraeumen(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_jetzt timestamp; v_angebote integer; v_protokoll integer; v_sperren integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || p_firma_id));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  DELETE FROM public."ebay_angebote" WHERE "firma_id" = p_firma_id AND "ausgeblendet_utc" < v_jetzt - interval '180 days';
+  GET DIAGNOSTICS v_angebote = ROW_COUNT;
+  DELETE FROM public."ebay_angebote_protokoll" WHERE "firma_id" = p_firma_id AND "zeit_utc" < v_jetzt - interval '400 days';
+  GET DIAGNOSTICS v_protokoll = ROW_COUNT;
+  DELETE FROM public."ebay_editor_sperren" WHERE "firma_id" = p_firma_id AND "bis_utc" < v_jetzt;
+  GET DIAGNOSTICS v_sperren = ROW_COUNT;
+  RETURN jsonb_build_object('ausgeblendete', v_angebote, 'protokoll', v_protokoll, 'sperren', v_sperren);
+END $$;
+
+-- One part of the live sync ({geschrieben, neu, uebersprungen, ausgeblendet, entfernt}): new rows (expected version 0)
+-- are inserted while their item number is free; known rows are written only where EbayListingRegeln.LiveSchreiben
+-- allows it. The closing part hides the listings of the status not delivered, cleans up and stamps the last sync.
+CREATE OR REPLACE FUNCTION public.ebay_angebote_live_ersetzen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_status text := p_auftrag->>'status';
+  v_abruf timestamp := (p_auftrag->>'abruf_utc')::timestamp; v_jetzt timestamp; z jsonb; a public."ebay_angebote";
+  v_geschrieben integer := 0; v_neu integer := 0; v_uebersprungen integer := 0; v_ausgeblendet integer := 0; v_entfernt integer := 0;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || v_firma));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  FOR z IN SELECT * FROM jsonb_array_elements(coalesce(p_auftrag->'zeilen', '[]')) LOOP
+    IF (z->>'erwartete_version')::integer = 0 THEN
+      IF EXISTS (SELECT 1 FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "item_id" = z->>'item_id') THEN
+        v_uebersprungen := v_uebersprungen + 1;
+        CONTINUE;
+      END IF;
+      INSERT INTO public."ebay_angebote" ("id", "firma_id", "status", "item_id", "produkt_id", "titel", "sku", "geaendert_utc",
+        "ausgeblendet_utc", "version", "daten_json", "erstellt_utc", "arbeitsplatz", "abbild_utc")
+      VALUES (CASE WHEN EXISTS (SELECT 1 FROM public."ebay_angebote" WHERE "id" = (z->>'id')::uuid) THEN gen_random_uuid()
+        ELSE (z->>'id')::uuid END, v_firma, v_status, z->>'item_id', (z->>'produkt_id')::integer, z->>'titel', z->>'sku',
+        v_jetzt, NULL, 1, z->>'daten_json', coalesce((z->>'erstellt_utc')::timestamp, v_jetzt), p_auftrag->>'arbeitsplatz', v_abruf);
+      v_neu := v_neu + 1;
+      CONTINUE;
+    END IF;
+    SELECT * INTO a FROM public."ebay_angebote" WHERE "id" = (z->>'id')::uuid AND "firma_id" = v_firma FOR UPDATE;
+    IF NOT FOUND OR a."version" <> (z->>'erwartete_version')::integer OR a."item_id" IS DISTINCT FROM z->>'item_id'
+       OR (v_abruf IS NOT NULL AND a."ausgeblendet_utc" IS NULL AND a."geaendert_utc" > v_abruf)
+       OR coalesce(a."abbild_utc" > v_abruf, false) THEN
+      v_uebersprungen := v_uebersprungen + 1;
+      CONTINUE;
+    END IF;
+    UPDATE public."ebay_angebote" SET "status" = v_status, "produkt_id" = (z->>'produkt_id')::integer, "titel" = z->>'titel',
+      "sku" = z->>'sku', "daten_json" = z->>'daten_json',
+      "geaendert_utc" = CASE WHEN (z->>'geaendert_jetzt')::boolean THEN v_jetzt ELSE a."geaendert_utc" END,
+      "ausgeblendet_utc" = NULL,
+      "version" = CASE WHEN (z->>'inhalt_geaendert')::boolean OR a."ausgeblendet_utc" IS NOT NULL OR a."status" IS DISTINCT FROM v_status
+        THEN a."version" + 1 ELSE a."version" END,
+      "arbeitsplatz" = p_auftrag->>'arbeitsplatz', "abbild_utc" = coalesce(v_abruf, a."abbild_utc")
+     WHERE "firma_id" = v_firma AND "id" = a."id";
+    v_geschrieben := v_geschrieben + 1;
+  END LOOP;
+  IF coalesce((p_auftrag->>'abschluss')::boolean, false) THEN
+    UPDATE public."ebay_angebote" SET "ausgeblendet_utc" = v_jetzt, "version" = "version" + 1, "abbild_utc" = coalesce(v_abruf, "abbild_utc")
+     WHERE "firma_id" = v_firma AND "status" = v_status AND "ausgeblendet_utc" IS NULL AND "item_id" IS NOT NULL
+       AND "item_id" NOT IN (SELECT jsonb_array_elements_text(coalesce(p_auftrag->'geliefert', '[]')))
+       AND (v_abruf IS NULL OR ("geaendert_utc" <= v_abruf AND ("abbild_utc" IS NULL OR "abbild_utc" <= v_abruf)));
+    GET DIAGNOSTICS v_ausgeblendet = ROW_COUNT;
+    v_entfernt := (public.ebay_angebote_aufraeumen(v_firma)->>'ausgeblendete')::integer;
+    INSERT INTO public."ebay_werkzeug_einstellungen" ("firma_id", "daten_json", "version", "geaendert_utc", "letzter_abgleich_utc")
+    VALUES (v_firma, '{}', 0, v_jetzt, v_jetzt)
+    ON CONFLICT ("firma_id") DO UPDATE SET "letzter_abgleich_utc" = EXCLUDED."letzter_abgleich_utc";
+  END IF;
+  RETURN jsonb_build_object('geschrieben', v_geschrieben, 'neu', v_neu, 'uebersprungen', v_uebersprungen,
+    'ausgeblendet', v_ausgeblendet, 'entfernt', v_entfernt);
+END $$;
+
+-- Deletes one listing while it is a draft (EbayListingRegeln.IstEntwurf) ({ergebnis: geloescht|fehlt|konflikt|kein_entwurf,
+-- status, item_id, version}); without an expected version the version is not checked.
+CREATE OR REPLACE FUNCTION public.ebay_angebot_loeschen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; a public."ebay_angebote";
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebote:' || v_firma));
+  SELECT * INTO a FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "id" = (p_auftrag->>'id')::uuid FOR UPDATE;
+  IF NOT FOUND THEN
+    RETURN jsonb_build_object('ergebnis', 'fehlt', 'version', 0);
+  END IF;
+  IF a."version" <> (p_auftrag->>'erwartete_version')::integer THEN
+    RETURN jsonb_build_object('ergebnis', 'konflikt', 'status', a."status", 'item_id', a."item_id", 'version', a."version");
+  END IF;
+  IF a."status" NOT IN ('Entwurf', 'Fehler') OR a."item_id" IS NOT NULL THEN
+    RETURN jsonb_build_object('ergebnis', 'kein_entwurf', 'status', a."status", 'item_id', a."item_id", 'version', a."version");
+  END IF;
+  DELETE FROM public."ebay_angebote" WHERE "firma_id" = v_firma AND "id" = a."id";
+  RETURN jsonb_build_object('ergebnis', 'geloescht', 'version', a."version");
+END $$;
+
+-- The tool's settings row against its version (a missing row counts as version 0): {gespeichert, version}.
+CREATE OR REPLACE FUNCTION public.ebay_werkzeug_einstellungen_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_erwartet integer := (p_auftrag->>'erwartete_version')::integer;
+  v_aktuell integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_werkzeug_einstellungen:' || v_firma));
+  SELECT "version" INTO v_aktuell FROM public."ebay_werkzeug_einstellungen" WHERE "firma_id" = v_firma FOR UPDATE;
+  IF coalesce(v_aktuell, 0) <> v_erwartet THEN
+    RETURN jsonb_build_object('gespeichert', false, 'version', coalesce(v_aktuell, 0));
+  END IF;
+  INSERT INTO public."ebay_werkzeug_einstellungen" ("firma_id", "daten_json", "version", "geaendert_utc")
+  VALUES (v_firma, p_auftrag->>'daten_json', v_erwartet + 1, clock_timestamp() AT TIME ZONE 'UTC')
+  ON CONFLICT ("firma_id") DO UPDATE SET "daten_json" = EXCLUDED."daten_json", "version" = EXCLUDED."version",
+    "geaendert_utc" = EXCLUDED."geaendert_utc";
+  RETURN jsonb_build_object('gespeichert', true, 'version', v_erwartet + 1);
+END $$;
+
+-- A manufacturer profile against its version (a missing one counts as version 0): {gespeichert, version}.
+CREATE OR REPLACE FUNCTION public.ebay_hersteller_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_erwartet integer := (p_auftrag->>'erwartete_version')::integer;
+  v_aktuell integer; v_da boolean;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_hersteller:' || v_firma));
+  SELECT "version" INTO v_aktuell FROM public."ebay_hersteller" WHERE "firma_id" = v_firma AND "schluessel" = p_auftrag->>'schluessel' FOR UPDATE;
+  v_da := FOUND;
+  IF coalesce(v_aktuell, 0) <> v_erwartet THEN
+    RETURN jsonb_build_object('gespeichert', false, 'version', coalesce(v_aktuell, 0));
+  END IF;
+  IF v_da THEN
+    UPDATE public."ebay_hersteller" SET "name" = p_auftrag->>'name', "daten_json" = p_auftrag->>'daten_json',
+      "geaendert_utc" = clock_timestamp() AT TIME ZONE 'UTC', "version" = v_erwartet + 1
+     WHERE "firma_id" = v_firma AND "schluessel" = p_auftrag->>'schluessel';
+  ELSE
+    INSERT INTO public."ebay_hersteller" ("firma_id", "schluessel", "name", "daten_json", "geaendert_utc", "version")
+    VALUES (v_firma, p_auftrag->>'schluessel', p_auftrag->>'name', p_auftrag->>'daten_json', clock_timestamp() AT TIME ZONE 'UTC', v_erwartet + 1);
+  END IF;
+  RETURN jsonb_build_object('gespeichert', true, 'version', v_erwartet + 1);
+END $$;
+
+-- The category memory of a key if it was written within the last hoechstens_alt_sekunden, else null.
+CREATE OR REPLACE FUNCTION public.ebay_kategorie_gedaechtnis_lesen(p_auftrag jsonb) RETURNS text LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT "daten_json" FROM public."ebay_kategorie_gedaechtnis"
+   WHERE "firma_id" = (p_auftrag->>'firma_id')::integer AND "schluessel" = p_auftrag->>'schluessel'
+     AND "geaendert_utc" >= now() AT TIME ZONE 'UTC' - make_interval(secs => (p_auftrag->>'hoechstens_alt_sekunden')::integer));
+END $$;
+
+-- Takes over missing log entries (by herkunft) and category memory (by key); present ones stay, so a repeated run
+-- doubles nothing: {protokoll, gedaechtnis} = the rows added.
+CREATE OR REPLACE FUNCTION public.ebay_listing_uebernehmen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_protokoll integer; v_gedaechtnis integer;
+BEGIN
+  INSERT INTO public."ebay_angebote_protokoll" ("firma_id", "zeit_utc", "aktion", "angebot_id", "item_id", "titel", "erfolg",
+    "ergebnis", "meldungen", "benutzer", "arbeitsplatz", "herkunft")
+  SELECT DISTINCT ON (e.herkunft) v_firma, e.zeit_utc, e.aktion, e.angebot_id, e.item_id, e.titel, e.erfolg, e.ergebnis,
+    e.meldungen, e.benutzer, e.arbeitsplatz, e.herkunft
+    FROM jsonb_to_recordset(p_auftrag->'protokoll') AS e(zeit_utc timestamp, aktion text, angebot_id uuid, item_id text,
+      titel text, erfolg boolean, ergebnis text, meldungen text, benutzer text, arbeitsplatz text, herkunft text)
+   WHERE NOT EXISTS (SELECT 1 FROM public."ebay_angebote_protokoll" p WHERE p."firma_id" = v_firma AND p."herkunft" = e.herkunft);
+  GET DIAGNOSTICS v_protokoll = ROW_COUNT;
+  INSERT INTO public."ebay_kategorie_gedaechtnis" ("firma_id", "schluessel", "daten_json")
+  SELECT v_firma, e.schluessel, e.daten_json FROM jsonb_to_recordset(p_auftrag->'gedaechtnis') AS e(schluessel text, daten_json text)
+  ON CONFLICT ("firma_id", "schluessel") DO NOTHING;
+  GET DIAGNOSTICS v_gedaechtnis = ROW_COUNT;
+  RETURN jsonb_build_object('protokoll', v_protokoll, 'gedaechtnis', v_gedaechtnis);
+END $$;
+
+-- The unexpired editor locks of other sessions, oldest first ([{angebot_id, arbeitsplatz, benutzer, rest_sekunden}]);
+-- with angebot_id in the order only those of that listing.
+CREATE OR REPLACE FUNCTION public.ebay_editor_sperren_lesen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_jetzt timestamp := clock_timestamp() AT TIME ZONE 'UTC';
+BEGIN
+  RETURN (SELECT coalesce(jsonb_agg(jsonb_build_object('angebot_id', s."angebot_id", 'arbeitsplatz', s."arbeitsplatz",
+      'benutzer', s."benutzer", 'rest_sekunden', extract(epoch FROM s."bis_utc" - v_jetzt)) ORDER BY s."gesetzt_utc"), '[]')
+    FROM public."ebay_editor_sperren" s
+   WHERE s."firma_id" = (p_auftrag->>'firma_id')::integer AND s."sitzung" <> (p_auftrag->>'sitzung')::uuid AND s."bis_utc" > v_jetzt
+     AND (p_auftrag->>'angebot_id' IS NULL OR s."angebot_id" = (p_auftrag->>'angebot_id')::uuid));
+END $$;
+
+-- Sets or renews the session's lock on a listing for sekunden (a renewal keeps gesetzt_utc), dropping expired locks of
+-- the company, and returns the other sessions' locks on that listing.
+CREATE OR REPLACE FUNCTION public.ebay_editor_sperre_setzen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_jetzt timestamp := clock_timestamp() AT TIME ZONE 'UTC';
+BEGIN
+  DELETE FROM public."ebay_editor_sperren" WHERE "firma_id" = v_firma AND "bis_utc" < v_jetzt;
+  INSERT INTO public."ebay_editor_sperren" ("firma_id", "angebot_id", "sitzung", "arbeitsplatz", "benutzer", "gesetzt_utc", "bis_utc")
+  VALUES (v_firma, (p_auftrag->>'angebot_id')::uuid, (p_auftrag->>'sitzung')::uuid, p_auftrag->>'arbeitsplatz',
+    p_auftrag->>'benutzer', v_jetzt, v_jetzt + make_interval(secs => (p_auftrag->>'sekunden')::integer))
+  ON CONFLICT ("firma_id", "angebot_id", "sitzung") DO UPDATE SET "bis_utc" = EXCLUDED."bis_utc",
+    "arbeitsplatz" = EXCLUDED."arbeitsplatz", "benutzer" = EXCLUDED."benutzer";
+  RETURN public.ebay_editor_sperren_lesen(p_auftrag);
+END $$;
+
+CREATE OR REPLACE FUNCTION public.ebay_editor_sperre_loesen(p_auftrag jsonb) RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+  DELETE FROM public."ebay_editor_sperren" WHERE "firma_id" = (p_auftrag->>'firma_id')::integer
+     AND "angebot_id" = (p_auftrag->>'angebot_id')::uuid AND "sitzung" = (p_auftrag->>'sitzung')::uuid;
+END $$;
+
+-- Saves a listing template ({ergebnis: gespeichert|konflikt|name_vergeben|zu_viele, version, geaendert_utc}) after
+-- EbayListingRegeln.AngebotsvorlageSpeichernPruefen: version, name key taken by another template, 200 per company.
+CREATE OR REPLACE FUNCTION public.ebay_angebotsvorlage_speichern(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_id uuid := (p_auftrag->>'id')::uuid;
+  v_erwartet integer := (p_auftrag->>'erwartete_version')::integer; v_aktuell integer; v_da boolean;
+  v_jetzt timestamp;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebotsvorlagen:' || v_firma));
+  v_jetzt := clock_timestamp() AT TIME ZONE 'UTC';
+  SELECT "version" INTO v_aktuell FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma AND "id" = v_id FOR UPDATE;
+  v_da := FOUND;
+  IF coalesce(v_aktuell, 0) <> v_erwartet THEN
+    RETURN jsonb_build_object('ergebnis', 'konflikt', 'version', coalesce(v_aktuell, 0));
+  END IF;
+  IF EXISTS (SELECT 1 FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma
+              AND "name_schluessel" = p_auftrag->>'name_schluessel' AND "id" <> v_id) THEN
+    RETURN jsonb_build_object('ergebnis', 'name_vergeben', 'version', coalesce(v_aktuell, 0));
+  END IF;
+  IF NOT v_da AND (SELECT count(*) FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma) >= 200 THEN
+    RETURN jsonb_build_object('ergebnis', 'zu_viele', 'version', 0);
+  END IF;
+  IF v_da THEN
+    UPDATE public."ebay_angebotsvorlagen" SET "name" = p_auftrag->>'name', "name_schluessel" = p_auftrag->>'name_schluessel',
+      "daten_json" = p_auftrag->>'daten_json', "herkunft" = p_auftrag->>'herkunft', "bestaetigt" = (p_auftrag->>'bestaetigt')::boolean,
+      "version" = v_erwartet + 1, "geaendert_utc" = v_jetzt, "geaendert_von" = p_auftrag->>'geaendert_von'
+     WHERE "firma_id" = v_firma AND "id" = v_id;
+  ELSE
+    INSERT INTO public."ebay_angebotsvorlagen" ("firma_id", "id", "name", "name_schluessel", "daten_json", "herkunft", "bestaetigt",
+      "version", "erstellt_utc", "erstellt_von", "geaendert_utc", "geaendert_von")
+    VALUES (v_firma, v_id, p_auftrag->>'name', p_auftrag->>'name_schluessel', p_auftrag->>'daten_json', p_auftrag->>'herkunft',
+      (p_auftrag->>'bestaetigt')::boolean, v_erwartet + 1, v_jetzt,
+      coalesce(p_auftrag->>'erstellt_von', p_auftrag->>'geaendert_von'), v_jetzt, p_auftrag->>'geaendert_von');
+  END IF;
+  RETURN jsonb_build_object('ergebnis', 'gespeichert', 'version', v_erwartet + 1, 'geaendert_utc', v_jetzt);
+END $$;
+
+-- Deletes a template on its version ({ergebnis: geloescht|fehlt|konflikt, version}); a missing one is fehlt.
+CREATE OR REPLACE FUNCTION public.ebay_angebotsvorlage_loeschen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_aktuell integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('ebay_angebotsvorlagen:' || v_firma));
+  SELECT "version" INTO v_aktuell FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma AND "id" = (p_auftrag->>'id')::uuid FOR UPDATE;
+  IF NOT FOUND THEN
+    RETURN jsonb_build_object('ergebnis', 'fehlt', 'version', 0);
+  END IF;
+  IF v_aktuell <> (p_auftrag->>'erwartete_version')::integer THEN
+    RETURN jsonb_build_object('ergebnis', 'konflikt', 'version', v_aktuell);
+  END IF;
+  DELETE FROM public."ebay_angebotsvorlagen" WHERE "firma_id" = v_firma AND "id" = (p_auftrag->>'id')::uuid;
+  RETURN jsonb_build_object('ergebnis', 'geloescht', 'version', v_aktuell);
+END $$;
+
+-- eBay central store (SupabaseEbayZentraleRepository, rules in EbayZentraleRegeln; twin SqlEbayZentraleRepository):
+-- returns the rows removed. Keeps only the listed keys of an area (an empty list empties it).
+CREATE OR REPLACE FUNCTION public.ebay_datensaetze_ausduennen(p_firma_id integer, p_bereich text, p_behalten jsonb)
+RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_anzahl integer;
+BEGIN
+  DELETE FROM public."ebay_datensaetze" WHERE "firma_id" = p_firma_id AND "bereich" = p_bereich
+     AND "schluessel" NOT IN (SELECT jsonb_array_elements_text(p_behalten));
+  GET DIAGNOSTICS v_anzahl = ROW_COUNT;
+  RETURN v_anzahl;
+END $$;
+
+-- Removes the rows of an area (a name ending in '.' is a prefix) dated, or else fetched, before p_aelter_als.
+CREATE OR REPLACE FUNCTION public.ebay_datensaetze_aufraeumen(p_firma_id integer, p_bereich text, p_aelter_als timestamp)
+RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_anzahl integer;
+BEGIN
+  DELETE FROM public."ebay_datensaetze" WHERE "firma_id" = p_firma_id
+     AND CASE WHEN right(p_bereich, 1) = '.' THEN left("bereich", length(p_bereich)) = p_bereich ELSE "bereich" = p_bereich END
+     AND coalesce("datum_utc", "abgerufen_utc") < p_aelter_als;
+  GET DIAGNOSTICS v_anzahl = ROW_COUNT;
+  RETURN v_anzahl;
+END $$;
+
+CREATE OR REPLACE FUNCTION public.ebay_datensaetze_entfernen(p_firma_id integer, p_bereich text, p_schluessel text)
+RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_anzahl integer;
+BEGIN
+  DELETE FROM public."ebay_datensaetze" WHERE "firma_id" = p_firma_id AND "bereich" = p_bereich AND "schluessel" = p_schluessel;
+  GET DIAGNOSTICS v_anzahl = ROW_COUNT;
+  RETURN v_anzahl;
+END $$;
 
 -- ======== Functions 5/5: DATEV, chart of accounts, tax advisor, PIN, invitations, customer KPIs, dunning protection ========
+-- PIN of the own account (BenutzerFirmaRepository; twin SqlBenutzerFirmaRepository.EigenePin): the PIN stands in
+-- Firmen_Benutzer."Pin" and holds for every company row of the account; blank counts as none.
+CREATE OR REPLACE FUNCTION public.benutzer_pin_stand() RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN jsonb_build_object('hat_pin', EXISTS (SELECT 1 FROM public."Firmen_Benutzer"
+    WHERE "user_id" = auth.uid() AND trim(coalesce("Pin", '')) <> ''));
+END $$;
+
+CREATE OR REPLACE FUNCTION public.benutzer_pin_pruefen(p_pin text) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_pin text;
+BEGIN
+  SELECT "Pin" INTO v_pin FROM public."Firmen_Benutzer"
+   WHERE "user_id" = auth.uid() AND trim(coalesce("Pin", '')) <> '' ORDER BY "id" LIMIT 1;
+  IF v_pin IS NULL THEN RETURN jsonb_build_object('ergebnis', 'keine_pin'); END IF;
+  RETURN jsonb_build_object('ergebnis', CASE WHEN trim(p_pin) = trim(v_pin) THEN 'richtig' ELSE 'falsch' END);
+END $$;
+
+-- A set PIN must be confirmed before it is changed or removed ('' removes it); the first PIN needs none.
+CREATE OR REPLACE FUNCTION public.benutzer_pin_setzen(p_bisherige text, p_neue text) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_pin text;
+BEGIN
+  SELECT "Pin" INTO v_pin FROM public."Firmen_Benutzer"
+   WHERE "user_id" = auth.uid() AND trim(coalesce("Pin", '')) <> '' ORDER BY "id" LIMIT 1;
+  IF v_pin IS NOT NULL AND trim(coalesce(p_bisherige, '')) <> trim(v_pin) THEN
+    RETURN jsonb_build_object('ergebnis', 'falsch');
+  END IF;
+  IF v_pin IS NULL AND trim(coalesce(p_neue, '')) = '' THEN RETURN jsonb_build_object('ergebnis', 'keine_pin'); END IF;
+  UPDATE public."Firmen_Benutzer" SET "Pin" = nullif(trim(coalesce(p_neue, '')), '') WHERE "user_id" = auth.uid();
+  RETURN jsonb_build_object('ergebnis', 'richtig');
+END $$;
+
+-- An admin or owner removes the PIN of another account of the same company; only an owner may take an owner's PIN.
+CREATE OR REPLACE FUNCTION public.benutzer_pin_entfernen_als_admin(p_firma_id integer, p_firmen_benutzer_id integer)
+RETURNS text LANGUAGE plpgsql AS $$
+DECLARE v_rolle text; z public."Firmen_Benutzer";
+BEGIN
+  SELECT "rolle" INTO v_rolle FROM public."Firmen_Benutzer"
+   WHERE "user_id" = auth.uid() AND "firma_id" = p_firma_id LIMIT 1;
+  IF lower(coalesce(v_rolle, '')) NOT IN ('hauptbesitzer', 'owner', 'admin') THEN RETURN 'keine_berechtigung'; END IF;
+  SELECT * INTO z FROM public."Firmen_Benutzer" WHERE "id" = p_firmen_benutzer_id AND "firma_id" = p_firma_id;
+  IF NOT FOUND OR coalesce(z."user_id", '00000000-0000-0000-0000-000000000000') IN
+     ('00000000-0000-0000-0000-000000000000', auth.uid()) THEN
+    RETURN 'kein_benutzer';
+  END IF;
+  IF lower(coalesce(z."rolle", '')) IN ('hauptbesitzer', 'owner') AND lower(v_rolle) NOT IN ('hauptbesitzer', 'owner') THEN
+    RETURN 'inhaber_geschuetzt';
+  END IF;
+  UPDATE public."Firmen_Benutzer" SET "Pin" = NULL WHERE "user_id" = z."user_id";
+  RETURN 'erfolg';
+END $$;
+
+-- Invitations (Einladungen/SupabaseEinladungsDienst): a Firmen_Benutzer row without an account (user_id null or the
+-- empty id) whose Benutzername or Email is the signed-in e-mail address (the "email" claim of the JWT), as the sign-in
+-- in DatabaseSupabase.WaehleFirmaAsync reads it. Accepting links the row to the account; declining deletes it.
+CREATE OR REPLACE FUNCTION public.einladungen_offen() RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email');
+BEGIN
+  RETURN (SELECT coalesce(jsonb_agg(jsonb_build_object('firmen_benutzer_id', b."id", 'firma_id', b."firma_id",
+      'firma_name', coalesce(f."Name", f."text"), 'firma_ort', f."Stadt",
+      'inhaber_email', (SELECT coalesce(i."Email", i."Benutzername") FROM public."Firmen_Benutzer" i
+                         WHERE i."firma_id" = b."firma_id" AND lower(i."rolle") IN ('hauptbesitzer', 'owner')
+                         ORDER BY i."id" LIMIT 1),
+      'eingeladen_am', b."eingeladen_am") ORDER BY b."id"), '[]')
+    FROM public."Firmen_Benutzer" b LEFT JOIN public."Firmen" f ON f."id" = b."firma_id"
+    WHERE coalesce(b."user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+      AND v_email <> '' AND (lower(b."Benutzername") = v_email OR lower(b."Email") = v_email));
+END $$;
+
+CREATE OR REPLACE FUNCTION public.einladung_annehmen(p_firmen_benutzer_id bigint) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email'); v_firma integer;
+BEGIN
+  UPDATE public."Firmen_Benutzer" SET "user_id" = auth.uid(), "aktiv" = true
+   WHERE "id" = p_firmen_benutzer_id
+     AND coalesce("user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+     AND v_email <> '' AND (lower("Benutzername") = v_email OR lower("Email") = v_email)
+  RETURNING "firma_id" INTO v_firma;
+  RETURN v_firma;
+END $$;
+
+CREATE OR REPLACE FUNCTION public.einladung_ablehnen(p_firmen_benutzer_id bigint) RETURNS boolean LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email');
+BEGIN
+  DELETE FROM public."Firmen_Benutzer"
+   WHERE "id" = p_firmen_benutzer_id
+     AND coalesce("user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+     AND v_email <> '' AND (lower("Benutzername") = v_email OR lower("Email") = v_email);
+  RETURN FOUND;
+END $$;
+
+-- The first open invitation of the signed-in address, accepted without asking; its company or null.
+CREATE OR REPLACE FUNCTION public.claim_pending_invite() RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE v_email text := lower(current_setting('request.jwt.claims', true)::json->>'email'); v_id integer;
+BEGIN
+  SELECT "id" INTO v_id FROM public."Firmen_Benutzer"
+   WHERE coalesce("user_id", '00000000-0000-0000-0000-000000000000') = '00000000-0000-0000-0000-000000000000'
+     AND v_email <> '' AND (lower("Benutzername") = v_email OR lower("Email") = v_email)
+   ORDER BY "id" LIMIT 1;
+  RETURN CASE WHEN v_id IS NULL THEN NULL ELSE public.einladung_annehmen(v_id) END;
+END $$;
+
+-- DATEV export journal (SupabaseDatevExportJournalRepository; twin SqlDatevExportJournalRepository): a batch is never
+-- changed, only withdrawn by one withdrawal row; a document in an active batch is not exported again. Create and
+-- withdraw run one after the other per company (transaction lock). A repeated request id with the same file gets
+-- the first batch; with another file it is refused.
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "anfrage_id" uuid;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "wj_beginn" date;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "sachkontenlaenge" integer;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "datei_inhalt" bytea;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "regel_version" integer;
+ALTER TABLE public."datev_export_stapel" ADD COLUMN IF NOT EXISTS "erstellt_von" uuid;
+CREATE UNIQUE INDEX IF NOT EXISTS datev_export_stapel_anfrage ON public."datev_export_stapel" ("firma_id", "anfrage_id");
+ALTER TABLE public."datev_export_beleg" ADD COLUMN IF NOT EXISTS "belegfeld1" text;
+ALTER TABLE public."datev_export_beleg" ADD COLUMN IF NOT EXISTS "brutto" numeric(18,2);
+ALTER TABLE public."datev_export_beleg" ADD COLUMN IF NOT EXISTS "zeilen" integer;
+ALTER TABLE public."datev_export_ruecknahme" ADD COLUMN IF NOT EXISTS "erstellt_von" uuid;
+
+CREATE OR REPLACE FUNCTION public.datev_export_stapel_anlegen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; s public."datev_export_stapel"; v_konflikte jsonb;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('datev_export_' || v_firma));
+  SELECT * INTO s FROM public."datev_export_stapel"
+   WHERE "firma_id" = v_firma AND "anfrage_id" = (p_auftrag->>'anfrage_id')::uuid;
+  IF FOUND THEN
+    IF trim(s."datei_sha256") <> p_auftrag->>'datei_sha256' THEN
+      RAISE EXCEPTION 'Anfrage % ist bereits als Stapel % mit einer ANDEREN Datei angelegt.', s."anfrage_id", s."id";
+    END IF;
+    RETURN jsonb_build_object('stapel_id', s."id");
+  END IF;
+  SELECT jsonb_agg(DISTINCT b."beleg_id" ORDER BY b."beleg_id") INTO v_konflikte
+    FROM public."datev_export_beleg" b
+   WHERE b."firma_id" = v_firma
+     AND b."beleg_id" IN (SELECT (x->>'beleg_id')::integer FROM jsonb_array_elements(p_auftrag->'belege') x)
+     AND NOT EXISTS (SELECT 1 FROM public."datev_export_ruecknahme" r
+                      WHERE r."stapel_id" = b."stapel_id" AND r."firma_id" = b."firma_id");
+  IF v_konflikte IS NOT NULL THEN RETURN jsonb_build_object('konflikte', v_konflikte); END IF;
+  INSERT INTO public."datev_export_stapel" ("firma_id", "anfrage_id", "zeitraum_von", "zeitraum_bis", "sachkontenrahmen",
+    "berater_nr", "mandant_nr", "wj_beginn", "sachkontenlaenge", "festschreibung", "datei_encoding", "dateiname",
+    "datei_inhalt", "datei_sha256", "datei_bytes", "belege_anzahl", "zeilen_anzahl", "umsatz_summe", "regel_version",
+    "erstellt_von", "erstellt_von_name", "erstellt_am")
+  VALUES (v_firma, (p_auftrag->>'anfrage_id')::uuid, (p_auftrag->>'zeitraum_von')::date,
+    (p_auftrag->>'zeitraum_bis')::date, p_auftrag->>'sachkontenrahmen', p_auftrag->>'berater_nr',
+    p_auftrag->>'mandant_nr', (p_auftrag->>'wj_beginn')::date, (p_auftrag->>'sachkontenlaenge')::integer,
+    (p_auftrag->>'festschreibung')::boolean, p_auftrag->>'datei_encoding', p_auftrag->>'dateiname',
+    decode(p_auftrag->>'datei_inhalt', 'base64'), p_auftrag->>'datei_sha256', (p_auftrag->>'datei_bytes')::integer,
+    jsonb_array_length(p_auftrag->'belege'), (p_auftrag->>'zeilen_anzahl')::integer,
+    (p_auftrag->>'umsatz_summe')::numeric, (p_auftrag->>'regel_version')::integer, auth.uid(),
+    p_auftrag->>'erstellt_von_name', now())
+  RETURNING * INTO s;
+  INSERT INTO public."datev_export_beleg" ("stapel_id", "firma_id", "beleg_id", "fingerabdruck", "belegfeld1", "brutto", "zeilen")
+  SELECT s."id", v_firma, (x->>'beleg_id')::integer, x->>'fingerabdruck', x->>'belegfeld1', (x->>'brutto')::numeric,
+         (x->>'zeilen')::integer
+    FROM jsonb_array_elements(p_auftrag->'belege') x;
+  RETURN jsonb_build_object('stapel_id', s."id");
+END $$;
+
+-- The stored file (bytea, read as \x and hex); null without such a batch.
+CREATE OR REPLACE FUNCTION public.datev_export_datei(p_stapel_id bigint) RETURNS bytea LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT "datei_inhalt" FROM public."datev_export_stapel" WHERE "id" = p_stapel_id);
+END $$;
+
+-- True when this call wrote the withdrawal; false for an unknown or already withdrawn batch.
+CREATE OR REPLACE FUNCTION public.datev_export_stapel_zuruecknehmen(p_stapel_id bigint, p_grund text,
+  p_benutzer_name text) RETURNS boolean LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (SELECT "firma_id" FROM public."datev_export_stapel" WHERE "id" = p_stapel_id);
+BEGIN
+  IF v_firma IS NULL THEN RETURN false; END IF;
+  PERFORM pg_advisory_xact_lock(hashtext('datev_export_' || v_firma));
+  INSERT INTO public."datev_export_ruecknahme" ("stapel_id", "firma_id", "grund", "erstellt_von", "erstellt_von_name", "erstellt_am")
+  SELECT p_stapel_id, v_firma, p_grund, auth.uid(), p_benutzer_name, now()
+   WHERE NOT EXISTS (SELECT 1 FROM public."datev_export_ruecknahme" r WHERE r."stapel_id" = p_stapel_id);
+  RETURN FOUND;
+END $$;
+
+-- DATEV transfer journal (SupabaseDatevUebertragungRepository; twin SqlDatevUebertragungRepository): one attempt per
+-- request id (a repeat gets the first attempt, the same id for another order is refused); the rejection rule of
+-- DatevUebertragungPruefung.Ablehnung; events only for an attempt of the same company (else 23503).
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "stapel_id" integer;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "anfrage_id" uuid;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "art" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "grund" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "datenbestand" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "umgebung" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "belegbilder_anzahl" integer;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "erstellt_von" uuid;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "erstellt_von_name" text;
+ALTER TABLE public."datev_uebertragung" ADD COLUMN IF NOT EXISTS "erstellt_am" timestamptz;
+CREATE UNIQUE INDEX IF NOT EXISTS datev_uebertragung_anfrage ON public."datev_uebertragung" ("firma_id", "anfrage_id");
+
+CREATE OR REPLACE FUNCTION public.datev_uebertragung_anlegen(p_auftrag jsonb) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_auftrag->>'firma_id')::integer; v_stapel integer := (p_auftrag->>'stapel_id')::integer;
+  v_art text := p_auftrag->>'art'; u public."datev_uebertragung"; v_zurueck boolean; v_anzahl integer;
+  v_erfolg boolean; v_abgeschlossen boolean; v_ablehnung text;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('datev_uebertragung_' || v_firma));
+  SELECT * INTO u FROM public."datev_uebertragung"
+   WHERE "firma_id" = v_firma AND "anfrage_id" = (p_auftrag->>'anfrage_id')::uuid;
+  IF FOUND THEN
+    IF u."stapel_id" <> v_stapel OR u."art" <> v_art OR u."datenbestand" <> p_auftrag->>'datenbestand'
+       OR u."umgebung" <> p_auftrag->>'umgebung' THEN
+      RAISE EXCEPTION 'Anfrage % ist bereits als Versuch % für einen ANDEREN Auftrag angelegt.', u."anfrage_id", u."id";
+    END IF;
+    RETURN jsonb_build_object('versuch_id', u."id");
+  END IF;
+  SELECT EXISTS (SELECT 1 FROM public."datev_export_ruecknahme" r WHERE r."stapel_id" = s."id" AND r."firma_id" = s."firma_id")
+    INTO v_zurueck FROM public."datev_export_stapel" s WHERE s."id" = v_stapel AND s."firma_id" = v_firma;
+  IF v_zurueck IS NULL THEN v_ablehnung := 'stapel_fehlt';
+  ELSIF v_zurueck THEN v_ablehnung := 'stapel_zurueckgenommen';
+  ELSE
+    SELECT count(*) INTO v_anzahl FROM public."datev_uebertragung" WHERE "firma_id" = v_firma AND "stapel_id" = v_stapel;
+    v_erfolg := EXISTS (SELECT 1 FROM public."datev_uebertragung_ereignis" e
+      JOIN public."datev_uebertragung" x ON x."id" = e."versuch_id" AND x."firma_id" = e."firma_id"
+      WHERE x."firma_id" = v_firma AND x."stapel_id" = v_stapel AND e."art" = 'jobstatus' AND e."ergebnis" = 'succeeded');
+    SELECT e."art" = 'abbruch' OR (e."art" = 'jobstatus' AND e."ergebnis" IN ('succeeded', 'failed')) INTO v_abgeschlossen
+      FROM public."datev_uebertragung_ereignis" e
+     WHERE e."firma_id" = v_firma AND e."versuch_id" = (SELECT max(x."id") FROM public."datev_uebertragung" x
+                                                        WHERE x."firma_id" = v_firma AND x."stapel_id" = v_stapel)
+     ORDER BY e."id" DESC LIMIT 1;
+    v_abgeschlossen := coalesce(v_abgeschlossen, false);
+    v_ablehnung := CASE v_art
+      WHEN 'erst' THEN CASE WHEN v_anzahl > 0 THEN 'schon_uebertragen' END
+      WHEN 'wiederholung' THEN CASE WHEN v_anzahl = 0 THEN 'kein_datev_stapel' WHEN v_erfolg THEN 'erfolgreich_uebertragen'
+                                    WHEN NOT v_abgeschlossen THEN 'versuch_offen' END
+      WHEN 'support' THEN CASE WHEN p_auftrag->>'grund' IS NULL THEN 'grund_fehlt'
+                               WHEN NOT v_erfolg THEN 'noch_nicht_erfolgreich' WHEN NOT v_abgeschlossen THEN 'versuch_offen' END
+    END;
+  END IF;
+  IF v_ablehnung IS NOT NULL THEN RETURN jsonb_build_object('ablehnung', v_ablehnung); END IF;
+  INSERT INTO public."datev_uebertragung" ("firma_id", "stapel_id", "anfrage_id", "art", "grund", "datenbestand",
+    "umgebung", "belegbilder_anzahl", "erstellt_von", "erstellt_von_name", "erstellt_am")
+  VALUES (v_firma, v_stapel, (p_auftrag->>'anfrage_id')::uuid, v_art, p_auftrag->>'grund', p_auftrag->>'datenbestand',
+    p_auftrag->>'umgebung', (p_auftrag->>'belegbilder_anzahl')::integer, auth.uid(), p_auftrag->>'benutzer_name', now())
+  RETURNING * INTO u;
+  RETURN jsonb_build_object('versuch_id', u."id");
+END $$;
+
+CREATE OR REPLACE FUNCTION public.datev_uebertragung_ereignis(p_ereignis jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
+DECLARE v_firma integer := (p_ereignis->>'firma_id')::integer; v_id bigint;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('datev_uebertragung_' || v_firma));
+  INSERT INTO public."datev_uebertragung_ereignis" ("versuch_id", "firma_id", "art", "ergebnis", "beleg_id",
+    "dokument_guid", "job_id", "job_adresse", "http_status", "fehler_code", "hilfe_adresse", "detail", "erstellt_am")
+  SELECT u."id", u."firma_id", p_ereignis->>'art', p_ereignis->>'ergebnis', (p_ereignis->>'beleg_id')::integer,
+    (p_ereignis->>'dokument_guid')::uuid, p_ereignis->>'job_id', p_ereignis->>'job_adresse',
+    (p_ereignis->>'http_status')::integer, p_ereignis->>'fehler_code', p_ereignis->>'hilfe_adresse',
+    p_ereignis->>'detail', now()
+    FROM public."datev_uebertragung" u WHERE u."id" = (p_ereignis->>'versuch_id')::integer AND u."firma_id" = v_firma
+  RETURNING "id" INTO v_id;
+  IF v_id IS NULL THEN
+    RAISE EXCEPTION 'DATEV-Übertragungsversuch % gehört nicht zu Firma %', p_ereignis->>'versuch_id', v_firma
+      USING ERRCODE = '23503';
+  END IF;
+  RETURN v_id;
+END $$;
+
+-- Per export batch its latest attempt, the count of attempts, the latest event and whether any run succeeded.
+CREATE OR REPLACE FUNCTION public.datev_uebertragung_staende(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (SELECT coalesce(jsonb_agg(jsonb_build_object('stapel_id', v."stapel_id", 'versuch_id', v."id", 'art', v."art",
+      'datenbestand', v."datenbestand", 'umgebung', v."umgebung", 'erstellt_am', v."erstellt_am",
+      'erstellt_von_name', v."erstellt_von_name", 'versuche_anzahl', v.anzahl, 'belegbilder_anzahl', v."belegbilder_anzahl",
+      'letzte_art', le."art", 'letztes_ergebnis', le."ergebnis", 'letztes_ereignis_am', le."erstellt_am",
+      'job_id', (SELECT e."job_id" FROM public."datev_uebertragung_ereignis" e WHERE e."versuch_id" = v."id"
+                  AND e."firma_id" = v."firma_id" AND e."job_id" IS NOT NULL ORDER BY e."id" DESC LIMIT 1),
+      'job_adresse', (SELECT e."job_adresse" FROM public."datev_uebertragung_ereignis" e WHERE e."versuch_id" = v."id"
+                  AND e."firma_id" = v."firma_id" AND e."job_adresse" IS NOT NULL ORDER BY e."id" DESC LIMIT 1),
+      'fehler_code', le."fehler_code", 'hilfe_adresse', le."hilfe_adresse", 'detail', le."detail",
+      'jemals_erfolgreich', EXISTS (SELECT 1 FROM public."datev_uebertragung_ereignis" e
+         JOIN public."datev_uebertragung" u ON u."id" = e."versuch_id" AND u."firma_id" = e."firma_id"
+         WHERE u."firma_id" = v."firma_id" AND u."stapel_id" = v."stapel_id"
+           AND e."art" = 'jobstatus' AND e."ergebnis" = 'succeeded')) ORDER BY v."stapel_id" DESC), '[]')
+    FROM (SELECT u.*, row_number() OVER (PARTITION BY u."stapel_id" ORDER BY u."id" DESC) AS rn,
+                 count(*) OVER (PARTITION BY u."stapel_id") AS anzahl
+            FROM public."datev_uebertragung" u WHERE u."firma_id" = p_firma_id) v
+    LEFT JOIN LATERAL (SELECT e.* FROM public."datev_uebertragung_ereignis" e
+                        WHERE e."versuch_id" = v."id" AND e."firma_id" = v."firma_id" ORDER BY e."id" DESC LIMIT 1) le ON true
+   WHERE v.rn = 1);
+END $$;
+
+-- Chart of accounts, personal accounts (SupabaseKontenplanRepository; twin SqlKontenplanRepository): debtor numbers
+-- from 10^n to 7*10^n-1 for customers, creditor numbers up to 10^(n+1)-1 for suppliers, n the account length of the
+-- DATEV profile (4 to 8, else 4); numbers run on after the highest one given, one per contact without an account.
+CREATE TABLE IF NOT EXISTS public."kontenplan_personenkonten" (
+  "id" integer GENERATED BY DEFAULT AS IDENTITY PRIMARY KEY,
+  "firma_id" integer NOT NULL,
+  "art" text NOT NULL,
+  "nummer" bigint NOT NULL,
+  "kunde_id" integer,
+  "lieferant_id" integer
+);
+CREATE UNIQUE INDEX IF NOT EXISTS kontenplan_personenkonten_nummer ON public."kontenplan_personenkonten" ("firma_id", "art", "nummer");
+
+CREATE OR REPLACE FUNCTION public.kontenplan_personenkonten_ergaenzen(p_firma_id integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_laenge integer; v_basis bigint; v_max bigint; v_debitoren integer; v_kreditoren integer;
+BEGIN
+  PERFORM pg_advisory_xact_lock(hashtext('kontenplan:' || p_firma_id));
+  SELECT "sachkontonummernlaenge" INTO v_laenge FROM public."datev_profil" WHERE "firma_id" = p_firma_id ORDER BY "id" LIMIT 1;
+  v_basis := 10 ^ (CASE WHEN v_laenge BETWEEN 4 AND 8 THEN v_laenge ELSE 4 END);
+  SELECT coalesce(max("nummer"), v_basis - 1) INTO v_max FROM public."kontenplan_personenkonten"
+   WHERE "firma_id" = p_firma_id AND "art" = 'debitor' AND "nummer" BETWEEN v_basis AND 7 * v_basis - 1;
+  INSERT INTO public."kontenplan_personenkonten" ("firma_id", "art", "nummer", "kunde_id")
+  SELECT p_firma_id, 'debitor', n.nr, n.id FROM (
+    SELECT k."id", v_max + row_number() OVER (ORDER BY k."id") AS nr FROM public."Kunden" k
+     WHERE k."firma_id" = p_firma_id AND NOT EXISTS (SELECT 1 FROM public."kontenplan_personenkonten" p
+                                                      WHERE p."firma_id" = p_firma_id AND p."kunde_id" = k."id")) n
+   WHERE n.nr <= 7 * v_basis - 1;
+  GET DIAGNOSTICS v_debitoren = ROW_COUNT;
+  SELECT coalesce(max("nummer"), 7 * v_basis - 1) INTO v_max FROM public."kontenplan_personenkonten"
+   WHERE "firma_id" = p_firma_id AND "art" = 'kreditor' AND "nummer" BETWEEN 7 * v_basis AND 10 * v_basis - 1;
+  INSERT INTO public."kontenplan_personenkonten" ("firma_id", "art", "nummer", "lieferant_id")
+  SELECT p_firma_id, 'kreditor', n.nr, n.id FROM (
+    SELECT l."Id" AS id, v_max + row_number() OVER (ORDER BY l."Id") AS nr FROM public."Lieferanten" l
+     WHERE l."firma_id" = p_firma_id AND NOT EXISTS (SELECT 1 FROM public."kontenplan_personenkonten" p
+                                                      WHERE p."firma_id" = p_firma_id AND p."lieferant_id" = l."Id")) n
+   WHERE n.nr <= 10 * v_basis - 1;
+  GET DIAGNOSTICS v_kreditoren = ROW_COUNT;
+  RETURN jsonb_build_object('debitoren_neu', v_debitoren, 'kreditoren_neu', v_kreditoren, 'voll',
+    EXISTS (SELECT 1 FROM public."Kunden" k WHERE k."firma_id" = p_firma_id AND NOT EXISTS (
+              SELECT 1 FROM public."kontenplan_personenkonten" p WHERE p."firma_id" = p_firma_id AND p."kunde_id" = k."id"))
+    OR EXISTS (SELECT 1 FROM public."Lieferanten" l WHERE l."firma_id" = p_firma_id AND NOT EXISTS (
+              SELECT 1 FROM public."kontenplan_personenkonten" p WHERE p."firma_id" = p_firma_id AND p."lieferant_id" = l."Id")));
+END $$;
+
+-- One page of personal accounts with their total: a debtor counts as booked with an invoice of the year (neither
+-- cancelled nor a draft), a creditor when a non-cancelled incoming entry of the year names it as payee.
+CREATE OR REPLACE FUNCTION public.kontenplan_personen_seite(p_firma_id integer, p_art text, p_suche text, p_jahr integer,
+  p_nur_bebucht boolean, p_offset integer, p_limit integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_von timestamp := make_date(p_jahr, 1, 1); v_bis timestamp := make_date(p_jahr + 1, 1, 1);
+  v_muster text := '%' || replace(replace(replace(p_suche, '\', '\\'), '%', '\%'), '_', '\_') || '%';
+BEGIN
+  RETURN (WITH basis AS (
+    SELECT p."nummer", p."art", coalesce(p."kunde_id", p."lieferant_id") AS kontakt_id,
+      CASE WHEN p."art" = 'debitor'
+           THEN coalesce(nullif(trim(concat_ws(' ', nullif(trim(k."Vorname"), ''), nullif(trim(k."Nachname"), ''))), ''),
+                         nullif(trim(k."FirmaNameZusatz"), ''), 'Kunde ' || k."id")
+           ELSE coalesce(nullif(trim(l."Firmaname"), ''), nullif(trim(l."Name"), ''), 'Lieferant ' || l."Id") END AS name,
+      CASE WHEN p."art" = 'debitor' THEN k."KundenNr" ELSE l."LieferantenNr" END AS kontakt_nr,
+      CASE WHEN p."art" = 'debitor' THEN k."Ort" ELSE l."Ort" END AS ort,
+      CASE WHEN p_jahr IS NULL THEN false
+           WHEN p."art" = 'debitor' THEN EXISTS (SELECT 1 FROM public."Dokumente" d
+             WHERE d."firma_id" = p_firma_id AND d."KundeId" = p."kunde_id"
+               AND d."DokumentTyp" IN ('Rechnung', 'Abschlagsrechnung', 'Schlussrechnung', 'Gutschrift',
+                                       'Rechnungskorrektur', 'Stornorechnung')
+               AND NOT coalesce(d."Storniert", false) AND coalesce(d."DokumentStatus", '') <> 'Entwurf'
+               AND d."Datum" >= v_von AND d."Datum" < v_bis)
+           ELSE EXISTS (SELECT 1 FROM public."eingangbuch" e
+             WHERE e."firma_id" = p_firma_id AND NOT coalesce(e."IstStorniert", false)
+               AND e."rechnungsdatum" >= v_von AND e."rechnungsdatum" < v_bis
+               AND nullif(trim(e."zahlungsempfaengerName"), '') IS NOT NULL
+               AND lower(trim(e."zahlungsempfaengerName")) IN (lower(trim(l."Firmaname")), lower(trim(l."Name")))) END AS bebucht
+    FROM public."kontenplan_personenkonten" p
+    LEFT JOIN public."Kunden" k ON p."art" = 'debitor' AND k."id" = p."kunde_id" AND k."firma_id" = p_firma_id
+    LEFT JOIN public."Lieferanten" l ON p."art" = 'kreditor' AND l."Id" = p."lieferant_id" AND l."firma_id" = p_firma_id
+    WHERE p."firma_id" = p_firma_id AND (p_art IS NULL OR p."art" = p_art) AND (k."id" IS NOT NULL OR l."Id" IS NOT NULL)
+  ), gefiltert AS (
+    SELECT * FROM basis b
+     WHERE (NOT coalesce(p_nur_bebucht, false) OR b.bebucht)
+       AND (p_suche IS NULL OR b.name ILIKE v_muster OR coalesce(b.kontakt_nr, '') ILIKE v_muster
+            OR (p_suche ~ '^[0-9]+$' AND b."nummer"::text LIKE p_suche || '%'))
+  )
+  SELECT jsonb_build_object('gesamt', (SELECT count(*) FROM gefiltert), 'zeilen', coalesce((
+    SELECT jsonb_agg(jsonb_build_object('nummer', s."nummer", 'art', s."art", 'kontakt_id', s.kontakt_id, 'name', s.name,
+             'kontakt_nr', s.kontakt_nr, 'ort', s.ort, 'bebucht', s.bebucht) ORDER BY s."nummer")
+      FROM (SELECT * FROM gefiltert ORDER BY "nummer" OFFSET p_offset LIMIT p_limit) s), '[]')));
+END $$;
+
+-- The four-digit ledger accounts booked in the year: from the category and ledger account of the non-cancelled
+-- incoming entries and from their confirmed line assignments.
+CREATE OR REPLACE FUNCTION public.kontenplan_bebucht(p_firma_id integer, p_jahr integer) RETURNS jsonb LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN (WITH belege AS (
+    SELECT e."id", ltrim(e."kategorie") AS kategorie, trim(e."sachkonto") AS sachkonto FROM public."eingangbuch" e
+     WHERE e."firma_id" = p_firma_id AND NOT coalesce(e."IstStorniert", false)
+       AND e."rechnungsdatum" >= make_date(p_jahr, 1, 1) AND e."rechnungsdatum" < make_date(p_jahr + 1, 1, 1))
+  SELECT coalesce(jsonb_agg(DISTINCT nr), '[]') FROM (
+    SELECT left(b.kategorie, 4) AS nr FROM belege b WHERE b.kategorie ~ '^[0-9]{4}([^0-9]|$)'
+    UNION SELECT b.sachkonto FROM belege b WHERE b.sachkonto ~ '^[0-9]{4}$'
+    UNION SELECT trim(k."sachkonto") FROM public."eingangbuch_line_kontierung" k JOIN belege b ON b."id" = k."beleg_id"
+     WHERE k."firma_id" = p_firma_id AND k."ist_bestaetigt" AND trim(k."sachkonto") ~ '^[0-9]{4}$') x);
+END $$;
+
+-- Tax advisor access (SupabaseSteuerberaterRepository; no SQL Server twin): an admin or owner of the company withdraws
+-- an open invitation, sets the releases of an invited or active mandate against its version, or ends an active
+-- access; each change raises the version and writes one event. Codes as SteuerberaterZeilen.Code reads them:
+-- 42501 not admin, PT409 stale version or a state that does not allow the step, 22023 unknown mandate.
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "firma_id" integer;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "email" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "name" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "kanzlei" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "stand" text;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_zahlungen" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_bank" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_auswertungen" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "freigabe_datev" boolean NOT NULL DEFAULT false;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "eingeladen_am" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "einladung_laeuft_ab" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "angenommen_am" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "beendet_am" timestamptz;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "version" integer NOT NULL DEFAULT 1;
+ALTER TABLE public."steuerberater_mandate" ADD COLUMN IF NOT EXISTS "token_hash" text;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "firma_id" integer;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "mandat_id" bigint;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "art" text;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "akteur" uuid;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "zeitpunkt" timestamptz;
+ALTER TABLE public."steuerberater_ereignisse" ADD COLUMN IF NOT EXISTS "details" jsonb;
+
+-- One step on a mandate: p_von the states it may start from, p_nach the new state (null keeps it), p_freigaben the new
+-- releases (null keeps them), p_version the expected version (null skips the check). Returns the new version.
+CREATE OR REPLACE FUNCTION public.steuerberater_schritt(p_firma_id integer, p_mandat_id bigint, p_von text[],
+  p_nach text, p_freigaben jsonb, p_version integer, p_art text) RETURNS integer LANGUAGE plpgsql AS $$
+DECLARE m public."steuerberater_mandate";
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM public."Firmen_Benutzer" WHERE "user_id" = auth.uid() AND "firma_id" = p_firma_id
+                   AND lower(coalesce("rolle", '')) IN ('hauptbesitzer', 'owner', 'admin')) THEN
+    RAISE EXCEPTION 'nicht_admin' USING ERRCODE = '42501';
+  END IF;
+  SELECT * INTO m FROM public."steuerberater_mandate" WHERE "id" = p_mandat_id AND "firma_id" = p_firma_id FOR UPDATE;
+  IF NOT FOUND THEN RAISE EXCEPTION 'mandat_unbekannt' USING ERRCODE = '22023'; END IF;
+  IF NOT (m."stand" = ANY (p_von)) OR (p_version IS NOT NULL AND m."version" <> p_version) THEN
+    RAISE EXCEPTION 'konflikt' USING ERRCODE = 'PT409';
+  END IF;
+  UPDATE public."steuerberater_mandate" SET "stand" = coalesce(p_nach, "stand"), "version" = "version" + 1,
+    "beendet_am" = CASE WHEN p_nach IS NULL THEN "beendet_am" ELSE now() END,
+    "freigabe_zahlungen" = coalesce((p_freigaben->>'zahlungen')::boolean, "freigabe_zahlungen"),
+    "freigabe_bank" = coalesce((p_freigaben->>'bank')::boolean, "freigabe_bank"),
+    "freigabe_auswertungen" = coalesce((p_freigaben->>'auswertungen')::boolean, "freigabe_auswertungen"),
+    "freigabe_datev" = coalesce((p_freigaben->>'datev')::boolean, "freigabe_datev")
+   WHERE "id" = m."id";
+  INSERT INTO public."steuerberater_ereignisse" ("firma_id", "mandat_id", "art", "akteur", "zeitpunkt", "details")
+  VALUES (p_firma_id, m."id", p_art, auth.uid(), now(), coalesce(p_freigaben, '{}'));
+  RETURN m."version" + 1;
+END $$;
+
+CREATE OR REPLACE FUNCTION public.steuerberater_einladung_zurueckziehen(p_firma_id integer, p_mandat_id bigint)
+RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM public.steuerberater_schritt(p_firma_id, p_mandat_id, ARRAY['eingeladen'], 'zurueckgezogen', NULL, NULL,
+    'einladung_zurueckgezogen');
+END $$;
+
+CREATE OR REPLACE FUNCTION public.steuerberater_freigaben_setzen(p_firma_id integer, p_mandat_id bigint,
+  p_freigaben jsonb, p_version integer) RETURNS integer LANGUAGE plpgsql AS $$
+BEGIN
+  RETURN public.steuerberater_schritt(p_firma_id, p_mandat_id, ARRAY['eingeladen', 'aktiv'], NULL, p_freigaben,
+    p_version, 'freigaben_geaendert');
+END $$;
+
+CREATE OR REPLACE FUNCTION public.steuerberater_zugang_entziehen(p_firma_id integer, p_mandat_id bigint)
+RETURNS void LANGUAGE plpgsql AS $$
+BEGIN
+  PERFORM public.steuerberater_schritt(p_firma_id, p_mandat_id, ARRAY['aktiv'], 'entzogen', NULL, NULL, 'zugang_entzogen');
+END $$;
+
+-- Dunning protection (MahnwesenRepositorySupabase.PruefeSchutzAsync; twin SqlMahnwesenRepository.PruefeSchutzAsync):
+-- which protective objects of the migrations 275, 276 and 270 stand in the catalogue.
+CREATE OR REPLACE FUNCTION public.mahnwesen_schutz_status() RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE v_mahnungen regclass := to_regclass('public.mahnungen'); v_versand regclass := to_regclass('public.mahnbeleg_versand');
+BEGIN
+  RETURN jsonb_build_object(
+    'm275_spalten', (SELECT count(*) = 2 FROM pg_attribute WHERE attrelid = v_mahnungen
+                      AND attname IN ('mahnbeleg_id', 'versand_kanal') AND NOT attisdropped),
+    'm275_index', EXISTS (SELECT 1 FROM pg_index i JOIN pg_class c ON c.oid = i.indexrelid
+                           WHERE i.indrelid = v_mahnungen AND c.relname = 'ux_mahnungen_firma_mahnbeleg'
+                             AND i.indisunique AND i.indpred IS NOT NULL AND i.indisvalid),
+    'm275_check', EXISTS (SELECT 1 FROM pg_constraint WHERE conrelid = v_mahnungen AND contype = 'c'),
+    'm276_tabelle', v_versand IS NOT NULL,
+    'm276_eindeutig', EXISTS (SELECT 1 FROM pg_index i WHERE i.indrelid = v_versand AND i.indisunique
+                               AND NOT i.indisprimary),
+    'm276_rls', coalesce((SELECT relrowsecurity FROM pg_class WHERE oid = v_versand), false),
+    'm276_trigger', EXISTS (SELECT 1 FROM pg_trigger WHERE tgrelid = v_versand AND NOT tgisinternal),
+    'm270_tabelle', to_regclass('public.mahn_vorbereitungen') IS NOT NULL);
+END $$;
+
+-- Customer KPIs (SupabaseKundenKennzahlRepository; twin KundenKennzahlSqlBauer): each request {kennzahl, schluessel,
+-- parameter} gives {"werte": {schluessel: [{kunde_id, wert}]}, "fehler": {schluessel: text}}. Revenue comes from the
+-- invoice-type documents with their sign (credit notes, corrections and cancellation invoices count negative), drafts
+-- left out; aktivitaets_basis gives first, last and second-last document date and the count per customer.
+CREATE OR REPLACE FUNCTION public.kunden_kennzahlen(p_firma_id integer, p_anforderungen jsonb, p_jetzt timestamptz)
+RETURNS jsonb LANGUAGE plpgsql AS $$
+DECLARE a jsonb; v_kennzahl text; v_zeitraum text; v_von timestamp; v_bis timestamp; v_zeilen jsonb;
+  v_jetzt timestamp := p_jetzt AT TIME ZONE 'UTC'; v_werte jsonb := '{}'; v_fehler jsonb := '{}';
+  v_rechnungen text[] := ARRAY['Rechnung', 'Abschlagsrechnung', 'Schlussrechnung'];
+BEGIN
+  FOR a IN SELECT * FROM jsonb_array_elements(p_anforderungen) LOOP
+    v_kennzahl := a->>'kennzahl';
+    v_zeitraum := lower(coalesce(a->'parameter'->>'zeitraum', 'gesamt'));
+    v_von := CASE v_zeitraum WHEN 'letzte_12_monate' THEN v_jetzt::date - interval '12 months'
+      WHEN 'dieses_jahr' THEN date_trunc('year', v_jetzt) WHEN 'vorjahr' THEN date_trunc('year', v_jetzt) - interval '1 year' END;
+    v_bis := CASE v_zeitraum WHEN 'letzte_12_monate' THEN v_jetzt::date + 1
+      WHEN 'dieses_jahr' THEN date_trunc('year', v_jetzt) + interval '1 year' WHEN 'vorjahr' THEN date_trunc('year', v_jetzt) END;
+    IF v_zeitraum NOT IN ('gesamt', 'letzte_12_monate', 'dieses_jahr', 'vorjahr') THEN
+      v_fehler := v_fehler || jsonb_build_object(a->>'schluessel', format('Kennzahl ''%s'' konnte nicht berechnet werden: Unbekannter Zeitraum.', v_kennzahl));
+      CONTINUE;
+    END IF;
+    WITH d AS (
+      SELECT x."id", x."KundeId" AS kunde, x."Datum" AS datum, x."DokumentTyp" AS typ, coalesce(x."Storniert", false) AS storniert,
+             coalesce(x."Netto", 0) AS netto, coalesce(x."Brutto", 0) AS brutto, x."ZahlungszielInTagen" AS ziel,
+             coalesce(x."SkontoPercent", 0) AS skonto, coalesce(x."SkontoTage", 0) AS skonto_tage,
+             CASE WHEN x."DokumentTyp" = ANY (v_rechnungen) THEN 1
+                  WHEN x."DokumentTyp" IN ('Rechnungskorrektur', 'Gutschrift', 'Stornorechnung') THEN -1 END AS vz
+        FROM public."Dokumente" x
+       WHERE x."firma_id" = p_firma_id AND trim(coalesce(x."DokumentStatus", '')) <> 'Entwurf'),
+    im_zeitraum AS (SELECT * FROM d WHERE (v_von IS NULL OR datum >= v_von) AND (v_bis IS NULL OR datum < v_bis)),
+    zahl AS (
+      SELECT z."dokument_id",
+             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN 0 ELSE z."betrag" END) AS bezahlt,
+             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN -z."betrag" ELSE 0 END) AS korrektur
+        FROM public."eingangbuch_Zahlungseingaenge" z WHERE z."firma_id" = p_firma_id GROUP BY z."dokument_id"),
+    offen AS (
+      SELECT d.kunde, d.datum, d.ziel, greatest(d.brutto - coalesce(z.korrektur, 0), 0) - coalesce(z.bezahlt, 0) AS offen_roh,
+             coalesce(z.bezahlt, 0) AS bezahlt,
+             CASE WHEN d.skonto > 0 AND d.skonto_tage > 0 THEN round(d.brutto * d.skonto / 100.0, 2) ELSE 0 END AS spielraum
+        FROM d LEFT JOIN zahl z ON z."dokument_id" = d."id" WHERE d.typ = ANY (v_rechnungen) AND NOT d.storniert),
+    folge AS (SELECT d.*, row_number() OVER (PARTITION BY kunde ORDER BY datum DESC, "id" DESC) AS rn FROM d WHERE NOT storniert),
+    werte (kunde, wert) AS (
+      SELECT kunde, to_jsonb(sum(vz * netto)) FROM im_zeitraum WHERE v_kennzahl = 'umsatz_netto' AND vz IS NOT NULL GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(vz * brutto)) FROM im_zeitraum
+       WHERE v_kennzahl = 'umsatz_brutto' AND vz IS NOT NULL GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(CASE WHEN datum >= date_trunc('year', v_jetzt) THEN vz * netto ELSE -vz * netto END))
+        FROM d WHERE v_kennzahl = 'umsatz_vorjahresvergleich' AND vz IS NOT NULL
+         AND datum >= date_trunc('year', v_jetzt) - interval '1 year' AND datum < date_trunc('year', v_jetzt) + interval '1 year'
+       GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(count(*)) FROM im_zeitraum WHERE NOT storniert AND typ = ANY (CASE v_kennzahl
+          WHEN 'anzahl_rechnungen' THEN ARRAY['Rechnung'] WHEN 'anzahl_angebote' THEN ARRAY['Angebot']
+          WHEN 'anzahl_auftraege' THEN ARRAY['Auftrag'] WHEN 'anzahl_lieferscheine' THEN ARRAY['Lieferschein']
+          WHEN 'anzahl_gutschriften' THEN ARRAY['Gutschrift', 'Rechnungskorrektur'] END) GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(CASE WHEN offen_roh > 0.005
+          AND NOT (spielraum > 0 AND bezahlt > 0.005 AND offen_roh <= spielraum + 0.005) THEN offen_roh ELSE 0 END))
+        FROM offen WHERE v_kennzahl = 'offener_betrag'
+           OR (v_kennzahl = 'ueberfaelliger_betrag' AND ziel > 0 AND datum::date + ziel < v_jetzt::date) GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(sum(vz * netto) / nullif(count(DISTINCT CASE WHEN vz = 1 THEN "id" END), 0))
+        FROM im_zeitraum WHERE v_kennzahl = 'durchschnittlicher_rechnungswert' AND vz IS NOT NULL GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(max(datum)) FROM d WHERE NOT storniert
+         AND (v_kennzahl = 'letztes_dokumentdatum' OR (v_kennzahl = 'letztes_rechnungsdatum' AND typ = ANY (v_rechnungen)))
+       GROUP BY kunde
+      UNION ALL SELECT kunde, to_jsonb(typ) FROM folge WHERE v_kennzahl = 'letzter_dokumenttyp' AND rn = 1
+      UNION ALL SELECT kunde, to_jsonb(v_jetzt::date - max(datum)::date) FROM d
+       WHERE v_kennzahl = 'tage_seit_letzter_rechnung' AND NOT storniert AND typ = ANY (v_rechnungen) GROUP BY kunde
+      UNION ALL SELECT kunde, jsonb_build_object('erster', min(datum), 'letzter', max(datum),
+          'vorletzter', max(CASE WHEN rn = 2 THEN datum END), 'anzahl', count(*))
+        FROM folge WHERE v_kennzahl = 'aktivitaets_basis' GROUP BY kunde)
+    SELECT coalesce(jsonb_agg(CASE WHEN v_kennzahl = 'aktivitaets_basis' THEN jsonb_build_object('kunde_id', kunde) || wert
+                                   ELSE jsonb_build_object('kunde_id', kunde, 'wert', wert) END), '[]')
+      INTO v_zeilen FROM werte WHERE kunde IS NOT NULL;
+    IF v_kennzahl IN ('umsatz_netto', 'umsatz_brutto', 'umsatz_vorjahresvergleich', 'anzahl_rechnungen', 'anzahl_angebote',
+        'anzahl_auftraege', 'anzahl_lieferscheine', 'anzahl_gutschriften', 'offener_betrag', 'ueberfaelliger_betrag',
+        'durchschnittlicher_rechnungswert', 'letztes_rechnungsdatum', 'letztes_dokumentdatum', 'letzter_dokumenttyp',
+        'tage_seit_letzter_rechnung', 'aktivitaets_basis') THEN
+      v_werte := v_werte || jsonb_build_object(a->>'schluessel', v_zeilen);
+    ELSE
+      v_fehler := v_fehler || jsonb_build_object(a->>'schluessel', format('Kennzahl ''%s'' konnte nicht berechnet werden: Unbekannte Kennzahl.', v_kennzahl));
+    END IF;
+  END LOOP;
+  RETURN jsonb_build_object('werte', v_werte, 'fehler', v_fehler);
+END $$;
