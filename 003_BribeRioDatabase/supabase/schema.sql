@@ -634,7 +634,6 @@ CREATE TABLE IF NOT EXISTS public."EinkaufBestellPositionen" (
   "GelieferteMenge" numeric,
   "Menge" numeric,
   "MwstSatz" numeric,
-  "OffeneMenge" numeric,
   "Position" integer,
   "ProduktId" integer,
   "StornierteMenge" integer
@@ -836,7 +835,7 @@ CREATE TABLE IF NOT EXISTS public."EmailSyncState" (
   "folder_path" text,
   "konto_id" integer,
   "last_synced_at" timestamp,
-  "lastUid" text,
+  "last_uid" text,
   "revision" bigint,
   "snapshot_through_uid" text,
   "synced_count" text,
@@ -2115,7 +2114,7 @@ CREATE TABLE IF NOT EXISTS public."MV_Reparaturen" (
   "geaendert_am" timestamp,
   "gemeldet_am" timestamp,
   "gemeldet_von" text,
-  "GesamtMenge" numeric,
+  "gesamt_menge" numeric,
   "haupt_mitarbeiter_id" integer,
   "ist_abgerechnet" boolean,
   "ist_geloescht" boolean,
@@ -4586,7 +4585,7 @@ CREATE TABLE IF NOT EXISTS public."shipment_positionen" (
   "breite_cm" numeric,
   "einzelgewicht_kg" numeric,
   "einzelpreis_netto" numeric,
-  "gesamtgewicht_kg" integer,
+  "gesamtgewicht_kg" numeric,
   "hoehe_cm" numeric,
   "hs_code" text,
   "laenge_cm" numeric,
@@ -4980,6 +4979,8 @@ BEGIN
     ALTER TABLE public."eingangbuch_Zahlungseingaenge" RENAME COLUMN "erstellt_am" TO "erstelltAm";
   END IF;
 END $$;
+-- EinkaufBestellPosition computes OffeneMenge; the purchasing functions keep it stored as well.
+ALTER TABLE public."EinkaufBestellPositionen" ADD COLUMN IF NOT EXISTS "OffeneMenge" numeric;
 ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "ZahlungStatus" text;
 ALTER TABLE public."Produkte" ADD COLUMN IF NOT EXISTS "Anzahl" bigint, ADD COLUMN IF NOT EXISTS "preis_mit_marge" numeric;
 
