@@ -33,7 +33,7 @@ namespace BribeRio.SharedModels
         [Column("betreff")]
         public string Betreff { get; set; } = string.Empty;
 
-        [Column("body_text")]
+        [Column("bodyText")]
         public string BodyText { get; set; } = string.Empty;
 
         [Column("color_key")]
@@ -45,16 +45,16 @@ namespace BribeRio.SharedModels
         [Column("dokument_id")]
         public int? DokumentId { get; set; }
 
-        [Column("email_cc")]
+        [Column("emailCc")]
         public string EmailCc { get; set; } = string.Empty;
 
         [Column("emailFrom")]
         public string EmailFrom { get; set; } = string.Empty;
 
-        [Column("email_from_name")]
+        [Column("emailFromName")]
         public string EmailFromName { get; set; } = string.Empty;
 
-        [Column("email_to")]
+        [Column("emailTo")]
         public string EmailTo { get; set; } = string.Empty;
 
         [Column("firma_id")]

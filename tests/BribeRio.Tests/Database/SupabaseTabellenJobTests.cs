@@ -25,6 +25,17 @@ public class SupabaseTabellenJobTests
         });
 
     [Fact]
+    public async Task B1_Benutzer_Auswirkung_zaehlt_Belege_Kunden_Produkte()
+    {
+        var db = await AnmeldenAsync();
+        await RechnungAsync(db, 1);
+        await db.Kunden.AddKundeAsync(new Kunde { Nachname = "Muster", KundenNr = "1" });
+        await db.Produkte.AddOrUpdateAsync(new Produkt { ArtikelNr = "A-1", Bezeichnung = "Schraube" });
+        var zaehlung = await db.GetBenutzerImpactCountsAsync(db.CurrentBenutzerFirma!.User_Id);
+        Assert.Equal(new[] { "Dokumente=1", "Kunden=1", "Produkte=1" }, zaehlung.Select(z => $"{z.Modul}={z.Anzahl}"));
+    }
+
+    [Fact]
     public async Task B2_Rolle_und_Sitzung_eines_Geraets()
     {
         var db = await AnmeldenAsync();

@@ -39,6 +39,7 @@ public class SupabaseTabellenJobTests2
         Assert.True(await db.EmailReceived.AddIfNewAsync(mail));
         Assert.False(await db.EmailReceived.AddIfNewAsync(mail));
         Assert.Equal("Frage", Assert.Single(await db.EmailReceived.GetForKundeAsync(4)).Betreff);
+        Assert.Equal("Frage", Assert.Single(await db.EmailReceived.GetHeadersAsync(1, "INBOX", 10, 0)).Betreff);
     }
 
     [Fact]
