@@ -4979,10 +4979,11 @@ BEGIN
     ALTER TABLE public."eingangbuch_Zahlungseingaenge" RENAME COLUMN "erstellt_am" TO "erstelltAm";
   END IF;
 END $$;
--- EinkaufBestellPosition computes OffeneMenge; the purchasing functions keep it stored as well.
-ALTER TABLE public."EinkaufBestellPositionen" ADD COLUMN IF NOT EXISTS "OffeneMenge" numeric;
 ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "ZahlungStatus" text;
 ALTER TABLE public."Produkte" ADD COLUMN IF NOT EXISTS "Anzahl" bigint, ADD COLUMN IF NOT EXISTS "preis_mit_marge" numeric;
+
+-- EinkaufBestellPosition computes OffeneMenge; the purchasing functions keep it stored as well.
+ALTER TABLE public."EinkaufBestellPositionen" ADD COLUMN IF NOT EXISTS "OffeneMenge" numeric;
 
 -- ======== Functions 1/5: documents, payments, payment ledger, document state, order completion ========
 -- Payment ledger (SupabaseZahlungsledgerSchreiber, SupabaseZahlungsledgerRepository; twin SqlZahlungsledger*): an old
