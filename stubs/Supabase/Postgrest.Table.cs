@@ -170,7 +170,8 @@ namespace Supabase.Postgrest
             return Antwort(async con =>
             {
                 await Pruefen(con, schluessel).ConfigureAwait(false);
-                return await Pg.Wert(con, AlsJson(sql + " RETURNING *"), zeilen.ToString(Formatting.None)).ConfigureAwait(false);
+                return await Pg.Wert(con, AlsJson(sql + " RETURNING *"),
+                    schluessel.Count == 0 ? Array.Empty<object?>() : new object?[] { zeilen.ToString(Formatting.None) }).ConfigureAwait(false);
             }, options?.Returning != QueryOptions.ReturnType.Minimal, HttpStatusCode.Created, ct);
         }
 
