@@ -139,8 +139,8 @@ namespace BribeRio.SharedModels
         [Column("IstVersand")]
         public bool IstVersand { get; set; }
 
-        [Column("KategorieId")]
-        public int KategorieId { get; set; }
+        [Column("kategorieId")]
+        public int? KategorieId { get; set; }
 
         [Column("KategoriePfadText")]
         public string KategoriePfadText { get; set; } = string.Empty;

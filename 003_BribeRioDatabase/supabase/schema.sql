@@ -144,7 +144,7 @@ CREATE TABLE IF NOT EXISTS public."Kunden" (
   "Telefonnumer1" text,
   "Telefonnumer2" text,
   "UmsatzsteuerID" text,
-  "User_Id" uuid,
+  "user_id" uuid,
   "Username" text,
   "UstIdNr" text,
   "Vorname" text,
@@ -158,7 +158,7 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "AbrechnungsEinheitString" text,
   "Aenderungsdatum" timestamp,
   "ArtikelNr" text,
-  "ArtikelTypString" text,
+  "ArtikelTyp" text,
   "Barcode" text,
   "Beschreibung" text,
   "BeschreibungImBeleg" boolean,
@@ -194,7 +194,7 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "IstRueckgabe" boolean,
   "IstVaterArtikel" boolean,
   "IstVersand" boolean,
-  "KategorieId" integer,
+  "kategorieId" bigint,
   "KategoriePfadText" text,
   "KindArtikelAnzahl" integer,
   "LaengeCm" double precision,
@@ -226,7 +226,7 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "Steuerschluesselname" text,
   "Stundenpreis" numeric,
   "UmsatzsteuerProzent" numeric,
-  "User_Id" uuid,
+  "user_id" uuid,
   "VariationDetails" text,
   "VaterArtikelNrText" text,
   "VaterProduktId" integer,
@@ -238,7 +238,54 @@ CREATE TABLE IF NOT EXISTS public."Produkte" (
   "ZeilentypEnum" integer,
   "ZeilentypString" text,
   "Zolltarifnummer" text,
-  "Zustand" text
+  "Zustand" text,
+  "created_at" timestamp,
+  "BeschreibungDE" text,
+  "BeschreibungEN" text,
+  "BeschreibungPL" text,
+  "Rabatt" smallint,
+  "BezeichnungDE" text,
+  "BezeichnungEN" text,
+  "BezeichnungPL" text,
+  "Format" text,
+  "Currency" text,
+  "StartPrice" numeric,
+  "BuyItNowPrice" numeric,
+  "ReservePrice" numeric,
+  "SoldQuantity" integer,
+  "Views" integer,
+  "Watchers" integer,
+  "Bids" integer,
+  "ShippingCosts" numeric,
+  "QuantityAvailable" integer,
+  "EinkaufspreisBrutto" numeric,
+  "Meldebestand" bigint,
+  "preis_mit_marge" numeric,
+  "Anzahl" bigint,
+  "StartDate" timestamp,
+  "EndDate" timestamp,
+  "AnmerkungWaren" text,
+  "ViewItemUrlNaturalSearch" text,
+  "ListingStartTime" timestamp,
+  "ProduktImages" jsonb,
+  "seotitleDE" text,
+  "seotitleEN" text,
+  "seotitlePL" text,
+  "seokeywordsDE" text,
+  "seokeywordsEN" text,
+  "seokeywordsPL" text,
+  "seodescriptionDE" text,
+  "seodescriptionEN" text,
+  "seodescriptionPL" text,
+  "seoFullBeschreibungDE" text,
+  "seoFullBeschreibungEN" text,
+  "seoFullBeschreibungPL" text,
+  "seourlDE" text,
+  "seourlEN" text,
+  "seourlPL" text,
+  "EbaySite" text,
+  "InterneBemerkung" text,
+  "isActive" boolean DEFAULT false
 );
 
 -- Dokument (Dokument.cs)
@@ -339,7 +386,7 @@ CREATE TABLE IF NOT EXISTS public."Dokumente" (
   "TageUeberfaellig" integer,
   "Titel" text,
   "TrackingNumber" text,
-  "UserId" uuid,
+  "User_Id" uuid,
   "Ust" numeric,
   "UstPercent" numeric,
   "VersandCarrierCode" text,
@@ -350,7 +397,8 @@ CREATE TABLE IF NOT EXISTS public."Dokumente" (
   "Zahlungsfrist" text,
   "Zahlungsmethode" text,
   "ZahlungszielInTagen" integer,
-  "StorniertAmUtc" timestamp
+  "StorniertAmUtc" timestamp,
+  "ZahlungStatus" text
 );
 
 -- ZahlungseingangModel (ZahlungseingangModel.cs)
@@ -361,7 +409,7 @@ CREATE TABLE IF NOT EXISTS public."eingangbuch_Zahlungseingaenge" (
   "dokument_id" integer,
   "eingangbuch_id" integer,
   "ErfasstVon" text,
-  "erstellt_am" timestamp,
+  "erstelltAm" timestamp,
   "external_reference_key" text,
   "FirmaBankverbindungId" integer,
   "firma_id" integer,
@@ -4958,29 +5006,6 @@ CREATE UNIQUE INDEX IF NOT EXISTS hr_pausen_offen ON public."HR_Pausen" ("firma_
 CREATE UNIQUE INDEX IF NOT EXISTS ux_lagerplatz_inventuren_aktiv ON public."lagerplatz_inventuren" ("firma_id", "lagerort_id") WHERE "status" NOT IN (2, 3);
 CREATE UNIQUE INDEX IF NOT EXISTS ux_inventur_kampagne_sitzungen_inventur ON public."inventur_kampagne_sitzungen" ("firma_id", "inventur_id");
 
--- Dokumente, Kunden, Produkte and eingangbuch_Zahlungseingaenge (above) with the column names of the first commit's SQL
--- and filters (Dokument, Kunde, Produkt, ZahlungseingangModel follow them); Produkte also with ProduktWebsite's Anzahl and
--- preis_mit_marge, which the web product methods read.
-DO $$
-BEGIN
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'Dokumente' AND column_name = 'UserId') THEN
-    ALTER TABLE public."Dokumente" RENAME COLUMN "UserId" TO "User_Id";
-  END IF;
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'Kunden' AND column_name = 'User_Id') THEN
-    ALTER TABLE public."Kunden" RENAME COLUMN "User_Id" TO "user_id";
-  END IF;
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'Produkte' AND column_name = 'User_Id') THEN
-    ALTER TABLE public."Produkte" RENAME COLUMN "User_Id" TO "user_id";
-  END IF;
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'Produkte' AND column_name = 'ArtikelTypString') THEN
-    ALTER TABLE public."Produkte" RENAME COLUMN "ArtikelTypString" TO "ArtikelTyp";
-  END IF;
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'eingangbuch_Zahlungseingaenge' AND column_name = 'erstellt_am') THEN
-    ALTER TABLE public."eingangbuch_Zahlungseingaenge" RENAME COLUMN "erstellt_am" TO "erstelltAm";
-  END IF;
-END $$;
-ALTER TABLE public."Dokumente" ADD COLUMN IF NOT EXISTS "ZahlungStatus" text;
-ALTER TABLE public."Produkte" ADD COLUMN IF NOT EXISTS "Anzahl" bigint, ADD COLUMN IF NOT EXISTS "preis_mit_marge" numeric;
 
 -- EinkaufBestellPosition computes OffeneMenge; the purchasing functions keep it stored as well.
 ALTER TABLE public."EinkaufBestellPositionen" ADD COLUMN IF NOT EXISTS "OffeneMenge" numeric;
@@ -6998,19 +7023,6 @@ ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "notiz"
 ALTER TABLE public."MV_ReparaturZeitEreignisse" ADD COLUMN IF NOT EXISTS "ausschuss_request_id" uuid;
 ALTER TABLE public."MV_ReparaturArbeitszeiten" ADD COLUMN IF NOT EXISTS "taetigkeit" text;
 ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" ADD COLUMN IF NOT EXISTS "stop_request_id" uuid;
--- The total quantity and the activity times are named as the first commit's SQL names them (Reparatur, TerminalTaetigkeitsZeit).
-DO $$
-BEGIN
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_Reparaturen' AND column_name = 'GesamtMenge') THEN
-    ALTER TABLE public."MV_Reparaturen" RENAME COLUMN "GesamtMenge" TO "gesamt_menge";
-  END IF;
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Start') THEN
-    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Start" TO "start_zeit";
-  END IF;
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'MV_TerminalTaetigkeitsZeiten' AND column_name = 'Ende') THEN
-    ALTER TABLE public."MV_TerminalTaetigkeitsZeiten" RENAME COLUMN "Ende" TO "ende_zeit";
-  END IF;
-END $$;
 CREATE OR REPLACE FUNCTION public.mv_zeitereignis(p_firma_id integer, p_reparatur_id integer, p_ereignis integer,
   p_mitarbeiter_id integer, p_mitarbeiter_name text, p_notiz text, p_request_id uuid DEFAULT NULL) RETURNS void LANGUAGE sql AS $$
   INSERT INTO public."MV_ReparaturZeitEreignisse" (firma_id, reparatur_id, ereignis, zeitpunkt, mitarbeiter_id, mitarbeiter_name,
@@ -7308,13 +7320,6 @@ BEGIN
    GROUP BY e."folder_path", e."folder_role";
 END $$;
 
--- Mailbox sync state (EmailSyncStateRepository; twin SqlEmailSyncStateRepository): the first commit's column last_uid.
-DO $$
-BEGIN
-  IF EXISTS (SELECT 1 FROM information_schema.columns WHERE table_schema = 'public' AND table_name = 'EmailSyncState' AND column_name = 'lastUid') THEN
-    ALTER TABLE public."EmailSyncState" RENAME COLUMN "lastUid" TO "last_uid";
-  END IF;
-END $$;
 
 -- Writes a folder's state against the revision last read (a missing row only with 0; otherwise 'Mailbox sync
 -- revision conflict') and returns the new revision. With a seen snapshot the read flags follow it (at most 1000) and

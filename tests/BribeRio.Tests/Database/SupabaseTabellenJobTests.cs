@@ -88,6 +88,13 @@ public class SupabaseTabellenJobTests
 
         await db.Produktlisten.LegeAnAsync(new ProduktlisteZeile { Id = Guid.NewGuid(), Name = "Neuheiten", EinstellungenJson = "{}" });
         Assert.Equal("Neuheiten", Assert.Single(await db.Produktlisten.LiesListenAsync()).Name);
+
+        // A category is taken away again (null); web products share the table Produkte under their own names.
+        var produkt = await db.Produkte.AddOrUpdateAsync(new Produkt { ArtikelNr = "A-1", Bezeichnung = "Schraube", KategorieId = 3 });
+        Assert.Equal(1, await db.Produkte.UpdateKategorieAsync([produkt.Id], null));
+        Assert.Null(Assert.Single(await db.Produkte.GetProdukteAsync()).KategorieId);
+        await db.Produkte.AddProduktWebAsync(new ProduktWebsite { firmaId = firma, ArtikelNr = "W-1", Bezeichnung = "Lampe", kategorieId = 3, seotitleDE = "Lampe" });
+        Assert.Equal("Lampe", (await db.Produkte.GetProdukteWebPageAsync(1, 10)).Items.Single(p => p.ArtikelNr == "W-1").seotitleDE);
     }
 
     [Fact]
