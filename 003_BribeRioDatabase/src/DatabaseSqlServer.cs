@@ -32,7 +32,7 @@ namespace BribeRio.Database
         private Firma? _firmenModel;
         private BenutzerFirma? _currentBenutzerFirma;
 
-        public const int AppSchemaVersion = 3;
+        public const int AppSchemaVersion = 4;
 
         public SqlShopBestandAbgleichRepository ShopBestandAbgleich { get; private set; }
 

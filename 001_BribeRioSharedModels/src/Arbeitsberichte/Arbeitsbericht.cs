@@ -6,6 +6,7 @@ using Supabase.Postgrest.Models;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Runtime.CompilerServices;
+using BribeRio.SharedModels.Attributes;
 
 namespace BribeRio.SharedModels.Arbeitsberichte;
 
@@ -103,5 +104,5 @@ public class Arbeitsbericht : BaseModel, INotifyPropertyChanged
     [Column("pdf_fehler")] public string PdfFehler { get => _pdfFehler; set => Set(ref _pdfFehler, value ?? "", nameof(PdfFehler)); }
     [Column("pdf_erstellt_am_utc")] public DateTime? PdfErstelltAmUtc { get => _pdfErstelltAmUtc; set => Set(ref _pdfErstelltAmUtc, value, nameof(PdfErstelltAmUtc)); }
 
-    [Column("row_version")] public long RowVersion { get => _rowVersion; set => Set(ref _rowVersion, value, nameof(RowVersion)); }
+    [Column("row_version"), SkipSqlSchemaMigration] public long RowVersion { get => _rowVersion; set => Set(ref _rowVersion, value, nameof(RowVersion)); }
 }

@@ -3,6 +3,7 @@ using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using Newtonsoft.Json;
 using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Attributes;
 
 namespace BribeRio.SharedModels.Reklamationen
 {
@@ -147,6 +148,7 @@ namespace BribeRio.SharedModels.Reklamationen
         /// Version counter of the row, kept as read.
         /// </summary>
         [Column("row_version")]
+        [SkipSqlSchemaMigration]
         public long RowVersion { get; set; }
 
         // === Komfort-Indikatoren, nie gespeichert ===

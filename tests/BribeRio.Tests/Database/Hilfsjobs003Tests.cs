@@ -178,6 +178,7 @@ public class Hilfsjobs003Tests
         Assert.Contains(BribeRio.Database.Services.EmailOrdnerIndexWartung.Migration326, namen);
         Assert.Contains(BribeRio.Database.Services.EmailOrdnerIndexWartung.Migration335, namen);
         Assert.Contains("005_VersandModule.sql", namen);
+        Assert.Contains("TabellenOhneModell.sql", namen);
         foreach (var nr in new[] { "247_", "270_", "275_", "276_", "315_", "316_", "319_", "367_" })
             Assert.Single(namen, n => n.StartsWith(nr));
     }
