@@ -5533,7 +5533,6 @@ DECLARE
   v_antwort jsonb;
   v_delta integer;
   v_typ integer;
-  v_ort integer;
   v_vorher integer;
   v_nachher integer;
   r record;
@@ -5545,17 +5544,17 @@ BEGIN
     RAISE EXCEPTION 'Ungültige Lagerbuchung.' USING ERRCODE = '22023';
   END IF;
   IF v_modus = 'ein' THEN
-    v_typ := 0; v_delta := v_menge; v_ort := v_nach;
+    v_typ := 0; v_delta := v_menge;
     r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
   ELSIF v_modus = 'aus' THEN
-    v_typ := 1; v_delta := -v_menge; v_ort := v_von;
+    v_typ := 1; v_delta := -v_menge;
     r := public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
   ELSIF v_modus = 'um' THEN
-    v_typ := 2; v_delta := v_menge; v_ort := v_nach;
+    v_typ := 2; v_delta := v_menge;
     PERFORM public.lager_bestand_aendern(v_firma, v_produkt, v_von, -v_menge);
     r := public.lager_bestand_aendern(v_firma, v_produkt, v_nach, v_menge);
   ELSE
-    v_typ := 4; v_ort := v_nach;
+    v_typ := 4;
     SELECT coalesce(b."bestand_menge", 0) INTO v_vorher FROM public."lagerbestaende" b
      WHERE b."firma_id" = v_firma AND b."produkt_id" = v_produkt AND b."lagerort_id" = v_nach
      ORDER BY b."id" LIMIT 1 FOR UPDATE;
@@ -6120,7 +6119,7 @@ BEGIN
   RETURN true;
 END $$;
 
--- Bild und Vorschau je Regalfoto (nur regalfoto_speichern und lager_foto_bild lesen und schreiben sie).
+-- Bild und Vorschau je Regalfoto (nur regalfoto_speichern, regalfoto_loeschen und lager_foto_bild lesen und schreiben sie).
 CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
   "lager_foto_id" integer PRIMARY KEY,
   "firma_id" integer,
