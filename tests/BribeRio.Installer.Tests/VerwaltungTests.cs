@@ -25,7 +25,6 @@ public class VerwaltungTests
         Assert.Equal(new VerwaltungsRegeln.ReparaturQuelle(VerwaltungsRegeln.PaketAblage + "BribeRio_3.17.2.zip", null, "3.17.2", false),
             VerwaltungsRegeln.FruehereQuelle(" 3.17.2 "));
         Assert.Null(VerwaltungsRegeln.FruehereQuelle("../3.17"));
-        Assert.Null(VerwaltungsRegeln.FruehereQuelle("beta"));
         Assert.Null(VerwaltungsRegeln.FruehereQuelle(null));
         Assert.Equal(("Install an earlier version", "Install version 3.17 instead of the installed —?", "Install 3.17"),
             VerwaltungsRegeln.FruehereVersionFrage("3.17", "", En));

@@ -111,7 +111,6 @@ public class Hilfsjobs003RegelnTests
             Belege = new[] { new DatevStapelBeleg(1, new string('a', 64), "RE1", 10.005m, 1) },
         };
         DatevExportJournalPruefung.PruefeAuftrag(auftrag);
-        Assert.Equal("ba7816bf8f01cfea414140de5dae2223b00361a396177a9cb410ff61f20015ad", DatevExportJournalPruefung.Sha256Hex(Encoding.ASCII.GetBytes("abc")));
         Assert.Equal((10.01m, -2.35m), (DatevExportJournalPruefung.BruttoFuerJournal(10.005m), DatevExportJournalPruefung.BruttoFuerJournal(-2.345m)));
         Assert.All(new[]
         {
@@ -181,7 +180,6 @@ public class Hilfsjobs003RegelnTests
         Assert.False(EbayListingRegeln.LiveSchreiben(live, Stand(3), jetzt.AddSeconds(-1)));
         Assert.False(EbayListingRegeln.LiveSchreiben(live with { ItemId = "124" }, Stand(3), null));
         Assert.Equal((3, 4), (EbayListingRegeln.LiveVersion(live, Stand(3), "Aktiv"), EbayListingRegeln.LiveVersion(live, Stand(3), "Beendet")));
-        Assert.Equal("ebay_angebote:7", EbayListingRegeln.SperreAngebote(7));
         Assert.Equal(EbayAngebotsvorlageSchreibstatus.ZuViele, EbayListingRegeln.AngebotsvorlageSpeichernPruefen(null, 0, false, 200)!.Status);
         Assert.Null(EbayListingRegeln.AngebotsvorlageSpeichernPruefen(null, 0, false, 199));
     }

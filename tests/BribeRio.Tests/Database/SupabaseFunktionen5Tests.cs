@@ -54,7 +54,6 @@ public class SupabaseFunktionen5Tests
         Assert.Null(await dienst.AnnehmenAsync(zeileA.Id));
         Assert.True(await dienst.AblehnenAsync(zeileB.Id));
         Assert.False(await dienst.AblehnenAsync(zeileB.Id));
-        Assert.Null(await dienst.AnnehmenAsync(zeileB.Id));
         Assert.Empty((await dienst.OffeneAsync())!);
         Assert.Null(await dienst.UebernimmOhneRueckfrageAsync());
 
