@@ -1,0 +1,202 @@
+-- Gespeicherte Prozeduren des Eingangs (SqlEingangRepository; Zwilling: die eingang_*-Funktionen in
+-- supabase/schema.sql). Jede Schreibprozedur erhaelt Firma, Request-ID, Payload-Hash und Operationstyp:
+-- dieselbe Request-ID mit demselben Hash liefert das Zielobjekt des ersten Laufs, ein anderer Hash wird
+-- abgewiesen. Eine veraltete Row-Version und eine nicht freigegebene oder nicht werkstattbereite Position
+-- melden Nummern, die SqlEingangRepository.IstConcurrencyFehler fuehrt (51337, 51340, 51343-51346); die
+-- uebrigen Regelverstoesse melden 51350-51360 und erreichen den Aufrufer als SqlException.
+-- Ausgefuehrte Operationen (Schluessel: Firma und Request-ID)
+IF OBJECT_ID(N'dbo.eingang_operationen', N'U') IS NULL
+    CREATE TABLE dbo.[eingang_operationen] (
+        [id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY,
+        [firma_id] INT NOT NULL,
+        [request_id] UNIQUEIDENTIFIER NOT NULL,
+        [operation_typ] INT NOT NULL,
+        [ziel_objekt_typ] INT NOT NULL,
+        [ziel_objekt_id] INT NOT NULL,
+        [payload_hash] NVARCHAR(MAX) NOT NULL,
+        [erstellt_von_mitarbeiter_id] INT NULL,
+        [erstellt_am_utc] DATETIME2 NOT NULL DEFAULT SYSUTCDATETIME(),
+        CONSTRAINT [UQ_eingang_operationen_firma_request] UNIQUE ([firma_id], [request_id]));
+GO
+-- Zielobjekt einer bereits ausgefuehrten Request-ID, NULL fuer eine neue.
+CREATE OR ALTER PROCEDURE dbo.EingangWiederholung
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @ziel_objekt_id INT OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @hash NVARCHAR(MAX), @typ INT;
+    SET @ziel_objekt_id = NULL;
+    SELECT @ziel_objekt_id = ziel_objekt_id, @hash = payload_hash, @typ = operation_typ
+    FROM dbo.eingang_operationen WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma_id AND request_id = @request_id;
+    IF @ziel_objekt_id IS NOT NULL AND (@hash <> @payload_hash OR @typ <> @operation_typ)
+        THROW 51350, N'Die Request-ID wurde bereits mit anderen Eingangsdaten verwendet.', 1;
+END
+GO
+-- Vermerkt die ausgefuehrte Operation und schreibt ihre Historienzeile.
+CREATE OR ALTER PROCEDURE dbo.EingangVermerken
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @objekt_typ INT,
+    @objekt_id INT,
+    @ereignis INT,
+    @mitarbeiter_id INT,
+    @alter_wert NVARCHAR(MAX) = N'',
+    @neuer_wert NVARCHAR(MAX) = N'',
+    @notiz NVARCHAR(MAX) = N''
+AS
+BEGIN
+    SET NOCOUNT ON;
+    INSERT INTO dbo.eingang_operationen (firma_id, request_id, operation_typ, ziel_objekt_typ, ziel_objekt_id,
+        payload_hash, erstellt_von_mitarbeiter_id)
+    VALUES (@firma_id, @request_id, @operation_typ, @objekt_typ, @objekt_id, @payload_hash, @mitarbeiter_id);
+    DECLARE @operation_id INT = SCOPE_IDENTITY();
+    INSERT INTO dbo.eingang_historie (firma_id, objekt_typ, objekt_id, ereignis, alter_wert, neuer_wert, quelle, notiz,
+        eingang_operation_id, request_id, erstellt_von_mitarbeiter_id, erstellt_am_utc)
+    VALUES (@firma_id, @objekt_typ, @objekt_id, @ereignis, ISNULL(@alter_wert, N''), ISNULL(@neuer_wert, N''), N'',
+        ISNULL(@notiz, N''), @operation_id, @request_id, @mitarbeiter_id, SYSUTCDATETIME());
+END
+GO
+-- Der Eingangsvorgang, gegen die erwartete Row-Version geprueft; @status liefert seinen Status.
+CREATE OR ALTER PROCEDURE dbo.EingangVorgangPruefen
+    @firma_id INT,
+    @eingangsvorgang_id INT,
+    @erwartete_row_version BIGINT,
+    @status INT OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @row_version BIGINT, @meldung NVARCHAR(2048);
+    SELECT @row_version = row_version, @status = status
+    FROM dbo.eingangsvorgaenge WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma_id AND id = @eingangsvorgang_id;
+    IF @row_version IS NULL
+        THROW 51351, N'Der Eingangsvorgang wurde nicht gefunden.', 1;
+    IF @row_version <> @erwartete_row_version
+    BEGIN
+        SET @meldung = CONCAT(N'Row-Version des Eingangsvorgangs ', @eingangsvorgang_id, N' ist veraltet.');
+        THROW 51343, @meldung, 1;
+    END
+END
+GO
+-- Die Position, gesperrt solange ihr Eingang storniert ist, gegen die erwartete Row-Version geprueft.
+CREATE OR ALTER PROCEDURE dbo.EingangPositionPruefen
+    @firma_id INT,
+    @eingangsposition_id INT,
+    @erwartete_row_version BIGINT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @row_version BIGINT, @vorgang_id INT, @meldung NVARCHAR(2048);
+    SELECT @row_version = row_version, @vorgang_id = eingangsvorgang_id
+    FROM dbo.eingangspositionen WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma_id AND id = @eingangsposition_id;
+    IF @row_version IS NULL
+        THROW 51352, N'Die Eingangsposition wurde nicht gefunden.', 1;
+    IF EXISTS (SELECT 1 FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @vorgang_id AND status = 90)
+        THROW 51353, N'Der Eingangsvorgang ist storniert; seine Positionen sind gesperrt.', 1;
+    IF @row_version <> @erwartete_row_version
+    BEGIN
+        SET @meldung = CONCAT(N'Row-Version der Eingangsposition ', @eingangsposition_id, N' ist veraltet.');
+        THROW 51344, @meldung, 1;
+    END
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangServiceanfrageCreate
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @payload_json NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        INSERT INTO dbo.serviceanfragen (firma_id, kunde_id, ansprechpartner_id, maschine_id, reparatur_id,
+            quelle_dokument_id, quelle_dokument_position_id, betreff, beschreibung, naechster_schritt, status, prioritaet,
+            verantwortlicher_mitarbeiter_id, verantwortliche_abteilung_id, faellig_am_utc, fester_termin_am_utc, wartegrund,
+            wartegrund_code, wiedervorlage_am_utc, abschlussgrund, abschlussgrund_code, automatisches_schliessen_gesperrt,
+            erstellt_am_utc, geaendert_am_utc, row_version)
+        SELECT @firma_id, j.kunde_id, j.ansprechpartner_id, j.maschine_id, j.reparatur_id,
+            j.quelle_dokument_id, j.quelle_dokument_position_id, j.betreff, j.beschreibung, j.naechster_schritt, j.status,
+            j.prioritaet, j.verantwortlicher_mitarbeiter_id, j.verantwortliche_abteilung_id, j.faellig_am_utc,
+            j.fester_termin_am_utc, j.wartegrund, j.wartegrund_code, j.wiedervorlage_am_utc, j.abschlussgrund,
+            j.abschlussgrund_code, j.automatisches_schliessen_gesperrt, SYSUTCDATETIME(), SYSUTCDATETIME(), 1
+        FROM OPENJSON(@payload_json) WITH (
+            kunde_id INT, ansprechpartner_id INT, maschine_id INT, reparatur_id INT, quelle_dokument_id INT,
+            quelle_dokument_position_id NVARCHAR(MAX), betreff NVARCHAR(MAX), beschreibung NVARCHAR(MAX),
+            naechster_schritt NVARCHAR(MAX), status INT, prioritaet INT, verantwortlicher_mitarbeiter_id INT,
+            verantwortliche_abteilung_id INT, faellig_am_utc DATETIMEOFFSET, fester_termin_am_utc DATETIMEOFFSET,
+            wartegrund NVARCHAR(MAX), wartegrund_code INT, wiedervorlage_am_utc DATETIMEOFFSET,
+            abschlussgrund NVARCHAR(MAX), abschlussgrund_code INT, automatisches_schliessen_gesperrt BIT) j;
+        SET @id = SCOPE_IDENTITY();
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 0, @id, 0,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.serviceanfragen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangServiceanfrageUpdate
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @serviceanfrage_id INT,
+    @erwartete_row_version BIGINT,
+    @payload_json NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @meldung NVARCHAR(2048);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        UPDATE s SET kunde_id = j.kunde_id, ansprechpartner_id = j.ansprechpartner_id, maschine_id = j.maschine_id,
+            reparatur_id = j.reparatur_id, quelle_dokument_id = j.quelle_dokument_id,
+            quelle_dokument_position_id = j.quelle_dokument_position_id, betreff = j.betreff,
+            beschreibung = j.beschreibung, naechster_schritt = j.naechster_schritt, status = j.status,
+            prioritaet = j.prioritaet, verantwortlicher_mitarbeiter_id = j.verantwortlicher_mitarbeiter_id,
+            verantwortliche_abteilung_id = j.verantwortliche_abteilung_id, faellig_am_utc = j.faellig_am_utc,
+            fester_termin_am_utc = j.fester_termin_am_utc, wartegrund = j.wartegrund,
+            wartegrund_code = j.wartegrund_code, wiedervorlage_am_utc = j.wiedervorlage_am_utc,
+            abschlussgrund = j.abschlussgrund, abschlussgrund_code = j.abschlussgrund_code,
+            automatisches_schliessen_gesperrt = j.automatisches_schliessen_gesperrt,
+            row_version = s.row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        FROM dbo.serviceanfragen s
+        CROSS JOIN OPENJSON(@payload_json) WITH (
+            kunde_id INT, ansprechpartner_id INT, maschine_id INT, reparatur_id INT, quelle_dokument_id INT,
+            quelle_dokument_position_id NVARCHAR(MAX), betreff NVARCHAR(MAX), beschreibung NVARCHAR(MAX),
+            naechster_schritt NVARCHAR(MAX), status INT, prioritaet INT, verantwortlicher_mitarbeiter_id INT,
+            verantwortliche_abteilung_id INT, faellig_am_utc DATETIMEOFFSET, fester_termin_am_utc DATETIMEOFFSET,
+            wartegrund NVARCHAR(MAX), wartegrund_code INT, wiedervorlage_am_utc DATETIMEOFFSET,
+            abschlussgrund NVARCHAR(MAX), abschlussgrund_code INT, automatisches_schliessen_gesperrt BIT) j
+        WHERE s.firma_id = @firma_id AND s.id = @serviceanfrage_id AND s.row_version = @erwartete_row_version;
+        IF @@ROWCOUNT = 0
+        BEGIN
+            SET @meldung = CONCAT(N'Row-Version der Serviceanfrage ', @serviceanfrage_id, N' ist veraltet.');
+            THROW 51337, @meldung, 1;
+        END
+        SET @id = @serviceanfrage_id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 0, @id, 10,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.serviceanfragen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
