@@ -200,3 +200,267 @@ BEGIN
     SELECT * FROM dbo.serviceanfragen WHERE firma_id = @firma_id AND id = @id;
 END
 GO
+CREATE OR ALTER PROCEDURE dbo.EingangErwartungCreate
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @payload_json NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        INSERT INTO dbo.eingangserwartungen (firma_id, serviceanfrage_id, reparatur_id, kunde_id, produkt_id, maschine_id,
+            quelle_typ, quelle_dokument_id, quelle_dokument_position_id, rma_nummer, referenz_nummer, erwartete_bezeichnung,
+            einheit, erwartete_seriennummern, erwartetes_zubehoer, absender, versanddienstleister, sendungsnummer,
+            versandt_am_utc, voraussichtlicher_eingang_am_utc, gueltig_bis_am_utc, erwartete_packstuecke, erwartete_menge,
+            eingetroffene_menge, status, erstellt_am_utc, geaendert_am_utc, row_version)
+        SELECT @firma_id, j.serviceanfrage_id, j.reparatur_id, j.kunde_id, j.produkt_id, j.maschine_id,
+            j.quelle_typ, j.quelle_dokument_id, j.quelle_dokument_position_id, j.rma_nummer, j.referenz_nummer,
+            j.erwartete_bezeichnung, j.einheit, j.erwartete_seriennummern, j.erwartetes_zubehoer, j.absender,
+            j.versanddienstleister, j.sendungsnummer, j.versandt_am_utc, j.voraussichtlicher_eingang_am_utc,
+            j.gueltig_bis_am_utc, j.erwartete_packstuecke, j.erwartete_menge, j.eingetroffene_menge, j.status,
+            SYSUTCDATETIME(), SYSUTCDATETIME(), 1
+        FROM OPENJSON(@payload_json) WITH (
+            serviceanfrage_id INT, reparatur_id INT, kunde_id INT, produkt_id INT, maschine_id INT, quelle_typ INT,
+            quelle_dokument_id INT, quelle_dokument_position_id NVARCHAR(MAX), rma_nummer NVARCHAR(MAX),
+            referenz_nummer NVARCHAR(MAX), erwartete_bezeichnung NVARCHAR(MAX), einheit NVARCHAR(MAX),
+            erwartete_seriennummern NVARCHAR(MAX), erwartetes_zubehoer NVARCHAR(MAX), absender NVARCHAR(MAX),
+            versanddienstleister NVARCHAR(MAX), sendungsnummer NVARCHAR(MAX), versandt_am_utc DATETIMEOFFSET,
+            voraussichtlicher_eingang_am_utc DATETIMEOFFSET, gueltig_bis_am_utc DATETIMEOFFSET,
+            erwartete_packstuecke DECIMAL(18,2), erwartete_menge DECIMAL(18,2), eingetroffene_menge DECIMAL(18,2),
+            status INT) j;
+        SET @id = SCOPE_IDENTITY();
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 10, @id, 0,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangserwartungen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangErwartungUpdate
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangserwartung_id INT,
+    @erwartete_row_version BIGINT,
+    @payload_json NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @meldung NVARCHAR(2048);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        UPDATE e SET serviceanfrage_id = j.serviceanfrage_id, reparatur_id = j.reparatur_id, kunde_id = j.kunde_id,
+            produkt_id = j.produkt_id, maschine_id = j.maschine_id, quelle_typ = j.quelle_typ,
+            quelle_dokument_id = j.quelle_dokument_id, quelle_dokument_position_id = j.quelle_dokument_position_id,
+            rma_nummer = j.rma_nummer, referenz_nummer = j.referenz_nummer, erwartete_bezeichnung = j.erwartete_bezeichnung,
+            einheit = j.einheit, erwartete_seriennummern = j.erwartete_seriennummern,
+            erwartetes_zubehoer = j.erwartetes_zubehoer, absender = j.absender,
+            versanddienstleister = j.versanddienstleister, sendungsnummer = j.sendungsnummer,
+            versandt_am_utc = j.versandt_am_utc, voraussichtlicher_eingang_am_utc = j.voraussichtlicher_eingang_am_utc,
+            gueltig_bis_am_utc = j.gueltig_bis_am_utc, erwartete_packstuecke = j.erwartete_packstuecke,
+            erwartete_menge = j.erwartete_menge, status = j.status,
+            row_version = e.row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        FROM dbo.eingangserwartungen e
+        CROSS JOIN OPENJSON(@payload_json) WITH (
+            serviceanfrage_id INT, reparatur_id INT, kunde_id INT, produkt_id INT, maschine_id INT, quelle_typ INT,
+            quelle_dokument_id INT, quelle_dokument_position_id NVARCHAR(MAX), rma_nummer NVARCHAR(MAX),
+            referenz_nummer NVARCHAR(MAX), erwartete_bezeichnung NVARCHAR(MAX), einheit NVARCHAR(MAX),
+            erwartete_seriennummern NVARCHAR(MAX), erwartetes_zubehoer NVARCHAR(MAX), absender NVARCHAR(MAX),
+            versanddienstleister NVARCHAR(MAX), sendungsnummer NVARCHAR(MAX), versandt_am_utc DATETIMEOFFSET,
+            voraussichtlicher_eingang_am_utc DATETIMEOFFSET, gueltig_bis_am_utc DATETIMEOFFSET,
+            erwartete_packstuecke DECIMAL(18,2), erwartete_menge DECIMAL(18,2), status INT) j
+        WHERE e.firma_id = @firma_id AND e.id = @eingangserwartung_id AND e.row_version = @erwartete_row_version;
+        IF @@ROWCOUNT = 0
+        BEGIN
+            SET @meldung = CONCAT(N'Row-Version der Eingangserwartung ', @eingangserwartung_id, N' ist veraltet.');
+            THROW 51340, @meldung, 1;
+        END
+        SET @id = @eingangserwartung_id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 10, @id, 10,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangserwartungen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+-- Legt den Eingang und seine Positionen an; die Eingangsnummer ist seine Id. Eine Position einer Erwartung
+-- zaehlt ihre Menge zur eingetroffenen Menge der Erwartung (teilweise / vollstaendig eingetroffen).
+CREATE OR ALTER PROCEDURE dbo.EingangCreateIdempotent
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @payload_json NVARCHAR(MAX),
+    @positionen_json NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        INSERT INTO dbo.eingangsvorgaenge (firma_id, eingangs_nr, eingang_am_utc, angenommen_von_mitarbeiter_id, absender,
+            versanddienstleister, sendungsnummer, tatsaechliche_packstuecke, verpackungszustand, eingangsort,
+            aktueller_ablageort, status, kunde_id, ansprechpartner_id, notiz, mb_nummer, erstellt_am_utc,
+            geaendert_am_utc, row_version)
+        SELECT @firma_id, N'', j.eingang_am_utc, j.angenommen_von_mitarbeiter_id, j.absender, j.versanddienstleister,
+            j.sendungsnummer, j.tatsaechliche_packstuecke, j.verpackungszustand, j.eingangsort, j.aktueller_ablageort,
+            j.status, j.kunde_id, j.ansprechpartner_id, j.notiz, j.mb_nummer, SYSUTCDATETIME(), SYSUTCDATETIME(), 1
+        FROM OPENJSON(@payload_json) WITH (
+            eingang_am_utc DATETIMEOFFSET, angenommen_von_mitarbeiter_id INT, absender NVARCHAR(MAX),
+            versanddienstleister NVARCHAR(MAX), sendungsnummer NVARCHAR(MAX), tatsaechliche_packstuecke DECIMAL(18,2),
+            verpackungszustand NVARCHAR(MAX), eingangsort NVARCHAR(MAX), aktueller_ablageort NVARCHAR(MAX), status INT,
+            kunde_id INT, ansprechpartner_id INT, notiz NVARCHAR(MAX), mb_nummer NVARCHAR(MAX)) j;
+        SET @id = SCOPE_IDENTITY();
+        UPDATE dbo.eingangsvorgaenge SET eingangs_nr = CAST(@id AS NVARCHAR(20)) WHERE id = @id;
+        INSERT INTO dbo.eingangspositionen (firma_id, eingangsvorgang_id, eingangserwartung_id, positions_nr, reparatur_id,
+            quelle_dokument_id, quelle_dokument_position_id, retoure_id, produkt_id, bezeichnung, menge, einheit,
+            seriennummer, chargennummer, inventarnummer, eigentumsart, zustand, zubehoer, disposition, klaergrund, zielort,
+            zielabteilung_id, fehlerbeschreibung, notiz, gewuenschte_btalsalixung, gewuenschte_btalsalixung_text,
+            zustandsklasse, zustand_wie_erwartet, erstellt_am_utc, geaendert_am_utc, row_version)
+        SELECT @firma_id, @id, p.eingangserwartung_id, p.positions_nr, p.reparatur_id, p.quelle_dokument_id,
+            p.quelle_dokument_position_id, p.retoure_id, p.produkt_id, p.bezeichnung, p.menge, p.einheit, p.seriennummer,
+            p.chargennummer, p.inventarnummer, p.eigentumsart, p.zustand, p.zubehoer, p.disposition, p.klaergrund,
+            p.zielort, p.zielabteilung_id, p.fehlerbeschreibung, p.notiz, p.gewuenschte_btalsalixung,
+            p.gewuenschte_btalsalixung_text, p.zustandsklasse, p.zustand_wie_erwartet, SYSUTCDATETIME(),
+            SYSUTCDATETIME(), 1
+        FROM OPENJSON(ISNULL(@positionen_json, N'[]')) WITH (
+            eingangserwartung_id INT, positions_nr INT, reparatur_id INT, quelle_dokument_id INT,
+            quelle_dokument_position_id NVARCHAR(MAX), retoure_id INT, produkt_id INT, bezeichnung NVARCHAR(MAX),
+            menge DECIMAL(18,2), einheit NVARCHAR(MAX), seriennummer NVARCHAR(MAX), chargennummer NVARCHAR(MAX),
+            inventarnummer NVARCHAR(MAX), eigentumsart INT, zustand NVARCHAR(MAX), zubehoer NVARCHAR(MAX),
+            disposition INT, klaergrund INT, zielort NVARCHAR(MAX), zielabteilung_id INT,
+            fehlerbeschreibung NVARCHAR(MAX), notiz NVARCHAR(MAX), gewuenschte_btalsalixung INT,
+            gewuenschte_btalsalixung_text NVARCHAR(MAX), zustandsklasse INT, zustand_wie_erwartet BIT) p;
+        UPDATE e SET eingetroffene_menge = ISNULL(e.eingetroffene_menge, 0) + p.menge,
+            status = CASE WHEN ISNULL(e.eingetroffene_menge, 0) + p.menge >= e.erwartete_menge THEN 30 ELSE 20 END,
+            row_version = e.row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        FROM dbo.eingangserwartungen e
+        JOIN (SELECT eingangserwartung_id, SUM(menge) AS menge
+              FROM OPENJSON(ISNULL(@positionen_json, N'[]')) WITH (eingangserwartung_id INT, menge DECIMAL(18,2))
+              GROUP BY eingangserwartung_id) p ON p.eingangserwartung_id = e.id
+        WHERE e.firma_id = @firma_id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 20, @id, 30,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangUpdate
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsvorgang_id INT,
+    @erwartete_row_version BIGINT,
+    @payload_json NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @status INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangVorgangPruefen @firma_id, @eingangsvorgang_id, @erwartete_row_version, @status OUTPUT;
+        SET @id = @eingangsvorgang_id;
+        UPDATE v SET eingang_am_utc = j.eingang_am_utc, angenommen_von_mitarbeiter_id = j.angenommen_von_mitarbeiter_id,
+            absender = j.absender, versanddienstleister = j.versanddienstleister, sendungsnummer = j.sendungsnummer,
+            tatsaechliche_packstuecke = j.tatsaechliche_packstuecke, verpackungszustand = j.verpackungszustand,
+            eingangsort = j.eingangsort, aktueller_ablageort = j.aktueller_ablageort, status = j.status,
+            kunde_id = j.kunde_id, ansprechpartner_id = j.ansprechpartner_id, notiz = j.notiz, mb_nummer = j.mb_nummer,
+            row_version = v.row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        FROM dbo.eingangsvorgaenge v
+        CROSS JOIN OPENJSON(@payload_json) WITH (
+            eingang_am_utc DATETIMEOFFSET, angenommen_von_mitarbeiter_id INT, absender NVARCHAR(MAX),
+            versanddienstleister NVARCHAR(MAX), sendungsnummer NVARCHAR(MAX), tatsaechliche_packstuecke DECIMAL(18,2),
+            verpackungszustand NVARCHAR(MAX), eingangsort NVARCHAR(MAX), aktueller_ablageort NVARCHAR(MAX), status INT,
+            kunde_id INT, ansprechpartner_id INT, notiz NVARCHAR(MAX), mb_nummer NVARCHAR(MAX)) j
+        WHERE v.firma_id = @firma_id AND v.id = @id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 20, @id, 10,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+-- Speichert Kopf und Positionen in einem; jede Position wird gegen ihre eigene Row-Version geprueft.
+CREATE OR ALTER PROCEDURE dbo.EingangNachbtalsalixen
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsvorgang_id INT,
+    @erwartete_row_version BIGINT,
+    @payload_json NVARCHAR(MAX),
+    @positionen_json NVARCHAR(MAX),
+    @zeitpunkt_utc DATETIME2,
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @status INT, @geaendert INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        IF EXISTS (SELECT 1 FROM dbo.eingangsvorgaenge
+                   WHERE firma_id = @firma_id AND id = @eingangsvorgang_id AND status = 90)
+            THROW 51360, N'Stornierte Vorgaenge koennen nicht nachbtalsalixet werden.', 1;
+        EXEC dbo.EingangVorgangPruefen @firma_id, @eingangsvorgang_id, @erwartete_row_version, @status OUTPUT;
+        SET @id = @eingangsvorgang_id;
+        UPDATE v SET eingang_am_utc = j.eingang_am_utc, angenommen_von_mitarbeiter_id = j.angenommen_von_mitarbeiter_id,
+            absender = j.absender, versanddienstleister = j.versanddienstleister, sendungsnummer = j.sendungsnummer,
+            tatsaechliche_packstuecke = j.tatsaechliche_packstuecke, verpackungszustand = j.verpackungszustand,
+            eingangsort = j.eingangsort, aktueller_ablageort = j.aktueller_ablageort, notiz = j.notiz,
+            row_version = v.row_version + 1, geaendert_am_utc = @zeitpunkt_utc
+        FROM dbo.eingangsvorgaenge v
+        CROSS JOIN OPENJSON(@payload_json) WITH (
+            eingang_am_utc DATETIMEOFFSET, angenommen_von_mitarbeiter_id INT, absender NVARCHAR(MAX),
+            versanddienstleister NVARCHAR(MAX), sendungsnummer NVARCHAR(MAX), tatsaechliche_packstuecke DECIMAL(18,2),
+            verpackungszustand NVARCHAR(MAX), eingangsort NVARCHAR(MAX), aktueller_ablageort NVARCHAR(MAX),
+            notiz NVARCHAR(MAX)) j
+        WHERE v.firma_id = @firma_id AND v.id = @id;
+        UPDATE x SET bezeichnung = p.bezeichnung, menge = p.menge, einheit = p.einheit, seriennummer = p.seriennummer,
+            chargennummer = p.chargennummer, inventarnummer = p.inventarnummer, eigentumsart = p.eigentumsart,
+            zustandsklasse = p.zustandsklasse, zustand_wie_erwartet = p.zustand_wie_erwartet, zustand = p.zustand,
+            zubehoer = p.zubehoer, zielort = p.zielort, notiz = p.notiz,
+            row_version = x.row_version + 1, geaendert_am_utc = @zeitpunkt_utc
+        FROM dbo.eingangspositionen x
+        JOIN OPENJSON(ISNULL(@positionen_json, N'[]')) WITH (
+            eingangsposition_id INT, erwartete_row_version BIGINT, bezeichnung NVARCHAR(MAX), menge DECIMAL(18,2),
+            einheit NVARCHAR(MAX), seriennummer NVARCHAR(MAX), chargennummer NVARCHAR(MAX),
+            inventarnummer NVARCHAR(MAX), eigentumsart INT, zustandsklasse INT, zustand_wie_erwartet BIT,
+            zustand NVARCHAR(MAX), zubehoer NVARCHAR(MAX), zielort NVARCHAR(MAX), notiz NVARCHAR(MAX)) p
+          ON x.id = p.eingangsposition_id AND x.row_version = p.erwartete_row_version
+        WHERE x.firma_id = @firma_id AND x.eingangsvorgang_id = @id;
+        SET @geaendert = @@ROWCOUNT;
+        IF @geaendert <> (SELECT COUNT(*) FROM OPENJSON(ISNULL(@positionen_json, N'[]')))
+            THROW 51344, N'Row-Version einer Eingangsposition ist veraltet.', 1;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 20, @id, 110,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
+END
+GO
