@@ -464,3 +464,324 @@ BEGIN
     SELECT * FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
 END
 GO
+-- Storno wie EingangStornoPruefer: nicht zweimal und nicht nach einer Uebergabe an die Werkstatt. Der Status davor
+-- bleibt als alter Wert der Historienzeile stehen; die Reaktivierung stellt ihn wieder her.
+CREATE OR ALTER PROCEDURE dbo.EingangStornieren
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsvorgang_id INT,
+    @erwartete_row_version BIGINT,
+    @grund NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @status INT, @alter_wert NVARCHAR(20);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangVorgangPruefen @firma_id, @eingangsvorgang_id, @erwartete_row_version, @status OUTPUT;
+        IF @status = 90
+            THROW 51354, N'Der Eingangsvorgang ist bereits storniert.', 1;
+        IF EXISTS (SELECT 1 FROM dbo.eingangspositionen WHERE firma_id = @firma_id
+                   AND eingangsvorgang_id = @eingangsvorgang_id AND an_werkstatt_uebergeben_am_utc IS NOT NULL)
+            THROW 51355, N'Der Eingangsvorgang hat an die Werkstatt uebergebene Positionen und kann nicht storniert werden.', 1;
+        SET @id = @eingangsvorgang_id;
+        UPDATE dbo.eingangsvorgaenge SET status = 90, storno_grund = @grund, storniert_am_utc = SYSUTCDATETIME(),
+            row_version = row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        WHERE firma_id = @firma_id AND id = @id;
+        SET @alter_wert = CAST(@status AS NVARCHAR(20));
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 20, @id, 90,
+            @erstellt_von_mitarbeiter_id, @alter_wert, N'90', @grund;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangReaktivieren
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsvorgang_id INT,
+    @erwartete_row_version BIGINT,
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @status INT, @vorher INT, @neuer_wert NVARCHAR(20);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangVorgangPruefen @firma_id, @eingangsvorgang_id, @erwartete_row_version, @status OUTPUT;
+        IF @status <> 90
+            THROW 51356, N'Nur ein stornierter Eingangsvorgang kann reaktiviert werden.', 1;
+        SET @id = @eingangsvorgang_id;
+        SELECT TOP (1) @vorher = TRY_CAST(alter_wert AS INT)
+        FROM dbo.eingang_historie
+        WHERE firma_id = @firma_id AND objekt_typ = 20 AND objekt_id = @id AND ereignis = 90
+        ORDER BY id DESC;
+        SET @vorher = ISNULL(@vorher, 0);
+        UPDATE dbo.eingangsvorgaenge SET status = @vorher, storno_grund = NULL, storniert_am_utc = NULL,
+            row_version = row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        WHERE firma_id = @firma_id AND id = @id;
+        SET @neuer_wert = CAST(@vorher AS NVARCHAR(20));
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 20, @id, 95,
+            @erstellt_von_mitarbeiter_id, N'90', @neuer_wert;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+-- Loeschen wie EingangStornoPruefer.PruefeLoeschung; liefert die Id des geloeschten Eingangs.
+CREATE OR ALTER PROCEDURE dbo.EingangLoeschen
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsvorgang_id INT,
+    @erwartete_row_version BIGINT,
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @status INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangVorgangPruefen @firma_id, @eingangsvorgang_id, @erwartete_row_version, @status OUTPUT;
+        SET @id = @eingangsvorgang_id;
+        IF EXISTS (SELECT 1 FROM dbo.eingangsanhaenge a WHERE a.firma_id = @firma_id AND (a.eingangsvorgang_id = @id
+                   OR a.eingangsposition_id IN (SELECT p.id FROM dbo.eingangspositionen p
+                                                WHERE p.firma_id = @firma_id AND p.eingangsvorgang_id = @id)))
+            THROW 51357, N'Der Eingangsvorgang hat Anhaenge und kann nicht geloescht werden.', 1;
+        IF EXISTS (SELECT 1 FROM dbo.eingangspositionen p WHERE p.firma_id = @firma_id AND p.eingangsvorgang_id = @id
+                   AND (p.reparatur_id IS NOT NULL OR p.werkstatt_bereit_am_utc IS NOT NULL
+                        OR p.an_werkstatt_uebergeben_am_utc IS NOT NULL OR p.eingangserwartung_id IS NOT NULL
+                        OR p.retoure_id IS NOT NULL OR p.quelle_dokument_id IS NOT NULL
+                        OR ISNULL(LTRIM(RTRIM(p.quelle_dokument_position_id)), N'') <> N''))
+            THROW 51358, N'Der Eingangsvorgang ist mit Serviceauftrag, Erwartung, Retoure oder Beleg verknuepft und kann nicht geloescht werden.', 1;
+        DELETE FROM dbo.eingangspositionen WHERE firma_id = @firma_id AND eingangsvorgang_id = @id;
+        DELETE FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 20, @id, 100,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT @id AS id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangPositionServiceZuordnen
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsposition_id INT,
+    @erwartete_row_version BIGINT,
+    @reparatur_id INT,
+    @zielort NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @neuer_wert NVARCHAR(20);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangPositionPruefen @firma_id, @eingangsposition_id, @erwartete_row_version;
+        SET @id = @eingangsposition_id;
+        UPDATE dbo.eingangspositionen SET reparatur_id = @reparatur_id, zielort = @zielort, disposition = 20,
+            row_version = row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        WHERE firma_id = @firma_id AND id = @id;
+        SET @neuer_wert = CAST(@reparatur_id AS NVARCHAR(20));
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 30, @id, 40,
+            @erstellt_von_mitarbeiter_id, N'', @neuer_wert;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangspositionen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangPositionZustandSetzen
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsposition_id INT,
+    @erwartete_row_version BIGINT,
+    @zustandsklasse INT,
+    @wie_erwartet BIT,
+    @zustand NVARCHAR(MAX),
+    @zeitpunkt_utc DATETIME2,
+    @erstellt_von_mitarbeiter_id INT,
+    @klaergrund INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangPositionPruefen @firma_id, @eingangsposition_id, @erwartete_row_version;
+        SET @id = @eingangsposition_id;
+        UPDATE dbo.eingangspositionen SET zustandsklasse = @zustandsklasse, zustand_wie_erwartet = @wie_erwartet,
+            zustand = @zustand, klaergrund = @klaergrund, zustand_geprueft_am_utc = @zeitpunkt_utc,
+            zustand_geprueft_von_mitarbeiter_id = @erstellt_von_mitarbeiter_id,
+            row_version = row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
+        WHERE firma_id = @firma_id AND id = @id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 30, @id, 10,
+            @erstellt_von_mitarbeiter_id, N'', @zustand;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangspositionen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+-- Werkstattbereit nur mit Serviceauftrag (eigenem oder dem der Erwartung) und ohne blockierende Klaerung
+-- (Eingangsposition.HatBlockierendeKlaerung: ein Klaergrund, Disposition Ungeklaert oder Quarantaene).
+CREATE OR ALTER PROCEDURE dbo.EingangWerkstattBereitSetzen
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsposition_id INT,
+    @erwartete_row_version BIGINT,
+    @zeitpunkt_utc DATETIME2,
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @meldung NVARCHAR(2048);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangPositionPruefen @firma_id, @eingangsposition_id, @erwartete_row_version;
+        SET @id = @eingangsposition_id;
+        IF EXISTS (SELECT 1 FROM dbo.eingangspositionen p
+                   LEFT JOIN dbo.eingangserwartungen e ON e.firma_id = p.firma_id AND e.id = p.eingangserwartung_id
+                   WHERE p.firma_id = @firma_id AND p.id = @id
+                     AND (COALESCE(p.reparatur_id, e.reparatur_id) IS NULL OR p.klaergrund <> 0 OR p.disposition IN (0, 60)))
+        BEGIN
+            SET @meldung = CONCAT(N'Die Eingangsposition ', @id, N' ist nicht freigegeben.');
+            THROW 51345, @meldung, 1;
+        END
+        UPDATE dbo.eingangspositionen SET werkstatt_bereit_am_utc = @zeitpunkt_utc, row_version = row_version + 1,
+            geaendert_am_utc = SYSUTCDATETIME()
+        WHERE firma_id = @firma_id AND id = @id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 30, @id, 50,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangspositionen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangAnWerkstattUebergeben
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsposition_id INT,
+    @erwartete_row_version BIGINT,
+    @zeitpunkt_utc DATETIME2,
+    @zielort NVARCHAR(MAX),
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT, @meldung NVARCHAR(2048);
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        EXEC dbo.EingangPositionPruefen @firma_id, @eingangsposition_id, @erwartete_row_version;
+        SET @id = @eingangsposition_id;
+        IF EXISTS (SELECT 1 FROM dbo.eingangspositionen
+                   WHERE firma_id = @firma_id AND id = @id AND werkstatt_bereit_am_utc IS NULL)
+        BEGIN
+            SET @meldung = CONCAT(N'Die Eingangsposition ', @id, N' ist nicht werkstattbereit.');
+            THROW 51346, @meldung, 1;
+        END
+        UPDATE dbo.eingangspositionen SET an_werkstatt_uebergeben_am_utc = @zeitpunkt_utc,
+            zielort = COALESCE(NULLIF(@zielort, N''), zielort), row_version = row_version + 1,
+            geaendert_am_utc = SYSUTCDATETIME()
+        WHERE firma_id = @firma_id AND id = @id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 30, @id, 60,
+            @erstellt_von_mitarbeiter_id, N'', @zielort;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangspositionen WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangAnhangAdd
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsvorgang_id INT,
+    @eingangsposition_id INT,
+    @typ INT,
+    @original_dateiname NVARCHAR(MAX),
+    @speicher_name NVARCHAR(MAX),
+    @content_type NVARCHAR(MAX),
+    @dateigroesse_bytes BIGINT,
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        INSERT INTO dbo.eingangsanhaenge (firma_id, eingangsvorgang_id, eingangsposition_id, typ, original_dateiname,
+            speicher_name, content_type, dateigroesse_bytes, hinzugefuegt_von_mitarbeiter_id, hinzugefuegt_am_utc)
+        VALUES (@firma_id, @eingangsvorgang_id, @eingangsposition_id, @typ, @original_dateiname, @speicher_name,
+            @content_type, @dateigroesse_bytes, @erstellt_von_mitarbeiter_id, SYSUTCDATETIME());
+        SET @id = SCOPE_IDENTITY();
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 50, @id, 0,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT * FROM dbo.eingangsanhaenge WHERE firma_id = @firma_id AND id = @id;
+END
+GO
+CREATE OR ALTER PROCEDURE dbo.EingangAnhangDelete
+    @firma_id INT,
+    @request_id UNIQUEIDENTIFIER,
+    @payload_hash NVARCHAR(MAX),
+    @operation_typ INT,
+    @eingangsanhang_id INT,
+    @erstellt_von_mitarbeiter_id INT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @id INT;
+    BEGIN TRANSACTION;
+    EXEC dbo.EingangWiederholung @firma_id, @request_id, @payload_hash, @operation_typ, @id OUTPUT;
+    IF @id IS NULL
+    BEGIN
+        DELETE FROM dbo.eingangsanhaenge WHERE firma_id = @firma_id AND id = @eingangsanhang_id;
+        IF @@ROWCOUNT = 0
+            THROW 51359, N'Der Eingangsanhang wurde nicht gefunden.', 1;
+        SET @id = @eingangsanhang_id;
+        EXEC dbo.EingangVermerken @firma_id, @request_id, @payload_hash, @operation_typ, 50, @id, 100,
+            @erstellt_von_mitarbeiter_id;
+    END
+    COMMIT TRANSACTION;
+    SELECT @id AS id;
+END
+GO
