@@ -76,7 +76,7 @@ BEGIN
     SELECT @row_version = row_version, @status = status
     FROM dbo.eingangsvorgaenge WITH (UPDLOCK, HOLDLOCK)
     WHERE firma_id = @firma_id AND id = @eingangsvorgang_id;
-    IF @row_version IS NULL
+    IF @@ROWCOUNT = 0
         THROW 51351, N'Der Eingangsvorgang wurde nicht gefunden.', 1;
     IF @row_version <> @erwartete_row_version
     BEGIN
@@ -97,7 +97,7 @@ BEGIN
     SELECT @row_version = row_version, @vorgang_id = eingangsvorgang_id
     FROM dbo.eingangspositionen WITH (UPDLOCK, HOLDLOCK)
     WHERE firma_id = @firma_id AND id = @eingangsposition_id;
-    IF @row_version IS NULL
+    IF @@ROWCOUNT = 0
         THROW 51352, N'Die Eingangsposition wurde nicht gefunden.', 1;
     IF EXISTS (SELECT 1 FROM dbo.eingangsvorgaenge WHERE firma_id = @firma_id AND id = @vorgang_id AND status = 90)
         THROW 51353, N'Der Eingangsvorgang ist storniert; seine Positionen sind gesperrt.', 1;
