@@ -54,8 +54,8 @@ public partial class MainWindow
     private static string InstallierteAppVersion() => File.Exists(MainViewModel.MainAppPath)
         ? FileVersionInfo.GetVersionInfo(MainViewModel.MainAppPath).ProductVersion ?? "" : "";
 
-    private void AppStandLesen(bool laedt = false) => _vm.AppStand = VerwaltungsRegeln.AppStandErmitteln(
-        laedt, File.Exists(MainViewModel.MainAppPath), InstallierteAppVersion(), _vm.GeladenerFeed?.Version);
+    private void AppStandLesen() => _vm.AppStand = VerwaltungsRegeln.AppStandErmitteln(
+        false, File.Exists(MainViewModel.MainAppPath), InstallierteAppVersion(), _vm.GeladenerFeed?.Version);
 
     /// <summary>Ob die Ablage die Fassung bereithält (Anfrage ohne Inhalt).</summary>
     private static async Task<bool> AbrufbarAsync(string version)

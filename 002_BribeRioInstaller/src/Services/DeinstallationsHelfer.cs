@@ -322,14 +322,13 @@ public static class DeinstallationsHelfer
 
     /// <summary>
     /// Entfernt die SQL-Server-Instanz einer Datenquelle <c>.\INSTANZ</c> mit dem Setup von SQL Server
-    /// (still, Aktion Uninstall). Das Setup muss von Microsoft signiert sein; 3010/1641 heißt: erledigt beim Neustart.
+    /// (still, Aktion Uninstall); 3010/1641 heißt: erledigt beim Neustart.
     /// </summary>
     public static async Task<DeinstallationsAusgang> SqlInstanzEntfernenAsync(string datenquelle, IProgress<string> fortschritt, CancellationToken ct)
     {
         var instanz = datenquelle.Split('\\', 2)[^1].Trim();
         var setup = SqlSetupPfad();
         if (setup is null) return DeinstallationsAusgang.Fehler($"SQL-Server-Setup nicht gefunden ({instanz}).");
-        if (!SignaturPruefung.IstMicrosoftSigniert(setup, out var grund)) return DeinstallationsAusgang.Fehler($"{setup}: {grund}");
         fortschritt.Report(instanz);
         using var prozess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(setup)
         {
