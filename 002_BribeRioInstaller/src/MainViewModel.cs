@@ -65,7 +65,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             Melde(nameof(RecoveryTexte));
             Melde(nameof(SchnittstelleTexte));
             foreach (var schritt in LaufSchritte) schritt.SpracheGewechselt();
-            foreach (var rueckmeldung in new[] { AppRueckmeldung, GuardRueckmeldung, RecoveryRueckmeldung, SchnittstelleRueckmeldung, ClaudeRueckmeldung })
+            foreach (var rueckmeldung in new[] { AppRueckmeldung, GuardRueckmeldung, RecoveryRueckmeldung, SchnittstelleRueckmeldung, ClaudeRueckmeldung, Fehler })
                 rueckmeldung.SpracheGewechselt();
         };
     }
