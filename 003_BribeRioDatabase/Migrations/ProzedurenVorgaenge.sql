@@ -221,3 +221,144 @@ BEGIN
     SELECT * FROM dbo.[auftragsabschluesse] WHERE firma_id = @firma_id AND id = @id;
 END
 GO
+-- Antworten je Vorgang (vorgang_id) der Lagerprozeduren: eine Wiederholung bekommt die erste Antwort.
+IF OBJECT_ID(N'dbo.lager_vorgaenge', N'U') IS NULL
+    CREATE TABLE dbo.[lager_vorgaenge] (
+        [firma_id] INT NOT NULL,
+        [funktion] NVARCHAR(100) NOT NULL,
+        [vorgang_id] UNIQUEIDENTIFIER NOT NULL,
+        [antwort] NVARCHAR(MAX) NULL,
+        [erstellt_am] DATETIME2 NOT NULL DEFAULT SYSUTCDATETIME(),
+        PRIMARY KEY ([firma_id], [funktion], [vorgang_id]));
+GO
+-- Bestand eines Artikels an einem Lagerort um @delta aendern (Zeile mit 0 anlegen, wenn sie fehlt);
+-- liefert den Bestand vorher und nachher. Ein negativer Bestand wird abgewiesen (52551).
+CREATE OR ALTER PROCEDURE dbo.[LagerBestandAendern]
+    @firma_id INT, @produkt_id INT, @lagerort_id INT, @delta INT, @benutzer_id UNIQUEIDENTIFIER,
+    @bestand_vorher INT OUTPUT, @bestand_nachher INT OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @id INT;
+    SELECT TOP 1 @id = id, @bestand_vorher = ISNULL(bestand_menge, 0) FROM dbo.[lagerbestaende] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma_id AND produkt_id = @produkt_id AND lagerort_id = @lagerort_id ORDER BY id;
+    IF @id IS NULL
+    BEGIN
+        INSERT INTO dbo.[lagerbestaende] (firma_id, produkt_id, lagerort_id, bestand_menge, reserviert_menge, bestellt_menge,
+            mindestbestand, maximalbestand, meldebestand, letztes_update, auftrags_reserviert_menge, nachbestell_menge,
+            reserviert_gesamt_menge, verfuegbar, ist_kritisch, unter_mindestbestand, user_id)
+        VALUES (@firma_id, @produkt_id, @lagerort_id, 0, 0, 0, 0, 0, 0, SYSUTCDATETIME(), 0, 0, 0, 0, 0, 0,
+            ISNULL(@benutzer_id, '00000000-0000-0000-0000-000000000000'));
+        SET @id = SCOPE_IDENTITY();
+        SET @bestand_vorher = 0;
+    END
+    SET @bestand_nachher = @bestand_vorher + @delta;
+    IF @bestand_nachher < 0
+    BEGIN
+        DECLARE @meldung NVARCHAR(400) = N'Die Buchung von Produkt #' + CONVERT(NVARCHAR(20), @produkt_id)
+            + N' würde den Bestand negativ machen.';
+        THROW 52551, @meldung, 1;
+    END
+    UPDATE dbo.[lagerbestaende] SET bestand_menge = @bestand_nachher, letztes_update = SYSUTCDATETIME() WHERE id = @id;
+END
+GO
+-- SqlLagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit
+-- Lagerbewegung; liefert den Bestand danach (am Zielort, bei "aus" am Quellort). Eine Korrektur, deren
+-- erwarteter Bestand nicht mehr stimmt, wird abgewiesen. Fehler 52550 bis 52555 reicht der Aufrufer
+-- mit ihrer Meldung weiter.
+CREATE OR ALTER PROCEDURE dbo.[LagerBuchenAtomar]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT, @produkt INT, @modus NVARCHAR(10), @menge INT, @von INT, @nach INT, @vorgang UNIQUEIDENTIFIER,
+        @benutzer UNIQUEIDENTIFIER, @datum NVARCHAR(50), @referenz NVARCHAR(MAX), @notiz NVARCHAR(MAX), @charge NVARCHAR(MAX),
+        @seriennummer NVARCHAR(MAX), @mhd NVARCHAR(50), @soll_vorher INT, @soll_nachher INT,
+        @antwort NVARCHAR(MAX), @delta INT, @typ INT, @vorher INT, @nachher INT, @x INT;
+    SELECT @firma = firma_id, @produkt = produkt_id, @modus = modus, @menge = menge, @von = von, @nach = nach,
+        @vorgang = vorgang_id, @benutzer = benutzer_id, @datum = datum, @referenz = referenz, @notiz = notiz,
+        @charge = charge, @seriennummer = seriennummer, @mhd = mhd, @soll_vorher = bestand_vorher,
+        @soll_nachher = bestand_nachher
+    FROM OPENJSON(@auftrag) WITH (firma_id INT, produkt_id INT, modus NVARCHAR(10), menge INT, von INT, nach INT,
+        vorgang_id UNIQUEIDENTIFIER, benutzer_id UNIQUEIDENTIFIER, datum NVARCHAR(50), referenz NVARCHAR(MAX),
+        notiz NVARCHAR(MAX), charge NVARCHAR(MAX), seriennummer NVARCHAR(MAX), mhd NVARCHAR(50), bestand_vorher INT,
+        bestand_nachher INT);
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'LagerBuchenAtomar' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT > 0
+    BEGIN
+        COMMIT TRANSACTION;
+        SELECT CONVERT(INT, @antwort);
+        RETURN;
+    END
+    IF @menge IS NULL OR @menge < 0 OR ISNULL(@modus, N'') NOT IN (N'ein', N'aus', N'um', N'kor')
+        THROW 52550, N'Ungültige Lagerbuchung.', 1;
+    IF @modus = N'ein'
+    BEGIN
+        SELECT @typ = 0, @delta = @menge;
+        EXEC dbo.[LagerBestandAendern] @firma, @produkt, @nach, @menge, @benutzer, @vorher OUTPUT, @nachher OUTPUT;
+    END
+    ELSE IF @modus = N'aus'
+    BEGIN
+        SELECT @typ = 1, @delta = -@menge;
+        EXEC dbo.[LagerBestandAendern] @firma, @produkt, @von, @delta, @benutzer, @vorher OUTPUT, @nachher OUTPUT;
+    END
+    ELSE IF @modus = N'um'
+    BEGIN
+        SELECT @typ = 2, @delta = -@menge;
+        EXEC dbo.[LagerBestandAendern] @firma, @produkt, @von, @delta, @benutzer, @vorher OUTPUT, @x OUTPUT;
+        SET @delta = @menge;
+        EXEC dbo.[LagerBestandAendern] @firma, @produkt, @nach, @menge, @benutzer, @vorher OUTPUT, @nachher OUTPUT;
+    END
+    ELSE
+    BEGIN
+        SET @typ = 4;
+        SELECT TOP 1 @vorher = ISNULL(bestand_menge, 0) FROM dbo.[lagerbestaende] WITH (UPDLOCK, HOLDLOCK)
+        WHERE firma_id = @firma AND produkt_id = @produkt AND lagerort_id = @nach ORDER BY id;
+        IF ISNULL(@vorher, 0) <> @soll_vorher
+            THROW 52552, N'Der Bestand hat sich inzwischen geändert.', 1;
+        SET @delta = @soll_nachher - ISNULL(@vorher, 0);
+        EXEC dbo.[LagerBestandAendern] @firma, @produkt, @nach, @delta, @benutzer, @vorher OUTPUT, @nachher OUTPUT;
+    END
+    INSERT INTO dbo.[lagerbewegungen] (firma_id, produkt_id, lagerort_von_id, lagerort_nach_id, menge_delta, bewegung_typ,
+        datum, referenz, notiz, user_id, charge, seriennummer, mhd, bestand_vorher, bestand_nachher)
+    VALUES (@firma, @produkt, @von, @nach, @delta, @typ,
+        ISNULL(CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, @datum)), SYSUTCDATETIME()), ISNULL(@referenz, N''),
+        ISNULL(@notiz, N''), @benutzer, @charge, @seriennummer, CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, @mhd)),
+        @vorher, @nachher);
+    INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+    VALUES (@firma, N'LagerBuchenAtomar', @vorgang, CONVERT(NVARCHAR(20), @nachher));
+    COMMIT TRANSACTION;
+    SELECT @nachher;
+END
+GO
+-- SqlLagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): setzt nur die
+-- mitgesendeten Felder der Bestandszeile und liefert deren Bestand.
+CREATE OR ALTER PROCEDURE dbo.[LagerBestandsfelderPflegen]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @bestand TABLE (bestand INT);
+    UPDATE b SET
+        reserviert_menge = CASE WHEN EXISTS (SELECT 1 FROM OPENJSON(@auftrag) WHERE [key] = N'reserviert_menge')
+            THEN CONVERT(INT, JSON_VALUE(@auftrag, N'$.reserviert_menge')) ELSE b.reserviert_menge END,
+        bestellt_menge = CASE WHEN EXISTS (SELECT 1 FROM OPENJSON(@auftrag) WHERE [key] = N'bestellt_menge')
+            THEN CONVERT(INT, JSON_VALUE(@auftrag, N'$.bestellt_menge')) ELSE b.bestellt_menge END,
+        mindestbestand = CASE WHEN EXISTS (SELECT 1 FROM OPENJSON(@auftrag) WHERE [key] = N'mindestbestand')
+            THEN CONVERT(INT, JSON_VALUE(@auftrag, N'$.mindestbestand')) ELSE b.mindestbestand END,
+        maximalbestand = CASE WHEN EXISTS (SELECT 1 FROM OPENJSON(@auftrag) WHERE [key] = N'maximalbestand')
+            THEN CONVERT(INT, JSON_VALUE(@auftrag, N'$.maximalbestand')) ELSE b.maximalbestand END,
+        letztes_update = SYSUTCDATETIME()
+    OUTPUT ISNULL(inserted.bestand_menge, 0) INTO @bestand
+    FROM dbo.[lagerbestaende] b
+    WHERE b.id = CONVERT(INT, JSON_VALUE(@auftrag, N'$.id')) AND b.firma_id = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id'))
+      AND b.produkt_id = CONVERT(INT, JSON_VALUE(@auftrag, N'$.produkt_id'))
+      AND b.lagerort_id = CONVERT(INT, JSON_VALUE(@auftrag, N'$.lagerort_id'));
+    IF @@ROWCOUNT = 0
+        THROW 52553, N'Die Bestandszeile gibt es nicht mehr.', 1;
+    SELECT bestand FROM @bestand;
+END
+GO
