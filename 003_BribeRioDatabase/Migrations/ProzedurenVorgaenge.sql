@@ -362,3 +362,245 @@ BEGIN
     SELECT bestand FROM @bestand;
 END
 GO
+-- Eine Lagerbewegung mit Bestandsaenderung am Ort (Zugang nach, Abgang von); schreibt die Buchung in
+-- #buchungen des Aufrufers (menge = abgebaute Menge, Rueckgaben negativ).
+CREATE OR ALTER PROCEDURE dbo.[LagerBewegungBuchen]
+    @auftrag NVARCHAR(MAX), @produkt_id INT, @lagerort_id INT, @delta INT, @typ INT, @referenz NVARCHAR(MAX),
+    @notiz NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @benutzer UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.benutzer_id')),
+        @vorher INT, @nachher INT;
+    EXEC dbo.[LagerBestandAendern] @firma, @produkt_id, @lagerort_id, @delta, @benutzer, @vorher OUTPUT, @nachher OUTPUT;
+    INSERT INTO dbo.[lagerbewegungen] (firma_id, produkt_id, lagerort_von_id, lagerort_nach_id, menge_delta, bewegung_typ,
+        datum, referenz, notiz, user_id, bestand_vorher, bestand_nachher)
+    VALUES (@firma, @produkt_id, CASE WHEN @delta < 0 THEN @lagerort_id END, CASE WHEN @delta > 0 THEN @lagerort_id END,
+        @delta, @typ, ISNULL(CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, JSON_VALUE(@auftrag, N'$.datum'))), SYSUTCDATETIME()),
+        @referenz, @notiz, @benutzer, @vorher, @nachher);
+    INSERT INTO #buchungen (produkt_id, lagerort_id, menge, bestand_vorher, bestand_nachher)
+    VALUES (@produkt_id, @lagerort_id, -@delta, @vorher, @nachher);
+END
+GO
+-- Der Warenausgang einer Belegkette (StornoLagerRueckbuchung.PlaneKette): je Artikel wird der netto
+-- gebuchte Abgang der Kettenreferenzen (Typ 5/7, referenzen_bisher) auf #soll des Aufrufers (Artikel,
+-- Abgang) gebracht. Mehr Abgang geht mit "referenz" (Typ 5) von den Orten mit Bestand ab; reicht der
+-- Bestand nicht, wird nichts gebucht ("fehlbestand"). Weniger Abgang kommt mit "rueckgabe_referenz"
+-- (Typ 7) an die Orte des Abgangs zurueck, die hoechste Orts-Id zuerst. Artikel ohne jede
+-- Bestandszeile bleiben ungebucht (ohne_bestand). Liefert die Antwort, wie LiesVerkauf sie liest.
+CREATE OR ALTER PROCEDURE dbo.[LagerVerkaufAusfuehren]
+    @auftrag NVARCHAR(MAX), @antwort NVARCHAR(MAX) OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @referenz NVARCHAR(MAX) = JSON_VALUE(@auftrag, N'$.referenz'),
+        @rueckgabe_referenz NVARCHAR(MAX) = JSON_VALUE(@auftrag, N'$.rueckgabe_referenz'),
+        @notiz NVARCHAR(MAX) = LTRIM(RTRIM(ISNULL(JSON_VALUE(@auftrag, N'$.beleg_typ'), N'') + N' '
+            + ISNULL(JSON_VALUE(@auftrag, N'$.beleg_nummer'), N''))),
+        @produkt INT = 0, @diff INT, @ort INT, @menge INT, @delta INT, @lieferungen NVARCHAR(MAX) = N'[]';
+    CREATE TABLE #kette (produkt_id INT, ort INT, abgang INT);
+    INSERT INTO #kette (produkt_id, ort, abgang)
+    SELECT b.produkt_id, COALESCE(b.lagerort_von_id, b.lagerort_nach_id, 0), -SUM(b.menge_delta)
+    FROM dbo.[lagerbewegungen] b
+    WHERE b.firma_id = @firma AND b.bewegung_typ IN (5, 7)
+      AND LOWER(LTRIM(RTRIM(b.referenz))) IN (SELECT LOWER(LTRIM(RTRIM(r.value))) FROM OPENJSON(@auftrag, N'$.referenzen_bisher') r)
+    GROUP BY b.produkt_id, COALESCE(b.lagerort_von_id, b.lagerort_nach_id, 0);
+    DECLARE @diffs TABLE (produkt_id INT PRIMARY KEY, diff INT);
+    INSERT INTO @diffs (produkt_id, diff)
+    SELECT s.produkt_id, s.menge - ISNULL((SELECT SUM(k.abgang) FROM #kette k WHERE k.produkt_id = s.produkt_id), 0) FROM #soll s;
+    DECLARE @ohne TABLE (produkt_id INT);
+    INSERT INTO @ohne (produkt_id)
+    SELECT d.produkt_id FROM @diffs d
+    WHERE d.diff > 0 AND NOT EXISTS (SELECT 1 FROM dbo.[lagerbestaende] b WHERE b.firma_id = @firma AND b.produkt_id = d.produkt_id);
+    -- Erst pruefen, dann buchen: ein Fehlbestand laesst alles ungebucht.
+    DECLARE @fehl TABLE (produkt_id INT, benoetigt INT, verfuegbar INT);
+    INSERT INTO @fehl (produkt_id, benoetigt, verfuegbar)
+    SELECT d.produkt_id, d.diff, v.verfuegbar FROM @diffs d
+    CROSS APPLY (SELECT ISNULL(SUM(b.bestand_menge), 0) AS verfuegbar FROM dbo.[lagerbestaende] b
+                 WHERE b.firma_id = @firma AND b.produkt_id = d.produkt_id AND b.bestand_menge > 0) v
+    WHERE d.diff > 0 AND d.produkt_id NOT IN (SELECT produkt_id FROM @ohne) AND v.verfuegbar < d.diff;
+    IF NOT EXISTS (SELECT 1 FROM @fehl)
+    BEGIN
+        WHILE 1 = 1
+        BEGIN
+            SELECT TOP 1 @produkt = d.produkt_id, @diff = d.diff FROM @diffs d
+            WHERE d.produkt_id > @produkt AND d.diff <> 0 AND d.produkt_id NOT IN (SELECT produkt_id FROM @ohne)
+            ORDER BY d.produkt_id;
+            IF @@ROWCOUNT = 0 BREAK;
+            SET @ort = NULL;
+            WHILE @diff > 0
+            BEGIN
+                SELECT TOP 1 @ort = b.lagerort_id, @menge = b.bestand_menge FROM dbo.[lagerbestaende] b
+                WHERE b.firma_id = @firma AND b.produkt_id = @produkt AND b.bestand_menge > 0
+                  AND (@ort IS NULL OR b.lagerort_id > @ort)
+                ORDER BY b.lagerort_id;
+                IF @@ROWCOUNT = 0 BREAK;
+                SET @delta = -CASE WHEN @menge < @diff THEN @menge ELSE @diff END;
+                EXEC dbo.[LagerBewegungBuchen] @auftrag, @produkt, @ort, @delta, 5, @referenz, @notiz;
+                SET @diff = @diff + @delta;
+            END
+            WHILE @diff < 0
+            BEGIN
+                SELECT TOP 1 @ort = k.ort, @menge = k.abgang FROM #kette k
+                WHERE k.produkt_id = @produkt AND k.abgang > 0 AND (@ort IS NULL OR k.ort < @ort)
+                ORDER BY k.ort DESC;
+                IF @@ROWCOUNT = 0 BREAK;
+                SET @delta = CASE WHEN @menge < -@diff THEN @menge ELSE -@diff END;
+                EXEC dbo.[LagerBewegungBuchen] @auftrag, @produkt, @ort, @delta, 7, @rueckgabe_referenz, @notiz;
+                SET @diff = @diff + @delta;
+            END
+        END
+        IF JSON_VALUE(@auftrag, N'$.modus') = N'buchen'
+            SET @lieferungen = ISNULL((SELECT z.quell_schluessel AS schluessel, z.lager_menge AS menge
+                FROM OPENJSON(@auftrag, N'$.zeilen') WITH (quell_schluessel NVARCHAR(MAX), lager_menge INT) z
+                WHERE z.quell_schluessel IS NOT NULL FOR JSON PATH), N'[]');
+    END
+    SET @antwort = (SELECT
+        CASE WHEN EXISTS (SELECT 1 FROM @fehl) THEN N'fehlbestand'
+             WHEN EXISTS (SELECT 1 FROM #buchungen) THEN N'ok' ELSE N'unveraendert' END AS status,
+        JSON_QUERY(ISNULL((SELECT produkt_id, lagerort_id, menge, bestand_vorher, bestand_nachher FROM #buchungen
+            ORDER BY nr FOR JSON PATH), N'[]')) AS buchungen,
+        JSON_QUERY(ISNULL((SELECT produkt_id, benoetigt, verfuegbar FROM @fehl ORDER BY produkt_id FOR JSON PATH), N'[]')) AS fehlmengen,
+        JSON_QUERY(ISNULL((SELECT produkt_id FROM @ohne ORDER BY produkt_id FOR JSON PATH), N'[]')) AS ohne_bestand,
+        JSON_QUERY(@lieferungen) AS lieferungen
+        FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
+END
+GO
+-- SqlLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen"
+-- bringt den Abgang der Kette auf die Zeilenmengen, "storno" und "loeschen" auf 0. Wiederholung:
+-- erste Antwort.
+CREATE OR ALTER PROCEDURE dbo.[LagerVerkaufBuchen]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @vorgang UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.vorgang_id')), @antwort NVARCHAR(MAX);
+    CREATE TABLE #soll (produkt_id INT, menge INT);
+    CREATE TABLE #buchungen (nr INT IDENTITY(1,1), produkt_id INT, lagerort_id INT, menge INT, bestand_vorher INT, bestand_nachher INT);
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'LagerVerkaufBuchen' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT = 0
+    BEGIN
+        INSERT INTO #soll (produkt_id, menge)
+        SELECT p.produkt_id, CASE WHEN JSON_VALUE(@auftrag, N'$.modus') = N'buchen' THEN ISNULL(z.menge, 0) ELSE 0 END
+        FROM (SELECT x.produkt_id FROM OPENJSON(@auftrag, N'$.zeilen') WITH (produkt_id INT) x
+              UNION
+              SELECT b.produkt_id FROM dbo.[lagerbewegungen] b
+              WHERE b.firma_id = @firma AND b.bewegung_typ IN (5, 7)
+                AND LOWER(LTRIM(RTRIM(b.referenz))) IN (SELECT LOWER(LTRIM(RTRIM(r.value))) FROM OPENJSON(@auftrag, N'$.referenzen_bisher') r)) p
+        LEFT JOIN (SELECT x.produkt_id, SUM(x.lager_menge) AS menge
+                   FROM OPENJSON(@auftrag, N'$.zeilen') WITH (produkt_id INT, lager_menge INT) x GROUP BY x.produkt_id) z
+          ON z.produkt_id = p.produkt_id;
+        EXEC dbo.[LagerVerkaufAusfuehren] @auftrag, @antwort OUTPUT;
+        INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+        VALUES (@firma, N'LagerVerkaufBuchen', @vorgang, @antwort);
+    END
+    COMMIT TRANSACTION;
+    SELECT @antwort;
+END
+GO
+-- SqlLagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): nimmt die Zeilenmengen aus dem
+-- Abgang der Kette wieder ans Lager zurueck (ohne Zeilen den ganzen Abgang). Wiederholung: erste Antwort.
+CREATE OR ALTER PROCEDURE dbo.[LagerBelegRuecknahme]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @vorgang UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.vorgang_id')), @antwort NVARCHAR(MAX),
+        @ohne_zeilen BIT = CASE WHEN EXISTS (SELECT 1 FROM OPENJSON(@auftrag, N'$.zeilen')) THEN 0 ELSE 1 END;
+    CREATE TABLE #soll (produkt_id INT, menge INT);
+    CREATE TABLE #buchungen (nr INT IDENTITY(1,1), produkt_id INT, lagerort_id INT, menge INT, bestand_vorher INT, bestand_nachher INT);
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'LagerBelegRuecknahme' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT = 0
+    BEGIN
+        INSERT INTO #soll (produkt_id, menge)
+        SELECT k.produkt_id, CASE WHEN @ohne_zeilen = 1 OR k.abgang - ISNULL(z.menge, 0) < 0 THEN 0
+                                  ELSE k.abgang - ISNULL(z.menge, 0) END
+        FROM (SELECT b.produkt_id, -SUM(b.menge_delta) AS abgang FROM dbo.[lagerbewegungen] b
+              WHERE b.firma_id = @firma AND b.bewegung_typ IN (5, 7)
+                AND LOWER(LTRIM(RTRIM(b.referenz))) IN (SELECT LOWER(LTRIM(RTRIM(r.value))) FROM OPENJSON(@auftrag, N'$.referenzen_bisher') r)
+              GROUP BY b.produkt_id) k
+        LEFT JOIN (SELECT x.produkt_id, SUM(x.lager_menge) AS menge
+                   FROM OPENJSON(@auftrag, N'$.zeilen') WITH (produkt_id INT, lager_menge INT) x GROUP BY x.produkt_id) z
+          ON z.produkt_id = k.produkt_id
+        WHERE @ohne_zeilen = 1 OR z.produkt_id IS NOT NULL;
+        EXEC dbo.[LagerVerkaufAusfuehren] @auftrag, @antwort OUTPUT;
+        INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+        VALUES (@firma, N'LagerBelegRuecknahme', @vorgang, @antwort);
+    END
+    COMMIT TRANSACTION;
+    SELECT @antwort;
+END
+GO
+-- SqlLagerReservierungRepository.KorrekturRueckgabeBuchenAsync (BaueKorrekturRueckgabe): die
+-- Rueckgabemengen der Korrektur kommen mit "referenz" und der Notiz "<beleg_typ> <beleg_nummer>" (Typ 7)
+-- an den Ort des Abgangs zurueck; schon Gebuchtes derselben Korrektur wird nur ergaenzt. Ist die
+-- Rechnung aufgehoben (aufhebungs_referenzen gebucht), wird nichts gebucht. Wiederholung: erste Antwort.
+CREATE OR ALTER PROCEDURE dbo.[LagerKorrekturRueckgabeBuchen]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @vorgang UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.vorgang_id')), @antwort NVARCHAR(MAX),
+        @referenz NVARCHAR(MAX) = JSON_VALUE(@auftrag, N'$.referenz'),
+        @notiz NVARCHAR(MAX) = LTRIM(RTRIM(ISNULL(JSON_VALUE(@auftrag, N'$.beleg_typ'), N'') + N' '
+            + ISNULL(JSON_VALUE(@auftrag, N'$.beleg_nummer'), N''))),
+        @produkt INT = 0, @menge INT, @ort INT;
+    CREATE TABLE #buchungen (nr INT IDENTITY(1,1), produkt_id INT, lagerort_id INT, menge INT, bestand_vorher INT, bestand_nachher INT);
+    DECLARE @ohne TABLE (produkt_id INT);
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'LagerKorrekturRueckgabeBuchen' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT = 0
+    BEGIN
+        IF NOT EXISTS (SELECT 1 FROM dbo.[lagerbewegungen] b
+                       WHERE b.firma_id = @firma AND b.bewegung_typ IN (5, 7)
+                         AND LTRIM(RTRIM(b.referenz)) IN (SELECT LTRIM(RTRIM(r.value))
+                             FROM OPENJSON(@auftrag, N'$.rueckgabe.aufhebungs_referenzen') r))
+        BEGIN
+            WHILE 1 = 1
+            BEGIN
+                SELECT TOP 1 @produkt = x.produkt_id, @menge = x.menge - ISNULL((SELECT SUM(b.menge_delta) FROM dbo.[lagerbewegungen] b
+                    WHERE b.firma_id = @firma AND b.produkt_id = x.produkt_id AND b.bewegung_typ IN (5, 7)
+                      AND LTRIM(RTRIM(b.referenz)) = LTRIM(RTRIM(@referenz)) AND LTRIM(RTRIM(b.notiz)) = @notiz), 0)
+                FROM OPENJSON(@auftrag, N'$.rueckgabe.mengen') WITH (produkt_id INT, menge INT) x
+                WHERE x.produkt_id > @produkt ORDER BY x.produkt_id;
+                IF @@ROWCOUNT = 0 BREAK;
+                IF @menge <= 0 CONTINUE;
+                SET @ort = NULL;
+                SELECT TOP 1 @ort = COALESCE(b.lagerort_von_id, b.lagerort_nach_id) FROM dbo.[lagerbewegungen] b
+                WHERE b.firma_id = @firma AND b.produkt_id = @produkt AND b.bewegung_typ = 5
+                  AND LOWER(LTRIM(RTRIM(b.referenz))) IN (SELECT LOWER(LTRIM(RTRIM(r.value))) FROM OPENJSON(@auftrag, N'$.referenzen_bisher') r)
+                ORDER BY b.id DESC;
+                IF @ort IS NULL
+                    INSERT INTO @ohne (produkt_id) VALUES (@produkt);
+                ELSE
+                    EXEC dbo.[LagerBewegungBuchen] @auftrag, @produkt, @ort, @menge, 7, @referenz, @notiz;
+            END
+        END
+        SET @antwort = (SELECT
+            CASE WHEN EXISTS (SELECT 1 FROM #buchungen) THEN N'ok' ELSE N'unveraendert' END AS status,
+            JSON_QUERY(ISNULL((SELECT produkt_id, lagerort_id, menge, bestand_vorher, bestand_nachher FROM #buchungen
+                ORDER BY nr FOR JSON PATH), N'[]')) AS buchungen,
+            JSON_QUERY(N'[]') AS fehlmengen,
+            JSON_QUERY(ISNULL((SELECT produkt_id FROM @ohne FOR JSON PATH), N'[]')) AS ohne_bestand,
+            JSON_QUERY(N'[]') AS lieferungen
+            FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
+        INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+        VALUES (@firma, N'LagerKorrekturRueckgabeBuchen', @vorgang, @antwort);
+    END
+    COMMIT TRANSACTION;
+    SELECT @antwort;
+END
+GO
