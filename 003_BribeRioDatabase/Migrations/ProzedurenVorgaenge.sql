@@ -604,3 +604,207 @@ BEGIN
     SELECT @antwort;
 END
 GO
+-- Teilt der Reservierung ihre offene Menge (bestellt - geliefert, solange aktiv) neu zu: an der Vorgabe
+-- oder an den Lagerorten des Artikels (nach Id), je Ort hoechstens der Bestand, den andere
+-- Reservierungen noch nicht halten. Liefert die zugeteilte Menge.
+CREATE OR ALTER PROCEDURE dbo.[AuftragReservierungZuteilen]
+    @reservierung_id INT, @zugeteilt DECIMAL(18,4) OUTPUT
+AS
+BEGIN
+    SET NOCOUNT ON;
+    DECLARE @firma INT, @produkt INT, @vorgabe INT, @offen DECIMAL(18,4), @ort INT = NULL, @bestand DECIMAL(18,4),
+        @frei DECIMAL(18,4), @menge DECIMAL(18,4);
+    SET @zugeteilt = 0;
+    SELECT @firma = firma_id, @produkt = produkt_id, @vorgabe = lagerort_vorgabe_id,
+        @offen = CASE WHEN aktiv = 1 AND ISNULL(bestellt_menge, 0) - ISNULL(geliefert_menge, 0) > 0
+                      THEN ISNULL(bestellt_menge, 0) - ISNULL(geliefert_menge, 0) ELSE 0 END
+    FROM dbo.[auftrag_reservierungen] WITH (UPDLOCK, HOLDLOCK) WHERE id = @reservierung_id;
+    DELETE FROM dbo.[auftrag_reservierung_zuteilungen] WHERE reservierung_id = @reservierung_id;
+    WHILE @offen > 0
+    BEGIN
+        SELECT TOP 1 @ort = b.lagerort_id, @bestand = SUM(ISNULL(b.bestand_menge, 0)) FROM dbo.[lagerbestaende] b
+        WHERE b.firma_id = @firma AND b.produkt_id = @produkt AND (@vorgabe IS NULL OR b.lagerort_id = @vorgabe)
+          AND (@ort IS NULL OR b.lagerort_id > @ort)
+        GROUP BY b.lagerort_id ORDER BY b.lagerort_id;
+        IF @@ROWCOUNT = 0 BREAK;
+        SELECT @frei = @bestand - ISNULL(SUM(z.menge), 0) FROM dbo.[auftrag_reservierung_zuteilungen] z
+        WHERE z.firma_id = @firma AND z.produkt_id = @produkt AND z.lagerort_id = @ort;
+        SET @menge = CASE WHEN @offen < @frei THEN @offen ELSE @frei END;
+        IF @menge <= 0 CONTINUE;
+        INSERT INTO dbo.[auftrag_reservierung_zuteilungen] (firma_id, reservierung_id, produkt_id, lagerort_id, menge, geaendert_am_utc)
+        VALUES (@firma, @reservierung_id, @produkt, @ort, @menge, SYSUTCDATETIME());
+        SET @offen = @offen - @menge;
+        SET @zugeteilt = @zugeteilt + @menge;
+    END
+END
+GO
+-- SqlLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): gleicht die
+-- Reservierungen des ganzen Belegs an seine Positionen an (je positions_schluessel eine Zeile; fehlende
+-- Positionen werden mit "geloescht" inaktiv), teilt die offenen Mengen zu und protokolliert die
+-- Aenderung. Ohne Aenderung: "unveraendert"; bleibt etwas ungedeckt: "fehlbestand". Wiederholung:
+-- erste Antwort. Die Antwort ist das JSON, das LiesAbgleich liest.
+CREATE OR ALTER PROCEDURE dbo.[AuftragReservierungAbgleichen]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT, @typ NVARCHAR(MAX), @nummer NVARCHAR(MAX), @beleg_id INT, @beleg_datum NVARCHAR(50), @aktiv BIT,
+        @grund NVARCHAR(MAX), @vorgang UNIQUEIDENTIFIER, @ursache NVARCHAR(MAX), @benutzer UNIQUEIDENTIFIER,
+        @benutzer_name NVARCHAR(MAX), @jetzt DATETIME2 = SYSUTCDATETIME(), @geaendert BIT = 0, @antwort NVARCHAR(MAX),
+        @id INT = NULL, @index INT = NULL, @x DECIMAL(18,4);
+    SELECT @firma = firma_id, @typ = beleg_typ, @nummer = beleg_nummer, @beleg_id = beleg_id, @beleg_datum = beleg_datum,
+        @aktiv = ISNULL(aktiv, 0), @grund = ISNULL(inaktiv_grund, N''), @vorgang = vorgang_id, @ursache = ISNULL(ursache, N''),
+        @benutzer = benutzer_id, @benutzer_name = ISNULL(benutzer_name, N'')
+    FROM OPENJSON(@auftrag) WITH (firma_id INT, beleg_typ NVARCHAR(MAX), beleg_nummer NVARCHAR(MAX), beleg_id INT,
+        beleg_datum NVARCHAR(50), aktiv BIT, inaktiv_grund NVARCHAR(MAX), vorgang_id UNIQUEIDENTIFIER, ursache NVARCHAR(MAX),
+        benutzer_id UNIQUEIDENTIFIER, benutzer_name NVARCHAR(MAX));
+    DECLARE @pos TABLE (schluessel NVARCHAR(450), position_index INT, produkt_id INT, menge_beleg DECIMAL(18,4),
+        menge DECIMAL(18,4), lagerort_id INT, geliefert_start DECIMAL(18,4));
+    INSERT INTO @pos
+    SELECT schluessel, [index], produkt_id, menge_beleg, menge, lagerort_id, geliefert_start
+    FROM OPENJSON(@auftrag, N'$.positionen') WITH (schluessel NVARCHAR(450), [index] INT, produkt_id INT,
+        menge_beleg DECIMAL(18,4), menge DECIMAL(18,4), lagerort_id INT, geliefert_start DECIMAL(18,4));
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'AuftragReservierungAbgleichen' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT > 0
+    BEGIN
+        COMMIT TRANSACTION;
+        SELECT @antwort;
+        RETURN;
+    END
+    UPDATE a SET produkt_id = p.produkt_id, bestellt_menge = p.menge, menge_beleg = p.menge_beleg,
+        lagerort_vorgabe_id = p.lagerort_id, aktiv = @aktiv, inaktiv_grund = @grund, position_index = p.position_index,
+        beleg_id = ISNULL(@beleg_id, a.beleg_id), geaendert_am_utc = @jetzt
+    FROM dbo.[auftrag_reservierungen] a WITH (UPDLOCK, HOLDLOCK)
+    JOIN @pos p ON p.schluessel = a.positions_schluessel
+    WHERE a.firma_id = @firma AND a.beleg_typ = @typ AND a.beleg_nummer = @nummer
+      AND EXISTS (SELECT a.produkt_id, a.bestellt_menge, a.menge_beleg, a.lagerort_vorgabe_id, a.aktiv, a.inaktiv_grund, a.position_index
+                  EXCEPT SELECT p.produkt_id, p.menge, p.menge_beleg, p.lagerort_id, @aktiv, @grund, p.position_index);
+    IF @@ROWCOUNT > 0 SET @geaendert = 1;
+    INSERT INTO dbo.[auftrag_reservierungen] (firma_id, beleg_id, beleg_typ, beleg_nummer, position_index, positions_schluessel,
+        produkt_id, lagerort_vorgabe_id, menge_beleg, bestellt_menge, geliefert_menge, aktiv, inaktiv_grund, prioritaet_datum,
+        erstellt_am_utc, geaendert_am_utc)
+    SELECT @firma, @beleg_id, @typ, @nummer, p.position_index, p.schluessel, p.produkt_id, p.lagerort_id, p.menge_beleg, p.menge,
+        ISNULL(p.geliefert_start, 0), @aktiv, @grund,
+        ISNULL(CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, @beleg_datum)), @jetzt), @jetzt, @jetzt
+    FROM @pos p
+    WHERE NOT EXISTS (SELECT 1 FROM dbo.[auftrag_reservierungen] a
+                      WHERE a.firma_id = @firma AND a.beleg_typ = @typ AND a.beleg_nummer = @nummer
+                        AND a.positions_schluessel = p.schluessel);
+    IF @@ROWCOUNT > 0 SET @geaendert = 1;
+    -- Positionen, die der Beleg nicht mehr hat.
+    UPDATE dbo.[auftrag_reservierungen] SET aktiv = 0, inaktiv_grund = N'geloescht', geaendert_am_utc = @jetzt
+    WHERE firma_id = @firma AND beleg_typ = @typ AND beleg_nummer = @nummer
+      AND (aktiv = 1 OR inaktiv_grund <> N'geloescht')
+      AND positions_schluessel NOT IN (SELECT schluessel FROM @pos WHERE schluessel IS NOT NULL);
+    IF @@ROWCOUNT > 0 SET @geaendert = 1;
+    IF @geaendert = 1
+    BEGIN
+        WHILE 1 = 1
+        BEGIN
+            SELECT TOP 1 @id = id, @index = position_index FROM dbo.[auftrag_reservierungen]
+            WHERE firma_id = @firma AND beleg_typ = @typ AND beleg_nummer = @nummer
+              AND (@id IS NULL OR position_index > @index OR (position_index = @index AND id > @id))
+            ORDER BY position_index, id;
+            IF @@ROWCOUNT = 0 BREAK;
+            EXEC dbo.[AuftragReservierungZuteilen] @id, @x OUTPUT;
+        END
+    END
+    DECLARE @stand TABLE (id INT, schluessel NVARCHAR(MAX), produkt_id INT, position_index INT, menge_beleg DECIMAL(18,4),
+        bestellt DECIMAL(18,4), geliefert DECIMAL(18,4), offen DECIMAL(18,4), reserviert DECIMAL(18,4), ungedeckt DECIMAL(18,4),
+        aktiv BIT, inaktiv_grund NVARCHAR(MAX), lagerort_vorgabe_id INT);
+    INSERT INTO @stand
+    SELECT r.id, r.positions_schluessel, r.produkt_id, r.position_index, r.menge_beleg, r.bestellt_menge, r.geliefert_menge,
+        CASE WHEN r.aktiv = 1 AND r.bestellt_menge - r.geliefert_menge > 0 THEN r.bestellt_menge - r.geliefert_menge ELSE 0 END,
+        ISNULL(z.menge, 0),
+        CASE WHEN r.aktiv = 1 AND r.bestellt_menge - r.geliefert_menge - ISNULL(z.menge, 0) > 0
+             THEN r.bestellt_menge - r.geliefert_menge - ISNULL(z.menge, 0) ELSE 0 END,
+        r.aktiv, r.inaktiv_grund, r.lagerort_vorgabe_id
+    FROM dbo.[auftrag_reservierungen] r
+    OUTER APPLY (SELECT SUM(menge) AS menge FROM dbo.[auftrag_reservierung_zuteilungen] WHERE reservierung_id = r.id) z
+    WHERE r.firma_id = @firma AND r.beleg_typ = @typ AND r.beleg_nummer = @nummer;
+    IF @geaendert = 1
+        INSERT INTO dbo.[auftrag_reservierung_protokoll] (firma_id, reservierung_id, produkt_id, ereignis, menge, beleg_typ,
+            beleg_nummer, positions_schluessel, ursache, detail, bezug_typ, bezug_nummer, vorgang_id, benutzer_id,
+            benutzer_name, zeitpunkt_utc)
+        SELECT @firma, s.id, s.produkt_id, CASE WHEN s.aktiv = 1 THEN 1 ELSE 2 END, s.reserviert, @typ, @nummer, s.schluessel,
+            @ursache, ISNULL(s.inaktiv_grund, N''), N'', N'', @vorgang, @benutzer, @benutzer_name, @jetzt
+        FROM @stand s ORDER BY s.position_index, s.id;
+    SET @antwort = (SELECT
+        CASE WHEN @geaendert = 0 THEN N'unveraendert'
+             WHEN EXISTS (SELECT 1 FROM @stand s JOIN @pos p ON p.schluessel = s.schluessel WHERE s.ungedeckt > 0) THEN N'fehlbestand'
+             ELSE N'ok' END AS status,
+        JSON_QUERY(ISNULL((SELECT s.schluessel, s.produkt_id, s.position_index AS [index], s.menge_beleg, s.bestellt, s.geliefert,
+                s.offen, s.reserviert, s.ungedeckt, s.aktiv, s.inaktiv_grund, s.lagerort_vorgabe_id,
+                JSON_QUERY(ISNULL((SELECT z.lagerort_id, z.menge FROM dbo.[auftrag_reservierung_zuteilungen] z
+                    WHERE z.reservierung_id = s.id ORDER BY z.lagerort_id FOR JSON PATH), N'[]')) AS zuteilungen
+            FROM @stand s WHERE s.schluessel IN (SELECT schluessel FROM @pos)
+            ORDER BY s.position_index, s.id FOR JSON PATH), N'[]')) AS positionen,
+        JSON_QUERY(ISNULL((SELECT s.schluessel, N'fehlbestand' AS grund
+            FROM @stand s WHERE s.schluessel IN (SELECT schluessel FROM @pos) AND s.ungedeckt > 0
+            ORDER BY s.position_index, s.id FOR JSON PATH), N'[]')) AS uebergangen
+        FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
+    INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+    VALUES (@firma, N'AuftragReservierungAbgleichen', @vorgang, @antwort);
+    COMMIT TRANSACTION;
+    SELECT @antwort;
+END
+GO
+-- SqlLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): teilt die
+-- offenen Mengen der aktiven Reservierungen der Artikel neu zu, die aelteste Prioritaet zuerst, und
+-- protokolliert jede geaenderte Reservierung mit dem Bezug. Liefert Status, Anzahl Artikel und
+-- Aenderungen. Wiederholung: erste Antwort.
+CREATE OR ALTER PROCEDURE dbo.[AuftragReservierungenAusgleichen]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @vorgang UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.vorgang_id')), @antwort NVARCHAR(MAX),
+        @aenderungen INT = 0, @neu DECIMAL(18,4), @id INT, @vorher DECIMAL(18,4), @nr INT = 0;
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'AuftragReservierungenAusgleichen' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT > 0
+    BEGIN
+        COMMIT TRANSACTION;
+        SELECT @antwort;
+        RETURN;
+    END
+    DECLARE @vorher_liste TABLE (reservierung_id INT PRIMARY KEY, nr INT, menge DECIMAL(18,4));
+    INSERT INTO @vorher_liste
+    SELECT a.id, ROW_NUMBER() OVER (ORDER BY a.prioritaet_datum, a.id),
+        ISNULL((SELECT SUM(z.menge) FROM dbo.[auftrag_reservierung_zuteilungen] z WHERE z.reservierung_id = a.id), 0)
+    FROM dbo.[auftrag_reservierungen] a WITH (UPDLOCK, HOLDLOCK)
+    WHERE a.firma_id = @firma AND a.produkt_id IN (SELECT CONVERT(INT, x.value) FROM OPENJSON(@auftrag, N'$.produkt_ids') x);
+    DELETE FROM dbo.[auftrag_reservierung_zuteilungen] WHERE reservierung_id IN (SELECT reservierung_id FROM @vorher_liste);
+    WHILE 1 = 1
+    BEGIN
+        SET @nr = @nr + 1;
+        SELECT @id = v.reservierung_id, @vorher = v.menge FROM @vorher_liste v WHERE v.nr = @nr;
+        IF @@ROWCOUNT = 0 BREAK;
+        EXEC dbo.[AuftragReservierungZuteilen] @id, @neu OUTPUT;
+        IF @neu = @vorher CONTINUE;
+        SET @aenderungen = @aenderungen + 1;
+        INSERT INTO dbo.[auftrag_reservierung_protokoll] (firma_id, reservierung_id, produkt_id, ereignis, menge, beleg_typ,
+            beleg_nummer, positions_schluessel, ursache, detail, bezug_typ, bezug_nummer, vorgang_id, benutzer_id,
+            benutzer_name, zeitpunkt_utc)
+        SELECT @firma, a.id, a.produkt_id, CASE WHEN @neu > @vorher THEN 1 ELSE 2 END, ABS(@neu - @vorher), a.beleg_typ,
+            a.beleg_nummer, a.positions_schluessel, ISNULL(JSON_VALUE(@auftrag, N'$.ursache'), N''), N'',
+            ISNULL(JSON_VALUE(@auftrag, N'$.bezug_typ'), N''), ISNULL(JSON_VALUE(@auftrag, N'$.bezug_nummer'), N''), @vorgang,
+            CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.benutzer_id')), ISNULL(JSON_VALUE(@auftrag, N'$.benutzer_name'), N''),
+            SYSUTCDATETIME()
+        FROM dbo.[auftrag_reservierungen] a WHERE a.id = @id;
+    END
+    SET @antwort = (SELECT CASE WHEN @aenderungen = 0 THEN N'unveraendert' ELSE N'ok' END AS status,
+        (SELECT COUNT(*) FROM OPENJSON(@auftrag, N'$.produkt_ids')) AS produkte, @aenderungen AS aenderungen
+        FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
+    INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+    VALUES (@firma, N'AuftragReservierungenAusgleichen', @vorgang, @antwort);
+    COMMIT TRANSACTION;
+    SELECT @antwort;
+END
+GO
