@@ -808,3 +808,92 @@ BEGIN
     SELECT @antwort;
 END
 GO
+-- SqlLagerRepository.BucheInventurdifferenzenAsync (InventurBuchungsFormat): je Korrektur muss der Bestand
+-- am Lagerort noch dem Soll entsprechen und darf nicht negativ werden; dann Bestand korrigieren, Bewegung
+-- (Typ 3, mit Inventur und Position) schreiben und die Position als gebucht markieren, deren Ist sich
+-- nicht geaendert haben darf. Der Kopf wird in derselben Transaktion abgeschlossen (Status 2). Jede
+-- Abweichung bricht alles ab. Ein schon abgeschlossener Kopf liefert seine Buchungen.
+CREATE OR ALTER PROCEDURE dbo.[InventurAbschliessenAtomar]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @inventur INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.inventur_id')),
+        @ort INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.lagerort_id')),
+        @benutzer UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.benutzer_id')),
+        @zeit DATETIME2 = ISNULL(CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, JSON_VALUE(@auftrag, N'$.zeitpunkt'))), SYSUTCDATETIME()),
+        @status INT, @nr INT = -1, @position INT, @produkt INT, @soll INT, @ist INT, @delta INT, @notiz NVARCHAR(MAX),
+        @ek DECIMAL(18,4), @alt INT, @x INT, @bewegung INT, @meldung NVARCHAR(2048), @gebucht NVARCHAR(MAX);
+    DECLARE @zeilen TABLE (nr INT IDENTITY(1,1), PositionId INT, ProduktId INT, LagerortId INT, BestandVorher INT,
+        BestandNachher INT, Delta INT, BewegungId INT);
+    BEGIN TRANSACTION;
+    SELECT @status = status FROM dbo.[lagerplatz_inventuren] WITH (UPDLOCK, HOLDLOCK) WHERE id = @inventur AND firma_id = @firma;
+    IF @@ROWCOUNT = 0
+    BEGIN
+        SET @meldung = N'Die Inventur #' + CONVERT(NVARCHAR(20), @inventur) + N' gibt es nicht.';
+        THROW 52554, @meldung, 1;
+    END
+    IF @status = 3
+    BEGIN
+        SET @meldung = N'Die Inventur #' + CONVERT(NVARCHAR(20), @inventur) + N' ist storniert.';
+        THROW 52554, @meldung, 1;
+    END
+    IF @status = 2
+        INSERT INTO @zeilen (PositionId, ProduktId, LagerortId, BestandVorher, BestandNachher, Delta, BewegungId)
+        SELECT b.inventur_position_id, b.produkt_id, COALESCE(b.lagerort_nach_id, b.lagerort_von_id), b.bestand_vorher,
+            b.bestand_nachher, b.menge_delta, b.id
+        FROM dbo.[lagerbewegungen] b
+        WHERE b.firma_id = @firma AND b.inventur_id = @inventur AND b.bewegung_typ = 3 ORDER BY b.id;
+    ELSE
+    BEGIN
+        WHILE 1 = 1
+        BEGIN
+            SELECT TOP 1 @nr = CONVERT(INT, k.[key]), @position = c.position_id, @produkt = c.produkt_id, @soll = c.soll,
+                @ist = c.ist, @delta = c.delta, @notiz = c.notiz, @ek = c.ek
+            FROM OPENJSON(@auftrag, N'$.korrekturen') k
+            CROSS APPLY OPENJSON(k.value) WITH (position_id INT, produkt_id INT, soll INT, ist INT, delta INT,
+                notiz NVARCHAR(MAX), ek DECIMAL(18,4)) c
+            WHERE CONVERT(INT, k.[key]) > @nr ORDER BY CONVERT(INT, k.[key]);
+            IF @@ROWCOUNT = 0 BREAK;
+            SET @alt = NULL;
+            SELECT TOP 1 @alt = ISNULL(bestand_menge, 0) FROM dbo.[lagerbestaende] WITH (UPDLOCK, HOLDLOCK)
+            WHERE firma_id = @firma AND produkt_id = @produkt AND lagerort_id = @ort ORDER BY id;
+            SET @alt = ISNULL(@alt, 0);
+            IF @alt <> @soll
+            BEGIN
+                SET @meldung = N'Der Bestand von Artikel #' + CONVERT(NVARCHAR(20), @produkt) + N' hat sich seit der Zählung geändert (Soll '
+                    + CONVERT(NVARCHAR(20), @soll) + N', jetzt ' + CONVERT(NVARCHAR(20), @alt) + N'). Bitte nachzählen.';
+                THROW 52554, @meldung, 1;
+            END
+            EXEC dbo.[LagerBestandAendern] @firma, @produkt, @ort, @delta, @benutzer, @alt OUTPUT, @x OUTPUT;
+            INSERT INTO dbo.[lagerbewegungen] (firma_id, produkt_id, lagerort_von_id, lagerort_nach_id, menge_delta, bewegung_typ,
+                datum, referenz, notiz, user_id, bestand_vorher, bestand_nachher, inventur_id, inventur_position_id)
+            VALUES (@firma, @produkt, CASE WHEN @delta < 0 THEN @ort END, CASE WHEN @delta > 0 THEN @ort END, @delta, 3, @zeit,
+                ISNULL(JSON_VALUE(@auftrag, N'$.inventur_nummer'), N''), ISNULL(@notiz, N''), @benutzer, @alt, @alt + @delta,
+                @inventur, @position);
+            SET @bewegung = SCOPE_IDENTITY();
+            UPDATE dbo.[inventur_positionen] SET bestand_korrigiert = 1, korrigiert_am = @zeit, gebuchte_differenz = @delta,
+                ek_netto_gebucht = ISNULL(@ek, ek_netto_gebucht)
+            WHERE id = @position AND firma_id = @firma AND ISNULL(bestand_korrigiert, 0) = 0 AND ist_menge = @ist;
+            IF @@ROWCOUNT = 0
+            BEGIN
+                SET @meldung = N'Die Zählung der Position #' + CONVERT(NVARCHAR(20), @position) + N' (Ist '
+                    + ISNULL(CONVERT(NVARCHAR(20), @ist), N'') + N') hat sich inzwischen geändert oder wurde bereits gebucht. Bitte die Inventur neu laden.';
+                THROW 52554, @meldung, 1;
+            END
+            INSERT INTO @zeilen (PositionId, ProduktId, LagerortId, BestandVorher, BestandNachher, Delta, BewegungId)
+            VALUES (@position, @produkt, @ort, @alt, @alt + @delta, @delta, @bewegung);
+        END
+        UPDATE dbo.[lagerplatz_inventuren] SET status = 2, abgeschlossen_am = @zeit, abgeschlossen_von = @benutzer,
+            abgeschlossen_von_name = ISNULL(JSON_VALUE(@auftrag, N'$.benutzer_name'), N''), abschluss_fehler = NULL
+        WHERE id = @inventur;
+    END
+    COMMIT TRANSACTION;
+    SET @gebucht = ISNULL((SELECT PositionId, ProduktId, LagerortId, BestandVorher, BestandNachher, Delta, BewegungId
+        FROM @zeilen ORDER BY nr FOR JSON PATH), N'[]');
+    SELECT (SELECT CONVERT(BIT, 1) AS Erfolgreich, CONVERT(BIT, 1) AS WarAtomar, CONVERT(BIT, 1) AS KopfAtomarAbgeschlossen,
+        JSON_QUERY(@gebucht) AS Gebucht FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
+END
+GO
