@@ -897,3 +897,94 @@ BEGIN
         JSON_QUERY(@gebucht) AS Gebucht FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
 END
 GO
+-- SqlEinkaufBestellungRepository.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): ein
+-- Eingangsbeleg einer bestellten Bestellung. Je Zeile waechst die gelieferte Menge der Position (mehr als
+-- offen nur mit bestaetigter Ueberlieferung) und ein Artikel wird mit der auf ganze Lagereinheiten
+-- gerundeten Menge am Lagerort eingebucht (Typ 0). Danach ist die Bestellung geliefert (3), wenn nichts
+-- mehr offen ist, sonst teilweise geliefert (2); die Version steigt. Liefert Status, gelieferte Mengen je
+-- Position und das Lieferdatum. Wiederholung: erste Antwort. Ablehnungen tragen 52560 bis 52565 (der
+-- Aufrufer reicht ihre Meldung weiter).
+CREATE OR ALTER PROCEDURE dbo.[EinkaufWareneingangAtomar]
+    @auftrag NVARCHAR(MAX)
+AS
+BEGIN
+    SET NOCOUNT ON;
+    SET XACT_ABORT ON;
+    DECLARE @firma INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.firma_id')),
+        @bestellung INT = CONVERT(INT, JSON_VALUE(@auftrag, N'$.bestellung_id')),
+        @vorgang UNIQUEIDENTIFIER = CONVERT(UNIQUEIDENTIFIER, JSON_VALUE(@auftrag, N'$.vorgang_id')),
+        @benutzer NVARCHAR(100) = JSON_VALUE(@auftrag, N'$.benutzer_id'),
+        @ueberlieferung BIT = ISNULL(CONVERT(BIT, JSON_VALUE(@auftrag, N'$.ueberlieferung')), 0),
+        @datum DATETIME2 = ISNULL(CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, JSON_VALUE(@auftrag, N'$.datum'))), SYSUTCDATETIME()),
+        @antwort NVARCHAR(MAX), @status INT, @bestellnr NVARCHAR(MAX), @nr INT = -1, @position INT, @menge DECIMAL(18,4),
+        @ort INT, @charge NVARCHAR(MAX), @seriennummer NVARCHAR(MAX), @mhd NVARCHAR(50), @produkt INT, @offen DECIMAL(18,4),
+        @lagermenge INT, @vorher INT, @nachher INT, @meldung NVARCHAR(2048);
+    BEGIN TRANSACTION;
+    SELECT @antwort = antwort FROM dbo.[lager_vorgaenge] WITH (UPDLOCK, HOLDLOCK)
+    WHERE firma_id = @firma AND funktion = N'EinkaufWareneingangAtomar' AND vorgang_id = @vorgang;
+    IF @@ROWCOUNT > 0
+    BEGIN
+        COMMIT TRANSACTION;
+        SELECT @antwort;
+        RETURN;
+    END
+    SELECT @status = [Status], @bestellnr = BestellNr FROM dbo.[EinkaufBestellungen] WITH (UPDLOCK, HOLDLOCK)
+    WHERE Id = @bestellung AND firma_id = @firma;
+    IF @@ROWCOUNT = 0
+        THROW 52560, N'nicht_gefunden', 1;
+    IF ISNULL(@status, 0) IN (0, 4, 5)
+        THROW 52561, N'Wareneingang: die Bestellung ist nicht bestellt.', 1;
+    WHILE 1 = 1
+    BEGIN
+        SELECT TOP 1 @nr = CONVERT(INT, k.[key]), @position = z.position_id, @menge = z.menge, @ort = z.lagerort_id,
+            @charge = z.charge, @seriennummer = z.seriennummer, @mhd = z.mhd
+        FROM OPENJSON(@auftrag, N'$.zeilen') k
+        CROSS APPLY OPENJSON(k.value) WITH (position_id INT, menge DECIMAL(18,4), lagerort_id INT, charge NVARCHAR(MAX),
+            seriennummer NVARCHAR(MAX), mhd NVARCHAR(50)) z
+        WHERE CONVERT(INT, k.[key]) > @nr ORDER BY CONVERT(INT, k.[key]);
+        IF @@ROWCOUNT = 0 BREAK;
+        SET @produkt = NULL;
+        SELECT @produkt = ISNULL(ProduktId, 0),
+            @offen = ISNULL(Menge, 0) - ISNULL(GelieferteMenge, 0) - ISNULL(StornierteMenge, 0)
+        FROM dbo.[EinkaufBestellPositionen] WITH (UPDLOCK, HOLDLOCK)
+        WHERE Id = @position AND BestellungId = @bestellung AND firma_id = @firma;
+        IF @produkt IS NULL
+        BEGIN
+            SET @meldung = N'Wareneingang: Position ' + CONVERT(NVARCHAR(20), @position) + N' gehört nicht zur Bestellung.';
+            THROW 52562, @meldung, 1;
+        END
+        IF @menge > @offen AND @ueberlieferung = 0
+        BEGIN
+            SET @meldung = N'Wareneingang: Position ' + CONVERT(NVARCHAR(20), @position) + N' würde überliefert.';
+            THROW 52563, @meldung, 1;
+        END
+        UPDATE dbo.[EinkaufBestellPositionen] SET GelieferteMenge = ISNULL(GelieferteMenge, 0) + @menge WHERE Id = @position;
+        SET @lagermenge = CONVERT(INT, ROUND(@menge, 0));
+        IF @produkt > 0 AND @lagermenge > 0
+        BEGIN
+            EXEC dbo.[LagerBestandAendern] @firma, @produkt, @ort, @lagermenge, @benutzer, @vorher OUTPUT, @nachher OUTPUT;
+            INSERT INTO dbo.[lagerbewegungen] (firma_id, produkt_id, lagerort_nach_id, menge_delta, bewegung_typ, datum, referenz,
+                notiz, user_id, charge, seriennummer, mhd, bestand_vorher, bestand_nachher)
+            VALUES (@firma, @produkt, @ort, @lagermenge, 0, @datum, ISNULL(@bestellnr, N''),
+                N'Wareneingang Bestellung ' + ISNULL(@bestellnr, CONVERT(NVARCHAR(20), @bestellung)), @benutzer, @charge,
+                @seriennummer, CONVERT(DATETIME2, CONVERT(DATETIMEOFFSET, @mhd)), @vorher, @nachher);
+        END
+    END
+    SET @status = CASE WHEN EXISTS (SELECT 1 FROM dbo.[EinkaufBestellPositionen]
+                                    WHERE BestellungId = @bestellung AND firma_id = @firma
+                                      AND ISNULL(GelieferteMenge, 0) + ISNULL(StornierteMenge, 0) < ISNULL(Menge, 0))
+                       THEN 2 ELSE 3 END;
+    UPDATE dbo.[EinkaufBestellungen] SET [Status] = @status,
+        LieferdatumIst = CASE WHEN @status = 3 THEN @datum ELSE LieferdatumIst END,
+        [version] = ISNULL([version], 0) + 1, GeaendertAm = SYSUTCDATETIME(), GeaendertVon = @benutzer
+    WHERE Id = @bestellung;
+    SET @antwort = (SELECT @status AS status, x.LieferdatumIst AS lieferdatum_ist,
+        JSON_QUERY(ISNULL((SELECT y.Id AS id, ISNULL(y.GelieferteMenge, 0) AS geliefert FROM dbo.[EinkaufBestellPositionen] y
+            WHERE y.BestellungId = @bestellung AND y.firma_id = @firma ORDER BY y.Id FOR JSON PATH), N'[]')) AS positionen
+        FROM dbo.[EinkaufBestellungen] x WHERE x.Id = @bestellung FOR JSON PATH, WITHOUT_ARRAY_WRAPPER);
+    INSERT INTO dbo.[lager_vorgaenge] (firma_id, funktion, vorgang_id, antwort)
+    VALUES (@firma, N'EinkaufWareneingangAtomar', @vorgang, @antwort);
+    COMMIT TRANSACTION;
+    SELECT @antwort;
+END
+GO
