@@ -206,7 +206,7 @@ BEGIN
             kostensatz_stunde, verrechnungssatz_stunde, arbeitskosten)
         SELECT @firma_id, @id, z.* FROM OPENJSON(ISNULL(@arbeitszeiten_json, N'[]')) WITH (quell_arbeitszeit_id INT,
             quelltyp NVARCHAR(MAX), mitarbeiter_id INT, mitarbeiter_name NVARCHAR(MAX), taetigkeit NVARCHAR(MAX),
-            start_utc DATETIME2, ende_utc DATETIME2, dauer_minuten INT, dauer_stunden DECIMAL(18,2), abrechenbar BIT,
+            start_utc DATETIMEOFFSET, ende_utc DATETIMEOFFSET, dauer_minuten INT, dauer_stunden DECIMAL(18,2), abrechenbar BIT,
             kostensatz_stunde DECIMAL(18,2), verrechnungssatz_stunde DECIMAL(18,2), arbeitskosten DECIMAL(18,2)) z;
         INSERT INTO dbo.[auftragsabschluss_materialien] (firma_id, auftragsabschluss_id, quell_material_id, produkt_id,
             artikelnummer, bezeichnung, menge, einheit, abrechenbar, ek_preis, vk_preis)
