@@ -93,7 +93,8 @@ BEGIN
 END
 GO
 -- SqlFallRepository: die Reklamationsnummer "Jahr-laufende Nummer" (vierstellig) je Firma und Jahr,
--- nur fuer einen Fall ohne Nummer; laeuft in der Transaktion des Aufrufers.
+-- nur fuer einen Fall ohne Nummer, mit dem Historieneintrag NummerVergeben (10); laeuft in der
+-- Transaktion des Aufrufers.
 CREATE OR ALTER PROCEDURE dbo.[ReklamationAllocateNummer]
     @firma_id INT, @reklamation_id INT, @jahr INT
 AS
@@ -107,6 +108,10 @@ BEGIN
     WHERE firma_id = @firma_id AND reklamations_nr LIKE @praefix + N'%';
     UPDATE dbo.[reklamationen] SET reklamations_nr = @nr, geaendert_am_utc = SYSUTCDATETIME()
     WHERE firma_id = @firma_id AND id = @reklamation_id AND ISNULL(reklamations_nr, N'') = N'';
+    IF @@ROWCOUNT > 0
+        INSERT INTO dbo.[reklamation_historie] (firma_id, reklamation_id, objekt_typ, objekt_id, ereignis, feld, alter_wert,
+            neuer_wert, begruendung, erstellt_von_name, erstellt_am_utc)
+        VALUES (@firma_id, @reklamation_id, 0, @reklamation_id, 10, N'reklamations_nr', N'', @nr, N'', N'', SYSUTCDATETIME());
 END
 GO
 -- SqlBelegZustandRepository: setzt die Zustandsspalten des Belegs und schreibt eine beleg_historie-
