@@ -5479,7 +5479,7 @@ BEGIN
 END $$;
 
 -- ======== Functions 2/5: stock, stock-taking, reservations, shelf photos, purchasing ========
--- Antworten je Vorgang (vorgang_id) der Lagerfunktionen: eine Wiederholung bekommt die erste Antwort.
+-- Answers per operation (vorgang_id) of the stock functions: a repeated request gets the first answer.
 CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
   "firma_id" integer NOT NULL,
   "funktion" text NOT NULL,
@@ -5489,8 +5489,8 @@ CREATE TABLE IF NOT EXISTS public."lager_vorgaenge" (
   PRIMARY KEY ("firma_id", "funktion", "vorgang_id")
 );
 
--- Bestand eines Artikels an einem Lagerort um p_delta ändern (Zeile mit 0 anlegen, wenn sie fehlt); liefert den
--- Bestand vorher und nachher. Ein negativer Bestand wird abgewiesen.
+-- Changes the stock of an article at a location by p_delta (creating the row with 0 where it is missing); returns the
+-- stock before and after. A negative stock is refused.
 CREATE OR REPLACE FUNCTION public.lager_bestand_aendern(p_firma_id integer, p_produkt_id integer, p_lagerort_id integer,
   p_delta integer, OUT bestand_vorher integer, OUT bestand_nachher integer)
 LANGUAGE plpgsql AS $$
@@ -5517,9 +5517,9 @@ BEGIN
    WHERE "id" = v_id;
 END $$;
 
--- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): eine Buchung ein/aus/um/kor mit Lagerbewegung;
--- liefert den Bestand danach als JSON-Zahl (am Zielort, bei "aus" am Quellort). Eine Korrektur, deren erwarteter
--- Bestand nicht mehr stimmt, wird abgewiesen.
+-- LagerRepository.BuchenAtomarAsync (LagerBuchungsFormat.Erstelle): one booking ein/aus/um/kor with its stock movement;
+-- returns the stock afterwards as a JSON number (at the target, for "aus" at the source). A correction whose expected
+-- stock no longer holds is refused.
 CREATE OR REPLACE FUNCTION public.lager_buchen_atomar(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5577,8 +5577,8 @@ BEGIN
   RETURN v_antwort;
 END $$;
 
--- LagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): setzt nur die mitgesendeten Felder
--- der Bestandszeile und liefert deren Bestand als JSON-Zahl.
+-- LagerRepository.PflegeBestandsfelderAtomarAsync (LagerBestandPflegeauftrag.Json): sets only the fields sent on the
+-- stock row and returns its stock as a JSON number.
 CREATE OR REPLACE FUNCTION public.lager_bestandsfelder_pflegen(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5599,8 +5599,8 @@ BEGIN
   RETURN to_jsonb(v_bestand);
 END $$;
 
--- Eine Lagerbewegung mit Bestandsänderung am Ort (Zugang nach, Abgang von); liefert die Buchung wie
--- AuftragsReservierungFormat.LiesVerkauf sie liest (menge = abgebaute Menge, Rückgaben negativ).
+-- One stock movement with its stock change at the location (receipt to, issue from); returns the booking as
+-- AuftragsReservierungFormat.LiesVerkauf reads it (menge = quantity taken out, returns negative).
 CREATE OR REPLACE FUNCTION public.lager_bewegung_buchen(p_auftrag jsonb, p_produkt_id integer, p_lagerort_id integer,
   p_delta integer, p_typ integer, p_referenz text, p_notiz text) RETURNS jsonb
 LANGUAGE plpgsql AS $$
@@ -5618,11 +5618,11 @@ BEGIN
     'bestand_vorher', r.bestand_vorher, 'bestand_nachher', r.bestand_nachher);
 END $$;
 
--- Der Warenausgang einer Belegkette (StornoLagerRueckbuchung.PlaneKette): je Artikel wird der netto gebuchte
--- Abgang der Kettenreferenzen (Typ 5/7, referenzen_bisher) auf p_soll (Artikel → Abgang) gebracht. Mehr Abgang
--- geht mit "referenz" (Typ 5) von den Orten mit Bestand ab; reicht der Bestand nicht, wird nichts gebucht
--- (Status "fehlbestand"). Weniger Abgang kommt mit "rueckgabe_referenz" (Typ 7) an die Orte des Abgangs zurück,
--- die höchste Orts-Id zuerst. Artikel ohne jede Bestandszeile bleiben ungebucht (ohne_bestand).
+-- The goods issue of a document chain (StornoLagerRueckbuchung.PlaneKette): per article the net issue booked under the
+-- chain's references (type 5/7, referenzen_bisher) is brought to p_soll (article -> issue). More issue is taken with
+-- "referenz" (type 5) from the locations with stock; if the stock does not suffice, nothing is booked
+-- (status "fehlbestand"). Less issue comes back with "rueckgabe_referenz" (type 7) to the locations of the issue,
+-- the highest location id first. Articles without any stock row stay unbooked (ohne_bestand).
 CREATE OR REPLACE FUNCTION public.lager_verkauf_ausfuehren(p_auftrag jsonb, p_soll jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5647,7 +5647,7 @@ BEGIN
      AND lower(trim(b."referenz")) IN (SELECT lower(trim(x)) FROM jsonb_array_elements_text(coalesce(p_auftrag->'referenzen_bisher', '[]')) x)
    GROUP BY 1, 2;
 
-  -- Erst prüfen, dann buchen: ein Fehlbestand lässt alles ungebucht.
+  -- Check first, then book: a shortfall leaves everything unbooked.
   FOR v_produkt, v_diff IN
     SELECT s.key::integer, s.value::integer - coalesce((SELECT sum(k.abgang) FROM _lager_kette k WHERE k.produkt_id = s.key::integer), 0)
       FROM jsonb_each_text(p_soll) s ORDER BY s.key::integer
@@ -5702,8 +5702,8 @@ BEGIN
     'buchungen', v_buchungen, 'fehlmengen', v_fehl, 'ohne_bestand', v_ohne, 'lieferungen', v_lieferungen);
 END $$;
 
--- SupabaseLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen" bringt
--- den Abgang der Kette auf die Zeilenmengen, "storno" und "loeschen" auf 0. Wiederholung: erste Antwort.
+-- SupabaseLagerReservierungRepository.VerkaufBuchenAsync (AuftragsReservierungFormat.BaueVerkauf): "buchen" brings
+-- the chain's issue to the line quantities, "storno" and "loeschen" to 0. Repeated request: first answer.
 CREATE OR REPLACE FUNCTION public.lager_verkauf_buchen(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5731,8 +5731,8 @@ BEGIN
   RETURN v_antwort;
 END $$;
 
--- LagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): nimmt die Zeilenmengen aus dem Abgang der Kette
--- wieder ans Lager zurück (ohne Zeilen den ganzen Abgang). Wiederholung: erste Antwort.
+-- LagerRepository.BucheBelegRuecknahmeAtomarAsync (BaueVerkauf): takes the line quantities of the chain's issue back
+-- into stock (without lines the whole issue). Repeated request: first answer.
 CREATE OR REPLACE FUNCTION public.lager_beleg_ruecknahme(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5762,9 +5762,9 @@ BEGIN
 END $$;
 
 -- SupabaseLagerReservierungRepository.KorrekturRueckgabeBuchenAsync (BaueKorrekturRueckgabe,
--- KorrekturRueckgabeLagerbuchung): die Rückgabemengen der Korrektur kommen mit "referenz" und der Notiz
--- "<beleg_typ> <beleg_nummer>" (Typ 7) an den Ort des Abgangs zurück; schon Gebuchtes derselben Korrektur wird
--- nur ergänzt. Ist die Rechnung aufgehoben (aufhebungs_referenzen gebucht), wird nichts gebucht.
+-- KorrekturRueckgabeLagerbuchung): the correction's return quantities come back with "referenz" and the note
+-- "<beleg_typ> <beleg_nummer>" (type 7) to the location of the issue; what the same correction already booked is
+-- only topped up. If the invoice is cancelled (aufhebungs_referenzen booked), nothing is booked.
 CREATE OR REPLACE FUNCTION public.lager_korrektur_rueckgabe_buchen(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5809,9 +5809,9 @@ BEGIN
   RETURN v_antwort;
 END $$;
 
--- Teilt der Reservierung ihre offene Menge (bestellt - geliefert, solange aktiv) neu zu: an der Vorgabe oder an den
--- Lagerorten des Artikels (nach Id), je Ort höchstens der Bestand, den andere Reservierungen noch nicht halten.
--- Liefert die zugeteilte Menge.
+-- Allocates a reservation's open quantity (ordered - delivered, while active) anew: at the preset location or at the
+-- article's locations (by id), per location at most the stock that other reservations do not hold yet.
+-- Returns the allocated quantity.
 CREATE OR REPLACE FUNCTION public.auftrag_reservierung_zuteilen(p_reservierung_id integer) RETURNS numeric
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5843,7 +5843,7 @@ BEGIN
   RETURN v_zugeteilt;
 END $$;
 
--- Stand einer Reservierung, wie AuftragsReservierungFormat.LiesAbgleich ihn liest.
+-- State of a reservation as AuftragsReservierungFormat.LiesAbgleich reads it.
 CREATE OR REPLACE FUNCTION public.auftrag_reservierung_stand(p_reservierung_id integer) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 BEGIN
@@ -5862,10 +5862,10 @@ BEGIN
   WHERE r."id" = p_reservierung_id);
 END $$;
 
--- SupabaseLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): gleicht die
--- Reservierungen des ganzen Belegs an seine Positionen an (je positions_schluessel eine Zeile; fehlende Positionen
--- werden mit "geloescht" inaktiv), teilt die offenen Mengen zu und protokolliert die Änderung. Ohne Änderung an
--- Tag und Menge: "unveraendert"; bleibt etwas ungedeckt: "fehlbestand". Wiederholung: erste Antwort.
+-- SupabaseLagerReservierungRepository.AbgleichenAsync (AuftragsReservierungFormat.BaueAbgleich): matches the
+-- reservations of the whole document to its positions (one row per positions_schluessel; missing positions
+-- become inactive with "geloescht"), allocates the open quantities and logs the change. No change in
+-- day and quantity: "unveraendert"; something left uncovered: "fehlbestand". Repeated request: first answer.
 CREATE OR REPLACE FUNCTION public.auftrag_reservierung_abgleichen(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5914,7 +5914,7 @@ BEGIN
       v_geaendert := true;
     END IF;
   END LOOP;
-  -- Positionen, die der Beleg nicht mehr hat.
+  -- Positions the document no longer has.
   UPDATE public."auftrag_reservierungen" a SET "aktiv" = false, "inaktiv_grund" = 'geloescht', "geaendert_am_utc" = v_jetzt
    WHERE a."firma_id" = v_firma AND a."beleg_typ" = v_typ AND a."beleg_nummer" = v_nummer
      AND (a."aktiv" OR a."inaktiv_grund" <> 'geloescht')
@@ -5953,9 +5953,9 @@ BEGIN
   RETURN v_antwort;
 END $$;
 
--- SupabaseLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): teilt die offenen
--- Mengen der aktiven Reservierungen der Artikel neu zu, die älteste Priorität zuerst, und protokolliert jede
--- geänderte Reservierung mit dem Bezug. Liefert Status, Anzahl Artikel und Änderungen. Wiederholung: erste Antwort.
+-- SupabaseLagerReservierungRepository.AusgleichenAsync (AuftragsReservierungFormat.BaueAusgleich): allocates the open
+-- quantities of the articles' active reservations anew, oldest priority first, and logs each changed reservation
+-- with its reference. Returns status, number of articles and changes. Repeated request: first answer.
 CREATE OR REPLACE FUNCTION public.auftrag_reservierungen_ausgleichen(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -5998,10 +5998,10 @@ BEGIN
 END $$;
 
 -- LagerRepository.BucheInventurdifferenzenAsync (InventurBuchungsFormat; twin SqlLagerRepository.InventurBuchungDurchfuehrenAsync):
--- je Korrektur muss der Bestand am Lagerort noch dem Soll entsprechen und darf nicht negativ werden; dann Bestand
--- korrigieren, Bewegung (Typ 3, mit Inventur und Position) schreiben und die Position als gebucht markieren, deren
--- Ist sich nicht geändert haben darf. Der Kopf wird in derselben Transaktion abgeschlossen. Jede Abweichung bricht
--- alles ab (Fehlermeldung wie InventurBuchungsMeldungen). Ein schon abgeschlossener Kopf liefert seine Buchungen.
+-- per correction the stock at the location must still equal the expected stock and must not turn negative; then the
+-- stock is corrected, a movement (type 3, with stock-taking and position) written and the position marked booked,
+-- whose counted quantity must not have changed. The head is closed in the same transaction. Any deviation aborts
+-- everything (messages as InventurBuchungsMeldungen). A head already closed returns its bookings.
 CREATE OR REPLACE FUNCTION public.inventur_abschliessen_atomar(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -6066,10 +6066,10 @@ BEGIN
   RETURN jsonb_build_object('Erfolgreich', true, 'WarAtomar', true, 'KopfAtomarAbgeschlossen', true, 'Gebucht', v_gebucht);
 END $$;
 
--- LagerRepository.InsertKampagnenInventurExklusivAsync (InventurKampagnenStartFormat): je Lagerort höchstens eine
--- laufende Inventur (Status weder abgeschlossen noch storniert). Gibt es sie schon, kommt sie zurück (angelegt false)
--- und wird, falls noch ohne Sitzung, der Kampagne als übernommen (Art 1) zugeordnet; sonst wird der Kopf als Entwurf
--- (Status 5, wie InventurService.AnlegenAsync ihn baut) angelegt und der Kampagne durch Freigabe (Art 0) zugeordnet.
+-- LagerRepository.InsertKampagnenInventurExklusivAsync (InventurKampagnenStartFormat): at most one running
+-- stock-taking per location (status neither closed nor cancelled). If there is one, it comes back (angelegt false)
+-- and, if it has no session yet, is assigned to the campaign as taken over (Art 1); otherwise the head is created as a
+-- draft (status 5, as InventurService.AnlegenAsync builds it) and assigned to the campaign by release (Art 0).
 CREATE OR REPLACE FUNCTION public.inventur_kampagne_sitzung_anlegen(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -6103,8 +6103,8 @@ BEGIN
   RETURN jsonb_build_object('id', v_id, 'angelegt', true);
 END $$;
 
--- LagerRepository.UpdateInventurKampagneWiederOeffnenAsync (twin SqlLagerRepository): eine abgeschlossene Kampagne
--- wird wieder laufend, zusammen mit ihrer Protokollzeile (Aktion 3 = wieder geöffnet); sonst false.
+-- LagerRepository.UpdateInventurKampagneWiederOeffnenAsync (twin SqlLagerRepository): a closed campaign
+-- runs again, together with its log row (Aktion 3 = reopened); otherwise false.
 CREATE OR REPLACE FUNCTION public.inventur_kampagne_wieder_oeffnen(p_kampagne_id integer, p_firma_id integer,
   p_begruendung text, p_benutzer_name text, p_zeitpunkt timestamptz) RETURNS boolean
 LANGUAGE plpgsql AS $$
@@ -6119,7 +6119,7 @@ BEGIN
   RETURN true;
 END $$;
 
--- Bild und Vorschau je Regalfoto (nur regalfoto_speichern, regalfoto_loeschen und lager_foto_bild lesen und schreiben sie).
+-- Image and preview per shelf photo (only regalfoto_speichern, regalfoto_loeschen and lager_foto_bild read and write them).
 CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
   "lager_foto_id" integer PRIMARY KEY,
   "firma_id" integer,
@@ -6129,9 +6129,9 @@ CREATE TABLE IF NOT EXISTS public."lager_foto_dateien" (
 );
 
 -- SupabaseLagerFotoRepository.SpeichereRegalfotoAsync (RegalfotoRpcFormat.BaueAuftrag; twin SqlLagerFotoRepository):
--- unter einer Sperre je Firma bekommt ein wiederholter Vorgang den gespeicherten Stand ("bereits_gespeichert"), ein
--- veralteter Änderungsstand "konflikt", ein fremder Lagerort "ungueltig", ein schon vorhandener Name unter demselben
--- Elter "dublette"; sonst werden Foto, Datei, neue Lagerorte mit Historie und die Markierungen geschrieben.
+-- under a lock per company a repeated operation gets the stored state ("bereits_gespeichert"), a stale change count
+-- "konflikt", a location of another company "ungueltig", a name already taken under the same parent "dublette";
+-- otherwise the photo, its file, new locations with their history and the markings are written.
 CREATE OR REPLACE FUNCTION public.regalfoto_speichern(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -6254,8 +6254,8 @@ BEGIN
     'angelegte_lagerorte', v_angelegt);
 END $$;
 
--- SupabaseLagerFotoRepository.LoescheLagerFotoAsync: löscht das Foto nur mit dem erwarteten Änderungsstand (sonst false),
--- mit Datei und Markierungen.
+-- SupabaseLagerFotoRepository.LoescheLagerFotoAsync: deletes the photo only with the expected change count (else false),
+-- with its file and markings.
 CREATE OR REPLACE FUNCTION public.regalfoto_loeschen(p_foto_id integer, p_erwarteter_stand integer) RETURNS boolean
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -6268,7 +6268,7 @@ BEGIN
   RETURN true;
 END $$;
 
--- SupabaseLagerFotoRepository.GetLagerFotoBildAsync: das Bild als Base64-Text, als Vorschau die Vorschau, wo es eine gibt.
+-- SupabaseLagerFotoRepository.GetLagerFotoBildAsync: the image as Base64 text, as preview the preview where there is one.
 CREATE OR REPLACE FUNCTION public.lager_foto_bild(p_foto_id integer, p_nur_vorschau boolean) RETURNS text
 LANGUAGE plpgsql AS $$
 BEGIN
@@ -6277,10 +6277,10 @@ BEGIN
 END $$;
 
 -- EinkaufBestellungRepositorySupabase.SpeichereVorgangAsync (EinkaufVorgangJson; twin SqlEinkaufBestellungRepository.
--- SpeichereVorgangAsync): Kopf und alle Positionen in einem Schritt. Ein bestehender Kopf muss da sein ("nicht_gefunden")
--- und die erwartete Version tragen ("inzwischen_geaendert", Code PT409); Positionen, die wegfallen, dürfen weder
--- Geliefertes noch Storniertes tragen ("position_geliefert:<Id>"). Version, Anlage- und Liefermengen führt die Datenbank.
--- Liefert Id, Version und die Positions-Ids in Eingabereihenfolge.
+-- SpeichereVorgangAsync): head and all positions in one step. An existing head must be there ("nicht_gefunden")
+-- and carry the expected version ("inzwischen_geaendert", code PT409); positions that go away may carry neither
+-- delivered nor cancelled quantities ("position_geliefert:<Id>"). The database keeps version, creation and delivered quantities.
+-- Returns id, version and the position ids in input order.
 CREATE OR REPLACE FUNCTION public.einkauf_vorgang_speichern(p_kopf jsonb, p_positionen jsonb, p_version integer) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
@@ -6361,11 +6361,11 @@ BEGIN
   RETURN jsonb_build_object('id', v_id, 'version', coalesce(v_version, 0), 'positionen', v_ids);
 END $$;
 
--- EinkaufBestellungRepositorySupabase.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): ein Eingangsbeleg
--- einer bestellten Bestellung. Je Zeile wächst die gelieferte Menge der Position (mehr als offen nur mit bestätigter
--- Überlieferung) und ein Artikel wird mit der auf ganze Lagereinheiten gerundeten Menge am Lagerort eingebucht
--- (Typ 0). Danach ist die Bestellung geliefert, wenn nichts mehr offen ist, sonst teilweise geliefert; die Version
--- steigt. Liefert Status, gelieferte Mengen je Position und das Lieferdatum. Wiederholung: erste Antwort.
+-- EinkaufBestellungRepositorySupabase.BucheWareneingangAtomarAsync (EinkaufWareneingangsFormat): a receipt of an
+-- ordered purchase order. Per line the position's delivered quantity grows (more than open only with confirmed
+-- over-delivery) and an article is booked into stock at the location with the quantity rounded to whole stock units
+-- (type 0). Then the order is delivered when nothing is open, else partly delivered; the version
+-- rises. Returns status, delivered quantities per position and the delivery date. Repeated request: first answer.
 CREATE OR REPLACE FUNCTION public.einkauf_wareneingang_atomar(p_auftrag jsonb) RETURNS jsonb
 LANGUAGE plpgsql AS $$
 DECLARE
