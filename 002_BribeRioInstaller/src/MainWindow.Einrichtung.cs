@@ -230,18 +230,18 @@ public partial class MainWindow : Window
                 return new SqlInstallErgebnis(false, grund, null, false);
             var medien = Directory.CreateDirectory(Path.Combine(ordner, "Medien")).FullName;
             SchrittMeldungen.Melden(fortschritt, SchrittMeldung.Satz("Dienste.App.Laden", SchrittPhasen.SqlMedien.Von));
-            var erg = SqlExpressSetup.Ergebnis("SQL Server Express (Medien)", await AusfuehrenAsync(bootstrapper, SqlExpressSetup.MedienArgumente(medien), ct));
+            var erg = SqlExpressSetup.Ergebnis("SQL Server Express (Medien)", await ProzessStartHelfer.AusfuehrenAsync(bootstrapper, SqlExpressSetup.MedienArgumente(medien), ct));
             if (!erg.Ok) return erg;
             SchrittKontext.NetzFrei();
             var setup = Path.Combine(ordner, "Setup");
             using (new PhasenTakt(fortschritt, "Dienste.Sql.Entpacken", SchrittPhasen.SqlEntpacken, SchrittPhasen.SqlEntpackenTypisch))
-                erg = SqlExpressSetup.Ergebnis("SQL Server Express (Entpacken)", await AusfuehrenAsync(
+                erg = SqlExpressSetup.Ergebnis("SQL Server Express (Entpacken)", await ProzessStartHelfer.AusfuehrenAsync(
                     Directory.GetFiles(medien, "*.exe").FirstOrDefault() ?? Path.Combine(medien, "SQLEXPR_x64_ENU.exe"),
                     SqlExpressSetup.EntpackenArgumente(setup), ct));
             if (!erg.Ok) return erg;
             var lage = InstallerBenutzerKontext.Ermitteln();
             using (new PhasenTakt(fortschritt, "Lauf.Detail.SqlSetupLaeuft", SchrittPhasen.SqlSetup, SchrittPhasen.SqlSetupTypisch))
-                return SqlExpressSetup.Ergebnis("SQL Server Express (Setup)", await AusfuehrenAsync(Path.Combine(setup, "setup.exe"),
+                return SqlExpressSetup.Ergebnis("SQL Server Express (Setup)", await ProzessStartHelfer.AusfuehrenAsync(Path.Combine(setup, "setup.exe"),
                     SqlExpressSetup.SetupArgumente(new[] { lage.ProzessKonto, lage.Sitzungsbenutzer ?? "" }
                         .Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)), ct));
         }
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
             int code;
             using (new PhasenTakt(fortschritt, "Dienste.Laufzeit.Installieren", SchrittPhasen.LaufzeitInstallieren(paket),
                        SchrittPhasen.LaufzeitInstallierenTypisch, fehlend[i].Anzeige))
-                code = await AusfuehrenAsync(datei, "/install /quiet /norestart", ct);
+                code = await ProzessStartHelfer.AusfuehrenAsync(datei, "/install /quiet /norestart", ct);
             File.Delete(datei);
             if (code != 0 && !FehlerDeutung.IstErfolgMitNeustart(code))
                 return (false, neustart, $"{fehlend[i].Anzeige} 10: exit code {code}");
@@ -329,16 +329,6 @@ public partial class MainWindow : Window
             }
         }
         File.Move(datei + ".teil", datei, overwrite: true);
-    }
-
-    /// <summary>Startet ein Installationsprogramm ohne Fenster und wartet auf seinen Exit-Code.</summary>
-    private static async Task<int> AusfuehrenAsync(string exe, string argumente, CancellationToken ct)
-    {
-        InstallerLogService.Info($"Starte {exe} {argumente}");
-        using var prozess = Process.Start(new ProcessStartInfo(exe, argumente) { UseShellExecute = false, CreateNoWindow = true })!;
-        await prozess.WaitForExitAsync(ct);
-        InstallerLogService.Info($"{Path.GetFileName(exe)} endete mit {prozess.ExitCode}");
-        return prozess.ExitCode;
     }
 
     /// <summary>Lädt die App aus dem Feed (Adresse und Prüfsumme des Feeds) und spielt sie ein.</summary>

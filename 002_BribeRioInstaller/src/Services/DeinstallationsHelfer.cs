@@ -330,17 +330,11 @@ public static class DeinstallationsHelfer
         var setup = SqlSetupPfad();
         if (setup is null) return DeinstallationsAusgang.Fehler($"SQL-Server-Setup nicht gefunden ({instanz}).");
         fortschritt.Report(instanz);
-        using var prozess = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(setup)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            ArgumentList = { "/ACTION=Uninstall", "/FEATURES=SQL", "/INSTANCENAME=" + instanz, "/QUIET" },
-        })!;
-        await prozess.WaitForExitAsync(ct);
-        if (prozess.ExitCode == 0) return DeinstallationsAusgang.Erledigt(instanz);
-        return FehlerDeutung.IstErfolgMitNeustart(prozess.ExitCode)
+        var exitCode = await ProzessStartHelfer.AusfuehrenAsync(setup, $"/ACTION=Uninstall /FEATURES=SQL /INSTANCENAME=\"{instanz}\" /QUIET", ct);
+        if (exitCode == 0) return DeinstallationsAusgang.Erledigt(instanz);
+        return FehlerDeutung.IstErfolgMitNeustart(exitCode)
             ? new DeinstallationsAusgang(true, instanz, BeimNeustart: true)
-            : DeinstallationsAusgang.Fehler($"SQL-Server-Setup: Exitcode {prozess.ExitCode} ({instanz})");
+            : DeinstallationsAusgang.Fehler($"SQL-Server-Setup: Exitcode {exitCode} ({instanz})");
     }
 
     /// <summary>Das Setup der neuesten SQL-Server-Fassung: <c>…\Microsoft SQL Server\NNN\Bootstrap</c>, Wert

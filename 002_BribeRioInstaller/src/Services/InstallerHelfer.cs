@@ -109,6 +109,16 @@ public static class ProzessStartHelfer
             return false;
         }
     }
+
+    /// <summary>Startet ein Installationsprogramm ohne Fenster und wartet auf seinen Exit-Code.</summary>
+    public static async Task<int> AusfuehrenAsync(string exe, string argumente, CancellationToken ct)
+    {
+        InstallerLogService.Info($"Starte {exe} {argumente}");
+        using var prozess = Process.Start(new ProcessStartInfo(exe, argumente) { UseShellExecute = false, CreateNoWindow = true })!;
+        await prozess.WaitForExitAsync(ct);
+        InstallerLogService.Info($"{Path.GetFileName(exe)} endete mit {prozess.ExitCode}");
+        return prozess.ExitCode;
+    }
 }
 
 /// <summary>Die Titelleiste folgt hell/dunkel des angemeldeten Benutzers.</summary>
