@@ -32,8 +32,8 @@ public class PartnerFreigabeRepositorySupabase : IPartnerFreigabeRepository
     }
 
     /// <summary>
-    /// The list is changed in place; only a FirmaId of 0 is filled with the signed-in company, or
-    /// with 0 if none is loaded.
+    /// The list is changed in place: a FirmaId of 0 is filled with the signed-in company, or with
+    /// 0 if none is loaded, and an entry that matches a stored row takes its Id.
     /// </summary>
     public async Task UpsertManyAsync(List<PartnerFreigabe> freigaben)
     {
@@ -41,10 +41,19 @@ public class PartnerFreigabeRepositorySupabase : IPartnerFreigabeRepository
         foreach (var freigabe in freigaben)
         {
             freigabe.FirmaId = freigabe.FirmaId == 0 ? FirmaId : freigabe.FirmaId;
+            // The triple of link, company and product identifies a row: a match is overwritten,
+            // otherwise a new row is inserted and the database assigns its id.
+            var vorhanden = await _db.Client
+                .From<PartnerFreigabe>()
+                .Where(x => x.VerknuepfungId == freigabe.VerknuepfungId && x.FirmaId == freigabe.FirmaId && x.ProduktId == freigabe.ProduktId)
+                .Get();
+            if (vorhanden.Models.Count == 0)
+            {
+                await _db.Client.From<PartnerFreigabe>().Insert(freigabe);
+                continue;
+            }
+            freigabe.Id = vorhanden.Models[0].Id;
+            await _db.Client.From<PartnerFreigabe>().Update(freigabe);
         }
-        // The whole list goes to the server as one upsert.
-        await _db.Client
-            .From<PartnerFreigabe>()
-            .Upsert(freigaben);
     }
 }

@@ -874,7 +874,8 @@ CREATE TABLE IF NOT EXISTS public."EmailSyncLock" (
   "firma_id" integer,
   "gueltig_bis" timestamp,
   "konto_id" integer,
-  "owner" text
+  "owner" text,
+  PRIMARY KEY ("firma_id", "konto_id")
 );
 
 -- EmailSyncStateModel (EmailSyncStateModel.cs)
@@ -3543,6 +3544,16 @@ CREATE TABLE IF NOT EXISTS public."euer_festschreibung_zeile" (
   "traeger" text,
   "inhalt_fingerabdruck" text
 );
+
+-- A stored EÜR snapshot is insert-only (the twin's INSTEAD OF triggers): head and lines refuse every update and delete.
+CREATE OR REPLACE FUNCTION public.euer_festschreibung_nur_einfuegen() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  RAISE EXCEPTION 'Eine EÜR-Festschreibung kann nicht geändert oder gelöscht werden.';
+END $$;
+CREATE OR REPLACE TRIGGER euer_festschreibung_nur_einfuegen BEFORE UPDATE OR DELETE ON public."euer_festschreibung"
+  FOR EACH ROW EXECUTE FUNCTION public.euer_festschreibung_nur_einfuegen();
+CREATE OR REPLACE TRIGGER euer_festschreibung_zeile_nur_einfuegen BEFORE UPDATE OR DELETE ON public."euer_festschreibung_zeile"
+  FOR EACH ROW EXECUTE FUNCTION public.euer_festschreibung_nur_einfuegen();
 
 -- EuerFormularDatensatz (EuerFormularDatensatz.cs)
 CREATE TABLE IF NOT EXISTS public."euer_formularstand" (

@@ -124,6 +124,7 @@ public sealed class SupabaseProduktlistenRepository : IProduktlistenRepository
                      string.IsNullOrWhiteSpace(stand.EinstellungenJson) ? "{}" : stand.EinstellungenJson)
                 .Set(x => x.ZeitplanAktiv, stand.ZeitplanAktiv)
                 .Set(x => x.NaechsterLaufUtc, Utc(stand.NaechsterLaufUtc))
+                .Set(x => x.Version, gelesenerStand + 1)
                 .Update(null, ct);
             // With no matching id, company and version, this yields no row. That means the list
             // was deleted or changed since it was read.

@@ -128,7 +128,8 @@ namespace BribeRio.Database.SupabaseRepository
                     .From<ZahlungsartZeile>()
                     .Filter("id", Constants.Operator.Equals, id.ToString())
                     .Filter("firma_id", Constants.Operator.Equals, firma)
-                    .Filter("version", Constants.Operator.Equals, gelesenerStand);
+                    .Filter("version", Constants.Operator.Equals, gelesenerStand)
+                    .Set(x => x.Version, gelesenerStand + 1);
                 if (neuerName is not null)
                     aenderung = aenderung.Set(x => x.Name, neuerName.Trim());
                 if (ausgeblendet is { } schalter)
