@@ -90,4 +90,14 @@ public class En16931Tests
         var falsch = En16931Pruefung.Pruefe(Cii(verkaeufer: "", steuer: "40.00"));
         Assert.Equal(new[] { "BR-06", "BR-CO-14", "BR-CO-17", "BR-S-09" }, falsch.FehlerRegeln.Order());
     }
+
+    [Fact]
+    public void Pruefe_OhneSummengruppeGibtBr12BisBr15()
+    {
+        var ubl = System.Text.RegularExpressions.Regex.Replace(Ubl(), "<cac:LegalMonetaryTotal>.*</cac:LegalMonetaryTotal>", "");
+        var cii = System.Text.RegularExpressions.Regex.Replace(Cii(), "<ram:SpecifiedTradeSettlementHeaderMonetarySummation>.*</ram:SpecifiedTradeSettlementHeaderMonetarySummation>", "");
+
+        Assert.Equal(new[] { "BR-12", "BR-13", "BR-14", "BR-15" }, En16931Pruefung.Pruefe(ubl).FehlerRegeln.Order());
+        Assert.Equal(new[] { "BR-12", "BR-13", "BR-14", "BR-15" }, En16931Pruefung.Pruefe(cii).FehlerRegeln.Order());
+    }
 }
