@@ -100,4 +100,13 @@ public class En16931Tests
         Assert.Equal(new[] { "BR-12", "BR-13", "BR-14", "BR-15" }, En16931Pruefung.Pruefe(ubl).FehlerRegeln.Order());
         Assert.Equal(new[] { "BR-12", "BR-13", "BR-14", "BR-15" }, En16931Pruefung.Pruefe(cii).FehlerRegeln.Order());
     }
+
+    [Fact]
+    public void Pruefe_Cii_UstGesamtbetragOhneWaehrungZaehltAlsRechnungswaehrung()
+    {
+        var ohneWaehrung = Cii().Replace("<ram:TaxTotalAmount currencyID=\"EUR\">", "<ram:TaxTotalAmount>");
+
+        Assert.Empty(En16931Pruefung.Pruefe(ohneWaehrung).Befunde);
+        Assert.Equal(new[] { "BR-CO-14", "BR-CO-15" }, En16931Pruefung.Pruefe(ohneWaehrung.Replace(">38.00</ram:TaxTotalAmount>", ">40.00</ram:TaxTotalAmount>")).FehlerRegeln.Order());
+    }
 }
