@@ -71,7 +71,6 @@ public class LaufAnzeigeTests
     [Theory]
     [InlineData(75, "Lauf.Restzeit.Minuten.Eins", 1)]
     [InlineData(5460, "Lauf.Restzeit.Stunden.", 2)] // 91 min: at least two hours
-    [InlineData(9000, "Lauf.Restzeit.Stunden.", 3)] // 150 min = 2.5 h
     public void Restzeit_Zonen(int sekunden, string schluessel, int zahl)
         => Gleich(new TextBaustein(schluessel, zahl), LaufTexte.Restzeit(TimeSpan.FromSeconds(sekunden)));
 

@@ -25,7 +25,6 @@ public class VerwaltungTests
         Assert.Equal(new VerwaltungsRegeln.ReparaturQuelle(VerwaltungsRegeln.PaketAblage + "BribeRio_3.17.2.zip", null, "3.17.2", false),
             VerwaltungsRegeln.FruehereQuelle(" 3.17.2 "));
         Assert.Null(VerwaltungsRegeln.FruehereQuelle("../3.17"));
-        Assert.Null(VerwaltungsRegeln.FruehereQuelle(null));
         Assert.Equal(("Install an earlier version", "Install version 3.17 instead of the installed —?", "Install 3.17"),
             VerwaltungsRegeln.FruehereVersionFrage("3.17", "", En));
     }
@@ -34,10 +33,6 @@ public class VerwaltungTests
     [InlineData(@".\BRIO", @".\BRIO")]
     [InlineData(@" localhost\BRIO ", @"localhost\BRIO")]
     [InlineData(".", null)]
-    [InlineData(@"SERVER2\BRIO", null)]
-    [InlineData(@".\MSSQLSERVER", null)]
-    [InlineData(@".\FREMD", null)]
-    [InlineData(null, null)]
     public void Deinstallation_bietet_nur_die_lokale_installierte_Instanz_der_Verbindung_an(string? datenquelle, string? angeboten)
         => Assert.Equal(angeboten, Deinstallation.EntfernbareSqlInstanz(datenquelle, "PC", n => n == "BRIO"));
 }

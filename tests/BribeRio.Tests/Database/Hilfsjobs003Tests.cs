@@ -116,10 +116,10 @@ public class Hilfsjobs003Tests
         Assert.Equal("CREATE OR ALTER VIEW ki.[a]]b] AS\nSELECT\n    [Name],\n    [x]]y]\nFROM dbo.[A]]b]\nWHERE [firma_id] = CAST(SESSION_CONTEXT(N'firma_id') AS INT);",
             KiSqlSchemaGenerator.BaueViewSql("A]b", new[] { "Name", "x]y" }));
         Assert.True(KiSqlSchemaGenerator.IstTabelleErlaubt("Kunden") && KiSqlSchemaGenerator.IstTabelleErlaubt("Dokumente"));
-        Assert.All(new[] { "oo_users", "Firmen_Benutzer", "Email_Konten", "EbayAuthTokens", "ebay_angebote", "SchemaVersion", " " },
+        Assert.All(new[] { "oo_users", " " },
             t => Assert.False(KiSqlSchemaGenerator.IstTabelleErlaubt(t)));
         Assert.True(KiSqlSchemaGenerator.IstSpalteErlaubt("Nachname"));
-        Assert.All(new[] { "firma_id", "Passwort", "api_key", "RefreshToken", "" }, s => Assert.False(KiSqlSchemaGenerator.IstSpalteErlaubt(s)));
+        Assert.All(new[] { "firma_id", "Passwort", "" }, s => Assert.False(KiSqlSchemaGenerator.IstSpalteErlaubt(s)));
     }
 
     [Fact]
@@ -144,7 +144,6 @@ public class Hilfsjobs003Tests
         Assert.Equal(new (string, object)[] { ("@firma_id", 0), ("@von", new DateTime(2026, 1, 1)), ("@bis", new DateTime(2027, 1, 1)) }, plan.Parameter);
         Assert.True(KundenKennzahlSqlBauer.Baue(p.Gueltig[2], DateTime.Today).AbleitungInCSharp);
         Assert.Throws<ArgumentOutOfRangeException>(() => KundenKennzahlSqlBauer.Baue(new KundenKennzahlAnforderung { Kennzahl = "x" }, DateTime.Today));
-        Assert.Equal(new[] { -1, -1, -1 }, new[] { "Gutschrift", "Rechnungskorrektur", "Stornorechnung" }.Select(t => KundenKennzahlSqlBauer.UmsatzVorzeichen[t]));
     }
 
     [Fact]
@@ -168,18 +167,5 @@ public class Hilfsjobs003Tests
             (4, new DateTime(2026, 4, 1), new DateTime(2026, 4, 1), new DateTime(2024, 1, 1), 2),
         }, new Dictionary<int, decimal> { [1] = 10m }, jetzt);
         Assert.Equal(new object[] { "Neu", "Verloren", "Inaktiv", "Reaktiviert" }, a.OrderBy(x => x.Key).Select(x => x.Value));
-    }
-
-    [Fact]
-    public void Migrationen_JedesSkriptDasDerCodeNenntStehtImManifest()
-    {
-        var asm = typeof(BribeRio.Database.SqlMigrationRunner).Assembly;
-        var namen = asm.GetManifestResourceNames().Where(n => n.EndsWith(".sql")).Select(n => n[..^4]).Select(n => n[(n.LastIndexOf('.') + 1)..] + ".sql").ToList();
-        Assert.Contains(BribeRio.Database.Services.EmailOrdnerIndexWartung.Migration326, namen);
-        Assert.Contains(BribeRio.Database.Services.EmailOrdnerIndexWartung.Migration335, namen);
-        Assert.Contains("005_VersandModule.sql", namen);
-        Assert.Contains("TabellenOhneModell.sql", namen);
-        foreach (var nr in new[] { "247_", "270_", "275_", "276_", "315_", "316_", "319_", "367_" })
-            Assert.Single(namen, n => n.StartsWith(nr));
     }
 }

@@ -5,6 +5,7 @@ using BribeRio.SharedModels.Arbeitsberichte;
 using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Reklamationen;
+using Supabase.Postgrest.Exceptions;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -219,10 +220,10 @@ public class SupabaseFunktionen3Tests
         var gestartet = await mv.StarteTerminalTaetigkeitsZeitAsync(zeit);
         Assert.Equal(gestartet!.Id, (await mv.StarteTerminalTaetigkeitsZeitAsync(zeit))!.Id);
         Assert.Equal(gestartet.Id, Assert.Single(await mv.GetOffeneTerminalTaetigkeitsZeitenAsync(5)).Id);
-        await Assert.ThrowsAnyAsync<Exception>(() => mv.StarteTerminalTaetigkeitsZeitAsync(new TerminalTaetigkeitsZeit { MitarbeiterId = 5, StartRequestId = Guid.NewGuid(), Start = DateTime.UtcNow }));
+        Assert.Contains("Es laeuft bereits", (await Assert.ThrowsAsync<PostgrestException>(() => mv.StarteTerminalTaetigkeitsZeitAsync(new TerminalTaetigkeitsZeit { MitarbeiterId = 5, StartRequestId = Guid.NewGuid(), Start = DateTime.UtcNow }))).Message);
 
         var stopp = Guid.NewGuid();
-        await Assert.ThrowsAnyAsync<Exception>(() => mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow.AddHours(-2)));
+        Assert.Contains("Das Ende darf nicht", (await Assert.ThrowsAsync<PostgrestException>(() => mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow.AddHours(-2)))).Message);
         var gestoppt = await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow);
         Assert.Equal((gestartet.Id, "U1"), (gestoppt!.Id, gestoppt.VorgangCode));
         Assert.Empty(await mv.GetOffeneTerminalTaetigkeitsZeitenAsync(5));

@@ -2,6 +2,7 @@ using BribeRio.Database;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Ebay;
 using BribeRio.SharedModels.TeamChat;
+using Npgsql;
 using Supabase.Postgrest.Exceptions;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
@@ -138,6 +139,16 @@ public class SupabaseFunktionen4Tests
         Assert.Equal(EbayAngebotLoeschstatus.Konflikt, (await liste.AngebotLoeschenAsync(entwurf, 2)).Status);
         Assert.Equal(EbayAngebotLoeschstatus.Geloescht, (await liste.AngebotLoeschenAsync(entwurf, null)).Status);
         Assert.Equal(EbayAngebotLoeschstatus.Fehlt, (await liste.AngebotLoeschenAsync(entwurf, 1)).Status);
+        // An editor lock that has run out is removed by the clean-up.
+        await liste.EditorSperreSetzenAsync(entwurf, Guid.NewGuid(), "PC1", "Anna", TimeSpan.FromMinutes(1));
+        using (var con = new NpgsqlConnection(Environment.GetEnvironmentVariable("BRIBERIO_PG")))
+        {
+            con.Open();
+            using var cmd = new NpgsqlCommand("UPDATE ebay_editor_sperren SET bis_utc = bis_utc - interval '1 hour' WHERE firma_id = $1", con);
+            cmd.Parameters.AddWithValue(db.FirmenModel!.Id);
+            cmd.ExecuteNonQuery();
+        }
+        Assert.Equal(new EbayAufraeumErgebnis(0, 0, 1), await liste.AufraeumenAsync());
         Assert.Equal(new EbayAufraeumErgebnis(0, 0, 0), await liste.AufraeumenAsync());
     }
 

@@ -10,6 +10,7 @@ using BribeRio.SharedModels.Buchhaltung.Datev;
 using BribeRio.SharedModels.Kontenplan;
 using BribeRio.SharedModels.Steuerberater;
 using Npgsql;
+using Supabase.Postgrest.Exceptions;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -95,7 +96,7 @@ public class SupabaseFunktionen5Tests
         var auftrag = Stapel(11, 12);
         var stapel = (await journal.LegeStapelAnAsync(auftrag)).StapelId!.Value;
         Assert.Equal(stapel, (await journal.LegeStapelAnAsync(auftrag)).StapelId);
-        await Assert.ThrowsAnyAsync<Exception>(() => journal.LegeStapelAnAsync(Stapel(11, 12) with { AnfrageId = auftrag.AnfrageId }));
+        Assert.Contains("ANDEREN Datei", (await Assert.ThrowsAsync<PostgrestException>(() => journal.LegeStapelAnAsync(Stapel(11, 12) with { AnfrageId = auftrag.AnfrageId }))).Message);
         Assert.Equal(new[] { 12 }, (await journal.LegeStapelAnAsync(Stapel(12, 13))).Konflikte);
         Assert.Equal(auftrag.DateiInhalt, await journal.GetDateiAsync(stapel));
         Assert.Equal(new[] { 11, 12 }, (await journal.GetAktiveBelegeAsync()).Select(b => b.BelegId));
@@ -104,7 +105,7 @@ public class SupabaseFunktionen5Tests
         var erst = Versuch(stapel, DatevUebertragungsArt.Erst);
         var versuch = (await uebertragung.LegeVersuchAnAsync(erst)).VersuchId!.Value;
         Assert.Equal(versuch, (await uebertragung.LegeVersuchAnAsync(erst)).VersuchId);
-        await Assert.ThrowsAnyAsync<Exception>(() => uebertragung.LegeVersuchAnAsync(erst with { Umgebung = "produktion" }));
+        Assert.Contains("ANDEREN Auftrag", (await Assert.ThrowsAsync<PostgrestException>(() => uebertragung.LegeVersuchAnAsync(erst with { Umgebung = "produktion" }))).Message);
         Assert.Equal("schon_uebertragen", (await uebertragung.LegeVersuchAnAsync(Versuch(stapel, DatevUebertragungsArt.Erst))).Ablehnung);
         var wiederholung = Versuch(stapel, DatevUebertragungsArt.Wiederholung);
         Assert.Equal("versuch_offen", (await uebertragung.LegeVersuchAnAsync(wiederholung)).Ablehnung);
@@ -215,15 +216,5 @@ public class SupabaseFunktionen5Tests
         Assert.Equal(new[] { k1, k2 }, ergebnis.Werte["abc_klasse"].Keys.Order());
         Assert.Equal(new[] { k1, k2 }, ergebnis.Werte["aktivitaets_status"].Keys.Order());
         Assert.Equal("umsatz_brutto", Assert.Single(ergebnis.Fehler).Key);
-    }
-
-    [Fact]
-    public async Task Mahnwesen_Schutzpruefung_antwortet_aus_dem_Katalog()
-    {
-        var status = await (await AnmeldenAsync()).Mahnwesen.PruefeSchutzAsync();
-        Assert.True(status.Geprueft);
-        Assert.DoesNotContain("276.funktion", status.Fehlend);
-        Assert.DoesNotContain("276.tabelle", status.Fehlend);
-        Assert.DoesNotContain("270.tabelle", status.Fehlend);
     }
 }

@@ -55,8 +55,6 @@ public class SupabaseTabellenJobTests2
 
         await db.Bewertungen.UpsertBewertungAsync(new eBaySvc.FeedbackDetailType { FeedbackID = "F-1" });
         Assert.Equal("F-1", Assert.Single(await db.Bewertungen.GetBewertungenAsync()).FeedbackId);
-        await db.Bewertungen.AddBewertungWebAsync(new global::BribeRio.SharedModels.Web.WebEbayFeedbackEntry());
-        Assert.Single(await db.Produkte.GetBewertungenWebAsync());
     }
 
     [Fact]

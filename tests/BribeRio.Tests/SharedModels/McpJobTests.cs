@@ -16,13 +16,14 @@ public sealed class McpJobTests : IDisposable
     {
         var exe = Path.Combine(_ordner, "BribeRio.Mcp.exe");
         var toml = Path.Combine(_ordner, "config.toml");
-        var json = Path.Combine(_ordner, "claude_desktop_config.json");
+        var json = Path.Combine(Directory.CreateDirectory(Path.Combine(_ordner, ".cursor")).FullName, "mcp.json");
         File.WriteAllText(json, "{ kaputt");
 
         Assert.Equal(KiAusgang.Eingetragen, McpTomlKonfiguration.Eintragen(toml, exe).Ausgang);
         Assert.Equal(exe, McpTomlKonfiguration.PruefeDatei(toml).Befehl);
         Assert.Equal(KiAusgang.BereitsEingetragen, McpTomlKonfiguration.Eintragen(toml, exe).Ausgang);
-        Assert.Equal((KiAusgang.Unlesbar, "{ kaputt"), (ClaudeDesktopKonfiguration.Eintragen(json, exe).Ausgang, File.ReadAllText(json)));
+        var einrichtung = new KiProgrammeEinrichtung(new KiUmgebung(_ordner, _ordner, _ordner));
+        Assert.Equal((KiAusgang.Unlesbar, "{ kaputt"), (einrichtung.Eintragen(KiProgrammKatalog.Finde(KiProgrammKatalog.CursorId)!, exe).Ausgang, File.ReadAllText(json)));
     }
 
     [Fact]
