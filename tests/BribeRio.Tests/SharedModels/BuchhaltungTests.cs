@@ -1,5 +1,7 @@
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Buchhaltung;
+using BribeRio.SharedModels.Buchhaltung.Datev;
+using BribeRio.SharedModels.Enums;
 using Xunit;
 
 namespace BribeRio.Tests.SharedModels;
@@ -84,5 +86,29 @@ public class BuchhaltungTests
     {
         var standard = BankAutopilotEinstellungen.Standard();
         Assert.Equal((false, false, BankAutopilotModus.Assistent), (standard.IstAutopilot(), standard.IstIrgendwoAutomatik(), standard.ModusFuer("DE02120300000000202051")));
+    }
+
+    [Fact]
+    public void DatevStapel_AusGeprueftemProfil_BuchtDenFreigegebenenBelegUndHaeltDenStorniertenZurueck()
+    {
+        var profil = new DatevProfil { BeraterNr = "1001", MandantNr = "1", WjBeginnMonat = 1, WjBeginnTag = 1, Sachkontonummernlaenge = 4,
+            Waehrung = "EUR", HerkunftKennzeichen = "RE", DateiEncoding = "utf-8-bom" };
+        Assert.Empty(DatevProfilValidator.Pruefe(profil));
+        BelegModel Beleg(int id, bool storniert) => new() { Id = id, BelegNr = id, Belegtyp = Belegtyp.Ausgabe, Brutto = 119m, Netto = 100m, Ust = 19m,
+            Sachkonto = "4930", Gegenkonto = "1200", Rechnungsdatum = new DateTime(2026, 3, 5), FreigabeStatus = FreigabeStatus.Freigegeben, IstStorniert = storniert };
+
+        var plan = DatevStapelPlaner.Plane(new DatevStapelEingabe
+        {
+            Kopf = DatevKopfdaten.AusProfil(profil, new DateTime(2026, 3, 1), new DateTime(2026, 3, 31), null),
+            KontenrahmenZustand = DatevKontenrahmenZustand.Bestaetigt,
+            Belege = new[] { new DatevBelegQuelle(Beleg(1, false), [], []), new DatevBelegQuelle(Beleg(2, true), [], []) },
+        });
+        Assert.True(plan.IstExportierbar);
+        var buchung = Assert.Single(plan.Buchungen);
+        Assert.Equal((1, 119m, DatevSollHaben.Soll, "4930", "1200"), (buchung.BelegId, buchung.Umsatz, buchung.SollHaben, buchung.Konto, buchung.Gegenkonto));
+        Assert.Equal(DatevBelegStatus.Zurueckgehalten, plan.Belege.Single(b => b.BelegId == 2).Status);
+
+        profil.BeraterNr = "0999";
+        Assert.Equal("BeraterNr", Assert.Single(DatevProfilValidator.Pruefe(profil)).Feld);
     }
 }

@@ -1,3 +1,4 @@
+using BribeRio.SharedModels;
 using BribeRio.SharedModels.Suche;
 using Xunit;
 
@@ -24,13 +25,18 @@ public class SucheTests
     }
 
     [Fact]
-    public void SuchMarkierung_Finde_UeberlappendeZusammengefasst()
+    public void BelegSuche_JederBegriffMussTreffen_FundstelleMitZusammengefasstenMarkierungen()
     {
-        var bereiche = SuchMarkierung.Finde("Hausmeister im Haus", SuchBegriffe.Zerlege("haus smei"), nummer: false);
-        Assert.Equal(new[] { (0, 7), (15, 4) }, bereiche.Select(b => (b.Start, b.Laenge)));
+        var beleg = new Dokument { Nr = 4711, KundeNachname = "Mustermann", Positionen = new() { new DokumentPositionSnapshot { Bezeichnung = "Hausmeister im Haus" } } };
+        var index = BelegSuchIndex.Baue(new BelegSuchQuelle(beleg));
 
-        var teile = SuchMarkierung.Teile("Hausmeister im Haus", bereiche);
-        Assert.Equal(new[] { ("Hausmei", true), ("ster im ", false), ("Haus", true) }, teile.Select(t => (t.Text, t.IstTreffer)));
+        Assert.True(BelegSuche.Passt(index, BelegSuchAnfrage.Aus("haus muster"), out var bereiche));
+        Assert.Equal(BelegFundBereiche.Kunde | BelegFundBereiche.Position, bereiche);
+        Assert.False(BelegSuche.Passt(index, BelegSuchAnfrage.Aus("haus meier"), out _));
+
+        var stelle = Assert.Single(BelegSuche.Fundstellen(index, BelegSuchAnfrage.Aus("haus smei")));
+        Assert.Equal((BelegSuchFeld.PosBezeichnung, 1), (stelle.Feld, stelle.PositionNr));
+        Assert.Equal(new[] { (0, 7), (15, 4) }, stelle.Markierungen.Select(b => (b.Start, b.Laenge)));
     }
 
     [Fact]
