@@ -5408,7 +5408,7 @@ BEGIN
     WHERE a."firma_id" = p_firma_id AND a."id" = p_auftragsabschluss_id;
 END $$;
 
--- Incoming-document editing (SupabaseBelegBtalsalixungAtomarRepository; twin SqlBelegBtalsalixungAtomarRepository):
+-- SupabaseBelegBtalsalixungAtomarRepository (twin SqlBelegBtalsalixungAtomarRepository) on incoming documents:
 -- head (eingangbuch) and lines (eingangbuch_EntryLines) with a version over both.
 CREATE OR REPLACE FUNCTION public.beleg_btalsalixungsstand(p_firma_id integer, p_beleg_id integer) RETURNS jsonb
 LANGUAGE plpgsql AS $$

@@ -12,8 +12,8 @@ using static BribeRio.Tests.Database.SupabaseDatenbank;
 namespace BribeRio.Tests.Database;
 
 /// <summary>
-/// The database functions of documents, payments, payment ledger, document state, order completion and incoming-document
-/// editing, each reached through its repository as the program calls it.
+/// The database functions of documents, payments, payment ledger, document state, order completion and the incoming
+/// documents' SupabaseBelegBtalsalixungAtomarRepository, each reached through its repository as the program calls it.
 /// </summary>
 [Collection(SupabaseSammlung.Name)]
 public class SupabaseFunktionen1Tests
