@@ -522,6 +522,9 @@ CREATE TABLE IF NOT EXISTS public."mahnungen" (
   "firma_id" integer,
   "user_id" uuid
 );
+-- As the twin's migration 275: a dunning document stands at most once per company in the register.
+CREATE UNIQUE INDEX IF NOT EXISTS "ux_mahnungen_firma_mahnbeleg" ON public."mahnungen" ("firma_id", "mahnbeleg_id")
+  WHERE "mahnbeleg_id" IS NOT NULL;
 
 -- MahnbelegVersandZeile (MahnwesenRepositorySupabase.cs)
 CREATE TABLE IF NOT EXISTS public."mahnbeleg_versand" (

@@ -217,4 +217,12 @@ public class SupabaseFunktionen5Tests
         Assert.Equal(new[] { k1, k2 }, ergebnis.Werte["aktivitaets_status"].Keys.Order());
         Assert.Equal("umsatz_brutto", Assert.Single(ergebnis.Fehler).Key);
     }
+
+    [Fact]
+    public async Task Mahnwesen_Schutzpruefung_meldet_was_im_Katalog_fehlt()
+    {
+        var status = await (await AnmeldenAsync()).Mahnwesen.PruefeSchutzAsync();
+        Assert.True(status.Geprueft);
+        Assert.Equal(new[] { "275.check", "276.rls", "276.trigger" }, status.Fehlend);
+    }
 }

@@ -55,7 +55,9 @@ public class LicensingTests
     }
 
     [Theory]
+    [InlineData("Rechnung", BelegKontingent.Basis)]
     [InlineData(" standard ", BelegKontingent.Starter)]
+    [InlineData("PROFESSIONAL", BelegKontingent.Professional)]
     [InlineData("Enterprise", null)]
     public void BelegKontingent_JeMonat_GrenzeDesTarifs(string tarif, int? grenze) =>
         Assert.Equal(grenze, BelegKontingent.JeMonat(tarif));
@@ -86,7 +88,9 @@ public class LicensingTests
     }
 
     [Theory]
+    [InlineData("Trial", 50)]
     [InlineData("Standard", 200)]
+    [InlineData("Professional", 1000)]
     [InlineData("enterprise", McpTarifgrenzen.EnterpriseMinimum)]
     [InlineData("Unbekannt", 0)]
     public void McpTarifgrenzen_AnfragenJeMonat(string tarif, int grenze) =>
