@@ -84,11 +84,14 @@ public partial class MainWindow : Window
     private async Task EinrichtungAsync()
     {
         if (_vm.IsBusy) return;
+        // Schon während der Vorprüfung beschäftigt: ein zweiter Klick startet keinen zweiten Lauf.
+        var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
         // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
         var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
             : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
         if (hindernis is { } h)
         {
+            _vm.EndOperation();
             _vm.Phase = EinrichtungsPhase.Start;
             _vm.PruefungOffen |= h == StartHindernis.Blocker;
             _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
@@ -96,7 +99,6 @@ public partial class MainWindow : Window
             return;
         }
         _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
-        var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
         _vm.Phase = EinrichtungsPhase.Laeuft;
         _vm.Fehler.Ausblenden();
         _vm.GestopptHinweisSichtbar = false;

@@ -78,6 +78,9 @@ public partial class MainWindow
     internal async Task AppEinspielenAsync(VwEinspielModus modus, string? fruehere = null)
     {
         if (_vm.IsBusy) return;
+        // Schon während der Abfrage der Ablage beschäftigt: ein zweiter Klick startet nichts.
+        var vorgang = VwT("Verwaltung.App.Vorgang");
+        var abbruch = _vm.BeginOperation(vorgang);
         _vm.AppRueckmeldung.Ausblenden();
         var feed = _vm.GeladenerFeed;
         var installiert = InstallierteAppVersion();
@@ -104,14 +107,16 @@ public partial class MainWindow
         }
         if (quelle?.Url is null)
         {
+            _vm.EndOperation();
             _vm.AppRueckmeldung.Zeigen(AnzeigeArt.Fehler, "Lauf.Fehler.Titel.app", "Lauf.Detail.NichtVerfuegbar");
             return;
         }
         if (frage is { } f && !InstallerDialog.JaNein(this, f.Titel, f.Text, DialogArt.Frage, f.Knopf, InstallerDialog.Texte.Abbrechen))
+        {
+            _vm.EndOperation();
             return;
+        }
 
-        var vorgang = VwT("Verwaltung.App.Vorgang");
-        var abbruch = _vm.BeginOperation(vorgang);
         _vm.FortschrittApp.Zeigen(vorgang, VwT("Dienste.App.Vorbereiten"));
         try
         {
