@@ -173,16 +173,28 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public System.Collections.ObjectModel.ObservableCollection<SqlInstanceInfo> SqlInstanzen { get; } = new();
     public SqlInstanceInfo? GewaehlteInstanz { get; set; }
 
-    /// <summary>Die Zugangsdaten des Installers (SQL-Login) zur gegebenen Instanz.</summary>
-    public SqlServerConnectionOptions BuildInstallerOptions(string dataSource) => new()
+    /// <summary>Die Zugangsdaten des Installers (SQL-Login) zur gegebenen Instanz; <paramref name="ordner"/> wie bei <see cref="BekannterDatenbankName"/>.</summary>
+    public SqlServerConnectionOptions BuildInstallerOptions(string dataSource, string? ordner = null) => new()
     {
         DataSource = dataSource,
-        DatabaseName = DatenbankName,
+        DatabaseName = BekannterDatenbankName(ordner),
         AuthMode = Anmeldeart != "SqlLogin" || string.IsNullOrWhiteSpace(InstallerSqlUsername) ? SqlAuthMode.Windows : SqlAuthMode.SqlLogin,
         Username = InstallerSqlUsername,
         Password = InstallerSqlPassword,
         ConnectTimeout = 10
     };
+
+    /// <summary>Der Name der Datenbank: aus der gespeicherten Verbindung (local_sql.json in <paramref name="ordner"/>, ohne: im Datenordner), sonst der eingegebene.</summary>
+    public string BekannterDatenbankName(string? ordner = null)
+    {
+        var gespeichert = VerwaltungsRegeln.GespeicherteVerbindungLesen(ordner);
+        if (gespeichert is not null)
+        {
+            try { return SqlServerConnectionService.ParseConnectionString(gespeichert.ConnectionString).DatabaseName; }
+            catch (ArgumentException) { }
+        }
+        return DatenbankName;
+    }
 
     /// <summary>Der Pfad des abgelegten Installers (für Verknüpfung und Apps-Eintrag).</summary>
     public string InstallerPfad { get; set; } = "";

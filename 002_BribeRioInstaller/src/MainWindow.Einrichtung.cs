@@ -379,17 +379,7 @@ public partial class MainWindow : Window
 
     private static bool HatGespeicherteVerbindung() => VerwaltungsRegeln.GespeicherteVerbindungLesen() is not null;
 
-    /// <summary>Der Name der Datenbank: aus der gespeicherten Verbindung, sonst der eingegebene.</summary>
-    private string BekannterDatenbankName()
-    {
-        var gespeichert = VerwaltungsRegeln.GespeicherteVerbindungLesen();
-        if (gespeichert is not null)
-        {
-            try { return SqlServerConnectionService.ParseConnectionString(gespeichert.ConnectionString).DatabaseName; }
-            catch (ArgumentException) { }
-        }
-        return _vm.DatenbankName;
-    }
+    private string BekannterDatenbankName() => _vm.BekannterDatenbankName();
 
     /// <summary>Legt den SQL-Login des Installers an und gibt ihm die Datenbank (db_owner).</summary>
     private static async Task ErstelleSqlLoginUndRechteAsync(string dataSource, string datenbank, string benutzer, string kennwort, CancellationToken ct)
