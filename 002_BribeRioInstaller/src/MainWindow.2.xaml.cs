@@ -14,21 +14,19 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Legt die Datenbank an, falls sie noch fehlt: bis zu fünf Versuche im
-    /// 3-Sekunden-Takt. Mit gespeicherter Verbindung wird danach der SQL-Login
-    /// eingerichtet. Ein Abbruch ist jederzeit möglich; er reißt dann beim Aufrufer raus.
+    /// 3-Sekunden-Takt. Der SQL-Login der Experten-Karte entsteht erst beim Speichern.
+    /// Ein Abbruch ist jederzeit möglich; er reißt dann beim Aufrufer raus.
     /// </summary>
     private async Task<(bool Ok, bool Erstanlage, string Text)> MitWartenAufDatenquelleAsync(string dataSource, CancellationToken ct)
     {
-        // Ohne gespeicherte Verbindung geht es mit der Windows-Anmeldung.
-        SqlServerConnectionOptions optionen = !HatGespeicherteVerbindung()
-            ? new SqlServerConnectionOptions
+        // Angelegt wird mit der Windows-Anmeldung, wie auch der SQL-Login angelegt wird.
+        SqlServerConnectionOptions optionen = new SqlServerConnectionOptions
             {
                 DataSource = dataSource,
                 DatabaseName = BekannterDatenbankName(),
                 AuthMode = SqlAuthMode.Windows,
                 ConnectTimeout = 10
-            }
-            : _vm.BuildInstallerOptions(dataSource);
+            };
 
         // After the loop this holds the result of the last attempt made, so a failure reports the
         // fifth attempt's message.
@@ -57,9 +55,23 @@ public partial class MainWindow : Window
             return (false, false, ergebnis?.Message ?? "Datenbank konnte nicht angelegt werden.");
         }
 
-        // Without a stored connection the options use integrated security, so there is no SQL
-        // username or password to set up.
-        if (HatGespeicherteVerbindung())
+        // The message may be null; an empty text is returned in that case.
+        return (true, ergebnis.AlreadyExisted, ergebnis.Message ?? "");
+    }
+
+    /// <summary>
+    /// Schreibt die Verbindungsdaten mit der Anmeldung der Experten-Karte (ein SQL-Login
+    /// wird vorher eingerichtet) und prüft, ob mit ihnen eine Verbindung
+    /// steht. Ist die Datenbank gerade erst über dem Erstanlage-Weg entstanden,
+    /// liegt sie oft noch gar nicht im SQL Server eingetragen: erst ist Warten
+    /// nötig – und Zeit, den noch nicht laufenden Dienst hochzufahren.
+    /// </summary>
+    private async Task<(bool Ok, string Fehler)> SchreibenUndPruefenAsync(string dataSource, CancellationToken ct)
+    {
+        // The connection string that is written is the same one that gets tested; the database
+        // name is the saved one on a repeat run.
+        SqlServerConnectionOptions optionen = _vm.BuildInstallerOptions(dataSource);
+        if (optionen.AuthMode == SqlAuthMode.SqlLogin)
         {
             // SQL-Login und Rechte einrichten. Schlägt das fehl (angemeldet ohne
             // Rechte zum Anlegen), läuft die Sache ebenso durch: der Login dürfte
@@ -67,9 +79,9 @@ public partial class MainWindow : Window
             try
             {
                 // Any exception from this call is only logged, and that includes a cancellation
-                // raised inside it. The method then still reports success.
+                // raised inside it.
                 await ErstelleSqlLoginUndRechteAsync(
-                    dataSource, BekannterDatenbankName(),
+                    dataSource, optionen.DatabaseName,
                     _vm.InstallerSqlUsername, _vm.InstallerSqlPassword, ct);
             }
             catch (Exception fehler)
@@ -77,30 +89,6 @@ public partial class MainWindow : Window
                 InstallerLogService.Error("SQL-Login-Anlage fehlgeschlagen (weiter mit vorhandenem Login)", fehler);
             }
         }
-
-        // The message may be null; an empty text is returned in that case.
-        return (true, ergebnis.AlreadyExisted, ergebnis.Message ?? "");
-    }
-
-    /// <summary>
-    /// Schreibt die Verbindungsdaten und prüft, ob mit ihnen eine Verbindung
-    /// steht. Ist die Datenbank gerade erst über dem Erstanlage-Weg entstanden,
-    /// liegt sie oft noch gar nicht im SQL Server eingetragen: erst ist Warten
-    /// nötig – und Zeit, den noch nicht laufenden Dienst hochzufahren.
-    /// </summary>
-    private async Task<(bool Ok, string Fehler)> SchreibenUndPruefenAsync(string dataSource, CancellationToken ct)
-    {
-        // This must choose the options exactly as MitWartenAufDatenquelleAsync does, so that the
-        // connection string that is written is the same one that gets tested.
-        SqlServerConnectionOptions optionen = !HatGespeicherteVerbindung()
-            ? new SqlServerConnectionOptions
-            {
-                DataSource = dataSource,
-                DatabaseName = BekannterDatenbankName(),
-                AuthMode = SqlAuthMode.Windows,
-                ConnectTimeout = 10
-            }
-            : _vm.BuildInstallerOptions(dataSource);
 
         // The test loop runs only after the connection string has been written successfully.
         var (geschrieben, fehlerGeschrieben) = await LocalSqlVerbindungsWriter.SchreibenUndPruefenAsync(
