@@ -300,7 +300,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Lädt eine Datei; liegt sie schon vollständig da (Vorab), bleibt sie. Stand, Tempo und Restzeit gehen an die
+    /// Lädt eine Datei über <see cref="BribeRio.SharedModels.Update.UpdateQuelle.LadeAsync"/> (Leerlauf-Frist, nur ganz
+    /// angekommen); liegt sie schon vollständig da (Vorab), bleibt sie. Stand, Tempo und Restzeit gehen an die
     /// Transfer-Anzeige des Schritts, der Prozentwert in die Teilphase.
     /// </summary>
     private static async Task LadenAsync(string adresse, string datei, Teilphase phase, string schluessel, object? wert,
@@ -308,29 +309,16 @@ public partial class MainWindow : Window
     {
         if (File.Exists(datei)) return;
         transfer ??= SchrittKontext.TransferMelder();
-        using var antwort = await MainViewModel.SharedHttp.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
-        antwort.EnsureSuccessStatusCode();
-        var gesamt = antwort.Content.Headers.ContentLength ?? 0;
         var tempo = new TempoMesser();
         var rest = new RestzeitGlaettung();
         var uhr = Stopwatch.StartNew();
-        await using (var quelle = await antwort.Content.ReadAsStreamAsync(ct))
-        await using (var ziel = File.Create(datei + ".teil"))
-        {
-            var puffer = new byte[81920];
-            long geladen = 0;
-            int n;
-            while ((n = await quelle.ReadAsync(puffer, ct)) > 0)
+        await BribeRio.SharedModels.Update.UpdateQuelle.LadeAsync(MainViewModel.SharedHttp, adresse, datei, null, ct, bytes: (geladen, gesamt) =>
             {
-                await ziel.WriteAsync(puffer.AsMemory(0, n), ct);
-                geladen += n;
                 tempo.Probe(uhr.Elapsed, geladen);
                 transfer?.Report(new TransferStand(geladen, gesamt, tempo.BytesProSekunde,
                     rest.Melde(DateTime.Now, TempoMesser.Restzeit(geladen, gesamt, tempo.BytesProSekunde))));
                 SchrittMeldungen.Melden(fortschritt, SchrittMeldung.Satz(schluessel, phase.Bei(gesamt > 0 ? geladen * 100.0 / gesamt : -1), wert));
-            }
-        }
-        File.Move(datei + ".teil", datei, overwrite: true);
+            });
     }
 
     /// <summary>Lädt die App aus dem Feed (Adresse und Prüfsumme des Feeds) und spielt sie ein.</summary>

@@ -143,10 +143,11 @@ namespace BribeRio.SharedModels.Update
         /// empfangene Bytes; sie wird nach jeder Lesung neu gesetzt. Läuft sie ab, scheitert der
         /// Abruf mit <see cref="TimeoutException"/>.
         /// </para>
+        /// <paramref name="bytes"/> erhält nach jeder Lesung die empfangenen und die gesamten Bytes (0: unbekannt).
         /// </summary>
         public static async Task LadeAsync(HttpClient http, string url, string ziel,
             IProgress<double>? fortschritt, CancellationToken ct,
-            TimeSpan? leerlaufFrist = null)
+            TimeSpan? leerlaufFrist = null, Action<long, long>? bytes = null)
         {
             var frist = leerlaufFrist ?? TimeSpan.FromSeconds(60);
             var ordner = Path.GetDirectoryName(ziel);
@@ -187,6 +188,7 @@ namespace BribeRio.SharedModels.Update
                             leerlauf.CancelAfter(frist);
                             await datei.WriteAsync(puffer.AsMemory(0, n), ct).ConfigureAwait(false);
                             gelesen += n;
+                            bytes?.Invoke(gelesen, gesamt);
                             if (gesamt > 0)
                             {
                                 // Example: 40,960 of 81,920 bytes reports 50.

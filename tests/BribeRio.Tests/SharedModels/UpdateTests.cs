@@ -54,4 +54,29 @@ public class UpdateTests
         inhalt[0] ^= 1;
         Assert.False(UpdateFeedSignatur.IstEcht(inhalt, urlSicher, herausgeber));
     }
+
+    [Fact]
+    public async Task UpdateQuelle_LadeAsync_VerwirftAbgeschnittenenDownload()
+    {
+        var ordner = Directory.CreateTempSubdirectory().FullName;
+        using var http = new HttpClient(new AbgeschnittenHandler());
+        try
+        {
+            await Assert.ThrowsAsync<IOException>(() => UpdateQuelle.LadeAsync(
+                http, "https://updates-primary.example/updates/p.zip", Path.Combine(ordner, "p.zip"), null, CancellationToken.None));
+            Assert.Empty(Directory.GetFiles(ordner)); // neither the target nor the .teil file
+        }
+        finally { Directory.Delete(ordner, true); }
+    }
+
+    // 3 of the 10 announced bytes arrive
+    private sealed class AbgeschnittenHandler : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage anfrage, CancellationToken ct)
+        {
+            var inhalt = new ByteArrayContent([1, 2, 3]);
+            inhalt.Headers.ContentLength = 10;
+            return Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = inhalt });
+        }
+    }
 }
