@@ -142,6 +142,8 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public string FertigText { get; set { field = value; Melde(); } } = "";
     /// <summary>„Was wird gemacht?“: Menge und Dauer des gewählten Umfangs.</summary>
     public string StartWasText { get; set { field = value; Melde(); } } = "";
+    /// <summary>Der Lauf richtet SQL Server Express ein: die Startseite nennt es mit seinen Lizenzbedingungen.</summary>
+    public bool SqlWirdEingerichtet { get; set { field = value; Melde(); } }
     /// <summary>Die Punkte der System-Vorprüfung.</summary>
     public IReadOnlyList<PruefPunktAnzeige> PruefPunkte { get; set { field = value; Melde(); } } = [];
 

@@ -174,6 +174,8 @@ public partial class MainWindow : Window
         {
             var umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
             var menge = UmfangAngaben.Fuer(umfang, HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0);
+            // Nur „Komplett“ ohne vorhandenen SQL Server richtet SQL Server Express ein.
+            _vm.SqlWirdEingerichtet = menge == UmfangAngaben.Komplett;
             _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis);
             var fakten = await SystemVorpruefung.LesenAsync(
                 SystemPruefQuellen.Echt(MainViewModel.SharedHttp, MainViewModel.TargetDirectory), CancellationToken.None);

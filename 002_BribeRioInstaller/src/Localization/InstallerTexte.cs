@@ -452,6 +452,7 @@ Start.Pruefung.Server | {0}-Dienst erreichbar | {0} service reachable | Служ
 Start.Pruefung.ServerNicht | {0}-Dienst nicht erreichbar | {0} service not reachable | Служба {0} недоступна
 Start.Pruefung.Benutzer | Eingerichtet wird als {0}. | Setting up as {0}. | Установка от имени {0}.
 Start.Was.Menge | Etwa {0} MB werden geladen; die Einrichtung dauert {1}–{2} Minuten. | About {0} MB are downloaded; setup takes {1}–{2} minutes. | Загружается около {0} МБ; установка займёт {1}–{2} минут.
+Start.Was.SqlLizenz | Die Einrichtung installiert Microsoft SQL Server Express; mit dem Start gelten dessen Lizenzbedingungen (hier lesen). | Setup installs Microsoft SQL Server Express; starting it accepts its license terms (read them here). | Установка устанавливает Microsoft SQL Server Express; запуск означает согласие с его лицензионными условиями (прочитать здесь).
 Start.Sql.Instanz | SQL-Server-Instanz | SQL Server instance | Экземпляр SQL Server
 Start.Sql.Datenbank | Datenbank | Database | База данных
 Start.Sql.Datenbank.Fehler | Dieser Name ist als Datenbankname nicht zulässig. | This name is not allowed as a database name. | Это имя недопустимо для базы данных.

@@ -131,6 +131,12 @@ namespace BribeRio.Installer.Views.Einrichtung
             }));
         }
 
+        // ---------- Adressen ----------
+
+        /// <summary>Öffnet die Adresse, die <see cref="StartAdressen.Fuer"/> dem Namen im Tag des Links zuordnet.</summary>
+        private void Adresse_Click(object sender, RoutedEventArgs e)
+            => Dialoge.OeffnenAnbieten.Link(Window.GetWindow(this), StartAdressen.Fuer(((FrameworkContentElement)sender).Tag as string ?? "") ?? "");
+
         // ---------- Fokus ----------
 
         private void GewaehlteKachelFokussieren()
