@@ -292,7 +292,7 @@ public partial class MainWindow : Window
                 code = await ProzessStartHelfer.AusfuehrenAsync(datei, "/install /quiet /norestart", ct);
             File.Delete(datei);
             if (code != 0 && !FehlerDeutung.IstErfolgMitNeustart(code))
-                return (false, neustart, $"{fehlend[i].Anzeige} 10: exit code {code}");
+                return (false, neustart, $"{fehlend[i].Anzeige} 10: Exitcode {code}");
             neustart |= code != 0;
         }
         var noch = FehlendeLaufzeiten();

@@ -24,5 +24,5 @@ public static class SqlExpressSetup
     public static SqlInstallErgebnis Ergebnis(string aufruf, int exitCode) =>
         exitCode == 0 || FehlerDeutung.IstErfolgMitNeustart(exitCode)
             ? new SqlInstallErgebnis(true, "", @".\" + Instanz, exitCode != 0)
-            : new SqlInstallErgebnis(false, $"{aufruf}: exit code {exitCode}", null, false);
+            : new SqlInstallErgebnis(false, $"{aufruf}: Exitcode {exitCode}", null, false);
 }
