@@ -84,11 +84,14 @@ public partial class MainWindow : Window
     private async Task EinrichtungAsync()
     {
         if (_vm.IsBusy) return;
+        // Schon während der Vorprüfung beschäftigt: ein zweiter Klick startet keinen zweiten Lauf.
+        var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
         // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
         var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
             : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
         if (hindernis is { } h)
         {
+            _vm.EndOperation();
             _vm.Phase = EinrichtungsPhase.Start;
             _vm.PruefungOffen |= h == StartHindernis.Blocker;
             _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
@@ -96,7 +99,6 @@ public partial class MainWindow : Window
             return;
         }
         _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
-        var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
         _vm.Phase = EinrichtungsPhase.Laeuft;
         _vm.Fehler.Ausblenden();
         _vm.GestopptHinweisSichtbar = false;
@@ -172,6 +174,8 @@ public partial class MainWindow : Window
         {
             var umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
             var menge = UmfangAngaben.Fuer(umfang, HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0);
+            // Nur „Komplett“ ohne vorhandenen SQL Server richtet SQL Server Express ein.
+            _vm.SqlWirdEingerichtet = menge == UmfangAngaben.Komplett;
             _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis);
             var fakten = await SystemVorpruefung.LesenAsync(
                 SystemPruefQuellen.Echt(MainViewModel.SharedHttp, MainViewModel.TargetDirectory), CancellationToken.None);
@@ -288,7 +292,7 @@ public partial class MainWindow : Window
                 code = await ProzessStartHelfer.AusfuehrenAsync(datei, "/install /quiet /norestart", ct);
             File.Delete(datei);
             if (code != 0 && !FehlerDeutung.IstErfolgMitNeustart(code))
-                return (false, neustart, $"{fehlend[i].Anzeige} 10: exit code {code}");
+                return (false, neustart, $"{fehlend[i].Anzeige} 10: Exitcode {code}");
             neustart |= code != 0;
         }
         var noch = FehlendeLaufzeiten();
@@ -298,7 +302,8 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Lädt eine Datei; liegt sie schon vollständig da (Vorab), bleibt sie. Stand, Tempo und Restzeit gehen an die
+    /// Lädt eine Datei über <see cref="BribeRio.SharedModels.Update.UpdateQuelle.LadeAsync"/> (Leerlauf-Frist, nur ganz
+    /// angekommen); liegt sie schon vollständig da (Vorab), bleibt sie. Stand, Tempo und Restzeit gehen an die
     /// Transfer-Anzeige des Schritts, der Prozentwert in die Teilphase.
     /// </summary>
     private static async Task LadenAsync(string adresse, string datei, Teilphase phase, string schluessel, object? wert,
@@ -306,29 +311,16 @@ public partial class MainWindow : Window
     {
         if (File.Exists(datei)) return;
         transfer ??= SchrittKontext.TransferMelder();
-        using var antwort = await MainViewModel.SharedHttp.GetAsync(adresse, HttpCompletionOption.ResponseHeadersRead, ct);
-        antwort.EnsureSuccessStatusCode();
-        var gesamt = antwort.Content.Headers.ContentLength ?? 0;
         var tempo = new TempoMesser();
         var rest = new RestzeitGlaettung();
         var uhr = Stopwatch.StartNew();
-        await using (var quelle = await antwort.Content.ReadAsStreamAsync(ct))
-        await using (var ziel = File.Create(datei + ".teil"))
-        {
-            var puffer = new byte[81920];
-            long geladen = 0;
-            int n;
-            while ((n = await quelle.ReadAsync(puffer, ct)) > 0)
+        await BribeRio.SharedModels.Update.UpdateQuelle.LadeAsync(MainViewModel.SharedHttp, adresse, datei, null, ct, bytes: (geladen, gesamt) =>
             {
-                await ziel.WriteAsync(puffer.AsMemory(0, n), ct);
-                geladen += n;
                 tempo.Probe(uhr.Elapsed, geladen);
                 transfer?.Report(new TransferStand(geladen, gesamt, tempo.BytesProSekunde,
                     rest.Melde(DateTime.Now, TempoMesser.Restzeit(geladen, gesamt, tempo.BytesProSekunde))));
                 SchrittMeldungen.Melden(fortschritt, SchrittMeldung.Satz(schluessel, phase.Bei(gesamt > 0 ? geladen * 100.0 / gesamt : -1), wert));
-            }
-        }
-        File.Move(datei + ".teil", datei, overwrite: true);
+            });
     }
 
     /// <summary>Lädt die App aus dem Feed (Adresse und Prüfsumme des Feeds) und spielt sie ein.</summary>
@@ -377,17 +369,7 @@ public partial class MainWindow : Window
 
     private static bool HatGespeicherteVerbindung() => VerwaltungsRegeln.GespeicherteVerbindungLesen() is not null;
 
-    /// <summary>Der Name der Datenbank: aus der gespeicherten Verbindung, sonst der eingegebene.</summary>
-    private string BekannterDatenbankName()
-    {
-        var gespeichert = VerwaltungsRegeln.GespeicherteVerbindungLesen();
-        if (gespeichert is not null)
-        {
-            try { return SqlServerConnectionService.ParseConnectionString(gespeichert.ConnectionString).DatabaseName; }
-            catch (ArgumentException) { }
-        }
-        return _vm.DatenbankName;
-    }
+    private string BekannterDatenbankName() => _vm.BekannterDatenbankName();
 
     /// <summary>Legt den SQL-Login des Installers an und gibt ihm die Datenbank (db_owner).</summary>
     private static async Task ErstelleSqlLoginUndRechteAsync(string dataSource, string datenbank, string benutzer, string kennwort, CancellationToken ct)
