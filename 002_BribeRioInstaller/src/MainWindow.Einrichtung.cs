@@ -77,6 +77,7 @@ public partial class MainWindow : Window
     private async void RecoveryEntfernen_Click(object sender, RoutedEventArgs e) => await RecoveryAbbauenAsync();
     private async void SchnittstelleInstallieren_Click(object sender, RoutedEventArgs e) => await SchnittstelleInstallierenAsync();
     private void SchnittstelleEinrichtung_Click(object sender, RoutedEventArgs e) => SchnittstelleEinrichtungOeffnen();
+    private async void SchnittstelleEntfernen_Click(object sender, RoutedEventArgs e) => await SchnittstelleAbbauenAsync();
     private void Protokoll_Click(object sender, RoutedEventArgs e) => ProtokollAnsicht.FensterErzeugen(this, InstallerLogService.GetLogFilePath()).Show();
 
     // ── Einrichtung ──

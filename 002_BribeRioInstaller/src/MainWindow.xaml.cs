@@ -521,4 +521,38 @@ public partial class MainWindow : Window
         else
             SchnittstelleFehlerZeigen(vm, ausgang);
     }
+
+    /// <summary>Dienst, Programm und Einstellungen der Schnittstelle nach Rückfrage entfernen.</summary>
+    private async Task SchnittstelleAbbauenAsync()
+    {
+        if (DataContext is not MainViewModel vm || vm.IsBusy) return;
+        vm.SchnittstelleRueckmeldung.Ausblenden();
+        if (!InstallerDialog.JaNein(this, VwT("Verwaltung.Schnittstelle.Frage.Titel"),
+            VwF("Verwaltung.Schnittstelle.Frage.Text", Schnittstelle.Ordner, Schnittstelle.DatenOrdner),
+            DialogArt.Gefahr, VwT("Verwaltung.Schnittstelle.Knopf.Entfernen"),
+            InstallerDialog.Texte.Abbrechen)) return;
+
+        vm.BeginOperation(VwT("Verwaltung.Schnittstelle.Vorgang.Entfernen"));
+        try
+        {
+            // Abbauen hält den Dienst selbst an; was nicht ging, nennt sein Code.
+            var ausgang = await Task.Run(Schnittstelle.Abbauen);
+            if (ausgang.Code == SchnittstelleKomponente.Codes.Entfernt)
+                vm.SchnittstelleRueckmeldung.Zeigen(AnzeigeArt.Ok, "Verwaltung.Schnittstelle.Ok.Entfernt",
+                    "Verwaltung.Schnittstelle.Ok.Entfernt.Text");
+            else
+                SchnittstelleFehlerZeigen(vm, ausgang);
+        }
+        catch (Exception ex)
+        {
+            InstallerLogService.Error("[Schnittstelle] Entfernen fehlgeschlagen", ex);
+            vm.SchnittstelleRueckmeldung.Zeigen(AnzeigeArt.Fehler, "Verwaltung.Schnittstelle.Fehler",
+                null, ex.Message);
+        }
+        finally
+        {
+            vm.EndOperation();
+            SchnittstelleStatusAktualisieren(vm);
+        }
+    }
 }

@@ -468,6 +468,12 @@ Verwaltung.Recovery.Knopf.Installieren | Installieren | Install | Установ
 Verwaltung.Recovery.Knopf.Starten | Starten | Start | Запустить
 Verwaltung.Schnittstelle.Knopf.Installieren | Schnittstelle installieren | Install interface | Установить интерфейс
 Verwaltung.Schnittstelle.Knopf.Einrichten | Schnittstelle einrichten | Set up interface | Настроить интерфейс
+Verwaltung.Schnittstelle.Knopf.Entfernen | Schnittstelle entfernen | Remove interface | Удалить интерфейс
+Verwaltung.Schnittstelle.Frage.Titel | BribeRio Schnittstelle entfernen? | Remove BribeRio Interface? | Удалить BribeRio Interface?
+Verwaltung.Schnittstelle.Frage.Text | Der Dienst wird entfernt, die Ordner {0} und {1} werden gelöscht. | The service is removed, the folders {0} and {1} are deleted. | Служба будет удалена, папки {0} и {1} будут удалены.
+Verwaltung.Schnittstelle.Vorgang.Entfernen | BribeRio Schnittstelle wird entfernt … | Removing BribeRio Interface … | Удаление BribeRio Interface …
+Verwaltung.Schnittstelle.Ok.Entfernt | BribeRio Schnittstelle wurde entfernt | BribeRio Interface was removed | BribeRio Interface удалён
+Verwaltung.Schnittstelle.Ok.Entfernt.Text | Dienst, Programm und Einstellungen sind gelöscht. | Service, program and settings are deleted. | Служба, программа и настройки удалены.
 Dienste.Verbindung.Fehler | Die gespeicherte Verbindung funktioniert nicht. | The saved connection does not work. | Сохранённое подключение не работает.
 Verwaltung.Claude.Titel | BribeRio für Claude | BribeRio for Claude | BribeRio для Claude
 Verwaltung.Claude.Knopf.Steuerung | Claude darf BribeRio steuern | Claude may control BribeRio | Claude может управлять BribeRio
