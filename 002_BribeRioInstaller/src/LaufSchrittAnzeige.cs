@@ -346,10 +346,10 @@ public sealed record PruefPunktAnzeige(
     public bool HatAktion => Aktion != PruefAktion.Keine;
 
     /// <summary>
-    /// The period separates heading and explanation when both are read aloud. Without an
-    /// explanation only the heading is read.
+    /// The period separates heading and explanation when both are read aloud; a heading that ends
+    /// in a period keeps only its own. Without an explanation only the heading is read.
     /// </summary>
-    public override string ToString() => HatText ? $"{Titel}. {Text}" : Titel;
+    public override string ToString() => HatText ? $"{Titel.TrimEnd('.')}. {Text}" : Titel;
 }
 
 /// <summary>

@@ -55,12 +55,14 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private RecoveryStand? _recoveryStand;
     private SchnittstelleStand? _schnittstelleStand;
     private VersionDesktopModel? _geladenerFeed;
+    /// <summary>Wie die einmal berechneten Texte entstehen; ein Sprachwechsel berechnet sie damit neu.</summary>
+    private readonly Dictionary<string, Action> _neuBeiSprache = new();
 
     public MainViewModel()
     {
         InstallerSprache.Instanz.PropertyChanged += (_, _) =>
         {
-            Melde(nameof(PruefungKopfText));
+            foreach (var neu in _neuBeiSprache.Values) neu();
             Melde(nameof(GuardTexte));
             Melde(nameof(RecoveryTexte));
             Melde(nameof(SchnittstelleTexte));
@@ -134,6 +136,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
         LaufSatz = anzeige.Schritt.Transfer is { } transfer
             ? anzeige.Vorlesetext + " · " + TransferText.Zeile(transfer)
             : anzeige.Vorlesetext;
+    }
+
+    /// <summary>Setzt einen berechneten Text (<paramref name="setzen"/>) und setzt ihn nach jedem Sprachwechsel neu, wie die Schrittzeilen.</summary>
+    public void InSprache(string name, Action setzen)
+    {
+        _neuBeiSprache[name] = setzen;
+        setzen();
     }
 
     /// <summary>Die Fehlerkarte des gescheiterten Laufs.</summary>

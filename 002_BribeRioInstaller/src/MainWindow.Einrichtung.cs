@@ -154,13 +154,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Die Fertig-Seite: Dauer, ein nötiger Neustart und der Hinweis zu BribeRio für Claude.</summary>
-    private void FertigZeigen(TimeSpan dauer)
+    private void FertigZeigen(TimeSpan dauer) => _vm.InSprache(nameof(_vm.FertigText), () =>
     {
         var zeilen = new List<string> { MainViewModel.Text(LaufTexte.Gesamtdauer(dauer)) };
         if (_vm.Ablauf!.NeustartNoetig) zeilen.Add(VwT("Lauf.Fertig.Neustart"));
         if (SchrittDetailDeutung.ClaudeHinweis(_vm.Ablauf.ClaudeHinweis) is { } claude) zeilen.Add(MainViewModel.Text(claude));
         _vm.FertigText = string.Join(Environment.NewLine, zeilen);
-    }
+    });
 
     /// <summary>
     /// Die Startseite: Menge und Dauer des gewählten Umfangs und die System-Vorprüfung.
@@ -173,11 +173,14 @@ public partial class MainWindow : Window
         {
             var umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
             var menge = UmfangAngaben.Fuer(umfang, HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0);
-            _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis);
+            _vm.InSprache(nameof(_vm.StartWasText), () => _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis));
             var fakten = await SystemVorpruefung.LesenAsync(
                 SystemPruefQuellen.Echt(MainViewModel.SharedHttp, MainViewModel.TargetDirectory), CancellationToken.None);
-            _vm.PruefPunkte = SystemVorpruefung.Punkte(fakten, Path.GetPathRoot(MainViewModel.TargetDirectory) ?? "", menge.DownloadMb * 1024L * 1024);
-            _vm.PruefungKopfText = SystemVorpruefung.Kopf(_vm.PruefPunkte);
+            _vm.InSprache(nameof(_vm.PruefPunkte), () =>
+            {
+                _vm.PruefPunkte = SystemVorpruefung.Punkte(fakten, Path.GetPathRoot(MainViewModel.TargetDirectory) ?? "", menge.DownloadMb * 1024L * 1024);
+                _vm.PruefungKopfText = SystemVorpruefung.Kopf(_vm.PruefPunkte);
+            });
             return _vm.PruefPunkte.Any(p => p.Stufe == PruefStufe.Blocker);
         }
         catch (Exception ex)
@@ -295,7 +298,7 @@ public partial class MainWindow : Window
         var noch = FehlendeLaufzeiten();
         return noch.Count == 0
             ? (true, neustart, "")
-            : (false, neustart, "Fehlt: " + string.Join(", ", noch.Select(p => p.Anzeige + " 10")));
+            : (false, neustart, VwF("Dienste.Laufzeit.Fehlt", string.Join(", ", noch.Select(p => p.Anzeige + " 10"))));
     }
 
     /// <summary>

@@ -45,7 +45,15 @@ public partial class MainWindow
     internal void ClaudeVormerken(McpWunschAktion? aktion)
     {
         var ergebnis = aktion is { } a ? Claude.Vormerken(a, _vm.MitClaudeSteuerung) : Claude.Zuruecknehmen();
-        _vm.ClaudeRueckmeldung.Zeigen(ergebnis.Ok ? AnzeigeArt.Ok : AnzeigeArt.Fehler, _ => ergebnis.Meldung);
+        // Die Zeile kommt aus den Texten; die Meldung der Komponente (deutsch) geht in die Details.
+        var titel = (aktion, ergebnis.Ok) switch
+        {
+            (null, true) => "Verwaltung.Claude.Zurueckgenommen",
+            (null, false) => "Verwaltung.Claude.NichtZurueckgenommen",
+            (_, true) => "Verwaltung.Claude.Wunsch.Erledigt",
+            _ => "Verwaltung.Claude.NichtVorgemerkt",
+        };
+        _vm.ClaudeRueckmeldung.Zeigen(ergebnis.Ok ? AnzeigeArt.Ok : AnzeigeArt.Fehler, titel, null, ergebnis.Meldung);
         if (_vm.GeladenerFeed is { } feed) ClaudeAnzeigeSetzen(feed);
     }
 

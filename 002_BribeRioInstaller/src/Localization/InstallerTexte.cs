@@ -58,6 +58,7 @@ Dienste.Detail.VorhandenerServer | vorhandener Server wird genutzt | using the e
 Dienste.Detail.WarVorhanden | war schon vorhanden | already existed | уже было
 Dienste.Laufzeit.Installieren | {0} wird installiert … | installing {0} … | устанавливается {0} …
 Dienste.Laufzeit.Laden | {0} wird geladen … | downloading {0} … | загружается {0} …
+Dienste.Laufzeit.Fehlt | Fehlt: {0} | Missing: {0} | Отсутствует: {0}
 Dienste.Phase.Entpacken | wird entpackt … | unpacking … | распаковка …
 Dienste.Phase.Kopieren | Dateien werden kopiert … | copying files … | копирование файлов …
 Dienste.Phase.Pruefen | wird geprüft … | checking … | проверка …
@@ -225,6 +226,9 @@ Verwaltung.Claude.Wunsch.NichtLesbar | (Ob BribeRio es schon erledigt hat, ist h
 Verwaltung.Claude.Wunsch.Ohne | Vorgemerkt: {0}. | Scheduled: {0}. | Запланировано: {0}.
 Verwaltung.Claude.Wunsch.OhneSteuerung | einrichten, ohne Steuerung | set up, without control | настроить без управления
 Verwaltung.Claude.Wunsch.Seit | Vorgemerkt seit {0}: {1}. | Scheduled since {0}: {1}. | Запланировано с {0}: {1}.
+Verwaltung.Claude.Zurueckgenommen | Vormerkung zurückgenommen. | Schedule withdrawn. | Планирование отменено.
+Verwaltung.Claude.NichtZurueckgenommen | Nicht zurückgenommen | Not withdrawn | Не отменено
+Verwaltung.Claude.NichtVorgemerkt | Nicht vorgemerkt | Not scheduled | Не запланировано
 Verwaltung.Deinstallieren.Daten.Text | Daten in {0} behalten | Keep data in {0} | Сохранить данные в {0}
 Verwaltung.Deinstallieren.Daten.Warnung | Alle Daten in {0} werden endgültig gelöscht. | All data in {0} will be deleted for good. | Все данные в {0} будут удалены безвозвратно.
 Verwaltung.Deinstallieren.Details | Details | Details | Подробности
@@ -256,6 +260,8 @@ Verwaltung.Deinstallieren.Schritt.installer | Installer löschen | Delete instal
 Verwaltung.Deinstallieren.Schritt.registry | Registry aufräumen | Clean up registry | Очистка реестра
 Verwaltung.Deinstallieren.Sql.Keiner | Keine eigene SQL-Server-Instanz gefunden | No own SQL Server instance found | Собственный экземпляр SQL Server не найден
 Verwaltung.Deinstallieren.Sql.Text | SQL-Server-Instanz {0} entfernen | Remove SQL Server instance {0} | Удалить экземпляр SQL Server {0}
+Verwaltung.Deinstallieren.Sql.SetupFehlt | SQL-Server-Setup nicht gefunden ({0}). | SQL Server setup not found ({0}). | Программа установки SQL Server не найдена ({0}).
+Verwaltung.Deinstallieren.Sql.Exitcode | SQL-Server-Setup: Exitcode {0} ({1}) | SQL Server setup: exit code {0} ({1}) | Программа установки SQL Server: код завершения {0} ({1})
 Verwaltung.Deinstallieren.Stand.Fehler | Fehler | error | ошибка
 Verwaltung.Deinstallieren.Stand.Fertig | erledigt | done | готово
 Verwaltung.Deinstallieren.Stand.Laeuft | läuft … | running … | выполняется …
@@ -404,6 +410,7 @@ Verwaltung.Recovery.Status.InstalliertOhneFeed | Fassung {0} – Angebot nicht a
 Verwaltung.Recovery.Vorgang.Aktualisieren | {0} wird aktualisiert | Updating {0} | Обновление {0}
 Verwaltung.Recovery.Vorgang.Installieren | {0} wird installiert | Installing {0} | Установка {0}
 Verwaltung.Guard.Kontextmenue | Mit BribeRio Guard prüfen | Scan with BribeRio Guard | Проверить с BribeRio Guard
+Verwaltung.Schnittstelle.Titel | BribeRio Schnittstelle | BribeRio Interface | BribeRio Interface
 Verwaltung.Schnittstelle.Fehler | BribeRio Schnittstelle: Fehler | BribeRio Interface: error | BribeRio Interface: ошибка
 Verwaltung.Schnittstelle.Laedt | Das Paket wird geladen und eingespielt … | Downloading and installing the package … | Пакет загружается и устанавливается …
 Verwaltung.Schnittstelle.Ok.Gestartet | Die Einrichtung wurde geöffnet. | Setup was opened. | Настройка открыта.
@@ -475,6 +482,8 @@ Verwaltung.Schnittstelle.Vorgang.Entfernen | BribeRio Schnittstelle wird entfern
 Verwaltung.Schnittstelle.Ok.Entfernt | BribeRio Schnittstelle wurde entfernt | BribeRio Interface was removed | BribeRio Interface удалён
 Verwaltung.Schnittstelle.Ok.Entfernt.Text | Dienst, Programm und Einstellungen sind gelöscht. | Service, program and settings are deleted. | Служба, программа и настройки удалены.
 Dienste.Verbindung.Fehler | Die gespeicherte Verbindung funktioniert nicht. | The saved connection does not work. | Сохранённое подключение не работает.
+Dienste.Verbindung.NichtLesbar | Die Verbindung wurde geschrieben, ist aber nicht lesbar. | The connection was written but cannot be read. | Подключение записано, но не читается.
+Dienste.Verbindung.NichtGespeichert | Die Verbindung konnte nicht gespeichert werden: {0} | The connection could not be saved: {0} | Не удалось сохранить подключение: {0}
 Verwaltung.Claude.Titel | BribeRio für Claude | BribeRio for Claude | BribeRio для Claude
 Verwaltung.Claude.Knopf.Steuerung | Claude darf BribeRio steuern | Claude may control BribeRio | Claude может управлять BribeRio
 Verwaltung.Claude.Knopf.Einrichten | Einrichten vormerken | Schedule set-up | Запланировать настройку

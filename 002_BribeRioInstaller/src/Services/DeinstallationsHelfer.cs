@@ -328,13 +328,13 @@ public static class DeinstallationsHelfer
     {
         var instanz = datenquelle.Split('\\', 2)[^1].Trim();
         var setup = SqlSetupPfad();
-        if (setup is null) return DeinstallationsAusgang.Fehler($"SQL-Server-Setup nicht gefunden ({instanz}).");
+        if (setup is null) return DeinstallationsAusgang.Fehler(Localization.InstallerSprache.Instanz.F("Verwaltung.Deinstallieren.Sql.SetupFehlt", instanz));
         fortschritt.Report(instanz);
         var exitCode = await ProzessStartHelfer.AusfuehrenAsync(setup, $"/ACTION=Uninstall /FEATURES=SQL /INSTANCENAME=\"{instanz}\" /QUIET", ct);
         if (exitCode == 0) return DeinstallationsAusgang.Erledigt(instanz);
         return FehlerDeutung.IstErfolgMitNeustart(exitCode)
             ? new DeinstallationsAusgang(true, instanz, BeimNeustart: true)
-            : DeinstallationsAusgang.Fehler($"SQL-Server-Setup: Exitcode {exitCode} ({instanz})");
+            : DeinstallationsAusgang.Fehler(Localization.InstallerSprache.Instanz.F("Verwaltung.Deinstallieren.Sql.Exitcode", exitCode, instanz));
     }
 
     /// <summary>Das Setup der neuesten SQL-Server-Fassung: <c>…\Microsoft SQL Server\NNN\Bootstrap</c>, Wert

@@ -242,12 +242,12 @@ public static class LocalSqlVerbindungsWriter
             File.Move(datei + ".neu", datei, overwrite: true);
             return VerwaltungsRegeln.GespeicherteVerbindungLesen(Ordner) is not null
                 ? (true, "")
-                : (false, "Die Verbindung wurde geschrieben, ist aber nicht lesbar.");
+                : (false, Localization.InstallerSprache.Instanz.T("Dienste.Verbindung.NichtLesbar"));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
             InstallerLogService.Error("Verbindung nicht gespeichert", ex);
-            return (false, "Die Verbindung konnte nicht gespeichert werden: " + ex.Message);
+            return (false, Localization.InstallerSprache.Instanz.F("Dienste.Verbindung.NichtGespeichert", ex.Message));
         }
     }
 }
