@@ -18,6 +18,9 @@ public partial class MainWindow
     {
         App.DeinstallationZeigen(this);
         AppStandLesen();
+        GuardStandLesen(_vm);
+        RecoveryStandLesen(_vm);
+        SchnittstelleStatusAktualisieren(_vm);
     }
 
     /// <summary>Lässt die Laufzeit der laufenden Schritte jede Sekunde neu anzeigen.</summary>

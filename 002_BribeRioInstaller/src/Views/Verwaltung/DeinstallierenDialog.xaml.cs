@@ -101,7 +101,12 @@ namespace BribeRio.Installer.Views.Verwaltung
             => WiederholenAngefordert?.Invoke();
 
         private void Abbrechen_Click(object sender, RoutedEventArgs e) => Close();
-        private void Schliessen_Click(object sender, RoutedEventArgs e) => Close();
+        /// <summary>„Beenden“, sobald die Anwendung entfernt ist: dann endet der Installer; sonst schließt nur der Dialog.</summary>
+        private void Schliessen_Click(object sender, RoutedEventArgs e)
+        {
+            if (Modell.AppEntfernt) Application.Current.Shutdown();
+            else Close();
+        }
         private void Protokoll_Click(object sender, RoutedEventArgs e)
             => ProtokollAngefordert?.Invoke();
 
@@ -153,13 +158,9 @@ namespace BribeRio.Installer.Views.Verwaltung
             AppLaeuft = appLaeuft;
             SqlInstanz = string.IsNullOrWhiteSpace(sqlInstanz) ? null : sqlInstanz.Trim();
             ClaudeMoeglich = claudeMoeglich;
-            // "Item[]" is the change name for the indexer, which the XAML binds for the fixed
-            // texts. Reacting to it keeps the computed texts in the same language.
-            InstallerSprache.Instanz.PropertyChanged += (_, e) =>
-            {
-                if (e.PropertyName is "Item[]" or nameof(InstallerSprache.Sprache))
-                    SpracheGewechselt();
-            };
+            // Keeps the computed texts in the chosen language. The language holds the model only
+            // weakly, so a closed dialog's model does not stay subscribed.
+            SprachWechsel.Anmelden(this, m => m.SpracheGewechselt());
         }
 
         /// <summary>Installierte Version, leer wenn keine bekannt ist.</summary>
