@@ -66,6 +66,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
             Melde(nameof(GuardTexte));
             Melde(nameof(RecoveryTexte));
             Melde(nameof(SchnittstelleTexte));
+            ZeitAnzeigeAktualisieren();
             foreach (var schritt in LaufSchritte) schritt.SpracheGewechselt();
             foreach (var rueckmeldung in new[] { AppRueckmeldung, GuardRueckmeldung, RecoveryRueckmeldung, SchnittstelleRueckmeldung, ClaudeRueckmeldung, Fehler })
                 rueckmeldung.SpracheGewechselt();
@@ -229,8 +230,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public ClaudeAnzeigeZustand? ClaudeAnzeige { get; set { field = value; Melde(); } }
 
     /// <summary>Zeitangaben („vor 5 Minuten geprüft“) neu berechnen lassen.</summary>
-    public void ZeitAnzeigeAktualisieren() => Melde(nameof(FeedGeladenUm));
-    public DateTime? FeedGeladenUm { get; set { field = value; Melde(); } }
+    public void ZeitAnzeigeAktualisieren() => Melde(nameof(FeedGeladenText));
+    public DateTime? FeedGeladenUm { get; set { field = value; Melde(); ZeitAnzeigeAktualisieren(); } }
+    /// <summary>Wann das Angebot abgefragt wurde (App-Karte), relativ zu jetzt.</summary>
+    public string FeedGeladenText => InstallerSprache.Instanz.F("Verwaltung.App.Abgefragt",
+        VerwaltungsRegeln.RelativeZeit(FeedGeladenUm, DateTime.Now, InstallerSprache.Instanz));
+    /// <summary>Die Fassung des laufenden Installers (Extras-Zeile).</summary>
+    public string InstallerFassung { get; } = typeof(MainViewModel).Assembly.GetName().Version?.ToString() ?? "";
 
     private bool Setze<T>(ref T feld, T wert, [CallerMemberName] string? name = null)
     {

@@ -35,7 +35,12 @@ public partial class MainWindow : Window
         Lauf.KnopfStoppen.Click += (_, _) => _vm.CancelOperation();
         Lauf.KnopfErneut.Click += async (_, _) => await EinrichtungAsync();
         Lauf.KnopfProtokoll.Click += (_, _) => ProtokollAnsicht.FensterErzeugen(this, InstallerLogService.GetLogFilePath()).Show();
-        Fertig.KnopfStarten.Click += (_, _) => ProzessStartHelfer.StarteOhneAdminToken(MainViewModel.MainAppPath, InstallerBenutzerKontext.Ermitteln());
+        // Startet BribeRio nicht, steht sein Pfad zum Kopieren da (unter einem fremden Konto mit diesem Grund).
+        Fertig.KnopfStarten.Click += (_, _) =>
+        {
+            if (!ProzessStartHelfer.StarteOhneAdminToken(MainViewModel.MainAppPath, InstallerBenutzerKontext.Ermitteln()))
+                OeffnenAnbieten.Anbieten(this, MainViewModel.MainAppPath);
+        };
         Fertig.KnopfSchliessenHaupt.Click += (_, _) => Close();
         Loaded += async (_, _) => { await StartPruefenAsync(); await VerwaltungLadenAsync(); };
         Start.KachelKomplett.Checked += async (_, _) => await StartPruefenAsync();

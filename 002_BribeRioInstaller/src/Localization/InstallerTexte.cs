@@ -492,5 +492,6 @@ Verwaltung.Claude.Knopf.Zuruecknehmen | Vormerkung zurücknehmen | Withdraw sche
 Verwaltung.App.Knopf.Aktualisieren | Aktualisieren auf | Update to | Обновить до
 Verwaltung.App.Vorgang | BribeRio wird eingespielt … | Installing BribeRio … | Установка BribeRio …
 Verwaltung.App.Ok | BribeRio {0} ist installiert | BribeRio {0} is installed | BribeRio {0} установлен
+Verwaltung.App.Abgefragt | Angebot abgefragt: {0} | Offer checked: {0} | Предложение проверено: {0}
 """;
 }

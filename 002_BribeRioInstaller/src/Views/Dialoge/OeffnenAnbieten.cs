@@ -39,7 +39,7 @@ namespace BribeRio.Installer.Views.Dialoge
             }
         }
 
-        private static void Anbieten(Window besitzer, string ziel)
+        internal static void Anbieten(Window besitzer, string ziel)
         {
             // DarfOeffnen(null) chooses between a general open error and the text for targets that
             // may not be opened.
