@@ -55,15 +55,18 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private RecoveryStand? _recoveryStand;
     private SchnittstelleStand? _schnittstelleStand;
     private VersionDesktopModel? _geladenerFeed;
+    /// <summary>Wie die einmal berechneten Texte entstehen; ein Sprachwechsel berechnet sie damit neu.</summary>
+    private readonly Dictionary<string, Action> _neuBeiSprache = new();
 
     public MainViewModel()
     {
         InstallerSprache.Instanz.PropertyChanged += (_, _) =>
         {
-            Melde(nameof(PruefungKopfText));
+            foreach (var neu in _neuBeiSprache.Values) neu();
             Melde(nameof(GuardTexte));
             Melde(nameof(RecoveryTexte));
             Melde(nameof(SchnittstelleTexte));
+            ZeitAnzeigeAktualisieren();
             foreach (var schritt in LaufSchritte) schritt.SpracheGewechselt();
             foreach (var rueckmeldung in new[] { AppRueckmeldung, GuardRueckmeldung, RecoveryRueckmeldung, SchnittstelleRueckmeldung, ClaudeRueckmeldung, Fehler })
                 rueckmeldung.SpracheGewechselt();
@@ -134,6 +137,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
         LaufSatz = anzeige.Schritt.Transfer is { } transfer
             ? anzeige.Vorlesetext + " · " + TransferText.Zeile(transfer)
             : anzeige.Vorlesetext;
+    }
+
+    /// <summary>Setzt einen berechneten Text (<paramref name="setzen"/>) und setzt ihn nach jedem Sprachwechsel neu, wie die Schrittzeilen.</summary>
+    public void InSprache(string name, Action setzen)
+    {
+        _neuBeiSprache[name] = setzen;
+        setzen();
     }
 
     /// <summary>Die Fehlerkarte des gescheiterten Laufs.</summary>
@@ -234,8 +244,13 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public ClaudeAnzeigeZustand? ClaudeAnzeige { get; set { field = value; Melde(); } }
 
     /// <summary>Zeitangaben („vor 5 Minuten geprüft“) neu berechnen lassen.</summary>
-    public void ZeitAnzeigeAktualisieren() => Melde(nameof(FeedGeladenUm));
-    public DateTime? FeedGeladenUm { get; set { field = value; Melde(); } }
+    public void ZeitAnzeigeAktualisieren() => Melde(nameof(FeedGeladenText));
+    public DateTime? FeedGeladenUm { get; set { field = value; Melde(); ZeitAnzeigeAktualisieren(); } }
+    /// <summary>Wann das Angebot abgefragt wurde (App-Karte), relativ zu jetzt.</summary>
+    public string FeedGeladenText => InstallerSprache.Instanz.F("Verwaltung.App.Abgefragt",
+        VerwaltungsRegeln.RelativeZeit(FeedGeladenUm, DateTime.Now, InstallerSprache.Instanz));
+    /// <summary>Die Fassung des laufenden Installers (Extras-Zeile).</summary>
+    public string InstallerFassung { get; } = typeof(MainViewModel).Assembly.GetName().Version?.ToString() ?? "";
 
     private bool Setze<T>(ref T feld, T wert, [CallerMemberName] string? name = null)
     {

@@ -35,7 +35,12 @@ public partial class MainWindow : Window
         Lauf.KnopfStoppen.Click += (_, _) => _vm.CancelOperation();
         Lauf.KnopfErneut.Click += async (_, _) => await EinrichtungAsync();
         Lauf.KnopfProtokoll.Click += (_, _) => ProtokollAnsicht.FensterErzeugen(this, InstallerLogService.GetLogFilePath()).Show();
-        Fertig.KnopfStarten.Click += (_, _) => ProzessStartHelfer.StarteOhneAdminToken(MainViewModel.MainAppPath, InstallerBenutzerKontext.Ermitteln());
+        // Startet BribeRio nicht, steht sein Pfad zum Kopieren da (unter einem fremden Konto mit diesem Grund).
+        Fertig.KnopfStarten.Click += (_, _) =>
+        {
+            if (!ProzessStartHelfer.StarteOhneAdminToken(MainViewModel.MainAppPath, InstallerBenutzerKontext.Ermitteln()))
+                OeffnenAnbieten.Anbieten(this, MainViewModel.MainAppPath);
+        };
         Fertig.KnopfSchliessenHaupt.Click += (_, _) => Close();
         Loaded += async (_, _) => { await StartPruefenAsync(); await VerwaltungLadenAsync(); };
         Start.KachelKomplett.Checked += async (_, _) => await StartPruefenAsync();
@@ -77,6 +82,7 @@ public partial class MainWindow : Window
     private async void RecoveryEntfernen_Click(object sender, RoutedEventArgs e) => await RecoveryAbbauenAsync();
     private async void SchnittstelleInstallieren_Click(object sender, RoutedEventArgs e) => await SchnittstelleInstallierenAsync();
     private void SchnittstelleEinrichtung_Click(object sender, RoutedEventArgs e) => SchnittstelleEinrichtungOeffnen();
+    private async void SchnittstelleEntfernen_Click(object sender, RoutedEventArgs e) => await SchnittstelleAbbauenAsync();
     private void Protokoll_Click(object sender, RoutedEventArgs e) => ProtokollAnsicht.FensterErzeugen(this, InstallerLogService.GetLogFilePath()).Show();
 
     // ── Einrichtung ──
@@ -155,13 +161,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Die Fertig-Seite: Dauer, ein nötiger Neustart und der Hinweis zu BribeRio für Claude.</summary>
-    private void FertigZeigen(TimeSpan dauer)
+    private void FertigZeigen(TimeSpan dauer) => _vm.InSprache(nameof(_vm.FertigText), () =>
     {
         var zeilen = new List<string> { MainViewModel.Text(LaufTexte.Gesamtdauer(dauer)) };
         if (_vm.Ablauf!.NeustartNoetig) zeilen.Add(VwT("Lauf.Fertig.Neustart"));
         if (SchrittDetailDeutung.ClaudeHinweis(_vm.Ablauf.ClaudeHinweis) is { } claude) zeilen.Add(MainViewModel.Text(claude));
         _vm.FertigText = string.Join(Environment.NewLine, zeilen);
-    }
+    });
 
     /// <summary>
     /// Die Startseite: Menge und Dauer des gewählten Umfangs und die System-Vorprüfung.
@@ -176,11 +182,14 @@ public partial class MainWindow : Window
             var menge = UmfangAngaben.Fuer(umfang, HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0);
             // Nur „Komplett“ ohne vorhandenen SQL Server richtet SQL Server Express ein.
             _vm.SqlWirdEingerichtet = menge == UmfangAngaben.Komplett;
-            _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis);
+            _vm.InSprache(nameof(_vm.StartWasText), () => _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis));
             var fakten = await SystemVorpruefung.LesenAsync(
                 SystemPruefQuellen.Echt(MainViewModel.SharedHttp, MainViewModel.TargetDirectory), CancellationToken.None);
-            _vm.PruefPunkte = SystemVorpruefung.Punkte(fakten, Path.GetPathRoot(MainViewModel.TargetDirectory) ?? "", menge.DownloadMb * 1024L * 1024);
-            _vm.PruefungKopfText = SystemVorpruefung.Kopf(_vm.PruefPunkte);
+            _vm.InSprache(nameof(_vm.PruefPunkte), () =>
+            {
+                _vm.PruefPunkte = SystemVorpruefung.Punkte(fakten, Path.GetPathRoot(MainViewModel.TargetDirectory) ?? "", menge.DownloadMb * 1024L * 1024);
+                _vm.PruefungKopfText = SystemVorpruefung.Kopf(_vm.PruefPunkte);
+            });
             return _vm.PruefPunkte.Any(p => p.Stufe == PruefStufe.Blocker);
         }
         catch (Exception ex)
@@ -298,7 +307,7 @@ public partial class MainWindow : Window
         var noch = FehlendeLaufzeiten();
         return noch.Count == 0
             ? (true, neustart, "")
-            : (false, neustart, "Fehlt: " + string.Join(", ", noch.Select(p => p.Anzeige + " 10")));
+            : (false, neustart, VwF("Dienste.Laufzeit.Fehlt", string.Join(", ", noch.Select(p => p.Anzeige + " 10"))));
     }
 
     /// <summary>
