@@ -1,5 +1,4 @@
 using System;
-using BribeRio.SharedModels.Attributes;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -84,7 +83,6 @@ public class Anlagegut : BaseModel
 
     /// <summary>Steuerdaten der Anlage als JSON.</summary>
     [Column("anlage_steuerdaten_json")]
-    [SkipSqlSchemaMigration]
     public string? AnlageSteuerdatenJson { get; set; }
 
     /// <summary>Kennung der Rechenregeln, nach denen die Absetzung berechnet wurde.</summary>

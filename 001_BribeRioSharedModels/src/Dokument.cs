@@ -1,3 +1,4 @@
+using BribeRio.SharedModels.Attributes;
 using BribeRio.SharedModels.Calculation;
 using BribeRio.SharedModels.Enums;
 using Newtonsoft.Json;
@@ -239,6 +240,7 @@ namespace BribeRio.SharedModels
         public string? OrderNumber { get; set; }
 
         [Column("Positionen")]
+        [SkipSqlSchemaMigration]
         public List<DokumentPositionSnapshot>? Positionen { get; set; }
 
         [Column("PreisrahmenHinweis")]

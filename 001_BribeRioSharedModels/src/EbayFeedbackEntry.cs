@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using eBaySvc;
@@ -18,5 +19,9 @@ namespace BribeRio.SharedModels
 
         [Column("User_Id")]
         public Guid User_Id { get; set; }
+
+        /// <summary>Nur die SQL-Server-Tabelle hat eine Id-Spalte (UpsertBewertungAsync aendert die Zeile darueber); nach Supabase geht sie nicht.</summary>
+        [JsonIgnore]
+        public int Id { get; set; }
     }
 }

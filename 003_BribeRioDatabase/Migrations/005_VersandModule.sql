@@ -26,11 +26,13 @@ IF OBJECT_ID(N'dbo.versand_services', N'U') IS NULL
         [ist_retoure] BIT NULL,
         [sort_order] INT NULL);
 GO
--- AbsenderProfil
+-- AbsenderProfil; GetAbsenderProfileAsync ordnet nach ist_standard und name
 IF OBJECT_ID(N'dbo.absender_profile', N'U') IS NULL
     CREATE TABLE dbo.[absender_profile] (
         [id] INT NOT NULL IDENTITY(1,1) PRIMARY KEY,
-        [firma_id] INT NULL);
+        [firma_id] INT NULL,
+        [ist_standard] BIT NULL,
+        [name] NVARCHAR(MAX) NULL);
 GO
 -- Verpackungsvorlage
 IF OBJECT_ID(N'dbo.verpackungsvorlagen', N'U') IS NULL

@@ -634,10 +634,17 @@ IF OBJECT_ID(N'dbo.WS_MitarbeiterKostensatz', N'U') IS NULL
         [verrechnungssatz_stunde] DECIMAL(18,2) NULL,
         [notiz] NVARCHAR(MAX) NULL);
 GO
--- SqlEmailReceivedRepository liest die Kopfzeilen ueber diese Sicht; dbo.EmailReceived fuehrt
--- keine message_id, so ist jede Zeile die aktuelle.
+-- SqlEmailMassenversandRepository und SqlBelegAnforderungRepository: Message-ID und Bezug der
+-- empfangenen Mails (vor der Sicht, damit e.* sie fuehrt)
+IF COL_LENGTH(N'dbo.EmailReceived', N'in_reply_to') IS NULL ALTER TABLE dbo.[EmailReceived] ADD [in_reply_to] NVARCHAR(MAX) NULL;
+IF COL_LENGTH(N'dbo.EmailReceived', N'message_id') IS NULL ALTER TABLE dbo.[EmailReceived] ADD [message_id] NVARCHAR(MAX) NULL;
+GO
+-- SqlEmailReceivedRepository liest die Kopfzeilen ueber diese Sicht: je message_id die neueste
+-- Zeile, Zeilen ohne message_id alle.
 CREATE OR ALTER VIEW dbo.[EmailReceivedCurrent] AS
-SELECT e.* FROM dbo.[EmailReceived] e;
+SELECT e.* FROM dbo.[EmailReceived] e
+WHERE e.[message_id] IS NULL OR NOT EXISTS (SELECT 1 FROM dbo.[EmailReceived] n
+    WHERE n.[firma_id] = e.[firma_id] AND n.[message_id] = e.[message_id] AND n.[id] > e.[id]);
 GO
 -- Eindeutige Schluessel, auf deren Verletzung das SQL antwortet: eine Abmeldung je Adresse
 -- (SqlEmailMassenversandRepository), eine Reservierung je POP3-UIDL (SqlEmailPop3AbholungRepository)
@@ -680,10 +687,50 @@ IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'mitarbeiter_id') IS NULL ALTE
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'mitarbeiter_name') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [mitarbeiter_name] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'notiz') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [notiz] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'ausschuss_request_id') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [ausschuss_request_id] UNIQUEIDENTIFIER NULL;
+-- SqlMaschinenverwaltungRepository: Startzeit der Arbeitszeit; geloescht, Einsatzplanung, Kunde und
+-- Teilnummer der Reparatur; Stopp-Anfrage der Terminalzeit
+IF COL_LENGTH(N'dbo.MV_ReparaturArbeitszeiten', N'startzeit') IS NULL ALTER TABLE dbo.[MV_ReparaturArbeitszeiten] ADD [startzeit] TIME NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geloescht_am') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geloescht_am] DATETIME2 NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geloescht_von') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geloescht_von] NVARCHAR(MAX) NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplant_datum') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplant_datum] DATETIME2 NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_startzeit') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_startzeit] NVARCHAR(MAX) NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_dauer_minuten') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_dauer_minuten] INT NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'kunde_id') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [kunde_id] INT NULL;
+IF COL_LENGTH(N'dbo.MV_Reparaturen', N'teil_nummer') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [teil_nummer] INT NULL;
+IF COL_LENGTH(N'dbo.MV_TerminalTaetigkeitsZeiten', N'stop_request_id') IS NULL ALTER TABLE dbo.[MV_TerminalTaetigkeitsZeiten] ADD [stop_request_id] UNIQUEIDENTIFIER NULL;
+-- Schluessel, die das SQL liest und nach denen es sortiert; die Modelle fuehren sie nicht als Spalte:
+-- SqlEmailSyncStateRepository, SqlEbayImportRepository, SqlBewertungenRepository
+IF COL_LENGTH(N'dbo.EmailSyncState', N'id') IS NULL ALTER TABLE dbo.[EmailSyncState] ADD [id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
+IF COL_LENGTH(N'dbo.ebay_import_limiter', N'Id') IS NULL ALTER TABLE dbo.[ebay_import_limiter] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
+IF COL_LENGTH(N'dbo.EbayImportProdukte', N'Id') IS NULL ALTER TABLE dbo.[EbayImportProdukte] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
+IF COL_LENGTH(N'dbo.EbayFeedbackEntries', N'Id') IS NULL ALTER TABLE dbo.[EbayFeedbackEntries] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
+-- SqlDokumenteRepository, AbrechnungsFinalisierungsDienst, SqlDokumentZahlungsAtomik,
+-- StatistikBackfillService: Positionen als JSON (Dokument.Positionen geht ueber die Endung Json
+-- hierher), Abschlagsplan, Auftragsstatus und Sendungsnummer
+IF COL_LENGTH(N'dbo.Dokumente', N'PositionenJson') IS NULL ALTER TABLE dbo.[Dokumente] ADD [PositionenJson] NVARCHAR(MAX) NULL;
+IF COL_LENGTH(N'dbo.Dokumente', N'AbschlagsPlan') IS NULL ALTER TABLE dbo.[Dokumente] ADD [AbschlagsPlan] NVARCHAR(MAX) NULL;
+IF COL_LENGTH(N'dbo.Dokumente', N'Status') IS NULL ALTER TABLE dbo.[Dokumente] ADD [Status] INT NULL;
+IF COL_LENGTH(N'dbo.Dokumente', N'TrackingNummer') IS NULL ALTER TABLE dbo.[Dokumente] ADD [TrackingNummer] NVARCHAR(MAX) NULL;
+-- E2aSqlServerBackfillSpeicher: Seed-Anker der Positionsidentitaeten je Firma
+IF COL_LENGTH(N'dbo.Firmen', N'PositionsIdentitaetSeed') IS NULL ALTER TABLE dbo.[Firmen] ADD [PositionsIdentitaetSeed] UNIQUEIDENTIFIER NULL;
+-- SqlRechnungeingangsBuchRepository: Bank- und PayPal-Konto einer Zahlung unter den Namen, die das
+-- SQL liest; sie zeigen auf die Spalten, die das Modell schreibt
+IF COL_LENGTH(N'dbo.eingangbuch_Zahlungseingaenge', N'firma_bankverbindung_id') IS NULL ALTER TABLE dbo.[eingangbuch_Zahlungseingaenge] ADD [firma_bankverbindung_id] AS [FirmaBankverbindungId];
+IF COL_LENGTH(N'dbo.eingangbuch_Zahlungseingaenge', N'paypal_konto_id') IS NULL ALTER TABLE dbo.[eingangbuch_Zahlungseingaenge] ADD [paypal_konto_id] AS [PaypalKontoId];
+-- SqlEmailSendLogRepository.UpdateZustellStatusAsync, SqlEmailTemplateRepository.AddFolderAsync,
+-- SqlAutomaNetRepository (Protokoll), SqlProduktBilderRepository
+IF COL_LENGTH(N'dbo.EmailSendLog', N'zustell_status') IS NULL ALTER TABLE dbo.[EmailSendLog] ADD [zustell_status] NVARCHAR(MAX) NULL;
+IF COL_LENGTH(N'dbo.EmailSendLog', N'zustell_status_at') IS NULL ALTER TABLE dbo.[EmailSendLog] ADD [zustell_status_at] DATETIME2 NULL;
+IF COL_LENGTH(N'dbo.EmailTemplateFolders', N'created_at') IS NULL ALTER TABLE dbo.[EmailTemplateFolders] ADD [created_at] DATETIME2 NULL;
+IF COL_LENGTH(N'dbo.automanet_sync_log', N'aktion') IS NULL ALTER TABLE dbo.[automanet_sync_log] ADD [aktion] INT NULL;
+IF COL_LENGTH(N'dbo.ProduktBilder', N'Artikel_Id') IS NULL ALTER TABLE dbo.[ProduktBilder] ADD [Artikel_Id] INT NULL;
 -- Zeilenversionen, die das SQL als rowversion vergleicht (SqlArbeitsberichtRepository mit
 -- SqlDbType.Timestamp, SqlFallRepository ueber CONVERT(BIGINT, row_version) und row_version_nummer);
--- die Modelle nehmen row_version deshalb aus EnsureSchemaAsync heraus.
+-- die Modelle nehmen row_version deshalb aus EnsureSchemaAsync heraus. RowVer von Dokumente
+-- (E2a-Backfill) und eingangbuch (SqlRechnungeingangsBuchRepository) fuehrt kein Modell.
 IF COL_LENGTH(N'dbo.arbeitsberichte', N'row_version') IS NULL ALTER TABLE dbo.[arbeitsberichte] ADD [row_version] ROWVERSION;
 IF COL_LENGTH(N'dbo.reklamationen', N'row_version') IS NULL ALTER TABLE dbo.[reklamationen] ADD [row_version] ROWVERSION;
+IF COL_LENGTH(N'dbo.Dokumente', N'RowVer') IS NULL ALTER TABLE dbo.[Dokumente] ADD [RowVer] ROWVERSION;
+IF COL_LENGTH(N'dbo.eingangbuch', N'RowVer') IS NULL ALTER TABLE dbo.[eingangbuch] ADD [RowVer] ROWVERSION;
 GO
 IF COL_LENGTH(N'dbo.reklamationen', N'row_version_nummer') IS NULL ALTER TABLE dbo.[reklamationen] ADD [row_version_nummer] AS CONVERT(BIGINT, [row_version]);
