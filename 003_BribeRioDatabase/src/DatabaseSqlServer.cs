@@ -842,6 +842,8 @@ END";
             await SqlSchemaMigrator.EnsureTableAsync<BeispieldatenProtokollEintrag>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<Kunde>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<Produkt>(_dbConnectionString);
+            // The web product lives in the same table; this adds its columns to Produkte.
+            await SqlSchemaMigrator.EnsureTableAsync<ProduktWebsite>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<eBayAuthTokenModel>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<Dokument>(_dbConnectionString);
             await SqlSchemaMigrator.EnsureTableAsync<BelegModel>(_dbConnectionString);
