@@ -2,8 +2,8 @@
 -- Tabellennamen gibt (EnsureSchemaAsync legt die Tabellen mit Modell an und laeuft vor diesem
 -- Skript). Spalten und Typen folgen dem SQL und den Parametern der Klassen; dazu die Spalten, die
 -- die Klassen in Tabellen mit Modell lesen und die das Modell nicht fuehrt, die Sicht
--- EmailReceivedCurrent und die eindeutigen Schluessel, auf deren Verletzung (2601/2627) das SQL
--- antwortet.
+-- EmailReceivedCurrent, die eindeutigen Schluessel, auf deren Verletzung (2601/2627) das SQL
+-- antwortet, und die Trigger, die die EUeR-Festschreibung nur einfuegen lassen.
 -- SqlAuftragsabschlussRepository: Abschluss eines Auftrags mit Arbeitszeiten, Material und
 -- Operationen (Schluessel: Firma und Anfrage)
 IF OBJECT_ID(N'dbo.auftragsabschluesse', N'U') IS NULL
@@ -734,3 +734,13 @@ IF COL_LENGTH(N'dbo.Dokumente', N'RowVer') IS NULL ALTER TABLE dbo.[Dokumente] A
 IF COL_LENGTH(N'dbo.eingangbuch', N'RowVer') IS NULL ALTER TABLE dbo.[eingangbuch] ADD [RowVer] ROWVERSION;
 GO
 IF COL_LENGTH(N'dbo.reklamationen', N'row_version_nummer') IS NULL ALTER TABLE dbo.[reklamationen] ADD [row_version_nummer] AS CONVERT(BIGINT, [row_version]);
+GO
+-- SqlEuerFestschreibungRepository schreibt Kopf und Zeilen nur mit INSERT; diese INSTEAD-OF-Trigger
+-- weisen Aendern und Loeschen ab (NurEinfuegenGesichertAsync zaehlt sie).
+CREATE OR ALTER TRIGGER dbo.[TR_euer_festschreibung_nur_einfuegen] ON dbo.[euer_festschreibung]
+INSTEAD OF UPDATE, DELETE AS
+    THROW 51253, N'Eine EUeR-Festschreibung wird weder geaendert noch geloescht.', 1;
+GO
+CREATE OR ALTER TRIGGER dbo.[TR_euer_festschreibung_zeile_nur_einfuegen] ON dbo.[euer_festschreibung_zeile]
+INSTEAD OF UPDATE, DELETE AS
+    THROW 51253, N'Eine EUeR-Festschreibung wird weder geaendert noch geloescht.', 1;
