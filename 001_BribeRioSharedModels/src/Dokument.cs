@@ -321,7 +321,7 @@ namespace BribeRio.SharedModels
         [Column("Titel")]
         public string? Titel { get; set; }
 
-        [Column("TrackingNumber")]
+        [Column("TrackingNummer")]
         public string TrackingNumber { get; set; } = string.Empty;
 
         [Column("User_Id")]

@@ -30,10 +30,10 @@ namespace BribeRio.SharedModels
         [Column("user_id")]
         public Guid User_Id { get; set; }
 
-        [Column("ZustellStatus")]
+        [Column("zustell_status")]
         public string? ZustellStatus { get; set; }
 
-        [Column("ZustellStatusAt")]
+        [Column("zustell_status_at")]
         public DateTime? ZustellStatusAt { get; set; }
 
         [Column("message_id")]

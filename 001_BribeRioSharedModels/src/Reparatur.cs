@@ -121,10 +121,10 @@ namespace BribeRio.SharedModels
         [Column("zustaendiger_name")]
         public string ZustaendigerName { get; set; } = string.Empty;
 
-        [Column("GeloeschtAm")]
+        [Column("geloescht_am")]
         public DateTime? GeloeschtAm { get; set; }
 
-        [Column("GeloeschtVon")]
+        [Column("geloescht_von")]
         public string? GeloeschtVon { get; set; }
 
         [Column("quelle_dokument_id")]

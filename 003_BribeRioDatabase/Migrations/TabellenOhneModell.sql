@@ -687,11 +687,9 @@ IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'mitarbeiter_id') IS NULL ALTE
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'mitarbeiter_name') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [mitarbeiter_name] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'notiz') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [notiz] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'ausschuss_request_id') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [ausschuss_request_id] UNIQUEIDENTIFIER NULL;
--- SqlMaschinenverwaltungRepository: Startzeit der Arbeitszeit; geloescht, Einsatzplanung, Kunde und
+-- SqlMaschinenverwaltungRepository: Startzeit der Arbeitszeit; Einsatzplanung, Kunde und
 -- Teilnummer der Reparatur; Stopp-Anfrage der Terminalzeit
 IF COL_LENGTH(N'dbo.MV_ReparaturArbeitszeiten', N'startzeit') IS NULL ALTER TABLE dbo.[MV_ReparaturArbeitszeiten] ADD [startzeit] TIME NULL;
-IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geloescht_am') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geloescht_am] DATETIME2 NULL;
-IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geloescht_von') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geloescht_von] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplant_datum') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplant_datum] DATETIME2 NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_startzeit') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_startzeit] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_dauer_minuten') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_dauer_minuten] INT NULL;
@@ -706,21 +704,18 @@ IF COL_LENGTH(N'dbo.EbayImportProdukte', N'Id') IS NULL ALTER TABLE dbo.[EbayImp
 IF COL_LENGTH(N'dbo.EbayFeedbackEntries', N'Id') IS NULL ALTER TABLE dbo.[EbayFeedbackEntries] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
 -- SqlDokumenteRepository, AbrechnungsFinalisierungsDienst, SqlDokumentZahlungsAtomik,
 -- StatistikBackfillService: Positionen als JSON (Dokument.Positionen geht ueber die Endung Json
--- hierher), Abschlagsplan, Auftragsstatus und Sendungsnummer
+-- hierher), Abschlagsplan und Auftragsstatus
 IF COL_LENGTH(N'dbo.Dokumente', N'PositionenJson') IS NULL ALTER TABLE dbo.[Dokumente] ADD [PositionenJson] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.Dokumente', N'AbschlagsPlan') IS NULL ALTER TABLE dbo.[Dokumente] ADD [AbschlagsPlan] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.Dokumente', N'Status') IS NULL ALTER TABLE dbo.[Dokumente] ADD [Status] INT NULL;
-IF COL_LENGTH(N'dbo.Dokumente', N'TrackingNummer') IS NULL ALTER TABLE dbo.[Dokumente] ADD [TrackingNummer] NVARCHAR(MAX) NULL;
 -- E2aSqlServerBackfillSpeicher: Seed-Anker der Positionsidentitaeten je Firma
 IF COL_LENGTH(N'dbo.Firmen', N'PositionsIdentitaetSeed') IS NULL ALTER TABLE dbo.[Firmen] ADD [PositionsIdentitaetSeed] UNIQUEIDENTIFIER NULL;
 -- SqlRechnungeingangsBuchRepository: Bank- und PayPal-Konto einer Zahlung unter den Namen, die das
 -- SQL liest; sie zeigen auf die Spalten, die das Modell schreibt
 IF COL_LENGTH(N'dbo.eingangbuch_Zahlungseingaenge', N'firma_bankverbindung_id') IS NULL ALTER TABLE dbo.[eingangbuch_Zahlungseingaenge] ADD [firma_bankverbindung_id] AS [FirmaBankverbindungId];
 IF COL_LENGTH(N'dbo.eingangbuch_Zahlungseingaenge', N'paypal_konto_id') IS NULL ALTER TABLE dbo.[eingangbuch_Zahlungseingaenge] ADD [paypal_konto_id] AS [PaypalKontoId];
--- SqlEmailSendLogRepository.UpdateZustellStatusAsync, SqlEmailTemplateRepository.AddFolderAsync,
--- SqlAutomaNetRepository (Protokoll), SqlProduktBilderRepository
-IF COL_LENGTH(N'dbo.EmailSendLog', N'zustell_status') IS NULL ALTER TABLE dbo.[EmailSendLog] ADD [zustell_status] NVARCHAR(MAX) NULL;
-IF COL_LENGTH(N'dbo.EmailSendLog', N'zustell_status_at') IS NULL ALTER TABLE dbo.[EmailSendLog] ADD [zustell_status_at] DATETIME2 NULL;
+-- SqlEmailTemplateRepository.AddFolderAsync, SqlAutomaNetRepository (Protokoll),
+-- SqlProduktBilderRepository
 IF COL_LENGTH(N'dbo.EmailTemplateFolders', N'created_at') IS NULL ALTER TABLE dbo.[EmailTemplateFolders] ADD [created_at] DATETIME2 NULL;
 IF COL_LENGTH(N'dbo.automanet_sync_log', N'aktion') IS NULL ALTER TABLE dbo.[automanet_sync_log] ADD [aktion] INT NULL;
 IF COL_LENGTH(N'dbo.ProduktBilder', N'Artikel_Id') IS NULL ALTER TABLE dbo.[ProduktBilder] ADD [Artikel_Id] INT NULL;

@@ -385,7 +385,7 @@ CREATE TABLE IF NOT EXISTS public."Dokumente" (
   "StornoBemerkung" text,
   "TageUeberfaellig" integer,
   "Titel" text,
-  "TrackingNumber" text,
+  "TrackingNummer" text,
   "User_Id" uuid,
   "Ust" numeric,
   "UstPercent" numeric,
@@ -863,8 +863,8 @@ CREATE TABLE IF NOT EXISTS public."EmailSendLog" (
   "sent_at" timestamp,
   "emailTo" text,
   "user_id" uuid,
-  "ZustellStatus" text,
-  "ZustellStatusAt" timestamp,
+  "zustell_status" text,
+  "zustell_status_at" timestamp,
   "message_id" text,
   "provider_message_id" text
 );
@@ -2185,8 +2185,8 @@ CREATE TABLE IF NOT EXISTS public."MV_Reparaturen" (
   "user_id" uuid,
   "zustaendiger_id" integer,
   "zustaendiger_name" text,
-  "GeloeschtAm" timestamp,
-  "GeloeschtVon" text,
+  "geloescht_am" timestamp,
+  "geloescht_von" text,
   "quelle_dokument_id" integer
 );
 
