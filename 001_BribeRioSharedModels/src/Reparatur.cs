@@ -61,8 +61,8 @@ namespace BribeRio.SharedModels
         [Column("ist_abgerechnet")]
         public bool IstAbgerechnet { get; set; }
 
-        [Column("ist_geloescht")]
-        public bool IstGeloescht { get; set; }
+        /// <summary>Gelöscht ist eine Reparatur, sobald ihr Löschstempel (geloescht_am) gesetzt ist.</summary>
+        public bool IstGeloescht => GeloeschtAm != null;
 
         [Column("kunde_name")]
         public string? KundeName { get; set; }

@@ -2169,7 +2169,6 @@ CREATE TABLE IF NOT EXISTS public."MV_Reparaturen" (
   "gesamt_menge" numeric,
   "haupt_mitarbeiter_id" integer,
   "ist_abgerechnet" boolean,
-  "ist_geloescht" boolean,
   "kunde_name" text,
   "laufkarte_deaktiviert" boolean,
   "laufkarte_deaktiviert_am" timestamp,

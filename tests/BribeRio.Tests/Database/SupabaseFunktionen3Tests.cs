@@ -166,11 +166,25 @@ public class SupabaseFunktionen3Tests
         Assert.Single(await db.Fall.KontakteAsync(fall.Kopf.Id));
     }
 
-    private static Task<Reparatur> ReparaturAsync(DatabaseSupabase db, decimal menge = 1) => db.Maschinenverwaltung.AddReparaturAsync(new Reparatur
+    private static Task<Reparatur> ReparaturAsync(DatabaseSupabase db, decimal menge = 1, ReparaturStatus status = ReparaturStatus.Geplant) => db.Maschinenverwaltung.AddReparaturAsync(new Reparatur
     {
-        AuftragTyp = ServiceAuftragTyp.Reparatur, Status = ReparaturStatus.Geplant, GesamtMenge = menge,
+        AuftragTyp = ServiceAuftragTyp.Reparatur, Status = status, GesamtMenge = menge,
         Fehlerbeschreibung = "Lager läuft heiß", LaufkarteErstelltAm = DateTime.UtcNow, AbgerechnetAm = DateTime.UtcNow,
     });
+
+    [Fact]
+    public async Task Geloeschte_Reparatur_ist_nicht_abrechenbar_und_behaelt_ihren_ersten_Loeschstempel()
+    {
+        var db = await AnmeldenAsync();
+        var mv = db.Maschinenverwaltung;
+        var bleibt = await ReparaturAsync(db, status: ReparaturStatus.Erledigt);
+        var weg = await ReparaturAsync(db, status: ReparaturStatus.Erledigt);
+        await mv.DeleteReparaturAsync(weg.Id);
+        var stempel = (await mv.GetReparaturByIdAsync(weg.Id))!.GeloeschtAm;
+        await mv.DeleteReparaturAsync(weg.Id);
+        Assert.Equal(stempel, (await mv.GetReparaturByIdAsync(weg.Id))!.GeloeschtAm);
+        Assert.Equal(bleibt.Id, Assert.Single(await mv.GetAbrechenbareReparaturenAsync()).Id);
+    }
 
     [Fact]
     public async Task Laufkarte_nummerieren_deaktivieren_reaktivieren_und_Folgelaufkarte_mit_Arbeitsbericht()
