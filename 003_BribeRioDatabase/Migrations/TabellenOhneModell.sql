@@ -730,6 +730,10 @@ IF COL_LENGTH(N'dbo.eingangbuch', N'RowVer') IS NULL ALTER TABLE dbo.[eingangbuc
 GO
 IF COL_LENGTH(N'dbo.reklamationen', N'row_version_nummer') IS NULL ALTER TABLE dbo.[reklamationen] ADD [row_version_nummer] AS CONVERT(BIGINT, [row_version]);
 GO
+-- SqlEuerFestschreibungRepository fuegt erstellt_am nicht ein: die Datenbank setzt es.
+IF NOT EXISTS (SELECT 1 FROM sys.default_constraints WHERE name = N'DF_euer_festschreibung_erstellt_am')
+    ALTER TABLE dbo.[euer_festschreibung] ADD CONSTRAINT [DF_euer_festschreibung_erstellt_am] DEFAULT SYSUTCDATETIME() FOR [erstellt_am];
+GO
 -- SqlEuerFestschreibungRepository schreibt Kopf und Zeilen nur mit INSERT; diese INSTEAD-OF-Trigger
 -- weisen Aendern und Loeschen ab (NurEinfuegenGesichertAsync zaehlt sie).
 CREATE OR ALTER TRIGGER dbo.[TR_euer_festschreibung_nur_einfuegen] ON dbo.[euer_festschreibung]

@@ -2627,7 +2627,7 @@ CREATE TABLE IF NOT EXISTS public."automanet_sync_log" (
   "firma_id" integer,
   "http_status" integer,
   "meldung" text,
-  "menge" numeric,
+  "menge" integer,
   "mpn" text,
   "offer_id" text,
   "produkt_id" integer,

@@ -28,7 +28,7 @@ namespace BribeRio.SharedModels.Integrationen.AutomaNet
         public string Meldung { get; set; } = string.Empty;
 
         [Column("menge")]
-        public decimal? Menge { get; set; }
+        public int? Menge { get; set; }
 
         [Column("mpn")]
         public string Mpn { get; set; } = string.Empty;
