@@ -152,13 +152,20 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public string FertigText { get; set { field = value; Melde(); } } = "";
     /// <summary>„Was wird gemacht?“: Menge und Dauer des gewählten Umfangs.</summary>
     public string StartWasText { get; set { field = value; Melde(); } } = "";
-    /// <summary>Der Lauf richtet SQL Server Express ein: die Startseite nennt es mit seinen Lizenzbedingungen.</summary>
-    public bool SqlWirdEingerichtet { get; set { field = value; Melde(); } }
+    /// <summary>
+    /// Der Lauf richtet SQL Server Express ein, die Startseite nennt es mit seinen Lizenzbedingungen: bei „Komplett“ mit
+    /// dem neuen Server der Experteneinstellungen, ohne Wahl dort, wenn kein SQL Server gefunden ist.
+    /// </summary>
+    public bool SqlWirdEingerichtet => SqlUmfangKomplett
+        && (ExpertSichtbar && GewaehlteInstanz is { } wahl ? wahl.InstanceName == NewServerSentinel.InstanceName : !SqlServerGefunden);
+    /// <summary>Die Startseite: „Komplett“ gewählt, und ob eine gespeicherte Verbindung oder ein lokaler SQL Server da ist.</summary>
+    public bool SqlUmfangKomplett { get; set { field = value; Melde(); Melde(nameof(SqlWirdEingerichtet)); } }
+    public bool SqlServerGefunden { get; set { field = value; Melde(); Melde(nameof(SqlWirdEingerichtet)); } }
     /// <summary>Die Punkte der System-Vorprüfung.</summary>
     public IReadOnlyList<PruefPunktAnzeige> PruefPunkte { get; set { field = value; Melde(); } } = [];
 
     public System.Collections.ObjectModel.ObservableCollection<LaufSchrittAnzeige> LaufSchritte { get; } = new();
-    public bool ExpertSichtbar { get => _expertSichtbar; set => Setze(ref _expertSichtbar, value); }
+    public bool ExpertSichtbar { get => _expertSichtbar; set { if (Setze(ref _expertSichtbar, value)) Melde(nameof(SqlWirdEingerichtet)); } }
     public bool PruefungOffen { get => _pruefungOffen; set => Setze(ref _pruefungOffen, value); }
     public bool StartWasOffen { get => _startWasOffen; set => Setze(ref _startWasOffen, value); }
     public bool InstallerTestResultVisible { get => _installerTestResultVisible; set => Setze(ref _installerTestResultVisible, value); }
@@ -183,7 +190,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
         [new("Windows", "Start.Sql.Anmeldung.Windows"), new("SqlLogin", "Start.Sql.Anmeldung.SqlLogin")];
     /// <summary>Die Instanzen der Experten-Karte (gefundene und „neuen SQL Server einrichten“) und die gewählte.</summary>
     public System.Collections.ObjectModel.ObservableCollection<SqlInstanceInfo> SqlInstanzen { get; } = new();
-    public SqlInstanceInfo? GewaehlteInstanz { get; set; }
+    public SqlInstanceInfo? GewaehlteInstanz { get; set { field = value; Melde(); Melde(nameof(SqlWirdEingerichtet)); } }
 
     /// <summary>Die Zugangsdaten des Installers (SQL-Login) zur gegebenen Instanz; <paramref name="ordner"/> wie bei <see cref="BekannterDatenbankName"/>.</summary>
     public SqlServerConnectionOptions BuildInstallerOptions(string dataSource, string? ordner = null) => new()

@@ -179,9 +179,9 @@ public partial class MainWindow : Window
         try
         {
             var umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
-            var menge = UmfangAngaben.Fuer(umfang, HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0);
-            // Nur „Komplett“ ohne vorhandenen SQL Server richtet SQL Server Express ein.
-            _vm.SqlWirdEingerichtet = menge == UmfangAngaben.Komplett;
+            _vm.SqlServerGefunden = HatGespeicherteVerbindung() || LokaleSqlSuche.Suchen(null).Instanzen.Count > 0;
+            _vm.SqlUmfangKomplett = umfang == EinrichtungsUmfang.Komplett;
+            var menge = UmfangAngaben.Fuer(umfang, _vm.SqlServerGefunden);
             _vm.InSprache(nameof(_vm.StartWasText), () => _vm.StartWasText = VwF("Start.Was.Menge", menge.DownloadMb, menge.MinutenVon, menge.MinutenBis));
             var fakten = await SystemVorpruefung.LesenAsync(
                 SystemPruefQuellen.Echt(MainViewModel.SharedHttp, MainViewModel.TargetDirectory), CancellationToken.None);
@@ -418,7 +418,7 @@ EXEC (@sql);";
         try
         {
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, CancellationToken.None);
-            _vm.FeedGeladenUm = DateTime.Now;
+            if (_vm.GeladenerFeed is not null) _vm.FeedGeladenUm = DateTime.Now;
             AppStandLesen();
             SchnittstelleStatusAktualisieren(_vm);
             await GuardFeedAbfragenAsync(_vm);

@@ -56,7 +56,7 @@ public partial class MainWindow
             (_, true) => "Verwaltung.Claude.Wunsch.Erledigt",
             _ => "Verwaltung.Claude.NichtVorgemerkt",
         };
-        _vm.ClaudeRueckmeldung.Zeigen(ergebnis.Ok ? AnzeigeArt.Ok : AnzeigeArt.Fehler, titel, null, ergebnis.Meldung);
+        _vm.ClaudeRueckmeldung.Zeigen(ergebnis.Ok ? AnzeigeArt.Ok : AnzeigeArt.Fehler, titel, null, ergebnis.Ok ? null : ergebnis.Meldung);
         if (_vm.GeladenerFeed is { } feed) ClaudeAnzeigeSetzen(feed);
     }
 

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BribeRio.Installer.Tests;
 
-// these tests switch the shared interface language, so they run alone, after the others
+// one test switches the shared interface language, so the class runs alone, after the others
 [CollectionDefinition(nameof(VerwaltungsAnzeigeTests), DisableParallelization = true)]
 public class SprachwechselAllein;
 
