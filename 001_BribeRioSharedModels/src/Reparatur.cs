@@ -1,4 +1,5 @@
 using BribeRio.SharedModels.Enums;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -62,6 +63,7 @@ namespace BribeRio.SharedModels
         public bool IstAbgerechnet { get; set; }
 
         /// <summary>Gelöscht ist eine Reparatur, sobald ihr Löschstempel (geloescht_am) gesetzt ist.</summary>
+        [JsonIgnore]
         public bool IstGeloescht => GeloeschtAm != null;
 
         [Column("kunde_name")]

@@ -187,6 +187,7 @@ public sealed class SupabaseProduktlistenRepository : IProduktlistenRepository
                 .Set(x => x.LaeuftBei, ProduktlistenGrenzen.Kurz(wer, 200))
                 .Set(x => x.LaeuftSeitUtc, jetzt)
                 .Set(x => x.NaechsterLaufUtc, Utc(naechsterLaufUtc))
+                .Set(x => x.Version, gelesenerStand + 1)
                 .Update(null, ct);
 
             return res?.Models.Select(Normalisiere).FirstOrDefault();
@@ -200,11 +201,17 @@ public sealed class SupabaseProduktlistenRepository : IProduktlistenRepository
         {
             // Only the sender named in laeuft_bei can release the list. If another sender took
             // over a stale claim, this update matches nothing and false is returned. wer is cut to
-            // 200 the same way as when claiming, so a long name still matches.
+            // 200 the same way as when claiming, so a long name still matches. The version rises, so
+            // edits read before the release fail.
+            var alt = await NachIdAsync(id, firma, ct);
+            if (alt == null)
+                return false;
             var res = await _db.Client.From<ProduktlisteZeile>()
                 .Filter("id", Operator.Equals, id.ToString())
                 .Filter("firma_id", Operator.Equals, firma)
                 .Filter("laeuft_bei", Operator.Equals, ProduktlistenGrenzen.Kurz(wer, 200) ?? "")
+                .Filter("version", Operator.Equals, alt.Version)
+                .Set(x => x.Version, alt.Version + 1)
                 .Set(x => x.LaeuftBei, null)
                 .Set(x => x.LaeuftSeitUtc, null)
                 .Set(x => x.LetzterLaufUtc, DateTime.SpecifyKind(letzterLaufUtc, DateTimeKind.Utc))

@@ -25,6 +25,20 @@ public class SupabaseSperrenTests
     }
 
     [Fact]
+    public async Task Produktliste_Anspruch_vom_alten_Stand_wird_abgewiesen_und_die_Freigabe_hebt_den_Stand()
+    {
+        var db = await AnmeldenAsync();
+        var liste = await db.Produktlisten.LegeAnAsync(new ProduktlisteZeile { Id = Guid.NewGuid(), Name = "Neuheiten", EinstellungenJson = "{}" });
+        var jetzt = DateTime.UtcNow;
+        var frist = TimeSpan.FromMinutes(10);
+        Assert.Equal(2, (await db.Produktlisten.BeanspruchenAsync(liste.Id, 1, "PC-1", jetzt, null, frist)).Version);
+        // an hour later the claim of PC-1 has run out, but PC-2 read the list before it
+        Assert.Null(await db.Produktlisten.BeanspruchenAsync(liste.Id, 1, "PC-2", jetzt.AddHours(1), null, frist));
+        Assert.True(await db.Produktlisten.FreigebenAsync(liste.Id, "PC-1", jetzt, "ok"));
+        Assert.Null(await db.Produktlisten.SpeichereAsync(liste, 2));
+    }
+
+    [Fact]
     public async Task Zahlungsart_zweite_Aenderung_vom_alten_Stand_wird_abgewiesen()
     {
         var db = await AnmeldenAsync();

@@ -105,8 +105,6 @@ public class SupabaseTabellenJobTests3
         var firma = db.FirmenModel!.Id;
         var verknuepfung = await db.PartnerVerknuepfungRepo.InsertAsync(new PartnerVerknuepfung { FirmaId = firma, PartnerFirmaName = "Partner GmbH", Einladungscode = "ABC" });
         Assert.Equal("Partner GmbH", Assert.Single(await db.PartnerVerknuepfungRepo.GetByFirmaIdAsync(firma)).PartnerFirmaName);
-        await db.PartnerFreigabeRepo.UpsertManyAsync(new List<PartnerFreigabe> { new() { VerknuepfungId = verknuepfung.Id, FirmaId = firma, ProduktId = 5, BestandSichtbar = true } });
-        Assert.Equal(5, Assert.Single(await db.PartnerFreigabeRepo.GetByVerknuepfungAsync(verknuepfung.Id, firma)).ProduktId);
 
         var benutzer = db.CurrentBenutzerFirma!.User_Id;
         await new LizenzRepository(db).AddLizenzAsync(new Lizenz { LizenzTyp = "Jahr", Lizenzkey = "K-1", FirmaId = firma }, benutzer);

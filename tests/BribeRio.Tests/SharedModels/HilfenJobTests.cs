@@ -15,7 +15,7 @@ public class HilfenJobTests
 
         Assert.Equal("HR-Auswertung;Jahr 2026;März;Alle Abteilungen", zeilen[0]);
         Assert.Equal("1;\"Berg; \"\"Anna\"\"\";Lager;1.234,50;0,00;0,00;97,0", zeilen[4]);
-        Assert.ThrowsAny<ArgumentException>(() => MitarbeiterAuswertungCsvBuilder.Baue(2026, 13, null, rangliste, null, [], [], [], []));
+        Assert.Throws<ArgumentOutOfRangeException>(() => MitarbeiterAuswertungCsvBuilder.Baue(2026, 13, null, rangliste, null, [], [], [], []));
 
         var (schluessel, hash, _) = SchnittstelleSchluessel.Neu();
         Assert.Equal((true, true, false), (SchnittstelleSchluessel.FormIstGueltig(schluessel), SchnittstelleSchluessel.Passt(hash, schluessel), SchnittstelleSchluessel.Passt(hash, schluessel + "x")));

@@ -19,7 +19,8 @@ internal static class En16931Werte
     private const string CiiHts = "/rsm:CrossIndustryInvoice/rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeSettlement";
     /// <summary>
     /// BR-CO-15 uses this path and adds only tax totals whose currencyID equals the invoice
-    /// currency code or that have none, so a second tax total in another currency is not added.
+    /// currency code, or that have none on an invoice without VAT accounting currency, so a
+    /// second tax total in another currency is not added.
     /// </summary>
     private const string CiiSumme =
         "/rsm:CrossIndustryInvoice/rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeSettlement" +
@@ -63,7 +64,7 @@ internal static class En16931Werte
             "rsm:SupplyChainTradeTransaction/ram:ApplicableHeaderTradeSettlement" +
               "/ram:SpecifiedTradeSettlementHeaderMonetarySummation/ram:GrandTotalAmount",
             "round((xs:decimal(" + CiiSumme + "/ram:TaxBasisTotalAmount) + sum(" +
-              CiiSumme + "/ram:TaxTotalAmount[not(@currencyID) or @currencyID = " + CiiHts + "/ram:InvoiceCurrencyCode]" +
+              CiiSumme + "/ram:TaxTotalAmount[(not(@currencyID) and empty(" + CiiHts + "/ram:TaxCurrencyCode)) or @currencyID = " + CiiHts + "/ram:InvoiceCurrencyCode]" +
               "/xs:decimal(.))) * 100) div 100",
         ],
         ["BR-CO-16"] = ["ram:DuePayableAmount",
@@ -194,7 +195,7 @@ internal static class En16931Werte
         [
             "cac:LegalMonetaryTotal/cbc:TaxInclusiveAmount",
             "round((xs:decimal(cac:LegalMonetaryTotal/cbc:TaxExclusiveAmount) + sum(cac:TaxTotal/cbc:TaxAmount" +
-              "[not(@currencyID) or @currencyID = /*/cbc:DocumentCurrencyCode]/xs:decimal(.))) * 100) div 100",
+              "[(not(@currencyID) and empty(/*/cbc:TaxCurrencyCode)) or @currencyID = /*/cbc:DocumentCurrencyCode]/xs:decimal(.))) * 100) div 100",
         ],
         ["BR-CO-16"] = ["cbc:PayableAmount",
                         "xs:decimal(cbc:TaxInclusiveAmount) - sum(" +
