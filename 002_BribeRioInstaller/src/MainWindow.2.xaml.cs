@@ -23,7 +23,7 @@ public partial class MainWindow : Window
         SqlServerConnectionOptions optionen = new SqlServerConnectionOptions
             {
                 DataSource = dataSource,
-                DatabaseName = BekannterDatenbankName(),
+                DatabaseName = _vm.BekannterDatenbankName(),
                 AuthMode = SqlAuthMode.Windows,
                 ConnectTimeout = 10
             };

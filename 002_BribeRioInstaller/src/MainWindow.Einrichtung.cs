@@ -214,7 +214,7 @@ public partial class MainWindow : Window
             return wahl.InstanceName == MainViewModel.NewServerSentinel.InstanceName
                 ? new SqlSuchErgebnis(VwT("Start.Sql.Neu"), null, false)
                 : new SqlSuchErgebnis(VwF("Lauf.Detail.Gefunden", wahl.DisplayName), wahl.DisplayName, false);
-        var db = BekannterDatenbankName();
+        var db = _vm.BekannterDatenbankName();
         var gespeichert = VerwaltungsRegeln.GespeicherteVerbindungLesen();
         if (gespeichert is not null)
             return new SqlSuchErgebnis(VwF("Lauf.Detail.Gefunden", gespeichert.InstanceName), gespeichert.InstanceName, true);
@@ -377,8 +377,6 @@ public partial class MainWindow : Window
     // ── SQL ──
 
     private static bool HatGespeicherteVerbindung() => VerwaltungsRegeln.GespeicherteVerbindungLesen() is not null;
-
-    private string BekannterDatenbankName() => _vm.BekannterDatenbankName();
 
     /// <summary>Legt den SQL-Login des Installers an und gibt ihm die Datenbank (db_owner).</summary>
     private static async Task ErstelleSqlLoginUndRechteAsync(string dataSource, string datenbank, string benutzer, string kennwort, CancellationToken ct)
