@@ -95,7 +95,7 @@ namespace BribeRio.SharedModels
             MahnDatum      = PostgrestKalendertag.Senden(m.MahnDatum),
             VersandDatum   = PostgrestKalendertag.Senden(m.VersandDatum),
             MahnbelegId    = m.MahnbelegId,
-            VersandKanal   = m.VersandKanal,
+            VersandKanal   = string.IsNullOrWhiteSpace(m.VersandKanal) ? null : m.VersandKanal.Trim(),
             Status         = m.Status.ToString(),
             Notiz          = m.Notiz,
             FirmaId        = m.FirmaId,

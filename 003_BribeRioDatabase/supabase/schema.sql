@@ -515,7 +515,8 @@ CREATE TABLE IF NOT EXISTS public."mahnungen" (
   "mahn_datum" timestamp,
   "versand_datum" timestamp,
   "mahnbeleg_id" integer,
-  "versand_kanal" text,
+  -- As the twin's migration 275: the channel is one of MahnVersandKanal.
+  "versand_kanal" text CONSTRAINT "ck_mahnungen_versand_kanal" CHECK ("versand_kanal" IS NULL OR "versand_kanal" IN ('email', 'post', 'vermerkt')),
   "status" text,
   "notiz" text,
   "zahlungsfrist" timestamp,
@@ -544,6 +545,22 @@ CREATE TABLE IF NOT EXISTS public."mahnbeleg_versand" (
 
 -- One shipment row per dunning document (MahnwesenRepositorySupabase.ReserviereVersandAsync relies on this).
 CREATE UNIQUE INDEX IF NOT EXISTS mahnbeleg_versand_beleg ON public."mahnbeleg_versand" ("firma_id", "mahnbeleg_id");
+-- Every change of a shipment row stamps its change time and raises its version by one, as the twin's updates do
+-- (SqlMahnwesenRepository: geaendert_am = SYSUTCDATETIME(), version = version + 1).
+CREATE OR REPLACE FUNCTION public.mahnbeleg_versand_stempel() RETURNS trigger LANGUAGE plpgsql AS $$
+BEGIN
+  NEW."geaendert_am" := now() AT TIME ZONE 'UTC';
+  NEW."version" := OLD."version" + 1;
+  RETURN NEW;
+END $$;
+CREATE OR REPLACE TRIGGER mahnbeleg_versand_stempel BEFORE UPDATE ON public."mahnbeleg_versand"
+  FOR EACH ROW EXECUTE FUNCTION public.mahnbeleg_versand_stempel();
+-- A signed-in user reaches only the shipment rows of the companies he is a member of (Firmen_Benutzer). Forced, so
+-- that it binds the table owner too, as whom the stand-in runs every request.
+ALTER TABLE public."mahnbeleg_versand" ENABLE ROW LEVEL SECURITY, FORCE ROW LEVEL SECURITY;
+DROP POLICY IF EXISTS mahnbeleg_versand_firma ON public."mahnbeleg_versand";
+CREATE POLICY mahnbeleg_versand_firma ON public."mahnbeleg_versand"
+  USING ("firma_id" IN (SELECT "firma_id" FROM public."Firmen_Benutzer" WHERE "user_id" = auth.uid()));
 
 -- ======== The other tables that the Supabase classes reach through From<T> / Table<T> / Tabelle<T>, and their views ========
 -- ArchiveDocument (ArchiveDocument.cs)

@@ -221,8 +221,26 @@ public class SupabaseFunktionen5Tests
     [Fact]
     public async Task Mahnwesen_Schutzpruefung_meldet_was_im_Katalog_fehlt()
     {
-        var status = await (await AnmeldenAsync()).Mahnwesen.PruefeSchutzAsync();
-        Assert.True(status.Geprueft);
-        Assert.Equal(new[] { "275.check", "276.rls", "276.trigger" }, status.Fehlend);
+        var mahnwesen = (await AnmeldenAsync()).Mahnwesen;
+        var status = await mahnwesen.PruefeSchutzAsync();
+        Assert.True(status.DoppelversandGeschuetzt);
+        Assert.Empty(status.Fehlend);
+
+        void Sql(string sql)
+        {
+            using var con = new NpgsqlConnection(Environment.GetEnvironmentVariable("BRIBERIO_PG"));
+            con.Open();
+            using var cmd = new NpgsqlCommand(sql, con);
+            cmd.ExecuteNonQuery();
+        }
+        Sql("DROP TRIGGER mahnbeleg_versand_stempel ON mahnbeleg_versand");
+        try
+        {
+            Assert.Equal(new[] { "276.trigger" }, (await mahnwesen.PruefeSchutzAsync()).Fehlend);
+        }
+        finally
+        {
+            Sql("CREATE TRIGGER mahnbeleg_versand_stempel BEFORE UPDATE ON mahnbeleg_versand FOR EACH ROW EXECUTE FUNCTION mahnbeleg_versand_stempel()");
+        }
     }
 }

@@ -236,4 +236,17 @@ public class SupabaseJobTests
         Assert.Equal(MahnVersandReservierungArt.Erhalten, uebernommen.Art);
         Assert.Equal(zweiter, uebernommen.Stand!.VorgangId);
     }
+
+    [Fact]
+    public async Task Mahnversand_beenden_hebt_die_Version_und_erneuert_die_Aenderungszeit()
+    {
+        var db = await AnmeldenAsync();
+        var vorgang = Guid.NewGuid();
+        var reserviert = (await db.Mahnwesen.ReserviereVersandAsync(22, vorgang, MahnVersandReservierungZweck.Email, "PC1", "Anna")).Stand!;
+
+        Assert.True(await db.Mahnwesen.BeendeVersandAsync(22, vorgang, versendet: true));
+        var beendet = (await db.Mahnwesen.LiesVersandReservierungAsync(22))!;
+        Assert.Equal(reserviert.Version + 1, beendet.Version);
+        Assert.True(beendet.GeaendertAmUtc > reserviert.GeaendertAmUtc);
+    }
 }
