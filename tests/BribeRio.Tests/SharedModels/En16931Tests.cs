@@ -109,4 +109,23 @@ public class En16931Tests
         Assert.Empty(En16931Pruefung.Pruefe(ohneWaehrung).Befunde);
         Assert.Equal(new[] { "BR-CO-14", "BR-CO-15" }, En16931Pruefung.Pruefe(ohneWaehrung.Replace(">38.00</ram:TaxTotalAmount>", ">40.00</ram:TaxTotalAmount>")).FehlerRegeln.Order());
     }
+
+    [Fact]
+    public void Pruefe_MitSteuerwaehrungZaehltUstGesamtbetragOhneWaehrungNicht()
+    {
+        // Rechnung in EUR, Steuerwährung USD (BT-6): 38.00 ohne currencyID und 41.00 in USD; CII-Aufschlüsselung 40.00.
+        var ubl = Ubl().Replace("<cbc:TaxAmount currencyID=\"EUR\">38.00</cbc:TaxAmount><cac:TaxSubtotal>", "<cbc:TaxAmount>38.00</cbc:TaxAmount><cac:TaxSubtotal>")
+            .Replace("<cac:LegalMonetaryTotal>", "<cac:TaxTotal><cbc:TaxAmount currencyID=\"USD\">41.00</cbc:TaxAmount></cac:TaxTotal><cac:LegalMonetaryTotal>");
+        var cii = Cii(steuer: "40.00").Replace("<ram:TaxTotalAmount currencyID=\"EUR\">38.00</ram:TaxTotalAmount>",
+            "<ram:TaxTotalAmount>38.00</ram:TaxTotalAmount><ram:TaxTotalAmount currencyID=\"USD\">41.00</ram:TaxTotalAmount>");
+        var ublBt6 = En16931Pruefung.Pruefe(ubl.Replace("<cbc:BuyerReference>", "<cbc:TaxCurrencyCode>USD</cbc:TaxCurrencyCode><cbc:BuyerReference>"));
+        var ciiBt6 = En16931Pruefung.Pruefe(cii.Replace("<ram:InvoiceCurrencyCode>", "<ram:TaxCurrencyCode>USD</ram:TaxCurrencyCode><ram:InvoiceCurrencyCode>"));
+
+        Assert.Equal(new[] { "BR-CO-15" }, ublBt6.FehlerRegeln.Order());
+        Assert.Equal(new[] { "BR-CO-15", "BR-CO-17", "BR-S-09" }, ciiBt6.FehlerRegeln.Order());
+        Assert.All(new[] { ublBt6, ciiBt6 }, e => Assert.Equal("The total with VAT (BT-112 = 238.00) is not total without VAT + VAT (200).",
+            Assert.Single(e.Befunde, b => b.Regel == "BR-CO-15").TextEnglisch));
+        Assert.Empty(En16931Pruefung.Pruefe(ubl).Befunde);
+        Assert.Equal(new[] { "BR-CO-14", "BR-CO-17", "BR-S-09" }, En16931Pruefung.Pruefe(cii).FehlerRegeln.Order());
+    }
 }
