@@ -84,11 +84,12 @@ public sealed class MainViewModel : INotifyPropertyChanged
     /// <summary>Die Fußleiste zeigt ihren Balken, solange ein Vorgang läuft.</summary>
     public bool FussBalkenSichtbar => _isBusy;
 
-    public CancellationToken BeginOperation(string text)
+    /// <param name="schluessel">Der Schlüssel des Satzes in der Fußleiste; der Satz folgt einem Sprachwechsel.</param>
+    public CancellationToken BeginOperation(string schluessel)
     {
         _vorgang?.Dispose();
         _vorgang = new CancellationTokenSource();
-        VorgangsText = text;
+        InSprache(nameof(VorgangsText), () => VorgangsText = InstallerSprache.Instanz.T(schluessel));
         IsBusy = true;
         return _vorgang.Token;
     }
@@ -96,6 +97,7 @@ public sealed class MainViewModel : INotifyPropertyChanged
     public void EndOperation()
     {
         IsBusy = false;
+        _neuBeiSprache.Remove(nameof(VorgangsText));
         VorgangsText = "";
     }
 
@@ -134,9 +136,9 @@ public sealed class MainViewModel : INotifyPropertyChanged
     private void SatzNachziehen(LaufSchrittAnzeige anzeige)
     {
         if (anzeige.Schritt.Status is EinrichtungsSchrittStatus.Ausstehend or EinrichtungsSchrittStatus.Uebersprungen) return;
-        LaufSatz = anzeige.Schritt.Transfer is { } transfer
+        InSprache(nameof(LaufSatz), () => LaufSatz = anzeige.Schritt.Transfer is { } transfer
             ? anzeige.Vorlesetext + " · " + TransferText.Zeile(transfer)
-            : anzeige.Vorlesetext;
+            : anzeige.Vorlesetext);
     }
 
     /// <summary>Setzt einen berechneten Text (<paramref name="setzen"/>) und setzt ihn nach jedem Sprachwechsel neu, wie die Schrittzeilen.</summary>

@@ -91,7 +91,7 @@ public partial class MainWindow : Window
     {
         if (_vm.IsBusy) return;
         // Schon während der Vorprüfung beschäftigt: ein zweiter Klick startet keinen zweiten Lauf.
-        var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
+        var ct = _vm.BeginOperation("Lauf.Titel");
         // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
         var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
             : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
@@ -452,7 +452,7 @@ EXEC (@sql);";
         if (_vm.IsBusy) return;
         _vm.GuardRueckmeldung.Ausblenden();
         var vorgang = VwT("Verwaltung.Vorgang.Guard");
-        var abbruch = _vm.BeginOperation(vorgang);
+        var abbruch = _vm.BeginOperation("Verwaltung.Vorgang.Guard");
         try
         {
             await GuardFeedAbfragenAsync(_vm);

@@ -91,7 +91,7 @@ public partial class MainWindow
         if (_vm.IsBusy) return;
         // Schon während der Abfrage der Ablage beschäftigt: ein zweiter Klick startet nichts.
         var vorgang = VwT("Verwaltung.App.Vorgang");
-        var abbruch = _vm.BeginOperation(vorgang);
+        var abbruch = _vm.BeginOperation("Verwaltung.App.Vorgang");
         _vm.AppRueckmeldung.Ausblenden();
         var feed = _vm.GeladenerFeed;
         var installiert = InstallierteAppVersion();

@@ -108,7 +108,7 @@ public partial class MainWindow : Window
             DialogArt.Gefahr, VwT("Verwaltung.Guard.Knopf.Entfernen"),
             InstallerDialog.Texte.Abbrechen)) return;
 
-        vm.BeginOperation(VwT("Verwaltung.Guard.Vorgang.Entfernen"));
+        vm.BeginOperation("Verwaltung.Guard.Vorgang.Entfernen");
         try
         {
             // Removal runs off the UI thread. Its exceptions come back through await into the
@@ -191,7 +191,7 @@ public partial class MainWindow : Window
         if (DataContext is not MainViewModel vm || vm.IsBusy) return;
         vm.RecoveryRueckmeldung.Ausblenden();
         var vorgang = VwT("Verwaltung.Vorgang.Recovery");
-        var abbruch = vm.BeginOperation(vorgang);
+        var abbruch = vm.BeginOperation("Verwaltung.Vorgang.Recovery");
         FortschrittRecovery.Zeigen(vorgang, VwT("Verwaltung.Recovery.Fragt"), -1d, true);
         try
         {
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
             DialogArt.Gefahr, VwT("Verwaltung.Recovery.Knopf.Entfernen"),
             InstallerDialog.Texte.Abbrechen)) return;
 
-        vm.BeginOperation(VwT("Verwaltung.Recovery.Vorgang.Entfernen"));
+        vm.BeginOperation("Verwaltung.Recovery.Vorgang.Entfernen");
         try
         {
             var ausgang = await Task.Run(Recovery.Abbauen);
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        var abbruch = vm.BeginOperation(VwT("Verwaltung.Vorgang.Schnittstelle"));
+        var abbruch = vm.BeginOperation("Verwaltung.Vorgang.Schnittstelle");
         // This info message stays visible during the download and is replaced by the result.
         vm.SchnittstelleRueckmeldung.Zeigen(AnzeigeArt.Info, "Verwaltung.Schnittstelle.Laedt");
         try
@@ -532,7 +532,7 @@ public partial class MainWindow : Window
             DialogArt.Gefahr, VwT("Verwaltung.Schnittstelle.Knopf.Entfernen"),
             InstallerDialog.Texte.Abbrechen)) return;
 
-        vm.BeginOperation(VwT("Verwaltung.Schnittstelle.Vorgang.Entfernen"));
+        vm.BeginOperation("Verwaltung.Schnittstelle.Vorgang.Entfernen");
         try
         {
             // Abbauen hält den Dienst selbst an; was nicht ging, nennt sein Code.
