@@ -92,25 +92,25 @@ public partial class MainWindow : Window
         if (_vm.IsBusy) return;
         // Schon während der Vorprüfung beschäftigt: ein zweiter Klick startet keinen zweiten Lauf.
         var ct = _vm.BeginOperation("Lauf.Titel");
-        // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
-        var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
-            : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
-        if (hindernis is { } h)
-        {
-            _vm.EndOperation();
-            _vm.Phase = EinrichtungsPhase.Start;
-            _vm.PruefungOffen |= h == StartHindernis.Blocker;
-            _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
-            _vm.HindernisZeigen(h);
-            return;
-        }
-        _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
-        _vm.Phase = EinrichtungsPhase.Laeuft;
-        _vm.Fehler.Ausblenden();
-        _vm.GestopptHinweisSichtbar = false;
-        var beginn = DateTime.Now;
         try
         {
+            // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
+            var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
+                : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
+            if (hindernis is { } h)
+            {
+                _vm.EndOperation();
+                _vm.Phase = EinrichtungsPhase.Start;
+                _vm.PruefungOffen |= h == StartHindernis.Blocker;
+                _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
+                _vm.HindernisZeigen(h);
+                return;
+            }
+            _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
+            _vm.Phase = EinrichtungsPhase.Laeuft;
+            _vm.Fehler.Ausblenden();
+            _vm.GestopptHinweisSichtbar = false;
+            var beginn = DateTime.Now;
             ArbeitsOrdner.VerwaisteAufraeumen(TimeSpan.FromDays(1));
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, ct);
             var aktionen = new EinrichtungsAktionen

@@ -92,45 +92,41 @@ public partial class MainWindow
         // Schon während der Abfrage der Ablage beschäftigt: ein zweiter Klick startet nichts.
         var vorgang = VwT("Verwaltung.App.Vorgang");
         var abbruch = _vm.BeginOperation("Verwaltung.App.Vorgang");
-        _vm.AppRueckmeldung.Ausblenden();
-        var feed = _vm.GeladenerFeed;
-        var installiert = InstallierteAppVersion();
-        var sprache = InstallerSprache.Instanz;
-        VerwaltungsRegeln.ReparaturQuelle? quelle;
-        (string Titel, string Text, string Knopf)? frage = null;
-        switch (modus)
-        {
-            case VwEinspielModus.Update:
-                // Ein Paket des Feeds braucht seine Prüfsumme: "" passt zu keiner.
-                quelle = feed is null || !BribeRio.SharedModels.Update.UpdateQuelle.IstErlaubt(feed.Url) ? null
-                    : new VerwaltungsRegeln.ReparaturQuelle(feed.Url, feed.Sha256 ?? "", feed.Version, false);
-                break;
-            case VwEinspielModus.Reparatur:
-                quelle = VerwaltungsRegeln.ReparaturQuelleWaehlen(installiert, feed?.Version,
-                    BribeRio.SharedModels.Update.UpdateQuelle.IstErlaubt(feed?.Url) ? feed!.Url : null, feed?.Sha256 ?? "",
-                    await AbrufbarAsync(installiert));
-                if (quelle is not null) frage = VerwaltungsRegeln.ReparaturFrage(quelle, installiert, sprache);
-                break;
-            default:
-                quelle = VerwaltungsRegeln.FruehereQuelle(fruehere);
-                if (quelle is not null) frage = VerwaltungsRegeln.FruehereVersionFrage(quelle.Version!, installiert, sprache);
-                break;
-        }
-        if (quelle?.Url is null)
-        {
-            _vm.EndOperation();
-            _vm.AppRueckmeldung.Zeigen(AnzeigeArt.Fehler, "Lauf.Fehler.Titel.app", "Lauf.Detail.NichtVerfuegbar");
-            return;
-        }
-        if (frage is { } f && !InstallerDialog.JaNein(this, f.Titel, f.Text, DialogArt.Frage, f.Knopf, InstallerDialog.Texte.Abbrechen))
-        {
-            _vm.EndOperation();
-            return;
-        }
-
-        _vm.FortschrittApp.Zeigen(vorgang, VwT("Dienste.App.Vorbereiten"));
         try
         {
+            _vm.AppRueckmeldung.Ausblenden();
+            var feed = _vm.GeladenerFeed;
+            var installiert = InstallierteAppVersion();
+            var sprache = InstallerSprache.Instanz;
+            VerwaltungsRegeln.ReparaturQuelle? quelle;
+            (string Titel, string Text, string Knopf)? frage = null;
+            switch (modus)
+            {
+                case VwEinspielModus.Update:
+                    // Ein Paket des Feeds braucht seine Prüfsumme: "" passt zu keiner.
+                    quelle = feed is null || !BribeRio.SharedModels.Update.UpdateQuelle.IstErlaubt(feed.Url) ? null
+                        : new VerwaltungsRegeln.ReparaturQuelle(feed.Url, feed.Sha256 ?? "", feed.Version, false);
+                    break;
+                case VwEinspielModus.Reparatur:
+                    quelle = VerwaltungsRegeln.ReparaturQuelleWaehlen(installiert, feed?.Version,
+                        BribeRio.SharedModels.Update.UpdateQuelle.IstErlaubt(feed?.Url) ? feed!.Url : null, feed?.Sha256 ?? "",
+                        await AbrufbarAsync(installiert));
+                    if (quelle is not null) frage = VerwaltungsRegeln.ReparaturFrage(quelle, installiert, sprache);
+                    break;
+                default:
+                    quelle = VerwaltungsRegeln.FruehereQuelle(fruehere);
+                    if (quelle is not null) frage = VerwaltungsRegeln.FruehereVersionFrage(quelle.Version!, installiert, sprache);
+                    break;
+            }
+            if (quelle?.Url is null)
+            {
+                _vm.AppRueckmeldung.Zeigen(AnzeigeArt.Fehler, "Lauf.Fehler.Titel.app", "Lauf.Detail.NichtVerfuegbar");
+                return;
+            }
+            if (frage is { } f && !InstallerDialog.JaNein(this, f.Titel, f.Text, DialogArt.Frage, f.Knopf, InstallerDialog.Texte.Abbrechen))
+                return;
+
+            _vm.FortschrittApp.Zeigen(vorgang, VwT("Dienste.App.Vorbereiten"));
             var fortschritt = new Progress<(string Satz, double Prozent)>(p =>
             {
                 _vm.FortschrittApp.Satz = p.Satz;
