@@ -110,12 +110,23 @@ public static class ProzessStartHelfer
         }
     }
 
-    /// <summary>Startet ein Installationsprogramm ohne Fenster und wartet auf seinen Exit-Code.</summary>
+    /// <summary>Startet ein Installationsprogramm ohne Fenster und wartet auf seinen Exit-Code. Beim Abbruch endet es samt
+    /// den Programmen, die es gestartet hat, bevor der Aufrufer seinen Ordner entfernt.</summary>
     public static async Task<int> AusfuehrenAsync(string exe, string argumente, CancellationToken ct)
     {
         InstallerLogService.Info($"Starte {exe} {argumente}");
         using var prozess = Process.Start(new ProcessStartInfo(exe, argumente) { UseShellExecute = false, CreateNoWindow = true })!;
-        await prozess.WaitForExitAsync(ct);
+        try
+        {
+            await prozess.WaitForExitAsync(ct);
+        }
+        catch (OperationCanceledException)
+        {
+            prozess.Kill(entireProcessTree: true);
+            await prozess.WaitForExitAsync(CancellationToken.None);
+            InstallerLogService.Info($"{Path.GetFileName(exe)} beim Abbruch beendet");
+            throw;
+        }
         InstallerLogService.Info($"{Path.GetFileName(exe)} endete mit {prozess.ExitCode}");
         return prozess.ExitCode;
     }
