@@ -253,10 +253,13 @@ public partial class MainWindow : Window
                     SqlExpressSetup.EntpackenArgumente(setup), ct));
             if (!erg.Ok) return erg;
             var lage = InstallerBenutzerKontext.Ermitteln();
+            // Mit der SQL-Anmeldung der Experten-Karte nimmt die neue Instanz auch den SQL-Login an, den das Speichern anlegt.
+            var saKennwort = _vm.BuildInstallerOptions(@".\" + SqlExpressSetup.Instanz).AuthMode == SqlAuthMode.SqlLogin
+                ? SqlExpressSetup.SaKennwort() : null;
             using (new PhasenTakt(fortschritt, "Lauf.Detail.SqlSetupLaeuft", SchrittPhasen.SqlSetup, SchrittPhasen.SqlSetupTypisch))
                 return SqlExpressSetup.Ergebnis("SQL Server Express (Setup)", await ProzessStartHelfer.AusfuehrenAsync(Path.Combine(setup, "setup.exe"),
                     SqlExpressSetup.SetupArgumente(new[] { lage.ProzessKonto, lage.Sitzungsbenutzer ?? "" }
-                        .Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)), ct));
+                        .Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase), saKennwort), ct, saKennwort));
         }
         finally
         {

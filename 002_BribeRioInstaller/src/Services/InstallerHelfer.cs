@@ -112,9 +112,10 @@ public static class ProzessStartHelfer
 
     /// <summary>Startet ein Installationsprogramm ohne Fenster und wartet auf seinen Exit-Code. Beim Abbruch endet es samt
     /// den Programmen, die es gestartet hat, bevor der Aufrufer seinen Ordner entfernt.</summary>
-    public static async Task<int> AusfuehrenAsync(string exe, string argumente, CancellationToken ct)
+    /// <param name="geheim">Ein Wert der Argumente, der nicht ins Protokoll geht.</param>
+    public static async Task<int> AusfuehrenAsync(string exe, string argumente, CancellationToken ct, string? geheim = null)
     {
-        InstallerLogService.Info($"Starte {exe} {argumente}");
+        InstallerLogService.Info($"Starte {exe} {(geheim is null ? argumente : argumente.Replace(geheim, "***"))}");
         using var prozess = Process.Start(new ProcessStartInfo(exe, argumente) { UseShellExecute = false, CreateNoWindow = true })!;
         try
         {

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace BribeRio.Installer.Services;
 
 /// <summary>
@@ -16,9 +18,21 @@ public static class SqlExpressSetup
     public static string EntpackenArgumente(string zielOrdner) => $"/Q /X:\"{zielOrdner}\"";
 
     /// <param name="verwalter">Die Konten, die die Instanz verwalten (sysadmin).</param>
-    public static string SetupArgumente(IEnumerable<string> verwalter) =>
+    /// <param name="saKennwort">Mit einem Kennwort für „sa“ nimmt die Instanz auch SQL-Logins an (gemischter Modus).</param>
+    public static string SetupArgumente(IEnumerable<string> verwalter, string? saKennwort = null) =>
         $"/Q /ACTION=Install /FEATURES=SQLENGINE /INSTANCENAME={Instanz} /IACCEPTSQLSERVERLICENSETERMS " +
-        "/UPDATEENABLED=False /SQLSYSADMINACCOUNTS=" + string.Join(" ", verwalter.Select(k => "\"" + k + "\""));
+        "/UPDATEENABLED=False /SQLSYSADMINACCOUNTS=" + string.Join(" ", verwalter.Select(k => "\"" + k + "\""))
+        + (saKennwort is null ? "" : $" /SECURITYMODE=SQL /SAPWD=\"{saKennwort}\"");
+
+    /// <summary>Ein zufälliges starkes Kennwort für „sa“, das das Setup im gemischten Modus verlangt. Es wird weder
+    /// abgelegt noch gezeigt: angemeldet wird mit dem SQL-Login der Experten-Karte.</summary>
+    public static string SaKennwort()
+    {
+        string kennwort;
+        do kennwort = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 24);
+        while (!kennwort.Any(char.IsUpper) || !kennwort.Any(char.IsLower) || !kennwort.Any(char.IsDigit));
+        return kennwort;
+    }
 
     /// <summary>Der Ausgang eines Aufrufs; die Meldung nennt den Exit-Code, den <see cref="FehlerDeutung"/> liest.</summary>
     public static SqlInstallErgebnis Ergebnis(string aufruf, int exitCode) =>
