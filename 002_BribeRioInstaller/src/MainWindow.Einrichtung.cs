@@ -91,26 +91,26 @@ public partial class MainWindow : Window
     {
         if (_vm.IsBusy) return;
         // Schon während der Vorprüfung beschäftigt: ein zweiter Klick startet keinen zweiten Lauf.
-        var ct = _vm.BeginOperation(VwT("Lauf.Titel"));
-        // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
-        var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
-            : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
-        if (hindernis is { } h)
-        {
-            _vm.EndOperation();
-            _vm.Phase = EinrichtungsPhase.Start;
-            _vm.PruefungOffen |= h == StartHindernis.Blocker;
-            _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
-            _vm.HindernisZeigen(h);
-            return;
-        }
-        _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
-        _vm.Phase = EinrichtungsPhase.Laeuft;
-        _vm.Fehler.Ausblenden();
-        _vm.GestopptHinweisSichtbar = false;
-        var beginn = DateTime.Now;
+        var ct = _vm.BeginOperation("Lauf.Titel");
         try
         {
+            // Ein ungültiger Datenbankname oder ein Blocker der Vorprüfung hält den Start auf der Startseite auf.
+            var hindernis = DatenbankNameFehler.IstFehler(_vm.DatenbankName) ? StartHindernis.Datenbankname
+                : await StartPruefenAsync() ? StartHindernis.Blocker : (StartHindernis?)null;
+            if (hindernis is { } h)
+            {
+                _vm.EndOperation();
+                _vm.Phase = EinrichtungsPhase.Start;
+                _vm.PruefungOffen |= h == StartHindernis.Blocker;
+                _vm.ExpertSichtbar |= h == StartHindernis.Datenbankname;
+                _vm.HindernisZeigen(h);
+                return;
+            }
+            _vm.Umfang = Start.KachelArbeitsplatz.IsChecked == true ? EinrichtungsUmfang.NurProgramm : EinrichtungsUmfang.Komplett;
+            _vm.Phase = EinrichtungsPhase.Laeuft;
+            _vm.Fehler.Ausblenden();
+            _vm.GestopptHinweisSichtbar = false;
+            var beginn = DateTime.Now;
             ArbeitsOrdner.VerwaisteAufraeumen(TimeSpan.FromDays(1));
             _vm.GeladenerFeed ??= await BribeRio.SharedModels.Mcp.McpEinrichtung.FeedLadenAsync(MainViewModel.SharedHttp, ct);
             var aktionen = new EinrichtungsAktionen
@@ -253,10 +253,13 @@ public partial class MainWindow : Window
                     SqlExpressSetup.EntpackenArgumente(setup), ct));
             if (!erg.Ok) return erg;
             var lage = InstallerBenutzerKontext.Ermitteln();
+            // Mit der SQL-Anmeldung der Experten-Karte nimmt die neue Instanz auch den SQL-Login an, den das Speichern anlegt.
+            var saKennwort = _vm.BuildInstallerOptions(@".\" + SqlExpressSetup.Instanz).AuthMode == SqlAuthMode.SqlLogin
+                ? SqlExpressSetup.SaKennwort() : null;
             using (new PhasenTakt(fortschritt, "Lauf.Detail.SqlSetupLaeuft", SchrittPhasen.SqlSetup, SchrittPhasen.SqlSetupTypisch))
                 return SqlExpressSetup.Ergebnis("SQL Server Express (Setup)", await ProzessStartHelfer.AusfuehrenAsync(Path.Combine(setup, "setup.exe"),
                     SqlExpressSetup.SetupArgumente(new[] { lage.ProzessKonto, lage.Sitzungsbenutzer ?? "" }
-                        .Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase)), ct));
+                        .Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase), saKennwort), ct, saKennwort));
         }
         finally
         {
@@ -452,7 +455,7 @@ EXEC (@sql);";
         if (_vm.IsBusy) return;
         _vm.GuardRueckmeldung.Ausblenden();
         var vorgang = VwT("Verwaltung.Vorgang.Guard");
-        var abbruch = _vm.BeginOperation(vorgang);
+        var abbruch = _vm.BeginOperation("Verwaltung.Vorgang.Guard");
         try
         {
             await GuardFeedAbfragenAsync(_vm);
