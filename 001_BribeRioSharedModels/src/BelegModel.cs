@@ -172,6 +172,9 @@ namespace BribeRio.SharedModels
         [Column("RegelmaessigWiederkehrend")]
         public bool RegelmaessigWiederkehrend { get; set; }
 
+        [JsonIgnore]
+        public byte[]? RowVer { get; set; }
+
         [Column("sachkonto")]
         public string? Sachkonto { get; set; }
 

@@ -83,6 +83,9 @@ namespace BribeRio.SharedModels
         [Column("Datum")]
         public DateTime Datum { get; set; }
 
+        [Column("DokumentGesendet")]
+        public bool? DokumentGesendet { get; set; }
+
         [Column("DokumentStatus")]
         public string? DokumentStatus { get; set; }
 
@@ -109,6 +112,9 @@ namespace BribeRio.SharedModels
 
         [Column("FirmenNameZusatz")]
         public string? FirmenNameZusatz { get; set; }
+
+        [Column("Geliefert")]
+        public bool? Geliefert { get; set; }
 
         [Column("GesamtBezahltBetrag")]
         public decimal GesamtBezahltBetrag { get; set; }

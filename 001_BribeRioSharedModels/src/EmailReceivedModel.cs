@@ -72,6 +72,9 @@ namespace BribeRio.SharedModels
         [Column("has_attachments")]
         public bool HasAttachments { get; set; }
 
+        [Column("in_reply_to")]
+        public string? InReplyTo { get; set; }
+
         [Column("is_favorite")]
         public bool IsFavorite { get; set; }
 
@@ -83,6 +86,9 @@ namespace BribeRio.SharedModels
 
         [Column("kunde_id")]
         public int? KundeId { get; set; }
+
+        [Column("message_id")]
+        public string? MessageId { get; set; }
 
         [Column("previewSnippet")]
         public string PreviewSnippet { get; set; } = string.Empty;

@@ -36,7 +36,7 @@ namespace BribeRio.SharedModels
         public string SyncedCount { get; set; } = string.Empty;
 
         [Column("uidvalidity")]
-        public int UidValidity { get; set; }
+        public long UidValidity { get; set; }
 
         [Column("user_id")]
         public Guid User_Id { get; set; }

@@ -9,6 +9,9 @@ namespace BribeRio.SharedModels
         [PrimaryKey("id", false)]
         public int Id { get; set; }
 
+        [Column("Bezeichnung")]
+        public string? Bezeichnung { get; set; }
+
         [Column("firma_id")]
         public int FirmaId { get; set; }
 

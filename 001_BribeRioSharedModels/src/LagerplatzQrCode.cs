@@ -35,7 +35,7 @@ namespace BribeRio.SharedModels
         public bool IstZugeordnet { get; set; }
 
         [Column("lagerort_id")]
-        public int LagerortId { get; set; }
+        public int? LagerortId { get; set; }
 
         [Column("status")]
         public QrCodeStatus Status { get; set; }

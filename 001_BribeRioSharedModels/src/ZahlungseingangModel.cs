@@ -31,13 +31,13 @@ namespace BribeRio.SharedModels
         public string ExternalReferenceKey { get; set; } = string.Empty;
 
         [Column("FirmaBankverbindungId")]
-        public int FirmaBankverbindungId { get; set; }
+        public int? FirmaBankverbindungId { get; set; }
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
         [Column("PaypalKontoId")]
-        public int PaypalKontoId { get; set; }
+        public int? PaypalKontoId { get; set; }
 
         [Column("UserId")]
         public Guid UserId { get; set; }

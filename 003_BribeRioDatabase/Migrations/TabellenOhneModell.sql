@@ -722,7 +722,7 @@ IF COL_LENGTH(N'dbo.ProduktBilder', N'Artikel_Id') IS NULL ALTER TABLE dbo.[Prod
 -- Zeilenversionen, die das SQL als rowversion vergleicht (SqlArbeitsberichtRepository mit
 -- SqlDbType.Timestamp, SqlFallRepository ueber CONVERT(BIGINT, row_version) und row_version_nummer);
 -- die Modelle nehmen row_version deshalb aus EnsureSchemaAsync heraus. RowVer von Dokumente
--- (E2a-Backfill) und eingangbuch (SqlRechnungeingangsBuchRepository) fuehrt kein Modell.
+-- (E2a-Backfill) und eingangbuch (SqlRechnungeingangsBuchRepository) legt kein Modell an.
 IF COL_LENGTH(N'dbo.arbeitsberichte', N'row_version') IS NULL ALTER TABLE dbo.[arbeitsberichte] ADD [row_version] ROWVERSION;
 IF COL_LENGTH(N'dbo.reklamationen', N'row_version') IS NULL ALTER TABLE dbo.[reklamationen] ADD [row_version] ROWVERSION;
 IF COL_LENGTH(N'dbo.Dokumente', N'RowVer') IS NULL ALTER TABLE dbo.[Dokumente] ADD [RowVer] ROWVERSION;

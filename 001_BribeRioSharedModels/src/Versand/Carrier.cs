@@ -9,6 +9,9 @@ namespace BribeRio.SharedModels.Versand
         [PrimaryKey("id", false)]
         public int Id { get; set; }
 
+        [Column("code")]
+        public string? Code { get; set; }
+
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
