@@ -6,11 +6,14 @@ namespace BribeRio.SharedModels
     [Table("MV_ArbeitsgangZeiten")]
     public class ArbeitsgangZeit : BaseModel
     {
+        [PrimaryKey("id", false)]
+        public int Id { get; set; }
+
         [Column("arbeitsgang_id")]
         public int ArbeitsgangId { get; set; }
 
         [Column("ende_zeit")]
-        public DateTime Ende { get; set; }
+        public DateTime? Ende { get; set; }
 
         [Column("erstellt_am")]
         public DateTime ErstelltAm { get; set; }

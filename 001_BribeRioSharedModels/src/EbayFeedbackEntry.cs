@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 using eBaySvc;
@@ -20,8 +19,7 @@ namespace BribeRio.SharedModels
         [Column("User_Id")]
         public Guid User_Id { get; set; }
 
-        /// <summary>Nur die SQL-Server-Tabelle hat eine Id-Spalte (UpsertBewertungAsync aendert die Zeile darueber); nach Supabase geht sie nicht.</summary>
-        [JsonIgnore]
+        [PrimaryKey("Id", false)]
         public int Id { get; set; }
     }
 }

@@ -66,6 +66,9 @@ namespace BribeRio.SharedModels
         [JsonIgnore]
         public bool IstGeloescht => GeloeschtAm != null;
 
+        [Column("kunde_id")]
+        public int? KundeId { get; set; }
+
         [Column("kunde_name")]
         public string? KundeName { get; set; }
 

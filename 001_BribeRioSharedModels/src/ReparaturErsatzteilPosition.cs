@@ -3,7 +3,7 @@ using Supabase.Postgrest.Models;
 
 namespace BribeRio.SharedModels
 {
-    [Table("MV_Ersatzteile")]
+    [Table("MV_ReparaturErsatzteile")]
     public class ReparaturErsatzteilPosition : BaseModel
     {
         [PrimaryKey("id", false)]

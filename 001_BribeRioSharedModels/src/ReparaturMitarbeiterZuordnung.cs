@@ -15,7 +15,7 @@ namespace BribeRio.SharedModels
         [Column("Firma_Id")]
         public int Firma_Id { get; set; }
 
-        [Column("ReparaturId")]
+        [Column("reparatur_id")]
         public int ReparaturId { get; set; }
     }
 }

@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -22,8 +21,7 @@ namespace BribeRio.SharedModels
         [Column("User_Id")]
         public Guid User_Id { get; set; }
 
-        /// <summary>Nur die SQL-Server-Tabelle hat eine Id-Spalte; nach Supabase geht sie nicht.</summary>
-        [JsonIgnore]
+        [PrimaryKey("id", false)]
         public int ID { get; set; }
     }
 }
