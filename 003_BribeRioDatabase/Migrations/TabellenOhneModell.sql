@@ -634,11 +634,6 @@ IF OBJECT_ID(N'dbo.WS_MitarbeiterKostensatz', N'U') IS NULL
         [verrechnungssatz_stunde] DECIMAL(18,2) NULL,
         [notiz] NVARCHAR(MAX) NULL);
 GO
--- SqlEmailMassenversandRepository und SqlBelegAnforderungRepository: Message-ID und Bezug der
--- empfangenen Mails (vor der Sicht, damit e.* sie fuehrt)
-IF COL_LENGTH(N'dbo.EmailReceived', N'in_reply_to') IS NULL ALTER TABLE dbo.[EmailReceived] ADD [in_reply_to] NVARCHAR(MAX) NULL;
-IF COL_LENGTH(N'dbo.EmailReceived', N'message_id') IS NULL ALTER TABLE dbo.[EmailReceived] ADD [message_id] NVARCHAR(MAX) NULL;
-GO
 -- SqlEmailReceivedRepository liest die Kopfzeilen ueber diese Sicht: je message_id die neueste
 -- Zeile, Zeilen ohne message_id alle.
 CREATE OR ALTER VIEW dbo.[EmailReceivedCurrent] AS
@@ -666,14 +661,13 @@ GO
 -- nicht fuehrt.
 -- SqlRechnungeingangsBuchRepository.GetEurKontenAsync
 IF COL_LENGTH(N'dbo.EurKonto', N'Nummer') IS NULL ALTER TABLE dbo.[EurKonto] ADD [Nummer] NVARCHAR(MAX) NULL;
-IF COL_LENGTH(N'dbo.EurKonto', N'Bezeichnung') IS NULL ALTER TABLE dbo.[EurKonto] ADD [Bezeichnung] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.EurKonto', N'UserId') IS NULL ALTER TABLE dbo.[EurKonto] ADD [UserId] UNIQUEIDENTIFIER NULL;
 IF COL_LENGTH(N'dbo.EurKonto', N'ErstelltAm') IS NULL ALTER TABLE dbo.[EurKonto] ADD [ErstelltAm] DATETIME2 NULL;
 IF COL_LENGTH(N'dbo.EurKonto', N'GeandertAm') IS NULL ALTER TABLE dbo.[EurKonto] ADD [GeandertAm] DATETIME2 NULL;
 -- SqlEuerFormularRepository: Speicherversion, neue Zeilen beginnen bei 0
 IF COL_LENGTH(N'dbo.euer_formularstand', N'version') IS NULL ALTER TABLE dbo.[euer_formularstand] ADD [version] INT NOT NULL DEFAULT 0;
 -- SqlMaschinenverwaltungRepository: Taetigkeit der Arbeitszeit, Druck- und Ersatzstand der
--- Laufkarte, Zeitereignisse mit Id (Sortierung), Art, Mitarbeiter, Notiz und Ausschuss-Anfrage
+-- Laufkarte, Zeitereignisse mit Id (Sortierung)
 IF COL_LENGTH(N'dbo.MV_ReparaturArbeitszeiten', N'taetigkeit') IS NULL ALTER TABLE dbo.[MV_ReparaturArbeitszeiten] ADD [taetigkeit] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturLaufkarten', N'letzter_druck_am') IS NULL ALTER TABLE dbo.[MV_ReparaturLaufkarten] ADD [letzter_druck_am] DATETIME2 NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturLaufkarten', N'druck_anzahl') IS NULL ALTER TABLE dbo.[MV_ReparaturLaufkarten] ADD [druck_anzahl] INT NULL;
@@ -682,26 +676,18 @@ IF COL_LENGTH(N'dbo.MV_ReparaturLaufkarten', N'deaktiviert_von') IS NULL ALTER T
 IF COL_LENGTH(N'dbo.MV_ReparaturLaufkarten', N'ersetzt_am') IS NULL ALTER TABLE dbo.[MV_ReparaturLaufkarten] ADD [ersetzt_am] DATETIME2 NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturLaufkarten', N'ersetzt_von') IS NULL ALTER TABLE dbo.[MV_ReparaturLaufkarten] ADD [ersetzt_von] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'id') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
-IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'ereignis') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [ereignis] INT NULL;
-IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'mitarbeiter_id') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [mitarbeiter_id] INT NULL;
-IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'mitarbeiter_name') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [mitarbeiter_name] NVARCHAR(MAX) NULL;
-IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'notiz') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [notiz] NVARCHAR(MAX) NULL;
-IF COL_LENGTH(N'dbo.MV_ReparaturZeitEreignisse', N'ausschuss_request_id') IS NULL ALTER TABLE dbo.[MV_ReparaturZeitEreignisse] ADD [ausschuss_request_id] UNIQUEIDENTIFIER NULL;
--- SqlMaschinenverwaltungRepository: Startzeit der Arbeitszeit; Einsatzplanung, Kunde und
+-- SqlMaschinenverwaltungRepository: Startzeit der Arbeitszeit; Einsatzplanung und
 -- Teilnummer der Reparatur; Stopp-Anfrage der Terminalzeit
 IF COL_LENGTH(N'dbo.MV_ReparaturArbeitszeiten', N'startzeit') IS NULL ALTER TABLE dbo.[MV_ReparaturArbeitszeiten] ADD [startzeit] TIME NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplant_datum') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplant_datum] DATETIME2 NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_startzeit') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_startzeit] NVARCHAR(MAX) NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_dauer_minuten') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_dauer_minuten] INT NULL;
-IF COL_LENGTH(N'dbo.MV_Reparaturen', N'kunde_id') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [kunde_id] INT NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'teil_nummer') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [teil_nummer] INT NULL;
 IF COL_LENGTH(N'dbo.MV_TerminalTaetigkeitsZeiten', N'stop_request_id') IS NULL ALTER TABLE dbo.[MV_TerminalTaetigkeitsZeiten] ADD [stop_request_id] UNIQUEIDENTIFIER NULL;
 -- Schluessel, die das SQL liest und nach denen es sortiert; die Modelle fuehren sie nicht als Spalte:
--- SqlEmailSyncStateRepository, SqlEbayImportRepository, SqlBewertungenRepository
+-- SqlEmailSyncStateRepository, SqlEbayImportRepository
 IF COL_LENGTH(N'dbo.EmailSyncState', N'id') IS NULL ALTER TABLE dbo.[EmailSyncState] ADD [id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
-IF COL_LENGTH(N'dbo.ebay_import_limiter', N'Id') IS NULL ALTER TABLE dbo.[ebay_import_limiter] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
 IF COL_LENGTH(N'dbo.EbayImportProdukte', N'Id') IS NULL ALTER TABLE dbo.[EbayImportProdukte] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
-IF COL_LENGTH(N'dbo.EbayFeedbackEntries', N'Id') IS NULL ALTER TABLE dbo.[EbayFeedbackEntries] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
 -- SqlDokumenteRepository, AbrechnungsFinalisierungsDienst, SqlDokumentZahlungsAtomik,
 -- StatistikBackfillService: Positionen als JSON (Dokument.Positionen geht ueber die Endung Json
 -- hierher), Abschlagsplan und Auftragsstatus

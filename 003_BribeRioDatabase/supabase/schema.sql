@@ -909,7 +909,7 @@ CREATE TABLE IF NOT EXISTS public."EmailSyncState" (
   "revision" bigint,
   "snapshot_through_uid" text,
   "synced_count" text,
-  "uidvalidity" integer,
+  "uidvalidity" bigint,
   "user_id" uuid
 );
 
@@ -7367,7 +7367,7 @@ END $$;
 -- revision conflict') and returns the new revision. With a seen snapshot the read flags follow it (at most 1000) and
 -- local messages of the same uidvalidity up to p_through_uid that are missing from it are deleted (at most 400).
 CREATE OR REPLACE FUNCTION public.email_sync_commit(p_firma_id integer, p_konto_id integer, p_folder_path text,
-  p_expected_revision bigint, p_uidvalidity integer, p_last_uid text, p_last_synced_at timestamp, p_synced_count text,
+  p_expected_revision bigint, p_uidvalidity bigint, p_last_uid text, p_last_synced_at timestamp, p_synced_count text,
   p_through_uid text, p_seen jsonb) RETURNS bigint LANGUAGE plpgsql AS $$
 DECLARE v_revision bigint; v_bis bigint := coalesce(nullif(p_through_uid, '')::bigint, 0);
 BEGIN

@@ -1,5 +1,6 @@
 using BribeRio.Database;
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
@@ -8,7 +9,9 @@ namespace BribeRio.Tests.Database;
 
 /// <summary>
 /// Values that the jobs read back from a table that a model writes: the reply reference of a received mail, a payment
-/// and a storage-place code without their account or place, and the delivered/sent flags of a document.
+/// and a storage-place code without their account or place, and the delivered/sent flags of a document; the repair event
+/// log keeps what an event says, a stopped work-step time and a raised eBay import counter touch only their own row, the
+/// customer of a repair finds its goods receipt, and a part booked on a repair stays out of the spare-part catalogue.
 /// </summary>
 [Collection(SupabaseSammlung.Name)]
 public class SupabaseModellTests
@@ -57,5 +60,70 @@ public class SupabaseModellTests
         });
         var gelesen = await db.Dokumente.GetDokumentByIdAsync(dok.ID);
         Assert.Equal<(bool?, bool?)>((true, true), (gelesen!.Geliefert, gelesen.DokumentGesendet));
+    }
+
+    [Fact]
+    public async Task Zeitereignis_behaelt_Art_Zeitpunkt_Mitarbeiter_und_Notiz()
+    {
+        var db = await AnmeldenAsync();
+        var zeitpunkt = new DateTime(2026, 3, 2, 9, 30, 0, DateTimeKind.Utc);
+        await db.Maschinenverwaltung.AddReparaturZeitEreignisAsync(new ReparaturZeitEreignis
+        {
+            ReparaturId = 5, Ereignis = ReparaturZeitEreignisTyp.Pausiert, Zeitpunkt = zeitpunkt,
+            MitarbeiterId = 7, MitarbeiterName = "Anna", Notiz = "Material fehlt",
+        });
+        var e = Assert.Single(await db.Maschinenverwaltung.GetReparaturZeitEreignisseAsync(5));
+        Assert.Equal((ReparaturZeitEreignisTyp.Pausiert, zeitpunkt, (int?)7, "Anna", "Material fehlt"),
+            (e.Ereignis, e.Zeitpunkt, e.MitarbeiterId, e.MitarbeiterName, e.Notiz));
+    }
+
+    [Fact]
+    public async Task Arbeitsgangzeit_beenden_laesst_die_zweite_offen_und_unveraendert()
+    {
+        var db = await AnmeldenAsync();
+        var mv = db.Maschinenverwaltung;
+        var start = DateTime.UtcNow.AddHours(-1);
+        var ruesten = await mv.AddArbeitsgangZeitAsync(new ArbeitsgangZeit { ArbeitsgangId = 1, ReparaturId = 1, MitarbeiterId = 7, Phase = "Ruesten", Start = start });
+        var pruefen = await mv.AddArbeitsgangZeitAsync(new ArbeitsgangZeit { ArbeitsgangId = 2, ReparaturId = 1, MitarbeiterId = 7, Phase = "Pruefen", Start = start });
+        ruesten.Ende = DateTime.UtcNow;
+        await mv.UpdattalsaLixsgangZeitAsync(ruesten);
+        var offen = Assert.Single(await mv.GetOffentalsaLixsgangZeitenAsync(7));
+        Assert.Equal((pruefen.Id, 2, "Pruefen"), (offen.Id, offen.ArbeitsgangId, offen.Phase));
+    }
+
+    [Fact]
+    public async Task Eingangsliste_nach_Kunde_findet_den_Eingang_seiner_Reparatur()
+    {
+        var db = await AnmeldenAsync();
+        var reparatur = await db.Maschinenverwaltung.AddReparaturAsync(new Reparatur { AuftragTyp = ServiceAuftragTyp.Reparatur, KundeId = 42 });
+        var eingang = await db.Eingang.CreateEingangIdempotentAsync(
+            new EingangAnlageRequest(new Eingangsvorgang { EingangAmUtc = DateTime.UtcNow },
+                new List<Eingangsposition> { new() { PositionsNr = 1, Menge = 1, ReparaturId = reparatur.Id } }),
+            new EingangMutationskontext(db.FirmenModel!.Id, Guid.NewGuid(), new EingangPayloadBuilder().MitString("inhalt", "").BerechneHash(),
+                EingangOperationTyp.EingangErfassen, EingangHistorieObjektTyp.Eingangsvorgang, null));
+        Assert.Equal(eingang.Vorgang.Id, Assert.Single(await db.Eingang.GetEingaengeAsync(new EingangFilter { KundeId = 42 })).Id);
+    }
+
+    [Fact]
+    public async Task Ebay_Importzaehler_einer_Firma_hochzaehlen_laesst_die_Zeile_der_anderen_stehen()
+    {
+        var (erste, zweite) = (await AnmeldenAsync(), await AnmeldenAsync());
+        await erste.EbayImport.IncreaseImportCountAsync(1, 0);
+        await zweite.EbayImport.IncreaseImportCountAsync(0, 1);
+        await erste.EbayImport.IncreaseImportCountAsync(1, 0);
+        Assert.Equal((2, 1), (await erste.EbayImport.GetCountImportedProdukte(), await zweite.EbayImport.GetCountImportedBestellungen()));
+    }
+
+    [Fact]
+    public async Task Ersatzteil_einer_Reparatur_erscheint_nicht_im_Ersatzteilkatalog()
+    {
+        var db = await AnmeldenAsync();
+        var mv = db.Maschinenverwaltung;
+        var teil = await mv.AddErsatzteilAsync(new MaschinenErsatzteil { Name = "Dichtung", Lagerbestand = 5 });
+        var reparatur = new Reparatur { AuftragTyp = ServiceAuftragTyp.Reparatur };
+        await mv.SaveReparaturKomplettAsync(reparatur, [],
+            [new ReparaturErsatzteilPosition { ErsatzteilId = teil.Id, Bezeichnung = "Dichtung", Menge = 2 }], []);
+        Assert.Equal(2m, Assert.Single(await mv.GetReparaturErsatzteileAsync(reparatur.Id)).Menge);
+        Assert.Equal(teil.Id, Assert.Single(await mv.GetErsatzteileAsync()).Id);
     }
 }
