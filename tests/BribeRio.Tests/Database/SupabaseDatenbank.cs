@@ -51,7 +51,7 @@ public sealed class SupabaseDatenbank : IDisposable
         Ausfuehren(_basis, $"DROP DATABASE IF EXISTS \"{_name}\" WITH (FORCE)");
     }
 
-    private static void Ausfuehren(string verbindung, string sql)
+    internal static void Ausfuehren(string verbindung, string sql)
     {
         using var con = new NpgsqlConnection(verbindung);
         con.Open();

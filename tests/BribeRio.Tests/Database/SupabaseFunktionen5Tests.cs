@@ -226,13 +226,7 @@ public class SupabaseFunktionen5Tests
         Assert.True(status.DoppelversandGeschuetzt);
         Assert.Empty(status.Fehlend);
 
-        void Sql(string sql)
-        {
-            using var con = new NpgsqlConnection(Environment.GetEnvironmentVariable("BRIBERIO_PG"));
-            con.Open();
-            using var cmd = new NpgsqlCommand(sql, con);
-            cmd.ExecuteNonQuery();
-        }
+        void Sql(string sql) => Ausfuehren(Environment.GetEnvironmentVariable("BRIBERIO_PG")!, sql);
         Sql("DROP TRIGGER mahnbeleg_versand_stempel ON mahnbeleg_versand");
         try
         {
