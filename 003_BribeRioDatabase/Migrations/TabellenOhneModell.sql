@@ -684,8 +684,9 @@ IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_startzeit') IS NULL ALTER TABLE 
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'geplante_dauer_minuten') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [geplante_dauer_minuten] INT NULL;
 IF COL_LENGTH(N'dbo.MV_Reparaturen', N'teil_nummer') IS NULL ALTER TABLE dbo.[MV_Reparaturen] ADD [teil_nummer] INT NULL;
 IF COL_LENGTH(N'dbo.MV_TerminalTaetigkeitsZeiten', N'stop_request_id') IS NULL ALTER TABLE dbo.[MV_TerminalTaetigkeitsZeiten] ADD [stop_request_id] UNIQUEIDENTIFIER NULL;
--- Schluessel, die das SQL liest und nach denen es sortiert; die Modelle fuehren sie nicht als Spalte:
--- SqlEmailSyncStateRepository, SqlEbayImportRepository, SqlBewertungenRepository
+-- Schluessel, die das SQL liest und nach denen es sortiert (SqlEmailSyncStateRepository, SqlEbayImportRepository,
+-- SqlBewertungenRepository): EmailSyncState und EbayImportProdukte fuehren sie im Modell nicht; ebay_import_limiter und
+-- EbayFeedbackEntries fuehren sie, doch EnsureTableAsync fuegt einer vorher angelegten Tabelle keinen Schluessel hinzu
 IF COL_LENGTH(N'dbo.EmailSyncState', N'id') IS NULL ALTER TABLE dbo.[EmailSyncState] ADD [id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
 IF COL_LENGTH(N'dbo.ebay_import_limiter', N'Id') IS NULL ALTER TABLE dbo.[ebay_import_limiter] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;
 IF COL_LENGTH(N'dbo.EbayImportProdukte', N'Id') IS NULL ALTER TABLE dbo.[EbayImportProdukte] ADD [Id] INT IDENTITY(1,1) NOT NULL PRIMARY KEY;

@@ -7048,7 +7048,8 @@ BEGIN
   RETURN NEXT k;
 END $$;
 -- Machines: run cards, scrap and terminal activities (MaschinenverwaltungRepositorySupabase; twin
--- SqlMaschinenverwaltungRepository). Columns only these functions write:
+-- SqlMaschinenverwaltungRepository). Columns these functions write (those of MV_ReparaturZeitEreignisse the repair event
+-- model ReparaturZeitEreignis writes too):
 ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplant_datum" timestamp;
 ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_startzeit" text;
 ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_dauer_minuten" integer;

@@ -235,6 +235,8 @@ public class SupabaseJobTests
         var uebernommen = await db.Mahnwesen.ReserviereVersandAsync(21, zweiter, MahnVersandReservierungZweck.Post, "PC2", "Bert");
         Assert.Equal(MahnVersandReservierungArt.Erhalten, uebernommen.Art);
         Assert.Equal(zweiter, uebernommen.Stand!.VorgangId);
+        // The release and the takeover raise the version by one each: the takeover sets it, the trigger adds no second step.
+        Assert.Equal(besetzt.Stand.Version + 2, uebernommen.Stand.Version);
     }
 
     [Fact]
