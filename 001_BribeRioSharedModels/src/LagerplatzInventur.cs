@@ -1,4 +1,5 @@
 using BribeRio.SharedModels.Enums;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -16,8 +17,8 @@ namespace BribeRio.SharedModels
         [Column("abschluss_versucht_am")]
         public DateTime AbschlussVersuchtAm { get; set; }
 
-        [Column("anzeige")]
-        public string Anzeige { get; set; } = string.Empty;
+        [JsonIgnore]
+        public string Anzeige => string.IsNullOrWhiteSpace(InventurNummer) ? $"#{Id}" : InventurNummer;
 
         [Column("bemerkung")]
         public string Bemerkung { get; set; } = string.Empty;
@@ -44,10 +45,10 @@ namespace BribeRio.SharedModels
         public string InventurNummer { get; set; } = string.Empty;
 
         [Column("inventur_typ")]
-        public InventurTyp InventurTyp { get; set; }
+        public int InventurTypInt { get; set; }
 
-        [Column("inventur_typ_int")]
-        public string InventurTypInt { get; set; } = string.Empty;
+        [JsonIgnore]
+        public InventurTyp InventurTyp { get => (InventurTyp)InventurTypInt; set => InventurTypInt = (int)value; }
 
         [Column("lagerort_id")]
         public int LagerortId { get; set; }
@@ -62,10 +63,10 @@ namespace BribeRio.SharedModels
         public int PositionenMitAbweichung { get; set; }
 
         [Column("status")]
-        public InventurStatus Status { get; set; }
+        public int StatusInt { get; set; }
 
-        [Column("status_int")]
-        public string StatusInt { get; set; } = string.Empty;
+        [JsonIgnore]
+        public InventurStatus Status { get => (InventurStatus)StatusInt; set => StatusInt = (int)value; }
 
         [Column("stichtag")]
         public DateTime? Stichtag { get; set; }

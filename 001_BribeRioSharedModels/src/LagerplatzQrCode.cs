@@ -1,4 +1,5 @@
 using BribeRio.SharedModels.Enums;
+using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
@@ -31,17 +32,17 @@ namespace BribeRio.SharedModels
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
-        [Column("ist_zugeordnet")]
-        public bool IstZugeordnet { get; set; }
+        [JsonIgnore]
+        public bool IstZugeordnet => LagerortId.HasValue;
 
         [Column("lagerort_id")]
         public int? LagerortId { get; set; }
 
         [Column("status")]
-        public QrCodeStatus Status { get; set; }
+        public int StatusInt { get; set; }
 
-        [Column("status_int")]
-        public string StatusInt { get; set; } = string.Empty;
+        [JsonIgnore]
+        public QrCodeStatus Status { get => (QrCodeStatus)StatusInt; set => StatusInt = (int)value; }
 
         [Column("zuordnung_datum")]
         public DateTime? ZuordnungDatum { get; set; }

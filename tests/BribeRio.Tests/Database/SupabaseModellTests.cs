@@ -2,6 +2,7 @@ using BribeRio.Database;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Lager;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -125,5 +126,26 @@ public class SupabaseModellTests
             [new ReparaturErsatzteilPosition { ErsatzteilId = teil.Id, Bezeichnung = "Dichtung", Menge = 2 }], []);
         Assert.Equal(2m, Assert.Single(await mv.GetReparaturErsatzteileAsync(reparatur.Id)).Menge);
         Assert.Equal(teil.Id, Assert.Single(await mv.GetErsatzteileAsync()).Id);
+    }
+
+    [Fact]
+    public async Task Zugeordneter_Lagerplatzcode_liest_sich_zugeordnet_und_nicht_frei()
+    {
+        var db = await AnmeldenAsync();
+        var qr = Assert.Single(await db.Lager.GenerateQrCodesAsync(1, EtikettenFormat.Klein));
+        await db.Lager.ZuordneQrCodeAsync(qr.Id, 7);
+        var zustand = QrEtikettRegeln.Zustand(await db.Lager.GetQrCodeByCodeAsync(qr.Code));
+        Assert.Equal((QrEtikettZustand.Zugeordnet, false), (zustand, QrEtikettRegeln.IstFrei(zustand)));
+    }
+
+    [Fact]
+    public async Task Inventurstatus_wechselt_gespeichert_und_ein_veralteter_Wechsel_wird_abgelehnt()
+    {
+        var db = await AnmeldenAsync();
+        var inventur = await db.Lager.InsertInventurAsync(new LagerplatzInventur { LagerortId = 7, Status = InventurStatus.Offen });
+        var erster = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.InBtalsalixung, 3, 0, 0);
+        var veraltet = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.Storniert, 3, 0, 0);
+        Assert.Equal((true, false, InventurStatus.InBtalsalixung),
+            (erster, veraltet, (await db.Lager.GetInventurAsync(inventur.Id))!.Status));
     }
 }
