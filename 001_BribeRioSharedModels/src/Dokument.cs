@@ -96,7 +96,7 @@ namespace BribeRio.SharedModels
         public int EbayOrderID { get; set; }
 
         [Column("EmailAbgeschickt")]
-        public string EmailAbgeschickt { get; set; } = string.Empty;
+        public bool EmailAbgeschickt { get; set; }
 
         [Column("EndkundeName")]
         public string EndkundeName { get; set; } = string.Empty;
@@ -140,8 +140,11 @@ namespace BribeRio.SharedModels
         [Column("IstSteuerfrei")]
         public bool IstSteuerfrei { get; set; }
 
-        [Column("IstUeberfaellig")]
-        public bool IstUeberfaellig { get; set; }
+        /// <summary>
+        /// Computed on read and never stored: a payment term is set and has passed before today.
+        /// </summary>
+        [JsonIgnore]
+        public bool IstUeberfaellig => ZahlungszielInTagen > 0 && Datum.Date.AddDays(ZahlungszielInTagen) < DateTime.Today;
 
         [Column("IstVollstaendigGutgeschrieben")]
         public bool IstVollstaendigGutgeschrieben { get; set; }
@@ -285,14 +288,14 @@ namespace BribeRio.SharedModels
         [Column("SkontoAktiv")]
         public bool SkontoAktiv { get; set; }
 
-        [Column("SkontoBetragBerechnet")]
-        public decimal SkontoBetragBerechnet { get; set; }
+        [JsonIgnore]
+        public decimal SkontoBetragBerechnet => Math.Round(Brutto * SkontoPercent / 100, 2);
 
         [Column("SkontoBetragReal")]
         public decimal SkontoBetragReal { get; set; }
 
-        [Column("SkontoFaelligBis")]
-        public DateTime SkontoFaelligBis { get; set; }
+        [JsonIgnore]
+        public DateTime SkontoFaelligBis => Datum.Date.AddDays(SkontoTage);
 
         [Column("SkontoGenutzt")]
         public bool SkontoGenutzt { get; set; }
@@ -321,8 +324,11 @@ namespace BribeRio.SharedModels
         [JsonIgnore]
         public IReadOnlyList<VerknuepfterBelegVerweis> StornoVerweise { get; set; }
 
-        [Column("TageUeberfaellig")]
-        public int TageUeberfaellig { get; set; }
+        /// <summary>
+        /// Whole days since the payment term passed, else 0.
+        /// </summary>
+        [JsonIgnore]
+        public int TageUeberfaellig => IstUeberfaellig ? (DateTime.Today - Datum.Date.AddDays(ZahlungszielInTagen)).Days : 0;
 
         [Column("Titel")]
         public string? Titel { get; set; }

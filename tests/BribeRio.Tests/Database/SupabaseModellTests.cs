@@ -126,4 +126,18 @@ public class SupabaseModellTests
         Assert.Equal(2m, Assert.Single(await mv.GetReparaturErsatzteileAsync(reparatur.Id)).Menge);
         Assert.Equal(teil.Id, Assert.Single(await mv.GetErsatzteileAsync()).Id);
     }
+
+    [Fact]
+    public async Task Rechnung_nach_verstrichenem_Zahlungsziel_ist_ueberfaellig_mit_Tagen_Skontobetrag_und_Skontofrist()
+    {
+        var db = await AnmeldenAsync();
+        var datum = DateTime.Today.AddDays(-20);
+        var dok = await db.Dokumente.AddDokumentAsync(new Dokument
+        {
+            DokumentTyp = "Rechnung", Nr = 1, Datum = datum, ZahlungszielInTagen = 14, Brutto = 119m, SkontoPercent = 2m, SkontoTage = 10,
+        });
+        var gelesen = (await db.Dokumente.GetDokumentByIdAsync(dok.ID))!;
+        Assert.Equal((true, 6, 2.38m, datum.AddDays(10)),
+            (gelesen.IstUeberfaellig, gelesen.TageUeberfaellig, gelesen.SkontoBetragBerechnet, gelesen.SkontoFaelligBis));
+    }
 }
