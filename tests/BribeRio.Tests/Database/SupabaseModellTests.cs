@@ -1,8 +1,11 @@
 using BribeRio.Database;
+using BribeRio.Database.Lager;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Lager;
+using BribeRio.SharedModels.Lager.Reservierung;
+using BribeRio.SharedModels.Statistik;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -13,6 +16,11 @@ namespace BribeRio.Tests.Database;
 /// and a storage-place code without their account or place, and the delivered/sent flags of a document; the repair event
 /// log keeps what an event says, a stopped work-step time and a raised eBay import counter touch only their own row, the
 /// customer of a repair finds its goods receipt, and a part booked on a repair stays out of the spare-part catalogue.
+/// Members that follow from the row: an assigned label reads assigned and not free, a stock-taking's stored status moves
+/// and refuses a stale move, a booking with a reservation reads its available stock and, below its minimum, is critical
+/// with the reorder amount of NachbestellRegel, an invoice past its term is overdue with its days and cash discount, a
+/// linked variant is a child article, a service is not booked out of stock, the product categories and work steps 2 and
+/// 10 come back in that order.
 /// </summary>
 [Collection(SupabaseSammlung.Name)]
 public class SupabaseModellTests
@@ -147,5 +155,55 @@ public class SupabaseModellTests
         var veraltet = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.Storniert, 3, 0, 0);
         Assert.Equal((true, false, InventurStatus.InBtalsalixung),
             (erster, veraltet, (await db.Lager.GetInventurAsync(inventur.Id))!.Status));
+    }
+
+    [Fact]
+    public async Task Rechnung_nach_verstrichenem_Zahlungsziel_ist_ueberfaellig_mit_Tagen_Skontobetrag_und_Skontofrist()
+    {
+        var db = await AnmeldenAsync();
+        var datum = DateTime.Today.AddDays(-20);
+        var dok = await db.Dokumente.AddDokumentAsync(new Dokument
+        {
+            DokumentTyp = "Rechnung", Nr = 1, Datum = datum, ZahlungszielInTagen = 14, Brutto = 119m, SkontoPercent = 2m, SkontoTage = 10,
+        });
+        var gelesen = (await db.Dokumente.GetDokumentByIdAsync(dok.ID))!;
+        Assert.Equal((true, 6, 2.38m, datum.AddDays(10)),
+            (gelesen.IstUeberfaellig, gelesen.TageUeberfaellig, gelesen.SkontoBetragBerechnet, gelesen.SkontoFaelligBis));
+    }
+
+    [Fact]
+    public async Task Buchung_mit_Reservierung_liest_Verfuegbar_und_unter_Mindestbestand_kritisch_mit_Nachbestellmenge()
+    {
+        var db = await AnmeldenAsync();
+        await db.Lager.EinbuchenAsync(0, 7, 1, 5, "Lieferung", Guid.Empty);
+        var zeile = Assert.Single(await db.Lager.GetLagerbestaendeAsync(db.FirmenModel!.Id, 7));
+        var b = (await ((ILagerBestandPflegeRepository)db.Lager).PflegeBestandsfelderAtomarAsync(LagerBestandPflegeauftrag.Aus(
+            new Lagerbestand { Id = zeile.Id, ProduktId = 7, LagerOrtId = 1, ReserviertMenge = 2, Mindestbestand = 10, Maximalbestand = 12 }, zeile))).Zeile;
+        Assert.Equal((3, true, "KRITISCH", (decimal)NachbestellRegel.Menge(3, 0, 10, 12, 0m)), (b.Verfuegbar, b.IstKritisch, b.StatusText, b.NachbestellMenge));
+    }
+
+    [Fact]
+    public async Task Verknuepfte_Variante_ist_Kindartikel_Dienstleistung_wird_nicht_gebucht_und_Kategorien_kommen_zurueck()
+    {
+        var db = await AnmeldenAsync();
+        var vater = await db.Produkte.AddProduktAsync(new Produkt { ArtikelNr = "V", Kategorie = "Werkzeug" });
+        var kind = await db.Produkte.AddProduktAsync(new Produkt { ArtikelNr = "K", Kategorie = "Garten" });
+        await db.Produkte.UpdateVaterProduktAsync(kind.Id, vater.Id);
+        var dienst = DokumentPositionSnapshot.FromSnapshots([new() { ProduktID = vater.Id, Anzahl = 1, ArtikelTyp = "Dienstleistung" }]);
+        Assert.Equal((false, 0, "Garten|Werkzeug"), (ProduktListenSichtbarkeit.GehoertInHauptliste((await db.Produkte.GetProduktByIdAsync(kind.Id))!, false),
+            VerkaufsLagerbuchung.Zeilen(dienst).Count, string.Join("|", await db.Produkte.GetProdukteByColumnAsync("Kategorie"))));
+    }
+
+    [Fact]
+    public async Task Arbeitsgaenge_2_und_10_kommen_in_dieser_Reihenfolge()
+    {
+        var db = await AnmeldenAsync();
+        var mv = db.Maschinenverwaltung;
+        var vorlage = await mv.AddArbeitsplanVorlageAsync(new ArbeitsplanVorlage { Name = "Plan" });
+        await mv.SavtalsaLixsplanVorlageKomplettAsync(vorlage, [new() { AgNummer = "B", SortOrder = 10 }, new() { AgNummer = "A", SortOrder = 2 }]);
+        await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "B", SortOrder = 10 });
+        await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "A", SortOrder = 2 });
+        Assert.Equal(("AB", "AB"), (string.Concat((await mv.GetArbeitsplanVorlagePositionenAsync(vorlage.Id)).Select(p => p.AgNummer)),
+            string.Concat((await mv.GetArbeitsgaengeByReparaturAsync(1)).Select(g => g.AgNummer))));
     }
 }
