@@ -1,9 +1,13 @@
+using BribeRio.SharedModels.Statistik;
 using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
 using Supabase.Postgrest.Models;
 
 namespace BribeRio.SharedModels
 {
+    /// <summary>
+    /// The get-only members are computed on read from the columns and never stored.
+    /// </summary>
     [Table("lagerbestaende")]
     public class Lagerbestand : BaseModel
     {
@@ -19,14 +23,14 @@ namespace BribeRio.SharedModels
         [Column("bestellt_menge")]
         public int? BestelltMenge { get; set; }
 
-        [Column("effektiver_meldebestand")]
-        public string EffektiverMeldebestand { get; set; } = string.Empty;
+        [JsonIgnore]
+        public int EffektiverMeldebestand => ProduktRadarZusammenfuehrung.EffektivMindest(this);
 
         [Column("firma_id")]
         public int FirmaId { get; set; }
 
-        [Column("ist_kritisch")]
-        public bool IstKritisch { get; set; }
+        [JsonIgnore]
+        public bool IstKritisch => UnterMindestbestand;
 
         [JsonIgnore]
         public LagerOrt? Lagerort { get; set; }
@@ -52,8 +56,12 @@ namespace BribeRio.SharedModels
         [Column("mindestbestand")]
         public int? Mindestbestand { get; set; }
 
-        [Column("nachbestell_menge")]
-        public decimal NachbestellMenge { get; set; }
+        /// <summary>
+        /// Maximalbestand is the target; without one, the effective level is ordered up to.
+        /// </summary>
+        [JsonIgnore]
+        public decimal NachbestellMenge =>
+            NachbestellRegel.Menge(Verfuegbar, OffenerWareneingang ?? 0, EffektiverMeldebestand, Maximalbestand ?? 0, 0m);
 
         [Column("offener_wareneingang")]
         public int? OffenerWareneingang { get; set; }
@@ -64,22 +72,22 @@ namespace BribeRio.SharedModels
         [Column("produkt_id")]
         public int ProduktId { get; set; }
 
-        [Column("reserviert_gesamt_menge")]
-        public decimal ReserviertGesamtMenge { get; set; }
+        [JsonIgnore]
+        public decimal ReserviertGesamtMenge => ReserviertMenge + Math.Ceiling(AuftragsReserviertMenge);
 
         [Column("reserviert_menge")]
         public int ReserviertMenge { get; set; }
 
-        [Column("status_text")]
-        public string StatusText { get; set; } = string.Empty;
+        [JsonIgnore]
+        public string StatusText => Verfuegbar <= 0 ? "NICHT VERFÜGBAR" : IstKritisch ? "KRITISCH" : "OK";
 
-        [Column("unter_mindestbestand")]
-        public bool UnterMindestbestand { get; set; }
+        [JsonIgnore]
+        public bool UnterMindestbestand => EffektiverMeldebestand > 0 && Verfuegbar < EffektiverMeldebestand;
 
         [Column("user_id")]
         public Guid User_Id { get; set; }
 
-        [Column("verfuegbar")]
-        public int Verfuegbar { get; set; }
+        [JsonIgnore]
+        public int Verfuegbar => BestandMenge - ReserviertMenge;
     }
 }

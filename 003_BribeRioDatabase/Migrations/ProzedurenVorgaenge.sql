@@ -250,9 +250,8 @@ BEGIN
     IF @id IS NULL
     BEGIN
         INSERT INTO dbo.[lagerbestaende] (firma_id, produkt_id, lagerort_id, bestand_menge, reserviert_menge, bestellt_menge,
-            mindestbestand, maximalbestand, meldebestand, letztes_update, auftrags_reserviert_menge, nachbestell_menge,
-            reserviert_gesamt_menge, verfuegbar, ist_kritisch, unter_mindestbestand, user_id)
-        VALUES (@firma_id, @produkt_id, @lagerort_id, 0, 0, 0, 0, 0, 0, SYSUTCDATETIME(), 0, 0, 0, 0, 0, 0,
+            mindestbestand, maximalbestand, meldebestand, letztes_update, auftrags_reserviert_menge, user_id)
+        VALUES (@firma_id, @produkt_id, @lagerort_id, 0, 0, 0, 0, 0, 0, SYSUTCDATETIME(), 0,
             ISNULL(@benutzer_id, '00000000-0000-0000-0000-000000000000'));
         SET @id = SCOPE_IDENTITY();
         SET @bestand_vorher = 0;

@@ -425,9 +425,7 @@ CREATE TABLE IF NOT EXISTS public."lagerbestaende" (
   "auftrags_reserviert_menge" numeric,
   "bestand_menge" integer,
   "bestellt_menge" integer,
-  "effektiver_meldebestand" text,
   "firma_id" integer,
-  "ist_kritisch" boolean,
   "lagerort_grid_name" text,
   "lagerort_grid_regal_platz_zeile" text,
   "lagerort_id" integer,
@@ -435,15 +433,10 @@ CREATE TABLE IF NOT EXISTS public."lagerbestaende" (
   "maximalbestand" integer,
   "meldebestand" integer,
   "mindestbestand" integer,
-  "nachbestell_menge" numeric,
   "offener_wareneingang" integer,
   "produkt_id" integer,
-  "reserviert_gesamt_menge" numeric,
   "reserviert_menge" integer,
-  "status_text" text,
-  "unter_mindestbestand" boolean,
-  "user_id" uuid,
-  "verfuegbar" integer
+  "user_id" uuid
 );
 
 -- Lagerbewegung (Lagerbewegung.cs)
@@ -5546,8 +5539,8 @@ BEGIN
   IF NOT FOUND THEN
     INSERT INTO public."lagerbestaende" ("firma_id", "produkt_id", "lagerort_id", "bestand_menge", "reserviert_menge",
       "bestellt_menge", "mindestbestand", "maximalbestand", "meldebestand", "letztes_update", "auftrags_reserviert_menge",
-      "nachbestell_menge", "reserviert_gesamt_menge", "verfuegbar", "ist_kritisch", "unter_mindestbestand", "user_id")
-    VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0, 0, 0, 0, false, false,
+      "user_id")
+    VALUES (p_firma_id, p_produkt_id, p_lagerort_id, 0, 0, 0, 0, 0, 0, now() AT TIME ZONE 'utc', 0,
       coalesce(auth.uid(), '00000000-0000-0000-0000-000000000000'))
     RETURNING "id" INTO v_id;
     bestand_vorher := 0;

@@ -1,7 +1,9 @@
 using BribeRio.Database;
+using BribeRio.Database.Lager;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Statistik;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -125,5 +127,16 @@ public class SupabaseModellTests
             [new ReparaturErsatzteilPosition { ErsatzteilId = teil.Id, Bezeichnung = "Dichtung", Menge = 2 }], []);
         Assert.Equal(2m, Assert.Single(await mv.GetReparaturErsatzteileAsync(reparatur.Id)).Menge);
         Assert.Equal(teil.Id, Assert.Single(await mv.GetErsatzteileAsync()).Id);
+    }
+
+    [Fact]
+    public async Task Buchung_mit_Reservierung_liest_Verfuegbar_und_unter_Mindestbestand_kritisch_mit_Nachbestellmenge()
+    {
+        var db = await AnmeldenAsync();
+        await db.Lager.EinbuchenAsync(0, 7, 1, 5, "Lieferung", Guid.Empty);
+        var zeile = Assert.Single(await db.Lager.GetLagerbestaendeAsync(db.FirmenModel!.Id, 7));
+        var b = (await ((ILagerBestandPflegeRepository)db.Lager).PflegeBestandsfelderAtomarAsync(LagerBestandPflegeauftrag.Aus(
+            new Lagerbestand { Id = zeile.Id, ProduktId = 7, LagerOrtId = 1, ReserviertMenge = 2, Mindestbestand = 10, Maximalbestand = 12 }, zeile))).Zeile;
+        Assert.Equal((3, true, "KRITISCH", (decimal)NachbestellRegel.Menge(3, 0, 10, 12, 0m)), (b.Verfuegbar, b.IstKritisch, b.StatusText, b.NachbestellMenge));
     }
 }

@@ -39,7 +39,7 @@ public class LagerTests
     [Fact]
     public void BestandsPruefungHelper_PruefeUnterdeckung_NegativePlaetzeZaehlenNull()
     {
-        Lagerbestand[] plaetze = [new() { Verfuegbar = 5 }, new() { Verfuegbar = -3 }, new() { Verfuegbar = 2 }];
+        Lagerbestand[] plaetze = [new() { BestandMenge = 5 }, new() { ReserviertMenge = 3 }, new() { BestandMenge = 2 }];
 
         Assert.Null(BestandsPruefungHelper.PruefeUnterdeckung(1, 7, plaetze));
         var fehl = BestandsPruefungHelper.PruefeUnterdeckung(1, 8, plaetze);
