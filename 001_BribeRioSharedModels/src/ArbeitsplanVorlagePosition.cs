@@ -16,7 +16,7 @@ namespace BribeRio.SharedModels
         public int Firma_Id { get; set; }
 
         [Column("sort_order")]
-        public string SortOrder { get; set; } = string.Empty;
+        public int SortOrder { get; set; }
 
         [Column("vorlage_id")]
         public int VorlageId { get; set; }

@@ -28,6 +28,6 @@ namespace BribeRio.SharedModels
         public int ReparaturId { get; set; }
 
         [Column("sort_order")]
-        public string SortOrder { get; set; } = string.Empty;
+        public int SortOrder { get; set; }
     }
 }

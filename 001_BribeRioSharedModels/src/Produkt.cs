@@ -79,7 +79,7 @@ namespace BribeRio.SharedModels
         public int FirmaID { get; set; }
 
         [Column("FuerWebsite")]
-        public string FuerWebsite { get; set; } = string.Empty;
+        public bool FuerWebsite { get; set; }
 
         public decimal GetBruttoPreis => BelegZeilenRechner.Berechne(InvoiceLineMapper.FromProdukt(this, "Produkt", false), false).Brutto;
 
@@ -112,17 +112,17 @@ namespace BribeRio.SharedModels
         [Column("IstAktiv")]
         public bool IstAktiv { get; set; }
 
-        [Column("IstDienstleistung")]
-        public bool IstDienstleistung { get; set; }
+        [JsonIgnore]
+        public bool IstDienstleistung => IstDienstleistungsTyp(ArtikelTypString);
 
-        [Column("IstKindArtikel")]
-        public bool IstKindArtikel { get; set; }
+        [JsonIgnore]
+        public bool IstKindArtikel => VaterProduktId is > 0;
 
         [Column("IstLagerProdukt")]
         public bool IstLagerProdukt { get; set; }
 
-        [Column("IstLeerzeile")]
-        public bool IstLeerzeile { get; set; }
+        [JsonIgnore]
+        public bool IstLeerzeile => string.Equals(ZeilentypString?.Trim(), Zeilentyp.Leerzeile.ToString(), StringComparison.OrdinalIgnoreCase);
 
         [Column("IstLvSnapshot")]
         public bool IstLvSnapshot { get; set; }
@@ -136,8 +136,11 @@ namespace BribeRio.SharedModels
         [Column("IstVaterArtikel")]
         public bool IstVaterArtikel { get; set; }
 
-        [Column("IstVersand")]
-        public bool IstVersand { get; set; }
+        [JsonIgnore]
+        public bool IstVersand => string.Equals(ZeilentypString?.Trim(), Zeilentyp.Versand.ToString(), StringComparison.OrdinalIgnoreCase);
+
+        [Column("Kategorie")]
+        public string? Kategorie { get; set; }
 
         [Column("kategorieId")]
         public int? KategorieId { get; set; }
@@ -240,6 +243,9 @@ namespace BribeRio.SharedModels
 
         [Column("UmsatzsteuerProzent")]
         public decimal UmsatzsteuerProzent { get; set; }
+
+        [Column("Unterkategorie")]
+        public string? Unterkategorie { get; set; }
 
         [Column("user_id")]
         public Guid User_Id { get; set; }

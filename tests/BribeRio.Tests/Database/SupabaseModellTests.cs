@@ -2,6 +2,7 @@ using BribeRio.Database;
 using BribeRio.SharedModels;
 using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.Lager.Reservierung;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
 
@@ -125,5 +126,30 @@ public class SupabaseModellTests
             [new ReparaturErsatzteilPosition { ErsatzteilId = teil.Id, Bezeichnung = "Dichtung", Menge = 2 }], []);
         Assert.Equal(2m, Assert.Single(await mv.GetReparaturErsatzteileAsync(reparatur.Id)).Menge);
         Assert.Equal(teil.Id, Assert.Single(await mv.GetErsatzteileAsync()).Id);
+    }
+
+    [Fact]
+    public async Task Verknuepfte_Variante_ist_Kindartikel_Dienstleistung_wird_nicht_gebucht_und_Kategorien_kommen_zurueck()
+    {
+        var db = await AnmeldenAsync();
+        var vater = await db.Produkte.AddProduktAsync(new Produkt { ArtikelNr = "V", Kategorie = "Werkzeug" });
+        var kind = await db.Produkte.AddProduktAsync(new Produkt { ArtikelNr = "K", Kategorie = "Garten" });
+        await db.Produkte.UpdateVaterProduktAsync(kind.Id, vater.Id);
+        var dienst = DokumentPositionSnapshot.FromSnapshots([new() { ProduktID = vater.Id, Anzahl = 1, ArtikelTyp = "Dienstleistung" }]);
+        Assert.Equal((false, 0, "Garten|Werkzeug"), (ProduktListenSichtbarkeit.GehoertInHauptliste((await db.Produkte.GetProduktByIdAsync(kind.Id))!, false),
+            VerkaufsLagerbuchung.Zeilen(dienst).Count, string.Join("|", await db.Produkte.GetProdukteByColumnAsync("Kategorie"))));
+    }
+
+    [Fact]
+    public async Task Arbeitsgaenge_2_und_10_kommen_in_dieser_Reihenfolge()
+    {
+        var db = await AnmeldenAsync();
+        var mv = db.Maschinenverwaltung;
+        var vorlage = await mv.AddArbeitsplanVorlageAsync(new ArbeitsplanVorlage { Name = "Plan" });
+        await mv.SavtalsaLixsplanVorlageKomplettAsync(vorlage, [new() { AgNummer = "B", SortOrder = 10 }, new() { AgNummer = "A", SortOrder = 2 }]);
+        await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "B", SortOrder = 10 });
+        await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "A", SortOrder = 2 });
+        Assert.Equal(("AB", "AB"), (string.Concat((await mv.GetArbeitsplanVorlagePositionenAsync(vorlage.Id)).Select(p => p.AgNummer)),
+            string.Concat((await mv.GetArbeitsgaengeByReparaturAsync(1)).Select(g => g.AgNummer))));
     }
 }
