@@ -1,5 +1,6 @@
 using BribeRio.SharedModels.Calculation;
 using BribeRio.SharedModels.Enums;
+using BribeRio.SharedModels.EnumExtensions;
 using BribeRio.SharedModels.Tax;
 using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
@@ -12,8 +13,13 @@ namespace BribeRio.SharedModels
     {
         public int Id { get => ProduktID ?? 0; set => ProduktID = value; }
 
-        [Column("AbrechnungsEinheitEnum")]
-        public AbrechnungsEinheit AbrechnungsEinheitEnum { get; set; }
+        /// <summary>
+        /// Computed on read from the stored string (the unit's description); without a known unit it is Stunde, the
+        /// enum's value for a position without a set unit.
+        /// </summary>
+        [JsonIgnore]
+        public AbrechnungsEinheit AbrechnungsEinheitEnum => Enum.GetValues<AbrechnungsEinheit>()
+            .FirstOrDefault(e => string.Equals(e.GetDescription(), AbrechnungsEinheitString?.Trim(), StringComparison.OrdinalIgnoreCase));
 
         [Column("AbrechnungsEinheitString")]
         public string? AbrechnungsEinheitString { get; set; }

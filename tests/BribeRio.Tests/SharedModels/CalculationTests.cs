@@ -48,4 +48,15 @@ public class CalculationTests
         Assert.Equal((27.37m, 5.95m, "DHL Paket"), (k.Warenwert, k.VersandBrutto, k.VersandDienst));
         Assert.Equal((19m, 23.00m, 4.37m), (k.MwSt[0].Satz, k.MwSt[0].Netto, k.MwSt[0].Steuer));
     }
+
+    [Fact]
+    public void DokumentPositionSnapshot_ToSnapshots_StundenpreisNurFuerNichtPauschaleDienstleistung()
+    {
+        Produkt[] dienste = [new() { ArtikelTypString = "Dienstleistung", AbrechnungsEinheitString = "Pauschal", Stundenpreis = 50m },
+            new() { ArtikelTypString = "Dienstleistung", AbrechnungsEinheitString = "Tag", Stundenpreis = 50m }];
+
+        var s = DokumentPositionSnapshot.ToSnapshots(dienste, 0m, 0m, null, null);
+
+        Assert.Equal((0m, 50m), (s[0].EinzelpreisNetto, s[1].EinzelpreisNetto));
+    }
 }
