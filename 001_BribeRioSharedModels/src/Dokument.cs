@@ -289,7 +289,7 @@ namespace BribeRio.SharedModels
         public bool SkontoAktiv { get; set; }
 
         [JsonIgnore]
-        public decimal SkontoBetragBerechnet => Math.Round(Brutto * SkontoPercent / 100, 2);
+        public decimal SkontoBetragBerechnet => Math.Round(Brutto * SkontoPercent / 100, 2, MidpointRounding.AwayFromZero);
 
         [Column("SkontoBetragReal")]
         public decimal SkontoBetragReal { get; set; }

@@ -7029,8 +7029,8 @@ BEGIN
   RETURN NEXT k;
 END $$;
 -- Machines: run cards, scrap and terminal activities (MaschinenverwaltungRepositorySupabase; twin
--- SqlMaschinenverwaltungRepository). Columns these functions write (those of MV_ReparaturZeitEreignisse the repair event
--- model ReparaturZeitEreignis writes too):
+-- SqlMaschinenverwaltungRepository). Columns these functions use; the models ReparaturZeitEreignis and ReparaturArbeitszeit
+-- write those of MV_ReparaturZeitEreignisse and MV_ReparaturArbeitszeiten too:
 ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplant_datum" timestamp;
 ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_startzeit" text;
 ALTER TABLE public."MV_Reparaturen" ADD COLUMN IF NOT EXISTS "geplante_dauer_minuten" integer;

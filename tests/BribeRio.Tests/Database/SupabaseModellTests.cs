@@ -19,8 +19,8 @@ namespace BribeRio.Tests.Database;
 /// Members that follow from the row: an assigned label reads assigned and not free, a stock-taking's stored status moves
 /// and refuses a stale move, a booking with a reservation reads its available stock and, below its minimum, is critical
 /// with the reorder amount of NachbestellRegel, an invoice past its term is overdue with its days and cash discount, a
-/// linked variant is a child article, a service is not booked out of stock, the product categories and work steps 2 and
-/// 10 come back in that order.
+/// linked variant is a child article, a service is not booked out of stock, the product categories come back, and work
+/// steps 2 and 10 in that order.
 /// </summary>
 [Collection(SupabaseSammlung.Name)]
 public class SupabaseModellTests
@@ -142,8 +142,9 @@ public class SupabaseModellTests
         var db = await AnmeldenAsync();
         var qr = Assert.Single(await db.Lager.GenerateQrCodesAsync(1, EtikettenFormat.Klein));
         await db.Lager.ZuordneQrCodeAsync(qr.Id, 7);
-        var zustand = QrEtikettRegeln.Zustand(await db.Lager.GetQrCodeByCodeAsync(qr.Code));
-        Assert.Equal((QrEtikettZustand.Zugeordnet, false), (zustand, QrEtikettRegeln.IstFrei(zustand)));
+        var gelesen = (await db.Lager.GetQrCodeByCodeAsync(qr.Code))!;
+        var zustand = QrEtikettRegeln.Zustand(gelesen);
+        Assert.Equal((QrEtikettZustand.Zugeordnet, false, QrCodeStatus.Zugeordnet), (zustand, QrEtikettRegeln.IstFrei(zustand), gelesen.Status));
     }
 
     [Fact]
@@ -153,8 +154,8 @@ public class SupabaseModellTests
         var inventur = await db.Lager.InsertInventurAsync(new LagerplatzInventur { LagerortId = 7, Status = InventurStatus.Offen });
         var erster = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.InBtalsalixung, 3, 0, 0);
         var veraltet = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.Storniert, 3, 0, 0);
-        Assert.Equal((true, false, InventurStatus.InBtalsalixung),
-            (erster, veraltet, (await db.Lager.GetInventurAsync(inventur.Id))!.Status));
+        var gelesen = (await db.Lager.GetInventurAsync(inventur.Id))!;
+        Assert.Equal((true, false, InventurStatus.InBtalsalixung, $"#{inventur.Id}"), (erster, veraltet, gelesen.Status, gelesen.Anzeige));
     }
 
     [Fact]
