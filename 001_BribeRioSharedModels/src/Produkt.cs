@@ -1,6 +1,7 @@
 using BribeRio.SharedModels.Calculation;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.EnumExtensions;
+using BribeRio.SharedModels.Positionen;
 using BribeRio.SharedModels.Tax;
 using Newtonsoft.Json;
 using Supabase.Postgrest.Attributes;
@@ -128,7 +129,7 @@ namespace BribeRio.SharedModels
         public bool IstLagerProdukt { get; set; }
 
         [JsonIgnore]
-        public bool IstLeerzeile => string.Equals(ZeilentypString?.Trim(), Zeilentyp.Leerzeile.ToString(), StringComparison.OrdinalIgnoreCase);
+        public bool IstLeerzeile => PositionsArtRegel.IstZeilentyp(ZeilentypString, Zeilentyp.Leerzeile);
 
         [Column("IstLvSnapshot")]
         public bool IstLvSnapshot { get; set; }
@@ -143,7 +144,7 @@ namespace BribeRio.SharedModels
         public bool IstVaterArtikel { get; set; }
 
         [JsonIgnore]
-        public bool IstVersand => string.Equals(ZeilentypString?.Trim(), Zeilentyp.Versand.ToString(), StringComparison.OrdinalIgnoreCase);
+        public bool IstVersand => PositionsArtRegel.IstZeilentyp(ZeilentypString, Zeilentyp.Versand);
 
         [Column("Kategorie")]
         public string? Kategorie { get; set; }

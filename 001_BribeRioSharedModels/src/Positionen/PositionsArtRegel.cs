@@ -61,6 +61,6 @@ public static class PositionsArtRegel
     /// Compares against the enum member's name, so renaming a Zeilentyp member changes which stored
     /// values match.
     /// </summary>
-    private static bool IstZeilentyp(string? wert, Zeilentyp erwartet)
+    internal static bool IstZeilentyp(string? wert, Zeilentyp erwartet)
         => string.Equals(wert?.Trim(), erwartet.ToString(), StringComparison.OrdinalIgnoreCase);
 }
