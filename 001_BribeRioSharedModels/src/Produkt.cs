@@ -140,8 +140,8 @@ namespace BribeRio.SharedModels
         [Column("IstRueckgabe")]
         public bool IstRueckgabe { get; set; }
 
-        [Column("IstVaterArtikel")]
-        public bool IstVaterArtikel { get; set; }
+        [JsonIgnore]
+        public bool IstVaterArtikel => !IstKindArtikel && KindArtikelAnzahl > 0;
 
         [JsonIgnore]
         public bool IstVersand => PositionsArtRegel.IstZeilentyp(ZeilentypString, Zeilentyp.Versand);
@@ -281,8 +281,13 @@ namespace BribeRio.SharedModels
         [Column("WebsiteStandAm")]
         public DateTime WebsiteStandAm { get; set; }
 
-        [Column("ZeilentypEnum")]
-        public Zeilentyp ZeilentypEnum { get; set; }
+        /// <summary>Over the stored string: its member by name, Normal for a blank or unknown one.</summary>
+        [JsonIgnore]
+        public Zeilentyp ZeilentypEnum
+        {
+            get => Enum.GetValues<Zeilentyp>().FirstOrDefault(z => PositionsArtRegel.IstZeilentyp(ZeilentypString, z));
+            set => ZeilentypString = value.ToString();
+        }
 
         [Column("ZeilentypString")]
         public string? ZeilentypString { get; set; }

@@ -5,6 +5,7 @@ using BribeRio.SharedModels.Eingang;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Lager;
 using BribeRio.SharedModels.Lager.Reservierung;
+using BribeRio.SharedModels.Positionen;
 using BribeRio.SharedModels.Statistik;
 using Xunit;
 using static BribeRio.Tests.Database.SupabaseDatenbank;
@@ -20,7 +21,8 @@ namespace BribeRio.Tests.Database;
 /// and refuses a stale move, a booking with a reservation reads its available stock and, below its minimum, is critical
 /// with the reorder amount of NachbestellRegel, an invoice past its term is overdue with its days and cash discount, a
 /// linked variant is a child article, a service is not booked out of stock, the product categories come back, and work
-/// steps 2 and 10 in that order.
+/// steps 2 and 10 in that order. A shipping line from VersandPositionBuilder is left out of a document's positions, and a
+/// father with children needs the child choice and is not booked out of stock.
 /// </summary>
 [Collection(SupabaseSammlung.Name)]
 public class SupabaseModellTests
@@ -206,5 +208,23 @@ public class SupabaseModellTests
         await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "A", SortOrder = 2 });
         Assert.Equal(("AB", "AB"), (string.Concat((await mv.GetArbeitsplanVorlagePositionenAsync(vorlage.Id)).Select(p => p.AgNummer)),
             string.Concat((await mv.GetArbeitsgaengeByReparaturAsync(1)).Select(g => g.AgNummer))));
+    }
+
+    [Fact]
+    public void Versandzeile_des_Builders_faellt_aus_Snapshots_und_ExcludeVersand()
+    {
+        var ware = new Produkt { ProduktID = 7, Bezeichnung = "Kabel", SelectedAnzahl = 1, VerkaufspreisNetto = 10m };
+        var versand = VersandPositionBuilder.Erzeuge(5.95m, 19m, "DHL Paket");
+        Assert.Equal(("Kabel", ware), (Assert.Single(DokumentPositionSnapshot.ToSnapshots([ware, versand], 5.95m, 0m, null, null)).Bezeichnung,
+            Assert.Single(new[] { ware, versand }.ExcludeVersand())));
+    }
+
+    [Fact]
+    public void Vater_mit_zwei_Kindern_braucht_die_Kindauswahl_und_nur_das_Kind_wird_gebucht()
+    {
+        var vater = new Produkt { ProduktID = 1, SelectedAnzahl = 1 };
+        var kind = new Produkt { ProduktID = 2, VaterProduktId = 1, SelectedAnzahl = 1 };
+        ProduktVaterArtikelValidator.AktualisiereStrukturInfos([vater, kind, new Produkt { ProduktID = 3, VaterProduktId = 1 }]);
+        Assert.Equal((true, 2), (ProduktKindAuswahlHelper.BrauchtKindAuswahl(vater), Assert.Single(VerkaufsLagerbuchung.Zeilen([vater, kind])).ProduktId));
     }
 }
