@@ -288,16 +288,18 @@ namespace BribeRio.SharedModels.Aenderungen
                     else
                     {
                         vorher.TryGetValue(name, out var altWert);
-                        // The comparison uses default formatting with no rule, so truncation and
-                        // whitespace collapsing also apply here.
-                        if (Text(altWert, null) != Text(p.GetValue(nachher), null)) abseits.Add(name);
+                        // The comparison uses default formatting with no rule, so whitespace
+                        // collapsing also applies here.
+                        var t = Text(altWert, null);
+                        if (t != Text(p.GetValue(nachher), null) || (t.EndsWith('…') && !Gleich(altWert, p.GetValue(nachher)))) abseits.Add(name);
                     }
                     continue;
                 }
                 var regel = katalog[rang];
                 vorher.TryGetValue(name, out var vorherWert);
                 var a = Text(vorherWert, regel); var n = Text(p.GetValue(nachher), regel);
-                if (string.Equals(a, n, StringComparison.Ordinal)) continue;
+                if (string.Equals(a, n, StringComparison.Ordinal)
+                    && (!a.EndsWith('…') || Gleich(vorherWert, p.GetValue(nachher)))) continue;
                 // Mehrere Eigenschaften können denselben Schlüssel führen; dieselbe Änderung zählt nur einmal.
                 if (benannt.Any(f => f.Feld.Feld == regel.Schluessel && f.Feld.Vorher == a && f.Feld.Nachher == n)) continue;
                 benannt.Add((rang, new AenderungsFeld(regel.Schluessel, a, n, regel.Art)));
@@ -346,10 +348,14 @@ namespace BribeRio.SharedModels.Aenderungen
             var ws = Regex.Replace(text ?? "", @"\s+", " ").Trim();
             // Keeps 159 characters plus the ellipsis, so the result is at most 160 characters. A
             // 200-character note becomes its first 159 characters, trimmed at the end, followed by
-            // "…". Two texts that differ only after that point, or only in whitespace, compare as
-            // equal.
+            // "…". Two texts that differ only in whitespace compare as equal.
             return ws.Length <= TextHoechstens ? ws : ws[..(TextHoechstens - 1)].TrimEnd() + "…";
         }
+
+        // Vergleicht den ungekürzten Text beider Seiten, mit zusammengefasstem Leerraum.
+        private static bool Gleich(object? vorher, object? nachher) =>
+            string.Equals(Regex.Replace(vorher?.ToString() ?? "", @"\s+", " ").Trim(),
+                Regex.Replace(nachher?.ToString() ?? "", @"\s+", " ").Trim(), StringComparison.Ordinal);
         // Die Beschreibung ist aufbereitetes HTML; ihr Unterschied wäre sonst die rohe Auszeichnung.
         private static string OhneHtml(object? wert) =>
             Kurz(WebUtility.HtmlDecode(Regex.Replace(wert?.ToString() ?? "", @"<[^>]*>", " ")));
