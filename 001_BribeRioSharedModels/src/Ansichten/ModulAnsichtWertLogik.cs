@@ -89,8 +89,9 @@ public static class ModulAnsichtWertLogik
                 z = DezimalWandlung.AusFloat(f);
                 return true;
         }
-        // Invariant culture is tried first, so de-DE is used only when that parse fails.
-        return decimal.TryParse(w?.ToString(), System.Globalization.NumberStyles.Number,
+        // Invariant culture without group separators is tried first, so de-DE is used only when that parse fails.
+        return decimal.TryParse(w?.ToString(),
+                   System.Globalization.NumberStyles.Number & ~System.Globalization.NumberStyles.AllowThousands,
                    System.Globalization.CultureInfo.InvariantCulture, out z)
                || decimal.TryParse(w?.ToString(), System.Globalization.NumberStyles.Number,
                    System.Globalization.CultureInfo.GetCultureInfo("de-DE"), out z);
