@@ -179,6 +179,14 @@ public static class SkontoErkennung
             var abstand = int.MaxValue;
             foreach (var s in skontoStellen)
             {
+                // A day phrase after "Skonto" that is separated by a comma or semicolon belongs
+                // to another condition; a decimal comma between two digits does not separate.
+                if (s + "skonto".Length < m.Index
+                    && Regex.IsMatch(text.Substring(s + "skonto".Length, m.Index - s - "skonto".Length), @";|(?<!\d),|,(?!\d)"))
+                {
+                    continue;
+                }
+
                 // The gap is counted between the nearer ends of the two matches; overlapping
                 // matches count as distance 0.
                 var gap = s >= m.Index
