@@ -50,7 +50,7 @@ namespace BribeRio.SharedModels.Buchhaltung
                 return string.Empty;
             return string.Join(Trenner,
                 t.Datum.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                t.Betrag.ToString(CultureInfo.InvariantCulture),
+                t.Betrag.ToString("0.############################", CultureInfo.InvariantCulture),
                 Normalisiere(t.Verwendungszweck),
                 Normalisiere(t.Auftraggeber),
                 Normalisiere(t.Iban));
