@@ -177,7 +177,7 @@ public static class EuerRechner
         // Ereignisse außerhalb des Zeitraums, die ein Nachbarjahr betreffen
         // können, werden mitgeführt; eine periodengerechte Neuzuordnung
         // findet nicht statt.
-        var folgejahr = alle
+        var folgejahr = ereignisseImZeitraum
             .Where(e => !imZeitraum.Contains(e) && BetrifftMoeglichesNachbarjahr(e, von, bis, vollesWirtschaftsjahr))
             .OrderBy(e => e.TaxCashFlowDate!.Value).ThenBy(e => e.Nummer)
             .ToList();
