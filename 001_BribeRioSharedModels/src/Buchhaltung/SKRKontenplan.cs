@@ -128,7 +128,7 @@ namespace BribeRio.SharedModels.Buchhaltung
             new("5420", "Innergemeinschaftlicher Erwerb 19 % VSt"),
             new("5425", "Innergemeinschaftlicher Erwerb 7 % VSt"),
             new("5930", "Leistungen aus Drittland § 13b 19 %"),
-            new("6300", "Raumkosten"),
+            new("6305", "Raumkosten"),
             new("6310", "Miete"),
             new("6325", "Gas, Strom, Wasser"),
             new("6330", "Reinigung"),
