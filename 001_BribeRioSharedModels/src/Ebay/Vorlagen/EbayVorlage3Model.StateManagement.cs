@@ -12,19 +12,26 @@ namespace BribeRio.SharedModels.Ebay.Vorlagen
         /// System.Text.Json's. ImageSize is the only member here that carries a System.Text.Json
         /// attribute.
         /// </summary>
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private string title;
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private string artikelNr;
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private double price;
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private string hersteller;
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private string zustand;
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private int anzahlVerfuegbar;
-        [ObservableProperty, JsonIgnore]
+        [ObservableProperty]
+        [property: JsonIgnore]
         private string beschreibungHtml;
         [ObservableProperty]
         private string informationHtml;
