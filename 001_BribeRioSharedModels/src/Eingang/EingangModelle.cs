@@ -327,7 +327,7 @@ public class Eingangsposition : BaseModel
     public long RowVersion { get; set; }
 
     /// <summary>
-    /// A clarification reason other than Keine, or a disposition of Ungeklaert or Quarantaene,
+    /// A clarification reason other than Keiner, or a disposition of Ungeklaert or Quarantaene,
     /// blocks the item; either condition alone is enough.
     /// </summary>
     [Newtonsoft.Json.JsonIgnore]
