@@ -125,7 +125,7 @@ public static class DreiWegeZeilenRechner
         if (herkunft != DreiWegeHerkunft.Bestellung)
             abweichung |= DreiWegeAbweichung.NichtBestellt;
         else if (angekommen < bestellt - Toleranz)
-            abweichung |= angekommen <= Toleranz ? DreiWegeAbweichung.Fehlmenge : DreiWegeAbweichung.NochOffen;
+            abweichung |= angekommen <= Toleranz ? DreiWegeAbweichung.NichtAngekommen : DreiWegeAbweichung.Untermenge;
         else if (angekommen > bestellt + Toleranz)
             abweichung |= DreiWegeAbweichung.Uebermenge;
 
