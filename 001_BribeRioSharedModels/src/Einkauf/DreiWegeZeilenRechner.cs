@@ -170,7 +170,7 @@ public static partial class DreiWegeZeilenRechner
             menge += zuordnung;
             betrag += anteil;
             getroffen = true;
-            restbedarf -= zuordnung;
+            restbedarf = zuordnung < 0m && restbedarf > decimal.MaxValue + zuordnung ? decimal.MaxValue : restbedarf - zuordnung;
             zeile.Menge -= zuordnung;
             zeile.Netto -= anteil;
             // Partly consumed lines remain for later positions and for the leftover lines.
