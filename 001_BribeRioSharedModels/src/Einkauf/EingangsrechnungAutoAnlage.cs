@@ -59,7 +59,7 @@ public static class EingangsrechnungAutoAnlage
         }
 
         // Numbers match ignoring whitespace and case. Only a single match is returned.
-        var treffer = EingangsrechnungVerknuepfung.Vorschlag(vorhandene, nummer);
+        var treffer = EingangsrechnungVerknuepfung.Vorschlag(vorhandene.Where(b => !(b.EinkaufBestellungId > 0)).ToList(), nummer);
         // A null Vorschlag together with a number match means two or more receipts share the
         // number, so nothing is done. With no match a new invoice is created.
         return treffer != null
