@@ -77,10 +77,9 @@ public sealed class RechnungsStand
     public bool Sichtbar => Lage != RechnungsLage.Unbekannt;
 
     /// <summary>
-    /// This lists the states in which no booked or recorded invoice number exists, which is the
-    /// reverse of what the name suggests.
+    /// This lists the states in which a booked invoice or a recorded invoice number exists.
     /// </summary>
-    public bool HatRechnung => Lage is RechnungsLage.BelegOhneNummer or RechnungsLage.Folgt or RechnungsLage.Fehlt;
+    public bool HatRechnung => Lage is RechnungsLage.Gebucht or RechnungsLage.TeilweiseGebucht or RechnungsLage.Hinterlegt;
 
     public bool HatZusatz => Zusatz.Length > 0;
 
