@@ -35,7 +35,7 @@ public static class WarenannahmeRuecknahme
         return new BestellungRuecknahme(
             heuteErledigt,
             heuteErledigt && istBuchhaltungFreigegeben,
-            status == EinkaufBestellStatus.Zugestellt && heuteErledigt
+            status == EinkaufBestellStatus.Zugestellt && heuteErledigt && istBuchhaltungFreigegeben
                 ? EinkaufBestellStatus.Bestellt
                 : null);
     }
