@@ -173,6 +173,8 @@ public static class EmailSuchSeiten
         => (seiten ?? Enumerable.Empty<IReadOnlyList<EmailReceivedModel>>())
                  .Where(s => s is not null)
                  .SelectMany(s => s)
+                 .GroupBy(m => m.Id)
+                 .Select(g => g.First())
                  .OrderByDescending(m => m.Datum)
                  .ThenByDescending(m => m.Id)
                  .Skip(Math.Max(0, skip))
