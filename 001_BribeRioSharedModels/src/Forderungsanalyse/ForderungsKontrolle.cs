@@ -112,7 +112,7 @@ public static class ForderungsKontrolle
             Ausgeschlossen = ausgeschlossen,
             Fehler = fehler,
             KontrollzaehlungStimmt = kontrollzaehlungStimmt,
-            BestandVollstaendigErfasst = kontrollzaehlungStimmt && offen == 0 && fehler == 0
+            BestandVollstaendigErfasst = kontrollzaehlungStimmt && offen == 0 && fehler == 0 && unbekannterStand == 0
                 && (ladeLuecken ?? Array.Empty<string>()).All(string.IsNullOrWhiteSpace),
             BestandLuecken = bestandLuecken,
             QuellenVollstaendigGeprueft = offen == 0 && quellenFaelle.All(f => f.Quellenstand == "vollstaendig"),
