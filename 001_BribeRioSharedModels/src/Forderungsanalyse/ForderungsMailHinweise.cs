@@ -483,7 +483,7 @@ public static class ForderungsMailHinweise
 
     /// <summary>Datum mit Punkt (22.05.26, 22.05.2026) oder ISO (2026-05-22) im Text.</summary>
     private static readonly Regex DatumImText = new(
-        @"(?<![\d.,])(?<tag>\d{1,2})\.(?<monat>\d{1,2})\.(?:(?<jahr>\d{4}|\d{2})(?![\d.,]))?" +
+        @"(?<![\d.,])(?<tag>\d{1,2})\.(?<monat>\d{1,2})\.(?:(?<jahr>\d{4}|\d{2})(?!\d|[.,]\d))?" +
         @"|(?<!\d)(?<ijahr>\d{4})-(?<imonat>\d{2})-(?<itag>\d{2})(?!\d)",
         O, Zeitgrenze);
 }
