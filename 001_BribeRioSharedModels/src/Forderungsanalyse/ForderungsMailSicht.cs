@@ -152,9 +152,11 @@ namespace BribeRio.SharedModels.Forderungsanalyse
             bool verdeckt = !mailRecht || vermerk.QuelleArt == "mail_eingang"
                 && Zahl(vermerk.QuelleId) is { } id && !eingangSichtbar(id);
             if (!verdeckt) return vermerk;
-            // The passed step is left as it is; only the copy loses its excerpt.
+            // The passed step is left as it is; only the copy loses its excerpt and, without the
+            // right, the id of an inbound mail.
             var kopie = vermerk.Kopie();
             kopie.QuelleAuszug = null;
+            if (!mailRecht && vermerk.QuelleArt == "mail_eingang") kopie.QuelleId = null;
             return kopie;
         }
 
