@@ -51,7 +51,7 @@ public static class BestandsPruefungHelper
 
         if (lagerbestaende == null || lagerbestaende.Count == 0)
         {
-            return null;
+            return new BestandsUnterdeckung(produktId, benoetigt, 0);
         }
 
         int verfuegbar = VerfuegbarGesamt(lagerbestaende);
