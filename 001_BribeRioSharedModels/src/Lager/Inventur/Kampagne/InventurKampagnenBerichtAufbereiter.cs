@@ -54,7 +54,7 @@ public static class InventurKampagnenBerichtAufbereiter
         // Converts to local time only when a value is present, so a missing timestamp stays empty
         // instead of being converted.
         DateTime? OrtszeitOderLeer(DateTime? wert) =>
-            wert.HasValue ? beschriftung.Ortszeit(wert.Value) : null;
+            wert.HasValue ? beschriftung.Ortszeit?.Invoke(wert.Value) ?? wert : null;
 
         InventurKampagne kampagne = stand.Kampagne;
         InventurKennzahlen kennzahlen = stand.Kennzahlen;
@@ -182,7 +182,7 @@ public static class InventurKampagnenBerichtAufbereiter
         List<InventurKampagnenBerichtProtokoll> protokollzeilen = eintraege
             .OrderByDescending(e => e.Zeitpunkt).ThenByDescending(e => e.Id)
             .Select(e => new InventurKampagnenBerichtProtokoll(
-                beschriftung.Ortszeit(e.Zeitpunkt), beschriftung.Aktion(e.Aktion), e.BenutzerName ?? "",
+                beschriftung.Ortszeit?.Invoke(e.Zeitpunkt) ?? e.Zeitpunkt, beschriftung.Aktion(e.Aktion), e.BenutzerName ?? "",
                 e.Begruendung ?? "", ProtokollDetail(e))).ToList();
 
         // The completion time and the person who closed the campaign are shown only for a
