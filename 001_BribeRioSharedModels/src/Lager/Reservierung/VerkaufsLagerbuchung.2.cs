@@ -56,7 +56,7 @@ public static class VerkaufsLagerbuchung
             .Select(p => new VerkaufsBuchungsZeile(
                 p.ProduktID!.Value,
                 LagerMengenRegel.ZuLagerMenge(p.SelectedAnzahl),
-                QuellPositionId: string.IsNullOrWhiteSpace(p.QuellPositionId) ? null : p.QuellPositionId.Trim()))
+                QuellSchluessel: string.IsNullOrWhiteSpace(p.QuellPositionId) ? null : p.QuellPositionId.Trim()))
             .Where(z => z.LagerMenge > 0)
             .ToList();
 
@@ -73,7 +73,7 @@ public static class VerkaufsLagerbuchung
             .Select(p => new VerkaufsBuchungsZeile(
                 p.ProduktID,
                 LagerMengenRegel.ZuLagerMenge(p.Anzahl),
-                QuellPositionId: string.IsNullOrWhiteSpace(p.QuellPositionId) ? null : p.QuellPositionId.Trim()))
+                QuellSchluessel: string.IsNullOrWhiteSpace(p.QuellPositionId) ? null : p.QuellPositionId.Trim()))
             .Where(z => z.LagerMenge > 0)
             .ToList();
 
