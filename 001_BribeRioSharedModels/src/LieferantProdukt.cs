@@ -92,6 +92,8 @@ public class LieferantProdukt : BaseModel, INotifyPropertyChanged
     /// These raise PropertyChanged like the mapped columns, so bound views refresh once the names
     /// are filled in.
     /// </summary>
+    [JsonIgnore]
     public string ProduktName { get => _produktName; set { _produktName = value; OnPropertyChanged(nameof(ProduktName)); } }
+    [JsonIgnore]
     public string LieferantName { get => _lieferantName; set { _lieferantName = value; OnPropertyChanged(nameof(LieferantName)); } }
 }
