@@ -70,7 +70,7 @@ public sealed record MahnSchutzStatus(
     /// </summary>
     public MahnSchutzStatus MitRueckfall()
         => new(
-            true,
+            Geprueft,
             false,
             VersandReservierung && Geprueft,
             Vorbereitungen && Geprueft,
