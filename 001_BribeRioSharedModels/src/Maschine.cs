@@ -55,7 +55,7 @@ namespace BribeRio.SharedModels
         public string MaschinenName
         {
             get => maschinenName;
-            set { if (maschinenName != value) { maschinenName = value; OnPropertyChanged(nameof(MaschinenName)); } }
+            set { if (maschinenName != value) { maschinenName = value; OnPropertyChanged(nameof(MaschinenName)); OnPropertyChanged(nameof(ListenAnzeige)); } }
         }
 
         private string interneId = "";
