@@ -30,7 +30,7 @@ public static class FeldExtraktion
 
     private static readonly Regex DatumMuster = Neu(@"(?<!\d)(?:\d{4}-\d{1,2}-\d{1,2}|\d{1,2}[.\-/]\d{1,2}[.\-/]\d{4}|\d{1,2}\s+[\p{L}]{3,12}\.?\s+\d{4}|[\p{L}]{3,12}\s+\d{1,2},?\s+\d{4})(?!\d)");
 
-    private static readonly Regex DatumLabelMuster = Neu(@"(?:rechnungsdatum|belegdatum|invoice\s*date|date\s*of\s*issue|date\s*de\s*facture|factuurdatum|datum)\s*:?\s*$");
+    private static readonly Regex DatumLabelMuster = Neu(@"(?:rechnungsdatum|belegdatum|invoice\s*date|date\s*of\s*issue|date\s*de\s*facture|factuurdatum|\bdatum)\s*:?\s*$");
 
     private sealed record GefundenerBetrag(decimal Wert, string? Waehrung, int Rang);
 
