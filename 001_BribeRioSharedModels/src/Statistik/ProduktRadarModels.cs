@@ -65,7 +65,7 @@ public sealed class ProduktRadarFilter
     /// <summary>Wandelt den Radar-Filter in einen Statistik-Filter für die Basiszeilen.</summary>
     public StatistikFilter ToStatistikFilter() => new(FirmaId)
     {
-        VonDatum = VonHauptzeitraum,
+        VonDatum = VonFenster,
         BisDatum = BisDatum.Date,
         Kategorie = Kategorie
     };
