@@ -93,7 +93,9 @@ public static class ProduktRadarRegeln
             p.ReichweiteTage = verfuegbar > 0m ? (int)Math.Floor(verfuegbar / tempo) : 0;
             decimal mitBestellt = verfuegbar + bestellt;
             p.ReichweiteInklBestelltTage = mitBestellt > 0m ? (int)Math.Floor(mitBestellt / tempo) : 0;
-            p.LeerAm = stichtag.AddDays(p.ReichweiteTage.Value);
+            p.LeerAm = p.ReichweiteTage.Value <= (DateTime.MaxValue - stichtag).TotalDays
+                ? stichtag.AddDays(p.ReichweiteTage.Value)
+                : (DateTime?)null;
         }
         else
         {
