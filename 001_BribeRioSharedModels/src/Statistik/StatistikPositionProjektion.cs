@@ -72,8 +72,9 @@ public static class StatistikPositionProjektion
         var positionen = (dok.Positionen ?? new List<DokumentPositionSnapshot>())
             .ExcludeLeerzeilen();
 
-        // Shipping lines are removed before the net is distributed, so with ohneVersand the whole
-        // dok.Netto is spread over the remaining positions.
+        // Shipping lines are removed before the net is distributed, so with ohneVersand only the
+        // remaining positions' share of dok.Netto is spread over them.
+        var mitVersand = positionen;
         if (ohneVersand)
             positionen = positionen.ExcludeVersand();
 
@@ -97,6 +98,15 @@ public static class StatistikPositionProjektion
             einerlei += rohNetto[k];
         }
         var belegNetto = dok.Netto;
+        if (ohneVersand)
+        {
+            // Anteil der Versandpositionen am Beleg-Netto herausrechnen.
+            var einerleiMitVersand = mitVersand
+                .Where(p => !Positionen.ZeileOhneBetrag.Ist(p))
+                .Sum(p => PositionsRohNetto(p));
+            if (einerleiMitVersand != 0m)
+                belegNetto = Math.Round(belegNetto * (einerlei / einerleiMitVersand), 2, MidpointRounding.AwayFromZero);
+        }
         // Distribution needs both values non-zero: belegNetto 0 would give all-zero rows, and a
         // sum of 0 would divide by zero. Negative sums still distribute.
         bool nettoVerteilt = belegNetto != 0m && einerlei != 0m;
