@@ -60,8 +60,8 @@ public static class StatistikRegeln
         var lower = dokumentTyp.ToLowerInvariant();
 
         // Because this check comes first, any text containing "rechnung" counts as positive, even
-        // if it also contains "storno", "gutschrift" or "proforma".
-        if (lower.Contains("rechnung"))
+        // if it also contains "gutschrift"; texts with "storno" or "proforma" fall through.
+        if (lower.Contains("rechnung") && !lower.Contains("storno") && !lower.Contains("proforma"))
             return StatistikKlassifikation.Of(StatistikUmsatzWirkung.Positiv, "Rechnung");
         if (lower.Contains("gutschrift"))
             return StatistikKlassifikation.Of(StatistikUmsatzWirkung.Negativ, "Gutschrift");
