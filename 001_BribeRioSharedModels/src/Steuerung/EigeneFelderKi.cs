@@ -29,7 +29,7 @@ public static class EigeneFelderKi
     public const string ModulKunden = "Kunden";
     public const string ModulProdukte = "Produkte";
     public const string ModulLieferanten = "Lieferanten";
-    public const string ModulDokumente = "Dokumenten";
+    public const string ModulDokumente = "Dokumente";
 
     // ===================================================================
     // Die Obergrenzen
