@@ -506,6 +506,8 @@ public static class SteuerungsBefehle
         CmsGtin,
         CmsPreis,
         CmsPreisBestand,
+        CmsAusfuehrungen,
+        CmsAktiv,
         CmsAnlegen,
         CmsVeroeffentlichen,
         CmsAktivieren,
