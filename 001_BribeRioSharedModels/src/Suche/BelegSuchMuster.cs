@@ -53,7 +53,7 @@ public static class BelegSuchMuster
             if (gruppe.Nummer != null)
             {
                 var nummer = Vorausschau(gruppe.Nummer, erlaubt, sicht);
-                if (strengeNummer)
+                if (strengeNummer || !gruppe.Begriffe.Any())
                 {
                     regex.Append(nummer);
                     continue;
@@ -107,7 +107,8 @@ public static class BelegSuchMuster
         if (gruppe.FeldFilter == null)
             return new Erlaubnis(
                 Normal.Where(a => !sicht.Gesperrt(a)).ToArray(),
-                Nummern.Where(a => !sicht.Gesperrt(a)).ToArray(), true, true);
+                Nummern.Where(a => !sicht.Gesperrt(a)).ToArray(),
+                !sicht.Gesperrt(BelegSuchAbschnitt.Belegart), !sicht.Gesperrt(BelegSuchAbschnitt.Status));
 
         var felder = Enum.GetValues<BelegSuchFeld>();
         var normal = new List<BelegSuchAbschnitt>();
