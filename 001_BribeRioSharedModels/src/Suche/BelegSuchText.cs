@@ -67,7 +67,7 @@ public static partial class BelegSuchText
     }
 
     /// <summary>
-    /// A linked document counts as an invoice when its (Zusatz, Wert) pair is listed in
+    /// A linked document counts as an invoice when its (Wert, Zusatz) pair is listed in
     /// VorgangHinterRechnung. A null Zusatz is looked up as empty.
     /// </summary>
     private static bool HinterRechnung(BelegSuchEintrag eintrag, BelegSuchQuelle quelle)
@@ -77,7 +77,7 @@ public static partial class BelegSuchText
             IReadOnlySet<(string, string)>? vorgangHinterRechnung = quelle.VorgangHinterRechnung;
             if (vorgangHinterRechnung != null && vorgangHinterRechnung.Count > 0)
             {
-                return vorgangHinterRechnung.Contains((eintrag.Zusatz ?? string.Empty, eintrag.Wert));
+                return vorgangHinterRechnung.Contains((eintrag.Wert, eintrag.Zusatz ?? string.Empty));
             }
         }
         return false;
