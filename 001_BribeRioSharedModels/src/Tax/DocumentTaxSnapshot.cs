@@ -319,14 +319,12 @@ namespace BribeRio.SharedModels.Tax
         }
 
         /// <summary>
-        /// Snapshots without a stored hash get one computed, so old records can still be compared
+        /// The hash is always computed from the snapshot content, so old records can still be compared
         /// with new ones.
         /// </summary>
         private static string HashVon(DocumentTaxSnapshot s)
         {
-            return string.IsNullOrWhiteSpace(s.DecisionHash)
-                ? (TaxDecisionSnapshotMapper.WithHash(s).DecisionHash ?? string.Empty)
-                : s.DecisionHash!;
+            return TaxDecisionSnapshotMapper.WithHash(s).DecisionHash ?? string.Empty;
         }
 
         private static string Kurz(string hash)
