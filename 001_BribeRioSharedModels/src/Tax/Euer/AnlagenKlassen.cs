@@ -19,8 +19,8 @@ public static class AnlagenKlassen
             var pruef = AnlageSteuerdatenRegeln.Parse(gut.AnlageSteuerdatenJson);
             // Tax data that cannot be parsed or calculated does not settle the question, and the
             // table category decides instead.
-            if (pruef is { IstBerechenbar: true, Daten.Gueterart: AnlageGueterart.Kfz })
-                return true;
+            if (pruef is { IstBerechenbar: true, Daten: { } daten })
+                return daten.Gueterart == AnlageGueterart.Kfz;
         }
         var eintrag = AfaTabelle.Eintrag(gut.Kategorie);
         // A category missing from the table never counts as a vehicle.
