@@ -65,12 +65,12 @@ foreach(var a in s.Abzugsfaelle.ToList().Where(a=>a.Art==EuerAbzugsart2026.Gesch
 // ein überschrittener Gesamtbetrag desselben Empfängers im Wirtschaftsjahr gehört
 // insgesamt nicht zu den Betriebsausgaben. Darum wird vor jeder Abziehbarkeitszuordnung
 // die Summe aller gültigen Geschenkfälle je Empfänger-ID ermittelt; genau 50 EUR bleiben abziehbar.
-var geschenkJahressummen=s.Abzugsfaelle.Where(a=>a.Art==EuerAbzugsart2026.Geschenk&&gueltig.ContainsKey(a.Id))
+var geschenkJahressummen=s.Abzugsfaelle.DistinctBy(a=>a.Id).Where(a=>a.Art==EuerAbzugsart2026.Geschenk&&gueltig.ContainsKey(a.Id))
  .GroupBy(a=>a.EmpfaengerId,System.StringComparer.Ordinal)
  .ToDictionary(g=>g.Key,g=>g.Sum(a=>gueltig[a.Id].A+(a.VorsteuerAbziehbar?0m:gueltig[a.Id].V)),System.StringComparer.Ordinal);
 // Doppelte Pendeltage sind fachlich mehrdeutig, da derselbe Kalendertag nicht für zwei
 // zugleich berufliche Teilstrecken verschiedener Verkehrsmittel angesetzt werden kann.
-var pendelFaelle=s.Abzugsfaelle.Where(a=>a.Art==EuerAbzugsart2026.Entfernungspauschale&&gueltig.ContainsKey(a.Id)).ToList();
+var pendelFaelle=s.Abzugsfaelle.DistinctBy(a=>a.Id).Where(a=>a.Art==EuerAbzugsart2026.Entfernungspauschale&&gueltig.ContainsKey(a.Id)).ToList();
 // Days that appear in more than one valid commute case. All cases containing such a day are
 // removed, and the list is then refreshed so the yearly totals use only the remaining cases.
 var doppeltePendeltage=pendelFaelle.SelectMany(a=>a.Tage.Select(d=>d.Date)).GroupBy(d=>d).Where(g=>g.Count()>1).Select(g=>g.Key).ToHashSet();
@@ -86,8 +86,10 @@ var hoechstens4500=pkwPauschale+Math.Min(4500m,ohneKfz);
 var oepnv=pendelFaelle.Sum(a=>a.OepnvKosten);var pauschaleWeg=oepnv>hoechstens4500;
 // The shared 4,500 cap is used up in list order, so earlier non-car cases take it first.
 var restEntfernungspauschale=4500m;
+// Only the first case with a given ID is processed; later duplicates were rejected above.
+var verarbeitet=new System.Collections.Generic.HashSet<string>();
 foreach(var a in s.Abzugsfaelle)
-{if(!gueltig.TryGetValue(a.Id,out var g))continue;var a2=g.A;var v2=g.V;
+{if(!gueltig.TryGetValue(a.Id,out var g)||!verarbeitet.Add(a.Id))continue;var a2=g.A;var v2=g.V;
 // Input tax is part of the cost only when it cannot be deducted.
 var abzaehlbar=a2+(a.VorsteuerAbziehbar?0m:v2);var posten=new System.Collections.Generic.Dictionary<string,decimal>();
 // Amounts are collected per field and passed on only after the whole case succeeds.
