@@ -314,8 +314,10 @@ namespace BribeRio.SharedModels.Tax
 
             var zaehltZurSchwelle = OssSupplyTypeInfo.CountsTowardThreshold(umsatzart);
             // Below the threshold, taxation stays in the company's country (firmaLandIso) and no
-            // destination rate is looked up.
-            if (!schwelle.AppliesDestinationPrinciple)
+            // destination rate is looked up; for goods this holds only when dispatch starts there.
+            if (!schwelle.AppliesDestinationPrinciple
+                && (umsatzart != OssSupplyType.Goods
+                    || string.Equals(abgang, firmaLandIso, StringComparison.OrdinalIgnoreCase)))
             {
                 // Bestimmungslandprinzip greift nicht: Versteuerung im Inland.
                 return new OssEvaluation
