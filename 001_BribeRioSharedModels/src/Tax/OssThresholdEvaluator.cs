@@ -37,12 +37,14 @@ public static class OssThresholdEvaluator
         // (siehe OssSupplyTypeInfo.CountsTowardThreshold).
         if (!OssSupplyTypeInfo.CountsTowardThreshold(supplyType))
         {
-            // This result gives no amount and no review flag. The flag comes from
-            // SchwelleBereitsGerissen, which does not look at PreviousYearIsReliable.
+            // This result gives no amount. The flag comes from SchwelleBereitsGerissen, which does
+            // not look at PreviousYearIsReliable; an unreliable previous year leads to review unless
+            // that flag is already set.
             return new OssThresholdEvaluation
             {
                 Status = OssThresholdStatus.NotRelevant,
                 AppliesDestinationPrinciple = SchwelleBereitsGerissen(state),
+                RequiresManualReview = !state.PreviousYearIsReliable && !SchwelleBereitsGerissen(state),
                 TurnoverBeforeThresholdTransaction = gejahrt,
                 ThresholdTransactionAmount = 0m,
                 TurnoverAfterThresholdTransaction = gejahrt,
