@@ -136,7 +136,8 @@ namespace BribeRio.SharedModels.Tax
             }
 
             // 4) EU B2B mit USt-IdNr. → Reverse Charge (innergemeinschaftlich)
-            if (isEu && !isInland && ctx.IstFirmenkunde && HatUstId(ctx.KundeUstIdNr))
+            if (isEu && !isInland && ctx.IstFirmenkunde && HatUstId(ctx.KundeUstIdNr)
+                && !(ctx.UstIdGeprueft && !ctx.UstIdGueltig))
             {
                 string uidWarning = !ctx.UstIdGeprueft || !ctx.UstIdGueltig
                                     ? "USt-IdNr. wurde noch nicht über VIES geprüft – bitte vor dem Speichern prüfen."
@@ -450,6 +451,15 @@ namespace BribeRio.SharedModels.Tax
                     return ManualCheck(ctx, satz, "TAX_EU_B2B_VATID_MISSING",
                         "Der Kunde tritt als Unternehmer auf, eine USt-IdNr. fehlt jedoch. Ohne gültige USt-IdNr. ist weder die steuerfreie innergemeinschaftliche Lieferung noch das Reverse-Charge-Verfahren nachweisbar.",
                         $"EU-B2B nach {lieferlandIso} ohne USt-IdNr.",
+                        requiresVatId: true,
+                        requiresIntraCommunityProof: true);
+                }
+
+                if (ctx.UstIdGeprueft && !ctx.UstIdGueltig)
+                {
+                    return ManualCheck(ctx, satz, "TAX_EU_B2B_VATID_MISSING",
+                        "Die USt-IdNr. des Kunden wurde geprüft und ist ungültig. Ohne gültige USt-IdNr. ist weder die steuerfreie innergemeinschaftliche Lieferung noch das Reverse-Charge-Verfahren nachweisbar.",
+                        $"EU-B2B nach {lieferlandIso} mit ungültiger USt-IdNr.",
                         requiresVatId: true,
                         requiresIntraCommunityProof: true);
                 }
