@@ -208,13 +208,15 @@ namespace BribeRio.SharedModels.Tax
         /// <summary>
         /// Creates a field-by-field copy with an optional replacement value for each override
         /// parameter. Because of the ?? fallbacks, passing null keeps the existing value, so Clone
-        /// can never clear a field. Any new snapshot property must be added here too, or copies
+        /// can clear no field except the exemption reason, which manualTaxExemptionReasonSetzen
+        /// replaces even with null. Any new snapshot property must be added here too, or copies
         /// will drop it.
         /// </summary>
         private static DocumentTaxSnapshot Clone(DocumentTaxSnapshot s, string? hash,
             double? mwStSatzNeu = null, double? automaticVatRateNeu = null, double? manualVatRateNeu = null,
             string? overrideReasonNeu = null, string? overrideByNeu = null, DateTime? overrideAtNeu = null,
-            TaxDecisionStatus? decisionStatusNeu = null, TaxCategory? manualTaxCategoryNeu = null, string? manualTaxExemptionReasonNeu = null)
+            TaxDecisionStatus? decisionStatusNeu = null, TaxCategory? manualTaxCategoryNeu = null, string? manualTaxExemptionReasonNeu = null,
+            bool manualTaxExemptionReasonSetzen = false)
         {
             var kopie = new DocumentTaxSnapshot
             {
@@ -274,7 +276,7 @@ namespace BribeRio.SharedModels.Tax
                 OverrideBy = overrideByNeu ?? s.OverrideBy,
                 OverrideAt = overrideAtNeu ?? s.OverrideAt,
                 ManualTaxCategory = manualTaxCategoryNeu ?? s.ManualTaxCategory,
-                ManualTaxExemptionReason = manualTaxExemptionReasonNeu ?? s.ManualTaxExemptionReason,
+                ManualTaxExemptionReason = manualTaxExemptionReasonSetzen ? manualTaxExemptionReasonNeu : s.ManualTaxExemptionReason,
                 MarktplatzName = s.MarktplatzName,
                 MarktplatzRolle = s.MarktplatzRolle,
                 MarktplatzCollectAndRemit = s.MarktplatzCollectAndRemit,
@@ -326,7 +328,8 @@ namespace BribeRio.SharedModels.Tax
             var basis = MitUebersteuerung(original, manuellerSatz, begruendung, benutzer, zeitpunktUtc);
             return WithHash(Clone(basis, hash: null,
                 manualTaxCategoryNeu: kategorie,
-                manualTaxExemptionReasonNeu: string.IsNullOrWhiteSpace(befreiungsgrund) ? null : befreiungsgrund.Trim()));
+                manualTaxExemptionReasonNeu: string.IsNullOrWhiteSpace(befreiungsgrund) ? null : befreiungsgrund.Trim(),
+                manualTaxExemptionReasonSetzen: true));
         }
 
         /// <summary>
