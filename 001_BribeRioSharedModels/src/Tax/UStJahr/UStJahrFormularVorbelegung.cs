@@ -47,7 +47,7 @@ public static class UStJahrFormularVorbelegung
             if (basis && (va == 13 || va == 14 || va == 15))
             {
                 var satz = va == 13 ? 19m : va == 14 ? 7m : 0m;
-                var nutzung = monate.SelectMany(m => m.AnlagenNutzungen).Where(n => n.Steuersatz == satz).Sum(n => n.Bemessungsgrundlage);
+                var nutzung = monate.SelectMany(m => m.AnlagenNutzungen).Where(n => va == 15 ? n.Steuersatz != 19m && n.Steuersatz != 7m : n.Steuersatz == satz).Sum(n => n.Bemessungsgrundlage);
                 betrag -= nutzung;
                 // If usage alone explains the whole base, the standard field stays empty instead
                 // of showing 0.
