@@ -126,8 +126,28 @@ public static class VatTerritoryRegistry
 
         // The four-digit prefix is a full Austrian postal code, so "6691" matches only that code
         // and codes that extend it.
-        Sondergebiet("AT", "AT-JUN", "Jungholz", new[] { "6691" });
-        Sondergebiet("AT", "AT-MIT", "Mittelberg / Kleinwalsertal", new[] { "6991", "6992", "6993" });
+        liste.Add(new VatTerritory
+        {
+            CountryCode = "AT",
+            TerritoryCode = "AT-JUN",
+            Name = "Jungholz",
+            IsEuMember = true,
+            IsEuVatTerritory = true,
+            IsEuCustomsTerritory = true,
+            PostalCodePrefixes = new[] { "6691" },
+            Source = QuelleMwStSystRL,
+        });
+        liste.Add(new VatTerritory
+        {
+            CountryCode = "AT",
+            TerritoryCode = "AT-MIT",
+            Name = "Mittelberg / Kleinwalsertal",
+            IsEuMember = true,
+            IsEuVatTerritory = true,
+            IsEuCustomsTerritory = true,
+            PostalCodePrefixes = new[] { "6991", "6992", "6993" },
+            Source = QuelleMwStSystRL,
+        });
 
         // Nordirland am Ende, nach den EU-Zeilen -- keine Mitgliedschaft, nur Sonderrechtspfad
         // fuer Waren.
