@@ -232,6 +232,7 @@ public sealed class LaufSchrittAnzeige : INotifyPropertyChanged
         Melde(nameof(Detail));
         Melde(nameof(DetailVoll));
         Melde(nameof(Dauer));
+        Melde(nameof(Kopierphase));
         Melde(nameof(Vorlesetext));
         // Geaendert fires after every change of the step, once the bindings have been told.
         Geaendert?.Invoke(this);
