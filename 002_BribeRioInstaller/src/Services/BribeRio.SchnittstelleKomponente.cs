@@ -275,7 +275,8 @@ public sealed class SchnittstelleKomponente
                         throw new TimeoutException("Die Dienststeuerung stand. Die Datei ist noch belegt.");
                 });
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidOperationException
+                                       or TimeoutException)
         {
             InstallerLogService.Warn("[Schnittstelle] " + ex.Message);
             // BleibtBelegt decides whether the failure counts as a locked folder or as a general
