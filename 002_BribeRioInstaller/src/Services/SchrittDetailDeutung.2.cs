@@ -82,7 +82,7 @@ public static class SchrittDetailDeutung
 
         // Only the free-text path can return null; the structured path always yields a detail.
         var gedeutet = Deute(schritt.Detail);
-        return gedeutet is null ? null : gedeutet.Value with { Kopierphase = schritt.Kopierphase };
+        return gedeutet is null ? null : gedeutet with { Kopierphase = schritt.Kopierphase };
     }
 
     /// <summary>
