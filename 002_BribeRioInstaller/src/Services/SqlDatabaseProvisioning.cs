@@ -38,8 +38,8 @@ namespace BribeRio.Installer.Services
                 {
                     return (false, result.Message);
                 }
-                // AlreadyExisted=false means this call actually created the database.
-                return (!result.AlreadyExisted, result.Message);
+                // A database that already existed counts as ensured, just like a newly created one.
+                return (true, result.Message);
             }
             catch (Exception ex)
             {
