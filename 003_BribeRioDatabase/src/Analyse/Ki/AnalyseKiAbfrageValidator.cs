@@ -74,8 +74,12 @@ public static class AnalyseKiAbfrageValidator
             {
                 var (paar, werteFehler) = LoeseWerteAuf(feld, fi);
                 if (werteFehler is not null) { fehler.Add(werteFehler); continue; }
-                filter.Add(paar);
-                satz.Add($"{fi.Feld} {paar.Op} {WertText(paar.Wert)}");
+                if (fi.Op == "!=" && paar!.Wert is List<object> ausgeschlossen)
+                    foreach (var w in ausgeschlossen)
+                        filter.Add(new AnalyseKiFilter { Feld = paar.Feld, Op = "!=", Wert = w });
+                else
+                    filter.Add(paar);
+                satz.Add($"{fi.Feld} {(fi.Op == "!=" ? "!=" : paar!.Op)} {WertText(paar!.Wert)}");
                 continue;
             }
 
@@ -168,9 +172,9 @@ public static class AnalyseKiAbfrageValidator
                 if (!kanonisch.Contains(w)) kanonisch.Add(w);
         }
 
-        // For "!=" only the first canonical value is kept; further resolved spellings or list
-        // entries are dropped from the filter.
-        if (fi.Op == "!=")
+        // For "!=" a single canonical value stays "!="; several values are returned as a list
+        // that the caller turns into one "!=" filter per value.
+        if (fi.Op == "!=" && kanonisch.Count == 1)
             return (new AnalyseKiFilter { Feld = fi.Feld, Op = "!=", Wert = kanonisch[0] }, null);
         // A single canonical value collapses to "=" even when the input op was "in"; several
         // values, for instance several Belegart spellings from one input, become an "in" filter.
