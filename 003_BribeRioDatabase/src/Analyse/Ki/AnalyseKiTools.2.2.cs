@@ -23,16 +23,15 @@ public sealed partial class AnalyseKiTools
         if (_daten.Rechte.Dokumente)
         {
             var alle = await _daten.BelegeZuKundeAsync(kundeId, ct);
-            // Only non-cancelled invoices go into the gross total. The count below uses every
-            // document of the customer, including other types and cancelled ones, so it can be
-            // larger than the number of summed invoices.
+            // Only non-cancelled invoices go into the gross total. The count below uses the same
+            // invoices, so it matches the number of summed invoices.
             var rechnungen = alle.Where(d => d.DokumentTyp.Equals("Rechnung", StringComparison.OrdinalIgnoreCase) && !d.Storniert).ToList();
             // An invoice counts as open when it is not paid. The open sum uses OffenBrutto, so it
             // can be less than the full gross of those invoices.
             var offen = rechnungen.Where(d => !d.Bezahlt).ToList();
             belege = new
             {
-                rechnungenAnzahl = alle.Count,
+                rechnungenAnzahl = rechnungen.Count,
                 rechnungenBruttoSumme = rechnungen.Sum(d => d.Brutto),
                 offenAnzahl = offen.Count,
                 offenBruttoSumme = offen.Sum(OffenBrutto),
