@@ -151,8 +151,9 @@ public sealed partial class AnalyseKiTools
                     .ToList();
                 var betragsdubletten = rechnungen
                     .GroupBy(d => new { d.KundeId, d.Brutto })
-                    .Where(g => g.Count() > 1 && g.Max(d => d.Datum) - g.Min(d => d.Datum) <= TimeSpan.FromDays(7))
-                    .Select(g => new { grund = "gleicher Kunde + Betrag binnen 7 Tagen", kunde = (g.First().KundeVorname + " " + g.First().KundeNachname).Trim(), brutto = g.Key.Brutto, belege = g.Select(BelegJson) })
+                    .Select(g => new { g.Key, Nah = g.Where(a => g.Any(b => !ReferenceEquals(a, b) && (a.Datum - b.Datum).Duration() <= TimeSpan.FromDays(7))).ToList() })
+                    .Where(g => g.Nah.Count > 1)
+                    .Select(g => new { grund = "gleicher Kunde + Betrag binnen 7 Tagen", kunde = (g.Nah[0].KundeVorname + " " + g.Nah[0].KundeNachname).Trim(), brutto = g.Key.Brutto, belege = g.Nah.Select(BelegJson) })
                     .ToList();
                 // anzahl counts the groups left after Take(max), so it is never more than max and
                 // is not the total number of duplicate groups. A document can appear both in a
