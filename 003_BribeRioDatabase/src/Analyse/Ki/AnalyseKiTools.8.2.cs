@@ -120,18 +120,21 @@ public sealed partial class AnalyseKiTools {
                 Dictionary<int?, decimal> jeProdukt = top.ToDictionary(p => p.ProduktId, p => p.VerkaufteMenge);
                 var liste = bestaende
                     .Where(lb => lb.BestandMenge > 0)
-                    .Select(lb => {
+                    .GroupBy(lb => lb.ProduktId)
+                    .Select(g => new { Lb = g.First(), Menge = g.Sum(x => x.BestandMenge) })
+                    .Select(x => {
+                        var lb = x.Lb;
                         decimal verkauft = jeProdukt.TryGetValue(lb.ProduktId, out decimal m) ? m : 0m;
                         // Days of stock = stock / daily sales, rounded. Example: stock 50, 30 sold
                         // in 30 days gives 1 per day and 50 days.
                         int? reichweite = verkauft > 0
-                            ? (int)Math.Round(lb.BestandMenge / (verkauft / tage))
+                            ? (int)Math.Round(x.Menge / (verkauft / tage))
                             : null;
                         return new {
                             produktId = lb.ProduktId,
                             bezeichnung = lb.Produkt?.Bezeichnung ?? $"Artikel-ID {lb.ProduktId}",
                             artikelNr = lb.Produkt?.ArtikelNr,
-                            bestand = lb.BestandMenge,
+                            bestand = x.Menge,
                             verkauftImZeitraum = verkauft,
                             reichweiteTage = reichweite
                         };
