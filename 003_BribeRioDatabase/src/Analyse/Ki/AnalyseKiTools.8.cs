@@ -125,13 +125,18 @@ public sealed partial class AnalyseKiTools
                 // (2) gleicher Kunde + exakt gleicher Betrag binnen 7 Tagen
                 var dublBetrag = rechnungen
                     .GroupBy(d => new { d.KundeId, d.Brutto })
-                    .Where(g => g.Count() > 1 && g.Max(d => d.Datum) - g.Min(d => d.Datum) <= TimeSpan.FromDays(7))
                     .Select(g => new
                     {
+                        g.Key,
+                        Nah = g.Where(d => g.Any(o => o.ID != d.ID && (o.Datum - d.Datum).Duration() <= TimeSpan.FromDays(7))).ToList(),
+                    })
+                    .Where(x => x.Nah.Count > 1)
+                    .Select(x => new
+                    {
                         grund = "gleicher Kunde + Betrag binnen 7 Tagen",
-                        kunde = (g.First().KundeVorname + " " + g.First().KundeNachname).Trim(),
-                        brutto = g.Key.Brutto,
-                        belege = g.Select(BelegJson),
+                        kunde = (x.Nah[0].KundeVorname + " " + x.Nah[0].KundeNachname).Trim(),
+                        brutto = x.Key.Brutto,
+                        belege = x.Nah.Select(BelegJson),
                     });
                 // Number cases come before amount cases, and the cap applies to cases, not
                 // documents. So treffer here is at most max, unlike the checks that count all hits
