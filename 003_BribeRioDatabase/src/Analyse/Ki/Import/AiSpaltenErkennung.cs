@@ -112,6 +112,16 @@ public static class AiSpaltenErkennung
             }
 
             // 2. Teiltreffer – nur wenn der Name nicht zu kurz ist (sonst falsche Zuordnung)
+            var teilFelder = Regeln.Where(r => r.Namen.Any(n => norm.Contains(Normalisiere(n)) && Normalisiere(n).Length >= 4))
+                .Select(r => r.Feld).Distinct().ToArray();
+            if (teilFelder.Length > 1)
+            {
+                z.Feld = AiImportFeld.Ignorieren;
+                z.Vertrauen = AiVertrauen.Niedrig;
+                z.Alternativen = teilFelder;
+                zuordnungen.Add(z);
+                continue;
+            }
             var teil = Regeln.FirstOrDefault(r =>
                 r.Namen.Any(n => norm.Contains(Normalisiere(n)) && Normalisiere(n).Length >= 4)
                 && !vergeben.Contains(r.Feld));
