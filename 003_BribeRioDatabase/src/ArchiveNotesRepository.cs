@@ -56,7 +56,7 @@ namespace BribeRio.Database
         }
 
         /// <summary>
-        /// The filter uses noteId only; firma_id is accepted but not applied. The result is always
+        /// The filter uses both noteId and firma_id. The result is always
         /// true, and failures surface as exceptions instead.
         /// </summary>
         public async Task<bool> DeleteAsync(Guid noteId, int firma_id)
@@ -65,7 +65,7 @@ namespace BribeRio.Database
 
             await _db.Client
                 .From<ArchiveNote>()
-                .Where(x => x.Id == noteId)
+                .Where(x => x.Id == noteId && x.FirmaId == firma_id)
                 .Delete();
 
             return true;
