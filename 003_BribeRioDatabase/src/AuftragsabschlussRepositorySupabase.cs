@@ -140,16 +140,20 @@ public sealed class AuftragsabschlussRepositorySupabase : IAuftragsabschlussRepo
         // the report rows.
         var kopfById=abschluesse.ToDictionary(x=>x.AuftragsabschlussId);
         var ids=abschluesse.Select(x=>(object)x.AuftragsabschlussId).ToList();
-        var response=await _db.Client.From<AuftragsabschlussArbeitszeitDbRow>()
-            .Where(x=>x.FirmaId==firma).Filter("auftragsabschluss_id",Constants.Operator.In,ids)
-            .Order("auftragsabschluss_id",Constants.Ordering.Ascending)
-            .Order("id",Constants.Ordering.Ascending).Get();
-        ct.ThrowIfCancellationRequested();
-        if(response.Models.Any(x=>x.FirmaId!=firma))
+        var models=new List<AuftragsabschlussArbeitszeitDbRow>();var offset=0;
+        while(true){
+            var response=await _db.Client.From<AuftragsabschlussArbeitszeitDbRow>()
+                .Where(x=>x.FirmaId==firma).Filter("auftragsabschluss_id",Constants.Operator.In,ids)
+                .Order("auftragsabschluss_id",Constants.Ordering.Ascending)
+                .Order("id",Constants.Ordering.Ascending).Range(offset,offset+499).Get();
+            ct.ThrowIfCancellationRequested();
+            models.AddRange(response.Models);if(response.Models.Count<500)break;offset+=500;
+        }
+        if(models.Any(x=>x.FirmaId!=firma))
             throw new InvalidOperationException("Die Arbeitszeitauswertung enthielt einen fremden Mandanten.");
         // A null MitarbeiterId in the filter keeps every work time. When the filter is set, work
         // times without an employee id never match.
-        return response.Models.Where(x=>filter.MitarbeiterId is null||x.MitarbeiterId==filter.MitarbeiterId).Select(x=>{
+        return models.Where(x=>filter.MitarbeiterId is null||x.MitarbeiterId==filter.MitarbeiterId).Select(x=>{
             // The lookup cannot miss, because the query only asked for the ids in kopfById.
             var a=kopfById[x.AuftragsabschlussId];
             return new AuftragsabschlussArbeitszeitAuswertungZeile{
