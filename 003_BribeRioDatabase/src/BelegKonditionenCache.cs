@@ -164,15 +164,9 @@ public static class BelegKonditionenCache
         }
         catch (Exception)
         {
-            lock (_sync)
-            {
-                // A failed current load stores an empty set. IstGeladen then reports true for this
-                // type.
-                if (IstAktuell(firmaId, art, generation, anforderung))
-                {
-                    _jeBelegart[(int)art] = [];
-                }
-            }
+            // A failed load stores nothing, so IstGeladen keeps reporting the previous state for
+            // this type, and the error is passed on to the caller.
+            throw;
         }
     }
 
