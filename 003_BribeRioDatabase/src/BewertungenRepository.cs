@@ -43,10 +43,11 @@ namespace BribeRio.Database
         {
             await databaseSupabase.EnsureSessionValidAsync();
 
-            // Matches on FeedbackId alone, not company, so an existing row from another company
-            // with the same feedback ID is updated in place.
+            // Matches on FeedbackId within the current company, so rows of other companies with
+            // the same feedback ID are left untouched.
             var existingFeedback = await databaseSupabase.Client.From<EbayFeedbackEntry>()
                 .Where(x => x.FeedbackId == feedback.FeedbackID)
+                .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
                 .Single();
 
             if (existingFeedback != null)
