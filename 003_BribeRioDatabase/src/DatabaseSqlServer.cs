@@ -742,9 +742,15 @@ namespace BribeRio.Database
                 cmd.CommandText = $@"
 IF EXISTS (SELECT 1 FROM sys.databases WHERE name = @db AND is_broker_enabled = 0)
 BEGIN
-    ALTER DATABASE [{quotedDbName}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
-    ALTER DATABASE [{quotedDbName}] SET ENABLE_BROKER;
-    ALTER DATABASE [{quotedDbName}] SET MULTI_USER;
+    BEGIN TRY
+        ALTER DATABASE [{quotedDbName}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
+        ALTER DATABASE [{quotedDbName}] SET ENABLE_BROKER;
+        ALTER DATABASE [{quotedDbName}] SET MULTI_USER;
+    END TRY
+    BEGIN CATCH
+        ALTER DATABASE [{quotedDbName}] SET MULTI_USER WITH ROLLBACK IMMEDIATE;
+        THROW;
+    END CATCH
 END";
                 cmd.Parameters.AddWithValue("@db", dbName);
                 await cmd.ExecuteNonQueryAsync();
