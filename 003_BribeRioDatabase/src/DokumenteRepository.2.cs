@@ -330,6 +330,7 @@ namespace BribeRio.Database
                 return await databaseSupabase.Client
                     .From<Dokument>()
                     .Select("id") // Wählt nur eine Spalte für Effizienz
+                    .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
                     .Count(CountType.Exact);
             });
         }
@@ -348,6 +349,7 @@ namespace BribeRio.Database
                 var response = await databaseSupabase.Client
                     .From<Dokument>()
                     .Select("id,Nr,Datum,AngelegtAm,Versandkosten,Rabatt,Netto,Ust,Brutto,Titel")
+                    .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
                     .Range(from, to)
                     .Order("Nr", Ordering.Descending)
                     .Get();
