@@ -478,13 +478,21 @@ namespace BribeRio.Database
 
         public async Task<IEnumerable<Dokument>> GetDokumenteIdAndAendrungsdatumAsync()
         {
+            var firmaId = databaseSupabase.FirmenModel.Id;
             return await databaseSupabase.WithAutoRetryAsync<IEnumerable<Dokument>>(async () =>
             {
-                var response = await databaseSupabase.Client.From<Dokument>()
-                    .Select("id, Aenderungsdatum")
-                    .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
-                    .Get();
-                return response.Models;
+                var alle = await ExportSeitenLader.LadeAlleAsync(async letzteId =>
+                {
+                    var r = await databaseSupabase.Client.From<Dokument>()
+                        .Select("id, Aenderungsdatum")
+                        .Where(x => x.FirmaID == firmaId)
+                        .Where(x => x.ID > letzteId)
+                        .Order(x => x.ID, Supabase.Postgrest.Constants.Ordering.Ascending)
+                        .Range(0, 499)
+                        .Get();
+                    return r.Models;
+                }, x => x.ID);
+                return alle;
             });
         }
 
@@ -534,6 +542,7 @@ namespace BribeRio.Database
             return await databaseSupabase.WithAutoRetryAsync(async () =>
                 await databaseSupabase.Client.From<Dokument>()
                     .Select("id")
+                    .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
                     .Count(Supabase.Postgrest.Constants.CountType.Exact));
         }
 
@@ -552,6 +561,7 @@ namespace BribeRio.Database
 
                 var response = await databaseSupabase.Client.From<Dokument>()
                     .Select("id,Nr,Datum,AngelegtAm,Versandkosten,Rabatt,Netto,Ust,Brutto,Titel")
+                    .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
                     .Range(von, bis)
                     .Order("Nr", Supabase.Postgrest.Constants.Ordering.Descending)
                     .Get();
@@ -634,14 +644,22 @@ namespace BribeRio.Database
         {
             return await databaseSupabase.WithAutoRetryAsync(async () =>
             {
-                var response = await databaseSupabase.Client.From<Dokument>()
-                    .Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id)
-                    .Get();
+                var firmaId = databaseSupabase.FirmenModel.Id;
+                var alle = await ExportSeitenLader.LadeAlleAsync(async letzteId =>
+                {
+                    var r = await databaseSupabase.Client.From<Dokument>()
+                        .Where(x => x.FirmaID == firmaId)
+                        .Where(x => x.ID > letzteId)
+                        .Order(x => x.ID, Supabase.Postgrest.Constants.Ordering.Ascending)
+                        .Range(0, 499)
+                        .Get();
+                    return r.Models;
+                }, x => x.ID);
 
                 // A position matches by product id only when produktId is positive. Otherwise it
                 // matches by article number, trimmed and compared case-insensitively; a blank
                 // artikelNr never matches.
-                return response.Models
+                return alle
                     .Where(d => d.Positionen != null && d.Positionen.Any(p =>
                         (produktId > 0 && p.ProduktID == produktId)
                         || (!string.IsNullOrWhiteSpace(artikelNr)
