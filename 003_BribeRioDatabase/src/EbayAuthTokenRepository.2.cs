@@ -63,7 +63,7 @@ namespace BribeRio.Database
 			await databaseSupabase.EnsureSessionValidAsync();
 
 			// Security Check: does a token exist for the firm matching the session.firm?
-			eBayAuthTokenModel existingEbayTokenModel = await databaseSupabase.Client.From<eBayAuthTokenModel>().Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id).Single();
+			eBayAuthTokenModel existingEbayTokenModel = await databaseSupabase.Client.From<eBayAuthTokenModel>().Where(x => x.ID == token.ID && x.FirmaID == databaseSupabase.FirmenModel.Id).Single();
 			// Returns false and deletes nothing when the company in the session has no token.
 			if (existingEbayTokenModel == null || existingEbayTokenModel.FirmaID != databaseSupabase.FirmenModel.Id)
 			{
