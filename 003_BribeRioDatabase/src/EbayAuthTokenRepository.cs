@@ -101,7 +101,7 @@ namespace BribeRio.Database
             // found above.
             await databaseSupabase.Client
                 .From<eBayAuthTokenModel>()
-                .Where(x => x.ID == token.ID)
+                .Where(x => x.ID == token.ID && x.FirmaID == databaseSupabase.FirmenModel!.Id)
                 .Delete();
             return true;
         }
