@@ -197,7 +197,7 @@ namespace BribeRio.Database
             {
                 if (IncreaseProdukt > 0)
                     existing.AnzahlImportProdukte += 1;
-                else if (IncreaseBestellung > 0)
+                if (IncreaseBestellung > 0)
                     existing.AnzahlImportBestellungen += 1;
 
                 await databaseSupabase.Client.From<eBayLimiter>().Update(existing);
