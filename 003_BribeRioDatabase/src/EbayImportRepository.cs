@@ -269,13 +269,13 @@ namespace BribeRio.Database
                 return;
             }
 
-            // On an existing row the amount is ignored. Each call adds exactly 1, and only to one
-            // counter. Products take precedence when both amounts are positive.
+            // On an existing row the amount is ignored, as in the SQL Server repository: each call
+            // adds 1 to every counter whose amount is positive.
             if (IncreaseProdukt > 0)
             {
                 existing.AnzahlImportProdukte += 1;
             }
-            else if (IncreaseBestellung > 0)
+            if (IncreaseBestellung > 0)
             {
                 existing.AnzahlImportBestellungen += 1;
             }
