@@ -84,6 +84,8 @@ namespace BribeRio.Database.Einkauf
 		{
 			var einst = Supabase.Postgrest.Client.SerializerSettings();
 			((PostgrestContractResolver)einst.ContractResolver).SetState(false, false, false);
+			einst.DateParseHandling = DateParseHandling.None;
+			einst.FloatParseHandling = FloatParseHandling.Decimal;
 			var roh = JsonConvert.SerializeObject(modell, einst);
 			using var l = new JsonTextReader(new System.IO.StringReader(JsonConvert.SerializeObject(
 				JsonConvert.DeserializeObject<Dictionary<string, object>>(roh, einst), einst)))
