@@ -227,6 +227,9 @@ namespace BribeRio.Database
             await _db.Client.From<EinkaufBestellPosition>()
                 .Where(x => x.BestellungId == id && x.FirmaId == FirmaId)
                 .Delete();
+            await _db.Client.From<EinkaufFeldWert>()
+                .Where(x => x.BestellungId == id && x.FirmaId == FirmaId)
+                .Delete();
             await _db.Client.From<EinkaufBestellung>()
                 .Where(x => x.Id == id && x.FirmaId == FirmaId)
                 .Delete();
@@ -327,15 +330,26 @@ namespace BribeRio.Database
             // EK-yyyy-0043. A five-digit number such as EK-yyyy-10000 is ignored here, but it is
             // still skipped as taken below.
             string prefix = $"EK-{DateTime.Today.Year}-";
-            var response = await _db.Client.From<EinkaufBestellung>()
-                .Where(x => x.FirmaId == FirmaId)
-                .Get();
+            var alleBestellungen = new List<EinkaufBestellung>();
+            int von = 0;
+            while (true)
+            {
+                var seite = await _db.Client.From<EinkaufBestellung>()
+                    .Where(x => x.FirmaId == FirmaId)
+                    .Order(x => x.Id, Supabase.Postgrest.Constants.Ordering.Ascending)
+                    .Range(von, von + 500 - 1)
+                    .Get();
+                int anzahl = seite.Models.Count;
+                if (anzahl == 0) break;
+                alleBestellungen.AddRange(seite.Models);
+                von += anzahl;
+            }
 
             // Existing numbers are compared case-insensitively, matching the StartsWith check
             // below.
             var vorhanden = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int max = 0;
-            foreach (var bst in response?.Models ?? new List<EinkaufBestellung>())
+            foreach (var bst in alleBestellungen)
             {
                 string nr = bst?.BestellNr ?? "";
                 if (nr.Length == 0) continue;
