@@ -665,16 +665,29 @@ namespace BribeRio.Database
             int year = DateTime.Today.Year;
             string prefix = $"EK-{year}-";
 
-            var response = await _db.Client
-                .From<EinkaufBestellung>()
-                .Where(x => x.FirmaId == FirmaId)
-                .Get();
+            // Seitenweise und nach Primärschlüssel sortiert, damit keine Nummer fehlt.
+            int pagingGroesse = 500;
+            List<EinkaufBestellung> alle = new List<EinkaufBestellung>();
+            int von = 0;
+            while (true)
+            {
+                ModeledResponse<EinkaufBestellung> response = await _db.Client
+                    .From<EinkaufBestellung>()
+                    .Where(x => x.FirmaId == FirmaId)
+                    .Order(x => x.Id, Ordering.Ascending)
+                    .Range(von, von + pagingGroesse - 1)
+                    .Get();
+                int geliefert = response?.Models?.Count ?? 0;
+                if (geliefert == 0) break;
+                alle.AddRange(response!.Models);
+                von += geliefert;
+            }
 
             // All numbers of every year are collected, so a candidate is never one that already
             // exists under any casing.
             var existing = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int maxYearId = 0;
-            foreach (var b in response?.Models ?? new List<EinkaufBestellung>())
+            foreach (var b in alle)
             {
                 string nr = b?.BestellNr ?? "";
                 if (nr.Length == 0) continue;
