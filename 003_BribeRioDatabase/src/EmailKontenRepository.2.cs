@@ -68,7 +68,9 @@ public class EmailKontenRepository : IEmailKontenRepository
         // update keeps the stored creation time.
         if (konto.Id > 0)
         {
-            var response = await databaseSupabase.Client.From<EmailKonto>().Update(konto);
+            var response = await databaseSupabase.Client.From<EmailKonto>()
+                .Filter("firma_id", Operator.Equals, databaseSupabase.FirmenModel.Id)
+                .Update(konto);
             // If the server returns no row, the local object is returned as it was sent.
             return response.Models.Count > 0 ? response.Models[0] : konto;
         }
