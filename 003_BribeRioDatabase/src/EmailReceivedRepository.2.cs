@@ -510,7 +510,7 @@ namespace BribeRio.Database
                 .Select(HeaderSelect)
                 .Filter("firma_id", Operator.Equals, firmaId)
                 .Filter("konto_id", Operator.Equals, kontoId)
-                .Filter("is_favorite", Operator.Equals, true)
+                .Filter("is_favorite", Operator.Equals, "true")
                 .Order("datum", Ordering.Descending)
                 .Range(skip, skip + take - 1)
                 .Get();
