@@ -256,8 +256,8 @@ public class EmailReceivedRepository : IEmailReceivedRepository
         await databaseSupabase.EnsureSessionValidAsync();
         var firmaId = databaseSupabase.FirmenModel.Id;
         // Case-insensitive substring match over subject, sender address and body; a null or empty
-        // query gives %%, which matches any non-null value.
-        var filter = "%" + query + "%";
+        // query is searched as the empty text.
+        var filter = EmailSuchMuster.PostgrestEnthaelt(query ?? "");
         var safeQ = databaseSupabase.Client.From<EmailReceivedCurrentModel>()
             .Select(HeaderSelect)
             .Filter("firma_id", Operator.Equals, firmaId)
