@@ -684,6 +684,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrAussendienst>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
@@ -724,6 +725,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrMitarbeiterDokument>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
@@ -860,6 +862,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrMitarbeiterEigentum>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
@@ -891,6 +894,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrMitarbeiterQualifikation>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
