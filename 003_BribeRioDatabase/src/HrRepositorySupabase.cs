@@ -709,6 +709,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrAussendienst>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
@@ -750,6 +751,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrMitarbeiterDokument>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
@@ -890,6 +892,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrMitarbeiterEigentum>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
@@ -922,6 +925,7 @@ namespace BribeRio.Database
         {
             await _db.Client.From<HrMitarbeiterQualifikation>()
                 .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
                 .Delete();
         }
 
