@@ -71,18 +71,19 @@ namespace BribeRio.Database.Kalender
             }
 
             IEnumerable<KalenderTermin> gefiltert = termine;
+            var aktBenutzer = _aktuellerBenutzer();
 
             // An empty category set means no category filter. With a set, entries without a
             // category never match.
             if (filter.KategorieIds.Count > 0)
-                gefiltert = gefiltert.Where(t => t.KategorieId.HasValue &&
+                gefiltert = gefiltert.Where(t => !SollMaskieren(t, aktBenutzer) && t.KategorieId.HasValue &&
                                                  filter.KategorieIds.Contains(t.KategorieId.Value));
             if (filter.KundeId is { } kundeId)
-                gefiltert = gefiltert.Where(t => t.KundeId == kundeId);
+                gefiltert = gefiltert.Where(t => !SollMaskieren(t, aktBenutzer) && t.KundeId == kundeId);
             if (filter.Status is { } status)
-                gefiltert = gefiltert.Where(t => t.Status == status);
+                gefiltert = gefiltert.Where(t => !SollMaskieren(t, aktBenutzer) && t.Status == status);
             if (filter.Prioritaet is { } p)
-                gefiltert = gefiltert.Where(t => t.Prioritaet == p);
+                gefiltert = gefiltert.Where(t => (SollMaskieren(t, aktBenutzer) ? KalenderPrioritaet.Niedrig.ToString() : t.Prioritaet) == p);
 
             // Teilnehmer einmal pro Einzeltermin bzw. pro Serie laden; alle
             // Vorkommen einer Serie teilen sich die Serien-Start-Id.
@@ -110,7 +111,6 @@ namespace BribeRio.Database.Kalender
                         out var setzeteilnehmer) && setzeteilnehmer.Overlaps(filter.BenutzerIds)));
             }
 
-            var aktBenutzer = _aktuellerBenutzer();
             if (!string.IsNullOrWhiteSpace(filter.Suchtext))
             {
                 var s = filter.Suchtext;
