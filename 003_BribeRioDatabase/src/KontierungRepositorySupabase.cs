@@ -198,14 +198,24 @@ namespace BribeRio.Database
         {
             await EnsureAsync();
 
-            // Only the newest max * 3 entries are loaded (60 for max = 20) and filtered here.
-            // Older matches beyond that window are never returned, so fewer than max may come
-            // back.
-            var response = await _db.Client.From<BuchungsLernEintrag>()
-                .Where(x => x.FirmaId == FirmaId)
-                .Order(x => x.BestaetigtAm, Constants.Ordering.Descending)
-                .Limit(max * 3)
-                .Get();
+            // Partner and position-hash matches are filtered in the query, and the newest max * 3
+            // of them are loaded (60 for max = 20).
+            var response = string.IsNullOrEmpty(positionTextHash)
+                ? await _db.Client.From<BuchungsLernEintrag>()
+                    .Where(x => x.FirmaId == FirmaId && x.PartnerNameNormalized == partnerNormalized)
+                    .Order(x => x.BestaetigtAm, Constants.Ordering.Descending)
+                    .Limit(max * 3)
+                    .Get()
+                : await _db.Client.From<BuchungsLernEintrag>()
+                    .Where(x => x.FirmaId == FirmaId)
+                    .Or(new List<Supabase.Postgrest.Interfaces.IPostgrestQueryFilter>
+                    {
+                        new QueryFilter("partner_name_normalized", Constants.Operator.Equals, partnerNormalized),
+                        new QueryFilter("position_text_hash", Constants.Operator.Equals, positionTextHash)
+                    })
+                    .Order(x => x.BestaetigtAm, Constants.Ordering.Descending)
+                    .Limit(max * 3)
+                    .Get();
 
             var alle = response.Models ?? new List<BuchungsLernEintrag>();
 
