@@ -287,15 +287,19 @@ namespace BribeRio.Database
         public async Task<string> GetNextKundenNrAsync(int firma_id)
         {
             await databaseSupabase.EnsureSessionValidAsync();
-            var result = await databaseSupabase.Client.From<Kunde>()
-                .Select("KundenNr")
+            var result = await ExportSeitenLader.LadeAlleAsync(async letzteId => (await databaseSupabase.Client
+                .From<Kunde>()
+                .Select("id, KundenNr")
                 .Filter("firma_id", Operator.Equals, firma_id)
-                .Get();
+                .Where(x => x.ID > letzteId)
+                .Order(x => x.ID, Ordering.Ascending)
+                .Range(0, KundenSeite - 1)
+                .Get()).Models, x => x.ID);
 
             // Non-numeric customer numbers are ignored. With "998", "A-7" and "1005" the result is
             // "1006". With no numeric number at all it is "1".
             int maxKundenNr = 0;
-            foreach (var kunde in result.Models)
+            foreach (var kunde in result)
             {
                 if (int.TryParse(kunde.KundenNr, out int nr))
                 {
