@@ -74,8 +74,9 @@ public sealed class EbayLagerbestandAbgleich
         {
             // Noch kein Lagerplatz: der Artikel liegt als Zeile ohne Ort (lagerortid = 0)
             var platz = ziel != null ? await PlatzAsync(ziel, anlegen: true) : default;
-            // The place is null only when there is no label, or when every place with that code is
-            // unbookable. GesperrtOderInaktiv is then set, which implies a label.
+            // The place is null when there is no label, when the new place got no Id, or when every
+            // place with that code is unbookable. GesperrtOderInaktiv is then set, which implies a
+            // label.
             if (platz.Ort == null)
             {
                 var ort0 = await OhnePlatzWieBisherAsync(produktId, zeilen, soll, jetzt);
@@ -335,8 +336,12 @@ public sealed class EbayLagerbestandAbgleich
             TechnischeId = technischeId,
             QRCode = technischeId,
         };
-        // If the repository returns null, the unsaved object is indexed and returned.
+        // If the repository returns null, the object passed in is used; without an Id no place results.
         var angelegt = await _repo.InsertLagerort(neu) ?? neu;
+        if (angelegt.Id <= 0)
+        {
+            return (null, false, false);
+        }
         Merke(angelegt);
         return (angelegt, true, false);
     }
