@@ -851,8 +851,9 @@ public sealed class InventurService
                 $"und zum Artikel #{produktId}.");
         if (!InventurZaehlRegeln.IstGezaehlt(position))
             return position;
-        // A count stored after the withdrawal time stays. At equal times the count is discarded.
-        if (position.GezaehltAm is DateTime spaeteZaehlung &&
+        // A count made after the withdrawal time stays; an offline count is judged by its device
+        // time. At equal times the count is discarded.
+        if ((position.MobileQuellzeitUtc ?? position.GezaehltAm) is DateTime spaeteZaehlung &&
             AlsUtc(spaeteZaehlung) > AlsUtc(zurueckgenommenUtc))
             return position;
 
