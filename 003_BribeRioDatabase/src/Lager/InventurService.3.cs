@@ -212,7 +212,7 @@ namespace BribeRio.Database.Lager
 
             // Fehlende Positionen ergänzen und die Sollmengen noch nicht gezählter
             // Positionen direkt vor dem Start auffrischen.
-            await SollSnapshotVervollstaendigenAsync(inventur, nullbestaendeAufnehmen: true, speichern: false);
+            await SollSnapshotVervollstaendigenAsync(inventur, nullbestaendeAufnehmen: false, speichern: false);
             await SollSnapshotAuffrischenAsync(inventur);
             // The status changes only after both snapshot steps. If one of them throws, the
             // inventory stays in Geplant.
