@@ -2325,25 +2325,37 @@ namespace BribeRio.Database
         {
             await databaseSupabase.EnsureSessionValidAsync();
 
-            var bestand = await databaseSupabase.Client
-                .From<Lagerbestand>()
-                .Select("lagerort_id,produkt_id,bestand_menge")
-                .Where(x => x.FirmaId == firmaId)
-                .Where(x => x.BestandMenge > 0)
-                .Not<string>("lagerort_id", Supabase.Postgrest.Constants.Operator.Is, "null")
-                .Get();
+            IReadOnlyList<Lagerbestand> bestand = await ExportSeitenLader.LadeAlleAsync(
+                async letzteId =>
+                    (await databaseSupabase.Client
+                        .From<Lagerbestand>()
+                        .Select("id,lagerort_id,produkt_id,bestand_menge")
+                        .Where(x => x.FirmaId == firmaId)
+                        .Where(x => x.BestandMenge > 0)
+                        .Not<string>("lagerort_id", Supabase.Postgrest.Constants.Operator.Is, "null")
+                        .Where(x => x.Id > letzteId)
+                        .Order(x => x.Id, Ordering.Ascending)
+                        .Range(0, 500 - 1)
+                        .Get()).Models,
+                b => b.Id);
 
             // Collects every non-null VaterProduktId. A product id listed here has at least one
-            // child.
-            var kindProduktIds = await databaseSupabase.Client
-                .From<Produkt>()
-                .Select("VaterProduktId")
-                .Not<string>("VaterProduktId", Supabase.Postgrest.Constants.Operator.Is, "null")
-                .Get();
+            // child. Paged by product id, as several children share one parent id.
+            IReadOnlyList<Produkt> kindProduktIds = await ExportSeitenLader.LadeAlleAsync(
+                async letzteId =>
+                    (await databaseSupabase.Client
+                        .From<Produkt>()
+                        .Select("id,VaterProduktId")
+                        .Not<string>("VaterProduktId", Supabase.Postgrest.Constants.Operator.Is, "null")
+                        .Filter("id", Operator.GreaterThan, letzteId)
+                        .Order("id", Ordering.Ascending)
+                        .Range(0, 500 - 1)
+                        .Get()).Models,
+                p => p.ProduktID ?? 0);
 
             // OfType<int>() drops null parent ids before the ids are handed on.
             return InventurPositionsZaehlung.JeLagerort(
-                bestand.Models, kindProduktIds.Models.Select(p => p.VaterProduktId).OfType<int>());
+                bestand.ToList(), kindProduktIds.Select(p => p.VaterProduktId).OfType<int>());
         }
 
         /// <summary>
