@@ -238,9 +238,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
     public async Task<LieferantKontakt?> UpdateKontaktAsync(LieferantKontakt kontakt)
     {
         await _db.EnsureSessionValidAsync();
+        var firmaId = FirmaId;
         var response = await _db.Client
             .From<LieferantKontakt>()
-            .Where(x => x.Id == kontakt.Id)
+            .Where(x => x.Id == kontakt.Id && x.FirmaId == firmaId)
             .Update(kontakt);
         return response.Model;
     }
@@ -274,9 +275,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
     public async Task<LieferantBankverbindung?> UpdateBankverbindungAsync(LieferantBankverbindung item)
     {
         await _db.EnsureSessionValidAsync();
+        var firmaId = FirmaId;
         var response = await _db.Client
             .From<LieferantBankverbindung>()
-            .Where(x => x.Id == item.Id)
+            .Where(x => x.Id == item.Id && x.FirmaId == firmaId)
             .Update(item);
         return response.Model;
     }
@@ -325,9 +327,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
     public async Task<LieferantProdukt?> UpdateLieferantProduktAsync(LieferantProdukt item)
     {
         await _db.EnsureSessionValidAsync();
+        var firmaId = FirmaId;
         var response = await _db.Client
             .From<LieferantProdukt>()
-            .Where(x => x.Id == item.Id)
+            .Where(x => x.Id == item.Id && x.FirmaId == firmaId)
             .Update(item);
         return response.Model;
     }
@@ -466,9 +469,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
         }
         else
         {
+            var firmaId = FirmaId;
             var response = await _db.Client
                 .From<LieferantenBewertung>()
-                .Where(x => x.Id == item.Id)
+                .Where(x => x.Id == item.Id && x.FirmaId == firmaId)
                 .Update(item);
             return response.Model;
         }
@@ -561,9 +565,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
     {
         await _db.EnsureSessionValidAsync();
         position.GeaendertAm = DateTime.Now;
+        var firmaId = FirmaId;
         var response = await _db.Client
             .From<LieferantPosition>()
-            .Where(x => x.Id == position.Id)
+            .Where(x => x.Id == position.Id && x.FirmaId == firmaId)
             .Update(position);
         return response.Model;
     }
@@ -602,9 +607,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
         }
         else
         {
+            var firmaId = FirmaId;
             var response = await _db.Client
                 .From<LieferantBeschaffungsprofil>()
-                .Where(x => x.Id == profil.Id)
+                .Where(x => x.Id == profil.Id && x.FirmaId == firmaId)
                 .Update(profil);
             return response.Model;
         }
@@ -646,9 +652,10 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
     public async Task<LieferantBeschaffungsKategorie?> UpdateBeschaffungsKategorieAsync(LieferantBeschaffungsKategorie kategorie)
     {
         await _db.EnsureSessionValidAsync();
+        var firmaId = FirmaId;
         var response = await _db.Client
             .From<LieferantBeschaffungsKategorie>()
-            .Where(x => x.Id == kategorie.Id)
+            .Where(x => x.Id == kategorie.Id && x.FirmaId == firmaId)
             .Update(kategorie);
         return response.Model;
     }
