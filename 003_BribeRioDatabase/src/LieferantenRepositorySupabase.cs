@@ -221,15 +221,21 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            var response = await _db.Client
-                .From<Lieferant>()
-                .Where(x => x.FirmaId == FirmaId)
-                .Filter("LieferantenNr", Constants.Operator.Like, "LF%")
-                .Get();
+            int firmaId = FirmaId;
+            var alleNummern = await ExportSeitenLader.LadeAlleAsync<Lieferant>(async letzteId =>
+                (await _db.Client
+                    .From<Lieferant>()
+                    .Where(x => x.FirmaId == firmaId)
+                    .Filter("LieferantenNr", Constants.Operator.Like, "LF%")
+                    .Where(x => x.Id > letzteId)
+                    .Order(x => x.Id, Ordering.Ascending)
+                    .Range(0, 999)
+                    .Get()).Models,
+                l => l.Id ?? 0);
 
             // The length check keeps Substring(2) in range, and a null number fails it. Suffixes
             // that are not integers, or that overflow int, are skipped.
-            int maxNr = response.Models
+            int maxNr = alleNummern
                 .Select(x => x.LieferantenNr)
                 .Where(nr => nr?.Length > 2 && int.TryParse(nr.Substring(2), out _))
                 .Select(nr => int.Parse(nr!.Substring(2)))
