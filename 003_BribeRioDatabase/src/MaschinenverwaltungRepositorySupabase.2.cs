@@ -1187,6 +1187,9 @@ namespace BribeRio.Database
 
         public async Task DeleteObjektFeldAsync(int id)
         {
+            var eigenesFeld = (await _db.Client.From<ObjektFeld>()
+                .Where(x => x.Id == id).Where(x => x.Firma_Id == FirmaId).Get()).Models;
+            if (eigenesFeld.Count == 0) return;
             // Values of the field are removed before the field itself.
             await _db.Client.From<ObjektFeldWert>()
                 .Where(x => x.FeldId == id).Delete();
