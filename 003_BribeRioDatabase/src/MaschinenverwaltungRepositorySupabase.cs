@@ -1155,6 +1155,13 @@ namespace BribeRio.Database
 
         public async Task DeleteObjektFeldAsync(int id)
         {
+            var feld = await _db.Client.From<ObjektFeld>()
+                .Where(x => x.Id == id)
+                .Where(x => x.Firma_Id == FirmaId)
+                .Get();
+            if (feld.Models.Count == 0)
+                return;
+
             // The stored values of the field are removed before the field row.
             await _db.Client.From<ObjektFeldWert>().Where(x => x.FeldId == id).Delete();
             await _db.Client.From<ObjektFeld>()
@@ -1165,6 +1172,8 @@ namespace BribeRio.Database
 
         public async Task<List<ObjektFeldWert>> GetObjektFeldWerteAsync(int maschineId)
         {
+            if (await GetMaschineByIdAsync(maschineId) == null)
+                return new();
             var r = await _db.Client.From<ObjektFeldWert>()
                 .Where(x => x.MaschineId == maschineId)
                 .Get();
@@ -1173,6 +1182,8 @@ namespace BribeRio.Database
 
         public async Task SaveObjektFeldWerteAsync(int maschineId, IEnumerable<ObjektFeldWert> werte)
         {
+            if (await GetMaschineByIdAsync(maschineId) == null)
+                return;
             // The values of the machine are replaced as a whole: all are deleted, then only the
             // non-blank ones are inserted again. A null collection therefore clears all values.
             await _db.Client.From<ObjektFeldWert>()
