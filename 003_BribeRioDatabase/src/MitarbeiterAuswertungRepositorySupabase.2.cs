@@ -275,10 +275,11 @@ namespace BribeRio.Database
                         // round-half-to-even here.
                         gesamt += Math.Round(v.Betrag / 12m, 2);
                         break;
-                    // A one-off amount is added in full for every month whose 15th lies inside its
-                    // validity range.
+                    // A one-off amount is added in full once, in the first month whose 15th lies
+                    // inside its validity range.
                     case VerguetungsIntervall.Einmalig:
-                        gesamt += v.Betrag;
+                        if (v.GueltigAb > stichtag.AddMonths(-1))
+                            gesamt += v.Betrag;
                         break;
                 }
             }
