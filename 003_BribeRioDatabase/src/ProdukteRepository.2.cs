@@ -313,7 +313,7 @@ namespace BribeRio.Database
         {
             await databaseSupabase.EnsureSessionValidAsync();
             var antw = await databaseSupabase.Client.From<ProduktWebsite>()
-                .Where(x => x.ArtikelNr == produkt.ArtikelNr).Single();
+                .Where(x => x.ArtikelNr == produkt.ArtikelNr).Limit(1).Single();
             if (antw == null)
                 return false; // Produkt existiert nicht
 
