@@ -188,6 +188,7 @@ namespace BribeRio.Database
             var response = await databaseSupabase.Client
                 .From<AusgabenKategorie>()
                 .Where(x => x.ID == ausgabenKategorie.ID)   // <- korrekter PK
+                .Where(x => x.FirmaId == databaseSupabase.FirmenModel.Id)
                 .Update(ausgabenKategorie);
 
             return response.Model;
@@ -221,6 +222,7 @@ namespace BribeRio.Database
             var response = await databaseSupabase.Client
                 .From<EurKonto>()
                 .Where(x => x.Id == eurKonto.Id)
+                .Where(x => x.FirmaId == databaseSupabase.FirmenModel.Id)
                 .Update(eurKonto);
 
             return response.Model;
@@ -528,13 +530,14 @@ namespace BribeRio.Database
 
 
         /// <summary>
-        /// This overload does not filter by company and does not check the session.
+        /// This overload filters by company but does not check the session.
         /// </summary>
         public async System.Threading.Tasks.Task<BelegModel?> GetBelegByIdAsync(int id, System.Threading.CancellationToken ct = default)
         {
             var resp = await databaseSupabase.Client.From<BelegModel>()
                                               .Select("*")
                                               .Filter("id", Supabase.Postgrest.Constants.Operator.Equals, id)
+                                              .Filter("firma_id", Supabase.Postgrest.Constants.Operator.Equals, databaseSupabase.FirmenModel.Id)
                                               .Limit(1)
                                               .Get(ct);
             return resp.Models?.FirstOrDefault();
@@ -723,12 +726,13 @@ namespace BribeRio.Database
         public async Task<ObservableCollection<BelegEntryLine>> GetEntryLinesAsync()
         {
             await databaseSupabase.EnsureSessionValidAsync();
-            // This reads entry lines of every receipt without any company filter.
+            // Only entry lines that belong to receipts of the current company are returned.
+            var belegIds = (await GetEingangRechnungsAsync()).Select(b => b.Id).ToHashSet();
             var response = await databaseSupabase.Client
                 .From<BelegEntryLine>()
                 .Get();
 
-            return new ObservableCollection<BelegEntryLine>(response.Models);
+            return new ObservableCollection<BelegEntryLine>(response.Models.Where(l => l.EingangbuchId is int eid && belegIds.Contains(eid)));
         }
 
 
@@ -916,6 +920,7 @@ namespace BribeRio.Database
             var response = await databaseSupabase.Client
                 .From<ZahlungseingangModel>()
                 .Where(x => x.Id == zahlung.Id)
+                .Where(x => x.FirmaId == databaseSupabase.FirmenModel.Id)
                 .Update(zahlung);
 
             if (databaseSupabase.ZahlungsledgerSchreiber is { } ledger)
@@ -928,11 +933,12 @@ namespace BribeRio.Database
         {
             await databaseSupabase.EnsureSessionValidAsync();
 
-            // The delete filters only on the id, not on the company. The ledger is told about the
+            // The delete filters on the id and the company. The ledger is told about the
             // deletion even when no row matched.
             await databaseSupabase.Client
                 .From<ZahlungseingangModel>()
                 .Where(x => x.Id == id)
+                .Where(x => x.FirmaId == databaseSupabase.FirmenModel.Id)
                 .Delete();
 
             if (databaseSupabase.ZahlungsledgerSchreiber is { } ledger)
@@ -1006,13 +1012,13 @@ namespace BribeRio.Database
                 query = query.Where(x => x.UserId == uid);
             }
 
-            // A top of zero or less falls back to 500 rows. The limit is applied on the server
-            // before skip and the source filter run in memory, so skip and quelleFilter only ever
-            // see at most limit rows.
+            // A top of zero or less falls back to 500 rows. The server returns skip + limit rows;
+            // skip and the source filter then run in memory and at most limit rows are kept.
             var limit = top <= 0 ? 500 : top;
+            var abrufLimit = (int)Math.Min((long)limit + Math.Max(skip, 0), int.MaxValue);
             var zahlResponse = await query
                 .Order("zahlungsdatum", Supabase.Postgrest.Constants.Ordering.Descending)
-                .Limit(limit)
+                .Limit(abrufLimit)
                 .Get();
 
             var zahlungen = zahlResponse.Models;
@@ -1131,6 +1137,7 @@ namespace BribeRio.Database
                 enumerable = enumerable.Where(x => !x.DokumentId.HasValue || x.DokumentId.Value <= 0);
             if (skip > 0)
                 enumerable = enumerable.Skip(skip);
+            enumerable = enumerable.Take(limit);
 
             return enumerable.ToList();
         }
