@@ -1101,7 +1101,7 @@ namespace BribeRio.Database
             int limit = top <= 0 ? 500 : top;
             var result = await abfrage
                 .Order("zahlungsdatum", Ordering.Descending)
-                .Limit(limit)
+                .Limit(skip > 0 ? (int)Math.Min((long)limit + skip, int.MaxValue) : limit)
                 .Get();
 
             var zahlungen = result.Models;
@@ -1125,14 +1125,15 @@ namespace BribeRio.Database
                 .ToHashSet();
 
             var belegMap = new Dictionary<int, BelegModel>();
-            if (belegIds.Count > 0)
+            // Blocks of 100 keep each `in` filter short.
+            foreach (int[] teil in belegIds.Chunk(100))
             {
                 var belege = await databaseSupabase.Client.From<BelegModel>()
                     .Where(x => x.FirmaId == firmaId)
+                    .Filter("id", Operator.In, teil.ToList())
                     .Get();
-                belegMap = belege.Models
-                    .Where(b => belegIds.Contains(b.Id))
-                    .ToDictionary(b => b.Id);
+                foreach (var b in belege.Models.Where(b => belegIds.Contains(b.Id)))
+                    belegMap[b.Id] = b;
             }
 
             var dokMap = new Dictionary<int, Dokument>();
@@ -1732,8 +1733,12 @@ namespace BribeRio.Database
             var ids = alle.Models.Select(p => p.EingangbuchId).Where(i => i > 0).Distinct().ToHashSet();
             if (ids.Count > 0)
             {
-                var belege = (await PostgrestLesen.Tabelle<BelegModel>(databaseSupabase.Client.Postgrest)
-                    .Where(x => x.FirmaId == firmaId).Get()).Models.Where(b => ids.Contains(b.Id)).ToList();
+                // Blocks of 100 keep each `in` filter short.
+                var belege = new List<BelegModel>();
+                foreach (int[] teil in ids.Chunk(100))
+                    belege.AddRange((await PostgrestLesen.Tabelle<BelegModel>(databaseSupabase.Client.Postgrest)
+                        .Where(x => x.FirmaId == firmaId)
+                        .Filter("id", Operator.In, teil.ToList()).Get()).Models.Where(b => ids.Contains(b.Id)));
                 kpi.AnzahlRechnungen = belege.Count;
                 kpi.SummeOffen = belege.Where(b => !b.Bezahlt).Sum(b => b.OffenerBetrag);
                 // A FaelligAm of DateTime.MinValue means "no due date" and is never overdue. Only
