@@ -551,7 +551,7 @@ EXEC (@sql);";
             DataSource = opts.DataSource,
             InitialCatalog = catalog,
             TrustServerCertificate = true,
-            Encrypt = false,
+            Encrypt = true,
             Pooling = true,
             ConnectTimeout = Math.Max(opts.ConnectTimeout, 2)
         };
