@@ -87,6 +87,7 @@ END";
                 brokerCmd.CommandText = $@"
 IF EXISTS (SELECT 1 FROM sys.databases WHERE name = @db AND is_broker_enabled = 0)
 BEGIN
+    BEGIN TRY
     ALTER DATABASE {quotedDbName} SET SINGLE_USER WITH ROLLBACK IMMEDIATE;
     IF EXISTS (SELECT 1
                FROM sys.databases d
@@ -98,6 +99,11 @@ BEGIN
         ALTER DATABASE {quotedDbName} SET NEW_BROKER;
     ELSE
         ALTER DATABASE {quotedDbName} SET ENABLE_BROKER;
+    END TRY
+    BEGIN CATCH
+        ALTER DATABASE {quotedDbName} SET MULTI_USER;
+        THROW;
+    END CATCH;
     ALTER DATABASE {quotedDbName} SET MULTI_USER;
 END";
                 brokerCmd.Parameters.Add(new SqlParameter("@db", SqlDbType.NVarChar, 128) { Value = dbName });
