@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using Microsoft.Data.SqlClient;
 
 namespace BribeRio.Database.SqlDependency
@@ -42,16 +43,20 @@ namespace BribeRio.Database.SqlDependency
             var newValue = current - 1;
             if (newValue <= 0)
             {
-                _refCounts.TryRemove(connectionString, out _);
+                if (!_refCounts.TryRemove(new KeyValuePair<string, int>(connectionString, current)))
+                {
+                    Release(connectionString);
+                    return;
+                }
                 try
                 {
                     Microsoft.Data.SqlClient.SqlDependency.Stop(connectionString);
                 }
                 catch {}
             }
-            else
+            else if (!_refCounts.TryUpdate(connectionString, newValue, current))
             {
-                _refCounts[connectionString] = newValue;
+                Release(connectionString);
             }
         }
     }
