@@ -106,9 +106,9 @@ namespace BribeRio.Database.SqlDependency
             try { _dep = null; } catch {}
             try { _changeLock.Dispose(); } catch {}
 
-            // Releases the shared listener reference taken in Start, even when Start was never
-            // called.
-            SqlDependencyManager.Release(_cs);
+            // Releases the shared listener reference taken in Start, only when Start acquired it.
+            if (Interlocked.Exchange(ref _started, 1) == 1)
+                SqlDependencyManager.Release(_cs);
         }
 
         // ---------------- Register & Retry ----------------
