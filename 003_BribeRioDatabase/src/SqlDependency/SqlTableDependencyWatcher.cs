@@ -148,7 +148,7 @@ public sealed class SqlTableDependencyWatcher : IDisposable
     {
         if (_disposed) return;
         // _disposed is set first, so running loops and handlers stop at their next check. Because
-        // _started stays 1, a later Start returns at once.
+        // _started is left at 1, a later Start returns at once.
         _disposed = true;
 
         try
@@ -161,7 +161,8 @@ public sealed class SqlTableDependencyWatcher : IDisposable
 
         try { _dep = null; } catch { }
 
-        SqlDependencyManager.Release(_cs);
+        if (Interlocked.Exchange(ref _started, 1) == 1)
+            SqlDependencyManager.Release(_cs);
     }
 
     // ---------- Registration + initial sync ----------
