@@ -165,6 +165,9 @@ ORDER BY afa_beginn, id;";
             if (stand == TabellenStand.Fehlt)
                 return AnlagegutAenderungsStand.InzwischenGeaendert;
             var ohne350 = stand == TabellenStand.Ohne350;
+            // Set Migration 350 values cannot be stored without those columns, so nothing is updated.
+            if (ohne350 && GesetzteSpalten350(geaendert).Count > 0)
+                return AnlagegutAenderungsStand.NichtVerfuegbar;
 
             using var cmd = con.CreateCommand();
             cmd.CommandText = AenderungsBefehl(ohne350);
@@ -179,7 +182,7 @@ ORDER BY afa_beginn, id;";
 
             var zahl = await cmd.ExecuteNonQueryAsync();
             // Zero rows means the row was changed since reading, deleted, or belongs to another
-            // company. These cases are not told apart and all report NichtAktuell.
+            // company. These cases are not told apart and all report InzwischenGeaendert.
             return zahl == 1 ? AnlagegutAenderungsStand.Geschrieben : AnlagegutAenderungsStand.InzwischenGeaendert;
         }
 
@@ -361,7 +364,7 @@ UPDATE dbo.[anlagegueter] SET
         private static object IddOderNull(string? text, bool ohneAngabeprüfung)
         {
             // The compare value must equal the text as it was read, so it is not normalised.
-            // Normalising it could make the WHERE miss a stored value and report NichtAktuell.
+            // Normalising it could make the WHERE miss a stored value and report InzwischenGeaendert.
             var wert = ohneAngabeprüfung ? text : Anlagegut.Ordnungsangabe(text);
             return wert == null ? (object)DBNull.Value : wert;
         }
