@@ -62,7 +62,7 @@ WHERE user_id = @me AND firma_id = @fid;";
             await using (var cmd = con.CreateCommand())
             {
                 cmd.CommandText = @"
-SELECT user_id, Benutzername, Email
+SELECT user_id, Benutzername, Email, rolle
 FROM dbo.Firmen_Benutzer
 WHERE id = @id AND firma_id = @fid;";
                 cmd.Parameters.AddWithValue("@id", firmenBenutzerId);
@@ -75,6 +75,10 @@ WHERE id = @id AND firma_id = @fid;";
                 zielUser = r["user_id"] is Guid g ? g : Guid.Empty;
                 benutzername = (r["Benutzername"] as string ?? "").Trim();
                 email = (r["Email"] as string ?? "").Trim();
+                // Das Passwort eines Inhabers setzt nur ein Inhaber.
+                if (IstBesitzerRolle(r["rolle"] as string) && !IstBesitzerRolle(eigeneRolle))
+                    return new PasswortSetzenErgebnis(PasswortSetzenErgebnisArt.KeineBerechtigung,
+                        "Nur der Hauptbesitzer darf das Passwort eines Inhabers setzen.", null, false);
             }
 
             // Gibt es schon einen Anmeldezugang? Dann nur das Passwort ersetzen — Kennung bleibt.
