@@ -63,6 +63,7 @@ public sealed class SqlDokumentAutomatisierungRepository : IDokumentAutomatisier
                 [Aktiv]=@aktiv,[Notiz]=@notiz
                 WHERE [Id]=@id AND [firma_id]=@firma;";
         FuelleParameter(cmd, a);
+        cmd.Parameters["@firma"].Value = _firmaIdProvider();
         cmd.Parameters.AddWithValue("@id", a.Id);
         await cmd.ExecuteNonQueryAsync();
     }
