@@ -54,8 +54,7 @@ namespace BribeRio.Database.SqlRepository
             if (string.IsNullOrWhiteSpace(linkType)) throw new ArgumentNullException(nameof(linkType));
 
             // created_by_user_id ist NOT NULL → immer setzen
-            var ctx = GetCtx();
-            userId ??= ctx.userId;
+            userId ??= GetCtx().userId;
 
             using var con = _connectionFactory();
             await con.OpenAsync();
