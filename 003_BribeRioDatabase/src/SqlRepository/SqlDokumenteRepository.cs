@@ -1276,7 +1276,7 @@ WHERE firma_id = @firma_id
 ORDER BY Datum;";
                 cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
                 cmd.Parameters.AddWithValue("@pid", produktId);
-                cmd.Parameters.AddWithValue("@pidPattern", "%\"ProduktID\":" + produktId + "%");
+                cmd.Parameters.AddWithValue("@pidPattern", "%\"ProduktID\":" + produktId + "[^0-9]%");
                 cmd.Parameters.AddWithValue("@artNr", artikelNr ?? "");
                 cmd.Parameters.AddWithValue("@artPattern", "%\"ArtikelNr\":\"" + artikelNr + "\"%");
 
