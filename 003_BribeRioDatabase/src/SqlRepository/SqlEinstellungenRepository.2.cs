@@ -476,6 +476,7 @@ ORDER BY Id DESC;";
             TryHydrate<RechnungConfig>(m, nameof(Firma_EinstellungenModel.RechnungConfigJson), nameof(Firma_EinstellungenModel.RechnungConfig));
             TryHydrate<EbayVorlage1Model>(m, nameof(Firma_EinstellungenModel.EbayVorlage1Json), nameof(Firma_EinstellungenModel.EbayVorlage1Model));
             TryHydrate<EbayVorlage2Model>(m, nameof(Firma_EinstellungenModel.EbayVorlage2Json), nameof(Firma_EinstellungenModel.EbayVorlage2Model));
+            TryHydrate<EbayVorlage3Model>(m, nameof(Firma_EinstellungenModel.EbayVorlage3Json), nameof(Firma_EinstellungenModel.EbayVorlage3Model));
             TryHydrate<EmailConfig>(m, nameof(Firma_EinstellungenModel.EmailConfigJson), nameof(Firma_EinstellungenModel.EmailConfig));
             TryHydrate<AppConfig>(m, nameof(Firma_EinstellungenModel.AppConfigJson), nameof(Firma_EinstellungenModel.AppConfig));
             TryHydrate<FreigabeWorkflowConfig>(m, nameof(Firma_EinstellungenModel.FreigabeWorkflowConfigJson), nameof(Firma_EinstellungenModel.FreigabeWorkflowConfig));
