@@ -136,7 +136,7 @@ ORDER BY Id DESC;";
                 var newId = Convert.ToInt32(newIdObj);
                 SqlModelMapper.TrySet(einstellungen, "Id", newId);
                 SqlModelMapper.TrySet(einstellungen, "ID", newId);
-                einstellungen.AppConfig.IstPlatzhalter = false;
+                if (einstellungen.AppConfig != null) einstellungen.AppConfig.IstPlatzhalter = false;
                 return;
             }
 
@@ -157,7 +157,7 @@ ORDER BY Id DESC;";
             await cmdUpd.ExecuteNonQueryAsync();
             // The flag is cleared only after the write succeeded. If the command throws, it stays
             // as it was.
-            einstellungen.AppConfig.IstPlatzhalter = false;
+            if (einstellungen.AppConfig != null) einstellungen.AppConfig.IstPlatzhalter = false;
         }
 
         // -------------------- Spezifische Field-Updates (Procedures) --------------------
@@ -319,9 +319,9 @@ ORDER BY Id DESC;";
         {
             var ctx = GetCtx();
             var (existing, gespeichert) = await HoleZeileMitGespeicherterKonfigAsync(ctx);
-            // On a newly created row there is no stored config, so the new row's AppConfig is
-            // used.
-            var cfg = gespeichert ?? existing.AppConfig;
+            // On a newly created row there is no stored config, so the new row's AppConfig, or an
+            // empty one, is used.
+            var cfg = gespeichert ?? existing.AppConfig ?? new AppConfig();
             // The database is written only when Uebernehme reports a change. Otherwise the config
             // is returned without a write.
             if (SpeicherorteFirma.Uebernehme(cfg, neu, arbeitsplatz, benutzer, DateTime.UtcNow, nurLeereFuellen))
