@@ -129,13 +129,14 @@ UPDATE dbo.Email_Konten SET
   imap_host=@imap_host, imap_port=@imap_port, imap_ssl=@imap_ssl, imap_sicherheit=@imap_sicherheit, imap_user=@imap_user,
   posteingang_aktiv=@posteingang_aktiv, vault_ref=@vault_ref, ist_standard=@ist_standard,
   aktiv=@aktiv, sortierung=@sortierung, geaendert_am=@geaendert_am
-WHERE id=@id AND firma_id=@firma_id;";
+WHERE id=@id AND firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@current_benutzer_id);";
 
                     using (var upd = con.CreateCommand())
                     {
                         upd.CommandText = updSql;
                         AddKontoParams(upd, konto);
                         upd.Parameters.AddWithValue("@id", konto.Id);
+                        upd.Parameters.AddWithValue("@current_benutzer_id", ctx.UserId);
                         await upd.ExecuteNonQueryAsync();
                     }
 
@@ -176,9 +177,10 @@ WHERE id=@id AND firma_id=@firma_id;";
                 {
                     // The firma_id filter keeps a delete from reaching another firma's account. An
                     // unknown id deletes nothing and raises no error.
-                    cmd.CommandText = "DELETE FROM dbo.Email_Konten WHERE id=@id AND firma_id=@firma_id;";
+                    cmd.CommandText = "DELETE FROM dbo.Email_Konten WHERE id=@id AND firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@benutzer_id);";
                     cmd.Parameters.AddWithValue("@id", id);
                     cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                    cmd.Parameters.AddWithValue("@benutzer_id", ctx.UserId);
                     await cmd.ExecuteNonQueryAsync();
                 }
             }
@@ -193,30 +195,31 @@ WHERE id=@id AND firma_id=@firma_id;";
                 await con.OpenAsync();
                 // Clearing and setting run in one transaction so no other reader sees a state in
                 // between. If the id matches no row of this firma, the commit still goes through
-                // and the firma is left with no default account.
+                // and the user is left with no default account.
                 using (var tx = con.BeginTransaction())
                 {
-                    // Alle Konten der Firma auf nicht-Standard setzen
+                    // Alle sichtbaren Konten auf nicht-Standard setzen
                     using (var clear = con.CreateCommand())
                     {
                         // Every command inside the transaction must carry it, because SqlClient
                         // rejects a command on a connection with a pending local transaction when
                         // its Transaction is unset.
                         clear.Transaction = tx;
-                        // This clears the default on every account of the firma, personal accounts
-                        // of other users included, so afterwards at most one account per firma has
-                        // ist_standard=1.
-                        clear.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=0 WHERE firma_id=@firma_id;";
+                        // This clears the default on the accounts the user can see, so afterwards
+                        // at most one of them has ist_standard=1.
+                        clear.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=0 WHERE firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@benutzer_id);";
                         clear.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                        clear.Parameters.AddWithValue("@benutzer_id", ctx.UserId);
                         await clear.ExecuteNonQueryAsync();
                     }
 
                     using (var set = con.CreateCommand())
                     {
                         set.Transaction = tx;
-                        set.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=1 WHERE id=@id AND firma_id=@firma_id;";
+                        set.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=1 WHERE id=@id AND firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@benutzer_id);";
                         set.Parameters.AddWithValue("@id", id);
                         set.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                        set.Parameters.AddWithValue("@benutzer_id", ctx.UserId);
                         await set.ExecuteNonQueryAsync();
                     }
 
