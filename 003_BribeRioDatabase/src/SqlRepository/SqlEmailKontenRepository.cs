@@ -109,11 +109,12 @@ UPDATE dbo.Email_Konten SET
   imap_host=@imap_host, imap_port=@imap_port, imap_ssl=@imap_ssl, imap_sicherheit=@imap_sicherheit, imap_user=@imap_user,
   posteingang_aktiv=@posteingang_aktiv, vault_ref=@vault_ref, ist_standard=@ist_standard,
   aktiv=@aktiv, sortierung=@sortierung, geaendert_am=@geaendert_am
-WHERE id=@id AND firma_id=@firma_id;";
+WHERE id=@id AND firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@current_benutzer_id);";
                     AddKontoParams(upd, konto);
                     upd.Parameters.AddWithValue("@id", konto.Id);
-                    await upd.ExecuteNonQueryAsync();
-                    await SchreibeVerbindungAsync(con, konto.Id, ctx.firma_id, konto);
+                    upd.Parameters.AddWithValue("@current_benutzer_id", ctx.UserId);
+                    if (await upd.ExecuteNonQueryAsync() > 0)
+                        await SchreibeVerbindungAsync(con, konto.Id, ctx.firma_id, konto);
                     return konto;
                 }
             }
@@ -173,9 +174,10 @@ WHERE id=@id AND firma_id=@firma_id;";
             using var con = _connectionFactory();
             await con.OpenAsync();
             using var cmd = con.CreateCommand();
-            cmd.CommandText = "DELETE FROM dbo.Email_Konten WHERE id=@id AND firma_id=@firma_id;";
+            cmd.CommandText = "DELETE FROM dbo.Email_Konten WHERE id=@id AND firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@benutzer_id);";
             cmd.Parameters.AddWithValue("@id", id);
             cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+            cmd.Parameters.AddWithValue("@benutzer_id", ctx.UserId);
             await cmd.ExecuteNonQueryAsync();
         }
 
@@ -185,22 +187,24 @@ WHERE id=@id AND firma_id=@firma_id;";
             using var con = _connectionFactory();
             await con.OpenAsync();
             // Clearing first and then setting inside one transaction leaves at most one
-            // ist_standard=1 row per firma. If id does not match, every flag stays cleared and the
-            // firma has no default.
+            // ist_standard=1 row among the accounts the user can see. If id does not match, every
+            // such flag stays cleared and the user has no default.
             using var tx = con.BeginTransaction();
             using (var clear = con.CreateCommand())
             {
                 clear.Transaction = tx;
-                clear.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=0 WHERE firma_id=@firma_id;";
+                clear.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=0 WHERE firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@benutzer_id);";
                 clear.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                clear.Parameters.AddWithValue("@benutzer_id", ctx.UserId);
                 await clear.ExecuteNonQueryAsync();
             }
             using (var clear = con.CreateCommand())
             {
                 clear.Transaction = tx;
-                clear.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=1 WHERE id=@id AND firma_id=@firma_id;";
+                clear.CommandText = "UPDATE dbo.Email_Konten SET ist_standard=1 WHERE id=@id AND firma_id=@firma_id AND (benutzer_id IS NULL OR benutzer_id=@benutzer_id);";
                 clear.Parameters.AddWithValue("@id", id);
                 clear.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                clear.Parameters.AddWithValue("@benutzer_id", ctx.UserId);
                 await clear.ExecuteNonQueryAsync();
             }
             // If either update throws, the transaction is disposed without this commit and rolls
