@@ -314,17 +314,17 @@ ORDER BY id;";
                 using var cmd = con.CreateCommand();
                 cmd.CommandText =
 @"
-SELECT COUNT(*) FROM sys.triggers
+SELECT COUNT(DISTINCT parent_id) FROM sys.triggers
 WHERE parent_id IN (OBJECT_ID(N'dbo.euer_festschreibung'), OBJECT_ID(N'dbo.euer_festschreibung_zeile'))
   AND is_instead_of_trigger = 1
   AND is_disabled = 0;";
 
                 object erg = await cmd.ExecuteScalarAsync();
-                // COUNT(*) always yields a row. The null check only keeps an unexpected empty
+                // COUNT always yields a row. The null check only keeps an unexpected empty
                 // result at 0.
                 int trigger = erg == null || erg == DBNull.Value ? 0 : Convert.ToInt32(erg);
 
-                // Mindestens zwei aktive INSTEAD-OF-Trigger auf Kopf und Zeile.
+                // Je mindestens ein aktiver INSTEAD-OF-Trigger auf Kopf und auf Zeile.
                 return trigger >= 2 ? EuerNurEinfuegenBefund.Gesichert
                                     : EuerNurEinfuegenBefund.Unvollstaendig;
             }
