@@ -186,7 +186,7 @@ ORDER BY stichtag, id;";
                 "HR_ArbeitsortAbweichungen", "HR_Wochenplan", "HR_ArbeitsortEinstellungen",
                 "HR_MitarbeiterBemerkungen", "HR_MitarbeiterQualifikationen", "HR_MitarbeiterEigentum", "HR_MitarbeiterDokumente",
                 "HR_Aussendienst", "HR_AenderungsProtokoll", "HR_Monatssaldo", "HR_Abwesenheiten", "HR_Genehmigungen",
-                "HR_Pausen", "HR_Zeitbuchungen"
+                "HR_Pausen", "HR_Zeitbuchungen", "HR_ZeitkontoKorrekturen", "HR_SchichtZuweisungen"
             };
 
             using var con = _connectionFactory();
@@ -253,6 +253,8 @@ ORDER BY stichtag, id;";
             var deletes = new[] {
                 DeleteIfTableExists("HR_Pausen"),
                 DeleteIfTableExists("HR_Zeitbuchungen"),
+                DeleteIfTableExists("HR_ZeitkontoKorrekturen"),
+                DeleteIfTableExists("HR_SchichtZuweisungen"),
                 DeleteIfTableExists("HR_Genehmigungen"),
                 DeleteIfTableExists("HR_Abwesenheiten"),
                 DeleteIfTableExists("HR_Monatssaldo"),
@@ -263,7 +265,7 @@ ORDER BY stichtag, id;";
                 DeleteIfTableExists("HR_MitarbeiterQualifikationen"),
                 DeleteIfTableExists("HR_MitarbeiterBemerkungen"),
                 DeleteIfTableExists("HR_DokumentFeldAusblendungen"),
-                DeleteIfTableExists("HR_DokumentFeldVorlagen"),
+                DeleteIfTableExists("HR_DokumentFeldVorlagen") + " AND mitarbeiter_id IS NOT NULL",
                 DeleteIfTableExists("HR_ArbeitsortAbweichungen"),
                 DeleteIfTableExists("HR_Wochenplan"),
                 DeleteIfTableExists("HR_ArbeitsortEinstellungen"),
