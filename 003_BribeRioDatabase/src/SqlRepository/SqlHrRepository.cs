@@ -210,6 +210,8 @@ ORDER BY stichtag, id;";
                 "HR_Genehmigungen",
                 "HR_Pausen",
                 "HR_Zeitbuchungen",
+                "HR_ZeitkontoKorrekturen",
+                "HR_SchichtZuweisungen",
             };
 
             using var con = _connectionFactory();
@@ -269,8 +271,7 @@ ORDER BY stichtag, id;";
         public async Task DeleteAllMitarbeiterAsync()
         {
             // Wipes every employee of the current company together with all their data, in one
-            // transaction. Unlike DeleteMitarbeiterAsync, this also removes company-wide templates
-            // with mitarbeiter_id NULL, because irc filters on firma_id only.
+            // transaction. Company-wide templates with mitarbeiter_id NULL stay.
             int firmaId = _firmaIdProvider();
             // HR_Pausen precedes HR_Zeitbuchungen, matching ResetAllStempeldatenAsync.
             // HR_DokumentFeldAusblendungen precedes HR_DokumentFeldVorlagen. Supervisor links are
@@ -280,6 +281,8 @@ ORDER BY stichtag, id;";
             {
                 irc("HR_Pausen"),
                 irc("HR_Zeitbuchungen"),
+                irc("HR_ZeitkontoKorrekturen"),
+                irc("HR_SchichtZuweisungen"),
                 irc("HR_Genehmigungen"),
                 irc("HR_Abwesenheiten"),
                 irc("HR_Monatssaldo"),
@@ -290,7 +293,7 @@ ORDER BY stichtag, id;";
                 irc("HR_MitarbeiterQualifikationen"),
                 irc("HR_MitarbeiterBemerkungen"),
                 irc("HR_DokumentFeldAusblendungen"),
-                irc("HR_DokumentFeldVorlagen"),
+                irc("HR_DokumentFeldVorlagen") + " AND mitarbeiter_id IS NOT NULL",
                 irc("HR_ArbeitsortAbweichungen"),
                 irc("HR_Wochenplan"),
                 irc("HR_ArbeitsortEinstellungen"),
