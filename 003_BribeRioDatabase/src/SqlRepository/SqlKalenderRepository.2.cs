@@ -334,9 +334,9 @@ WHERE id = @id AND firma_id = @firma_id;";
             foreach (var r in toRemove)
                 await RemoveTeilnehmerAsync(r.Id);
 
-            // A user listed twice in userIds and not yet present passes the check both times,
-            // because existingByUser is not updated after an insert, so two rows are added.
-            foreach (var userId in userIds)
+            // Duplicates in userIds are collapsed first, because existingByUser is not updated
+            // after an insert and would otherwise let the same user be added twice.
+            foreach (var userId in userIds.Distinct())
             {
                 if (existingByUser.ContainsKey(userId)) continue;
                 await AddTeilnehmerAsync(new KalenderTerminTeilnehmer
