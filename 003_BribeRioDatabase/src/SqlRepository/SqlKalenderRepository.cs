@@ -338,7 +338,7 @@ WHERE id = @id AND firma_id = @firma_id;";
         foreach (var t in entfernen)
             await RemoveTeilnehmerAsync(t.Id);
 
-        foreach (var userId in userIds)
+        foreach (var userId in userIds.Distinct())
         {
             // Users who are already participants are skipped. Only new users get a row with status
             // Eingeladen.
