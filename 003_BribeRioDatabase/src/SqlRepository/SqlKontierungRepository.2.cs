@@ -393,8 +393,8 @@ public sealed class SqlKontierungRepository : IKontierungRepository
             cmd.Parameters.AddWithValue("@quelle", line.Quelle);
             cmd.Parameters.AddWithValue("@begruendung", (object?)line.Begruendung ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@ist_bestaetigt", line.IstBestaetigt);
-            cmd.Parameters.AddWithValue("@bestaetigt_von", (object?)line.BestaetigtVonUserId ?? userId);
-            cmd.Parameters.AddWithValue("@bestaetigt_am", (object?)line.BestaetigtAm ?? DateTime.UtcNow);
+            cmd.Parameters.AddWithValue("@bestaetigt_von", (object?)line.BestaetigtVonUserId ?? (line.IstBestaetigt ? (object)userId : DBNull.Value));
+            cmd.Parameters.AddWithValue("@bestaetigt_am", (object?)line.BestaetigtAm ?? (line.IstBestaetigt ? (object)DateTime.UtcNow : DBNull.Value));
             cmd.Parameters.AddWithValue("@netto", line.Netto);
             cmd.Parameters.AddWithValue("@ust", line.Ust);
             cmd.Parameters.AddWithValue("@brutto", line.Brutto);
@@ -428,8 +428,8 @@ public sealed class SqlKontierungRepository : IKontierungRepository
             cmd.Parameters.AddWithValue("@quelle", line.Quelle);
             cmd.Parameters.AddWithValue("@begruendung", (object?)line.Begruendung ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@ist_bestaetigt", line.IstBestaetigt);
-            cmd.Parameters.AddWithValue("@bestaetigt_von", (object?)line.BestaetigtVonUserId ?? userId);
-            cmd.Parameters.AddWithValue("@bestaetigt_am", (object?)line.BestaetigtAm ?? DateTime.UtcNow);
+            cmd.Parameters.AddWithValue("@bestaetigt_von", (object?)line.BestaetigtVonUserId ?? (line.IstBestaetigt ? (object)userId : DBNull.Value));
+            cmd.Parameters.AddWithValue("@bestaetigt_am", (object?)line.BestaetigtAm ?? (line.IstBestaetigt ? (object)DateTime.UtcNow : DBNull.Value));
             cmd.Parameters.AddWithValue("@netto", line.Netto);
             cmd.Parameters.AddWithValue("@ust", line.Ust);
             cmd.Parameters.AddWithValue("@brutto", line.Brutto);
