@@ -418,12 +418,11 @@ WHERE id=@id AND firma_id=@firma_id;
             cmd.Parameters.AddWithValue("@begruendung", (object?)line.Begruendung ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@ist_bestaetigt", line.IstBestaetigt);
             // A missing confirmer or confirmation time is filled with the current user and the
-            // current time on every write, whether IstBestaetigt is set or not. Rows written here
-            // therefore never hold NULL in bestaetigt_von_user_id or bestaetigt_am. The time comes
-            // from the application clock via DateTime.UtcNow, while created_at and updated_at use
-            // the server's GETUTCDATE().
-            cmd.Parameters.AddWithValue("@bestaetigt_von", (object?)line.BestaetigtVonUserId ?? userId);
-            cmd.Parameters.AddWithValue("@bestaetigt_am", (object?)line.BestaetigtAm ?? DateTime.UtcNow);
+            // current time only when IstBestaetigt is set. Unconfirmed rows keep NULL unless the
+            // caller supplies a value. The time comes from the application clock via
+            // DateTime.UtcNow, while created_at and updated_at use the server's GETUTCDATE().
+            cmd.Parameters.AddWithValue("@bestaetigt_von", line.IstBestaetigt ? (object?)line.BestaetigtVonUserId ?? userId : (object?)line.BestaetigtVonUserId ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@bestaetigt_am", line.IstBestaetigt ? (object?)line.BestaetigtAm ?? DateTime.UtcNow : (object?)line.BestaetigtAm ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@netto", line.Netto);
             cmd.Parameters.AddWithValue("@ust", line.Ust);
             cmd.Parameters.AddWithValue("@brutto", line.Brutto);
@@ -458,9 +457,9 @@ VALUES
             cmd.Parameters.AddWithValue("@begruendung", (object?)line.Begruendung ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@ist_bestaetigt", line.IstBestaetigt);
             // Same fallback as the UPDATE path: a missing confirmer or time becomes the current
-            // user and DateTime.UtcNow, even for unconfirmed rows.
-            cmd.Parameters.AddWithValue("@bestaetigt_von", (object?)line.BestaetigtVonUserId ?? userId);
-            cmd.Parameters.AddWithValue("@bestaetigt_am", (object?)line.BestaetigtAm ?? DateTime.UtcNow);
+            // user and DateTime.UtcNow, only for confirmed rows.
+            cmd.Parameters.AddWithValue("@bestaetigt_von", line.IstBestaetigt ? (object?)line.BestaetigtVonUserId ?? userId : (object?)line.BestaetigtVonUserId ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@bestaetigt_am", line.IstBestaetigt ? (object?)line.BestaetigtAm ?? DateTime.UtcNow : (object?)line.BestaetigtAm ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@netto", line.Netto);
             cmd.Parameters.AddWithValue("@ust", line.Ust);
             cmd.Parameters.AddWithValue("@brutto", line.Brutto);
