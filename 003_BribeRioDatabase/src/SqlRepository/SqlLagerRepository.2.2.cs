@@ -386,7 +386,7 @@ VALUES
 		cmd.Transaction = tx;
 		cmd.CommandText = @"
 SELECT TOP 1 bestand_menge
-FROM dbo.[lagerbestaende]
+FROM dbo.[lagerbestaende] WITH (UPDLOCK, HOLDLOCK)
 WHERE firma_id=@firma AND produkt_id=@pid AND lagerort_id=@loid;";
 
 		cmd.Parameters.Add(new SqlParameter("@firma", SqlDbType.Int) { Value = firmaId });
