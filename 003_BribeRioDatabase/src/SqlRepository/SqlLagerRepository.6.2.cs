@@ -85,6 +85,12 @@ ORDER BY p.Bezeichnung, lb.lagerort_id;";
         await using var con = _connectionFactory();
         await con.OpenAsync(ct);
 
+        await using (var cmdMap = con.CreateCommand())
+        {
+            cmdMap.CommandText = "IF OBJECT_ID('tempdb..#canon_map') IS NOT NULL DROP TABLE #canon_map; CREATE TABLE #canon_map (dup_id BIGINT NOT NULL, canon_id BIGINT NOT NULL);";
+            await cmdMap.ExecuteNonQueryAsync(ct);
+        }
+
         // 1. Duplikat-LagerOrte identifizieren
         await using (var cmd = con.CreateCommand())
         {
@@ -94,7 +100,7 @@ ORDER BY p.Bezeichnung, lb.lagerort_id;";
             // the oldest location of each group. For example, ids 7, 12 and 30 with equal keys
             // give map rows (12→7) and (30→7).
             cmd.CommandText = @"
-IF OBJECT_ID('tempdb..#canon_map') IS NOT NULL DROP TABLE #canon_map;
+DELETE FROM #canon_map;
 
 ;WITH jtl AS (
     SELECT id, firma_id, [name],
@@ -109,8 +115,8 @@ canon AS (
     FROM jtl
     GROUP BY firma_id, [name], pid, kc
 )
+INSERT INTO #canon_map (dup_id, canon_id)
 SELECT j.id AS dup_id, c.canon_id
-INTO #canon_map
 FROM jtl j
 JOIN canon c
   ON c.firma_id = j.firma_id
@@ -372,6 +378,16 @@ WHERE  g.id <> k.canon_id;
       ON   lb_can.firma_id    = lb_dup.firma_id
      AND   lb_can.produkt_id  = lb_dup.produkt_id
      AND   lb_can.lagerort_id = cm.canon_id
+    WHERE  lb_dup.firma_id = @firma_id
+    UNION
+    SELECT lb_dup.id AS dup_id
+    FROM   dbo.[lagerbestaende] lb_dup
+    JOIN   #canon_any cm ON cm.dup_id = lb_dup.lagerort_id
+    JOIN   dbo.[lagerbestaende] lb_oth
+      ON   lb_oth.firma_id   = lb_dup.firma_id
+     AND   lb_oth.produkt_id = lb_dup.produkt_id
+     AND   lb_oth.id         > lb_dup.id
+    JOIN   #canon_any cm2 ON cm2.dup_id = lb_oth.lagerort_id AND cm2.canon_id = cm.canon_id
     WHERE  lb_dup.firma_id = @firma_id
 )
 DELETE lb
