@@ -497,6 +497,24 @@ FROM   dbo.[lagerbestaende] lb
 JOIN   #canon_any cm ON cm.dup_id = lb.lagerort_id
 WHERE  lb.firma_id = @firma_id;
 
+-- Mehrere umgehängte Zeilen desselben Produkts am Kanon auf eine reduzieren
+;WITH ranked_kanon AS (
+    SELECT id,
+           ROW_NUMBER() OVER (
+               PARTITION BY firma_id, produkt_id, lagerort_id
+               ORDER BY ISNULL(letztes_update, '1900-01-01') DESC, id DESC
+           ) AS rn
+    FROM dbo.[lagerbestaende]
+    WHERE firma_id = @firma_id
+      AND lagerort_id IN (SELECT canon_id FROM #canon_any)
+)
+DELETE lb
+FROM   dbo.[lagerbestaende] lb
+JOIN   ranked_kanon rk ON rk.id = lb.id
+WHERE  rk.rn > 1;
+
+SET @bestandGeloescht = @bestandGeloescht + @@ROWCOUNT;
+
 -- Duplikat-LagerOrte, die auf andere Parents verweisen, umbiegen
 UPDATE lo
 SET    [parent_lagerort_id] = cm.canon_id
