@@ -153,7 +153,7 @@ WHERE id = @id AND firma_id = @firma
   AND status <> 3 AND status <> 4 AND ISNULL(archiviert, 0) = 0
   AND NOT EXISTS (SELECT 1
                   FROM dbo.[inventur_positionen] pos
-                  JOIN dbo.[inventur_kampagnen] q ON q.id = pos.kampagne_id
+                  JOIN dbo.[inventur_kampagnen] q ON q.firma_id = pos.firma_id
                   WHERE pos.firma_id = @firma AND ISNULL(pos.bestand_korrigiert, 0) = 1
                     AND q.firma_id = @firma AND q.status <> 3 AND q.archiviert = 0
                     AND ((pos.kampagne_id IS NULL AND pos.einzelinventur = 2
@@ -163,22 +163,22 @@ WHERE id = @id AND firma_id = @firma
                              AND (q.gueltig_bis IS NULL OR pos.gezaehlt_am <= q.gueltig_bis))));";
 
             var aktion = (int)Kampagne.InventurProtokollAktion.WiederOeffnen;
-            // This SELECT writes the entry only when the campaign has status 3 and a booked
-            // position still exists. It runs after the UPDATE has set status 1, so under this
-            // filter it inserts no row, and Id then ends as 0.
+            // This SELECT writes the entry only when the campaign has status 1 and no booked
+            // position blocks it. It runs after the UPDATE has set status 1, so a successful
+            // reopen inserts one row.
             const string protSql = @"
 INSERT INTO dbo.[inventur_kampagne_protokoll]
     (firma_id, kampagne_id, aktion, von_status, nach_status, anzahl, vorher, nachher, begruendung, detail,
      benutzer_id, benutzer_name, zeitpunkt)
 OUTPUT INSERTED.id
-SELECT @firma, @id, @aktion, k.status, 1, NULL, NULL, NULL, @begruendung, NULL, @benutzer, @name, @zeit
+SELECT @firma, @id, @aktion, @von, 1, NULL, NULL, NULL, @begruendung, NULL, @benutzer, @name, @zeit
 FROM dbo.[inventur_kampagnen] k
-WHERE k.id = @id AND k.firma_id = @firma AND k.status = 3 AND k.status <> 4
+WHERE k.id = @id AND k.firma_id = @firma AND k.status = 1 AND k.status <> 4
   AND ISNULL(k.archiviert, 0) = 0
-  AND EXISTS (
+  AND NOT EXISTS (
       SELECT 1
       FROM dbo.[inventur_positionen] pos
-      JOIN dbo.[inventur_kampagnen] q ON q.id = pos.kampagne_id
+      JOIN dbo.[inventur_kampagnen] q ON q.firma_id = pos.firma_id
       WHERE pos.firma_id = @firma AND ISNULL(pos.bestand_korrigiert, 0) = 1
         AND q.firma_id = @firma AND q.status <> 3 AND q.archiviert = 0
         AND ((pos.kampagne_id IS NULL AND pos.einzelinventur = 2
@@ -218,6 +218,7 @@ WHERE k.id = @id AND k.firma_id = @firma AND k.status = 3 AND k.status <> 4
                 cmd.Parameters.Add(new SqlParameter("@id", SqlDbType.Int) { Value = kampagneId });
                 cmd.Parameters.Add(new SqlParameter("@firma", SqlDbType.Int) { Value = ctx.firma_id });
                 cmd.Parameters.Add(new SqlParameter("@aktion", SqlDbType.Int) { Value = aktion });
+                cmd.Parameters.Add(new SqlParameter("@von", SqlDbType.Int) { Value = (object?)eintrag.VonStatus ?? DBNull.Value });
                 cmd.Parameters.Add(new SqlParameter("@begruendung", SqlDbType.NVarChar, 1000) { Value = (object?)eintrag.Begruendung ?? DBNull.Value });
                 cmd.Parameters.Add(new SqlParameter("@benutzer", SqlDbType.UniqueIdentifier) { Value = (object?)eintrag.BenutzerId ?? DBNull.Value });
                 cmd.Parameters.Add(new SqlParameter("@name", SqlDbType.NVarChar, 200) { Value = eintrag.BenutzerName ?? "" });
