@@ -577,7 +577,7 @@ SELECT
             else if (!m276Eindeutig) fehlend.Add("276.eindeutig");
             if (!m270) fehlend.Add("270.tabelle");
             // Versand protection counts only when both the table and its unique constraint exist.
-            return MahnSchutzStatus.Aus(m275Spalten, m276Tabelle && m276Eindeutig, m270, fehlend);
+            return MahnSchutzStatus.Aus(m275Spalten && m275Index, m276Tabelle && m276Eindeutig, m270, fehlend);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
