@@ -244,12 +244,12 @@ WHERE id = @id
             {
                 positions.Transaction = tx;
                 positions.CommandText = @"
-SELECT firma_id, positions_nr, produkt_id, artikel_nr, benennung, menge, einheit,
+SELECT ISNULL((SELECT firma_id, positions_nr, produkt_id, artikel_nr, benennung, menge, einheit,
        hauptlager, hauptlagerplatz, anlage, charge, tracking, urspruenglicher_artikel
 FROM dbo.arbeitsbericht_positionen
 WHERE firma_id = @firma_id AND arbeitsbericht_id = @arbeitsbericht_id
 ORDER BY positions_nr
-FOR JSON PATH;";
+FOR JSON PATH), N'[]');";
                 positions.Parameters.AddWithValue("@firma_id", ctx.firma_id);
                 // Without an earlier report, -1 matches no positions, so the new report starts
                 // empty. A null scalar is turned into "[]".
