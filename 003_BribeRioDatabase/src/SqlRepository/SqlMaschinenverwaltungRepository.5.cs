@@ -15,13 +15,15 @@ namespace BribeRio.Database.SqlRepository
                 ? await UpdattalsaLixsplanVorlageAsync(vorlage)
                 : await AddArbeitsplanVorlageAsync(vorlage);
 
+            using var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
+
             // 2. Positionen der Vorlage löschen
             using (SqlConnection con = _connectionFactory())
             {
                 await con.OpenAsync();
                 using SqlCommand cmd = con.CreateCommand();
-                // The delete and the reinserts below run outside any transaction. A failure
-                // partway through can leave the template with only some of its items.
+                // The delete and the reinserts below run in one ambient transaction. A failure
+                // partway through rolls back the delete and any inserts already made.
                 cmd.CommandText = "DELETE FROM dbo.MV_ArbeitsplanVorlagePositionen WHERE vorlage_id = @id AND firma_id = @firma_id;";
                 cmd.Parameters.AddWithValue("@id", saved.Id);
                 cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider.Invoke());
@@ -39,6 +41,7 @@ namespace BribeRio.Database.SqlRepository
                 p.Firma_Id = _firmaIdProvider.Invoke();
                 await InsertEntityAsync(p, "MV_ArbeitsplanVorlagePositionen");
             }
+            scope.Complete();
         }
 
         #region Arbeitsgänge
