@@ -13,7 +13,7 @@ public partial class SqlMaschinenverwaltungRepository : IMaschinenverwaltungRepo
         using var cmd = con.CreateCommand();
         // Both statements run in one batch, and the field's stored values are removed before the
         // field row itself.
-        cmd.CommandText = @"DELETE FROM dbo.MV_ObjektFeldWerte WHERE feld_id = @id;
+        cmd.CommandText = @"DELETE FROM dbo.MV_ObjektFeldWerte WHERE feld_id IN (SELECT id FROM dbo.MV_ObjektFelder WHERE id = @id AND firma_id = @firma_id);
                                 DELETE FROM dbo.MV_ObjektFelder WHERE id = @id AND firma_id = @firma_id;";
         cmd.Parameters.AddWithValue("@id", id);
         cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
