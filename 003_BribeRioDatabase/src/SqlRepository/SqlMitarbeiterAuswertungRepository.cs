@@ -369,7 +369,7 @@ public class SqlMitarbeiterAuswertungRepository : IMitarbeiterAuswertungReposito
     {
         // Components are evaluated at the 15th of the month, so a component only counts if its
         // validity covers that day. One that starts on the 20th or ends on the 10th adds nothing
-        // to that month.
+        // to that month. A one-time amount counts in full in the month of its gueltig_ab only.
         var stichtag = new DateTime(jahr, monat, 15);
         using var con = _connectionFactory();
         await con.OpenAsync();
@@ -381,7 +381,8 @@ public class SqlMitarbeiterAuswertungRepository : IMitarbeiterAuswertungReposito
                     CASE
                         WHEN intervall = 0 THEN betrag                -- Monatlich
                         WHEN intervall = 1 THEN betrag / 12.0         -- Jährlich
-                        WHEN intervall = 2 THEN betrag                -- Einmalig (voller Betrag im Gültigkeitsmonat)
+                        WHEN intervall = 2 AND YEAR(gueltig_ab) = YEAR(@stichtag)
+                             AND MONTH(gueltig_ab) = MONTH(@stichtag) THEN betrag -- Einmalig (voller Betrag im Gültigkeitsmonat)
                         ELSE 0
                     END
                 ), 0)
@@ -389,8 +390,8 @@ public class SqlMitarbeiterAuswertungRepository : IMitarbeiterAuswertungReposito
                 WHERE firma_id = @firma_id
                   AND mitarbeiter_id = @mid
                   AND ist_aktiv = 1
-                  AND gueltig_ab <= @stichtag
-                  AND (gueltig_bis IS NULL OR gueltig_bis >= @stichtag);";
+                  AND (intervall = 2 OR (gueltig_ab <= @stichtag
+                  AND (gueltig_bis IS NULL OR gueltig_bis >= @stichtag)));";
         cmd.Parameters.AddWithValue("@firma_id", FirmaId);
         cmd.Parameters.AddWithValue("@mid", mitarbeiterId);
         cmd.Parameters.AddWithValue("@stichtag", stichtag);
