@@ -29,7 +29,7 @@ namespace BribeRio.Database.SqlRepository
 			_userIdProvider = userIdProvider ?? throw new ArgumentNullException(nameof(userIdProvider));
 		}
 
-		private (int firma, Guid user) GetCtx() => (_firmaIdProvider(), Guid.Empty);
+		private (int firma, Guid user) GetCtx() => (_firmaIdProvider(), _userIdProvider() ?? Guid.Empty);
 
 		/// <summary>
 		/// Throws ArgumentNullException for empty or whitespace names too, not only null.
