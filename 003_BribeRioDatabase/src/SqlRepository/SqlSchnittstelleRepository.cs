@@ -87,6 +87,7 @@ VALUES (@firma, @name, @hash, @ende, @aktiv, @bis, @adressen, @technisch, @ek, @
             await r.ReadAsync(ct);
             var id = r.GetInt64(0);
             var am = Utc(r.GetDateTime(1));
+            await r.CloseAsync();
             await StandErhoehenAsync(con, tx, ct);
             // Only id and angelegt_am come from the database. All other fields are returned as the
             // caller passed them.
@@ -478,7 +479,7 @@ UPDATE dbo.schnittstelle_stand SET verwaltungsschluessel = @k
 WHERE id = 1 AND (verwaltungsschluessel IS NULL OR LEN(verwaltungsschluessel) = 0);
 SELECT verwaltungsschluessel FROM dbo.schnittstelle_stand WHERE id = 1;");
             cmd.Parameters.AddWithValue("@k", neuerSchluessel);
-            return Convert.ToString(await cmd.ExecuteScalarAsync(ct))
+            return await cmd.ExecuteScalarAsync(ct) as string
                 ?? throw new InvalidOperationException("schnittstelle_stand hat keine Zeile.");
         }, ct);
     }
