@@ -26,8 +26,9 @@ namespace BribeRio.Database.SqlRepository
             // echtes Schema deckungsgleich, eine hartcodierte Liste liefe zwangsläufig auseinander.
             cmd.CommandText = @"
 SELECT * FROM dbo.[" + TblRetour + @"]
-WHERE original_shipment_id = @oid;";
+WHERE original_shipment_id = @oid AND firma_id = @firma_id;";
             cmd.Parameters.AddWithValue("@oid", originalShipmentId);
+            cmd.Parameters.AddWithValue("@firma_id", GetCtx().firma_id);
             using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
                 result.Add(SqlModelMapper.Map<RetourShipment>(r));
