@@ -1694,8 +1694,8 @@ ORDER BY IsDefault DESC, Name;";
                 foreach (var p in presets)
                 {
                     // The flag is kept by the chosen object itself and by any entry sharing its
-                    // Id.
-                    p.IsDefault = ReferenceEquals(p, keeper) || p.Id == keeper.Id;
+                    // non-empty Id.
+                    p.IsDefault = ReferenceEquals(p, keeper) || (keeper.Id != Guid.Empty && p.Id == keeper.Id);
                 }
             }
             using (var con = _connectionFactory())
@@ -1799,7 +1799,7 @@ ORDER BY IsDefault DESC, [Percent], Days;";
                 var keeper = defaults.Count == 0 ? presets[0] : defaults[0];
                 foreach (var p in presets)
                 {
-                    p.IsDefault = ReferenceEquals(p, keeper) || p.Id == keeper.Id;
+                    p.IsDefault = ReferenceEquals(p, keeper) || (keeper.Id != Guid.Empty && p.Id == keeper.Id);
                 }
             }
             using (var con = _connectionFactory())
