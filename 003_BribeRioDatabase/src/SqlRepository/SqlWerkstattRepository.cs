@@ -251,6 +251,7 @@ namespace BribeRio.Database.SqlRepository
 
             var ctx = Ctx();
             k.Firma_Id = ctx.firma_id;
+            k.Gueltig_Ab = k.Gueltig_Ab.Date;
 
             using var con = _connectionFactory();
             await con.OpenAsync();
