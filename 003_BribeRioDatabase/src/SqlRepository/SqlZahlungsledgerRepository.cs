@@ -80,12 +80,13 @@ WHERE firma_id = @firma_id
         var vorgangIds = daten.Vorgaenge.Select(v => v.Id).ToList();
 
         // 2) Zuordnungen der geladenen Vorgänge
+        foreach (var teil in vorgangIds.Chunk(2000))
         await using (var cmd = con.CreateCommand())
         {
             // Each id becomes its own parameter (@v0, @v1, ...), so the ids never enter the SQL
             // text; SQL Server allows at most 2100 parameters per command, which bounds how many
-            // ids one call can carry.
-            string idParam = BaueIdParameter(cmd, vorgangIds, "@v");
+            // ids one call can carry, so the ids are sent in batches.
+            string idParam = BaueIdParameter(cmd, teil.ToList(), "@v");
             cmd.CommandText = $@"
 SELECT * FROM dbo.[{TblZuordnung}]
 WHERE firma_id = @firma_id AND zahlungsvorgang_id IN ({idParam});";
@@ -102,11 +103,11 @@ WHERE firma_id = @firma_id AND zahlungsvorgang_id IN ({idParam});";
         var belegIds = daten.Zuordnungen.Where(z => z.BelegId.HasValue)
             .Select(z => z.BelegId!.Value).Distinct().ToList();
 
-        // The count checks guard against an empty IN list, which is a syntax error.
-        if (dokumentIds.Count > 0)
+        // An empty id list gives no batch, so no empty IN list (a syntax error) is sent.
+        foreach (var teil in dokumentIds.Chunk(2000))
         {
             await using var cmd = con.CreateCommand();
-            string idParam = BaueIdParameter(cmd, dokumentIds, "@d");
+            string idParam = BaueIdParameter(cmd, teil.ToList(), "@d");
             cmd.CommandText = $@"
 SELECT * FROM dbo.Dokumente
 WHERE firma_id = @firma_id AND id IN ({idParam});";
@@ -117,10 +118,10 @@ WHERE firma_id = @firma_id AND id IN ({idParam});";
                 daten.Dokumente.Add(SqlModelMapper.Map<Dokument>(r));
         }
 
-        if (belegIds.Count > 0)
+        foreach (var teil in belegIds.Chunk(2000))
         {
             await using var cmd = con.CreateCommand();
-            string idParam = BaueIdParameter(cmd, belegIds, "@b");
+            string idParam = BaueIdParameter(cmd, teil.ToList(), "@b");
             cmd.CommandText = $@"
 SELECT * FROM dbo.eingangbuch
 WHERE firma_id = @firma_id AND id IN ({idParam});";
