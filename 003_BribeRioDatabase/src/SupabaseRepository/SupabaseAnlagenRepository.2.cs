@@ -161,6 +161,7 @@ public sealed class SupabaseAnlagenRepository(DatabaseSupabase db) : IAnlagenRep
             // Range is inclusive on both ends, hence ab + Seite - 1; with ab = 500 this asks for
             // rows 500 to 999.
             var seite = await aufbau(_db.Client.From<Anlagegut>())
+                .Order("id", Ordering.Ascending)
                 .Range(ab, ab + Seite - 1)
                 .Get();
             var teil = seite.Models;
