@@ -528,11 +528,23 @@ public sealed class SupabaseEmailMassenversandRepository : IEmailMassenversandRe
     public Task<IReadOnlyList<EmailAbmeldung>> LiesAbmeldungenAsync(CancellationToken ct = default)
         => MitFirmaAsync(async firmaId =>
         {
-            var antwort = await _db.Client.From<AbmeldungZeile>()
-                .Where(x => x.FirmaId == firmaId)
-                .Order(x => x.ErstelltAm, PgConstants.Ordering.Descending)
-                .Get(ct);
-            return (IReadOnlyList<EmailAbmeldung>)antwort.Models.Select(Lies).ToList();
+            var alle = new List<EmailAbmeldung>();
+            int ab = 0;
+            while (true)
+            {
+                var antwort = await _db.Client.From<AbmeldungZeile>()
+                    .Where(x => x.FirmaId == firmaId)
+                    .Order(x => x.ErstelltAm, PgConstants.Ordering.Descending)
+                    .Order("id", PgConstants.Ordering.Descending)
+                    .Range(ab, ab + Seite - 1)
+                    .Get(ct);
+                if (antwort.Models.Count == 0) break;
+
+                alle.AddRange(antwort.Models.Select(Lies));
+                ab += antwort.Models.Count;
+                if (antwort.Models.Count < Seite) break;
+            }
+            return (IReadOnlyList<EmailAbmeldung>)alle;
         }, ct);
 
     /// <inheritdoc />
