@@ -95,8 +95,7 @@ namespace BribeRio.Database.SupabaseRepository
             int firmaId = FirmaId;
             try
             {
-                // Any failure while loading yields an empty list, which looks the same as a year
-                // without statements.
+                // A failure while loading is passed on to the caller.
                 var alle = await LadeAlleAsync<EuerFestschreibung>(q => q
                     .Filter("firma_id", Operator.Equals, firmaId)
                     .Filter("wirtschaftsjahr", Operator.Equals, wirtschaftsjahr));
@@ -107,13 +106,13 @@ namespace BribeRio.Database.SupabaseRepository
             }
             catch (Exception)
             {
-                return new List<EuerFestschreibung>();
+                throw;
             }
         }
 
         public async Task<EuerFestschreibung> GetGeltendeAsync(int wirtschaftsjahr)
         {
-            // Returns null when the year has no statement or loading failed.
+            // Returns null when the year has no statement.
             var alle = await GetFuerJahrAsync(wirtschaftsjahr);
             // Die JUENGSTE Festschreibung des Jahres ist die geltende.
             return alle.LastOrDefault();
