@@ -63,6 +63,10 @@ namespace BribeRio.Database.SupabaseRepository
             await _db.EnsureSessionValidAsync();
 
             int firmaId = FirmaId;
+            if (firmaId <= 0)
+            {
+                return new EuerFestschreibungSchreibErgebnis { Fehler = "Keine Firma in der Sitzung gewaehlt." };
+            }
             // Null entries are dropped here, so the completeness check counts only real lines.
             // Three passed with one null means two are expected.
             List<EuerFestschreibungZeile> liste = System.Linq.Enumerable.ToList(
@@ -263,6 +267,7 @@ namespace BribeRio.Database.SupabaseRepository
                 // Range is inclusive at both ends. With ab = 0 it requests rows 0 to 499, a full
                 // page of 500.
                 Supabase.Postgrest.Responses.ModeledResponse<T> seite = await aufbau(_db.Client.From<T>())
+                    .Order("id", Supabase.Postgrest.Constants.Ordering.Ascending)
                     .Range(ab, ab + Seite - 1)
                     .Get();
                 int gelesen = seite.Models.Count;
