@@ -277,6 +277,9 @@ namespace BribeRio.Database.SupabaseRepository
 
             // Old lines are keyed by the existing Id, not by the returned row, because new lines
             // are attached to that same Id.
+            var alteZeilen = await GetZeilenAsync(id);
+            try
+            {
             await _db.Client.From<OssReturnLine>()
                 .Where(x => x.FirmaId == firmaId)
                 .Where(x => x.MeldungId == id)
@@ -296,6 +299,29 @@ namespace BribeRio.Database.SupabaseRepository
                 }
 
                 await _db.Client.From<OssReturnLine>().Insert(ablage);
+            }
+            }
+            catch
+            {
+                // Den vorherigen Kopf und seine Zeilen wiederherstellen.
+                try
+                {
+                    await _db.Client.From<OssReturn>()
+                        .Where(x => x.FirmaId == firmaId)
+                        .Where(x => x.Id == id)
+                        .Update(vorhanden);
+                    await _db.Client.From<OssReturnLine>()
+                        .Where(x => x.FirmaId == firmaId)
+                        .Where(x => x.MeldungId == id)
+                        .Delete();
+                    if (alteZeilen.Count > 0)
+                        await _db.Client.From<OssReturnLine>().Insert(alteZeilen.ToList());
+                }
+                catch (Exception)
+                {
+                    // bewusst ignoriert – die ursprüngliche Ausnahme zeigt das eigentliche Problem
+                }
+                throw;
             }
             return abgehaengt;
         }
