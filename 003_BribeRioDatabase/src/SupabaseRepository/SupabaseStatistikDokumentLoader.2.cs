@@ -59,6 +59,7 @@ public sealed class SupabaseStatistikDokumentLoader
                     .Where(x => x.Datum >= vonD)
                     .Where(x => x.Datum <= bisD)
                     .Order("Datum", Ordering.Descending, NullPosition.First)
+                    .Order("id", Ordering.Descending)
                     .Range(offset, letzte)
                     .Get();
                 // A missing model list counts as an empty page and ends the loop.
@@ -98,8 +99,7 @@ public sealed class SupabaseStatistikDokumentLoader
             var dokumente = await _db.WithAutoRetryAsync(async () =>
             {
                 await _db.EnsureSessionValidAsync(false, ct);
-                // Same paging as the period load, but without an Order clause, so page boundaries
-                // depend on the order the server returns.
+                // Same paging as the period load, ordered by id so page boundaries stay stable.
                 int offset = (seite - 1) * SeitenGroesse;
                 int letzte = offset + SeitenGroesse - 1;
                 // Only these four columns are filled; every other field of the returned documents
@@ -108,6 +108,7 @@ public sealed class SupabaseStatistikDokumentLoader
                     .Where(x => x.FirmaID == firmaId)
                     .Where(x => x.DokumentTyp == "Rechnung")
                     .Select("id,Bezahlt,Brutto,DokumentTyp")
+                    .Order("id", Ordering.Ascending)
                     .Range(offset, letzte)
                     .Get();
                 return r.Models ?? new List<Dokument>();
