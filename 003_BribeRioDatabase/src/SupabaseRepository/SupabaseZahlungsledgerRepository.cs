@@ -250,7 +250,9 @@ namespace BribeRio.Database.SupabaseRepository
                 // Range bounds are inclusive, so pages are 0–499, 500–999 and so on. The offset
                 // grows by the rows actually returned, so a server limit below 500 still loads
                 // every row. The loop only ends on an empty page, which costs one extra request.
-                var abfrage = aufbau(_db.Client.From<T>()).Range(ab, ab + Seite - 1);
+                var abfrage = aufbau(_db.Client.From<T>())
+                    .Order("id", Ordering.Ascending)
+                    .Range(ab, ab + Seite - 1);
                 var seite = await abfrage.Get();
                 var anzahl = seite.Models.Count;
                 if (anzahl == 0) break;
