@@ -89,6 +89,7 @@ namespace BribeRio.Database
 
             var response = await _db.Client
                 .From<VerbrauchsArtikel>()
+                .Filter("firma_id", Constants.Operator.Equals, FirmaId)
                 .Update(artikel);
             return response.Model!;
         }
