@@ -1348,9 +1348,9 @@ namespace BribeRio.Database
 				var standard = standardwerte.Count == 0 ? presets[0] : standardwerte[0];
 				foreach (var p in presets)
 				{
-					// Matched by reference or by Id, so a separate object carrying the same Id
-					// also counts as the standard.
-					p.IsDefault = (p == standard) || p.Id == standard.Id;
+					// Matched by reference or by a non-empty Id, so a separate object carrying the
+					// same Id also counts as the standard.
+					p.IsDefault = (p == standard) || (standard.Id != System.Guid.Empty && p.Id == standard.Id);
 				}
 			}
 
@@ -1415,7 +1415,7 @@ namespace BribeRio.Database
 				var standard = standardwerte.Count == 0 ? presets[0] : standardwerte[0];
 				foreach (var p in presets)
 				{
-					p.IsDefault = (p == standard) || p.Id == standard.Id;
+					p.IsDefault = (p == standard) || (standard.Id != System.Guid.Empty && p.Id == standard.Id);
 				}
 			}
 
