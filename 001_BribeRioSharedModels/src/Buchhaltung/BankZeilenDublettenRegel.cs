@@ -58,7 +58,7 @@ namespace BribeRio.SharedModels.Buchhaltung
             return string.Join(Trenner, new[]
             {
                 t.Datum.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                t.Betrag.ToString(CultureInfo.InvariantCulture),
+                t.Betrag.ToString("0.############################", CultureInfo.InvariantCulture),
                 Normalisiere(t.Verwendungszweck),
                 Normalisiere(t.Auftraggeber),
                 Normalisiere(t.Iban),
@@ -141,7 +141,7 @@ namespace BribeRio.SharedModels.Buchhaltung
             return string.Join(Trenner, new[]
             {
                 t.Datum.Date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-                t.Betrag.ToString(CultureInfo.InvariantCulture),
+                t.Betrag.ToString("0.############################", CultureInfo.InvariantCulture),
                 Normalisiere(t.Auftraggeber),
                 Normalisiere(t.Iban),
             });
