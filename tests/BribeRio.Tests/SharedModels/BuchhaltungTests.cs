@@ -82,6 +82,17 @@ public class BuchhaltungTests
     }
 
     [Fact]
+    public void BankZeilenDublettenRegel_Trenne_GleicherBetragMitAndererNachkommastelleIstBekannt()
+    {
+        var gebucht = new BankTransaktionModel { Datum = new DateTime(2025, 5, 2), Betrag = -850.00m, Verwendungszweck = "Miete Mai", Auftraggeber = "Vermieter GmbH" };
+        var eingelesen = new BankTransaktionModel { Datum = new DateTime(2025, 5, 2), Betrag = -850m, Verwendungszweck = "Miete Mai", Auftraggeber = "Vermieter GmbH" };
+
+        var befund = BankZeilenDublettenRegel.Trenne([eingelesen], [gebucht]);
+        Assert.Equal(new[] { eingelesen }, befund.Bekannte);
+        Assert.Empty(befund.Neue);
+    }
+
+    [Fact]
     public void BankAutopilotEinstellungen_OhneModusLaeuftDerAssistent()
     {
         var standard = BankAutopilotEinstellungen.Standard();
