@@ -56,4 +56,16 @@ public class EinkaufTests
         Assert.Equal((false, "Purchasing.Validation.Status.NotFullyReceivedYet"), (teil.Erlaubt, teil.GrundSchluessel));
         Assert.True(EinkaufStatusUebergang.Pruefe(EinkaufBestellStatus.Bestellt, EinkaufBestellStatus.Geliefert, [Position(1m, storniert: 1)]).Erlaubt);
     }
+
+    [Fact]
+    public void DreiWegeZeilenRechner_Berechne_GutschriftzeileVorDerRechnungszeile()
+    {
+        var zeilen = DreiWegeZeilenRechner.Berechne(
+            [new EinkaufBestellPosition { ArtikelNr = "A-1", Bezeichnung = "Schrauben", Menge = 8m }],
+            [],
+            [new BelegEntryLine { Artikelnr = "A-1", menge = -2m, Netto = -10m }, new BelegEntryLine { Artikelnr = "A-1", menge = 10m, Netto = 50m }]);
+
+        var zeile = Assert.Single(zeilen);
+        Assert.Equal((8m, 40m), (zeile.Berechnet, zeile.BerechnetNetto));
+    }
 }
