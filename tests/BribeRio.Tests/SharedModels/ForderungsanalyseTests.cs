@@ -30,6 +30,16 @@ public class ForderungsanalyseTests
     }
 
     [Fact]
+    public void ForderungsMailSicht_Fuer_VermerkOhneMailrechtOhneEingangsId()
+    {
+        var vermerk = new ForderungVermerk { Id = 3, RechnungId = 5, Art = "zusage", QuelleArt = "mail_eingang", QuelleId = "42", QuelleAuszug = "Wir zahlen am Freitag." };
+
+        var sicht = ForderungsMailSicht.Fuer(vermerk, mailRecht: false, _ => true);
+        Assert.Equal(("mail_eingang", null, null), (sicht.QuelleArt, sicht.QuelleId, sicht.QuelleAuszug));
+        Assert.Equal("42", vermerk.QuelleId);
+    }
+
+    [Fact]
     public void ForderungsBewertung_Bewerte_OhneEinteilungOderAusgeschlossen()
     {
         var ohne = Bewerte(null, stand: "fehler");
