@@ -78,6 +78,7 @@ public static class StatistikPositionProjektion
         var zeilen = new List<StatistikPositionZeile>();
         IEnumerable<DokumentPositionSnapshot> positionen = (dok.Positionen ?? new())
             .ExcludeLeerzeilen();
+        var mitVersand = positionen;
         if (ohneVersand)
             positionen = positionen.ExcludeVersand();
 
@@ -98,6 +99,10 @@ public static class StatistikPositionProjektion
         }
 
         decimal dZu  = dok.Netto;
+        // Ohne Versand nur den Anteil der übrigen Positionen am Rechnungsnetto verteilen.
+        decimal sumMitVersand = ohneVersand ? mitVersand.Sum(p => PositionsRohNetto(p)) : 0m;
+        if (sumMitVersand != 0m)
+            dZu = Math.Round(dZu * (sumRoh / sumMitVersand), 2, MidpointRounding.AwayFromZero);
         // Without this guard, a zero raw sum would divide by zero. A zero invoice net would zero
         // every line, so either case falls back to each line's own rounded raw value.
         bool verteile = dZu != 0m && sumRoh != 0m;
