@@ -67,4 +67,22 @@ public class StatistikTests
 
         Assert.Equal((150m, 100m, 40m), (alle.Netto, eigene.Netto, eigene.MargeNetto));
     }
+
+    [Fact]
+    public void StatistikRegeln_Klassifiziere_StornoUndProformaMitBindestrichKeinUmsatz()
+    {
+        Assert.Equal(StatistikUmsatzWirkung.Negativ, StatistikRegeln.Klassifiziere("Storno-Rechnung").Wirkung);
+        Assert.Equal(StatistikUmsatzWirkung.NichtRelevant, StatistikRegeln.Klassifiziere("Proforma-Rechnung").Wirkung);
+    }
+
+    [Fact]
+    public void ProduktRadarRegeln_Bewerte_ReichweiteUeberDasGroessteDatumOhneLeerdatum()
+    {
+        var p = new ProduktVerkaufsAnalyseDto { HatLagerfuehrung = true, VerfuegbarLager = 10000m, Menge365 = 1m };
+
+        ProduktRadarRegeln.Bewerte([p], 365, new DateTime(2026, 3, 1));
+
+        Assert.True(p.ReichweiteTage > 3_000_000);
+        Assert.Null(p.LeerAm);
+    }
 }
