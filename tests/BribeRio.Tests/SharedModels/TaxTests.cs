@@ -40,6 +40,17 @@ public class TaxTests
         Assert.Equal((TaxCase.SmallBusiness, 0.0), (dienst.DecideDetailed(klein).TaxCase, dienst.DecideDetailed(klein).MwStSatz));
     }
 
+    [Fact]
+    public void TaxDecisionService_DecideDetailed_GepruefteUngueltigeUstIdNichtSteuerfrei()
+    {
+        var ctx = Kontext("AT", true, "ATU12345678");
+        ctx.UstIdGueltig = false;
+
+        var ergebnis = new TaxDecisionService().DecideDetailed(ctx);
+
+        Assert.Equal((TaxCase.ManualCheckRequired, false, true), (ergebnis.TaxCase, ergebnis.IsTaxFree, ergebnis.RequiresManualReview));
+    }
+
     private static OssThresholdState Stand(decimal vorjahr, decimal laufend, bool belastbar = true) =>
         new() { RelevantTurnoverPreviousYear = vorjahr, RelevantTurnoverCurrentYear = laufend, PreviousYearIsReliable = belastbar };
 
@@ -62,6 +73,18 @@ public class TaxTests
         Assert.Equal(OssThresholdStatus.AlreadyExceededCurrentYear, OssThresholdEvaluator.Evaluate(Stand(0m, 10000.01m), OssSupplyType.Goods, 1m).Status);
         var sonstige = OssThresholdEvaluator.Evaluate(Stand(0m, 20000m), OssSupplyType.OtherB2CService, 500m);
         Assert.Equal((OssThresholdStatus.NotRelevant, true, 0m), (sonstige.Status, sonstige.AppliesDestinationPrinciple, sonstige.ThresholdTransactionAmount));
+    }
+
+    [Fact]
+    public void OssFernverkaufRegel_Evaluate_WareAusAnderemMitgliedstaatUnterDerSchwelleNichtInland()
+    {
+        var ctx = Kontext("NL", false);
+        ctx.OssUmsatzart = OssSupplyType.Goods;
+        ctx.VersandStartLandIso2 = "PL";
+        ctx.NettobetragEur = 100m;
+        ctx.SchwellenStand = Stand(0m, 0m);
+
+        Assert.NotEqual(ReportingRoute.GermanDomesticVat, OssFernverkaufRegel.Evaluate(ctx, "NL", "DE").ReportingRoute);
     }
 
     [Theory]
