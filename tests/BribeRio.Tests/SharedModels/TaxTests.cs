@@ -1,4 +1,5 @@
 using BribeRio.SharedModels;
+using BribeRio.SharedModels.Calculation;
 using BribeRio.SharedModels.Tax;
 using BribeRio.SharedModels.Tax.Euer;
 using BribeRio.SharedModels.Tax.UStVa;
@@ -49,6 +50,17 @@ public class TaxTests
         var ergebnis = new TaxDecisionService().DecideDetailed(ctx);
 
         Assert.Equal((TaxCase.ManualCheckRequired, false, true), (ergebnis.TaxCase, ergebnis.IsTaxFree, ergebnis.RequiresManualReview));
+    }
+
+    [Fact]
+    public void TaxDecisionSnapshotMapper_MitUebersteuerung_OhneBefreiungsgrundKeinAlterGrund()
+    {
+        var snapshot = TaxDecisionSnapshotMapper.CreateSnapshot(new TaxDecisionService().DecideDetailed(Kontext("DE")), Kontext("DE"));
+        var befreit = TaxDecisionSnapshotMapper.MitUebersteuerung(snapshot, 0.0, TaxCategory.TaxFree, "§4 Nr. 14 UStG", "Heilbehandlung", "anna", new DateTime(2026, 3, 2));
+
+        var normal = TaxDecisionSnapshotMapper.MitUebersteuerung(befreit, 19.0, TaxCategory.Normal, " ", "Korrektur", "anna", new DateTime(2026, 3, 3));
+
+        Assert.Equal((TaxCategory.Normal, (string?)null), (normal.ManualTaxCategory, normal.ManualTaxExemptionReason));
     }
 
     private static OssThresholdState Stand(decimal vorjahr, decimal laufend, bool belastbar = true) =>
