@@ -156,8 +156,11 @@ namespace BribeRio.Database.Analyse.Ki
 
                         var zeilen = bestaende
                             .Where(lb => lb.BestandMenge > 0)
-                            .Select(lb =>
+                            .GroupBy(lb => lb.ProduktId)
+                            .Select(g => (Lb: g.First(), Menge: g.Sum(x => x.BestandMenge)))
+                            .Select(x =>
                             {
+                                var lb = x.Lb;
                                 // A product without sales gets 0 here and is removed by the filter
                                 // after the projection, so every remaining row has a non-null
                                 // range.
@@ -166,14 +169,14 @@ namespace BribeRio.Database.Analyse.Ki
                                 // length. Example: stock 60, 90 sold in 30 days gives 3 per day,
                                 // so about 20 days.
                                 double? reichweite = verkauft > 0
-                                    ? (double)lb.BestandMenge / ((double)verkauft / tage)
+                                    ? (double)x.Menge / ((double)verkauft / tage)
                                     : null;
                                 return new
                                 {
                                     produktId = lb.ProduktId,
                                     bezeichnung = lb.Produkt?.Bezeichnung ?? $"Artikel-ID {lb.ProduktId}",
                                     artikelNr = lb.Produkt?.ArtikelNr,
-                                    bestand = lb.BestandMenge,
+                                    bestand = x.Menge,
                                     verkauftImZeitraum = verkauft,
                                     reichweiteTage = reichweite.HasValue ? (int)Math.Round(reichweite.Value) : (int?)null,
                                 };
