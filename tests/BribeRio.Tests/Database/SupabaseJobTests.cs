@@ -119,6 +119,18 @@ public class SupabaseJobTests
     }
 
     [Fact]
+    public async Task Belegzahl_und_Belegseite_zeigen_nur_die_Belege_der_eigenen_Firma()
+    {
+        var a = await AnmeldenAsync();
+        var b = await AnmeldenAsync();
+        await a.Dokumente.AddDokumentAsync(Rechnung(1));
+        await b.Dokumente.AddDokumentAsync(Rechnung(2));
+
+        Assert.Equal(1, await a.Dokumente.GetDokumentenCountAsync());
+        Assert.Equal(1, Assert.Single(await a.Dokumente.GetPagedDokumentenAsync(1, 10)).Nr);
+    }
+
+    [Fact]
     public async Task Belegkontingent_zaehlt_die_gespeicherten_Belege_des_Monats_und_sperrt_den_naechsten()
     {
         var db = await AnmeldenAsync();
