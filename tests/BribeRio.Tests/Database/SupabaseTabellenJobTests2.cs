@@ -58,6 +58,16 @@ public class SupabaseTabellenJobTests2
     }
 
     [Fact]
+    public async Task B17_Bewertung_gleicher_Nummer_bleibt_je_Firma_eigen()
+    {
+        var (a, b) = (await AnmeldenAsync(), await AnmeldenAsync());
+        await a.Bewertungen.UpsertBewertungAsync(new eBaySvc.FeedbackDetailType { FeedbackID = "F-7" });
+        await b.Bewertungen.UpsertBewertungAsync(new eBaySvc.FeedbackDetailType { FeedbackID = "F-7" });
+        Assert.Equal("F-7", Assert.Single(await b.Bewertungen.GetBewertungenAsync()).FeedbackId);
+        Assert.Equal("F-7", Assert.Single(await a.Bewertungen.GetBewertungenAsync()).FeedbackId);
+    }
+
+    [Fact]
     public async Task B18_Termin_im_Zeitraum()
     {
         var db = await AnmeldenAsync();
