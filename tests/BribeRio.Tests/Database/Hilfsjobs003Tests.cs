@@ -82,6 +82,18 @@ public class Hilfsjobs003Tests
     }
 
     [Fact]
+    public void C2_UngleichFilter_SchliesstAlleSchreibweisenDerBelegartAus()
+    {
+        var v = AnalyseKiAbfrageValidator.Pruefe(new AnalyseKiAbfrage
+        {
+            Quelle = "belege",
+            Filter = new[] { new AnalyseKiFilter { Feld = "typ", Op = "!=", Wert = J("\"Auftragsbestätigung\"") } },
+        }, AnalyseKiDatenKatalog.Standard, AnalyseKiBerechtigungen.Alle(), DateTime.Today);
+        var k = AnalyseKiSqlCompiler.Kompiliere(v.Abfrage!, v.Ansicht!, 7);
+        Assert.Contains("t.DokumentTyp <> @p0 AND t.DokumentTyp <> @p1", k.Sql);
+    }
+
+    [Fact]
     public void C2_Validator_SammeltFehlerUndSortiertStandardmaessig()
     {
         var rechte = AnalyseKiBerechtigungen.Alle();
