@@ -2049,20 +2049,30 @@ namespace BribeRio.Database
         public async Task<Dictionary<int, int>> GetInventurPositionenJeLagerortAsync(int firmaId)
         {
             await databaseSupabase.EnsureSessionValidAsync();
-            var bestand = await databaseSupabase.Client.From<Lagerbestand>()
-                .Select("lagerort_id,produkt_id,bestand_menge")
-                .Where(x => x.FirmaId == firmaId)
-                .Where(x => x.BestandMenge > 0)
-                .Not<string>("lagerort_id", Operator.Is, "null")
-                .Get();
-            // Only the parent-id column is read, for every product that has one. These ids go with
-            // the stock rows into the per-location count.
-            var vaeter = await databaseSupabase.Client.From<Produkt>()
-                .Select(nameof(Produkt.VaterProduktId))
-                .Not<string>(nameof(Produkt.VaterProduktId), Operator.Is, "null")
-                .Get();
-            return InventurPositionsZaehlung.JeLagerort(bestand.Models,
-                vaeter.Models.Select(p => p.VaterProduktId).OfType<int>());
+            var bestand = await ExportSeitenLader.LadeAlleAsync(async letzteId =>
+                (await databaseSupabase.Client.From<Lagerbestand>()
+                    .Select("id,lagerort_id,produkt_id,bestand_menge")
+                    .Where(x => x.FirmaId == firmaId)
+                    .Where(x => x.BestandMenge > 0)
+                    .Not<string>("lagerort_id", Operator.Is, "null")
+                    .Where(x => x.Id > letzteId)
+                    .Order(x => x.Id, Ordering.Ascending)
+                    .Range(0, 499)
+                    .Get()).Models,
+                b => b.Id);
+            // Only the id and parent-id columns are read, for every product that has a parent. The
+            // parent ids go with the stock rows into the per-location count.
+            var vaeter = await ExportSeitenLader.LadeAlleAsync(async letzteId =>
+                (await databaseSupabase.Client.From<Produkt>()
+                    .Select("id," + nameof(Produkt.VaterProduktId))
+                    .Not<string>(nameof(Produkt.VaterProduktId), Operator.Is, "null")
+                    .Filter("id", Operator.GreaterThan, letzteId)
+                    .Order("id", Ordering.Ascending)
+                    .Range(0, 499)
+                    .Get()).Models,
+                p => p.ProduktID ?? 0);
+            return InventurPositionsZaehlung.JeLagerort(bestand,
+                vaeter.Select(p => p.VaterProduktId).OfType<int>());
         }
 
         /// <summary>
