@@ -178,7 +178,7 @@ namespace BribeRio.Database
             await databaseSupabase.EnsureSessionValidAsync();
 
             ausgabenKategorie.FirmaId = databaseSupabase.FirmenModel.Id;
-            var result = await databaseSupabase.Client.From<AusgabenKategorie>().Where(x => x.ID == ausgabenKategorie.ID).Update(ausgabenKategorie);
+            var result = await databaseSupabase.Client.From<AusgabenKategorie>().Where(x => x.ID == ausgabenKategorie.ID && x.FirmaId == databaseSupabase.FirmenModel.Id).Update(ausgabenKategorie);
             return result.Model;
         }
 
@@ -207,7 +207,7 @@ namespace BribeRio.Database
             await databaseSupabase.EnsureSessionValidAsync();
 
             eurKonto.FirmaId = databaseSupabase.FirmenModel.Id;
-            var result = await databaseSupabase.Client.From<EurKonto>().Where(x => x.Id == eurKonto.Id).Update(eurKonto);
+            var result = await databaseSupabase.Client.From<EurKonto>().Where(x => x.Id == eurKonto.Id && x.FirmaId == databaseSupabase.FirmenModel.Id).Update(eurKonto);
             return result.Model;
         }
 
@@ -536,6 +536,7 @@ namespace BribeRio.Database
                 .From<BelegModel>()
                 .Select("*") // gesamter Beleg
                 .Filter("id", Operator.Equals, id)
+                .Filter("firma_id", Operator.Equals, databaseSupabase.FirmenModel.Id)
                 .Limit(1)
                 .Get(ct);
 
@@ -754,8 +755,10 @@ namespace BribeRio.Database
         {
             await databaseSupabase.EnsureSessionValidAsync();
 
+            // Only lines of the company's own receipts are returned.
+            var belegIds = (await GetEingangRechnungsAsync()).Select(b => b.Id).ToHashSet();
             var result = await databaseSupabase.Client.From<BelegEntryLine>().Get();
-            return new ObservableCollection<BelegEntryLine>(result.Models);
+            return new ObservableCollection<BelegEntryLine>(result.Models.Where(l => belegIds.Contains(l.EingangbuchId)));
         }
 
 
@@ -930,7 +933,7 @@ namespace BribeRio.Database
             zahlung.FirmaId = databaseSupabase.FirmenModel.Id;
             var response = await databaseSupabase.Client
                 .From<ZahlungseingangModel>()
-                    .Where(x => x.Id == zahlung.Id)
+                    .Where(x => x.Id == zahlung.Id && x.FirmaId == databaseSupabase.FirmenModel.Id)
                     .Update(zahlung);
 
             var schreiber = databaseSupabase.ZahlungsledgerSchreiber;
@@ -947,7 +950,7 @@ namespace BribeRio.Database
 
             await databaseSupabase.Client
                 .From<ZahlungseingangModel>()
-                .Where(x => x.Id == id)
+                .Where(x => x.Id == id && x.FirmaId == databaseSupabase.FirmenModel.Id)
                 .Delete();
 
             var schreiber = databaseSupabase.ZahlungsledgerSchreiber;
