@@ -276,7 +276,7 @@ namespace BribeRio.Database
 
             var response = await _db.Client
                 .From<LieferantKontakt>()
-                .Where(x => x.Id == kontakt.Id)
+                .Where(x => x.Id == kontakt.Id && x.FirmaId == FirmaId)
                 .Update(kontakt);
 
             return response.Model!;
@@ -321,7 +321,7 @@ namespace BribeRio.Database
 
             var response = await _db.Client
                 .From<LieferantBankverbindung>()
-                .Where(x => x.Id == item.Id)
+                .Where(x => x.Id == item.Id && x.FirmaId == FirmaId)
                 .Update(item);
 
             return response.Model!;
@@ -381,7 +381,7 @@ namespace BribeRio.Database
 
             var response = await _db.Client
                 .From<LieferantProdukt>()
-                .Where(x => x.Id == item.Id)
+                .Where(x => x.Id == item.Id && x.FirmaId == FirmaId)
                 .Update(item);
 
             return response.Model!;
@@ -533,7 +533,7 @@ namespace BribeRio.Database
             {
                 var response = await _db.Client
                     .From<LieferantenBewertung>()
-                    .Where(x => x.Id == item.Id)
+                    .Where(x => x.Id == item.Id && x.FirmaId == FirmaId)
                     .Update(item);
                 return response.Model!;
             }
@@ -647,7 +647,7 @@ namespace BribeRio.Database
 
             var response = await _db.Client
                 .From<LieferantPosition>()
-                .Where(x => x.Id == position.Id)
+                .Where(x => x.Id == position.Id && x.FirmaId == FirmaId)
                 .Update(position);
 
             return response.Model!;
@@ -697,7 +697,7 @@ namespace BribeRio.Database
             {
                 var response = await _db.Client
                     .From<LieferantBeschaffungsprofil>()
-                    .Where(x => x.Id == profil.Id)
+                    .Where(x => x.Id == profil.Id && x.FirmaId == FirmaId)
                     .Update(profil);
                 return response.Model!;
             }
@@ -747,7 +747,7 @@ namespace BribeRio.Database
 
             var response = await _db.Client
                 .From<LieferantBeschaffungsKategorie>()
-                .Where(x => x.Id == kategorie.Id)
+                .Where(x => x.Id == kategorie.Id && x.FirmaId == FirmaId)
                 .Update(kategorie);
 
             return response.Model!;
