@@ -454,6 +454,7 @@ namespace BribeRio.Database
          var existingProdukt = await databaseSupabase.Client
              .From<ProduktWebsite>()
              .Where(x => x.ArtikelNr == produkt.ArtikelNr)
+             .Limit(1)
              .Single();
 
          if (existingProdukt == null)
