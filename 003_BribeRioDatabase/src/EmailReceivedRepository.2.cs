@@ -318,9 +318,9 @@ namespace BribeRio.Database
             await this.databaseSupabase.EnsureSessionValidAsync(false);
             int firmaId = this.databaseSupabase.FirmenModel.Id;
 
-            // The query is wrapped in % for a substring match. Any % or _ inside the query itself
-            // also acts as a wildcard. ILike matches without regard to case.
-            var pattern = "%" + query + "%";
+            // The query is wrapped in % for a substring match, with the characters that PostgREST
+            // reserves masked. ILike matches without regard to case.
+            var pattern = EmailSuchMuster.PostgrestEnthaelt(query ?? "");
             var resp = await this.databaseSupabase.Client
                 .From<EmailReceivedModel>()
                 .Select(HeaderSelect)
