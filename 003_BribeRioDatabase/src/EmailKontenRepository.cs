@@ -83,7 +83,9 @@ namespace BribeRio.Database
             // Id above 0 updates the existing row. Zero or below inserts a new one.
             if (konto.Id > 0)
             {
-                var response = await databaseSupabase.Client.From<EmailKonto>().Update(konto);
+                var response = await databaseSupabase.Client.From<EmailKonto>()
+                    .Filter("firma_id", Constants.Operator.Equals, databaseSupabase.FirmenModel.Id)
+                    .Update(konto);
                 // If the update returns no row, the passed object is returned instead.
                 gespeichert = response.Models.Count > 0 ? response.Models[0] : konto;
             }
