@@ -209,7 +209,7 @@ public sealed class InventurService
 
         // The row count is not saved here, because the status update below writes it along with
         // the status.
-        await SollSnapshotVervollstaendigenAsync(inventur, nullbestaendeAufnehmen: true, speichern: false);
+        await SollSnapshotVervollstaendigenAsync(inventur, nullbestaendeAufnehmen: false, speichern: false);
         // Refresh runs after completion, so rows just added are brought to current stock as well.
         // Counted and unexpected positions keep their target.
         await SollSnapshotAuffrischenAsync(inventur);
