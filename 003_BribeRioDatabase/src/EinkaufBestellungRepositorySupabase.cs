@@ -522,9 +522,12 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            // Lines go first. If the header delete then fails, the order remains without lines
-            // rather than lines remaining without an order.
+            // Lines and field values go first. If the header delete then fails, the order remains
+            // without them rather than them remaining without an order.
             await _db.Client.From<EinkaufBestellPosition>()
+                .Where(x => x.BestellungId == id && x.FirmaId == FirmaId)
+                .Delete();
+            await _db.Client.From<EinkaufFeldWert>()
                 .Where(x => x.BestellungId == id && x.FirmaId == FirmaId)
                 .Delete();
 
