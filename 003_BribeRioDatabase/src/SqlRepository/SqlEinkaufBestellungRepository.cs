@@ -420,7 +420,7 @@ ORDER BY Position, Id;";
             using var con = _connectionFactory();
             await con.OpenAsync();
             using var cmd = con.CreateCommand();
-            cmd.CommandText = "DELETE FROM dbo.EinkaufBestellungen WHERE Id = @id AND firma_id = @firma_id;";
+            cmd.CommandText = "DELETE FROM dbo.EinkaufFeldWerte WHERE BestellungId = @id AND firma_id = @firma_id; DELETE FROM dbo.EinkaufBestellungen WHERE Id = @id AND firma_id = @firma_id;";
             cmd.Parameters.AddWithValue("@id", id);
             cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
             await cmd.ExecuteNonQueryAsync();
