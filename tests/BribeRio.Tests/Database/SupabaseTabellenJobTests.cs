@@ -210,4 +210,15 @@ public class SupabaseTabellenJobTests
         await db.Versand.AddShipmentAsync(new Shipment { EmpfaengerName = "Erika Muster", EmpfaengerOrt = "Berlin" });
         Assert.Equal("Berlin", Assert.Single(await db.Versand.GetShipmentsAsync()).EmpfaengerOrt);
     }
+
+    [Fact]
+    public async Task B31_Webartikel_mit_zwei_Zeilen_derselben_Artikelnummer_wird_geloescht()
+    {
+        var db = await AnmeldenAsync();
+        var web = new ProduktWebsite { firmaId = db.FirmenModel!.Id, ArtikelNr = $"W-{Guid.NewGuid():N}", Bezeichnung = "Lampe" };
+        await db.Produkte.AddProduktWebAsync(web);
+        await db.Produkte.AddProduktWebAsync(new ProduktWebsite { firmaId = web.firmaId, ArtikelNr = web.ArtikelNr, Bezeichnung = "Lampe" });
+        Assert.True(await db.Produkte.DeleteProduktWebAsync(web));
+        Assert.DoesNotContain(await db.Produkte.GetProdukteWebAsync(), p => p.ArtikelNr == web.ArtikelNr);
+    }
 }
