@@ -141,4 +141,21 @@ public class SupabaseTabellenJobTests2
         await db.OssAudit.AddAsync(new OssAuditEintrag { Zeitpunkt = DateTime.UtcNow, Benutzer = "Test", Aktion = "Anlegen", EntitaetsTyp = "Meldung", EntitaetsId = "1", Quelle = "Test" });
         Assert.Equal("Meldung", Assert.Single(await db.OssAudit.GetAsync(DateTime.UtcNow.AddHours(-1), DateTime.UtcNow.AddHours(1))).EntitaetsTyp);
     }
+
+    [Fact]
+    public async Task B32_Privater_Termin_eines_Kollegen_trifft_keinen_Kundenfilter()
+    {
+        var email = NeueEmail();
+        var kollege = await AnmeldenAsync(email);
+        var inhaber = await AnmeldenAsync();
+        await inhaber.BenutzerFirma.AddNewUserByEmailAsync(email, inhaber.FirmenModel!.Id);
+        await new BribeRio.Database.Einladungen.SupabaseEinladungsDienst(kollege).UebernimmOhneRueckfrageAsync();
+        await kollege.WaehleFirmaAsync(inhaber.FirmenModel.Id);
+        var start = new DateTime(2026, 5, 4, 9, 0, 0);
+        await inhaber.Kalender.AddTerminAsync(new KalenderTermin { Titel = "Arzt", StartZeit = start, EndeZeit = start.AddHours(1), IstPrivat = true, KundeId = 7 });
+
+        var anbieter = new BribeRio.Database.Kalender.TerminCalendarProvider(kollege.Kalender, () => kollege.CurrentBenutzerFirma!.User_Id);
+        Assert.Equal("Belegt", Assert.Single(await anbieter.GetEventsAsync(start.Date, start.Date.AddDays(1), new KalenderFilter(), default)).Titel);
+        Assert.Empty(await anbieter.GetEventsAsync(start.Date, start.Date.AddDays(1), new KalenderFilter { KundeId = 7 }, default));
+    }
 }
