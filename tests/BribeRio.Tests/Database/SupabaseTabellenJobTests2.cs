@@ -158,4 +158,15 @@ public class SupabaseTabellenJobTests2
         Assert.Equal("Belegt", Assert.Single(await anbieter.GetEventsAsync(start.Date, start.Date.AddDays(1), new KalenderFilter(), default)).Titel);
         Assert.Empty(await anbieter.GetEventsAsync(start.Date, start.Date.AddDays(1), new KalenderFilter { KundeId = 7 }, default));
     }
+
+    [Fact]
+    public async Task B33_Kontierungshistorie_findet_einen_Partner_hinter_sechzig_neueren_Eintraegen()
+    {
+        var db = await AnmeldenAsync();
+        await db.Kontierung.AddLernEintragAsync(new BuchungsLernEintrag { PartnerNameNormalized = "tankstelle", Sachkonto = "4530" });
+        for (int i = 0; i < 60; i++)
+            await db.Kontierung.AddLernEintragAsync(new BuchungsLernEintrag { PartnerNameNormalized = "buero", Sachkonto = "4930" });
+        Assert.Equal("4530", Assert.Single(await db.Kontierung.FindHistorieAsync("tankstelle", "")).Sachkonto);
+        Assert.Equal("4530", Assert.Single(await db.Kontierung.FindHistorieAsync("tankstelle", "kein-hash")).Sachkonto);
+    }
 }
