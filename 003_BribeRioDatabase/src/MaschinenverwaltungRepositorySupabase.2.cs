@@ -1199,6 +1199,8 @@ namespace BribeRio.Database
 
         public async Task<List<ObjektFeldWert>> GetObjektFeldWerteAsync(int maschineId)
         {
+            if (await GetMaschineByIdAsync(maschineId) == null)
+                return new();
             var response = await _db.Client
                 .From<ObjektFeldWert>()
                 .Where(x => x.MaschineId == maschineId)
@@ -1210,6 +1212,8 @@ namespace BribeRio.Database
         /// anders als die universell synchronisierte Zuordnungsliste).</summary>
         public async Task SaveObjektFeldWerteAsync(int maschineId, IEnumerable<ObjektFeldWert> werte)
         {
+            if (await GetMaschineByIdAsync(maschineId) == null)
+                return;
             // All values of the machine are removed first. A null sequence is treated as empty,
             // which leaves the machine with no values.
             await _db.Client.From<ObjektFeldWert>()
