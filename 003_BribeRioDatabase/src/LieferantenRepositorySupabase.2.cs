@@ -198,13 +198,18 @@ public class LieferantenRepositorySupabase : ILieferantenRepository
     {
         await _db.EnsureSessionValidAsync();
         var firmaId = FirmaId;
-        var response = await _db.Client
-            .From<Lieferant>()
-            .Where(x => x.FirmaId == firmaId)
-            .Filter("LieferantenNr", Operator.Like, "LF%")
-            .Get();
+        var alleNummern = await ExportSeitenLader.LadeAlleAsync<Lieferant>(async letzteId =>
+            (await _db.Client
+                .From<Lieferant>()
+                .Where(x => x.FirmaId == firmaId)
+                .Filter("LieferantenNr", Operator.Like, "LF%")
+                .Where(x => x.Id > letzteId)
+                .Order(x => x.Id, Ordering.Ascending)
+                .Range(0, 999)
+                .Get()).Models,
+            l => l.Id ?? 0);
 
-        var maxNr = response.Models
+        var maxNr = alleNummern
             .Select(x => x.LieferantenNr)
             .Where(nr => nr != null && nr.Length > 2 && int.TryParse(nr[2..], out _))
             .Select(nr => int.Parse(nr![2..]))
