@@ -1031,16 +1031,17 @@ namespace BribeRio.Database
             var userIds = zahlungen.Select(z => z.UserId).Where(u => u != Guid.Empty).Distinct().ToHashSet();
 
             Dictionary<int, BelegModel> belegMap = new();
-            if (belegIds.Count > 0)
+            // Only the referenced receipts are loaded, in blocks of 100 to keep each `in` filter
+            // short.
+            foreach (int[] teil in belegIds.Chunk(100))
             {
-                // All receipts of the company are loaded and then matched to the ids in memory, so
-                // the cost grows with the size of the whole receipt book, not with the number of
-                // payments.
                 var belegeResponse = await databaseSupabase.Client
                     .From<BelegModel>()
                     .Where(x => x.FirmaId == firmaId)
+                    .Filter("id", Supabase.Postgrest.Constants.Operator.In, teil.ToList())
                     .Get();
-                belegMap = belegeResponse.Models.Where(b => belegIds.Contains(b.Id)).ToDictionary(b => b.Id);
+                foreach (var b in belegeResponse.Models.Where(b => belegIds.Contains(b.Id)))
+                    belegMap[b.Id] = b;
             }
 
             Dictionary<int, Dokument> dokMap = new();
@@ -1285,11 +1286,14 @@ namespace BribeRio.Database
             var belegIds = zahlungen.Select(z => z.EingangbuchId).Where(i => i > 0).Distinct().ToHashSet();
             if (belegIds.Count > 0)
             {
-                var belege = (await PostgrestLesen.Tabelle<BelegModel>(databaseSupabase.Client.Postgrest)
-                    .Where(x => x.FirmaId == firmaId)
-                    .Get()).Models
-                    .Where(b => belegIds.Contains(b.Id))
-                    .ToList();
+                // Blocks of 100 keep each `in` filter short.
+                var belege = new List<BelegModel>();
+                foreach (int[] teil in belegIds.Chunk(100))
+                    belege.AddRange((await PostgrestLesen.Tabelle<BelegModel>(databaseSupabase.Client.Postgrest)
+                        .Where(x => x.FirmaId == firmaId)
+                        .Filter("id", Supabase.Postgrest.Constants.Operator.In, teil.ToList())
+                        .Get()).Models
+                        .Where(b => belegIds.Contains(b.Id)));
 
                 kpi.AnzahlRechnungen = belege.Count;
                 // Only receipts not flagged as paid add to the open and overdue sums, using their
