@@ -266,17 +266,20 @@ namespace BribeRio.Database
         public async Task<string> GetNextKundenNrAsync(int firma_id)
         {
             await databaseSupabase.EnsureSessionValidAsync();
-            var response = await databaseSupabase.Client
+            var kunden = await ExportSeitenLader.LadeAlleAsync(async letzteId => (await databaseSupabase.Client
                 .From<Kunde>()
-                .Select("KundenNr")
+                .Select("id,KundenNr")
                 .Filter("firma_id", Constants.Operator.Equals, firma_id)
-                .Get();
+                .Where(x => x.ID > letzteId)
+                .Order(x => x.ID, Ordering.Ascending)
+                .Range(0, 999)
+                .Get()).Models, x => x.ID);
 
             // Starting at 0 means a company without numeric customer numbers gets "1". Values such
             // as "K-12" fail TryParse and are skipped. For stored "7", "12" and "K-99" the result
             // is "13".
             int max = 0;
-            foreach (var k in response.Models)
+            foreach (var k in kunden)
             {
                 // Customer numbers that exceed the int range fail TryParse and are ignored too.
                 if (int.TryParse(k.KundenNr, out int n) && n > max) max = n;
