@@ -960,7 +960,7 @@ namespace BribeRio.Database.SqlRepository
                 """;
             cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
             cmd.Parameters.AddWithValue("@pid", produktId);
-            cmd.Parameters.AddWithValue("@pidPattern", $"%\"ProduktID\":{produktId}%");
+            cmd.Parameters.AddWithValue("@pidPattern", $"%\"ProduktID\":{produktId}[^0-9]%");
             cmd.Parameters.AddWithValue("@artNr", artikelNr ?? "");
             cmd.Parameters.AddWithValue("@artPattern", $"%\"ArtikelNr\":\"{artikelNr}\"%");
 
