@@ -61,11 +61,8 @@ namespace BribeRio.Database.SqlRepository
             if (toDokId <= 0) throw new ArgumentOutOfRangeException(nameof(toDokId));
             if (string.IsNullOrWhiteSpace(linkType)) throw new ArgumentNullException(nameof(linkType));
 
-            // Aus dem Context
-            var (_, ctxUserId) = GetCtx();
-
             // An explicit userId takes precedence over the context user.
-            if (!userId.HasValue) userId = ctxUserId;
+            if (!userId.HasValue) userId = GetCtx().userId;
 
             using var con = _connectionFactory();
             await con.OpenAsync();
