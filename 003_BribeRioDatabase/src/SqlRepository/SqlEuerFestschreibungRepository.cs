@@ -260,14 +260,14 @@ ORDER BY id;";
             // Ohne sie w\u00e4re die Festschreibung nur eine \u00c4nderungsbitte.
             using var cmd = con.CreateCommand();
             cmd.CommandText = @"
-SELECT COUNT(*) FROM sys.triggers
+SELECT COUNT(DISTINCT parent_id) FROM sys.triggers
 WHERE parent_id IN (OBJECT_ID(N'dbo.euer_festschreibung'), OBJECT_ID(N'dbo.euer_festschreibung_zeile'))
   AND is_instead_of_trigger = 1
   AND is_disabled = 0;";
             var n = await cmd.ExecuteScalarAsync().ConfigureAwait(false);
             var anzahl = (n == null || n == DBNull.Value) ? 0 : Convert.ToInt32(n);
 
-            // Mindestens zwei aktive Trigger gelten als gesichert.
+            // Je mindestens ein aktiver Trigger auf Kopf und auf Zeile gilt als gesichert.
             return anzahl >= 2
                 ? EuerNurEinfuegenBefund.Gesichert
                 : EuerNurEinfuegenBefund.NichtGesichert;
