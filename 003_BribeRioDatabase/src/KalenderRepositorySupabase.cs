@@ -274,10 +274,10 @@ namespace BribeRio.Database
             }
 
             // Neue Teilnehmer anlegen.
-            foreach (var userId in userIds)
+            // Duplicates in userIds are collapsed first, because existingByUser is not updated
+            // inside this loop.
+            foreach (var userId in userIds.Distinct())
             {
-                // existingByUser is not updated inside this loop, so a user id listed twice and
-                // not yet present is inserted twice.
                 if (!existingByUser.ContainsKey(userId))
                 {
                     // New participants always start as Eingeladen. Participants who stay keep
