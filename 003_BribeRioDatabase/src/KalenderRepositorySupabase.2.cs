@@ -253,10 +253,10 @@ public class KalenderRepositorySupabase : IKalenderRepository
         }
 
         // Hinzufuegen: User-IDs, fuer die noch kein Teilnehmer-Eintrag vorhanden ist
-        foreach (var userId in userIds)
+        // Duplicates in userIds are collapsed first, because existingByUser is not updated inside
+        // this loop.
+        foreach (var userId in userIds.Distinct())
         {
-            // existingByUser is not updated inside this loop, so a User_Id listed twice in userIds
-            // gets two participant rows.
             if (!existingByUser.ContainsKey(userId))
             {
                 await AddTeilnehmerAsync(new KalenderTerminTeilnehmer
