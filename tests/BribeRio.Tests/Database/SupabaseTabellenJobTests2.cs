@@ -78,6 +78,18 @@ public class SupabaseTabellenJobTests2
     }
 
     [Fact]
+    public async Task B19_Teilnehmer_doppelt_genannt()
+    {
+        var db = await AnmeldenAsync();
+        var start = new DateTime(2026, 3, 2, 9, 0, 0);
+        var termin = await db.Kalender.AddTerminAsync(new KalenderTermin { Titel = "Montage", StartZeit = start, EndeZeit = start.AddHours(2) });
+        var monteur = Guid.NewGuid();
+        await db.Kalender.SetTeilnehmerAsync(termin.Id, new[] { monteur, monteur });
+        await db.Kalender.SetTeilnehmerAsync(termin.Id, new[] { monteur });
+        Assert.Equal(monteur, Assert.Single(await db.Kalender.GetTeilnehmerAsync(termin.Id)).User_Id);
+    }
+
+    [Fact]
     public async Task B20_Dashboard_zaehlt_offene_Rechnungen()
     {
         var db = await AnmeldenAsync();
