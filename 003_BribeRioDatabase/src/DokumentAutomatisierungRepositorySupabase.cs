@@ -53,9 +53,11 @@ public class DokumentAutomatisierungRepositorySupabase : IDokumentAutomatisierun
     public async Task UpdateAutomatisierungAsync(DokumentAutomatisierung automatisierung)
     {
         var id = automatisierung.Id;
+        var firmaId = FirmaId;
+        automatisierung.FirmaId = firmaId;
         await _db.Client
             .From<DokumentAutomatisierung>()
-            .Where(x => x.Id == id)
+            .Where(x => x.Id == id && x.FirmaId == firmaId)
             .Update(automatisierung).ConfigureAwait(false);
     }
 
