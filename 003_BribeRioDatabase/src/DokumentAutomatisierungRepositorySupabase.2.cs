@@ -49,10 +49,11 @@ public class DokumentAutomatisierungRepositorySupabase : IDokumentAutomatisierun
     public async Task UpdateAutomatisierungAsync(DokumentAutomatisierung automatisierung)
     {
         var id = automatisierung.Id;
-        // Filters only by Id, not by company, so any Id is updated as given.
+        var firmaId = FirmaId;
+        automatisierung.FirmaId = firmaId;
         await _db.Client
             .From<DokumentAutomatisierung>()
-            .Where(x => x.Id == id)
+            .Where(x => x.Id == id && x.FirmaId == firmaId)
             .Update(automatisierung);
     }
 
