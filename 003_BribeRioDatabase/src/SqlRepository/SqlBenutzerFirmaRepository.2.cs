@@ -551,6 +551,10 @@ WHERE user_id = @uid;";
                 || string.Equals(rolle, "Hauptbesitzer", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(rolle, "Owner", StringComparison.OrdinalIgnoreCase));
 
+        private static bool IstBesitzerRolle(string? rolle) =>
+            string.Equals(rolle?.Trim(), "Hauptbesitzer", StringComparison.OrdinalIgnoreCase)
+            || string.Equals(rolle?.Trim(), "Owner", StringComparison.OrdinalIgnoreCase);
+
         /// <summary>
         /// Setzt das Anmeldepasswort eines Firmen-Benutzers — nur als Admin/Hauptbesitzer.
         /// Hat der Benutzer schon eine lokale Anmeldung, wird nur das Passwort umgesetzt.
@@ -580,6 +584,7 @@ WHERE user_id = @uid;";
                         "Diese Datenbank führt keine lokalen Anmeldungen (Tabelle dbo.oo_users fehlt).");
             }
             // Nur Admins/Besitzer dürfen Passwörter anderer setzen — eigene Rolle prüfen
+            string? eigeneRolle;
             using (var cmd = con.CreateCommand())
             {
                 // The caller's role is read within the current company. A caller with no
@@ -590,7 +595,7 @@ FROM dbo.Firmen_Benutzer
 WHERE user_id = @me AND firma_id = @fid;";
                 cmd.Parameters.AddWithValue("@me", ctx.UserId);
                 cmd.Parameters.AddWithValue("@fid", ctx.firma_id);
-                var eigeneRolle = await cmd.ExecuteScalarAsync() as string;
+                eigeneRolle = await cmd.ExecuteScalarAsync() as string;
                 if (!IstAdminOderBesitzer(eigeneRolle))
                     return new PasswortSetzenErgebnis(PasswortSetzenErgebnisArt.KeineBerechtigung,
                         "Nur Admin oder Hauptbesitzer dürfen das Passwort anderer Benutzer setzen.");
@@ -605,7 +610,7 @@ WHERE user_id = @me AND firma_id = @fid;";
                 // The firma_id filter stops an admin from resetting passwords of entries in other
                 // companies. A foreign or unknown id gives KeinBenutzer.
                 cmd.CommandText = @"
-SELECT user_id, Benutzername, Email
+SELECT user_id, Benutzername, Email, rolle
 FROM dbo.Firmen_Benutzer
 WHERE id = @id AND firma_id = @fid;";
                 cmd.Parameters.AddWithValue("@id", firmenBenutzerId);
@@ -619,6 +624,10 @@ WHERE id = @id AND firma_id = @fid;";
                 zielUser = r["user_id"] is Guid g ? g : Guid.Empty;
                 zielBenutzername = (r["Benutzername"] as string ?? "").Trim();
                 zielEmail = (r["Email"] as string ?? "").Trim();
+                // Das Passwort eines Inhabers setzt nur ein Inhaber.
+                if (IstBesitzerRolle(r["rolle"] as string) && !IstBesitzerRolle(eigeneRolle))
+                    return new PasswortSetzenErgebnis(PasswortSetzenErgebnisArt.KeineBerechtigung,
+                        "Nur der Hauptbesitzer darf das Passwort eines Inhabers setzen.");
             }
 
             // Hat das Konto schon eine lokale Anmeldung?
