@@ -157,8 +157,7 @@ namespace BribeRio.Database.SupabaseRepository
 
         /// <summary>
         /// Alle Feststellungen des Wirtschaftsjahres, nach Nummer.
-        /// Scheitert die Abfrage, wird eine leere Liste geliefert; von
-        /// "nie festgestellt" ist das am Rückgabe-Wert nicht zu unterscheiden.
+        /// Scheitert die Abfrage, wird der Fehler an den Aufrufer weitergegeben.
         /// </summary>
         public async Task<List<EuerFestschreibung>> GetFuerJahrAsync(int wirtschaftsjahr)
         {
@@ -185,7 +184,7 @@ namespace BribeRio.Database.SupabaseRepository
             }
             catch (System.Exception)
             {
-                return new List<EuerFestschreibung>();
+                throw;
             }
         }
 
@@ -196,7 +195,7 @@ namespace BribeRio.Database.SupabaseRepository
         public async Task<EuerFestschreibung> GetGeltendeAsync(int wirtschaftsjahr)
         {
             List<EuerFestschreibung> alle = await GetFuerJahrAsync(wirtschaftsjahr);
-            // Null when the year has no snapshot or the query failed.
+            // Null when the year has no snapshot.
             return System.Linq.Enumerable.LastOrDefault(alle);
         }
 
