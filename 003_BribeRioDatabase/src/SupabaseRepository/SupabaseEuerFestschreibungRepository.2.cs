@@ -27,6 +27,7 @@ namespace BribeRio.Database.SupabaseRepository
             if (kopf == null) return new EuerFestschreibungSchreibErgebnis { Fehler = "Kein Kopf uebergeben." };
             await _db.EnsureSessionValidAsync();
             int firmaId = FirmaId;
+            if (firmaId <= 0) return new EuerFestschreibungSchreibErgebnis { Fehler = "Keine Firma in der Sitzung gewaehlt." };
             var liste = (zeilen ?? Enumerable.Empty<EuerFestschreibungZeile>()).Where(z => z != null).ToList();
 
             // Erst der Kopf, dann die Zeilen zu seiner Id. Schlaegt das Anlegen der
@@ -179,6 +180,7 @@ namespace BribeRio.Database.SupabaseRepository
             while (true)
             {
                 var seite = await aufbau(_db.Client.From<T>())
+                    .Order("id", Ordering.Ascending)
                     .Range(ab, ab + Seite - 1).Get();
                 int anzahl = seite.Models.Count;
                 // An empty page ends the loop, which also covers a total that is an exact multiple
