@@ -723,14 +723,14 @@ public class VersandRepositorySupabase : IVersandRepository
     {
         presets ??= new List<ShippingPresetEntity>();
         // The default goes to the first preset flagged IsDefault, or to the first preset when none
-        // is flagged. All others are cleared unless they share its Id. For example, flags [false,
+        // is flagged. All others are cleared unless they share its non-empty Id. For example, flags [false,
         // true, true] on distinct Ids become [false, true, false].
         if (presets.Count > 0)
         {
             var defaults = presets.Where(p => p.IsDefault).ToList();
             var liefertUebrig = defaults.Count == 0 ? presets[0] : defaults[0];
             foreach (var p in presets)
-                p.IsDefault = ReferenceEquals(p, liefertUebrig) || p.Id == liefertUebrig.Id;
+                p.IsDefault = ReferenceEquals(p, liefertUebrig) || (liefertUebrig.Id != System.Guid.Empty && p.Id == liefertUebrig.Id);
         }
 
         // Saving replaces the whole set. Every preset of the current company is deleted first,
@@ -783,7 +783,7 @@ public class VersandRepositorySupabase : IVersandRepository
             var defaults = presets.Where(p => p.IsDefault).ToList();
             var liefertUebrig = defaults.Count == 0 ? presets[0] : defaults[0];
             foreach (var p in presets)
-                p.IsDefault = ReferenceEquals(p, liefertUebrig) || p.Id == liefertUebrig.Id;
+                p.IsDefault = ReferenceEquals(p, liefertUebrig) || (liefertUebrig.Id != System.Guid.Empty && p.Id == liefertUebrig.Id);
         }
 
         // Saving replaces the set: delete everything for the company, then insert. An empty or
