@@ -722,6 +722,9 @@ namespace BribeRio.Database
 
 		public async Task<ShipmentStatusHistorie> AddStatusHistorieAsync(ShipmentStatusHistorie eintrag)
 		{
+			// Nur Historie zu einer Sendung der eigenen Firma anlegen.
+			if (await GetShipmentByIdAsync(eintrag.ShipmentId) == null)
+				throw new InvalidOperationException("Die Sendung gehört nicht zu dieser Firma.");
 			eintrag.Zeitstempel = ZeitstempelFuerNeueZeile(eintrag.Zeitstempel);
 
 			var response = await _db.Client
