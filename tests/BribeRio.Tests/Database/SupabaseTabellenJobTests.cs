@@ -221,4 +221,16 @@ public class SupabaseTabellenJobTests
         Assert.True(await db.Produkte.DeleteProduktWebAsync(web));
         Assert.DoesNotContain(await db.Produkte.GetProdukteWebAsync(), p => p.ArtikelNr == web.ArtikelNr);
     }
+
+    [Fact]
+    public async Task B15_Neue_Skontovorlagen_behalten_genau_einen_Standard()
+    {
+        var db = await AnmeldenAsync();
+        await db.Versand.SaveSkontoPresetsAsync(new List<SkontoPresetEntity>
+        {
+            new() { Id = Guid.Empty, Name = "2 % 10 Tage", Percent = 2m, Days = 10 },
+            new() { Id = Guid.Empty, Name = "3 % 7 Tage", Percent = 3m, Days = 7, IsDefault = true },
+        });
+        Assert.Equal("3 % 7 Tage", Assert.Single(await db.Versand.GetSkontoPresetsAsync(), p => p.IsDefault).Name);
+    }
 }
