@@ -775,6 +775,14 @@ WHERE h.shipment_id = @sid AND s.firma_id = @firma_id;";
             using (var con = _connectionFactory())
             {
                 await con.OpenAsync();
+                using (var pruef = con.CreateCommand())
+                {
+                    pruef.CommandText = "SELECT COUNT(1) FROM dbo.[shipments] WHERE id = @sid AND firma_id = @firma_id;";
+                    pruef.Parameters.AddWithValue("@sid", eintrag.ShipmentId);
+                    pruef.Parameters.AddWithValue("@firma_id", ctx.firma_id);
+                    if (Convert.ToInt32(await pruef.ExecuteScalarAsync()) == 0)
+                        throw new InvalidOperationException("Die Sendung gehört nicht zu dieser Firma.");
+                }
                 var plan = await _builder.BuildInsertAsync<ShipmentStatusHistorie>(con, TblHistorie, null);
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = plan.Sql;
@@ -959,6 +967,8 @@ ORDER BY sort_order, name;";
         public async Task<VersandServiceModel> AddVersandServiceAsync(VersandServiceModel service)
         {
             if (service == null) throw new ArgumentNullException(nameof(service));
+            if (await GetCarrierByIdAsync(service.CarrierId) == null)
+                throw new InvalidOperationException("Der Carrier gehört nicht zu dieser Firma.");
             using (var con = _connectionFactory())
             {
                 await con.OpenAsync();
@@ -1348,8 +1358,9 @@ WHERE id = @id AND firma_id = @firma_id;";
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = @"
 SELECT * FROM dbo.[" + TblRetour + @"]
-WHERE original_shipment_id = @oid;";
+WHERE original_shipment_id = @oid AND firma_id = @firma_id;";
                 cmd.Parameters.AddWithValue("@oid", originalShipmentId);
+                cmd.Parameters.AddWithValue("@firma_id", GetCtx().firma_id);
                 using var r = await cmd.ExecuteReaderAsync();
                 while (await r.ReadAsync())
                 {
