@@ -1753,7 +1753,7 @@ FROM dbo.[eingangbuch_Zahlungseingaenge] z
 WHERE z.firma_id = @firma_id
   AND z.firma_bankverbindung_id = @bankId");
             if (von.HasValue) sql.Append(" AND z.zahlungsdatum >= @von");
-            if (bis.HasValue) sql.Append(" AND z.zahlungsdatum <= @bis");
+            if (bis.HasValue) sql.Append(" AND z.zahlungsdatum < @bis");
             sql.Append(" ORDER BY z.zahlungsdatum DESC, z.id DESC;");
 
             using var cmd = con.CreateCommand();
@@ -1761,9 +1761,7 @@ WHERE z.firma_id = @firma_id
             cmd.Parameters.AddWithValue("@firma_id", ctx.firma_id);
             cmd.Parameters.AddWithValue("@bankId", bankverbindungId);
             if (von.HasValue) cmd.Parameters.AddWithValue("@von", von.Value.Date);
-            // Here bis is taken as midnight of that day, unlike the overview, so payments
-            // timestamped later on the bis date are left out.
-            if (bis.HasValue) cmd.Parameters.AddWithValue("@bis", bis.Value.Date);
+            if (bis.HasValue) cmd.Parameters.Add("@bis", System.Data.SqlDbType.DateTime2).Value = bis.Value.Date.AddDays(1);
 
             using var r = await cmd.ExecuteReaderAsync();
             while (await r.ReadAsync())
