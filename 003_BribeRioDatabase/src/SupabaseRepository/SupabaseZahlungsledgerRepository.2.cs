@@ -276,9 +276,8 @@ public sealed class SupabaseZahlungsledgerRepository : IZahlungsledgerRepository
         int ab = 0;
         while (true)
         {
-            // The range has no fixed order; paging relies on the server returning rows in a stable
-            // order between requests.
-            var r = await aufbau(_db.Client.From<T>()).Range(ab, ab + Seite - 1).Get();
+            // Ordered by id, so the pages stay stable between requests.
+            var r = await aufbau(_db.Client.From<T>()).Order("id", Ordering.Ascending).Range(ab, ab + Seite - 1).Get();
             int n = r.Models.Count;
             // Only an empty page ends the loop, so a full read always costs one extra request: 500
             // rows take two.
