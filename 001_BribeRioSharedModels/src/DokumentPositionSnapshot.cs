@@ -117,12 +117,12 @@ namespace BribeRio.SharedModels
         /// <summary>Quell-Rabattstaffel der Position (null wenn manuell oder nicht aus Staffel)</summary>
         public Guid? RabattStaffelId { get; set; }
 
-        // === Steuerkategorie-Snapshot (Phase D1+D2) ===
+        // === Steuerkategorie-Snapshot ===
         /// <summary>Effektive Steuerkategorie zum Speicherzeitpunkt als String (z.B. "ImInlandSteuerpflichtig25%")</summary>
         public string? SteuerKategorie { get; set; }
         /// <summary>OSS-Leistungsart (nur bei B2C + OSS + OssvAktiv), z.B. "Waren" oder "Dienstleistungen"</summary>
         public string? OssLeistungsart { get; set; }
-        /// <summary>Original-Kategorie (vor Übersteuerung). NULL wenn keine Übersteuerung. Siehe Steuerkonzept_ChatGPT_v2.md §5.4</summary>
+        /// <summary>Original-Kategorie (vor Übersteuerung). NULL wenn keine Übersteuerung.</summary>
         public string? SteuerKategorieOriginal { get; set; }
         /// <summary>UserId des Mitarbeiters der die Steuerkategorie übersteuert hat</summary>
         public string? SteuerKategorieUebersteuertVon { get; set; }

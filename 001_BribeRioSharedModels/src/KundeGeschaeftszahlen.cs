@@ -2,7 +2,7 @@ namespace BribeRio.SharedModels;
 
 /// <summary>
 /// Kacheln + Umsatz — liegen in der <c>kunden</c>-Zeile, ändern sich aber mit fast jeder
-/// Beleg-Buchung, sind damit Volltext-Suche und Stammdaten-Dialog-Refresh nicht zuzumuten (B328).
+/// Beleg-Buchung, sind damit Volltext-Suche und Stammdaten-Dialog-Refresh nicht zuzumuten.
 /// </summary>
 public sealed class KundeGeschaeftszahlen
 {
@@ -26,7 +26,7 @@ public sealed class KundeGeschaeftszahlen
     public bool HatUeberfaelliges => Ueberfaellig > 0;
 
     public decimal? UmsatzBruttoGesamt { get; init; }
-    /// <summary>Umsatz-Delta zum Vorjahr in Prozent — null wenn Vorjahr 0 (B330 LT: keine Marketing-Lüge).</summary>
+    /// <summary>Umsatz-Delta zum Vorjahr in Prozent — null wenn Vorjahr 0 (keine Marketing-Lüge).</summary>
     public decimal? UmsatzDeltaVorjahr { get; init; }
     public decimal? DurchschnittRechnungswert { get; init; }
 

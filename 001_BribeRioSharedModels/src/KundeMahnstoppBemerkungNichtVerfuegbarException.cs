@@ -3,7 +3,7 @@ using BribeRio.SharedModels.Lager.Inventur.Kampagne;
 namespace BribeRio.SharedModels;
 
 /// <summary>
-/// B310: <c>kunden.mahnstopp_bemerkung</c> (Migration 338) fehlt auf der Prod-DB. PostgREST
+/// <c>kunden.mahnstopp_bemerkung</c> (Migration 338) fehlt auf der Prod-DB. PostgREST
 /// kennt die Spalte dann nicht und lehnt JEDEN K-INSERT/-UPDATE ab; ohne Klassifikation
 /// landete die Meldung (<c>Invalid column name '…'</c>) roh beim Anwender. SharedModels-Typ,
 /// damit Desktop und iOS dieselbe Erkennung nutzen.
@@ -31,7 +31,7 @@ public sealed class KundeMahnstoppBemerkungNichtVerfuegbarException : InvalidOpe
 
     /// <summary>
     /// Nur echte Meldungen des fehlenden <c>kunden.mahnstopp_bemerkung</c> — kein fremdes
-    /// <c>does not exist</c>, das den §310-Fallback ungewollt einschalten würde.
+    /// <c>does not exist</c>, das den Fallback ungewollt einschalten würde.
     /// </summary>
     public static bool IstFehlend(string? text) =>
         !string.IsNullOrWhiteSpace(text)

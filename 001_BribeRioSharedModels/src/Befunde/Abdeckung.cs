@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Befunde;
 
 /// <summary>
-/// Ein fachlicher Bereich eines Prüflaufs mit seiner Abdeckung (ADR-035):
+/// Ein fachlicher Bereich eines Prüflaufs mit seiner Abdeckung:
 /// Status 'geprueft', 'nicht_geprueft' oder 'nicht_sichtbar'. Nicht prüfbare
 /// Bereiche erscheinen in der Abdeckung — nie als Befund (INV-2).
 /// </summary>

@@ -25,7 +25,7 @@ public static class Befundstufe
 }
 
 /// <summary>
-/// Die geprüften fachlichen Bereiche (ADR-035). Ein Befund berechtigt nur
+/// Die geprüften fachlichen Bereiche. Ein Befund berechtigt nur
 /// innerhalb seines Bereichs zu einer Schlussfolgerung.
 /// </summary>
 public static class Befundbereich
@@ -52,7 +52,7 @@ public static class Befundbereich
 }
 
 /// <summary>
-/// Ein Sprungziel ('hier springen', ADR-036): bewusst KEIN Boolean 'navigierbar',
+/// Ein Sprungziel ('hier springen'): bewusst KEIN Boolean 'navigierbar',
 /// sondern eine typisierte Adresse — das UI baut Werkzeug, Filter und Zeilenfokus
 /// selbst. 'LagerortId' ist bei einem Lagerort die 'usys.Lagerort.Id' selbst.
 /// </summary>
@@ -75,6 +75,6 @@ public sealed record Kennzahl(string Name, decimal Wert, string Einheit);
 
 /// <summary>
 /// Ein geprüftes fachliches Objekt, auf das ein Befund zeigt (z.B. eine
-/// Reservierung, ein Lieferavis) — frei von EF-Abhängigkeit (ADR-035).
+/// Reservierung, ein Lieferavis) — frei von EF-Abhängigkeit.
 /// </summary>
 public sealed record Befundobjekt(string Typ, int Id, string Nr, string Name);

@@ -3,17 +3,17 @@ using System;
 namespace BribeRio.SharedModels.Calculation
 {
     /// <summary>
-    /// Gegenseitige Netto/Brutto-Nachführung (MASTER §B.1) und Umsatzsteuer-Snapshot
-    /// beim Übergang in Steuerfreiheit (MASTER §B.4). Reine Regellogik ohne UI-Bezug.
+    /// Gegenseitige Netto/Brutto-Nachführung und Umsatzsteuer-Snapshot
+    /// beim Übergang in Steuerfreiheit. Reine Regellogik ohne UI-Bezug.
     ///
-    /// Spec §B.1 verlangt, immer den Wert des zuletzt manuell geänderten Felds als
+    /// Die Regel verlangt, immer den Wert des zuletzt manuell geänderten Felds als
     /// Ausgangsbasis zu nehmen. Diese Wahrheit trägt der ViewModell-State
     /// (<c>PositionEditorPreisQuelle</c>); hier nutzen wir nur die Mathematik.
     /// </summary>
     public static class PositionPreisNachfuehrung
     {
         /// <summary>
-        /// Brutto zum gegebenen Netto + Steuersatz über die zentrale Rechenregel (MASTER §18A.6),
+        /// Brutto zum gegebenen Netto + Steuersatz über die zentrale Rechenregel,
         /// auf die Preisgenauigkeit gerundet. Null, wenn der Nettobetrag nicht vorliegt.
         /// </summary>
         public static decimal? BruttoFuerStammsatz(decimal netto, decimal ustProzent)
@@ -55,7 +55,7 @@ namespace BribeRio.SharedModels.Calculation
         }
 
         /// <summary>
-        /// Gemeinsame Sperr-Auflösung für Netto- und Bruttofeld (MASTER §B.7 /
+        /// Gemeinsame Sperr-Auflösung für Netto- und Bruttofeld (wie
         /// <c>pos-editor.js</c> <c>fieldLocked</c>): Die <b>Firmenregel</b> zeigt nur an,
         /// was der Standard will — eine <b>Zeilenabweichung</b> hebt sie auf; die
         /// <b>Zeilen-Führung</b> und die Steuerfrei-/eigene-Steuerregel bleiben davon
@@ -117,7 +117,7 @@ namespace BribeRio.SharedModels.Calculation
         /// <summary>
         /// Brutto-Anzeige nach einer Steuersatz-Änderung (Netto führt): bevorzugt das
         /// <b>unveränderte</b> Brutto, wenn nur die Steuerfreiheit aufgehoben wurde
-        /// (<c>bruttoVorSteuerfreiheit</c> + unverändertes Netto, MASTER §B.8); sonst aus dem
+        /// (<c>bruttoVorSteuerfreiheit</c> + unverändertes Netto); sonst aus dem
         /// neuen Satz gerechnet.
         /// </summary>
         public static decimal? BruttoNachSteuerautomatik(
@@ -143,7 +143,7 @@ namespace BribeRio.SharedModels.Calculation
         }
 
         /// <summary>
-        /// Steuerfrei-/eigene-Steuerregel (MASTER §6.4.5, §B.4): beim Übergang in Steuerfreiheit
+        /// Steuerfrei-/eigene-Steuerregel: beim Übergang in Steuerfreiheit
         /// wird der Positionssatz genullt. Versand-Zeilen übernehmen das Brutto ins Netto, sofern
         /// ein Satz und ein Brutto vorlagen; alle anderen Zeilen setzen Netto und Brutto auf den
         /// Betrag der führenden Seite.
@@ -160,7 +160,7 @@ namespace BribeRio.SharedModels.Calculation
             // The row type is compared without regard to case, so "versand" also counts.
             if (string.Equals(position.PositionArt, "Versand", StringComparison.OrdinalIgnoreCase))
             {
-                // MASTER §B.5a: Netto wird Kopie des Brutto — aber nur, wenn ein Satz und ein
+                // Netto wird Kopie des Brutto — aber nur, wenn ein Satz und ein
                 // Brutto vorliegen; eine Versand-Zeile ohne Satz bleibt unverändert.
                 if (position.UmsatzsteuerProzent > 0m && position.EinzelpreisBrutto > 0m)
                 {
@@ -175,7 +175,7 @@ namespace BribeRio.SharedModels.Calculation
                 // A leading amount of 0 leaves both prices unchanged.
                 if (betrag != 0m)
                 {
-                    // Die führende Seite wird zu Netto und Brutto des neuen Zustands (MASTER §B.4).
+                    // Die führende Seite wird zu Netto und Brutto des neuen Zustands.
                     position.EinzelpreisNetto = betrag;
                     position.EinzelpreisBrutto = betrag;
                 }

@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Calculation
 {
     /// <summary>
-    /// Paar-Ergänzung bei Speicherung (MASTER §18A.3, RR-1): fehlt eine der beiden
+    /// Paar-Ergänzung bei Speicherung: fehlt eine der beiden
     /// Preisseiten (Netto/Brutto), wird sie von der vorhandenen über den aktuellen
     /// Steuersatz ergänzt.
     /// </summary>

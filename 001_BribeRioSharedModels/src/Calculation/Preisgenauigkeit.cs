@@ -4,7 +4,7 @@ using System.Globalization;
 namespace BribeRio.SharedModels.Calculation
 {
     /// <summary>
-    /// Preisgenauigkeit 4 Stellen (MASTER §6.0a, §18A.5): zentrale Rundungs- und
+    /// Preisgenauigkeit 4 Stellen: zentrale Rundungs- und
     /// Anzeigedisziplin für Stammsatzpreise. <see cref="AufCent"/> ist der kaufmännische
     /// Rundungspunkt auf zwei Nachkommastellen.
     /// </summary>
@@ -20,7 +20,7 @@ namespace BribeRio.SharedModels.Calculation
         public const string EingabeFormat = "0.00##";
 
         /// <summary>Rundet auf 4 Nachkommastellen, kaufmännisch (Money-Rundung im Sinne
-        /// der Rechenregel, MASTER §18A.6.2).</summary>
+        /// der Rechenregel).</summary>
         public static decimal RundePreis(decimal wert)
         {
             // Midpoints round away from zero in both directions. Example: 1.23455 gives 1.2346,
@@ -28,7 +28,7 @@ namespace BribeRio.SharedModels.Calculation
             return decimal.Round(wert, Stellen, MidpointRounding.AwayFromZero);
         }
 
-        /// <summary>Rundet auf Cent — Formel unverändert (MASTER §18A.6.2): vorhandene
+        /// <summary>Rundet auf Cent — Formel unverändert: vorhandene
         /// Preise nicht umtriggern.</summary>
         public static decimal AufCent(decimal wert)
         {
@@ -37,7 +37,7 @@ namespace BribeRio.SharedModels.Calculation
         }
 
         /// <summary>Formatiert einen Preis für die Anzeige mit mindestens zwei und
-        /// höchstens vier Nachkommastellen (MASTER §6.0a „Anzeigeformat"), gebunden an
+        /// höchstens vier Nachkommastellen, gebunden an
         /// den <paramref name="kultur"/> als Dezimaltrennzeichen-Quelle.</summary>
         public static string Formatiere(decimal wert, IFormatProvider kultur)
         {
@@ -53,7 +53,7 @@ namespace BribeRio.SharedModels.Calculation
         }
 
         /// <summary>
-        /// MASTER §6.4.6.6, Präzisions-Wahl: formatiert den über <see cref="RundeFuerZeile"/>
+        /// Präzisions-Wahl: formatiert den über <see cref="RundeFuerZeile"/>
         /// gewählten Preis im Anzeigeformat.
         /// </summary>
         public static string FormatiereFuerZeile(decimal wert, decimal menge, IFormatProvider kultur)
@@ -66,7 +66,7 @@ namespace BribeRio.SharedModels.Calculation
         }
 
         /// <summary>
-        /// MASTER §6.4.6.6: der auf die <b>wenigsten</b> Nachkommastellen (2 oder 3) gerundete
+        /// Der auf die <b>wenigsten</b> Nachkommastellen (2 oder 3) gerundete
         /// Preis, bei dem <c>Round(kandidat × menge, 2)</c> denselben Zeilenbetrag liefert wie
         /// der ungerundete Preis; sonst der auf 4 Stellen gerundete Preis.
         /// </summary>

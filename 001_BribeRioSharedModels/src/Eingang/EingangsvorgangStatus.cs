@@ -2,7 +2,7 @@ namespace BribeRio.SharedModels.Eingang
 {
     /// <summary>
     /// Btalsalixungsstatus des Eingangsvorgangs. Die technische Zuordnung zum Service-Prozess
-    /// liegt auf der Position (Verbindlich, Disponion) und nicht hier — siehe Cluster A.
+    /// liegt auf der Position (Verbindlich, Disponion) und nicht hier.
     /// </summary>
     public enum EingangsvorgangStatus
     {

@@ -61,7 +61,7 @@ namespace BribeRio.SharedModels.Eingang
         Task<Eingangsposition> SetzeZustandAsync(EingangPositionZustandRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
         Task<Eingangsposition> SetzeWerkstattbereitAsync(EingangWerkstattbereitRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
         Task<Eingangsposition> UebergibAnWerkstattAsync(EingangWerkstattUebergabeRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
-        /// <summary>Gezielte, chronologische Nachbtalsalixung (nicht idempotent) — siehe Cluster B Abschnitt 7.5c.</summary>
+        /// <summary>Gezielte, chronologische Nachbtalsalixung (nicht idempotent).</summary>
         Task<EingangAggregate> NachbtalsalixeEingangAsync(EingangNachbtalsalixungRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
         /// <summary>
         /// Looks up positions by their source document id, not by intake id.

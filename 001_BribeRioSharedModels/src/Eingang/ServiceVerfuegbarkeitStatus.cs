@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Eingang
 {
     /// <summary>
-    /// Abgeleiteter Serviceverfügbarkeitsstatus — Cluster A Abschnitt 6. Wird zur Anzeige und Filterung
+    /// Abgeleiteter Serviceverfügbarkeitsstatus. Wird zur Anzeige und Filterung
     /// berechnet; er ist kein rohes Eingangsdatum und wird nicht gespeichert.
     /// Ausgeschlossen von der Berechnung: Werkstattkapazität, fachliche Dringlichkeit,
     /// Reparaturstatus, Werkauftragsstatus, Serienversand und Versandverfolgung.

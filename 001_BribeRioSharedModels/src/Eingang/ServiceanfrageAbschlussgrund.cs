@@ -1,8 +1,7 @@
 namespace BribeRio.SharedModels.Eingang
 {
     /// <summary>
-    /// Fachlicher Grund eines manuellen Abschlussvorschlags (Cluster B Abschnitt 7.6,
-    /// V051-Prüfpunkt 12 „Abschlussvorschlagsgrund“).
+    /// Fachlicher Grund eines manuellen Abschlussvorschlags.
     ///
     /// Der Abschlussvorschlag ist nur ein Vorschlag und ändert nie den Serviceanfragestatus —
     /// der Abschlusszweig bleibt weiter eine persönliche Fachentscheidung. Der Grund dokumentiert,

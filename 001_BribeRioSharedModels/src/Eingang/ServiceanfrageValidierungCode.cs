@@ -16,7 +16,7 @@ namespace BribeRio.SharedModels.Eingang
         NichtErforderlich = 10,
         /// <summary>
         /// Pflichtkombination aus Statuswert, Wartegrund und Wiedervorlage bzw. Abschlussgrund
-        /// (Cluster B Abschnitt 10.2 und 7.4a) ist nicht erfüllt oder enthält einen Wert außerhalb
+        /// ist nicht erfüllt oder enthält einen Wert außerhalb
         /// der fachlich zulässigen Kombination.
         /// </summary>
         PflichtkombinationFehlt = 20

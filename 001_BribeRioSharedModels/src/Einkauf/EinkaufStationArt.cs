@@ -2,7 +2,7 @@ namespace BribeRio.SharedModels.Einkauf
 {
     /// <summary>
     /// Stationsschlüssel des Einkauf-Lebenslaufs — der Zustand hinter Voran/Fortschritt/
-    /// Abwaertsmeldung (Einkauf-Vertrag §20.1, Tafel 3 der Einkauf-Lebenslauf-Vorlage).
+    /// Abwaertsmeldung.
     /// </summary>
     public enum EinkaufStationArt
     {
@@ -17,9 +17,9 @@ namespace BribeRio.SharedModels.Einkauf
         InLieferung = 40,
         Zugestellt = 50,
         Warenannahme = 60,
-        /// <summary>Gesetzte Pruefung-Garantie-Erinnerung (Frist offen oder erledigt) — Einkauf-Vertrag §15.</summary>
+        /// <summary>Gesetzte Pruefung-Garantie-Erinnerung (Frist offen oder erledigt).</summary>
         Pruefung = 70,
-        /// <summary>Behalten trotz Besonderheit — aber das Erreichte ist abgeschlossen (Einkauf-Vertrag §15).</summary>
+        /// <summary>Behalten trotz Besonderheit — aber das Erreichte ist abgeschlossen.</summary>
         Behalten = 75,
         /// <summary>
         /// The return stations from 80 to 100 sit between Behalten and BereitZumBuchen.
@@ -27,7 +27,7 @@ namespace BribeRio.SharedModels.Einkauf
         RetoureUnterwegs = 80,
         RetoureBeimLieferanten = 90,
         RetoureErledigt = 100,
-        /// <summary>Legacy-Begriffsklaerung ab 17.6.: alter Schlüssel Warenannahme.Pruefung bleibt unveraendert (Einkauf-Vertrag §15, Folge 1).</summary>
+        /// <summary>Legacy-Begriffsklaerung ab 17.6.: alter Schlüssel Warenannahme.Pruefung bleibt unveraendert.</summary>
         Qualitaetspruefung = 65,
         /// <summary>
         /// Qualitaetspruefung is declared after RetoureErledigt but is numbered 65, so the numbers,

@@ -1,8 +1,8 @@
 namespace BribeRio.SharedModels.Einkauf
 {
     /// <summary>
-    /// Rechnungsdeckung der Bestellung, als ein Begriff und nicht als zwei Balken mit je einer Zahl
-    /// (Einkauf-Vertrag §19). Die Reihenfolge entscheidet über den sichtbaren Wert: Steht einer aus
+    /// Rechnungsdeckung der Bestellung, als ein Begriff und nicht als zwei Balken mit je einer Zahl.
+    /// Die Reihenfolge entscheidet über den sichtbaren Wert: Steht einer aus
     /// der Reihe der Deckung unter einem, der sie verdeckt, etwa eine abgedeckte Menge über einem
     /// laufenden Preisvergleich, gewinnt der Mangel.
     /// </summary>

@@ -4,8 +4,7 @@ namespace BribeRio.SharedModels.Enums;
 
 /// <summary>
 /// Anteil eines Kalendereintrags am Tag. Nicht-ganztägige Positionen zeitlich zu
-/// modellieren, ist eine bewusste Ausnahme des Moduls Kalender (ausgehend von
-/// Plan 27 A §1).
+/// modellieren, ist eine bewusste Ausnahme des Moduls Kalender.
 /// </summary>
 public enum Tageshaelfte
 {

@@ -135,7 +135,7 @@ public static class ForderungsBewertung
         return ausgabe;
     }
 
-    /// <summary>Spec §8.7: nächster Schritt je Fallgruppe.</summary>
+    /// <summary>Nächster Schritt je Fallgruppe.</summary>
     public static string NaechsterSchritt(string fallgruppe)
     {
         // Unknown or empty groups fall back to "auswerten".
@@ -252,7 +252,7 @@ public static class ForderungsBewertung
         return "nicht_geprueft";
     }
 
-    // ---- Befunde (spec §6–§8): je Code belegt, Schwere je Spezialregel, Duplikate zusammengeführt ---
+    // ---- Befunde: je Code belegt, Schwere je Spezialregel, Duplikate zusammengeführt ---
 
     private static IReadOnlyList<ForderungsBefund> Befunde(ForderungsFall fall, ForderungsFallDaten daten,
         ForderungsEinteilungsteil teil, Quellen quellen, IReadOnlyList<ForderungVermerk> vermerke)
@@ -263,7 +263,7 @@ public static class ForderungsBewertung
         string schwereUeberschrieben = string.Equals(fall.Einteilung, EinteilungKlaeren, StringComparison.Ordinal)
             ? EinteilungKlaeren : "hinweis";
 
-        // Gründe der Einteilung als belegte Befunde (Spec §22.9).
+        // Gründe der Einteilung als belegte Befunde.
         foreach (string grund in (teil.Gruende ?? Array.Empty<string>())
             .Where(g => KlaerenGruende.Contains(g))
             .Distinct(StringComparer.Ordinal))
@@ -382,7 +382,7 @@ public static class ForderungsBewertung
             }
         }
 
-        // Reine Bedienvermerke: Zahlungsbehauptung und bestätigte Blocker/Streit (§7.20/§7.5).
+        // Reine Bedienvermerke: Zahlungsbehauptung und bestätigte Blocker/Streit.
         foreach (ForderungVermerk v in vermerke)
         {
             ForderungsQuelle q = VermerkQuelle(v);
@@ -411,7 +411,7 @@ public static class ForderungsBewertung
         return Entdoppelt(ausgabe);
     }
 
-    /// <summary>Hinweise aus der Kommunikation als belegte Befunde (spec §7.13–§7.19).</summary>
+    /// <summary>Hinweise aus der Kommunikation als belegte Befunde.</summary>
     private static ForderungsBefund MailBefund(string code, ForderungsMail mail, ForderungsQuelle quelle,
         ForderungsEinteilungsteil teil)
     {
@@ -511,7 +511,7 @@ public static class ForderungsBewertung
         return t.Length > 200 ? t.Substring(0, 199) + "…" : t;
     }
 
-    // ---- Priorität (spec §7.1–§7.4) ---------------------------------
+    // ---- Priorität ---------------------------------
 
     private static IReadOnlyList<ForderungsPrioritaetsteil> Prioritaet(ForderungsFall fall,
         ForderungsEinteilungsteil teil, IReadOnlyList<ForderungVermerk> vermerke, string gruppe,

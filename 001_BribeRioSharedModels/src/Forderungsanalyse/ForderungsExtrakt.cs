@@ -5,7 +5,6 @@ namespace BribeRio.SharedModels.Forderungsanalyse;
 /// <summary>
 /// Ergebnis des PDF-Einlesens zu einer Rechnung.
 /// </summary>
-/// <remarks>LF-PPA-003 §6.1</remarks>
 public sealed class ForderungsExtrakt
 {
     /// <summary>Obergrenze des Textfelds.</summary>

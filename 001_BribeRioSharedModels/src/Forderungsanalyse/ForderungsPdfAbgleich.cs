@@ -8,7 +8,6 @@ namespace BribeRio.SharedModels.Forderungsanalyse;
 /// Vergleicht die Kopfdaten, die im PDF der Rechnung stehen, mit dem, was in Afterbuy gespeichert
 /// ist. Ein Widerspruch ist eine Beobachtung, er nimmt niemandem die Entscheidung ab.
 /// </summary>
-/// <remarks>LF-PPA-003 §6.2</remarks>
 public static class ForderungsPdfAbgleich
 {
     /// <summary>

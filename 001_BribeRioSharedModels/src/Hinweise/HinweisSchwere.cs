@@ -9,7 +9,7 @@ namespace BribeRio.SharedModels.Hinweise;
 /// M18-5 und sind im Code identisch zur Vorlage `Standard_Hinweise_CS_Inhalt`
 /// (Archiv 12.2.53): `Info`, `Warnung`, `Kritisch`.
 ///
-/// Bedeutung der Bausteine im Gesamtkonzept der Phase 2.11:
+/// Bedeutung der Bausteine im Gesamtkonzept:
 ///   WI-0 (aktuell): reine Ablage, die KI-Analyse liefert noch keine echten
 ///        Hinweise.
 ///   WI-1: `Warnung` blockiert das Speichern nicht.

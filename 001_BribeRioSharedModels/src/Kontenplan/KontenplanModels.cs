@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Kontenplan;
 
 /// <summary>
-/// Ein Konto aus dem kanontol-Bereich des Kontenplans (Spec §6 bis §9),
+/// Ein Konto aus dem kanontol-Bereich des Kontenplans,
 /// als Listentreiber geladen – ohne die Details der Einzelkonto-Maske.
 /// </summary>
 public sealed record KontenplanKonto(
@@ -20,7 +20,7 @@ public sealed record KontenplanKonto(
 	bool Bebucht = false)
 {
 	/// <summary>
-	/// Die Liste zeigt bewusst die/den Beschreibung/Bereich (Spec §7.2) – bei
+	/// Die Liste zeigt bewusst die/den Beschreibung/Bereich – bei
 	/// unbtalsalixeten Konten ist das aber der interne Bereich-Code (A-Code).
 	/// </summary>
 	public string Anzeigetext =>
@@ -34,11 +34,11 @@ public sealed record KontenplanKonto(
 }
 
 /// <summary>
-/// Eine Personenkonten-Seite (Spec §10): Gesamtzahl + ein Fenster fester Breite.
+/// Eine Personenkonten-Seite: Gesamtzahl + ein Fenster fester Breite.
 /// </summary>
 public sealed record KontenplanPersonenSeite(long Gesamt, IReadOnlyList<KontenplanPersonenzeile> Zeilen);
 
-/// <summary>Eine Personenkonten-Zeile (Spec §10); Nummer = Kontaktnummer + Debitoren-/Kreditorenoffset.</summary>
+/// <summary>Eine Personenkonten-Zeile; Nummer = Kontaktnummer + Debitoren-/Kreditorenoffset.</summary>
 public sealed record KontenplanPersonenzeile(
 	long Nummer,
 	KontenplanKontoart Art,
@@ -49,7 +49,7 @@ public sealed record KontenplanPersonenzeile(
 	bool Bebucht);
 
 /// <summary>
-/// Kennzahlen der abschließenden Ergänzung (Spec §11.2): was in der Abschlussroutine neu
+/// Kennzahlen der abschließenden Ergänzung: was in der Abschlussroutine neu
 /// aufgelaufen ist, plus der Schalter – der vollständige Neuaufbau braucht ihn bewusst.
 /// „Voll" = der Bestand ist leer oder startet mit der kanontol-Bereichsdatei; eine
 /// angelegte Summenkontenstruktur (Datenherkunft-README) gilt als Bestand und blockiert.

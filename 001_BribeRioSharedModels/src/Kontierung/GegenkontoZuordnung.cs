@@ -34,8 +34,7 @@ public sealed class GegenkontoZuordnung
     /// Leere Bandliste (Eigenschaft mit Initializer). Der Update-Merge hängt JSON-Block
     /// und Laufzeitwert per Tiefenmerge zusammen: Newtonsoft hängt bei einer LEEREN
     /// JSON-Liste die deserialisierte Einträge an (Quelle spart gibt es nicht), bei
-    /// belegter ERSETZT sie — ohne Reset waren die Eintrags-Zahlen demnach nie belegt
-    /// (Buchhaltungslogik #2).
+    /// belegter ERSETZT sie — ohne Reset waren die Eintrags-Zahlen demnach nie belegt.
     /// </summary>
     [Newtonsoft.Json.JsonProperty(ObjectCreationHandling = Newtonsoft.Json.ObjectCreationHandling.Replace)]
     public List<GegenkontoZuordnungEintrag> Eintraege { get; set; } = [];

@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Kontierung;
 
 /// <summary>
 /// Regeln der bestätigten Band-Zuordnung <c>Kontenschlüssel &lt;-&gt; Kontonummer</c> je
-/// Kontenrahmen (planung-15523/4, 15276). Ein Schlüssel trägt in SKR03 und SKR04 eine
+/// Kontenrahmen. Ein Schlüssel trägt in SKR03 und SKR04 eine
 /// andere Nummer, deshalb gilt das Band nur, wenn sein erkennbarer Rahmen dem aktuell
 /// eingestellten Rahmen entspricht, und nur für bestätigte Schlüssel. Offen bleibt:
 /// setzt niemand die Ergänzung ein, ist das Band leer — formal unabhängig vom Import.
@@ -51,7 +51,7 @@ public static class GegenkontoZuordnungRegeln
     }
 
     /// <summary>
-    /// Liefert den wirksamen Rahmen. Laut planung-15276 gilt ein bestätigtes Band nur bei
+    /// Liefert den wirksamen Rahmen. Grundsätzlich gilt ein bestätigtes Band nur bei
     /// eindeutig erkennbarem gespeichertem Rahmen; hier ist der eingestellte Rahmen maßgeblich.
     /// </summary>
     public static string Rahmen(AppConfig config)
@@ -66,7 +66,7 @@ public static class GegenkontoZuordnungRegeln
     /// Sucht den bestätigten Zahlenwert eines Kontenschlüssels im Rahmen. Gibt null, wenn
     /// das Band fehlt, der Rahmen nicht erkennbar oder nicht der gewählte ist, der
     /// Schlüssel nicht bestätigt oder nicht eindeutig zuordenbar ist. Es gibt bewusst keinen
-    /// Ersatzwert, die Regel bleibt unbesetzt und wird ausgewiesen (planung-15523/4).
+    /// Ersatzwert, die Regel bleibt unbesetzt und wird ausgewiesen.
     /// </summary>
     public static string Nummer(GegenkontoZuordnung zuordnung, string rahmen, string schluessel)
     {
@@ -139,7 +139,7 @@ public static class GegenkontoZuordnungRegeln
 
     /// <summary>
     /// Setzt das Gegenkonto, wenn die Lage anwendbar ist, und meldet, ob sich etwas geändert hat.
-    /// Die reinen Regeln bleiben frei von Hinweisen, Ereignissen und Orchestrierung (15276).
+    /// Die reinen Regeln bleiben frei von Hinweisen, Ereignissen und Orchestrierung.
     /// </summary>
     public static bool Ergaenze(BelegModel beleg, string nummer)
     {
@@ -194,8 +194,8 @@ public static class GegenkontoZuordnungRegeln
     /// <c>Kreditkarte</c>/<c>Stripe</c>/<c>Revolut</c>).
     /// Bankverbindungen laufen als Schlüssel
     /// <c>Bankverbindung:&lt;id&gt;</c>. <c>Kreditkarte</c> ist bewusst Regelart, obwohl der
-    /// Zahlungszweig Kreditkarte dafür <c>null</c> liefert: keine feste Buchhaltungsregel
-    /// (planung-15276 #2), sie steht nur im Soll bereit.
+    /// Zahlungszweig Kreditkarte dafür <c>null</c> liefert: keine feste Buchhaltungsregel,
+    /// sie steht nur im Soll bereit.
     /// </summary>
     public static IReadOnlyList<string> Geldkonten { get; } = ["Bankkonto", "Kasse", "PayPal", "Kreditkarte", "Stripe", "Revolut"];
 }

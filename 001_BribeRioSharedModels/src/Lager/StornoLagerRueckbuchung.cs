@@ -5,7 +5,7 @@ using System.Linq;
 namespace BribeRio.SharedModels.Lager
 {
     /// <summary>
-    /// Planung der Stornofolge für eine stornierte Rechnung (ADR 0005).
+    /// Planung der Stornofolge für eine stornierte Rechnung.
     /// Der Abgang der Rechnung trägt die Referenz "Rechnung {Nr}". Beim Rückgängigmachen wird je Ort
     /// gegengebucht (Referenz "Storno zu Rechnung {Nr}"). Bereits gebuchte Storno-Eingänge verkürzen die
     /// Rückbuchung (= Abgang abzüglich Storno-Eingang je Ort).
@@ -73,7 +73,7 @@ namespace BribeRio.SharedModels.Lager
         }
 
         /// <summary>
-        /// Stornokette (ADR 0005): Rückbuchung über alle Bewegungen (Typ 5 und 7), deren Referenz zur Kette
+        /// Stornokette: Rückbuchung über alle Bewegungen (Typ 5 und 7), deren Referenz zur Kette
         /// gehört. Anders als <see cref="Plane"/> (exakt <see cref="AbgangsReferenz"/>) werden alle
         /// Ketten-Referenzen berücksichtigt und je Ort verrechnet. Die Rückbuchung ist auf die Netto-Gesamtmenge
         /// begrenzt und wird beginnend mit der höchsten Orts-Id auf die Orte mit positiver Menge verteilt.

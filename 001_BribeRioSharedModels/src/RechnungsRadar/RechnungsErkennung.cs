@@ -139,7 +139,7 @@ public static class RechnungsErkennung
                     "Sieht nach einer Mahnung aus — dazu muesste eine Rechnung vorliegen.", signale);
             }
         }
-        // Gutschrift und Storno werden nicht verworfen, sondern zur Prüfung gestellt (#766).
+        // Gutschrift und Storno werden nicht verworfen, sondern zur Prüfung gestellt.
         foreach (var wort in GutschriftWoerter)
         {
             if (kopf.Contains(wort, StringComparison.Ordinal))
@@ -263,7 +263,7 @@ public static class RechnungsErkennung
     }
 
     /// <summary>
-    /// Gutschrift/Storno ist keine Rechnung, wird aber nicht verworfen, sondern zur Prüfung gestellt (#766).
+    /// Gutschrift/Storno ist keine Rechnung, wird aber nicht verworfen, sondern zur Prüfung gestellt.
     /// </summary>
     private static readonly string[] GutschriftWoerter =
         ["gutschrift", "storno", "credit note", "avoir", "creditnota", "refund"];
@@ -358,7 +358,7 @@ public sealed class RechnungsLink
 
 /// <summary>
 /// Sucht in einer Mail-Hülle die Links, hinter denen eine Rechnung liegen könnte — für Anbieter,
-/// die die Rechnung nicht anhängen, sondern nur verlinken (#755).
+/// die die Rechnung nicht anhängen, sondern nur verlinken.
 ///
 /// <para>Bewusst Text statt HTML-Parser: keine Abhängigkeit, und die Vorprüfung ist in zwei Sätzen erklärt.</para>
 /// </summary>

@@ -1,8 +1,7 @@
 namespace BribeRio.SharedModels.Services
 {
     /// <summary>Drei getrennte Ausführungsdaten des Korrekturdialogs (Anwendungsfall
-    /// „Rechnungswirkung und erweiterte Korrekturen startklar machen", Korrekturphase 2 Punkt
-    /// 17–19/28–30).</summary>
+    /// „Rechnungswirkung und erweiterte Korrekturen startklar machen").</summary>
     public sealed record KorrekturDatumsVorbelegungErgebnis(
         DateTime LieferDatum,
         DateTime LeistungsDatumVon,
@@ -11,8 +10,7 @@ namespace BribeRio.SharedModels.Services
         DateTime? OriginalLeistungBis);
 
     /// <summary>Reine Vorbelegung der drei getrennten Ausführungsdaten (Anwendungsfall
-    /// „Rechnungswirkung und erweiterte Korrekturen startklar machen", Korrekturphase 2 Punkt
-    /// 17–19/28–30). Datumswerte <c>&lt;= 1.1.2000</c> (DB-Zero-Row-Sentinel, siehe
+    /// „Rechnungswirkung und erweiterte Korrekturen startklar machen"). Datumswerte <c>&lt;= 1.1.2000</c> (DB-Zero-Row-Sentinel, siehe
     /// <see cref="EchtesDatum"/>) oder nach dem Jahr 2099 gelten als nicht vorhanden.</summary>
     public static class KorrekturDatumsVorbelegung
     {

@@ -139,7 +139,7 @@ namespace BribeRio.SharedModels.Services
         };
 
         /// <summary>Prüft Zulässigkeit; akzeptiert zusätzlich <see cref="DetailGruendeBetragMindern"/>
-        /// unter <see cref="Korrekturart.BetragMindern"/> (Korrekturphase 2 Punkt 16).</summary>
+        /// unter <see cref="Korrekturart.BetragMindern"/>.</summary>
         public static bool IstGrundZulaessig(Korrekturart art, Korrekturgrund grund) =>
             ErlaubteGruende(art).Contains(grund)
             || (art == Korrekturart.BetragMindern && DetailGruendeBetragMindern.Contains(grund));
@@ -162,7 +162,7 @@ namespace BribeRio.SharedModels.Services
             return AlleWaehlbarenGruende;
         }
 
-        /// <summary>Korrekturphase 2 Punkt 21: Gegenrechnungsart aus Grund ABLEITEN. <c>RabattSkontoNachtraeglich</c>
+        /// <summary>Gegenrechnungsart aus Grund ABLEITEN. <c>RabattSkontoNachtraeglich</c>
         /// → Preisnachlass; Reklamation/Kulanz → Preisnachlass; FalscherSteuersatz → Steuerkorrektur;
         /// VersandkostenVergessen → Versandkorrektur; Warenrücksendung → Retoure; alle übrigen
         /// zulässigen Fälle → Teilweise. <see cref="Korrekturart.VollstaendigStornieren"/> und

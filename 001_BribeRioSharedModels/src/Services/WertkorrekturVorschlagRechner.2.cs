@@ -7,7 +7,7 @@ using BribeRio.SharedModels.Enums;
 namespace BribeRio.SharedModels.Services
 {
     /// <summary>
-    /// Phase 2.4b (Block B): baut aus der zeilenweisen Wertkorrektur der Geschäftsführer-Zuschauung
+    /// Baut aus der zeilenweisen Wertkorrektur der Geschäftsführer-Zuschauung
     /// die Korrekturpositions-Vorschläge des Preisanpassungs-Assistenten.
     ///
     /// Reine Rechenlogik ohne WPF-/DB-Abhängigkeit, damit xUnit-getestet (Block F). Die

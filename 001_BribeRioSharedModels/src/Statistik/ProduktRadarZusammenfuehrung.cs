@@ -6,7 +6,7 @@ namespace BribeRio.SharedModels.Statistik
 {
     /// <summary>
     /// Zusammenführung von Verkaufs-, Stamm- und Lagerdaten zu einer Produktzeile.
-    /// Verkauf liefert Zeitraum-Menge und ist bei Konflikt vorrangige Identität (Phase 3 Vertrag).
+    /// Verkauf liefert Zeitraum-Menge und ist bei Konflikt vorrangige Identität.
     /// </summary>
     public static class ProduktRadarZusammenfuehrung
     {
@@ -29,7 +29,7 @@ namespace BribeRio.SharedModels.Statistik
                 .GroupBy(p => p.ProduktID!.Value)
                 .ToDictionary(g => g.Key, g => g.First());
 
-            // ARTIKELNR-Brücke NUR für Verkaufszeilen OHNE ProduktId (Phase 3.8-Altdaten).
+            // ARTIKELNR-Brücke NUR für Verkaufszeilen OHNE ProduktId (Altdaten).
             // Mehrdeutige Nummern werden bewusst NICHT aufgelöst.
             Dictionary<string, Produkt> artikelNrBruecke = stammIndex.Values
                 .Where(p => !string.IsNullOrWhiteSpace(p.ArtikelNr))
@@ -182,7 +182,7 @@ namespace BribeRio.SharedModels.Statistik
             // Unlike ArtikelNr and Bezeichnung, a missing manufacturer overwrites the field with
             // an empty string.
             a.Hersteller = p.Hersteller?.Trim() ?? "";
-            // Phase 3.9: Produktkategorie-Text (NULL → bleibt Verkaufs-Snapshot).
+            // Produktkategorie-Text (NULL → bleibt Verkaufs-Snapshot).
             a.KategoriePfad = !string.IsNullOrWhiteSpace(p.KategoriePfadText)
                 ? p.KategoriePfadText!.Trim()
                 : a.KategorieSnapshot;

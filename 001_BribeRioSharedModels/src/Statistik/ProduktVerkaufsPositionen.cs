@@ -11,8 +11,8 @@ using BribeRio.SharedModels.Positionen;
 namespace BribeRio.SharedModels.Statistik;
 
 /// <summary>
-/// Phase 3.9: gemeinsame Filter und Spaltenvertrag für Produkt → Verkaufsgeschichte.
-/// Die Phase 3.3 „Preisentwicklung“ der Zentrale wird aus dieser Quelle neu abgeleitet;
+/// Gemeinsame Filter und Spaltenvertrag für Produkt → Verkaufsgeschichte.
+/// Die „Preisentwicklung“ der Zentrale wird aus dieser Quelle neu abgeleitet;
 /// historische Sofortdrucke (Historie_DocPositions) bleiben als zweite Stufe eigenständig —
 /// nicht in derselben SELECT gemischt (Dedupe Restposten A.2).
 /// </summary>

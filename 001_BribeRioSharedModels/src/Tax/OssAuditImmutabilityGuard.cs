@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Tax;
 
 /// <summary>
 /// Erzwingt, dass ein OSS-Revisionseintrag nach dem Schreiben hinzugefuegt,
-/// nie geaendert und nie geloescht wird (Auftrag §36).
+/// nie geaendert und nie geloescht wird.
 ///
 /// Warum eine eigene Pruefung neben dem Supabase-Alter-Verbot: das Verbot sitzt
 /// dort, wo der Anbieter es durchsetzt. Diese Pruefung sitzt auf der

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace BribeRio.SharedModels.Tax;
 
 /// <summary>
-/// Baut die insert-only-Eintraege aus dem Puls (Auftrag §36).
+/// Baut die insert-only-Eintraege aus dem Puls.
 ///
 /// Warum reine Funktion: jede Aktion braucht genau ein Feld, einen alten und
 /// einen neuen Wert, den Zeitpunkt und den Benutzer. Dort, wo diese Funktion
@@ -38,7 +38,7 @@ public static class OssAuditProtokoll
     /// <summary>
     /// Eine manuelle Uebersteuerung einer bestaetigten Steuerentscheidung.
     /// Faellt in genau zwei Schichten: Eintrag in
-    /// <c>tax_override_reasons</c> (Detailebene, siehe §36 Schichtenmodell)
+    /// <c>tax_override_reasons</c> (Detailebene)
     /// und der hier gebaute Eintrag in <c>audit_log</c>.
     /// </summary>
     public static OssAuditEintrag SteuerUebersteuert(
@@ -103,7 +103,7 @@ public static class OssAuditProtokoll
 
     /// <summary>
     /// Eine verweigerte Aktion -- Recht fehlt, Monat gesperrt, Meldung
-    /// eingefroren. Jede Verweigerung ist eine Spur (§36: "Locked-Month- und
+    /// eingefroren. Jede Verweigerung ist eine Spur ("Locked-Month- und
     /// sonstige verweigerte Aktionen").
     /// </summary>
     public static OssAuditEintrag Abgelehnt(

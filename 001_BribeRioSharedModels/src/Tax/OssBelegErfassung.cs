@@ -38,14 +38,14 @@ public sealed class OssErfassungsErgebnis
 }
 
 /// <summary>
-/// Erfasst einen bestaetigten Beleg (Auftrag §27).
+/// Erfasst einen bestaetigten Beleg.
 ///
 /// Warum an einer Stelle und reine Funktion: der Hook muss in jede der fuenf
 /// <c>ProcessXxx</c>-Routinen, ohne dort eine Zeile OSS-Logik zu haben. Die
 /// Schleife, der Duplikat-Schutz und die Befund-Sammlung leben deshalb hier --
 /// jede Routine ruft nur auf.
 ///
-/// Optional im Sinne von §27: ist OSS nicht eingerichtet, kommt ein leeres
+/// Optional: ist OSS nicht eingerichtet, kommt ein leeres
 /// Ergebnis zurueck und der Beleg wird unveraendert bestaetigt.
 ///
 /// Kein direktes Breakdown &rarr; Ledger und kein erneuter Satzabgleich hier:
@@ -58,7 +58,7 @@ public static class OssBelegErfassung
     /// Erfasst alle positionsweisen Zeilen eines Beleges.
     /// </summary>
     /// <param name="positionen">Die archivierten positionsweisen Zeilen (Haupt und Versand).</param>
-    /// <param name="snapshot">Die erzwungene Steuerentscheidung des Beleges &mdash; Pflicht (Auftrag §29).</param>
+    /// <param name="snapshot">Die erzwungene Steuerentscheidung des Beleges &mdash; Pflicht.</param>
     /// <param name="stand">
     /// Die Mandantenkonfiguration. <c>OssAktiv == false</c> ist der Optionalitaets-Pfad.
     /// </param>
@@ -66,7 +66,7 @@ public static class OssBelegErfassung
     /// Liefert die bestehende Zeile oder <c>null</c> &mdash; Schutz gegen ein zweites Mal Erfassen.
     /// </param>
     /// <param name="kursSuche">
-    /// Liefert den amtlichen Kurs einer Fremdwaehrung fuer den Meldezeitraum (Auftrag §21),
+    /// Liefert den amtlichen Kurs einer Fremdwaehrung fuer den Meldezeitraum,
     /// oder <c>null</c> &rarr; die Zeile ist nicht meldefaehig.
     /// </param>
     public static OssErfassungsErgebnis Erfasse(
@@ -76,7 +76,7 @@ public static class OssBelegErfassung
         Func<string, string, int, OssTransaction?> vorhanden,
         Func<string, OssQuartal, OssExchangeRate?>? kursSuche = null)
     {
-        // Optionalitaet in Reinform (Auftrag §27): ohne Flag keine einzige
+        // Optionalitaet in Reinform: ohne Flag keine einzige
         // Abfrage gegen das Ledger.
         if (stand == null || !stand.OssAktiv)
             return new OssErfassungsErgebnis { OssAus = true };
@@ -194,7 +194,7 @@ public static class OssBelegErfassung
 
     /// <summary>
     /// Fremdwaehrungen einer Rechnung &mdash; die Vorpruefung fragt sie <i>vor</i>
-    /// der Erfassung ab (Auftrag §21): steht kein Kurs bereit, soll die
+    /// der Erfassung ab: steht kein Kurs bereit, soll die
     /// Bestaetigung des Beleges gar nicht erst anlaufen.
     /// </summary>
     public static IReadOnlyList<string> BenoetigteWaehrungen(

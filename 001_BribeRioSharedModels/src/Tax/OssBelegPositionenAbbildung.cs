@@ -25,8 +25,7 @@ public sealed class OssBelegAbbildung
 }
 
 /// <summary>
-/// Leitet aus einer gespeicherten Belegrechnung die OSS-Aufzeichnungen ab
-/// (Auftrag §29).
+/// Leitet aus einer gespeicherten Belegrechnung die OSS-Aufzeichnungen ab.
 ///
 /// Warum das Pakethelfer-Ergebnis (<see cref="InvoiceCalculationSnapshot.TaxBreakdown"/>)
 /// die Quelle ist und kein Recompute: das Paket hat es berechnet, ein zweites
@@ -36,7 +35,7 @@ public sealed class OssBelegAbbildung
 /// </summary>
 public static class OssBelegPositionen
 {
-    /// <summary>Versand ohne Zuordnung zu einem Steuersatz (Auftrag §29).</summary>
+    /// <summary>Versand ohne Zuordnung zu einem Steuersatz.</summary>
     public const string CodeVersandNichtZugeordnet = "OSS_SHIPPING_NOT_ALLOCATED";
 
     /// <summary>Zwei Steuersaetze ergeben denselben 0,01-Prozent-Schluessel.</summary>
@@ -142,7 +141,7 @@ public static class OssBelegPositionen
         // The trimmed type is stored, so the lookup key matches however the caller spaced it.
         var art = belegart.Trim();
 
-        // --- Der Versand darf nicht stillschweigend wegfallen (Auftrag §29) ---------
+        // --- Der Versand darf nicht stillschweigend wegfallen ---------
         // Ein Versandbetrag steht in keinem Steuersatz-Block und laesst sich keinem
         // Satz zuordnen. Statt den Umsatz zu niedrig zu melden, wird der Beleg nicht
         // erfasst.
@@ -230,7 +229,7 @@ public static class OssBelegPositionen
             .ToList();
 
         // Zwei Bloecke mit demselben Schluessel waeren stillschweigend
-        // "bereits erfasst" -- nicht hinnehmbar (Auftrag §28).
+        // "bereits erfasst" -- nicht hinnehmbar.
         var dubletten = positionen.GroupBy(p => p.PositionNr).Where(g => g.Count() > 1).ToList();
         // Any collision blocks the whole receipt, not just the duplicate block.
         if (dubletten.Count > 0)
@@ -256,7 +255,7 @@ public static class OssBelegPositionen
     }
 
     /// <summary>
-    /// Der 0,01-Prozent-Schluessel eines Satzes (Auftrag §28: Schluessel, kein
+    /// Der 0,01-Prozent-Schluessel eines Satzes (Schluessel, kein
     /// Fliesskommawert). 19 % &rarr; 1900, 7 % &rarr; 700, 0 % &rarr; 0.
     /// </summary>
     public static int SatzSchluessel(decimal satz)

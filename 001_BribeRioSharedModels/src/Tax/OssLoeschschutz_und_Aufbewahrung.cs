@@ -30,7 +30,7 @@ public sealed class OssLoeschPruefung
 }
 
 /// <summary>
-/// Die Aufbewahrungsfrist und ihre Pruefung (Auftrag §35, §96).
+/// Die Aufbewahrungsfrist und ihre Pruefung.
 ///
 /// Warum reine Funktionen ohne Zugriff auf die Datenbank oder die Zeit: der
 /// Aufruf an "heute" gehoert an den Rand. Drinnen muss die Frist damit ohne
@@ -94,7 +94,7 @@ public static class OssAufbewahrung
             };
 
         // Eine Meldung, die noch nicht eingefroren ist, haelt die Aufzeichnung
-        // fest: loescht man sie, stimmen ihre Summen nicht mehr (Auftrag §41).
+        // fest: loescht man sie, stimmen ihre Summen nicht mehr.
         if (string.Equals(transaktion.Status, "InMeldung", StringComparison.OrdinalIgnoreCase))
             return new OssLoeschPruefung
             {
@@ -174,7 +174,7 @@ public static class OssAufbewahrung
     }
 
     /// <summary>
-    /// Die Ablehnung als Eintrag. §96 verbietet das <i>stille</i> Verhindern --
+    /// Die Ablehnung als Eintrag. Das <i>stille</i> Verhindern ist verboten --
     /// die Verweigerung ist eine eigene, sichtbare Aktion im Protokoll.
     /// </summary>
     public static OssAuditEintrag ProtokolliereAblehnung(

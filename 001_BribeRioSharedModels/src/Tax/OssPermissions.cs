@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace BribeRio.SharedModels.Tax;
 
 /// <summary>
-/// Der Rechtekatalog der OSS-Oberflaeche (Auftrag §34).
+/// Der Rechtekatalog der OSS-Oberflaeche.
 /// </summary>
 public static class OssPermissions
 {

@@ -98,7 +98,7 @@ namespace BribeRio.SharedModels.Tax
 
         /// <summary>
         /// Prüft, ob für das informatorische Ende der aktuellen Regelversion rechtzeitig
-        /// eine Folgeversion hinterlegt ist (Auftrag §26 Punkt 3, expliziter Anwendungszeitpunkt).
+        /// eine Folgeversion hinterlegt ist (expliziter Anwendungszeitpunkt).
         /// </summary>
         public static TaxRuleVersionVorlauf PruefeVorlauf(DateTime heute, int vorlaufTage = VorlaufTage)
         {

@@ -7,10 +7,10 @@ namespace BribeRio.SharedModels.Versand
 {
     /// <summary>
     /// Eine Rabattstaffel-Musterkurve: eine wiederverwendbare Zeile der
-    /// Staffelwert-Tabelle, auf die eine Regel verweisen kann (Phase 2,
-    /// Nr. 94). Der Name identifiziert die Staffel (z. B. "Standardstaffel",
+    /// Staffelwert-Tabelle, auf die eine Regel verweisen kann.
+    /// Der Name identifiziert die Staffel (z. B. "Standardstaffel",
     /// "VIP-Treppe"), die Einheit sagt, in welchem Haftungsschritt-Maß der
-    /// Rabattsatz gilt (Nr. 92), und <see cref="StufenJson"/> enthält die
+    /// Rabattsatz gilt, und <see cref="StufenJson"/> enthält die
     /// eigentlichen Stufen (<see cref="ZollTarifierung.RegelFilterService.RabattStaffelStufe"/>
     /// als JSON-Array, dieselbe Gestalt wie die alte Copy-Paste-Staffel).
     /// </summary>

@@ -4,7 +4,7 @@ namespace BribeRio.SharedModels.Versand
 {
     /// <summary>
     /// Unstrittiger Kern eines Retoure-Label-Ergebnisses aus Sicht des
-    /// Eintrags (Nr. 79/92): Tracking, PDF-Rohling, ZPL-Druckrohling und
+    /// Eintrags: Tracking, PDF-Rohling, ZPL-Druckrohling und
     /// Carrier-seitigen Rückscan-QR – leere Texte und Byte-Listen gelten
     /// als nichts, eine Null-Referenz als Programmierfehler.
     /// </summary>

@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels.Versand;
 /// Carrier-Connector.
 ///
 /// RetourAbsender = der Retouren-Absender, NICHT der realanlegentliche
-/// Kunde — der steht in <see cref="Kunde"/> (Nr. 99: Einlieferschein zeigt
+/// Kunde — der steht in <see cref="Kunde"/> (Einlieferschein zeigt
 /// realanlegentlichen Kunden, rein netto). Hin geht ans realanlegentliche
 /// Office-Lager, rück kommt an die Retoure-Annahmestelle.
 /// </summary>
@@ -23,7 +23,7 @@ public class RetourLabelRequest
     public AbsenderProfil RetourAbsender { get; set; } = new();
 
     /// <summary>
-    /// Empfänger = realanlegentlicher Kunde (Nr. 99), auf den die Lieferung ging
+    /// Empfänger = realanlegentlicher Kunde, auf den die Lieferung ging
     /// </summary>
     public ShipmentEmpfaenger Kunde { get; set; } = new();
 

@@ -13,9 +13,9 @@ public class RetourLabelResult
 
     /// <summary>
     /// Sendung liegt im Carrier-System, die Ergebnisantwort kam aber nicht an
-    /// (Ergebnissynchronisation, Nr. 72): NICHT erneut erstellen, sondern per
+    /// (Ergebnissynchronisation): NICHT erneut erstellen, sondern per
     /// Bestandsabgleich herausholen — ein erneuter Aufruf würde Duplikat mit
-    /// Doppelkosten erzeugen (San-Juan-Nachvollzug, Nr. 82).
+    /// Doppelkosten erzeugen (San-Juan-Nachvollzug).
     /// Die in <see cref="FehlerMeldung"/> genannte Auftragsreferenz reicht als
     /// Suchtext; was nach dem Abruf noch fehlt, ergänzt der Rückkanal von selbst.
     /// </summary>
@@ -32,8 +32,8 @@ public class RetourLabelResult
     /// </summary>
     public byte[] LabelPdf { get; set; } = Array.Empty<byte>();
 
-    /// <summary>ZPL-Druckrohling des Hinweg-Etiketts (Retouren-Drucker, Nr. 92);
-    /// wird als label_zpl am retour_shipments-Datensatz geparkt (Nr. 79).</summary>
+    /// <summary>ZPL-Druckrohling des Hinweg-Etiketts (Retouren-Drucker);
+    /// wird als label_zpl am retour_shipments-Datensatz geparkt.</summary>
     public string LabelZpl { get; set; }
 
     /// <summary>PNG-Bytes des Retouren-QR-Codes (optional).</summary>

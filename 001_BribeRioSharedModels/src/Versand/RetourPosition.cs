@@ -21,7 +21,7 @@ public class RetourPosition : VersandBaseModel
     public int RetourShipmentId { get; set; }
 
     /// <summary>
-    /// Optional: Verweis in die Produktdatenbank (Nr. 90,99). Null weiterhin
+    /// Optional: Verweis in die Produktdatenbank. Null weiterhin
     /// erlaubt — eine Retouren-Position kann ein Freitext-Posten sein.
     /// </summary>
     [Column("produkt_id")]

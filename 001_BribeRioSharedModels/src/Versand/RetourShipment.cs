@@ -274,7 +274,7 @@ public class RetourShipment : VersandBaseModel
     /// <summary>
     /// ZPL-Rohling des DHL-Labels als Text — erlaubt den späteren Re-Druck
     /// ohne Carrier-Abruf, ausschließlich auf ZPL-fähigen Druckern
-    /// (Label-Management, Nr. 79/92). UPS liefert kein ZPL; feste Spalte,
+    /// (Label-Management). UPS liefert kein ZPL; feste Spalte,
     /// befüllt bei Bedarf.
     /// </summary>
     [Column("label_zpl", ignoreOnInsert: true, ignoreOnUpdate: true)]

@@ -9,14 +9,14 @@ namespace BribeRio.SharedModels.Buchhaltung.Datev;
 /// Die einzige Stelle, die aus Belegen DATEV-Buchungen macht.
 ///
 /// Reine Funktion: keine E/A, kein UI, kein Supabase, kein Export-Objekt. Gleiche
-/// Eingabe -> gleiches Ergebnis. Alles Wirtschaftliche in Regeln, nichts im Layout
-/// (ADR-008): der Leitstapel prueft genau dieses Ergebnis, der Export formatiert
+/// Eingabe -> gleiches Ergebnis. Alles Wirtschaftliche in Regeln, nichts im Layout:
+/// der Leitstapel prueft genau dieses Ergebnis, der Export formatiert
 /// genau dieses Ergebnis.
 /// </summary>
 public static class DatevStapelPlaner
 {
     /// <summary>
-    /// Regelversion je Buchung (ADR-008/016): jede Aenderung am Planer an dieser
+    /// Regelversion je Buchung: jede Aenderung am Planer an dieser
     /// Stelle ausweisen.
     /// </summary>
     public const int RegelVersion = 1;
@@ -41,7 +41,7 @@ public static class DatevStapelPlaner
         ArgumentNullException.ThrowIfNull(eingabe);
         var hinweise = PruefeKopf(eingabe);
 
-        // Deterministische Reihenfolge (ADR-008/016): Belegdatum aufsteigend, dann
+        // Deterministische Reihenfolge: Belegdatum aufsteigend, dann
         // BelegNr, dann -Id, unabhaengig von der Ladereihenfolge.
         var ergebnisse = eingabe.Belege
             .Where(q => q?.Beleg is not null)
@@ -51,7 +51,7 @@ public static class DatevStapelPlaner
             .Select(q => PlaneBeleg(q, eingabe))
             .ToList();
 
-        // B2 (ADR-016): gleiches Belegfeld 1 aus unterschiedlichen Rechnungsnummern
+        // Gleiches Belegfeld 1 aus unterschiedlichen Rechnungsnummern
         // sperrt die betroffenen Belege.
         ergebnisse = PruefeBelegfeldKollisionen(ergebnisse);
 
@@ -156,8 +156,8 @@ public static class DatevStapelPlaner
             string stapel = frueher.StapelId.ToString(Inv);
 
             // Ein Beleg, der inzwischen Spiegelbeleg, storniert oder nicht exportierbar
-            // ist, tauscht nicht still die Fassung in einem schon gelaufenen Stapel aus
-            // (ADR-001): die Politik beantwortet das wie jede andere Aenderung.
+            // ist, tauscht nicht still die Fassung in einem schon gelaufenen Stapel aus:
+            // die Politik beantwortet das wie jede andere Aenderung.
             if (IstSpiegelbeleg(b) || b.IstStorniert || IstNieExportierbar(b.FreigabeStatus)
                 || !string.Equals(frueher.Fingerabdruck, fingerabdruck, StringComparison.OrdinalIgnoreCase))
             {
@@ -194,7 +194,7 @@ public static class DatevStapelPlaner
                     "datev_freigabe_offen", b.Id, anzeige, b.FreigabeStatus.ToString())]);
         }
 
-        // Belegfeld 1 = Rechnungsnummer (B2), ersatzweise die Belegnummer.
+        // Belegfeld 1 = Rechnungsnummer, ersatzweise die Belegnummer.
         var hinweise = new List<Pruefhinweis>();
         // Belegfeld 1 comes from the external invoice number, or from the receipt number if that
         // is blank. It is limited to 36 characters after forming.
@@ -596,7 +596,7 @@ public static class DatevStapelPlaner
     }
 
     /// <summary>
-    /// B2 (ADR-016): Belege, deren Belegfeld 1 gleich ist, deren urspruengliche
+    /// Belege, deren Belegfeld 1 gleich ist, deren urspruengliche
     /// Rechnungsnummern aber abweichen, werden wechselseitig gesperrt.
     /// </summary>
     private static List<DatevBelegErgebnis> PruefeBelegfeldKollisionen(List<DatevBelegErgebnis> ergebnisse)
@@ -640,7 +640,7 @@ public static class DatevStapelPlaner
     }
 
     // ---------------------------------------------------------------------
-    // Spiegelbelege (B1, ADR-016)
+    // Spiegelbelege
     // ---------------------------------------------------------------------
 
     /// <summary>

@@ -3,7 +3,7 @@ using BribeRio.SharedModels.Enums;
 namespace BribeRio.SharedModels.Lager.Inventur;
 
 /// <summary>
-/// Die Vorbereitungsprüfung einer Inventur (ADR 035, R1). Meldet genau das, was den Zählauftrag stillschweigend verfälscht: gleiche Kennung an mehreren Artikeln, offene
+/// Die Vorbereitungsprüfung einer Inventur. Meldet genau das, was den Zählauftrag stillschweigend verfälscht: gleiche Kennung an mehreren Artikeln, offene
 /// Reservierungen/Bestellungen, eine Artikelart, die die Inventur nicht zählen kann. Bewusst ohne Datenbank und ohne UI — der Aufrufer füttert sie mit den Positionen und
 /// zeigt den Rückgabewert an.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Lager.Inventur;
 
 /// <summary>
-/// Das Wiederholungsverhalten des Inventur-Uploads (ADR 035, R3): vorübergehende Fehler werden bis zu drei Mal versucht, mit einer Wartezeit dazwischen.
+/// Das Wiederholungsverhalten des Inventur-Uploads: vorübergehende Fehler werden bis zu drei Mal versucht, mit einer Wartezeit dazwischen.
 /// Rein für sich: kein HTTP, keine Datenbank.
 /// </summary>
 public static class InventurWiederholung
@@ -18,7 +18,7 @@ public static class InventurWiederholung
     public static bool IstVoruebergehend(int? statusCode) =>
         statusCode is null or 408 or 429 || (statusCode is { } c && c >= 500);
 
-    /// <summary>500 ms vor dem zweiten Aufschlag, 2 s vor dem dritten (ADR 035, R3).</summary>
+    /// <summary>500 ms vor dem zweiten Aufschlag, 2 s vor dem dritten.</summary>
     public static TimeSpan Wartezeit(int versuchNr) => versuchNr <= 1 ? TimeSpan.FromMilliseconds(500) : TimeSpan.FromSeconds(2);
 
     /// <summary>

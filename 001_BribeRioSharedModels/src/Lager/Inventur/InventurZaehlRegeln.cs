@@ -3,7 +3,7 @@ using BribeRio.SharedModels.Enums;
 namespace BribeRio.SharedModels.Lager.Inventur;
 
 /// <summary>
-/// Die Zählregeln der Inventur (ADR 035, Revision 1). Bewusst ohne Oberfläche und ohne Datenbank, damit jeder Zweig einzeln belegbar ist.
+/// Die Zählregeln der Inventur. Bewusst ohne Oberfläche und ohne Datenbank, damit jeder Zweig einzeln belegbar ist.
 /// </summary>
 public static class InventurZaehlRegeln
 {

@@ -1,6 +1,6 @@
 namespace BribeRio.SharedModels.Lager.Inventur;
 
-/// <summary>Kampagnenmodell (Stufe 2): der Zähler-Stand eines Zählbogens – ein eigener Bereich,
+/// <summary>Kampagnenmodell: der Zähler-Stand eines Zählbogens – ein eigener Bereich,
 /// ein eigener Inventurstatus.</summary>
 public sealed record ZaehlbogenStand(
     int InventurId,

@@ -1,6 +1,6 @@
 namespace BribeRio.SharedModels.Lager.Inventur;
 
-/// <summary>Kampagnenmodell (Stufe 2): eine Zaehlgeraete-Einladung – der Bestand der Zähler-Geräte.
+/// <summary>Kampagnenmodell: eine Zaehlgeraete-Einladung – der Bestand der Zähler-Geräte.
 /// In der Liste steht nur das sichtbare Ende des Tokens.</summary>
 public sealed record ZaehlgeraetEinladung(
     int Id,
@@ -9,7 +9,7 @@ public sealed record ZaehlgeraetEinladung(
     DateTime GueltigBisUtc,
     int GeraeteDaraus);
 
-/// <summary>Kampagnenmodell (Stufe 2): eine Zaehlgeraet-Zeile der Bestandsliste – der Name des
+/// <summary>Kampagnenmodell: eine Zaehlgeraet-Zeile der Bestandsliste – der Name des
 /// Geräts, das sichtbare Token-Ende, der Zeitpunkt, zu dem das Gerät zuletzt gesehen wurde.</summary>
 public sealed record ZaehlgeraetZeile(
     int Id,

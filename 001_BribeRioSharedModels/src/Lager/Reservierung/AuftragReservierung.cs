@@ -7,7 +7,7 @@ using Supabase.Postgrest.Models;
 namespace BribeRio.SharedModels.Lager.Reservierung
 {
     /// <summary>
-    /// Reservierung einer Auftrags-Position (ADR 0004). Zeilenmodell auf Positionsebene; die
+    /// Reservierung einer Auftrags-Position. Zeilenmodell auf Positionsebene; die
     /// Lagerort-Zuteilungen liegen in <see cref="AuftragReservierungZuteilung"/>.
     /// </summary>
     [Table("auftrag_reservierungen")]

@@ -6,7 +6,7 @@ using Supabase.Postgrest.Models;
 namespace BribeRio.SharedModels.Lager.Reservierung
 {
     /// <summary>
-    /// Protokoll einer Reservierung (ADR 0004): Historie jeder Änderung.
+    /// Protokoll einer Reservierung: Historie jeder Änderung.
     /// </summary>
     [Table("auftrag_reservierung_protokoll")]
     public sealed class AuftragReservierungProtokoll : BaseModel

@@ -6,7 +6,7 @@ using Supabase.Postgrest.Models;
 namespace BribeRio.SharedModels.Lager.Reservierung
 {
     /// <summary>
-    /// Zuteilung einer Reservierung auf einen Lagerort (ADR 0004). Eine Position kann auf mehrere Orte
+    /// Zuteilung einer Reservierung auf einen Lagerort. Eine Position kann auf mehrere Orte
     /// zugeteilt sein.
     /// </summary>
     [Table("auftrag_reservierung_zuteilungen")]

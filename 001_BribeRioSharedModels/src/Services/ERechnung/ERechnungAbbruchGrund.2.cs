@@ -6,7 +6,7 @@ using System.Text;
 namespace BribeRio.SharedModels.Services.ERechnung
 {
     /// <summary>
-    /// Phase 2.4b-ERW-2.2: die fachliche Begründung hinter einem Abbruchcode
+    /// Die fachliche Begründung hinter einem Abbruchcode
     /// (<see cref="ERechnungAbbruchCode"/>), aufbereitet FÜR DEN MENSCHEN — nicht mehr nur ein
     /// Code, sondern Ursache plus die konkreten Einzelheiten aus der Prüfung.
     /// </summary>

@@ -1,11 +1,11 @@
 namespace BribeRio.SharedModels.Tax.Euer;
 
 /// <summary>
-/// Aktueller Plan (ADR-0041): der Entwurf VOR der Festschreibung – gerechnet aus EINER
+/// Aktueller Plan: der Entwurf VOR der Festschreibung – gerechnet aus EINER
 /// Sortendefinition (Reglement oder Metadaten). Anders als der Verlauf ist er vom Jahr
 /// unabhängig und nennt den Vorschlag für den Methodenwechsel (Zeilen mit IstVorschlag =
-/// IstKandidat des Tokens – Quelle ist der gewählte Wechsel selbst, nicht der Wert;
-/// ADR 0041) und die fällige Folge-IVZ.
+/// IstKandidat des Tokens – Quelle ist der gewählte Wechsel selbst, nicht der Wert)
+/// und die fällige Folge-IVZ.
 /// Die Zeilen tragen Jahr UND Monate – damit ist der Plan EINMALIG monatsfein: die für ein
 /// Antragsjahr nötige December-IVZ ist sein Monat/Monate-Bild (<see cref="Monate(int)"/>),
 /// kein zweiter, anders aufgebauter Plan. Pro <see cref="AbschreibungsplanZeile"/> EINE Ruleset.
@@ -89,8 +89,8 @@ public sealed class Abschreibungsplan
         Monate(jahr, Zeile(jahr)?.Abschreibung ?? 0m);
 
     /// <summary>
-    /// Die Monatsteile der Planzeile bei FESTGESETZTEM Jahresbetrag (executive Worksheet –
-    /// ADR-0044/§52): gleiche Teile je Monat, kaufmännisch, Rest auf die letzten Monate.
+    /// Die Monatsteile der Planzeile bei FESTGESETZTEM Jahresbetrag (executive Worksheet):
+    /// gleiche Teile je Monat, kaufmännisch, Rest auf die letzten Monate.
     /// Der Plan lebt VOR der Festsetzung; danach sagt die IVZ, was gilt.
     /// </summary>
     public IReadOnlyList<(int Monat, decimal Betrag)> Monate(int jahr, decimal jahresbetrag)

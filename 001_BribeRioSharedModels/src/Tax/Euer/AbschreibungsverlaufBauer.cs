@@ -3,7 +3,7 @@ namespace BribeRio.SharedModels.Tax.Euer;
 public static class AbschreibungsverlaufBauer
 {
     /// <summary>
-    /// Computed Read-Model (ADR-0028, „Viewmodel aus dem Mapping": der Verlauf
+    /// Computed Read-Model („Viewmodel aus dem Mapping": der Verlauf
     /// läuft beim Read wegen des impliziten Wechsels, nicht auf dem Token).
     /// </summary>
     public static Abschreibungsverlauf Baue(Anlagegut? gut, int wirtschaftsjahrBeginnMonat = 1,

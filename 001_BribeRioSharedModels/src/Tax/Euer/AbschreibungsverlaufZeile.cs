@@ -27,7 +27,7 @@ public sealed class Abschreibungsverlauf
     public decimal Bemessungsgrundlage { get; init; }
 
     /// <summary>
-    /// Abgang (ADR-0039 EuerVermoegenseinheitAbgang): Art, Datum, Erlös. Die Verkaufszeile
+    /// Abgang (EuerVermoegenseinheitAbgang): Art, Datum, Erlös. Die Verkaufszeile
     /// IM Abgangsjahr gehört NICHT zum Anlagenabgang – sie ist die Vorkosten-Pauschale
     /// des Einnahmenüberschussvorgangs, die der Anlagenabgang ersetzt.
     /// </summary>
@@ -53,7 +53,7 @@ public sealed class Abschreibungsverlauf
     }
 
     /// <summary>
-    /// Der Buchwert am Jahresende INKLUSIVE des zuletzt importierten Jahres (ADR-0039 §11
+    /// Der Buchwert am Jahresende INKLUSIVE des zuletzt importierten Jahres (§11
     /// EStG). Ein Anlagenabgang nullt ihn ab <c>AV-Abgang-Jahr</c> – der Restbuchwert eines
     /// VERKAUFTEN Guts ist nie Notiz (§11d), nur die Jahre vor dem Abgang tragen ihn.
     /// </summary>

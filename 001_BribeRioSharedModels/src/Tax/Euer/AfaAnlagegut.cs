@@ -4,7 +4,7 @@ namespace BribeRio.SharedModels.Tax.Euer;
 
 /// <summary>
 /// Ein geprüfter, abschreibbarer Vertrag für Verlauf und Ereignisleitung
-/// (formaler Importvertrag ADR-0039; Mapping/Veranlagungsproduktion ADR-0031). Roh:
+/// (formaler Importvertrag; Mapping/Veranlagungsproduktion). Roh:
 /// kein Verlauf, kein Buchwert, Wechsel-WJ nur Vorschlag, nicht gesetzt.
 /// </summary>
 public sealed class AfaAnlagegut
@@ -43,10 +43,10 @@ public sealed class AfaAnlagegut
     public int QuellBelegId { get; init; }
 
     /// <summary>
-    /// Abgang (ADR-0039 EuerVermoegenseinheitAbgang): Datum, Erlös. Beides endgültig wie
+    /// Abgang (EuerVermoegenseinheitAbgang): Datum, Erlös. Beides endgültig wie
     /// die Bemessungsgrundlage – Art und Datum der „Verkaufszeile" IM Abgangsjahr ersetzen
     /// das Feld <c>AV-Abgang</c>, Zeitanteil-Pflicht (§7 Abs. 4 Satz 2) wird daraus
-    /// gebildet. Zwei Felder statt eines zusammengesetzten Typs (durable-contract, ADR-0031).
+    /// gebildet. Zwei Felder statt eines zusammengesetzten Typs (durable-contract).
     /// </summary>
     public DateTime? AbgangDatum { get; init; }
 
@@ -69,7 +69,7 @@ public sealed class AfaAnlagegut
 
     /// <summary>
     /// Explizit bestätigter Wechsel von degressiv auf linear (gleiche
-    /// Bindung wie der Satz, ADR-0003).
+    /// Bindung wie der Satz).
     /// </summary>
     public int? WechselLinearAb { get; init; }
 }

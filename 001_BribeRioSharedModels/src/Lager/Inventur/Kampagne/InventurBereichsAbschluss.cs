@@ -2,7 +2,7 @@ using BribeRio.SharedModels.Enums;
 
 namespace BribeRio.SharedModels.Lager.Inventur.Kampagne;
 
-/// <summary>Kampagnenmodell (Stufe 2): der Abschluss eines Bereichs – die registrierten
+/// <summary>Kampagnenmodell: der Abschluss eines Bereichs – die registrierten
 /// Platz-KampagnenStände plus die Platz-Kennzahlen (<see cref="InventurKennzahlen"/>).</summary>
 public sealed record InventurBereichsAbschluss(
     bool VollstaendigGeprueft,

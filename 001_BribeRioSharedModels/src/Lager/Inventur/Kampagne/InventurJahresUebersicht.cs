@@ -9,7 +9,7 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
     /// Jahresuebersicht der Inventuren, rein lesend, als inventurlogik.sql-Spiegel,
     /// damit sie sich offline und ohne Supabase pruefen laesst.
     ///
-    /// Die ganze Begruendung steht in DEBB-3057, hier nur das Was: das Jahr einer
+    /// Hier nur das Was: das Jahr einer
     /// Zaehlung ist ihr Stichtag, weil er frei gewaehlt werden kann und steuert,
     /// wann die Bestandsabfrage gestellt wird. Die frueher verwendete
     /// Qualifikationsjahreskolumne wird mit dem Jahr bewusst NICHT geerbt.
@@ -42,7 +42,7 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
         ///
         /// Bewusst ohne Mandanten- und ohne Lagerfilter: so werden auch Zaehlungen
         /// sichtbar, deren Buchungskreisschluessel aus einem anderen Mandanten als
-        /// der Pruefer stammt. DEBB-3057 S.5 - der Kreuz-Mandanten-Fall.
+        /// der Pruefer stammt - der Kreuz-Mandanten-Fall.
         /// </summary>
         public static InventurEinzelinventurenStand Einzelinventuren(
             int jahr,
@@ -75,7 +75,6 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
         /// Ob eine Kampagne zum gewaehlten Filter passt.
         ///
         /// Storniert bleibt eine Kampagne ohne Folgen; ausgeblendet wird sie nur hier.
-        /// DEBB-3057 E3
         /// </summary>
         public static bool PasstZumFilter(InventurKampagnePhase phase, InventurUebersichtFilter filter) =>
             filter switch

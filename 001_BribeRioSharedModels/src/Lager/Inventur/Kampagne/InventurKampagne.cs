@@ -7,7 +7,7 @@ using BribeRio.SharedModels.Enums;
 namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
 {
     /// <summary>
-    /// inventur_kampagnen – die Gesamtaufnahme zum Stichtag (DEBB-3035, Ticket 4).
+    /// inventur_kampagnen – die Gesamtaufnahme zum Stichtag.
     ///
     /// Eine Kampagne traegt den Aufnahmetyp und den Stichtag. Der Stichtag legt
     /// fest, wann die Bestandsabfrage gestellt wird. Kampagnen dienen der
@@ -43,7 +43,7 @@ namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
         /// Stichtag der Kampagne - steuert, wann die Bestandsabfrage gestellt wird
         /// (vom System vorgeschlagen, vom Inventurverantwortlichen waehlbar). Das
         /// Jahr der Kampagne ist dessen Jahr; eine frueher verwendete
-        /// Qualifikationsjahr-Spalte wird nicht mehr verwendet. DEBB-3057
+        /// Qualifikationsjahr-Spalte wird nicht mehr verwendet.
         /// </summary>
         [Column("stichtag")]
         public DateTime Stichtag { get; set; }

@@ -2,12 +2,12 @@ using BribeRio.SharedModels.Enums;
 
 namespace BribeRio.SharedModels.Lager.Inventur.Kampagne;
 
-/// Planung der Transaktionsfreigabe einer Inventurkampagne (Architektur-Phase E):
+/// Planung der Transaktionsfreigabe einer Inventurkampagne:
 /// pro gewünschtem Platz, in welchem Zustand die adoptierte Sitzung ist.
 public static class InventurKampagneFreigabePlaner
 {
     /// <param name="erneutZaehlen">
-    /// true = Phase B: bereits abgeschlossene Kampagnensitzungen dürfen erneut freigegeben
+    /// true: bereits abgeschlossene Kampagnensitzungen dürfen erneut freigegeben
     /// und neu gezählt werden; abgeschlossene Einzelinventuren bleiben unveränderlich.
     /// </param>
     public static InventurFreigabePlan Plane(
@@ -75,7 +75,7 @@ public static class InventurKampagneFreigabePlaner
             // campaign cannot be recounted.
             if (erneutZaehlen)
             {
-                // Phase B: nur abgeschlossene Kampagnensitzungen sind erneut zählbar.
+                // Nur abgeschlossene Kampagnensitzungen sind erneut zählbar.
                 if (adoptiert is null || adoptiert.Status != InventurStatus.Abgeschlossen)
                 {
                     eintraege.Add(new InventurFreigabeEintrag(platzId, lagerort,
