@@ -31,7 +31,7 @@ public static class DeinstallationsHelfer
             : ClaudeWunsch.Pfad;
 
     /// <summary>
-    /// Das Programm-Unterverzeichnis loeschen – nur am erwarteten Programm-Ort (§11.7.4.6).
+    /// Das Programm-Unterverzeichnis loeschen – nur am erwarteten Programm-Ort.
     /// </summary>
     public static Task<DeinstallationsAusgang> ProgrammOrdnerLoeschenAsync(string ordner, LoeschOrte orte)
     {
@@ -43,7 +43,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Der Daten-Unterordner <c>BribeRio_Data</c>. Er enthaelt die Zugangsdaten (§12.1) –
+    /// Der Daten-Unterordner <c>BribeRio_Data</c>. Er enthaelt die Zugangsdaten –
     /// <b>nur</b> wenn die Aktion ausdruecklich gewuenscht ist, sonst bleibt er.
     /// </summary>
     public static Task<DeinstallationsAusgang> DatenOrdnerLoeschenAsync(string ordner, bool ausdruecklichGewuenscht,
@@ -75,7 +75,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Sicherheitsgreifer (§11.7.4.6): der Ordner muss voll qualifiziert, normalisiert und am
+    /// Sicherheitsgreifer: der Ordner muss voll qualifiziert, normalisiert und am
     /// <i>erwarteten</i> Programm- oder Datenort liegen. Die fruehere blosse Endungspruefung auf
     /// <c>BribeRio</c> wies jeden gleichnamigen Pfad an (etwa <c>C:\Temp\BribeRio\sub</c>) –
     /// der Greifer prueft jetzt, dass der Ordner <b>wirklich</b> unter dem erwarteten Programm-Ort
@@ -131,7 +131,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Eine einzelne Datei loeschen (z. B. die Lizenzurkunde — §11.18). War die Datei nicht da,
+    /// Eine einzelne Datei loeschen (z. B. die Lizenzurkunde). War die Datei nicht da,
     /// ist das kein Fehler.
     /// </summary>
     public static DeinstallationsAusgang DateiLoeschen(string pfad)
@@ -159,7 +159,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Mehrere Dateien nacheinander (§11.7.6.2).
+    /// Mehrere Dateien nacheinander.
     /// Erledigt heisst: irgendwas wurde wirklich geloescht (Meldung = dessen Pfade).
     /// Alles nicht da = Nichts (Meldung = "keine vorhanden"); jeder Ausfall genannt.
     /// </summary>
@@ -249,7 +249,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Registrierte Aufrufe und Zugaenge entfernen (§11.7.4.7): erst die Eintraege, dann der
+    /// Registrierte Aufrufe und Zugaenge entfernen: erst die Eintraege, dann der
     /// Schluessel. Rechte-Fehler werden gemeldet, nicht verschluckt.
     /// </summary>
     public static DeinstallationsAusgang RegistryAufraeumen(RegistryKey basis, string schluessel,
@@ -291,7 +291,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Trifft die Meldung des Zuruecknehmens nur zu, wenn <b>nichts</b> vom Programm mehr da ist (§11.1.15):
+    /// Trifft die Meldung des Zuruecknehmens nur zu, wenn <b>nichts</b> vom Programm mehr da ist:
     /// kein Programmordner und kein Uninstall-Schluessel. Wer den Ordner nicht loeschen konnte,
     /// hat Reste hinterlassen – dann darf er nicht "nichts hinterlaesst" heissen.
     /// </summary>
@@ -372,7 +372,7 @@ public static class DeinstallationsHelfer
 
     /// <summary>
     /// Die Sicherheitsgreifer: ein Ordner muss voll qualifiziert sein, darf nicht die Wurzel sein
-    /// und muss den erwarteten Namen tragen. Faellt die Pruefung falsch, wird nicht geloescht (§11.7.4.6).
+    /// und muss den erwarteten Namen tragen. Faellt die Pruefung falsch, wird nicht geloescht.
     /// </summary>
     private static bool SichererOrdner(string ordner, string erwarteterName, out string voll, out string grund)
     {
@@ -467,7 +467,7 @@ public static class DeinstallationsHelfer
     }
 
     /// <summary>
-    /// Einen nicht-leeren Ordner <b>innen nach aussen</b> loeschen (§11.7.4.5): Reparsepunkte
+    /// Einen nicht-leeren Ordner <b>innen nach aussen</b> loeschen: Reparsepunkte
     /// als Blatt, Dateien ohne Schreibschutz, Unterordner rekursiv. Der erste Fehler wird gemerkt,
     /// die uebrigen Eintraege werden trotzdem versucht.
     /// </summary>
@@ -535,7 +535,7 @@ public static class DeinstallationsHelfer
         ReturnSpecialDirectories = false
     };
 
-    /// <summary>Die Baumliste, einmal durchgelaufen, vollstaendig — Links sind Blaetter (§11.7.4.2.1)</summary>
+    /// <summary>Die Baumliste, einmal durchgelaufen, vollstaendig — Links sind Blaetter</summary>
     private static (List<string> Dateien, List<string> Ordner) BaumAufzaehlen(string ordner)
     {
         List<string> dateien = new();
@@ -555,7 +555,7 @@ public static class DeinstallationsHelfer
                     // A linked folder is still listed, so its link gets deleted, but it is not
                     // pushed, so its target's contents are never enumerated.
                     ordnerListe.Add(eintrag);
-                    // Links sind Blaetter: der Baum darunter gehoert nicht dazu (§11.7.4.2.1)
+                    // Links sind Blaetter: der Baum darunter gehoert nicht dazu
                     if ((attribute & FileAttributes.ReparsePoint) == 0) offen.Push(eintrag);
                 }
             }

@@ -8,11 +8,11 @@ namespace BribeRio.Installer.Services;
 /// <summary>
 /// Das Kontextmenü „Mit BribeRio Guard scannen": in HKLM unter <c>Software\Classes\…</c> für
 /// jeden Benutzer, drei Arten – eine Datei, ein Ordner, ein Laufwerk. Statuslos, arbeitet auf einem
-/// geöffneten <see cref="RegistryKey"/> – nachweisbar ohne Admin unter einem Test-Stamm. [DOC-399]
+/// geöffneten <see cref="RegistryKey"/> – nachweisbar ohne Admin unter einem Test-Stamm.
 /// </summary>
 public static class GuardKontextmenue
 {
-    /// <summary>Der Verbschlüssel (Schlüssel exakt „BribeRioGuard" [DOC-333]).</summary>
+    /// <summary>Der Verbschlüssel (Schlüssel exakt „BribeRioGuard").</summary>
     public const string Verb = "BribeRioGuard";
 
     public const string TextSchluessel = "Verwaltung.Guard.Kontextmenue";

@@ -9,20 +9,20 @@ namespace BribeRio.Installer.Services;
 /// <summary>
 /// Legt den laufenden Installer an einem stabilen Ort ab. Gestartet aus <c>…\Downloads</c>, zeigten
 /// Registry-Eintrag, Deinstallation und Löschvormerkungen sonst auf eine Arbeitsdatei, die später
-/// verschwinden kann. [DOC-697][DOC-175][DOC-514]
+/// verschwinden kann.
 /// </summary>
 public static class InstallerAblage
 {
     /// <summary>
     /// Der stabile Ordner – liegt unter <c>C:\Program Files\BribeRio Installer</c>. Systemweit,
-    /// [DOC-175]: „deinstallation und installer sehen für jeden Benutzer verfügbar sein soll".
+    /// denn „deinstallation und installer sehen für jeden Benutzer verfügbar sein soll".
     /// </summary>
     public const string OrdnerName = "BribeRio Installer";
 
     public const string ExeName = "BribeRio.Installer.exe";
 
     /// <summary>
-    /// Der Registry-Schlüssel unter HKLM, in dem <c>InstallerPath</c> steht. [DOC-688]§7
+    /// Der Registry-Schlüssel unter HKLM, in dem <c>InstallerPath</c> steht.
     /// </summary>
     public const string RegistrySchluessel = @"SOFTWARE\BribeRio";
 
@@ -55,7 +55,7 @@ public static class InstallerAblage
     }
 
     /// <summary>
-    /// Die reine Entscheidung – ohne Datei, ohne Registry, damit sie nachweisbar ist. [DOC-514][DOC-698] Schicht 0
+    /// Die reine Entscheidung – ohne Datei, ohne Registry, damit sie nachweisbar ist.
     /// </summary>
     public static InstallerAblageEntscheidung Entscheide(
         string? laufenderPfad,
@@ -72,14 +72,14 @@ public static class InstallerAblage
         if (GleicherPfad(laufenderPfad, stabilerPfad)) return InstallerAblageEntscheidung.StabilenPfadNutzen;
 
         // Der Normalfall: die Setup-EXE trägt ihr Archiv – GUI, /VERYSILENT, Massendeployment; sauber im
-        // Programme-Ordner installiert, steht ihr Pfad ohnehin still. [DOC-610]
+        // Programme-Ordner installiert, steht ihr Pfad ohnehin still.
         if (!laeuftAlsEinzeldatei) return InstallerAblageEntscheidung.LaufendenPfadNutzen;
 
         // Gleicher INHALT → die abgelegte Fassung gilt.
         if (stabilVorhanden && gleicherInhalt) return InstallerAblageEntscheidung.StabilenPfadNutzen;
 
         // STRIKT neuer – „neuer" aus der dritten Ziffer kippte bei Gleichstand um, und zwei Installer
-        // aus demselben Ordner starteten + kopierten endlos. [DOC-831](1)
+        // aus demselben Ordner starteten + kopierten endlos.
         if (stabilVorhanden && VersionsVergleich.IstNeuer(stabileVersion, laufendeVersion))
             return InstallerAblageEntscheidung.StabilenPfadNutzen;
 
@@ -178,7 +178,7 @@ public static class InstallerAblage
         catch (Exception ex) { InstallerLogService.Error("InstallerPath konnte nicht in die Registry geschrieben werden", ex); }
 
         // Eine Löschvormerkung vom letzten Lauf darf den Neustart NICHT überleben: sonst löscht Windows
-        // beim Boot den gerade abgelegten Installer wieder. [DOC-824]
+        // beim Boot den gerade abgelegten Installer wieder.
         try
         {
             // This only has an effect when pfad is the stable path. Any other path returns 0
@@ -189,8 +189,8 @@ public static class InstallerAblage
         }
         catch (Exception ex) { InstallerLogService.Warn("Löschvormerkungen nicht geprüft: " + ex.Message); }
 
-        // Die Deinstallation bekommt denselben stabilen Pfad als UninstallString ([DOC-824]); ohne dies
-        // bliebe die Arbeitsdatei aus Downloads eingetragen und verschwände mit dem Rückweg. [DOC-831](2)(3)
+        // Die Deinstallation bekommt denselben stabilen Pfad als UninstallString; ohne dies
+        // bliebe die Arbeitsdatei aus Downloads eingetragen und verschwände mit dem Rückweg.
         try
         {
             if (VerknuepfungsService.UninstallStringNachziehen(pfad))
@@ -201,7 +201,7 @@ public static class InstallerAblage
 
     /// <summary>
     /// Im Apply-Modus (Update): den Installer an seinem stabilen Pfad ablegen und, wenn dieser gilt,
-    /// eintragen. [DOC-831](2)
+    /// eintragen.
     /// </summary>
     public static InstallerAblageErgebnis? ImApplyModusAblegen(string? laufenderPfad, string? stabilerPfad,
         bool laeuftAlsEinzeldatei, Action<string>? eintragen = null)
@@ -230,7 +230,7 @@ public static class InstallerAblage
 
     /// <summary>
     /// Löschvormerkungen, die beim nächsten Start Dateien im Ordner des abgelegten Installers entfernen
-    /// würden, werden aufgehoben – nur wenn der eingetragene Pfad der stabile ist. [DOC-688]§7
+    /// würden, werden aufgehoben – nur wenn der eingetragene Pfad der stabile ist.
     /// </summary>
     public static int LoeschVormerkungenAufheben(string? pfad, string stabilerPfad, LoeschVormerkungen.Speicher speicher)
     {

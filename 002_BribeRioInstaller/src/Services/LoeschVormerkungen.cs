@@ -7,7 +7,7 @@ namespace BribeRio.Installer.Services;
 
 /// <summary>
 /// Eine Datei, die beim nächsten Start verschwindet, obwohl niemand sie gelöscht hat: das
-/// Vormerkungsregister <c>PendingFileRenameOperations</c>. [DOC-824]
+/// Vormerkungsregister <c>PendingFileRenameOperations</c>.
 /// </summary>
 /// <remarks>
 /// Die Einträge kommen paarweise (Quelle, Ziel); ein leeres Ziel bedeutet Löschen. Nur solche

@@ -6,7 +6,7 @@ namespace BribeRio.Installer.Services;
 /// <summary>
 /// Die produktive, Windows-gebundene Sicht des Installers auf den Guard: die Shell-Kanäle des Guards
 /// (Instanzwächter, Kontextmenü-Registry, Verknüpfungsdateien, Prozessstart unter dem Benutzer), hinter
-/// der klassischen COM-Grenze (<see cref="VerknuepfungsService"/>, [DOC-519]) gekapselt. Statuslos.
+/// der klassischen COM-Grenze (<see cref="VerknuepfungsService"/>) gekapselt. Statuslos.
 /// </summary>
 public sealed class WindowsGuardSystem : IGuardSystem
 {

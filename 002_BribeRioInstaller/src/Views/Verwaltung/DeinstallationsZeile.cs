@@ -51,7 +51,7 @@ public sealed class DeinstallationsZeile : INotifyPropertyChanged
     /// </summary>
     public string Titel => S.T("Verwaltung.Deinstallieren.Schritt." + _schritt.Schluessel);
 
-    /// <summary>Der Stand als Wort — nie nur Farbe (h7d-8 §3).</summary>
+    /// <summary>Der Stand als Wort — nie nur Farbe.</summary>
     public string StatusText => _schritt.Status switch
     {
         EinrichtungsSchrittStatus.Laeuft         => S.T("Verwaltung.Deinstallieren.Stand.Laeuft"),
