@@ -28,7 +28,7 @@ namespace BribeRio.Database
             _db = db ?? throw new ArgumentNullException(nameof(db));
         }
 
-        // Datum UTC deklarieren (Zeile 36.21): Datumsangaben aus dem Backend kommen
+        // Datum UTC deklarieren: Datumsangaben aus dem Backend kommen
         // als Utc-Wert, nie als lokaler; der Vertrag gilt für alle Stellen, die
         // Bestellungsdaten lesen (Abruf, Bestellnummernsuche), nicht nur für den Abruf.
         private static EinkaufBestellung MitUtcZeiten(EinkaufBestellung b)
@@ -48,11 +48,11 @@ namespace BribeRio.Database
         }
 
         // ==============================
-        // Wareneingang atomar (Zeile 30.1)
+        // Wareneingang atomar
         // ==============================
 
         /// <summary>
-        /// Lagerbuchung einer Bestellung als EINE Serverfunktion (Zeile 30.1).
+        /// Lagerbuchung einer Bestellung als EINE Serverfunktion.
         /// Der Auftrag muss zur angemeldeten Firma und zum angemeldeten Benutzer
         /// gehören; das Ergebnis ist der gespeicherte Stand der Buchung.
         /// </summary>
@@ -83,9 +83,9 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            // Seitenweise abholen, nicht nur die ersten 500 (Zeile 23.6): der
-            // B35-Rechnungsabgleich muss ALLE Bestellungen sehen.
-            // Sortiert nach dem Primärschlüssel (Zeile 36.41): keine Zeile
+            // Seitenweise abholen, nicht nur die ersten 500: der
+            // Rechnungsabgleich muss ALLE Bestellungen sehen.
+            // Sortiert nach dem Primärschlüssel: keine Zeile
             // doppelt oder gar nicht zwischen zwei Seiten liefern.
             int pagingGroesse = 500;
             List<EinkaufBestellung> alle = new List<EinkaufBestellung>();
@@ -126,7 +126,7 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            // Seitenweise und nach Primärschlüssel sortiert, wie der Gesamtabruf (Zeile 36.41).
+            // Seitenweise und nach Primärschlüssel sortiert, wie der Gesamtabruf.
             int pagingGroesse = 500;
             List<EinkaufBestellung> alle = new List<EinkaufBestellung>();
             int von = 0;
@@ -148,7 +148,7 @@ namespace BribeRio.Database
 
         /// <summary>
         /// Bestellungen gezielt nach Sendungs-, Lieferanten-Bestell- oder Rechnungsnummer
-        /// suchen (Zeile 23.6): der B35-Rechnungsabgleich darf sich nicht darauf
+        /// suchen: der Rechnungsabgleich darf sich nicht darauf
         /// verlassen, dass eine Bestellung in einer Gesamtliste steht. Verglichen
         /// wird ohne Beachtung der Groß-/Kleinschreibung; jede Bestellung erscheint
         /// nur einmal im Ergebnis.
@@ -237,8 +237,8 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
 
-            // Seitenweise abholen, nicht nur die ersten 500 (Zeile 23.6): der
-            // B35-Rechnungsabgleich braucht ALLE Positionen.
+            // Seitenweise abholen, nicht nur die ersten 500: der
+            // Rechnungsabgleich braucht ALLE Positionen.
             int pagingGroesse = 500;
             List<EinkaufBestellPosition> alle = new List<EinkaufBestellPosition>();
             int von = 0;
@@ -247,7 +247,7 @@ namespace BribeRio.Database
                 var antwort = await _db.Client
                     .From<EinkaufBestellPosition>()
                     .Where(x => x.FirmaId == FirmaId)
-                    // Sortiert nach dem Primärschlüssel (Zeile 36.41)
+                    // Sortiert nach dem Primärschlüssel
                     .Order(x => x.Id, Ordering.Ascending)
                     .Range(von, von + pagingGroesse - 1)
                     .Get();
@@ -270,7 +270,7 @@ namespace BribeRio.Database
             await _db.EnsureSessionValidAsync();
             kopf.FirmaId = FirmaId;
 
-            // Als atomare Funktion (Zeile 32.1): Kopf und Positionen entstehen
+            // Als atomare Funktion: Kopf und Positionen entstehen
             // in einer Transaktion. Ist die Funktion noch nicht eingespielt,
             // läuft der bisherige zweiteilige Weg als Rückfall.
             var jKopf = EinkaufVorgangJson.Kopf(kopf);
@@ -314,7 +314,7 @@ namespace BribeRio.Database
         }
 
         // ==============================
-        // Vorgangsspeicherung atomar (Zeile 30.1)
+        // Vorgangsspeicherung atomar
         // ==============================
 
         /// <summary>
@@ -379,7 +379,7 @@ namespace BribeRio.Database
         }
 
         /// <summary>
-        /// Altweg ohne die Funktion (Rückfall, Zeile 32.1): Kopf anlegen, dann jede
+        /// Altweg ohne die Funktion (Rückfall): Kopf anlegen, dann jede
         /// Position einzeln anlegen und ihre Id sammeln.
         /// </summary>
         private async Task<EinkaufVorgangGespeichert> AltAnlegenAsync(
@@ -418,7 +418,7 @@ namespace BribeRio.Database
         }
 
         /// <summary>
-        /// Ändern im Rückfall (Zeile 32.1): Positionen, die im Dialog entfernt
+        /// Ändern im Rückfall: Positionen, die im Dialog entfernt
         /// wurden, löschen; bekannte zurückschreiben; neue anlegen; am Ende den
         /// Kopf neu speichern.
         /// </summary>
@@ -584,7 +584,7 @@ namespace BribeRio.Database
             var response = await _db.Client.From<EinkaufFeld>()
                 .Where(x => x.FirmaId == FirmaId)
                 .Get();
-            // Nach Reihenfolge sortiert (Zeile 36.13), bei Gleichstand nach Feldname.
+            // Nach Reihenfolge sortiert, bei Gleichstand nach Feldname.
             return response.Models
                 .OrderBy(f => f.Reihenfolge)
                 .ThenBy(f => f.Feldname, StringComparer.CurrentCultureIgnoreCase)

@@ -19,7 +19,7 @@ namespace BribeRio.Database
         Task<bool> AddIfNewAsync(EmailReceivedModel model);
 
         /// <summary>
-        /// Idempotenter Batch-Upsert (IMAP-Port §1): je Mail ON CONFLICT DO NOTHING über
+        /// Idempotenter Batch-Upsert: je Mail ON CONFLICT DO NOTHING über
         /// (kontoId, ordner, uidValidity, uid). Liefert die Zahl tatsächlich neu
         /// eingefügter Zeilen (Dubletten → 0).
         /// </summary>
@@ -31,7 +31,7 @@ namespace BribeRio.Database
         Task<ObservableCollection<EmailReceivedModel>> GetForKundeAsync(int kundeId);
         Task<ObservableCollection<EmailReceivedModel>> GetForDokumentAsync(int dokumentId);
 
-        /// <summary>Mails anhand IDs punkt-exakt (§3.8 DokumentEingang) – storno-/löschsicher.</summary>
+        /// <summary>Mails anhand IDs punkt-exakt – storno-/löschsicher.</summary>
         Task<ObservableCollection<EmailReceivedModel>> GetByIdsAsync(IReadOnlyCollection<int> ids);
         /// <summary>
         /// Null customer or document ids clear the link.
@@ -67,7 +67,7 @@ namespace BribeRio.Database
         /// <summary>Markiert alle Mails eines Ordners als gelesen (IsSeen=1).</summary>
         Task SetAllSeenAsync(int kontoId, string folderPath);
 
-        /// <summary>Entfernt eine Mail aus dem lokalen Cache (§3.10: lokale Zeile löschen,
+        /// <summary>Entfernt eine Mail aus dem lokalen Cache (lokale Zeile löschen,
         /// nicht IsDeleted – Dubletten fehlt die ServerId).</summary>
         Task RemoveAsync(int kontoId, string folderPath, long uid);
 
@@ -89,7 +89,7 @@ namespace BribeRio.Database
         /// <summary>Alle Mails der zugeordneten Gruppen (GroupIds) — kontoübergreifend.</summary>
         Task<IReadOnlyList<EmailReceivedModel>> GetByGroupsAsync(IReadOnlyList<int> groupIds, int take, int skip);
 
-        /// <summary>Ordnet Bestands-Mails (KontoId=0) dem angegebenen Konto zu (§3.16-Migration).</summary>
+        /// <summary>Ordnet Bestands-Mails (KontoId=0) dem angegebenen Konto zu.</summary>
         Task BackfillKontoIdAsync(int kontoId);
 
         /// <summary>Manueller Status der Mail: 0=keiner, 1=offen, 2=erledigt.</summary>

@@ -4,7 +4,7 @@ using BribeRio.SharedModels;
 
 namespace BribeRio.Database
 {
-    /// <summary>Repository für den Sync-Stand je Ordner (IMAP-Port §1).</summary>
+    /// <summary>Repository für den Sync-Stand je Ordner.</summary>
     public interface IEmailSyncStateRepository
     {
         /// <summary>
@@ -22,7 +22,7 @@ namespace BribeRio.Database
         /// </summary>
         Task RemoveAsync(int kontoId, string folderPath);
 
-        /// <summary>Ordnet Bestands-Sync-Stände (KontoId=0) dem angegebenen Konto zu (§3.16-Migration).</summary>
+        /// <summary>Ordnet Bestands-Sync-Stände (KontoId=0) dem angegebenen Konto zu.</summary>
         Task BackfillKontoIdAsync(int kontoId);
     }
 }

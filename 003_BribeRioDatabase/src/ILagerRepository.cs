@@ -448,7 +448,7 @@ public interface ILagerRepository
     /// </summary>
     Task<List<LagerplatzInventur>> GetInventurKoepfeFuerStandAsync(int firmaId);
 
-    // -- e) Duplikat-Bereinigung bestehender Daten — § 3.4 Element 2 (2026-05-20) ---------------------
+    // -- e) Duplikat-Bereinigung bestehender Daten ---------------------
 
     /// <summary>
     /// Bereinigt doppelte JTL-Lagerbestandszeilen je (Artikel, Lagerplatz) eines Mandanten.

@@ -3,8 +3,8 @@ using BribeRio.SharedModels.Lager.Reservierung;
 namespace BribeRio.Database;
 
 /// <summary>
-/// Zugriff auf die Auftragsreservierungen + ihre HMAC-Links aus Beschluss F
-/// (ADR-20260520-auftragsreservierung-synchronisationsmodell.md). Reservierung und Prüfvermerk
+/// Zugriff auf die Auftragsreservierungen + ihre HMAC-Links.
+/// Reservierung und Prüfvermerk
 /// lassen sich nur gemeinsam ändern — daher leben beide hinter derselben Repository-Schnittstelle.
 /// </summary>
 public interface ILagerReservierungRepository

@@ -23,8 +23,8 @@ public interface IMaschinenverwaltungRepository
     Task<Maschine> GetMaschineByIdAsync(int id);
     /// <summary>
     /// Globale Volltextsuche im Geräte-Modul. Wird vom Modul-Search-
-    /// Fenster aufgerufen, wenn der Nutzer keine Spezial-Suche nutzt
-    /// (#296). Durchsucht Bezeichnung/Inventarnummer/Kategorie/Standort.
+    /// Fenster aufgerufen, wenn der Nutzer keine Spezial-Suche nutzt.
+    /// Durchsucht Bezeichnung/Inventarnummer/Kategorie/Standort.
     /// </summary>
     Task<IReadOnlyList<Maschine>> SucheMaschinenAsync(string suchtext, int limit = 20);
     /// <summary>
@@ -91,7 +91,7 @@ public interface IMaschinenverwaltungRepository
     /// <summary>
     /// Reparaturen, die aus einem bestimmten Anliegen-Dokument (PN25) erzeugt
     /// wurden. Filtert auf den Backlink REP.QuelleDokumentID. Genutzt vom
-    /// "Reparaturen"-Block auf dem Anliegen-Detail (#114-Bündel G Schritt 7).
+    /// "Reparaturen"-Block auf dem Anliegen-Detail.
     /// </summary>
     Task<List<Reparatur>> GetReparaturenByQuelleDokumentAsync(int dokumentId);
     /// <summary>
@@ -111,7 +111,7 @@ public interface IMaschinenverwaltungRepository
     Task<Reparatur> GetReparaturByLaufkartenNrAsync(string laufkartenNr);
     /// <summary>
     /// Findet die ReparaturLaufkarte, die zu einer konkreten Laufkarten-
-    /// Nummer gehoert (#206). Versucht zuerst direkten Match in
+    /// Nummer gehoert. Versucht zuerst direkten Match in
     /// REP_LAUFKARTE.LAUFKARTEN_NR, danach Fallback auf REP.LFD_NR (falls
     /// noch Legacy-Daten ohne Laufkartensubtabelle vorhanden sind).
     /// </summary>
@@ -168,7 +168,7 @@ public interface IMaschinenverwaltungRepository
     Task<Reparatur> AddReparaturAsync(Reparatur r);
     Task<Reparatur> UpdateReparaturAsync(Reparatur r);
     /// <summary>
-    /// Bucht einen Ausschussvorfall für die Werkstattwoche-Karte (RWK-002).
+    /// Bucht einen Ausschussvorfall für die Werkstattwoche-Karte.
     /// Schreibt eine REP_ZEIT_EREIGIS-Zeile mit Ereignistyp "Ausschuss" +
     /// setzt den Zähler AUSSCHUSS_MENGE um den Wert hoch — beides in einer
     /// einzigen Service-Aktion. Liefert die neu geladene Reparatur zurück,
@@ -205,20 +205,20 @@ public interface IMaschinenverwaltungRepository
 
     /// <summary>
     /// Sämtliche Arbeitszeit-Zeilen mit Status "Geplant" über alle Reparaturen
-    /// hinweg — Datenquelle für die Planung-als-Gantt-Chart (ADR-014, Leitbild
-    /// §8.4). Sortiert nach Termin-Von.
+    /// hinweg — Datenquelle für die Planung-als-Gantt-Chart.
+    /// Sortiert nach Termin-Von.
     /// </summary>
     Task<List<ReparaturArbeitszeit>> GetAlleGeplantenEinsaetzeAsync();
 
     /// <summary>
-    /// Ersetzt die "Geplant"-Zeiten einer Reparatur atomar (ADR-014, Leitbild
-    /// §4.5 &amp; §4.6). Gebuchte Arbeiten bleiben unberührt.
+    /// Ersetzt die "Geplant"-Zeiten einer Reparatur atomar.
+    /// Gebuchte Arbeiten bleiben unberührt.
     /// </summary>
     Task ErsetzeGeplanteEinsaetzeAsync(Reparatur reparatur,
         IEnumerable<ReparaturArbeitszeit> geplanteEinsaetze);
 
     /// <summary>
-    /// Lesezugriff auf die Zeit-Ereignisse einer Reparatur (ADR-030, #69).
+    /// Lesezugriff auf die Zeit-Ereignisse einer Reparatur.
     /// </summary>
     Task<List<ReparaturZeitEreignis>> GetReparaturZeitEreignisseAsync(int reparaturId);
 
@@ -228,17 +228,17 @@ public interface IMaschinenverwaltungRepository
     Task<ReparaturZeitEreignis> AddReparaturZeitEreignisAsync(ReparaturZeitEreignis ereignis);
 
     /// <summary>
-    /// Lesezugriff auf die Ersatzteil-Positionen einer Reparatur (ADR-030, #69).
+    /// Lesezugriff auf die Ersatzteil-Positionen einer Reparatur.
     /// </summary>
     Task<List<ReparaturErsatzteilPosition>> GetReparaturErsatzteileAsync(int reparaturId);
 
     /// <summary>
-    /// Lesezugriff auf die Mitarbeiter-Zuordnungen einer Reparatur (ADR-030, #69).
+    /// Lesezugriff auf die Mitarbeiter-Zuordnungen einer Reparatur.
     /// </summary>
     Task<List<ReparaturMitarbeiterZuordnung>> GetReparaturMitarbeiterAsync(int reparaturId);
 
     /// <summary>
-    /// Alle Mitarbeiter-Zuordnungen aller Reparaturen (ADR-030, #69).
+    /// Alle Mitarbeiter-Zuordnungen aller Reparaturen.
     /// </summary>
     Task<List<ReparaturMitarbeiterZuordnung>> GetAlleReparaturMitarbeiterAsync();
 
@@ -273,7 +273,7 @@ public interface IMaschinenverwaltungRepository
         ReparaturProblemVorlage vorlage,
         IEnumerable<ReparaturProblemVorlageErsatzteil> ersatzteile);
 
-    // Medien je Standardauftrag (#40 15.4).
+    // Medien je Standardauftrag.
     Task<List<ReparaturProblemVorlageMedium>> GetReparaturProblemVorlageMedienAsync(int vorlageId);
     /// <summary>
     /// Returns the stored medium record, so its key comes from the result.
@@ -284,8 +284,8 @@ public interface IMaschinenverwaltungRepository
     /// </summary>
     Task DeleteReparaturProblemVorlageMediumAsync(int mediumId);
 
-    // Arbeitsschritte je Standardauftrag (#40 Schritt 5 — bei Fehlerbeschreibung
-    // abarbeiten, Leitbild). Bulk-Read + Bulk-Replace wie bei Ersatzteilen
+    // Arbeitsschritte je Standardauftrag (bei Fehlerbeschreibung
+    // abarbeiten). Bulk-Read + Bulk-Replace wie bei Ersatzteilen
     // oben: nur zum Detail-Aufklappen, nie im Lade-Hot-Path.
     Task<List<ReparaturProblemVorlageSchritt>> GetReparaturProblemVorlageSchritteAsync(int vorlageId);
     /// <summary>
@@ -322,7 +322,7 @@ public interface IMaschinenverwaltungRepository
     Task<MaschinenDokument> AddDokumentAsync(MaschinenDokument d);
     Task DeleteDokumentAsync(int id);
 
-    // Objekt-Dokument-Verknüpfungen (ADR-011)
+    // Objekt-Dokument-Verknüpfungen
     Task<List<ObjektDokument>> GetObjektDokumenteByMaschineAsync(int maschineId);
     /// <summary>
     /// Creates a link between an existing document and a machine and returns the link record.
@@ -387,7 +387,7 @@ public interface IMaschinenverwaltungRepository
         ArbeitsplanVorlage vorlage,
         IEnumerable<ArbeitsplanVorlagePosition> positionen);
 
-    // ---- Arbeitsgänge (ADR-025, #38-Reihe) -------------------------------
+    // ---- Arbeitsgänge -------------------------------
     Task<List<AuftragArbeitsgang>> GetArbeitsgaengeByReparaturAsync(int reparaturId);
     /// <summary>
     /// Loads an operation by its numeric key; the overload below looks it up by the token carried
@@ -402,7 +402,7 @@ public interface IMaschinenverwaltungRepository
     Task<AuftragArbeitsgang> UpdattalsaLixsgangAsync(AuftragArbeitsgang g);
     Task DelettalsaLixsgangAsync(int id);
 
-    // ---- Arbeitsgang-Zeiten (ADR-025, #38-Reihe) -------------------------
+    // ---- Arbeitsgang-Zeiten -------------------------
     Task<List<ArbeitsgangZeit>> GetArbeitsgangZeitenByReparaturAsync(int reparaturId);
     Task<List<ArbeitsgangZeit>> GetArbeitsgangZeitenByArbeitsgangAsync(int arbeitsgangId);
     /// <summary>
@@ -418,13 +418,13 @@ public interface IMaschinenverwaltungRepository
         int mitarbeiterId, DateTime seitUtc);
     /// <summary>
     /// Arbeitsgang-Zeit-Buchungen in einem Zeitfenster — Grundlage des
-    /// Auftragsbericht-Zeitstrahls (#605).
+    /// Auftragsbericht-Zeitstrahls.
     /// </summary>
     Task<List<ArbeitsgangZeit>> GetArbeitsgangZeitenByRangeAsync(
         DateTime vonUtc, DateTime bisUtc);
     /// <summary>
     /// Reparatur-Arbeitszeiten in einem Zeitfenster — Grundlage der
-    /// Sachkosten-Übersicht #649.
+    /// Sachkosten-Übersicht.
     /// </summary>
     Task<List<ReparaturArbeitszeit>> GetReparaturArbeitszeitenByRangeAsync(
         DateTime von, DateTime bis);
@@ -437,14 +437,14 @@ public interface IMaschinenverwaltungRepository
     /// </summary>
     Task<ArbeitsgangZeit> UpdattalsaLixsgangZeitAsync(ArbeitsgangZeit z);
 
-    // ---- Nicht-Reparatur-Tätigkeitszeiten (T-022, ADR-019 Z.7) -----------
+    // ---- Nicht-Reparatur-Tätigkeitszeiten -----------
 
     /// <summary>Alle nicht beendeten Tätigkeitszeiten.</summary>
     Task<List<TerminalTaetigkeitsZeit>> GetOffeneTerminalTaetigkeitsZeitenAsync(
         int? mitarbeiterId = null);
     /// <summary>
     /// Tätigkeitszeiten in einem Zeitfenster — Grundlage
-    /// des Zeitstrahls im Auftragsbericht (T-024).
+    /// des Zeitstrahls im Auftragsbericht.
     /// </summary>
     Task<List<TerminalTaetigkeitsZeit>> GetTerminalTaetigkeitsZeitenByRangeAsync(
         DateTime vonUtc, DateTime bisUtc);
@@ -463,7 +463,7 @@ public interface IMaschinenverwaltungRepository
         Guid stopRequestId,
         DateTime endeUtc);
 
-    // ---- QR-Wertschöpfungsbericht (ADR-023, #434, #578) -------------------
+    // ---- QR-Wertschöpfungsbericht -------------------
 
     /// <summary>
     /// Sucht eine Reparatur anhand des QR-Tokens der öffentlichen

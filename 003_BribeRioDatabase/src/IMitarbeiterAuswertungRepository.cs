@@ -6,7 +6,7 @@ using BribeRio.SharedModels.HrAuswertung;
 namespace BribeRio.Database;
 
 /// <summary>
-/// Repository für HR-Auswertungsdaten (#14, Sprint E).
+/// Repository für HR-Auswertungsdaten.
 /// Verwaltet Vergütungen, Kostenchronik, Notizen und Audit-Log.
 /// </summary>
 public interface IMitarbeiterAuswertungRepository

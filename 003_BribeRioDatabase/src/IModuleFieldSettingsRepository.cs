@@ -6,8 +6,7 @@ namespace BribeRio.Database;
 
 /// <summary>
 /// Zugriff auf <c>MODUL_FELD_EINSTELLUNG</c> — pro Record: welche Gruppen,
-/// welche Felder einer Modul-Eingabemaske sichtbar/ausgeblendet sind
-/// (Leitfaden §28.14; Basis ab #529, Endansicht #530).
+/// welche Felder einer Modul-Eingabemaske sichtbar/ausgeblendet sind.
 /// </summary>
 public interface IModuleFieldSettingsRepository
 {

@@ -6,7 +6,7 @@ namespace BribeRio.Database;
 /// <summary>
 /// Ein vorhandener Wert einer benutzerdefinierten Spalte: ein tatsaechlich
 /// gesetzter Wert in der EAV-Tabelle MODUL_RECORD_CUSTOM_VALUES mit seiner
-/// Haeufigkeit — Grundlage der Endansicht-Dropdown-Vorschlaege (#546).
+/// Haeufigkeit — Grundlage der Endansicht-Dropdown-Vorschlaege.
 /// </summary>
 public class CustomFieldValueEntry
 {

@@ -5,8 +5,8 @@ namespace BribeRio.Database;
 
 
 /// <summary>
-/// Zugriff auf die EAV-Tabelle <c>MODUL_RECORD_CUSTOM_VALUES</c> (Leitfaden
-/// §28.13 / §28.14, #553): benutzerdefinierte Feldwerte je Datensatz eines
+/// Zugriff auf die EAV-Tabelle <c>MODUL_RECORD_CUSTOM_VALUES</c>:
+/// benutzerdefinierte Feldwerte je Datensatz eines
 /// Moduls.
 /// </summary>
 public interface IModuleRecordCustomValuesRepository
@@ -48,13 +48,13 @@ public interface IModuleRecordCustomValuesRepository
     /// <summary>
     /// Anzahl der Datensätze je Custom-Feld (Spaltenschlüssel -> Anzahl Datensätze,
     /// die einen Wert für diesen Schlüssel haben) — Datennutzung in der Struktur-
-    /// ansicht Endansicht (#489).
+    /// ansicht Endansicht.
     /// </summary>
     Task<Dictionary<string, int>> CountValuesByColumnAsync(string moduleName, IReadOnlyCollection<string> columnUniqueKeys);
 
     /// <summary>
     /// Vorhandene Werte einer benutzerdefinierten Spalte als
-    /// Häufigkeitsliste (#546 Dropdown-Vorschläge in der Endansicht),
+    /// Häufigkeitsliste (Dropdown-Vorschläge in der Endansicht),
     /// höchstens <paramref name="max"/> Einträge.
     /// </summary>
     Task<List<CustomFieldValueEntry>> GetColumnValuesAsync(string moduleName, string columnUniqueKey, int max);

@@ -9,6 +9,6 @@ namespace BribeRio.Database;
 /// </summary>
 public interface IPartnerAuditLogRepository
 {
-    /// <summary>Letzte relevanten Partner-Aktivitäten einer Firma (ADR-012).</summary>
+    /// <summary>Letzte relevanten Partner-Aktivitäten einer Firma.</summary>
     Task<List<PartnerAuditLog>> GetByFirmaIdAsync(int firmaId, int maxEintraege = 100);
 }

@@ -813,7 +813,7 @@ namespace BribeRio.Database
             return response.Models;
         }
 
-        /// <summary>Stage-3i-B: Zeitereignisse der Reparatur.</summary>
+        /// <summary>Zeitereignisse der Reparatur.</summary>
         public async Task<List<ReparaturZeitEreignis>> GetReparaturZeitEreignisseAsync(int reparaturId)
         {
             var response = await _db.Client
@@ -825,7 +825,7 @@ namespace BribeRio.Database
             return response.Models;
         }
 
-        /// <summary>Stage-3i-B: einen Zeitraum anlegen (append-only — kein UPDATE/DELETE im Repository).</summary>
+        /// <summary>Einen Zeitraum anlegen (append-only — kein UPDATE/DELETE im Repository).</summary>
         public async Task<ReparaturZeitEreignis> AddReparaturZeitEreignisAsync(ReparaturZeitEreignis ereignis)
         {
             ereignis.Firma_Id = FirmaId;
@@ -1176,7 +1176,7 @@ namespace BribeRio.Database
 
         public async Task<ObjektFeld> UpdateObjektFeldAsync(ObjektFeld f)
         {
-            // Stufe 3d: expliziter WHERE-Filter auf Id + Firma_Id.
+            // Expliziter WHERE-Filter auf Id + Firma_Id.
             var res = await _db.Client.From<ObjektFeld>()
                 .Where(x => x.Id == f.Id).Where(x => x.Firma_Id == FirmaId)
                 .Update(f);
@@ -1351,7 +1351,6 @@ namespace BribeRio.Database
             return response.Models.Count > 0 ? response.Models[0] : null;
         }
 
-        /// <summary>Stufe 3h-2b.</summary>
         public async Task<AuftragArbeitsgang> GetArbeitsgangByTokenAsync(string qrToken)
         {
             if (string.IsNullOrWhiteSpace(qrToken)) return null;
@@ -1393,7 +1392,7 @@ namespace BribeRio.Database
                 .Delete();
         }
 
-        /// <summary>Stage-3i-B: Arbeitsgang-Zeiten auf UTC normalisieren (Postgrest liefert teils Local/Unspecified).</summary>
+        /// <summary>Arbeitsgang-Zeiten auf UTC normalisieren (Postgrest liefert teils Local/Unspecified).</summary>
         private static void NormalisiereZeiten(IEnumerable<ArbeitsgangZeit> zeiten)
         {
             foreach (var z in zeiten)
@@ -1533,7 +1532,6 @@ namespace BribeRio.Database
 
         // ── Stage 3h-2c: Terminal-Tätigkeitsbuchungen ────────────────
 
-        /// <summary>Stage-3i-B.</summary>
         private static void NormalisiereZeiten(IEnumerable<TerminalTaetigkeitsZeit> zeiten)
         {
             foreach (var z in zeiten)
@@ -1561,7 +1559,6 @@ namespace BribeRio.Database
             return response.Models;
         }
 
-        /// <summary>Stage-3i-B.</summary>
         public async Task<List<ReparaturArbeitszeit>> GetAlleGeplantenEinsaetzeAsync()
         {
             var reparaturen = await GetReparaturenAsync();
@@ -1586,7 +1583,6 @@ namespace BribeRio.Database
                 .ToList();
         }
 
-        /// <summary>Stage-3i-B.</summary>
         public async Task ErsetzeGeplanteEinsaetzeAsync(Reparatur reparatur, IEnumerable<ReparaturArbeitszeit> geplanteEinsaetze)
         {
             // The repair is written first. After that, only its planned missions are replaced;
@@ -1639,7 +1635,7 @@ namespace BribeRio.Database
         }
 
         /// <summary>
-        /// Stage-3i-B: startet die ungeplante Tätigkeit atomar per RPC.
+        /// Startet die ungeplante Tätigkeit atomar per RPC.
         /// </summary>
         public async Task<TerminalTaetigkeitsZeit> StarteTerminalTaetigkeitsZeitAsync(TerminalTaetigkeitsZeit zeit)
         {

@@ -711,7 +711,7 @@ namespace BribeRio.Database
 		/// Zeitstempel einer neuen Ereigniszeile. Nur ein als UTC markierter Zeitpunkt
 		/// bleibt erhalten; ein lokaler Zeitpunkt ginge in SpecifyKind verloren (er wäre
 		/// nun UTC mit den lokalen Ziffern). Der Aufrufer weiß um seine Ortszeit, dieses
-		/// Repository nicht — also neu anlegen (AS-018).
+		/// Repository nicht — also neu anlegen.
 		/// </summary>
 		public static DateTime ZeitstempelFuerNeueZeile(DateTime zeitstempel)
 		{

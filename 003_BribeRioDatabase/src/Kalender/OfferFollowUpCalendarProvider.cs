@@ -6,7 +6,7 @@ using BribeRio.SharedModels.Services;
 namespace BribeRio.Database.Kalender;
 
 /// <summary>
-/// Virtueller Kalender-Provider (Bundle B4): meldet das Ende der
+/// Virtueller Kalender-Provider: meldet das Ende der
 /// Angebotsgültigkeit (<see cref="Dokument.AngebotGueltigBis"/>) eine
 /// einstellbare Anzahl von Tagen vorher als Nachfass-Termin.
 /// </summary>

@@ -5,7 +5,7 @@ using BribeRio.SharedModels.Versand;
 namespace BribeRio.Database.Kalender;
 
 /// <summary>
-/// Virtueller Kalender-Provider (Bundle *B4*): Versandzeitpunkte aus dem
+/// Virtueller Kalender-Provider: Versandzeitpunkte aus dem
 /// Modul *W025* (Sendungen mit gesetztem <see cref="Shipment.VersendetAm"/>).
 /// </summary>
 /// <remarks>

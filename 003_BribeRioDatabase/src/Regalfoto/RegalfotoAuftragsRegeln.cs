@@ -13,19 +13,18 @@ namespace BribeRio.Database.Regalfoto
     /// </summary>
     public static class RegalfotoAuftragsRegeln
     {
-        /// <summary>Minimale Kantenlänge eines Rechtecks in Relativkoordinaten (§5.1).</summary>
+        /// <summary>Minimale Kantenlänge eines Rechtecks in Relativkoordinaten.</summary>
         public const double MinKante = 0.005;
 
-        /// <summary>Gleitkomma-Toleranz je Seite (§5.1).</summary>
+        /// <summary>Gleitkomma-Toleranz je Seite.</summary>
         public const double Toleranz = 1e-9;
 
-        /// <summary>Maximale Länge je Textfeld (§4.4.3).</summary>
+        /// <summary>Maximale Länge je Textfeld.</summary>
         public const int MaxTextLaenge = 200;
 
         /// <summary>
         /// Prüft ein Rechteck in Relativkoordinaten. Nicht endliche Werte sind unzulässig
-        /// (Toleranz 0,000000001, Kante genau 0,005, ganze Zahl 1 als double zulässig –
-        /// §5.1).
+        /// (Toleranz 0,000000001, Kante genau 0,005, ganze Zahl 1 als double zulässig).
         /// </summary>
         public static bool KoordinatenGueltig(double x, double y, double breite, double hoehe)
         {
@@ -44,7 +43,7 @@ namespace BribeRio.Database.Regalfoto
                 && y + hoehe <= 1 + Toleranz;
         }
 
-        /// <summary>Kleiner negativer Gleitkommafehler wird auf null begrenzt (§4.4.1).</summary>
+        /// <summary>Kleiner negativer Gleitkommafehler wird auf null begrenzt.</summary>
         public static double AufNullBegrenzt(double wert) => wert < 0 ? 0 : wert;
 
         /// <summary>Name-Normalisierung: trim; leer oder null ergibt ein leeres Ergebnis.</summary>
@@ -70,7 +69,7 @@ namespace BribeRio.Database.Regalfoto
         }
 
         /// <summary>
-        /// Sortierung der Kandidatenliste (§4.4.1): Regal, danach Titel, danach Id, alle
+        /// Sortierung der Kandidatenliste: Regal, danach Titel, danach Id, alle
         /// aufsteigend. Vergleich ohne Groß-/Kleinschreibung nach der aktuellen Kultur.
         /// </summary>
         public static List<LagerFoto> SortiereFotos(IEnumerable<LagerFoto> fotos)
@@ -85,7 +84,7 @@ namespace BribeRio.Database.Regalfoto
         }
 
         /// <summary>
-        /// Eingabeprüfung eines Anlegeauftrags, vollständig vor jedem Schreiben (§4.4.3). Eine
+        /// Eingabeprüfung eines Anlegeauftrags, vollständig vor jedem Schreiben. Eine
         /// leere VorgangId ist unzulässig. Rückgabe null bei gültiger Eingabe, sonst ein
         /// deutscher Grund. Die Prüfung ist rein, damit sie ohne Supabase und ohne UI
         /// testbar bleibt.
@@ -164,7 +163,7 @@ namespace BribeRio.Database.Regalfoto
         }
 
         /// <summary>
-        /// Ergänzt die neuen Lagerorte eines Anlegeauftrags (§4.4.3): fehlende technische
+        /// Ergänzt die neuen Lagerorte eines Anlegeauftrags: fehlende technische
         /// Kennung wird erzeugt, ein leerer QRCode entspricht der technischen Kennung,
         /// Eltern-Id 0 oder kleiner wird zu null, fehlende Historie wird als Anlage ergänzt.
         /// </summary>
@@ -194,7 +193,7 @@ namespace BribeRio.Database.Regalfoto
         }
 
         /// <summary>
-        /// Alle vom Auftrag referenzierten wirksamen Lagerort-Ids, sortiert (§4.4.4):
+        /// Alle vom Auftrag referenzierten wirksamen Lagerort-Ids, sortiert:
         /// bestehendes Lager, Elternorte neuer Lagerorte, vorhandene Markierungsziele.
         /// </summary>
         public static List<int> ReferenzierteLagerorte(RegalfotoSpeicherauftrag auftrag)
@@ -217,7 +216,7 @@ namespace BribeRio.Database.Regalfoto
 
         /// <summary>
         /// Doubletten: gleicher Eltern-Schlüssel und gleicher normalisierter Name, ohne
-        /// Stelle, Zeile und Ebene (§3.3). Das Ergebnis bleibt in Reihenfolge der Eingabe.
+        /// Stelle, Zeile und Ebene. Das Ergebnis bleibt in Reihenfolge der Eingabe.
         /// </summary>
         public static List<string> Dubletten(
             IReadOnlyList<RegalfotoNeuerLagerort> neue,

@@ -5,7 +5,7 @@ using BribeRio.SharedModels;
 namespace BribeRio.Database.Services
 {
     /// <summary>
-    /// Erhebt, welche Datenbanken eines SQL-Server-Ziels schon belegt sind (Welle 3.9).
+    /// Erhebt, welche Datenbanken eines SQL-Server-Ziels schon belegt sind.
     /// Nur lesend: kein <c>USE</c>, kein Schreiben. Eine Datenbank ist nur <i>bekannt</i>, wenn der
     /// Dienst sie kennzeichnende Merkmale hat oder ihren Inhalt sichtbar lesen kann - sonst
     /// <see cref="SqlDatenbankArt.KeinZugriff"/>. Fehlender Name heisst niemals "ist frei".
@@ -385,7 +385,7 @@ namespace BribeRio.Database.Services
         private readonly record struct Merkmale(int Tabellen, int Objekte, bool Sichtbar, bool Schema, bool Historie, bool Konten, bool Firmen);
 
         /// <summary>Eine Datenbank einsortieren: <c>oo_users</c> und <c>Firmen</c> zusammen, oder Version
-        /// bzw. Historie mit einer der beiden, kennzeichnen BribeRio (Welle 3.9).</summary>
+        /// bzw. Historie mit einer der beiden, kennzeichnen BribeRio.</summary>
         public static SqlDatenbankArt Einordnen(bool schemaVersion, bool migrationsHistorie, bool ooUsers, bool firmen, int objekte, bool definitionSichtbar = true)
         {
             // The markers are checked before visibility, so a database can be BribeRio even when
@@ -414,7 +414,7 @@ namespace BribeRio.Database.Services
                    name.Contains("_BIN", StringComparison.OrdinalIgnoreCase);
         }
 
-        /// <summary>Ordnet SQL-Fehlernummer bzw. Meldungstext einer Pruefart zu (§7.3) - mit Textsuche als Ausweichweg.</summary>
+        /// <summary>Ordnet SQL-Fehlernummer bzw. Meldungstext einer Pruefart zu - mit Textsuche als Ausweichweg.</summary>
         public static SqlPruefFehler FehlerArt(int? nummer, string? meldung)
         {
             // The numbers are matched against SqlException.Number. The text search handles errors
@@ -438,7 +438,7 @@ namespace BribeRio.Database.Services
             return SqlPruefFehler.Unbekannt;
         }
 
-        /// <summary><c>SERVERPROPERTY('ProductVersion')</c> -> Hauptversion (16 = 2022) (§7.1).</summary>
+        /// <summary><c>SERVERPROPERTY('ProductVersion')</c> -> Hauptversion (16 = 2022).</summary>
         public static int? Hauptversion(string? produktVersion)
         {
             if (string.IsNullOrWhiteSpace(produktVersion)) return null;
@@ -447,7 +447,7 @@ namespace BribeRio.Database.Services
             return int.TryParse(ersteZahl, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int v) ? v : null;
         }
 
-        /// <summary>Welle 3.14 §2 - Die Hauptversion als Produktname ("SQL Server 2022").
+        /// <summary>Die Hauptversion als Produktname ("SQL Server 2022").
         /// Unbekannte Hauptversionen ergeben <c>null</c>.</summary>
         public static string? Produktname(int? hauptversion) => hauptversion switch
         {

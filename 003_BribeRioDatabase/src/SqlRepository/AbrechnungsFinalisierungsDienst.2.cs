@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 namespace BribeRio.Database.SqlRepository;
 
 /// <summary>
-/// Atomare Finalisierung einer Schlussrechnung (siehe Buchhaltung_Zuschuessel.md §14).
+/// Atomare Finalisierung einer Schlussrechnung.
 /// <para>
 /// <b>Warum atomar:</b> <c>IstSchlussrechnungVorhanden</c> war bisher eine reine
 /// Leseprüfung — zwei Schlussrechnungen gegen dasselbe Angebot waren belegt möglich.

@@ -7,7 +7,7 @@ using BribeRio.SharedModels.Buchhaltung.Datev;
 namespace BribeRio.Database.SqlRepository
 {
     /// <summary>
-    /// Pruefgrundlagen des DATEV-Exportjournals (Block 1773 Teil 2 Schritt 2) — reine
+    /// Pruefgrundlagen des DATEV-Exportjournals — reine
     /// Verarbeitung ohne Datenbank, die Pruefungen sind ohne Netzwerk ausfuehrbar.
     /// </summary>
     /// <remarks>

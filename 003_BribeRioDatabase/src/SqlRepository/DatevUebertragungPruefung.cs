@@ -7,7 +7,7 @@ using BribeRio.SharedModels.Buchhaltung.Datev;
 namespace BribeRio.Database.SqlRepository
 {
     /// <summary>
-    /// Pruefgrundlagen des DATEV-Uebertragungsjournals (Block 1773 Teil 3 Schritt 2) —
+    /// Pruefgrundlagen des DATEV-Uebertragungsjournals —
     /// reine Verarbeitung ohne Datenbank; die Ablehnungsregel steht fuer die
     /// Anwendung und fuer den Test an genau EINER Stelle.
     /// </summary>

@@ -4,7 +4,7 @@ namespace BribeRio.Database.SqlRepository;
 
 /// <summary>
 /// Baut die mandantenfesten Windows-SQL-Server-Aggregationen zum Kundenstamm
-/// (Block 16 – CRM-KI-Kundenabfragen auf dem Standarddialekt). Eine Kennzahl
+/// (CRM-KI-Kundenabfragen auf dem Standarddialekt). Eine Kennzahl
 /// wird in EINER Anfrage kundengruppiert zu allen Kunden berechnet; Faktenquelle
 /// ist durchgängig die dokumentkanonische Stammdatenfassung
 /// <c>dbo.vw_StatistikPositionEffektiv</c> bzw. die Dokumenttabelle

@@ -306,7 +306,7 @@ WHERE id = @id AND firma_id = @firma_id;";
         }
 
         /// <summary>
-        /// Atomar (Banktools §6.6): setzt den Beleg-Abgleich NUR, falls die Transaktion zum
+        /// Atomar: setzt den Beleg-Abgleich NUR, falls die Transaktion zum
         /// Aufruf noch nicht abgeglichen ist. Verhindert, dass zwei parallele Abgleiche
         /// den als „offen" gelesenen Eintrag doppelt buchen. Liefert false, wenn kein Eintrag
         /// mehr unabgeglichen geändert wurde (bereits abgeglichen oder nicht gefunden).
@@ -338,7 +338,7 @@ SELECT @@ROWCOUNT;";
         }
 
         /// <summary>
-        /// Atomar (Banktools §6.2): Bankeauszug-Zeile als verbucht markieren, OHNE Beleg
+        /// Atomar: Bankeauszug-Zeile als verbucht markieren, OHNE Beleg
         /// (Privat/Einlage/Auslage). Nur wenn sie zum Aufruf noch offen ist.
         /// </summary>
         public async Task<bool> AbgleichenOhneBelegWennOffenAsync(int transaktionId)

@@ -9,7 +9,7 @@ using BribeRio.SharedModels.TeamChat;
 namespace BribeRio.Database.SqlRepository;
 
 /// <summary>
-/// Chat-Nachrichten eines eigenen SQL Server (Tabellen chat_nachrichten, chat_anhaenge) (#641).
+/// Chat-Nachrichten eines eigenen SQL Server (Tabellen chat_nachrichten, chat_anhaenge).
 /// Jede Zeile hat die FirmaId; lesen, zählen und löschen greifen nur auf die Zeilen der eigenen
 /// Firma, ein Anhang nur auf Zeilen, an denen der angemeldete Benutzer als Absender oder
 /// Empfänger steht. Sätze einer anderen Firma sind hier nicht erreichbar, auch nicht über

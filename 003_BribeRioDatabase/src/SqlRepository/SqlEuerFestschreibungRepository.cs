@@ -6,7 +6,7 @@ using System.Data.Common;
 namespace BribeRio.Database.SqlRepository;
 
 /// <summary>
-/// Stufe 36 / Arbeitsstatus 253 — die EÜR-Festschreibung gegen SQL.
+/// Die EÜR-Festschreibung gegen SQL.
 ///
 /// Mandantenpflicht nach Migration 231: <c>dbo.euer_festschreibung</c> und die
 /// Zeilentabelle tragen eine nicht-null-Spalte <c>firma_id</c>; jede Stelle, die
@@ -193,7 +193,7 @@ SELECT " + SpaltenKopf + @"
 FROM dbo.[euer_festschreibung]
 WHERE firma_id = @firma_id AND wirtschaftsjahr = @jahr
 ORDER BY id;";
-        // Stufe 36 / Arbeitsstatus 253: gesucht nur im aktiven Mandanten, keine feste 1.
+        // Gesucht nur im aktiven Mandanten, keine feste 1.
         cmd.Parameters.AddWithValue("@firma_id", _firmaIdProvider());
         cmd.Parameters.AddWithValue("@jahr", wirtschaftsjahr);
         using var r = await cmd.ExecuteReaderAsync().ConfigureAwait(false);

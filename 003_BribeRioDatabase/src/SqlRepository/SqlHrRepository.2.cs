@@ -402,7 +402,7 @@ ORDER BY mitarbeiter_id, zeitpunkt;";
             await cmd.ExecuteNonQueryAsync();
         }
 
-        // ===== Ticket-186: Stempeldaten-Reset (nur Stempeldaten, Stammdaten bleiben) =====
+        // ===== Stempeldaten-Reset (nur Stempeldaten, Stammdaten bleiben) =====
         public async Task ResetAllStempeldatenAsync()
         {
             using var con = _connectionFactory();
@@ -1188,7 +1188,7 @@ WHERE firma_id = @firma_id ORDER BY mitarbeiter_id, hochgeladen_am DESC;";
             await cmd.ExecuteNonQueryAsync();
         }
 
-        // ===== Dokument-Feld-Vorlagen (Ticket-214) =====
+        // ===== Dokument-Feld-Vorlagen =====
 
         public async Task<List<HrDokumentFeldVorlage>> GetDokumentFeldVorlagenAsync(int mitarbeiterId)
         {

@@ -30,7 +30,7 @@ namespace BribeRio.Database.SqlRepository
         private readonly SqlAutoCommandBuilder _builder = new SqlAutoCommandBuilder();
 
         // ★ Optionaler Zahlungs-Ledger-Schreiber (nur die separate Zahlungsseingang-Tabelle,
-        //   nicht dokumente). Null in Rollout-Stufe 1.
+        //   nicht dokumente). Kann null sein.
         private readonly IZahlungsledgerSchreiber _spiegel;
 
         // ---- tables

@@ -22,7 +22,7 @@ namespace BribeRio.Database.SqlRepository
             using var con = _connectionFactory();
             await con.OpenAsync();
             using var cmd = con.CreateCommand();
-            // SELECT * statt fester Spaltenliste: ADR-025 — das Auto-Command-Pattern hält Code und
+            // SELECT * statt fester Spaltenliste: das Auto-Command-Pattern hält Code und
             // echtes Schema deckungsgleich, eine hartcodierte Liste liefe zwangsläufig auseinander.
             cmd.CommandText = @"
 SELECT * FROM dbo.[" + TblRetour + @"]
@@ -74,7 +74,7 @@ WHERE original_shipment_id = @oid AND firma_id = @firma_id;";
         }
 
         /// <summary>
-        /// ADR-031/ADR-036: warum eine Retoure nicht gelöscht werden darf — <c>null</c> heißt „löschen".
+        /// Warum eine Retoure nicht gelöscht werden darf — <c>null</c> heißt „löschen".
         /// </summary>
         internal static string RetourLoeschSperre(string retourNr, int status, DateTime? eingegangenAm, bool journalVorhanden, string? trackingNummer = null)
         {
@@ -99,7 +99,7 @@ WHERE original_shipment_id = @oid AND firma_id = @firma_id;";
                   or (int)RetourStatus.Versendet or (int)RetourStatus.Storniert))
                 return $"Die Retoure {retourNr} hat den Status {status} — Löschen ist nicht vorgesehen.";
 
-            // ADR-031: Ein Retourenlabel ist eine bezahlte Sendung — das Paket des Kunden kann schon
+            // Ein Retourenlabel ist eine bezahlte Sendung — das Paket des Kunden kann schon
             // unterwegs sein und läuft mit der Referenz dieser Nummer auf. Die Zeile darf dann nicht
             // verschwinden, ihre Nummer bleibt belegt; storniert wird stattdessen.
             if (!string.IsNullOrWhiteSpace(trackingNummer))
@@ -119,7 +119,7 @@ WHERE original_shipment_id = @oid AND firma_id = @firma_id;";
             using var con = _connectionFactory();
             await con.OpenAsync();
 
-            // Prüfen und Löschen in EINER Transaktion (ADR-036).
+            // Prüfen und Löschen in EINER Transaktion.
             using var tx = con.BeginTransaction();
             try
             {
@@ -185,7 +185,7 @@ SELECT @@ROWCOUNT;";
         }
 
         /// <summary>
-        /// ADR-036 S-9: Retourennummer serverseitig fortlaufend vergeben — Transaktionssperre
+        /// Retourennummer serverseitig fortlaufend vergeben — Transaktionssperre
         /// (applock) + MAX + INSERT in EINER Transaktion; zwei Arbeitsplätze erhalten nie dieselbe
         /// Nummer. Die Nummer wird in die Zeile geschrieben und mit der Retoure zurückgegeben.
         /// </summary>
@@ -341,7 +341,7 @@ WHERE firma_id = @firma_id AND retour_nr LIKE @muster ESCAPE N'\';";
         }
 
         /// <summary>
-        /// BL-039: Nachreservierung, deren Ergebnis unbekannt ist, wieder freigeben (Status 5→0 nur,
+        /// Nachreservierung, deren Ergebnis unbekannt ist, wieder freigeben (Status 5→0 nur,
         /// solange noch kein Label eingetragen ist).
         /// </summary>
         public Task<bool> RetourLabelFreigebenAsync(int id) => RetourBedingtSetzenAsync(id, "status = 0",
@@ -366,7 +366,7 @@ WHERE firma_id = @firma_id AND retour_nr LIKE @muster ESCAPE N'\';";
         }
 
         /// <summary>
-        /// BL-048 Block 3, Auflage F2 — Statuswechsel und Bewegungsjournal eines Wareneingangs in
+        /// Statuswechsel und Bewegungsjournal eines Wareneingangs in
         /// EINER Transaktion.
         /// Bedingung (Auflage F1): noch nicht eingegangen UND noch keine Journalzeile — kein
         /// zweites Mal bucht, wer gerade gebucht hat.

@@ -6,7 +6,7 @@ using System.Text;
 namespace BribeRio.Database.SqlRepository
 {
     /// <summary>
-    /// SQL-Server-Implementierung der Verträge (#103) und ihrer Beleg-Zuordnungen. Die
+    /// SQL-Server-Implementierung der Verträge und ihrer Beleg-Zuordnungen. Die
     /// Felder (Preisänderung, Laufzeit, Kündigungsfrist) liegen in eigenen Spalten.
     /// Kategorie und Automatik-Spalte sind <b>optional</b>: alle Befehle lesen ihre
     /// Spaltenformen einmal je Aufruf aus dem Schema, damit ein nachträglich eingerichtetes

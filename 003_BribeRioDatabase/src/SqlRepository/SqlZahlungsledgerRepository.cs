@@ -222,7 +222,7 @@ WHERE firma_id = @firma_id;";
     // ------------------------------------------------------------------
 
     /// <summary>Anzahl alter Zahlungen ohne Vorgang + Differenz Alt- zu Ledger-Summe, sofern die
-    /// Altmigration gelaufen ist (/datum/09 §13.3).</summary>
+    /// Altmigration gelaufen ist.</summary>
     private static async Task<(int anzahl, decimal differenz)> ZaehleDriftAsync(SqlConnection con, int firmaId)
     {
         // Both the old payment table and the alt_zahlung_id column must exist; otherwise no

@@ -11,14 +11,14 @@ namespace BribeRio.Database.SqlRepository;
 
 /// <summary>
 /// Realisiert <see cref="IZahlungsledgerSchreiber"/> produktiv gegen die lokale SQL-Instanz: spiegelt einen gerade
-/// gespeicherten Altzahlungssaetz im selben Arbeitsschritt in <c>zahlungsvorgaenge</c> (ADR-0107, Anlage 12 B.2.2).
+/// gespeicherten Altzahlungssaetz im selben Arbeitsschritt in <c>zahlungsvorgaenge</c>.
 /// </summary>
 /// <remarks>
-///   Handshake (ADR-0107): dieser Schreiber ist fuer <c>IZahlungseingangRepository.addAsync</c> /
+///   Handshake: dieser Schreiber ist fuer <c>IZahlungseingangRepository.addAsync</c> /
 ///   <c>updateAsync</c> der Service von <c>ZahlungsledgerSchreiber</c>; die Altzahlung wird zuerst persistiert und
 ///   anschliessend gespiegelt. Die Lost-Update-Konsequenz (kein expliziter Fehlpfad im Altpfad) ist ausdruecklich
-///   bestaetigt (ADR-0107 Entscheidung 2). Eigener Verbindungsaufbau analog zum Datenfluss-Schreiber
-///   (<see cref="SqlDatenflussKontextBeobachter"/>); Produktion ist SQL Server, sqlite ist nicht im Aufbau (ADR-0107).
+///   bestaetigt. Eigener Verbindungsaufbau analog zum Datenfluss-Schreiber
+///   (<see cref="SqlDatenflussKontextBeobachter"/>); Produktion ist SQL Server, sqlite ist nicht im Aufbau.
 /// </remarks>
 public sealed class SqlZahlungsledgerSchreiber : IZahlungsledgerSchreiber
 {
@@ -130,7 +130,7 @@ public sealed class SqlZahlungsledgerSchreiber : IZahlungsledgerSchreiber
         }
     }
 
-    /// <summary>Legt die Vorgangszeile sowie ihre <c>zahlungszuordnungen</c>-Zeile an (ADR-0112 Pkt. 3: archiviertes
+    /// <summary>Legt die Vorgangszeile sowie ihre <c>zahlungszuordnungen</c>-Zeile an (archiviertes
     /// Feld <c>Typ</c> auf <c>dbo.zahlungszuordnungen.typ</c> mit der gleichen Regel 'NULL -> 1, sonst Wert').</summary>
     private async Task SchreibeAsync(SqlConnection con, SqlTransaction tx,
         ZahlungseingangModel alt, CancellationToken ct)
@@ -195,7 +195,7 @@ VALUES
         }
     }
 
-    /// <summary>Storno per Status (ADR-0107): aendert nur <c>status</c> auf <c>storniert</c>, keine physische
+    /// <summary>Storno per Status: aendert nur <c>status</c> auf <c>storniert</c>, keine physische
     /// Loeschung; bereits stornierte Vorgaenge werden nicht erneut beruehrt.</summary>
     private async Task StorniereAsync(SqlConnection con, SqlTransaction tx, int altZahlungId, CancellationToken ct)
     {
@@ -218,7 +218,7 @@ UPDATE dbo.[zahlungsvorgaenge]
     }
 
     /// <summary>Traegt einen Spiegelfehler ein; erhoeht bei einem bereits offenen Eintrag desselben Altdatensatzes
-    /// nur den Versuchswert (Spiegelfehler-Tabelle ZAHL-G020c, ADR-0119 Blatt 2 Stelle 3).</summary>
+    /// nur den Versuchswert (Spiegelfehler-Tabelle).</summary>
     private async Task ProtokolliereAsync(int altZahlungId, byte aktion, string? fehler, CancellationToken ct)
     {
         try
@@ -256,7 +256,7 @@ ELSE
     }
 
     /// <summary>Schliesst einen offenen Spiegelfehler, sobald sich eine Aktion desselben Altdatensatzes nachweislich
-    /// vollendet hat (ZAHL-G020c).</summary>
+    /// vollendet hat.</summary>
     private async Task ProtokollErledigenAsync(int altZahlungId, CancellationToken ct)
     {
         try
@@ -282,7 +282,7 @@ UPDATE dbo.[zahlungsledger_spiegelfehler]
     }
 
     /// <summary>
-    /// Arbeitet offene Spiegelfehler der aktiven Firma nach (ADR-0107 Pkt. 3, ZAHL-G020c): wiederholt einen
+    /// Arbeitet offene Spiegelfehler der aktiven Firma nach: wiederholt einen
     /// gescheiterten Anlage- oder Aenderungs-Spiegel mit dem aktuellen Altdatensatz oder holt einen Storno nach.
     /// Gibt die Anzahl btalsalixeter Eintraege zurueck.
     /// </summary>

@@ -7,7 +7,7 @@ namespace BribeRio.Database.SqlRepository;
 
 /// <summary>
 /// Fortschritt des g0110-STAT-Backfills, meldet <c>StatistikBackfill.FuehreAusAsync</c>
-/// an seinen Aufrufer, etwa die Anzeigeoberflaeche (ADR-0117, ADR-0119 Blatt 2 Stelle 5).
+/// an seinen Aufrufer, etwa die Anzeigeoberflaeche.
 /// </summary>
 public sealed class StatistikBackfillFortschritt
 {
@@ -23,7 +23,7 @@ public sealed class StatistikBackfillFortschritt
 
 /// <summary>
 /// Ergebnis des g0110-STAT-Backfills, gibt Detailzahlen der Zulaufprufung
-/// an den Aufrufer zurueck (ADR-0117, ADR-0113 Pkt. 5, ADR-0119 Blatt 2 Stelle 5).
+/// an den Aufrufer zurueck.
 /// </summary>
 public sealed class StatistikBackfillErgebnis
 {

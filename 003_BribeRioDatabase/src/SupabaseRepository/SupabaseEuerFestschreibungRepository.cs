@@ -7,7 +7,7 @@ using BribeRio.SharedModels.Tax.Euer;
 namespace BribeRio.Database.SupabaseRepository
 {
     /// <summary>
-    /// Supabase-Wegstück der EÜR-Festschreibung (B9).
+    /// Supabase-Wegstück der EÜR-Festschreibung.
     /// <para>
     /// Gleiche Abfragenform wie 
     /// <see cref="SupabaseEuerFormularRepository"/>: erst <c>EnsureSessionValidAsync</c>

@@ -7,8 +7,8 @@ using Supabase.Postgrest.Constants;
 namespace BribeRio.Database.SupabaseRepository;
 
 /// <summary>
-/// Gutschrift-Bezug gegen Supabase. Firma wird serverseitig gesetzt
-/// (BEZ-02). Fehlt die Tabelle (Migration nicht eingespielt),
+/// Gutschrift-Bezug gegen Supabase. Firma wird serverseitig gesetzt.
+/// Fehlt die Tabelle (Migration nicht eingespielt),
 /// meldet der Dienst einen leeren Stand – die bisherige Maske
 /// bleibt ohne Fehler nutzbar.
 /// </summary>

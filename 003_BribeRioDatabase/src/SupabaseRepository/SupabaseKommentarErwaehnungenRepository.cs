@@ -44,7 +44,7 @@ public sealed class SupabaseKommentarErwaehnungenRepository : IKommentarErwaehnu
             // 1..200, so 0 gives 1 and 500 gives 200.
             var resp = await _db.Client
                 .From<KommentarErwaehnung>()
-                // Sicht des Empfängers, nicht RLS-Mitgliedschaft (→ Retro Punkt 3).
+                // Sicht des Empfängers, nicht RLS-Mitgliedschaft.
                 .Filter("firma_id", Operator.Equals, firma)
                 .Filter("user_id", Operator.Equals, ich.ToString())
                 .Filter("erledigt_am", Operator.Is, "null")
@@ -138,7 +138,7 @@ public sealed class SupabaseKommentarErwaehnungenRepository : IKommentarErwaehnu
             }
             // Neue einzeln anlegen statt per `upsert` im Paket: ein Paket
             // verwirft sonst jeden bereits eingefügten Eintrag, wenn einer
-            // doppelt ist (→ Retro Punkt 5). Das Einzel-`upsert` hatte im
+            // doppelt ist. Das Einzel-`upsert` hatte im
             // Dialog dieselbe stille Wirkung: die
             // Rückgabe war in C# leer, die Tabelle blieb unberührt.
             var neu = 0;
@@ -186,7 +186,7 @@ public sealed class SupabaseKommentarErwaehnungenRepository : IKommentarErwaehnu
         {
             // Nur die eigene Verweisung ist quittierbar: die RLS-Richtlinie
             // prüft nur die Mitgliedschaft der Firma, ohne den Filter auf
-            // `user_id` wäre eine fremde Zeile mitgegangen (→ Retro Punkt 3).
+            // `user_id` wäre eine fremde Zeile mitgegangen.
             var resp = await _db.Client
                 .From<KommentarErwaehnung>()
                 .Filter("firma_id", Operator.Equals, firma)

@@ -41,7 +41,7 @@ public sealed class SupabaseZahlungsledgerSchreiber : IZahlungsledgerSchreiber
                 Buchungsdatum = plan.Buchungsdatum,
                 Wertstellungsdatum = plan.Wertstellungsdatum,
                 // Vorzeichen eingeschlossen – das Ledger selbst verträgt sie (Altdaten-
-                // Stornos, ADR-003); nur der Lauf-Import tut das ab heute nicht mehr.
+                // Stornos); nur der Lauf-Import tut das ab heute nicht mehr.
                 Betrag = plan.Betrag,
                 Waehrung = "EUR",
                 Richtung = plan.Richtung,

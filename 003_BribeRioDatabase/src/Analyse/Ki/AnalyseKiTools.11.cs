@@ -41,7 +41,7 @@ namespace BribeRio.Database.Analyse.Ki
         private readonly IAnalyseKiDaten _daten;
         private readonly IAnalyseKiAktionen? _aktionen;
 
-        // Datei-Analyse (Blatt 14): das Backend ERKENNT, das LLM INTERPRETIERT Spaltenbedeutung
+        // Datei-Analyse: das Backend ERKENNT, das LLM INTERPRETIERT Spaltenbedeutung
         // und Zuordnungsvorschlaege inhaltlich — parallele Uebergabe als Auftraege.
         public const string DateiUebersicht = "datei_uebersicht";
         public const string DateiBlattWaehlen = "datei_blatt_waehlen";
@@ -54,7 +54,7 @@ namespace BribeRio.Database.Analyse.Ki
         /// (null = Datei-Tools ausgeblendet). Ohne Injektion je Instanz eine eigene Sitzung.</summary>
         private BribeRio.Database.Analyse.Ki.Import.AiDateiImportSitzungen? _importSitzungen;
 
-        // Generische Abfrage ueber Sichten (Blatt 11 Eigenstaendigkeit):
+        // Generische Abfrage ueber Sichten (Eigenstaendigkeit):
         // Katalog, Lesezugriff, Standardtabellen, Export.
         public const string SchemaKatalog = "schema_katalog";
         public const string DatenAbfrage = "daten_abfrage";
@@ -71,7 +71,7 @@ namespace BribeRio.Database.Analyse.Ki
         public const string TabelleAnzeigen = "tabelle_anzeigen";
         public const string ExportErstellen = "export_erstellen";
 
-        // Entwuerfe (Blatt 25): eigener laufender StatusStrip mit Bestaetigen/Stornieren.
+        // Entwuerfe: eigener laufender StatusStrip mit Bestaetigen/Stornieren.
         public const string EmailEntwurf = "email_entwurf_erstellen";
 
         public const string TerminEntwurf = "termin_entwurf_erstellen";
@@ -128,7 +128,7 @@ namespace BribeRio.Database.Analyse.Ki
         /// Die UI rendert neue Eintraege als Analyse-Messages; die Loop erfaehrt nur Zaehler.</summary>
         public AnalyseKiErgebnisSpeicher Ergebnisse { get; } = new();
 
-        /// <summary>Darstellungsartefakt-Ablage der Session (Phase 3 Stufe 1): die Tool-Loop
+        /// <summary>Darstellungsartefakt-Ablage der Session: die Tool-Loop
         /// fuegt je frischem Analyse-Ergebnis Kacheln + Diagramm-Object an. UI renderer:
         /// <see cref="AnalyseKiDarstellungUi"/>.</summary>
         public List<AnalyseKiDarstellung> Darstellungen { get; } = new();
@@ -267,7 +267,7 @@ namespace BribeRio.Database.Analyse.Ki
             _ => "analysiert …"
         };
 
-        /// <summary>Menschenlesbares Label (UI-Kachel der Analyse, Blatt 14).</summary>
+        /// <summary>Menschenlesbares Label (UI-Kachel der Analyse).</summary>
         public static string FreundlichesLabel(string toolName) => toolName switch
         {
             KundenSuchen => "Kundensuche",

@@ -6,10 +6,10 @@ using BribeRio.SharedModels.Ansichten;
 namespace BribeRio.Database.Analyse.Ki
 {
     /// <summary>
-    /// Die Client-Tools des Claude-Chats im Modul Dokumente/Analyse (Phase C).
+    /// Die Client-Tools des Claude-Chats im Modul Dokumente/Analyse.
     /// Claude HOERT und ARBEITET: Er schlaegt Platzhalter und Filter vor, aber fragt jeden nur
     /// erdenklichen Klick an - jede neue Sicht ist zunaechst nur eine Vorschau, gespeichert wird
-    /// erst nach Zusage des Benutzers (Konzept-Abschnitt 15).
+    /// erst nach Zusage des Benutzers.
     /// </summary>
     public sealed partial class AnalyseKiTools
     {

@@ -7,7 +7,7 @@ namespace BribeRio.Database.Analyse.Ki;
 
 public sealed partial class AnalyseKiTools {
     // ======================================================================================
-    // ENTWURF - Bestellung (ADR-KI-007). Keine direkte Schreibung - es entsteht nur ein
+    // ENTWURF - Bestellung. Keine direkte Schreibung - es entsteht nur ein
     // Entwurf, der erst nach Benutzerbestaetigung ausgefuehrt wird.
     // ======================================================================================
     private async Task<string> BestellungEntwerfenAsync(JsonElement args, CancellationToken ct) {
@@ -98,7 +98,7 @@ public sealed partial class AnalyseKiTools {
     }
 
     // ======================================================================================
-    // DATEI-IMPORT ABSCHLIESSEN (ADR-KI-014) - legt aus den Zuordnungen der Import-Sitzung
+    // DATEI-IMPORT ABSCHLIESSEN - legt aus den Zuordnungen der Import-Sitzung
     // einen Beleg-Entwurf an; gespeichert wird erst nach Benutzerbestaetigung.
     // ======================================================================================
     private async Task<string> DateiPositionenAnlegenAsync(AiDateiImportSitzung sitzung, JsonElement args, CancellationToken ct) {
@@ -172,8 +172,8 @@ public sealed partial class AnalyseKiTools {
                 uebernommen++;
                 belegPositionen.Add(new AnalyseKiBelegPosition {
                     ProduktId = produktId.Value,
-                    // PreisNettoUeberschreibung nur bei preisQuelle="datei" (ADR-KI-014
-                    // Risiko 1 / Auflage 5) - sonst greift der BribeRio-Stammdatenpreis.
+                    // PreisNettoUeberschreibung nur bei preisQuelle="datei"
+                    // - sonst greift der BribeRio-Stammdatenpreis.
                     PreisNettoUeberschreibung = preisQuelle == "datei"
                         ? preisNetto
                         : null,

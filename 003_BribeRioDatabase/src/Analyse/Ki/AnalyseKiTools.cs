@@ -78,7 +78,7 @@ namespace BribeRio.Database.Analyse.Ki
         private const int KennzahlLimitStandard = 100;
         private const int KennzahlLimitHart = 5000;
 
-        // ---- Hoehere Auswertungen (§14-224 INFRA-KI-SEG-7) --------------------
+        // ---- Hoehere Auswertungen --------------------
         public const string KundeEntwicklung = "kunde_entwicklung";
         public const string RechnungPruefen = "rechnung_pruefen";
         public const string RechnungenAuffaellig = "rechnungen_auffaellig";
@@ -104,7 +104,7 @@ namespace BribeRio.Database.Analyse.Ki
         }
 
         /// <summary>
-        /// Werkzeug-Deklarationen fuer §14-199. Jedes Werkzeug wird genau dann
+        /// Werkzeug-Deklarationen. Jedes Werkzeug wird genau dann
         /// angeboten, wenn seine Daten-Vorbedingung erfuellt ist
         /// ("Werkzeuge erscheinen und verschwinden").
         /// </summary>
@@ -116,7 +116,7 @@ namespace BribeRio.Database.Analyse.Ki
                 // changed right shows up in the next list that is fetched.
                 List<AnalyseKiToolDefinition> definitionen = new();
 
-                // §14-197 E3/E4: Kunden-Werkzeuge erscheinen mit Kundendaten-
+                // Kunden-Werkzeuge erscheinen mit Kundendaten-
                 // Freigabe ("Werkzeuge erscheinen und verschwinden")
                 if (_daten.Rechte.Kunden)
                 {
@@ -129,7 +129,7 @@ namespace BribeRio.Database.Analyse.Ki
                 }
                 if (_daten.Rechte.Dokumente)
                 {
-                    // §14-203 Stufe 1: ProduktSuchen erscheint mit Beleg/Artikel-
+                    // ProduktSuchen erscheint mit Beleg/Artikel-
                     // Freigabe.
                     definitionen.Add(DefProduktSuchen);
                 }
@@ -137,7 +137,7 @@ namespace BribeRio.Database.Analyse.Ki
                 // withheld. BelegEntwurfOeffnenAsync refuses the call on its own as well.
                 if (_daten.Rechte.Dokumente && _aktionen != null)
                 {
-                    // §14-204: BelegEntwurfOeffnen erscheint mit Beleg-Freigabe UND
+                    // BelegEntwurfOeffnen erscheint mit Beleg-Freigabe UND
                     // einer angeschlossenen Aktionsstelle — ohne Aktionsstelle gibt
                     // es den Editor-Aufruf nicht, also auch kein Werkzeug.
                     definitionen.Add(DefBelegEntwurfOeffnen);
@@ -159,19 +159,19 @@ namespace BribeRio.Database.Analyse.Ki
                 {
                     definitionen.Add(DefLieferantenBestellungen);
                 }
-                // §14-224 E2: Termine, allein an der Kalender-Teilfreigabe.
+                // Termine, allein an der Kalender-Teilfreigabe.
                 if (_daten.Rechte.Kalender)
                 {
                     definitionen.Add(DefKalenderTermine);
                 }
-                // §14-224 E3: E-Mail-Kommunikation erscheint mit der
+                // E-Mail-Kommunikation erscheint mit der
                 // Kundendaten-Freigabe.
                 if (_daten.Rechte.Kunden)
                 {
                     definitionen.Add(DefEmailKommunikation);
                 }
 
-                // §14-223: Daten- und Kennzahlen-Werkzeuge erscheinen nur, wenn
+                // Daten- und Kennzahlen-Werkzeuge erscheinen nur, wenn
                 // mindestens eine Ansicht einsehbar ist.
                 if (HatIrgendeineAnsicht)
                 {
@@ -180,7 +180,7 @@ namespace BribeRio.Database.Analyse.Ki
                 }
                 if (SqlToolVerfuegbar)
                 {
-                    // §14-227: freie Queries erscheinen nur mit verfuegbarem SQL-Werkzeug.
+                    // Freie Queries erscheinen nur mit verfuegbarem SQL-Werkzeug.
                     definitionen.Add(DefSqlAbfrage);
                     definitionen.Add(DefSqlSchemaDetail);
                 }
@@ -218,11 +218,11 @@ namespace BribeRio.Database.Analyse.Ki
                 if (definitionen.Count > 0)
                 {
                     // Dashboard-Ueberblick erscheint, sobald irgendein anderes
-                    // Werkzeug angeboten wird (§14-218).
+                    // Werkzeug angeboten wird.
                     definitionen.Add(DefDashboardUeberblick);
                 }
 
-                // §14-206 Stufe 4: Entwurf-Werkzeuge erscheinen nur bei aktiver
+                // Entwurf-Werkzeuge erscheinen nur bei aktiver
                 // Entwurfsverwaltung ("Werkzeuge erscheinen und verschwinden").
                 if (EntwuerfeAktiv)
                 {
@@ -243,7 +243,7 @@ namespace BribeRio.Database.Analyse.Ki
                     }
                 }
 
-                // §14-217: Datei-Werkzeuge erscheinen mit aktivem Datei-Import
+                // Datei-Werkzeuge erscheinen mit aktivem Datei-Import
                 // und Beleg-Freigabe ("Werkzeuge erscheinen und verschwinden").
                 // Der Rechnungsentwurf zusätzlich nur, wenn Entwürfe aktiv sind.
                 if (DateiImportAktiv && _daten.Rechte.Dokumente)
@@ -265,7 +265,7 @@ namespace BribeRio.Database.Analyse.Ki
             }
         }
 
-        /// <summary>Statusmeldung pro Werkzeugaufruf (Akzeptanz-Punkt 2 — keine
+        /// <summary>Statusmeldung pro Werkzeugaufruf (keine
         /// Phantasiebehauptungen: das UI zeigt nur, was wirklich aufgerufen wird).</summary>
         public static string StatusMeldung(string toolName) => toolName switch
         {
@@ -308,7 +308,7 @@ namespace BribeRio.Database.Analyse.Ki
             _ => "analysiert …",
         };
 
-        /// <summary>§14-191 L3-UI-10: freundliche Kurzform fuer die Fortschritts-
+        /// <summary>Freundliche Kurzform fuer die Fortschritts-
         /// rueckmeldung — keine Toolnamen in der Bedienoberflaeche.</summary>
         public static string FreundlichesLabel(string toolName) => toolName switch
         {
@@ -414,7 +414,7 @@ namespace BribeRio.Database.Analyse.Ki
             }
             catch (Exception ex)
             {
-                // Bewusst KEIN Stack-Trace ins Modell (§14-103 Nicht-Ziel analog).
+                // Bewusst KEIN Stack-Trace ins Modell.
                 return Fehler(ex.Message);
             }
         }
@@ -594,7 +594,7 @@ namespace BribeRio.Database.Analyse.Ki
             }, Json);
         }
 
-        /// <summary>§14-204: vier Stufen hintereinander: Beleg-Berechtigung,
+        /// <summary>Vier Stufen hintereinander: Beleg-Berechtigung,
         /// Aktionsstelle, Argument-Parse (typ/kundeId/positionen muessen sauber
         /// formuliert sein), Kundendaten (eine unbekannte kundeId scheitert
         /// hier). Kein Speichern: der Editor wird nur vorbefuellt geoeffnet,

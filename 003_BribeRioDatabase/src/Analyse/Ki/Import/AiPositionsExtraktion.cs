@@ -6,7 +6,7 @@ namespace BribeRio.Database.Analyse.Ki.Import;
 /// <summary>
 /// Erzeugt Erkennung (Spaltenzuordnung) und Position-Extraktion behaltlos aus der
 /// gelesenen Datei. Beides ist deterministisch und schreibt ausschließlich auf der Sitzung —
-/// keine Datenbank, kein Produkt-Matching (das passiert erst in der Analyse, Phase 2b).
+/// keine Datenbank, kein Produkt-Matching (das passiert erst in der Analyse).
 /// </summary>
 public static class AiPositionsExtraktion
 {

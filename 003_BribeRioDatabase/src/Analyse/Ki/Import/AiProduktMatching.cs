@@ -19,7 +19,7 @@ public sealed class AiProduktMatching
 
     /// <summary>
     /// Ergebnis immer pro QuellZeilenNr – nie positionsweise, nie nur nach Rang 1,
-    /// wenn vorher Artikelnummer oder EAN vorhanden war (CLAUDE.md §7).
+    /// wenn vorher Artikelnummer oder EAN vorhanden war.
     /// </summary>
     public async Task<List<AiProduktMatchErgebnis>> MatcheAsync(IEnumerable<AiImportZeile> zeilen, CancellationToken ct)
     {
@@ -37,7 +37,7 @@ public sealed class AiProduktMatching
                     .GroupBy(l => l.ProduktId)
                     .ToDictionary(g => g.Key, g => g.Sum(l => l.Verfuegbar));
         }
-        catch { /* Bestand ist nur Anzeige; der Import soll daran nicht scheitern (CLAUDE.md §7) */ }
+        catch { /* Bestand ist nur Anzeige; der Import soll daran nicht scheitern */ }
 
         var ergebnisse = new List<AiProduktMatchErgebnis>();
         // Only position lines are matched. Other line types get no result, so the list can be

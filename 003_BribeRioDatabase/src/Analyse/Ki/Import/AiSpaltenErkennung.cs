@@ -4,7 +4,7 @@ namespace BribeRio.Database.Analyse.Ki.Import;
 /// schlägt Spaltenüberschriften den App-Feldern zu
 /// Erkennung über Namenslisten, Normalisierung (Kleinschrift, keine Sonderzeichen), Synonyme.
 /// Eindeutig ⇒ Hoch/Mittel; zweideutig ⇒ Niedrig, zweideutig/unbekannt als „nicht zuordnen" vorgeschlagen.
-/// Nichts wird hier geraten (CLAUDE.md §5, §6).
+/// Nichts wird hier geraten.
 /// </summary>
 public static class AiSpaltenErkennung
 {
