@@ -35,7 +35,7 @@ public sealed record EingangPositionZustandRequest(
     string Zustand,
     DateTime ZeitpunktUtc,
     int? ErstelltVonMitarbeiterId,
-    // MA-N2025-224: optionale Klaergrund-Erfassung. Default: Keiner.
+    // Optionale Klaergrund-Erfassung. Default: Keiner.
     EingangKlaergrund Klaergrund = EingangKlaergrund.Keiner);
 
 public sealed record EingangWerkstattbereitRequest(

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace BribeRio.SharedModels.Services
 {
     /// <summary>
-    /// Die Kern-Bereiche der Aktivitäts-Verlauf-Matrix – als Konstanten
+    /// Die Kern-Bereiche der Aktivitäts-Verlauf-Matrix – als Konstanten
     /// geteilt zwischen Desktop und Mobil, damit beide dieselben Filter-Namen
     /// anzeigen.
     /// </summary>

@@ -3,7 +3,7 @@ using System;
 namespace BribeRio.SharedModels.Services
 {
     /// <summary>
-    /// Eine Zeile im Aktivitäts-Verlauf – kann ein einzelner
+    /// Eine Zeile im Aktivitäts-Verlauf – kann ein einzelner
     /// Datensatz sein oder eine Sammelzeile, die mehrere Einträge
     /// zusammenfasst.
     /// </summary>

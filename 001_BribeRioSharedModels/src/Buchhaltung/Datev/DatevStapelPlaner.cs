@@ -285,7 +285,7 @@ public static class DatevStapelPlaner
                 Sperre("datev_konto_kein_aufwand", teil.KontoFeld, sachkonto.Nummer, info.Bezeichnung);
             }
 
-            // Das Gegenkonto ist eigene Information (L-14): ohne ein gewaehltes
+            // Das Gegenkonto ist eigene Information: ohne ein gewaehltes
             // Gegenkonto gibt es keine Buchung, auch bei bestaetigtem Sachkonto nicht.
             DatevKontoBefund gegen = DatevKontoPruefung.Pruefe(teil.Gegenkonto, laenge, e.Konten);
             if (string.IsNullOrWhiteSpace(teil.Gegenkonto))
@@ -562,7 +562,7 @@ public static class DatevStapelPlaner
 
     /// <summary>
     /// Der Steuerbetrag passt zum erwarteten Satz, mit einer Toleranz von
-    /// 5 Cent plus 0,2 % des Bruttobetrags (L-12).
+    /// 5 Cent plus 0,2 % des Bruttobetrags.
     /// </summary>
     private static bool SatzPasst(Teil teil, decimal satz)
     {
