@@ -41,7 +41,7 @@ public sealed class DeinstallationsZeile : INotifyPropertyChanged
     public EinrichtungsSchrittStatus Status => _schritt.Status;
     public string Meldung => _schritt.Meldung;
 
-    /// <summary>Zusatz der Zeile (h8-e AP-4): bei Fehlern der Diagnose-Befund.</summary>
+    /// <summary>Zusatz der Zeile: bei Fehlern der Diagnose-Befund.</summary>
     public string Detail => _schritt.Detail;
     public bool HatMeldung => !string.IsNullOrWhiteSpace(_schritt.Meldung);
 
