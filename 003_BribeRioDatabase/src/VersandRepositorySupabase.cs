@@ -266,7 +266,7 @@ namespace BribeRio.Database
 
 		public async Task<List<ShipmentDokument>> GetShipmentDokumenteByShipmentIdsAsync(IReadOnlyCollection<int> shipmentIds)
 		{
-			// IO-002: keine Tabelle im Speicher holen und in Code aussortieren — die
+			// Keine Tabelle im Speicher holen und in Code aussortieren — die
 			// Sendungen der Übersicht stehen fest, also genau die Beleglinks dieser
 			// Sendungen abfragen, in Gruppen (IN-Liste), damit keine URL sprengt.
 			var result = new List<ShipmentDokument>();
@@ -378,7 +378,7 @@ namespace BribeRio.Database
 		/// </summary>
 		public async Task<List<Paket>> GetPaketeByShipmentIdsAsync(IReadOnlyCollection<int> shipmentIds)
 		{
-			// IO-002/PC-001: keine Tabelle im Speicher holen und in Code aussortieren —
+			// Keine Tabelle im Speicher holen und in Code aussortieren —
 			// die Sendungen der Übersicht stehen fest, also genau deren Pakete abfragen,
 			// in Gruppen (IN-Liste), damit keine URL sprengt.
 			var result = new List<Paket>();
@@ -654,7 +654,7 @@ namespace BribeRio.Database
 
 		public async Task<List<ShipmentStatusHistorie>> GetStatusHistorieByShipmentIdsAsync(IReadOnlyCollection<int> shipmentIds)
 		{
-			// IO-002: keine Tabelle im Speicher holen und in Code zusammenfassen — die
+			// Keine Tabelle im Speicher holen und in Code zusammenfassen — die
 			// Sendungen der Übersicht stehen fest, also genau deren Einträge abfragen,
 			// in Gruppen (IN-Liste), damit keine URL sprengt; je Gruppe seitenweise.
 			var result = new List<ShipmentStatusHistorie>();
@@ -980,7 +980,7 @@ namespace BribeRio.Database
 
 		public async Task<List<VerpackungsNutzung>> GetVerpackungsNutzungAsync(IReadOnlyCollection<int> vorlageIds)
 		{
-			// IO-002/PC-001: keine Tabellen im Speicher holen und in Code aussortieren —
+			// Keine Tabellen im Speicher holen und in Code aussortieren —
 			// die Nutzung der sichtbaren Vorlagen steht fest, also genau die verwendeten
 			// Pakete der Verpackungsseite holen, in Gruppen (IN-Liste), damit keine URL
 			// sprengt.

@@ -368,7 +368,7 @@ WHERE firma_id = @firma_id AND retour_nr LIKE @muster ESCAPE N'\';";
         /// <summary>
         /// Statuswechsel und Bewegungsjournal eines Wareneingangs in
         /// EINER Transaktion.
-        /// Bedingung (Auflage F1): noch nicht eingegangen UND noch keine Journalzeile — kein
+        /// Bedingung: noch nicht eingegangen UND noch keine Journalzeile — kein
         /// zweites Mal bucht, wer gerade gebucht hat.
         /// </summary>
         public async Task<bool> RetourWareneingangBuchenAtomarAsync(int id, IReadOnlyList<Lagerbewegung> zeilen, DateTime zeitpunktUtc)
