@@ -202,11 +202,11 @@ public static partial class BelegSuchText
         {
             return true;
         }
-        BelegSuchAbschnitt? num = Abschnitt(eintrag, quelle);
-        if (num.HasValue)
+        BelegSuchAbschnitt? abschnitt = Abschnitt(eintrag, quelle);
+        if (abschnitt.HasValue)
         {
-            BelegSuchAbschnitt valueOrDefault = num.GetValueOrDefault();
-            return !sicht.Gesperrt(valueOrDefault);
+            BelegSuchAbschnitt gefunden = abschnitt.GetValueOrDefault();
+            return !sicht.Gesperrt(gefunden);
         }
         return false;
     }
@@ -219,13 +219,13 @@ public static partial class BelegSuchText
     public static string Baue(BelegSuchQuelle quelle)
     {
         ArgumentNullException.ThrowIfNull(quelle, "quelle");
-        IReadOnlyDictionary<BelegSuchAbschnitt, List<string>> reader = Werte(quelle);
+        IReadOnlyDictionary<BelegSuchAbschnitt, List<string>> werte = Werte(quelle);
 
         var sb = new System.Text.StringBuilder(256);
         foreach (BelegSuchAbschnitt item in Reihenfolge)
         {
             sb.Append((char)item);
-            if (reader.TryGetValue(item, out var list))
+            if (werte.TryGetValue(item, out var list))
             {
                 sb.AppendJoin(Trenner, list);
             }
@@ -238,26 +238,26 @@ public static partial class BelegSuchText
         ArgumentNullException.ThrowIfNull(quelle, "quelle");
         Dokument beleg = quelle.Beleg;
         BelegSuchIndex belegSuchIndex = BelegSuchIndex.Baue(quelle, (BelegSuchEintrag e) => ImSuchtext(e, beleg));
-        Dictionary<BelegSuchAbschnitt, List<string>> dictionary = [];
+        Dictionary<BelegSuchAbschnitt, List<string>> werte = [];
         foreach (BelegSuchEintrag eintrag in belegSuchIndex.Eintraege)
         {
             // One entry can land in two sections: in normalised form in its text section and in
             // compacted form in its numbers section.
             string norm = SuchNormalisierung.Normalisiere(eintrag.Wert);
-            BelegSuchAbschnitt? num = Abschnitt(eintrag, quelle);
-            if (num.HasValue)
+            BelegSuchAbschnitt? abschnitt = Abschnitt(eintrag, quelle);
+            if (abschnitt.HasValue)
             {
-                BelegSuchAbschnitt valueOrDefault = num.GetValueOrDefault();
-                Liste(dictionary, valueOrDefault).Add(norm);
+                BelegSuchAbschnitt textAbschnitt = abschnitt.GetValueOrDefault();
+                Liste(werte, textAbschnitt).Add(norm);
             }
-            num = NummernAbschnitt(eintrag, quelle);
-            if (num.HasValue)
+            abschnitt = NummernAbschnitt(eintrag, quelle);
+            if (abschnitt.HasValue)
             {
-                BelegSuchAbschnitt valueOrDefault2 = num.GetValueOrDefault();
-                Liste(dictionary, valueOrDefault2).Add(SuchNormalisierung.Kompakt(norm));
+                BelegSuchAbschnitt nummernAbschnitt = abschnitt.GetValueOrDefault();
+                Liste(werte, nummernAbschnitt).Add(SuchNormalisierung.Kompakt(norm));
             }
         }
-        return dictionary;
+        return werte;
     }
 
     private static List<string> Liste(Dictionary<BelegSuchAbschnitt, List<string>> werte, BelegSuchAbschnitt abschnitt)
@@ -275,34 +275,34 @@ public static partial class BelegSuchText
     /// </summary>
     public static IReadOnlyDictionary<BelegSuchAbschnitt, IReadOnlyList<string>> Zerlege(string suchtext)
     {
-        Dictionary<BelegSuchAbschnitt, IReadOnlyList<string>> dictionary = [];
+        Dictionary<BelegSuchAbschnitt, IReadOnlyList<string>> teile = [];
         if (string.IsNullOrEmpty(suchtext))
         {
-            return dictionary;
+            return teile;
         }
-        int num = -1;
+        int start = -1;
         BelegSuchAbschnitt key = (BelegSuchAbschnitt)0;
         // Runs up to Length inclusive so that the last section is stored when the end of the text
         // is reached.
         for (int i = 0; i <= suchtext.Length; i++)
         {
-            bool flag = i == suchtext.Length;
+            bool amEnde = i == suchtext.Length;
             // Uses the same range and separator as ErsteMarke, LetzteMarke and Trenner, so the
             // literals here must change together with those constants.
-            if (flag || (suchtext[i] >= '\ufdd0' && suchtext[i] <= '\ufdde'))
+            if (amEnde || (suchtext[i] >= '\ufdd0' && suchtext[i] <= '\ufdde'))
             {
-                if (num >= 0)
+                if (start >= 0)
                 {
-                    dictionary[key] = suchtext.Substring(num, i - num).Split('\uFDEF');
+                    teile[key] = suchtext.Substring(start, i - start).Split('\uFDEF');
                 }
-                if (flag)
+                if (amEnde)
                 {
                     break;
                 }
                 key = (BelegSuchAbschnitt)suchtext[i];
-                num = i + 1;
+                start = i + 1;
             }
         }
-        return dictionary;
+        return teile;
     }
 }

@@ -176,39 +176,39 @@ public static class RechnungSucheMatcher
             }
         }
         // These amounts are always offered, so a zero amount can be found as "0,00".
-        foreach (string item in BetragSchreibweisen(d.Rabatt))
+        foreach (string schreibweise in BetragSchreibweisen(d.Rabatt))
         {
-            yield return item;
+            yield return schreibweise;
         }
-        foreach (string item2 in BetragSchreibweisen(d.Netto))
+        foreach (string schreibweise in BetragSchreibweisen(d.Netto))
         {
-            yield return item2;
+            yield return schreibweise;
         }
-        foreach (string item3 in BetragSchreibweisen(d.Ust))
+        foreach (string schreibweise in BetragSchreibweisen(d.Ust))
         {
-            yield return item3;
+            yield return schreibweise;
         }
-        foreach (string item4 in BetragSchreibweisen(d.Brutto))
+        foreach (string schreibweise in BetragSchreibweisen(d.Brutto))
         {
-            yield return item4;
+            yield return schreibweise;
         }
-        foreach (string item5 in BetragSchreibweisen(d.GesamtBezahltBetrag))
+        foreach (string schreibweise in BetragSchreibweisen(d.GesamtBezahltBetrag))
         {
-            yield return item5;
+            yield return schreibweise;
         }
         // Open and credit amounts are offered only when they are positive.
         if (d.ZahlungseingangOffenerBetrag > 0m)
         {
-            foreach (string item6 in BetragSchreibweisen(d.ZahlungseingangOffenerBetrag))
+            foreach (string schreibweise in BetragSchreibweisen(d.ZahlungseingangOffenerBetrag))
             {
-                yield return item6;
+                yield return schreibweise;
             }
         }
         if (d.ZahlungseingangGuthabenBetrag > 0m)
         {
-            foreach (string item7 in BetragSchreibweisen(d.ZahlungseingangGuthabenBetrag))
+            foreach (string schreibweise in BetragSchreibweisen(d.ZahlungseingangGuthabenBetrag))
             {
-                yield return item7;
+                yield return schreibweise;
             }
         }
         // Dates use a fixed day.month.four-digit-year form that does not depend on the current
@@ -249,29 +249,29 @@ public static class RechnungSucheMatcher
         {
             yield return d.TrackingNumber;
         }
-        foreach (string item8 in VerweisNummern(d.RechnungVerweise))
+        foreach (string nummer in VerweisNummern(d.RechnungVerweise))
         {
-            yield return item8;
+            yield return nummer;
         }
-        foreach (string item9 in VerweisNummern(d.StornoVerweise))
+        foreach (string nummer in VerweisNummern(d.StornoVerweise))
         {
-            yield return item9;
+            yield return nummer;
         }
-        foreach (string item10 in VerweisNummern(d.AuftragVerweise))
+        foreach (string nummer in VerweisNummern(d.AuftragVerweise))
         {
-            yield return item10;
+            yield return nummer;
         }
-        foreach (string item11 in VerweisNummern(d.LieferscheinVerweise))
+        foreach (string nummer in VerweisNummern(d.LieferscheinVerweise))
         {
-            yield return item11;
+            yield return nummer;
         }
-        foreach (string item12 in VerweisNummern(d.AngebotVerweise))
+        foreach (string nummer in VerweisNummern(d.AngebotVerweise))
         {
-            yield return item12;
+            yield return nummer;
         }
-        foreach (string item13 in VerweisNummern(d.KorrekturVerweise))
+        foreach (string nummer in VerweisNummern(d.KorrekturVerweise))
         {
-            yield return item13;
+            yield return nummer;
         }
     }
 

@@ -46,29 +46,29 @@ public static class SuchBegriffe
         {
             return null;
         }
-        string[] array = eingabe.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-        if (array.Length < 2)
+        string[] teile = eingabe.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
+        if (teile.Length < 2)
         {
             return null;
         }
-        int num = 0;
-        string[] array2 = array;
-        foreach (string text in array2)
+        int ziffern = 0;
+        string[] array2 = teile;
+        foreach (string teil in array2)
         {
-            int num2 = text.Count(char.IsDigit);
-            if (num2 == 0)
+            int ziffernImTeil = teil.Count(char.IsDigit);
+            if (ziffernImTeil == 0)
             {
-                if (text.Length > 3 || !text.All(char.IsLetter))
+                if (teil.Length > 3 || !teil.All(char.IsLetter))
                 {
                     return null;
                 }
             }
             else
             {
-                num += num2;
+                ziffern += ziffernImTeil;
             }
         }
-        if (num < 4)
+        if (ziffern < 4)
         {
             return null;
         }

@@ -17,7 +17,7 @@ public static class AnlagegutUmwandlung
 		}
 		// Set once tax data has parsed and is business property. The base is then used unscaled,
 		// because the business share is taken to be already in it.
-		bool flag = false;
+		bool mitSteuerdaten = false;
 		if (gut.AnlageSteuerdatenJson != null)
 		{
 			AnlageSteuerdatenPruefung anlageSteuerdatenPruefung = AnlageSteuerdatenRegeln.Parse(gut.AnlageSteuerdatenJson);
@@ -29,7 +29,7 @@ public static class AnlagegutUmwandlung
 			{
 				return Fehlt(AnlagegutUmwandlungsGrund.Privatvermoegen);
 			}
-			flag = true;
+			mitSteuerdaten = true;
 		}
 		// Checked before the switch so a pooled item gets its own reason instead of
 		// MethodeNichtRechenbar.
@@ -79,8 +79,8 @@ public static class AnlagegutUmwandlung
 		}
 		// Without tax data, a share below 100 scales the base to cents, rounding away from zero.
 		// For example, 1,000.00 at 60 gives 600.00. A zero share gives 0 and is rejected below.
-		decimal num = ((!flag && gut.BetrieblicherAnteil != 100m) ? Math.Round(gut.Bemessungsgrundlage * gut.BetrieblicherAnteil / 100m, 2, MidpointRounding.AwayFromZero) : gut.Bemessungsgrundlage);
-		if (num <= 0m)
+		decimal bemessungsgrundlage = ((!mitSteuerdaten && gut.BetrieblicherAnteil != 100m) ? Math.Round(gut.Bemessungsgrundlage * gut.BetrieblicherAnteil / 100m, 2, MidpointRounding.AwayFromZero) : gut.Bemessungsgrundlage);
+		if (bemessungsgrundlage <= 0m)
 		{
 			return Fehlt(AnlagegutUmwandlungsGrund.BemessungsgrundlageUnbrauchbar);
 		}
@@ -97,40 +97,40 @@ public static class AnlagegutUmwandlung
 				return Fehlt(AnlagegutUmwandlungsGrund.GwgUeberDerGrenze);
 			}
 		}
-		decimal? num2 = null;
+		decimal? degressiverSatz = null;
 		int? wechselLinearAb = null;
 		if (gut.Methode == AfaMethode.Degressiv)
 		{
-			decimal? num3 = DegressiverHoechstsatz(gut.Anschaffungsdatum, gut.NutzungsdauerMonate, regelwerk);
+			decimal? hoechstsatz = DegressiverHoechstsatz(gut.Anschaffungsdatum, gut.NutzungsdauerMonate, regelwerk);
 			// The rate must be above zero and no higher than the maximum for this acquisition date
 			// and useful life. A missing maximum also rejects.
-			if (!gut.AfaSatz.HasValue || gut.AfaSatz.Value <= 0m || !num3.HasValue || gut.AfaSatz.Value > num3.Value)
+			if (!gut.AfaSatz.HasValue || gut.AfaSatz.Value <= 0m || !hoechstsatz.HasValue || gut.AfaSatz.Value > hoechstsatz.Value)
 			{
 				return Fehlt(AnlagegutUmwandlungsGrund.DegressivSatzUnzulaessig);
 			}
-			num2 = gut.AfaSatz.Value;
+			degressiverSatz = gut.AfaSatz.Value;
 			wechselLinearAb = gut.WechselLinearAb;
 		}
 		// A month outside 1 to 12 falls back to 1. The same clamp is used for the
 		// proportional-disposal check below.
-		int num4 = ((wirtschaftsjahrBeginnMonat < 1 || wirtschaftsjahrBeginnMonat > 12) ? 1 : wirtschaftsjahrBeginnMonat);
+		int beginnMonat = ((wirtschaftsjahrBeginnMonat < 1 || wirtschaftsjahrBeginnMonat > 12) ? 1 : wirtschaftsjahrBeginnMonat);
 		return new AnlagegutUmwandlungsErgebnis
 		{
 			Grund = AnlagegutUmwandlungsGrund.Umwandelbar,
 			Gut = new AfaAnlagegut
 			{
 				Bezeichnung = gut.Bezeichnung ?? string.Empty,
-				Bemessungsgrundlage = num,
+				Bemessungsgrundlage = bemessungsgrundlage,
 				Beginn = Rechenbeginn(gut),
 				Anschaffungskosten = gut.Bemessungsgrundlage,
 				NutzungsdauerMonate = gut.NutzungsdauerMonate,
 				QuellBelegId = gut.QuellBelegId.GetValueOrDefault(),
-				WirtschaftsjahrBeginnMonat = num4,
+				WirtschaftsjahrBeginnMonat = beginnMonat,
 				Methode = gut.Methode,
 				AbgangDatum = gut.AbgangDatum,
 				AbgangErloes = gut.AbgangErloes,
-				AbgangZeitanteilig = (gut.AbgangDatum.HasValue && AnlagenabgangRechner.AbgangsjahrZeitanteilig(regelwerk, gut.AbgangDatum.Value, num4)),
-				DegressiverSatzProzent = num2,
+				AbgangZeitanteilig = (gut.AbgangDatum.HasValue && AnlagenabgangRechner.AbgangsjahrZeitanteilig(regelwerk, gut.AbgangDatum.Value, beginnMonat)),
+				DegressiverSatzProzent = degressiverSatz,
 				WechselLinearAb = wechselLinearAb
 			}
 		};
@@ -155,13 +155,13 @@ public static class AnlagegutUmwandlung
 	/// </summary>
 	public static int ZugangJahr(Anlagegut gut, int wirtschaftsjahrBeginnMonat = 1)
 	{
-		int num = ((wirtschaftsjahrBeginnMonat < 1 || wirtschaftsjahrBeginnMonat > 12) ? 1 : wirtschaftsjahrBeginnMonat);
-		int wirtschaftsjahr = EuerPeriode.AusStichtag(Rechenbeginn(gut), num).Wirtschaftsjahr;
+		int beginnMonat = ((wirtschaftsjahrBeginnMonat < 1 || wirtschaftsjahrBeginnMonat > 12) ? 1 : wirtschaftsjahrBeginnMonat);
+		int wirtschaftsjahr = EuerPeriode.AusStichtag(Rechenbeginn(gut), beginnMonat).Wirtschaftsjahr;
 		if (gut.Anschaffungsdatum == default(DateTime))
 		{
 			return wirtschaftsjahr;
 		}
-		return Math.Min(EuerPeriode.AusStichtag(gut.Anschaffungsdatum, num).Wirtschaftsjahr, wirtschaftsjahr);
+		return Math.Min(EuerPeriode.AusStichtag(gut.Anschaffungsdatum, beginnMonat).Wirtschaftsjahr, wirtschaftsjahr);
 	}
 
 	/// <summary>
@@ -169,13 +169,13 @@ public static class AnlagegutUmwandlung
 	/// </summary>
 	public static decimal? DegressiverHoechstsatz(DateTime anschaffung, int nutzungsdauerMonate, AfaRegelwerk regelwerk)
 	{
-		decimal? num = regelwerk?.WertZumStichtag("AFA-DEGRESSIV-SATZ", anschaffung);
-		decimal? num2 = regelwerk?.WertZumStichtag("AFA-DEGRESSIV-DECKEL", anschaffung);
-		if (!num.HasValue || !num2.HasValue)
+		decimal? satz = regelwerk?.WertZumStichtag("AFA-DEGRESSIV-SATZ", anschaffung);
+		decimal? deckel = regelwerk?.WertZumStichtag("AFA-DEGRESSIV-DECKEL", anschaffung);
+		if (!satz.HasValue || !deckel.HasValue)
 		{
 			return null;
 		}
-		return Degressionsfenster.HoechstsatzProzent(num.Value, num2.Value, nutzungsdauerMonate);
+		return Degressionsfenster.HoechstsatzProzent(satz.Value, deckel.Value, nutzungsdauerMonate);
 	}
 
 	/// <summary>

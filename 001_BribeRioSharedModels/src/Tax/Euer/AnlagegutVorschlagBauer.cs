@@ -98,58 +98,58 @@ public static class AnlagegutVorschlagBauer
 				return Ohne("PdfWatcher.Tax.AssetMixedUse");
 			}
 		}
-		List<string> list = new List<string>();
-		List<string> list2 = new List<string>();
+		List<string> fehlend = new List<string>();
+		List<string> abgeleitet = new List<string>();
 		// Put-into-service and depreciation start are both set from this one date, which is why
 		// both are reported as derived.
 		DateTime? dateTime = AnlageSteuerdatenRegeln.Erwerbsstichtag(beleg);
-		bool flag = dateTime.HasValue;
-		if (!flag)
+		bool hatDatum = dateTime.HasValue;
+		if (!hatDatum)
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.AcquisitionDate");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.AcquisitionDate");
 		}
 		// A missing date leaves default(DateTime) in the draft. PruefeVorAnlage reports it as not
 		// set.
-		DateTime valueOrDefault = dateTime.GetValueOrDefault();
-		if (flag)
+		DateTime anschaffungsdatum = dateTime.GetValueOrDefault();
+		if (hatDatum)
 		{
-			list2.Add("AccountingLedger.FixedAssets.Derived.PutIntoService");
-			list2.Add("AccountingLedger.FixedAssets.Derived.DepreciationStart");
+			abgeleitet.Add("AccountingLedger.FixedAssets.Derived.PutIntoService");
+			abgeleitet.Add("AccountingLedger.FixedAssets.Derived.DepreciationStart");
 		}
-		int valueOrDefault2 = beleg.NutzungsdauerMonate.GetValueOrDefault();
-		if (valueOrDefault2 <= 0)
+		int nutzungsdauer = beleg.NutzungsdauerMonate.GetValueOrDefault();
+		if (nutzungsdauer <= 0)
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.UsefulLife");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.UsefulLife");
 		}
 		(decimal Nettoanschaffungskosten, decimal NichtAbziehbareUst, decimal Anschaffungskosten, string FehlenderSchritt) tupel = Bemessung(beleg, steuerstatus);
-		decimal item = tupel.Nettoanschaffungskosten;
-		decimal item2 = tupel.NichtAbziehbareUst;
-		decimal item3 = tupel.Anschaffungskosten;
+		decimal netto = tupel.Nettoanschaffungskosten;
+		decimal nichtAbziehbareUst = tupel.NichtAbziehbareUst;
+		decimal anschaffungskosten = tupel.Anschaffungskosten;
 		string fehlenderSchritt = tupel.FehlenderSchritt;
 		if (fehlenderSchritt != null)
 		{
-			list.Add(fehlenderSchritt);
+			fehlend.Add(fehlenderSchritt);
 		}
 		// Uses the first non-blank value of category, payee or invoice number, trimmed. It is only
 		// reported as derived when one is found.
-		string text = ErsterText(beleg.Kategorie, beleg.ZahlungsempfaengerName, beleg.ExterneRechnungsNr);
-		if (text.Length > 0)
+		string bezeichnung = ErsterText(beleg.Kategorie, beleg.ZahlungsempfaengerName, beleg.ExterneRechnungsNr);
+		if (bezeichnung.Length > 0)
 		{
-			list2.Add("AccountingLedger.FixedAssets.Derived.Description");
+			abgeleitet.Add("AccountingLedger.FixedAssets.Derived.Description");
 		}
 		// Drafts always use linear depreciation. The business share comes from the tax data, or
 		// 100 when there is none.
 		Anlagegut entwurf = new Anlagegut
 		{
 			FirmaId = beleg.FirmaId,
-			Bezeichnung = text,
-			Anschaffungsdatum = valueOrDefault,
-			InbetriebnahmeDatum = (flag ? ((DateTime?)valueOrDefault) : null),
-			AfaBeginn = valueOrDefault,
-			AnschaffungskostenNetto = item,
-			NichtAbziehbareUst = item2,
-			Bemessungsgrundlage = item3,
-			NutzungsdauerMonate = valueOrDefault2,
+			Bezeichnung = bezeichnung,
+			Anschaffungsdatum = anschaffungsdatum,
+			InbetriebnahmeDatum = (hatDatum ? ((DateTime?)anschaffungsdatum) : null),
+			AfaBeginn = anschaffungsdatum,
+			AnschaffungskostenNetto = netto,
+			NichtAbziehbareUst = nichtAbziehbareUst,
+			Bemessungsgrundlage = anschaffungskosten,
+			NutzungsdauerMonate = nutzungsdauer,
 			Methode = AfaMethode.Linear,
 			BetrieblicherAnteil = anlageSteuerdaten?.BetrieblicheNutzungProzent ?? 100m,
 			AnlageSteuerdatenJson = beleg.AnlageSteuerdatenJson,
@@ -158,11 +158,11 @@ public static class AnlagegutVorschlagBauer
 		};
 		return new AnlagegutVorschlag
 		{
-			IstVorschlagbar = (list.Count == 0),
-			Grund = ((list.Count == 0) ? string.Empty : "AccountingLedger.FixedAssets.Reason.DetailsMissing"),
+			IstVorschlagbar = (fehlend.Count == 0),
+			Grund = ((fehlend.Count == 0) ? string.Empty : "AccountingLedger.FixedAssets.Reason.DetailsMissing"),
 			Entwurf = entwurf,
-			FehlendeAngaben = list,
-			AbgeleiteteAngaben = list2
+			FehlendeAngaben = fehlend,
+			AbgeleiteteAngaben = abgeleitet
 		};
 	}
 
@@ -172,7 +172,7 @@ public static class AnlagegutVorschlagBauer
 	/// </summary>
 	public static IReadOnlyList<string> PruefeVorAnlage(Anlagegut gut)
 	{
-		List<string> list = new List<string>();
+		List<string> fehlend = new List<string>();
 		if (gut == null)
 		{
 			return new string[4]
@@ -185,29 +185,29 @@ public static class AnlagegutVorschlagBauer
 		}
 		if (string.IsNullOrWhiteSpace(gut.Bezeichnung))
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.Description");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.Description");
 		}
 		if (!TaxDatum.IstGesetzt(gut.Anschaffungsdatum) || !TaxDatum.IstGesetzt(gut.AfaBeginn))
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.AcquisitionDate");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.AcquisitionDate");
 		}
 		if (AfaRechner.BrauchtNutzungsdauer(gut.Methode) && gut.NutzungsdauerMonate <= 0)
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.UsefulLife");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.UsefulLife");
 		}
 		if (gut.Bemessungsgrundlage <= 0m)
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.AcquisitionCost");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 		}
 		if (!TaxDatum.IstGesetzt(gut.AbgangDatum) && gut.AbgangErloes.HasValue && gut.AbgangErloes.Value != 0m)
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.DisposalDate");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.DisposalDate");
 		}
-		if (list.Count == 0 && AnlagegutUmwandlung.Aus(gut, 1, AfaRegelwerk.Aktuell()).IstMangel)
+		if (fehlend.Count == 0 && AnlagegutUmwandlung.Aus(gut, 1, AfaRegelwerk.Aktuell()).IstMangel)
 		{
-			list.Add("AccountingLedger.FixedAssets.Missing.Computable");
+			fehlend.Add("AccountingLedger.FixedAssets.Missing.Computable");
 		}
-		return list;
+		return fehlend;
 	}
 
 	/// <summary>
@@ -216,8 +216,8 @@ public static class AnlagegutVorschlagBauer
 	/// </summary>
 	private static (decimal Nettoanschaffungskosten, decimal NichtAbziehbareUst, decimal Anschaffungskosten, string FehlenderSchritt) Bemessung(BelegModel b, UmsatzsteuerStatusArt status)
 	{
-		decimal num = Math.Abs(b.Netto);
-		decimal num2 = Math.Abs(b.Brutto);
+		decimal netto = Math.Abs(b.Netto);
+		decimal brutto = Math.Abs(b.Brutto);
 		if (b.AnlageSteuerdatenJson != null)
 		{
 			// With tax data, only regular taxation or small business can be computed.
@@ -230,7 +230,7 @@ public static class AnlagegutVorschlagBauer
 			{
 				return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 			}
-			AnlageErwerbErgebnis anlageErwerbErgebnis = AnlageSteuerdatenRegeln.BerechneErwerb(num, Math.Abs(b.Ust), num2, anlageSteuerdatenPruefung.Daten, !(status == UmsatzsteuerStatusArt.Kleinunternehmer));
+			AnlageErwerbErgebnis anlageErwerbErgebnis = AnlageSteuerdatenRegeln.BerechneErwerb(netto, Math.Abs(b.Ust), brutto, anlageSteuerdatenPruefung.Daten, !(status == UmsatzsteuerStatusArt.Kleinunternehmer));
 			// Costs below net cannot be valid, since the non-deductible tax would be negative.
 			if (!anlageErwerbErgebnis.IstBerechenbar || anlageErwerbErgebnis.Anschaffungskosten < anlageErwerbErgebnis.AnschaffungskostenNetto)
 			{
@@ -241,40 +241,40 @@ public static class AnlagegutVorschlagBauer
 		switch (status)
 		{
 		case UmsatzsteuerStatusArt.Regelbesteuerung:
-			if (num <= 0m)
+			if (netto <= 0m)
 			{
 				return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 			}
-			decimal num3 = Math.Abs(b.Ust);
+			decimal ust = Math.Abs(b.Ust);
 			if (b.VorsteuerAbzugBetrieblichProzent.HasValue)
 			{
 				// Net plus VAT must match gross within one cent before the split is applied.
-				if (Math.Abs(num + num3 - num2) > 0.01m)
+				if (Math.Abs(netto + ust - brutto) > 0.01m)
 				{
 					return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 				}
-				VorsteuerAufteilungErgebnis vorsteuerAufteilungErgebnis = VorsteuerAufteilung.Berechne(num, num3, num2, b.BetrieblicherAnteilProzent, b.VorsteuerAbzugBetrieblichProzent, b.SteuerlicheAngabenNachweis, vorsteuerAbziehbar: true, b.VorsteuerIstSonstigeLeistung);
+				VorsteuerAufteilungErgebnis vorsteuerAufteilungErgebnis = VorsteuerAufteilung.Berechne(netto, ust, brutto, b.BetrieblicherAnteilProzent, b.VorsteuerAbzugBetrieblichProzent, b.SteuerlicheAngabenNachweis, vorsteuerAbziehbar: true, b.VorsteuerIstSonstigeLeistung);
 				// Business cost below net means the split cannot be used as acquisition cost.
-				if (vorsteuerAufteilungErgebnis.BetrieblicheKosten < num)
+				if (vorsteuerAufteilungErgebnis.BetrieblicheKosten < netto)
 				{
 					return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 				}
 				// The non-deductible part is business cost minus net. For example, net 1,000.00
 				// and business cost 1,050.00 gives 50.00.
-				return (Nettoanschaffungskosten: num, NichtAbziehbareUst: vorsteuerAufteilungErgebnis.BetrieblicheKosten - num, Anschaffungskosten: vorsteuerAufteilungErgebnis.BetrieblicheKosten, FehlenderSchritt: null);
+				return (Nettoanschaffungskosten: netto, NichtAbziehbareUst: vorsteuerAufteilungErgebnis.BetrieblicheKosten - netto, Anschaffungskosten: vorsteuerAufteilungErgebnis.BetrieblicheKosten, FehlenderSchritt: null);
 			}
 			// Without a deduction percentage, net alone is the acquisition cost.
-			return (Nettoanschaffungskosten: num, NichtAbziehbareUst: 0m, Anschaffungskosten: num, FehlenderSchritt: null);
+			return (Nettoanschaffungskosten: netto, NichtAbziehbareUst: 0m, Anschaffungskosten: netto, FehlenderSchritt: null);
 		case UmsatzsteuerStatusArt.Kleinunternehmer:
-			if (num2 <= 0m)
+			if (brutto <= 0m)
 			{
 				return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.AcquisitionCost");
 			}
 			// Gross is the cost. The gap is non-deductible VAT only when 0 < net < gross. For
 			// example, net 1,000.00 and gross 1,190.00 gives 190.00. Otherwise net is set equal to
 			// gross.
-			decimal item = ((num > 0m && num < num2) ? (num2 - num) : 0m);
-			return (Nettoanschaffungskosten: num2 - item, NichtAbziehbareUst: item, Anschaffungskosten: num2, FehlenderSchritt: null);
+			decimal nichtAbziehbar = ((netto > 0m && netto < brutto) ? (brutto - netto) : 0m);
+			return (Nettoanschaffungskosten: brutto - nichtAbziehbar, NichtAbziehbareUst: nichtAbziehbar, Anschaffungskosten: brutto, FehlenderSchritt: null);
 		default:
 			return (Nettoanschaffungskosten: 0m, NichtAbziehbareUst: 0m, Anschaffungskosten: 0m, FehlenderSchritt: "AccountingLedger.FixedAssets.Missing.VatStatus");
 		}

@@ -19,8 +19,8 @@ public static class AnlagenabgangRechner
 		{
 			return false;
 		}
-		decimal? num = regelwerk.WertZumStichtag("AFA-ABGANG-JAHRESSCHEIBE", AbgangsregelStichtag(abgangDatum, wirtschaftsjahrBeginnMonat));
-		return num == 1m;
+		decimal? jahresscheibe = regelwerk.WertZumStichtag("AFA-ABGANG-JAHRESSCHEIBE", AbgangsregelStichtag(abgangDatum, wirtschaftsjahrBeginnMonat));
+		return jahresscheibe == 1m;
 	}
 
 	/// <summary>
@@ -29,13 +29,13 @@ public static class AnlagenabgangRechner
 	/// </summary>
 	public static DateTime? AbgangsregelStichtag(DateTime abgangDatum, int wirtschaftsjahrBeginnMonat = 1)
 	{
-		int num = ((wirtschaftsjahrBeginnMonat < 1 || wirtschaftsjahrBeginnMonat > 12) ? 1 : wirtschaftsjahrBeginnMonat);
-		int wirtschaftsjahr = EuerPeriode.AusStichtag(abgangDatum, num).Wirtschaftsjahr;
+		int beginnMonat = ((wirtschaftsjahrBeginnMonat < 1 || wirtschaftsjahrBeginnMonat > 12) ? 1 : wirtschaftsjahrBeginnMonat);
+		int wirtschaftsjahr = EuerPeriode.AusStichtag(abgangDatum, beginnMonat).Wirtschaftsjahr;
 		if (wirtschaftsjahr < 1)
 		{
 			return null;
 		}
-		return new DateTime(wirtschaftsjahr, num, 1);
+		return new DateTime(wirtschaftsjahr, beginnMonat, 1);
 	}
 
 	/// <summary>
@@ -47,9 +47,9 @@ public static class AnlagenabgangRechner
 		{
 			return null;
 		}
-		int num = ((gut.WirtschaftsjahrBeginnMonat < 1 || gut.WirtschaftsjahrBeginnMonat > 12) ? 1 : gut.WirtschaftsjahrBeginnMonat);
+		int beginnMonat = ((gut.WirtschaftsjahrBeginnMonat < 1 || gut.WirtschaftsjahrBeginnMonat > 12) ? 1 : gut.WirtschaftsjahrBeginnMonat);
 		DateTime date = gut.AbgangDatum.Value.Date;
-		int wirtschaftsjahr = EuerPeriode.AusStichtag(date, num).Wirtschaftsjahr;
+		int wirtschaftsjahr = EuerPeriode.AusStichtag(date, beginnMonat).Wirtschaftsjahr;
 		// Pooled items carry no remaining book value, so only proceeds take effect.
 		if (gut.Methode == AfaMethode.Sammelposten)
 		{
@@ -62,7 +62,7 @@ public static class AnlagenabgangRechner
 				JahresscheibeOffen = false,
 				Bezeichnung = (gut.Bezeichnung ?? string.Empty),
 				QuellBelegId = gut.QuellBelegId,
-				WirtschaftsjahrBeginnMonat = num
+				WirtschaftsjahrBeginnMonat = beginnMonat
 			};
 		}
 		// Book value comes from the history up to disposal. The open-slice check instead scans the
@@ -77,26 +77,26 @@ public static class AnlagenabgangRechner
 			JahresscheibeOffen = (!gut.AbgangZeitanteilig && TraegtOffeneJahresscheibe(Verlauf(gut), wirtschaftsjahr)),
 			Bezeichnung = (gut.Bezeichnung ?? string.Empty),
 			QuellBelegId = gut.QuellBelegId,
-			WirtschaftsjahrBeginnMonat = num
+			WirtschaftsjahrBeginnMonat = beginnMonat
 		};
 	}
 
 	public static IReadOnlyList<Anlagenabgang> Alle(IEnumerable<AfaAnlagegut> gueter)
 	{
-		List<Anlagenabgang> list = new List<Anlagenabgang>();
+		List<Anlagenabgang> abgaenge = new List<Anlagenabgang>();
 		if (gueter == null)
 		{
-			return list;
+			return abgaenge;
 		}
 		foreach (AfaAnlagegut gut in gueter)
 		{
 			Anlagenabgang anlagenabgang = Lage(gut);
 			if (anlagenabgang != null)
 			{
-				list.Add(anlagenabgang);
+				abgaenge.Add(anlagenabgang);
 			}
 		}
-		return list;
+		return abgaenge;
 	}
 
 	private static IReadOnlyList<AfaScheibe> Verlauf(AfaAnlagegut gut)
