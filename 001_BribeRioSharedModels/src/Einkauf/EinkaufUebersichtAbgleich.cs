@@ -263,7 +263,7 @@ public static class EinkaufUebersichtAbgleich
             // Counts only lines already assigned in earlier loop passes, so the result depends on
             // the invoice line order.
             var berechnet = bisher[k].Sum(z => z.Menge);
-            if (berechnet < liste[k].Menge - 0.001m)
+            if (berechnet < liste[k].Menge - MengenToleranz)
                 return k;
         }
 

@@ -216,7 +216,7 @@ namespace BribeRio.SharedModels.Services
                 // mode is above the tolerance. A flat-rate line with value zero goes through the
                 // quantity mechanics.
                 bool einpreisechanz = LeistungNichtErbrachtRegeln.ErmittlePositionsart(original) == LeistungspositionArt.Pauschale
-                    && originalWert.Wahl(bruttoModus) > 0.005m;
+                    && originalWert.Wahl(bruttoModus) > WertToleranz;
                 var vorgaengerWert = vorgaengerWertByPositionId[id];
                 var korrekturWert = korrekturWertByPositionId[id];
                 decimal vorgaengerAnteil, korrekturAnteil, rest;
@@ -229,8 +229,8 @@ namespace BribeRio.SharedModels.Services
                     // quantity as long as the remaining value is positive, otherwise it drops to
                     // zero. Example: 1 × 500, corrections of -500, gives a remaining value of 0
                     // and a remaining quantity of 0.
-                    decimal ist_vor = von > 0.005m ? original_menge : 0m;
-                    decimal ist_nach = von_korr > 0.005m ? original_menge : 0m;
+                    decimal ist_vor = von > WertToleranz ? original_menge : 0m;
+                    decimal ist_nach = von_korr > WertToleranz ? original_menge : 0m;
                     // The shares are derived from the remaining quantities so that original +
                     // predecessor share + correction share equals the remainder exactly, as it
                     // does for quantity lines.
@@ -238,7 +238,7 @@ namespace BribeRio.SharedModels.Services
                     korrekturAnteil = ist_nach - ist_vor;
                     rest = ist_nach;
                     // Values between -0.005 and 0 count as rounding and are not reported.
-                    if (von_korr < -0.005m)
+                    if (von_korr < -WertToleranz)
                         meldungen.Add(KorrekturMeldung.Aus(
                             $"{P}RestwertNegativ",
                             "Position {0}: der verbleibende Wert würde negativ ({1:N2} €).",

@@ -212,8 +212,8 @@ public static class ProduktRadarRegeln
         p.MargenKlasse = p.MargeEffektivProzent switch
         {
             null => MargenKlasse.Unbekannt,
-            >= 35m => MargenKlasse.Hoch,
-            < 10m => MargenKlasse.Niedrig,
+            >= MargeHochProzent => MargenKlasse.Hoch,
+            < MargeNiedrigProzent => MargenKlasse.Niedrig,
             _ => MargenKlasse.Mittel,
         };
 
@@ -222,7 +222,7 @@ public static class ProduktRadarRegeln
             return;
         if (p.MargeEffektivProzent is < 0m)
             p.Hinweise |= ProduktRadarHinweis.MargeNegativ;
-        else if (p.MargeEffektivProzent is < 10m)
+        else if (p.MargeEffektivProzent is < MargeNiedrigProzent)
             p.Hinweise |= ProduktRadarHinweis.MargeKritisch;
         else if (p.MargeEffektivProzent is null && !p.IstDienstleistung)
             p.Hinweise |= ProduktRadarHinweis.OhneEk;

@@ -219,6 +219,6 @@ public sealed record Zahlungszuordnungsentwurf
         string b = Bereinigt(text, zeilenBehalten: true);
         // Same limit as HoechstZeichenBegruendung: 999 characters plus the ellipsis. Unlike Kurz,
         // empty input gives an empty string, not null.
-        return b.Length <= 1000 ? b : b[..999].TrimEnd() + "…";
+        return b.Length <= HoechstZeichenBegruendung ? b : b[..999].TrimEnd() + "…";
     }
 }

@@ -287,13 +287,11 @@ public static partial class BelegSuchText
         for (int i = 0; i <= suchtext.Length; i++)
         {
             bool amEnde = i == suchtext.Length;
-            // Uses the same range and separator as ErsteMarke, LetzteMarke and Trenner, so the
-            // literals here must change together with those constants.
-            if (amEnde || (suchtext[i] >= '\ufdd0' && suchtext[i] <= '\ufdde'))
+            if (amEnde || (suchtext[i] >= ErsteMarke && suchtext[i] <= LetzteMarke))
             {
                 if (start >= 0)
                 {
-                    teile[key] = suchtext.Substring(start, i - start).Split('\uFDEF');
+                    teile[key] = suchtext.Substring(start, i - start).Split(Trenner);
                 }
                 if (amEnde)
                 {

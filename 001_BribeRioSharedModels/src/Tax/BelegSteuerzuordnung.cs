@@ -206,7 +206,7 @@ public static class BelegSteuerZuordnung
         {
             // Rates are rounded to two places first, so 6.995 counts as 7, while 7.005 becomes
             // 7.01 and does not.
-            if (Math.Round(satz, 2, MidpointRounding.AwayFromZero) != 7m) return false;
+            if (Math.Round(satz, 2, MidpointRounding.AwayFromZero) != ErmaessigterSatz) return false;
             ergebnis = true;
         }
 
