@@ -327,7 +327,7 @@ namespace BribeRio.SharedModels.Aenderungen
             if (wert == null) return "";
             // A rule's own formatter takes precedence over its Art. A null result counts as empty.
             if (regel?.Text != null) return regel.Text(wert) ?? "";
-            string roh = wert switch
+            return wert switch
             {
                 string s => Kurz(s),
                 bool b => b ? "true" : "false",
@@ -338,7 +338,6 @@ namespace BribeRio.SharedModels.Aenderungen
                 IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
                 _ => Kurz(wert.ToString() ?? ""),
             };
-            return roh;
         }
 
         private static string Kurz(string text)

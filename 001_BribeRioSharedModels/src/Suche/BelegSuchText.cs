@@ -177,7 +177,7 @@ public static partial class BelegSuchText
         {
             return null;
         }
-        BelegSuchAbschnitt result = feld switch
+        return feld switch
         {
             BelegSuchFeld.Nummer => BelegSuchAbschnitt.VorgangNummern,
             BelegSuchFeld.NummerGedruckt => BelegSuchAbschnitt.VorgangNummern,
@@ -190,7 +190,6 @@ public static partial class BelegSuchText
             BelegSuchFeld.VerknuepfterBeleg => IstRechnungsVerweis(zusatz) ? BelegSuchAbschnitt.VerknuepfteRechnungenNummern : BelegSuchAbschnitt.BestellungNummern,
             _ => BelegSuchAbschnitt.UebrigeNummern,
         };
-        return result;
     }
 
     public static bool Durchsucht(BelegSuchEintrag eintrag, BelegSuchQuelle quelle, BelegSuchSicht sicht)

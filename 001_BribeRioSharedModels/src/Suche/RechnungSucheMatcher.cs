@@ -53,8 +53,7 @@ public static class RechnungSucheMatcher
         }
         // Materialised once because the haystacks are lazy iterators that would otherwise be
         // enumerated again for every token.
-        List<string?> obj = haystacks?.Where((string? h) => !string.IsNullOrEmpty(h)).ToList() ?? new List<string?>();
-        List<string?> hs = obj;
+        List<string?> hs = haystacks?.Where((string? h) => !string.IsNullOrEmpty(h)).ToList() ?? new List<string?>();
         if (hs.Count == 0)
         {
             return false;

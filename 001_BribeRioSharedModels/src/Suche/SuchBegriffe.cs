@@ -52,8 +52,7 @@ public static class SuchBegriffe
             return null;
         }
         int ziffern = 0;
-        string[] array2 = teile;
-        foreach (string teil in array2)
+        foreach (string teil in teile)
         {
             int ziffernImTeil = teil.Count(char.IsDigit);
             if (ziffernImTeil == 0)

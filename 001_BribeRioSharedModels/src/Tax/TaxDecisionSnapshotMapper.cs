@@ -100,8 +100,7 @@ namespace BribeRio.SharedModels.Tax
             if (snapshot == null) throw new ArgumentNullException(nameof(snapshot));
 
             var hash = BerechneHash(Clone(snapshot, hash: null));
-            var result = Clone(snapshot, hash);
-            return result;
+            return Clone(snapshot, hash);
         }
 
         /// <summary>

@@ -223,11 +223,10 @@ namespace BribeRio.SharedModels.Services.ERechnung.En16931.XPath
                         return Xp.ZuBool(text);
                     }
                     // A number converts to true when it is not zero. NaN converts to false.
-                    bool boolZahl = a is bool b1 ? b1 : a is long l ? l != 0 :
+                    return a is bool b1 ? b1 : a is long l ? l != 0 :
                         a is XpDezimal d ? !d.IstNull :
                         a is double d2 ? d2 != 0 && !double.IsNaN(d2) :
                         throw new XpFehler("XPTY0004", "nicht in xs:boolean umwandelbar");
-                    return boolZahl;
                 case "decimal":
                     return Xp.ZuDezimal(a);
                 case "double":
