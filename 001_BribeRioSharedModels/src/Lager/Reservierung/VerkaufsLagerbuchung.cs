@@ -50,7 +50,7 @@ public static class VerkaufsLagerbuchung
                 && !p.IstDienstleistung          // Dienstleistungen nie physisch buchen
                 && !p.IstVaterArtikel)           // verkauft werden die Kinder, die buchen
             .Select(p => new VerkaufsBuchungsZeile(
-                (int)p.ProduktID!.Value,
+                p.ProduktID!.Value,
                 LagerMengenRegel.ZuLagerMenge(p.SelectedAnzahl),
                 string.IsNullOrWhiteSpace(p.QuellPositionId) ? null : p.QuellPositionId.Trim()))
             .Where(z => z.LagerMenge > 0)  // winziger Rest ergibt 0 LE → keine Buchungszeile
@@ -63,7 +63,7 @@ public static class VerkaufsLagerbuchung
             .Where(p => p is not null && p.Anzahl > 0 && p.ProduktID > 0
                 && !string.Equals(p.ArtikelTyp?.Trim(), "Dienstleistung", StringComparison.OrdinalIgnoreCase))
             .Select(p => new VerkaufsBuchungsZeile(
-                (int)p.ProduktID,
+                p.ProduktID,
                 LagerMengenRegel.ZuLagerMenge(p.Anzahl),
                 string.IsNullOrWhiteSpace(p.QuellPositionId) ? null : p.QuellPositionId.Trim()))
             .Where(z => z.LagerMenge > 0)

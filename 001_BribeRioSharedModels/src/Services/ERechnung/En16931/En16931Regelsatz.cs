@@ -26,7 +26,7 @@ internal sealed class En16931Regelsatz {
 		using var doc = System.Text.Json.JsonDocument.Parse(s);
 		var wurzel = doc.RootElement;
 		var ns = new Dictionary<string, XNamespace>(StringComparer.Ordinal);
-		foreach (var n in wurzel.GetProperty("namensraeume").EnumerateObject()) ns[n.Name] = (string)n.Value.GetString()!;
+		foreach (var n in wurzel.GetProperty("namensraeume").EnumerateObject()) ns[n.Name] = n.Value.GetString()!;
 		var vorlagen = new List<Vorlage>();
 		// Der Kontext ist ein Muster: Alternativen durch |, ausserhalb von Klammern
 		// und Quotes — siehe TeileMuster.
