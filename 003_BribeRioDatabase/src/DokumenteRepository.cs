@@ -42,7 +42,7 @@ namespace BribeRio.Database
             int firmaId = databaseSupabase.FirmenModel.Id;
             // The retry wraps the whole loader, so a failure on a late page reloads every page
             // from the start. Rows from the failed attempt are not kept.
-            var alle = await databaseSupabase.WithAutoRetryAsync(() =>
+            return await databaseSupabase.WithAutoRetryAsync(() =>
                 ExportSeitenLader.LadeAlleAsync<Dokument>(async letzteId =>
                 {
                     // Seek paging needs the id > letzteId filter and the ascending id order
@@ -58,7 +58,6 @@ namespace BribeRio.Database
                         .Get();
                     return r.Models;
                 }, d => d.ID));
-            return alle;
         }
 
         /// <summary>
@@ -67,7 +66,7 @@ namespace BribeRio.Database
         public async Task<List<Dokument>> GetKundenExportDokumenteAsync()
         {
             int firmaId = databaseSupabase.FirmenModel.Id;
-            var alle = await databaseSupabase.WithAutoRetryAsync(() =>
+            return await databaseSupabase.WithAutoRetryAsync(() =>
                 KundenExportDokumenteLader.LadeAlleAsync(async letzteId =>
                 {
                     var r = await databaseSupabase.Client.From<Dokument>()
@@ -79,7 +78,6 @@ namespace BribeRio.Database
                         .Get();
                     return r.Models;
                 }));
-            return alle;
         }
 
         public DokumenteRepository(DatabaseSupabase databaseSupabase)

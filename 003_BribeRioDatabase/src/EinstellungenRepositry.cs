@@ -36,12 +36,10 @@ public class EinstellungenRepositry : IEinstellungenRepository
     {
         await databaseSupabase.EnsureSessionValidAsync(false, default);
 
-        var response = await databaseSupabase.Client
+        return await databaseSupabase.Client
             .From<Firma_EinstellungenModel>()
             .Where(x => x.Firma_Id == firma_id)
             .Single();
-
-        return response;
 
     }
 
@@ -176,11 +174,9 @@ public class EinstellungenRepositry : IEinstellungenRepository
                 return new ObservableCollection<LogoItemModel>();
 
             // In ObservableCollection umwandeln
-            var logoItems =
+            return
                 logoToken.ToObject<ObservableCollection<LogoItemModel>>()
                 ?? new ObservableCollection<LogoItemModel>();
-
-            return logoItems;
         }
         catch
         {

@@ -117,12 +117,10 @@ namespace BribeRio.Database
         {
             await _db.EnsureSessionValidAsync();
             // Exact count of the company's suppliers.
-            var count = await _db.Client
+            return await _db.Client
                 .From<Lieferant>()
                 .Where(x => x.FirmaId == FirmaId)
                 .Count(CountType.Exact);
-
-            return count;
         }
 
         public async Task<List<Lieferant>> GetPagedLieferantenAsync(int page, int pageSize, string? search = null, bool? isAktiv = null)

@@ -32,8 +32,7 @@ namespace BribeRio.Database
             {
                 // Only blocks of the current company are returned. FirmenModel is read inside the
                 // lambda, so each attempt uses the company current at that moment.
-                ObservableCollection<DokumentBausteinModel> observableCollection = new ObservableCollection<DokumentBausteinModel>((await databaseSupabase.Client.From<DokumentBausteinModel>().Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id).Get()).Models);
-                return observableCollection;
+                return new ObservableCollection<DokumentBausteinModel>((await databaseSupabase.Client.From<DokumentBausteinModel>().Where(x => x.FirmaID == databaseSupabase.FirmenModel.Id).Get()).Models);
             }, CancellationToken.None);
         }
 

@@ -92,8 +92,7 @@ public sealed class SqlStatistikPositionRepository : IStatistikPositionRepositor
         cmd.Parameters.AddWithValue("@fid", firmaId);
         cmd.Parameters.AddWithValue("@did", dokumentId);
 
-        var n = await cmd.ExecuteNonQueryAsync(ct);
-        return n;
+        return await cmd.ExecuteNonQueryAsync(ct);
     }
 
     public async Task<int> CountAsync(int firmaId, CancellationToken ct = default)

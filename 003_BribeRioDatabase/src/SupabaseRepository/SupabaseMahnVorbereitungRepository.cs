@@ -498,14 +498,12 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
                 .Set(x => x.FristMahnung2, neu.FristMahnung2)
                 .Set(x => x.FristMahnung3, neu.FristMahnung3);
         }
-        var geaendert = (await aenderung
+        return (await aenderung
             .Set(x => x.GeaendertVon, von)
             .Set(x => x.UserId, user)
             .Set(x => x.GeaendertAm, DateTime.UtcNow)
             .Set(x => x.Version, version + 1)
             .Update(cancellationToken: ct)).Models.FirstOrDefault();
-
-        return geaendert;
     }
 
     /// <summary>

@@ -36,8 +36,7 @@ public sealed class AnalyseKiDatenService : IAnalyseKiDaten
     {
         // Only the first page is read, and max is clamped to 1..10, so max 50 gives 10 rows and
         // max 0 gives 1 row. The token is not forwarded.
-        var page = await _db.Kunden.GetPagedKundenAsync(1, Math.Clamp(max, 1, 10), suchbegriff);
-        return page;
+        return await _db.Kunden.GetPagedKundenAsync(1, Math.Clamp(max, 1, 10), suchbegriff);
     }
 
     public async Task<IReadOnlyList<Kunde>> NeuesteKundenAsync(int max, CancellationToken ct)
@@ -45,8 +44,7 @@ public sealed class AnalyseKiDatenService : IAnalyseKiDaten
 
     public async Task<IReadOnlyList<Produkt>> ProdukteSuchenAsync(string? suchbegriff, int max, CancellationToken ct)
     {
-        var page = await _db.Produkte.GetPagedProdukteAsync(1, Math.Clamp(max, 1, 10), suchbegriff);
-        return page;
+        return await _db.Produkte.GetPagedProdukteAsync(1, Math.Clamp(max, 1, 10), suchbegriff);
     }
 
     public async Task<Kunde?> KundeLadenAsync(int kundeId, CancellationToken ct)
