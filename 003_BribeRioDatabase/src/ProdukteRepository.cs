@@ -593,7 +593,7 @@ namespace BribeRio.Database
 
          // The count uses a separate query with the same hideSoldOut and search filters as the
          // page query below. TotalCount then matches the filtered list, not the whole table.
-         int totalCount = (int)await countQuery.Count(CountType.Exact);
+         int totalCount = await countQuery.Count(CountType.Exact);
 
          // ---------- PAGE DATA ----------
          var query = databaseSupabase.Client
@@ -1249,7 +1249,7 @@ namespace BribeRio.Database
             countQuery = countQuery.Or(orFilter);
          }
 
-         int totalCount = (int)await countQuery.Count(CountType.Exact);
+         int totalCount = await countQuery.Count(CountType.Exact);
 
          // ---------- PAGE DATA ----------
          var query = databaseSupabase.Client

@@ -123,8 +123,8 @@ public static class LokalePasswortRuecksetzung
             cmd.CommandText = """
                 UPDATE dbo.oo_users SET PasswordHash = @h, PasswordSalt = @s WHERE UserGuid = @g;
                 """;
-            cmd.Parameters.Add("@h", SqlDbType.VarBinary, 64).Value = (object)hash;
-            cmd.Parameters.Add("@s", SqlDbType.VarBinary, 16).Value = (object)salt;
+            cmd.Parameters.Add("@h", SqlDbType.VarBinary, 64).Value = hash;
+            cmd.Parameters.Add("@s", SqlDbType.VarBinary, 16).Value = salt;
             cmd.Parameters.AddWithValue("@g", userGuid);
             int n = await cmd.ExecuteNonQueryAsync();
             // Zero rows means the user vanished between stage 2 and 3, and this is reported like

@@ -76,7 +76,7 @@ VALUES (@name, @iban, @bic, @verwendungszweck_vorlage, @firma_id, @user_id);";
         cmd.Parameters.AddWithValue("@verwendungszweck_vorlage",
             (object?)model.VerwendungszweckVorlage ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@firma_id", firmaId);
-        cmd.Parameters.AddWithValue("@user_id", (object)userId);
+        cmd.Parameters.AddWithValue("@user_id", userId);
 
         // OUTPUT INSERTED.id returns the generated key as the scalar; the cast expects an int
         // column and throws if no value comes back.

@@ -58,7 +58,7 @@ namespace BribeRio.Database.SqlRepository
         }
 
         public Task<Firma_EinstellungenModel> GetEinstellungenAsync()
-            => GetEinstellungenAsync((long)_firmaIdProvider());
+            => GetEinstellungenAsync(_firmaIdProvider());
 
         public async Task<Firma_EinstellungenModel> GetEinstellungenAsync(long firma_id)
         {

@@ -505,7 +505,7 @@ OFFSET @offset ROWS FETCH NEXT @anzahl ROWS ONLY;";
             var plan = await _builder.BuildUpdateAsync<ProduktWebsite>(con, Tabelle);
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
-            plan.FillParams(cmd, produkt, new SqlAutoCommandBuilder.SqlRepoContext(_firmaIdProvider(), _userIdProvider() ?? Guid.Empty), (int)produkt.id);
+            plan.FillParams(cmd, produkt, new SqlAutoCommandBuilder.SqlRepoContext(_firmaIdProvider(), _userIdProvider() ?? Guid.Empty), produkt.id);
             await cmd.ExecuteNonQueryAsync();
             return produkt;
         }

@@ -154,7 +154,7 @@ public sealed class SupabaseDokumentZahlungsAtomik : IDokumentAnlageAtomik, IDok
         PruefeFirma(stand.FirmaId);
         if (!Guid.TryParse(db.Session?.User?.Id, out var sessionUser) || sessionUser != userId)
             throw new UnauthorizedAccessException("Benutzer hat sich geändert.");
-        var neu = (Dokument)dokument.Clone();
+        var neu = dokument.Clone();
         // ID 0 marks the document as new. The company, the user and the reference to the source
         // document are always taken from the parameters, not from the passed document.
         neu.ID = 0; neu.FirmaID = stand.FirmaId; neu.User_Id = userId; neu.ReferenzDokumentID = quelleId;

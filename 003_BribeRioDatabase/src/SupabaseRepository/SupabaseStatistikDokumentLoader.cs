@@ -66,7 +66,7 @@ public sealed class SupabaseStatistikDokumentLoader
                     .Range(start, ende)
                     .Get();
                 // A missing Models list counts as an empty page and ends the loop.
-                return (List<Dokument>)(r.Models ?? []);
+                return r.Models ?? [];
             }, ct);
 
             if (dokumente.Count == 0) break;
@@ -108,7 +108,7 @@ public sealed class SupabaseStatistikDokumentLoader
                     .Order("id", Ordering.Ascending)
                     .Range(start, ende)
                     .Get();
-                return (List<Dokument>)(r.Models ?? []);
+                return r.Models ?? [];
             }, ct);
             if (batch.Count == 0) break;
 
