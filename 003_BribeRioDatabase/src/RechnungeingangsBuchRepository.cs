@@ -1669,10 +1669,10 @@ namespace BribeRio.Database
                 return new List<BelegModel>();
             }
 
-            var wished = PostgrestLesen.Tabelle<BelegModel>(databaseSupabase.Client.Postgrest)
+            var abfrage = PostgrestLesen.Tabelle<BelegModel>(databaseSupabase.Client.Postgrest)
                 .Where(x => x.FirmaId == firmaId)
                 .Get();
-            var result = await wished;
+            var result = await abfrage;
             return result.Models
                 .Where(b => ids.Contains(b.Id))
                 .OrderByDescending(b => b.Rechnungsdatum)

@@ -108,7 +108,7 @@ namespace BribeRio.Database.Kalender
                 abbildung = abbildung.Where(t =>
                     filter.BenutzerIds.Contains(t.User_Id) ||
                     (teilnehmerIds.TryGetValue(herkunft.TryGetValue(t, out var vv) ? vv.SerienStartId : t.Id,
-                        out var setzeteilnehmer) && setzeteilnehmer.Overlaps(filter.BenutzerIds)));
+                        out var terminTeilnehmer) && terminTeilnehmer.Overlaps(filter.BenutzerIds)));
             }
 
             if (!string.IsNullOrWhiteSpace(filter.Suchtext))

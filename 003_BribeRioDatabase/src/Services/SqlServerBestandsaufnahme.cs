@@ -40,7 +40,7 @@ namespace BribeRio.Database.Services
                 await con.OpenAsync(ct);
 
                 string? servername = null, produkt = null, edition = null, kollation = null;
-                int? masterRecht = null, dabaseRecht = null, alleSehen = null;
+                int? masterRecht = null, datenbankRecht = null, alleSehen = null;
                 await using (var cmd = new SqlCommand(
                     "SELECT CAST(@@SERVERNAME AS nvarchar(256)),\r\n" +
                     "                             CAST(SERVERPROPERTY('ProductVersion') AS nvarchar(50)),\r\n" +
@@ -60,7 +60,7 @@ namespace BribeRio.Database.Services
                         edition = Text(r, 2);
                         kollation = Text(r, 3);
                         masterRecht = Zahl(r, 4);
-                        dabaseRecht = Zahl(r, 5);
+                        datenbankRecht = Zahl(r, 5);
                         alleSehen = Zahl(r, 6);
                     }
                 }
@@ -130,7 +130,7 @@ namespace BribeRio.Database.Services
                     ProduktVersion = produkt,
                     Edition = edition,
                     // Eines der beiden Rechte genuegt; fehlt das Serverrecht sicher, heisst es nein, sonst bleibt es unklar.
-                    DarfDatenbankAnlegen = masterRecht == 1 || dabaseRecht == 1 ? true
+                    DarfDatenbankAnlegen = masterRecht == 1 || datenbankRecht == 1 ? true
                         : masterRecht == 0 ? false : (bool?)null,
                     GrossKleinUnterscheidend = gkUnterscheidend,
                     Datenbanken = datenbanken,

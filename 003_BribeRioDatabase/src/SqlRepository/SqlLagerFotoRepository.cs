@@ -473,10 +473,10 @@ namespace BribeRio.Database.SqlRepository
             cmd.Transaction = tx;
             // The locking hint is only added for reads inside the save. Plain reads without a
             // transaction stay unlocked.
-            string haeschen = sperren ? " WITH (UPDLOCK, ROWLOCK)" : "";
+            string sperrHinweis = sperren ? " WITH (UPDLOCK, ROWLOCK)" : "";
             cmd.CommandText =
                 "SELECT *\r\n" +
-                "FROM dbo.[" + TblFoto + "]" + haeschen + "\r\n" +
+                "FROM dbo.[" + TblFoto + "]" + sperrHinweis + "\r\n" +
                 "WHERE id = @id AND firma_id = @firma_id;";
             cmd.Parameters.AddWithValue("@id",       fotoId);
             cmd.Parameters.AddWithValue("@firma_id", firmaId);

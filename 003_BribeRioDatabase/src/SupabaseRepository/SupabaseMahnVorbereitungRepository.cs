@@ -232,8 +232,8 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
 
             if (geaendert != null)
             {
-                var renner = Lies(geaendert);
-                if (renner != null) return renner;
+                var gespeichert = Lies(geaendert);
+                if (gespeichert != null) return gespeichert;
             }
         }
 
@@ -314,8 +314,8 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
 
                 if (geaendert != null)
                 {
-                    var renner = Lies(geaendert);
-                    if (renner != null) return renner;
+                    var gespeichert = Lies(geaendert);
+                    if (gespeichert != null) return gespeichert;
                 }
             }
 
