@@ -335,12 +335,12 @@ namespace BribeRio.SharedModels
                 .Where(s => !string.IsNullOrWhiteSpace(s)));
 
         /// <summary>
-        /// Anzeige fuer Sachbtalsalixer-Felder.
+        /// Anzeige fuer Sachbearbeiter-Felder.
         /// Liefert "Vorname Nachname" wenn gepflegt, sonst Benutzername falls kein "@" drin steht
         /// (Username ist haeufig die E-Mail), sonst leer.
         /// </summary>
         [Newtonsoft.Json.JsonIgnore]
-        public string SachbtalsalixerName
+        public string SachbearbeiterName
         {
             get
             {

@@ -6,8 +6,8 @@ namespace BribeRio.SharedModels;
 public static class DatenbankFehlertext
 {
     private const string FachlicherCode = "P0001";
-    private const string StornoNachbtalsalixung =
-        "Stornierte Vorgaenge koennen nicht nachbtalsalixet werden.";
+    private const string StornoNachbearbeitung =
+        "Stornierte Vorgaenge koennen nicht nachbearbeitet werden.";
     private const string StornoPositionen =
         "Der Eingangsvorgang ist storniert; seine Positionen sind gesperrt.";
 
@@ -59,7 +59,7 @@ public static class DatenbankFehlertext
         var lesbar = Lesbar(rohtext);
         // Matching is exact and ordinal against the decoded message, so any change to the database
         // wording breaks the mapping.
-        return lesbar.Contains(StornoNachbtalsalixung, StringComparison.Ordinal) ||
+        return lesbar.Contains(StornoNachbearbeitung, StringComparison.Ordinal) ||
                lesbar.Contains(StornoPositionen, StringComparison.Ordinal)
             ? SchluesselStorniert
             : null;

@@ -5,8 +5,8 @@ namespace BribeRio.SharedModels;
 public static class DatenbankFehlertext
 {
     private const string FachlicherCode = "P0001";
-    private const string StornoNachbtalsalixung =
-        "Stornierte Vorgaenge koennen nicht nachbtalsalixet werden.";
+    private const string StornoNachbearbeitung =
+        "Stornierte Vorgaenge koennen nicht nachbearbeitet werden.";
     private const string StornoPositionen =
         "Der Eingangsvorgang ist storniert; seine Positionen sind gesperrt.";
 
@@ -39,7 +39,7 @@ public static class DatenbankFehlertext
         string lesbar = Lesbar(rohtext);
         // These are exact ordinal substring checks, so rewording the database messages breaks the
         // mapping.
-        if (!lesbar.Contains(StornoNachbtalsalixung, StringComparison.Ordinal)
+        if (!lesbar.Contains(StornoNachbearbeitung, StringComparison.Ordinal)
             && !lesbar.Contains(StornoPositionen, StringComparison.Ordinal))
         {
             return null;

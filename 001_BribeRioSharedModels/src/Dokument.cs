@@ -44,8 +44,8 @@ namespace BribeRio.SharedModels
         [Column("AuftragAbschlussart")]
         public AuftragAbschlussart? AuftragAbschlussart { get; set; }
 
-        [Column("AuftragBtalsalixungsstatus")]
-        public AuftragBtalsalixungsstatus? AuftragBtalsalixungsstatus { get; set; }
+        [Column("AuftragBearbeitungsstatus")]
+        public AuftragBearbeitungsstatus? AuftragBearbeitungsstatus { get; set; }
 
         [JsonIgnore]
         public IReadOnlyList<VerknuepfterBelegVerweis> AuftragVerweise { get; set; }

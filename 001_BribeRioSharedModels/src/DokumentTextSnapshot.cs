@@ -6,7 +6,7 @@ using System.ComponentModel;
 namespace BribeRio.SharedModels
 {
 	/// <summary>
-	/// Speichert Textbausteine (Einleitungstext, Schlusstext, Sachbtalsalixer, Zahlungsausweis)
+	/// Speichert Textbausteine (Einleitungstext, Schlusstext, Sachbearbeiter, Zahlungsausweis)
 	/// bezogen auf ein bestimmtes Dokument.
 	/// </summary>
 	[Table("DokumentTextSnapshots")]
@@ -20,9 +20,9 @@ namespace BribeRio.SharedModels
 		/// </summary>
 		public const string BereichEinleitungstext = "Einleitungstext";
 		public const string BereichSchlusstext = "Schlusstext";
-		public const string BereichSachbtalsalixer = "Sachbtalsalixer";
-		/// <summary>Kontaktdaten-Zeilen des Sachbtalsalixers (Telefon/Fax/Mobil/Mail), semikolon-getrennt.</summary>
-		public const string BereichSachbtalsalixerKontakt = "SachbtalsalixerKontakt";
+		public const string BereichSachbearbeiter = "Sachbearbeiter";
+		/// <summary>Kontaktdaten-Zeilen des Sachbearbeiters (Telefon/Fax/Mobil/Mail), semikolon-getrennt.</summary>
+		public const string BereichSachbearbeiterKontakt = "SachbearbeiterKontakt";
 		public const string BereichZahlungsausweis = "Zahlungsausweis";
 		public const string BereichBelegsprache = "Belegsprache";
 		public const string BereichRechnungsanschrift = "Rechnungsanschrift";
@@ -68,7 +68,7 @@ namespace BribeRio.SharedModels
 
 		/// <summary>
 		/// Der Bereich des Textbausteins: "Einleitungstext", "Schlusstext", 
-		/// "Sachbtalsalixer", "Zahlungsausweis"
+		/// "Sachbearbeiter", "Zahlungsausweis"
 		/// </summary>
 		[Column("Bereich")]
 		public string Bereich

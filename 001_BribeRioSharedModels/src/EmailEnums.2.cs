@@ -45,7 +45,7 @@ public enum EmailSicherheit
 public enum EmailStatus
 {
     Offen = 0,
-    InBtalsalixung = 1,
+    InBearbeitung = 1,
     WartetAufKunde = 2,
     Erledigt = 3
 }

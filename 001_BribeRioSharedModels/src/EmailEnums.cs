@@ -74,14 +74,14 @@ public enum EmailKontoTyp
 }
 
 /// <summary>
-/// Btalsalixungsstatus einer E-Mail.
+/// Bearbeitungsstatus einer E-Mail.
 /// </summary>
 public enum EmailStatus
 {
     /// <summary>Offen.</summary>
     Offen = 0,
-    /// <summary>In Btalsalixung.</summary>
-    InBtalsalixung = 1,
+    /// <summary>In Bearbeitung.</summary>
+    InBearbeitung = 1,
     /// <summary>Wartet auf den Kunden.</summary>
     WartetAufKunde = 2,
     /// <summary>Erledigt.</summary>

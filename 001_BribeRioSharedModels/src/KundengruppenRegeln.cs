@@ -61,7 +61,7 @@ public static class KundengruppenRegeln
 
     /// <summary>
     /// Prüft einen einzutragenden Namen. <paramref name="umbenennen"/> ist der alte Name,
-    /// wenn an ihm gtalsalixet wird — er zählt dann nicht als Dublette.
+    /// wenn an ihm gearbeitet wird — er zählt dann nicht als Dublette.
     /// </summary>
     public static KundengruppenNamensfehler Pruefe(
         string? name,

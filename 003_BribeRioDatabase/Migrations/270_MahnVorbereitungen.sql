@@ -14,7 +14,7 @@ IF OBJECT_ID(N'dbo.mahn_vorbereitungen', N'U') IS NULL
         [mahnung_dokument_id] INT NULL,
         [versendet_am] DATETIME2 NULL,
         [abgeschlossen_am] DATETIME2 NULL,
-        [btalsalixet_von] NVARCHAR(120) NULL,
+        [bearbeitet_von] NVARCHAR(120) NULL,
         [user_id] UNIQUEIDENTIFIER NULL,
         [angelegt_am] DATETIME2 NOT NULL DEFAULT SYSDATETIME(),
         [geaendert_am] DATETIME2 NOT NULL DEFAULT SYSDATETIME(),

@@ -332,13 +332,13 @@ BEGIN
         INSERT INTO dbo.eingangspositionen (firma_id, eingangsvorgang_id, eingangserwartung_id, positions_nr, reparatur_id,
             quelle_dokument_id, quelle_dokument_position_id, retoure_id, produkt_id, bezeichnung, menge, einheit,
             seriennummer, chargennummer, inventarnummer, eigentumsart, zustand, zubehoer, disposition, klaergrund, zielort,
-            zielabteilung_id, fehlerbeschreibung, notiz, gewuenschte_btalsalixung, gewuenschte_btalsalixung_text,
+            zielabteilung_id, fehlerbeschreibung, notiz, gewuenschte_bearbeitung, gewuenschte_bearbeitung_text,
             zustandsklasse, zustand_wie_erwartet, erstellt_am_utc, geaendert_am_utc, row_version)
         SELECT @firma_id, @id, p.eingangserwartung_id, p.positions_nr, p.reparatur_id, p.quelle_dokument_id,
             p.quelle_dokument_position_id, p.retoure_id, p.produkt_id, p.bezeichnung, p.menge, p.einheit, p.seriennummer,
             p.chargennummer, p.inventarnummer, p.eigentumsart, p.zustand, p.zubehoer, p.disposition, p.klaergrund,
-            p.zielort, p.zielabteilung_id, p.fehlerbeschreibung, p.notiz, p.gewuenschte_btalsalixung,
-            p.gewuenschte_btalsalixung_text, p.zustandsklasse, p.zustand_wie_erwartet, SYSUTCDATETIME(),
+            p.zielort, p.zielabteilung_id, p.fehlerbeschreibung, p.notiz, p.gewuenschte_bearbeitung,
+            p.gewuenschte_bearbeitung_text, p.zustandsklasse, p.zustand_wie_erwartet, SYSUTCDATETIME(),
             SYSUTCDATETIME(), 1
         FROM OPENJSON(ISNULL(@positionen_json, N'[]')) WITH (
             eingangserwartung_id INT, positions_nr INT, reparatur_id INT, quelle_dokument_id INT,
@@ -346,8 +346,8 @@ BEGIN
             menge DECIMAL(18,2), einheit NVARCHAR(MAX), seriennummer NVARCHAR(MAX), chargennummer NVARCHAR(MAX),
             inventarnummer NVARCHAR(MAX), eigentumsart INT, zustand NVARCHAR(MAX), zubehoer NVARCHAR(MAX),
             disposition INT, klaergrund INT, zielort NVARCHAR(MAX), zielabteilung_id INT,
-            fehlerbeschreibung NVARCHAR(MAX), notiz NVARCHAR(MAX), gewuenschte_btalsalixung INT,
-            gewuenschte_btalsalixung_text NVARCHAR(MAX), zustandsklasse INT, zustand_wie_erwartet BIT) p;
+            fehlerbeschreibung NVARCHAR(MAX), notiz NVARCHAR(MAX), gewuenschte_bearbeitung INT,
+            gewuenschte_bearbeitung_text NVARCHAR(MAX), zustandsklasse INT, zustand_wie_erwartet BIT) p;
         UPDATE e SET eingetroffene_menge = ISNULL(e.eingetroffene_menge, 0) + p.menge,
             status = CASE WHEN ISNULL(e.eingetroffene_menge, 0) + p.menge >= e.erwartete_menge THEN 30 ELSE 20 END,
             row_version = e.row_version + 1, geaendert_am_utc = SYSUTCDATETIME()
@@ -404,7 +404,7 @@ BEGIN
 END
 GO
 -- Speichert Kopf und Positionen in einem; jede Position wird gegen ihre eigene Row-Version geprueft.
-CREATE OR ALTER PROCEDURE dbo.EingangNachbtalsalixen
+CREATE OR ALTER PROCEDURE dbo.EingangNachbearbeiten
     @firma_id INT,
     @request_id UNIQUEIDENTIFIER,
     @payload_hash NVARCHAR(MAX),
@@ -426,7 +426,7 @@ BEGIN
     BEGIN
         IF EXISTS (SELECT 1 FROM dbo.eingangsvorgaenge
                    WHERE firma_id = @firma_id AND id = @eingangsvorgang_id AND status = 90)
-            THROW 51360, N'Stornierte Vorgaenge koennen nicht nachbtalsalixet werden.', 1;
+            THROW 51360, N'Stornierte Vorgaenge koennen nicht nachbearbeitet werden.', 1;
         EXEC dbo.EingangVorgangPruefen @firma_id, @eingangsvorgang_id, @erwartete_row_version, @status OUTPUT;
         SET @id = @eingangsvorgang_id;
         UPDATE v SET eingang_am_utc = j.eingang_am_utc, angenommen_von_mitarbeiter_id = j.angenommen_von_mitarbeiter_id,

@@ -12,7 +12,7 @@ BEGIN
     SET NOCOUNT ON;
     INSERT INTO dbo.[arbeitsberichte] (firma_id, nummer, reparatur_id, generation, reparatur_laufkarte_id, bericht_qr_token,
         status, ergebnis, aktueller_bereich, mangelbericht, titel, beschreibung, aufgetretene_probleme, durchgefuehrte_arbeiten,
-        kundendienst_loesung, mitarbeiter_name_snapshot, buero_btalsalixer_name_snapshot, erstellt_am_utc, geaendert_am_utc,
+        kundendienst_loesung, mitarbeiter_name_snapshot, buero_bearbeiter_name_snapshot, erstellt_am_utc, geaendert_am_utc,
         pdf_status, pdf_pfad, pdf_fehler)
     SELECT @firma_id, N'', @reparatur_id, ISNULL(MAX(a.generation), 0) + 1, @reparatur_laufkarte_id, @bericht_qr_token,
         0, 0, 0, N'', N'', N'', N'', N'', N'', N'', N'', SYSUTCDATETIME(), SYSUTCDATETIME(), 0, N'', N''
@@ -126,7 +126,7 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID(N'dbo.beleg
 GO
 CREATE OR ALTER PROCEDURE dbo.[BelegZustandSetzen]
     @firma_id INT, @beleg_id INT, @beleg_typ NVARCHAR(60), @beleg_nummer NVARCHAR(80), @request_id UNIQUEIDENTIFIER,
-    @btalsalixungsstatus SMALLINT, @lieferfortschritt SMALLINT, @abschlussart SMALLINT, @storno_grund SMALLINT,
+    @bearbeitungsstatus SMALLINT, @lieferfortschritt SMALLINT, @abschlussart SMALLINT, @storno_grund SMALLINT,
     @storno_bemerkung NVARCHAR(1000), @status_vor_storno SMALLINT, @storniert_am_utc DATETIME2,
     @storniert_von_benutzer_id UNIQUEIDENTIFIER, @storniert_von_name NVARCHAR(200), @spiegel_status NVARCHAR(100),
     @storniert BIT, @ereignis SMALLINT, @feld NVARCHAR(256), @alter_wert NVARCHAR(MAX), @neuer_wert NVARCHAR(MAX),
@@ -153,7 +153,7 @@ BEGIN
         THROW 50012, N'Der Beleg fehlt oder gehoert nicht zur aktiven Firma.', 1;
     IF @ereignis = 40 AND @war_storniert = 1
         THROW 50013, N'Der Beleg ist bereits storniert.', 1;
-    UPDATE dbo.[Dokumente] SET AuftragBtalsalixungsstatus = @btalsalixungsstatus, AuftragAbschlussart = @abschlussart,
+    UPDATE dbo.[Dokumente] SET AuftragBearbeitungsstatus = @bearbeitungsstatus, AuftragAbschlussart = @abschlussart,
         Storniert = @storniert, StornoBemerkung = @storno_bemerkung, StorniertAmUtc = @storniert_am_utc,
         DokumentStatus = ISNULL(NULLIF(@spiegel_status, N''), DokumentStatus)
     WHERE id = @beleg_id AND firma_id = @firma_id;

@@ -77,7 +77,7 @@ IF OBJECT_ID(N'dbo.auftragsabschluss_operationen', N'U') IS NULL
         [operation_typ] INT NOT NULL,
         [auftragsabschluss_id] INT NOT NULL,
         [mitarbeiter_id] INT NULL,
-        [btalsalixer_name] NVARCHAR(MAX) NULL,
+        [bearbeiter_name] NVARCHAR(MAX) NULL,
         [status_wert] INT NULL,
         PRIMARY KEY ([firma_id], [request_id]));
 GO
@@ -302,7 +302,7 @@ IF OBJECT_ID(N'dbo.forderungsanalyse_faelle', N'U') IS NULL
         [kunde_id] INT NULL,
         [kunde_name] NVARCHAR(MAX) NULL,
         [waehrung] NVARCHAR(MAX) NULL,
-        [btalsalixungsstand] NVARCHAR(MAX) NULL,
+        [bearbeitungsstand] NVARCHAR(MAX) NULL,
         [grund] NVARCHAR(MAX) NULL,
         [offen] DECIMAL(18,2) NULL,
         [offen_liste] DECIMAL(18,2) NULL,

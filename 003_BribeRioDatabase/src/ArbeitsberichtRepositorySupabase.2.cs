@@ -114,7 +114,7 @@ namespace BribeRio.Database
                     x.Titel.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
                     x.Beschreibung.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
                     x.MitarbeiterNameSnapshot.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
-                    x.DurchgefuehrttalsaLixen.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
+                    x.DurchgefuehrteArbeiten.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
                     x.Mangelbericht.Contains(suche, StringComparison.OrdinalIgnoreCase) ||
                     positionTreffer.Contains(x.Id));
             }
@@ -223,8 +223,8 @@ namespace BribeRio.Database
             // only if the stored row still has the version this caller loaded.
             var expectedVersion = kopf.RowVersion;
             kopf.FirmaId = firma;
-            // The first draft save moves the report from Entwurf to InBtalsalixung.
-            if (kopf.Status == ArbeitsberichtStatus.Entwurf) kopf.Status = ArbeitsberichtStatus.InBtalsalixung;
+            // The first draft save moves the report from Entwurf to InBearbeitung.
+            if (kopf.Status == ArbeitsberichtStatus.Entwurf) kopf.Status = ArbeitsberichtStatus.InBearbeitung;
             kopf.GeaendertAmUtc = DateTime.UtcNow;
             var updated = await _db.Client.From<Arbeitsbericht>()
                 .Where(x => x.FirmaId == firma)
@@ -296,7 +296,7 @@ namespace BribeRio.Database
                 ["p_payload"] = new
                 {
                     ergebnis = (int)submit.Ergebnis,
-                    durchgefuehrte_arbeiten = submit.DurchgefuehrttalsaLixen.Trim(),
+                    durchgefuehrte_arbeiten = submit.DurchgefuehrteArbeiten.Trim(),
                     kundendienst_loesung = submit.KundendienstLoesung?.Trim() ?? string.Empty,
                     mangelbericht = submit.Mangelbericht?.Trim() ?? string.Empty,
                     mitarbeiter_id = submit.MitarbeiterId,
@@ -309,7 +309,7 @@ namespace BribeRio.Database
         }
 
         /// <inheritdoc />
-        public async Task MarkErledigtAsync(int arbeitsberichtId, int? rechnungDokumentId, int bueroBtalsalixerId, string? bueroBtalsalixerName)
+        public async Task MarkErledigtAsync(int arbeitsberichtId, int? rechnungDokumentId, int bueroBearbeiterId, string? bueroBearbeiterName)
         {
             var aggregate = await GetByIdAsync(arbeitsberichtId) ?? throw new InvalidOperationException("Arbeitsbericht wurde nicht gefunden.");
             // A report can be completed from Eingereicht or from NichtFertigUeberIntern.
@@ -318,8 +318,8 @@ namespace BribeRio.Database
             aggregate.Kopf.Status = ArbeitsberichtStatus.Erledigt;
             aggregate.Kopf.RechnungDokumentId = rechnungDokumentId;
             // An office editor id of 0 or below is stored as null.
-            aggregate.Kopf.BueroBtalsalixerId = bueroBtalsalixerId <= 0 ? null : bueroBtalsalixerId;
-            aggregate.Kopf.BueroBtalsalixerNameSnapshot = bueroBtalsalixerName?.Trim() ?? string.Empty;
+            aggregate.Kopf.BueroBearbeiterId = bueroBearbeiterId <= 0 ? null : bueroBearbeiterId;
+            aggregate.Kopf.BueroBearbeiterNameSnapshot = bueroBearbeiterName?.Trim() ?? string.Empty;
             aggregate.Kopf.BueroAbgeschlossenAmUtc = DateTime.UtcNow;
             aggregate.Kopf.GeaendertAmUtc = DateTime.UtcNow;
             var updated = await _db.Client.From<Arbeitsbericht>()
@@ -330,7 +330,7 @@ namespace BribeRio.Database
         }
 
         /// <inheritdoc />
-        public async Task ReopenAsync(int arbeitsberichtId, int bueroBtalsalixerId, string? bueroBtalsalixerName, string grund)
+        public async Task ReopenAsync(int arbeitsberichtId, int bueroBearbeiterId, string? bueroBearbeiterName, string grund)
         {
             if (string.IsNullOrWhiteSpace(grund)) throw new ArgumentException("Für die Rückgabe an den Mitarbeiter ist ein Grund erforderlich.", nameof(grund));
             var aggregate = await GetByIdAsync(arbeitsberichtId) ?? throw new InvalidOperationException("Arbeitsbericht wurde nicht gefunden.");
@@ -341,8 +341,8 @@ namespace BribeRio.Database
             // later completion starts fresh.
             aggregate.Kopf.Status = ArbeitsberichtStatus.NichtFertigUeberIntern;
             aggregate.Kopf.Ergebnis = ArbeitsberichtErgebnis.NichtFertigIntern;
-            aggregate.Kopf.BueroBtalsalixerId = null;
-            aggregate.Kopf.BueroBtalsalixerNameSnapshot = string.Empty;
+            aggregate.Kopf.BueroBearbeiterId = null;
+            aggregate.Kopf.BueroBearbeiterNameSnapshot = string.Empty;
             aggregate.Kopf.BueroAbgeschlossenAmUtc = null;
             aggregate.Kopf.RechnungDokumentId = null;
             aggregate.Kopf.GeaendertAmUtc = DateTime.UtcNow;
@@ -355,8 +355,8 @@ namespace BribeRio.Database
             // version check.
             await _db.Client.From<ArbeitsberichtNotiz>().Insert(new ArbeitsberichtNotiz
             {
-                FirmaId = FirmaId, ArbeitsberichtId = arbeitsberichtId, ErstellerId = bueroBtalsalixerId <= 0 ? null : bueroBtalsalixerId,
-                ErstellerNameSnapshot = bueroBtalsalixerName?.Trim() ?? string.Empty,
+                FirmaId = FirmaId, ArbeitsberichtId = arbeitsberichtId, ErstellerId = bueroBearbeiterId <= 0 ? null : bueroBearbeiterId,
+                ErstellerNameSnapshot = bueroBearbeiterName?.Trim() ?? string.Empty,
                 Bereich = ArbeitsberichtBereich.Rueckgabe, Text = grund.Trim(), ErstelltAmUtc = DateTime.UtcNow
             });
         }

@@ -155,7 +155,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
                     suche, StringComparison.OrdinalIgnoreCase) ||
                 x.MitarbeiterNameSnapshot.Contains(
                     suche, StringComparison.OrdinalIgnoreCase) ||
-                x.DurchgefuehrttalsaLixen.Contains(
+                x.DurchgefuehrteArbeiten.Contains(
                     suche, StringComparison.OrdinalIgnoreCase) ||
                 x.Mangelbericht.Contains(
                     suche, StringComparison.OrdinalIgnoreCase) ||
@@ -195,7 +195,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
         if (kopf.Id <= 0 || (kopf.FirmaId != 0 && kopf.FirmaId != firma))
             throw new InvalidOperationException(
                 "Der Arbeitsbericht gehört nicht zur aktiven Firma.");
-        // Only reports not yet submitted can be saved as a draft. Entwurf moves to InBtalsalixung
+        // Only reports not yet submitted can be saved as a draft. Entwurf moves to InBearbeitung
         // on save, and ZurueckErlaubt keeps its status.
         if (kopf.Status is ArbeitsberichtStatus.BereitFuerBuero
             or ArbeitsberichtStatus.Erledigt)
@@ -209,7 +209,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
         long expectedVersion = kopf.RowVersion;
         kopf.FirmaId = firma;
         if (kopf.Status == ArbeitsberichtStatus.Entwurf)
-            kopf.Status = ArbeitsberichtStatus.InBtalsalixung;
+            kopf.Status = ArbeitsberichtStatus.InBearbeitung;
         kopf.GeaendertAmUtc = DateTime.UtcNow;
 
         var update = await _db.Client
@@ -311,8 +311,8 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
                     // Pflicht ist der tatsächlich durchgeführte Arbeitsumfang.
                     // Die ergänzenden Mitarbeiter- und Büro-/Mangelfelder sind
                     // optional; vorhandene Werte werden getrimmt übernommen.
-                    DurchgefuehrttalsaLixen =
-                        submit.DurchgefuehrttalsaLixen.Trim(),
+                    DurchgefuehrteArbeiten =
+                        submit.DurchgefuehrteArbeiten.Trim(),
                     kundendienstloesung =
                         submit.KundendienstLoesung?.Trim() ?? string.Empty,
                     mangelbericht =
@@ -333,7 +333,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
 
     public async Task MarkErledigtAsync(
         int arbeitsberichtId, int? rechnungDokumentId,
-        int bueroBtalsalixerId, string bueroBtalsalixerName)
+        int bueroBearbeiterId, string bueroBearbeiterName)
     {
         var aggregate = await GetByIdAsync(arbeitsberichtId) ??
             throw new InvalidOperationException(
@@ -347,10 +347,10 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
         aggregate.Kopf.Status = ArbeitsberichtStatus.Erledigt;
         aggregate.Kopf.RechnungDokumentId = rechnungDokumentId;
         // An id of 0 or below is stored as no office editor.
-        aggregate.Kopf.BueroBtalsalixerId = bueroBtalsalixerId > 0
-            ? bueroBtalsalixerId : null;
-        aggregate.Kopf.BueroBtalsalixerNameSnapshot =
-            bueroBtalsalixerName?.Trim() ?? string.Empty;
+        aggregate.Kopf.BueroBearbeiterId = bueroBearbeiterId > 0
+            ? bueroBearbeiterId : null;
+        aggregate.Kopf.BueroBearbeiterNameSnapshot =
+            bueroBearbeiterName?.Trim() ?? string.Empty;
         aggregate.Kopf.BueroAbgeschlossenAmUtc = DateTime.UtcNow;
         aggregate.Kopf.GeaendertAmUtc = DateTime.UtcNow;
 
@@ -367,7 +367,7 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
     }
 
     public async Task ReopenAsync(int arbeitsberichtId,
-        int bueroBtalsalixerId, string bueroBtalsalixerName, string grund)
+        int bueroBearbeiterId, string bueroBearbeiterName, string grund)
     {
         // The reason is checked before anything is loaded, so an empty reason never reaches the
         // database.
@@ -389,8 +389,8 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
 
         aggregate.Kopf.Status = ArbeitsberichtStatus.ZurueckErlaubt;
         aggregate.Kopf.Ergebnis = ArbeitsberichtErgebnis.Offen;
-        aggregate.Kopf.BueroBtalsalixerId = null;
-        aggregate.Kopf.BueroBtalsalixerNameSnapshot = string.Empty;
+        aggregate.Kopf.BueroBearbeiterId = null;
+        aggregate.Kopf.BueroBearbeiterNameSnapshot = string.Empty;
         aggregate.Kopf.BueroAbgeschlossenAmUtc = null;
         aggregate.Kopf.RechnungDokumentId = null;
         aggregate.Kopf.GeaendertAmUtc = DateTime.UtcNow;
@@ -411,8 +411,8 @@ public sealed class ArbeitsberichtRepositorySupabase : IArbeitsberichtRepository
             ArbeitsberichtId = arbeitsberichtId,
             Bereich = ArbeitsberichtBereich.Abschluss,
             Text = grund.Trim(),
-            ErstellerId = bueroBtalsalixerId > 0 ? bueroBtalsalixerId : null,
-            ErstellerNameSnapshot = bueroBtalsalixerName?.Trim() ?? string.Empty,
+            ErstellerId = bueroBearbeiterId > 0 ? bueroBearbeiterId : null,
+            ErstellerNameSnapshot = bueroBearbeiterName?.Trim() ?? string.Empty,
             ErstelltAmUtc = DateTime.UtcNow
         });
     }

@@ -69,7 +69,7 @@ public sealed class AuftragsabschlussRepositorySupabase : IAuftragsabschlussRepo
                 auftragsnummer=s.Auftragsnummer,auftragsart=s.Auftragsart,kunde_name=s.KundeName,objekt_name=s.ObjektName,
                 arbeitsbericht_id=s.ArbeitsberichtId,mangelbericht_nummer=s.MangelberichtNummer,
                 mangelbericht_snapshot=JsonConvert.DeserializeObject(string.IsNullOrWhiteSpace(s.MangelberichtSnapshotJson)?"{}":s.MangelberichtSnapshotJson),
-                laufkarte_id=s.LaufkarteId,laufkarten_nummer=s.LaufkartenNummer,durchgefuehrte_arbeiten=s.DurchgefuehrttalsaLixen,
+                laufkarte_id=s.LaufkarteId,laufkarten_nummer=s.LaufkartenNummer,durchgefuehrte_arbeiten=s.DurchgefuehrteArbeiten,
                 freigegeben_von_name=s.FreigegebenVonName,arbeitsminuten=s.Arbeitsminuten,arbeitskosten=s.Arbeitskosten,
                 materialkosten=s.Materialkosten,materialkosten_vollstaendig=s.MaterialkostenVollstaendig
             },
@@ -102,7 +102,7 @@ public sealed class AuftragsabschlussRepositorySupabase : IAuftragsabschlussRepo
         var response=await _db.Client.Rpc("auftragsabschluss_status_setzen",new Dictionary<string,object?>{
             ["p_firma_id"]=firma,["p_request_id"]=aenderung.RequestId,["p_payload_hash"]=aenderung.PayloadHash,
             ["p_auftragsabschluss_id"]=aenderung.AuftragsabschlussId,["p_dimension"]=dimension,["p_status_wert"]=aenderung.StatusWert,
-            ["p_mitarbeiter_id"]=aenderung.MitarbeiterId is null?null:aenderung.MitarbeiterId.Value,["p_btalsalixer_name"]=aenderung.BtalsalixerName?.Trim()??""});
+            ["p_mitarbeiter_id"]=aenderung.MitarbeiterId is null?null:aenderung.MitarbeiterId.Value,["p_bearbeiter_name"]=aenderung.BearbeiterName?.Trim()??""});
         ct.ThrowIfCancellationRequested();
         var rows=JsonConvert.DeserializeObject<List<AuftragsabschlussDbRow>>(response?.Content??"[]",RpcJsonSettings)??[];
         // SingleOrDefault throws on more than one row. Zero rows become the exception below, whose
@@ -204,7 +204,7 @@ public sealed class AuftragsabschlussRepositorySupabase : IAuftragsabschlussRepo
      Abrechnungsstatus=(AuftragsabschlussAbrechnungsstatus)x.Abrechnungsstatus,Versandstatus=(AuftragsabschlussVersandstatus)x.Versandstatus,
      Auftragsnummer=x.Auftragsnummer,Auftragsart=x.Auftragsart,KundeName=x.KundeName,ObjektName=x.ObjektName,
      ArbeitsberichtId=x.ArbeitsberichtId,MangelberichtNummer=x.MangelberichtNummer,MangelberichtSnapshotJson=x.MangelberichtSnapshotJson,
-     LaufkarteId=x.LaufkarteId,LaufkartenNummer=x.LaufkartenNummer,DurchgefuehrttalsaLixen=x.DurchgefuehrttalsaLixen,
+     LaufkarteId=x.LaufkarteId,LaufkartenNummer=x.LaufkartenNummer,DurchgefuehrteArbeiten=x.DurchgefuehrteArbeiten,
      FreigegebenAmUtc=x.FreigegebenAmUtc,FreigegebenVonMitarbeiterId=x.FreigegebenVonMitarbeiterId,FreigegebenVonName=x.FreigegebenVonName,
      QuellenHash=x.QuellenHash,Arbeitsminuten=x.Arbeitsminuten,Arbeitskosten=x.Arbeitskosten,Materialkosten=x.Materialkosten,
      MaterialkostenVollstaendig=x.MaterialkostenVollstaendig,
@@ -234,7 +234,7 @@ public sealed class AuftragsabschlussRepositorySupabase : IAuftragsabschlussRepo
         [Column("auftragsnummer")] public string Auftragsnummer{get;set;}=""; [Column("auftragsart")] public string Auftragsart{get;set;}=""; [Column("kunde_name")] public string KundeName{get;set;}="";
         [Column("objekt_name")] public string ObjektName{get;set;}=""; [Column("mangelbericht_nummer")] public string MangelberichtNummer{get;set;}="";
         [Column("mangelbericht_snapshot_json")] public string MangelberichtSnapshotJson{get;set;}="{}"; [Column("laufkarten_nummer")] public string LaufkartenNummer{get;set;}="";
-        [Column("durchgefuehrte_arbeiten")] public string DurchgefuehrttalsaLixen{get;set;}=""; [Column("freigegeben_von_name")] public string FreigegebenVonName{get;set;}="";
+        [Column("durchgefuehrte_arbeiten")] public string DurchgefuehrteArbeiten{get;set;}=""; [Column("freigegeben_von_name")] public string FreigegebenVonName{get;set;}="";
         [Column("quellen_hash")] public string QuellenHash{get;set;}="";
     }
     [Table("auftragsabschluss_arbeitszeiten")] private sealed class AuftragsabschlussArbeitszeitDbRow:BaseModel

@@ -38,7 +38,7 @@ public static class AutomatisierungAktionen
         var offen = AutomatisierungZeitplanRechner.OffenePerioden(a, keys, heute);
         if (offen.Count == 0) return 0;
 
-        int geschrieben = 0, btalsalixet = 0;
+        int geschrieben = 0, bearbeitet = 0;
         foreach (var t in offen)
         {
             var lauf = new DokumentAutomatisierungLauf
@@ -53,7 +53,7 @@ public static class AutomatisierungAktionen
             // already has a run, so it counts as resolved for the next due date.
             keys.Add(lauf.PeriodenSchluessel);
             // Reports periods processed, not runs written, so it runs from 1 to offen.Count.
-            fortschritt?.Report(++btalsalixet);
+            fortschritt?.Report(++bearbeitet);
         }
 
         // Computed once from the complete key set after the loop, so there is a single automation

@@ -76,7 +76,7 @@ public static class AutomatisierungAktionen
         var offene = AutomatisierungZeitplanRechner.OffenePerioden(a, keys, heute);
         if (offene.Count == 0) return 0;
         int geschrieben = 0;
-        int btalsalixet = 0;
+        int bearbeitet = 0;
         foreach (var zeit in offene)
         {
             var lauf = new DokumentAutomatisierungLauf
@@ -93,7 +93,7 @@ public static class AutomatisierungAktionen
             // is still recorded.
             if (await repo.TryAddLaufAsync(lauf)) geschrieben++;
             keys.Add(lauf.PeriodenSchluessel);
-            fortschritt?.Report(++btalsalixet);
+            fortschritt?.Report(++bearbeitet);
         }
         // Nächste Fälligkeit neu berechnen und speichern.
         a.NaechsteFaelligkeit = AutomatisierungZeitplanRechner.FaelligkeitNachAktion(a, keys, heute);

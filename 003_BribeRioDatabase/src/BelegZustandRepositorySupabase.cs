@@ -7,7 +7,7 @@ using System.Globalization;
 namespace BribeRio.Database;
 
 /// <summary>
-/// Setzt Btalsalixungsstatus und Mehrfachstorno ausschließlich über die atomare Datenbankfunktion.
+/// Setzt Bearbeitungsstatus und Mehrfachstorno ausschließlich über die atomare Datenbankfunktion.
 /// </summary>
 /// <remarks>
 /// Der Client sendet nur die gewünschten Fachwerte und den Mutationskontext mit seiner Vorgangskennung; Prüfung und
@@ -46,7 +46,7 @@ public sealed class BelegZustandRepositorySupabase : IBelegZustandRepository
             ["p_beleg_typ"] = PflichttextParameter(request.BelegTyp),
             ["p_beleg_nummer"] = PflichttextParameter(request.BelegNummer),
             ["p_request_id"] = mutation.RequestId,
-            ["p_btalsalixungsstatus"] = ZahlParameter(request.Btalsalixungsstatus),
+            ["p_bearbeitungsstatus"] = ZahlParameter(request.Bearbeitungsstatus),
             ["p_lieferfortschritt"] = ZahlParameter(request.Lieferfortschritt),
             ["p_abschlussart"] = ZahlParameter(request.Abschlussart),
             ["p_storno_grund"] = ZahlParameter(request.StornoGrund),

@@ -143,12 +143,12 @@ namespace BribeRio.Database
 
 
 
-        public async Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma btalsalixet)
+        public async Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma bearbeitet)
         {
             await databaseSupabase.EnsureSessionValidAsync();
             var response = await databaseSupabase.Client.From<BenutzerFirma>()
-                .Where(x => x.User_Id == btalsalixet.User_Id && x.Firma_Id == btalsalixet.Firma_Id)
-                .Update(btalsalixet);
+                .Where(x => x.User_Id == bearbeitet.User_Id && x.Firma_Id == bearbeitet.Firma_Id)
+                .Update(bearbeitet);
             return response.Model;
         }
 

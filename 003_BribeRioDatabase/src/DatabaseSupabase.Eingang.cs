@@ -565,8 +565,8 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         return await LadeEingangsvorgangAsync(result.Id, firma, ct);
     }
 
-    public async Task<EingangAggregate> NachbtalsalixeEingangAsync(
-        EingangNachbtalsalixungRequest request,
+    public async Task<EingangAggregate> NachbearbeiteEingangAsync(
+        EingangNachbearbeitungRequest request,
         EingangMutationskontext mutation,
         CancellationToken ct = default)
     {
@@ -579,19 +579,19 @@ public sealed class EingangRepositorySupabase : IEingangRepository
         var payload = Mutationsparameter(EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangNachbtalsalixen,
+            EingangOperationTyp.EingangNachbearbeiten,
             EingangHistorieObjektTyp.Eingangsvorgang,
             request.EingangsvorgangId));
         payload["p_eingangsvorgang_id"] = request.EingangsvorgangId;
         payload["p_erwartete_row_version"] = request.ErwarteteRowVersion;
-        payload["p_payload"] = NachbtalsalixungKopfPayload(request.Kopf);
-        payload["p_positionen"] = request.Positionen.Select(NachbtalsalixungPositionPayload).ToArray();
+        payload["p_payload"] = NachbearbeitungKopfPayload(request.Kopf);
+        payload["p_positionen"] = request.Positionen.Select(NachbearbeitungPositionPayload).ToArray();
         payload["p_zeitpunkt_utc"] = request.ZeitpunktUtc;
         payload["p_erstellt_von_mitarbeiter_id"] = MitarbeiterParameter(request.ErstelltVonMitarbeiterId);
 
-        var result = await RufeEinzelRpcAsync<Eingangsvorgang>("eingang_nachbtalsalixen", payload, ct);
+        var result = await RufeEinzelRpcAsync<Eingangsvorgang>("eingang_nachbearbeiten", payload, ct);
         return await GetEingangAsync(result.Id, ct)
-            ?? throw new InvalidOperationException("Der nachbtalsalixete Eingang konnte nicht tenantbezogen geladen werden.");
+            ?? throw new InvalidOperationException("Der nachbearbeitete Eingang konnte nicht tenantbezogen geladen werden.");
     }
 
     public async Task<Eingangsvorgang> StorniereEingangAsync(
@@ -1289,7 +1289,7 @@ public sealed class EingangRepositorySupabase : IEingangRepository
     /// Text fields in the header are trimmed, and null becomes an empty string. `notiz` is only
     /// defaulted, not trimmed.
     /// </summary>
-    private static Dictionary<string, object?> NachbtalsalixungKopfPayload(EingangNachbtalsalixungKopf value)
+    private static Dictionary<string, object?> NachbearbeitungKopfPayload(EingangNachbearbeitungKopf value)
         => new()
         {
             ["eingang_am_utc"] = value.EingangAmUtc,
@@ -1304,8 +1304,8 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             ["notiz"] = value.Notiz ?? string.Empty
         };
 
-    private static Dictionary<string, object?> NachbtalsalixungPositionPayload(
-        EingangNachbtalsalixungPosition value)
+    private static Dictionary<string, object?> NachbearbeitungPositionPayload(
+        EingangNachbearbeitungPosition value)
         => new()
         {
             ["eingangsposition_id"] = value.EingangspositionId,
@@ -1357,8 +1357,8 @@ public sealed class EingangRepositorySupabase : IEingangRepository
             ["zielabteilung_id"] = value.ZielabteilungId,
             ["fehlerbeschreibung"] = value.Fehlerbeschreibung ?? string.Empty,
             ["notiz"] = value.Notiz ?? string.Empty,
-            ["gewuenschte_btalsalixung"] = (int)value.GewuenschteBtalsalixung,
-            ["gewuenschte_btalsalixung_text"] = value.GewuenschteBtalsalixungText ?? string.Empty,
+            ["gewuenschte_bearbeitung"] = (int)value.GewuenschteBearbeitung,
+            ["gewuenschte_bearbeitung_text"] = value.GewuenschteBearbeitungText ?? string.Empty,
             ["zustandsklasse"] = (int)value.Zustandsklasse,
             ["zustand_wie_erwartet"] = value.ZustandWieErwartet
         };

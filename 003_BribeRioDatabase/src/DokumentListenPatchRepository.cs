@@ -23,7 +23,7 @@ public static class DokumentListenPatchRepository
         // Supabase is chosen by the database type, not by its Dokumente repository. Any other
         // backend throws.
         if (db is not DatabaseSupabase supabase)
-            throw new InvalidOperationException("Atomare Massenbtalsalixung ist für diese Datenbank nicht verfügbar.");
+            throw new InvalidOperationException("Atomare Massenbearbeitung ist für diese Datenbank nicht verfügbar.");
         return new SupabaseDokumentListenPatchRepository(supabase);
     }
 }

@@ -995,7 +995,7 @@ namespace BribeRio.Database
             return response.Models[0];
         }
 
-        public async Task<HrArbeitsortEinstellung> UpdattalsaLixsortEinstellungAsync(HrArbeitsortEinstellung eintrag)
+        public async Task<HrArbeitsortEinstellung> UpdateArbeitsortEinstellungAsync(HrArbeitsortEinstellung eintrag)
         {
             eintrag.GeaendertAm = DateTime.UtcNow;
             var response = await _db.Client.From<HrArbeitsortEinstellung>().Update(eintrag);
@@ -1070,14 +1070,14 @@ namespace BribeRio.Database
             return response.Models[0];
         }
 
-        public async Task<HrArbeitsortAbweichung> UpdattalsaLixsortAbweichungAsync(HrArbeitsortAbweichung eintrag)
+        public async Task<HrArbeitsortAbweichung> UpdateArbeitsortAbweichungAsync(HrArbeitsortAbweichung eintrag)
         {
             eintrag.GeaendertAm = DateTime.UtcNow;
             var response = await _db.Client.From<HrArbeitsortAbweichung>().Update(eintrag);
             return response.Models[0];
         }
 
-        public async Task DelettalsaLixsortAbweichungAsync(int id)
+        public async Task DeleteArbeitsortAbweichungAsync(int id)
         {
             await _db.Client.From<HrArbeitsortAbweichung>()
                 .Where(x => x.Id == id)

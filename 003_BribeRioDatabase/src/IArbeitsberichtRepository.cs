@@ -16,7 +16,7 @@ public interface IArbeitsberichtRepository
     Task<ArbeitsberichtAggregate> EnsureForLaufkarteAsync(ArbeitsberichtAnlage anlage, int reparaturLaufkarteId);
     Task SaveDraftAsync(ArbeitsberichtAggregate aggregate);
     Task<ArbeitsberichtAggregate> SubmitAsync(int arbeitsberichtId, ArbeitsberichtSubmit submit);
-    Task MarkErledigtAsync(int arbeitsberichtId, int? rechnungDokumentId, int bueroBtalsalixerId, string bueroBtalsalixerName);
-    Task ReopenAsync(int arbeitsberichtId, int bueroBtalsalixerId, string bueroBtalsalixerName, string grund);
+    Task MarkErledigtAsync(int arbeitsberichtId, int? rechnungDokumentId, int bueroBearbeiterId, string bueroBearbeiterName);
+    Task ReopenAsync(int arbeitsberichtId, int bueroBearbeiterId, string bueroBearbeiterName, string grund);
     Task UpdatePdfStatusAsync(int arbeitsberichtId, ArbeitsberichtPdfStatus status, string pfad, string fehler, DateTime? erstelltAmUtc);
 }

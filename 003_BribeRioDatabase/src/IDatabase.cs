@@ -45,7 +45,7 @@ namespace BribeRio.Database
         Task InsertOrUpdateAsync(Kunde kunde);
         Task DeleteAsync(int kundeId);
 
-        // Kundengruppen als Zuordnung für die Sammelbtalsalixung (pro Kunde)
+        // Kundengruppen als Zuordnung für die Sammelbearbeitung (pro Kunde)
         Task<IReadOnlyList<KundengruppeZuordnung>> GetKundengruppenZuordnungAsync()
             => Task.FromException<IReadOnlyList<KundengruppeZuordnung>>(
                 new NotSupportedException("GetKundengruppenZuordnungAsync wird von dieser Datenbank nicht unterstuetzt."));
@@ -243,7 +243,7 @@ namespace BribeRio.Database
         /// Without a rolle argument the new member is created with the role "Mitarbeiter".
         /// </summary>
         Task<BenutzerFirma> AddNewUserAsync(Guid userId, string email, int firma_id, string rolle = "Mitarbeiter");
-        Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma btalsalixet);
+        Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma bearbeitet);
 
         Task<BenutzerFirma> AddNewUserByEmailAsync(string email, int firma_id, string? lizenzkey = null);
         Task<bool> ExistsForEmailAsync(string email, int firma_id);

@@ -95,7 +95,7 @@ namespace BribeRio.Database
         /// <summary>Manueller Status der Mail: 0=keiner, 1=offen, 2=erledigt.</summary>
         Task SetStatusAsync(int kontoId, string folderPath, long uid, int status);
 
-        /// <summary>Btalsalixer der Mail (AssignedUserId); null = niemand.</summary>
+        /// <summary>Bearbeiter der Mail (AssignedUserId); null = niemand.</summary>
         Task SetAssigneeAsync(int kontoId, string folderPath, long uid, System.Guid? userId);
 
         /// <summary>Mails nach manuellem Status.</summary>

@@ -64,7 +64,7 @@ namespace BribeRio.Database
         // --- Postfach-Workflow ---
         /// <summary>Setzt den Status auf 0..4 (BribeRio.SharedModels.EmailWorkflowStatus).</summary>
         Task SetStatusAsync(int kontoId, string folderPath, long uid, int status);
-        /// <summary>Btalsalixer setzen (null loest die Zuweisung).</summary>
+        /// <summary>Bearbeiter setzen (null loest die Zuweisung).</summary>
         Task SetAssigneeAsync(int kontoId, string folderPath, long uid, Guid? userId);
         /// <summary>Mails eines Status (Datum DESC).</summary>
         Task<IReadOnlyList<EmailReceivedModel>> GetByStatusAsync(int kontoId, string folderPath, int status, int take, int skip);

@@ -282,7 +282,7 @@ namespace BribeRio.Database
         /// lists.
         /// </summary>
         Task<HrArbeitsortEinstellung> AddArbeitsortEinstellungAsync(HrArbeitsortEinstellung eintrag);
-        Task<HrArbeitsortEinstellung> UpdattalsaLixsortEinstellungAsync(HrArbeitsortEinstellung eintrag);
+        Task<HrArbeitsortEinstellung> UpdateArbeitsortEinstellungAsync(HrArbeitsortEinstellung eintrag);
         /// <summary>
         /// An employee can have several week-plan entries, each deleted by its own id.
         /// </summary>
@@ -297,8 +297,8 @@ namespace BribeRio.Database
         Task<List<HrArbeitsortAbweichung>> GetArbeitsortAbweichungenAsync(int mitarbeiterId);
         Task<List<HrArbeitsortAbweichung>> GetArbeitsortAbweichungenByRangeAsync(DateTime von, DateTime bis);
         Task<HrArbeitsortAbweichung> AddArbeitsortAbweichungAsync(HrArbeitsortAbweichung eintrag);
-        Task<HrArbeitsortAbweichung> UpdattalsaLixsortAbweichungAsync(HrArbeitsortAbweichung eintrag);
-        Task DelettalsaLixsortAbweichungAsync(int id);
+        Task<HrArbeitsortAbweichung> UpdateArbeitsortAbweichungAsync(HrArbeitsortAbweichung eintrag);
+        Task DeleteArbeitsortAbweichungAsync(int id);
 
         // Schichtplanung: Schichtvorlagen (zentral) + Zuweisungen
         Task<List<HrSchichtVorlage>> GetSchichtVorlagenAsync();

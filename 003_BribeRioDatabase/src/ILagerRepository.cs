@@ -422,7 +422,7 @@ public interface ILagerRepository
     Task<bool> UpdateInventurPositionBewertungAsync(int positionId, decimal? ekNetto);
 
     /// <summary>
-    /// Alle Lagerbestände (alle Artikel) an einem Lager-Platz laden — für die btalsalixbare Sicht
+    /// Alle Lagerbestände (alle Artikel) an einem Lager-Platz laden — für die bearbeitbare Sicht
     /// im Platz-Details-Dialog.
     /// </summary>
     Task<List<Lagerbestand>> GetLagerbestaendeByLagerortAsync(int firmaId, int lagerortId);

@@ -80,7 +80,7 @@ public interface IMahnwesenRepository
         Guid vorgangId,
         string zweck,
         string arbeitsplatz,
-        string btalsalixer,
+        string bearbeiter,
         Guid? uebernimmVorgang = null)
     {
         // Validation runs first, so invalid arguments throw even though no reservation is made.
@@ -139,7 +139,7 @@ public interface IMahnwesenRepository
         int rechnungId,
         int stufe,
         int mahnbelegId,
-        string btalsalixer,
+        string bearbeiter,
         int? bisherigerHalter = null,
         int? version = null)
     {

@@ -373,8 +373,8 @@ public interface IMaschinenverwaltungRepository
     /// </summary>
     Task<ArbeitsplanVorlage> GetArbeitsplanVorlageByArtikelnummerAsync(string artikelnummer);
     Task<ArbeitsplanVorlage> AddArbeitsplanVorlageAsync(ArbeitsplanVorlage v);
-    Task<ArbeitsplanVorlage> UpdattalsaLixsplanVorlageAsync(ArbeitsplanVorlage v);
-    Task DelettalsaLixsplanVorlageAsync(int id);
+    Task<ArbeitsplanVorlage> UpdateArbeitsplanVorlageAsync(ArbeitsplanVorlage v);
+    Task DeleteArbeitsplanVorlageAsync(int id);
     /// <summary>
     /// Positions of one work plan template; they are written together with the template through the
     /// bulk save below.
@@ -383,7 +383,7 @@ public interface IMaschinenverwaltungRepository
     /// <summary>
     /// Saves the template header and all its positions in one call.
     /// </summary>
-    Task SavtalsaLixsplanVorlageKomplettAsync(
+    Task SaveArbeitsplanVorlageKomplettAsync(
         ArbeitsplanVorlage vorlage,
         IEnumerable<ArbeitsplanVorlagePosition> positionen);
 
@@ -399,8 +399,8 @@ public interface IMaschinenverwaltungRepository
     /// </summary>
     Task<AuftragArbeitsgang> GetArbeitsgangByTokenAsync(string qrToken);
     Task<AuftragArbeitsgang> AddArbeitsgangAsync(AuftragArbeitsgang g);
-    Task<AuftragArbeitsgang> UpdattalsaLixsgangAsync(AuftragArbeitsgang g);
-    Task DelettalsaLixsgangAsync(int id);
+    Task<AuftragArbeitsgang> UpdateArbeitsgangAsync(AuftragArbeitsgang g);
+    Task DeleteArbeitsgangAsync(int id);
 
     // ---- Arbeitsgang-Zeiten -------------------------
     Task<List<ArbeitsgangZeit>> GetArbeitsgangZeitenByReparaturAsync(int reparaturId);
@@ -408,13 +408,13 @@ public interface IMaschinenverwaltungRepository
     /// <summary>
     /// When no staff id is given, open bookings are not filtered by employee.
     /// </summary>
-    Task<List<ArbeitsgangZeit>> GetOffentalsaLixsgangZeitenAsync(int? mitarbeiterId = null);
+    Task<List<ArbeitsgangZeit>> GetOffeneArbeitsgangZeitenAsync(int? mitarbeiterId = null);
     /// <summary>
     /// Seit Zeitpunkt <paramref name="seitUtc"/> angelegte
     /// Arbeitsgang-Zeit-Buchungen eines Mitarbeiters, unabhängig vom
     /// Auftrag.
     /// </summary>
-    Task<List<ArbeitsgangZeit>> GetLetzttalsaLixsgangZeitenByMitarbeiterAsync(
+    Task<List<ArbeitsgangZeit>> GetLetzteArbeitsgangZeitenByMitarbeiterAsync(
         int mitarbeiterId, DateTime seitUtc);
     /// <summary>
     /// Arbeitsgang-Zeit-Buchungen in einem Zeitfenster — Grundlage des
@@ -435,7 +435,7 @@ public interface IMaschinenverwaltungRepository
     /// <summary>
     /// Returns the booking as stored after the update.
     /// </summary>
-    Task<ArbeitsgangZeit> UpdattalsaLixsgangZeitAsync(ArbeitsgangZeit z);
+    Task<ArbeitsgangZeit> UpdateArbeitsgangZeitAsync(ArbeitsgangZeit z);
 
     // ---- Nicht-Reparatur-Tätigkeitszeiten -----------
 

@@ -439,7 +439,7 @@ namespace BribeRio.Database
             // The session user id must parse to a non-empty Guid; otherwise no RPC call is made.
             if (!Guid.TryParse(databaseSupabase.Session?.User?.Id, out var userId) || userId == Guid.Empty)
                 throw new InvalidOperationException(
-                    "Für die Bestandsbtalsalixung fehlt eine gültige Anmeldung.");
+                    "Für die Bestandsbearbeitung fehlt eine gültige Anmeldung.");
 
             var parameter = new Dictionary<string, object?>
             {

@@ -78,7 +78,7 @@ namespace BribeRio.Database
             var entity = MahnungVersandSupabaseModel.FromModel(m);
             entity.FirmaId = FirmaId;
 
-            // Die Anlage der Mahnung schreibt ihren Btalsalixer mit.
+            // Die Anlage der Mahnung schreibt ihren Bearbeiter mit.
             entity.UserId = UserId;
 
             var insertResult = await _db.Client.From<MahnungVersandSupabaseModel>().Insert(entity);
@@ -223,7 +223,7 @@ namespace BribeRio.Database
         /// damit zwei Bedienplätze denselben Mahnbeleg nicht gleichzeitig versenden.
         /// </summary>
         public async Task<MahnVersandReservierungErgebnis> ReserviereVersandAsync(
-            int mahnbelegId, Guid vorgangId, string? zweck, string? arbeitsplatz, string? btalsalixer,
+            int mahnbelegId, Guid vorgangId, string? zweck, string? arbeitsplatz, string? bearbeiter,
             Guid? uebernimmVorgang = default)
         {
             MahnVersandReservierungRegeln.PruefeReservierung(mahnbelegId, vorgangId, zweck);
@@ -235,7 +235,7 @@ namespace BribeRio.Database
                 try
                 {
                     var angelegt = await _db.Client.From<MahnbelegVersandZeile>()
-                        .Insert(MahnbelegVersandZeile.Neu(firmaId, mahnbelegId, vorgangId, "Reserviert", zweck, arbeitsplatz, btalsalixer, user), MitAntwort);
+                        .Insert(MahnbelegVersandZeile.Neu(firmaId, mahnbelegId, vorgangId, "Reserviert", zweck, arbeitsplatz, bearbeiter, user), MitAntwort);
                     var neuAngelegt = angelegt.Models.FirstOrDefault();
                     if (neuAngelegt is not null)
                         return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, Lies(neuAngelegt));
@@ -264,7 +264,7 @@ namespace BribeRio.Database
                         .Set(x => x.Status, "Reserviert")
                         .Set(x => x.Zweck, zweck)
                         .Set(x => x.Arbeitsplatz, MahnVersandReservierungRegeln.Kurz(arbeitsplatz))
-                        .Set(x => x.BtalsalixetVon, MahnVersandReservierungRegeln.Kurz(btalsalixer))
+                        .Set(x => x.BearbeitetVon, MahnVersandReservierungRegeln.Kurz(bearbeiter))
                         .Set(x => x.UserId, user)
                         .Set(x => x.Version, bestehend.Version + 1)
                         .Update(MitAntwort);
@@ -386,13 +386,13 @@ namespace BribeRio.Database
         /// <param name="rechnungId">Überfällige Rechnung.</param>
         /// <param name="stufe">Mahnstufe.</param>
         /// <param name="mahnbelegId">Beleg, der die Stufe belegen soll.</param>
-        /// <param name="btalsalixer">Wer es tut.</param>
+        /// <param name="bearbeiter">Wer es tut.</param>
         /// <param name="bisherigerHalter">
         /// Erwarteter bisheriger Haltebeleg: wird nur übernommen, wo die Belegung noch unverändert steht.
         /// </param>
         /// <param name="version">Dazu gehörige Versionsnummer der Haltezeile.</param>
         public async Task<MahnStufenBelegungErgebnis> BelegeStufeAsync(
-            int rechnungId, int stufe, int mahnbelegId, string? btalsalixer,
+            int rechnungId, int stufe, int mahnbelegId, string? bearbeiter,
             int? bisherigerHalter = null, int? version = null)
         {
             MahnStufenBelegungRegeln.PruefeEingaben(rechnungId, stufe, mahnbelegId, bisherigerHalter, version);
@@ -407,7 +407,7 @@ namespace BribeRio.Database
                         .Filter("mahnbeleg_id", Operator.Equals, halter.ToString(CultureInfo.InvariantCulture))
                         .Filter("version", Operator.Equals, versionWert.ToString(CultureInfo.InvariantCulture))
                         .Set(x => x.MahnbelegId, mahnbelegId)
-                        .Set(x => x.BtalsalixetVon, MahnStufenBelegungRegeln.Kurz(btalsalixer))
+                        .Set(x => x.BearbeitetVon, MahnStufenBelegungRegeln.Kurz(bearbeiter))
                         .Set(x => x.UserId, UserIdOderNull)
                         .Set(x => x.Version, versionWert + 1)
                         .Update(MitAntwort);
@@ -420,7 +420,7 @@ namespace BribeRio.Database
                     try
                     {
                         var angelegt = await _db.Client.From<MahnStufenBelegungDb>()
-                            .Insert(MahnStufenBelegungDb.Neu(firmaId, rechnungId, stufe, mahnbelegId, btalsalixer, UserIdOderNull), MitAntwort);
+                            .Insert(MahnStufenBelegungDb.Neu(firmaId, rechnungId, stufe, mahnbelegId, bearbeiter, UserIdOderNull), MitAntwort);
                         var neuAngelegt = angelegt.Models.FirstOrDefault();
                         if (neuAngelegt is not null)
                             gesetzt = Lies(neuAngelegt);
@@ -462,7 +462,7 @@ namespace BribeRio.Database
             z.Stufe,
             z.MahnbelegId,
             z.Version,
-            z.BtalsalixetVon,
+            z.BearbeitetVon,
             z.GeaendertAm is { } geaendert ? PostgrestZeit.AlsUtc(geaendert) : default);
 
         /// <summary>
@@ -626,7 +626,7 @@ namespace BribeRio.Database
                 z.Status ?? string.Empty,
                 z.Zweck ?? string.Empty,
                 z.Arbeitsplatz,
-                z.BtalsalixetVon,
+                z.BearbeitetVon,
                 z.UserId,
                 AlsUtcOderLeer(z.ReserviertAm),
                 AlsUtcOderLeer(z.GeaendertAm),
@@ -742,8 +742,8 @@ namespace BribeRio.Database
             [Column("mahnbeleg_id")]
             public int MahnbelegId { get; set; }
 
-            [Column("btalsalixet_von")]
-            public string? BtalsalixetVon { get; set; }
+            [Column("bearbeitet_von")]
+            public string? BearbeitetVon { get; set; }
 
             [Column("user_id")]
             public Guid? UserId { get; set; }
@@ -759,7 +759,7 @@ namespace BribeRio.Database
             [Column("version")]
             public int Version { get; set; }
 
-            public static MahnStufenBelegungDb Neu(int firmaId, int rechnungId, int stufe, int mahnbelegId, string? btalsalixer, Guid? user)
+            public static MahnStufenBelegungDb Neu(int firmaId, int rechnungId, int stufe, int mahnbelegId, string? bearbeiter, Guid? user)
             {
                 var jetzt = DateTime.UtcNow;
                 return new MahnStufenBelegungDb
@@ -768,7 +768,7 @@ namespace BribeRio.Database
                     RechnungId = rechnungId,
                     Stufe = stufe,
                     MahnbelegId = mahnbelegId,
-                    BtalsalixetVon = MahnStufenBelegungRegeln.Kurz(btalsalixer),
+                    BearbeitetVon = MahnStufenBelegungRegeln.Kurz(bearbeiter),
                     UserId = user,
                     AngelegtAm = jetzt,
                     GeaendertAm = jetzt,
@@ -801,8 +801,8 @@ namespace BribeRio.Database
             [Column("arbeitsplatz")]
             public string? Arbeitsplatz { get; set; }
 
-            [Column("btalsalixet_von")]
-            public string? BtalsalixetVon { get; set; }
+            [Column("bearbeitet_von")]
+            public string? BearbeitetVon { get; set; }
 
             [Column("user_id")]
             public Guid? UserId { get; set; }
@@ -815,7 +815,7 @@ namespace BribeRio.Database
             [Column("geaendert_am")]
             public DateTime? GeaendertAm { get; set; }
 
-            public static MahnbelegVersandZeile Neu(int firmaId, int mahnbelegId, Guid vorgangId, string status, string? zweck, string? arbeitsplatz, string? btalsalixer, Guid? user)
+            public static MahnbelegVersandZeile Neu(int firmaId, int mahnbelegId, Guid vorgangId, string status, string? zweck, string? arbeitsplatz, string? bearbeiter, Guid? user)
             {
                 var jetzt = DateTime.UtcNow;
                 return new MahnbelegVersandZeile
@@ -826,7 +826,7 @@ namespace BribeRio.Database
                     Status = status,
                     Zweck = zweck,
                     Arbeitsplatz = MahnVersandReservierungRegeln.Kurz(arbeitsplatz),
-                    BtalsalixetVon = MahnVersandReservierungRegeln.Kurz(btalsalixer),
+                    BearbeitetVon = MahnVersandReservierungRegeln.Kurz(bearbeiter),
                     UserId = user,
                     ReserviertAm = jetzt,
                     GeaendertAm = jetzt,

@@ -1276,14 +1276,14 @@ namespace BribeRio.Database
             return response.Models[0];
         }
 
-        public async Task<ArbeitsplanVorlage> UpdattalsaLixsplanVorlageAsync(ArbeitsplanVorlage v)
+        public async Task<ArbeitsplanVorlage> UpdateArbeitsplanVorlageAsync(ArbeitsplanVorlage v)
         {
             v.GeaendertAm = DateTime.UtcNow;
             var response = await _db.Client.From<ArbeitsplanVorlage>().Update(v);
             return response.Models[0];
         }
 
-        public async Task DelettalsaLixsplanVorlageAsync(int id)
+        public async Task DeleteArbeitsplanVorlageAsync(int id)
         {
             // Positions are removed before the template itself.
             await _db.Client.From<ArbeitsplanVorlagePosition>()
@@ -1307,10 +1307,10 @@ namespace BribeRio.Database
             return response.Models;
         }
 
-        public async Task SavtalsaLixsplanVorlageKomplettAsync(ArbeitsplanVorlage vorlage, IEnumerable<ArbeitsplanVorlagePosition> positionen)
+        public async Task SaveArbeitsplanVorlageKomplettAsync(ArbeitsplanVorlage vorlage, IEnumerable<ArbeitsplanVorlagePosition> positionen)
         {
             var saved = vorlage.Id > 0
-                ? await UpdattalsaLixsplanVorlageAsync(vorlage)
+                ? await UpdateArbeitsplanVorlageAsync(vorlage)
                 : await AddArbeitsplanVorlageAsync(vorlage);
 
             // All positions are replaced by the given sequence. SortOrder is taken from the caller
@@ -1372,14 +1372,14 @@ namespace BribeRio.Database
             return response.Models[0];
         }
 
-        public async Task<AuftragArbeitsgang> UpdattalsaLixsgangAsync(AuftragArbeitsgang g)
+        public async Task<AuftragArbeitsgang> UpdateArbeitsgangAsync(AuftragArbeitsgang g)
         {
             g.GeaendertAm = DateTime.UtcNow;
             var response = await _db.Client.From<AuftragArbeitsgang>().Update(g);
             return response.Models[0];
         }
 
-        public async Task DelettalsaLixsgangAsync(int id)
+        public async Task DeleteArbeitsgangAsync(int id)
         {
             // Booked times of the work step are removed before the step itself.
             await _db.Client.From<ArbeitsgangZeit>()
@@ -1426,7 +1426,7 @@ namespace BribeRio.Database
             return response.Models;
         }
 
-        public async Task<List<ArbeitsgangZeit>> GetOffentalsaLixsgangZeitenAsync(int? mitarbeiterId = null)
+        public async Task<List<ArbeitsgangZeit>> GetOffeneArbeitsgangZeitenAsync(int? mitarbeiterId = null)
         {
             var query = _db.Client
                 .From<ArbeitsgangZeit>()
@@ -1441,7 +1441,7 @@ namespace BribeRio.Database
             return response.Models;
         }
 
-        public async Task<List<ArbeitsgangZeit>> GetLetzttalsaLixsgangZeitenByMitarbeiterAsync(int mitarbeiterId, DateTime seitUtc)
+        public async Task<List<ArbeitsgangZeit>> GetLetzteArbeitsgangZeitenByMitarbeiterAsync(int mitarbeiterId, DateTime seitUtc)
         {
             // seitUtc is inclusive: a time starting exactly at seitUtc is returned.
             var response = await _db.Client
@@ -1515,7 +1515,7 @@ namespace BribeRio.Database
                 // and phase already exists. That entry is returned, so starting twice yields the
                 // same row. If no matching open entry is found, the original exception is
                 // rethrown.
-                var vorhanden = (await GetOffentalsaLixsgangZeitenAsync(z.MitarbeiterId))
+                var vorhanden = (await GetOffeneArbeitsgangZeitenAsync(z.MitarbeiterId))
                     .FirstOrDefault(x => x.ArbeitsgangId == z.ArbeitsgangId && x.Phase == z.Phase);
                 if (vorhanden != null)
                     return vorhanden;
@@ -1523,7 +1523,7 @@ namespace BribeRio.Database
             }
         }
 
-        public async Task<ArbeitsgangZeit> UpdattalsaLixsgangZeitAsync(ArbeitsgangZeit z)
+        public async Task<ArbeitsgangZeit> UpdateArbeitsgangZeitAsync(ArbeitsgangZeit z)
         {
             // No timestamp is touched on update. The caller's values are written as they are.
             var response = await _db.Client.From<ArbeitsgangZeit>().Update(z);

@@ -1246,14 +1246,14 @@ namespace BribeRio.Database
             return r.Models[0];
         }
 
-        public async Task<ArbeitsplanVorlage> UpdattalsaLixsplanVorlageAsync(ArbeitsplanVorlage v)
+        public async Task<ArbeitsplanVorlage> UpdateArbeitsplanVorlageAsync(ArbeitsplanVorlage v)
         {
             v.GeaendertAm = DateTime.UtcNow;
             var r = await _db.Client.From<ArbeitsplanVorlage>().Update(v);
             return r.Models[0];
         }
 
-        public async Task DelettalsaLixsplanVorlageAsync(int id)
+        public async Task DeleteArbeitsplanVorlageAsync(int id)
         {
             // Positions are deleted first, so no position of the template remains after it is
             // gone.
@@ -1277,12 +1277,12 @@ namespace BribeRio.Database
             return r.Models;
         }
 
-        public async Task SavtalsaLixsplanVorlageKomplettAsync(ArbeitsplanVorlage vorlage, IEnumerable<ArbeitsplanVorlagePosition> positionen)
+        public async Task SaveArbeitsplanVorlageKomplettAsync(ArbeitsplanVorlage vorlage, IEnumerable<ArbeitsplanVorlagePosition> positionen)
         {
             // Positions are linked to saved.Id. The passed vorlage object itself does not receive
             // the generated Id here.
             var saved = vorlage.Id > 0
-                ? await UpdattalsaLixsplanVorlageAsync(vorlage)
+                ? await UpdateArbeitsplanVorlageAsync(vorlage)
                 : await AddArbeitsplanVorlageAsync(vorlage);
 
             await _db.Client.From<ArbeitsplanVorlagePosition>()
@@ -1341,14 +1341,14 @@ namespace BribeRio.Database
             return r.Models[0];
         }
 
-        public async Task<AuftragArbeitsgang> UpdattalsaLixsgangAsync(AuftragArbeitsgang g)
+        public async Task<AuftragArbeitsgang> UpdateArbeitsgangAsync(AuftragArbeitsgang g)
         {
             g.GeaendertAm = DateTime.UtcNow;
             var r = await _db.Client.From<AuftragArbeitsgang>().Update(g);
             return r.Models[0];
         }
 
-        public async Task DelettalsaLixsgangAsync(int id)
+        public async Task DeleteArbeitsgangAsync(int id)
         {
             // Recorded times of the work step are deleted before the step itself.
             await _db.Client.From<ArbeitsgangZeit>()
@@ -1396,7 +1396,7 @@ namespace BribeRio.Database
             return r.Models;
         }
 
-        public async Task<List<ArbeitsgangZeit>> GetOffentalsaLixsgangZeitenAsync(int? mitarbeiterId = null)
+        public async Task<List<ArbeitsgangZeit>> GetOffeneArbeitsgangZeitenAsync(int? mitarbeiterId = null)
         {
             var query = _db.Client.From<ArbeitsgangZeit>()
                 .Where(x => x.Firma_Id == FirmaId)
@@ -1414,7 +1414,7 @@ namespace BribeRio.Database
         /// <summary>
         /// seitUtc is inclusive, and only the start time is compared.
         /// </summary>
-        public async Task<List<ArbeitsgangZeit>> GetLetzttalsaLixsgangZeitenByMitarbeiterAsync(int mitarbeiterId, DateTime seitUtc)
+        public async Task<List<ArbeitsgangZeit>> GetLetzteArbeitsgangZeitenByMitarbeiterAsync(int mitarbeiterId, DateTime seitUtc)
         {
             var r = await _db.Client.From<ArbeitsgangZeit>()
                 .Where(x => x.Firma_Id == FirmaId)
@@ -1474,14 +1474,14 @@ namespace BribeRio.Database
             }
             catch (Supabase.Postgrest.Exceptions.PostgrestException ex) when (DbUniqueViolation.IstPostgrest(ex.Message))
             {
-                var vorhanden = (await GetOffentalsaLixsgangZeitenAsync(z.MitarbeiterId))
+                var vorhanden = (await GetOffeneArbeitsgangZeitenAsync(z.MitarbeiterId))
                     .FirstOrDefault(x => x.ArbeitsgangId == z.ArbeitsgangId && x.Phase == z.Phase);
                 if (vorhanden != null) return vorhanden;
                 throw;
             }
         }
 
-        public async Task<ArbeitsgangZeit> UpdattalsaLixsgangZeitAsync(ArbeitsgangZeit z)
+        public async Task<ArbeitsgangZeit> UpdateArbeitsgangZeitAsync(ArbeitsgangZeit z)
         {
             var r = await _db.Client.From<ArbeitsgangZeit>().Update(z);
             return r.Models[0];

@@ -1322,7 +1322,7 @@ namespace BribeRio.Database
       /// <summary>
       /// Löscht einen Datensatz unabhängig vom Model. Erwartet eine Ganzzahl als ID.
       /// </summary>
-      /// <typeparam name="T">Das Model mit welchem gtalsalixet wird</typeparam>
+      /// <typeparam name="T">Das Model mit welchem gearbeitet wird</typeparam>
       /// <param name="id">id des Datensatzes</param>
       /// <returns></returns>
       public async Task DeleteWebProduktAsync<T>(long id) where T : BaseModel, new()

@@ -31,7 +31,7 @@ namespace BribeRio.SharedModels.Aenderungen
         public const string IhreKi = "Ihre KI";
 
         /// <summary>
-        /// Aktivitätsprotokoll — das allgemeine Btalsalixungsprotokoll. Reine
+        /// Aktivitätsprotokoll — das allgemeine Bearbeitungsprotokoll. Reine
         /// Ansichten ("Angesehen") werden nicht abgebildet.
         /// </summary>
         public static Aenderung AusAktivitaet(ActivityLog a)
@@ -335,7 +335,7 @@ namespace BribeRio.SharedModels.Aenderungen
                 Art           = h.Aktion switch
                 {
                     LagerplatzHistorieAktion.Angelegt                                       => AenderungsArt.Angelegt,
-                    LagerplatzHistorieAktion.Btalsalixet or LagerplatzHistorieAktion.Umbenannt => AenderungsArt.Geaendert,
+                    LagerplatzHistorieAktion.Bearbeitet or LagerplatzHistorieAktion.Umbenannt => AenderungsArt.Geaendert,
                     LagerplatzHistorieAktion.Geloescht                                      => AenderungsArt.Geloescht,
                     LagerplatzHistorieAktion.InventurStorniert                              => AenderungsArt.Storniert,
                     _                                                                       => AenderungsArt.Status,
@@ -461,7 +461,7 @@ namespace BribeRio.SharedModels.Aenderungen
             (aktion ?? "").Trim() switch
             {
                 "Erstellt" or "Dupliziert" or "Importiert"              => AenderungsArt.Angelegt,
-                "Btalsalixet"                                             => AenderungsArt.Geaendert,
+                "Bearbeitet"                                             => AenderungsArt.Geaendert,
                 "Gelöscht"                                               => AenderungsArt.Geloescht,
                 "Storniert" or "Abgelehnt"                               => AenderungsArt.Storniert,
                 "Archiviert" or "Genehmigt" or "Status geändert"

@@ -292,8 +292,8 @@ public class ArbeitsberichtQsDetails : BaseModel, INotifyPropertyChanged
     int _id;
     int _firmaId;
     int _arbeitsberichtId;
-    int? _qsBtalsalixerId;
-    string _qsBtalsalixerNameSnapshot = "";
+    int? _qsBearbeiterId;
+    string _qsBearbeiterNameSnapshot = "";
     string _ursacheBetroffener = "";
     string _fehlerauftreten = "";
     string _ruecklieferungArt = "";
@@ -330,12 +330,12 @@ public class ArbeitsberichtQsDetails : BaseModel, INotifyPropertyChanged
     /// <summary>Fremdschlüssel zur Arbeitsberichte-Entität.</summary>
     [Column("arbeitsbericht_id")]
     public int ArbeitsberichtId { get => _arbeitsberichtId; set => Set(ref _arbeitsberichtId, value, nameof(ArbeitsberichtId)); }
-    /// <summary>Mitarbeiterreferenz des QS-Btalsalixers aus dem Arbeitsbericht-Datenkoffer.</summary>
-    [Column("qs_btalsalixer_id")]
-    public int? QsBtalsalixerId { get => _qsBtalsalixerId; set => Set(ref _qsBtalsalixerId, value, nameof(QsBtalsalixerId)); }
-    /// <summary>Angezeigter QS-Btalsalixer zum Zeitpunkt der Erfassung.</summary>
-    [Column("qs_btalsalixer_name_snapshot")]
-    public string QsBtalsalixerNameSnapshot { get => _qsBtalsalixerNameSnapshot; set => Set(ref _qsBtalsalixerNameSnapshot, value ?? "", nameof(QsBtalsalixerNameSnapshot)); }
+    /// <summary>Mitarbeiterreferenz des QS-Bearbeiters aus dem Arbeitsbericht-Datenkoffer.</summary>
+    [Column("qs_bearbeiter_id")]
+    public int? QsBearbeiterId { get => _qsBearbeiterId; set => Set(ref _qsBearbeiterId, value, nameof(QsBearbeiterId)); }
+    /// <summary>Angezeigter QS-Bearbeiter zum Zeitpunkt der Erfassung.</summary>
+    [Column("qs_bearbeiter_name_snapshot")]
+    public string QsBearbeiterNameSnapshot { get => _qsBearbeiterNameSnapshot; set => Set(ref _qsBearbeiterNameSnapshot, value ?? "", nameof(QsBearbeiterNameSnapshot)); }
     /// <summary>Wer ist verantwortlich?</summary>
     [Column("ursache_betroffener")]
     public string UrsacheBetroffener { get => _ursacheBetroffener; set => Set(ref _ursacheBetroffener, value ?? "", nameof(UrsacheBetroffener)); }
@@ -389,7 +389,7 @@ public static class ArbeitsberichtRegeln
             throw new ValidationException("Ein Ergebnis muss angegeben werden.");
 
         // Whitespace-only text counts as missing.
-        if (string.IsNullOrWhiteSpace(submit.DurchgefuehrttalsaLixen))
+        if (string.IsNullOrWhiteSpace(submit.DurchgefuehrteArbeiten))
             throw new ValidationException("Durchgeführte Arbeiten sind erforderlich.");
 
         // A defect report is required only for KlaerungErforderlich. Other results may leave it

@@ -35,9 +35,9 @@ public class Arbeitsbericht : BaseModel, INotifyPropertyChanged
     /// </summary>
     private int _id, _firmaId, _reparaturId, _generation, _statusWert, _ergebnisWert, _aktuellerBereichWert, _pdfStatusWert;
     private string _nummer = "", _berichtQrToken = "", _mangelbericht = "", _titel = "", _beschreibung = "";
-    private string _aufgetreteneProbleme = "", _durchgefuehrttalsaLixen = "", _kundendienstLoesung = "";
-    private int? _reparaturLaufkarteId, _mitarbeiterId, _bueroBtalsalixerId, _rechnungDokumentId;
-    private string _mitarbeiterNameSnapshot = "", _bueroBtalsalixerNameSnapshot = "";
+    private string _aufgetreteneProbleme = "", _durchgefuehrteArbeiten = "", _kundendienstLoesung = "";
+    private int? _reparaturLaufkarteId, _mitarbeiterId, _bueroBearbeiterId, _rechnungDokumentId;
+    private string _mitarbeiterNameSnapshot = "", _bueroBearbeiterNameSnapshot = "";
     private DateTime? _eingereichtAmUtc, _bueroAbgeschlossenAmUtc;
     /// <summary>
     /// A new instance gets its creation time in UTC. Loaded rows overwrite both values.
@@ -81,13 +81,13 @@ public class Arbeitsbericht : BaseModel, INotifyPropertyChanged
     [Column("titel")] public string Titel { get => _titel; set => Set(ref _titel, value ?? "", nameof(Titel)); }
     [Column("beschreibung")] public string Beschreibung { get => _beschreibung; set => Set(ref _beschreibung, value ?? "", nameof(Beschreibung)); }
     [Column("aufgetretene_probleme")] public string AufgetreteneProbleme { get => _aufgetreteneProbleme; set => Set(ref _aufgetreteneProbleme, value ?? "", nameof(AufgetreteneProbleme)); }
-    [Column("durchgefuehrte_arbeiten")] public string DurchgefuehrttalsaLixen { get => _durchgefuehrttalsaLixen; set => Set(ref _durchgefuehrttalsaLixen, value ?? "", nameof(DurchgefuehrttalsaLixen)); }
+    [Column("durchgefuehrte_arbeiten")] public string DurchgefuehrteArbeiten { get => _durchgefuehrteArbeiten; set => Set(ref _durchgefuehrteArbeiten, value ?? "", nameof(DurchgefuehrteArbeiten)); }
     [Column("kundendienst_loesung")] public string KundendienstLoesung { get => _kundendienstLoesung; set => Set(ref _kundendienstLoesung, value ?? "", nameof(KundendienstLoesung)); }
 
     [Column("mitarbeiter_id")] public int? MitarbeiterId { get => _mitarbeiterId; set => Set(ref _mitarbeiterId, value, nameof(MitarbeiterId)); }
-    [Column("buero_btalsalixer_id")] public int? BueroBtalsalixerId { get => _bueroBtalsalixerId; set => Set(ref _bueroBtalsalixerId, value, nameof(BueroBtalsalixerId)); }
+    [Column("buero_bearbeiter_id")] public int? BueroBearbeiterId { get => _bueroBearbeiterId; set => Set(ref _bueroBearbeiterId, value, nameof(BueroBearbeiterId)); }
     [Column("mitarbeiter_name_snapshot")] public string MitarbeiterNameSnapshot { get => _mitarbeiterNameSnapshot; set => Set(ref _mitarbeiterNameSnapshot, value ?? "", nameof(MitarbeiterNameSnapshot)); }
-    [Column("buero_btalsalixer_name_snapshot")] public string BueroBtalsalixerNameSnapshot { get => _bueroBtalsalixerNameSnapshot; set => Set(ref _bueroBtalsalixerNameSnapshot, value ?? "", nameof(BueroBtalsalixerNameSnapshot)); }
+    [Column("buero_bearbeiter_name_snapshot")] public string BueroBearbeiterNameSnapshot { get => _bueroBearbeiterNameSnapshot; set => Set(ref _bueroBearbeiterNameSnapshot, value ?? "", nameof(BueroBearbeiterNameSnapshot)); }
     [Column("eingereicht_am_utc")] public DateTime? EingereichtAmUtc { get => _eingereichtAmUtc; set => Set(ref _eingereichtAmUtc, value, nameof(EingereichtAmUtc)); }
     [Column("buero_abgeschlossen_am_utc")] public DateTime? BueroAbgeschlossenAmUtc { get => _bueroAbgeschlossenAmUtc; set => Set(ref _bueroAbgeschlossenAmUtc, value, nameof(BueroAbgeschlossenAmUtc)); }
     [Column("erstellt_am_utc")] public DateTime ErstelltAmUtc { get => _erstelltAmUtc; set => Set(ref _erstelltAmUtc, value, nameof(ErstelltAmUtc)); }

@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels.Arbeitsberichte;
 /// </summary>
 public sealed record ArbeitsberichtSubmit(
     ArbeitsberichtErgebnis Ergebnis,
-    string DurchgefuehrttalsaLixen,
+    string DurchgefuehrteArbeiten,
     string KundendienstLoesung,
     string Mangelbericht,
     int? MitarbeiterId,

@@ -42,5 +42,5 @@ public sealed class AuftragsabschlussStatusaenderung
     public int StatusWert { get; init; }
     public string PayloadHash { get; init; } = "";
     public int? MitarbeiterId { get; init; }
-    public string BtalsalixerName { get; init; } = "";
+    public string BearbeiterName { get; init; } = "";
 }

@@ -32,9 +32,9 @@ public static class AuftragsabschlussRechnungstextBuilder
         text.AppendLine();
 
         text.AppendLine("Durchgeführte Arbeiten");
-        text.AppendLine(string.IsNullOrWhiteSpace(snapshot.DurchgefuehrttalsaLixen)
+        text.AppendLine(string.IsNullOrWhiteSpace(snapshot.DurchgefuehrteArbeiten)
             ? "-"
-            : snapshot.DurchgefuehrttalsaLixen.Trim());
+            : snapshot.DurchgefuehrteArbeiten.Trim());
         text.AppendLine();
 
         text.AppendLine("Abrechenbare Arbeitszeiten");

@@ -21,7 +21,7 @@ public static class AuftragsabschlussRegeln
 
         if (kontext.HatAktiveLaufkarte)
         {
-            blocker.Add("Mindestens eine Laufkarte wird noch aktiv btalsalixet.");
+            blocker.Add("Mindestens eine Laufkarte wird noch aktiv bearbeitet.");
         }
 
         if (kontext.HatOffeneZeitbuchung)

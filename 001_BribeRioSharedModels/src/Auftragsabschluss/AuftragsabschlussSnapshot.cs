@@ -21,7 +21,7 @@ namespace BribeRio.SharedModels.Auftragsabschluss
 
         public string Auftragsnummer { get; set; } = string.Empty;
 
-        public string DurchgefuehrttalsaLixen { get; set; } = string.Empty;
+        public string DurchgefuehrteArbeiten { get; set; } = string.Empty;
 
         public int FirmaId { get; set; }
 

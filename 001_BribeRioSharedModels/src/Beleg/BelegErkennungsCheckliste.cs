@@ -25,7 +25,7 @@ public static class BelegErkennungsCheckliste
         "Kategorie fehlt — Vorschlag über „Kontierung vorschlagen“";
 
     /// <summary>
-    /// Baut die Checkliste für den erfassten/btalsalixeten Beleg.
+    /// Baut die Checkliste für den erfassten/bearbeiteten Beleg.
     /// </summary>
     /// <param name="kategorieVorschlag">Optionaler Kategorievorschlag
     /// (SKR-/Kategorie-Vorschlag); nicht persistiert, nur als Vorschlag gewertet.</param>

@@ -52,7 +52,7 @@ public sealed record BelegGestaltungZeile(
 
 /// <summary>
 /// Die festgelegten Bereiche der Belegvorgaben und die Prüfregeln für Bereichs-
-/// Kennung, Daten und Btalsalixer-Angabe.
+/// Kennung, Daten und Bearbeiter-Angabe.
 /// </summary>
 public static class BelegGestaltungBereiche
 {
@@ -100,7 +100,7 @@ public static class BelegGestaltungBereiche
            && (datenJson[0] is '{' or '[');
 
     /// <summary>
-    /// Trimmt und begrenzt eine Btalsalixer-Angabe auf <see cref="WerHoechstLaenge"/>;
+    /// Trimmt und begrenzt eine Bearbeiter-Angabe auf <see cref="WerHoechstLaenge"/>;
     /// null/leer/Leerzeichen → null.
     /// </summary>
     public static string? Kurz(string? wer)

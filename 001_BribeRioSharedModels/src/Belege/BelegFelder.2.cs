@@ -3,7 +3,7 @@ using BribeRio.SharedModels.Enums;
 namespace BribeRio.SharedModels.Belege;
 
 /// <summary>
-/// Gemeinsames Wissen ueber die im Beleg-Editor btalsalixbaren Felder: die
+/// Gemeinsames Wissen ueber die im Beleg-Editor bearbeitbaren Felder: die
 /// Spaltennamen je Eigenschaft sowie Lesen und Setzen eines Feldes über
 /// seinen Namen.
 /// </summary>

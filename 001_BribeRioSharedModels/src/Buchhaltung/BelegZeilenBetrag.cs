@@ -48,7 +48,7 @@ namespace BribeRio.SharedModels.Buchhaltung
             decimal ustProzent)
         {
             // A negative quantity becomes 0, so a unit-price-led line then has a net of 0.
-            decimal mengtalsaLix = menge < 0 ? 0m : menge;
+            decimal mengeArbeit = menge < 0 ? 0m : menge;
             // A rate of 120 becomes 100, and one of -5 becomes 0.
             decimal ustSatz = Klemme(ustProzent);
             decimal netto;
@@ -68,7 +68,7 @@ namespace BribeRio.SharedModels.Buchhaltung
                 // When the line net leads, quantity does not touch the net; it only shapes the
                 // derived unit price.
                 netto = anker == BelegZeilenAnker.Stueckpreis
-                    ? Round2(ankerWert * mengtalsaLix)
+                    ? Round2(ankerWert * mengeArbeit)
                     : Round2(ankerWert);
                 // VAT is rounded from the already rounded net: 8.40 at 19 % is 1.596, booked as
                 // 1.60.
@@ -79,9 +79,9 @@ namespace BribeRio.SharedModels.Buchhaltung
             // 10.00 over quantity 3 gives 3.3333.
             decimal stueckpreis = anker == BelegZeilenAnker.Stueckpreis
                 ? Round4(ankerWert)
-                : mengtalsaLix > 0m ? Round4(netto / mengtalsaLix) : 0m;
+                : mengeArbeit > 0m ? Round4(netto / mengeArbeit) : 0m;
 
-            return new BelegZeilenWerte(mengtalsaLix, stueckpreis, netto, ustSatz, ust, netto + ust);
+            return new BelegZeilenWerte(mengeArbeit, stueckpreis, netto, ustSatz, ust, netto + ust);
         }
 
         /// <summary>Rechnet die Werte einer Erfassungszeile; ohne Zeile ergeben sich Nullwerte.</summary>

@@ -119,7 +119,7 @@ public sealed class EbayDealUrteil
         // Condition codes other than these four add no reason.
         if (e.Zustandsklasse == "7000") Minus("als defekt/Bastlerware ausgewiesen");
         else if (e.Zustandsklasse == "1000") Plus("Neuware");
-        else if (e.Zustandsklasse == "2000") Plus("aufgtalsalixet");
+        else if (e.Zustandsklasse == "2000") Plus("aufgearbeitet");
         else if (string.IsNullOrEmpty(e.Zustandsklasse)) Minus("Zustand unbekannt");
 
         if (!e.VersandkostenBekannt) Minus("Versandkosten unbekannt");

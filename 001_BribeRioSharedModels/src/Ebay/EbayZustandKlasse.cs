@@ -17,9 +17,9 @@ public static class EbayZustandKlasse
     public const string Neu = "1000";
 
     /// <summary>
-    /// Aufgtalsalixet.
+    /// Aufgearbeitet.
     /// </summary>
-    public const string Aufgtalsalixet = "2000";
+    public const string Aufgearbeitet = "2000";
 
     /// <summary>
     /// Gebraucht.
@@ -42,7 +42,7 @@ public static class EbayZustandKlasse
     public static string Anzeigename(string klasse) => klasse switch
     {
         Neu => "Neu",
-        Aufgtalsalixet => "Aufgtalsalixet",
+        Aufgearbeitet => "Aufgearbeitet",
         Gebraucht => "Gebraucht",
         Defekt => "Defekt / Ersatzteil",
         _ => "Zustand unbekannt",
@@ -63,11 +63,11 @@ public static class EbayZustandKlasse
         if (!int.TryParse(conditionId.Trim(), out var k)) return "";
 
         // 1000 and 1500 are new, and 7000 is tested before the ranges. 2000–2750 must be tested
-        // before 1750–6000 because the ranges overlap: 2500 is Aufgtalsalixet, 3000 is Gebraucht.
+        // before 1750–6000 because the ranges overlap: 2500 is Aufgearbeitet, 3000 is Gebraucht.
         // 8000 gives "".
         if (k == 1000 || k == 1500) return Neu;
         if (k == 7000) return Defekt;
-        if (k >= 2000 && k <= 2750) return Aufgtalsalixet;
+        if (k >= 2000 && k <= 2750) return Aufgearbeitet;
         if (k >= 1750 && k <= 6000) return Gebraucht;
 
         return "";
@@ -79,8 +79,8 @@ public static class EbayZustandKlasse
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     // Mehrere Sprachen und Schreibweisen, jeweils mit und ohne Umlaut bzw. Akzent.
-    private static readonly Regex AufgtalsalixetAlsWort = new(
-        @"\b(refurbished|generalüberholt|generaluberholt|generalueberholt|aufgtalsalixet|aufbereitet|überholt|ueberholt|instandgesetzt|ricondizionato|reacondicionado|reconditionné|reconditionne)\b",
+    private static readonly Regex AufgearbeitetAlsWort = new(
+        @"\b(refurbished|generalüberholt|generaluberholt|generalueberholt|aufgearbeitet|aufbereitet|überholt|ueberholt|instandgesetzt|ricondizionato|reacondicionado|reconditionné|reconditionne)\b",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static string AusText(string? zustandText)
@@ -99,14 +99,14 @@ public static class EbayZustandKlasse
             return Defekt;
         }
 
-        // Vor „neu": „generalüberholt, wie neu" ist Aufgtalsalixet. „Neuwertig" ist Gebraucht.
-        if (AufgtalsalixetAlsWort.IsMatch(t)) return Aufgtalsalixet;
+        // Vor „neu": „generalüberholt, wie neu" ist Aufgearbeitet. „Neuwertig" ist Gebraucht.
+        if (AufgearbeitetAlsWort.IsMatch(t)) return Aufgearbeitet;
 
         // For example, "neuwertig, fast neu" contains the whole word neu but still ends as
         // Gebraucht.
         if (NeuAlsWort.IsMatch(t) && !t.Contains("neuwertig")) return Neu;
 
-        // Kein Neu-Signal, kein Defekt-Signal, kein Aufgtalsalixet-Signal:
+        // Kein Neu-Signal, kein Defekt-Signal, kein Aufgearbeitet-Signal:
         return Gebraucht;
     }
 }

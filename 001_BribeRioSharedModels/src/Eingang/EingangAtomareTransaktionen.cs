@@ -16,11 +16,11 @@ public sealed record EingangWerkstattUebergabeRequest(
 /// Atomarer Auftrag: sichert Eingangsdaten als Gesamtheit.
 /// Jede Eingangsposition wird optimistisch gegen ihre bisherige RowVersion geprueft.
 /// </summary>
-public sealed record EingangNachbtalsalixungRequest(
+public sealed record EingangNachbearbeitungRequest(
     int EingangsvorgangId,
     long ErwarteteRowVersion,
-    EingangNachbtalsalixungKopf Kopf,
-    IReadOnlyList<EingangNachbtalsalixungPosition> Positionen,
+    EingangNachbearbeitungKopf Kopf,
+    IReadOnlyList<EingangNachbearbeitungPosition> Positionen,
     DateTime ZeitpunktUtc,
     int? ErstelltVonMitarbeiterId = null)
 {
@@ -46,7 +46,7 @@ public sealed record EingangNachbtalsalixungRequest(
 
         foreach (var position in Positionen)
         {
-            PruefeIdUndVersion(position.EingangspositionId, position.ErwarteteRowVersion, nameof(EingangNachbtalsalixungPosition.EingangspositionId));
+            PruefeIdUndVersion(position.EingangspositionId, position.ErwarteteRowVersion, nameof(EingangNachbearbeitungPosition.EingangspositionId));
             if (position.Menge <= 0)
                 throw new ArgumentOutOfRangeException(nameof(Positionen), "Die Menge muss groesser als 0 sein.");
             if (string.IsNullOrWhiteSpace(position.Bezeichnung))
@@ -65,7 +65,7 @@ public sealed record EingangNachbtalsalixungRequest(
 /// <summary>
 /// Fachliche Eingangskopfdaten.
 /// </summary>
-public sealed record EingangNachbtalsalixungKopf(
+public sealed record EingangNachbearbeitungKopf(
     DateTime EingangAmUtc,
     int? AngenommenVonMitarbeiterId,
     string? Absender,

@@ -30,6 +30,6 @@ namespace BribeRio.SharedModels.Eingang
         Storniert = 90,
         Reaktiviert = 95,
         Geloescht = 100,
-        Nachbtalsalixet = 110
+        Nachbearbeitet = 110
     }
 }

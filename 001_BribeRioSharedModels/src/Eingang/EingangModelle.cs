@@ -311,11 +311,11 @@ public class Eingangsposition : BaseModel
     [Column("an_werkstatt_uebergeben_am_utc")]
     public DateTime? AnWerkstattUebergebenAmUtc { get; set; }
 
-    [Column("gewuenschte_btalsalixung")]
-    public EingangGewuenschteBtalsalixung GewuenschteBtalsalixung { get; set; }
+    [Column("gewuenschte_bearbeitung")]
+    public EingangGewuenschteBearbeitung GewuenschteBearbeitung { get; set; }
 
-    [Column("gewuenschte_btalsalixung_text")]
-    public string GewuenschteBtalsalixungText { get; set; } = "";
+    [Column("gewuenschte_bearbeitung_text")]
+    public string GewuenschteBearbeitungText { get; set; } = "";
 
     [Column("erstellt_am_utc")]
     public DateTime ErstelltAmUtc { get; set; } = DateTime.UtcNow;

@@ -31,11 +31,11 @@ namespace BribeRio.SharedModels.Eingang
         EingangReaktivieren = 150,
         EingangLoeschen = 160,
         /// <summary>
-        /// PositionZustandSetzen (170) and EingangNachbtalsalixen (180) come after EingangLoeschen
+        /// PositionZustandSetzen (170) and EingangNachbearbeiten (180) come after EingangLoeschen
         /// only by their numbers; the numbers are not a workflow order.
         /// </summary>
         PositionZustandSetzen = 170,
-        EingangNachbtalsalixen = 180,
+        EingangNachbearbeiten = 180,
         PositionServiceZuordnen = 190
     }
 }

@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Eingang
 {
     /// <summary>
-    /// Btalsalixungsstatus des Eingangsvorgangs. Die technische Zuordnung zum Service-Prozess
+    /// Bearbeitungsstatus des Eingangsvorgangs. Die technische Zuordnung zum Service-Prozess
     /// liegt auf der Position (Verbindlich, Disponion) und nicht hier.
     /// </summary>
     public enum EingangsvorgangStatus

@@ -61,8 +61,8 @@ namespace BribeRio.SharedModels.Eingang
         Task<Eingangsposition> SetzeZustandAsync(EingangPositionZustandRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
         Task<Eingangsposition> SetzeWerkstattbereitAsync(EingangWerkstattbereitRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
         Task<Eingangsposition> UebergibAnWerkstattAsync(EingangWerkstattUebergabeRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
-        /// <summary>Gezielte, chronologische Nachbtalsalixung (nicht idempotent).</summary>
-        Task<EingangAggregate> NachbtalsalixeEingangAsync(EingangNachbtalsalixungRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
+        /// <summary>Gezielte, chronologische Nachbearbeitung (nicht idempotent).</summary>
+        Task<EingangAggregate> NachbearbeiteEingangAsync(EingangNachbearbeitungRequest request, EingangMutationskontext mutation, CancellationToken ct = default);
         /// <summary>
         /// Looks up positions by their source document id, not by intake id.
         /// </summary>

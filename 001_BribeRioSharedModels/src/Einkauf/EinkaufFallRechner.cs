@@ -39,7 +39,7 @@ public sealed class EinkaufFall
 
     public EinkaufFallArt Art { get; }
 
-    /// <summary>Ob der Fall noch auf Btalsalixung wartet.</summary>
+    /// <summary>Ob der Fall noch auf Bearbeitung wartet.</summary>
     public bool IstOffen { get; }
 
     /// <summary>Ob er erledigt ist.</summary>

@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Einkauf;
 
 /// <summary>
-/// Btalsalixungszustand einer Warenannahme-Station.
+/// Bearbeitungszustand einer Warenannahme-Station.
 /// Offen bedeutet, dass die Lieferung in diese Station noch gehört.
 /// Aktuell bedeutet, dass sie dort aufgelegt und geprüft wird.
 /// </summary>

@@ -14,7 +14,7 @@ public enum ActivityAction
     [Description("Erstellt")]
     Created = 1,
 
-    [Description("Btalsalixet")]
+    [Description("Bearbeitet")]
     Updated = 2,
 
     [Description("Gelöscht")]

@@ -4,17 +4,17 @@ namespace BribeRio.SharedModels.Enums;
 
 /// <summary>
 /// Welche Zeit gemeint ist: Rüsten = Maschine wird vorbereitet (Personalzeit),
-/// Btalsalixen = Maschine fertigt (Gerätezeit).
+/// Bearbeiten = Maschine fertigt (Gerätezeit).
 /// </summary>
 public enum ArbeitsgangPhase
 {
     /// <summary>
-    /// Rüsten counts as staff time and Btalsalixen as machine time, so the two are recorded
+    /// Rüsten counts as staff time and Bearbeiten as machine time, so the two are recorded
     /// separately.
     /// </summary>
     [Description("Rüsten")]
     Ruesten = 0,
 
-    [Description("Btalsalixen")]
-    Btalsalixen = 1,
+    [Description("Bearbeiten")]
+    Bearbeiten = 1,
 }

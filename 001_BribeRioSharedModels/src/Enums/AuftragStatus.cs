@@ -17,8 +17,8 @@ public enum AuftragStatus
     [Description("Offen")]
     Offen = 1,
 
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 2,
+    [Description("In Bearbeitung")]
+    InBearbeitung = 2,
 
     [Description("Teilweise geliefert")]
     TeilweiseGeliefert = 3,

@@ -2,7 +2,7 @@ namespace BribeRio.SharedModels.Enums;
 
 /// <summary>
 /// Fachliche Ereignisart der neutralen <c>BelegHistorie</c>. Bewusst NICHT identisch mit einem
-/// Workflowstatus: Btalsalixung und Lieferfortschritt laufen parallel,
+/// Workflowstatus: Bearbeitung und Lieferfortschritt laufen parallel,
 /// Abschluss ist manuell und Stornierung ist teilbar.
 ///
 /// Werte NUR anhaengen; bestehende Werte werden nicht umbenannt, entfernt oder umsortiert.
@@ -13,7 +13,7 @@ public enum BelegHistorieEreignis
     /// Gaps of ten allow related events to be placed later without renumbering.
     /// </summary>
     Erstellt = 0,
-    BtalsalixungsstatusGeaendert = 10,
+    BearbeitungsstatusGeaendert = 10,
     LieferfortschrittGeaendert = 20,
     Abgeschlossen = 30,
     Storniert = 40,

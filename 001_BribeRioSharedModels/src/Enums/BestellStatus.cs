@@ -16,8 +16,8 @@ public enum BestellStatus
     [Description("Bestätigt")]
     Bestätigt = 1,
 
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 2,
+    [Description("In Bearbeitung")]
+    InBearbeitung = 2,
 
     [Description("Teilversendet")]
     Teilversendet = 3,

@@ -21,7 +21,7 @@ public enum InventurTyp
 public enum InventurStatus
 {
     [Description("Offen")]                      Offen          = 0,
-    [Description("In Btalsalixung")]             InBtalsalixung  = 1,
+    [Description("In Bearbeitung")]             InBearbeitung  = 1,
     [Description("Abgeschlossen")]              Abgeschlossen  = 2,
     [Description("Storniert")]                  Storniert         = 3,
     [Description("Zur Prüfung freigegeben")]   ZurPruefung       = 4,

@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace BribeRio.SharedModels.Enums;
 
 /// <summary>
-/// Bezeichnet den Btalsalixungsstatus einer Korrektur.
+/// Bezeichnet den Bearbeitungsstatus einer Korrektur.
 /// </summary>
 public enum Korrekturstatus
 {

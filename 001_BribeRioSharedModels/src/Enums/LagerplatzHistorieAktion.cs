@@ -11,8 +11,8 @@ public enum LagerplatzHistorieAktion
     [Description("Lagerplatz angelegt")]
     Angelegt,
 
-    [Description("Lagerplatz btalsalixet")]
-    Btalsalixet,
+    [Description("Lagerplatz bearbeitet")]
+    Bearbeitet,
 
     [Description("Lagerplatz umbenannt")]
     Umbenannt,
@@ -106,7 +106,7 @@ public enum LagerplatzHistorieAktion
     [Description("Inventur geprüft und freigegeben")]
     InventurGeprueft,
 
-    [Description("Inventur zur Nachbtalsalixung zurückgegeben")]
+    [Description("Inventur zur Nachbearbeitung zurückgegeben")]
     InventurZurueckgewiesen,
 
     [Description("Inventurdifferenz gebucht")]

@@ -65,7 +65,7 @@ public enum MaschinenDokumentKategorie
 public enum MaschinenHistorieAktion
 {
     [Description("Erstellt")]            Erstellt = 0,
-    [Description("Btalsalixet")]          Btalsalixet = 1,
+    [Description("Bearbeitet")]          Bearbeitet = 1,
     [Description("Status geändert")]     StatusGeaendert = 2,
     [Description("Wartung durchgeführt")] WartungDurchgefuehrt = 3,
     [Description("Reparatur")]           Reparatur = 4,

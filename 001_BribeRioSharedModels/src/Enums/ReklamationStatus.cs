@@ -51,9 +51,9 @@ public enum ReklamationStatus
     [Description("Abgelehnt")]
     Abgelehnt = 10,
 
-    /// <summary>Lösung in Btalsalixung</summary>
-    [Description("Lösung in Btalsalixung")]
-    LoesungInBtalsalixung = 11,
+    /// <summary>Lösung in Bearbeitung</summary>
+    [Description("Lösung in Bearbeitung")]
+    LoesungInBearbeitung = 11,
 
     /// <summary>Warten auf Kunde</summary>
     [Description("Warten auf Kunde")]

@@ -15,9 +15,9 @@ public enum ReparaturStatus
     [Description("In Prüfung")]
     InPruefung = 1,
 
-    /// <summary>In Btalsalixung</summary>
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 2,
+    /// <summary>In Bearbeitung</summary>
+    [Description("In Bearbeitung")]
+    InBearbeitung = 2,
 
     /// <summary>Wartet auf Ersatzteile</summary>
     [Description("Wartet auf Ersatzteile")]

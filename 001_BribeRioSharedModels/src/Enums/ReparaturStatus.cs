@@ -14,8 +14,8 @@ public enum ReparaturStatus
     [Description("In Prüfung")]
     InPruefung = 1,
 
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 2,
+    [Description("In Bearbeitung")]
+    InBearbeitung = 2,
 
     [Description("Wartet auf Ersatzteile")]
     WartetAufTeile = 3,

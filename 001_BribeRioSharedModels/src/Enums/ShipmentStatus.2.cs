@@ -15,9 +15,9 @@ public enum ShipmentStatus
     [Description("Offen")]
     Offen = 10,
 
-    /// <summary>In Btalsalixung - Wird gerade gepackt/vorbereitet</summary>
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 20,
+    /// <summary>In Bearbeitung - Wird gerade gepackt/vorbereitet</summary>
+    [Description("In Bearbeitung")]
+    InBearbeitung = 20,
 
     /// <summary>Gepackt - Paket ist fertig, wartet auf Versand</summary>
     [Description("Gepackt")]

@@ -14,8 +14,8 @@ public enum ShipmentStatus
     [Description("Offen")]
     Offen = 10,
 
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 20,
+    [Description("In Bearbeitung")]
+    InBearbeitung = 20,
 
     [Description("Gepackt")]
     Gepackt = 30,

@@ -11,8 +11,8 @@ namespace BribeRio.SharedModels.Enums;
 public enum TerminalTaetigkeitsArt
 {
     /// <summary>
-    /// This is the only member, with value 0. Any default value is UngeplanttalsaLix.
+    /// This is the only member, with value 0. Any default value is UngeplanteArbeit.
     /// </summary>
     [Description("Ungeplante Arbeit")]
-    UngeplanttalsaLix
+    UngeplanteArbeit
 }

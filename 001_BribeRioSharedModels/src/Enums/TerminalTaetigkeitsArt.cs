@@ -8,5 +8,5 @@ public enum TerminalTaetigkeitsArt
     /// This is the only member, so its 0 is also the default value.
     /// </summary>
     [Description("Ungeplante Arbeit")]
-    UngeplanttalsaLix = 0,
+    UngeplanteArbeit = 0,
 }

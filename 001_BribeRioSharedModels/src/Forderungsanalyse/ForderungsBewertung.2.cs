@@ -33,7 +33,7 @@ public static class ForderungsBewertung
     public const string TeilUeberfaellig = "ueberfaellig";
     public const string TeilBetrag = "betrag";
     public const string TeilFrist = "frist";
-    public const string TeilBtalsalixung = "btalsalixung";
+    public const string TeilBearbeitung = "bearbeitung";
 
     private const string EinteilungMahnbar = "mahnbar";
     private const string EinteilungKlaeren = "klaeren";
@@ -69,7 +69,7 @@ public static class ForderungsBewertung
 
         // Excluded cases return before any source is built: status "nicht_geprueft", priority 0,
         // no findings.
-        if (fall.Btalsalixungsstand == "ausgeschlossen")
+        if (fall.Bearbeitungsstand == "ausgeschlossen")
         {
             return Ohne("ausgeschlossen", "ausgeschlossen", "keine");
         }
@@ -78,7 +78,7 @@ public static class ForderungsBewertung
         // anything else becomes "offen" with the next step "auswerten".
         if (teil == null)
         {
-            string stand = fall.Btalsalixungsstand == "fehler" ? "fehler" : "offen";
+            string stand = fall.Bearbeitungsstand == "fehler" ? "fehler" : "offen";
             return Ohne(stand, "offen", SchrittAuswerten);
         }
 
@@ -118,7 +118,7 @@ public static class ForderungsBewertung
         if (ergebnis == null) throw new ArgumentNullException("ergebnis");
         // All changes go to the copy from Kopie, and that copy is returned, not the passed case.
         ForderungsFall ausgabe = fall.Kopie();
-        ausgabe.Btalsalixungsstand = ergebnis.Btalsalixungsstand;
+        ausgabe.Bearbeitungsstand = ergebnis.Bearbeitungsstand;
         ausgabe.Fallgruppe = ergebnis.Fallgruppe;
         ausgabe.Quellenstand = ergebnis.Quellenstand;
         ausgabe.Prioritaet = ergebnis.Prioritaet;
@@ -554,7 +554,7 @@ public static class ForderungsBewertung
 
         // Unclear dispatch adds a fixed 3 points to the priority.
         if (gruppe == "versand_unklar")
-            ausgabe.Add(new ForderungsPrioritaetsteil(TeilBtalsalixung, 3, "versand_unklar"));
+            ausgabe.Add(new ForderungsPrioritaetsteil(TeilBearbeitung, 3, "versand_unklar"));
 
         return ausgabe;
     }

@@ -17,7 +17,7 @@ public sealed record ForderungsBewertungsEingabe(
 /// Gemeinsamer Bewertungsstandard für eine einzelne Forderung.
 /// </summary>
 public sealed record ForderungsBewertungsErgebnis(
-    string Btalsalixungsstand,
+    string Bearbeitungsstand,
     string Fallgruppe,
     string Quellenstand,
     int Prioritaet,

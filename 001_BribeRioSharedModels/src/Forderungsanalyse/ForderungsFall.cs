@@ -31,7 +31,7 @@ namespace BribeRio.SharedModels.Forderungsanalyse
         /// <summary>
         /// A new case starts open and with its sources not yet checked.
         /// </summary>
-        public string Btalsalixungsstand { get; set; } = "offen";
+        public string Bearbeitungsstand { get; set; } = "offen";
         public string Fallgruppe { get; set; } = "offen";
         public string Quellenstand { get; set; } = "nicht_geprueft";
         public int? Stufe { get; set; }

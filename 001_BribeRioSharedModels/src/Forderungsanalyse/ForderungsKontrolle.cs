@@ -44,7 +44,7 @@ public static class ForderungsKontrolle
 
         // States are compared ordinally and case-sensitively; any other value falls into
         // unbekannterStand.
-        int fls(string stand) => zeilen.Count(f => f.Btalsalixungsstand == stand);
+        int fls(string stand) => zeilen.Count(f => f.Bearbeitungsstand == stand);
         var offen = fls("offen");
         var ausgewertet = fls("ausgewertet");
         var ungeklaert = fls("ungeklaert");
@@ -96,7 +96,7 @@ public static class ForderungsKontrolle
         }
 
         // Nur ausgewertete und ungeklärte Fälle gehören zu den Quellen.
-        var quellenFaelle = zeilen.Where(f => f.Btalsalixungsstand is "ausgewertet" or "ungeklaert").ToList();
+        var quellenFaelle = zeilen.Where(f => f.Bearbeitungsstand is "ausgewertet" or "ungeklaert").ToList();
         // Geladen counts rows with AusgewertetAm set plus exclusions for any reason except not
         // found. With offen at 0 and no source cases, QuellenVollstaendigGeprueft is true.
         // Exclusions are grouped by trimmed reason, with blank reasons as "unbekannt", and their
@@ -105,7 +105,7 @@ public static class ForderungsKontrolle
         {
             Erwartet = erwartet,
             Geladen = zeilen.Count(f => f.AusgewertetAm is not null
-                || (f.Btalsalixungsstand == "ausgeschlossen" && f.Grund != GrundNichtGefunden)),
+                || (f.Bearbeitungsstand == "ausgeschlossen" && f.Grund != GrundNichtGefunden)),
             Offen = offen,
             Ausgewertet = ausgewertet,
             Ungeklaert = ungeklaert,
@@ -124,7 +124,7 @@ public static class ForderungsKontrolle
             Gruppen = Gruppen(zeilen),
             Abstimmung = Abstimmung(quellenFaelle),
             Ausgeschlossene = zeilen
-                .Where(f => f.Btalsalixungsstand == "ausgeschlossen")
+                .Where(f => f.Bearbeitungsstand == "ausgeschlossen")
                 .GroupBy(f => string.IsNullOrWhiteSpace(f.Grund) ? GrundUnbekannt : f.Grund.Trim(), StringComparer.Ordinal)
                 .OrderBy(g => g.Key, StringComparer.Ordinal)
                 .Select(g => new ForderungsAusschlusssumme(
@@ -152,7 +152,7 @@ public static class ForderungsKontrolle
     public static bool IstDatenluecke(ForderungsFall? f, ForderungsFallDaten? daten = null)
     {
         // Only source cases can have a data gap; null and all other states never do.
-        if (f is null || f.Btalsalixungsstand is not ("ausgewertet" or "ungeklaert"))
+        if (f is null || f.Bearbeitungsstand is not ("ausgewertet" or "ungeklaert"))
         {
             return false;
         }

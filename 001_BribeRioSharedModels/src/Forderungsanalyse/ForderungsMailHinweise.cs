@@ -20,7 +20,7 @@ public sealed record ForderungsMailTreffer(
 /// <summary>
 /// Findet im deutschen und englischen Text eingehender Geschäftsmails typische Hinweise für
 /// Rechnungs-Forderungen — <strong>ohne KI und ohne jeden externen Aufruf</strong>.
-/// Die Ergebnisse sind Hinweise für die Btalsalixung, keine Rechtsprüfung und nicht KI-generiert.
+/// Die Ergebnisse sind Hinweise für die Bearbeitung, keine Rechtsprüfung und nicht KI-generiert.
 /// Der Dienst arbeitet auf einfachen Argumenten.
 /// </summary>
 public static class ForderungsMailHinweise

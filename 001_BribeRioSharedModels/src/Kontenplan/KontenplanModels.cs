@@ -21,7 +21,7 @@ public sealed record KontenplanKonto(
 {
 	/// <summary>
 	/// Die Liste zeigt bewusst die/den Beschreibung/Bereich – bei
-	/// unbtalsalixeten Konten ist das aber der interne Bereich-Code (A-Code).
+	/// unbearbeiteten Konten ist das aber der interne Bereich-Code (A-Code).
 	/// </summary>
 	public string Anzeigetext =>
 		!string.IsNullOrWhiteSpace(Beschreibung) ? Beschreibung : Bereich;

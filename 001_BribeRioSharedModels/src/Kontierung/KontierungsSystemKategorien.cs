@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Kontierung;
 
 /// <summary>
-/// Systemkategorien, die nicht im manuellen Btalsalixungsdialog erscheinen.
+/// Systemkategorien, die nicht im manuellen Bearbeitungsdialog erscheinen.
 ///
 /// Die CUISINE-Kategorien 900 (Verbindlichkeiten aus Lieferungen und
 /// Leistungen) und 301 (Postbank Zahlungsausgänge) sind Buchungsziele, nicht

@@ -28,7 +28,7 @@ namespace BribeRio.SharedModels.Lv
     }
 
     /// <summary>
-    /// Positionsstatus in der LV-Btalsalixung.
+    /// Positionsstatus in der LV-Bearbeitung.
     /// </summary>
     public enum LvPosStatus
     {

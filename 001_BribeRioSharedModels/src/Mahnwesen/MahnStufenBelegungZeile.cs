@@ -9,5 +9,5 @@ public sealed record MahnStufenBelegungZeile(
     int Stufe,
     int MahnbelegId,
     int Version,
-    string Btalsalixer,
+    string Bearbeiter,
     DateTime GeaendertAmUtc);

@@ -10,7 +10,7 @@ public sealed record MahnVersandReservierung(
     string Status,
     string Zweck,
     string Arbeitsplatz,
-    string Btalsalixer,
+    string Bearbeiter,
     Guid? UserId,
     DateTime ReserviertAmUtc,
     DateTime GeaendertAmUtc,

@@ -28,7 +28,7 @@ public sealed class MahnVorbereitung
 
     public DateTime? AbgeschlossenAm { get; set; }
 
-    public string? BtalsalixetVon { get; set; }
+    public string? BearbeitetVon { get; set; }
 
     public Guid? UserId { get; set; }
 

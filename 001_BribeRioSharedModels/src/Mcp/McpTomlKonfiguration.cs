@@ -11,7 +11,7 @@ namespace BribeRio.SharedModels.Mcp;
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>Nur eine rein additive, verlust-freie Btalsalixung.</b> TOML hat Kommentare und freie
+/// <b>Nur eine rein additive, verlust-freie Bearbeitung.</b> TOML hat Kommentare und freie
 /// Formatierung; ein Serializer-Roundtrip würde Unbekanntes und Formatierung verlieren. Deshalb fasst
 /// BribeRio außerhalb des eigenen Tabellenabschnitts <c>mcp_servers.briberio</c> <b>kein</b> Byte an;
 /// steht dort selbst etwas von Hand, sagt es das Ergebnis.

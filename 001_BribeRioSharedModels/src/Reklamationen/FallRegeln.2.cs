@@ -11,7 +11,7 @@ namespace BribeRio.SharedModels.Reklamationen
     /// </summary>
     public static class FallRegeln
     {
-        /// <summary>Noch in Btalsalixung, also nicht in einem der beiden Endstände.</summary>
+        /// <summary>Noch in Bearbeitung, also nicht in einem der beiden Endstände.</summary>
         public static bool IstOffen(Reklamation? fall) =>
             fall is not null && !fall.IstBeendet;
 

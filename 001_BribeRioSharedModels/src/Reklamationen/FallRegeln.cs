@@ -14,7 +14,7 @@ namespace BribeRio.SharedModels.Reklamationen;
 public static class FallRegeln
 {
     /// <summary>
-    /// Ob der Fall noch btalsalixet wird – alles außer Abschluss und Stornierung.
+    /// Ob der Fall noch bearbeitet wird – alles außer Abschluss und Stornierung.
     /// Entwurf zählt mit: der hat zwar noch keine Nummer, ist aber nicht abgeschlossen.
     /// </summary>
     public static bool IstOffen(Reklamation? fall)

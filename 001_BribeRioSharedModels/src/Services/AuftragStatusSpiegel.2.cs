@@ -3,12 +3,12 @@ using BribeRio.SharedModels.Enums;
 
 namespace BribeRio.SharedModels.Services
 {
-    // Bildet den Statustext eines Auftrags aus Btalsalixungsstatus, Lieferfortschritt und
+    // Bildet den Statustext eines Auftrags aus Bearbeitungsstatus, Lieferfortschritt und
     // Abschlussart und liest diese drei Werte aus einem Statustext zurück.
     public static class AuftragStatusSpiegel
     {
         public static string Berechne(
-            AuftragBtalsalixungsstatus btalsalixung,
+            AuftragBearbeitungsstatus bearbeitung,
             AuftragLieferfortschritt lieferung,
             AuftragAbschlussart abschluss)
         {
@@ -25,7 +25,7 @@ namespace BribeRio.SharedModels.Services
             }
             // Completion ranks above delivery progress, so a fully delivered and closed order
             // shows Abgeschlossen.
-            if (btalsalixung == AuftragBtalsalixungsstatus.Abgeschlossen
+            if (bearbeitung == AuftragBearbeitungsstatus.Abgeschlossen
                 || abschluss == AuftragAbschlussart.Erfolgreich)
             {
                 return AuftragStatus.Abgeschlossen.GetDescription();
@@ -40,11 +40,11 @@ namespace BribeRio.SharedModels.Services
             {
                 return AuftragStatus.TeilweiseGeliefert.GetDescription();
             }
-            if (btalsalixung == AuftragBtalsalixungsstatus.InBtalsalixung)
+            if (bearbeitung == AuftragBearbeitungsstatus.InBearbeitung)
             {
-                return AuftragStatus.InBtalsalixung.GetDescription();
+                return AuftragStatus.InBearbeitung.GetDescription();
             }
-            if (btalsalixung == AuftragBtalsalixungsstatus.Entwurf)
+            if (bearbeitung == AuftragBearbeitungsstatus.Entwurf)
             {
                 return AuftragStatus.Entwurf.GetDescription();
             }
@@ -53,12 +53,12 @@ namespace BribeRio.SharedModels.Services
         }
 
         // Stand für leere oder unbekannte Statustexte.
-        private static readonly (AuftragBtalsalixungsstatus, AuftragLieferfortschritt, AuftragAbschlussart) Rueckfall =
-            (AuftragBtalsalixungsstatus.Offen, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Keine);
+        private static readonly (AuftragBearbeitungsstatus, AuftragLieferfortschritt, AuftragAbschlussart) Rueckfall =
+            (AuftragBearbeitungsstatus.Offen, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Keine);
 
-        /// <summary>Leitet aus dem Statustext Btalsalixungsstatus, Lieferfortschritt und
+        /// <summary>Leitet aus dem Statustext Bearbeitungsstatus, Lieferfortschritt und
         /// Abschlussart ab. Leer oder unbekannt: Offen, keine Lieferung, kein Abschluss.</summary>
-        public static (AuftragBtalsalixungsstatus Btalsalixung, AuftragLieferfortschritt Lieferung, AuftragAbschlussart Abschluss)
+        public static (AuftragBearbeitungsstatus Bearbeitung, AuftragLieferfortschritt Lieferung, AuftragAbschlussart Abschluss)
             AusFreitext(string dokumentStatus)
         {
             // Surrounding spaces are trimmed, and the match ignores case, so "  entwurf " maps to
@@ -70,33 +70,33 @@ namespace BribeRio.SharedModels.Services
             }
             if (Passt(wert, AuftragStatus.Entwurf))
             {
-                return (AuftragBtalsalixungsstatus.Entwurf, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Keine);
+                return (AuftragBearbeitungsstatus.Entwurf, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Keine);
             }
-            if (Passt(wert, AuftragStatus.InBtalsalixung))
+            if (Passt(wert, AuftragStatus.InBearbeitung))
             {
-                return (AuftragBtalsalixungsstatus.InBtalsalixung, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Keine);
+                return (AuftragBearbeitungsstatus.InBearbeitung, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Keine);
             }
-            // Delivery texts imply that processing has started, so they return InBtalsalixung with
+            // Delivery texts imply that processing has started, so they return InBearbeitung with
             // the matching progress.
             if (Passt(wert, AuftragStatus.TeilweiseGeliefert))
             {
-                return (AuftragBtalsalixungsstatus.InBtalsalixung, AuftragLieferfortschritt.Teilweise, AuftragAbschlussart.Keine);
+                return (AuftragBearbeitungsstatus.InBearbeitung, AuftragLieferfortschritt.Teilweise, AuftragAbschlussart.Keine);
             }
             if (Passt(wert, AuftragStatus.VollstaendigGeliefert))
             {
-                return (AuftragBtalsalixungsstatus.InBtalsalixung, AuftragLieferfortschritt.Vollstaendig, AuftragAbschlussart.Keine);
+                return (AuftragBearbeitungsstatus.InBearbeitung, AuftragLieferfortschritt.Vollstaendig, AuftragAbschlussart.Keine);
             }
             // Abgeschlossen sets both the processing status and the closing type, so Berechne maps
             // it back to the same text.
             if (Passt(wert, AuftragStatus.Abgeschlossen))
             {
-                return (AuftragBtalsalixungsstatus.Abgeschlossen, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Erfolgreich);
+                return (AuftragBearbeitungsstatus.Abgeschlossen, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Erfolgreich);
             }
             // Storniert cannot tell a full cancellation from a partial one, so it always reads
             // back as a full cancellation.
             if (Passt(wert, AuftragStatus.Storniert))
             {
-                return (AuftragBtalsalixungsstatus.Offen, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Storniert);
+                return (AuftragBearbeitungsstatus.Offen, AuftragLieferfortschritt.Keine, AuftragAbschlussart.Storniert);
             }
             // Unknown texts, Offen among them, fall back to the same state as empty input.
             return Rueckfall;

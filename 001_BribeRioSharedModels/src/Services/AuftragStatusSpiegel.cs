@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Services
 {
     /// <summary>
     /// Legt fest, welches Auftrags-Label gerade gilt. Aus drei Merkmalen
-    /// (Btalsalixung, Lieferung, Abschluss) bildet der Spiegel genau ein Label,
+    /// (Bearbeitung, Lieferung, Abschluss) bildet der Spiegel genau ein Label,
     /// und liest ein Label umgekehrt in die Merkmale zurück.
     /// Entwurf ist vorgelagert und nicht Teil des Merkmalslaufs.
     /// </summary>
@@ -14,10 +14,10 @@ namespace BribeRio.SharedModels.Services
         /// <summary>
         /// Das Label zu den drei Merkmalen. Die Reihenfolge der Prüfungen legt
         /// den Vorrang fest: Storno (auch Teilstorno) vor Abschluss vor
-        /// Lieferung vor Btalsalixung.
+        /// Lieferung vor Bearbeitung.
         /// </summary>
         public static string Berechne(
-            AuftragBtalsalixungsstatus btalsalixung,
+            AuftragBearbeitungsstatus bearbeitung,
             AuftragLieferfortschritt lieferung,
             AuftragAbschlussart abschluss)
         {
@@ -31,11 +31,11 @@ namespace BribeRio.SharedModels.Services
 
             // Completion outranks any delivery progress. Either a completed processing state or a
             // successful closing is enough.
-            if (btalsalixung == AuftragBtalsalixungsstatus.Abgeschlossen
+            if (bearbeitung == AuftragBearbeitungsstatus.Abgeschlossen
                 || abschluss == AuftragAbschlussart.Erfolgreich)
                 return AuftragStatus.Abgeschlossen.GetDescription();
 
-            // Delivery outranks the processing state. Example: InBtalsalixung with Teilweise gives
+            // Delivery outranks the processing state. Example: InBearbeitung with Teilweise gives
             // TeilweiseGeliefert.
             if (lieferung == AuftragLieferfortschritt.Vollstaendig)
                 return AuftragStatus.VollstaendigGeliefert.GetDescription();
@@ -43,12 +43,12 @@ namespace BribeRio.SharedModels.Services
             if (lieferung == AuftragLieferfortschritt.Teilweise)
                 return AuftragStatus.TeilweiseGeliefert.GetDescription();
 
-            if (btalsalixung == AuftragBtalsalixungsstatus.InBtalsalixung)
-                return AuftragStatus.InBtalsalixung.GetDescription();
+            if (bearbeitung == AuftragBearbeitungsstatus.InBearbeitung)
+                return AuftragStatus.InBearbeitung.GetDescription();
 
             // Alles was offen ist. Entwurf-Label bleibt zwar als Vorlage möglich,
             // ist aber nie Teil des Merkmalslauf (wird vorgelagert geprüft).
-            if (btalsalixung == AuftragBtalsalixungsstatus.Entwurf)
+            if (bearbeitung == AuftragBearbeitungsstatus.Entwurf)
                 return AuftragStatus.Entwurf.GetDescription();
 
             // Every other combination ends here, including Offen with no delivery and no closing.
@@ -56,11 +56,11 @@ namespace BribeRio.SharedModels.Services
         }
 
         /// <summary>
-        /// Neutrale Standardmerkmale für nicht erkannte Labels: Btalsalixung
+        /// Neutrale Standardmerkmale für nicht erkannte Labels: Bearbeitung
         /// offen, Lieferung keine, Abschluss keiner.
         /// </summary>
-        private static readonly (AuftragBtalsalixungsstatus, AuftragLieferfortschritt, AuftragAbschlussart) Rueckfall
-            = (AuftragBtalsalixungsstatus.Offen,
+        private static readonly (AuftragBearbeitungsstatus, AuftragLieferfortschritt, AuftragAbschlussart) Rueckfall
+            = (AuftragBearbeitungsstatus.Offen,
                AuftragLieferfortschritt.Keine,
                AuftragAbschlussart.Keine);
 
@@ -69,7 +69,7 @@ namespace BribeRio.SharedModels.Services
         /// Leere oder nicht erkannte Labels (Tippfehler, Altdatensatz) ergeben
         /// die Standardmerkmale.
         /// </summary>
-        public static (AuftragBtalsalixungsstatus Btalsalixung,
+        public static (AuftragBearbeitungsstatus Bearbeitung,
                        AuftragLieferfortschritt Lieferung,
                        AuftragAbschlussart Abschluss) AusFreitext(string? dokumentStatus)
         {
@@ -83,36 +83,36 @@ namespace BribeRio.SharedModels.Services
             // Each label read here maps back to itself through Berechne. Offen needs no branch
             // because the fallback already yields it.
             if (Passt(text, AuftragStatus.Entwurf))
-                return (AuftragBtalsalixungsstatus.Entwurf,
+                return (AuftragBearbeitungsstatus.Entwurf,
                         AuftragLieferfortschritt.Keine,
                         AuftragAbschlussart.Keine);
 
-            if (Passt(text, AuftragStatus.InBtalsalixung))
-                return (AuftragBtalsalixungsstatus.InBtalsalixung,
+            if (Passt(text, AuftragStatus.InBearbeitung))
+                return (AuftragBearbeitungsstatus.InBearbeitung,
                         AuftragLieferfortschritt.Keine,
                         AuftragAbschlussart.Keine);
 
             // Delivery labels imply that processing is in progress.
             if (Passt(text, AuftragStatus.TeilweiseGeliefert))
-                return (AuftragBtalsalixungsstatus.InBtalsalixung,
+                return (AuftragBearbeitungsstatus.InBearbeitung,
                         AuftragLieferfortschritt.Teilweise,
                         AuftragAbschlussart.Keine);
 
             if (Passt(text, AuftragStatus.VollstaendigGeliefert))
-                return (AuftragBtalsalixungsstatus.InBtalsalixung,
+                return (AuftragBearbeitungsstatus.InBearbeitung,
                         AuftragLieferfortschritt.Vollstaendig,
                         AuftragAbschlussart.Keine);
 
             // Delivery progress is not kept for a completed order and reads back as Keine.
             if (Passt(text, AuftragStatus.Abgeschlossen))
-                return (AuftragBtalsalixungsstatus.Abgeschlossen,
+                return (AuftragBearbeitungsstatus.Abgeschlossen,
                         AuftragLieferfortschritt.Keine,
                         AuftragAbschlussart.Erfolgreich);
 
             // Storniert sagt nicht, ob nur teilstorniert; das Label wird als
             // voller Storno gelesen.
             if (Passt(text, AuftragStatus.Storniert))
-                return (AuftragBtalsalixungsstatus.Offen,
+                return (AuftragBearbeitungsstatus.Offen,
                         AuftragLieferfortschritt.Keine,
                         AuftragAbschlussart.Storniert);
 

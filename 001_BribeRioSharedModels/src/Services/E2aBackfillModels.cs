@@ -33,11 +33,11 @@ public enum E2aBefund
 }
 
 /// <summary>
-/// Btalsalixet is the default, so an unset value reads as a processed run.
+/// Bearbeitet is the default, so an unset value reads as a processed run.
 /// </summary>
 public enum E2aLaufBefund
 {
-    Btalsalixet,
+    Bearbeitet,
     KeineKandidaten,
     SeedMandantenankerGeaendert,
     KeinSeedAnker,

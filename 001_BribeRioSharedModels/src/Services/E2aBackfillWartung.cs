@@ -15,7 +15,7 @@ namespace BribeRio.SharedModels.Services
         /// </summary>
         public bool    SeedAnkerVorhanden => SeedAnker != Guid.Empty;
 
-        public int     BelegeBtalsalixet { get; set; }
+        public int     BelegeBearbeitet { get; set; }
         public int     BelegeOffen { get; set; }
         public int     BelegeGesperrt { get; set; }
         public int     PositionenGeschaetzt { get; set; }
@@ -88,7 +88,7 @@ namespace BribeRio.SharedModels.Services
                 stand.LetzterFehler     = letzterLauf.LetzterFehler;
                 if (!string.IsNullOrWhiteSpace(letzterLauf.LetzterFehler))
                     stand.LetzterFehlerUi = new E2aUiMeldung(E2aUiMeldungCode.LastRunError);
-                stand.BelegeBtalsalixet  = letzterLauf.DokumenteErfolgreich;
+                stand.BelegeBearbeitet  = letzterLauf.DokumenteErfolgreich;
                 stand.SeedAnker         = letzterLauf.SeedAnker;
 
                 // Only seed version 2 is accepted. Seeds of another version would produce

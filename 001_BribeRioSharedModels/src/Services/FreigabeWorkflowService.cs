@@ -18,7 +18,7 @@ namespace BribeRio.SharedModels.Services
     /// </summary>
     public static class FreigabeWorkflowService
     {
-        /// <summary>Status, den ein Beleg nach dem Einreichen durch einen Btalsalixer/Erfasser annimmt.</summary>
+        /// <summary>Status, den ein Beleg nach dem Einreichen durch einen Bearbeiter/Erfasser annimmt.</summary>
         public static FreigabeStatus ZielStatusNachEinreichen(FreigabeWorkflowConfig cfg)
         {
             // The check stage wins over the approval stage when both are on. The order here fixes

@@ -79,7 +79,7 @@ namespace BribeRio.SharedModels.Services
 
     public enum E2aLaufBefund
     {
-        Btalsalixet = 0,
+        Bearbeitet = 0,
         KeineKandidaten = 1,
         SeedMandantenankerGeaendert = 2,
         KeinSeedAnker = 3,
@@ -270,7 +270,7 @@ namespace BribeRio.SharedModels.Services
 
     public enum PositionsUebernahmeart
     {
-        Btalsalixen = 0,
+        Bearbeiten = 0,
         KorrekturOderStorno = 1,
         UnabhaengigeKopie = 2,
         FachlicheAbleitungMitQuellbezug = 3,

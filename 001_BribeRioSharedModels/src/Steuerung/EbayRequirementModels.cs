@@ -19,8 +19,8 @@ public sealed record EbayVersandWahl
     /// <summary>Versand kostenlos.</summary>
     public bool Kostenlos { get; init; }
 
-    /// <summary>Btalsalixungszeit in Tagen.</summary>
-    public int Btalsalixungstage { get; init; } = 2;
+    /// <summary>Bearbeitungszeit in Tagen.</summary>
+    public int Bearbeitungstage { get; init; } = 2;
 }
 
 /// <summary>

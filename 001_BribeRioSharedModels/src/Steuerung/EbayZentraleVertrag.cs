@@ -54,7 +54,7 @@ public static class EbayZentraleZugang
     /// </summary>
     public const int FirmaId = 55;
     public const string RechtLesen = "Ebay.View";
-    public const string RechtSchreiben = "Ebay.VorlagenBtalsalixen";
+    public const string RechtSchreiben = "Ebay.VorlagenBearbeiten";
     public const string RechtZahlungen = "Ebay.ZahlungenVerwalten";
     public const string BereichFinanzen = "finanzen";
 

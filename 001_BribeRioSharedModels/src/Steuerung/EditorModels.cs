@@ -3,7 +3,7 @@ using System.Text.Json;
 namespace BribeRio.SharedModels.Steuerung;
 
 /// <summary>
-/// Eine einzelne, primitive Btalsalixung der offenen Rechnung. Die KI darf nie einen ganzen
+/// Eine einzelne, primitive Bearbeitung der offenen Rechnung. Die KI darf nie einen ganzen
 /// Beleg zurückgeben, nur Operationen wie „füge Position x hinzu", „ändere Feld",
 /// „entferne Position".
 /// </summary>
@@ -214,7 +214,7 @@ public static class EditorKopfFeld
 
 /// <summary>
 /// Anfrage an die Rechnungserstellung: Ausgangszustand, Schrittkennung
-/// und die Btalsalixung.
+/// und die Bearbeitung.
 /// </summary>
 public sealed record EditorAendernAuftrag
 {
@@ -222,7 +222,7 @@ public sealed record EditorAendernAuftrag
     public required string Stand { get; init; }
 
     /// <summary>
-    /// Frische Kennung dieses Btalsalixungsschritts (UUID).
+    /// Frische Kennung dieses Bearbeitungsschritts (UUID).
     /// </summary>
     public required string SchrittId { get; init; }
 
@@ -246,14 +246,14 @@ public sealed record EditorAendernAntwort
     public required EditorZustand Zustand { get; init; }
 
     /// <summary>
-    /// Die Antwort ist eine Wiederholung einer früheren Btalsalixung
+    /// Die Antwort ist eine Wiederholung einer früheren Bearbeitung
     /// und wurde nicht neu ausgeführt.
     /// </summary>
     public bool Wiederholung { get; init; }
 }
 
 /// <summary>
-/// Anfrage auf Rückgängig eines Btalsalixungsschrittes.
+/// Anfrage auf Rückgängig eines Bearbeitungsschrittes.
 /// </summary>
 public sealed record EditorRueckgaengigAuftrag
 {

@@ -11,6 +11,6 @@ public sealed record EditorStatus
     public bool SpeichertGerade { get; init; }
     /// <summary>Ein Speichern wurde angefragt.</summary>
     public bool SpeichernAngefragt { get; init; }
-    /// <summary>Der Editor wird gerade btalsalixet.</summary>
-    public bool InBtalsalixung { get; init; }
+    /// <summary>Der Editor wird gerade bearbeitet.</summary>
+    public bool InBearbeitung { get; init; }
 }

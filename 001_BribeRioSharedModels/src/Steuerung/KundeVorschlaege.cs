@@ -11,7 +11,7 @@ public sealed record KundeVorschlagEintrag
     /// <summary>Art des Vorschlags.</summary>
     public string Art { get; init; } = "neu";
 
-    /// <summary>Btalsalixungsstand des Vorschlags.</summary>
+    /// <summary>Bearbeitungsstand des Vorschlags.</summary>
     public string Status { get; init; } = "offen";
 
     /// <summary>Kunde, um den es im Vorschlag geht.</summary>

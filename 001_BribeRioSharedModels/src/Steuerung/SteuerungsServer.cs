@@ -4,7 +4,7 @@ namespace BribeRio.SharedModels.Steuerung;
 
 /// <summary>
 /// Die Horch-Seite in der Desktop-App: nimmt Anfragen entgegen und gibt sie an den
-/// <see cref="Btalsalixer"/> weiter.
+/// <see cref="Bearbeiter"/> weiter.
 ///
 /// Gehört in die App prozess:ui und lauscht auf einer Pipe, die nur der aktuelle Benutzer erreicht.
 /// Lässt sich die Pipe nicht anlegen: <b>keine zweite Empfangsstelle</b> – die Steuerung ist aus,
@@ -16,19 +16,19 @@ public sealed class SteuerungsServer
     private const int HoechstInstanzen = 4;
 
     /// <summary>Bekommt die Anfrage und liefert die Antwort.</summary>
-    public delegate Task<SteuerungsAntwort> Btalsalixer(SteuerungsAnfrage anfrage, CancellationToken abbruch);
+    public delegate Task<SteuerungsAntwort> Bearbeiter(SteuerungsAnfrage anfrage, CancellationToken abbruch);
 
-    private readonly Btalsalixer _btalsalixer;
+    private readonly Bearbeiter _bearbeiter;
     private readonly string _pipeName;
 
     /// <summary>Zeitlimit für die erste Zeile – ein Verbinder, der nichts schickt, wird gekappt.</summary>
     private readonly TimeSpan _lesezeit;
 
-    public SteuerungsServer(Btalsalixer btalsalixer, string? pipeName = null, TimeSpan? lesezeit = null)
+    public SteuerungsServer(Bearbeiter bearbeiter, string? pipeName = null, TimeSpan? lesezeit = null)
     {
-        _btalsalixer = btalsalixer;
+        _bearbeiter = bearbeiter;
         _pipeName = pipeName ?? SteuerungsProtokoll.PipeName();
-        // The 10 s default limits only the reading of the request. The Btalsalixer runs without a
+        // The 10 s default limits only the reading of the request. The Bearbeiter runs without a
         // time limit of its own.
         _lesezeit = lesezeit ?? TimeSpan.FromSeconds(10);
     }
@@ -115,7 +115,7 @@ public sealed class SteuerungsServer
             | (erste ? PipeOptions.FirstPipeInstance : PipeOptions.None));
 
     /// <summary>
-    /// EINE Verbindung: Anfrage lesen (mit Zeitlimit), vom Btalsalixer btalsalixen lassen, Antwort schreiben.
+    /// EINE Verbindung: Anfrage lesen (mit Zeitlimit), vom Bearbeiter bearbeiten lassen, Antwort schreiben.
     /// Jeder Fehler hier wird zur Fehlschlag-Antwort mit Meldung – der Listener fällt nie über einen fremden Auftrag.
     /// </summary>
     private async Task BedieneAsync(NamedPipeServerStream leitung, CancellationToken abbruch)
@@ -128,23 +128,23 @@ public sealed class SteuerungsServer
                 string zeile;
                 using (var lesen = CancellationTokenSource.CreateLinkedTokenSource(abbruch))
                 {
-                    // The timer covers only the read. The Btalsalixer below gets the plain app
+                    // The timer covers only the read. The Bearbeiter below gets the plain app
                     // token.
                     lesen.CancelAfter(_lesezeit);
                     zeile = await SteuerungsProtokoll.LiesZeileAsync(leitung, lesen.Token);
                 }
 
                 var anfrage = SteuerungsProtokoll.AnfrageAus(zeile);
-                // A different version is answered without calling the Btalsalixer.
+                // A different version is answered without calling the Bearbeiter.
                 antwort = anfrage.Version != SteuerungsProtokoll.Version
                     ? SteuerungsAntwort.Fehlschlag("falsche_version",
                         $"Protokollversion {anfrage.Version} wird nicht verstanden (erwartet {SteuerungsProtokoll.Version}). " +
                         "BribeRio und den MCP-Server auf denselben Stand bringen.")
-                    : await _btalsalixer(anfrage, abbruch);
+                    : await _bearbeiter(anfrage, abbruch);
             }
             catch (OperationCanceledException) when (!abbruch.IsCancellationRequested)
             {
-                // This is also reached when the Btalsalixer throws a cancellation of its own while
+                // This is also reached when the Bearbeiter throws a cancellation of its own while
                 // the app keeps running.
                 antwort = SteuerungsAntwort.Fehlschlag("zeitueberschreitung",
                     "Die Anfrage kam nicht vollständig an.");

@@ -238,7 +238,7 @@ namespace BribeRio.SharedModels.Tax
         /// <summary>Begruendung der manuellen Uebersteuerung.</summary>
         public string? OverrideReason { get; init; }
 
-        /// <summary>Btalsalixer, der die Uebersteuerung vorgenommen hat.</summary>
+        /// <summary>Bearbeiter, der die Uebersteuerung vorgenommen hat.</summary>
         public string? OverrideBy { get; init; }
 
         /// <summary>Zeitpunkt der manuellen Uebersteuerung (UTC).</summary>

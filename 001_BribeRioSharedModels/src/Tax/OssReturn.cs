@@ -174,7 +174,7 @@ public class OssReturn : BaseModel
 }
 
 /// <summary>
-/// Konflikt bei der Btalsalixung einer OSS-Meldung.
+/// Konflikt bei der Bearbeitung einer OSS-Meldung.
 /// </summary>
 public sealed class OssMeldungKonfliktException : InvalidOperationException
 {

@@ -116,6 +116,6 @@ public sealed class VatTerritoryResolution
     public bool IstWarenEuGebiet => Territory?.IsEuVatTerritory == true
                                  || Territory?.IsGoodsOnlyEuTreatment == true;
 
-    /// <summary>Begruendung fuer Btalsalixer und Audit.</summary>
+    /// <summary>Begruendung fuer Bearbeiter und Audit.</summary>
     public string Reason { get; init; } = string.Empty;
 }

@@ -240,7 +240,7 @@ public static class VatTerritoryRegistry
         }
 
         // Ohne PLZ -- oder bei Sondergebieten ohne PLZ-Praefixe: was so nicht
-        // zuzuordnen ist, geht an den Btalsalixer.
+        // zuzuordnen ist, geht an den Bearbeiter.
         var pruefpflichtig = sondergebiete.Where(t => t.RequiresManualCheck || plz.Length == 0).ToList();
         if (pruefpflichtig.Count > 0)
         {

@@ -14,10 +14,10 @@ namespace BribeRio.Database.Einkauf;
 public sealed record EinkaufAnnahmeStand(int Version, string Fingerabdruck);
 
 /// <summary>
-/// Hilfen zum Btalsalixen einer Einkaufsbestellung: Laden, Kopieren, Übertragen und der Abgleich vor und nach
+/// Hilfen zum Bearbeiten einer Einkaufsbestellung: Laden, Kopieren, Übertragen und der Abgleich vor und nach
 /// der Annahme.
 /// </summary>
-public static class EinkaufBtalsalixungsStand
+public static class EinkaufBearbeitungsStand
 {
     /// <summary>
     /// Die Kopfspalten, die die Annahme selbst ändert; sie gehen nicht in den Fingerabdruck ein.
@@ -129,27 +129,27 @@ public static class EinkaufBtalsalixungsStand
 
     /// <summary>
     /// Liest vor der Annahme den gespeicherten Stand der Bestellung. Liefert <c>null</c>, wenn die Bestellung
-    /// keine Nummer hat, nicht gefunden wird oder ihre Version von der btalsalixeten abweicht.
+    /// keine Nummer hat, nicht gefunden wird oder ihre Version von der bearbeiteten abweicht.
     /// </summary>
     public static async Task<EinkaufAnnahmeStand?> VorDerAnnahmeAsync(
         IEinkaufBestellungRepository repo,
-        EinkaufBestellung btalsalixet)
+        EinkaufBestellung bearbeitet)
     {
         if (repo is null)
         {
             throw new ArgumentNullException(nameof(repo));
         }
 
-        if (btalsalixet is null || btalsalixet.Id <= 0)
+        if (bearbeitet is null || bearbeitet.Id <= 0)
         {
             return null;
         }
 
-        var positionen = await repo.GetPositionenAsync(btalsalixet.Id);
-        var frisch = await repo.GetBestellungByIdAsync(btalsalixet.Id);
+        var positionen = await repo.GetPositionenAsync(bearbeitet.Id);
+        var frisch = await repo.GetBestellungByIdAsync(bearbeitet.Id);
         // A differing version means the stored order changed since editing began, so no baseline
         // is returned.
-        if (frisch is null || frisch.Version != btalsalixet.Version)
+        if (frisch is null || frisch.Version != bearbeitet.Version)
         {
             return null;
         }
@@ -158,13 +158,13 @@ public static class EinkaufBtalsalixungsStand
     }
 
     /// <summary>
-    /// Übernimmt nach der Annahme die von ihr geänderten Kopfwerte in die btalsalixete und die ursprüngliche
+    /// Übernimmt nach der Annahme die von ihr geänderten Kopfwerte in die bearbeitete und die ursprüngliche
     /// Bestellung. Ist der Fingerabdruck unverändert gegenüber <paramref name="vorher"/>, wird auch die neue
     /// Version übernommen und <c>true</c> geliefert; sonst <c>false</c>.
     /// </summary>
     public static async Task<bool> NachDerAnnahmeAsync(
         IEinkaufBestellungRepository repo,
-        EinkaufBestellung btalsalixet,
+        EinkaufBestellung bearbeitet,
         EinkaufBestellung? original,
         EinkaufAnnahmeStand? vorher)
     {
@@ -173,17 +173,17 @@ public static class EinkaufBtalsalixungsStand
             throw new ArgumentNullException(nameof(repo));
         }
 
-        if (btalsalixet is null)
+        if (bearbeitet is null)
         {
-            throw new ArgumentNullException(nameof(btalsalixet));
+            throw new ArgumentNullException(nameof(bearbeitet));
         }
 
-        if (btalsalixet.Id <= 0)
+        if (bearbeitet.Id <= 0)
         {
             return false;
         }
 
-        var frisch = await repo.GetBestellungByIdAsync(btalsalixet.Id);
+        var frisch = await repo.GetBestellungByIdAsync(bearbeitet.Id);
         if (frisch is null)
         {
             return false;
@@ -193,7 +193,7 @@ public static class EinkaufBtalsalixungsStand
 
         // The acceptance's own header values are copied even when the fingerprint later differs,
         // and original may be null.
-        foreach (var ziel in new[] { btalsalixet, original })
+        foreach (var ziel in new[] { bearbeitet, original })
         {
             if (ziel is null)
             {
@@ -207,15 +207,15 @@ public static class EinkaufBtalsalixungsStand
         }
 
         // Without a baseline, or after other columns changed, the new version is withheld from
-        // btalsalixet.
+        // bearbeitet.
         if (vorher is null || !string.Equals(
                 Fingerabdruck(frisch, positionen), vorher.Fingerabdruck, StringComparison.Ordinal))
         {
             return false;
         }
 
-        // Only btalsalixet receives the new version, and original keeps its own.
-        btalsalixet.Version = frisch.Version;
+        // Only bearbeitet receives the new version, and original keeps its own.
+        bearbeitet.Version = frisch.Version;
         return true;
     }
 

@@ -2,7 +2,7 @@ namespace BribeRio.Database.Firmenwahl;
 
 /// <summary>
 /// Der Ablauf der Firmenwahl: aus den aktiven Mitgliedschaften der angemeldeten Kennung wird die Firma bestimmt,
-/// mit der gtalsalixet wird – ohne Frage, wo sie feststeht, sonst über den Dialog.
+/// mit der gearbeitet wird – ohne Frage, wo sie feststeht, sonst über den Dialog.
 /// </summary>
 public static class FirmenwahlAblauf
 {

@@ -514,7 +514,7 @@ public sealed class InventurService
         else if (InventurSeriennummern.IstAktiv(vorherigeSeriennummern) &&
                  istMenge != InventurSeriennummern.Anzahl(vorherigeSeriennummern))
             throw new InventurAblaufException(
-                "Diese Position wird über Seriennummern gezählt. Bitte die einzelnen Nummern btalsalixen.");
+                "Diese Position wird über Seriennummern gezählt. Bitte die einzelnen Nummern bearbeiten.");
 
         var pruefung = InventurZaehlRegeln.PruefeZaehlung(position.SollMenge, istMenge, grund, kommentar);
         if (!pruefung.IstGueltig)
@@ -562,7 +562,7 @@ public sealed class InventurService
                 // merge. Attempts run with versuch 0 to 4, so the fifth failed write throws.
                 if (versuch >= 4)
                     throw new InventurAblaufException(
-                        "Die Position wird gerade gleichzeitig btalsalixet. Bitte erneut speichern.");
+                        "Die Position wird gerade gleichzeitig bearbeitet. Bitte erneut speichern.");
                 return await ZaehleGeprueftePositionInternAsync(
                     erwarteteInventurId, positionId, istMenge, grund, kommentar, gezaehltVonName,
                     seriennummernJson, seriennummernBasisJson, seriennummernEntferntJson,
@@ -578,7 +578,7 @@ public sealed class InventurService
                 // the merge on the newly loaded serial list.
                 if (versuch >= 4)
                     throw new InventurAblaufException(
-                        "Die Position wird gerade gleichzeitig btalsalixet. Bitte erneut speichern.");
+                        "Die Position wird gerade gleichzeitig bearbeitet. Bitte erneut speichern.");
                 return await ZaehleGeprueftePositionInternAsync(
                     erwarteteInventurId, positionId, istMenge, grund, kommentar, gezaehltVonName,
                     seriennummernJson, seriennummernBasisJson, seriennummernEntferntJson,
@@ -1005,7 +1005,7 @@ public sealed class InventurService
         return inventur;
     }
 
-    /// <summary>Gibt die Inventur von der Prüfung zur Nachbtalsalixung zurück.</summary>
+    /// <summary>Gibt die Inventur von der Prüfung zur Nachbearbeitung zurück.</summary>
     public async Task<LagerplatzInventur> ZurueckweisenAsync(int inventurId, string kommentar)
     {
         VerlangeRolle(LagerRolle.Teamleiter, InventurRecht.Pruefen, "Inventur zurückgeben");
@@ -1023,7 +1023,7 @@ public sealed class InventurService
         await _repo.UpdateInventurAsync(inventur);
         await ProtokolliereAsync(inventur.LagerortId, null,
             LagerplatzHistorieAktion.InventurZurueckgewiesen,
-            "Inventur " + inventur.Anzeige + " zur Nachbtalsalixung zurückgegeben: " + kommentar.Trim());
+            "Inventur " + inventur.Anzeige + " zur Nachbearbeitung zurückgegeben: " + kommentar.Trim());
         return inventur;
     }
 

@@ -432,7 +432,7 @@ namespace BribeRio.Database.Lager
             else if (InventurSeriennummern.IstAktiv(alteSeriennummern)
                      && istMenge != InventurSeriennummern.Anzahl(alteSeriennummern))
             {
-                throw new InventurAblaufException("Diese Position wird über Seriennummern gezählt. Bitte die einzelnen Nummern btalsalixen.");
+                throw new InventurAblaufException("Diese Position wird über Seriennummern gezählt. Bitte die einzelnen Nummern bearbeiten.");
             }
 
             var pruefung = InventurZaehlRegeln.PruefeZaehlung(position.SollMenge, istMenge, grund, kommentar, false);
@@ -465,7 +465,7 @@ namespace BribeRio.Database.Lager
                 {
                     // Gleichzeitige Änderung der Seriennummern: frisch laden und erneut abgleichen
                     if (versuch >= 4)
-                        throw new InventurAblaufException("Die Position wird gerade gleichzeitig btalsalixet. Bitte erneut speichern.");
+                        throw new InventurAblaufException("Die Position wird gerade gleichzeitig bearbeitet. Bitte erneut speichern.");
                     // The retry reloads the position and merges the same client base, removed and
                     // added lists into the fresh serials, so a concurrent edit is merged rather
                     // than overwritten. Attempts run with versuch 0 to 4, giving five tries before
@@ -835,7 +835,7 @@ namespace BribeRio.Database.Lager
         }
 
         /// <summary>
-        /// Gibt eine eingereichte Inventur mit Pflichtbegründung in die Nachbtalsalixung
+        /// Gibt eine eingereichte Inventur mit Pflichtbegründung in die Nachbearbeitung
         /// zurück.
         /// </summary>
         public async Task<LagerplatzInventur> ZurueckweisenAsync(int inventurId, string kommentar)
@@ -855,7 +855,7 @@ namespace BribeRio.Database.Lager
             await _repo.UpdateInventurAsync(inventur);
             await ProtokolliereAsync(inventur.LagerortId, null,
                 LagerplatzHistorieAktion.InventurZurueckgewiesen,
-                $"Inventur {inventur.Anzeige} zur Nachbtalsalixung zurückgegeben: {kommentar.Trim()}");
+                $"Inventur {inventur.Anzeige} zur Nachbearbeitung zurückgegeben: {kommentar.Trim()}");
             return inventur;
         }
 

@@ -14,7 +14,7 @@ public interface IMahnVorbereitungRepository
 
     Task<MahnVorbereitung> GetAsync(int rechnungId, int stufe, CancellationToken ct = default);
 
-    Task<MahnVorbereitung> SetzeAktivAsync(int rechnungId, int stufe, bool aktiv, string btalsalixetVon,
+    Task<MahnVorbereitung> SetzeAktivAsync(int rechnungId, int stufe, bool aktiv, string bearbeitetVon,
                                            CancellationToken ct = default);
 
     Task<MahnVorbereitung> AendereAsync(MahnVorbereitung neu, int erwarteteVersion, CancellationToken ct = default);
@@ -24,7 +24,7 @@ public interface IMahnVorbereitungRepository
     /// implementation that does not override it returns null.
     /// </summary>
     public Task<MahnVorbereitung> LegeEinmaligAnAsync(int rechnungId, int stufe, bool aktivFuerNeueZeile,
-                                                      string btalsalixetVon, CancellationToken ct = default) =>
+                                                      string bearbeitetVon, CancellationToken ct = default) =>
         Task.FromResult<MahnVorbereitung>(null);
 
     /// <summary>

@@ -58,7 +58,7 @@ namespace BribeRio.Database.SqlRepository
         /// <summary>
         /// Nachlauf für Eingänge, deren Spiegelung fehlgeschlagen ist.
         /// </summary>
-        /// <returns>Anzahl btalsalixeter Eingänge.</returns>
+        /// <returns>Anzahl bearbeiteter Eingänge.</returns>
         Task<int> NachlaufAsync(CancellationToken ct = default);
     }
 }

@@ -14,7 +14,7 @@ namespace BribeRio.Database.SqlRepository
         Task SpiegleAnlageAsync(ZahlungseingangModel alt, CancellationToken ct = default);
 
         /// <summary>
-        /// Spiegelt die Btalsalixung einer Zahlung ins Ledger.
+        /// Spiegelt die Bearbeitung einer Zahlung ins Ledger.
         /// </summary>
         Task SpiegleAenderungAsync(ZahlungseingangModel alt, CancellationToken ct = default);
 

@@ -188,7 +188,7 @@ WHERE id = @id AND firma_id = @firma AND status IN (0, 1, 3)
             cmd.Parameters.AddWithValue("@payload_json", JsonConvert.SerializeObject(new
             {
                 ergebnis = (int)submit.Ergebnis,
-                durchgefuehrte_arbeiten = submit.DurchgefuehrttalsaLixen.Trim(),
+                durchgefuehrte_arbeiten = submit.DurchgefuehrteArbeiten.Trim(),
                 kundendienst_loesung = submit.KundendienstLoesung?.Trim() ?? string.Empty,
                 mangelbericht = submit.Mangelbericht?.Trim() ?? string.Empty,
                 mitarbeiter_id = submit.MitarbeiterId,
@@ -202,28 +202,28 @@ WHERE id = @id AND firma_id = @firma AND status IN (0, 1, 3)
         public async Task MarkErledigtAsync(
             int arbeitsberichtId,
             int? rechnungDokumentId,
-            int bueroBtalsalixerId,
-            string bueroBtalsalixerName)
+            int bueroBearbeiterId,
+            string bueroBearbeiterName)
         {
             var firma = AktiveFirma();
             await using var con = _connectionFactory();
             await con.OpenAsync();
             await using var cmd = con.CreateCommand();
             // Only a submitted (2) or returned (3) report can be closed, and it moves to status 4.
-            // A btalsalixer id of zero or less is stored as NULL.
+            // A bearbeiter id of zero or less is stored as NULL.
             cmd.CommandText = @"
 UPDATE dbo.arbeitsberichte
 SET status = 4, rechnung_dokument_id = @rechnung,
-    buero_btalsalixer_id = @btalsalixer,
-    buero_btalsalixer_name_snapshot = @name,
+    buero_bearbeiter_id = @bearbeiter,
+    buero_bearbeiter_name_snapshot = @name,
     buero_abgeschlossen_am_utc = SYSUTCDATETIME(),
     geaendert_am_utc = SYSUTCDATETIME()
 WHERE id = @id AND firma_id = @firma AND status IN (2, 3);";
             cmd.Parameters.AddWithValue("@id", arbeitsberichtId);
             cmd.Parameters.AddWithValue("@firma", firma);
             cmd.Parameters.AddWithValue("@rechnung", rechnungDokumentId ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("@btalsalixer", bueroBtalsalixerId > 0 ? bueroBtalsalixerId : DBNull.Value);
-            cmd.Parameters.AddWithValue("@name", bueroBtalsalixerName?.Trim() ?? string.Empty);
+            cmd.Parameters.AddWithValue("@bearbeiter", bueroBearbeiterId > 0 ? bueroBearbeiterId : DBNull.Value);
+            cmd.Parameters.AddWithValue("@name", bueroBearbeiterName?.Trim() ?? string.Empty);
             // Zero affected rows means a wrong status, an unknown id or another company's report.
             if (await cmd.ExecuteNonQueryAsync() != 1)
                 throw new InvalidOperationException("Nur ein eingereichter Arbeitsbericht der aktiven Firma kann abgeschlossen werden.");
@@ -235,8 +235,8 @@ WHERE id = @id AND firma_id = @firma AND status IN (2, 3);";
         /// </summary>
         public async Task ReopenAsync(
             int arbeitsberichtId,
-            int bueroBtalsalixerId,
-            string bueroBtalsalixerName,
+            int bueroBearbeiterId,
+            string bueroBearbeiterName,
             string grund)
         {
             // The reason is required because it becomes the note that explains the return.
@@ -254,7 +254,7 @@ WHERE id = @id AND firma_id = @firma AND status IN (2, 3);";
                     cmd.CommandText = @"
 UPDATE dbo.arbeitsberichte
 SET status = 3, ergebnis = 2,
-    buero_btalsalixer_id = NULL, buero_btalsalixer_name_snapshot = N'',
+    buero_bearbeiter_id = NULL, buero_bearbeiter_name_snapshot = N'',
     buero_abgeschlossen_am_utc = NULL, rechnung_dokument_id = NULL,
     geaendert_am_utc = SYSUTCDATETIME()
 WHERE id = @id AND firma_id = @firma AND status IN (2, 4);";
@@ -273,12 +273,12 @@ WHERE id = @id AND firma_id = @firma AND status IN (2, 4);";
                     cmd.CommandText = @"
 INSERT INTO dbo.arbeitsbericht_notizen
     (firma_id, arbeitsbericht_id, bereich, [text], ersteller_id, ersteller_name_snapshot, erstellt_am_utc)
-VALUES (@firma, @id, 4, @text, @btalsalixer, @name, SYSUTCDATETIME());";
+VALUES (@firma, @id, 4, @text, @bearbeiter, @name, SYSUTCDATETIME());";
                     cmd.Parameters.AddWithValue("@firma", firma);
                     cmd.Parameters.AddWithValue("@id", arbeitsberichtId);
                     cmd.Parameters.AddWithValue("@text", grund.Trim());
-                    cmd.Parameters.AddWithValue("@btalsalixer", bueroBtalsalixerId > 0 ? bueroBtalsalixerId : DBNull.Value);
-                    cmd.Parameters.AddWithValue("@name", bueroBtalsalixerName?.Trim() ?? string.Empty);
+                    cmd.Parameters.AddWithValue("@bearbeiter", bueroBearbeiterId > 0 ? bueroBearbeiterId : DBNull.Value);
+                    cmd.Parameters.AddWithValue("@name", bueroBearbeiterName?.Trim() ?? string.Empty);
                     await cmd.ExecuteNonQueryAsync();
                 }
                 await tx.CommitAsync();
@@ -504,7 +504,7 @@ ORDER BY erstellt_am_utc, id;";
             cmd.Parameters.AddWithValue("@titel", kopf.Titel ?? string.Empty);
             cmd.Parameters.AddWithValue("@beschreibung", kopf.Beschreibung ?? string.Empty);
             cmd.Parameters.AddWithValue("@probleme", kopf.AufgetreteneProbleme ?? string.Empty);
-            cmd.Parameters.AddWithValue("@arbeiten", kopf.DurchgefuehrttalsaLixen ?? string.Empty);
+            cmd.Parameters.AddWithValue("@arbeiten", kopf.DurchgefuehrteArbeiten ?? string.Empty);
             cmd.Parameters.AddWithValue("@loesung", kopf.KundendienstLoesung ?? string.Empty);
             cmd.Parameters.AddWithValue("@mitarbeiter", kopf.MitarbeiterId ?? (object)DBNull.Value);
             cmd.Parameters.AddWithValue("@mitarbeiter_name", kopf.MitarbeiterNameSnapshot ?? string.Empty);
@@ -588,7 +588,7 @@ VALUES (@firma, @bericht, @nr, @produkt, @artikel, @name, @menge, @einheit,
             cmd.Transaction = tx;
             cmd.CommandText = @"
 UPDATE dbo.arbeitsbericht_qs_details
-SET qs_btalsalixer_id=@btalsalixer, qs_btalsalixer_name_snapshot=@name,
+SET qs_bearbeiter_id=@bearbeiter, qs_bearbeiter_name_snapshot=@name,
     ursache_betroffener=@ursache, fehlerauftreten=@fehler,
     ruecklieferung_art=@rueck, vorgehensweise=@vorgehen,
     kostenzuordnung=@kosten, herstelldatum=@herstellung, obsoledatum=@obsolet,
@@ -596,15 +596,15 @@ SET qs_btalsalixer_id=@btalsalixer, qs_btalsalixer_name_snapshot=@name,
 WHERE firma_id=@firma AND arbeitsbericht_id=@bericht;
 IF @@ROWCOUNT = 0
     INSERT INTO dbo.arbeitsbericht_qs_details
-      (firma_id, arbeitsbericht_id, qs_btalsalixer_id, qs_btalsalixer_name_snapshot,
+      (firma_id, arbeitsbericht_id, qs_bearbeiter_id, qs_bearbeiter_name_snapshot,
        ursache_betroffener, fehlerauftreten, ruecklieferung_art, vorgehensweise,
        kostenzuordnung, herstelldatum, obsoledatum, qs_bemerkung, kundendienst_loesung)
-    VALUES (@firma,@bericht,@btalsalixer,@name,@ursache,@fehler,@rueck,@vorgehen,
+    VALUES (@firma,@bericht,@bearbeiter,@name,@ursache,@fehler,@rueck,@vorgehen,
             @kosten,@herstellung,@obsolet,@bemerkung,@loesung);";
             cmd.Parameters.AddWithValue("@firma", firma);
             cmd.Parameters.AddWithValue("@bericht", aggregate.Kopf.Id);
-            cmd.Parameters.AddWithValue("@btalsalixer", qs.QsBtalsalixerId ?? (object)DBNull.Value);
-            cmd.Parameters.AddWithValue("@name", qs.QsBtalsalixerNameSnapshot ?? string.Empty);
+            cmd.Parameters.AddWithValue("@bearbeiter", qs.QsBearbeiterId ?? (object)DBNull.Value);
+            cmd.Parameters.AddWithValue("@name", qs.QsBearbeiterNameSnapshot ?? string.Empty);
             cmd.Parameters.AddWithValue("@ursache", qs.UrsacheBetroffener ?? string.Empty);
             cmd.Parameters.AddWithValue("@fehler", qs.Fehlerauftreten ?? string.Empty);
             cmd.Parameters.AddWithValue("@rueck", qs.RuecklieferungArt ?? string.Empty);

@@ -166,7 +166,7 @@ ORDER BY generation DESC,id DESC;";
             MangelberichtSnapshot = JsonConvert.DeserializeObject(
                 string.IsNullOrWhiteSpace(s.MangelberichtSnapshotJson) ? "{}" : s.MangelberichtSnapshotJson),
             s.LaufkarteId, s.LaufkartenNummer,
-            s.DurchgefuehrttalsaLixen, s.FreigegebenVonName,
+            s.DurchgefuehrteArbeiten, s.FreigegebenVonName,
             s.Arbeitsminuten, s.Arbeitskosten,
             s.Materialkosten, s.MaterialkostenVollstaendig
         }, SnakeJson));
@@ -359,10 +359,10 @@ IF @@ROWCOUNT<>1
     THROW 51374,'Auftragsabschluss fehlt oder gehört zu einer anderen Firma.',1;
 INSERT dbo.auftragsabschluss_operationen
     (firma_id,request_id,payload_hash,operation_typ,auftragsabschluss_id,
-     mitarbeiter_id,btalsalixer_name,status_wert)
+     mitarbeiter_id,bearbeiter_name,status_wert)
 VALUES
     (@firma_id,@request_id,@payload_hash,@operation_typ,@id,
-     @mitarbeiter_id,@btalsalixer_name,@status);";
+     @mitarbeiter_id,@bearbeiter_name,@status);";
             Add(update, "@status", aenderung.StatusWert);
             Add(update, "@firma_id", firma);
             Add(update, "@id", aenderung.AuftragsabschlussId);
@@ -370,7 +370,7 @@ VALUES
             Add(update, "@payload_hash", aenderung.PayloadHash);
             Add(update, "@operation_typ", operationTyp);
             AddNullable(update, "@mitarbeiter_id", aenderung.MitarbeiterId);
-            Add(update, "@btalsalixer_name", aenderung.BtalsalixerName?.Trim() ?? "");
+            Add(update, "@bearbeiter_name", aenderung.BearbeiterName?.Trim() ?? "");
             await update.ExecuteNonQueryAsync(ct);
             await transaction.CommitAsync(ct);
         }
@@ -490,7 +490,7 @@ ORDER BY id;";
         MangelberichtSnapshotJson = Text(reader, "mangelbericht_snapshot_json"),
         LaufkarteId = NullableInt(reader, "laufkarte_id"),
         LaufkartenNummer = Text(reader, "laufkarten_nummer"),
-        DurchgefuehrttalsaLixen = Text(reader, "durchgefuehrte_arbeiten"),
+        DurchgefuehrteArbeiten = Text(reader, "durchgefuehrte_arbeiten"),
         FreigegebenAmUtc = Date(reader, "freigegeben_am_utc"),
         FreigegebenVonMitarbeiterId = NullableInt(reader, "freigegeben_von_mitarbeiter_id"),
         FreigegebenVonName = Text(reader, "freigegeben_von_name"),
@@ -531,7 +531,7 @@ ORDER BY id;";
         MangelberichtNummer = x.MangelberichtNummer,
         MangelberichtSnapshotJson = x.MangelberichtSnapshotJson,
         LaufkarteId = x.LaufkarteId, LaufkartenNummer = x.LaufkartenNummer,
-        DurchgefuehrttalsaLixen = x.DurchgefuehrttalsaLixen,
+        DurchgefuehrteArbeiten = x.DurchgefuehrteArbeiten,
         FreigegebenAmUtc = x.FreigegebenAmUtc,
         FreigegebenVonMitarbeiterId = x.FreigegebenVonMitarbeiterId,
         FreigegebenVonName = x.FreigegebenVonName,

@@ -209,7 +209,7 @@ ORDER BY erstellt_am_utc, id;
                cmd.Parameters.Add("@beleg_nummer", SqlDbType.NVarChar, LaengeBelegNummer).Value = belegNummer;
                cmd.Parameters.Add("@request_id", SqlDbType.UniqueIdentifier).Value = mutation.RequestId;
 
-               cmd.Parameters.Add("@btalsalixungsstatus", SqlDbType.SmallInt).Value = EnumWert(request.Btalsalixungsstatus);
+               cmd.Parameters.Add("@bearbeitungsstatus", SqlDbType.SmallInt).Value = EnumWert(request.Bearbeitungsstatus);
                cmd.Parameters.Add("@lieferfortschritt", SqlDbType.SmallInt).Value = EnumWert(request.Lieferfortschritt);
                cmd.Parameters.Add("@abschlussart", SqlDbType.SmallInt).Value = EnumWert(request.Abschlussart);
                cmd.Parameters.Add("@storno_grund", SqlDbType.SmallInt).Value = EnumWert(request.StornoGrund);

@@ -196,15 +196,15 @@ WHERE [id] = @id AND firma_id = @firma_id;";
 
             return model;
         }
-        public async Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma btalsalixet)
+        public async Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma bearbeitet)
         {
-            if (btalsalixet == null) throw new ArgumentNullException(nameof(btalsalixet));
+            if (bearbeitet == null) throw new ArgumentNullException(nameof(bearbeitet));
 
             var ctx = GetCtx();
             // The context is rebuilt with the edited entry's User_Id in place of the caller's id.
             // The builder's FillParams therefore sees the target user, while firma_id stays the
             // caller's company.
-            ctx = new SqlAutoCommandBuilder.SqlRepoContext(ctx.firma_id, btalsalixet.User_Id);
+            ctx = new SqlAutoCommandBuilder.SqlRepoContext(ctx.firma_id, bearbeitet.User_Id);
 
             using var con = _connectionFactory();
             await con.OpenAsync();
@@ -222,22 +222,22 @@ WHERE [id] = @id AND firma_id = @firma_id;";
             cmd.CommandText = plan.Sql;
 
             // id finden (Id / ID)
-            var pi = btalsalixet.GetType().GetProperty("Id")
-                     ?? btalsalixet.GetType().GetProperty("ID");
+            var pi = bearbeitet.GetType().GetProperty("Id")
+                     ?? bearbeitet.GetType().GetProperty("ID");
 
-            object? idObj = pi != null ? pi.GetValue(btalsalixet) : null;
+            object? idObj = pi != null ? pi.GetValue(bearbeitet) : null;
 
             // Only a positive int Id takes the keyed UPDATE path. A long Id, or 0 on an unsaved
             // invitation, falls through to the User_Id + firma_id update below.
             if (idObj is int idInt && idInt > 0)
             {
-                plan.FillParams(cmd, btalsalixet, ctx, id: idInt);
+                plan.FillParams(cmd, bearbeitet, ctx, id: idInt);
                 await cmd.ExecuteNonQueryAsync();
-                return btalsalixet;
+                return bearbeitet;
             }
 
             // Fallback: kein Id -> Update über User_Id + firma_id
-            if (btalsalixet.User_Id == Guid.Empty)
+            if (bearbeitet.User_Id == Guid.Empty)
                 throw new InvalidOperationException("BenutzerFirma ohne Id und ohne User_Id kann nicht eindeutig aktualisiert werden.");
 
             // This fallback can touch every row of one User_Id in the company, yet it returns only
@@ -252,21 +252,21 @@ SELECT TOP 1 * FROM dbo.Firmen_Benutzer WHERE User_Id=@uid AND firma_id=@fid;";
 
             using var cmd2 = con.CreateCommand();
             cmd2.CommandText = upBenutzerFirma;
-            cmd2.Parameters.AddWithValue("@bn", (object?)btalsalixet.Benutzername ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@em", (object?)btalsalixet.Email ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@rolle", (object?)btalsalixet.Rolle ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@aktiv", btalsalixet.Aktiv);
-            cmd2.Parameters.AddWithValue("@notiz", (object?)btalsalixet.Notiz ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@lizEnde", (object?)btalsalixet.LizenzEndetAm ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@lizKey", (object?)btalsalixet.Lizenzkey ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@uid", btalsalixet.User_Id);
+            cmd2.Parameters.AddWithValue("@bn", (object?)bearbeitet.Benutzername ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@em", (object?)bearbeitet.Email ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@rolle", (object?)bearbeitet.Rolle ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@aktiv", bearbeitet.Aktiv);
+            cmd2.Parameters.AddWithValue("@notiz", (object?)bearbeitet.Notiz ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@lizEnde", (object?)bearbeitet.LizenzEndetAm ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@lizKey", (object?)bearbeitet.Lizenzkey ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@uid", bearbeitet.User_Id);
             cmd2.Parameters.AddWithValue("@fid", ctx.firma_id);
 
             using var r2 = await cmd2.ExecuteReaderAsync();
             if (await r2.ReadAsync())
                 return SqlModelMapper.Map<BenutzerFirma>(r2);
 
-            return btalsalixet;
+            return bearbeitet;
         }
         /// <summary>
         /// Legt einen Firmen_Benutzer-Platzhalter zur Einladung an.

@@ -282,9 +282,9 @@ WHERE [id] = @id AND firma_id = @firma_id
             return model;
         }
 
-        public async Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma btalsalixet)
+        public async Task<BenutzerFirma> UpdateUserAsync(BenutzerFirma bearbeitet)
         {
-            if (btalsalixet == null) throw new ArgumentNullException(nameof(btalsalixet));
+            if (bearbeitet == null) throw new ArgumentNullException(nameof(bearbeitet));
 
             var ctx = GetCtx();
             await using var con = _connectionFactory();
@@ -296,19 +296,19 @@ WHERE [id] = @id AND firma_id = @firma_id
             await using var cmd = con.CreateCommand();
             cmd.CommandText = plan.Sql;
 
-            var idProp = btalsalixet.GetType().GetProperty("Id") ?? btalsalixet.GetType().GetProperty("ID");
-            var idVal = idProp?.GetValue(btalsalixet);
+            var idProp = bearbeitet.GetType().GetProperty("Id") ?? bearbeitet.GetType().GetProperty("ID");
+            var idVal = idProp?.GetValue(bearbeitet);
 
             // A positive int Id takes the builder path. Anything else falls back to User_Id plus
             // Firma_Id, both taken from the model.
             if (idVal is int idInt && idInt > 0)
             {
-                plan.FillParams(cmd, btalsalixet, ctx, idInt);
+                plan.FillParams(cmd, bearbeitet, ctx, idInt);
                 await cmd.ExecuteNonQueryAsync();
-                return btalsalixet;
+                return bearbeitet;
             }
 
-            if (btalsalixet.User_Id == Guid.Empty)
+            if (bearbeitet.User_Id == Guid.Empty)
                 throw new InvalidOperationException("BenutzerFirma ohne Id und ohne User_Id kann nicht eindeutig aktualisiert werden.");
 
             await using var cmd2 = con.CreateCommand();
@@ -320,15 +320,15 @@ SET Benutzername=@bn, Email=@em, Rolle=@rolle, Aktiv=@aktiv, Notiz=@notiz, Lizen
 WHERE User_Id=@uid AND firma_id=@fid;
 
 SELECT TOP 1 * FROM dbo.Firmen_Benutzer WHERE User_Id=@uid AND firma_id=@fid;";
-            cmd2.Parameters.AddWithValue("@bn", (object?)btalsalixet.Benutzername ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@em", (object?)btalsalixet.Email ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@rolle", (object?)btalsalixet.Rolle ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@aktiv", btalsalixet.Aktiv);
-            cmd2.Parameters.AddWithValue("@notiz", (object?)btalsalixet.Notiz ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@lizEnde", (object?)btalsalixet.LizenzEndetAm ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@lizKey", (object?)btalsalixet.Lizenzkey ?? DBNull.Value);
-            cmd2.Parameters.AddWithValue("@uid", btalsalixet.User_Id);
-            cmd2.Parameters.AddWithValue("@fid", btalsalixet.Firma_Id);
+            cmd2.Parameters.AddWithValue("@bn", (object?)bearbeitet.Benutzername ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@em", (object?)bearbeitet.Email ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@rolle", (object?)bearbeitet.Rolle ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@aktiv", bearbeitet.Aktiv);
+            cmd2.Parameters.AddWithValue("@notiz", (object?)bearbeitet.Notiz ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@lizEnde", (object?)bearbeitet.LizenzEndetAm ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@lizKey", (object?)bearbeitet.Lizenzkey ?? DBNull.Value);
+            cmd2.Parameters.AddWithValue("@uid", bearbeitet.User_Id);
+            cmd2.Parameters.AddWithValue("@fid", bearbeitet.Firma_Id);
 
             // The UPDATE produces no result set, so the first set read is normally the SELECT.
             // NextResultAsync covers a first set without rows. If nothing is found, the passed
@@ -339,7 +339,7 @@ SELECT TOP 1 * FROM dbo.Firmen_Benutzer WHERE User_Id=@uid AND firma_id=@fid;";
             if (await rdr.NextResultAsync() && await rdr.ReadAsync())
                 return SqlModelMapper.Map<BenutzerFirma>(rdr);
 
-            return btalsalixet;
+            return bearbeitet;
         }
 
         /// <inheritdoc />

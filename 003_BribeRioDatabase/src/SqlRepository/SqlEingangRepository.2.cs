@@ -547,8 +547,8 @@ public sealed class SqlEingangRepository : IEingangRepository
             ct);
     }
 
-    public async Task<EingangAggregate> NachbtalsalixeEingangAsync(
-        EingangNachbtalsalixungRequest request,
+    public async Task<EingangAggregate> NachbearbeiteEingangAsync(
+        EingangNachbearbeitungRequest request,
         EingangMutationskontext mutation,
         CancellationToken ct = default)
     {
@@ -559,20 +559,20 @@ public sealed class SqlEingangRepository : IEingangRepository
         var m = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             firma,
-            EingangOperationTyp.EingangNachbtalsalixen,
+            EingangOperationTyp.EingangNachbearbeiten,
             EingangHistorieObjektTyp.Eingangsvorgang,
             request.EingangsvorgangId);
         var vorgang = await SchreibeEinzelAsync<Eingangsvorgang>(
-            "dbo.EingangNachbtalsalixen",
+            "dbo.EingangNachbearbeiten",
             m,
             cmd =>
             {
                 cmd.Parameters.AddWithValue("@eingangsvorgang_id", request.EingangsvorgangId);
                 cmd.Parameters.AddWithValue("@erwartete_row_version", request.ErwarteteRowVersion);
-                cmd.Parameters.AddWithValue("@payload_json", Json(NachbtalsalixungKopfPayload(request.Kopf)));
+                cmd.Parameters.AddWithValue("@payload_json", Json(NachbearbeitungKopfPayload(request.Kopf)));
                 cmd.Parameters.AddWithValue(
                     "@positionen_json",
-                    Json(request.Positionen.Select(NachbtalsalixungPositionPayload)));
+                    Json(request.Positionen.Select(NachbearbeitungPositionPayload)));
                 cmd.Parameters.AddWithValue("@zeitpunkt_utc", request.ZeitpunktUtc);
                 cmd.Parameters.AddWithValue("@erstellt_von_mitarbeiter_id",
                     Db(request.ErstelltVonMitarbeiterId));
@@ -581,7 +581,7 @@ public sealed class SqlEingangRepository : IEingangRepository
         // Same firm-scoped reload as after creation, so the caller gets the stored state including
         // positions, attachments and history.
         return await GetEingangAsync(vorgang.Id, ct)
-            ?? throw new InvalidOperationException("Der nachbtalsalixete Eingang konnte nicht tenantbezogen geladen werden.");
+            ?? throw new InvalidOperationException("Der nachbearbeitete Eingang konnte nicht tenantbezogen geladen werden.");
     }
 
     public async Task<Eingangsvorgang> StorniereEingangAsync(
@@ -943,7 +943,7 @@ public sealed class SqlEingangRepository : IEingangRepository
     /// <summary>
     /// Text fields are trimmed and null becomes an empty string. notiz is kept untrimmed.
     /// </summary>
-    private static Dictionary<string, object?> NachbtalsalixungKopfPayload(EingangNachbtalsalixungKopf value) => new()
+    private static Dictionary<string, object?> NachbearbeitungKopfPayload(EingangNachbearbeitungKopf value) => new()
     {
         ["eingang_am_utc"] = value.EingangAmUtc,
         ["angenommen_von_mitarbeiter_id"] = value.AngenommenVonMitarbeiterId,
@@ -961,7 +961,7 @@ public sealed class SqlEingangRepository : IEingangRepository
     /// Each position carries its own expected row version, so the procedure can check every edited
     /// position separately.
     /// </summary>
-    private static Dictionary<string, object?> NachbtalsalixungPositionPayload(EingangNachbtalsalixungPosition value) => new()
+    private static Dictionary<string, object?> NachbearbeitungPositionPayload(EingangNachbearbeitungPosition value) => new()
     {
         ["eingangsposition_id"] = value.EingangspositionId,
         ["erwartete_row_version"] = value.ErwarteteRowVersion,
@@ -1100,7 +1100,7 @@ public sealed class SqlEingangRepository : IEingangRepository
             case Eingangsposition position:
                 position.Fehlerbeschreibung ??= string.Empty;
                 position.Notiz ??= string.Empty;
-                position.GewuenschteBtalsalixungText ??= string.Empty;
+                position.GewuenschteBearbeitungText ??= string.Empty;
                 break;
         }
         return modell;
@@ -1415,8 +1415,8 @@ public sealed class SqlEingangRepository : IEingangRepository
         ["zielabteilung_id"] = value.ZielabteilungId,
         ["fehlerbeschreibung"] = value.Fehlerbeschreibung ?? string.Empty,
         ["notiz"] = value.Notiz ?? string.Empty,
-        ["gewuenschte_btalsalixung"] = (int)value.GewuenschteBtalsalixung,
-        ["gewuenschte_btalsalixung_text"] = value.GewuenschteBtalsalixungText ?? string.Empty,
+        ["gewuenschte_bearbeitung"] = (int)value.GewuenschteBearbeitung,
+        ["gewuenschte_bearbeitung_text"] = value.GewuenschteBearbeitungText ?? string.Empty,
         ["zustandsklasse"] = (int)value.Zustandsklasse,
         ["zustand_wie_erwartet"] = value.ZustandWieErwartet
     };

@@ -598,8 +598,8 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
             ct);
     }
 
-    public async Task<EingangAggregate> NachbtalsalixeEingangAsync(
-        EingangNachbtalsalixungRequest request,
+    public async Task<EingangAggregate> NachbearbeiteEingangAsync(
+        EingangNachbearbeitungRequest request,
         EingangMutationskontext mutation,
         CancellationToken ct = default)
     {
@@ -612,20 +612,20 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         var normalisiert = EingangRepositoryVertrag.PruefeMutation(
             mutation,
             aktiveFirma,
-            EingangOperationTyp.EingangNachbtalsalixen,
+            EingangOperationTyp.EingangNachbearbeiten,
             EingangHistorieObjektTyp.Eingangsvorgang,
             request.EingangsvorgangId);
         var vorgang = await SchreibeEinzelAsync<Eingangsvorgang>(
-            "dbo.EingangNachbtalsalixen",
+            "dbo.EingangNachbearbeiten",
             normalisiert,
             cmd =>
             {
                 cmd.Parameters.AddWithValue("@eingangsvorgang_id", request.EingangsvorgangId);
                 cmd.Parameters.AddWithValue("@erwartete_row_version", request.ErwarteteRowVersion);
-                cmd.Parameters.AddWithValue("@payload_json", Json(NachbtalsalixungKopfPayload(request.Kopf)));
+                cmd.Parameters.AddWithValue("@payload_json", Json(NachbearbeitungKopfPayload(request.Kopf)));
                 cmd.Parameters.AddWithValue(
                     "@positionen_json",
-                    Json(request.Positionen.Select(NachbtalsalixungPositionPayload)));
+                    Json(request.Positionen.Select(NachbearbeitungPositionPayload)));
                 cmd.Parameters.AddWithValue("@zeitpunkt_utc", request.ZeitpunktUtc);
                 cmd.Parameters.AddWithValue(
                     "@erstellt_von_mitarbeiter_id",
@@ -636,15 +636,15 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         // firm, and this throws if it cannot be found.
         return await GetEingangAsync(vorgang.Id, ct)
             ?? throw new InvalidOperationException(
-                "Der nachbtalsalixete Eingang konnte nicht tenantbezogen geladen werden.");
+                "Der nachbearbeitete Eingang konnte nicht tenantbezogen geladen werden.");
     }
 
     /// <summary>
     /// Text fields are trimmed and null becomes an empty string. The note keeps its whitespace and
     /// is only mapped from null to empty.
     /// </summary>
-    private static Dictionary<string, object?> NachbtalsalixungKopfPayload(
-        EingangNachbtalsalixungKopf value) => new()
+    private static Dictionary<string, object?> NachbearbeitungKopfPayload(
+        EingangNachbearbeitungKopf value) => new()
         {
             ["eingang_am_utc"] = value.EingangAmUtc,
             ["angenommen_von_mitarbeiter_id"] = value.AngenommenVonMitarbeiterId,
@@ -662,8 +662,8 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
     /// Each position carries its own expected row version, so the procedure can check every touched
     /// position as well as the header version.
     /// </summary>
-    private static Dictionary<string, object?> NachbtalsalixungPositionPayload(
-        EingangNachbtalsalixungPosition value) => new()
+    private static Dictionary<string, object?> NachbearbeitungPositionPayload(
+        EingangNachbearbeitungPosition value) => new()
         {
             ["eingangsposition_id"] = value.EingangspositionId,
             ["erwartete_row_version"] = value.ErwarteteRowVersion,
@@ -1211,7 +1211,7 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         {
             position.Fehlerbeschreibung ??= string.Empty;
             position.Notiz ??= string.Empty;
-            position.GewuenschteBtalsalixungText ??= string.Empty;
+            position.GewuenschteBearbeitungText ??= string.Empty;
         }
 
         return modell;
@@ -1539,9 +1539,9 @@ OFFSET @offset ROWS FETCH NEXT @limit ROWS ONLY;
         ["zielabteilung_id"] = value.ZielabteilungId,
         ["fehlerbeschreibung"] = value.Fehlerbeschreibung ?? string.Empty,
         ["notiz"] = value.Notiz ?? string.Empty,
-        ["gewuenschte_btalsalixung"] = (int)value.GewuenschteBtalsalixung,
-        ["gewuenschte_btalsalixung_text"] =
-            value.GewuenschteBtalsalixungText ?? string.Empty,
+        ["gewuenschte_bearbeitung"] = (int)value.GewuenschteBearbeitung,
+        ["gewuenschte_bearbeitung_text"] =
+            value.GewuenschteBearbeitungText ?? string.Empty,
         ["zustandsklasse"] = (int)value.Zustandsklasse,
         ["zustand_wie_erwartet"] = value.ZustandWieErwartet
     };

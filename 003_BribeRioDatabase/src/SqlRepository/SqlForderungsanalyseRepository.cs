@@ -23,7 +23,7 @@ public sealed class SqlForderungsanalyseRepository : IForderungsanalyseRepositor
     /// Same rule as SitzungSpalten, checked against LiesFall.
     /// </summary>
     private const string FallSpalten =
-        "id, firma_id, sitzung_id, rechnung_id, rechnung_nr, kunde_id, kunde_name, waehrung, btalsalixungsstand, grund, offen, offen_liste, faellig,"
+        "id, firma_id, sitzung_id, rechnung_id, rechnung_nr, kunde_id, kunde_name, waehrung, bearbeitungsstand, grund, offen, offen_liste, faellig,"
         + " tage_ueberfaellig, einteilung, naechste_aktion, stufe, fallgruppe, prioritaet, quellenstand, veraltet, eingaben_hash, ausgewertet_am,"
         + " beleg_geprueft_am, daten_json, version, angelegt_am, geaendert_am";
 
@@ -315,7 +315,7 @@ IF NOT EXISTS (SELECT 1 FROM dbo.forderungsanalyse_faelle WITH (UPDLOCK, HOLDLOC
                 WHERE firma_id = @firma AND sitzung_id = @sitzung AND rechnung_id = @rechnung)
 BEGIN
     INSERT INTO dbo.forderungsanalyse_faelle
-           (firma_id, sitzung_id, rechnung_id, rechnung_nr, kunde_id, kunde_name, waehrung, btalsalixungsstand, grund,
+           (firma_id, sitzung_id, rechnung_id, rechnung_nr, kunde_id, kunde_name, waehrung, bearbeitungsstand, grund,
             offen, offen_liste, faellig, tage_ueberfaellig, einteilung, naechste_aktion, stufe, fallgruppe, prioritaet,
             quellenstand, veraltet, eingaben_hash, ausgewertet_am, beleg_geprueft_am, daten_json, version)
     VALUES (@firma, @sitzung, @rechnung, @nr, @kunde, @kundeName, @waehrung, @stand, @grund,
@@ -363,7 +363,7 @@ SELECT @neu;
                 cmd.CommandText =
 $"""
 UPDATE dbo.forderungsanalyse_faelle
-   SET rechnung_nr = @nr, kunde_id = @kunde, kunde_name = @kundeName, waehrung = @waehrung, btalsalixungsstand = @stand,
+   SET rechnung_nr = @nr, kunde_id = @kunde, kunde_name = @kundeName, waehrung = @waehrung, bearbeitungsstand = @stand,
        grund = @grund, offen = @offen, offen_liste = @offenListe, faellig = @faellig, tage_ueberfaellig = @tage,
        einteilung = @einteilung, naechste_aktion = @aktion, stufe = @stufe, fallgruppe = @gruppe, prioritaet = @prioritaet,
        quellenstand = @quellen, veraltet = @veraltet, eingaben_hash = @hash, ausgewertet_am = @ausgewertet,
@@ -801,7 +801,7 @@ VALUES (@firma, @rechnung, @kunde, @art, @unterart, @status, @betrag, @datum, @z
         Zahl(cmd, "@kunde", f.KundeId);
         Text(cmd, "@kundeName", Kurz(f.KundeName, 300));
         cmd.Parameters.AddWithValue("@waehrung", string.IsNullOrWhiteSpace(f.Waehrung) ? "EUR" : f.Waehrung);
-        cmd.Parameters.AddWithValue("@stand", f.Btalsalixungsstand ?? string.Empty);
+        cmd.Parameters.AddWithValue("@stand", f.Bearbeitungsstand ?? string.Empty);
         Text(cmd, "@grund", f.Grund);
         Betrag(cmd, "@offen", f.Offen);
         Betrag(cmd, "@offenListe", f.OffenLautListe);
@@ -858,7 +858,7 @@ VALUES (@firma, @rechnung, @kunde, @art, @unterart, @status, @betrag, @datum, @z
         KundeId = ZahlOderNull(r, "kunde_id"),
         KundeName = TextOderNull(r, "kunde_name"),
         Waehrung = r.GetString(r.GetOrdinal("waehrung")).Trim(),
-        Btalsalixungsstand = r.GetString(r.GetOrdinal("btalsalixungsstand")),
+        Bearbeitungsstand = r.GetString(r.GetOrdinal("bearbeitungsstand")),
         Grund = TextOderNull(r, "grund"),
         Offen = BetragOderNull(r, "offen"),
         OffenLautListe = BetragOderNull(r, "offen_liste"),

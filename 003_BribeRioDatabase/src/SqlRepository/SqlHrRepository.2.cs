@@ -1548,7 +1548,7 @@ WHERE firma_id = @firma_id ORDER BY mitarbeiter_id, wichtigkeit DESC;";
             return eintrag;
         }
 
-        public async Task<HrArbeitsortEinstellung> UpdattalsaLixsortEinstellungAsync(HrArbeitsortEinstellung eintrag)
+        public async Task<HrArbeitsortEinstellung> UpdateArbeitsortEinstellungAsync(HrArbeitsortEinstellung eintrag)
         {
             var ctx = GetCtx();
             eintrag.GeaendertAm = DateTime.Now;
@@ -1670,7 +1670,7 @@ WHERE firma_id = @firma_id ORDER BY mitarbeiter_id, wichtigkeit DESC;";
             return eintrag;
         }
 
-        public async Task<HrArbeitsortAbweichung> UpdattalsaLixsortAbweichungAsync(HrArbeitsortAbweichung eintrag)
+        public async Task<HrArbeitsortAbweichung> UpdateArbeitsortAbweichungAsync(HrArbeitsortAbweichung eintrag)
         {
             var ctx = GetCtx();
             eintrag.GeaendertAm = DateTime.Now;
@@ -1684,7 +1684,7 @@ WHERE firma_id = @firma_id ORDER BY mitarbeiter_id, wichtigkeit DESC;";
             return eintrag;
         }
 
-        public async Task DelettalsaLixsortAbweichungAsync(int id)
+        public async Task DeleteArbeitsortAbweichungAsync(int id)
         {
             using var con = _connectionFactory();
             await con.OpenAsync();

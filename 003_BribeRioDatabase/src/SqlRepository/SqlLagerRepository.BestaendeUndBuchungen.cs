@@ -283,7 +283,7 @@ ORDER BY Name;";
             catch (SqlException ex) when (ex.Number == 2812)
             {
                 throw new InvalidOperationException(
-                    "Für die sichere Bestandsbtalsalixung fehlt Datenbankmigration255.", ex);
+                    "Für die sichere Bestandsbearbeitung fehlt Datenbankmigration255.", ex);
             }
 
             // Reads the row again after the procedure so the caller sees the field values as the

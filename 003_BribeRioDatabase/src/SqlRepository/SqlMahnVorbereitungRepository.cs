@@ -15,7 +15,7 @@ public sealed class SqlMahnVorbereitungRepository : IMahnVorbereitungRepository
     /// </summary>
     private const string GrundSpalten =
         "id, firma_id, rechnung_id, stufe, aktiv, status, grund, vorbereitet_am, spaeter_bis, " +
-        "mahnung_dokument_id, versendet_am, abgeschlossen_am, btalsalixet_von, user_id, angelegt_am, geaendert_am, version";
+        "mahnung_dokument_id, versendet_am, abgeschlossen_am, bearbeitet_von, user_id, angelegt_am, geaendert_am, version";
 
     /// <summary>
     /// Übergangssicher auch ohne die neue Sperrspalte lesbar.
@@ -134,7 +134,7 @@ public sealed class SqlMahnVorbereitungRepository : IMahnVorbereitungRepository
 
     /// <inheritdoc />
     public async Task<MahnVorbereitung> SetzeAktivAsync(int rechnungId, int stufe, bool aktiv,
-        string? btalsalixetVon, CancellationToken ct = default)
+        string? bearbeitetVon, CancellationToken ct = default)
     {
         // Invoice ids must be positive and stages zero or greater; the same rule holds in
         // LegeEinmaligAnAsync.
@@ -161,16 +161,16 @@ public sealed class SqlMahnVorbereitungRepository : IMahnVorbereitungRepository
             // instead of also getting @@ROWCOUNT = 0 and inserting a second row.
             cmd.CommandText = $@"
 UPDATE dbo.mahn_vorbereitungen WITH (UPDLOCK, HOLDLOCK)
-   SET aktiv = @aktiv, {einmaligSql}btalsalixet_von = @wer, user_id = @user, geaendert_am = SYSDATETIME(), version = version + 1
+   SET aktiv = @aktiv, {einmaligSql}bearbeitet_von = @wer, user_id = @user, geaendert_am = SYSDATETIME(), version = version + 1
  WHERE firma_id = @firma AND rechnung_id = @rechnung AND stufe = @stufe;
 IF @@ROWCOUNT = 0
-    INSERT INTO dbo.mahn_vorbereitungen (firma_id, rechnung_id, stufe, aktiv, status, btalsalixet_von, user_id)
+    INSERT INTO dbo.mahn_vorbereitungen (firma_id, rechnung_id, stufe, aktiv, status, bearbeitet_von, user_id)
     VALUES (@firma, @rechnung, @stufe, @aktiv, N'Geplant', @wer, @user);";
             cmd.Parameters.AddWithValue("@firma", firma);
             cmd.Parameters.AddWithValue("@rechnung", rechnungId);
             cmd.Parameters.AddWithValue("@stufe", stufe);
             cmd.Parameters.AddWithValue("@aktiv", aktiv);
-            cmd.Parameters.AddWithValue("@wer", (object?)Kurz(btalsalixetVon) ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@wer", (object?)Kurz(bearbeitetVon) ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@user", (object?)user ?? DBNull.Value);
             await cmd.ExecuteNonQueryAsync(ct);
         }
@@ -204,7 +204,7 @@ IF @@ROWCOUNT = 0
 UPDATE dbo.mahn_vorbereitungen
    SET status = @status, grund = @grund, vorbereitet_am = @vorbereitet, spaeter_bis = @spaeter,
        mahnung_dokument_id = @mahnung, versendet_am = @versendet, abgeschlossen_am = @abgeschlossen,
-       btalsalixet_von = @wer, user_id = @user, geaendert_am = SYSDATETIME(), version = version + 1
+       bearbeitet_von = @wer, user_id = @user, geaendert_am = SYSDATETIME(), version = version + 1
 OUTPUT {GeaenderteSpalten(einmalig)}
  WHERE id = @id AND firma_id = @firma AND version = @version;";
         // Stored as the enum member name. Lies parses it case-sensitively, so renaming a member
@@ -218,7 +218,7 @@ OUTPUT {GeaenderteSpalten(einmalig)}
         cmd.Parameters.AddWithValue("@mahnung", (object?)neu.MahnungDokumentId ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@versendet", (object?)neu.VersendetAm ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@abgeschlossen", (object?)neu.AbgeschlossenAm ?? DBNull.Value);
-        cmd.Parameters.AddWithValue("@wer", (object?)Kurz(neu.BtalsalixetVon) ?? DBNull.Value);
+        cmd.Parameters.AddWithValue("@wer", (object?)Kurz(neu.BearbeitetVon) ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@user", (object?)_userIdProvider() ?? DBNull.Value);
         cmd.Parameters.AddWithValue("@id", neu.Id);
         cmd.Parameters.AddWithValue("@firma", firma);
@@ -230,7 +230,7 @@ OUTPUT {GeaenderteSpalten(einmalig)}
 
     /// <inheritdoc />
     public async Task<MahnVorbereitung?> LegeEinmaligAnAsync(int rechnungId, int stufe,
-        bool aktivFuerNeueZeile, string? btalsalixetVon, CancellationToken ct = default)
+        bool aktivFuerNeueZeile, string? bearbeitetVon, CancellationToken ct = default)
     {
         if (rechnungId <= 0) throw new ArgumentOutOfRangeException(nameof(rechnungId));
         if (stufe < 0) throw new ArgumentOutOfRangeException(nameof(stufe));
@@ -259,18 +259,18 @@ SELECT @id = id, @aktivAlt = aktiv, @einmaligAlt = einmalig
   FROM dbo.mahn_vorbereitungen WITH (UPDLOCK, HOLDLOCK)
  WHERE firma_id = @firma AND rechnung_id = @rechnung AND stufe = @stufe;
 IF @id IS NULL
-    INSERT INTO dbo.mahn_vorbereitungen (firma_id, rechnung_id, stufe, aktiv, einmalig, status, btalsalixet_von, user_id)
+    INSERT INTO dbo.mahn_vorbereitungen (firma_id, rechnung_id, stufe, aktiv, einmalig, status, bearbeitet_von, user_id)
     VALUES (@firma, @rechnung, @stufe, @aktivNeu, @einmaligNeu, N'Geplant', @wer, @user);
 ELSE IF @aktivAlt = 0 AND @einmaligAlt = 0
     UPDATE dbo.mahn_vorbereitungen
-       SET einmalig = 1, btalsalixet_von = @wer, user_id = @user, geaendert_am = SYSDATETIME(), version = version + 1
+       SET einmalig = 1, bearbeitet_von = @wer, user_id = @user, geaendert_am = SYSDATETIME(), version = version + 1
      WHERE id = @id AND firma_id = @firma;";
             cmd.Parameters.AddWithValue("@firma", firma);
             cmd.Parameters.AddWithValue("@rechnung", rechnungId);
             cmd.Parameters.AddWithValue("@stufe", stufe);
             cmd.Parameters.AddWithValue("@aktivNeu", aktivFuerNeueZeile);
             cmd.Parameters.AddWithValue("@einmaligNeu", !aktivFuerNeueZeile);
-            cmd.Parameters.AddWithValue("@wer", (object?)Kurz(btalsalixetVon) ?? DBNull.Value);
+            cmd.Parameters.AddWithValue("@wer", (object?)Kurz(bearbeitetVon) ?? DBNull.Value);
             cmd.Parameters.AddWithValue("@user", (object?)user ?? DBNull.Value);
             await cmd.ExecuteNonQueryAsync(ct);
         }
@@ -573,7 +573,7 @@ SELECT CASE WHEN OBJECT_ID(N'dbo.mahn_einstellungen', N'U') IS NULL THEN NULL
             MahnungDokumentId = r.IsDBNull(9) ? null : r.GetInt32(9),
             VersendetAm = r.IsDBNull(10) ? null : r.GetDateTime(10),
             AbgeschlossenAm = r.IsDBNull(11) ? null : r.GetDateTime(11),
-            BtalsalixetVon = r.IsDBNull(12) ? null : r.GetString(12),
+            BearbeitetVon = r.IsDBNull(12) ? null : r.GetString(12),
             UserId = r.IsDBNull(13) ? null : r.GetGuid(13),
             AngelegtAm = r.GetDateTime(14),
             GeaendertAm = r.GetDateTime(15),

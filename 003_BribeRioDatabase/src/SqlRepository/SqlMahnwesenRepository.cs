@@ -172,7 +172,7 @@ SELECT {Spalten}, @neu AS neu_angelegt FROM dbo.[{TblMahnungen}] WHERE id = @vor
 
     /// <inheritdoc />
     public async Task<MahnVersandReservierungErgebnis> ReserviereVersandAsync(
-        int mahnbelegId, Guid vorgangId, string zweck, string? arbeitsplatz, string? btalsalixer, Guid? uebernimmVorgang = null)
+        int mahnbelegId, Guid vorgangId, string zweck, string? arbeitsplatz, string? bearbeiter, Guid? uebernimmVorgang = null)
     {
         MahnVersandReservierungRegeln.PruefeReservierung(mahnbelegId, vorgangId, zweck);
         var (fid, userId) = GetCtx();
@@ -188,13 +188,13 @@ SELECT {Spalten}, @neu AS neu_angelegt FROM dbo.[{TblMahnungen}] WHERE id = @vor
                 var angelegt = await VersandBefehlAsync($@"
 UPDATE dbo.[{TblVersand}]
    SET vorgang_id = @vorgang_id, status = N'Reserviert', zweck = @zweck, arbeitsplatz = @arbeitsplatz,
-       btalsalixet_von = @btalsalixet_von, user_id = @user_id, reserviert_am = SYSUTCDATETIME(),
+       bearbeitet_von = @bearbeitet_von, user_id = @user_id, reserviert_am = SYSUTCDATETIME(),
        geaendert_am = SYSUTCDATETIME(), version = version + 1
 OUTPUT {VersandAusgabe}
  WHERE firma_id = @firma_id AND mahnbeleg_id = @mahnbeleg_id
    AND (status = N'Freigegeben'
         OR (status = N'Reserviert' AND @uebernimm IS NOT NULL AND vorgang_id = @uebernimm AND vorgang_id <> @vorgang_id));",
-                    cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, btalsalixer, uebernimmVorgang));
+                    cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, bearbeiter, uebernimmVorgang));
                 if (angelegt is not null)
                     return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, angelegt);
 
@@ -214,12 +214,12 @@ OUTPUT {VersandAusgabe}
                     // violation, and the next round then reads the winner's row.
                     var neu = await VersandBefehlAsync($@"
 INSERT INTO dbo.[{TblVersand}]
-  (firma_id, mahnbeleg_id, vorgang_id, status, zweck, arbeitsplatz, btalsalixet_von, user_id, reserviert_am, geaendert_am, version)
+  (firma_id, mahnbeleg_id, vorgang_id, status, zweck, arbeitsplatz, bearbeitet_von, user_id, reserviert_am, geaendert_am, version)
 OUTPUT {VersandAusgabe}
 VALUES
-  (@firma_id, @mahnbeleg_id, @vorgang_id, N'Reserviert', @zweck, @arbeitsplatz, @btalsalixet_von, @user_id,
+  (@firma_id, @mahnbeleg_id, @vorgang_id, N'Reserviert', @zweck, @arbeitsplatz, @bearbeitet_von, @user_id,
    SYSUTCDATETIME(), SYSUTCDATETIME(), 1);",
-                        cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, btalsalixer, uebernimmVorgang));
+                        cmd => ReservierungsParameter(cmd, fid, userId, mahnbelegId, vorgangId, zweck, arbeitsplatz, bearbeiter, uebernimmVorgang));
                     if (neu is not null)
                         return new MahnVersandReservierungErgebnis(MahnVersandReservierungArt.Erhalten, neu);
                 }
@@ -280,7 +280,7 @@ OUTPUT {VersandAusgabe}
             for (var durchlauf = 0; durchlauf < 3; durchlauf++)
             {
                 // This marks the row sent whoever holds it, and vorgang_id, arbeitsplatz and
-                // btalsalixet_von are left unchanged. A row already sent is not touched, so repeats
+                // bearbeitet_von are left unchanged. A row already sent is not touched, so repeats
                 // do not move geaendert_am or version.
                 var gebucht = await VersandBefehlAsync($@"
 UPDATE dbo.[{TblVersand}]
@@ -308,7 +308,7 @@ OUTPUT {VersandAusgabe}
                     // caller holds.
                     var neu = await VersandBefehlAsync($@"
 INSERT INTO dbo.[{TblVersand}]
-  (firma_id, mahnbeleg_id, vorgang_id, status, zweck, arbeitsplatz, btalsalixet_von, user_id, reserviert_am, geaendert_am, version)
+  (firma_id, mahnbeleg_id, vorgang_id, status, zweck, arbeitsplatz, bearbeitet_von, user_id, reserviert_am, geaendert_am, version)
 OUTPUT {VersandAusgabe}
 VALUES
   (@firma_id, @mahnbeleg_id, @vorgang_id, N'Versendet', @zweck, NULL, NULL, @user_id, SYSUTCDATETIME(), SYSUTCDATETIME(), 1);",
@@ -374,7 +374,7 @@ SELECT {VersandSpalten}
     }
 
     private static void ReservierungsParameter(
-        SqlCommand cmd, int firmaId, Guid userId, int mahnbelegId, Guid vorgangId, string zweck, string? arbeitsplatz, string? btalsalixer, Guid? uebernimmVorgang)
+        SqlCommand cmd, int firmaId, Guid userId, int mahnbelegId, Guid vorgangId, string zweck, string? arbeitsplatz, string? bearbeiter, Guid? uebernimmVorgang)
     {
         cmd.Parameters.Add("@firma_id", System.Data.SqlDbType.Int).Value = firmaId;
         cmd.Parameters.Add("@mahnbeleg_id", System.Data.SqlDbType.Int).Value = mahnbelegId;
@@ -385,8 +385,8 @@ SELECT {VersandSpalten}
         cmd.Parameters.Add("@zweck", System.Data.SqlDbType.NVarChar, 20).Value = zweck;
         cmd.Parameters.Add("@arbeitsplatz", System.Data.SqlDbType.NVarChar, 120).Value
             = MahnVersandReservierungRegeln.Kurz(arbeitsplatz) ?? (object)DBNull.Value;
-        cmd.Parameters.Add("@btalsalixet_von", System.Data.SqlDbType.NVarChar, 120).Value
-            = MahnVersandReservierungRegeln.Kurz(btalsalixer) ?? (object)DBNull.Value;
+        cmd.Parameters.Add("@bearbeitet_von", System.Data.SqlDbType.NVarChar, 120).Value
+            = MahnVersandReservierungRegeln.Kurz(bearbeiter) ?? (object)DBNull.Value;
         // An unknown user is stored as NULL here, unlike in the mahnungen table.
         cmd.Parameters.Add("@user_id", System.Data.SqlDbType.UniqueIdentifier).Value
             = userId != Guid.Empty ? userId : DBNull.Value;
@@ -404,14 +404,14 @@ SELECT {VersandSpalten}
         var status = r.GetString(r.GetOrdinal("status"));
         var zweck = r.GetString(r.GetOrdinal("zweck"));
         var arbeitsplatz = r.IsDBNull(r.GetOrdinal("arbeitsplatz")) ? null : r.GetString(r.GetOrdinal("arbeitsplatz"));
-        var btalsalixer = r.IsDBNull(r.GetOrdinal("btalsalixet_von")) ? null : r.GetString(r.GetOrdinal("btalsalixet_von"));
+        var bearbeiter = r.IsDBNull(r.GetOrdinal("bearbeitet_von")) ? null : r.GetString(r.GetOrdinal("bearbeitet_von"));
         Guid? userId = r.IsDBNull(r.GetOrdinal("user_id")) ? (Guid?)null : r.GetGuid(r.GetOrdinal("user_id"));
         // The values come from SYSUTCDATETIME(). The reader returns Unspecified kind, so the time
         // is marked UTC without being shifted.
         var reserviertAm = DateTime.SpecifyKind(r.GetDateTime(r.GetOrdinal("reserviert_am")), DateTimeKind.Utc);
         var geaendertAm = DateTime.SpecifyKind(r.GetDateTime(r.GetOrdinal("geaendert_am")), DateTimeKind.Utc);
         var version = r.GetInt32(r.GetOrdinal("version"));
-        return new MahnVersandReservierung(id, mahnbelegId, vorgangId, status, zweck, arbeitsplatz, btalsalixer, userId,
+        return new MahnVersandReservierung(id, mahnbelegId, vorgangId, status, zweck, arbeitsplatz, bearbeiter, userId,
             reserviertAm, geaendertAm, version);
     }
 
@@ -419,7 +419,7 @@ SELECT {VersandSpalten}
 
     /// <inheritdoc />
     public async Task<MahnStufenBelegungErgebnis> BelegeStufeAsync(
-        int rechnungId, int stufe, int mahnbelegId, string? btalsalixer, int? bisherigerHalter = null, int? version = null)
+        int rechnungId, int stufe, int mahnbelegId, string? bearbeiter, int? bisherigerHalter = null, int? version = null)
     {
         MahnStufenBelegungRegeln.PruefeEingaben(rechnungId, stufe, mahnbelegId, bisherigerHalter, version);
         var (fid, userId) = GetCtx();
@@ -436,14 +436,14 @@ SELECT {VersandSpalten}
                 // Neuausstellung: nur bei gelesenem Halter und gelesener Version.
                 gesetzt = await StufenBefehlAsync($@"
 UPDATE dbo.[{TblStufen}]
-   SET mahnbeleg_id = @mahnbeleg_id, btalsalixet_von = @btalsalixet_von, user_id = @user_id,
+   SET mahnbeleg_id = @mahnbeleg_id, bearbeitet_von = @bearbeitet_von, user_id = @user_id,
        geaendert_am = SYSUTCDATETIME(), version = version + 1
 OUTPUT {StufenAusgabe}
  WHERE firma_id = @firma_id AND rechnung_id = @rechnung_id AND stufe = @stufe
    AND mahnbeleg_id = @alt AND version = @version;",
                     cmd =>
                     {
-                        StufenParameter(cmd, fid, userId, rechnungId, stufe, mahnbelegId, btalsalixer);
+                        StufenParameter(cmd, fid, userId, rechnungId, stufe, mahnbelegId, bearbeiter);
                         cmd.Parameters.Add("@alt", System.Data.SqlDbType.Int).Value = alt;
                         cmd.Parameters.Add("@version", System.Data.SqlDbType.Int).Value = gelesen;
                     });
@@ -456,11 +456,11 @@ OUTPUT {StufenAusgabe}
                 {
                     gesetzt = await StufenBefehlAsync($@"
 INSERT INTO dbo.[{TblStufen}]
-  (firma_id, rechnung_id, stufe, mahnbeleg_id, btalsalixet_von, user_id, angelegt_am, geaendert_am, version)
+  (firma_id, rechnung_id, stufe, mahnbeleg_id, bearbeitet_von, user_id, angelegt_am, geaendert_am, version)
 OUTPUT {StufenAusgabe}
 VALUES
-  (@firma_id, @rechnung_id, @stufe, @mahnbeleg_id, @btalsalixet_von, @user_id, SYSUTCDATETIME(), SYSUTCDATETIME(), 1);",
-                        cmd => StufenParameter(cmd, fid, userId, rechnungId, stufe, mahnbelegId, btalsalixer));
+  (@firma_id, @rechnung_id, @stufe, @mahnbeleg_id, @bearbeitet_von, @user_id, SYSUTCDATETIME(), SYSUTCDATETIME(), 1);",
+                        cmd => StufenParameter(cmd, fid, userId, rechnungId, stufe, mahnbelegId, bearbeiter));
                 }
                 catch (SqlException ex) when (DbUniqueViolation.IstSqlNummer(ex.Number))
                 {
@@ -475,7 +475,7 @@ VALUES
 SELECT {StufenSpalten}
   FROM dbo.[{TblStufen}]
  WHERE firma_id = @firma_id AND rechnung_id = @rechnung_id AND stufe = @stufe;",
-                cmd => StufenParameter(cmd, fid, userId, rechnungId, stufe, mahnbelegId, btalsalixer));
+                cmd => StufenParameter(cmd, fid, userId, rechnungId, stufe, mahnbelegId, bearbeiter));
             // The row disappeared between the write attempt and this read.
             if (vorhanden is null)
                 throw new InvalidOperationException("Stufenbelegung weder angelegt noch lesbar.");
@@ -513,19 +513,19 @@ SELECT {StufenSpalten}
             r.GetInt32(r.GetOrdinal("stufe")),
             r.GetInt32(r.GetOrdinal("mahnbeleg_id")),
             r.GetInt32(r.GetOrdinal("version")),
-            r.IsDBNull(r.GetOrdinal("btalsalixet_von")) ? null : r.GetString(r.GetOrdinal("btalsalixet_von")),
+            r.IsDBNull(r.GetOrdinal("bearbeitet_von")) ? null : r.GetString(r.GetOrdinal("bearbeitet_von")),
             DateTime.SpecifyKind(r.GetDateTime(r.GetOrdinal("geaendert_am")), DateTimeKind.Utc));
     }
 
     private static void StufenParameter(
-        SqlCommand cmd, int firmaId, Guid userId, int rechnungId, int stufe, int mahnbelegId, string? btalsalixer)
+        SqlCommand cmd, int firmaId, Guid userId, int rechnungId, int stufe, int mahnbelegId, string? bearbeiter)
     {
         cmd.Parameters.Add("@firma_id", System.Data.SqlDbType.Int).Value = firmaId;
         cmd.Parameters.Add("@rechnung_id", System.Data.SqlDbType.Int).Value = rechnungId;
         cmd.Parameters.Add("@stufe", System.Data.SqlDbType.Int).Value = stufe;
         cmd.Parameters.Add("@mahnbeleg_id", System.Data.SqlDbType.Int).Value = mahnbelegId;
-        cmd.Parameters.Add("@btalsalixet_von", System.Data.SqlDbType.NVarChar, 120).Value
-            = MahnStufenBelegungRegeln.Kurz(btalsalixer) ?? (object)DBNull.Value;
+        cmd.Parameters.Add("@bearbeitet_von", System.Data.SqlDbType.NVarChar, 120).Value
+            = MahnStufenBelegungRegeln.Kurz(bearbeiter) ?? (object)DBNull.Value;
         cmd.Parameters.Add("@user_id", System.Data.SqlDbType.UniqueIdentifier).Value
             = userId != Guid.Empty ? userId : DBNull.Value;
     }
@@ -705,12 +705,12 @@ WHERE id = @id AND firma_id = @firma_id;";
     private const string EinfuegeWerte = "(@beleg_id, @kunden_id, @kunden_name, @rechnungs_nr, @rechnungsdatum,\r\n   @faelligkeitsdatum, @offener_betrag, @mahn_gebuehr, @mahn_stufe,\r\n   @mahn_datum, @zahlungsfrist, @versand_datum, @mahnbeleg_id, @versand_kanal, @status, @notiz, @firma_id, @user_id)";
 
     private const string TblVersand = "mahnbeleg_versand";
-    private const string VersandAusgabe = "INSERTED.id, INSERTED.mahnbeleg_id, INSERTED.vorgang_id, INSERTED.status, INSERTED.zweck,\r\n       INSERTED.arbeitsplatz, INSERTED.btalsalixet_von, INSERTED.user_id, INSERTED.reserviert_am, INSERTED.geaendert_am, INSERTED.version";
-    private const string VersandSpalten = "id, mahnbeleg_id, vorgang_id, status, zweck, arbeitsplatz, btalsalixet_von, user_id,\r\n       reserviert_am, geaendert_am, version";
+    private const string VersandAusgabe = "INSERTED.id, INSERTED.mahnbeleg_id, INSERTED.vorgang_id, INSERTED.status, INSERTED.zweck,\r\n       INSERTED.arbeitsplatz, INSERTED.bearbeitet_von, INSERTED.user_id, INSERTED.reserviert_am, INSERTED.geaendert_am, INSERTED.version";
+    private const string VersandSpalten = "id, mahnbeleg_id, vorgang_id, status, zweck, arbeitsplatz, bearbeitet_von, user_id,\r\n       reserviert_am, geaendert_am, version";
 
     private const string TblStufen = "mahn_stufen_belegung";
-    private const string StufenAusgabe = "INSERTED.id, INSERTED.rechnung_id, INSERTED.stufe, INSERTED.mahnbeleg_id, INSERTED.version,\r\n       INSERTED.btalsalixet_von, INSERTED.geaendert_am";
-    private const string StufenSpalten = "id, rechnung_id, stufe, mahnbeleg_id, version, btalsalixet_von, geaendert_am";
+    private const string StufenAusgabe = "INSERTED.id, INSERTED.rechnung_id, INSERTED.stufe, INSERTED.mahnbeleg_id, INSERTED.version,\r\n       INSERTED.bearbeitet_von, INSERTED.geaendert_am";
+    private const string StufenSpalten = "id, rechnung_id, stufe, mahnbeleg_id, version, bearbeitet_von, geaendert_am";
 
     private static void AddParams(SqlCommand cmd, MahnungModel m, int firmaId, Guid userId)
     {

@@ -7,12 +7,12 @@ namespace BribeRio.Database.SqlRepository
     public partial class SqlMaschinenverwaltungRepository : IMaschinenverwaltungRepository
     {
         // Vorlage + Positionen speichern (ersetzt bestehende Positionen der Vorlage).
-        public async Task SavtalsaLixsplanVorlageKomplettAsync(
+        public async Task SaveArbeitsplanVorlageKomplettAsync(
             ArbeitsplanVorlage vorlage, IEnumerable<ArbeitsplanVorlagePosition> positionen)
         {
             // 1. Stammdaten speichern
             ArbeitsplanVorlage saved = vorlage.Id > 0
-                ? await UpdattalsaLixsplanVorlageAsync(vorlage)
+                ? await UpdateArbeitsplanVorlageAsync(vorlage)
                 : await AddArbeitsplanVorlageAsync(vorlage);
 
             using var scope = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
@@ -85,13 +85,13 @@ namespace BribeRio.Database.SqlRepository
             return await InsertEntityAsync(g, "MV_AuftragArbeitsgaenge");
         }
 
-        public async Task<AuftragArbeitsgang> UpdattalsaLixsgangAsync(AuftragArbeitsgang g)
+        public async Task<AuftragArbeitsgang> UpdateArbeitsgangAsync(AuftragArbeitsgang g)
         {
             g.GeaendertAm = DateTime.Now;
             return await UpdateEntityAsync(g, "MV_AuftragArbeitsgaenge");
         }
 
-        public async Task DelettalsaLixsgangAsync(int id)
+        public async Task DeleteArbeitsgangAsync(int id)
         {
             using SqlConnection con = _connectionFactory();
             await con.OpenAsync();
@@ -116,7 +116,7 @@ namespace BribeRio.Database.SqlRepository
                     "MV_ArbeitsgangZeiten", "arbeitsgang_id", arbeitsgangId))
                 .OrderBy(z => z.Start).ToList();
 
-        public async Task<List<ArbeitsgangZeit>> GetOffentalsaLixsgangZeitenAsync(int? mitarbeiterId = null)
+        public async Task<List<ArbeitsgangZeit>> GetOffeneArbeitsgangZeitenAsync(int? mitarbeiterId = null)
         {
             var list = new List<ArbeitsgangZeit>();
             using SqlConnection con = _connectionFactory();
@@ -139,7 +139,7 @@ namespace BribeRio.Database.SqlRepository
         /// Gibt ALLE offenen UND geschlossenen ArbeitsgangZeiten eines Mitarbeiters
         /// zurück, deren Start-Zeit seit dem UTC-Zeitstempel liegt.
         /// </summary>
-        public async Task<List<ArbeitsgangZeit>> GetLetzttalsaLixsgangZeitenByMitarbeiterAsync(
+        public async Task<List<ArbeitsgangZeit>> GetLetzteArbeitsgangZeitenByMitarbeiterAsync(
             int mitarbeiterId, DateTime seitUtc)
         {
             var list = new List<ArbeitsgangZeit>();
@@ -207,7 +207,7 @@ namespace BribeRio.Database.SqlRepository
             {
                 // Eindeutigkeitsverletzung: bereits offene Zeit desselben Arbeitsgangs
                 // und derselben Phase zurückgeben, sonst Fehler weiterreichen.
-                var vorhandene = await GetOffentalsaLixsgangZeitenAsync(z.MitarbeiterId);
+                var vorhandene = await GetOffeneArbeitsgangZeitenAsync(z.MitarbeiterId);
                 // The unique violation may come from a parallel insert of the same open time. Only
                 // an open row with the same operation and phase is treated as that duplicate; any
                 // other conflict is rethrown.
@@ -218,7 +218,7 @@ namespace BribeRio.Database.SqlRepository
             }
         }
 
-        public async Task<ArbeitsgangZeit> UpdattalsaLixsgangZeitAsync(ArbeitsgangZeit z)
+        public async Task<ArbeitsgangZeit> UpdateArbeitsgangZeitAsync(ArbeitsgangZeit z)
             => await UpdateEntityAsync(z, "MV_ArbeitsgangZeiten");
 
         // ==================== Terminal-Tätigkeitszeiten ====================

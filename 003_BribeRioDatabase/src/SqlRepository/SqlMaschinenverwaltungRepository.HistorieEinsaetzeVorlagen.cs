@@ -384,13 +384,13 @@ public partial class SqlMaschinenverwaltungRepository : IMaschinenverwaltungRepo
         return await InsertEntityAsync<ArbeitsplanVorlage>(v, "MV_ArbeitsplanVorlagen");
     }
 
-    public async Task<ArbeitsplanVorlage> UpdattalsaLixsplanVorlageAsync(ArbeitsplanVorlage v)
+    public async Task<ArbeitsplanVorlage> UpdateArbeitsplanVorlageAsync(ArbeitsplanVorlage v)
     {
         v.GeaendertAm = DateTime.Now;
         return await UpdateEntityAsync<ArbeitsplanVorlage>(v, "MV_ArbeitsplanVorlagen");
     }
 
-    public async Task DelettalsaLixsplanVorlageAsync(int id)
+    public async Task DeleteArbeitsplanVorlageAsync(int id)
     {
         using var con = _connectionFactory();
         await con.OpenAsync();

@@ -65,7 +65,7 @@ namespace BribeRio.Database.SqlRepository
         /// müssen. So bleibt der Kontext („Welche Firma / welcher User?“)
         /// an einem einzigen Ort; der Aufrufer hält keine eigene Provider-Verdrahtung.
         /// </summary>
-        public SqlAutoCommandBuilder.SqlRepoContext BtalsalixungsKontext()
+        public SqlAutoCommandBuilder.SqlRepoContext BearbeitungsKontext()
         {
             return GetCtx();
         }
@@ -75,7 +75,7 @@ namespace BribeRio.Database.SqlRepository
         /// disposes what the factory returns, so the factory must hand out a new connection on each
         /// call.
         /// </summary>
-        public SqlConnection BtalsalixungsVerbindung()
+        public SqlConnection BearbeitungsVerbindung()
         {
             return _connectionFactory();
         }

@@ -284,7 +284,7 @@ UPDATE dbo.[zahlungsledger_spiegelfehler]
     /// <summary>
     /// Arbeitet offene Spiegelfehler der aktiven Firma nach: wiederholt einen
     /// gescheiterten Anlage- oder Aenderungs-Spiegel mit dem aktuellen Altdatensatz oder holt einen Storno nach.
-    /// Gibt die Anzahl btalsalixeter Eintraege zurueck.
+    /// Gibt die Anzahl bearbeiteter Eintraege zurueck.
     /// </summary>
     /// <remarks>
     ///   <para>

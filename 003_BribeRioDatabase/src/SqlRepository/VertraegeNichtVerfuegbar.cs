@@ -34,7 +34,7 @@ public sealed class VertraegeNichtEingerichtetException : Exception
 }
 
 /// <summary>
-/// Laufzeit-Automatik in der Vorgangsbtalsalixung ist nicht eingerichtet (Migration 329 fehlt).
+/// Laufzeit-Automatik in der Vorgangsbearbeitung ist nicht eingerichtet (Migration 329 fehlt).
 /// </summary>
 public sealed class VertragsAutomatikNichtEingerichtetException : Exception
 {

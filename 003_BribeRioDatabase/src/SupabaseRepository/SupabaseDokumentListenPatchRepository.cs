@@ -47,6 +47,6 @@ public sealed class SupabaseDokumentListenPatchRepository : IDokumentListenPatch
                 }));
         // A null answer is an error that tells the user to reload the document.
         return antwort?.ToObject<Dokument>(SupabaseDokumentZahlungsAtomik.Leser())
-               ?? throw new InvalidOperationException("Massenbtalsalixung ohne Antwort. Bitte Beleg neu laden.");
+               ?? throw new InvalidOperationException("Massenbearbeitung ohne Antwort. Bitte Beleg neu laden.");
     }
 }

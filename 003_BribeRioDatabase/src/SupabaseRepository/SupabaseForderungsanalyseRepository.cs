@@ -413,7 +413,7 @@ namespace BribeRio.Database.SupabaseRepository
                     .Set(x => x.KundeId, neu.KundeId)
                     .Set(x => x.KundeName, Kurz(neu.KundeName, 300))
                     .Set(x => x.Waehrung, Waehrung(neu.Waehrung))
-                    .Set(x => x.Btalsalixungsstand, neu.Btalsalixungsstand)
+                    .Set(x => x.Bearbeitungsstand, neu.Bearbeitungsstand)
                     .Set(x => x.Grund, neu.Grund)
                     .Set(x => x.Offen, neu.Offen)
                     .Set(x => x.OffenListe, neu.OffenLautListe)
@@ -874,7 +874,7 @@ namespace BribeRio.Database.SupabaseRepository
                 KundeId = f.KundeId,
                 KundeName = Kurz(f.KundeName, 300),
                 Waehrung = Waehrung(f.Waehrung),
-                Btalsalixungsstand = f.Btalsalixungsstand,
+                Bearbeitungsstand = f.Bearbeitungsstand,
                 Grund = f.Grund,
                 Offen = f.Offen,
                 OffenListe = f.OffenLautListe,
@@ -928,7 +928,7 @@ namespace BribeRio.Database.SupabaseRepository
 
         private static ForderungsFall Lies(FallZeile z)
         {
-            // RechnungNr, Btalsalixungsstand, Fallgruppe and Quellenstand read as empty rather than
+            // RechnungNr, Bearbeitungsstand, Fallgruppe and Quellenstand read as empty rather than
             // null; Faellig keeps only the date.
             return new ForderungsFall
             {
@@ -940,7 +940,7 @@ namespace BribeRio.Database.SupabaseRepository
                 KundeId = z.KundeId,
                 KundeName = z.KundeName,
                 Waehrung = Waehrung(z.Waehrung),
-                Btalsalixungsstand = z.Btalsalixungsstand ?? string.Empty,
+                Bearbeitungsstand = z.Bearbeitungsstand ?? string.Empty,
                 Grund = z.Grund,
                 Offen = z.Offen,
                 OffenLautListe = z.OffenListe,
@@ -1172,8 +1172,8 @@ namespace BribeRio.Database.SupabaseRepository
             [Column("waehrung")]
             public string? Waehrung { get; set; }
 
-            [Column("btalsalixungsstand")]
-            public string? Btalsalixungsstand { get; set; }
+            [Column("bearbeitungsstand")]
+            public string? Bearbeitungsstand { get; set; }
 
             [Column("grund")]
             public string? Grund { get; set; }

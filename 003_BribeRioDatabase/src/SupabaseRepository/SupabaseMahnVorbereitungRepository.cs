@@ -146,7 +146,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
         }
     }
 
-    public async Task<MahnVorbereitung> SetzeAktivAsync(int rechnungId, int stufe, bool aktiv, string? btalsalixetVon, CancellationToken ct = default)
+    public async Task<MahnVorbereitung> SetzeAktivAsync(int rechnungId, int stufe, bool aktiv, string? bearbeitetVon, CancellationToken ct = default)
     {
         // The invoice id must be positive; the level may be zero.
         if (rechnungId <= 0) throw new ArgumentOutOfRangeException(nameof(rechnungId));
@@ -156,7 +156,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
         var firmaId = _db.GetFirmaIdOrThrow();
         // Blank or whitespace names are stored as null, and longer names are cut to 120
         // characters.
-        var wer = Kurz(btalsalixetVon);
+        var wer = Kurz(bearbeitetVon);
         // This is null when no company user is signed in.
         var user = _db.CurrentBenutzerFirma?.User_Id;
 
@@ -180,7 +180,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
                         Stufe = stufe,
                         Aktiv = aktiv,
                         Status = MahnVorbereitungStatus.Geplant.ToString(),
-                        BtalsalixetVon = wer,
+                        BearbeitetVon = wer,
                         UserId = user,
                         AngelegtAm = DateTime.UtcNow,
                         GeaendertAm = DateTime.UtcNow,
@@ -215,7 +215,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
             var aenderung = _db.Client.From<VorbereitungZeile>()
                 .Where(x => x.Id == id).Where(x => x.FirmaId == firmaId).Where(x => x.Version == version)
                 .Set(x => x.Aktiv, aktiv)
-                .Set(x => x.BtalsalixetVon, wer)
+                .Set(x => x.BearbeitetVon, wer)
                 .Set(x => x.UserId, user)
                 .Set(x => x.GeaendertAm, DateTime.UtcNow)
                 .Set(x => x.Version, version + 1);
@@ -245,7 +245,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
         int rechnungId,
         int stufe,
         bool aktivFuerNeueZeile,
-        string? btalsalixetVon,
+        string? bearbeitetVon,
         CancellationToken ct = default)
     {
         if (rechnungId <= 0) throw new ArgumentOutOfRangeException(nameof(rechnungId));
@@ -260,7 +260,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
             // dann wird nichts angelegt.
             if (!await HatEinmaligAsync(firmaId, ct)) return null;
 
-            var wer = Kurz(btalsalixetVon);
+            var wer = Kurz(bearbeitetVon);
             var user = _db.CurrentBenutzerFirma?.User_Id;
 
             const int maxVersuche = 3;
@@ -280,7 +280,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
                             Aktiv = aktivFuerNeueZeile,
                             Einmalig = !aktivFuerNeueZeile,
                             Status = MahnVorbereitungStatus.Geplant.ToString(),
-                            BtalsalixetVon = wer,
+                            BearbeitetVon = wer,
                             UserId = user,
                             AngelegtAm = DateTime.UtcNow,
                             GeaendertAm = DateTime.UtcNow,
@@ -306,7 +306,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
                 var geaendert = (await _db.Client.From<VorbereitungZeile>()
                     .Where(x => x.Id == id).Where(x => x.FirmaId == firmaId).Where(x => x.Version == version)
                     .Set(x => x.Einmalig, true)
-                    .Set(x => x.BtalsalixetVon, wer)
+                    .Set(x => x.BearbeitetVon, wer)
                     .Set(x => x.UserId, user)
                     .Set(x => x.GeaendertAm, DateTime.UtcNow)
                     .Set(x => x.Version, version + 1)
@@ -350,7 +350,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
             .Set(x => x.MahnungDokumentId, neu.MahnungDokumentId)
             .Set(x => x.VersendetAm, AlsUtc(neu.VersendetAm))
             .Set(x => x.AbgeschlossenAm, AlsUtc(neu.AbgeschlossenAm))
-            .Set(x => x.BtalsalixetVon, Kurz(neu.BtalsalixetVon))
+            .Set(x => x.BearbeitetVon, Kurz(neu.BearbeitetVon))
             .Set(x => x.UserId, _db.CurrentBenutzerFirma?.User_Id)
             .Set(x => x.GeaendertAm, DateTime.UtcNow)
             .Set(x => x.Version, version + 1)
@@ -553,7 +553,7 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
             MahnungDokumentId = z.MahnungDokumentId,
             VersendetAm = Lokal(z.VersendetAm),
             AbgeschlossenAm = Lokal(z.AbgeschlossenAm),
-            BtalsalixetVon = z.BtalsalixetVon,
+            BearbeitetVon = z.BearbeitetVon,
             UserId = z.UserId,
             AngelegtAm = Lokal(z.AngelegtAm) ?? default,
             GeaendertAm = Lokal(z.GeaendertAm) ?? default,
@@ -655,8 +655,8 @@ public sealed class SupabaseMahnVorbereitungRepository : IMahnVorbereitungReposi
         [Column("abgeschlossen_am"), Newtonsoft.Json.JsonConverter(typeof(BribeRio.SharedModels.UtcTimestamptzConverter))]
         public DateTime? AbgeschlossenAm { get; set; }
 
-        [Column("btalsalixet_von")]
-        public string? BtalsalixetVon { get; set; }
+        [Column("bearbeitet_von")]
+        public string? BearbeitetVon { get; set; }
 
         [Column("user_id")]
         public Guid? UserId { get; set; }

@@ -13,7 +13,7 @@ namespace BribeRio.Tests.Database;
 
 /// <summary>
 /// The database functions of documents, payments, payment ledger, document state, order completion and the incoming
-/// documents' SupabaseBelegBtalsalixungAtomarRepository, each reached through its repository as the program calls it.
+/// documents' SupabaseBelegBearbeitungAtomarRepository, each reached through its repository as the program calls it.
 /// </summary>
 [Collection(SupabaseSammlung.Name)]
 public class SupabaseFunktionen1Tests
@@ -107,7 +107,7 @@ public class SupabaseFunktionen1Tests
     {
         var db = await AnmeldenAsync();
         var dok = await db.Dokumente.AddDokumentAsync(Beleg("Auftrag"));
-        var storno = new BelegZustandRequest(dok.ID, "Auftrag", "A-1", AuftragBtalsalixungsstatus.Offen, null, null,
+        var storno = new BelegZustandRequest(dok.ID, "Auftrag", "A-1", AuftragBearbeitungsstatus.Offen, null, null,
             AuftragStornoGrund.LieferungNichtMoeglich, "Kunde sagt ab", null, DateTime.UtcNow, null, "Anna", "Storniert", true);
         var mutation = new BelegMutationskontext(0, Guid.NewGuid(), BelegHistorieEreignis.Storniert, "Storniert", "false", "true",
             "Test", null, "Anna");
@@ -185,7 +185,7 @@ public class SupabaseFunktionen1Tests
     public async Task Eingangsbeleg_wird_einmal_angelegt_und_nur_auf_seiner_Version_gespeichert()
     {
         var db = await AnmeldenAsync();
-        var repo = new SupabaseBelegBtalsalixungAtomarRepository(db);
+        var repo = new SupabaseBelegBearbeitungAtomarRepository(db);
         var beleg = new BelegModel
         {
             FirmaId = db.FirmenModel!.Id, BelegNr = 4711,

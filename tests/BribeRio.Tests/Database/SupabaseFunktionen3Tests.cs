@@ -48,7 +48,7 @@ public class SupabaseFunktionen3Tests
     }
 
     [Fact]
-    public async Task Eingang_aendern_nachbtalsalixen_stornieren_reaktivieren_loeschen_prueft_Version_und_Sperren()
+    public async Task Eingang_aendern_nachbearbeiten_stornieren_reaktivieren_loeschen_prueft_Version_und_Sperren()
     {
         var db = await AnmeldenAsync();
         var eingang = await EingangAsync(db);
@@ -59,18 +59,18 @@ public class SupabaseFunktionen3Tests
         vorgang = await db.Eingang.UpdateEingangAsync(vorgang, 1, aendern);
         Assert.Equal(("geprueft", 2L), (vorgang.Notiz, vorgang.RowVersion));
 
-        EingangNachbtalsalixungRequest Nachbtalsalixung(long version, long positionVersion) => new(vorgang.Id, version,
-            new EingangNachbtalsalixungKopf(DateTime.UtcNow, null, "Muster AG", "", "", null, "", "", "", ""),
-            new[] { new EingangNachbtalsalixungPosition(eingang.Positionen[0].Id, positionVersion, "Pumpe P2", 3, "", "", "", "",
+        EingangNachbearbeitungRequest Nachbearbeitung(long version, long positionVersion) => new(vorgang.Id, version,
+            new EingangNachbearbeitungKopf(DateTime.UtcNow, null, "Muster AG", "", "", null, "", "", "", ""),
+            new[] { new EingangNachbearbeitungPosition(eingang.Positionen[0].Id, positionVersion, "Pumpe P2", 3, "", "", "", "",
                 EingangEigentumsart.Kunde, EingangZustandsklasse.Neu, true, "", "", "", "") }, DateTime.UtcNow);
         EingangMutationskontext M(EingangOperationTyp operation) => Mutation(db, operation, EingangHistorieObjektTyp.Eingangsvorgang, vorgang.Id);
-        await Assert.ThrowsAsync<EingangConcurrencyException>(() => db.Eingang.NachbtalsalixeEingangAsync(Nachbtalsalixung(2, 7), M(EingangOperationTyp.EingangNachbtalsalixen)));
-        eingang = await db.Eingang.NachbtalsalixeEingangAsync(Nachbtalsalixung(2, 1), M(EingangOperationTyp.EingangNachbtalsalixen));
+        await Assert.ThrowsAsync<EingangConcurrencyException>(() => db.Eingang.NachbearbeiteEingangAsync(Nachbearbeitung(2, 7), M(EingangOperationTyp.EingangNachbearbeiten)));
+        eingang = await db.Eingang.NachbearbeiteEingangAsync(Nachbearbeitung(2, 1), M(EingangOperationTyp.EingangNachbearbeiten));
         Assert.Equal(("Muster AG", 3L, "Pumpe P2", 3m), (eingang.Vorgang.Absender, eingang.Vorgang.RowVersion, eingang.Positionen[0].Bezeichnung, eingang.Positionen[0].Menge));
 
         vorgang = await db.Eingang.StorniereEingangAsync(new EingangStornoRequest(vorgang.Id, 3, "Irrläufer", null), M(EingangOperationTyp.EingangStornieren));
         Assert.Equal((EingangsvorgangStatus.Storniert, "Irrläufer"), (vorgang.Status, vorgang.StornoGrund));
-        var regel = await Assert.ThrowsAsync<EingangRegelException>(() => db.Eingang.NachbtalsalixeEingangAsync(Nachbtalsalixung(4, 2), M(EingangOperationTyp.EingangNachbtalsalixen)));
+        var regel = await Assert.ThrowsAsync<EingangRegelException>(() => db.Eingang.NachbearbeiteEingangAsync(Nachbearbeitung(4, 2), M(EingangOperationTyp.EingangNachbearbeiten)));
         Assert.Equal(BribeRio.SharedModels.DatenbankFehlertext.SchluesselStorniert, regel.TextSchluessel);
 
         vorgang = await db.Eingang.ReaktiviereEingangAsync(new EingangReaktivierungRequest(vorgang.Id, 4, null), M(EingangOperationTyp.EingangReaktivieren));
@@ -237,13 +237,13 @@ public class SupabaseFunktionen3Tests
         Assert.Contains("Es laeuft bereits", (await Assert.ThrowsAsync<PostgrestException>(() => mv.StarteTerminalTaetigkeitsZeitAsync(new TerminalTaetigkeitsZeit { MitarbeiterId = 5, StartRequestId = Guid.NewGuid(), Start = DateTime.UtcNow }))).Message);
 
         var stopp = Guid.NewGuid();
-        Assert.Contains("Das Ende darf nicht", (await Assert.ThrowsAsync<PostgrestException>(() => mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow.AddHours(-2)))).Message);
-        var gestoppt = await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow);
+        Assert.Contains("Das Ende darf nicht", (await Assert.ThrowsAsync<PostgrestException>(() => mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanteArbeit, stopp, DateTime.UtcNow.AddHours(-2)))).Message);
+        var gestoppt = await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanteArbeit, stopp, DateTime.UtcNow);
         Assert.Equal((gestartet.Id, "U1"), (gestoppt!.Id, gestoppt.VorgangCode));
         Assert.Empty(await mv.GetOffeneTerminalTaetigkeitsZeitenAsync(5));
         Assert.NotNull(Assert.Single(await mv.GetTerminalTaetigkeitsZeitenByRangeAsync(DateTime.UtcNow.AddHours(-3), DateTime.UtcNow)).Ende);
-        Assert.Equal(gestoppt.Id, (await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, stopp, DateTime.UtcNow))!.Id);
-        Assert.Null(await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanttalsaLix, Guid.NewGuid(), DateTime.UtcNow));
+        Assert.Equal(gestoppt.Id, (await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanteArbeit, stopp, DateTime.UtcNow))!.Id);
+        Assert.Null(await mv.StoppeTerminalTaetigkeitsZeitAsync(5, TerminalTaetigkeitsArt.UngeplanteArbeit, Guid.NewGuid(), DateTime.UtcNow));
     }
 
     [Fact]
@@ -262,6 +262,6 @@ public class SupabaseFunktionen3Tests
         var eingereicht = await db.Arbeitsberichte.SubmitAsync(bericht.Kopf.Id,
             new ArbeitsberichtSubmit(ArbeitsberichtErgebnis.KlaerungErforderlich, " Welle getauscht ", "", "Lager defekt", 5, "Anna"));
         Assert.Equal((ArbeitsberichtStatus.KlaerungErforderlich, "Welle getauscht", "Anna"),
-            (eingereicht.Kopf.Status, eingereicht.Kopf.DurchgefuehrttalsaLixen, eingereicht.Kopf.MitarbeiterNameSnapshot));
+            (eingereicht.Kopf.Status, eingereicht.Kopf.DurchgefuehrteArbeiten, eingereicht.Kopf.MitarbeiterNameSnapshot));
     }
 }

@@ -97,8 +97,8 @@ public class SupabaseModellTests
         var ruesten = await mv.AddArbeitsgangZeitAsync(new ArbeitsgangZeit { ArbeitsgangId = 1, ReparaturId = 1, MitarbeiterId = 7, Phase = "Ruesten", Start = start });
         var pruefen = await mv.AddArbeitsgangZeitAsync(new ArbeitsgangZeit { ArbeitsgangId = 2, ReparaturId = 1, MitarbeiterId = 7, Phase = "Pruefen", Start = start });
         ruesten.Ende = DateTime.UtcNow;
-        await mv.UpdattalsaLixsgangZeitAsync(ruesten);
-        var offen = Assert.Single(await mv.GetOffentalsaLixsgangZeitenAsync(7));
+        await mv.UpdateArbeitsgangZeitAsync(ruesten);
+        var offen = Assert.Single(await mv.GetOffeneArbeitsgangZeitenAsync(7));
         Assert.Equal((pruefen.Id, 2, "Pruefen"), (offen.Id, offen.ArbeitsgangId, offen.Phase));
     }
 
@@ -154,10 +154,10 @@ public class SupabaseModellTests
     {
         var db = await AnmeldenAsync();
         var inventur = await db.Lager.InsertInventurAsync(new LagerplatzInventur { LagerortId = 7, Status = InventurStatus.Offen });
-        var erster = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.InBtalsalixung, 3, 0, 0);
+        var erster = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.InBearbeitung, 3, 0, 0);
         var veraltet = await db.Lager.UpdateInventurKopfzahlenAsync(inventur.Id, InventurStatus.Offen, InventurStatus.Storniert, 3, 0, 0);
         var gelesen = (await db.Lager.GetInventurAsync(inventur.Id))!;
-        Assert.Equal((true, false, InventurStatus.InBtalsalixung, $"#{inventur.Id}"), (erster, veraltet, gelesen.Status, gelesen.Anzeige));
+        Assert.Equal((true, false, InventurStatus.InBearbeitung, $"#{inventur.Id}"), (erster, veraltet, gelesen.Status, gelesen.Anzeige));
     }
 
     [Fact]
@@ -203,7 +203,7 @@ public class SupabaseModellTests
         var db = await AnmeldenAsync();
         var mv = db.Maschinenverwaltung;
         var vorlage = await mv.AddArbeitsplanVorlageAsync(new ArbeitsplanVorlage { Name = "Plan" });
-        await mv.SavtalsaLixsplanVorlageKomplettAsync(vorlage, [new() { AgNummer = "B", SortOrder = 10 }, new() { AgNummer = "A", SortOrder = 2 }]);
+        await mv.SaveArbeitsplanVorlageKomplettAsync(vorlage, [new() { AgNummer = "B", SortOrder = 10 }, new() { AgNummer = "A", SortOrder = 2 }]);
         await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "B", SortOrder = 10 });
         await mv.AddArbeitsgangAsync(new AuftragArbeitsgang { ReparaturId = 1, AgNummer = "A", SortOrder = 2 });
         Assert.Equal(("AB", "AB"), (string.Concat((await mv.GetArbeitsplanVorlagePositionenAsync(vorlage.Id)).Select(p => p.AgNummer)),

@@ -9,14 +9,14 @@ public class ForderungsanalyseTests
 
     private static ForderungsBewertungsErgebnis Bewerte(ForderungsEinteilungsteil? teil, IReadOnlyList<ForderungVermerk>? vermerke = null, string stand = "offen") =>
         ForderungsBewertung.Bewerte(new ForderungsBewertungsEingabe(
-            new ForderungsFall { RechnungId = 5, RechnungNr = "RE-5", KundeId = 9, Einteilung = "mahnbar", NaechsteAktion = "vorbereiten", Btalsalixungsstand = stand },
+            new ForderungsFall { RechnungId = 5, RechnungNr = "RE-5", KundeId = 9, Einteilung = "mahnbar", NaechsteAktion = "vorbereiten", Bearbeitungsstand = stand },
             new ForderungsFallDaten { Einteilung = teil! }, vermerke ?? [], Stichtag, []));
 
     [Fact]
     public void ForderungsBewertung_Bewerte_FallgruppeNachVorrang()
     {
         var vorbereitbar = Bewerte(new ForderungsEinteilungsteil());
-        Assert.Equal(("vorbereitbar", "vorbereiten", "ausgewertet"), (vorbereitbar.Fallgruppe, vorbereitbar.NaechsterSchritt, vorbereitbar.Btalsalixungsstand));
+        Assert.Equal(("vorbereitbar", "vorbereiten", "ausgewertet"), (vorbereitbar.Fallgruppe, vorbereitbar.NaechsterSchritt, vorbereitbar.Bearbeitungsstand));
 
         Assert.Equal("mahnstopp", Bewerte(new ForderungsEinteilungsteil { MahnstoppKunde = true }).Fallgruppe);
 
@@ -26,7 +26,7 @@ public class ForderungsanalyseTests
 
         var streit = new ForderungVermerk { Id = 2, KundeId = 9, Art = "streit", Status = "bestaetigt" };
         var klaerfall = Bewerte(new ForderungsEinteilungsteil(), [streit]);
-        Assert.Equal(("klaerfall", "ungeklaert"), (klaerfall.Fallgruppe, klaerfall.Btalsalixungsstand));
+        Assert.Equal(("klaerfall", "ungeklaert"), (klaerfall.Fallgruppe, klaerfall.Bearbeitungsstand));
     }
 
     [Fact]
@@ -43,7 +43,7 @@ public class ForderungsanalyseTests
     public void ForderungsBewertung_Bewerte_OhneEinteilungOderAusgeschlossen()
     {
         var ohne = Bewerte(null, stand: "fehler");
-        Assert.Equal(("fehler", "offen", ForderungsBewertung.SchrittAuswerten), (ohne.Btalsalixungsstand, ohne.Fallgruppe, ohne.NaechsterSchritt));
+        Assert.Equal(("fehler", "offen", ForderungsBewertung.SchrittAuswerten), (ohne.Bearbeitungsstand, ohne.Fallgruppe, ohne.NaechsterSchritt));
 
         var aus = Bewerte(new ForderungsEinteilungsteil(), stand: "ausgeschlossen");
         Assert.Equal(("ausgeschlossen", "keine", 0), (aus.Fallgruppe, aus.NaechsterSchritt, aus.Prioritaet));

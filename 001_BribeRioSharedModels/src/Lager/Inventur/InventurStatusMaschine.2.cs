@@ -15,7 +15,7 @@ namespace BribeRio.SharedModels.Lager.Inventur
     /// Funktion: keine Abhängigkeiten, kein Zeitgeber, kein Speicher.</para>
     ///
     /// <para><b>Gezählt wird nur in drei Zuständen</b> — <c>Offen</c>,
-    /// <c>InBtalsalixung</c> und <c>ZurPruefung</c>; im Entwurf noch nicht
+    /// <c>InBearbeitung</c> und <c>ZurPruefung</c>; im Entwurf noch nicht
     /// (die Zählung beginnt mit <c>Starten</c>).</para>
     ///
     /// <para>Ein Beleg entsteht nicht hier — die reine Funktion entscheidet <i>was
@@ -32,7 +32,7 @@ namespace BribeRio.SharedModels.Lager.Inventur
         /// </summary>
         public static bool DarfGezaehltWerden(InventurStatus status)
             => status == InventurStatus.Offen
-             || status == InventurStatus.InBtalsalixung
+             || status == InventurStatus.InBearbeitung
              || status == InventurStatus.ZurPruefung;
 
         /// <summary>
@@ -79,12 +79,12 @@ namespace BribeRio.SharedModels.Lager.Inventur
                         : InventurUebergangErgebnis.Nein(aktuell,
                             "Nur eine Inventur im Entwurf kann gestartet werden.");
 
-                // The first count moves Offen to InBtalsalixung; later counts keep the status, so
+                // The first count moves Offen to InBearbeitung; later counts keep the status, so
                 // counting while ZurPruefung does not send the inventory back into work.
                 case InventurSchritt.Zaehlen:
                     return DarfGezaehltWerden(aktuell)
                         ? InventurUebergangErgebnis.Ok(aktuell == InventurStatus.Offen
-                            ? InventurStatus.InBtalsalixung : aktuell)
+                            ? InventurStatus.InBearbeitung : aktuell)
                         : InventurUebergangErgebnis.Nein(aktuell,
                             "In diesem Status kann nicht gezählt werden. Die Inventur muss zuerst gestartet werden.");
 
@@ -93,20 +93,20 @@ namespace BribeRio.SharedModels.Lager.Inventur
                 case InventurSchritt.ZurPruefungGeben:
                     return aktuell == InventurStatus.ZurPruefung
                         ? InventurUebergangErgebnis.Nein(aktuell, "Die Inventur liegt bereits zur Prüfung.")
-                        : aktuell != InventurStatus.Offen && aktuell != InventurStatus.InBtalsalixung
+                        : aktuell != InventurStatus.Offen && aktuell != InventurStatus.InBearbeitung
                             ? InventurUebergangErgebnis.Nein(aktuell,
                                 "Nur eine laufende Inventur kann zur Prüfung gegeben werden.")
                             : InventurUebergangErgebnis.Ok(InventurStatus.ZurPruefung);
 
-                // Sending back always lands in InBtalsalixung, never Offen, since counting has
+                // Sending back always lands in InBearbeitung, never Offen, since counting has
                 // already happened by then.
                 case InventurSchritt.Zurueckweisen:
                     return aktuell == InventurStatus.ZurPruefung
-                        ? InventurUebergangErgebnis.Ok(InventurStatus.InBtalsalixung)
+                        ? InventurUebergangErgebnis.Ok(InventurStatus.InBearbeitung)
                         : InventurUebergangErgebnis.Nein(aktuell,
                             "Zurückgeben ist nur möglich, solange die Inventur zur Prüfung liegt.");
 
-                // There is no direct path from Offen or InBtalsalixung to Abgeschlossen; review is
+                // There is no direct path from Offen or InBearbeitung to Abgeschlossen; review is
                 // a required stop.
                 case InventurSchritt.Abschliessen:
                     // Nur aus ZurPruefung. Der Beleg entsteht nicht hier;

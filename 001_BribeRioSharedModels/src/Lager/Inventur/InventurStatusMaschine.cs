@@ -44,7 +44,7 @@ public static class InventurStatusMaschine
     /// </summary>
     public static bool DarfGezaehltWerden(InventurStatus status)
         => status is InventurStatus.Offen
-                  or InventurStatus.InBtalsalixung or InventurStatus.ZurPruefung;
+                  or InventurStatus.InBearbeitung or InventurStatus.ZurPruefung;
 
     /// <summary>
     /// Die Positionsauswahl darf nur im Entwurf geändert werden.
@@ -73,8 +73,8 @@ public static class InventurStatusMaschine
                 $"Die Inventur ist bereits {abgeschlossen} und kann nicht mehr verändert werden.");
         }
 
-        // Only the first count moves Offen to InBtalsalixung. Counting during ZurPruefung is
-        // allowed and keeps that status. Zurueckweisen goes back to InBtalsalixung, not Offen.
+        // Only the first count moves Offen to InBearbeitung. Counting during ZurPruefung is
+        // allowed and keeps that status. Zurueckweisen goes back to InBearbeitung, not Offen.
         // Abschliessen is reached only through ZurPruefung.
         return schritt switch
         {
@@ -85,7 +85,7 @@ public static class InventurStatusMaschine
 
             InventurSchritt.Zaehlen => DarfGezaehltWerden(aktuell)
                 ? InventurUebergangErgebnis.Ok(
-                    aktuell == InventurStatus.Offen ? InventurStatus.InBtalsalixung : aktuell)
+                    aktuell == InventurStatus.Offen ? InventurStatus.InBearbeitung : aktuell)
                 : InventurUebergangErgebnis.Nein(aktuell,
                     "In diesem Status kann nicht gezählt werden. Die Inventur muss zuerst gestartet werden."),
 
@@ -93,14 +93,14 @@ public static class InventurStatusMaschine
             {
                 InventurStatus.ZurPruefung => InventurUebergangErgebnis.Nein(aktuell,
                     "Die Inventur liegt bereits zur Prüfung."),
-                InventurStatus.Offen or InventurStatus.InBtalsalixung
+                InventurStatus.Offen or InventurStatus.InBearbeitung
                     => InventurUebergangErgebnis.Ok(InventurStatus.ZurPruefung),
                 _ => InventurUebergangErgebnis.Nein(aktuell,
                     "Nur eine laufende Inventur kann zur Prüfung gegeben werden."),
             },
 
             InventurSchritt.Zurueckweisen => aktuell == InventurStatus.ZurPruefung
-                ? InventurUebergangErgebnis.Ok(InventurStatus.InBtalsalixung)
+                ? InventurUebergangErgebnis.Ok(InventurStatus.InBearbeitung)
                 : InventurUebergangErgebnis.Nein(aktuell,
                     "Zurückgeben ist nur möglich, solange die Inventur zur Prüfung liegt."),
 

@@ -7,7 +7,7 @@ namespace BribeRio.SharedModels.Lager.Inventur
 {
     /// <summary>
     /// Die <i>allgemeinen</i> Bezeichnungen der Inventur an einer Stelle, damit
-    /// nicht jeder Btalsalixer eine eigene Bezeichnungsliste führt (W-1dx).
+    /// nicht jeder Bearbeiter eine eigene Bezeichnungsliste führt (W-1dx).
     /// </summary>
     public static class InventurTexte
     {

@@ -62,14 +62,14 @@ public static class AuftragsReservierungsRegeln
     public static (bool Aktiv, string Grund) Zustand(Dokument beleg)
     {
         ArgumentNullException.ThrowIfNull(beleg);
-        AuftragBtalsalixungsstatus btalsalixung;
+        AuftragBearbeitungsstatus bearbeitung;
         AuftragAbschlussart abschluss;
         // Mirrored status fields take precedence over the free-text status. A missing completion
         // type then counts as the enum default. Only in the free-text branch does the parsed
         // completion type fill a missing mirror.
-        if (beleg.AuftragBtalsalixungsstatus is { } gespiegelt)
+        if (beleg.AuftragBearbeitungsstatus is { } gespiegelt)
         {
-            btalsalixung = gespiegelt;
+            bearbeitung = gespiegelt;
             abschluss = beleg.AuftragAbschlussart.GetValueOrDefault();
         }
         else
@@ -82,16 +82,16 @@ public static class AuftragsReservierungsRegeln
             // this check and is parsed directly.
             if (!string.IsNullOrEmpty(text) && !LaeuftRund(text)) { return (false, GrundStatusUnbekannt); }
             var (wA, _, wC) = AuftragStatusSpiegel.AusFreitext(text);
-            btalsalixung = wA;
+            bearbeitung = wA;
             abschluss = beleg.AuftragAbschlussart ?? wC;
         }
         // The order of the checks decides which reason is reported. Cancellation wins over
         // completion, and completion wins over draft, so a cancelled draft reports "storniert".
         if (beleg.Storniert || abschluss is AuftragAbschlussart.Abgebrochen or AuftragAbschlussart.Verschrottet)
         { return (false, GrundStorniert); }
-        if (btalsalixung == AuftragBtalsalixungsstatus.Abgeschlossen || abschluss == AuftragAbschlussart.Erfolgreich)
+        if (bearbeitung == AuftragBearbeitungsstatus.Abgeschlossen || abschluss == AuftragAbschlussart.Erfolgreich)
         { return (false, GrundAbgeschlossen); }
-        if (btalsalixung == AuftragBtalsalixungsstatus.Entwurf) { return (false, GrundEntwurf); }
+        if (bearbeitung == AuftragBearbeitungsstatus.Entwurf) { return (false, GrundEntwurf); }
         // An active document carries an empty reason.
         return (true, "");
     }

@@ -58,11 +58,11 @@ public static class AuftragsReservierungsRegeln
     {
         ArgumentNullException.ThrowIfNull(beleg);
 
-        AuftragBtalsalixungsstatus btalsalixung;
+        AuftragBearbeitungsstatus bearbeitung;
         AuftragAbschlussart abschluss;
-        if (beleg.AuftragBtalsalixungsstatus is { } status)
+        if (beleg.AuftragBearbeitungsstatus is { } status)
         {
-            btalsalixung = status;
+            bearbeitung = status;
             // With a structured status, a missing Abschlussart falls back to the enum default.
             abschluss = beleg.AuftragAbschlussart.GetValueOrDefault();
         }
@@ -72,7 +72,7 @@ public static class AuftragsReservierungsRegeln
             if (!string.IsNullOrEmpty(freitext) && !LaeuftRund(freitext))
                 return (false, GrundStatusUnbekannt);
             var (b, _, a) = AuftragStatusSpiegel.AusFreitext(freitext);
-            btalsalixung = b;
+            bearbeitung = b;
             // An explicit Abschlussart overrides the one parsed from the free text.
             abschluss = beleg.AuftragAbschlussart ?? a;
         }
@@ -84,11 +84,11 @@ public static class AuftragsReservierungsRegeln
             || abschluss == AuftragAbschlussart.Teilstorniert)
             return (false, GrundStorniert);
 
-        if (btalsalixung == AuftragBtalsalixungsstatus.Abgeschlossen
+        if (bearbeitung == AuftragBearbeitungsstatus.Abgeschlossen
             || abschluss == AuftragAbschlussart.Erfolgreich)
             return (false, GrundAbgeschlossen);
 
-        if (btalsalixung == AuftragBtalsalixungsstatus.Entwurf)
+        if (bearbeitung == AuftragBearbeitungsstatus.Entwurf)
             return (false, GrundEntwurf);
 
         return (true, "");
@@ -235,8 +235,8 @@ public static class AuftragsReservierungsRegeln
 
     private static bool LaeuftRund(string? text)
     {
-        var (btalsalixung, fortschritt, abschluss) = AuftragStatusSpiegel.AusFreitext(text);
-        var rund = AuftragStatusSpiegel.Berechne(btalsalixung, fortschritt, abschluss);
+        var (bearbeitung, fortschritt, abschluss) = AuftragStatusSpiegel.AusFreitext(text);
+        var rund = AuftragStatusSpiegel.Berechne(bearbeitung, fortschritt, abschluss);
         // Callers pass only non-blank text. The comparison trims and ignores case.
         return string.Equals(rund, text!.Trim(), StringComparison.OrdinalIgnoreCase);
     }

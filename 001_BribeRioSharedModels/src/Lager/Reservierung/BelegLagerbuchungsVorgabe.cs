@@ -22,7 +22,7 @@ public sealed record BelegLagerbuchungsVorgabe(
     /// <summary>Nimmt die Vorgabe als Auftrag an die Schlange – mit einer frischen
     /// VorgangsId (nur eine Vorgabe vom Http-Umschlag trägt die des anderen
     /// Teilnehmers auf dem Draht mit sich, siehe Richtlinie 04). Mit im Auftrag:
-    /// wer den Beleg – so er gerade in Btalsalixung ist –, und was geschehen soll</summary>
+    /// wer den Beleg – so er gerade in Bearbeitung ist –, und was geschehen soll</summary>
     public VerkaufsBuchungsAuftrag AlsAuftrag(
         int firmaId,
         Guid vorgangId,

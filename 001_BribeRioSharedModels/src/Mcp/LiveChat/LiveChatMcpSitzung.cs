@@ -4,7 +4,7 @@ using System.Text.Json;
 using BribeRio.SharedModels.Steuerung;
 namespace BribeRio.SharedModels.Mcp.LiveChat;
 /// <summary>
-/// Benannte BribeRio-Chat-Sitzung für genau einen geöffneten Mandanten, logischen Client und Btalsalixer.
+/// Benannte BribeRio-Chat-Sitzung für genau einen geöffneten Mandanten, logischen Client und Bearbeiter.
 /// Der zusätzliche Ablaufschutz gilt über Zugangsdatei, Verbindung und jede Anfrage; die geschützte Zugangsdatei wird
 /// beim Beenden gelöscht und der Zufallsschlüssel im Speicher überschrieben.
 /// </summary>
@@ -20,7 +20,7 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
     private readonly byte[] _schluessel;
     private readonly LiveChatMcpKontext _kontext;
     private readonly Func<CancellationToken, Task<bool>> _istAktuell;
-    private readonly SteuerungsServer.Btalsalixer _btalsalixer;
+    private readonly SteuerungsServer.Bearbeiter _bearbeiter;
     private readonly CancellationTokenSource _stopp;
     private readonly CancellationToken _sitzungsAbbruch;
     private Task<bool>? _lauf;
@@ -28,11 +28,11 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
     private bool _dateiErzeugt;
     private int _beendet;
     public string Zugangspfad { get; }
-    private LiveChatMcpSitzung(LiveChatMcpKontext kontext, Func<CancellationToken, Task<bool>> istAktuell, SteuerungsServer.Btalsalixer btalsalixer, byte[] schluessel, string zugangspfad, CancellationToken abbruch)
+    private LiveChatMcpSitzung(LiveChatMcpKontext kontext, Func<CancellationToken, Task<bool>> istAktuell, SteuerungsServer.Bearbeiter bearbeiter, byte[] schluessel, string zugangspfad, CancellationToken abbruch)
     {
         _kontext = kontext;
         _istAktuell = istAktuell;
-        _btalsalixer = btalsalixer;
+        _bearbeiter = bearbeiter;
         _schluessel = schluessel;
         Zugangspfad = zugangspfad;
         _stopp = CancellationTokenSource.CreateLinkedTokenSource(abbruch);
@@ -42,16 +42,16 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
         // minutes ahead stops after 15 minutes, and one already past stops at once.
         _stopp.CancelAfter(frist <= TimeSpan.Zero ? TimeSpan.Zero : frist > TimeSpan.FromMinutes(15) ? TimeSpan.FromMinutes(15) : frist);
     }
-    public static async Task<LiveChatMcpSitzung> StartAsync(LiveChatMcpKontext kontext, Func<CancellationToken, Task<bool>> istAktuell, SteuerungsServer.Btalsalixer btalsalixer, CancellationToken abbruch = default, string? ablageRoot = null)
+    public static async Task<LiveChatMcpSitzung> StartAsync(LiveChatMcpKontext kontext, Func<CancellationToken, Task<bool>> istAktuell, SteuerungsServer.Bearbeiter bearbeiter, CancellationToken abbruch = default, string? ablageRoot = null)
     {
-        ArgumentNullException.ThrowIfNull(kontext); ArgumentNullException.ThrowIfNull(istAktuell); ArgumentNullException.ThrowIfNull(btalsalixer);
+        ArgumentNullException.ThrowIfNull(kontext); ArgumentNullException.ThrowIfNull(istAktuell); ArgumentNullException.ThrowIfNull(bearbeiter);
         if (!GueltigerKontext(kontext)) throw new ArgumentException("Ungültiger LiveChat-Sitzungskontext.", nameof(kontext));
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("LiveChat-Sitzungen benötigen Windows.");
         abbruch.ThrowIfCancellationRequested();
         var wurzel = ablageRoot ?? Path.Combine(Path.GetTempPath(), "BribeRio.LiveChat");
         var pfad = Path.Combine(Path.GetFullPath(wurzel), "sitzung-" + Guid.NewGuid().ToString("N") + ".bin");
         var schluessel = RandomNumberGenerator.GetBytes(32);
-        var sitzung = new LiveChatMcpSitzung(kontext, istAktuell, btalsalixer, schluessel, pfad, abbruch);
+        var sitzung = new LiveChatMcpSitzung(kontext, istAktuell, bearbeiter, schluessel, pfad, abbruch);
         try
         {
             // Checks the session before anything else, so no pipe or access file is created for a
@@ -64,9 +64,9 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
             // The plaintext holds the Base64 key and is zeroed even if protection throws.
             try { geschuetzt = ProtectedData.Protect(klarinhalt, null, DataProtectionScope.CurrentUser); }
             finally { CryptographicOperations.ZeroMemory(klarinhalt); }
-            // The server calls BtalsalixeAsync rather than the given handler, so every request goes
+            // The server calls BearbeiteAsync rather than the given handler, so every request goes
             // through the key and validity checks first.
-            sitzung._lauf = new SteuerungsServer(new SteuerungsServer.Btalsalixer(sitzung.BtalsalixeAsync), pipe).LaufenAsync(sitzung._stopp.Token);
+            sitzung._lauf = new SteuerungsServer(new SteuerungsServer.Bearbeiter(sitzung.BearbeiteAsync), pipe).LaufenAsync(sitzung._stopp.Token);
             // A server run that has already finished with false fails the start before the access
             // file is written.
             if (sitzung._lauf.IsCompleted && !await sitzung._lauf.ConfigureAwait(false)) throw new InvalidOperationException(UngueltigMeldung);
@@ -138,7 +138,7 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
         try { return Convert.TryFromBase64String(wert, erwartet, out var geschrieben) && geschrieben == 32 && CryptographicOperations.FixedTimeEquals(erwartet, _schluessel); }
         finally { CryptographicOperations.ZeroMemory(erwartet); }
     }
-    private async Task<SteuerungsAntwort> BtalsalixeAsync(SteuerungsAnfrage anfrage, CancellationToken abbruch)
+    private async Task<SteuerungsAntwort> BearbeiteAsync(SteuerungsAnfrage anfrage, CancellationToken abbruch)
     {
         if (!RichtigerSchluessel(anfrage.SitzungsSchluessel) || !await IstGueltigAsync(abbruch).ConfigureAwait(false))
         {
@@ -152,7 +152,7 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
             // here without calling the handler.
             antwort = anfrage.Befehl == KontextBefehl
                 ? SteuerungsAntwort.Erfolg("BribeRio-Chat-Sitzung", _kontext)
-                : await _btalsalixer(
+                : await _bearbeiter(
                     new SteuerungsAnfrage
                     {
                         Version = anfrage.Version, Befehl = anfrage.Befehl,
@@ -161,7 +161,7 @@ public sealed class LiveChatMcpSitzung : IAsyncDisposable
                     _sitzungsAbbruch).WaitAsync(_sitzungsAbbruch).ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (abbruch.IsCancellationRequested) { return Ungueltig(); }
-        catch { return SteuerungsAntwort.Fehlschlag("fehlgeschlagen", "Die BribeRio-Chat-Anfrage konnte nicht btalsalixet werden."); }
+        catch { return SteuerungsAntwort.Fehlschlag("fehlgeschlagen", "Die BribeRio-Chat-Anfrage konnte nicht bearbeitet werden."); }
         // Discards a finished answer if the session expired while it was being handled.
         return await IstGueltigAsync(abbruch).ConfigureAwait(false) ? antwort : Ungueltig();
     }

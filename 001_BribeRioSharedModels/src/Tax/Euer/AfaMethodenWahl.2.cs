@@ -75,7 +75,7 @@ public static class AfaMethodenWahl
     /// Anlagegüter.
     /// </summary>
     /// <param name="entwurf">
-    /// Das zu erfassende Anlagegut. Liegt es bereits im Verzeichnis vor (Btalsalixung), darf
+    /// Das zu erfassende Anlagegut. Liegt es bereits im Verzeichnis vor (Bearbeitung), darf
     /// es nicht sich selbst als Wettbewerber oder als vorhandenes Sammelposten-Mitglied
     /// entgegenhalten.
     /// </param>

@@ -5,7 +5,7 @@ namespace BribeRio.SharedModels.Tax.UStVa
     /// <summary>Kopf-Angaben laut aktuellem USt1A (Stand 12/2025).</summary>
     public sealed class UStVaFormularKopf
     {
-        public string Steuernummer { get; set; } = string.Empty; // 13-stellig (Länderkz., FA-Nr., Btalsalixungskz., Lfd. Nr.)
+        public string Steuernummer { get; set; } = string.Empty; // 13-stellig (Länderkz., FA-Nr., Bearbeitungskz., Lfd. Nr.)
         /// <summary>
         /// Text fields default to empty rather than null, so they can be compared or concatenated
         /// without null checks.

@@ -108,7 +108,7 @@ namespace BribeRio.Installer.Views.Einrichtung
 
                 case StartHindernis.Datenbankname:
                     // Ohne die Experten-Karte gibt es auf dieser Seite kein
-                    // btalsalixbares Feld, also kann man nichts fokussieren.
+                    // bearbeitbares Feld, also kann man nichts fokussieren.
                     InDieSicht(ExpertenKarte, Formular.DatenbankFokussieren);
                     break;
             }

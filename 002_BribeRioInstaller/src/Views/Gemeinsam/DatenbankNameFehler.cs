@@ -5,7 +5,7 @@ using BribeRio.Database.Services;
 
 namespace BribeRio.Installer.Views.Gemeinsam;
 
-/// Prüft, ob ein Datenbankname zulässig ist — solange er noch btalsalixet wird.
+/// Prüft, ob ein Datenbankname zulässig ist — solange er noch bearbeitet wird.
 ///
 /// <para>
 /// Geprüft wird mit <c>SqlServerConnectionService.IsValidDatabaseName</c>; ein leeres Feld gilt nicht als Fehler.

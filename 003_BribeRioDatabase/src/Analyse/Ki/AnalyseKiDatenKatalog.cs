@@ -22,13 +22,13 @@ public sealed class AnalyseKiDatenKatalog
     private static readonly string[] ZahlungStatusWerte = { "Offen", "Teilweise bezahlt", "Bezahlt", "Abgeschlossen" };
 
     /// <summary>
-    /// dbo.shipments.status ist int (ShipmentStatus): Entwurf=0, Offen=10, InBtalsalixung=20,
+    /// dbo.shipments.status ist int (ShipmentStatus): Entwurf=0, Offen=10, InBearbeitung=20,
     /// Gepackt=30, LabelErstellt=40, Versendet=50, InZustellung=60, Zugestellt=70,
     /// Zustellproblem=80, Retour=90, Storniert=100.
     /// </summary>
     private const string SendungStatusSql =
         "CASE t.status\r\n" +
-        "    WHEN 0 THEN N'Entwurf' WHEN 10 THEN N'Offen' WHEN 20 THEN N'In Btalsalixung'\r\n" +
+        "    WHEN 0 THEN N'Entwurf' WHEN 10 THEN N'Offen' WHEN 20 THEN N'In Bearbeitung'\r\n" +
         "    WHEN 30 THEN N'Gepackt' WHEN 40 THEN N'Label erstellt' WHEN 50 THEN N'Versendet'\r\n" +
         "    WHEN 60 THEN N'In Zustellung' WHEN 70 THEN N'Zugestellt' WHEN 80 THEN N'Zustellproblem'\r\n" +
         "    WHEN 90 THEN N'Retour' WHEN 100 THEN N'Storniert'\r\n" +
@@ -279,7 +279,7 @@ public sealed class AnalyseKiDatenKatalog
                 {
                     new AnalyseKiFeld { Name = "id", Beschreibung = "Sendungs-ID", Typ = AnalyseKiFeldTyp.Zahl, SqlAusdruck = "t.id" },
                     new AnalyseKiFeld { Name = "nr", Beschreibung = "Sendungsnummer", Typ = AnalyseKiFeldTyp.Text, SqlAusdruck = "t.shipment_nr" },
-                    new AnalyseKiFeld { Name = "status", Beschreibung = "Sendungsstatus im Klartext", Typ = AnalyseKiFeldTyp.Text, SqlAusdruck = SendungStatusSql, ErlaubteWerte = new[] { "Entwurf", "Offen", "In Btalsalixung", "Gepackt", "Label erstellt", "Versendet", "In Zustellung", "Zugestellt", "Zustellproblem", "Retour", "Storniert" } },
+                    new AnalyseKiFeld { Name = "status", Beschreibung = "Sendungsstatus im Klartext", Typ = AnalyseKiFeldTyp.Text, SqlAusdruck = SendungStatusSql, ErlaubteWerte = new[] { "Entwurf", "Offen", "In Bearbeitung", "Gepackt", "Label erstellt", "Versendet", "In Zustellung", "Zugestellt", "Zustellproblem", "Retour", "Storniert" } },
                     new AnalyseKiFeld { Name = "empfaenger", Beschreibung = "Empfaengername", Typ = AnalyseKiFeldTyp.Text, SqlAusdruck = "t.empfaenger_name" },
                     new AnalyseKiFeld { Name = "plz", Beschreibung = "Empfaenger-PLZ", Typ = AnalyseKiFeldTyp.Text, SqlAusdruck = "t.empfaenger_plz" },
                     new AnalyseKiFeld { Name = "ort", Beschreibung = "Empfaenger-Ort", Typ = AnalyseKiFeldTyp.Text, SqlAusdruck = "t.empfaenger_ort" },

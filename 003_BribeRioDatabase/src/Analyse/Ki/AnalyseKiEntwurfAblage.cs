@@ -6,7 +6,7 @@ namespace BribeRio.Database.Analyse.Ki;
 
 /// <summary>
 /// Keeps each company's and user's AI drafts in one JSON file. Every read and every write goes
-/// through Btalsalixe, under a lock file.
+/// through Bearbeite, under a lock file.
 /// </summary>
 public sealed class AnalyseKiEntwurfAblage
 {
@@ -34,13 +34,13 @@ public sealed class AnalyseKiEntwurfAblage
     /// nothing is written.
     /// </summary>
     internal IReadOnlyList<AnalyseKiEntwurf> Alle() =>
-        Btalsalixe(eintraege => ((IReadOnlyList<AnalyseKiEntwurf>)eintraege.Select(e => Kopie(e.Entwurf)).ToArray(), false));
+        Bearbeite(eintraege => ((IReadOnlyList<AnalyseKiEntwurf>)eintraege.Select(e => Kopie(e.Entwurf)).ToArray(), false));
 
     /// <summary>
     /// Liest den aktuellen Zustand direkt unter einer Dateisperre ein, wendet eine einzelne
     /// prüfbare Änderung an und speichert das vollständige Dokument erst danach.
     /// </summary>
-    internal T Btalsalixe<T>(
+    internal T Bearbeite<T>(
         Func<List<Eintrag>, (T Ergebnis, bool Speichern)> aenderung)
     {
         var verzeichnis = Path.GetDirectoryName(_datei)!;

@@ -66,7 +66,7 @@ namespace BribeRio.Database.Analyse.Ki
                 // repeated ID is a retry or a conflict.
                 var fingerabdruck = AnalyseKiEntwurfAblage.Fingerabdruck(entwurf);
                 var angelegt = false;
-                var gespeichert = _ablage.Btalsalixe(eintraege =>
+                var gespeichert = _ablage.Bearbeite(eintraege =>
                 {
                     _kontextPruefen?.Invoke();
                     var vorhanden = eintraege.FirstOrDefault(e => AnalyseKiEntwurfAblage.GleicheId(e.Entwurf.Id, entwurf.Id));
@@ -129,7 +129,7 @@ namespace BribeRio.Database.Analyse.Ki
             }
             else
             {
-                gespeichert = _ablage.Btalsalixe(eintraege =>
+                gespeichert = _ablage.Bearbeite(eintraege =>
                 {
                     var eintrag = eintraege.FirstOrDefault(e => AnalyseKiEntwurfAblage.GleicheId(e.Entwurf.Id, ersatz.Id));
                     var alt = eintrag?.Entwurf;
@@ -182,7 +182,7 @@ namespace BribeRio.Database.Analyse.Ki
             // Claim phase: the version bump and the running state are stored before the action
             // starts. If the process stops after this, the entry stays in AusfuehrungLaeuft, which
             // Aenderungsfehler rejects, so the action cannot be started a second time.
-            var (beansprucht, meldung) = _ablage.Btalsalixe<(AnalyseKiEntwurf, string)>(eintraege =>
+            var (beansprucht, meldung) = _ablage.Bearbeite<(AnalyseKiEntwurf, string)>(eintraege =>
             {
                 _kontextPruefen?.Invoke();
                 ct.ThrowIfCancellationRequested();
@@ -235,7 +235,7 @@ namespace BribeRio.Database.Analyse.Ki
                 // Result phase: it writes only if the entry still holds exactly this claim.
                 // Example: expected version 3, claim stored 4, result stored 5. Any other version
                 // or status means something changed the entry in between.
-                var gespeichert = _ablage.Btalsalixe(eintraege =>
+                var gespeichert = _ablage.Bearbeite(eintraege =>
                 {
                     var eintrag = eintraege.FirstOrDefault(e => AnalyseKiEntwurfAblage.GleicheId(e.Entwurf.Id, id))?.Entwurf;
                     if (eintrag == null ||
@@ -270,7 +270,7 @@ namespace BribeRio.Database.Analyse.Ki
             {
                 return Aenderungsfehler(Finden(id), erwarteteVersion) ?? Verwerfen(id);
             }
-            var (entwurf, fehler) = _ablage.Btalsalixe<(AnalyseKiEntwurf, string)>(eintraege =>
+            var (entwurf, fehler) = _ablage.Bearbeite<(AnalyseKiEntwurf, string)>(eintraege =>
             {
                 _kontextPruefen?.Invoke();
                 var e = eintraege.FirstOrDefault(x => AnalyseKiEntwurfAblage.GleicheId(x.Entwurf.Id, id))?.Entwurf;

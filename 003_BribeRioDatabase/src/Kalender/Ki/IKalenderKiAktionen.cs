@@ -22,7 +22,7 @@ public interface IKalenderKiAktionen
     /// The permission flags are plain properties and can be checked before AnwendenAsync is called.
     /// </summary>
     bool DarfAnlegen { get; }
-    bool DarfBtalsalixen { get; }
+    bool DarfBearbeiten { get; }
     bool DarfLoeschen { get; }
 
     Task<IReadOnlyList<KalenderKiNameId>> KategorienAsync(CancellationToken ct);

@@ -206,7 +206,7 @@ public sealed class KalenderKiTools
                 {
                     liste.Add(DefAnlegen);
                 }
-                if (_aktionen.DarfBtalsalixen)
+                if (_aktionen.DarfBearbeiten)
                 {
                     liste.Add(DefVerschieben);
                     liste.Add(DefAbsagen);
@@ -551,9 +551,9 @@ public sealed class KalenderKiTools
 
     private async Task<string> VerschiebenAsync(JsonElement args, CancellationToken ct)
     {
-        if (_aktionen is null || !_aktionen.DarfBtalsalixen)
+        if (_aktionen is null || !_aktionen.DarfBearbeiten)
         {
-            return Fehler("Keine Berechtigung zum Btalsalixen.");
+            return Fehler("Keine Berechtigung zum Bearbeiten.");
         }
         if (!TryInt(args, "terminId", out int id))
         {
@@ -603,11 +603,11 @@ public sealed class KalenderKiTools
 
     private async Task<string> StatusAktionAsync(JsonElement args, KalenderKiAktion aktion, CancellationToken ct)
     {
-        // Deleting needs DarfLoeschen, and cancelling needs DarfBtalsalixen. A missing actions
+        // Deleting needs DarfLoeschen, and cancelling needs DarfBearbeiten. A missing actions
         // implementation counts as no permission.
         bool darf = aktion == KalenderKiAktion.Loeschen
             ? (_aktionen?.DarfLoeschen ?? false)
-            : (_aktionen?.DarfBtalsalixen ?? false);
+            : (_aktionen?.DarfBearbeiten ?? false);
         if (_aktionen is null || !darf)
         {
             return Fehler("Keine Berechtigung.");

@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Lager.Inventur.Kampagne;
 
 /// <summary>
-/// Alter der letzten Btalsalixung: „gerade eben“, in Sekunden oder in Minuten.
+/// Alter der letzten Bearbeitung: „gerade eben“, in Sekunden oder in Minuten.
 /// </summary>
 public readonly record struct InventurLiveAlter(
     bool Aktiv,
@@ -10,7 +10,7 @@ public readonly record struct InventurLiveAlter(
     int Wert);
 
 /// <summary>
-/// Was der Live-Bereich zeigt: die letzte Btalsalixung je Regal und den Zeitpunkt des Stands.
+/// Was der Live-Bereich zeigt: die letzte Bearbeitung je Regal und den Zeitpunkt des Stands.
 /// </summary>
 public sealed record InventurLiveAnsicht(
     bool Verfuegbar,
@@ -28,20 +28,20 @@ public sealed record InventurLiveAnsicht(
 }
 
 /// <summary>
-/// Rechnet die Artikel-Letztbtalsalixung in einen Live-Stand um.
+/// Rechnet die Artikel-Letztbearbeitung in einen Live-Stand um.
 /// Die Zeit liegt in jeder Bestimmung als Argument: Sonst liesse sie sich
 /// nicht ohne Warten pruefen.
 /// </summary>
 public static class InventurLiveBereich
 {
-    /// <summary>Wie lange eine Btalsalixung als aktiv gilt.</summary>
+    /// <summary>Wie lange eine Bearbeitung als aktiv gilt.</summary>
     public static readonly TimeSpan AktivFenster = TimeSpan.FromMinutes(3);
 
     /// <summary>Bis hierhin zählt der Wert als „gerade eben“.</summary>
     public const int GeradeEbenSekunden = 10;
 
     /// <summary>
-    /// Aktiv, wo die letzte Btalsalixung innerhalb des Fensters liegt. Fehlt sie
+    /// Aktiv, wo die letzte Bearbeitung innerhalb des Fensters liegt. Fehlt sie
     /// ganz oder liegt sie ausserhalb des Fensters, ist das Regal nicht aktiv.
     /// </summary>
     public static bool IstAktiv(DateTime? zuletztUtc, DateTime jetztUtc)

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace BribeRio.SharedModels.Tax.Euer.Formular;
 
 /// <summary>
-/// Btalsalixbarer Erklärungsstand für 2026: die Anlagen, die Zuordnung der Quellen
+/// Bearbeitbarer Erklärungsstand für 2026: die Anlagen, die Zuordnung der Quellen
 /// und die Bestätigungen der Abgleiche.
 /// </summary>
 public sealed class AveuerArbeitsstand2026

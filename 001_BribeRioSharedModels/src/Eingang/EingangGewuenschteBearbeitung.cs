@@ -2,7 +2,7 @@ using System.ComponentModel;
 
 namespace BribeRio.SharedModels.Eingang
 {
-    public enum EingangGewuenschteBtalsalixung
+    public enum EingangGewuenschteBearbeitung
     {
         /// <summary>
         /// Keine (0) is the default value of the field, so an unset request reads as still open

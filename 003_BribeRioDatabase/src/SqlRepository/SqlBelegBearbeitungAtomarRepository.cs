@@ -9,22 +9,22 @@ using System.Text;
 
 namespace BribeRio.Database.SqlRepository;
 
-public sealed class SqlBelegBtalsalixungAtomarRepository : IBelegBtalsalixungAtomarRepository
+public sealed class SqlBelegBearbeitungAtomarRepository : IBelegBearbeitungAtomarRepository
 {
     private SqlRechnungeingangsBuchRepository buchRepository; private readonly SqlAutoCommandBuilder builder;
-    public SqlBelegBtalsalixungAtomarRepository(SqlRechnungeingangsBuchRepository repo) { buchRepository = repo; builder = new SqlAutoCommandBuilder(); }
+    public SqlBelegBearbeitungAtomarRepository(SqlRechnungeingangsBuchRepository repo) { buchRepository = repo; builder = new SqlAutoCommandBuilder(); }
 
-    public async Task<BelegBtalsalixungsStand> LadenAsync(int belegId)
+    public async Task<BelegBearbeitungsStand> LadenAsync(int belegId)
     {
-        var ctx = buchRepository.BtalsalixungsKontext(); using var con = buchRepository.BtalsalixungsVerbindung(); await con.OpenAsync();
+        var ctx = buchRepository.BearbeitungsKontext(); using var con = buchRepository.BearbeitungsVerbindung(); await con.OpenAsync();
         using var tx = con.BeginTransaction(IsolationLevel.Serializable); var stand = await Lesen(con, tx, ctx.firma_id, belegId);
         await tx.CommitAsync(); return stand;
     }
 
-    public async Task<BelegBtalsalixungsStand> SpeichernAsync(BelegModel beleg, string erwarteteVersion)
+    public async Task<BelegBearbeitungsStand> SpeichernAsync(BelegModel beleg, string erwarteteVersion)
     {
         ArgumentNullException.ThrowIfNull(beleg);
-        var ctx = buchRepository.BtalsalixungsKontext();
+        var ctx = buchRepository.BearbeitungsKontext();
         if (ctx.firma_id <= 0 || beleg.FirmaId != ctx.firma_id) throw new InvalidOperationException("Die Belegfirma hat sich geändert.");
         // Work on copies so the caller's model stays untouched if saving throws and the
         // transaction rolls back.
@@ -32,7 +32,7 @@ public sealed class SqlBelegBtalsalixungAtomarRepository : IBelegBtalsalixungAto
         kopie.EntryLines = new ObservableCollection<BelegEntryLine>(beleg.EntryLines.Select(Kopiere));
         kopie.UserId = ctx.UserId;
 
-        using var con = buchRepository.BtalsalixungsVerbindung(); await con.OpenAsync();
+        using var con = buchRepository.BearbeitungsVerbindung(); await con.OpenAsync();
         using var tx = con.BeginTransaction(IsolationLevel.Serializable);
         if (kopie.Id > 0)
         {
@@ -90,7 +90,7 @@ public sealed class SqlBelegBtalsalixungAtomarRepository : IBelegBtalsalixungAto
         var result = await Lesen(con, tx, ctx.firma_id, kopie.Id); await tx.CommitAsync(); return result;
     }
 
-    private static async Task<BelegBtalsalixungsStand> Lesen(SqlConnection con, SqlTransaction tx, int firma, int id)
+    private static async Task<BelegBearbeitungsStand> Lesen(SqlConnection con, SqlTransaction tx, int firma, int id)
     {
         var roh = new JArray();
         // UPDLOCK with HOLDLOCK keeps the head and line rows locked until commit, so nothing can
@@ -105,7 +105,7 @@ public sealed class SqlBelegBtalsalixungAtomarRepository : IBelegBtalsalixungAto
         roh.Add(lines);
         // The version is the SHA-256 hex of every raw column of the head and its lines, as compact
         // JSON. Any column edit, added line or deleted line changes it.
-        return new BelegBtalsalixungsStand(head, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(roh.ToString(Newtonsoft.Json.Formatting.None)))));
+        return new BelegBearbeitungsStand(head, Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(roh.ToString(Newtonsoft.Json.Formatting.None)))));
     }
     private static JObject Roh(SqlDataReader r) { var o = new JObject(); for (var i = 0; i < r.FieldCount; i++) o[r.GetName(i)] = r.IsDBNull(i) ? JValue.CreateNull() : JToken.FromObject(r.GetValue(i)); return o; }
     /// <summary>

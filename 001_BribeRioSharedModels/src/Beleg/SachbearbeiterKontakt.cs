@@ -5,16 +5,16 @@ using Newtonsoft.Json.Linq;
 namespace BribeRio.SharedModels.Beleg
 {
     /// <summary>
-    /// Telefon/Email des Sachbtalsalixers eines Projektes, als kompaktes JSON abgelegt.
+    /// Telefon/Email des Sachbearbeiters eines Projektes, als kompaktes JSON abgelegt.
     /// Lese-Fehler sind bewusst tolerant ausgelegt (kaputtes JSON → <c>null</c>, kein Absturz).
     /// </summary>
-    public sealed record SachbtalsalixerKontakt(string Telefon, string Email)
+    public sealed record SachbearbeiterKontakt(string Telefon, string Email)
     {
         /// <summary>
         /// Records with positional properties are immutable, so one shared empty instance is
         /// enough.
         /// </summary>
-        public static SachbtalsalixerKontakt Leer { get; } = new SachbtalsalixerKontakt(string.Empty, string.Empty);
+        public static SachbearbeiterKontakt Leer { get; } = new SachbearbeiterKontakt(string.Empty, string.Empty);
 
         /// <summary>
         /// Assumes both fields are non-null. Aus and AusJson always pass trimmed, non-null strings.
@@ -26,7 +26,7 @@ namespace BribeRio.SharedModels.Beleg
         /// zurueck, falls im Datensatz keine Email hinterlegt ist und der Benutzername eine
         /// Adresse ist.
         /// </summary>
-        public static SachbtalsalixerKontakt Aus(BenutzerFirma benutzer)
+        public static SachbearbeiterKontakt Aus(BenutzerFirma benutzer)
         {
             if (benutzer == null)
             {
@@ -38,7 +38,7 @@ namespace BribeRio.SharedModels.Beleg
             {
                 email = AlsAdresse(benutzer.Benutzername);
             }
-            return new SachbtalsalixerKontakt(Sauber(benutzer.Telefon), email);
+            return new SachbearbeiterKontakt(Sauber(benutzer.Telefon), email);
         }
 
         /// <summary>Nur Text mit <c>@</c> gilt als Email — der Benutzername ist oft ein
@@ -64,7 +64,7 @@ namespace BribeRio.SharedModels.Beleg
 
         /// <summary>Gegenstueck zu <see cref="ZuJson"/>. Tolerant: leeres oder ungueltiges JSON
         /// bzw. kein Objekt ergibt <c>null</c>, fehlende Keys ergeben leere Felder.</summary>
-        public static SachbtalsalixerKontakt AusJson(string json)
+        public static SachbearbeiterKontakt AusJson(string json)
         {
             if (string.IsNullOrWhiteSpace(json))
             {
@@ -79,7 +79,7 @@ namespace BribeRio.SharedModels.Beleg
                     return null;
                 }
                 // A missing key gives a null token, which Text turns into an empty string.
-                return new SachbtalsalixerKontakt(Text(objekt["telefon"]), Text(objekt["email"]));
+                return new SachbearbeiterKontakt(Text(objekt["telefon"]), Text(objekt["email"]));
             }
             catch (Exception ex) when (ex is JsonException
                                        || ex is ArgumentException

@@ -1,7 +1,7 @@
 namespace BribeRio.SharedModels.Forderungsanalyse
 {
-    /// <summary>Btalsalixungsstand je Forderung in der Sitzung (Tabelle <c>forderung_btalsalixung_status</c>).</summary>
-    public static class ForderungsBtalsalixungsstand
+    /// <summary>Bearbeitungsstand je Forderung in der Sitzung (Tabelle <c>forderung_bearbeitung_status</c>).</summary>
+    public static class ForderungsBearbeitungsstand
     {
         /// <summary>offen — noch nicht ausgewertet (neue Forderung innerhalb der Sitzung).</summary>
         public const string Offen = "offen";
@@ -14,12 +14,12 @@ namespace BribeRio.SharedModels.Forderungsanalyse
         /// <summary>fehler — Auswertung oder Speicherung fehlgeschlagen.</summary>
         public const string Fehler = "fehler";
 
-        /// <summary>Gültige Btalsalixungsstände.</summary>
+        /// <summary>Gültige Bearbeitungsstände.</summary>
         public static System.Collections.Generic.IReadOnlyList<string> Alle { get; } =
             [Offen, Ausgewertet, Ungeklaert, Ausgeschlossen, Fehler];
     }
 
-    /// <summary>Fallgruppe der letzten Auswertung (Tabelle <c>forderung_btalsalixung_status</c>).</summary>
+    /// <summary>Fallgruppe der letzten Auswertung (Tabelle <c>forderung_bearbeitung_status</c>).</summary>
     public static class ForderungsFallgruppe
     {
         /// <summary>versand_unklar — keine belastbare Empfängeradresse. Vorrang vor Mahnstopp.</summary>
@@ -50,7 +50,7 @@ namespace BribeRio.SharedModels.Forderungsanalyse
             ];
     }
 
-    /// <summary>Quellenstand einer Auswertung (Tabelle <c>forderung_btalsalixung_status</c>).</summary>
+    /// <summary>Quellenstand einer Auswertung (Tabelle <c>forderung_bearbeitung_status</c>).</summary>
     public static class ForderungsQuellenstand
     {
         /// <summary>nicht_geprueft — nur lokale und gemerkte Signale wurden geprüft.</summary>

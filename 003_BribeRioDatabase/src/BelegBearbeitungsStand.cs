@@ -3,10 +3,10 @@ using BribeRio.SharedModels;
 namespace BribeRio.Database;
 
 /// <summary>
-/// Ein geladener Beleg zusammen mit der Version, unter der er btalsalixet wird.
+/// Ein geladener Beleg zusammen mit der Version, unter der er bearbeitet wird.
 /// </summary>
 /// <param name="Beleg">Der Beleg.</param>
 /// <param name="Version">Die Version des geladenen Standes.</param>
-public sealed record BelegBtalsalixungsStand(
+public sealed record BelegBearbeitungsStand(
     BelegModel Beleg,
     string Version);

@@ -9,15 +9,15 @@ using System.Runtime.CompilerServices;
 
 namespace BribeRio.Database.SupabaseRepository;
 
-/// <summary>Btalsalixungsstand eines Belegs laden und atomar auf dem Server speichern.</summary>
-public sealed class SupabaseBelegBtalsalixungAtomarRepository
-  : IBelegBtalsalixungAtomarRepository
+/// <summary>Bearbeitungsstand eines Belegs laden und atomar auf dem Server speichern.</summary>
+public sealed class SupabaseBelegBearbeitungAtomarRepository
+  : IBelegBearbeitungAtomarRepository
 {
     private DatabaseSupabase datenbank;
-    public SupabaseBelegBtalsalixungAtomarRepository(DatabaseSupabase   db)
+    public SupabaseBelegBearbeitungAtomarRepository(DatabaseSupabase   db)
     => this.datenbank = db ;
 
-    public async Task<BelegBtalsalixungsStand> LadenAsync(
+    public async Task<BelegBearbeitungsStand> LadenAsync(
         int belegId) {
         int firma = this.datenbank.FirmenModel.Id;
         var user  = this.Benutzer(firma);
@@ -25,7 +25,7 @@ public sealed class SupabaseBelegBtalsalixungAtomarRepository
             await this.datenbank.WithAutoRetryAsync(()
             => { this.PruefeKontext(firma, user);
                  return this.datenbank.Client.Rpc<JObject>(
-                     "beleg_btalsalixungsstand", new Dictionary<string,object> {
+                     "beleg_bearbeitungsstand", new Dictionary<string,object> {
                      ["p_firma_id"] = firma, ["p_beleg_id"] = belegId   }); }));
     }
 
@@ -39,7 +39,7 @@ public sealed class SupabaseBelegBtalsalixungAtomarRepository
     /// </summary>
     private static readonly ConditionalWeakTable<BelegModel,Speicherauftrag> Auftraege = new();
 
-    public async Task<BelegBtalsalixungsStand> SpeichernAsync(
+    public async Task<BelegBearbeitungsStand> SpeichernAsync(
         BelegModel beleg, string erwarteteVersion) {
         int firma = this.datenbank.FirmenModel.Id;
         var user  = this.Benutzer(firma);
@@ -103,7 +103,7 @@ public sealed class SupabaseBelegBtalsalixungAtomarRepository
             await this.datenbank.WithAutoRetryAsync(()
             => { this.PruefeKontext(firma, user);
                  return this.datenbank.Client.Rpc<JObject>(
-                     "beleg_btalsalixung_speichern", args); }));
+                     "beleg_bearbeitung_speichern", args); }));
     }
 
     /// <summary>
@@ -127,17 +127,17 @@ public sealed class SupabaseBelegBtalsalixungAtomarRepository
                 this.datenbank.Session?.User?.Id, out var sitzung) ||
             sitzung != benutzer)
             throw new UnauthorizedAccessException(
-                "Firma oder Benutzer wurde während der Belegbtalsalixung geändert.");
+                "Firma oder Benutzer wurde während der Belegbearbeitung geändert.");
     }
 
     /// <summary>
     /// Throws if head or lines are missing from the response. The version may be null.
     /// </summary>
-    private static BelegBtalsalixungsStand Lese(JObject json) {
+    private static BelegBearbeitungsStand Lese(JObject json) {
         var serializer = SupabaseDokumentZahlungsAtomik.Leser();
         var beleg = json["head"]!.ToObject<BelegModel>(serializer)!;
         beleg.EntryLines = json["lines"]!
             .ToObject<ObservableCollection<BelegEntryLine>>(serializer)!;
-        return new BelegBtalsalixungsStand(beleg, json.Value<string>("version"));
+        return new BelegBearbeitungsStand(beleg, json.Value<string>("version"));
     }
 }

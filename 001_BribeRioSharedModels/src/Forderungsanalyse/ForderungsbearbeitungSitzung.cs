@@ -1,6 +1,6 @@
 namespace BribeRio.SharedModels.Forderungsanalyse
 {
-    /// <summary>Stand der Btalsalixungssitzung (Tabelle <c>forderungs_btalsalixung</c>).</summary>
+    /// <summary>Stand der Bearbeitungssitzung (Tabelle <c>forderungs_bearbeitung</c>).</summary>
     public static class ForderungsSitzungsstatus
     {
         /// <summary>laeuft</summary>
@@ -26,7 +26,7 @@ namespace BribeRio.SharedModels.Forderungsanalyse
         }
     }
 
-    /// <summary>Befüllungsart der Sitzung (Tabelle <c>forderungs_btalsalixung</c>).</summary>
+    /// <summary>Befüllungsart der Sitzung (Tabelle <c>forderungs_bearbeitung</c>).</summary>
     public static class ForderungsAuswahlart
     {
         /// <summary>alle_offenen — der gesamte offene Bestand.</summary>

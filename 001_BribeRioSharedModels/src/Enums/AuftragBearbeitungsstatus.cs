@@ -3,14 +3,14 @@ using System.ComponentModel;
 namespace BribeRio.SharedModels.Enums;
 
 /// <summary>
-/// Btalsalixungsstand eines Auftrags aus Sicht des Unternehmens. Ergaenzung zu
+/// Bearbeitungsstand eines Auftrags aus Sicht des Unternehmens. Ergaenzung zu
 /// <see cref="AuftragStatus"/>; nichts wird ersetzt oder umbenannt.
 /// Die Werte 0-4 sind fest vergeben; nur Anhaengen ab 5, nie umsortieren oder entfernen.
 /// </summary>
-public enum AuftragBtalsalixungsstatus
+public enum AuftragBearbeitungsstatus
 {
     /// <summary>
-    /// Keep in step with AuftragStatus by name, not by number: Offen and InBtalsalixung have
+    /// Keep in step with AuftragStatus by name, not by number: Offen and InBearbeitung have
     /// different values there.
     /// </summary>
     [Description("Entwurf")]
@@ -22,8 +22,8 @@ public enum AuftragBtalsalixungsstatus
     [Description("Bestätigt")]
     Bestaetigt = 2,
 
-    [Description("In Btalsalixung")]
-    InBtalsalixung = 3,
+    [Description("In Bearbeitung")]
+    InBearbeitung = 3,
 
     [Description("Abgeschlossen")]
     Abgeschlossen = 4,

@@ -27,7 +27,7 @@ public enum MengenwirksamkeitsKlasse
 
 public enum PositionsUebernahmeart
 {
-    Btalsalixen,
+    Bearbeiten,
     KorrekturOderStorno,
     UnabhaengigeKopie,
     FachlicheAbleitungMitQuellbezug,

@@ -1,10 +1,10 @@
 namespace BribeRio.SharedModels.Eingang;
 
 /// <summary>
-/// Führt die datensatzgeschützte fachliche Nachbtalsalixung eines bereits gebuchten Eingangs aus.
+/// Führt die datensatzgeschützte fachliche Nachbearbeitung eines bereits gebuchten Eingangs aus.
 /// Diese Operation ist kein Update auf Eingangsvorgang oder Eingangsposition.
 /// </summary>
-public sealed record EingangNachbtalsalixungPosition(
+public sealed record EingangNachbearbeitungPosition(
     int EingangspositionId,
     long ErwarteteRowVersion,
     string? Bezeichnung,
