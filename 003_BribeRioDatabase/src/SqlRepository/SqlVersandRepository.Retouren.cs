@@ -333,7 +333,7 @@ WHERE firma_id = @firma_id AND retour_nr LIKE @muster ESCAPE N'\';";
                         cmd.Parameters.Add("@qrlink", System.Data.SqlDbType.NVarChar, -1).Value =
                             string.IsNullOrWhiteSpace(eintrag.QrLink) ? DBNull.Value : eintrag.QrLink.Trim();
                     if (vorhandeneNeuspalten.Contains("qr_gueltig_bis"))
-                        cmd.Parameters.Add("@qrbis", System.Data.SqlDbType.Date).Value = irw(eintrag.QrGueltigBis?.Date);
+                        cmd.Parameters.Add("@qrbis", System.Data.SqlDbType.Date).Value = Db(eintrag.QrGueltigBis?.Date);
                     if (vorhandeneNeuspalten.Contains("internationale_sendungsnummer"))
                         cmd.Parameters.Add("@intnr", System.Data.SqlDbType.NVarChar, 100).Value =
                             string.IsNullOrWhiteSpace(eintrag.InternationaleSendungsnummer) ? DBNull.Value : eintrag.InternationaleSendungsnummer.Trim();

@@ -27,7 +27,7 @@ public sealed partial class SqlVersandRepository : IVersandRepository, IVersandK
     /// <summary>
     /// Maps null to DBNull.Value, as SQL parameters need for NULL.
     /// </summary>
-    internal static object irw(object wert) => wert ?? DBNull.Value;
+    internal static object Db(object wert) => wert ?? DBNull.Value;
 
     // SkontoPresets
     public async Task SaveSkontoPresetsAsync(List<SkontoPresetEntity> presets)
