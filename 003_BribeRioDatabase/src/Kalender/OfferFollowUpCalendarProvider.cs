@@ -56,7 +56,7 @@ public sealed class OfferFollowUpCalendarProvider : ICalendarEventProvider
         System.DateTime von, System.DateTime bis, KalenderFilter filter,
         System.Threading.CancellationToken ct)
     {
-        // (W068) der Loader wird mit dem um den Rückblick erweiterten
+        // Der Loader wird mit dem um den Rückblick erweiterten
         // von/bis-Fenster aufgerufen – er kann die Anfrage damit eingrenzen.
         var dokumente = await _dokumenteLoader(von.AddDays(-LookbackTage), bis);
         ct.ThrowIfCancellationRequested();

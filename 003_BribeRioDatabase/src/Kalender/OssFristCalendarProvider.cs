@@ -5,16 +5,16 @@ using BribeRio.SharedModels.Tax;
 namespace BribeRio.Database.Kalender;
 
 /// <summary>
-/// Kalender-Provider der OSS-Quartalsmeldungen (W75) – je Fälligkeitsdatum eine
+/// Kalender-Provider der OSS-Quartalsmeldungen – je Fälligkeitsdatum eine
 /// ganztägige Reaktionsfrist. Virtuell: liest die Registrierungen und die
-/// Meldungen der OSS-Steuer (W74) und schreibt nichts.
+/// Meldungen der OSS-Steuer und schreibt nichts.
 /// </summary>
 /// <remarks>
 /// Dieser Provider rechnet mit dem Gerüst der OSS-Fristen
 /// (<see cref="OssFristUebersicht"/>): er übergibt die Registrierungs- und
 /// Meldungslisten und das Stichtagsdatum, damit je Quartal genau eine Zeile
 /// entsteht – erledigt, überfällig oder noch offen –, in der Farbe wie in der
-/// Übersicht der OSS-Steuer (W146).
+/// Übersicht der OSS-Steuer.
 /// </remarks>
 public sealed class OssFristCalendarProvider : ICalendarEventProvider
 {
@@ -34,7 +34,7 @@ public sealed class OssFristCalendarProvider : ICalendarEventProvider
     /// <param name="heute">Referenzdatum (Standard: heute).</param>
     /// <param name="texte">
     /// Anzeige-Bausteine (Quelle, Ereignisbezeichnung); Standard ist
-    /// <see cref="OssFristKalenderTexte.Deutsch"/> (W141–W148).
+    /// <see cref="OssFristKalenderTexte.Deutsch"/>.
     /// </param>
     public OssFristCalendarProvider(
         Func<Task<IReadOnlyList<OssRegistration>>> registrierungen,

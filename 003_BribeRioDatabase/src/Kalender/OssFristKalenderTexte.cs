@@ -6,7 +6,7 @@ namespace BribeRio.Database.Kalender;
 /// Anzeige-Bausteine des OSS-Fristen-Providers.
 /// </summary>
 /// <remarks>
-/// W141–W148: die Texte, die ein OSS-Fristereignis auf der Kalender-Oberfläche
+/// Die Texte, die ein OSS-Fristereignis auf der Kalender-Oberfläche
 /// trägt – Quelle und Ereignisbezeichnung. Beide lassen sich beim Anlegen
 /// austauschen.
 /// </remarks>

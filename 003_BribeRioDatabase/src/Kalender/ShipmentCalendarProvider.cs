@@ -6,7 +6,7 @@ namespace BribeRio.Database.Kalender;
 
 /// <summary>
 /// Virtueller Kalender-Provider: Versandzeitpunkte aus dem
-/// Modul *W025* (Sendungen mit gesetztem <see cref="Shipment.VersendetAm"/>).
+/// Versandmodul (Sendungen mit gesetztem <see cref="Shipment.VersendetAm"/>).
 /// </summary>
 /// <remarks>
 /// Die Sendungen liefert der übergebene Loader; der Provider schreibt nichts.
