@@ -84,7 +84,7 @@ namespace BribeRio.SharedModels.Statistik
             }
 
             // 2) Ohne Verkauf: aufnehmen, wenn Stammsatz vorhanden UND Lagerbestand ODER
-            //    offene Bestellungen vorhanden sind (R3). Produkte ohne jegliche Bewegung
+            //    offene Bestellungen vorhanden sind. Produkte ohne jegliche Bewegung
             //    bleiben bewusst draußen (Dienstleistungen ohne Aktivität).
             foreach ((int lagerProduktId, List<Lagerbestand> zeilenLager) in lagerJeProdukt)
             {
@@ -136,7 +136,7 @@ namespace BribeRio.SharedModels.Statistik
             return ergebnis.Values.Concat(offeneVerkaufArtikel).ToList();
         }
 
-        /// <summary>Hauptlager-Offen: größter Wert aus Zeilen-Summe und Live-Bestellsumme (R4).</summary>
+        /// <summary>Hauptlager-Offen: größter Wert aus Zeilen-Summe und Live-Bestellsumme.</summary>
         public static int Offen(
             IReadOnlyCollection<Lagerbestand>? zeilen,
             IReadOnlyDictionary<int, int> ausBestellungen,
@@ -147,7 +147,7 @@ namespace BribeRio.SharedModels.Statistik
             return Math.Max(rohAusLager, ausBest);
         }
 
-        /// <summary>Effektiver Mindestbestand je Zeile: Mindest hat Vorrang vor Melde (individuelle Meldebestände). R7.</summary>
+        /// <summary>Effektiver Mindestbestand je Zeile: Mindest hat Vorrang vor Melde (individuelle Meldebestände).</summary>
         public static int EffektivMindest(Lagerbestand z)
         {
             // A positive Mindestbestand wins even if Meldebestand is larger. Null or non-positive
@@ -165,7 +165,7 @@ namespace BribeRio.SharedModels.Statistik
         private static ProduktVerkaufsAnalyseDto OhneVerkauf(int produktId) => new()
         {
             ProduktId = produktId,
-            // R2: ohne Verkauf gilt das Produkt als sehr lange nicht verkauft.
+            // Ohne Verkauf gilt das Produkt als sehr lange nicht verkauft.
             TageSeitLetztemVerkauf = 9999
         };
 
@@ -221,7 +221,7 @@ namespace BribeRio.SharedModels.Statistik
             a.ReserviertLager = zeilen.Sum(z => z.ReserviertGesamtMenge);
             // Each line uses its own Mindest/Melde choice before summing.
             a.Mindestbestand = zeilen.Sum(z => (decimal)EffektivMindest(z));
-            // R7: KEIN Fallback "Max = Min". Mindest 100 / Max NULL = 0 Puffer,
+            // KEIN Fallback "Max = Min". Mindest 100 / Max NULL = 0 Puffer,
             // gemessene Realwerte bleiben erhalten.
             a.Maximalbestand = zeilen.Where(z => z.Maximalbestand is > 0).Sum(z => (decimal)z.Maximalbestand!.Value);
             // Several lines at the same location count as one.

@@ -8,7 +8,7 @@ namespace BribeRio.SharedModels.Lager.Inventur;
 public static class InventurZaehlRegeln
 {
     /// <summary>
-    /// Eine Position gilt als gezählt, wenn `Gezaehlt` gesetzt ist und eine `IstMenge` vorliegt (R2).
+    /// Eine Position gilt als gezählt, wenn `Gezaehlt` gesetzt ist und eine `IstMenge` vorliegt.
     /// </summary>
     public static bool IstGezaehlt(InventurPosition? position) =>
         position is not null && position.IstMenge.HasValue && position.Gezaehlt;
@@ -20,7 +20,7 @@ public static class InventurZaehlRegeln
         position is not null && position.Gezaehlt != position.IstMenge.HasValue;
 
     /// <summary>
-    /// `null`, solange nichts gezählt ist — keine `0`, die aussähe wie „gezählt, passt" (R2).
+    /// `null`, solange nichts gezählt ist — keine `0`, die aussähe wie „gezählt, passt".
     /// </summary>
     public static int? Differenz(InventurPosition? position) =>
         position?.IstMenge is { } ist ? ist - position.SollMenge : null;
@@ -122,7 +122,7 @@ public static class InventurZaehlRegeln
     }
 
     /// <summary>
-    /// Räumt eine Zählung wieder weg. Verweigert die gebuchte Position; die gehört der Abstimmung (R11).
+    /// Räumt eine Zählung wieder weg. Verweigert die gebuchte Position; die gehört der Abstimmung.
     /// </summary>
     public static void VerwerfeZaehlung(InventurPosition position)
     {
