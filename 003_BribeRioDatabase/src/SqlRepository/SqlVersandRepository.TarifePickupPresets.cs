@@ -304,7 +304,7 @@ ORDER BY IsDefault DESC, Name;";
             await using var tx = (SqlTransaction)await con.BeginTransactionAsync();
             try
             {
-                await using (var del = (SqlCommand)con.CreateCommand())
+                await using (var del = con.CreateCommand())
                 {
                     del.Transaction = tx;
                     del.CommandText = "DELETE FROM dbo.[ShippingPresets] WHERE firma_id = @firma_id;";
@@ -313,7 +313,7 @@ ORDER BY IsDefault DESC, Name;";
                 }
                 foreach (var p in presets)
                 {
-                    await using var ins = (SqlCommand)con.CreateCommand();
+                    await using var ins = con.CreateCommand();
                     ins.Transaction = tx;
                     ins.CommandText = @"
 INSERT INTO dbo.[ShippingPresets]
