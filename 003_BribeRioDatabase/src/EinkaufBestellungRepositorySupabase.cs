@@ -668,23 +668,8 @@ namespace BribeRio.Database
             int year = DateTime.Today.Year;
             string prefix = $"EK-{year}-";
 
-            // Seitenweise und nach Primärschlüssel sortiert, damit keine Nummer fehlt.
-            int pagingGroesse = 500;
-            List<EinkaufBestellung> alle = new List<EinkaufBestellung>();
-            int von = 0;
-            while (true)
-            {
-                ModeledResponse<EinkaufBestellung> response = await _db.Client
-                    .From<EinkaufBestellung>()
-                    .Where(x => x.FirmaId == FirmaId)
-                    .Order(x => x.Id, Ordering.Ascending)
-                    .Range(von, von + pagingGroesse - 1)
-                    .Get();
-                int geliefert = response?.Models?.Count ?? 0;
-                if (geliefert == 0) break;
-                alle.AddRange(response!.Models);
-                von += geliefert;
-            }
+            // Alle Bestellungen der Firma, seitenweise wie der Gesamtabruf, damit keine Nummer fehlt.
+            var alle = await GetBestellungenAsync();
 
             // All numbers of every year are collected, so a candidate is never one that already
             // exists under any casing.
