@@ -405,31 +405,17 @@ public sealed class SupabaseEmailMassenversandRepository : IEmailMassenversandRe
         long aussendungId, CancellationToken ct = default)
         => MitFirmaAsync(async firmaId =>
         {
-            var alle = new List<EmailAussendungEmpfaenger>();
-            int ab = 0;
-            // Range is inclusive: pages are 0–999, 1000–1999 and so on. Example: 2500 rows give
-            // pages of 1000, 1000 and 500, and the short page ends the loop.
-            while (true)
-            {
-                var antwort = await _db.Client.From<EmpfaengerZeile>()
-                    .Where(x => x.FirmaId == firmaId)
-                    .Where(x => x.AussendungId == aussendungId)
-                    // Reihenfolge trägt der Sortierwert, die Zeilen-Id entscheidet
-                    // bei Gleichstand. Ohne feste Ordnung wären die Seiten nicht
-                    // stabil (Verlust, Dublette).
-                    .Order("reihenfolge", PgConstants.Ordering.Ascending)
-                    .Order("id", PgConstants.Ordering.Ascending)
-                    .Range(ab, ab + Seite - 1)
-                    .Get(ct);
-                // Reached when the row count is an exact multiple of Seite. Example: with 2000
-                // rows, the third request returns nothing.
-                if (antwort.Models.Count == 0) break;
-
-                alle.AddRange(antwort.Models.Select(Lies));
-                ab += antwort.Models.Count;
-                if (antwort.Models.Count < Seite) break;
-            }
-            return (IReadOnlyList<EmailAussendungEmpfaenger>)alle;
+            var zeilen = await AlleSeitenAsync(ab => _db.Client.From<EmpfaengerZeile>()
+                .Where(x => x.FirmaId == firmaId)
+                .Where(x => x.AussendungId == aussendungId)
+                // Reihenfolge trägt der Sortierwert, die Zeilen-Id entscheidet
+                // bei Gleichstand. Ohne feste Ordnung wären die Seiten nicht
+                // stabil (Verlust, Dublette).
+                .Order("reihenfolge", PgConstants.Ordering.Ascending)
+                .Order("id", PgConstants.Ordering.Ascending)
+                .Range(ab, ab + Seite - 1)
+                .Get(ct));
+            return (IReadOnlyList<EmailAussendungEmpfaenger>)zeilen.Select(Lies).ToList();
         }, ct);
 
     /// <inheritdoc />
@@ -528,23 +514,13 @@ public sealed class SupabaseEmailMassenversandRepository : IEmailMassenversandRe
     public Task<IReadOnlyList<EmailAbmeldung>> LiesAbmeldungenAsync(CancellationToken ct = default)
         => MitFirmaAsync(async firmaId =>
         {
-            var alle = new List<EmailAbmeldung>();
-            int ab = 0;
-            while (true)
-            {
-                var antwort = await _db.Client.From<AbmeldungZeile>()
-                    .Where(x => x.FirmaId == firmaId)
-                    .Order(x => x.ErstelltAm, PgConstants.Ordering.Descending)
-                    .Order("id", PgConstants.Ordering.Descending)
-                    .Range(ab, ab + Seite - 1)
-                    .Get(ct);
-                if (antwort.Models.Count == 0) break;
-
-                alle.AddRange(antwort.Models.Select(Lies));
-                ab += antwort.Models.Count;
-                if (antwort.Models.Count < Seite) break;
-            }
-            return (IReadOnlyList<EmailAbmeldung>)alle;
+            var zeilen = await AlleSeitenAsync(ab => _db.Client.From<AbmeldungZeile>()
+                .Where(x => x.FirmaId == firmaId)
+                .Order(x => x.ErstelltAm, PgConstants.Ordering.Descending)
+                .Order("id", PgConstants.Ordering.Descending)
+                .Range(ab, ab + Seite - 1)
+                .Get(ct));
+            return (IReadOnlyList<EmailAbmeldung>)zeilen.Select(Lies).ToList();
         }, ct);
 
     /// <inheritdoc />
@@ -955,6 +931,31 @@ public sealed class SupabaseEmailMassenversandRepository : IEmailMassenversandRe
         [Column("laeuft_bei")] public string? LaeuftBei { get; set; }
         [JsonConverter(typeof(BribeRio.SharedModels.UtcTimestamptzConverter))]
         [Column("lebenszeichen_am")] public DateTime? LebenszeichenAm { get; set; }
+    }
+
+    /// <summary>
+    /// Holt alle Zeilen seitenweise zu je <see cref="Seite"/>; <paramref name="seite"/> liest die Seite ab
+    /// dem gegebenen Versatz in fester Ordnung.
+    /// </summary>
+    private static async Task<List<TZeile>> AlleSeitenAsync<TZeile>(
+        Func<int, Task<ModeledResponse<TZeile>>> seite) where TZeile : BaseModel, new()
+    {
+        var alle = new List<TZeile>();
+        int ab = 0;
+        // Range is inclusive: pages are 0–999, 1000–1999 and so on. Example: 2500 rows give
+        // pages of 1000, 1000 and 500, and the short page ends the loop.
+        while (true)
+        {
+            var antwort = await seite(ab);
+            // Reached when the row count is an exact multiple of Seite. Example: with 2000
+            // rows, the third request returns nothing.
+            if (antwort.Models.Count == 0) break;
+
+            alle.AddRange(antwort.Models);
+            ab += antwort.Models.Count;
+            if (antwort.Models.Count < Seite) break;
+        }
+        return alle;
     }
 
     [Table("email_aussendung_empfaenger")]
