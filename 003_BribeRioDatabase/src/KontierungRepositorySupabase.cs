@@ -200,22 +200,18 @@ namespace BribeRio.Database
 
             // Partner and position-hash matches are filtered in the query, and the newest max * 3
             // of them are loaded (60 for max = 20).
-            var response = string.IsNullOrEmpty(positionTextHash)
-                ? await _db.Client.From<BuchungsLernEintrag>()
-                    .Where(x => x.FirmaId == FirmaId && x.PartnerNameNormalized == partnerNormalized)
-                    .Order(x => x.BestaetigtAm, Constants.Ordering.Descending)
-                    .Limit(max * 3)
-                    .Get()
-                : await _db.Client.From<BuchungsLernEintrag>()
-                    .Where(x => x.FirmaId == FirmaId)
-                    .Or(new List<Supabase.Postgrest.Interfaces.IPostgrestQueryFilter>
-                    {
-                        new QueryFilter("partner_name_normalized", Constants.Operator.Equals, partnerNormalized),
-                        new QueryFilter("position_text_hash", Constants.Operator.Equals, positionTextHash)
-                    })
-                    .Order(x => x.BestaetigtAm, Constants.Ordering.Descending)
-                    .Limit(max * 3)
-                    .Get();
+            var abfrage = _db.Client.From<BuchungsLernEintrag>().Where(x => x.FirmaId == FirmaId);
+            abfrage = string.IsNullOrEmpty(positionTextHash)
+                ? abfrage.Where(x => x.PartnerNameNormalized == partnerNormalized)
+                : abfrage.Or(new List<Supabase.Postgrest.Interfaces.IPostgrestQueryFilter>
+                {
+                    new QueryFilter("partner_name_normalized", Constants.Operator.Equals, partnerNormalized),
+                    new QueryFilter("position_text_hash", Constants.Operator.Equals, positionTextHash)
+                });
+            var response = await abfrage
+                .Order(x => x.BestaetigtAm, Constants.Ordering.Descending)
+                .Limit(max * 3)
+                .Get();
 
             var alle = response.Models ?? new List<BuchungsLernEintrag>();
 
