@@ -330,20 +330,7 @@ namespace BribeRio.Database
             // EK-yyyy-0043. A five-digit number such as EK-yyyy-10000 is ignored here, but it is
             // still skipped as taken below.
             string prefix = $"EK-{DateTime.Today.Year}-";
-            var alleBestellungen = new List<EinkaufBestellung>();
-            int von = 0;
-            while (true)
-            {
-                var seite = await _db.Client.From<EinkaufBestellung>()
-                    .Where(x => x.FirmaId == FirmaId)
-                    .Order(x => x.Id, Supabase.Postgrest.Constants.Ordering.Ascending)
-                    .Range(von, von + 500 - 1)
-                    .Get();
-                int anzahl = seite.Models.Count;
-                if (anzahl == 0) break;
-                alleBestellungen.AddRange(seite.Models);
-                von += anzahl;
-            }
+            var alleBestellungen = await GetBestellungenAsync();
 
             // Existing numbers are compared case-insensitively, matching the StartsWith check
             // below.
