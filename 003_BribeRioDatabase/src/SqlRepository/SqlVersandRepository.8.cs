@@ -772,17 +772,11 @@ WHERE h.shipment_id = @sid AND s.firma_id = @firma_id;";
             var ctx = GetCtx();
             // The author of a history entry is always the current user, whatever the caller set.
             eintrag.BenutzerId = ctx.UserId;
+            if (await GetShipmentByIdAsync(eintrag.ShipmentId) == null)
+                throw new InvalidOperationException("Die Sendung gehört nicht zu dieser Firma.");
             using (var con = _connectionFactory())
             {
                 await con.OpenAsync();
-                using (var pruef = con.CreateCommand())
-                {
-                    pruef.CommandText = "SELECT COUNT(1) FROM dbo.[shipments] WHERE id = @sid AND firma_id = @firma_id;";
-                    pruef.Parameters.AddWithValue("@sid", eintrag.ShipmentId);
-                    pruef.Parameters.AddWithValue("@firma_id", ctx.firma_id);
-                    if (Convert.ToInt32(await pruef.ExecuteScalarAsync()) == 0)
-                        throw new InvalidOperationException("Die Sendung gehört nicht zu dieser Firma.");
-                }
                 var plan = await _builder.BuildInsertAsync<ShipmentStatusHistorie>(con, TblHistorie, null);
                 using var cmd = con.CreateCommand();
                 cmd.CommandText = plan.Sql;
