@@ -298,8 +298,12 @@ namespace BribeRio.SharedModels.Aenderungen
                 var regel = katalog[rang];
                 vorher.TryGetValue(name, out var vorherWert);
                 var a = Text(vorherWert, regel); var n = Text(p.GetValue(nachher), regel);
+                // Masked account numbers can look alike, so they count as unchanged only when the
+                // numbers themselves match.
                 if (string.Equals(a, n, StringComparison.Ordinal)
-                    && (!a.EndsWith('…') || Gleich(vorherWert, p.GetValue(nachher)))) continue;
+                    && (!a.EndsWith('…') || Gleich(vorherWert, p.GetValue(nachher)))
+                    && (regel.Text?.Method.Name != nameof(Konto) || string.Equals(Regex.Replace(vorherWert?.ToString() ?? "", @"\s+", ""),
+                        Regex.Replace(p.GetValue(nachher)?.ToString() ?? "", @"\s+", ""), StringComparison.OrdinalIgnoreCase))) continue;
                 // Mehrere Eigenschaften können denselben Schlüssel führen; dieselbe Änderung zählt nur einmal.
                 if (benannt.Any(f => f.Feld.Feld == regel.Schluessel && f.Feld.Vorher == a && f.Feld.Nachher == n)) continue;
                 benannt.Add((rang, new AenderungsFeld(regel.Schluessel, a, n, regel.Art)));

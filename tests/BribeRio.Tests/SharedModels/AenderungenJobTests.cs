@@ -21,4 +21,19 @@ public class AenderungenJobTests
         var nurEigene = new AenderungsBetrachter(anna, null, false, new HashSet<AenderungsBereich> { AenderungsBereich.Kunden });
         Assert.Equal((true, false, false), (AenderungsSichtbarkeit.DarfSehen(angelegt, nurEigene), AenderungsSichtbarkeit.DarfSehen(durchKi, nurEigene), AenderungsSichtbarkeit.DarfSehen(gebucht, nurEigene)));
     }
+
+    [Fact]
+    public void AenderungsFelder_KurzeKontonummerGeaendert_WirdGemeldet()
+    {
+        var vorher = new Dictionary<string, object?> { ["Kontonummer"] = "12345678" };
+        var felder = AenderungsFelder.AusKunde(vorher, new KundeMitKonto { Kontonummer = "87654321" }, new[] { "Kontonummer" });
+
+        Assert.Equal(new[] { new AenderungsFeld("Kunde.Kontonummer", "••••", "••••") }, felder);
+    }
+
+    // A customer view that adds a bank field.
+    private sealed class KundeMitKonto : Kunde
+    {
+        public string Kontonummer { get; set; } = "";
+    }
 }
