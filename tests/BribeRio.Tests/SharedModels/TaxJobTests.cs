@@ -2,6 +2,7 @@ using BribeRio.SharedModels;
 using BribeRio.SharedModels.Buchhaltung;
 using BribeRio.SharedModels.Enums;
 using BribeRio.SharedModels.Tax.Dfv;
+using BribeRio.SharedModels.Tax.Euer.Formular;
 using BribeRio.SharedModels.Tax.UStVa;
 using Xunit;
 
@@ -50,5 +51,21 @@ public class TaxJobTests
 
         Assert.Equal((1000m, 190m, 200m, 38m, 152m), (bericht.SumEinNetto, bericht.SumEinUst, bericht.SumAusNetto, bericht.SumAusUst, bericht.EndVatLiability));
         Assert.Equal(EuerHinweisGrund.BezahltOhneZahlungsdatum, Assert.Single(bericht.NichtZugeordnet).Grund);
+    }
+
+    [Fact]
+    public void AveuerRechner2026_Berechnen_KarteMitUnlesbarenRegistersteuerdatenTraegtNichtsBei()
+    {
+        var stand = AveuerRechner2026.AusRegister([new Anlagegut { Id = 1, Bezeichnung = "Drucker", Methode = AfaMethode.GeringwertigesWirtschaftsgut,
+            Anschaffungsdatum = new DateTime(2026, 3, 1), AfaBeginn = new DateTime(2026, 3, 1), Bemessungsgrundlage = 500m, AnschaffungskostenNetto = 500m,
+            AnlageSteuerdatenJson = "{}" }], lesbar: true);
+        var karte = stand.Anlagen.Single();
+        karte.Id = "A1"; karte.Klasse = AveuerAnlagenklasse.Bueroausstattung; karte.Zuordnung = AveuerZuordnung.VollstaendigesBetriebsvermoegen;
+        karte.SelbstaendigNutzbar = karte.VoraussetzungenBestaetigt = karte.NachweiseVorhanden = karte.JahreswerteGeprueft = true; karte.Pruefvermerk = "geprüft";
+
+        var ergebnis = AveuerRechner2026.Berechnen(stand, new DateTime(2026, 1, 1), new DateTime(2026, 12, 31));
+
+        Assert.Contains(ergebnis.Hinweise, h => h.Code == "AveuerAnlageSteuerdaten" && h.Sperrend);
+        Assert.Empty(ergebnis.Feldbeitraege);
     }
 }

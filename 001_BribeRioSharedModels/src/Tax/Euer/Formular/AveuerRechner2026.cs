@@ -244,6 +244,8 @@ public static class AveuerRechner2026
             void AnlageFehler(string code, string text) => Err(code, a.Bezeichnung + ": " + text, true, a.Id);
             void AnlageHinweis(string code, string text) => Err(code, a.Bezeichnung + ": " + text, false, a.Id);
 
+            // Marks where this card's hints begin, for the check at 651.
+            var anz = r.Hinweise.Count;
             AnlageSteuerdaten? steuer = null;
             // Tax data come from the stored snapshot by RegisterId, not from the card.
             if (registerAnlagen.TryGetValue(a.RegisterId, out var regAnlage) &&
@@ -292,8 +294,6 @@ public static class AveuerRechner2026
                 a.Abgangsfall == AveuerAbgangsfall.Keiner &&
                 (a.ZuflussDatum is not { } vorzufluss || vorzufluss.Year != 2026)) continue;
 
-            // Marks where this card's hints begin, for the check at 651.
-            var anz = r.Hinweise.Count;
             var z = new AveuerAnlagenErgebnis2026 { Id = a.Id, Bezeichnung = a.Bezeichnung, Klasse = a.Klasse };
             r.Anlagen.Add(z);
 
