@@ -99,7 +99,7 @@ public static class InventurKampagnenBerichtAufbereiter
                 // non-cancelled earlier sessions qualify.
                 bool vorangehendeSitzungen = sitzungAbgeschlossen
                     && platzSitzungen.Take(i).Any(a => a.Status != InventurStatus.Storniert);
-                sitzungen.Add(new(sitzung.Anzeige, PlatzName(platz), beschriftung.Sitzungszustand(sitzung.Status),
+                sitzungen.Add(new(sitzung.Anzeige, PlatzName(platz), beschriftung.Sitzungszustand?.Invoke(sitzung.Status) ?? InventurTexte.StatusLabel(sitzung.Status),
                     OrtszeitOderLeer(sitzungAbgeschlossen ? sitzung.AbgeschlossenAm : null),
                     aktuell, weitereSitzungen, vorangehendeSitzungen));
             }
@@ -152,8 +152,8 @@ public static class InventurKampagnenBerichtAufbereiter
         List<InventurKampagnenBerichtBereich> bereicheListe = stand.Regale.Select(r =>
         {
             InventurBereichsAbschluss b = InventurBereichsAbschluss.Aus(r.Plaetze, r.Kennzahlen);
-            string regal = beschriftung.Regal(r.Schluessel);
-            string phase = beschriftung.Phase(r.Phase);
+            string regal = beschriftung.Regal?.Invoke(r.Schluessel) ?? InventurRegalCloudText.Anzeige(r.Schluessel, true);
+            string phase = beschriftung.Phase?.Invoke(r.Phase) ?? r.Phase.ToString();
             bool vollstaendig = b.VollstaendigGeprueft;
             int platzGesamt = r.Kennzahlen.PlaetzeGesamt;
             int platzGezaehlt = r.Kennzahlen.PlaetzeAbgeschlossen;
@@ -182,7 +182,7 @@ public static class InventurKampagnenBerichtAufbereiter
         List<InventurKampagnenBerichtProtokoll> protokollzeilen = eintraege
             .OrderByDescending(e => e.Zeitpunkt).ThenByDescending(e => e.Id)
             .Select(e => new InventurKampagnenBerichtProtokoll(
-                beschriftung.Ortszeit?.Invoke(e.Zeitpunkt) ?? e.Zeitpunkt, beschriftung.Aktion(e.Aktion), e.BenutzerName ?? "",
+                beschriftung.Ortszeit?.Invoke(e.Zeitpunkt) ?? e.Zeitpunkt, beschriftung.Aktion?.Invoke(e.Aktion) ?? e.Aktion.ToString(), e.BenutzerName ?? "",
                 e.Begruendung ?? "", ProtokollDetail(e))).ToList();
 
         // The completion time and the person who closed the campaign are shown only for a
@@ -190,8 +190,8 @@ public static class InventurKampagnenBerichtAufbereiter
         bool abgeschlossen = kampagne.Status == InventurKampagneStatus.Abgeschlossen;
         // Whether the log could be loaded is passed separately, so an empty log can be told apart
         // from a log that could not be loaded.
-        return new(firmenname ?? "", kampagne.Bezeichnung ?? "", beschriftung.Typ(kampagne.InventurTyp),
-            kampagne.Stichtag, beschriftung.Phase(stand.Phase), kampagne.Status, kampagne.VerantwortlichVonName ?? "",
+        return new(firmenname ?? "", kampagne.Bezeichnung ?? "", beschriftung.Typ?.Invoke(kampagne.InventurTyp) ?? InventurTexte.TypLabel(kampagne.InventurTyp),
+            kampagne.Stichtag, beschriftung.Phase?.Invoke(stand.Phase) ?? stand.Phase.ToString(), kampagne.Status, kampagne.VerantwortlichVonName ?? "",
             abgeschlossen ? OrtszeitOderLeer(kampagne.AbgeschlossenAm) : null,
             abgeschlossen ? kampagne.AbgeschlossenVonName ?? "" : "",
             kampagne.Blindzaehlung, sollSichtbar, eintraege.Any(e => e.Aktion == InventurKampagneProtokollAktion.WiederGeoeffnet),
