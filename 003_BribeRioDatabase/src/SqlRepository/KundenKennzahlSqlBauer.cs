@@ -179,12 +179,17 @@ GROUP BY d.KundeId",
             : "";
         // A correction payment reduces the invoice's gross and is never counted as paid. Gross
         // minus corrections is floored at 0, but subtracting payments can make offen_roh negative;
-        // the outer CASE then counts such documents as 0.
+        // the outer CASE then counts such documents as 0. Payments dated after the Skonto window
+        // (nach_skontofrist) do not count towards the discount.
         var cte = $@"WITH zahl AS (
     SELECT z.dokument_id,
            SUM(CASE WHEN z.zahlungsart = N'Rechnungskorrektur' THEN 0 ELSE z.betrag END) AS bezahlt,
-           SUM(CASE WHEN z.zahlungsart = N'Rechnungskorrektur' THEN -z.betrag ELSE 0 END) AS korrektur
+           SUM(CASE WHEN z.zahlungsart = N'Rechnungskorrektur' THEN -z.betrag ELSE 0 END) AS korrektur,
+           SUM(CASE WHEN z.zahlungsart = N'Rechnungskorrektur' THEN 0
+                    WHEN CAST(z.zahlungsdatum AS date) > DATEADD(day, zd.SkontoTage, CAST(zd.Datum AS date)) THEN z.betrag
+                    ELSE 0 END) AS nach_skontofrist
     FROM dbo.[eingangbuch_Zahlungseingaenge] z
+    LEFT JOIN dbo.Dokumente zd ON zd.ID = z.dokument_id
     WHERE z.firma_id = @firma_id
     GROUP BY z.dokument_id
 ), r AS (
@@ -192,6 +197,7 @@ GROUP BY d.KundeId",
            CASE WHEN d.Brutto - ISNULL(z.korrektur, 0) < 0 THEN 0
                 ELSE d.Brutto - ISNULL(z.korrektur, 0) END - ISNULL(z.bezahlt, 0) AS offen_roh,
            ISNULL(z.bezahlt, 0) AS bezahlt,
+           ISNULL(z.nach_skontofrist, 0) AS nach_skontofrist,
            CASE WHEN d.SkontoPercent > 0 AND d.SkontoTage > 0
                 THEN ROUND(d.Brutto * d.SkontoPercent / 100.0, 2) ELSE 0 END AS skonto_spielraum
     FROM dbo.Dokumente d
@@ -208,7 +214,7 @@ GROUP BY d.KundeId",
 SELECT r.KundeId AS kunde_id,
        SUM(CASE WHEN r.offen_roh > 0.005
                  AND NOT (r.skonto_spielraum > 0 AND r.bezahlt > 0.005
-                          AND r.offen_roh <= r.skonto_spielraum + 0.005)
+                          AND r.offen_roh + r.nach_skontofrist <= r.skonto_spielraum + 0.005)
                 THEN r.offen_roh ELSE 0 END) AS wert
 FROM r
 WHERE 1 = 1{ueberfaelligKlausel}

@@ -159,6 +159,14 @@ public class Hilfsjobs003Tests
     }
 
     [Fact]
+    public void C4_OffenerBetrag_RechnetSkontoNurMitZahlungenInDerFrist()
+    {
+        var plan = KundenKennzahlSqlBauer.Baue(new KundenKennzahlAnforderung { Kennzahl = "offener_betrag" }, new DateTime(2026, 3, 15));
+        Assert.Contains("WHEN CAST(z.zahlungsdatum AS date) > DATEADD(day, zd.SkontoTage, CAST(zd.Datum AS date)) THEN z.betrag", plan.Sql);
+        Assert.Contains("AND r.offen_roh + r.nach_skontofrist <= r.skonto_spielraum + 0.005", plan.Sql);
+    }
+
+    [Fact]
     public void C4_Formate_UndAbleitungen()
     {
         Assert.Equal("1.234,50 €", KundenKennzahlFormatierer.Formatiere(KundenKennzahlKatalog.Finde("UMSATZ_NETTO")!, 1234.5m));
