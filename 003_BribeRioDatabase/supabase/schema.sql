@@ -8289,11 +8289,14 @@ BEGIN
     zahl AS (
       SELECT z."dokument_id",
              sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN 0 ELSE z."betrag" END) AS bezahlt,
-             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN -z."betrag" ELSE 0 END) AS korrektur
-        FROM public."eingangbuch_Zahlungseingaenge" z WHERE z."firma_id" = p_firma_id GROUP BY z."dokument_id"),
+             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN -z."betrag" ELSE 0 END) AS korrektur,
+             sum(CASE WHEN z."zahlungsart" = 'Rechnungskorrektur' THEN 0
+                      WHEN z."zahlungsdatum"::date > d.datum::date + d.skonto_tage THEN z."betrag" ELSE 0 END) AS nach_frist
+        FROM public."eingangbuch_Zahlungseingaenge" z LEFT JOIN d ON d."id" = z."dokument_id"
+       WHERE z."firma_id" = p_firma_id GROUP BY z."dokument_id"),
     offen AS (
       SELECT d.kunde, d.datum, d.ziel, greatest(d.brutto - coalesce(z.korrektur, 0), 0) - coalesce(z.bezahlt, 0) AS offen_roh,
-             coalesce(z.bezahlt, 0) AS bezahlt,
+             coalesce(z.bezahlt, 0) AS bezahlt, coalesce(z.nach_frist, 0) AS nach_frist,
              CASE WHEN d.skonto > 0 AND d.skonto_tage > 0 THEN round(d.brutto * d.skonto / 100.0, 2) ELSE 0 END AS spielraum
         FROM d LEFT JOIN zahl z ON z."dokument_id" = d."id" WHERE d.typ = ANY (v_rechnungen) AND NOT d.storniert),
     folge AS (SELECT d.*, row_number() OVER (PARTITION BY kunde ORDER BY datum DESC, "id" DESC) AS rn FROM d WHERE NOT storniert),
@@ -8310,7 +8313,7 @@ BEGIN
           WHEN 'anzahl_auftraege' THEN ARRAY['Auftrag'] WHEN 'anzahl_lieferscheine' THEN ARRAY['Lieferschein']
           WHEN 'anzahl_gutschriften' THEN ARRAY['Gutschrift', 'Rechnungskorrektur'] END) GROUP BY kunde
       UNION ALL SELECT kunde, to_jsonb(sum(CASE WHEN offen_roh > 0.005
-          AND NOT (spielraum > 0 AND bezahlt > 0.005 AND offen_roh <= spielraum + 0.005) THEN offen_roh ELSE 0 END))
+          AND NOT (spielraum > 0 AND bezahlt > 0.005 AND offen_roh + nach_frist <= spielraum + 0.005) THEN offen_roh ELSE 0 END))
         FROM offen WHERE v_kennzahl = 'offener_betrag'
            OR (v_kennzahl = 'ueberfaelliger_betrag' AND ziel > 0 AND datum::date + ziel < v_jetzt::date) GROUP BY kunde
       UNION ALL SELECT kunde, to_jsonb(sum(vz * netto) / nullif(count(DISTINCT CASE WHEN vz = 1 THEN "id" END), 0))

@@ -219,6 +219,30 @@ public class SupabaseFunktionen5Tests
     }
 
     [Fact]
+    public async Task Kunden_Kennzahlen_lassen_den_Skonto_Rest_nur_nach_Zahlung_in_der_Frist_offen_auf_null()
+    {
+        var db = await AnmeldenAsync();
+        async Task<int> SkontoRechnungBezahlt(DateTime zahlungsdatum)
+        {
+            var kunde = (await db.Kunden.AddKundeAsync(new Kunde { Nachname = "Skonto" })).ID;
+            var dok = await db.Dokumente.AddDokumentAsync(new Dokument
+            {
+                DokumentTyp = "Rechnung", DokumentStatus = "Offen", KundeId = kunde, Datum = new DateTime(2026, 3, 1),
+                Netto = 100m, Brutto = 119m, SkontoPercent = 2m, SkontoTage = 10,
+            });
+            await db.Dokumente.AddDokumentZahlungseingangAsync(new ZahlungseingangModel { DokumentId = dok.ID, Betrag = 117m, Zahlungsdatum = zahlungsdatum });
+            return kunde;
+        }
+        var rechtzeitig = await SkontoRechnungBezahlt(new DateTime(2026, 3, 5));
+        var verspaetet = await SkontoRechnungBezahlt(new DateTime(2026, 5, 1));
+
+        var werte = (await db.KundenKennzahlen.BerechneAsync(
+            new[] { new KundenKennzahlAnforderung { Kennzahl = "offener_betrag", SpaltenKey = "offen" } },
+            db.FirmenModel!.Id, new DateTime(2026, 6, 1))).Werte["offen"];
+        Assert.Equal((0m, 2m), (Convert.ToDecimal(werte[rechtzeitig]), Convert.ToDecimal(werte[verspaetet])));
+    }
+
+    [Fact]
     public async Task Mahnwesen_Schutzpruefung_meldet_was_im_Katalog_fehlt()
     {
         var mahnwesen = (await AnmeldenAsync()).Mahnwesen;
