@@ -471,8 +471,8 @@ namespace BribeRio.Database.SqlRepository
 
 
         /// <summary>
-        /// Legt einen Zahlungseingang auf der vorhandenen Verbindung und innerhalb der übergebenen Transaktion an
-        /// und spiegelt die Anlage, sofern ein Spiegel gesetzt ist.
+        /// Legt einen Zahlungseingang auf der vorhandenen Verbindung und innerhalb der übergebenen Transaktion an.
+        /// Gespiegelt wird erst nach dem Commit über SpiegleZahlungNachCommitAsync.
         /// </summary>
         public async Task<ZahlungseingangModel> AddZahlungseingangInTransactionAsync(ZahlungseingangModel zahlung, SqlConnection con, SqlTransaction tx)
         {
@@ -501,12 +501,14 @@ namespace BribeRio.Database.SqlRepository
             var scalar = await cmd.ExecuteScalarAsync();
             SqlModelMapper.TrySet(zahlung, "id", Convert.ToInt32(scalar));
 
-            // The mirror write runs on its own path before the caller commits. It still happens if
-            // the transaction is later rolled back.
+            return zahlung;
+        }
+
+        /// <summary>Spiegelt eine angelegte Zahlung nach dem Commit in das Zahlungsledger.</summary>
+        public async Task SpiegleZahlungNachCommitAsync(ZahlungseingangModel zahlung)
+        {
             if (_spiegel != null)
                 await _spiegel.SpiegleAnlageAsync(zahlung);
-
-            return zahlung;
         }
 
         public async Task<bool> UpdateDokumentAsync(Dokument dokument)
