@@ -378,10 +378,16 @@ WHERE Id=@id AND firma_id=@firma_id AND Artikel_Id=@artikelId;";
                 {
                     if (artNachBild.TryGetValue(img, out var art))
                     {
-                        // Unchanged pictures get no database write. Their Id, SortNr and the other
-                        // in-memory fields have still been set by the loop above.
+                        // Unchanged pictures get no database write. They take the Id and file name
+                        // of the stored row they stand for; SortNr and the other in-memory fields
+                        // have still been set by the loop above.
                         if (art.Art == BribeRio.SharedModels.ProduktBildAbgleichArt.Ueberspringen)
                         {
+                            if (art.Vorhanden is { } behalten)
+                            {
+                                img.Id = behalten.Id;
+                                img.BildName = behalten.BildName;
+                            }
                             continue;
                         }
                         // A picture the plan marks as new can still have a stored counterpart. In
