@@ -38,8 +38,8 @@ namespace BribeRio.Database.SqlRepository
         }
 
         /// <summary>
-        /// Any exception, including a missing user, is caught and turned into an empty list, so an
-        /// empty result may also mean the query never ran.
+        /// Any exception, including a missing user, reaches the caller, so an empty list always
+        /// means that the company has no such categories.
         /// </summary>
         public async Task<List<ArtikelKategorie>> GetAllAsync(int firmaId, bool includeInactive = false)
         {
@@ -113,7 +113,7 @@ ORDER BY ISNULL(parent_id, 0), ISNULL(sort_order, 0), name;";
             }
             catch (Exception)
             {
-                return new List<ArtikelKategorie>();
+                throw;
             }
         }
 
