@@ -45,9 +45,8 @@ namespace BribeRio.Database.SqlRepository
         }
 
         /// <summary>
-        /// Any exception, including a missing user context or a failed connection, is caught and
-        /// turned into an empty list. Callers therefore see the same result for "no categories" and
-        /// for a failure.
+        /// Any exception, including a missing user context or a failed connection, reaches the
+        /// caller, so "no categories" and a failure stay apart.
         /// </summary>
         public async Task<List<ArtikelKategorie>> GetAllAsync(int firmaId, bool includeInactive = false)
         {
@@ -121,7 +120,7 @@ ORDER BY ISNULL(parent_id, 0), ISNULL(sort_order, 0), name;";
             }
             catch (Exception)
             {
-                return new List<ArtikelKategorie>();
+                throw;
             }
         }
 
