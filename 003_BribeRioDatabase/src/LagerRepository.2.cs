@@ -2377,8 +2377,9 @@ namespace BribeRio.Database
         }
 
         /// <summary>
-        /// Artikel-Suche im Lagerort-Editor: liefert Lagerbestaende der Firma mit Bestand &gt; 0.
-        /// Der Suchbegriff wird vom Aufrufer clientseitig angewendet.
+        /// Artikel-Suche im Lagerort-Editor: liefert Lagerbestaende der Firma mit Bestand &gt; 0 zu
+        /// Artikeln, deren Artikelnummer, Bezeichnung, Hersteller, Herstellernummer, EAN oder
+        /// Barcode den Suchbegriff enthaelt.
         /// </summary>
         /// <param name="firmaId">Firma, in der gesucht wird.</param>
         /// <param name="suchbegriff">Suchbegriff; bei leerem Begriff wird nichts geliefert.</param>
@@ -2388,13 +2389,29 @@ namespace BribeRio.Database
             string suchbegriff,
             int limit = 100)
         {
-            // The search term only decides whether the query runs. The query itself does not
-            // filter by it and returns up to limit rows with stock above 0.
+            // A blank term returns nothing. Otherwise the matching articles are looked up first,
+            // so the limit applies to their stock rows with stock above 0 only.
             if (string.IsNullOrWhiteSpace(suchbegriff)) return new List<Lagerbestand>();
             await databaseSupabase.EnsureSessionValidAsync();
 
+            var muster = "%" + suchbegriff.Trim() + "%";
+            var produktIds = (await databaseSupabase.Client.From<Produkt>()
+                .Select("id")
+                .Where(x => x.FirmaID == firmaId)
+                .Or(new List<IPostgrestQueryFilter>
+                {
+                    new Supabase.Postgrest.QueryFilter("ArtikelNr", Operator.ILike, muster),
+                    new Supabase.Postgrest.QueryFilter("Bezeichnung", Operator.ILike, muster),
+                    new Supabase.Postgrest.QueryFilter("Hersteller", Operator.ILike, muster),
+                    new Supabase.Postgrest.QueryFilter("HerstellerNummer", Operator.ILike, muster),
+                    new Supabase.Postgrest.QueryFilter("EAN", Operator.ILike, muster),
+                    new Supabase.Postgrest.QueryFilter("Barcode", Operator.ILike, muster)
+                })
+                .Get()).Models.Select(p => (object)p.Id).ToList();
+
             var q = databaseSupabase.Client.From<Lagerbestand>()
                 .Where(x => x.FirmaId == firmaId && x.BestandMenge > 0)
+                .Filter("produkt_id", Operator.In, produktIds)
                 .Limit(limit);
 
             var response = await q.Get();
