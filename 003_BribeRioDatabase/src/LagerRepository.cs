@@ -2094,7 +2094,8 @@ namespace BribeRio.Database
         }
 
         /// <summary>
-        /// Liefert Bestandszeilen der Firma mit Bestand &gt; 0,
+        /// Liefert Bestandszeilen der Firma mit Bestand &gt; 0 zu Artikeln, deren Artikelnummer,
+        /// Bezeichnung, Hersteller, Herstellernummer, EAN oder Barcode den Suchbegriff enthält,
         /// höchstens <paramref name="limit"/> Zeilen.
         /// </summary>
         public async Task<List<Lagerbestand>> SearchArtikelLagerorteAsync(int firmaId, string suchbegriff, int limit = 100)
@@ -2104,8 +2105,25 @@ namespace BribeRio.Database
 
             await databaseSupabase.EnsureSessionValidAsync();
 
+            // The matching articles are looked up first, so the limit applies to their stock rows only.
+            var patt = "%" + suchbegriff.Trim() + "%";
+            var produktIds = (await databaseSupabase.Client.From<Produkt>()
+                .Select("id")
+                .Where(x => x.FirmaID == firmaId)
+                .Or(new List<Supabase.Postgrest.Interfaces.IPostgrestQueryFilter>
+                {
+                    new QueryFilter("ArtikelNr", Operator.ILike, patt),
+                    new QueryFilter("Bezeichnung", Operator.ILike, patt),
+                    new QueryFilter("Hersteller", Operator.ILike, patt),
+                    new QueryFilter("HerstellerNummer", Operator.ILike, patt),
+                    new QueryFilter("EAN", Operator.ILike, patt),
+                    new QueryFilter("Barcode", Operator.ILike, patt)
+                })
+                .Get()).Models.Select(p => (object)p.Id).ToList();
+
             var response = await databaseSupabase.Client.From<Lagerbestand>()
                 .Where(x => x.FirmaId == firmaId && x.BestandMenge > 0)
+                .Filter("produkt_id", Operator.In, produktIds)
                 .Limit(limit)
                 .Get();
             return response.Models;

@@ -176,6 +176,19 @@ public class SupabaseJobTests
     }
 
     [Fact]
+    public async Task Artikelsuche_im_Lager_liefert_die_Bestandszeilen_der_passenden_Artikel()
+    {
+        var db = await AnmeldenAsync();
+        var firma = db.FirmenModel!.Id;
+        var schraube = await db.Produkte.AddOrUpdateAsync(new Produkt { ArtikelNr = "S-1", Bezeichnung = "Schraube" });
+        var mutter = await db.Produkte.AddOrUpdateAsync(new Produkt { ArtikelNr = "M-1", Bezeichnung = "Mutter" });
+        await db.Lager.AddOrUpdateAsync(new Lagerbestand { FirmaId = firma, ProduktId = schraube.Id, LagerOrtId = 1, BestandMenge = 5 });
+        await db.Lager.AddOrUpdateAsync(new Lagerbestand { FirmaId = firma, ProduktId = mutter.Id, LagerOrtId = 2, BestandMenge = 3 });
+
+        Assert.Equal(mutter.Id, Assert.Single(await db.Lager.SearchArtikelLagerorteAsync(firma, "mutter", 1)).ProduktId);
+    }
+
+    [Fact]
     public async Task Rechnungseinstellungen_werden_je_Firma_einmal_gespeichert()
     {
         var db = await AnmeldenAsync();
