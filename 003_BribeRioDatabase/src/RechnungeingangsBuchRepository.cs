@@ -1241,9 +1241,12 @@ namespace BribeRio.Database
             {
                 gefiltert = gefiltert.Where(x => !x.DokumentId.HasValue || !(x.DokumentId.Value > 0));
             }
+            // The search text matches as in the evaluated payment overview.
+            if (!string.IsNullOrWhiteSpace(suchtext))
+                gefiltert = gefiltert.Where(x => ZahlungUebersichtAuswertung.Passt(x, new ZahlungUebersichtAbfrage { Suchtext = suchtext }));
 
-            // Skip is applied in memory after the source filter, so it counts rows of the filtered
-            // list.
+            // Skip is applied in memory after the source and search filters, so it counts rows of
+            // the filtered list.
             if (skip > 0)
                 gefiltert = gefiltert.Skip(skip);
 

@@ -163,6 +163,17 @@ public class SupabaseJobTests
     }
 
     [Fact]
+    public async Task Zahlungsuebersicht_und_ihre_Kennzahlen_zeigen_nur_die_Zahlungen_zum_Suchtext()
+    {
+        var db = await AnmeldenAsync();
+        var miete = await db.RechnungeingangsBuch.AddZahlungseingangAsync(new ZahlungseingangModel { Betrag = 500m, Bemerkung = "Miete März", Zahlungsdatum = DateTime.Today });
+        await db.RechnungeingangsBuch.AddZahlungseingangAsync(new ZahlungseingangModel { Betrag = 80m, Bemerkung = "Strom", Zahlungsdatum = DateTime.Today });
+
+        Assert.Equal(miete.Id, Assert.Single(await db.RechnungeingangsBuch.GetZahlungseingaengeUebersichtAsync(suchtext: "miete")).Id);
+        Assert.Equal(500m, (await db.RechnungeingangsBuch.GetZahlungseingaengeUebersichtKpiAsync(suchtext: "miete")).SummeGesamt);
+    }
+
+    [Fact]
     public async Task Lagerbestand_je_Produkt_und_Ort_wird_einmal_angelegt_und_dann_fortgeschrieben()
     {
         var db = await AnmeldenAsync();
