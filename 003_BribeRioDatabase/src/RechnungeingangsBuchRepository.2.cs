@@ -1013,7 +1013,8 @@ namespace BribeRio.Database
             }
 
             // A top of zero or less falls back to 500 rows. The server returns skip + limit rows;
-            // skip and the source filter then run in memory and at most limit rows are kept.
+            // skip, the source and search filters then run in memory and at most limit rows are
+            // kept.
             var limit = top <= 0 ? 500 : top;
             var abrufLimit = (int)Math.Min((long)limit + Math.Max(skip, 0), int.MaxValue);
             var zahlResponse = await query
@@ -1136,6 +1137,9 @@ namespace BribeRio.Database
                 enumerable = enumerable.Where(x => x.DokumentId.HasValue && x.DokumentId.Value > 0);
             else if (string.Equals(quelleFilter, "Eingangsbeleg", StringComparison.OrdinalIgnoreCase))
                 enumerable = enumerable.Where(x => !x.DokumentId.HasValue || x.DokumentId.Value <= 0);
+            // The search text matches as in the evaluated payment overview.
+            if (!string.IsNullOrWhiteSpace(suchtext))
+                enumerable = enumerable.Where(x => ZahlungUebersichtAuswertung.Passt(x, new ZahlungUebersichtAbfrage { Suchtext = suchtext }));
             if (skip > 0)
                 enumerable = enumerable.Skip(skip);
             enumerable = enumerable.Take(limit);
@@ -1143,7 +1147,7 @@ namespace BribeRio.Database
             return enumerable.ToList();
         }
 
-        /// <summary>Kennzahlen ueber die gefilterte Zahlungseingangsbuch-Abfrage (von/bis/Bankkonto/Benutzer/Quelle) ohne Begrenzung der Anzahl.</summary>
+        /// <summary>Kennzahlen ueber die gefilterte Zahlungseingangsbuch-Abfrage (von/bis/Bankkonto/Benutzer/Suchtext/Quelle) ohne Begrenzung der Anzahl.</summary>
         public async Task<ZahlungseingangUebersichtKpi> GetZahlungseingaengeUebersichtKpiAsync(
             DateTime? von = null,
             DateTime? bis = null,
