@@ -245,7 +245,10 @@ namespace BribeRio.Database
                 {
                     VerguetungsIntervall.Monatlich => v.Betrag,
                     VerguetungsIntervall.Jaehrlich => Math.Round(v.Betrag / 12m, 2),
-                    VerguetungsIntervall.ProStunde => v.Betrag,
+                    // An hourly rate counts with the actual hours of the month's balance; without a
+                    // balance it adds 0.
+                    VerguetungsIntervall.ProStunde => Math.Round(v.Betrag * (decimal)(
+                        (await _db.Hr.GetMonatssaldoAsync(mitarbeiterId, jahr, monat))?.IstMinuten ?? 0) / 60m, 2),
                     _ => 0m
                 };
             }

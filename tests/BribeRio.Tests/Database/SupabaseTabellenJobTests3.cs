@@ -56,6 +56,17 @@ public class SupabaseTabellenJobTests3
     }
 
     [Fact]
+    public async Task B25_Stundenlohn_zaehlt_mit_den_Iststunden_des_Monats()
+    {
+        var db = await AnmeldenAsync();
+        var ma = await db.Hr.AddMitarbeiterAsync(new Mitarbeiter { Vorname = "Erika", Nachname = "Muster", Personalnummer = "8", Eintrittsdatum = new DateTime(2025, 1, 1) });
+        await db.MitarbeiterAuswertung.AddVerguetungAsync(new MitarbeiterVerguetung { MitarbeiterId = ma.Id, Betrag = 20m, Intervall = VerguetungsIntervall.ProStunde, Waehrung = "EUR", GueltigAb = new DateTime(2026, 1, 1), IstAktiv = true });
+        await db.Hr.SaveMonatssaldoAsync(new HrMonatssaldo { MitarbeiterId = ma.Id, Jahr = 2026, Monat = 3, IstMinuten = 6000 });
+
+        Assert.Equal(2000m, await db.MitarbeiterAuswertung.GetMonatlichePersonalkostenAsync(ma.Id, 2026, 3));
+    }
+
+    [Fact]
     public async Task B26_Maschine()
     {
         var db = await AnmeldenAsync();
