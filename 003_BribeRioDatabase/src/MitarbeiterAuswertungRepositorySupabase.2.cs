@@ -281,6 +281,12 @@ namespace BribeRio.Database
                         if (v.GueltigAb > stichtag.AddMonths(-1))
                             gesamt += v.Betrag;
                         break;
+                    // An hourly rate counts with the actual hours of the month's balance; without
+                    // a balance it adds 0.
+                    case VerguetungsIntervall.ProStunde:
+                        gesamt += Math.Round(v.Betrag * (decimal)(
+                            (await _db.Hr.GetMonatssaldoAsync(mitarbeiterId, jahr, monat))?.IstMinuten ?? 0) / 60m, 2);
+                        break;
                 }
             }
             return gesamt;
