@@ -374,15 +374,20 @@ public class SqlMitarbeiterAuswertungRepository : IMitarbeiterAuswertungReposito
         using var con = _connectionFactory();
         await con.OpenAsync();
         using var cmd = con.CreateCommand();
-        // Yearly amounts are spread evenly, e.g. 6000 per year adds 500 per month. Unknown
-        // interval values add 0, and ISNULL turns "no matching rows" into 0 instead of NULL.
+        // Yearly amounts are spread evenly, e.g. 6000 per year adds 500 per month. An hourly rate
+        // counts with the actual hours of the month's balance, 0 without one. Unknown interval
+        // values add 0, and ISNULL turns "no matching rows" into 0 instead of NULL.
         cmd.CommandText = @"
+                DECLARE @ist_stunden decimal(18,4) = ISNULL((SELECT SUM(ist_minuten) FROM dbo.HR_Monatssaldo
+                    WHERE firma_id = @firma_id AND mitarbeiter_id = @mid
+                      AND jahr = YEAR(@stichtag) AND monat = MONTH(@stichtag)), 0) / 60.0;
                 SELECT ISNULL(SUM(
                     CASE
                         WHEN intervall = 0 THEN betrag                -- Monatlich
                         WHEN intervall = 1 THEN betrag / 12.0         -- Jährlich
                         WHEN intervall = 2 AND YEAR(gueltig_ab) = YEAR(@stichtag)
                              AND MONTH(gueltig_ab) = MONTH(@stichtag) THEN betrag -- Einmalig (voller Betrag im Gültigkeitsmonat)
+                        WHEN intervall = 3 THEN betrag * @ist_stunden -- Pro Stunde (Iststunden des Monats)
                         ELSE 0
                     END
                 ), 0)
