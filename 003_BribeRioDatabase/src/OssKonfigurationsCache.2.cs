@@ -24,6 +24,12 @@ public static class OssKonfigurationsCache
     private static int _firmaId;
 
     /// <summary>
+    /// Raised by every load start, Invalidieren and Uebernimm, so a load that finishes later
+    /// drops its result.
+    /// </summary>
+    private static long _generation;
+
+    /// <summary>
     /// Set to 1 while a background load runs and changed only through Interlocked.
     /// </summary>
     private static int _ladenLaeuft;
@@ -56,6 +62,7 @@ public static class OssKonfigurationsCache
         lock (_sync)
         {
             // The state and the tenant are cleared together under one lock.
+            _generation++;
             _stand = null;
             _firmaId = 0;
         }
@@ -74,21 +81,25 @@ public static class OssKonfigurationsCache
             return;
         }
 
+        long generation;
+        lock (_sync) { generation = ++_generation; }
         try
         {
             var stand = await repository.LadeStandAsync().ConfigureAwait(false);
-            // The await stays outside the lock; a load that finishes late can still replace a
-            // state set by Uebernimm in the meantime.
+            // The await stays outside the lock; a later load, Invalidieren or Uebernimm has
+            // raised the generation, and this late result is then dropped.
             lock (_sync)
             {
+                if (_generation != generation) return;
                 _stand = stand;
                 _firmaId = firmaId;
             }
         }
         catch (Exception)
         {
-            // Any load failure clears the state rather than keeping older data.
-            Invalidieren();
+            // Any load failure clears the state rather than keeping older data, unless newer
+            // state has replaced it in the meantime.
+            lock (_sync) { if (_generation == generation) Invalidieren(); }
         }
     }
 
@@ -138,6 +149,7 @@ public static class OssKonfigurationsCache
 
         lock (_sync)
         {
+            _generation++;
             _stand = stand;
             _firmaId = firmaId;
         }
