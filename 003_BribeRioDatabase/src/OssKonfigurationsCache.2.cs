@@ -30,7 +30,7 @@ public static class OssKonfigurationsCache
     private static long _generation;
 
     /// <summary>
-    /// Set to 1 while a background load runs and changed only through Interlocked.
+    /// Firm of the running background load, 0 when none runs; changed only through Interlocked.
     /// </summary>
     private static int _ladenLaeuft;
 
@@ -105,7 +105,7 @@ public static class OssKonfigurationsCache
 
     /// <summary>
     /// Laedt den Stand im Hintergrund, ohne die Mandantenanmeldung aufzuhalten. Laeuft bereits
-    /// eine Ladung, geschieht nichts.
+    /// eine Ladung fuer dieselbe Firma, geschieht nichts.
     /// </summary>
     public static void LadeImHintergrund(IOssKonfigurationRepository? repository, int firmaId)
     {
@@ -115,8 +115,8 @@ public static class OssKonfigurationsCache
             return;
         }
 
-        /* Eine Ladung zur Zeit; weitere Aufrufe waehrenddessen werden uebergangen. */
-        if (Interlocked.CompareExchange(ref _ladenLaeuft, 1, 0) != 0)
+        /* Eine Ladung je Firma zur Zeit; weitere Aufrufe fuer dieselbe Firma werden uebergangen. */
+        if (Interlocked.Exchange(ref _ladenLaeuft, firmaId) == firmaId)
         {
             return;
         }
@@ -129,8 +129,9 @@ public static class OssKonfigurationsCache
             }
             finally
             {
-                // Reset in finally so that a failed load does not block all later ones.
-                Interlocked.Exchange(ref _ladenLaeuft, 0);
+                // Reset in finally so that a failed load does not block all later ones; a newer
+                // background load for another firm keeps its mark.
+                Interlocked.CompareExchange(ref _ladenLaeuft, 0, firmaId);
             }
         });
     }
