@@ -287,6 +287,10 @@ public static class AnalyseKiSqlGate
                            string.Join(", ", _ansichten.Select(a => "ki." + a)) + ".");
             }
         }
+
+        // Table-valued functions are no ki.* views, whatever their schema.
+        public override void Visit(SchemaObjectFunctionTableReference node)
+            => Fehler.Add("'" + node.SchemaObject.BaseIdentifier.Value + "': Tabellenwertfunktionen sind nicht erlaubt - nur ki.<ansicht>.");
     }
 
     /// <summary>
