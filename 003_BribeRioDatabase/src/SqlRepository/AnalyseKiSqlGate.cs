@@ -291,6 +291,10 @@ public static class AnalyseKiSqlGate
         // Table-valued functions are no ki.* views, whatever their schema.
         public override void Visit(SchemaObjectFunctionTableReference node)
             => Fehler.Add("'" + node.SchemaObject.BaseIdentifier.Value + "': Tabellenwertfunktionen sind nicht erlaubt - nur ki.<ansicht>.");
+
+        // The ::fn_ form names a system function without its schema.
+        public override void Visit(BuiltInFunctionTableReference node)
+            => Fehler.Add("'" + node.Name.Value + "': Tabellenwertfunktionen sind nicht erlaubt - nur ki.<ansicht>.");
     }
 
     /// <summary>

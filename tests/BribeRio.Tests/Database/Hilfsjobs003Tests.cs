@@ -38,6 +38,7 @@ public class Hilfsjobs003Tests
     [InlineData("SELECT * FROM ki.benutzer", "nicht verfuegbar")]
     [InlineData("SELECT * FROM db.ki.kunden", "datenbankuebergreifend")]
     [InlineData("SELECT * FROM dbo.fn_umsatz(2025)", "Tabellenwertfunktionen")]
+    [InlineData("SELECT * FROM ::fn_helpcollations()", "Tabellenwertfunktionen")]
     [InlineData("SELECT HASHBYTES('SHA2_256', name) FROM ki.kunden", "HASHBYTES")]
     [InlineData("SELECT * FROM ki.kunden WHERE id = @id", "Variablen")]
     [InlineData("SELECT * FROM ki.kunden WITH (NOLOCK)", "Tabellen-Hints")]
