@@ -157,9 +157,9 @@ public static class AnalyseKiSqlGate
                     return Abgelehnt("TOP ... PERCENT ist nicht erlaubt.");
                 }
 
-                // Only a literal integer TOP is clamped; TOP with an expression or parenthesised
-                // value stays unchanged. Example: TOP 99999 becomes TOP 5000.
-                if (top.Expression is IntegerLiteral lit &&
+                // Only a literal integer TOP is clamped, also in parentheses; TOP with another
+                // expression stays unchanged. Example: TOP 99999 becomes TOP 5000, TOP (99999) TOP (5000).
+                if (OhneKlammern(top.Expression) is IntegerLiteral lit &&
                     long.TryParse(lit.Value, out var wert) && wert > HartesMaxZeilen)
                 {
                     lit.Value = HartesMaxZeilen.ToString();
@@ -221,6 +221,16 @@ public static class AnalyseKiSqlGate
         }
 
         return null;
+    }
+
+    private static ScalarExpression OhneKlammern(ScalarExpression ausdruck)
+    {
+        while (ausdruck is ParenthesisExpression klammer)
+        {
+            ausdruck = klammer.Expression;
+        }
+
+        return ausdruck;
     }
 
     private static AnalyseKiSqlGateErgebnis Abgelehnt(params string[] gruende)

@@ -28,6 +28,16 @@ public class Hilfsjobs003Tests
     }
 
     [Theory]
+    [InlineData("SELECT TOP (99999) * FROM ki.kunden", "TOP (5000)", false, true)]
+    public void C1_SqlGate_LimitAuchInAnderenFormen(string sql, string limit, bool injiziert, bool geklemmt)
+    {
+        var e = AnalyseKiSqlGate.Pruefe(sql, Ansichten);
+        Assert.True(e.Ok);
+        Assert.Contains(limit, e.FinalesSql);
+        Assert.Equal((injiziert, geklemmt), (e.TopInjiziert, e.TopGeklemmt));
+    }
+
+    [Theory]
     [InlineData("", "Leere")]
     [InlineData("DELETE FROM ki.kunden", "Nur SELECT")]
     [InlineData("SELECT 1 FROM ki.kunden; SELECT 2 FROM ki.kunden", "genau ein Statement")]
