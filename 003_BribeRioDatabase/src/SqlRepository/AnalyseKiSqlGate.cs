@@ -15,10 +15,10 @@ public sealed class AnalyseKiSqlGateErgebnis
     public IReadOnlyList<string> Fehler { get; init; } = System.Array.Empty<string>();
     public string? FinalesSql { get; init; }
 
-    /// <summary>Kein TOP/OFFSET war angegeben - das Standardlimit wurde eingesetzt.</summary>
+    /// <summary>Kein TOP bzw. kein FETCH zum OFFSET war angegeben - das Standardlimit wurde eingesetzt.</summary>
     public bool TopInjiziert { get; init; }
 
-    /// <summary>Der verlangte TOP-Wert ueberschritt das Hartlimit
+    /// <summary>Der verlangte TOP- bzw. FETCH-Wert ueberschritt das Hartlimit
     /// (5000) und wurde geklemmt (z.B. TOP 99999 -> max. 5000 Zeilen).</summary>
     public bool TopGeklemmt { get; init; }
 }
@@ -145,7 +145,7 @@ public static class AnalyseKiSqlGate
             return Abgelehnt(objektVisitor.Fehler.Distinct().ToArray());
         }
 
-        // -- Zeilenlimit: zu hohes TOP klemmen, fehlendes TOP (ohne OFFSET-FETCH) ergaenzen.
+        // -- Zeilenlimit: zu hohes TOP/FETCH klemmen, fehlendes TOP (ohne OFFSET) bzw. FETCH ergaenzen.
         var topInjiziert = false;
         var topGeklemmt = false;
         if (select.QueryExpression is QuerySpecification spec)
@@ -173,6 +173,17 @@ public static class AnalyseKiSqlGate
                     Expression = new IntegerLiteral { Value = StandardTop.ToString() }
                 };
                 topInjiziert = true;
+            }
+            else if (spec.OffsetClause.FetchExpression == null)
+            {
+                spec.OffsetClause.FetchExpression = new IntegerLiteral { Value = StandardTop.ToString() };
+                topInjiziert = true;
+            }
+            else if (OhneKlammern(spec.OffsetClause.FetchExpression) is IntegerLiteral fetch &&
+                     long.TryParse(fetch.Value, out var wert) && wert > HartesMaxZeilen)
+            {
+                fetch.Value = HartesMaxZeilen.ToString();
+                topGeklemmt = true;
             }
         }
 
