@@ -148,7 +148,15 @@ public static class AnalyseKiSqlGate
         // -- Zeilenlimit: zu hohes TOP/FETCH klemmen, fehlendes TOP (ohne OFFSET) bzw. FETCH ergaenzen.
         var topInjiziert = false;
         var topGeklemmt = false;
-        if (select.QueryExpression is QuerySpecification spec)
+        // A query in parentheses is limited as the query inside, unless the parentheses carry
+        // their own ORDER BY or OFFSET.
+        var abfrage = select.QueryExpression;
+        while (abfrage is QueryParenthesisExpression klammer && klammer.OrderByClause == null && klammer.OffsetClause == null)
+        {
+            abfrage = klammer.QueryExpression;
+        }
+
+        if (abfrage is QuerySpecification spec)
         {
             if (spec.TopRowFilter is { } top)
             {

@@ -29,6 +29,7 @@ public class Hilfsjobs003Tests
 
     [Theory]
     [InlineData("SELECT TOP (99999) * FROM ki.kunden", "TOP (5000)", false, true)]
+    [InlineData("(SELECT kunde_id FROM ki.kunden)", "TOP 500", true, false)]
     [InlineData("SELECT kunde_id FROM ki.kunden ORDER BY kunde_id OFFSET 10 ROWS", "FETCH NEXT 500 ROWS ONLY", true, false)]
     [InlineData("SELECT kunde_id FROM ki.kunden ORDER BY kunde_id OFFSET 0 ROWS FETCH NEXT 99999 ROWS ONLY", "FETCH NEXT 5000 ROWS ONLY", false, true)]
     public void C1_SqlGate_LimitAuchInAnderenFormen(string sql, string limit, bool injiziert, bool geklemmt)
