@@ -68,4 +68,20 @@ public class TaxJobTests
         Assert.Contains(ergebnis.Hinweise, h => h.Code == "AveuerAnlageSteuerdaten" && h.Sperrend);
         Assert.Empty(ergebnis.Feldbeitraege);
     }
+
+    [Fact]
+    public void SzRechner2026_Berechnen_SchreibtZinsenUndVortraegeInIhreFelder()
+    {
+        var stand = new SzArbeitsstand2026
+        {
+            VortragUeberUnterentnahmen = 1000m, VortragEntnahmen = 5000m, VortragEinlagen = 2000m, VortragsNachweis = "Bescheid 2025", VortraegeGeprueft = true,
+            Darlehen = [new SzDarlehen2026 { Id = "D1", Bezeichnung = "Darlehen", Kreditgeber = "Bank", Nachweis = "Vertrag" }],
+            Zinsen = [new SzZins2026 { Id = "Z1", DarlehenId = "D1", Art = SzZinsart2026.Anlagevermoegen, Bezeichnung = "Maschine", Betrag = 300m, VoraussetzungenGeprueft = true, Nachweis = "Auszug" },
+                      new SzZins2026 { Id = "Z2", DarlehenId = "D1", Art = SzZinsart2026.Uebrige, Bezeichnung = "Konto", Betrag = 200m, VoraussetzungenGeprueft = true, Nachweis = "Auszug" }]
+        };
+
+        var felder = SzRechner2026.Berechnen(stand).Feldbeitraege;
+
+        Assert.Equal((300m, 200m, 1000m, 5000m, 2000m), (felder["E26_056_232"], felder["E26_057_234"], felder["SZ26_016_315"], felder["SZ26_019_325"], felder["SZ26_022_335"]));
+    }
 }

@@ -58,7 +58,7 @@ public static class SzRechner2026
                     UeberUnterentnahmen = diff, KumulierteUeberUnterentnahmen = kum, KumulierteEntnahmen = et, KumulierteEinlagen = ei });
                 b.AppendLine($"{v.Jahr}: {Euro(v.Entnahmen.Value)} Entnahmen − {Euro(v.Gewinn.Value)} Gewinn/Verlust − {Euro(v.Einlagen.Value)} Einlagen = {Euro(diff)} Über-/Unterentnahme; kumuliert {Euro(kum)}.");
             }
-            FeldDelta("", kum); FeldDelta("", et); FeldDelta("", ei);
+            FeldDelta("SZ26_016_315", kum); FeldDelta("SZ26_019_325", et); FeldDelta("SZ26_022_335", ei);
         }
         if (!s.GewinnkorrekturenGeprueft || string.IsNullOrWhiteSpace(s.KorrekturNachweis)
             || !Geld(s.SteuerfreieGewinne, true) || !Geld(s.WeitereNichtAbziehbareAusgaben, true) || !Geld(s.Beteiligungskorrektur, true)
@@ -115,9 +115,9 @@ public static class SzRechner2026
                 decimal aufwand = z.Betrag!.Value;
                 switch (z.Art)
                 {
-                    case SzZinsart2026.Anlagevermoegen: FeldDelta("", aufwand); break;
+                    case SzZinsart2026.Anlagevermoegen: FeldDelta("E26_056_232", aufwand); break;
                     case SzZinsart2026.Uebrige:
-                        FeldDelta("", aufwand);
+                        FeldDelta("E26_057_234", aufwand);
                         if (z.NichtAbziehbarerAnteil != 0m)
                         {
                             FeldDelta(z.KorrekturZielfeldId!, z.NichtAbziehbarerAnteil);
