@@ -46,6 +46,8 @@ public static class BestellungDokumentPlaner
         status == EinkaufBestellStatus.Gesendet ||
         status == EinkaufBestellStatus.TeilweiseGeliefert ||
         status == EinkaufBestellStatus.Geliefert ||
+        status == EinkaufBestellStatus.Zugestellt ||
+        status == EinkaufBestellStatus.Reklamation ||
         status == EinkaufBestellStatus.Abgeschlossen;
 
     public static BestellDokumentPlan Plane(

@@ -68,4 +68,15 @@ public class EinkaufTests
         var zeile = Assert.Single(zeilen);
         Assert.Equal((8m, 40m), (zeile.Berechnet, zeile.BerechnetNetto));
     }
+
+    [Fact]
+    public void BestellungDokumentPlaner_Plane_ZugestelltUndReklamationBehaltenDasAusgestellteDokument()
+    {
+        VorhandenerBeleg[] vorhandene = [new VorhandenerBeleg { DokumentId = 42, DruckVersion = 1 }];
+        foreach (var status in new[] { EinkaufBestellStatus.Zugestellt, EinkaufBestellStatus.Reklamation })
+        {
+            var plan = BestellungDokumentPlaner.Plane(status, 3, 119m, vorhandene);
+            Assert.Equal((true, 2, (int?)null), (plan.NeueVersion, plan.DruckVersion, plan.VorhandenesDokumentId));
+        }
+    }
 }
