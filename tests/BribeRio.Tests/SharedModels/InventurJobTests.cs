@@ -37,4 +37,16 @@ public class InventurJobTests
         Assert.Equal("Halle 2 · Regal 34", Assert.Single(bericht.Bereiche).Regal);
         Assert.Equal(InventurTexte.StatusLabel(InventurStatus.Abgeschlossen), Assert.Single(bericht.Sitzungen).Zustand);
     }
+
+    [Fact]
+    public void InventurKampagneFreigabePlaner_Plane_AnzulegenNurFuerNeuePlaetze()
+    {
+        var plan = InventurKampagneFreigabePlaner.Plane(1, [3, 4, 6],
+            [new InventurKampagnePlatz { KampagneId = 1, LagerortId = 3 }, new InventurKampagnePlatz { KampagneId = 1, LagerortId = 6 }],
+            [new InventurKampagneSitzung { KampagneId = 1, LagerortId = 3, InventurId = 5 }],
+            [new LagerplatzInventur { Id = 5, LagerortId = 3, Status = InventurStatus.Abgeschlossen }],
+            [new LagerOrt { Id = 3 }, new LagerOrt { Id = 4 }, new LagerOrt { Id = 6 }]);
+
+        Assert.Equal(6, Assert.Single(plan.Anzulegen).LagerortId);
+    }
 }

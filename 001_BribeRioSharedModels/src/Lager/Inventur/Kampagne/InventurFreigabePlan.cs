@@ -1,5 +1,9 @@
 namespace BribeRio.SharedModels.Lager.Inventur.Kampagne
 {
-    /// <summary>Die Plätze, für die bei der Freigabe eine Inventur angelegt wird.</summary>
-    public sealed record InventurFreigabePlan(IReadOnlyList<InventurFreigabeEintrag> Anzulegen);
+    /// <summary>Je gewünschtem Platz ein Eintrag; Anzulegen sind die Plätze, für die bei der Freigabe eine Inventur angelegt wird.</summary>
+    public sealed record InventurFreigabePlan(IReadOnlyList<InventurFreigabeEintrag> Eintraege)
+    {
+        public IReadOnlyList<InventurFreigabeEintrag> Anzulegen { get; } = Eintraege
+            .Where(e => e.Aktion is InventurFreigabeAktion.Anlegen or InventurFreigabeAktion.ErneutZaehlen).ToList();
+    }
 }
