@@ -60,4 +60,13 @@ public class LagerTests
 
         Assert.Equal((BelegketteLagerart.Gebucht, 0), (stand.Art, stand.Gruende.Count));
     }
+
+    [Fact]
+    public void SchlussrechnungLagerbuchung_Vorgabe_BuchenGibtDieZeilenMit()
+    {
+        VerkaufsBuchungsZeile[] zeilen = [new VerkaufsBuchungsZeile(7, 3, "p1")];
+
+        Assert.Equal(zeilen, SchlussrechnungLagerbuchung.Vorgabe(12, VerkaufsBuchungsModus.Buchen, zeilen).Zeilen);
+        Assert.Empty(SchlussrechnungLagerbuchung.Vorgabe(12, VerkaufsBuchungsModus.Storno, zeilen).Zeilen);
+    }
 }

@@ -284,7 +284,7 @@ public static class SchlussrechnungLagerbuchung
             AbgangsReferenz(nr),
             modus == VerkaufsBuchungsModus.Loeschen ? LoeschReferenz(nr) : StornoReferenz(nr),
             Referenzen(nr),
-            modus == VerkaufsBuchungsModus.AbbuchungBuchen ? zeilen ?? Array.Empty<VerkaufsBuchungsZeile>() : Array.Empty<VerkaufsBuchungsZeile>());
+            modus == VerkaufsBuchungsModus.Buchen ? zeilen ?? Array.Empty<VerkaufsBuchungsZeile>() : Array.Empty<VerkaufsBuchungsZeile>());
     }
 
     /// <summary>

@@ -17,6 +17,5 @@ public enum VerkaufsBuchungsModus
     /// Frühere Buchung zurücknehmen und Folge endgültig löschen.
     /// </summary>
     Loeschen,
-    AbbuchungBuchen,
     Teilrueckgabe,
 }
